@@ -1,0 +1,6 @@
+namespace sistemaStock.Helpers
+{
+    public static partial class DatabaseMigrator
+    {
+    }
+}

@@ -1,0 +1,254 @@
+using IPrinter = System.Drawing.Printing.PrintDocument;
+using Newtonsoft.Json;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using QRCoder;
+using QuestPDF.Fluent;
+using QuestPDF.Helpers;
+using QuestPDF.Infrastructure;
+using sistemaStock.Helpers;
+using sistemaStock.Services;
+using System;
+using System.Drawing.Printing;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+
+namespace sistemaStock.Helpers
+{
+    public static partial class PdfHelper
+    {
+        public enum TipoCbte
+        {
+            A = 1,
+            NotaDebitoA = 2,
+            NotaCreditoA = 3,
+            B = 6,
+            NotaDebitoB = 7,
+            NotaCreditoB = 8,
+            C = 11,
+            NotaDebitoC = 12,
+            NotaCreditoC = 13
+        }
+
+        // --- Formatos de ticket
+        public enum TicketFormato
+        {
+            T58,
+            T80,
+            A4
+        }
+        private sealed partial class fnr
+        {
+            internal void ComponerMetadatos(ColumnDescriptor meta)
+            {
+                // A4 uses no extra spacing between metadata lines, while ticket formats use 1.5.
+                meta.Spacing((awbv.awbr.formato == TicketFormato.A4) ? 0f : 1.5f);
+                meta.Item().Text($"FECHA  {awbv.awbr.fechaEmi:dd/MM/yyyy HH:mm}").FontSize(awbv.awbr.spec.FontPt - 1f);
+                string text = $"P.V. {awbv.awbr.puntoVentaFactura:D4}";
+                if (!string.IsNullOrEmpty(awbv.awbr.numeroComprobanteValor))
+                {
+                    // The receipt number is appended only when it has a value, so tickets without
+                    // one show just the point of sale. D4 pads the point of sale, so 3 prints as
+                    // "0003".
+                    text = text + "  ·  " + awbv.awbr.numeroComprobanteLabel + ": " + awbv.awbr.numeroComprobanteValor;
+                }
+
+                meta.Item().Text(text).SemiBold();
+                meta.Item().Text("N° INTERNO  " + numeroInterno).FontSize(awbv.awbr.spec.FontPt - 1f);
+                if (PdfHelper.DebeMostrarVendedor(awbv.awbr.cfg))
+                {
+                    // Fiscal notes and quotes are labelled "Hecha por", because they are not a
+                    // sale.
+                    string text2 = ((awbv.awbr.esNotaFiscal || (awbv.awbr.cfg?.EsPresupuesto ?? false)) ? "Hecha por" : "Vendido por");
+                    meta.Item().Text(text2 + ": " + PdfHelper.ObtenerVendedor(awbv.awbr.cfg));
+                }
+            }
+
+            internal void ComponerTotales(TableDescriptor t)
+            {
+                t.ColumnsDefinition(delegate (TableColumnsDefinitionDescriptor c)
+                {
+                    c.RelativeColumn(7f);
+                    c.RelativeColumn(4f);
+                });
+                t.Cell().AlignLeft().Text("Subtotal");
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.awbr.subtotalConv, awbv.awbr.moneda, simboloDesdeConfig: true));
+                // Discounts and surcharges print only when strictly positive. Discounts get a
+                // literal "-" prefix, so the stored amount is expected to be non-negative.
+                if (awbv.awbr.descuentosConv > 0m)
+                {
+                    t.Cell().AlignLeft().Text("Descuentos:");
+                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(awbv.awbr.descuentosConv, awbv.awbr.moneda, simboloDesdeConfig: true));
+                }
+
+                if (awbv.awbr.recargoConv > 0m)
+                {
+                    t.Cell().AlignLeft().Text("Recargos:");
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.awbr.recargoConv, awbv.awbr.moneda, simboloDesdeConfig: true));
+                }
+
+                // The operation total and the balance line appear only when a positive fiscal
+                // balance was applied. Otherwise the closing row shows netoFinalFiscalConv under
+                // "TOTAL" with no breakdown.
+                if (saldoFavorFiscalConv > 0m)
+                {
+                    t.Cell().AlignLeft().Text("Total de la operación:");
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.awbr.totalConv, awbv.awbr.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignLeft().Text("Saldo a favor aplicado:");
+                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(saldoFavorFiscalConv, awbv.awbr.moneda, simboloDesdeConfig: true));
+                }
+
+                // The label switches to "A PAGAR" under the same condition as the balance rows, so
+                // the label and the breakdown always agree. The T80 format gets a 4 pt bump; every
+                // other format gets 3 pt.
+                t.Cell().AlignLeft().PaddingTop(PdfHelper.Mm(1.0)).Text((saldoFavorFiscalConv > 0m) ? "A PAGAR" : "TOTAL")
+                    .Bold().FontSize((awbv.awbr.formato == TicketFormato.T80) ? (awbv.awbr.spec.FontPt + 4f) : (awbv.awbr.spec.FontPt + 3f));
+                t.Cell().AlignRight().PaddingTop(PdfHelper.Mm(1.0)).Text(PdfHelper.monedas.Formato(netoFinalFiscalConv, awbv.awbr.moneda, simboloDesdeConfig: true))
+                    .Bold().FontSize((awbv.awbr.formato == TicketFormato.T80) ? (awbv.awbr.spec.FontPt + 4f) : (awbv.awbr.spec.FontPt + 3f));
+            }
+
+            internal void ComponerIvaIncluido(ColumnDescriptor c)
+            {
+                // Only T58 changes the value column weight. With 7:4 the value takes about 36% of
+                // the width, against 30% with 7:3.
+                var (val, val2) = awbv.awbr.formato switch
+                {
+                    TicketFormato.T58 => (7f, 4f),
+                    TicketFormato.T80 => (7f, 3f),
+                    _ => (7f, 3f),
+                };
+                float descripcionColumn = val;
+                float valorColumn = val2;
+                c.Item().Table(delegate (TableDescriptor t)
+                {
+                    t.ColumnsDefinition(delegate (TableColumnsDefinitionDescriptor cd)
+                    {
+                        cd.RelativeColumn(descripcionColumn);
+                        cd.RelativeColumn(valorColumn);
+                    });
+                    t.Cell().AlignLeft().Text((saldoFavorFiscalConv > 0m) ? "IVA incluido en la operación:" : "IVA incluido:").FontSize(awbv.awbr.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.awbr.ivaConv, awbv.awbr.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignLeft().Text("Otros impuestos nacionales indirectos:").FontSize(awbv.awbr.spec.FontPt - 1f);
+                    // The other-taxes amount is always printed as zero.
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, awbv.awbr.moneda, simboloDesdeConfig: true));
+                });
+            }
+        }
+        /// <summary>
+        /// Holds the three column weights for the per-rate VAT table, plus the cached delegates
+        /// used to lay it out.
+        /// </summary>
+        private sealed class IvaDiscriminadoContexto
+        {
+            public float aliCol;
+
+            public float baseCol;
+
+            public float ivaCol;
+
+            public fnr ticket;
+
+            public Action<TableColumnsDefinitionDescriptor> definirColumnas;
+
+            public Action<TableDescriptor> componerTabla;
+
+            public IvaDiscriminadoContexto()
+            {
+            }
+
+            internal void ComponerIvaDiscriminado(ColumnDescriptor c)
+            {
+                c.Spacing(1f);
+                c.Item().AlignLeft().Text("IVA discriminado:").Light().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                // The table and column delegates are created on first use and cached in fields, so
+                // repeated layout passes reuse the same instances.
+                c.Item().Table(componerTabla ?? (componerTabla = ComponerTablaIva));
+            }
+
+            internal void ComponerTablaIva(TableDescriptor t)
+            {
+                t.ColumnsDefinition(definirColumnas ?? (definirColumnas = DefinirColumnasIva));
+                // The header delegate is assigned from awbo the first time and then reused from
+                // awbg.
+                t.Header(ticket.awbv.awbr.awbg ?? (ticket.awbv.awbr.awbg = ticket.awbv.awbr.awbo));
+                t.Cell().ColumnSpan(2u).Text("Importe Neto Gravado").SemiBold().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.awbr.importeNetoGravadoConvertido, ticket.awbv.awbr.moneda, simboloDesdeConfig: true))
+                    .SemiBold().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                foreach (IvaCalculationHelper.AlicuotaResumen item in ticket.awbv.awbr.resumenAlicuotas)
+                {
+                    // Zero and negative rates both count as zero-rated and are labelled "IVA 0%"
+                    // rather than with their own figure.
+                    bool flag = item.Alicuota <= 0m;
+                    decimal num;
+                    hs<decimal, decimal, decimal> value;
+                    // A per-rate entry in conversionPorAlicuota takes precedence over converting
+                    // the raw base here. When no entry exists, the base and the VAT are each
+                    // converted separately with the ticket's currency and rate.
+                    if (ticket.awbv.awbr.conversionPorAlicuota.TryGetValue(item.Alicuota, out value))
+                    {
+                        num = value.Base;
+                    }
+                    else
+                    {
+                        decimal baseNeta = item.BaseNeta;
+                        num = CurrencyHelper.ConvertAmount(baseNeta, ticket.awbv.awbr.moneda, ticket.awbv.awbr.tasa);
+                    }
+
+                    // When the lookup fails, value stays null, so the VAT falls back to converting
+                    // item.Iva. This keeps the base and the VAT from the same source when an entry
+                    // exists.
+                    decimal num2 = value?.Iva ?? CurrencyHelper.ConvertAmount(item.Iva, ticket.awbv.awbr.moneda, ticket.awbv.awbr.tasa);
+                    // A zero-rate line whose converted base is also zero is skipped, so the
+                    // breakdown lists 0% only when it actually carries a base. Non-zero rates are
+                    // always listed, even with a zero base.
+                    if (flag && num == 0m)
+                    {
+                        continue;
+                    }
+
+                    // "0.##" drops trailing zeros, so 21m prints as "IVA 21%" and 10.5m as "IVA
+                    // 10.5%".
+                    string text = (flag ? "IVA 0%" : $"IVA {item.Alicuota:0.##}%");
+                    t.Cell().Text(text).FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num, ticket.awbv.awbr.moneda, simboloDesdeConfig: true))
+                        .FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num2, ticket.awbv.awbr.moneda, simboloDesdeConfig: true))
+                        .FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                }
+
+                t.Cell().ColumnSpan(2u).Text("IVA total").SemiBold().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.awbr.ivaTotalConvertido, ticket.awbv.awbr.moneda, simboloDesdeConfig: true))
+                    .SemiBold()
+                    .FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                t.Cell().ColumnSpan(2u).Text("Importe Otros Tributos").SemiBold().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, ticket.awbv.awbr.moneda, simboloDesdeConfig: true))
+                    .SemiBold().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                t.Cell().ColumnSpan(2u).Text("Importe total").SemiBold().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.awbr.totalConIvaConvertido, ticket.awbv.awbr.moneda, simboloDesdeConfig: true))
+                    .SemiBold().FontSize(ticket.awbv.awbr.spec.FontPt - 1f);
+            }
+
+            internal void DefinirColumnasIva(TableColumnsDefinitionDescriptor cd)
+            {
+                cd.RelativeColumn(aliCol);
+                cd.RelativeColumn(baseCol);
+                cd.RelativeColumn(ivaCol);
+            }
+        }
+
+        private static class DelegadosCache
+        {
+            public static Func<IContainer, IContainer> estiloCelda;
+
+            public static Func<IContainer, IContainer> estiloEncabezado;
+
+            public static Func<char, bool> filtroCaracter;
+        }
+
+        [StructLayout(LayoutKind.Auto)]
+        private struct FirmasContexto
+        {
+            public RowDescriptor firmas;
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+
+namespace sistemaStock.Models
+{
+    public record AfipFacturaRequest(
+        long VentaId,
+        int PuntoVenta,
+        int TipoComprobanteAfip,
+        long CbteNro,
+        int Concepto,
+        int TipoDocReceptorAfip,
+        long NumeroDocumentoReceptor,
+        string? RazonSocialReceptor,
+        int? CondicionIvaReceptorAfip,
+        string? DomicilioReceptor,
+        string? EmailReceptor,
+        decimal ImporteTotal,
+        decimal ImporteNetoGravado,
+        decimal ImporteIva,
+        decimal ImporteExento,
+        decimal ImporteOtrosTributos,
+        decimal ImpTotConc,
+        List<AlicIva> ItemsIva,
+        DateTime FechaComprobante,
+        DateTime? FechaServicioDesde,
+        DateTime? FechaServicioHasta,
+        DateTime? FechaVencimientoPago,
+        string MonedaId = "PES",
+        decimal CotizacionMoneda = 1.0m,
+        List<CbteAsoc>? ComprobantesAsociados = null,
+        List<Tributo>? OtrosTributos = null,
+        AfipNotaTipo TipoNota = AfipNotaTipo.Ninguna,
+        string? MotivoNota = null,
+        bool EsAnulacion = false,
+        NotaPeriodoAsociado? PeriodoAsociado = null,
+        bool RequiereValidacionMontoAsociado = false,
+        IReadOnlyList<string>? MensajesPrevios = null,
+        IReadOnlyList<NotaImporteAsociado>? ComprobantesAsociadosMontos = null,
+        string? UsuarioEmisor = null,
+        string? MetodoPago = null,
+        string? NotaNumeroInterno = null,
+        string? ModalidadCredito = null,
+        int? ClienteIdCuentaCorriente = null,
+        bool RequiereRevisionAntesDeReemitir = false,
+        bool ReceptorCorregido = false);
+}

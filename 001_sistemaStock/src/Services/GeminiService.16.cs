@@ -1,0 +1,6 @@
+namespace sistemaStock.Services
+{
+    public partial class GeminiService : IGeminiService
+    {
+    }
+}

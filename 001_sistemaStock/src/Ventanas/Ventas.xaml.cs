@@ -1,0 +1,543 @@
+using sistemaStock.Helpers;
+using sistemaStock.Models;
+using sistemaStock.Services;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Threading;
+
+namespace sistemaStock.Ventanas
+{
+    public partial class Ventas : UserControl, INotifyPropertyChanged
+    {
+        private static readonly ObservableCollection<VentaItemViewModel> _sharedCarrito = new ObservableCollection<VentaItemViewModel>();
+        private static readonly CartCheckoutGate CheckoutGate = new CartCheckoutGate();
+        private string _pointOriginOverride = null;
+
+        // Por-usuario: avisa una sola vez por instancia (sesion) de Ventas que hay cobros
+        // pendientes/a reconciliar del corte anterior, para no repetirlo en cada operacion.
+        private bool _pointPendientesAvisadosEnEstaInstancia = false;
+        private static CartDatabaseSession _cartDatabaseSession;
+        private static readonly object CartDatabaseSessionLock = new object();
+        private readonly ListCollectionView _carritoView;
+        private decimal _descuento = 0m;
+        private readonly DispatcherTimer _snackbarHideTimer;
+        private int _snackbarSequence = 0;
+        private bool _procesandoEdicionCantidad = false;
+        private bool _omitirCellEditEnding = false;
+        private const string PresupuestoBarcodeCaption = "Escaneá este código para cargar el presupuesto";
+        private const long SlowCobroPersistWarningMs = 1500;
+        private const long SlowCobroAfipWarningMs = 3000;
+        private const long SlowCobroPdfWarningMs = 2500;
+        private const long SlowCobroPrintWarningMs = 2500;
+        private const long SlowCobroTotalWarningMs = 4000;
+        private const string CloudResyncStockMessage = "PRIRATO Nube está actualizando operaciones pendientes. La acción se pausó para proteger el stock. Intentá nuevamente en unos segundos.";
+        private static int _openProductSelectors;
+        private static CloudCartStockState _cloudCartStock = new CloudCartStockState();
+        private static CloudCartStockState _cloudCartStockEnEspera;
+
+        // Point: estados del ciclo de vida del cobro con tarjeta.
+        internal const string PointEstadoPreparado = "Prepared";
+        internal const string PointEstadoAprobado = "Approved";
+        internal const string PointEstadoAprobadoPendientePersistencia = "ApprovedPendingPersistence";
+        internal const string PointEstadoRegistrado = "Persisted";
+        internal const string PointEstadoDesconocido = "Unknown";
+        private static readonly TimeSpan PointEsperaMaxima = TimeSpan.FromMinutes(5);
+        private const int PointDraftMaximoCaracteres = 2000000;
+        private static readonly TimeSpan PointCacheVigencia = TimeSpan.FromMinutes(10);
+        private bool _pointDisponibleCache;
+        private string _pointTerminalCache;
+        private int _pointRefrescoEnCurso;
+        /// <summary>
+        /// The whole snapshot is swapped as one reference, so a reader sees either the old flags or
+        /// the new ones, never a mix.
+        /// </summary>
+        private volatile PointEstadoCache _pointEstadoCache;
+
+        static Ventas()
+        {
+            // Both events run the same reset, so an idle cart session is dropped both when the
+            // gate goes quiet and just before a new operation starts. The reset still checks its
+            // own guards first.
+            CheckoutGate.BecameIdle += ResetCartDatabaseSessionIfEmpty;
+            CheckoutGate.StartingOperation += ResetCartDatabaseSessionIfEmpty;
+            // This lets the cloud stock state name a product from the shared cart. It returns null
+            // when nothing matches.
+            CloudCartStockState.ProductNameResolver = id =>
+            {
+                // Reading the shared cart while it is being changed throws
+                // InvalidOperationException. That case is treated as "no name" so stock handling
+                // is not interrupted.
+                try
+                {
+                    return _sharedCarrito.FirstOrDefault(item => item.VentaItemProductoId == id)?.Articulo;
+                }
+                catch (InvalidOperationException)
+                {
+                    return null;
+                }
+            };
+        }
+
+        public decimal Descuento => _descuento;
+
+        /// <summary>
+        /// A null product has zero tolerance. Weight tolerance applies only to products sold by
+        /// weight, and only when clothing mode is off.
+        /// </summary>
+        private static decimal ObtenerToleranciaEfectiva(Producto producto)
+            => producto == null
+                ? 0m
+                : PesoHelper.ObtenerToleranciaEfectiva(producto.VentaPorPeso && !Properties.Settings.Default.ModoIndumentaria, producto.ToleranciaPeso);
+        private static decimal ObtenerToleranciaEfectiva(VentaItemViewModel item)
+            => ObtenerToleranciaEfectiva(item?.ProductoOriginal);
+        private void GuardarEstadoPointCache(PointStatusDto status)
+        {
+            // Only whether a terminal id exists is cached, not the id itself. A null status clears
+            // the cache.
+            _pointEstadoCache = status == null
+                ? null
+                : new PointEstadoCache(status.Enabled, status.Linked, status.CanCharge,
+                    !string.IsNullOrWhiteSpace(status.TerminalId), status.QrEnabled, status.AccountCurrency);
+        }
+
+        // El QR va a la cuenta de Mercado Pago segun el pais del tenant: UYU en UY, ARS en AR.
+        // Si el pais cambio despues del ultimo refresco, la cuenta vigente suele ser la otra moneda —
+        // mostrarla, porque es el dato que se le informa al cliente junto con el QR.
+        internal static string DescribirDiscrepanciaCuentaQr(string monedaCuenta)
+        {
+            // The expected currency comes from the current region flag, not from the cached
+            // status.
+            string esperada = MpQrCheckoutRules.CurrencyFor(BusinessRegion.IsUruguay);
+            if (!MpQrCheckoutRules.IsAccountCurrencyMismatch(monedaCuenta, esperada))
+            {
+                return null;
+            }
+            return MpQrCheckoutRules.DescribeAccountCurrencyMismatch(monedaCuenta.Trim().ToUpperInvariant(), esperada);
+        }
+        // Porcion del pago saldada con Point, por nombre de metodo.
+        internal static decimal CalcularPointPorcion(
+            IEnumerable<(string NombreMetodo, decimal Monto)> pagos, string metodoPoint)
+        {
+            // A null list counts as nothing paid with Point. The method names are trimmed and
+            // compared without case, but metodoPoint is used as given.
+            if (pagos == null)
+            {
+                return 0m;
+            }
+            // Every matching payment is added, so two Point lines of 300 and 200 give 500.
+            return pagos
+                .Where(pago => string.Equals((pago.NombreMetodo ?? string.Empty).Trim(), metodoPoint,
+                    StringComparison.OrdinalIgnoreCase))
+                .Sum(pago => pago.Monto);
+        }
+        internal static string ConstruirPointOperationId(bool esConversionRemito, long? remitoId, string ventaOperationId, string overrideId)
+        {
+            // A remito conversion gets an id built from the remito number, so a retry of the same
+            // remito reuses the same id. Ids of zero or less fall through to the override, and
+            // then to the sale id.
+            if (esConversionRemito && remitoId.HasValue && remitoId.Value > 0)
+            {
+                return $"point-remito-{remitoId.Value}";
+            }
+            if (!string.IsNullOrWhiteSpace(overrideId))
+            {
+                // The override is trimmed, so " abc " and "abc" produce the same operation id.
+                return overrideId.Trim();
+            }
+            return ventaOperationId;
+        }
+        /// <summary>
+        /// This hash is the same as the economic hash with empty items and cash-box material,
+        /// because null becomes an empty string.
+        /// </summary>
+        internal static string CalcularPointDraftHash(decimal importe, string moneda, string terminalId, decimal totalVenta, string metodoPagoDb)
+            => CalcularPointDraftHashEconomico(importe, moneda, terminalId, totalVenta, metodoPagoDb, null, null);
+        internal static string CalcularPointDraftHashEconomico(
+            decimal importe, string moneda, string terminalId, decimal totalVenta, string metodoPagoDb,
+            string itemsMaterial, string cajaMaterial)
+            => CalcularSha256Hex(string.Join("|",
+                importe.ToString("0.##", CultureInfo.InvariantCulture),
+                (moneda ?? string.Empty).Trim().ToUpperInvariant(),
+                (terminalId ?? string.Empty).Trim(),
+                totalVenta.ToString("0.##", CultureInfo.InvariantCulture),
+                metodoPagoDb ?? string.Empty,
+                itemsMaterial ?? string.Empty,
+                cajaMaterial ?? string.Empty));
+        /// <summary>
+        /// The full hash is chained on the economic one. A change in the customer alone changes the
+        /// full hash but leaves the economic hash as it was.
+        /// </summary>
+        internal static string CalcularPointDraftHashCompleto(string hashEconomico, string clienteMaterial)
+            => CalcularSha256Hex((hashEconomico ?? string.Empty) + "|cliente|" + (clienteMaterial ?? string.Empty));
+        internal static string CalcularSha256Hex(string material)
+        {
+            using var sha256 = System.Security.Cryptography.SHA256.Create();
+            byte[] hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(material ?? string.Empty));
+            // The result is always 64 lowercase hex characters, so comparisons can be ordinal.
+            return Convert.ToHexString(hash).ToLowerInvariant();
+        }
+        internal static string ConstruirMaterialItemsPoint(IEnumerable<sistemaStock.Models.VentaItemInsertRequest> items)
+        {
+            if (items == null)
+            {
+                return string.Empty;
+            }
+            // Items are joined in the order given, so the same lines in a different order give
+            // different material and a different hash. Quantity keeps four decimals so weighed
+            // amounts such as 0.1255 still count.
+            return string.Join(";", items.Select(item => string.Join("~",
+                item.ProductoId.ToString(CultureInfo.InvariantCulture),
+                item.Cantidad.ToString("0.####", CultureInfo.InvariantCulture),
+                item.PrecioVentaUnitario.ToString("0.##", CultureInfo.InvariantCulture),
+                item.AlicuotaIvaAplicada.ToString("0.##", CultureInfo.InvariantCulture),
+                item.MontoIvaItem.ToString("0.##", CultureInfo.InvariantCulture),
+                item.Talle ?? string.Empty,
+                item.Color ?? string.Empty)));
+        }
+        /// <summary>
+        /// A missing customer id is written as "-". This keeps an anonymous sale apart from one
+        /// with a real id.
+        /// </summary>
+        internal static string ConstruirMaterialClientePoint(int? clienteId, int tipoDoc, long nroDoc, string razonSocial, int condIvaCodigo)
+            => string.Join("|",
+                clienteId?.ToString(CultureInfo.InvariantCulture) ?? "-",
+                tipoDoc.ToString(CultureInfo.InvariantCulture),
+                nroDoc.ToString(CultureInfo.InvariantCulture),
+                razonSocial ?? string.Empty,
+                condIvaCodigo.ToString(CultureInfo.InvariantCulture));
+        internal static bool EsPointEstadoNegativoTerminal(string estado)
+            => string.Equals(estado, "Rejected", StringComparison.OrdinalIgnoreCase)
+               || string.Equals(estado, "Canceled", StringComparison.OrdinalIgnoreCase)
+               || string.Equals(estado, "Expired", StringComparison.OrdinalIgnoreCase);
+        internal static bool EsPointEstadoAprobadoFamilia(string estado)
+            => string.Equals(estado, PointEstadoAprobado, StringComparison.OrdinalIgnoreCase)
+               || string.Equals(estado, PointEstadoAprobadoPendientePersistencia, StringComparison.OrdinalIgnoreCase)
+               || string.Equals(estado, PointEstadoRegistrado, StringComparison.OrdinalIgnoreCase);
+        internal static bool EsPointEstadoTerminal(string estado)
+            => EsPointEstadoAprobadoFamilia(estado) || EsPointEstadoNegativoTerminal(estado);
+        // True cuando el estado registrado ocupa la terminal Point: mientras esto sea cierto el servicio rechaza abrir otro cobro en la MISMA terminal.
+        // An unrecognised value STAYS blocking (fail-closed).
+        internal static bool PointEstadoRetieneReserva(string estado)
+        {
+            // A blank state means nothing is recorded, so the terminal is free. A value that does
+            // not parse as a phase keeps the terminal reserved.
+            if (string.IsNullOrWhiteSpace(estado))
+            {
+                return false;
+            }
+            return Enum.TryParse(estado, ignoreCase: true, out PointCheckoutPhase phase)
+                ? phase.BlocksNewCharge()
+                : true;
+        }
+        internal static string ValidarReanudacionPoint(
+            string estadoJournal, decimal? montoJournal, string monedaJournal,
+            bool contextChanged, decimal montoFila, string monedaFila)
+        {
+            // The order of these checks sets the message the user sees. A different data context
+            // wins over everything else, and an already persisted state wins over the amount and
+            // currency checks.
+            if (contextChanged)
+            {
+                return "El cobro Point pertenece a otro contexto de datos (otra base o instalación) y no se aplicará en esta. No vuelvas a cobrar: resolvelo desde la instalación original.";
+            }
+            if (string.IsNullOrWhiteSpace(estadoJournal))
+            {
+                return "No hay registro del cobro en el servicio de Point: no se puede completar el registro sin verificar la aprobación. No vuelvas a cobrar; consultá el estado en Mercado Pago.";
+            }
+            string estado = estadoJournal.Trim();
+            // A persisted state is rejected here even though it belongs to the approved family.
+            // Resuming in that state could register the sale twice.
+            if (string.Equals(estado, PointEstadoRegistrado, StringComparison.OrdinalIgnoreCase))
+            {
+                return "El servicio ya marca este cobro como registrado y no encontramos su venta asociada: revisalo manualmente antes de registrar nada.";
+            }
+            if (!EsPointEstadoAprobadoFamilia(estado))
+            {
+                return $"El cobro Point no está aprobado (estado actual: {estado}). No se registró ninguna venta: resolvelo desde la ventana de operaciones Point.";
+            }
+            // The comparison uses decimal equality, so 100.0 and 100 match, but any difference in
+            // cents fails. A journal amount of zero, a negative amount or a missing amount is
+            // never accepted.
+            if (!montoJournal.HasValue || montoJournal.Value <= 0m || montoJournal.Value != montoFila)
+            {
+                return "El importe registrado por el servicio no coincide con el borrador local. No se registró ninguna venta: verificá el cobro en Mercado Pago antes de continuar.";
+            }
+            // Currencies are compared after trimming and ignoring case. A missing journal currency
+            // always fails.
+            if (string.IsNullOrWhiteSpace(monedaJournal)
+                || !string.Equals(monedaJournal.Trim(), (monedaFila ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                return "La moneda registrada por el servicio no coincide con el borrador local. No se registró ninguna venta: verificá el cobro en Mercado Pago antes de continuar.";
+            }
+            // Null means the resume may proceed; any other return value is the reason it may not.
+            return null;
+        }
+        internal static string SerializarPointSaleDraft(PointSaleDraft draft)
+            => JsonSerializer.Serialize(draft);
+        internal static PointSaleDraft DeserializarPointSaleDraft(string json)
+        {
+            if (string.IsNullOrWhiteSpace(json))
+            {
+                return null;
+            }
+            // Any parse failure returns null, so a corrupt draft looks the same to callers as a
+            // missing one.
+            try
+            {
+                return JsonSerializer.Deserialize<PointSaleDraft>(json);
+            }
+            catch
+            {
+                return null;
+            }
+        }
+        // Solo "PES" y el codigo de la moneda del pais se normalizan; cualquier otra moneda devuelve null.
+        internal static string NormalizarMonedaParaPoint(string moneda)
+            => (moneda ?? string.Empty).Trim().ToUpperInvariant() switch
+            {
+                "PES" or "ARS" => "ARS",
+                _ => null,
+            };
+        /// <summary>
+        /// In Uruguay, "PES" maps to "UYU" instead of "ARS". Outside Uruguay this defers to the
+        /// Point rule, so "UYU" there gives null.
+        /// </summary>
+        internal static string NormalizarMonedaParaMercadoPago(string moneda, bool esUruguay)
+        {
+            if (!esUruguay)
+            {
+                return NormalizarMonedaParaPoint(moneda);
+            }
+            return (moneda ?? string.Empty).Trim().ToUpperInvariant() switch
+            {
+                "PES" or "UYU" => "UYU",
+                _ => null,
+            };
+        }
+        private static readonly ConcurrentDictionary<string, PointCheckoutPhase> UltimaFaseRegistrada =
+            new ConcurrentDictionary<string, PointCheckoutPhase>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, CloudCartStockState> QrStockRetenido =
+            new Dictionary<string, CloudCartStockState>(StringComparer.Ordinal);
+        internal static readonly ObservableCollection<MpQrChipViewModel> QrChips =
+            new ObservableCollection<MpQrChipViewModel>();
+        private static DispatcherTimer _qrChipTimer = null;
+        private static readonly TimeSpan QrEsperaFondoMaxima = TimeSpan.FromMinutes(15);
+        private NotifyCollectionChangedEventHandler _qrChipsCambio;
+        private PointVentasPorRetomarFlujo _ventasPointPorRetomar;
+
+        private readonly IDatabaseHelper _dbHelper;
+        private readonly IGeminiService _geminiService;
+        private readonly IAfipService _afipService;
+        private readonly AfipSettings _cfgAfip;
+        private readonly PermissionService _permissionService;
+        private readonly ConnectionMonitor _connectionMonitor;
+        private readonly ProductEventService _productEventService;
+        private readonly ScaleLabelBarcodeProfileService _scaleLabelBarcodeProfileService;
+
+        private static IDatabaseHelper BindCartDatabase(IDatabaseHelper database)
+        {
+            CloudOfflineRuntimeService runtime = CloudOfflineHybridDatabaseHelper.GetRuntime(database);
+            // Without the enabled cloud runtime, the plain database is used and no shared session
+            // is created.
+            if (runtime?.Enabled != true)
+            {
+                return database;
+            }
+            // The session is built lazily on first use under the lock. One that has already ended
+            // is replaced, so every bound helper shares one live session.
+            return CartDatabaseSession.Bind(database, () =>
+            {
+                lock (CartDatabaseSessionLock)
+                {
+                    if (_cartDatabaseSession?.IsEnded == true)
+                    {
+                        _cartDatabaseSession = null;
+                    }
+                    if (_cartDatabaseSession == null)
+                    {
+                        _cartDatabaseSession = new CartDatabaseSession(runtime, CartHoldsNoLocalState);
+                    }
+                    return _cartDatabaseSession;
+                }
+            });
+        }
+
+        /// <summary>
+        /// The session is kept while the gate is busy or while any cart, held cart, pending stock
+        /// release or open selector still needs it.
+        /// </summary>
+        private static void ResetCartDatabaseSessionIfEmpty()
+        {
+            // Never while an operation is alive — the whole point of the session.
+            if (CheckoutGate.IsBusy || !CartHoldsNoLocalState())
+            {
+                return;
+            }
+            // Dispose and clear happen under the same lock as creation, so a bind running at the
+            // same time cannot pick up a disposed session.
+            lock (CartDatabaseSessionLock)
+            {
+                _cartDatabaseSession?.Dispose();
+                _cartDatabaseSession = null;
+            }
+        }
+
+        /// <summary>
+        /// An empty active cart is not enough. A held cart, a pending stock release in either cart,
+        /// or an open product selector each keep the session alive.
+        /// </summary>
+        private static bool CartHoldsNoLocalState()
+            => !CheckoutGate.IsCheckoutActive
+                && _sharedCarrito.Count == 0
+                && (_carritoEnEspera?.Count ?? 0) == 0
+                && !_cloudCartStock.HasPendingRelease
+                && _cloudCartStockEnEspera?.HasPendingRelease != true
+                && Volatile.Read(ref _openProductSelectors) == 0;
+
+        internal static IDisposable HoldCartSessionForSelector()
+        {
+            // While this counter is above zero, CartHoldsNoLocalState is false, so the session
+            // survives even with an empty cart.
+            Interlocked.Increment(ref _openProductSelectors);
+            return new SelectorCartSessionHold();
+        }
+
+        internal static async Task<T> AgregarConSesionDelSelectorAsync<T>(Func<Task<T>> agregar)
+        {
+            using IDisposable hold = HoldCartSessionForSelector();
+            // The hold spans the whole await, so the session stays bound until the add completes
+            // or fails.
+            return await agregar();
+        }
+
+        /// <summary>
+        /// One shared client with a two-second timeout, so a connectivity check to AFIP cannot hold
+        /// up the sale for long.
+        /// </summary>
+        private static readonly HttpClient _afipPingClient = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        private NotaAfip _notaCreditoAplicada = null;
+        private const string SaldoAFavorLabel = "Saldo a favor";
+        private const string AjusteDescuentoLabel = "Descuento general";
+        private const string AjusteRecargoLabel = "Recargo general";
+
+        #region Contador de Tickets
+        private int _ticketSeries = 0;
+        private int _ticketNumber = 0;
+
+        #endregion
+
+        private bool _procesandoAtajoFuncion = false;
+        private bool _cobroEnCurso = false;
+        private bool _runtimeBindingsActive = false;
+        private static bool _setupPanelCerradoEnSesion = false;
+        private bool _setupPermisosCargados = false;
+        private bool _setupPuedeDatosNoFiscales = false;
+        private bool _setupPuedeImpresora = false;
+        private bool _setupPuedeIntegraciones = false;
+        private int _setupPanelEnCurso = 0;
+        private bool _isIngresoMultipleBusy = false;
+        private CancellationTokenSource _abrirIngresoMultipleCts = null;
+
+        private bool _cargandoListasPrecios;
+        private bool _aplicandoListaPrecioATodos;
+        private ListaPrecio _listaPrecioSeleccionada;
+        private bool _aplicarListaPrecioATodos;
+
+        /// <summary>
+        /// Null means no sale is on hold. Callers treat null the same as an empty held cart.
+        /// </summary>
+        private static ObservableCollection<VentaItemViewModel> _carritoEnEspera = null;
+        private static Cliente _clientePresupuestoEnEspera;
+        private bool _restaurandoPresupuesto;
+        private static bool _sharedCarritoModoPresupuesto;
+        private static bool _sharedCarritoModoRemito;
+        private static bool _sharedCarritoConversionRemito;
+        private static Cliente _sharedClientePresupuesto;
+        private static bool _hayVentaEnEspera = false;
+
+        private Remito _remitoEnConversion;
+        private bool _preparandoConversionRemito;
+        private string _monedaAnteriorConversionRemito;
+        private decimal _cotizacionAnteriorConversionRemito;
+        private decimal _descuentoAnteriorConversionRemito;
+        private Cliente _clienteAnteriorConversionRemito;
+        private NotaAfip _notaAnteriorConversionRemito;
+        private bool _conversionRemitoResultadoIncierto;
+        private bool _ventaResultadoIncierto;
+
+        private bool _showSnackbar;
+        private bool _estaGenerandoComprobante;
+
+        private bool _ventasRailCompact;
+        private bool _ventasRailPrefersCompact;
+        private bool _ventasRailNarrow;
+        private const double VentasRailAutoCompactBelow = 860;
+        private const double VentasRailDefaultWidth = 250;
+        private const double VentasRailMinimumWidth = 190;
+        private const double VentasRailMaximumWidth = 360;
+        private const double VentasRailCompactWidth = 64;
+
+        private decimal _cantidadOriginal;
+        private ConfirmarVentaPrefill _prefillReaperturaCobro;
+        private ConfirmarVentaPrefill _prefillAplicarEnCobro;
+
+        #region Operación Eliminar Producto
+        public static readonly RoutedCommand AbrirAgregarProductoCmd =
+    new RoutedCommand(nameof(AbrirAgregarProductoCmd), typeof(Ventas));
+        public static readonly RoutedCommand AbrirAgregarProductoBalanzaCmd =
+            new RoutedCommand(nameof(AbrirAgregarProductoBalanzaCmd), typeof(Ventas));
+        /// <summary>
+        /// Pausa máxima entre caracteres durante ráfaga de teclas rápidas.
+        /// La mayoría de pistolas láser escribe cada dígito con ~30-80ms.
+        /// 300ms cubre holgadamente teclados suaves y deja margen para keymaps con delay extra.
+        /// </summary>
+        private const int SCAN_INTERCHAR_RESET_MS = 300;
+
+        /// <summary>
+        /// Cuánto espera el buffer después del ÚLTIMO caracter antes de disparar el escaneo.
+        /// </summary>
+        private const int SCAN_COMPLETION_IDLE_MS = 420;
+
+        private readonly DispatcherTimer _scanCompletionTimer;
+
+        private DispatcherTimer _globalScanTimer;
+        private bool _globalScanCaptureActive = false;
+        private string _cantidadEscaneoPendiente;
+        private const int AYUDA_CANTIDAD_MS = 10000;
+        private const int CANTIDAD_ESCANEO_PENDIENTE_MS = 4000;
+
+        private const int WM_CHAR = 0x0102;
+        private const int WM_KEYDOWN = 0x0100;
+        private const int WM_SYSKEYDOWN = 0x0104;
+
+        // Virtual-key codes.
+        private const int VK_BACK = 0x08;
+        private const int VK_RETURN = 0x0D;
+        private const int VK_ESCAPE = 0x1B;
+        private const int VK_MULTIPLY = 0x6A;
+        private const int VK_ADD = 0x6B;
+        private const int VK_OEM_PLUS = 0xBB;
+
+        #endregion
+        #region Balanza IoS
+        private readonly ScaleService _scaleService;
+
+        // Cancelación del polling de auto-pesaje.
+        private CancellationTokenSource _autoBalanzaCts = null;
+        #endregion
+    }
+}

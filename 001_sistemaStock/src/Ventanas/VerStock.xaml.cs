@@ -1,0 +1,743 @@
+using QRCoder;
+using sistemaStock.Helpers;
+using sistemaStock.Cloud.Contracts.Access;
+using sistemaStock.Cloud.Contracts.Sync;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using sistemaStock.Interactions;
+using sistemaStock.Properties;
+using sistemaStock.Services;
+using sistemaStock.Services.Products;
+using sistemaStock.Services.Stock;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace sistemaStock.Ventanas
+{
+    public partial class VerStock : UserControl
+    {
+        private async void VerStock_LoadedAsync(object sender, RoutedEventArgs e)
+        {
+            // The flag is set before any await, so a second Loaded event raised while the first
+            // load is still running returns here instead of starting a parallel load.
+            if (_isControlLoaded) return;
+
+            _isControlLoaded = true;
+            var loadedSw = System.Diagnostics.Stopwatch.StartNew();
+            long initialLoadMs = 0;
+            long metadataScheduleMs = 0;
+
+            _ = ActualizarAvisoEjemplosAsync();
+            _connectionMonitor?.BindToControl(this);
+
+            EnsureSettingsPropertySubscription();
+            RefreshPendingReturnStateIfNeeded();
+            CaptureFilterStateFromControls();
+            ApplyDeferredGridRevealState();
+
+            // Reuse applies only when a load has finished before, rows are on screen, no return
+            // state is waiting to be restored and no product change arrived from elsewhere; any
+            // one of these failing falls through to the full reload below.
+            if (_hasLoadedAtLeastOnce && _pagedProducts.Count > 0 && _restoreReturnState == null && !_pendingExternalRefresh)
+            {
+                // Re-entrada con el control ya cargado y sin cambios externos: no recargamos.
+                // Refrescamos Stock en segundo plano solo si los datos quedaron rancios.
+                MarcarBotonFiltroActivo();
+                UpdatePaginationUi();
+                UpdateSelectionUiState();
+
+                var scheduleSw = System.Diagnostics.Stopwatch.StartNew();
+                ScheduleMetadataStockLoad();
+                scheduleSw.Stop();
+                metadataScheduleMs = scheduleSw.ElapsedMilliseconds;
+
+                // A soft refresh runs only once the last successful load is older than the
+                // threshold. NotifyExternalProductMutation resets that time to DateTime.MinValue,
+                // so the difference is then always large enough.
+                if (DateTime.UtcNow - _lastSuccessfulLoadUtc >= StockSoftRefreshThreshold)
+                {
+                    // This call is not awaited, so the reuse path logs and returns at once while
+                    // the grid keeps showing the previous rows.
+                    _ = CargarProductosAsync(reloadFilterOptions: false, prioritizeGridResponse: false);
+                }
+
+                loadedSw.Stop();
+                AppLog.Info(
+                    area: "Stock",
+                    operation: "VerStockLoaded",
+                    userMessage: "VerStock reutilizó el control ya cargado.",
+                    status: "OK",
+                    durationMs: loadedSw.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
+                    {
+                        ["InitialLoadMs"] = initialLoadMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                        ["MetadataScheduleMs"] = metadataScheduleMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                        ["HasLoadedAtLeastOnce"] = _hasLoadedAtLeastOnce ? "1" : "0",
+                        ["PendingExternalRefresh"] = _pendingExternalRefresh ? "1" : "0",
+                        ["ReturnState"] = _restoreReturnState != null ? "1" : "0"
+                    });
+                return;
+            }
+
+            var loadSw = System.Diagnostics.Stopwatch.StartNew();
+            await CargarProductosAsync(reloadFilterOptions: false, prioritizeGridResponse: false);
+            loadSw.Stop();
+            initialLoadMs = loadSw.ElapsedMilliseconds;
+
+            // The control may have been unloaded while the load was awaited; metadata is scheduled
+            // only if it is still loaded.
+            if (_isControlLoaded)
+            {
+                var scheduleSw = System.Diagnostics.Stopwatch.StartNew();
+                ScheduleMetadataStockLoad();
+                scheduleSw.Stop();
+                metadataScheduleMs = scheduleSw.ElapsedMilliseconds;
+            }
+
+            loadedSw.Stop();
+            var loadedExtra = new Dictionary<string, string>
+            {
+                ["InitialLoadMs"] = initialLoadMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["MetadataScheduleMs"] = metadataScheduleMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["HasLoadedAtLeastOnce"] = _hasLoadedAtLeastOnce ? "1" : "0",
+                ["PendingExternalRefresh"] = _pendingExternalRefresh ? "1" : "0",
+                ["ReturnState"] = _restoreReturnState != null ? "1" : "0"
+            };
+            AppendNavigationTraceExtra(loadedExtra);
+            AppLog.Info(
+                area: "Stock",
+                operation: "VerStockLoaded",
+                userMessage: "VerStock terminó su carga inicial del control.",
+                status: "OK",
+                durationMs: loadedSw.ElapsedMilliseconds,
+                extra: loadedExtra);
+            if (loadedSw.ElapsedMilliseconds >= SlowStockLoadWarningMs)
+            {
+                AppLog.Advertencia(
+                    area: "Stock",
+                    operation: "VerStockLoadedLento",
+                    userMessage: "La apertura inicial del control de Stock demoró más de lo esperado.",
+                    status: "LENTO",
+                    durationMs: loadedSw.ElapsedMilliseconds,
+                    extra: loadedExtra);
+            }
+        }
+
+        /// <summary>
+        /// Defers the metadata load until the dispatcher is idle, so the first grid render and
+        /// input are handled before it.
+        /// </summary>
+        private void ScheduleMetadataStockLoad()
+        {
+            // La metadata pesada corre después sin bloquear la interacción inicial.
+            _ = Dispatcher.InvokeAsync(
+                () =>
+                {
+                    // This runs at ApplicationIdle, possibly long after scheduling, so the loaded
+                    // state is checked again here instead of relying on the check made by the
+                    // caller.
+                    if (_isControlLoaded)
+                        _ = CargarMetadatosStockAsync();
+                },
+                System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        }
+
+        public void NotifyExternalProductMutation(int productId = 0)
+        {
+            // Callers may be on any thread; the call is posted to the UI thread because it touches
+            // UI-bound state and the product cache.
+            if (!Dispatcher.CheckAccess())
+            {
+                _ = Dispatcher.InvokeAsync(() => NotifyExternalProductMutation(productId), System.Windows.Threading.DispatcherPriority.Background);
+                return;
+            }
+
+            // Setting the pending flag together with DateTime.MinValue makes the next Loaded skip
+            // the reuse path and makes any soft-refresh age check pass.
+            _pendingExternalRefresh = true;
+            _lastSuccessfulLoadUtc = DateTime.MinValue;
+            InvalidateQuickSearchCache(clearSourceRows: true);
+
+            // When the control is not loaded, no reload happens here; the pending flag makes the
+            // next Loaded event do the full load.
+            if (_isControlLoaded)
+                _ = CargarProductosAsync(reloadFilterOptions: false, prioritizeGridResponse: false);
+        }
+
+        public void BuscarPorCodigo(string termino)
+        {
+            if (string.IsNullOrWhiteSpace(termino) || txtBusqueda == null) return;
+            
+            // Volvemos a la primera pestaña y precargamos el término de búsqueda.
+            if (Content is TabControl tabCtrl && tabCtrl.Items.Count > 0 && tabCtrl.SelectedIndex != 0)
+            {
+                tabCtrl.SelectedIndex = 0;
+            }
+
+            // Setting the text is what starts the search; the term is trimmed first so stray
+            // spaces do not take part in it.
+            txtBusqueda.Text = termino.Trim();
+        }
+
+        public void MostrarFacturasCompra()
+        {
+            // A hidden invoices tab is not selected; the call then does nothing.
+            if (tabFacturas.Visibility == Visibility.Visible)
+                tabFacturas.IsSelected = true;
+        }
+
+        public void MostrarEtiquetas(IEnumerable<int> productIds, string origen, bool recargarListado = false)
+        {
+            // The cast assumes the control's content is a TabControl; any other content throws
+            // InvalidCastException.
+            var tabCtrl = (TabControl)Content;
+            var etiquetasTab = tabCtrl.Items.OfType<TabItem>()
+                .FirstOrDefault(t => t.Content is CustomBarcodeControl);
+            var barcodeCtrl = etiquetasTab?.Content as CustomBarcodeControl;
+            // Without a label tab, no tab is selected and the products are not passed on.
+            if (barcodeCtrl == null) return;
+
+            etiquetasTab!.IsSelected = true;
+            barcodeCtrl.SeleccionarParaImprimir(productIds, origen, recargarListado);
+        }
+
+        public void SetNavigationTraceContext(string? operationId, DateTime? requestedAtUtc)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                _ = Dispatcher.InvokeAsync(() => SetNavigationTraceContext(operationId, requestedAtUtc), System.Windows.Threading.DispatcherPriority.Background);
+                return;
+            }
+
+            // Blank ids are stored as null, so the log reports the trace as inactive. The load
+            // generation is reset to -1, which leaves it out of the log until a load assigns it
+            // again.
+            _navigationTraceOperationId = string.IsNullOrWhiteSpace(operationId) ? null : operationId.Trim();
+            _navigationTraceRequestedAtUtc = requestedAtUtc;
+            _navigationTraceLoadGeneration = -1;
+        }
+
+        private void EnsureSettingsPropertySubscription()
+        {
+            // The guard keeps the Settings handler from being attached twice when the control is
+            // loaded more than once, which would make it run twice for each change.
+            if (_settingsPropertySubscribed)
+                return;
+
+            Settings.Default.PropertyChanged += Settings_PropertyChanged;
+            _settingsPropertySubscribed = true;
+        }
+
+        private void RemoveSettingsPropertySubscription()
+        {
+            if (!_settingsPropertySubscribed)
+                return;
+
+            // Settings.Default lives as long as the application, so the handler stays attached and
+            // keeps this control reachable until it is removed here.
+            Settings.Default.PropertyChanged -= Settings_PropertyChanged;
+            _settingsPropertySubscribed = false;
+        }
+
+        private void RefreshPendingReturnStateIfNeeded()
+        {
+            if (_pendingReturnState == null)
+                return;
+
+            // The pending state is consumed once. Grid reveal is held back only when a state was
+            // actually returned, so the rows appear after the restore and not before it.
+            _restoreReturnState = ConsumePendingReturnState();
+            _restoreReturnStateScheduled = false;
+            _delayGridRevealUntilRestore = _restoreReturnState != null;
+            ApplyPendingReturnState();
+            ApplyDeferredGridRevealState();
+        }
+
+        private Dictionary<string, string> BuildStockLoadLogExtra(
+            bool reloadFilterOptions,
+            bool showBusyOverlay,
+            bool prioritizeGridResponse,
+            bool imageColumnVisible,
+            int loadGeneration,
+            int visibleItems,
+            int filteredItems,
+            int visibleImageItems,
+            long locateMs,
+            long queryMs,
+            long filterMs,
+            long bindMs,
+            long repairMs,
+            long warmupScheduleMs)
+        {
+            var hasSearch = !string.IsNullOrWhiteSpace(_filterTerm);
+            var hasCategory = !string.IsNullOrWhiteSpace(_filterCategoria);
+            var hasProveedor = !string.IsNullOrWhiteSpace(_filterProveedor);
+            var hasVariant1 = !string.IsNullOrWhiteSpace(_filterVariante1);
+            var hasVariant2 = !string.IsNullOrWhiteSpace(_filterVariante2);
+
+            var extra = new Dictionary<string, string>
+            {
+                ["LoadGeneration"] = loadGeneration.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["RowsPerPage"] = _rowsPerPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["PageMode"] = _rowsPerPage <= 0 ? "Todo" : "Paginado",
+                ["Presentation"] = stockCards.IsCards ? "Cards" : "Table",
+                ["CurrentPage"] = _currentPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["VisibleItems"] = visibleItems.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["FilteredItems"] = filteredItems.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["VisibleImageItems"] = visibleImageItems.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["ReloadFilterOptions"] = reloadFilterOptions ? "1" : "0",
+                ["BusyOverlay"] = showBusyOverlay ? "1" : "0",
+                ["PrioritizeGridResponse"] = prioritizeGridResponse ? "1" : "0",
+                ["ReturnState"] = _restoreReturnState != null ? "1" : "0",
+                ["LocateMs"] = locateMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["QueryMs"] = queryMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["FilterMs"] = filterMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["BindMs"] = bindMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["RepairMs"] = repairMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["WarmupScheduleMs"] = warmupScheduleMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["MostrarDesglose"] = _mostrarDesglose ? "1" : "0",
+                ["OcultarSinStock"] = _filterOcultarSinStock ? "1" : "0",
+                ["HasSearch"] = hasSearch ? "1" : "0",
+                ["HasCategoryFilter"] = hasCategory ? "1" : "0",
+                ["HasProveedorFilter"] = hasProveedor ? "1" : "0",
+                ["HasVariant1Filter"] = hasVariant1 ? "1" : "0",
+                ["HasVariant2Filter"] = hasVariant2 ? "1" : "0",
+                ["ImgColumnVisible"] = imageColumnVisible ? "1" : "0",
+                ["VisualReducedMode"] = UiRenderSafetyHelper.IsResourceConstrainedModeEnabled ? "1" : "0",
+                ["AppMode"] = Properties.Settings.Default.AppMode,
+                ["DbHelper"] = _dbHelper?.GetType().Name ?? "N/A"
+            };
+            AppendNavigationTraceExtra(extra);
+            return extra;
+        }
+
+        private Dictionary<string, string> BuildStockRenderLogExtra(
+            bool imageColumnVisible,
+            int loadGeneration,
+            int visibleItems,
+            int filteredItems,
+            int visibleImageItems)
+        {
+            var extra = new Dictionary<string, string>
+            {
+                ["LoadGeneration"] = loadGeneration.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["RowsPerPage"] = _rowsPerPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["PageMode"] = _rowsPerPage <= 0 ? "Todo" : "Paginado",
+                ["Presentation"] = stockCards.IsCards ? "Cards" : "Table",
+                ["CardHeight"] = stockCards.CardHeight.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["CurrentPage"] = _currentPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["VisibleItems"] = visibleItems.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["FilteredItems"] = filteredItems.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["VisibleImageItems"] = visibleImageItems.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["ImgColumnVisible"] = imageColumnVisible ? "1" : "0",
+                ["VisualReducedMode"] = UiRenderSafetyHelper.IsResourceConstrainedModeEnabled ? "1" : "0",
+                ["QuickSearchCacheLoading"] = _quickSearchCacheLoading ? "1" : "0",
+                ["QuickSearchCacheReady"] = _quickSearchSourceProducts != null ? "1" : "0",
+                ["MetadataLoading"] = _metadataLoading ? "1" : "0",
+                ["AppMode"] = Properties.Settings.Default.AppMode,
+                ["DbHelper"] = _dbHelper?.GetType().Name ?? "N/A"
+            };
+            AppendNavigationTraceExtra(extra);
+            return extra;
+        }
+
+        private Dictionary<string, string> BuildStockBackgroundLogExtra(string operation)
+        {
+            var extra = new Dictionary<string, string>
+            {
+                ["Operation"] = operation,
+                ["RowsPerPage"] = _rowsPerPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["CurrentPage"] = _currentPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["FilteredItems"] = _filteredItemsCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["QuickSearchCacheLoading"] = _quickSearchCacheLoading ? "1" : "0",
+                ["QuickSearchCacheReady"] = _quickSearchSourceProducts != null ? "1" : "0",
+                ["MetadataLoading"] = _metadataLoading ? "1" : "0",
+                ["AppMode"] = Properties.Settings.Default.AppMode,
+                ["DbHelper"] = _dbHelper?.GetType().Name ?? "N/A"
+            };
+            AppendNavigationTraceExtra(extra);
+            return extra;
+        }
+
+        private void AppendNavigationTraceExtra(Dictionary<string, string> extra)
+        {
+            // The active flag is always written, even when no trace id is set, so entries can be
+            // filtered on it.
+            extra["NavigationTraceActive"] = string.IsNullOrWhiteSpace(_navigationTraceOperationId) ? "0" : "1";
+            if (!string.IsNullOrWhiteSpace(_navigationTraceOperationId))
+                extra["NavigationTraceOperationId"] = _navigationTraceOperationId!;
+            if (_navigationTraceRequestedAtUtc.HasValue)
+            {
+                extra["NavigationTraceRequestedAtUtc"] = _navigationTraceRequestedAtUtc.Value.ToString("O", System.Globalization.CultureInfo.InvariantCulture);
+                extra["NavigationTraceAgeMs"] = GetNavigationTraceAgeMs()?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            }
+            // Negative means no load has yet been tied to this trace, so the key is left out.
+            if (_navigationTraceLoadGeneration >= 0)
+                extra["NavigationTraceLoadGeneration"] = _navigationTraceLoadGeneration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private long? GetNavigationTraceAgeMs()
+        {
+            if (!_navigationTraceRequestedAtUtc.HasValue)
+                return null;
+
+            var age = DateTime.UtcNow - _navigationTraceRequestedAtUtc.Value;
+            // A request time in the future, for example after a clock change, is reported as 0 ms
+            // instead of a negative age.
+            if (age < TimeSpan.Zero)
+                return 0;
+
+            // The age is rounded to whole milliseconds: 1234.6 ms is logged as 1235.
+            return (long)Math.Round(age.TotalMilliseconds);
+        }
+
+        private Dictionary<string, string> BuildPreviewLogExtra(Models.Producto? producto, string sourceKind, bool cacheHit, bool repaired, bool superseded)
+        {
+            return new Dictionary<string, string>
+            {
+                ["ProductoId"] = producto?.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["SourceKind"] = sourceKind,
+                ["CacheHit"] = cacheHit ? "1" : "0",
+                ["Repaired"] = repaired ? "1" : "0",
+                ["Superseded"] = superseded ? "1" : "0",
+                ["HasImageUrl"] = !string.IsNullOrWhiteSpace(producto?.ImagenUrl) ? "1" : "0",
+                ["HasImagePath"] = !string.IsNullOrWhiteSpace(producto?.ImagenPath) ? "1" : "0",
+                ["CurrentPage"] = _currentPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["RowsPerPage"] = _rowsPerPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["AppMode"] = Properties.Settings.Default.AppMode
+            };
+        }
+
+        private Dictionary<string, string> BuildSelectionLogExtra(Models.Producto producto, bool isChecked)
+        {
+            return new Dictionary<string, string>
+            {
+                ["ProductoId"] = producto.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["Checked"] = isChecked ? "1" : "0",
+                ["SelectedCount"] = _selectedProductsById.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["CurrentPage"] = _currentPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["RowsPerPage"] = _rowsPerPage.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["VisibleItems"] = _pagedProducts.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                ["HasImageUrl"] = !string.IsNullOrWhiteSpace(producto.ImagenUrl) ? "1" : "0",
+                ["HasImagePath"] = !string.IsNullOrWhiteSpace(producto.ImagenPath) ? "1" : "0",
+                ["AppMode"] = Properties.Settings.Default.AppMode
+            };
+        }
+
+        private static string BuildPerfOperationId(string prefix)
+        {
+            // Produces ids such as "LOAD-1A2B3C4D": the prefix followed by the first 8 hex digits
+            // of a GUID, in upper case.
+            return $"{prefix}-{Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant()}";
+        }
+
+        private static long? GetNavigationDurationMs(DateTime? requestedAtUtc)
+        {
+            if (!requestedAtUtc.HasValue)
+                return null;
+
+            var elapsed = DateTime.UtcNow - requestedAtUtc.Value;
+            // Same clamping as the trace age: negative durations become 0, and null means no
+            // request time was given.
+            if (elapsed < TimeSpan.Zero)
+                return 0;
+
+            return (long)Math.Round(elapsed.TotalMilliseconds);
+        }
+
+        private static bool IsCloudAppMode()
+        {
+            return string.Equals(Properties.Settings.Default.AppMode, "Nube", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private void RefreshImageColumnVisibilitySnapshot()
+        {
+            // WPF elements may only be read on their own thread. Off the UI thread the snapshot
+            // keeps its last value, which is what background callers read.
+            if (Dispatcher?.CheckAccess() != true)
+                return;
+
+            _imageColumnVisibleSnapshot = colImagen?.Visibility == Visibility.Visible;
+        }
+
+        private bool ShouldLoadProductImages()
+        {
+            // En modo de recursos reducidos no se cargan miniaturas.
+            if (UiRenderSafetyHelper.IsResourceConstrainedModeEnabled)
+                return false;
+
+            // On the UI thread the snapshot is refreshed first, so column visibility changed since
+            // the last grid load is taken into account.
+            if (Dispatcher?.CheckAccess() == true)
+            {
+                RefreshImageColumnVisibilitySnapshot();
+                return _imageColumnVisibleSnapshot;
+            }
+
+            return _imageColumnVisibleSnapshot;
+        }
+
+        private static bool TryResolveStockBackgroundReadDb(IDatabaseHelper primaryDb, out IDatabaseHelper readDb)
+        {
+            // Las lecturas de fondo usan siempre la conexión principal.
+            readDb = primaryDb;
+            // This always returns true and always hands back the primary connection, so callers
+            // never take their early return.
+            return true;
+        }
+
+        private static CancellationTokenSource CreateStockBackgroundTimeout(CancellationToken cancellationToken, int timeoutMs)
+        {
+            var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            // A timeout applies only in cloud mode; in other modes the linked source is cancelled
+            // only through the caller's token.
+            if (IsCloudAppMode())
+                timeoutCts.CancelAfter(timeoutMs);
+            return timeoutCts;
+        }
+
+        private static async Task<T> ExecuteStockInteractiveReadAsync<T>(
+            IDatabaseHelper primaryDb,
+            Func<IDatabaseHelper, CancellationToken, Task<T>> operation,
+            string operationName,
+            CancellationToken cancellationToken,
+            Action<long>? backgroundCompleted = null)
+        {
+            var backgroundWatch = System.Diagnostics.Stopwatch.StartNew();
+            try
+            {
+                return await CloudOfflineFastReadHelper.ExecuteReadAsync(
+                    primaryDb,
+                    operation,
+                    operationName,
+                    cancellationToken,
+                    CloudStockInteractiveTimeoutMs).ConfigureAwait(false);
+            }
+            finally
+            {
+                // Runs in finally, so the callback receives the elapsed time whether the read
+                // succeeds, times out or fails.
+                backgroundCompleted?.Invoke(backgroundWatch.ElapsedMilliseconds);
+            }
+        }
+
+        private async Task CargarFiltrosStockAsync(CancellationToken cancellationToken)
+        {
+            if (!_isControlLoaded)
+                return;
+
+            // A missing or null-object helper is replaced from the service provider when a shared
+            // one is registered; otherwise a NullDatabaseHelper is used for this read.
+            if (_dbHelper == null || _dbHelper is NullDatabaseHelper)
+            {
+                var provider = App.ServiceProvider;
+                var sharedDb = provider?.GetService<IDatabaseHelper>();
+                if (sharedDb is not null)
+                    _dbHelper = CreateStockDatabaseHelper(sharedDb);
+            }
+
+            if (!TryResolveStockBackgroundReadDb(_dbHelper ?? new NullDatabaseHelper(), out var readDb))
+                return;
+
+            var enableVariants = VariantModeHelper.AreVariantsEnabled();
+
+            Models.StockFilterOptions filterOptions;
+            try
+            {
+                // The using ensures the linked source is disposed, which unlinks it from the
+                // caller's token even when the read throws.
+                using var timeoutCts = CreateStockBackgroundTimeout(cancellationToken, CloudStockBackgroundTimeoutMs);
+                filterOptions = await CloudOfflineUiFallbackHelper.ExecuteReadAsync(
+                    readDb,
+                    (helper, ct) => helper.GetStockFilterOptionsAsync(enableVariants, ct),
+                    "VerStock.Filtros",
+                    timeoutCts.Token);
+
+                // The caller's token is checked again after the read, so a cancellation that
+                // arrives during the read ends the method with OperationCanceledException instead
+                // of applying old filter options.
+                cancellationToken.ThrowIfCancellationRequested();
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+
+            if (!_isControlLoaded)
+                return;
+
+            _cachedCategorias = filterOptions.Categorias.ToList();
+            _cachedProveedores = filterOptions.Proveedores.ToList();
+
+            // With variants turned off, both variant lists are emptied, so the combos do not show
+            // values left over from an earlier load.
+            if (enableVariants)
+            {
+                _cachedVariantes1 = BuildVariantFilterValues(filterOptions.Variantes1, usarTallePorDefecto: true);
+                _cachedVariantes2 = BuildVariantFilterValues(filterOptions.Variantes2, usarTallePorDefecto: false);
+            }
+            else
+            {
+                _cachedVariantes1 = new List<string>();
+                _cachedVariantes2 = new List<string>();
+            }
+
+            CargarCombosFiltros();
+            AplicarModoVariantesUi();
+        }
+
+        private void StartRenderProbe()
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            // Captured once, so the probe's log lines keep this navigation's id even if a new
+            // trace context is set later.
+            var operationId = _navigationTraceOperationId;
+            AppLog.Info("Stock", "RenderProbeInicio", "Se inicia la medición del render de la grilla.", "INICIO", operationId);
+
+            // 1. Hilo visual en prioridad de render
+            _ = Dispatcher.InvokeAsync(() =>
+            {
+                AppLog.Info("Stock", "RenderPrioridadAlcanzada", "El hilo visual alcanzó la prioridad de render.", "OK", operationId, durationMs: sw.ElapsedMilliseconds);
+            }, System.Windows.Threading.DispatcherPriority.Render);
+
+            // 2. Flujo del ItemContainerGenerator completando todos los containers base
+            EventHandler? statusChanged = null;
+            // The handler is declared null first so the lambda can unsubscribe itself; it is
+            // removed the first time all containers are generated, so it fires once per probe.
+            statusChanged = (_, __) =>
+            {
+                if (gridProductos.ItemContainerGenerator.Status == System.Windows.Controls.Primitives.GeneratorStatus.ContainersGenerated)
+                {
+                    AppLog.Info("Stock", "RenderContenedoresListos", "Filas de la grilla generadas.", "OK", operationId, durationMs: sw.ElapsedMilliseconds);
+                    gridProductos.ItemContainerGenerator.StatusChanged -= statusChanged;
+                }
+            };
+            gridProductos.ItemContainerGenerator.StatusChanged += statusChanged;
+
+            // 3. Primer renderizado visual completo de fila
+            EventHandler<System.Windows.Controls.DataGridRowEventArgs>? loadingRow = null;
+            // Removes itself after the first row, so only the first drawn row is timed.
+            loadingRow = (_, __) =>
+            {
+                AppLog.Info("Stock", "RenderPrimeraFila", "Primera fila de la grilla dibujada.", "OK", operationId, durationMs: sw.ElapsedMilliseconds);
+                gridProductos.LoadingRow -= loadingRow;
+            };
+            gridProductos.LoadingRow += loadingRow;
+        }
+
+        private void ScheduleRenderPerfProbe(
+            int loadGeneration,
+            string? operationId,
+            System.Diagnostics.Stopwatch sw,
+            bool imageColumnVisible,
+            int visibleItems,
+            int filteredItems,
+            int visibleImageItems)
+        {
+            _ = Dispatcher.InvokeAsync(
+                () =>
+                {
+                    // A newer load raises _loadGeneration, so probes queued by earlier loads do
+                    // nothing instead of reporting on rows they did not produce.
+                    if (!_isControlLoaded || loadGeneration != _loadGeneration)
+                        return;
+
+                    var renderElapsedMs = sw.ElapsedMilliseconds;
+                    // Only renders that reach the slow threshold are logged; faster ones leave no
+                    // entry.
+                    if (renderElapsedMs < SlowStockLoadWarningMs)
+                        return;
+
+                    AppLog.Advertencia(
+                        area: "Stock",
+                        operation: "RenderStockLento",
+                        userMessage: "La grilla de Stock demoró en quedar lista para interactuar.",
+                        status: "LENTO",
+                        durationMs: renderElapsedMs,
+                        operationId: operationId,
+                        extra: BuildStockRenderLogExtra(imageColumnVisible, loadGeneration, visibleItems, filteredItems, visibleImageItems));
+                },
+                System.Windows.Threading.DispatcherPriority.Render);
+        }
+
+        private void SchedulePostRenderFinalize(int loadGeneration, Action<string> logStep)
+        {
+            _ = Dispatcher.InvokeAsync(
+                () =>
+                {
+                    // Checked again because this runs at Background priority after the render; the
+                    // control may have been unloaded or a new load started.
+                    if (!_isControlLoaded || loadGeneration != _loadGeneration)
+                        return;
+
+                    MarcarBotonFiltroActivo();
+                    MostrarImagen(GetLastSelectedProduct());
+                    logStep("Post-carga visual");
+                    // The return state is restored only after the rows have rendered, so the
+                    // containers it needs already exist.
+                    if (_restoreReturnState != null)
+                        ScheduleRestoreReturnState(loadGeneration, 0);
+                    UpdateSelectionUiState();
+                },
+                System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        private void GridProductos_Loaded(object sender, RoutedEventArgs e)
+        {
+            InitializeColumnOptions();
+            // saveIfMissing is false, so this load only applies saved column preferences and does
+            // not write defaults.
+            ApplyColumnPreferences(saveIfMissing: false);
+            // The snapshot is taken once the grid exists, so image loading can read column
+            // visibility from background threads.
+            RefreshImageColumnVisibilitySnapshot();
+        }
+
+        private void gridProductos_LoadingRow(object sender, DataGridRowEventArgs e)
+        {
+            // En la vista de cards no se precalientan miniaturas por fila.
+            if (stockCards?.IsCards == true)
+                return;
+
+            if (!ShouldLoadProductImages())
+                return;
+
+            if (e.Row?.Item is not Models.Producto producto)
+                return;
+
+            // The current generation is passed so that work for an outdated load can be told apart
+            // from work for the current rows.
+            WarmThumbnailForRowAsync(producto, _loadGeneration);
+        }
+
+        private void RefreshStockGridLayout(bool forcePersistedLayout = false)
+        {
+            if (gridProductos?.IsLoaded != true)
+                return;
+
+            // A layout refresh during inline cell editing could disturb the cell being edited, so
+            // it is skipped.
+            if (_inlineEditInProgress || _suppressInlineCellEditEnding)
+                return;
+
+            // Only a forced refresh reapplies the persisted layout; any other call ends here
+            // without changing the grid.
+            if (!forcePersistedLayout)
+                return;
+
+            // Posted at ContextIdle so the layout is refreshed after pending layout and render
+            // work has finished.
+            _ = Dispatcher.InvokeAsync(
+                () =>
+                {
+                    Helpers.DataGridLayoutBehavior.RefreshLayout(gridProductos);
+                },
+                System.Windows.Threading.DispatcherPriority.ContextIdle);
+        }
+    }
+}
