@@ -391,7 +391,7 @@ namespace sistemaStock
             }
             catch (Exception exIdentity)
             {
-                AppLog.Advertencia("Startup", "PointConfigurar", "No se pudo preparar la identidad de la integración de Mercado Pago Point.", "FALLA", metadata: new Dictionary<string, string> { ["Error"] = exIdentity.Message });
+                AppLog.Advertencia("Startup", "PointConfigurar", "No se pudo preparar la identidad de la integración de Mercado Pago Point.", "FALLA", extra: new Dictionary<string, string> { ["Error"] = exIdentity.Message });
                 return;
             }
 
@@ -420,7 +420,7 @@ namespace sistemaStock
                     "RecoverPointCheckouts",
                     "No se pudieron reconciliar los cobros Point pendientes; se conservan los datos locales y se podrán resolver al entrar a Ventas.",
                     "FALLA",
-                    metadata: new Dictionary<string, string> { ["Error"] = exRecoverPoint.GetBaseException().Message });
+                    extra: new Dictionary<string, string> { ["Error"] = exRecoverPoint.GetBaseException().Message });
             }
         }
 
@@ -528,7 +528,7 @@ namespace sistemaStock
                     "ExcepcionDispatcherDuranteCierre",
                     "Se ignoró una excepción de WPF durante el cierre y se completó la limpieza antes de terminar el proceso.",
                     "CIERRE_EN_CURSO",
-                    metadata: new Dictionary<string, string> { ["ExceptionType"] = ev.Exception.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ev.Exception.GetType().Name });
                 ev.Handled = true;
                 try { EjecutarLimpiezaDeCierre(); }
                 catch (Exception ex) { AppLog.WriteEmergency("CierreDesdeDispatcher=" + ex); }

@@ -63,7 +63,7 @@ namespace sistemaStock
                                 {
                                     Directory.CreateDirectory(Path.GetDirectoryName(configPath));
                                     File.Copy(oldConfigPath, configPath, overwrite: true);
-                                    AppLog.Info("Configuracion", "MigrarUserConfig", "Se migró user.config desde la última versión ejecutada.", "OK", context: new Dictionary<string, string>
+                                    AppLog.Info("Configuracion", "MigrarUserConfig", "Se migró user.config desde la última versión ejecutada.", "OK", extra: new Dictionary<string, string>
                                     {
                                         { "SourceConfig", oldConfigPath },
                                         { "TargetConfig", configPath }
@@ -104,7 +104,7 @@ namespace sistemaStock
                         }
                         else
                         {
-                            AppLog.Info("Configuracion", "MigrarUserConfig", "La configuración de esta versión ya se migró; se conserva la actual.", "OMITIDO", context: new Dictionary<string, string>
+                            AppLog.Info("Configuracion", "MigrarUserConfig", "La configuración de esta versión ya se migró; se conserva la actual.", "OMITIDO", extra: new Dictionary<string, string>
                             {
                                 { "TargetConfig", configPath }
                             });
@@ -255,7 +255,7 @@ namespace sistemaStock
                 var keyMissingException = new FileNotFoundException(
                     "No se encontró dbkey.dat para la base cifrada restaurada.",
                     keyPath);
-                AppLog.Error("CifradoDB", "RestoreBackupKey", "El respaldo restaurado tiene base cifrada pero no tiene archivo de clave.", keyMissingException, "FALLA", context: new Dictionary<string, string>
+                AppLog.Error("CifradoDB", "RestoreBackupKey", "El respaldo restaurado tiene base cifrada pero no tiene archivo de clave.", keyMissingException, "FALLA", extra: new Dictionary<string, string>
                 {
                     { "KeyFile", Path.GetFileName(keyPath) },
                     { "EncryptedFile", Path.GetFileName(encryptedPath) }
@@ -267,7 +267,7 @@ namespace sistemaStock
 
             try
             {
-                AppLog.Info("CifradoDB", "RestoreBackupKey", "Intentando abrir clave de respaldo restaurado.", "OK", context: new Dictionary<string, string>
+                AppLog.Info("CifradoDB", "RestoreBackupKey", "Intentando abrir clave de respaldo restaurado.", "OK", extra: new Dictionary<string, string>
                 {
                     { "KeyFile", Path.GetFileName(keyPath) },
                     { "EncryptedFile", Path.GetFileName(encryptedPath) }
@@ -276,7 +276,7 @@ namespace sistemaStock
             }
             catch (CryptographicException ex)
             {
-                AppLog.Error("CifradoDB", "RestoreBackupKey", "No se pudo abrir la clave del respaldo restaurado.", ex, "FALLA", context: new Dictionary<string, string>
+                AppLog.Error("CifradoDB", "RestoreBackupKey", "No se pudo abrir la clave del respaldo restaurado.", ex, "FALLA", extra: new Dictionary<string, string>
                 {
                     { "KeyFile", Path.GetFileName(keyPath) },
                     { "EncryptedFile", Path.GetFileName(encryptedPath) },
@@ -301,7 +301,7 @@ namespace sistemaStock
                     {
                         string invalidKeyBackupPath = keyPath + ".restore-invalid";
                         File.Move(keyPath, invalidKeyBackupPath, overwrite: true);
-                        AppLog.Advertencia("CifradoDB", "RestoreBackupKey", "Se apartó una clave inválida al restaurar una base SQLite sin cifrar.", "OK", context: new Dictionary<string, string>
+                        AppLog.Advertencia("CifradoDB", "RestoreBackupKey", "Se apartó una clave inválida al restaurar una base SQLite sin cifrar.", "OK", extra: new Dictionary<string, string>
                         {
                             { "InvalidKeyFile", Path.GetFileName(invalidKeyBackupPath) }
                         });
@@ -309,7 +309,7 @@ namespace sistemaStock
                 }
                 catch (Exception moveEx)
                 {
-                    AppLog.Advertencia("CifradoDB", "RestoreBackupKey", "No se pudo apartar la clave inválida al restaurar.", "FALLA", context: new Dictionary<string, string>
+                    AppLog.Advertencia("CifradoDB", "RestoreBackupKey", "No se pudo apartar la clave inválida al restaurar.", "FALLA", extra: new Dictionary<string, string>
                     {
                         { "Error", moveEx.Message }
                     });
@@ -347,7 +347,7 @@ namespace sistemaStock
                 {
                     if (preferRestoredLegacyPlainDatabase)
                     {
-                        AppLog.Info("Respaldo", "RestoreLegacyPlain", "Se prioriza database.db restaurada y se ignora database.db.enc heredada durante la recarga.", "OK", context: new Dictionary<string, string>
+                        AppLog.Info("Respaldo", "RestoreLegacyPlain", "Se prioriza database.db restaurada y se ignora database.db.enc heredada durante la recarga.", "OK", extra: new Dictionary<string, string>
                         {
                             { "EncryptedFile", Path.GetFileName(_encryptedDbPath) },
                             { "DecryptedFile", Path.GetFileName(_decryptedDbPath) }
@@ -398,7 +398,7 @@ namespace sistemaStock
                         }
                         catch (Exception ex) when (IsRestoreDecryptFailure(ex))
                         {
-                            AppLog.Error("CifradoDB", "RestoreBackupDecrypt", "No se pudo descifrar la base del respaldo restaurado.", ex, "FALLA", context: new Dictionary<string, string>
+                            AppLog.Error("CifradoDB", "RestoreBackupDecrypt", "No se pudo descifrar la base del respaldo restaurado.", ex, "FALLA", extra: new Dictionary<string, string>
                             {
                                 { "EncryptedFile", Path.GetFileName(_encryptedDbPath) },
                                 { "DecryptedFile", Path.GetFileName(_decryptedDbPath) }
@@ -468,7 +468,7 @@ namespace sistemaStock
                 "SqliteInicioEtapa",
                 $"SQLite inicio: etapa {report.Stage}; intentos {report.Attempts}; {report.ElapsedMs} ms.",
                 report.Retried ? "REINTENTO" : "OK",
-                context: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     { "EtapaId", report.Stage },
                     { "Intentos", report.Attempts.ToString(System.Globalization.CultureInfo.InvariantCulture) },
@@ -486,7 +486,7 @@ namespace sistemaStock
                 $"SQLite ocupada durante el inicio: etapa {etapa}; código {codigo ?? "N/A"}; intentos {intentosTexto}.",
                 ex,
                 "OCUPADA",
-                context: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     { "EtapaId", etapa },
                     { "CodigoSqliteId", codigo },
@@ -601,7 +601,7 @@ namespace sistemaStock
                         }
 
                         BusinessRegion.ApplyCountryCode(cloudCountry);
-                        AppLog.Info("PaisNegocio", "PaisResuelto", "El país del negocio se resolvió desde la API cloud.", "OK", context: new Dictionary<string, string>
+                        AppLog.Info("PaisNegocio", "PaisResuelto", "El país del negocio se resolvió desde la API cloud.", "OK", extra: new Dictionary<string, string>
                         {
                             { "CountryCode", cloudCountry },
                             { "Origen", "API" }
@@ -632,7 +632,7 @@ namespace sistemaStock
                 {
                     var sharedCountry = profile.CountryCode;
                     BusinessRegion.ApplyCountryCode(sharedCountry);
-                    AppLog.Info("PaisNegocio", "PaisResuelto", "El país del negocio se resolvió desde la base compartida.", "OK", context: new Dictionary<string, string>
+                    AppLog.Info("PaisNegocio", "PaisResuelto", "El país del negocio se resolvió desde la base compartida.", "OK", extra: new Dictionary<string, string>
                     {
                         { "CountryCode", sharedCountry },
                         { "Origen", "Base" }
@@ -708,7 +708,7 @@ namespace sistemaStock
                 {
                     Settings.Default.CountryForCurrencyDefaults = "AR";
                     UserSettingsSaveHelper.TrySaveFromCaller(true);
-                    AppLog.Info("Moneda", "DefaultsPorPais", "Se conservan las preferencias de moneda/cotización existentes para la instalación argentina.", "OK", context: new Dictionary<string, string>
+                    AppLog.Info("Moneda", "DefaultsPorPais", "Se conservan las preferencias de moneda/cotización existentes para la instalación argentina.", "OK", extra: new Dictionary<string, string>
                     {
                         { "CountryCode", "AR" },
                         { "Origen", "Legacy" }

@@ -128,7 +128,7 @@ namespace sistemaStock
                         catch (OperationCanceledException) when (refreshCts.IsCancellationRequested)
                         {
                             _nextCompatibilityRefreshAttemptUtc = DateTime.UtcNow.AddMinutes(2);
-                            AppLog.Advertencia("Compatibilidad", "RefreshTimerCancelado", "El refresco de compatibilidad multi-PC fue cancelado por timeout del socket MySQL.", resultado: "TIMEOUT", durationMs: 8000, details: new Dictionary<string, string>
+                            AppLog.Advertencia("Compatibilidad", "RefreshTimerCancelado", "El refresco de compatibilidad multi-PC fue cancelado por timeout del socket MySQL.", resultado: "TIMEOUT", duracionMs: 8000, extra: new Dictionary<string, string>
                             {
                                 ["NextAttemptUtc"] = _nextCompatibilityRefreshAttemptUtc.ToString("O", CultureInfo.InvariantCulture),
                                 ["TimeoutSegundos"] = "8"
@@ -156,7 +156,7 @@ namespace sistemaStock
                             _lastCompatibilityRefreshFailureLogUtc = now;
                             AppLog.Advertencia("Compatibilidad", "RefreshTimer",
                                 "No se pudo refrescar la compatibilidad de versión: " + ex.Message,
-                                resultado: "FALLA", details: new Dictionary<string, string>
+                                resultado: "FALLA", extra: new Dictionary<string, string>
                                 {
                                     ["ConsecutiveFailures"] = failures.ToString(CultureInfo.InvariantCulture),
                                     ["NextAttemptUtc"] = _nextCompatibilityRefreshAttemptUtc.ToString("O", CultureInfo.InvariantCulture)
@@ -223,7 +223,7 @@ namespace sistemaStock
                     AppLog.Info("UI", "DispatcherRecuperado",
                         "La interfaz volvió a responder.",
                         resultado: "RECUPERADO",
-                        durationMs: recovery.StallDurationMs);
+                        duracionMs: recovery.StallDurationMs);
                     OperationalAlerts.Observe("UI.DispatcherStall", false, "UI", "La interfaz volvió a responder.");
                     OperationalAlerts.Observe("UI.FrozenScreen", false, "UI", "La interfaz volvió a responder.");
                 }
@@ -260,7 +260,7 @@ namespace sistemaStock
                         AppLog.Advertencia("UI", "WatchdogReanudado",
                             "Se reinició la referencia del watchdog después de una pausa de todo el proceso o del equipo; no se interpreta como bloqueo aislado de la interfaz.",
                             resultado: "REBASELINE",
-                            durationMs: probe.SchedulerDelayMs);
+                            duracionMs: probe.SchedulerDelayMs);
                         return;
                     }
 
@@ -330,8 +330,8 @@ namespace sistemaStock
                                 "El hilo de interfaz de usuario parece no estar respondiendo: no se detectó actividad del dispatcher."
                                 + (sendProbe == null ? string.Empty : " Prueba Send=" + sendProbe + "."),
                                 resultado: "STALL",
-                                durationMs: probe.HeartbeatDelayMs,
-                                details: details);
+                                duracionMs: probe.HeartbeatDelayMs,
+                                extra: details);
                         }
                     }
                     else
@@ -386,7 +386,7 @@ namespace sistemaStock
                 // A startup timeout pushes the periodic check back by one base backoff period, so
                 // the timer does not retry straight away.
                 _nextCompatibilityRefreshAttemptUtc = DateTime.UtcNow.Add(CompatibilityRefreshFailureBackoff);
-                AppLog.Advertencia("Compatibilidad", "DeferredCompatibilityTimeout", "El chequeo diferido de compatibilidad fue cancelado por timeout.", resultado: "TIMEOUT", durationMs: 8000, details: new Dictionary<string, string>
+                AppLog.Advertencia("Compatibilidad", "DeferredCompatibilityTimeout", "El chequeo diferido de compatibilidad fue cancelado por timeout.", resultado: "TIMEOUT", duracionMs: 8000, extra: new Dictionary<string, string>
                 {
                     ["NextAttemptUtc"] = _nextCompatibilityRefreshAttemptUtc.ToString("O", CultureInfo.InvariantCulture),
                     ["TimeoutSegundos"] = "8"
@@ -394,7 +394,7 @@ namespace sistemaStock
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("Compatibilidad", "DeferredCompatibilityWarmup", "No se pudo registrar/verificar la version del dispositivo en el chequeo diferido.", resultado: "FALLA", details: new Dictionary<string, string>
+                AppLog.Advertencia("Compatibilidad", "DeferredCompatibilityWarmup", "No se pudo registrar/verificar la version del dispositivo en el chequeo diferido.", resultado: "FALLA", extra: new Dictionary<string, string>
                 {
                     ["Error"] = ex.Message,
                     ["Tipo"] = ex.GetType().Name
@@ -689,7 +689,7 @@ namespace sistemaStock
                     AppLog.Advertencia("Startup", "MySqlConnectCloudOfflineFallback",
                         "No se abrió configuración de base en modo nube porque la continuidad offline tiene espejo local listo.",
                         "FALLBACK",
-                        details: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Detalle"] = ex.Message
                         });

@@ -525,7 +525,7 @@ namespace sistemaStock
                 "ReinicioSolicitado",
                 "PRIRATO solicitó reiniciar la aplicación.",
                 "PENDIENTE",
-                detailValues: new Dictionary<string, string?>
+                extra: new Dictionary<string, string?>
                 {
                     ["Motivo"] = reason
                 });
@@ -560,7 +560,7 @@ namespace sistemaStock
                     "No se pudo preparar el reinicio automático; el usuario deberá abrir PRIRATO manualmente.",
                     ex,
                     "FALLA",
-                    detailValues: new Dictionary<string, string?>
+                    extra: new Dictionary<string, string?>
                     {
                         ["Motivo"] = reason
                     });
@@ -734,7 +734,7 @@ namespace sistemaStock
                         "InstallerAttemptCompleted",
                         "La versión instalada alcanzó la versión objetivo del último intento de actualización.",
                         "COMPLETADA",
-                        detailValues: values);
+                        extra: values);
                     return;
                 }
 
@@ -747,7 +747,7 @@ namespace sistemaStock
                         "InstallerAttemptInProgress",
                         "El instalador de la actualización todavía está en curso; no se invita a reintentar.",
                         "INSTALANDO",
-                        detailValues: values);
+                        extra: values);
                     _startupUpdateInstallNoticeTitle = "Instalando actualización";
                     _startupUpdateInstallNotice =
                         $"Instalando… PRIRATO {resolution.TargetVersion} se está instalando en esta PC. " +
@@ -771,7 +771,7 @@ namespace sistemaStock
                     "InstallerAttemptNotCompleted",
                     "PRIRATO volvió a iniciar con una versión anterior a la que se intentó instalar.",
                     "NO_COMPLETADA",
-                    detailValues: values);
+                    extra: values);
                     _startupUpdateInstallNotice =
                         $"Se intentó instalar PRIRATO {resolution.TargetVersion}, pero al volver a iniciarse todavía está usando la {resolution.CurrentVersion}. " +
                         "La actualización no se completó. Podés volver a intentarlo desde Ayuda → Buscar actualizaciones. Si vuelve a ocurrir, enviá un diagnóstico desde Ayuda → Enviar diagnóstico.";
@@ -783,7 +783,7 @@ namespace sistemaStock
                     "InstallerAttemptCheck",
                     "No se pudo verificar el resultado del intento anterior de actualización.",
                     "SIN_DATO",
-                    detailValues: new Dictionary<string, string?>
+                    extra: new Dictionary<string, string?>
                     {
                         ["ExceptionType"] = ex.GetType().Name
                     });

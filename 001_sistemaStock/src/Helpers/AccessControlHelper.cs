@@ -153,7 +153,7 @@ namespace sistemaStock.Helpers
                 AppLog.Error("Permisos", "LoadDefaults",
                     "No se pudo cargar la configuración de permisos; se usan defaults seguros.",
                     ex,
-                    dbProvider: "DEFAULTS");
+                    resultado: "DEFAULTS");
             }
             // Protected rules run last, after merging, so the JSON file cannot override them.
             ApplyProtectedRoleDefaults(result);

@@ -68,7 +68,7 @@ namespace sistemaStock.Helpers
                 else
                 {
                     AppLog.Info("Seguridad", "CodigosRecuperacion", "No se encontro archivo de codigos local.", "OK",
-                        datos: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["RutaEsperada"] = ObtenerRutaArchivo(),
                             ["RutaLegacy"] = ObtenerRutaLegacy()
@@ -103,7 +103,7 @@ namespace sistemaStock.Helpers
                 // A file that cannot be read or decrypted yields an empty list, just as a missing
                 // file does.
                 AppLog.Error("Seguridad", "CodigosRecuperacion", "No se pudieron desencriptar los codigos de recuperacion locales (DPAPI).", ex, "FALLA",
-                    datos: new Dictionary<string, string> { ["Ruta"] = path });
+                    extra: new Dictionary<string, string> { ["Ruta"] = path });
                 return new List<string>();
             }
         }
@@ -132,7 +132,7 @@ namespace sistemaStock.Helpers
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("Seguridad", "CodigosRecuperacion", "No se pudo restaurar el codigo en el almacen local.", "FALLA", datos: new Dictionary<string, string> { ["Error"] = ex.Message });
+                AppLog.Advertencia("Seguridad", "CodigosRecuperacion", "No se pudo restaurar el codigo en el almacen local.", "FALLA", extra: new Dictionary<string, string> { ["Error"] = ex.Message });
             }
         }
 
@@ -159,7 +159,7 @@ namespace sistemaStock.Helpers
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("Seguridad", "CodigosRecuperacion", "No se pudo quitar el codigo usado del almacen local.", "FALLA", datos: new Dictionary<string, string> { ["Error"] = ex.Message });
+                AppLog.Advertencia("Seguridad", "CodigosRecuperacion", "No se pudo quitar el codigo usado del almacen local.", "FALLA", extra: new Dictionary<string, string> { ["Error"] = ex.Message });
             }
         }
     }

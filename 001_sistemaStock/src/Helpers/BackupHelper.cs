@@ -1078,7 +1078,7 @@ namespace sistemaStock.Helpers
                     {
                         AppLog.Error("Respaldo", "RollbackRestauracion",
                             "No se pudo reponer la base dañada después de fallar la restauración.",
-                            rollbackEx, "FALLA", metadata: new Dictionary<string, string>
+                            rollbackEx, "FALLA", extra: new Dictionary<string, string>
                             {
                                 ["DatabaseFile"] = Path.GetFileName(preservedOriginal.DatabasePath),
                                 ["PreservedFile"] = preservedOriginal.Preserved.DatabaseFileName
@@ -1129,7 +1129,7 @@ namespace sistemaStock.Helpers
             {
                 AppLog.Advertencia("Respaldo", "LeerMetadataRecuperacion",
                     "No se pudo leer el contexto de rollback de la restauración.",
-                    "FALLA", metadata: new Dictionary<string, string> { ["Error"] = ex.Message });
+                    "FALLA", extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                 return null;
             }
         }
@@ -2134,7 +2134,7 @@ namespace sistemaStock.Helpers
                 {
                     AppLog.Error("Respaldo", "RollbackImportacion",
                         "No se pudo reponer la copia de seguridad previa después de fallar la importación.",
-                        rollbackFailure, "FALLA", metadata: new Dictionary<string, string>
+                        rollbackFailure, "FALLA", extra: new Dictionary<string, string>
                         {
                             ["CopiaSeguridad"] = Path.GetFileName(safetyDirectory)
                         });

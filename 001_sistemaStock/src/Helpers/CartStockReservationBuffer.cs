@@ -309,7 +309,7 @@ internal static class CartStockReservationBuffer
                         AppLog.Advertencia("Ventas", "CartStockFlushResync",
                             "La reserva de stock del carrito se pospuso porque PRIRATO Nube está actualizando pendientes.",
                             resultado: "REINTENTO", duracionMs: stopwatch.ElapsedMilliseconds,
-                            detalles: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Productos"] = batch.Count.ToString()
                             });
@@ -319,7 +319,7 @@ internal static class CartStockReservationBuffer
                         AppLog.Error("Ventas", "CartStockFlush",
                             "No se pudo confirmar la reserva de stock del carrito.", ex,
                             resultado: "FALLA", duracionMs: stopwatch.ElapsedMilliseconds,
-                            detalles: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Productos"] = batch.Count.ToString()
                             });
@@ -369,7 +369,7 @@ internal static class CartStockReservationBuffer
             AppLog.Advertencia("Ventas", "CartStockNotify",
                 "No se pudo notificar la actualización de stock del carrito.",
                 resultado: "FALLA",
-                detalles: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["ExceptionType"] = ex.GetType().Name
                 });

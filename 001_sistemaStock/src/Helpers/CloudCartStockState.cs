@@ -50,7 +50,7 @@ internal sealed class CloudCartStockState : IDisposable
             {
                 AppLog.Advertencia("Ventas", "ReservaCarritoReconciliada",
                     "La reserva del carrito no coincidía con el carrito; se ajustó a lo que el carrito necesita antes de cobrar.",
-                    "AJUSTADA", categoria: "ReservaCarrito", entidadId: Id,
+                    "AJUSTADA", entidad: "ReservaCarrito", entidadId: Id,
                     extra: new Dictionary<string, string>
                     {
                         ["Diferencias"] = DescribeDifference(targets, remote),

@@ -39,7 +39,7 @@ internal static class CloudDbPortFallback
             if (nuevaEleccion && port != configuredPort)
                 AppLog.Advertencia("Conexion", "PuertoAlternativoNube",
                     "El puerto habitual de la base en la Nube no respondió; se usa el puerto alternativo en esta sesión.",
-                    "FALLBACK", datos: new Dictionary<string, string>
+                    "FALLBACK", extra: new Dictionary<string, string>
                     {
                         ["PuertoConfigurado"] = configuredPort.ToString(),
                         ["PuertoUsado"] = port.ToString()

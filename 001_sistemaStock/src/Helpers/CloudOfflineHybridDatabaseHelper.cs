@@ -602,8 +602,8 @@ namespace sistemaStock.Helpers
                     "CloudOffline",
                     "ConsistencyFallback",
                     "Una operación cloud cayó a la copia local por inconsistencia temporal con la sesión remota.",
-                    origenOverride: "FALLBACK",
-                    datosExtra: new Dictionary<string, string>
+                    resultado: "FALLBACK",
+                    extra: new Dictionary<string, string>
                     {
                         ["Metodo"] = methodName,
                         ["Error"] = ex.Message
@@ -619,8 +619,8 @@ namespace sistemaStock.Helpers
                     "CloudOffline",
                     "ConnectivityFallback",
                     "Una operación cloud cayó a la copia local por pérdida de conexión.",
-                    origenOverride: "FALLBACK",
-                    datosExtra: new Dictionary<string, string>
+                    resultado: "FALLBACK",
+                    extra: new Dictionary<string, string>
                     {
                         ["Metodo"] = methodName,
                         ["Error"] = ex.Message
@@ -647,8 +647,8 @@ namespace sistemaStock.Helpers
                     "CloudOffline",
                     "RouteBlocked",
                     "Una operación fue bloqueada por política offline.",
-                    origenOverride: "BLOQUEADA",
-                    datosExtra: data);
+                    resultado: "BLOQUEADA",
+                    extra: data);
             }
 
             private void LogResyncWindowExhausted(string methodName, string? reason)
@@ -668,8 +668,8 @@ namespace sistemaStock.Helpers
                     "CloudOffline",
                     "ResyncWindowExhausted",
                     "La operación no pudo derivarse al mirror durante la ventana de resincronización.",
-                    origenOverride: "BLOQUEADA",
-                    datosExtra: data,
+                    resultado: "BLOQUEADA",
+                    extra: data,
                     duracionMs: ResyncMaxRetries * ResyncRetryDelayMs);
             }
 

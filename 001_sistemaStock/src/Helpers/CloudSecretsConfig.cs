@@ -1158,13 +1158,13 @@ namespace sistemaStock.Helpers
             if (recovered)
             {
                 AppLog.Advertencia("CloudSecrets", "RecuperarDesdeCopia",
-                    "Se recuperaron los secretos de la nube desde su copia de seguridad.", "RECUPERADO", extras: extras);
+                    "Se recuperaron los secretos de la nube desde su copia de seguridad.", "RECUPERADO", extra: extras);
             }
             else if (result.Kind == UnreadableSecretsKind.NotPortable)
             {
                 AppLog.Advertencia("CloudSecrets", "LoadSecrets",
                     "Los secretos fueron protegidos en otra PC o perfil de Windows. Se apartó el archivo sin borrarlo.",
-                    "DATOS_NO_PORTABLES", extras: extras);
+                    "DATOS_NO_PORTABLES", extra: extras);
             }
             else
             {
@@ -1174,7 +1174,7 @@ namespace sistemaStock.Helpers
                     mostlyZeros
                         ? "El archivo de secretos estaba vacío o en ceros (por ejemplo, por un corte de luz). Se apartó sin borrarlo."
                         : "El archivo de secretos estaba dañado. Se apartó sin borrarlo.",
-                    "ARCHIVO_DANADO", extras: extras);
+                    "ARCHIVO_DANADO", extra: extras);
             }
         }
 
@@ -1229,7 +1229,7 @@ namespace sistemaStock.Helpers
                 }
 
                 AppLog.Info("CloudSecrets", "MigrarArchivoLegacy", "Se migró cloud_secrets.dat a la carpeta canónica de datos.",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Origen"] = LegacySecretsFilePath,
                         ["Destino"] = SecretsFilePath
@@ -1238,7 +1238,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("CloudSecrets", "MigrarArchivoLegacy", "No se pudo migrar cloud_secrets.dat desde la ubicación legacy.",
-                    "FALLA", extras: new Dictionary<string, string>
+                    "FALLA", extra: new Dictionary<string, string>
                     {
                         ["Origen"] = LegacySecretsFilePath,
                         ["Error"] = ex.Message
@@ -1298,7 +1298,7 @@ namespace sistemaStock.Helpers
                         File.Copy(legacyFile, SecretsFilePath, false);
                         AppLog.Info("CloudSecrets", "MigrarDesdeMsix",
                             "Se migró cloud_secrets.dat desde contenedor MSIX (AppInstaller) a la carpeta canónica de datos.",
-                            extras: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Origen"] = legacyFile,
                                 ["Destino"] = SecretsFilePath,

@@ -86,7 +86,7 @@ public static class CloudSuspensionRuntimeGuard
                 "SuspensionCheck",
                 "No se pudo verificar si la cuenta cloud está suspendida.",
                 "FALLA",
-                detalles: new System.Collections.Generic.Dictionary<string, string>
+                extra: new System.Collections.Generic.Dictionary<string, string>
                 {
                     ["ExceptionType"] = probeEx.GetType().Name
                 });

@@ -49,7 +49,7 @@ public static class CmsHelper
                 "CmsCertificado",
                 "No se pudo abrir el certificado PFX; requiere corrección en Ajustes > Datos ARCA.",
                 "REQUIERE_CONFIGURACION",
-                detalles: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Codigo"] = CertificadoPfxDiagnostico.Codigo(cryptoEx),
                     ["HResult"] = $"0x{cryptoEx.HResult:X8}"
@@ -70,7 +70,7 @@ public static class CmsHelper
                     "CmsCertificado",
                     "No se pudo leer el certificado PFX; requiere corrección en Ajustes > Datos ARCA.",
                     "REQUIERE_CONFIGURACION",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = fileEx.GetType().Name
                     });

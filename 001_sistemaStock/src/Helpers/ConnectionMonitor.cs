@@ -289,7 +289,7 @@ namespace sistemaStock.Helpers
             // Logged even when the state was already disconnected.
             AppLog.Advertencia("Conexion", "DesconexionForzada",
                 "Se forzó el estado desconectado de la base de datos.", "PERDIDA",
-                campos: new System.Collections.Generic.Dictionary<string, string>
+                extra: new System.Collections.Generic.Dictionary<string, string>
                 {
                     ["Engine"] = _engine,
                     ["Fallos"] = _consecutiveFailures.ToString(),
@@ -347,7 +347,7 @@ namespace sistemaStock.Helpers
             if (shouldNotify)
             {
                 AppLog.Info("Conexion", "Restaurada", "Se restableció la conexión con la base de datos.", "OK",
-                    campos: new System.Collections.Generic.Dictionary<string, string>
+                    extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["Engine"] = _engine,
                         ["Origen"] = "Externo"
@@ -406,7 +406,7 @@ namespace sistemaStock.Helpers
             if (shouldNotifyRestored)
             {
                 AppLog.Info("Conexion", "Restaurada", "Se restableció la conexión con la base de datos.", "OK",
-                    campos: new System.Collections.Generic.Dictionary<string, string>
+                    extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["Engine"] = _engine,
                         ["Origen"] = "Chequeo"
@@ -417,7 +417,7 @@ namespace sistemaStock.Helpers
             if (shouldNotifyLost)
             {
                 AppLog.Advertencia("Conexion", "Perdida", "Se perdió la conexión con la base de datos después de varios fallos.", "PERDIDA",
-                    campos: new System.Collections.Generic.Dictionary<string, string>
+                    extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["Engine"] = _engine,
                         ["Fallos"] = _consecutiveFailures.ToString(),

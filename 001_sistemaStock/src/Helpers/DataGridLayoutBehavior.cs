@@ -148,7 +148,7 @@ public static class DataGridLayoutBehavior
             }
             catch (Exception ex)
             {
-                AppLog.Error("UI", "GridLayoutReset", "No se pudo borrar el layout persistido de una grilla.", ex, estado: "FALLA", datosExtra: new Dictionary<string, string>
+                AppLog.Error("UI", "GridLayoutReset", "No se pudo borrar el layout persistido de una grilla.", ex, resultado: "FALLA", extra: new Dictionary<string, string>
                 {
                     ["GridKey"] = gridKey
                 });
@@ -289,7 +289,7 @@ public static class DataGridLayoutBehavior
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("UI", "GridLayoutLoad", "No se pudo cargar el layout persistido de una grilla; se usarán valores por defecto.", estado: "FALLBACK", datosExtra: new Dictionary<string, string>
+            AppLog.Advertencia("UI", "GridLayoutLoad", "No se pudo cargar el layout persistido de una grilla; se usarán valores por defecto.", resultado: "FALLBACK", extra: new Dictionary<string, string>
             {
                 ["GridKey"] = gridKey,
                 ["ExceptionType"] = ex.GetType().Name
@@ -320,7 +320,7 @@ public static class DataGridLayoutBehavior
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("UI", "GridLayoutApply", "No se pudo aplicar el layout persistido de una grilla.", estado: "FALLA", datosExtra: new Dictionary<string, string>
+            AppLog.Advertencia("UI", "GridLayoutApply", "No se pudo aplicar el layout persistido de una grilla.", resultado: "FALLA", extra: new Dictionary<string, string>
             {
                 ["GridKey"] = gridKey,
                 ["ExceptionType"] = ex.GetType().Name
@@ -830,7 +830,7 @@ public static class DataGridLayoutBehavior
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("UI", "GridLayoutSave", "No se pudo guardar el layout persistido de una grilla.", estado: "FALLA", datosExtra: new Dictionary<string, string>
+            AppLog.Advertencia("UI", "GridLayoutSave", "No se pudo guardar el layout persistido de una grilla.", resultado: "FALLA", extra: new Dictionary<string, string>
             {
                 ["GridKey"] = gridKey,
                 ["ExceptionType"] = ex.GetType().Name
@@ -869,7 +869,7 @@ public static class DataGridLayoutBehavior
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("UI", "GridLayoutSaveUnload", "No se pudo guardar el layout persistido al descargar una grilla.", estado: "FALLA", datosExtra: new Dictionary<string, string>
+            AppLog.Advertencia("UI", "GridLayoutSaveUnload", "No se pudo guardar el layout persistido al descargar una grilla.", resultado: "FALLA", extra: new Dictionary<string, string>
             {
                 ["GridKey"] = gridKey,
                 ["ExceptionType"] = ex.GetType().Name
@@ -1457,7 +1457,7 @@ public static class DataGridLayoutBehavior
 
         var line = $"[GridLayoutDebug {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] [{gridKey}] {message}";
         TryAppendTraceLine(line);
-        AppLog.Info("GridLayout", "Trace", message, estado: "TRACE", datosExtra: new Dictionary<string, string>
+        AppLog.Info("GridLayout", "Trace", message, resultado: "TRACE", extra: new Dictionary<string, string>
         {
             ["GridKey"] = gridKey!
         });

@@ -138,7 +138,7 @@ namespace sistemaStock.Helpers
                         "CloudOfflineSchema",
                         "No se pudo asegurar el schema offline cloud por compatibilidad o permisos; el setup continuará.",
                         "OMITIDO",
-                        exceptionDetails: new Dictionary<string, string?>
+                        extra: new Dictionary<string, string?>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });
@@ -242,7 +242,7 @@ namespace sistemaStock.Helpers
                         "SchemaPatch",
                         "No se pudo aplicar el parche notas_saldo_a_favor_en_venta_id_20260208; se reintentará en el próximo setup.",
                         "PENDIENTE",
-                        exceptionDetails: new Dictionary<string, string?>
+                        extra: new Dictionary<string, string?>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });
@@ -292,7 +292,7 @@ namespace sistemaStock.Helpers
                         "SchemaPatch",
                         "No se pudo aplicar el parche notas_modalidad_items_20260407; se reintentará en el próximo setup.",
                         "PENDIENTE",
-                        exceptionDetails: new Dictionary<string, string?>
+                        extra: new Dictionary<string, string?>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });
@@ -473,7 +473,7 @@ namespace sistemaStock.Helpers
                         "SchemaPatch",
                         "No se pudo aplicar el parche productos_stock_minimo_20260817; se reintentará en el próximo setup.",
                         "PENDIENTE",
-                        exceptionDetails: new Dictionary<string, string?>
+                        extra: new Dictionary<string, string?>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });
@@ -512,7 +512,7 @@ namespace sistemaStock.Helpers
                         "SchemaPatch",
                         "No se pudo aplicar el parche iva_gestion_uy_20261006; se reintentará en el próximo setup.",
                         "PENDIENTE",
-                        exceptionDetails: new Dictionary<string, string?>
+                        extra: new Dictionary<string, string?>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });
@@ -539,7 +539,7 @@ namespace sistemaStock.Helpers
                         "PatchCodigosBarraCortos",
                         "No se pudieron completar los códigos de barras cortos; se reintentará en el próximo setup.",
                         "PENDIENTE",
-                        exceptionDetails: new Dictionary<string, string?>
+                        extra: new Dictionary<string, string?>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });

@@ -124,7 +124,7 @@ namespace sistemaStock.Helpers
                     accion: "NormalizarVariantesProductos",
                     descripcion: "Se normalizaron retroactivamente valores de Talle/Color en Productos.",
                     resultado: "OK",
-                    datosAdicionales: new Dictionary<string, string?>
+                    extra: new Dictionary<string, string?>
                     {
                         ["ProductosActualizados"] = updates.Count.ToString(CultureInfo.InvariantCulture),
                         ["TallesActualizados"] = talleActualizados.ToString(CultureInfo.InvariantCulture),
@@ -143,7 +143,7 @@ namespace sistemaStock.Helpers
                     accion: "ColisionVariantesProductos",
                     descripcion: "Se detectaron productos que colisionan tras la normalización de variantes.",
                     resultado: "PENDIENTE",
-                    datosAdicionales: new Dictionary<string, string?>
+                    extra: new Dictionary<string, string?>
                     {
                         ["SucursalId"] = colision.SucursalId?.ToString(CultureInfo.InvariantCulture),
                         ["NumeroSucursal"] = colision.NumeroSucursal?.ToString(CultureInfo.InvariantCulture),
@@ -303,7 +303,7 @@ namespace sistemaStock.Helpers
                     accion: action,
                     descripcion: description,
                     resultado: "OK",
-                    datosAdicionales: new Dictionary<string, string?>
+                    extra: new Dictionary<string, string?>
                     {
                         ["ProductoId"] = productoId?.ToString(CultureInfo.InvariantCulture),
                         ["FamiliasEscaneadas"] = summary.FamiliesScanned.ToString(CultureInfo.InvariantCulture),
@@ -323,7 +323,7 @@ namespace sistemaStock.Helpers
                     accion: "FamiliaVariantesHibridaPendiente",
                     descripcion: "Se detectó una familia híbrida de variantes que no pudo normalizarse automáticamente sin riesgo.",
                     resultado: "PENDIENTE",
-                    datosAdicionales: new Dictionary<string, string?>
+                    extra: new Dictionary<string, string?>
                     {
                         ["ProductoId"] = productoId?.ToString(CultureInfo.InvariantCulture),
                         ["SucursalId"] = issue.SucursalId?.ToString(CultureInfo.InvariantCulture),

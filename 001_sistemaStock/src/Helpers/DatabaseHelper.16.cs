@@ -190,7 +190,7 @@ namespace sistemaStock.Helpers
                 // Only the exception type is logged. A failed check reads as "no connection", so
                 // the caller skips queueing.
                 AppLog.Advertencia("TiendaNube", "ConnectionCheck", "No se pudo verificar la conexión activa de Tienda Nube.", "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = ex.GetType().Name
                     });
@@ -266,7 +266,7 @@ namespace sistemaStock.Helpers
                 // Errors are logged and swallowed, so a queueing failure never fails the caller's
                 // product save.
                 AppLog.Error("TiendaNube", "QueueSync", "No se pudo encolar una sincronización de producto con Tienda Nube.", ex, "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Accion"] = actionType,
                         ["ProductoId"] = productoId.ToString(global::System.Globalization.CultureInfo.InvariantCulture)
@@ -314,7 +314,7 @@ namespace sistemaStock.Helpers
                 {
                     transaction.Rollback();
                     AppLog.Error("TiendaNube", "QueueSyncBatch", "No se pudo completar un lote de sincronización con Tienda Nube.", ex, "FALLA",
-                        detalles: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Accion"] = actionType
                         });
@@ -354,7 +354,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("TiendaNube", "ProductUnlink", "No se pudo marcar la desvinculación local de un producto en Tienda Nube.", "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ProductoId"] = productoId.ToString(global::System.Globalization.CultureInfo.InvariantCulture),
                         ["ExceptionType"] = ex.GetType().Name
@@ -421,7 +421,7 @@ namespace sistemaStock.Helpers
             if (foreignKeys.Count > 0)
             {
                 AppLog.Advertencia("DatabaseHelper", "AfipPendientesVentaIndexFkMigration", "Se recrea temporalmente la foreign key de AfipPendientes para reemplazar un índice único legacy sobre VentaId.", "RECUPERANDO",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["IndexName"] = indexName,
                         ["ForeignKeys"] = string.Join(",", foreignKeys)
@@ -450,7 +450,7 @@ namespace sistemaStock.Helpers
                 // When MySQL still refuses the drop, it is logged and skipped, so startup
                 // continues with the old unique index in place.
                 AppLog.Advertencia("DatabaseHelper", "AfipPendientesVentaIndexFkMigrationSkipped", "MySQL no permitió reemplazar el índice único legacy de AfipPendientes.VentaId. Se continúa sin interrumpir la operación. Error: " + ex.Message, "OMITIDO",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["IndexName"] = indexName
                     });

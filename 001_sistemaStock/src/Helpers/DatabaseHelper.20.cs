@@ -454,7 +454,7 @@ namespace sistemaStock.Helpers
                         await AssociatePointCheckoutToVentaAsync(ventaExistenteId.Value, pointOperationId, pointDraftHashEconomico, cancellationToken);
                         AppLog.Info("DatabaseHelper", "VentaOfflineIdempotente", "La venta ya estaba persistida; se reutilizó su identificador después de un conflicto de idempotencia.",
                             "RECUPERADO",
-                            details: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["VentaId"] = ventaExistenteId.Value.ToString(CultureInfo.InvariantCulture),
                                 ["OfflineSyncId"] = normalizedOfflineSyncId
@@ -474,7 +474,7 @@ namespace sistemaStock.Helpers
                     onNumeroInternoChanged?.Invoke(numeroInterno);
                     AppLog.Advertencia("DatabaseHelper", "VentaNumeroInternoDuplicado", "El numero interno ya existia en la sucursal; se genero otro y se reintento la persistencia.",
                         "RECUPERADO",
-                        details: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["NumeroInternoAnterior"] = numeroInternoAnterior,
                             ["NumeroInternoNuevo"] = numeroInterno,
@@ -490,8 +490,8 @@ namespace sistemaStock.Helpers
             if (persistSw.ElapsedMilliseconds >= SlowDbFileLogThresholdMs && _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase))
             {
                 AppLog.Advertencia("DatabaseHelper", "InsertVentaPersistenciaLenta", "Persistencia de venta lenta en Nube.",
-                    "LENTO", durationMs: persistSw.ElapsedMilliseconds,
-                    details: new Dictionary<string, string>
+                    "LENTO", duracionMs: persistSw.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["ResolveSucursalMs"] = resolveSucursalMs.ToString(CultureInfo.InvariantCulture),
                         ["NumeroSucursalMs"] = numeroSucursalMs.ToString(CultureInfo.InvariantCulture),

@@ -43,8 +43,8 @@ namespace sistemaStock.Helpers
                         "Notas",
                         "AsignarNumeroInternoNota",
                         "Se recibió una nota sin número interno y se asignó uno antes de persistirla.",
-                        impacto: "RECUPERADO",
-                        detalles: new Dictionary<string, string?>
+                        resultado: "RECUPERADO",
+                        extra: new Dictionary<string, string?>
                         {
                             ["NotaId"] = nota.Id <= 0 ? "NUEVA" : nota.Id.ToString(CultureInfo.InvariantCulture),
                             ["VentaId"] = nota.VentaId?.ToString(CultureInfo.InvariantCulture),
@@ -62,8 +62,8 @@ namespace sistemaStock.Helpers
                         "AsignarNumeroInternoNota",
                         "No se pudo asignar número interno a una nota antes de persistirla.",
                         ex,
-                        impacto: "FALLA",
-                        detalles: new Dictionary<string, string?>
+                        resultado: "FALLA",
+                        extra: new Dictionary<string, string?>
                         {
                             ["NotaId"] = nota.Id <= 0 ? "NUEVA" : nota.Id.ToString(CultureInfo.InvariantCulture),
                             ["VentaId"] = nota.VentaId?.ToString(CultureInfo.InvariantCulture),
@@ -158,8 +158,8 @@ namespace sistemaStock.Helpers
                                 "Notas",
                                 "NumeroSucursalNotaDuplicado",
                                 "Se recibió una nota nueva con NumeroSucursal ya usado; se reservará un nuevo número para evitar duplicados.",
-                                impacto: "RECUPERADO",
-                                detalles: new Dictionary<string, string?>
+                                resultado: "RECUPERADO",
+                                extra: new Dictionary<string, string?>
                                 {
                                     ["VentaId"] = nota.VentaId?.ToString(CultureInfo.InvariantCulture),
                                     ["TipoNota"] = nota.TipoNota,

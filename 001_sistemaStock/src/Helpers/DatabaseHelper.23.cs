@@ -193,7 +193,7 @@ namespace sistemaStock.Helpers
             catch (Exception exSetup)
             {
                 AppLog.Advertencia("Notas", "GetNotaSnapshotSetup", "No se pudo asegurar la tabla de snapshots PDF de notas.", "FALLA",
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture),
                         ["ExceptionType"] = exSetup.GetType().Name
@@ -210,7 +210,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("Notas", "GetNotaSnapshot", "No se pudo leer el snapshot PDF persistido de una nota.", "FALLA",
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture),
                         ["ExceptionType"] = ex.GetType().Name
@@ -237,7 +237,7 @@ namespace sistemaStock.Helpers
             catch (Exception exSetup)
             {
                 AppLog.Advertencia("Notas", "SaveNotaSnapshotSetup", "No se pudo asegurar la tabla de snapshots PDF de notas para guardar.", "FALLA",
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture),
                         ["ExceptionType"] = exSetup.GetType().Name
@@ -264,7 +264,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Error("Notas", "SaveNotaSnapshot", "No se pudo guardar el snapshot PDF persistido de una nota.", ex, "FALLA",
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture)
                     });
@@ -376,7 +376,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("AFIP", "GetComprobantesImportes", "No se pudieron recuperar los importes de comprobantes AFIP.", "FALLA",
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["CantidadSolicitada"] = claves.Count.ToString(CultureInfo.InvariantCulture),
                         ["ExceptionType"] = ex.GetType().Name
@@ -508,7 +508,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("Informes", "NotaCreditoAjustes", "No se pudieron calcular las devoluciones; no se mostrará un total parcial como válido.", "WARN",
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message
                     });

@@ -50,7 +50,7 @@ namespace sistemaStock.Helpers
                     "RollbackFallido",
                     "No se pudo revertir una transacción; probablemente la conexión ya estaba cerrada.",
                     "ROLLBACK_NO_CONFIRMADO",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Contexto"] = context,
                         ["Error"] = rollbackEx.Message

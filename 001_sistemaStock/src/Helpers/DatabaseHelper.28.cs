@@ -84,7 +84,7 @@ namespace sistemaStock.Helpers
                             "NumeroSucursalClienteDuplicado",
                             "Se recibió un cliente nuevo con NumeroSucursal ya usado; se reservará un nuevo número para evitar duplicados.",
                             resultado: "RECUPERADO",
-                            detalleExtra: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["ClienteId"] = cliente.Id <= 0 ? "NUEVO" : cliente.Id.ToString(CultureInfo.InvariantCulture),
                                 ["RazonSocial"] = cliente.RazonSocial,

@@ -115,7 +115,7 @@ namespace sistemaStock.Helpers
                     "RepararCajaSesionCerradaFechaInvalida",
                     "Se corrigio una sesion de caja cerrada con una fecha imposible.",
                     "REPARADA",
-                    tabla: "CajaSesion",
+                    entidad: "CajaSesion",
                     registroId: sesion.Id.ToString(CultureInfo.InvariantCulture),
                     dataJson: new Dictionary<string, string>
                     {
@@ -291,7 +291,7 @@ namespace sistemaStock.Helpers
                         "RepararCajaSesionesDuplicadas",
                         "Se cerraron automaticamente sesiones de caja duplicadas por sucursal y terminal, conservando la mas reciente.",
                         resultado: "OK",
-                        dataJson: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["GruposReparados"] = gruposReparados.ToString(CultureInfo.InvariantCulture),
                             ["SesionesCerradas"] = sesionesCerradas.ToString(CultureInfo.InvariantCulture),
@@ -429,8 +429,8 @@ namespace sistemaStock.Helpers
                         "CajaAperturaFechaInvalida",
                         "La fecha de apertura recibida era invalida; se uso la hora actual.",
                         "CORREGIDA",
-                        tabla: "CajaSesion",
-                        dataJson: new Dictionary<string, string>
+                        entidad: "CajaSesion",
+                        extra: new Dictionary<string, string>
                         {
                             ["FechaAperturaRecibidaUtc"] = aperturaUtc.ToString("O", CultureInfo.InvariantCulture)
                         });

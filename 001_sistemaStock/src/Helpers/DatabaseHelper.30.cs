@@ -297,7 +297,7 @@ namespace sistemaStock.Helpers
                         {
                             AppLog.Error("Productos", "NotificarPrecio",
                                 "Producto guardado; no se pudo actualizar una vista. Recargar el listado.", notifyEx,
-                                motiveCode: "GUARDADO_CON_ADVERTENCIA", entityId: producto.Id.ToString());
+                                resultado: "GUARDADO_CON_ADVERTENCIA", entidadId: producto.Id.ToString());
                         }
                         return producto.Id;
                     }

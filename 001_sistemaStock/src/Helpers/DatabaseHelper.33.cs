@@ -456,8 +456,8 @@ namespace sistemaStock.Helpers
                     "Ventas",
                     "InsertVentaItem",
                     "El producto referenciado por el item de venta no existe; se guarda el item sin ProductoId para evitar fallo de FK.",
-                    dedupKey: "FALLBACK",
-                    contexto: new Dictionary<string, string?>
+                    resultado: "FALLBACK",
+                    extra: new Dictionary<string, string?>
                     {
                         ["VentaId"]   = ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["ProductoId"] = productoId.ToString(System.Globalization.CultureInfo.InvariantCulture),

@@ -62,7 +62,7 @@ namespace sistemaStock.Helpers
                 AppLog.Advertencia("SQLite", "RepararReferenciasProductosOld",
                     "No se pudo asegurar que el schema SQLite no referencie Productos_old.",
                     "FALLA",
-                    detail: new Dictionary<string, string> { ["Error"] = ex.Message });
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                 // After logging, the error is rethrown so the caller does not go on with a schema
                 // that may still reference Productos_old.
                 throw;
@@ -117,7 +117,7 @@ namespace sistemaStock.Helpers
                     AppLog.Advertencia("Ventas", "InsertVentaItemsBatchFallback",
                         "El insert por lote de items fallo por FK de producto; se reintenta item por item con fallback sin ProductoId.",
                         "FALLBACK",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["VentaId"] = ventaId.ToString(CultureInfo.InvariantCulture),
                             ["Items"] = itemList.Count.ToString(CultureInfo.InvariantCulture)
@@ -155,7 +155,7 @@ namespace sistemaStock.Helpers
                     AppLog.Advertencia("Ventas", "InsertVentaItem",
                         "El producto referenciado por el item de venta no existe; se guarda el item sin ProductoId para evitar fallo de FK.",
                         "FALLBACK",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["VentaId"] = ventaId.ToString(CultureInfo.InvariantCulture),
                             ["ProductoId"] = item.ProductoId.ToString(CultureInfo.InvariantCulture),

@@ -192,7 +192,7 @@ namespace sistemaStock.Helpers
                     "RepararCorrelativosNumeroInterno",
                     "Se actualizaron correlativos de numero interno atrasados para evitar duplicados al cobrar.",
                     "OK",
-                    extraMeta: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SucursalesReparadas"] = reparados.ToString(CultureInfo.InvariantCulture),
                         ["SucursalesRevisadas"] = maxBySucursal.Count.ToString(CultureInfo.InvariantCulture)

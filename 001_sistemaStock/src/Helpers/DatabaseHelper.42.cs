@@ -430,7 +430,7 @@ namespace sistemaStock.Helpers
                         "HistorialNotaSinNumeroInterno",
                         "Se encontró una nota en historial sin número interno persistido.",
                         "DATO_INCOMPLETO",
-                        metadata: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["NotaId"] = notaRow.Id.ToString(CultureInfo.InvariantCulture),
                             ["VentaId"] = notaRow.VentaId?.ToString(CultureInfo.InvariantCulture),

@@ -139,7 +139,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("Seguridad", "CodigosRecuperacion", "No se pudo vaciar la copia local de los codigos anulados.", "FALLA",
-                    detalles: new Dictionary<string, string> { ["Error"] = ex.Message });
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
             }
         }
 

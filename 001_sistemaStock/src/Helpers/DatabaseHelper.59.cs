@@ -32,7 +32,7 @@ namespace sistemaStock.Helpers
                     "ReporteCajaSesionIgnoraVendedor",
                     "El reporte por sesion de caja incluye todos los usuarios de la sesion; UsuarioId queda solo como auditoria.",
                     "TRACE",
-                    category: "CajaSesion",
+                    entidad: "CajaSesion",
                     slotKey: cajaSesionId.Value.ToString(CultureInfo.InvariantCulture),
                     additionalTags: new Dictionary<string, string?>
                     {

@@ -78,8 +78,8 @@ namespace sistemaStock.Helpers
                     "CajaReporteSubconsultaLenta",
                     "Una subconsulta del reporte de caja tardó más de lo esperado en MySQL.",
                     "LENTO",
-                    elapsedMs: swVentas.ElapsedMilliseconds + swDevoluciones.ElapsedMilliseconds,
-                    detalles: new Dictionary<string, string>
+                    duracionMs: swVentas.ElapsedMilliseconds + swDevoluciones.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["Operation"] = nameof(GetVendidosReporteCajaInternalAsync),
                         ["Target"] = GetDatabaseTargetLabel(),

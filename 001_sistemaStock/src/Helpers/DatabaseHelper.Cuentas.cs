@@ -499,7 +499,7 @@ namespace sistemaStock.Helpers
                     "RollbackOmitido",
                     "No se pudo revertir una transacción porque la conexión ya no estaba disponible; se conserva el error original de la operación.",
                     "OMITIDO",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Contexto"] = context,
                         ["EstadoConexion"] = transaction.Connection?.State.ToString() ?? "N/A",

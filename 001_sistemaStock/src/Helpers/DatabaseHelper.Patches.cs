@@ -481,7 +481,7 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
                     "FastPathVentasNumeroInternoIndex",
                     "No se creo el indice unico por sucursal porque existen numeros internos duplicados en la misma sucursal.",
                     "SKIP",
-                    detalles: new Dictionary<string, string> { ["Duplicados"] = duplicates.ToString(CultureInfo.InvariantCulture) });
+                    extra: new Dictionary<string, string> { ["Duplicados"] = duplicates.ToString(CultureInfo.InvariantCulture) });
                 return;
             }
 

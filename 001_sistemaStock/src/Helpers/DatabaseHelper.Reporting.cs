@@ -252,7 +252,7 @@ namespace sistemaStock.Helpers
                     "MetodoPagoNotas",
                     "No se pudo aplicar el impacto de notas al resumen de métodos de pago.",
                     "WARN",
-                    contexto: new Dictionary<string, string?> { ["Error"] = ex.Message });
+                    extra: new Dictionary<string, string?> { ["Error"] = ex.Message });
             }
 
             // Cantidad counts how many times a method name was first seen plus 1 per new key.

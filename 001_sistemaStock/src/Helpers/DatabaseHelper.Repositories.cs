@@ -368,7 +368,7 @@ namespace sistemaStock.Helpers
                 "Stock",
                 "LimitePlan",
                 message,
-                codigo: "BLOQUEADO",
+                resultado: "BLOQUEADO",
                 extras: BuildPlanLimitExtras(snapshot));
 
             throw new InvalidOperationException(message);
@@ -414,7 +414,7 @@ namespace sistemaStock.Helpers
                     "Stock",
                     "LimitePlan",
                     message,
-                    codigo: "BLOQUEADO",
+                    resultado: "BLOQUEADO",
                     extras: BuildPlanLimitExtras(snapshot));
             }
 

@@ -331,7 +331,7 @@ namespace sistemaStock.Helpers
                 // seguimos intentando leer — puede que ya exista.
                 AppLog.Advertencia("Ganancias", "AjustesNegocioEnsure",
                     "No se pudo asegurar la tabla de ajustes del negocio; se intenta leerla igual.",
-                    severidad: "WARN", extra: new Dictionary<string, string?> { ["Error"] = ex.Message });
+                    resultado: "WARN", extra: new Dictionary<string, string?> { ["Error"] = ex.Message });
             }
 
             // Only the three known keys are read; unknown values leave the matching property at
@@ -452,7 +452,7 @@ namespace sistemaStock.Helpers
                     AjustesNegocioTableName,
                     "AjustesNegocioEnsure",
                     "No se pudo asegurar la tabla de ajustes del negocio; se intenta leerla igual.",
-                    severidad: "WARN",
+                    resultado: "WARN",
                     extra: new Dictionary<string, string?> { ["Error"] = ex.Message });
             }
 

@@ -73,8 +73,8 @@ internal static class DemoEjemplosStore {
             } catch (Exception ex) when (ex is not OperationCanceledException) {
                 // El recorte es mantenimiento: si no se guarda, la próxima lectura lo hace.
                 AppLog.Advertencia("DemoEjemplos", "PodarFallo",
-                    "No se pudo actualizar la lista de productos de ejemplo.", outcome: "FALLA",
-                    context: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                    "No se pudo actualizar la lista de productos de ejemplo.", resultado: "FALLA",
+                    extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
             }
         }
 
@@ -102,7 +102,7 @@ internal static class DemoEjemplosStore {
             _ = lectura.ContinueWith(static t => t.Exception,
                 TaskContinuationOptions.OnlyOnFaulted);
             AppLog.Advertencia("DemoEjemplos", "ResumenLento",
-                "El resumen de la prueba tardó demasiado y no se muestra.", outcome: "OMITIDO");
+                "El resumen de la prueba tardó demasiado y no se muestra.", resultado: "OMITIDO");
             return null;
         }
 
@@ -141,8 +141,8 @@ internal static class DemoEjemplosStore {
         } catch (Exception ex) when (ex is not OperationCanceledException) {
             productos = 0;
             AppLog.Advertencia("DemoEjemplos", "ResumenProductosFallo",
-                "No se pudieron contar los productos de la prueba.", outcome: "FALLA",
-                context: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                "No se pudieron contar los productos de la prueba.", resultado: "FALLA",
+                extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
         }
 
         int ventas = 0;
@@ -158,8 +158,8 @@ internal static class DemoEjemplosStore {
             total = summary.TotalNeto;
         } catch (Exception ex) when (ex is not OperationCanceledException) {
             AppLog.Advertencia("DemoEjemplos", "ResumenVentasFallo",
-                "No se pudieron contar las ventas de la prueba.", outcome: "FALLA",
-                context: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                "No se pudieron contar las ventas de la prueba.", resultado: "FALLA",
+                extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
         }
 
         string? pais = null;
@@ -172,8 +172,8 @@ internal static class DemoEjemplosStore {
             }
         } catch (Exception ex) when (ex is not OperationCanceledException) {
             AppLog.Advertencia("DemoEjemplos", "ResumenPaisFallo",
-                "No se pudo leer el país del negocio para el resumen de la prueba.", outcome: "FALLA",
-                context: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                "No se pudo leer el país del negocio para el resumen de la prueba.", resultado: "FALLA",
+                extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
         }
 
         return new DemoResumenPrueba(productos, ventas, total, pais);
@@ -234,8 +234,8 @@ internal static class DemoEjemplosStore {
             } catch (Exception ex) when (ex is not OperationCanceledException) {
                 // Se corta la carga en el primer error; el log dice cuántos quedaron y por qué.
                 AppLog.Advertencia("DemoEjemplos", "CargaFallo",
-                    "No se pudo guardar un producto de ejemplo; se corta la carga.", outcome: "FALLA",
-                    context: new Dictionary<string, string> {
+                    "No se pudo guardar un producto de ejemplo; se corta la carga.", resultado: "FALLA",
+                    extra: new Dictionary<string, string> {
                         ["Producto"] = ejemplo.Articulo,
                         ["Creados"] = creados.Count.ToString(CultureInfo.InvariantCulture),
                         ["Error"] = ex.GetType().Name + ": " + ex.Message
@@ -260,8 +260,8 @@ internal static class DemoEjemplosStore {
             // Productos creados sin recuerdo no se podrían borrar después como ejemplos:
             // se quitan.
             AppLog.Advertencia("DemoEjemplos", "RecordarFallo",
-                "No se pudieron recordar los productos de ejemplo; se quitan.", outcome: "FALLA",
-                context: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                "No se pudieron recordar los productos de ejemplo; se quitan.", resultado: "FALLA",
+                extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
             // No cancellation token is passed, so the rollback runs all the way even when the load
             // itself was cancelled.
             await QuitarSinRecordarAsync(db, creados);
@@ -271,7 +271,7 @@ internal static class DemoEjemplosStore {
         }
 
         AppLog.Info("DemoEjemplos", "Cargados", "Se cargaron productos de ejemplo.",
-            outcome: "OK", context: new Dictionary<string, string> {
+            resultado: "OK", extra: new Dictionary<string, string> {
                 ["Rubro"] = DemoEjemplosPolicy.NombreRubro(rubro),
                 ["Creados"] = creados.Count.ToString(CultureInfo.InvariantCulture),
                 ["Pedidos"] = ejemplos.Count.ToString(CultureInfo.InvariantCulture)
@@ -292,8 +292,8 @@ internal static class DemoEjemplosStore {
                 await db.DeleteProductoConVariantesAsync(id);
             } catch (Exception ex) {
                 AppLog.Advertencia("DemoEjemplos", "QuitarFallo",
-                    "No se pudo quitar un producto de ejemplo que no quedó recordado.", outcome: "FALLA",
-                    context: new Dictionary<string, string> {
+                    "No se pudo quitar un producto de ejemplo que no quedó recordado.", resultado: "FALLA",
+                    extra: new Dictionary<string, string> {
                         ["ProductoId"] = id.ToString(CultureInfo.InvariantCulture),
                         ["Error"] = ex.GetType().Name + ": " + ex.Message
                     });
@@ -323,7 +323,7 @@ internal static class DemoEjemplosStore {
             } catch (Exception ex) when (ex is not OperationCanceledException) {
                 conError.Add(producto.Id);
                 AppLog.Advertencia("DemoEjemplos", "BorrarFallo", "No se pudo borrar un producto de ejemplo.",
-                    outcome: "FALLA", context: new Dictionary<string, string> {
+                    resultado: "FALLA", extra: new Dictionary<string, string> {
                         ["ProductoId"] = producto.Id.ToString(CultureInfo.InvariantCulture),
                         ["Error"] = ex.GetType().Name + ": " + ex.Message
                     });
@@ -348,7 +348,7 @@ internal static class DemoEjemplosStore {
             Borrados: actuales.Count - siguen.Count, Quedaron: siguen.Count, Errores: conError.Count);
 
         AppLog.Info("DemoEjemplos", "Borrados", "Se borraron productos de ejemplo.",
-            outcome: resultado.Errores == 0 ? "OK" : "PARCIAL", context: new Dictionary<string, string> {
+            resultado: resultado.Errores == 0 ? "OK" : "PARCIAL", extra: new Dictionary<string, string> {
                 ["Borrados"] = resultado.Borrados.ToString(CultureInfo.InvariantCulture),
                 ["Quedaron"] = resultado.Quedaron.ToString(CultureInfo.InvariantCulture),
                 ["Errores"] = resultado.Errores.ToString(CultureInfo.InvariantCulture)

@@ -55,8 +55,8 @@ internal static class DuplicateInstallationDetector
                 "Instalacion",
                 "DetectarInstalacionesDuplicadas",
                 "No se detectaron instalaciones duplicadas en una instalación InnoSetup.",
-                mensajeTecnico: "SIN_DUPLICADOS",
-                datosAdicionales: new Dictionary<string, string>
+                resultado: "SIN_DUPLICADOS",
+                extra: new Dictionary<string, string>
                 {
                     ["CurrentExecutablePath"] = currentExecutablePath,
                     ["InstallationChannel"] = UpdateChecker.GetInstallationChannel().ToString(),
@@ -103,7 +103,7 @@ internal static class DuplicateInstallationDetector
                 "Instalacion",
                 "EscaneoCandidatoAppInstaller",
                 "No existe el directorio de paquetes AppInstaller.",
-                datosAdicionales: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["PackagesDir"] = packagesDir
                 });
@@ -118,7 +118,7 @@ internal static class DuplicateInstallationDetector
                 "Instalacion",
                 "EscaneoCandidatoAppInstaller",
                 "Directorio de paquete PRIRATO encontrado.",
-                datosAdicionales: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["PackageDir"] = packageDir
                 });
@@ -150,7 +150,7 @@ internal static class DuplicateInstallationDetector
                     "Instalacion",
                     "EscaneoCandidatoLegacy",
                     "Candidato legacy omitido por path nulo/vacío.",
-                    datosAdicionales: new Dictionary<string, string> { ["Path"] = path ?? "null" });
+                    extra: new Dictionary<string, string> { ["Path"] = path ?? "null" });
                 return;
             }
 
@@ -163,7 +163,7 @@ internal static class DuplicateInstallationDetector
                         "Instalacion",
                         "EscaneoCandidatoLegacy",
                         "Candidato legacy no existe en disco.",
-                        datosAdicionales: new Dictionary<string, string> { ["Path"] = normalizedPath });
+                        extra: new Dictionary<string, string> { ["Path"] = normalizedPath });
                     return;
                 }
 
@@ -175,7 +175,7 @@ internal static class DuplicateInstallationDetector
                         "Instalacion",
                         "EscaneoCandidatoLegacy",
                         "Candidato legacy es el mismo ejecutable actual, se omite.",
-                        datosAdicionales: new Dictionary<string, string> { ["Path"] = normalizedPath });
+                        extra: new Dictionary<string, string> { ["Path"] = normalizedPath });
                     return;
                 }
 
@@ -187,7 +187,7 @@ internal static class DuplicateInstallationDetector
                         "Instalacion",
                         "EscaneoCandidatoLegacy",
                         "Candidato legacy excluido por estar en WindowsApps.",
-                        datosAdicionales: new Dictionary<string, string> { ["Path"] = normalizedPath });
+                        extra: new Dictionary<string, string> { ["Path"] = normalizedPath });
                     return;
                 }
 
@@ -199,7 +199,7 @@ internal static class DuplicateInstallationDetector
                         "Instalacion",
                         "EscaneoCandidatoLegacy",
                         "Candidato legacy excluido por tener marker de InnoSetup.",
-                        datosAdicionales: new Dictionary<string, string> { ["Path"] = normalizedPath });
+                        extra: new Dictionary<string, string> { ["Path"] = normalizedPath });
                     return;
                 }
 
@@ -211,7 +211,7 @@ internal static class DuplicateInstallationDetector
                         "Instalacion",
                         "EscaneoCandidatoLegacy",
                         "Candidato legacy excluido por estar en Programs\\PRIRATO (instalación actual).",
-                        datosAdicionales: new Dictionary<string, string> { ["Path"] = normalizedPath });
+                        extra: new Dictionary<string, string> { ["Path"] = normalizedPath });
                     return;
                 }
 
@@ -219,7 +219,7 @@ internal static class DuplicateInstallationDetector
                     "Instalacion",
                     "EscaneoCandidatoLegacy",
                     "Candidato legacy aceptado como duplicado.",
-                    datosAdicionales: new Dictionary<string, string> { ["Path"] = normalizedPath });
+                    extra: new Dictionary<string, string> { ["Path"] = normalizedPath });
 
                 candidates.Add(normalizedPath);
             }
@@ -229,7 +229,7 @@ internal static class DuplicateInstallationDetector
                     "Instalacion",
                     "EscaneoCandidatoLegacy",
                     "Error al normalizar o verificar candidato legacy.",
-                    datosAdicionales: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Path"] = path ?? "null",
                         ["Error"] = ex.Message

@@ -540,8 +540,8 @@ namespace sistemaStock.Helpers
                     "Ventas",
                     "NoFiscalA4NRecoFallback",
                     "Chrome y Edge no pudieron generar el comprobante A4; se intentará con el generador alternativo.",
-                    traceId: "FALLBACK",
-                    data: new Dictionary<string, string?>
+                    operacionId: "FALLBACK",
+                    extra: new Dictionary<string, string?>
                     {
                         ["BrowserFailureType"] = driverFailure.GetType().FullName,
                         ["CopyCount"] = htmlCopies.Count.ToString(CultureInfo.InvariantCulture),

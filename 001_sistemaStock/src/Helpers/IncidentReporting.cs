@@ -138,7 +138,7 @@ public static class IncidentReporting
         {
             AppLog.Info("Soporte", "ReporteOmitido",
                 "Ruido de entorno o flujo ya visible para el usuario; queda evidencia local.",
-                "OMITIDO_POR_POLITICA", incidentId: AppLog.GetIncidentId(ex));
+                "OMITIDO_POR_POLITICA", operacionId: AppLog.GetIncidentId(ex));
             return;
         }
 
@@ -156,7 +156,7 @@ public static class IncidentReporting
             outbox.UpdateExamples(identity, observation.BuildBody(), observation.BuildBody());
             AppLog.Info("Soporte", "ReportePersistido",
                 "Incidente conservado localmente.", report.State, operationId,
-                incidentId: report.Id,
+                operacionId: report.Id,
                 extra: new Dictionary<string, string>
                 {
                     ["EventoId"] = identity,

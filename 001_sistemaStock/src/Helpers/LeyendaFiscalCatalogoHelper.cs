@@ -178,7 +178,7 @@ namespace sistemaStock.Helpers
 
                 AppLog.Info("LeyendasFiscales", "CatalogoActualizado",
                     "Se actualizó el catálogo de leyendas fiscales desde PRIRATO Nube.", "OK",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Version"] = candidato.Version,
                         ["Jurisdicciones"] = candidato.Jurisdicciones.Count.ToString(CultureInfo.InvariantCulture)

@@ -57,7 +57,7 @@ public sealed class MpQrLocalConfig
             {
                 AppLog.Advertencia("MercadoPagoQr", "ConfigLocal",
                     "No se pudo leer la configuración del cobro con QR de esta PC.", "FALLA",
-                    detalles: new Dictionary<string, string> { ["Detalle"] = ex.Message });
+                    extra: new Dictionary<string, string> { ["Detalle"] = ex.Message });
                 return new MpQrLocalConfig();
             }
         }

@@ -51,7 +51,7 @@ public static class MpQrPagoCuentaCompletion
         catch (Exception exState)
         {
             AppLog.Advertencia("MercadoPagoQr", "PagoCuentaVerificar", "No se pudo verificar el cobro del pago a cuenta con Mercado Pago.", "FALLA",
-                detalles: new Dictionary<string, string> { ["OperationId"] = operationId, ["Error"] = exState.GetBaseException().Message });
+                extra: new Dictionary<string, string> { ["OperationId"] = operationId, ["Error"] = exState.GetBaseException().Message });
             return (false, "No se pudo verificar el cobro con Mercado Pago (revisá tu conexión). No se registró ningún pago: reintentá cuando el servicio responda.");
         }
 
@@ -103,7 +103,7 @@ public static class MpQrPagoCuentaCompletion
         catch (Exception exAck)
         {
             AppLog.Advertencia("MercadoPagoQr", "PagoCuentaAck", "El pago a cuenta quedó registrado; la confirmación a Mercado Pago se reintentará.", "REINTENTO",
-                detalles: new Dictionary<string, string> { ["OperationId"] = operationId, ["Error"] = exAck.GetBaseException().Message });
+                extra: new Dictionary<string, string> { ["OperationId"] = operationId, ["Error"] = exAck.GetBaseException().Message });
         }
 
         return (true, registration.AlreadyRegistered

@@ -40,7 +40,7 @@ public static class NotaPdfStorageHelper
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("Notas", "SnapshotDeserialize", "No se pudo deserializar el snapshot de una nota.", "FALLA", datos: new Dictionary<string, string>
+            AppLog.Advertencia("Notas", "SnapshotDeserialize", "No se pudo deserializar el snapshot de una nota.", "FALLA", extra: new Dictionary<string, string>
             {
                 ["ExceptionType"] = ex.GetType().Name
             });
@@ -249,7 +249,7 @@ public static class NotaPdfStorageHelper
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("Notas", "SnapshotLoad", "No se pudo cargar el snapshot de una nota.", "FALLA", datos: new Dictionary<string, string>
+            AppLog.Advertencia("Notas", "SnapshotLoad", "No se pudo cargar el snapshot de una nota.", "FALLA", extra: new Dictionary<string, string>
             {
                 ["ExceptionType"] = ex.GetType().Name
             });
@@ -277,7 +277,7 @@ public static class NotaPdfStorageHelper
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("Notas", "SnapshotDeserialize", "No se pudo leer un snapshot de nota almacenado.", "FALLA", datos: new Dictionary<string, string>
+            AppLog.Advertencia("Notas", "SnapshotDeserialize", "No se pudo leer un snapshot de nota almacenado.", "FALLA", extra: new Dictionary<string, string>
             {
                 ["ExceptionType"] = ex.GetType().Name
             });
@@ -305,7 +305,7 @@ public static class NotaPdfStorageHelper
         catch (Exception ex)
         {
             // Si no se puede migrar, seguimos usando el legacy sin romper la abertura de la nota.
-            AppLog.Advertencia("Notas", "SnapshotMigration", "No se pudo migrar un snapshot de nota al formato actual.", "FALLA", datos: new Dictionary<string, string>
+            AppLog.Advertencia("Notas", "SnapshotMigration", "No se pudo migrar un snapshot de nota al formato actual.", "FALLA", extra: new Dictionary<string, string>
             {
                 ["ExceptionType"] = ex.GetType().Name
             });
@@ -325,7 +325,7 @@ public static class NotaPdfStorageHelper
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("Notas", "SnapshotLegacyCleanup", "No se pudo eliminar un snapshot legacy de nota.", "PENDIENTE", datos: new Dictionary<string, string>
+            AppLog.Advertencia("Notas", "SnapshotLegacyCleanup", "No se pudo eliminar un snapshot legacy de nota.", "PENDIENTE", extra: new Dictionary<string, string>
             {
                 ["ExceptionType"] = ex.GetType().Name
             });

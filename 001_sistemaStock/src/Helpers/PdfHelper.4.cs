@@ -104,8 +104,8 @@ namespace sistemaStock.Helpers
                     "Impresion",
                     "PdfBarcode",
                     "No se pudo generar el código de barras del comprobante PDF.",
-                    notas: "FALLA",
-                    detallesEvento: new Dictionary<string, string>
+                    resultado: "FALLA",
+                    extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = ex.GetType().Name
                     });

@@ -254,7 +254,7 @@ namespace sistemaStock.Helpers
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("Impresion", "QrImporte", "No se pudo calcular el importe del QR; se usará el total del comprobante.", "FALLBACK", payload: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                AppLog.Advertencia("Impresion", "QrImporte", "No se pudo calcular el importe del QR; se usará el total del comprobante.", "FALLBACK", extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
 
             // Items already in the target currency are only rounded, away from zero. Otherwise the

@@ -69,8 +69,8 @@ internal static class PermissionGuard
                 // y se deja rastro (WARNING) para no fallar en silencio.
                 AppLog.Advertencia("Permisos", "GuardaSinServicio",
                     "No se pudo resolver el servicio de permisos; se deniega la acción.",
-                    codigoError: "DENEGADO",
-                    contexto: new System.Collections.Generic.Dictionary<string, string> { ["Permiso"] = permission });
+                    resultado: "DENEGADO",
+                    extra: new System.Collections.Generic.Dictionary<string, string> { ["Permiso"] = permission });
                 return false;
             }
 
@@ -84,8 +84,8 @@ internal static class PermissionGuard
             // Se deja rastro del error (ERROR) en lugar de tragarlo en silencio.
             AppLog.Error("Permisos", "GuardaFalla",
                 "No se pudo resolver el permiso; se deniega la acción.", ex,
-                codigoError: "DENEGADO",
-                contexto: new System.Collections.Generic.Dictionary<string, string> { ["Permiso"] = permission });
+                resultado: "DENEGADO",
+                extra: new System.Collections.Generic.Dictionary<string, string> { ["Permiso"] = permission });
             // Returns false instead of rethrowing so the caller simply aborts the action.
             return false;
         }
@@ -115,8 +115,8 @@ internal static class PermissionGuard
         // La acción es solo-admin: rastro (WARNING) del intento denegado.
         AppLog.Advertencia("Permisos", "AccionDenegada",
             $"Se denegó «{action}» porque solo la hace un administrador.",
-            codigoError: "DENEGADO",
-            contexto: new System.Collections.Generic.Dictionary<string, string> { ["Accion"] = action });
+            resultado: "DENEGADO",
+            extra: new System.Collections.Generic.Dictionary<string, string> { ["Accion"] = action });
         (showDenied ?? DeniedNotifier)(AdministratorOnlyMessage(action), DeniedTitle);
         return false;
     }
@@ -138,8 +138,8 @@ internal static class PermissionGuard
         // Logged before notifying so the attempt is recorded even if the notifier throws.
         AppLog.Advertencia("Permisos", "AccionDenegada",
             $"Se denegó «{action}» porque falta el permiso {permission}.",
-            codigoError: "DENEGADO",
-            contexto: new System.Collections.Generic.Dictionary<string, string>
+            resultado: "DENEGADO",
+            extra: new System.Collections.Generic.Dictionary<string, string>
             {
                 ["Permiso"] = permission,
                 ["Accion"] = action

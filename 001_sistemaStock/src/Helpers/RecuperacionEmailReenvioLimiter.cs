@@ -142,7 +142,7 @@ internal static class RecuperacionEmailReenvioLimiter
         {
             AppLog.Advertencia("Recuperacion", "ReenvioLimite",
                 "No se pudo leer el registro local de codigos enviados.", "FALLA",
-                extras: new Dictionary<string, string> { ["Error"] = ex.Message });
+                extra: new Dictionary<string, string> { ["Error"] = ex.Message });
         }
         return envios;
     }
@@ -163,7 +163,7 @@ internal static class RecuperacionEmailReenvioLimiter
         {
             AppLog.Advertencia("Recuperacion", "ReenvioLimite",
                 "No se pudo guardar el registro local de codigos enviados.", "FALLA",
-                extras: new Dictionary<string, string> { ["Error"] = ex.Message });
+                extra: new Dictionary<string, string> { ["Error"] = ex.Message });
         }
     }
 }

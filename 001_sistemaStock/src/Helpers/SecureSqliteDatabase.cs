@@ -86,7 +86,7 @@ namespace sistemaStock.Helpers
                             BuildProviderInitializationException(ex).Message,
                             ex,
                             "FALLA",
-                            customValues: providerDetails);
+                            extra: providerDetails);
                     }
                     catch
                     {
@@ -161,7 +161,7 @@ namespace sistemaStock.Helpers
                             "LegacyMasNuevaConSecureValida",
                             "Se conserva database.db legacy porque parece tener cambios más recientes que database.sicodb válida. No se sobrescribe la base SQLCipher activa.",
                             "CONSERVADO",
-                            customValues: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                                 {
                                     ["SecureFile"] = Path.GetFileName(securePath),
                                     ["SecureLastWriteUtc"] = TryGetLastWriteUtc(securePath),
@@ -318,7 +318,7 @@ namespace sistemaStock.Helpers
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("SecureSqlite", "ValidarBase", $"No se pudo validar {Path.GetFileName(path)}.", "FALLA", customValues: new Dictionary<string, string>
+                AppLog.Advertencia("SecureSqlite", "ValidarBase", $"No se pudo validar {Path.GetFileName(path)}.", "FALLA", extra: new Dictionary<string, string>
                 {
                     ["Error"] = ex.Message
                 });
@@ -428,7 +428,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("SecureSqlite", "EliminarPlanoTemporal", $"No se pudo eliminar {Path.GetFileName(plainPath)} después de cifrarlo.", "FALLA",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message
                     });
@@ -521,7 +521,7 @@ namespace sistemaStock.Helpers
                     "LimpiarExportacionesPlanas",
                     "Se eliminaron copias sin cifrar que quedaron de un asistente interrumpido.",
                     failed == 0 ? "OK" : "PARCIAL",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Cantidad"] = deleted.ToString(CultureInfo.InvariantCulture),
                         ["Fallidos"] = failed.ToString(CultureInfo.InvariantCulture)
@@ -743,7 +743,7 @@ namespace sistemaStock.Helpers
             {
                 AppLog.Error("SecureSqlite", "MigrarKdf",
                     "No se pudo re-cifrar la base con la clave raw; el archivo no se modificó de forma confirmada.",
-                    ex, "FALLA", customValues: new Dictionary<string, string>
+                    ex, "FALLA", extra: new Dictionary<string, string>
                     {
                         ["SecureFile"] = Path.GetFileName(path)
                     });
@@ -765,7 +765,7 @@ namespace sistemaStock.Helpers
                 "MigrarKdf",
                 "Migración de clave completada para " + Path.GetFileName(path) + ".",
                 "OK",
-                customValues: new Dictionary<string, string> { ["FilasPrevias"] = filas.ToString(CultureInfo.InvariantCulture) });
+                extra: new Dictionary<string, string> { ["FilasPrevias"] = filas.ToString(CultureInfo.InvariantCulture) });
         }
 
         private static bool CanReadSchemaWithPassword(string path, string password)
@@ -1199,7 +1199,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("SecureSqlite", "ConsolidarWal", "No se pudo consolidar WAL legacy.", "FALLA",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message
                     });
@@ -1224,7 +1224,7 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 AppLog.Advertencia("SecureSqlite", "Cuarentenar", $"No se pudo cuarentenar {Path.GetFileName(legacyPlainPath)} legacy.", "FALLA",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message
                     });
@@ -1307,7 +1307,7 @@ namespace sistemaStock.Helpers
                     "PreservarAntesDeRestaurar",
                     "Se conservó la base dañada antes de aplicar un respaldo.",
                     "OK",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["DatabaseFile"] = Path.GetFileName(preservedPath),
                         ["WalFile"] = preservedWalPath == null ? "N/A" : Path.GetFileName(preservedWalPath),
@@ -1400,7 +1400,7 @@ namespace sistemaStock.Helpers
                     "IniciarBaseNueva",
                     "Se creó una base local nueva por decisión explícita del usuario; la base anterior quedó preservada.",
                     "OK",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["DatabaseFile"] = Path.GetFileName(databasePath),
                         ["PreservedFile"] = preserved.DatabaseFileName,
@@ -1489,7 +1489,7 @@ namespace sistemaStock.Helpers
                 "RollbackRestauracion",
                 "Se repuso la base dañada porque no pudo aplicarse el respaldo.",
                 "OK",
-                customValues: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["DatabaseFile"] = Path.GetFileName(databasePath),
                     ["PreservedFile"] = preserved.DatabaseFileName,
@@ -1528,7 +1528,7 @@ namespace sistemaStock.Helpers
                             "RepararIndices",
                             "REINDEX no logró reparar la base candidata.",
                             "NO_REPARADA",
-                            customValues: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["SecureFile"] = Path.GetFileName(securePath),
                                 ["IntegrityCheck"] = SqliteCorruptionHelper.Truncate(result)
@@ -1582,7 +1582,7 @@ namespace sistemaStock.Helpers
                     "RepararIndices",
                     "Se repararon los índices de la base SQLCipher sobre una copia validada.",
                     "OK",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SecureFile"] = Path.GetFileName(securePath),
                         ["ArchivoDañado"] = preservedCopy.DatabaseFileName,
@@ -1597,7 +1597,7 @@ namespace sistemaStock.Helpers
                     "RepararIndices",
                     "No se pudo completar la reparación de índices; se intentará rescatar filas legibles.",
                     "FALLA",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SecureFile"] = Path.GetFileName(securePath),
                         ["Error"] = ex.Message
@@ -1682,7 +1682,7 @@ namespace sistemaStock.Helpers
                         "El rescate automático de la base SQLCipher dañada no produjo una base utilizable.",
                         new InvalidOperationException($"TablasRecuperadas={salvageResult.TablasRecuperadas} IntegrityCheck={(candidateIntegrity ? "ok" : "falló")}"),
                         "FALLA",
-                        customValues: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["SecureFile"] = Path.GetFileName(securePath),
                             ["TablasRecuperadas"] = salvageResult.TablasRecuperadas.ToString(CultureInfo.InvariantCulture),
@@ -1718,7 +1718,7 @@ namespace sistemaStock.Helpers
                     "RescateBase",
                     "Se rescató la base SQLCipher dañada copiando la información legible a una base nueva.",
                     "OK",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SecureFile"] = Path.GetFileName(securePath),
                         ["ArchivoDañado"] = report.PreservedFileName,
@@ -1737,7 +1737,7 @@ namespace sistemaStock.Helpers
                     "No se pudo rescatar la base SQLCipher dañada; el archivo original se conserva sin cambios.",
                     ex,
                     "FALLA",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SecureFile"] = Path.GetFileName(securePath)
                     });
@@ -1813,7 +1813,7 @@ namespace sistemaStock.Helpers
                             "RescateBase",
                             "No se pudo recrear una tabla durante el rescate.",
                             "FALLA",
-                            customValues: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Tabla"] = obj.name,
                                 ["Error"] = ex.Message
@@ -1856,7 +1856,7 @@ namespace sistemaStock.Helpers
                             "RescateBase",
                             "No se pudo recrear un objeto del schema durante el rescate.",
                             "FALLA",
-                            customValues: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Objeto"] = obj.name,
                                 ["Tipo"] = obj.type,
@@ -1877,7 +1877,7 @@ namespace sistemaStock.Helpers
                         "RescateBase",
                         "No se pudo copiar la versión de schema durante el rescate.",
                         "FALLA",
-                        customValues: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Error"] = ex.Message
                         });

@@ -126,8 +126,8 @@ internal sealed class SharedBarcodeTrace
             var span = productoId.ToString(CultureInfo.InvariantCulture);
             AppLog.Info("Stock", "PropagacionPorCodigo",
                 "Un guardado cambió otros productos que comparten el código de barras; se registran sus valores anteriores.",
-                "OK", entidadTipo: "Producto", entidadId: span,
-                extras: new Dictionary<string, string>
+                "OK", entidad: "Producto", entidadId: span,
+                extra: new Dictionary<string, string>
                 {
                     ["ProductoId"] = span,
                     ["CodigoBarra"] = codigoBarra,

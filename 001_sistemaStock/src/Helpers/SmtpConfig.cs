@@ -267,7 +267,7 @@ namespace sistemaStock.Helpers
                 AppLog.Advertencia(
                     "Email", "SmtpSend",
                     "No se pudo enviar el correo porque no hay conexión a internet.",
-                    url: "SIN_RED");
+                    resultado: "SIN_RED");
                 return false;
             }
 

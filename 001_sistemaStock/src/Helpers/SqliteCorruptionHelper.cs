@@ -133,9 +133,9 @@ internal static class SqliteCorruptionHelper
             modulo: modulo,
             accion: accion,
             descripcion: descripcion,
-            exception: new InvalidOperationException("integrity_check: " + Truncate(integrityResult)),
+            ex: new InvalidOperationException("integrity_check: " + Truncate(integrityResult)),
             resultado: "FALLA",
-            diagnostics: diagnostics);
+            extra: diagnostics);
     }
 
     public static IDictionary<string, string> BuildDiagnostics(string connectionString)

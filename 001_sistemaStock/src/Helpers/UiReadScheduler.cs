@@ -59,7 +59,7 @@ internal static class UiReadScheduler
                     "ReadReentrancy",
                     "Se detuvo una lectura que se volvía a llamar en cadena sobre la misma operación.",
                     loop,
-                    outcome: "DETENIDO",
+                    resultado: "DETENIDO",
                     extra: new Dictionary<string, string>
                     {
                         ["Operation"] = operation,
@@ -133,8 +133,8 @@ internal static class UiReadScheduler
                         "ReadStage",
                         "Lectura fuera de la interfaz.",
                         outcome,
-                        operationId: measurement?.OperationId,
-                        durationMs: watch.ElapsedMilliseconds,
+                        operacionId: measurement?.OperationId,
+                        duracionMs: watch.ElapsedMilliseconds,
                         extra: new Dictionary<string, string>
                         {
                             ["Operation"] = operation,
@@ -186,7 +186,7 @@ internal static class UiReadScheduler
                         "ReadStage",
                         "Lectura anidada fuera de la interfaz.",
                         outcome,
-                        durationMs: watch.ElapsedMilliseconds,
+                        duracionMs: watch.ElapsedMilliseconds,
                         extra: new Dictionary<string, string>
                         {
                             ["ReadMs"] = watch.Elapsed.TotalMilliseconds.ToString(CultureInfo.InvariantCulture),

@@ -201,13 +201,13 @@ namespace sistemaStock.Helpers
                 {
                     ShowMessage(owner, "No se pudo comprobar si hay actualizaciones. Verifica tu conexion e intenta nuevamente.", "Buscar actualizaciones", MessageBoxImage.Warning);
                     AppLog.Advertencia("Actualizaciones", "PromptIfUpdateAvailableManual",
-                        "No se pudo comprobar si hay actualizaciones.", estado: "FALLA");
+                        "No se pudo comprobar si hay actualizaciones.", resultado: "FALLA");
                     return;
                 }
 
                 ShowMessage(owner, $"PRIRATO esta actualizado.\n\nVersion actual: {result.CurrentVersion}", "Buscar actualizaciones", MessageBoxImage.Information);
                 AppLog.Info("Actualizaciones", "PromptIfUpdateAvailableManual",
-                    "No se encontraron actualizaciones disponibles.", estado: "SIN_CAMBIOS");
+                    "No se encontraron actualizaciones disponibles.", resultado: "SIN_CAMBIOS");
                 return;
             }
 
@@ -221,8 +221,8 @@ namespace sistemaStock.Helpers
                 ShowMessage(owner, $"Se detectó una nueva versión de PRIRATO ({result.LatestVersion}).\n\nTu licencia actual es Demo. Para instalar esta actualización necesitás una licencia Full.\nLa actualización no se descargará automáticamente.", "Actualización disponible", MessageBoxImage.Information);
                 AppLog.Info("Actualizaciones", "DemoUpdateAvailable",
                     "Se informó una actualización disponible para una licencia demo sin descargar el instalador.",
-                    estado: "CHIP_DEMO",
-                    datosExtra: new Dictionary<string, string>
+                    resultado: "CHIP_DEMO",
+                    extra: new Dictionary<string, string>
                     {
                         ["LatestVersion"] = result.LatestVersion,
                         ["CurrentVersion"] = result.CurrentVersion,
@@ -272,7 +272,7 @@ namespace sistemaStock.Helpers
             if (!ShouldDownloadUpdate(result))
             {
                 AppLog.Advertencia("Actualizaciones", "PromptIfUpdateAvailableManual",
-                    "El usuario pospuso la descarga de la actualizacion.", estado: "POSPUESTA");
+                    "El usuario pospuso la descarga de la actualizacion.", resultado: "POSPUESTA");
                 return;
             }
 
@@ -305,8 +305,8 @@ namespace sistemaStock.Helpers
                         MessageBoxImage.Information);
                     AppLog.Info("Actualizaciones", "ManualSearchPaused",
                         "La búsqueda manual encontró una versión, pero las actualizaciones del negocio están en pausa.",
-                        estado: "PAUSA_NEGOCIO",
-                        datosExtra: new Dictionary<string, string> { ["LatestVersion"] = latestVersion });
+                        resultado: "PAUSA_NEGOCIO",
+                        extra: new Dictionary<string, string> { ["LatestVersion"] = latestVersion });
                     return true;
 
                 case ActualizacionesBusquedaManual.InformarSinPermiso:
@@ -319,8 +319,8 @@ namespace sistemaStock.Helpers
                         MessageBoxImage.Information);
                     AppLog.Info("Actualizaciones", "ManualSearchNoPermission",
                         "La búsqueda manual encontró una versión, pero este usuario no puede instalarla.",
-                        estado: "SIN_PERMISO",
-                        datosExtra: new Dictionary<string, string> { ["LatestVersion"] = latestVersion });
+                        resultado: "SIN_PERMISO",
+                        extra: new Dictionary<string, string> { ["LatestVersion"] = latestVersion });
                     return true;
 
                 default:
@@ -334,7 +334,7 @@ namespace sistemaStock.Helpers
             {
                 AppLog.Info("Actualizaciones", "DemoRequiredUpdateBlocked",
                     "Se bloqueó la descarga de una actualización requerida para una licencia demo.",
-                    estado: "LICENCIA_DEMO");
+                    resultado: "LICENCIA_DEMO");
                 return false;
             }
 
@@ -356,8 +356,8 @@ namespace sistemaStock.Helpers
             {
                 AppLog.Advertencia("Actualizaciones", "RequiredUpdateUnverified",
                     "La actualización requerida no se descargó porque no se pudo verificar su manifiesto.",
-                    estado: "MANIFIESTO_NO_VERIFICADO",
-                    datosExtra: new Dictionary<string, string> { ["Reason"] = result.UntrustedManifestReason });
+                    resultado: "MANIFIESTO_NO_VERIFICADO",
+                    extra: new Dictionary<string, string> { ["Reason"] = result.UntrustedManifestReason });
                 ShowMessage(owner, UnverifiedRequiredUpdateMessage, "Actualización requerida", MessageBoxImage.Warning);
                 // True here means the user was already told, not that something was installed.
                 return true;
@@ -424,7 +424,7 @@ namespace sistemaStock.Helpers
             {
                 AppLog.Info("Actualizaciones", "DemoBackgroundPreparationSkipped",
                     "Se omitió la preparación en segundo plano porque la licencia activa es demo.",
-                    estado: "SOLO_MANIFIESTO");
+                    resultado: "SOLO_MANIFIESTO");
                 return BackgroundUpdatePreparationResult.NoUpdate();
             }
 
@@ -432,7 +432,7 @@ namespace sistemaStock.Helpers
             {
                 AppLog.Info("Actualizaciones", "BackgroundCheckPaused",
                     "Se omitió la búsqueda automática porque las actualizaciones del negocio están en pausa.",
-                    estado: "PAUSA_NEGOCIO");
+                    resultado: "PAUSA_NEGOCIO");
                 return BackgroundUpdatePreparationResult.NoUpdate();
             }
 
@@ -451,8 +451,8 @@ namespace sistemaStock.Helpers
                     {
                         AppLog.Info("Actualizaciones", "BackgroundCheck",
                             "Ya hay una actualización lista para instalar y no hay una más nueva en el manifiesto.",
-                            estado: "YA_PREPARADA",
-                            datosExtra: new Dictionary<string, string>
+                            resultado: "YA_PREPARADA",
+                            extra: new Dictionary<string, string>
                             {
                                 ["LatestVersion"] = prepared.LatestVersion,
                                 ["CurrentVersion"] = prepared.CurrentVersion,
@@ -474,7 +474,7 @@ namespace sistemaStock.Helpers
 
                     AppLog.Info("Actualizaciones", "BackgroundCheck",
                         "No se encontraron actualizaciones nuevas durante el chequeo automatico.",
-                        estado: "SIN_CAMBIOS");
+                        resultado: "SIN_CAMBIOS");
                     return BackgroundUpdatePreparationResult.NoUpdate();
                 }
 
@@ -484,8 +484,8 @@ namespace sistemaStock.Helpers
                 {
                     AppLog.Advertencia("Actualizaciones", "BackgroundCheck",
                         "La actualización disponible no pudo prepararse porque el manifiesto está incompleto.",
-                        estado: "MANIFIESTO_INVALIDO",
-                        datosExtra: new Dictionary<string, string>
+                        resultado: "MANIFIESTO_INVALIDO",
+                        extra: new Dictionary<string, string>
                         {
                             ["LatestVersion"] = result.LatestVersion,
                             ["HasInstallerUrl"] = (!string.IsNullOrWhiteSpace(result.InstallerUrl)).ToString(),
@@ -531,8 +531,8 @@ namespace sistemaStock.Helpers
                 var preparedInfo = CreatePreparedUpdateInfo(refreshedState, result.CurrentVersion, installerPath);
                 AppLog.Info("Actualizaciones", "BackgroundCheck",
                     "La actualización se descargó y validó en segundo plano.",
-                    estado: "PREPARADA",
-                    datosExtra: new Dictionary<string, string>
+                    resultado: "PREPARADA",
+                    extra: new Dictionary<string, string>
                     {
                         ["LatestVersion"] = result.LatestVersion,
                         ["InstallerPath"] = installerPath
@@ -541,12 +541,12 @@ namespace sistemaStock.Helpers
             }
             catch (OperationCanceledException)
             {
-                AppLog.Advertencia("Actualizaciones", "BackgroundCheck", "El chequeo automatico fue cancelado.", estado: "CANCELADO");
+                AppLog.Advertencia("Actualizaciones", "BackgroundCheck", "El chequeo automatico fue cancelado.", resultado: "CANCELADO");
                 return BackgroundUpdatePreparationResult.Failed();
             }
             catch (Exception ex)
             {
-                AppLog.Error("Actualizaciones", "BackgroundCheck", "No se pudo preparar la actualización en segundo plano.", ex: ex, estado: "FALLA");
+                AppLog.Error("Actualizaciones", "BackgroundCheck", "No se pudo preparar la actualización en segundo plano.", ex: ex, resultado: "FALLA");
                 return BackgroundUpdatePreparationResult.Failed();
             }
             finally
@@ -800,7 +800,7 @@ namespace sistemaStock.Helpers
                 audit("No hay red disponible. Decision=NO_CHECK");
                 AppLog.Advertencia("Actualizaciones", "CheckForUpdates",
                     "No hay conexión de red disponible para chequear actualizaciones.",
-                    estado: "SIN_RED");
+                    resultado: "SIN_RED");
                 return UpdateCheckResult.NoUpdate(currentVersion, installationChannel, buildChannel);
             }
 
@@ -822,8 +822,8 @@ namespace sistemaStock.Helpers
                       $"RequiredInstallerChannel={manifest.RequiredInstallerChannel}; VersionIsNewer={isNewVersion}; RequiresInnoBridge={requiresInnoBridge}; " +
                       $"Decision={(hasUpdate ? "UPDATE_AVAILABLE" : "NO_UPDATE")}");
                 AppLog.Info("Actualizaciones", "CheckForUpdates", "Chequeo de actualización realizado vía manifiesto.",
-                    estado: hasUpdate ? "DISPONIBLE" : "ACTUALIZADO",
-                    datosExtra: new Dictionary<string, string>
+                    resultado: hasUpdate ? "DISPONIBLE" : "ACTUALIZADO",
+                    extra: new Dictionary<string, string>
                     {
                         ["CurrentVersion"] = currentVersion,
                         ["LatestVersion"] = manifest.Version,
@@ -873,9 +873,9 @@ namespace sistemaStock.Helpers
             {
                 audit($"Fallo HTTP consultando manifiesto. ManifestUrl={manifestUrl}; Error={ex.Message}; Decision=CHECK_FAILED");
                 AppLog.Advertencia("Actualizaciones", "CheckForUpdates", "Error de red al chequear actualizaciones: " + ex.Message,
-                    estado: "FALLA",
+                    resultado: "FALLA",
                     duracionMs: updateCheckSw.ElapsedMilliseconds,
-                    datosExtra: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["TipoError"] = nameof(HttpRequestException),
                         ["ManifestUrl"] = manifestUrl,
@@ -889,9 +889,9 @@ namespace sistemaStock.Helpers
             {
                 audit("Timeout consultando manifiesto. ManifestUrl=" + manifestUrl + "; Decision=CHECK_TIMEOUT");
                 AppLog.Advertencia("Actualizaciones", "CheckForUpdates", "Timeout al chequear actualizaciones.",
-                    estado: "TIMEOUT",
+                    resultado: "TIMEOUT",
                     duracionMs: updateCheckSw.ElapsedMilliseconds,
-                    datosExtra: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["TipoError"] = nameof(OperationCanceledException),
                         ["ManifestUrl"] = manifestUrl,
@@ -905,7 +905,7 @@ namespace sistemaStock.Helpers
             {
                 audit($"Fallo inesperado consultando manifiesto. ManifestUrl={manifestUrl}; Error={ex.Message}; Decision=CHECK_FAILED");
                 AppLog.Error("Actualizaciones", "CheckForUpdates", "Error inesperado al chequear actualizaciones.", ex: ex,
-                    estado: "FALLA",
+                    resultado: "FALLA",
                     duracionMs: updateCheckSw.ElapsedMilliseconds);
                 if (showUserErrors)
                 {
@@ -978,7 +978,7 @@ namespace sistemaStock.Helpers
                 "Actualizaciones",
                 "InstallInProgress",
                 "Se omitió el lanzamiento del instalador porque ya hay una instalación en curso.",
-                estado: "INSTALANDO");
+                resultado: "INSTALANDO");
 
             var resultado = owner is null
                 ? CustomMessageBox.Show(InstallInProgressMessage, "Instalando actualización", MessageBoxButton.OKCancel, MessageBoxImage.Information)
@@ -989,7 +989,7 @@ namespace sistemaStock.Helpers
                     "Actualizaciones",
                     "InstallInProgress",
                     "El usuario eligió no cerrar PRIRATO durante la instalación.",
-                    estado: "CANCELADO");
+                    resultado: "CANCELADO");
                 return;
             }
 
@@ -997,7 +997,7 @@ namespace sistemaStock.Helpers
                 "Actualizaciones",
                 "InstallInProgress",
                 "PRIRATO se cierra para que el instalador en curso termine.",
-                estado: "CERRANDO");
+                resultado: "CERRANDO");
 
             // Closing is queued on the dispatcher so the notice dialog finishes before the window
             // goes away.
@@ -1081,15 +1081,15 @@ namespace sistemaStock.Helpers
                     catch (Exception ex)
                     {
                         AppLog.Advertencia("Actualizaciones", "DownloadInstaller", "No se pudo cerrar PRIRATO después de abrir el instalador.",
-                            estado: "PENDIENTE", datosExtra: new Dictionary<string, string>
+                            resultado: "PENDIENTE", extra: new Dictionary<string, string>
                             {
                                 ["ExceptionType"] = ex.GetType().Name
                             });
                     }
                 }));
 
-                AppLog.Info("Actualizaciones", "DownloadInstaller", "Instalador descargado, validado y abierto.", estado: "OK",
-                    datosExtra: new Dictionary<string, string>
+                AppLog.Info("Actualizaciones", "DownloadInstaller", "Instalador descargado, validado y abierto.", resultado: "OK",
+                    extra: new Dictionary<string, string>
                     {
                         ["Path"] = destination,
                         ["Version"] = result.LatestVersion,
@@ -1098,14 +1098,14 @@ namespace sistemaStock.Helpers
             }
             catch (OperationCanceledException)
             {
-                AppLog.Info("Actualizaciones", "DownloadInstaller", "El usuario cancelo la descarga de la actualizacion.", estado: "CANCELADA");
+                AppLog.Info("Actualizaciones", "DownloadInstaller", "El usuario cancelo la descarga de la actualizacion.", resultado: "CANCELADA");
             }
             catch (InstallerLaunchIntegrityException ex)
             {
                 // El archivo que se iba a lanzar no coincide con el hash validado: no se lanza
                 // y, como lo que hay en disco ya no es confiable, se descarta para que el
                 // próximo intento lo vuelva a bajar y validar limpio.
-                AppLog.Error("Actualizaciones", "DownloadInstaller", "El instalador a lanzar no coincide con el hash validado; no se lanzó.", ex: ex, estado: "HASH_LANZAMIENTO");
+                AppLog.Error("Actualizaciones", "DownloadInstaller", "El instalador a lanzar no coincide con el hash validado; no se lanzó.", ex: ex, resultado: "HASH_LANZAMIENTO");
                 // The discarded file is the one that was downloaded; the prepared state is cleared
                 // with it, so the next try downloads and validates again.
                 DiscardPreparedInstaller(destinationForCleanup);
@@ -1126,13 +1126,13 @@ namespace sistemaStock.Helpers
             }
             catch (TimeoutException ex)
             {
-                AppLog.Advertencia("Actualizaciones", "DownloadInstaller", "La descarga del instalador se detuvo sin respuesta del servidor.", estado: "TIMEOUT",
-                    datosExtra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                AppLog.Advertencia("Actualizaciones", "DownloadInstaller", "La descarga del instalador se detuvo sin respuesta del servidor.", resultado: "TIMEOUT",
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 CustomMessageBox.Show("La descarga de la actualización se detuvo porque el servidor dejó de responder. Revisá tu conexión e intentá nuevamente.", "Error al actualizar", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch (Exception ex)
             {
-                AppLog.Error("Actualizaciones", "DownloadInstaller", "No se pudo completar la descarga o apertura del instalador.", ex: ex, estado: "FALLA");
+                AppLog.Error("Actualizaciones", "DownloadInstaller", "No se pudo completar la descarga o apertura del instalador.", ex: ex, resultado: "FALLA");
                 CustomMessageBox.Show("No se pudo completar la actualización. Intentá nuevamente.", "Error al actualizar", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -1621,7 +1621,7 @@ namespace sistemaStock.Helpers
                         "DownloadInstaller",
                         $"Se eliminaron {deleted.Count} instaladores viejos de la carpeta Updates.",
                         "OK",
-                        datosExtra: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Carpeta"] = updatesDir,
                             ["ArchivoConservado"] = keepName,
@@ -1651,7 +1651,7 @@ namespace sistemaStock.Helpers
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("Actualizaciones", "DownloadInstaller", "No se pudo borrar la descarga parcial: " + ex.Message, estado: "LIMPIEZA_FALLIDA");
+                AppLog.Advertencia("Actualizaciones", "DownloadInstaller", "No se pudo borrar la descarga parcial: " + ex.Message, resultado: "LIMPIEZA_FALLIDA");
             }
         }
 
@@ -1914,7 +1914,7 @@ namespace sistemaStock.Helpers
         private static void WriteUpdateAudit(string message)
         {
             // Cualquier rama del chequeo de actualizaciones debe terminar en la bitácora, no en consola.
-            AppLog.Info("Actualizaciones", "AuditoriaUpdate", message, estado: "AUDIT");
+            AppLog.Info("Actualizaciones", "AuditoriaUpdate", message, resultado: "AUDIT");
         }
 
         internal static Uri AddInstallerContentKey(Uri installerUri, string sha256)

@@ -304,7 +304,7 @@ internal static class UserSettingsSaveHelper
                 "GuardarSettings",
                 "La configuracion de usuario se recupero y guardo correctamente.",
                 "OK",
-                detallesAdicionales: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Motivo"] = motivo,
                     ["UserConfigPath"] = configPath,
@@ -354,7 +354,7 @@ internal static class UserSettingsSaveHelper
                 "RecuperarUserConfig",
                 "Se regenero user.config tras un error al guardar settings.",
                 "RECUPERADO",
-                detallesAdicionales: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["UserConfigPath"] = configPath,
                     ["BackupPath"] = backupPath!,
@@ -645,7 +645,7 @@ internal static class UserSettingsSaveHelper
                         "ValidarUserConfigStartup",
                         "Se recuperó user.config durante el arranque.",
                         "RECUPERADO",
-                        detallesAdicionales: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Reason"] = reason,
                             ["UserConfigPath"] = configPath,
@@ -661,7 +661,7 @@ internal static class UserSettingsSaveHelper
             "ValidarUserConfigStartup",
             "Se pospuso la validación de user.config porque el archivo estaba temporalmente bloqueado.",
             "DEFERIDO",
-            detallesAdicionales: new Dictionary<string, string>
+            extra: new Dictionary<string, string>
             {
                 ["UserConfigPath"] = configPath!,
                 ["ErrorOriginal"] = exception?.GetType().Name!
@@ -758,7 +758,7 @@ internal static class UserSettingsSaveHelper
             "GuardarSettings",
             "No se pudo guardar la configuracion de usuario.",
             ex,
-            detallesAdicionales: new Dictionary<string, string>
+            extra: new Dictionary<string, string>
             {
                 ["Motivo"] = motivo,
                 ["UserConfigPath"] = configPath!,

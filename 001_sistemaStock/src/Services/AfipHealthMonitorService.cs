@@ -85,7 +85,7 @@ namespace sistemaStock.Services
                     "AFIP",
                     "MonitorServicios",
                     "No se monitorean los servicios de ARCA: el negocio no factura electrónicamente en Argentina.",
-                    outcome: "OMITIDO");
+                    resultado: "OMITIDO");
                 return;
             }
 
@@ -116,8 +116,8 @@ namespace sistemaStock.Services
                         "AFIP",
                         "MonitorServicios",
                         "No se pudo completar una verificación del estado de los servicios de ARCA.",
-                        outcome: "OMITIDO",
-                        detalles: new Dictionary<string, string>
+                        resultado: "OMITIDO",
+                        extra: new Dictionary<string, string>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });
@@ -156,7 +156,7 @@ namespace sistemaStock.Services
                     "AFIP",
                     "MonitorServiciosStop",
                     "El monitor de ARCA no terminó dentro del plazo de cierre; se continúa el cierre de PRIRATO.",
-                    outcome: "TIMEOUT");
+                    resultado: "TIMEOUT");
             }
         }
 
@@ -231,8 +231,8 @@ namespace sistemaStock.Services
                     "AFIP",
                     "MonitorServicios",
                     "No se pudo informar el cambio de estado de los servicios de ARCA.",
-                    outcome: "OMITIDO",
-                    detalles: new Dictionary<string, string>
+                    resultado: "OMITIDO",
+                    extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = ex.GetType().Name
                     });
@@ -245,8 +245,8 @@ namespace sistemaStock.Services
                 caido
                     ? "Los servicios de ARCA dejaron de responder correctamente."
                     : "Los servicios de ARCA volvieron a responder con normalidad.",
-                outcome: caido ? "CAIDO" : "RECUPERADO",
-                detalles: new Dictionary<string, string>
+                resultado: caido ? "CAIDO" : "RECUPERADO",
+                extra: new Dictionary<string, string>
                 {
                     ["Aplicacion"] = estado.AplicacionOk ? "OK" : "FALLA",
                     ["BaseDatos"] = estado.BaseDatosOk ? "OK" : "FALLA",

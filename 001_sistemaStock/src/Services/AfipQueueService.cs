@@ -99,7 +99,7 @@ namespace sistemaStock.Services
                     _relojDeLaBaseAvisado = true;
                     AppLog.Advertencia("AFIP", "RelojDeLaBase",
                         "No se pudo leer la hora de la base de datos; se usa la de esta PC.",
-                        "OMITIDO", data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                        "OMITIDO", extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 }
             }
             return DateTime.UtcNow;
@@ -153,7 +153,7 @@ namespace sistemaStock.Services
             catch (Exception ex)
             {
                 AppLog.Advertencia("AFIP", "ConnectivityCheck", "No se pudo comprobar la conectividad con AFIP.", "FALLA",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return false;
             }
         }
@@ -426,7 +426,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Advertencia("AFIP", "ProcesandoInterrumpido",
                     "No se pudieron revisar los comprobantes en «Procesando».", "OMITIDO",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
             return recuperados;
         }
@@ -457,7 +457,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Advertencia("AFIP", "JournalReconciliar",
                     "No se pudo reconciliar el registro de CAE autorizados.", "OMITIDO",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
         }
 
@@ -482,7 +482,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Advertencia("AFIP", "ColaPendientesContadores",
                     "No se pudieron contar los comprobantes fiscales que requieren revisión.", "OMITIDO",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return;
             }
 
@@ -498,7 +498,7 @@ namespace sistemaStock.Services
                 return;
 
             AppLog.Info("AFIP", "ColaPendientes", "Estado del reintento de comprobantes fiscales.", "OK",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["PorReintentar"] = porReintentar.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     ["ConError"] = revision.ConError.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -829,7 +829,7 @@ WHERE Estado = @Pendiente;", new
             catch (Exception ex)
             {
                 p.Estado = AfipPendienteEstado.Error;
-                AppLog.Error("AFIP", "SolicitudPendienteInvalida", "No se pudo interpretar una solicitud fiscal pendiente.", ex, itemId: p.Id.ToString());
+                AppLog.Error("AFIP", "SolicitudPendienteInvalida", "No se pudo interpretar una solicitud fiscal pendiente.", ex, entidadId: p.Id.ToString());
                 p.UltimoError = NormalizarMensaje(ex.Message, "Solicitud pendiente inválida");
                 await GuardarFilaAsync(p, ct);
                 return true;
@@ -1218,7 +1218,7 @@ WHERE Estado = @Pendiente;", new
                     p.UltimoError ?? "Falló el procesamiento del comprobante pendiente.",
                     ex,
                     resultado: comprobanteAprobadoSinPersistir ? "APROBADO_PERSISTENCIA_PENDIENTE" : "FALLA",
-                    itemId: p.Id.ToString());
+                    entidadId: p.Id.ToString());
                 await GuardarFilaAsync(p, ct);
             }
 
@@ -1256,7 +1256,7 @@ WHERE Estado = @Pendiente;", new
             catch (Exception ex)
             {
                 AppLog.Advertencia("AFIP", "NotaEmitidaSync", "No se pudo sincronizar una nota AFIP emitida con los datos locales.", "FALLA",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return false;
             }
         }
@@ -1314,16 +1314,16 @@ WHERE Estado = @Pendiente;", new
                 // Sin certeza no se decide nada: el próximo ciclo con ARCA disponible lo retoma.
                 AppLog.Advertencia("AFIP", "VerificarPendienteIncierto",
                     "No se pudo verificar en ARCA un comprobante con resultado incierto; se reintenta en el próximo ciclo.",
-                    "REINTENTO", itemId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    "REINTENTO", entidadId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return false;
             }
             catch (Exception ex)
             {
                 AppLog.Advertencia("AFIP", "VerificarPendienteIncierto",
                     "Error inesperado al verificar en ARCA un comprobante con resultado incierto.",
-                    "FALLA", itemId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    "FALLA", entidadId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return await MarcarRevisionInciertaAsync(pendiente,
                     $"No se pudo verificar el comprobante {numeroIntentado} en ARCA: {NormalizarMensaje(ex.Message, "error inesperado")}", ct);
             }
@@ -1459,7 +1459,7 @@ WHERE Estado = @Pendiente;", new
                         catch (Exception mirrorEx)
                         {
                             AppLog.Advertencia("AFIP", "PendienteDescartadoMirror", "No se pudo limpiar el comprobante descartado en la copia local; se corregirá en el próximo refresco.", "OMITIDO",
-                                data: new Dictionary<string, string> { ["ExceptionType"] = mirrorEx.GetType().Name });
+                                extra: new Dictionary<string, string> { ["ExceptionType"] = mirrorEx.GetType().Name });
                         }
                     }
 
@@ -1572,7 +1572,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "ConflictoFiscalOcupante",
                     "No se pudo leer qué venta tiene un número fiscal.", "FALLA",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return null;
             }
         }
@@ -1707,7 +1707,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "VerificarPendienteIncierto",
                     "No se pudieron leer los comprobantes retenidos para revisión.", "OMITIDO",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return new List<AfipPendiente>();
             }
 
@@ -1826,7 +1826,7 @@ WHERE Estado = @Pendiente;", new
             CopiarFila(estado.Leida, fila);
             AppLog.Advertencia("AFIP", "PendienteCambiadoPorOtraPc",
                 "Otra PC o un proceso cambió un comprobante pendiente mientras se lo revisaba; este resultado se descarta y no se escribe nada.",
-                "OMITIDO", itemType: "AfipPendiente", itemId: fila.Id.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                "OMITIDO", entidad: "AfipPendiente", entidadId: fila.Id.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return false;
         }
 
@@ -2211,7 +2211,7 @@ WHERE Estado = @Pendiente;", new
 
                 extra["VentaId"] = item.VentaId.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 AppLog.Info("AFIP", accionLog, mensajeLog, "OK",
-                    itemType: "AfipPendiente", itemId: item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    entidad: "AfipPendiente", entidadId: item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     data: extra);
 
                 if (await ProcesarPendienteAsync(item, true, ct, true, reclamo))
@@ -2246,7 +2246,7 @@ WHERE Estado = @Pendiente;", new
                 // La próxima corrida de la cola lo retoma como interrumpido.
                 AppLog.Advertencia("AFIP", "LiberarPendienteReclamado",
                     "No se pudo liberar un comprobante que una acción manual había tomado antes de enviarlo; la cola lo recupera como interrumpido.",
-                    "FALLA", itemType: "AfipPendiente", itemId: item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    "FALLA", entidad: "AfipPendiente", entidadId: item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     data: new Dictionary<string, string> { ["ExceptionType"] = lib.GetType().Name });
             }
         }
@@ -2265,7 +2265,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "LiberarPendienteDescarte",
                     "No se pudo devolver el comprobante a su estado después de un descarte que falló; la cola lo recupera como interrumpido.",
-                    "FALLA", itemType: "AfipPendiente", itemId: leido.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    "FALLA", entidad: "AfipPendiente", entidadId: leido.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     data: new Dictionary<string, string> { ["ExceptionType"] = lib.GetType().Name });
             }
         }
@@ -2397,14 +2397,14 @@ WHERE Estado = @Pendiente;", new
                 {
                     AppLog.Advertencia("AFIP", "ConflictoFiscalAviso",
                         "No se pudo mostrar el aviso del conflicto fiscal al usuario.", "FALLA",
-                        data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                        extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 }
             }
             catch (Exception ex)
             {
                 AppLog.Advertencia("AFIP", "ConflictoFiscalReporte",
                     "No se pudo reportar el conflicto fiscal a soporte.", "FALLA",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
         }
 
@@ -2441,7 +2441,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "DuplicadoAutoconciliacion",
                     "No se pudo conciliar automáticamente el duplicado fiscal.", "FALLA",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 throw;
             }
         }
@@ -2469,7 +2469,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "DuplicadoCorrespondencia",
                     "No se pudo comparar la factura ocupante con la solicitud pendiente.", "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaOcupante"] = ventaOcupante.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["ExceptionType"] = ex.GetType().Name
@@ -2520,8 +2520,8 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "ConflictoFiscalConsulta",
                     "No se pudo consultar a ARCA de quién es un número fiscal ocupado por otra venta.",
-                    "REINTENTO", itemId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    "REINTENTO", entidadId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 await MarcarNumeroOcupadoParaRevisionAsync(pendiente, req, ventaOcupante, noVerificado, ct);
                 return;
             }
@@ -2561,8 +2561,8 @@ WHERE Estado = @Pendiente;", new
             await GuardarFilaAsync(pendiente, ct);
             AppLog.Advertencia("AFIP", "ConflictoFiscalRevision",
                 "Un número fiscal planificado sin CAE ya está en otra venta; el pendiente queda para revisión sin emitir.",
-                "REQUIERE_REVISION", itemId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                data: new Dictionary<string, string>
+                "REQUIERE_REVISION", entidadId: pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                extra: new Dictionary<string, string>
                 {
                     ["VentaPendiente"] = pendiente.VentaId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     ["VentaOcupante"] = ventaOcupante.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -2771,7 +2771,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "ReplayNotaPendiente",
                     "No se pudieron consultar las notas locales para completar una emisión AFIP.", "FALLA",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
 
             if (notaPendiente == null)
@@ -2941,7 +2941,7 @@ WHERE Estado = @Pendiente;", new
                 {
                     AppLog.Advertencia("AFIP", "AplicarCuentaCorriente",
                         "La nota pendiente no tiene un cliente válido para aplicar el crédito.", "FALLA",
-                        data: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["NotaId"] = nota.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                             ["VentaId"] = nota.VentaId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -2978,7 +2978,7 @@ WHERE Estado = @Pendiente;", new
                 await _db.RegistrarMovimientoCuentaCorrienteAsync(movimiento, ct);
 
                 AppLog.Info("AFIP", "AplicarCuentaCorriente", "Crédito de nota pendiente aplicado a cuenta corriente.", "OK",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ClienteId"] = clienteId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["NotaId"] = nota.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -2990,7 +2990,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Error("AFIP", "AplicarCuentaCorriente",
                     "No se pudo aplicar el crédito de una nota pendiente a la cuenta corriente.", ex, "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = nota.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["VentaId"] = nota.VentaId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -3026,7 +3026,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "ActualizarNotaPendiente",
                     "No se pudo actualizar el estado local de una nota AFIP pendiente.", "FALLA",
-                    data: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
         }
 

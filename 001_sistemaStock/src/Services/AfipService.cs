@@ -126,7 +126,7 @@ namespace sistemaStock.Services
                     "ClearCachedTicket",
                     "No se pudo eliminar el Ticket de Acceso cacheado.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = ex.GetType().Name
                     });
@@ -160,7 +160,7 @@ namespace sistemaStock.Services
                     "LoadTicketFromDisk",
                     "No se pudo leer el Ticket de Acceso cacheado desde disco.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = ex.GetType().Name
                     });
@@ -272,7 +272,7 @@ namespace sistemaStock.Services
                     "LoadTicketFromStore",
                     "No se pudo cargar el Ticket de Acceso desde la base de datos.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ServiceName"] = serviceName,
                         ["Environment"] = _isProdEnvironment ? "PROD" : "HOMO",
@@ -311,7 +311,7 @@ namespace sistemaStock.Services
                         "WSAA rechazó la solicitud de Ticket de Acceso.",
                         ex,
                         "FALLA",
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ServiceName"] = serviceName,
                             ["Environment"] = _isProdEnvironment ? "PROD" : "HOMO"
@@ -326,7 +326,7 @@ namespace sistemaStock.Services
                         "ObtenerTicketAcceso",
                         "WSAA devolvió una falla SOAP al solicitar el Ticket de Acceso.",
                         "FALLA",
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ServiceName"] = serviceName,
                             ["Environment"] = _isProdEnvironment ? "PROD" : "HOMO",
@@ -354,7 +354,7 @@ namespace sistemaStock.Services
                                 "ReuseTicketFromStore",
                                 "No se pudo reutilizar el Ticket de Acceso existente desde la base de datos.",
                                 "FALLA",
-                                context: new Dictionary<string, string>
+                                extra: new Dictionary<string, string>
                                 {
                                     ["ServiceName"] = serviceName,
                                     ["ExceptionType"] = storeEx.GetType().Name
@@ -380,7 +380,7 @@ namespace sistemaStock.Services
                                 "ReuseTicketFromDisk",
                                 "No se pudo reutilizar el Ticket de Acceso existente desde disco.",
                                 "FALLA",
-                                context: new Dictionary<string, string>
+                                extra: new Dictionary<string, string>
                                 {
                                     ["ServiceName"] = serviceName,
                                     ["ExceptionType"] = fileEx.GetType().Name
@@ -399,7 +399,7 @@ namespace sistemaStock.Services
                         "ObtenerTicketAcceso",
                         "No se pudo comunicar con WSAA para solicitar el Ticket de Acceso.",
                         "SIN_RED",
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ServiceName"] = serviceName,
                             ["Environment"] = _isProdEnvironment ? "PROD" : "HOMO",
@@ -417,7 +417,7 @@ namespace sistemaStock.Services
                         "WSAA devolvió un error no reintentable al solicitar el Ticket de Acceso.",
                         ex,
                         "FALLA",
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ServiceName"] = serviceName,
                             ["Environment"] = _isProdEnvironment ? "PROD" : "HOMO"
@@ -444,7 +444,7 @@ namespace sistemaStock.Services
                         "ObtenerTicketAcceso",
                         "WSAA devolvió una respuesta vacía o inválida.",
                         "FALLA",
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ServiceName"] = serviceName,
                             ["Environment"] = _isProdEnvironment ? "PROD" : "HOMO",
@@ -470,7 +470,7 @@ namespace sistemaStock.Services
                         "SaveTicketToStore",
                         "No se pudo guardar el Ticket de Acceso en la base de datos; se conserva el cache en memoria.",
                         "FALLA",
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ServiceName"] = serviceName,
                             ["ExceptionType"] = ex.GetType().Name
@@ -491,7 +491,7 @@ namespace sistemaStock.Services
                         "SaveTicketToDisk",
                         "No se pudo guardar el Ticket de Acceso en disco; se conserva el cache en memoria.",
                         "FALLA",
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ServiceName"] = serviceName,
                             ["ExceptionType"] = ex.GetType().Name
@@ -536,7 +536,7 @@ namespace sistemaStock.Services
                     "PrefetchComprobante",
                     "No se pudo precargar el próximo comprobante AFIP.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["TipoComprobanteAfip"] = tipoCbte.ToString(CultureInfo.InvariantCulture),
                         ["ExceptionType"] = ex.GetType().Name
@@ -689,7 +689,7 @@ namespace sistemaStock.Services
                     "Falló la consulta del último comprobante autorizado en AFIP.",
                     ex,
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["PuntoVenta"] = puntoVenta.ToString(CultureInfo.InvariantCulture),
                         ["TipoComprobanteAfip"] = tipoComprobanteAfip.ToString(CultureInfo.InvariantCulture)
@@ -707,7 +707,7 @@ namespace sistemaStock.Services
                     "ConsultarUltimoComprobante",
                     "AFIP devolvió errores al consultar el último comprobante autorizado.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["PuntoVenta"] = puntoVenta.ToString(CultureInfo.InvariantCulture),
                         ["TipoComprobanteAfip"] = tipoComprobanteAfip.ToString(CultureInfo.InvariantCulture),
@@ -731,7 +731,7 @@ namespace sistemaStock.Services
                     "ConsultarUltimoComprobante",
                     "AFIP devolvió una respuesta nula al consultar el último comprobante autorizado.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["PuntoVenta"] = puntoVenta.ToString(CultureInfo.InvariantCulture),
                         ["TipoComprobanteAfip"] = tipoComprobanteAfip.ToString(CultureInfo.InvariantCulture)
@@ -827,7 +827,7 @@ namespace sistemaStock.Services
                     "ConsultarComprobante",
                     "No se pudo consultar un comprobante en AFIP.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["PuntoVenta"] = puntoVenta.ToString(CultureInfo.InvariantCulture),
                         ["TipoComprobanteAfip"] = tipoComprobante.ToString(CultureInfo.InvariantCulture),
@@ -1409,7 +1409,7 @@ namespace sistemaStock.Services
                     "ConsultarComprobanteDetalle",
                     "No se pudo completar la consulta detallada de un comprobante AFIP.",
                     "FALLA",
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["PuntoVenta"] = puntoVenta.ToString(CultureInfo.InvariantCulture),
                         ["TipoComprobanteAfip"] = tipoComprobanteAfip.ToString(CultureInfo.InvariantCulture),
@@ -1535,7 +1535,7 @@ namespace sistemaStock.Services
                 "ComprobanteRecuperadoTrasFallaConexion",
                 "El comprobante fue autorizado por AFIP aunque la respuesta original se perdió.",
                 "OK",
-                context: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["PuntoVenta"] = puntoVenta.ToString(CultureInfo.InvariantCulture),
                     ["TipoComprobanteAfip"] = tipoComprobanteAfip.ToString(CultureInfo.InvariantCulture),

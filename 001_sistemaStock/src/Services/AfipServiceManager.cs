@@ -47,7 +47,7 @@ public sealed class AfipServiceManager : IAfipService
             DisposeService(oldService);
             LastInitializationError = "La facturación electrónica argentina no está disponible para este negocio.";
             AppLog.Advertencia("AFIP", "Reload", "Se omite la recarga del servicio ARCA: el negocio no factura electrónicamente en Argentina.", "OMITIDO",
-                valores: new Dictionary<string, string?> { ["Motivo"] = reason });
+                extra: new Dictionary<string, string?> { ["Motivo"] = reason });
             return;
         }
 
@@ -183,7 +183,7 @@ public sealed class AfipServiceManager : IAfipService
         {
             LastInitializationError = ex.Message;
             AppLog.Advertencia("AFIP", "ConfiguracionIncompleta", ex.Message, "REQUIERE_CONFIGURACION",
-                valores: new Dictionary<string, string?> { ["ConfigurationCode"] = ex.Code, ["InnerExceptionType"] = ex.InnerException?.GetType().Name ?? "N/A" });
+                extra: new Dictionary<string, string?> { ["ConfigurationCode"] = ex.Code, ["InnerExceptionType"] = ex.InnerException?.GetType().Name ?? "N/A" });
             return new NullAfipService(ex.Message);
         }
         catch (System.Exception ex)

@@ -657,7 +657,7 @@ namespace sistemaStock.Services
             }
 
             AppLog.Info("Respaldo", "RespaldoAutomatico", "Respaldo automatico creado correctamente.", "OK",
-                camposExtra: new Dictionary<string, string> { ["Archivo"] = fullPath });
+                extra: new Dictionary<string, string> { ["Archivo"] = fullPath });
             // Retention runs only after a successful backup, and a failure here does not undo or
             // fail that backup.
             try
@@ -671,7 +671,7 @@ namespace sistemaStock.Services
                 if (removed > 0)
                     AppLog.Info("Respaldo", "RetencionRespaldos",
                         "Se eliminaron respaldos automáticos antiguos.", "OK",
-                        camposExtra: new Dictionary<string, string> {
+                        extra: new Dictionary<string, string> {
                             ["Cantidad"] = removed.ToString(CultureInfo.InvariantCulture) });
             }
             catch (Exception ex)

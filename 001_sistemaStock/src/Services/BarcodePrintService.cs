@@ -531,7 +531,7 @@ public class BarcodePrintService
             ["Items"] = selectedItems
         };
         AppLog.Info("Etiquetas", "ImprimirCodigosBarra",
-            "Se enviaron etiquetas de códigos de barras a impresión.", "OK", payload: d);
+            "Se enviaron etiquetas de códigos de barras a impresión.", "OK", extra: d);
     }
 
     // ── Generación del documento ─────────────────────────────────────

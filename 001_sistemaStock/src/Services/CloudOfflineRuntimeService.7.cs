@@ -267,8 +267,8 @@ namespace sistemaStock.Services
                         ? "No se pudo leer el stock de PRIRATO Nube para refrescar la copia local."
                         : "La lectura del stock de PRIRATO Nube falló y se reintentó con lotes más chicos.",
                     resultado: skippedReason == "cloud_unavailable" ? "FALLA" : "RECUPERADO",
-                    elapsedMs: elapsedMs,
-                    values: values);
+                    duracionMs: elapsedMs,
+                    extra: values);
                 return;
             }
             // A quiet pass that changed nothing is not worth a log line.
@@ -288,8 +288,8 @@ namespace sistemaStock.Services
                             ? "El refresco liviano de stock de la copia local espera operaciones locales sin sincronizar."
                             : "El refresco liviano de stock conserva el stock local de los productos de operaciones bloqueadas.",
                         resultado: "DIFERIDO",
-                        elapsedMs: elapsedMs,
-                        values: values);
+                        duracionMs: elapsedMs,
+                        extra: values);
                 }
                 return;
             }
@@ -299,15 +299,15 @@ namespace sistemaStock.Services
                 AppLog.Advertencia("CloudOffline", "MirrorStockRefreshLento",
                     "El refresco liviano de stock de la copia local demoró más de lo esperado.",
                     resultado: "LENTO",
-                    elapsedMs: elapsedMs,
-                    values: values);
+                    duracionMs: elapsedMs,
+                    extra: values);
                 return;
             }
             AppLog.Info("CloudOffline", "MirrorStockRefresh",
                 "Se actualizó el stock de la copia local desde PRIRATO Nube.",
                 resultado: "OK",
-                elapsedMs: elapsedMs,
-                values: values);
+                duracionMs: elapsedMs,
+                extra: values);
         }
 
         private async Task<List<(int LocalId, decimal Stock)>> ReadMirrorStockPageAsync(IDatabaseHelper mirror, int afterId, CancellationToken cancellationToken)
@@ -484,7 +484,7 @@ namespace sistemaStock.Services
                 identityCollisionEvent,
                 identityCollisionMessage,
                 resultado: identityCollisionResult,
-                values: identityCollisionValues);
+                extra: identityCollisionValues);
             throw new MirrorProductIdentityCollisionException(localProductId, duringReplay);
         }
 

@@ -307,7 +307,7 @@ namespace sistemaStock.Services
                             "ConstanciaAutenticacion",
                             "WSAA rechazó la autenticación para constancia de inscripción.",
                             "FALLA",
-                            detalles: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Servicio"] = serviceName
                             });
@@ -367,7 +367,7 @@ namespace sistemaStock.Services
                     "ConstanciaTicketBD",
                     "No se pudo leer el ticket de constancia de la base de datos; se continuará con el cache local.",
                     "OMITIDO_OFFLINE",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Servicio"] = serviceName,
                         ["Motivo"] = ex.Message
@@ -440,7 +440,7 @@ namespace sistemaStock.Services
                     "ConstanciaTicketBD",
                     "No se pudo guardar el ticket de constancia en la base de datos; queda en el cache local.",
                     "OMITIDO_OFFLINE",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Servicio"] = serviceName,
                         ["Motivo"] = ex.Message
@@ -454,7 +454,7 @@ namespace sistemaStock.Services
                     "No se pudo guardar el ticket de constancia en la base de datos.",
                     ex,
                     "FALLA",
-                    detalles: new Dictionary<string, string> { ["Servicio"] = serviceName });
+                    extra: new Dictionary<string, string> { ["Servicio"] = serviceName });
             }
 
             var targetPath = GetTicketFilePath(serviceName);
@@ -470,7 +470,7 @@ namespace sistemaStock.Services
                     "No se pudo guardar el ticket de constancia en disco.",
                     ex,
                     "FALLA",
-                    detalles: new Dictionary<string, string> { ["Servicio"] = serviceName });
+                    extra: new Dictionary<string, string> { ["Servicio"] = serviceName });
             }
 
             // The primary service's ticket is also written to the older fixed file name, which
@@ -521,7 +521,7 @@ namespace sistemaStock.Services
                         "No se pudo leer un ticket de constancia cacheado.",
                         ex,
                         "FALLA",
-                        detalles: new Dictionary<string, string> { ["Servicio"] = serviceName });
+                        extra: new Dictionary<string, string> { ["Servicio"] = serviceName });
                 }
             }
 
@@ -726,7 +726,7 @@ namespace sistemaStock.Services
                             "No se pudo eliminar un ticket de constancia inválido.",
                             ex,
                             "FALLA",
-                            detalles: new Dictionary<string, string> { ["Servicio"] = _activeServiceName });
+                            extra: new Dictionary<string, string> { ["Servicio"] = _activeServiceName });
                     }
                 }
             }

@@ -107,7 +107,7 @@ public partial class GeminiService : IGeminiService
         }
         catch (Exception ex)
         {
-            AppLog.Error("Gemini", "NotasListado", "No se pudo recuperar el detalle de notas.", ex, estado: "FALLA");
+            AppLog.Error("Gemini", "NotasListado", "No se pudo recuperar el detalle de notas.", ex, resultado: "FALLA");
             return new QueryResult("No pude recuperar el detalle de notas: " + ex.Message);
         }
     }

@@ -604,7 +604,7 @@ public partial class GeminiService : IGeminiService
         {
             // Exceptions from any handler are logged with the intent and turned into a generic
             // reply that still carries the metadata.
-            AppLog.Error("Gemini", "ProcesarConsulta", "No se pudo procesar una consulta del asistente.", ex, "FALLA", metadata: new Dictionary<string, string>
+            AppLog.Error("Gemini", "ProcesarConsulta", "No se pudo procesar una consulta del asistente.", ex, "FALLA", extra: new Dictionary<string, string>
             {
                 ["Intencion"] = finalIntent
             });

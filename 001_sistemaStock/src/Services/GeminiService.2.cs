@@ -181,7 +181,7 @@ namespace sistemaStock.Services
             if (TryBuildDirectSupportAnswer(query, matches, out var directAnswer))
             {
                 AppLog.Info("Gemini", "SoporteDirecto", "Se respondió el procedimiento local verificado sin llamar al modelo.", "DIRECTO",
-                    propiedadesAdicionales: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    extra: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 return new QueryResult(directAnswer, ReportType.None, (object?)null, false, support_article_ids: GetSupportArticleIds(matches), support_route: "support");
             }
 
@@ -194,7 +194,7 @@ namespace sistemaStock.Services
                     AppLog.Advertencia("Gemini", "SoporteRespuestaLocal",
                         "La respuesta del modelo no pasó las validaciones; se responde con el procedimiento local.",
                         "FALLBACK_LOCAL",
-                        propiedadesAdicionales: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                        extra: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 }
                 // A model reply that fails validation is replaced by the local article text, so
                 // the user never sees an unvalidated model answer.
@@ -208,7 +208,7 @@ namespace sistemaStock.Services
             catch (Exception ex)
             {
                 AppLog.Error("Gemini", "SoporteRespuesta", "No se pudo generar la respuesta de soporte funcional; se usa fallback local.", ex, "FALLBACK",
-                    propiedadesAdicionales: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    extra: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 return new QueryResult(BuildSafeSupportFallback(query, matches), ReportType.None, (object?)null, false, support_article_ids: GetSupportArticleIds(matches), support_route: "support");
             }
         }
@@ -280,7 +280,7 @@ namespace sistemaStock.Services
                     AppLog.Advertencia("Gemini", "SoporteMixtoLocal",
                         "La respuesta combinada del modelo no pasó las validaciones; se responde con el procedimiento local.",
                         "FALLBACK_LOCAL",
-                        propiedadesAdicionales: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                        extra: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 }
                 var safeAnswer = parsed ? supportAnswer : BuildMixedSupportFallback(query, dataResult.TextResponse, matches);
                 // The record "with" copy keeps the report type and data from dataResult and
@@ -299,7 +299,7 @@ namespace sistemaStock.Services
             catch (Exception ex)
             {
                 AppLog.Error("Gemini", "SoporteMixto", "No se pudo combinar soporte funcional con datos; se usa fallback local.", ex, "FALLBACK",
-                    propiedadesAdicionales: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    extra: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 var answer = BuildMixedSupportFallback(query, dataResult.TextResponse, matches);
                 return dataResult with
                 {

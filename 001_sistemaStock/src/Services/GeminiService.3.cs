@@ -202,7 +202,7 @@ namespace sistemaStock.Services
             }
             catch (JsonException ex)
             {
-                AppLog.Advertencia("Gemini", "InterpretacionJson", "Gemini devolvió una interpretación JSON inválida.", "FALLA", data: new Dictionary<string, string>
+                AppLog.Advertencia("Gemini", "InterpretacionJson", "Gemini devolvió una interpretación JSON inválida.", "FALLA", extra: new Dictionary<string, string>
                 {
                     ["LongitudRespuesta"] = jsonResponse.Length.ToString(CultureInfo.InvariantCulture),
                     ["ExceptionType"] = ex.GetType().Name

@@ -380,7 +380,7 @@ namespace sistemaStock.Services
             var accessDenial = await GetAiSqlAccessDenialAsync(plan, canSeeCost);
             if (accessDenial != null)
             {
-                AppLog.Advertencia("Gemini", "AiSqlPermisoColumna", "Plan SQL bloqueado por permisos de caja o de costo.", "RECHAZADA", details: new Dictionary<string, string> { ["Tabla"] = plan.Table });
+                AppLog.Advertencia("Gemini", "AiSqlPermisoColumna", "Plan SQL bloqueado por permisos de caja o de costo.", "RECHAZADA", extra: new Dictionary<string, string> { ["Tabla"] = plan.Table });
                 return new QueryResult(
                     accessDenial,
                     aiSqlNote: ComposeAiSqlNote(AiSqlStatusForbidden, "Permiso insuficiente"));

@@ -360,7 +360,7 @@ public sealed class ImportUndoService
 
             Helpers.AppLog.Info("Stock", "DeshacerImportacion",
                 "Se deshizo una importación de Excel por producto.",
-                report.Kept.Count == 0 ? "OK" : "PARCIAL", detail: new Dictionary<string, string>
+                report.Kept.Count == 0 ? "OK" : "PARCIAL", extra: new Dictionary<string, string>
                 {
                     ["Borrados"] = report.Deleted.ToString(CultureInfo.InvariantCulture),
                     ["Restaurados"] = report.Restored.ToString(CultureInfo.InvariantCulture),

@@ -220,7 +220,7 @@ public static class InvoiceProductAutocomplete
                         "CompletarProductos",
                         "No se pudo completar una línea por código de barras.",
                         "WARN",
-                        detalles: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Detalle"] = ex.Message,
                         });
@@ -319,7 +319,7 @@ public static class InvoiceProductAutocomplete
                 "CompletarProductos",
                 "No se pudo guardar la imagen del producto.",
                 "WARN",
-                detalles: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Detalle"] = ex.Message,
                 });

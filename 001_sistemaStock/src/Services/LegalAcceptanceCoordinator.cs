@@ -110,7 +110,7 @@ namespace sistemaStock.Services
             // Log only document versions and masked device metadata, not the documents' content.
             AppLog.Info("LegalAcceptance", "SolicitarAceptacion",
                 "Enviando aceptación de Términos/Privacidad al backend.",
-                resultado: "OK", correlationId: request.RequestId,
+                resultado: "OK", operacionId: request.RequestId,
                 extra: BuildLegalLogExtra(request, deviceId, deviceLabel, documents));
 
             var dialog = new LegalAcceptanceWindow(documents, _acceptanceService, request)

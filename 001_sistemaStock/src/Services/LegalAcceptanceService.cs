@@ -120,11 +120,11 @@ public class LegalAcceptanceService
             if (response.IsSuccessStatusCode)
                 AppLog.Info("LegalAcceptance", "RespuestaAceptacion",
                     "Backend respondió correctamente la aceptación.", "OK",
-                    correlationId: request.RequestId, meta: meta);
+                    operacionId: request.RequestId, extra: meta);
             else
                 AppLog.Advertencia("LegalAcceptance", "RespuestaAceptacion",
                     "Backend rechazó la aceptación de Términos/Privacidad.", "FALLA",
-                    correlationId: request.RequestId, meta: meta);
+                    operacionId: request.RequestId, extra: meta);
 
             // The error is parsed again here to also obtain the AWS request id from the body,
             // which the earlier deconstruction discards.

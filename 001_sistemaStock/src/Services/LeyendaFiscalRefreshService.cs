@@ -40,7 +40,7 @@ public sealed class LeyendaFiscalRefreshService : BackgroundService
                 "AFIP",
                 "LeyendasFiscales",
                 "No se actualiza el catálogo de leyendas fiscales: el negocio no factura electrónicamente en Argentina.",
-                resumen: "OMITIDO");
+                resultado: "OMITIDO");
             return;
         }
 

@@ -374,7 +374,7 @@ public sealed class LocalSupportKnowledgeService : ISupportKnowledgeService
 
             if (resourceName is null)
             {
-                Helpers.AppLog.Advertencia("Soporte", "CorpusLocal", "No se encontró el corpus local embebido de soporte.", resumen: "NO_DISPONIBLE");
+                Helpers.AppLog.Advertencia("Soporte", "CorpusLocal", "No se encontró el corpus local embebido de soporte.", resultado: "NO_DISPONIBLE");
                 return Array.Empty<Models.SupportKnowledgeArticle>();
             }
 
@@ -406,7 +406,7 @@ public sealed class LocalSupportKnowledgeService : ISupportKnowledgeService
             corpus.Articles.Any(article => !IsValidArticle(article)) ||
             corpus.Articles.Select(article => article.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count() != corpus.Articles.Count)
         {
-            Helpers.AppLog.Advertencia("Soporte", "CorpusLocal", "El corpus local embebido de soporte no supera la validación.", resumen: "INVALIDO");
+            Helpers.AppLog.Advertencia("Soporte", "CorpusLocal", "El corpus local embebido de soporte no supera la validación.", resultado: "INVALIDO");
             return Array.Empty<Models.SupportKnowledgeArticle>();
         }
 

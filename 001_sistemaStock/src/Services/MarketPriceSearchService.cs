@@ -724,10 +724,10 @@ namespace sistemaStock.Services
 
             if (timeout > 0 || error > 0 || canceled > 0)
                 AppLog.Advertencia("BuscadorPrecios", "BusquedaParcial",
-                    "La búsqueda terminó con resultados parciales.", "PARCIAL", context: ctx);
+                    "La búsqueda terminó con resultados parciales.", "PARCIAL", extra: ctx);
             else
                 AppLog.Info("BuscadorPrecios", "BusquedaLenta",
-                    "La búsqueda tardó más de lo esperado.", "LENTO", context: ctx);
+                    "La búsqueda tardó más de lo esperado.", "LENTO", extra: ctx);
         }
 
         /// <summary>

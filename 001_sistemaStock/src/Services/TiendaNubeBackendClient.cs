@@ -199,8 +199,8 @@ namespace sistemaStock.Services
                 "TiendaNube",
                 action,
                 "Enviando request al backend de integración.",
-                result: "PENDIENTE",
-                operationId: operationId,
+                resultado: "PENDIENTE",
+                operacionId: operationId,
                 context: new Dictionary<string, string>
                 {
                     ["Method"] = request.Method.Method,
@@ -224,8 +224,8 @@ namespace sistemaStock.Services
                         "TiendaNube",
                         action,
                         "El backend de integración respondió con estado no exitoso.",
-                        result: "HTTP_ERROR",
-                        operationId: operationId,
+                        resultado: "HTTP_ERROR",
+                        operacionId: operationId,
                         durationMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {
@@ -241,8 +241,8 @@ namespace sistemaStock.Services
                         "TiendaNube",
                         action,
                         "Request al backend de integración completado.",
-                        result: "OK",
-                        operationId: operationId,
+                        resultado: "OK",
+                        operacionId: operationId,
                         durationMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {
@@ -260,8 +260,8 @@ namespace sistemaStock.Services
                     "TiendaNube",
                     action,
                     "Timeout llamando al backend de integración.",
-                    result: "TIMEOUT",
-                    operationId: operationId,
+                    resultado: "TIMEOUT",
+                    operacionId: operationId,
                     durationMs: stopwatch.ElapsedMilliseconds,
                     context: new Dictionary<string, string>
                     {
@@ -293,8 +293,8 @@ namespace sistemaStock.Services
                         "TiendaNube",
                         action,
                         descripcion,
-                        result: resultado,
-                        operationId: operationId,
+                        extra: resultado,
+                        operacionId: operationId,
                         durationMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {
@@ -310,8 +310,8 @@ namespace sistemaStock.Services
                         action,
                         descripcion,
                         ex,
-                        result: resultado,
-                        operationId: operationId,
+                        extra: resultado,
+                        operacionId: operationId,
                         durationMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {

@@ -2147,7 +2147,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                     "ScanCodigoNormalizado",
                     "El código buscado se encontró normalizando mayúsculas y signos.",
                     "OK",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["CodigoEscaneado"] = codigo,
                         ["CodigoNormalizado"] = normalizadoBuscado,
@@ -2581,7 +2581,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                     : string.Empty;
                 EnqueueSnackbar($"Precio actualizado: {nombre} a {nuevoPrecio.ToString("0.##", PrecioEditCulture)}{alcance}");
                 AppLog.Info("Ventas", "EditarPrecio", "Precio actualizado desde selector de ventas.", "OK",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ProductoIds"] = string.Join(",", idsObjetivoLocales),
                         ["CodigoBarra"] = producto.CodigoBarra,
@@ -2594,7 +2594,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
             {
                 CustomMessageBox.Show("No se pudo guardar el precio:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 AppLog.Error("Ventas", "EditarPrecio", "Error al guardar precio desde selector de ventas.", ex, "FALLA",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ProductoId"] = producto.Id.ToString(CultureInfo.InvariantCulture),
                         ["CodigoBarra"] = producto.CodigoBarra,

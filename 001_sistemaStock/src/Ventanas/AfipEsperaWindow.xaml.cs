@@ -106,7 +106,7 @@ namespace sistemaStock.Ventanas
             {
                 // Best-effort: si no puede mostrarse el aviso, la operación sigue sin él.
                 AppLog.Advertencia("Ventas", "AvisoEsperaAfip", "No se pudo mostrar el aviso de espera de ARCA.",
-                    "FALLA", data: new System.Collections.Generic.Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    "FALLA", extra: new System.Collections.Generic.Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
         }
 

@@ -76,7 +76,7 @@ namespace sistemaStock.Ventanas
             // below.
             PasswordIngresada = password;
 
-            AppLog.Info("Usuarios", "AgregarUsuario", "Usuario preparado para guardar.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+            AppLog.Info("Usuarios", "AgregarUsuario", "Usuario preparado para guardar.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
             {
                 ["Usuario"] = NuevoUsuario.Username,
                 ["Rol"] = NuevoUsuario.Role

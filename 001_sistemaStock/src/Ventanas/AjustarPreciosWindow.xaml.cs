@@ -224,7 +224,7 @@ namespace sistemaStock.Ventanas
                     "AjustarPrecios",
                     "No se pudieron leer los productos para ajustar precios.",
                     ex,
-                    codigo: "FALLA");
+                    resultado: "FALLA");
                 // The warning and Close are skipped when this load was cancelled, so closing the
                 // window does not pop a message.
                 if (!cts.IsCancellationRequested)
@@ -718,7 +718,7 @@ namespace sistemaStock.Ventanas
         {
             // Bloque 1: con el catálogo ya en memoria "Aplicar filtros" refiltra al instante.
             AplicarFiltrosVista();
-            AppLog.Info("Stock", "AjustarPrecios", "Filtro aplicado en ajustar precios.", codigo: "OK", detalles: new Dictionary<string, string>
+            AppLog.Info("Stock", "AjustarPrecios", "Filtro aplicado en ajustar precios.", resultado: "OK", extra: new Dictionary<string, string>
             {
                 ["TipoFiltro"] = FiltroTipoSeleccionadoIndex.ToString(CultureInfo.InvariantCulture),
                 ["ValorFiltro"] = ValorFiltroSeleccionado!
@@ -844,7 +844,7 @@ namespace sistemaStock.Ventanas
             // adjustment continue.
             if (resultado == MessageBoxResult.No)
             {
-                AppLog.Advertencia("Stock", "AjustarPrecios", "Ajuste masivo cancelado por usuario.", codigo: "CANCELADO");
+                AppLog.Advertencia("Stock", "AjustarPrecios", "Ajuste masivo cancelado por usuario.", resultado: "CANCELADO");
                 return;
             }
 

@@ -879,7 +879,7 @@ public partial class AjustesControl : UserControl
             // El control de copias se crea recién cuando el usuario selecciona esta pestaña.
         }
 
-        AppLog.Info("Ajustes", "CargarPestanas", "Se cargaron las pestanas de ajustes.", "OK", extraData: new Dictionary<string, string>
+        AppLog.Info("Ajustes", "CargarPestanas", "Se cargaron las pestanas de ajustes.", "OK", extra: new Dictionary<string, string>
         {
             { "Perifericos", tabPerifericos.Visibility == Visibility.Visible ? "Visible" : "Oculto" },
             { "Respaldo", tabControl.Items.Contains(tabRespaldo) ? "Visible" : "Oculto" },
@@ -1121,7 +1121,7 @@ public partial class AjustesControl : UserControl
         catch (Exception ex)
         {
             // Failures are logged and not shown. The existing suggestions stay as they were.
-            AppLog.Advertencia("Ajustes", "ReconstruirSugerenciasVariantes", "No se pudieron reconstruir automaticamente las sugerencias de variantes desde productos.", "FALLA", extraData: new Dictionary<string, string> { { "Detalle", ex.Message } });
+            AppLog.Advertencia("Ajustes", "ReconstruirSugerenciasVariantes", "No se pudieron reconstruir automaticamente las sugerencias de variantes desde productos.", "FALLA", extra: new Dictionary<string, string> { { "Detalle", ex.Message } });
         }
         finally
         {
@@ -1423,7 +1423,7 @@ public partial class AjustesControl : UserControl
         }
         catch (Exception ex)
         {
-            AppLog.Advertencia("Ajustes", "ToleranciaDiferencia", "No se pudo leer la tolerancia de diferencias de caja.", "FALLA", extraData: new Dictionary<string, string> { { "Error", ex.Message } });
+            AppLog.Advertencia("Ajustes", "ToleranciaDiferencia", "No se pudo leer la tolerancia de diferencias de caja.", "FALLA", extra: new Dictionary<string, string> { { "Error", ex.Message } });
             MostrarEstadoTolerancia("No se pudo leer el valor guardado. Volvé a abrir Ajustes para intentar de nuevo.", esError: true);
         }
     }
@@ -1442,7 +1442,7 @@ public partial class AjustesControl : UserControl
         }
 
         AppLog.Info("Ajustes", "CatalogoRubro", "Se abre el catálogo del rubro.", "OK",
-            extraData: new Dictionary<string, string> { ["Rubro"] = rubro.Clave });
+            extra: new Dictionary<string, string> { ["Rubro"] = rubro.Clave });
         var ventana = new CatalogoRubroWindow(rubro, _dbHelper)
         {
             Owner = Window.GetWindow(this)
@@ -1478,7 +1478,7 @@ public partial class AjustesControl : UserControl
                 "0", System.Globalization.CultureInfo.InvariantCulture);
             MostrarEstadoTolerancia("Guardado.");
             AppLog.Info("Ajustes", "ToleranciaDiferencia", "Tolerancia de diferencias de caja actualizada.", "OK",
-                extraData: new Dictionary<string, string> { ["Tolerancia"] = TxtToleranciaDiferencia.Text });
+                extra: new Dictionary<string, string> { ["Tolerancia"] = TxtToleranciaDiferencia.Text });
         }
         catch (Exception ex)
         {

@@ -225,7 +225,7 @@ namespace sistemaStock.Ventanas
                 await Task.Run(backupAction);
 
                 Avisar("Respaldo creado de forma exitosa.", "Copia", MessageBoxImage.Information);
-                AppLog.Info("Respaldo", "CrearRespaldo", "Respaldo creado manualmente.", "OK", detail: new Dictionary<string, string>
+                AppLog.Info("Respaldo", "CrearRespaldo", "Respaldo creado manualmente.", "OK", extra: new Dictionary<string, string>
                 {
                     ["Destino"] = destino
                 });
@@ -254,7 +254,7 @@ namespace sistemaStock.Ventanas
                         "Copia",
                         MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "CrearRespaldo", "No se pudo escribir el respaldo manual.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Destino"] = destino,
                             ["Error"] = ex.Message
@@ -264,7 +264,7 @@ namespace sistemaStock.Ventanas
 
                 ErrorReportHelper.ShowError(ex, "Error al crear respaldo:", "Copia");
                 AppLog.Error("Respaldo", "CrearRespaldo", "Error al crear respaldo manual.", ex, "FALLA",
-                    detail: new Dictionary<string, string> { ["Destino"] = destino });
+                    extra: new Dictionary<string, string> { ["Destino"] = destino });
             }
             finally
             {
@@ -341,7 +341,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxImage.Information);
 
                 AppLog.Info("Respaldo", "ImportarRespaldo", "Respaldo preparado para restauración diferida con reinicio.", "OK",
-                    detail: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Origen"] = origen
                     });
@@ -362,7 +362,7 @@ namespace sistemaStock.Ventanas
                         "Contraseña incorrecta",
                         MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "Contraseña incorrecta al importar respaldo.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen
                         });
@@ -375,7 +375,7 @@ namespace sistemaStock.Ventanas
                         "Contraseña requerida",
                         MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "Se intento importar un respaldo protegido sin contraseña.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen
                         });
@@ -386,7 +386,7 @@ namespace sistemaStock.Ventanas
                 {
                     Avisar(ex.Message, "Espacio insuficiente", MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "No hay espacio para comprobar la copia antes de importarla.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen
                         });
@@ -399,7 +399,7 @@ namespace sistemaStock.Ventanas
                         "Respaldo no portable",
                         MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "Se intento importar un respaldo local-only en un entorno no compatible.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen
                         });
@@ -412,7 +412,7 @@ namespace sistemaStock.Ventanas
                         "Respaldo no compatible",
                         MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "Respaldo no compatible con esta version.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen,
                             ["Error"] = ex.Message
@@ -424,7 +424,7 @@ namespace sistemaStock.Ventanas
                 {
                     Avisar(ex.Message, "Copia no valida", MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "La base de datos de la copia no se pudo abrir; no se tocó ningún dato actual.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen
                         });
@@ -435,7 +435,7 @@ namespace sistemaStock.Ventanas
                 {
                     Avisar("El archivo de respaldo no es valido o esta dañado.", "Copia", MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "Archivo de respaldo invalido o dañado.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen,
                             ["Error"] = ex.Message
@@ -449,7 +449,7 @@ namespace sistemaStock.Ventanas
                         "Copia",
                         MessageBoxImage.Warning);
                     AppLog.Advertencia("Respaldo", "ImportarRespaldo", "No se pudo leer el respaldo.", "FALLA",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Origen"] = origen,
                             ["Error"] = ex.Message
@@ -459,7 +459,7 @@ namespace sistemaStock.Ventanas
 
                 ErrorReportHelper.ShowError(ex, "Error al importar respaldo:", "Copia");
                 AppLog.Error("Respaldo", "ImportarRespaldo", "Error al importar respaldo.", ex, "FALLA",
-                    detail: new Dictionary<string, string> { ["Origen"] = origen });
+                    extra: new Dictionary<string, string> { ["Origen"] = origen });
             }
             finally
             {
@@ -545,7 +545,7 @@ namespace sistemaStock.Ventanas
 
             CustomMessageBox.Show("Configuracion guardada.", "Automatico", MessageBoxButton.OK, MessageBoxImage.Information);
             AppLog.Info("Respaldo", "ConfigurarRespaldoAuto", "Configuracion de respaldo automatico guardada.", "OK",
-                detail: new Dictionary<string, string> { ["Carpeta"] = carpeta, ["Frecuencia"] = item.Content?.ToString() });
+                extra: new Dictionary<string, string> { ["Carpeta"] = carpeta, ["Frecuencia"] = item.Content?.ToString() });
         }
 
         /// <summary>

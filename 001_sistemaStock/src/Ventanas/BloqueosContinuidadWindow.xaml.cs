@@ -85,7 +85,7 @@ namespace sistemaStock.Ventanas
                 TxtResumen.Text = "No se pudo consultar. Los datos anteriores se conservan.";
                 AppLog.Advertencia("CloudOffline", "ConsultaBloqueos",
                     "No se pudo consultar el detalle.", resultado: "FALLA",
-                    datos: new Dictionary<string, string> { ["Detalle"] = ex.Message });
+                    extra: new Dictionary<string, string> { ["Detalle"] = ex.Message });
             }
             finally
             {
@@ -148,7 +148,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("CloudOffline", "AccionBloqueos",
                     "No se pudo completar la decisión.", resultado: "FALLA",
-                    datos: new Dictionary<string, string> { ["Detalle"] = ex.Message });
+                    extra: new Dictionary<string, string> { ["Detalle"] = ex.Message });
                 // The action may have partly applied, so the user is sent to the refreshed state
                 // rather than told it failed.
                 CustomMessageBox.Show(this, "No se pudo confirmar el resultado completo. Revisá el estado actualizado antes de repetir la acción.",

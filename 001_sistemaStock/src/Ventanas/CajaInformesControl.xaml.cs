@@ -173,7 +173,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Caja", "AvisoGananciasOmitido",
-                    "No se pudo evaluar el aviso de Ganancias.", phase: "OMITIDO",
+                    "No se pudo evaluar el aviso de Ganancias.", resultado: "OMITIDO",
                     extra: new Dictionary<string, string> { ["Error"] = ex.Message });
             }
         }

@@ -105,8 +105,8 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                AppLog.Error("Catalogo", "AbrirCatalogo", "No se pudo abrir el catálogo del rubro.", ex, safeSummary: "FALLA",
-                    context: new Dictionary<string, string> { ["Rubro"] = _rubro.Clave });
+                AppLog.Error("Catalogo", "AbrirCatalogo", "No se pudo abrir el catálogo del rubro.", ex, resultado: "FALLA",
+                    extra: new Dictionary<string, string> { ["Rubro"] = _rubro.Clave });
                 MostrarEstado(cargando: false, error: "No se pudo abrir el catálogo. Intentá de nuevo.");
             }
         }
@@ -360,8 +360,8 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                AppLog.Error("Catalogo", "Agregar", "No se pudieron agregar los productos del catálogo.", ex, safeSummary: "FALLA",
-                    context: new Dictionary<string, string>
+                AppLog.Error("Catalogo", "Agregar", "No se pudieron agregar los productos del catálogo.", ex, resultado: "FALLA",
+                    extra: new Dictionary<string, string>
                     {
                         ["Rubro"] = _rubro.Clave,
                         ["Elegidos"] = seleccion.Count.ToString(CultureInfo.InvariantCulture)

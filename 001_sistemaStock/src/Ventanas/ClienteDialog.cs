@@ -894,7 +894,7 @@ namespace sistemaStock.Ventanas
             ClienteEditado.Email = string.IsNullOrWhiteSpace(email) ? null : email;
 
             AppLog.Info("Clientes", "GuardarCliente", "Cliente guardado en dialogo.", "OK",
-                context: new Dictionary<string, string?>
+                extra: new Dictionary<string, string?>
                 {
                     ["ClienteId"] = ClienteEditado.Id > 0
                         ? ClienteEditado.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)

@@ -144,8 +144,8 @@ namespace sistemaStock.Ventanas
             };
             MySqlIniFile.Upsert(ini, iniReqValues);
             AppLog.Info("ConfigurarBD", "ConfigServidorMySqlTuning", "Se aplicó la configuración de rendimiento recomendada para el servidor MySQL local.",
-                originalResultado: "OK",
-                datosAntes: null,
+                resultado: "OK",
+                extra: null,
                 datosDespues: new Dictionary<string, string>
                 {
                     ["BufferPoolSize"] = bp,
@@ -159,8 +159,8 @@ namespace sistemaStock.Ventanas
             var firewallResult = LanFirewallRule.Apply(port, serviceName);
             if (firewallResult.Opened)
                 AppLog.Info("ConfigurarBD", "ConfigServidorFirewall", "Regla de firewall del servidor aplicada.",
-                    originalResultado: "OK",
-                    datosAntes: null,
+                    resultado: "OK",
+                    extra: null,
                     datosDespues: new Dictionary<string, string>
                     {
                         ["Puerto"] = port.ToString(),
@@ -205,8 +205,8 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Info("ConfigurarBD", "ConfigServidor",
                     "Configuración cancelada: ya hay otro servidor en la red.",
-                    originalResultado: "CANCELADO",
-                    datosAntes: null,
+                    resultado: "CANCELADO",
+                    extra: null,
                     datosDespues: null);
                 return;
             }
@@ -252,7 +252,7 @@ namespace sistemaStock.Ventanas
                     "ConfigServidor",
                     "La configuración MySQL requiere completar un paso previo.",
                     resultado: "CONFIGURACION_PENDIENTE",
-                    datosDespues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Motivo"] = ex.Reason
                     });
@@ -262,8 +262,8 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Info("ConfigurarBD", "ConfigServidor",
                     "Configuración de MySQL cancelada por el usuario.",
-                    originalResultado: "CANCELADO",
-                    datosAntes: null,
+                    resultado: "CANCELADO",
+                    extra: null,
                     datosDespues: null);
                 return;
             }
@@ -324,7 +324,7 @@ namespace sistemaStock.Ventanas
                     "ConfigurarBD",
                     "GuardarNube",
                     "La API devolvió un signEndpoint distinto al elegido por el usuario; se preserva el endpoint local/UI.",
-                    datosDespues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SelectedEndpoint"] = LogSanitizer.SanitizeUrl(pending.SignEndpoint),
                         ["ApiEndpoint"] = LogSanitizer.SanitizeUrl(returnedSignEndpoint)

@@ -58,7 +58,7 @@ namespace sistemaStock.Ventanas
             // de-duplication.
             var rounds = await Task.WhenAll(LanScanPorts.Select(port => LanServerScanner.ScanAsync(port, ct, true)));
             var found = rounds.SelectMany(s => s).ToList();
-            AppLog.Info("AsistenteRed", "Buscar", "Búsqueda de servidores terminada.", "OK", details: new Dictionary<string, string> { ["Encontrados"] = found.Count.ToString() });
+            AppLog.Info("AsistenteRed", "Buscar", "Búsqueda de servidores terminada.", "OK", extra: new Dictionary<string, string> { ["Encontrados"] = found.Count.ToString() });
             return found;
         }
 
@@ -145,7 +145,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex) when (ex is MySqlException or OperationCanceledException or SocketException)
             {
                 AppLog.Advertencia("AsistenteRed", "ProbarCliente", "No se pudo abrir la base de la PC principal.", "FALLA",
-                    details: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 return new LanClientCheck(false, "No se pudo abrir la base de la PC principal", ex.Message);
             }
         }
@@ -165,7 +165,7 @@ namespace sistemaStock.Ventanas
             progress.Report(new CloudWizardProgress("Guardar la conexión en esta PC", true));
             SaveLanConnectionFromWizard(isHost: false, info.Host, info.Port, info.Database, info.User, info.Password);
             AppLog.Info("AsistenteRed", "Cliente", "Esta PC quedó conectada a la PC principal.", "OK",
-                details: new Dictionary<string, string> { ["Respaldo"] = backup is null ? "0" : "1" });
+                extra: new Dictionary<string, string> { ["Respaldo"] = backup is null ? "0" : "1" });
             return Task.FromResult(new LanClientOutcome(true, $"Esta PC quedó conectada a la PC principal ({info.Host}).", backup));
         }
 
@@ -175,7 +175,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("AsistenteRed", "Copiar", "No se pudo copiar al portapapeles.", "FALLA",
-                    details: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             }
         }
 

@@ -401,7 +401,7 @@ namespace sistemaStock.Ventanas
                         ? "La escritura sin conexión quedó en modo automático."
                         : "Se designó la PC que puede escribir sin conexión.",
                     "OK",
-                    detalles: new Dictionary<string, string> { ["Equipo"] = valor ?? "AUTOMATICO" });
+                    extra: new Dictionary<string, string> { ["Equipo"] = valor ?? "AUTOMATICO" });
             }
             catch (Exception ex)
             {
@@ -411,7 +411,7 @@ namespace sistemaStock.Ventanas
                     "EscrituraOfflineDesignada",
                     "No se pudo guardar la designación de escritura sin conexión.",
                     "FALLA",
-                    detalles: new Dictionary<string, string> { ["Error"] = ex.Message });
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
             }
         }
 

@@ -295,7 +295,7 @@ namespace sistemaStock.Ventanas
                     var (title, message) = MySqlLanGuard.Describe(verdict.Value, txtDb.Text.Trim());
                     CustomMessageBox.ShowInfo(message, title);
                     AppLog.Advertencia("BaseDatos", "MigrarMySql", "Se bloqueó la migración para no reemplazar datos del servidor.", "BLOQUEADO",
-                        extraDatos: new Dictionary<string, string?> { ["Motivo"] = verdict.ToString() });
+                        extra: new Dictionary<string, string?> { ["Motivo"] = verdict.ToString() });
                     return;
                 }
 
@@ -319,7 +319,7 @@ namespace sistemaStock.Ventanas
             {
                 CustomMessageBox.ShowInfo(setupEx.Message, "Configuración MySQL requerida");
                 AppLog.Advertencia("BaseDatos", "MigrarMySql", "La configuración MySQL requiere revisión antes de migrar.", "CONFIGURACION_PENDIENTE",
-                    extraDatos: new Dictionary<string, string?> { ["Motivo"] = setupEx.Reason });
+                    extra: new Dictionary<string, string?> { ["Motivo"] = setupEx.Reason });
             }
             catch (Exception ex)
             {
@@ -331,7 +331,7 @@ namespace sistemaStock.Ventanas
                 var migrationContext = DatabaseMigrator.GetMigrationContextSummary();
                 ErrorReportHelper.ShowError(ex, "Error durante la migración. " + migrationContext, "Migración");
                 AppLog.Error("BaseDatos", "MigrarMySql", "Error durante migracion.", ex, "FALLA",
-                    extraDatos: DatabaseMigrator.GetMigrationContextForLog());
+                    extra: DatabaseMigrator.GetMigrationContextForLog());
             }
             finally
             {
@@ -496,7 +496,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("ConfigurarBD", "RecargarVistaPrincipalDispatcher",
                     "No se pudo despachar la recarga de la vista principal.",
-                    "WARN", extraDatos: new Dictionary<string, string?>
+                    "WARN", extra: new Dictionary<string, string?>
                     {
                         ["Error"] = ex.Message
                     });

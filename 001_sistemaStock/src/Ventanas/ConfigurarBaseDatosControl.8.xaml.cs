@@ -186,7 +186,7 @@ namespace sistemaStock.Ventanas
                     "MigrarNube",
                     "No se pudieron leer los conteos de la protección anti-pérdida.",
                     "FALLA",
-                    data: new System.Collections.Generic.Dictionary<string, string?>
+                    extra: new System.Collections.Generic.Dictionary<string, string?>
                     {
                         ["ExceptionType"] = guardEx.GetType().Name
                     });
@@ -222,7 +222,7 @@ namespace sistemaStock.Ventanas
                     "MigrarNube",
                     "Migración a Nube bloqueada por la protección anti-pérdida.",
                     "BLOQUEADO",
-                    data: guardCtx);
+                    extra: guardCtx);
                 // The loading overlay is hidden before a modal dialog so it does not cover the
                 // message.
                 HideLoading();
@@ -254,7 +254,7 @@ namespace sistemaStock.Ventanas
                         "MigrarNube",
                         "El usuario canceló el reemplazo de su sucursal en la nube.",
                         "CANCELADO",
-                        data: guardCtx);
+                        extra: guardCtx);
                     return false;
                 }
                 // The overlay comes back only after a confirmed replacement. On the no-prompt path
@@ -267,7 +267,7 @@ namespace sistemaStock.Ventanas
                 "MigrarNube",
                 "Protección anti-pérdida superada.",
                 "OK",
-                data: guardCtx);
+                extra: guardCtx);
             return true;
         }
 
@@ -414,7 +414,7 @@ namespace sistemaStock.Ventanas
                 "MigrarNube",
                 "Límites de plan excedidos al migrar.",
                 "FALLA",
-                data: new System.Collections.Generic.Dictionary<string, string?>
+                extra: new System.Collections.Generic.Dictionary<string, string?>
                 {
                     ["Productos"] = productCount.ToString(),
                     ["Imagenes"] = imageCount.ToString(),

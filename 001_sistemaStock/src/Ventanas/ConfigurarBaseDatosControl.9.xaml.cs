@@ -159,7 +159,7 @@ namespace sistemaStock.Ventanas
             AppLog.Advertencia("ConfigurarBD", "PrepararImagenesSQLiteTenant",
                 "Se invalidaron referencias remotas de imágenes porque la SQLite proviene de otro tenant cloud.",
                 "OK",
-                parametros: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["OriginAlias"] = originAlias,
                     ["TargetAlias"] = targetAlias,
@@ -275,7 +275,7 @@ namespace sistemaStock.Ventanas
             AppLog.Info("ConfigurarBD", "MaterializarImagenesCloudSQLite",
                 "Se materializaron imágenes cloud en copia local SQLite para permitir futuras migraciones entre tenants.",
                 null,
-                parametros: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["SourceAlias"] = sourceAlias,
                     ["Downloaded"] = downloaded.ToString(),
@@ -389,7 +389,7 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("ConfigurarBD", "BuscarOtroServidor", "No se pudo revisar la red antes de configurar el servidor.", "FALLA", parametros: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                AppLog.Advertencia("ConfigurarBD", "BuscarOtroServidor", "No se pudo revisar la red antes de configurar el servidor.", "FALLA", extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 // If the scan fails, the setup goes ahead as though no other server exists; only
                 // the exception type is logged.
                 return true;
@@ -398,7 +398,7 @@ namespace sistemaStock.Ventanas
             if (existing.Count == 0)
                 return true;
 
-            AppLog.Advertencia("ConfigurarBD", "BuscarOtroServidor", "Hay otro servidor MySQL en la red.", "AVISO", parametros: new Dictionary<string, string> { ["Encontrados"] = existing.Count.ToString() });
+            AppLog.Advertencia("ConfigurarBD", "BuscarOtroServidor", "Hay otro servidor MySQL en la red.", "AVISO", extra: new Dictionary<string, string> { ["Encontrados"] = existing.Count.ToString() });
             // Finding other servers does not block the setup; the user decides, and only Yes lets
             // it continue.
             return CustomMessageBox.Show(

@@ -127,7 +127,7 @@ namespace sistemaStock.Ventanas
                     AppLog.Error(
                         "AsistenteRed", "Migrar",
                         "MySQL quedó instalado pero falló la copia de los datos.",
-                        ex, details: DatabaseMigrator.GetMigrationContextForLog());
+                        ex, extra: DatabaseMigrator.GetMigrationContextForLog());
                     return new LanServerOutcome(
                         false,
                         "MySQL quedó instalado, pero no se pudieron pasar los datos de esta " +

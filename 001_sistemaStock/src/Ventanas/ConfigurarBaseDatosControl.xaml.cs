@@ -149,7 +149,7 @@ namespace sistemaStock.Ventanas
                 if (!message.IsOk)
                 {
                     AppLog.Advertencia("AsistenteNube", "Comprobar",
-                        $"La consulta de la cuenta Nube falló: {message.Status}.", result: "FALLA");
+                        $"La consulta de la cuenta Nube falló: {message.Status}.", resultado: "FALLA");
                     return CloudWizardCheck.Failed(message.Title, message.Message);
                 }
 
@@ -173,8 +173,8 @@ namespace sistemaStock.Ventanas
                 var cloudOpen = await TryOpenMySqlWithErrorAsync(cloudConnStr, TimeSpan.FromSeconds(8), "AsistenteNube");
                 if (cloudOpen != null)
                 {
-                    AppLog.Advertencia("AsistenteNube", "Comprobar", "La API respondió, pero no se pudo abrir la base del tenant.", result: "FALLA",
-                        extraData: new Dictionary<string, string?> { ["Error"] = cloudOpen.Detail });
+                    AppLog.Advertencia("AsistenteNube", "Comprobar", "La API respondió, pero no se pudo abrir la base del tenant.", resultado: "FALLA",
+                        extra: new Dictionary<string, string?> { ["Error"] = cloudOpen.Detail });
                     return CloudWizardCheck.Failed("No se pudo abrir la base de la nube",
                         (cloudOpen.Advice != null ? cloudOpen.Advice + "\n\nDetalle: " + cloudOpen.Detail
                          : "PRIRATO Nube respondió, pero no se pudo abrir la base de datos de tu cuenta. " +
@@ -302,8 +302,8 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("AsistenteNube", "ContarImagenes", "No se pudieron contar las imágenes locales.", result: "FALLA",
-                    extraData: new Dictionary<string, string?> { ["ExceptionType"] = ex.GetType().Name });
+                AppLog.Advertencia("AsistenteNube", "ContarImagenes", "No se pudieron contar las imágenes locales.", resultado: "FALLA",
+                    extra: new Dictionary<string, string?> { ["ExceptionType"] = ex.GetType().Name });
             }
             return (side, products, sales, clients, images);
         }
@@ -363,7 +363,7 @@ namespace sistemaStock.Ventanas
                 try
                 {
                     backup = await Task.Run(CreateBeforeCloudBackup);
-                    AppLog.Info("AsistenteNube", "Respaldo", "Respaldo local antes de sumar la PC a la nube.", result: "OK");
+                    AppLog.Info("AsistenteNube", "Respaldo", "Respaldo local antes de sumar la PC a la nube.", resultado: "OK");
                 }
                 catch (Exception ex)
                 {
@@ -448,8 +448,8 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("AsistenteNube", "PanelWeb", "No se pudo abrir el panel web.", result: "FALLA",
-                    extraData: new Dictionary<string, string?> { ["ExceptionType"] = ex.GetType().Name });
+                AppLog.Advertencia("AsistenteNube", "PanelWeb", "No se pudo abrir el panel web.", resultado: "FALLA",
+                    extra: new Dictionary<string, string?> { ["ExceptionType"] = ex.GetType().Name });
             }
         }
 

@@ -231,7 +231,7 @@ namespace sistemaStock.Ventanas
                     "Recuperacion",
                     "EmailVerificado",
                     "Email de recuperación verificado.",
-                    result: "OK");
+                    resultado: "OK");
                 CustomMessageBox.Show(
                     "El email de recuperación quedó configurado correctamente.",
                     "Listo",

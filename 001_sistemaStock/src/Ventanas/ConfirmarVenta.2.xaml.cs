@@ -433,7 +433,7 @@ new(AfipReceptorValidacion.CondicionesIva);
             // including rendering and input, has drained.
             await Dispatcher.InvokeAsync(static () => { }, DispatcherPriority.ContextIdle);
             var idleMs = _initSw.ElapsedMilliseconds;
-            AppLog.Info("Ventas", "ConfirmarVentaFirstIdle", "La ventana llegó al primer ContextIdle posterior al render.", "OK", durationMs: idleMs, extra: new Dictionary<string, string>
+            AppLog.Info("Ventas", "ConfirmarVentaFirstIdle", "La ventana llegó al primer ContextIdle posterior al render.", "OK", duracionMs: idleMs, extra: new Dictionary<string, string>
             {
                 ["Window"] = windowName,
                 ["LoadedMs"] = _loadedMs.ToString(CultureInfo.InvariantCulture),
@@ -447,7 +447,7 @@ new(AfipReceptorValidacion.CondicionesIva);
         /// </summary>
         private void LogInitTiming(long initSwMs, long prepararMs, long uiMs, long listasMs, long finMs)
         {
-            AppLog.Info("Ventas", "ConfirmarVentaInitTiming", "Tiempos parciales del constructor de ConfirmarVenta.", "OK", durationMs: finMs, extra: new Dictionary<string, string>
+            AppLog.Info("Ventas", "ConfirmarVentaInitTiming", "Tiempos parciales del constructor de ConfirmarVenta.", "OK", duracionMs: finMs, extra: new Dictionary<string, string>
             {
                 ["InitializeComponentMs"] = initSwMs.ToString(CultureInfo.InvariantCulture),
                 ["SetupBaseMs"] = (prepararMs - initSwMs).ToString(CultureInfo.InvariantCulture),
@@ -580,7 +580,7 @@ new(AfipReceptorValidacion.CondicionesIva);
 
                 sw.Stop();
                 AppLog.Info("Ventas", "ConfirmarVentaCargarClientes", "Carga diferida de clientes para ConfirmarVenta completada.", "OK",
-                    durationMs: sw.ElapsedMilliseconds,
+                    duracionMs: sw.ElapsedMilliseconds,
                     extra: new Dictionary<string, string>
                     {
                         ["Clientes"] = ClientesDisponibles.Count.ToString(CultureInfo.InvariantCulture),
@@ -594,7 +594,7 @@ new(AfipReceptorValidacion.CondicionesIva);
             catch (Exception ex)
             {
                 sw.Stop();
-                AppLog.Error("Ventas", "ConfirmarVentaCargarClientes", "Error en la carga diferida de clientes.", ex, durationMs: sw.ElapsedMilliseconds);
+                AppLog.Error("Ventas", "ConfirmarVentaCargarClientes", "Error en la carga diferida de clientes.", ex, duracionMs: sw.ElapsedMilliseconds);
             }
         }
 

@@ -259,7 +259,7 @@ public partial class ConfirmarVenta : Window, INotifyPropertyChanged, sistemaSto
                 "ConfirmarVentaCargarImpresoras",
                 "Error en la carga diferida de impresoras.",
                 ex,
-                elapsedMs: sw.ElapsedMilliseconds);
+                duracionMs: sw.ElapsedMilliseconds);
             return;
         }
 
@@ -280,7 +280,7 @@ public partial class ConfirmarVenta : Window, INotifyPropertyChanged, sistemaSto
 
         sw.Stop();
         AppLog.Info(
-            area: "Ventas",
+            entidad: "Ventas",
             accion: "ConfirmarVentaCargarImpresoras",
             mensaje: "Carga diferida de impresoras para ConfirmarVenta completada.",
             resultado: discovery.Success ? "OK" : "WARN",
@@ -306,7 +306,7 @@ public partial class ConfirmarVenta : Window, INotifyPropertyChanged, sistemaSto
                     "CargarImpresoras",
                     discovery.UserMessage ?? "No se pudieron consultar las impresoras.",
                     resultado: "WARN",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Codigo"] = discovery.ErrorCode,
                         ["Impresoras"] = discovery.PrinterListSummary
@@ -320,7 +320,7 @@ public partial class ConfirmarVenta : Window, INotifyPropertyChanged, sistemaSto
                     discovery.UserMessage ?? "No se pudieron consultar las impresoras.",
                     discovery.Exception,
                     resultado: "FALLA",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Codigo"] = discovery.ErrorCode,
                         ["Impresoras"] = discovery.PrinterListSummary

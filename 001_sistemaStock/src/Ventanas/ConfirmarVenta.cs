@@ -114,9 +114,9 @@ namespace sistemaStock.Ventanas
                     "CobroExcedeLimiteCredito",
                     "El usuario canceló el cobro porque el cliente supera su límite de crédito.",
                     resultado: "CANCELADO",
-                    entidadTipo: "Cliente",
+                    entidad: "Cliente",
                     entidadId: ClienteSeleccionado?.Id.ToString(CultureInfo.InvariantCulture),
-                    datosAntes: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Limite"] = (LimiteCreditoCliente ?? 0m).ToString(CultureInfo.InvariantCulture),
                         ["Saldo"] = SaldoCliente.ToString(CultureInfo.InvariantCulture),
@@ -130,9 +130,9 @@ namespace sistemaStock.Ventanas
                 "CobroExcedeLimiteCredito",
                 "El usuario confirmó cobrar una venta que supera el límite de crédito del cliente.",
                 resultado: "AUTORIZADO",
-                entidadTipo: "Cliente",
+                entidad: "Cliente",
                 entidadId: ClienteSeleccionado?.Id.ToString(CultureInfo.InvariantCulture),
-                datosAntes: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Limite"] = (LimiteCreditoCliente ?? 0m).ToString(CultureInfo.InvariantCulture),
                     ["Saldo"] = SaldoCliente.ToString(CultureInfo.InvariantCulture),

@@ -125,7 +125,7 @@ namespace sistemaStock.Ventanas
                     AppLog.Advertencia("Ayuda", "Contactanos",
                         "Falló el envío de contacto por la API; se usa otro canal.",
                         "FALLBACK",
-                        datosExtra: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });
@@ -148,7 +148,7 @@ namespace sistemaStock.Ventanas
                     AppLog.Advertencia("Ayuda", "Contactanos",
                         "Falló el envío de contacto por la ruta de soporte; se usa SMTP.",
                         "FALLBACK",
-                        datosExtra: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["ExceptionType"] = ex.GetType().Name
                         });

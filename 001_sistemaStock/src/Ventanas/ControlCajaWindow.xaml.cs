@@ -87,8 +87,8 @@ namespace sistemaStock.Ventanas
                     "ControlCajaWindowInit",
                     "Métricas de inicialización de ControlCajaWindow.",
                     "OK",
-                    durationMs: renderedMs,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: renderedMs,
+                    extra: new Dictionary<string, string>
                     {
                         ["ConstructorMs"] = constructorMs.ToString(CultureInfo.InvariantCulture),
                         ["InitToLoadedMs"] = (loadedMs - constructorMs).ToString(CultureInfo.InvariantCulture),
@@ -188,8 +188,8 @@ namespace sistemaStock.Ventanas
                 "ControlCajaInitTiming",
                 "Tiempos parciales de inicialización de Control de caja.",
                 "OK",
-                durationMs: totalMs,
-                extraData: new Dictionary<string, string>
+                duracionMs: totalMs,
+                extra: new Dictionary<string, string>
                 {
                     ["DiferidoMs"] = inicioMs.ToString(CultureInfo.InvariantCulture),
                     ["PermisosMs"] = (permisosMs - inicioMs).ToString(CultureInfo.InvariantCulture),
@@ -278,7 +278,7 @@ namespace sistemaStock.Ventanas
                     "OK",
                     entidad: "CajaSesion",
                     entidadId: _sesionActiva.Id.ToString(CultureInfo.InvariantCulture),
-                    extraData: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["UsuarioActualId"] = usuarioId.ToString(CultureInfo.InvariantCulture),
                         ["UsuarioActual"] = App.CurrentUser?.Username,
@@ -344,8 +344,8 @@ namespace sistemaStock.Ventanas
                     "RefrescarCajaSinSesion",
                     "No se encontro caja activa para la sucursal y terminal actuales.",
                     "SIN_SESION",
-                    durationMs: swRefrescar.ElapsedMilliseconds,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: swRefrescar.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["SesionCheckMs"] = sesionMs.ToString(CultureInfo.InvariantCulture),
                         ["CierresObservados"] = "DIFERIDO",
@@ -381,8 +381,8 @@ namespace sistemaStock.Ventanas
                     "RefrescarCajaVistaLista",
                     "Control de caja muestra la sesion activa y carga el reporte definitivo en segundo plano.",
                     "OK",
-                    durationMs: swRefrescar.ElapsedMilliseconds,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: swRefrescar.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["SesionCheckMs"] = sesionMs.ToString(CultureInfo.InvariantCulture),
                         ["CierresObservadosMs"] = (cierresMs - sesionMs).ToString(CultureInfo.InvariantCulture),
@@ -526,8 +526,8 @@ namespace sistemaStock.Ventanas
                     "RefrescarCaja",
                     "Refresco de caja completado con el reporte canonico.",
                     "OK",
-                    durationMs: swRefrescar.ElapsedMilliseconds,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: swRefrescar.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["SesionCheckMs"] = sesionMs.ToString(CultureInfo.InvariantCulture),
                         ["CierresObservadosMs"] = (cierresMs - sesionMs).ToString(CultureInfo.InvariantCulture),
@@ -564,10 +564,10 @@ namespace sistemaStock.Ventanas
                     "ReporteCajaSesionActivaDiferido",
                     "No se pudo cargar el reporte definitivo de caja activa fuera del camino critico.",
                     "FALLA",
-                    durationMs: swRefrescar.ElapsedMilliseconds,
+                    duracionMs: swRefrescar.ElapsedMilliseconds,
                     entidad: "CajaSesion",
                     entidadId: sesion.Id.ToString(CultureInfo.InvariantCulture),
-                    extraData: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message,
                         ["Tipo"] = ex.GetType().Name,
@@ -676,8 +676,8 @@ namespace sistemaStock.Ventanas
                     "CierresObservadosDiferido",
                     "Resumen de cierres observados cargado fuera del camino critico.",
                     refreshVersion == _refreshVersion ? "OK" : "STALE",
-                    durationMs: sw.ElapsedMilliseconds,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: sw.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["SucursalId"] = sucursalId.ToString(CultureInfo.InvariantCulture),
                         ["TerminalId"] = terminalId,
@@ -692,8 +692,8 @@ namespace sistemaStock.Ventanas
                     "CierresObservadosDiferido",
                     "No se pudo cargar el resumen de cierres observados fuera del camino critico.",
                     "FALLA",
-                    durationMs: sw.ElapsedMilliseconds,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: sw.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message,
                         ["Tipo"] = ex.GetType().Name,
@@ -755,8 +755,8 @@ namespace sistemaStock.Ventanas
                     "MontoAperturaSugeridoDiferido",
                     "Monto de apertura sugerido cargado fuera del camino critico.",
                     refreshVersion == _refreshVersion ? "OK" : "STALE",
-                    durationMs: sw.ElapsedMilliseconds,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: sw.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["SucursalId"] = sucursalId.ToString(CultureInfo.InvariantCulture),
                         ["TerminalId"] = terminalId,
@@ -771,8 +771,8 @@ namespace sistemaStock.Ventanas
                     "MontoAperturaSugeridoDiferido",
                     "No se pudo cargar el monto de apertura sugerido fuera del camino critico.",
                     "FALLA",
-                    durationMs: sw.ElapsedMilliseconds,
-                    extraData: new Dictionary<string, string>
+                    duracionMs: sw.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message,
                         ["Tipo"] = ex.GetType().Name,
@@ -926,8 +926,8 @@ namespace sistemaStock.Ventanas
                 "CargarPermisosCaja",
                 "Carga de permisos de Control de caja completada.",
                 swPermisos.ElapsedMilliseconds > 500 ? "LENTO" : "OK",
-                durationMs: swPermisos.ElapsedMilliseconds,
-                extraData: new Dictionary<string, string>
+                duracionMs: swPermisos.ElapsedMilliseconds,
+                extra: new Dictionary<string, string>
                 {
                     ["PuedeMover"] = puedeMover ? "SI" : "NO",
                     ["Abrir"] = _canAbrirCaja ? "SI" : "NO",

@@ -1038,19 +1038,19 @@ namespace sistemaStock.Ventanas
             if (impresorasDisponibles.Success)
             {
                 Info("Presupuestos", nameof(CargarImpresoras), "Impresoras cargadas.", "OK",
-                    extras: new() { ["Cantidad"] = Impresoras.Count.ToString(CultureInfo.InvariantCulture), ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
+                    extra: new() { ["Cantidad"] = Impresoras.Count.ToString(CultureInfo.InvariantCulture), ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
             }
             else
             {
                 if (impresorasDisponibles.IsRpcUnavailable)
                 {
                     Advertencia("Presupuestos", nameof(CargarImpresoras), impresorasDisponibles.UserMessage ?? "No se pudieron consultar las impresoras.", "WARN",
-                        extras: new() { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
+                        extra: new() { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
                 }
                 else if (impresorasDisponibles.Exception != null)
                 {
                     Error("Presupuestos", nameof(CargarImpresoras), impresorasDisponibles.UserMessage ?? "Error al cargar impresoras.", impresorasDisponibles.Exception, "FALLA",
-                        extras: new() { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
+                        extra: new() { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
                 }
             }
         }
@@ -1087,7 +1087,7 @@ namespace sistemaStock.Ventanas
             {
                 Resultado = solicitud;
                 Info("Presupuestos", "GuardarPresupuesto", "Presupuesto guardado.", "OK",
-                    extras: new() { ["Imprimir"] = "NO", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture) });
+                    extra: new() { ["Imprimir"] = "NO", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture) });
                 DialogResult = true;
                 Close();
             }
@@ -1099,7 +1099,7 @@ namespace sistemaStock.Ventanas
             {
                 Resultado = solicitud;
                 Info("Presupuestos", "GuardarPresupuesto", "Presupuesto guardado e imprimir.", "OK",
-                    extras: new() { ["Imprimir"] = "SI", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture), ["Impresora"] = solicitud.Impresora });
+                    extra: new() { ["Imprimir"] = "SI", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture), ["Impresora"] = solicitud.Impresora });
                 DialogResult = true;
                 Close();
             }
@@ -1285,7 +1285,7 @@ namespace sistemaStock.Ventanas
             {
                 BuscandoConstancia = true;
                 Mouse.OverrideCursor = Cursors.Wait;
-                Info("Presupuestos", "BuscarConstancia", "Inicio de busqueda AFIP.", "OK", extras: new() { ["Documento"] = documento });
+                Info("Presupuestos", "BuscarConstancia", "Inicio de busqueda AFIP.", "OK", extra: new() { ["Documento"] = documento });
 
                 var resultado = await _constanciaService.BuscarPersonaAsync(documento, _constanciaCts.Token);
 
@@ -1298,13 +1298,13 @@ namespace sistemaStock.Ventanas
                         MessageBoxImage.Information);
 
                     Advertencia("Presupuestos", "BuscarConstancia", "Sin resultados AFIP.", "FALLA",
-                        extras: new() { ["Documento"] = documento });
+                        extra: new() { ["Documento"] = documento });
                     return;
                 }
 
                 AplicarDatosConstancia(resultado, documento);
                 Info("Presupuestos", "BuscarConstancia", "Datos AFIP aplicados.", "OK",
-                    extras: new() { ["Documento"] = documento });
+                    extra: new() { ["Documento"] = documento });
             }
             catch (OperationCanceledException)
             {
@@ -1319,7 +1319,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxImage.Warning);
 
                 Advertencia("Presupuestos", "BuscarConstancia", "Respuesta AFIP con advertencia.", "FALLA",
-                    extras: new() { ["Documento"] = documento });
+                    extra: new() { ["Documento"] = documento });
             }
             catch (Exception ex)
             {
@@ -1330,7 +1330,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxImage.Error);
 
                 Error("Presupuestos", "BuscarConstancia", "Error al consultar AFIP.", ex, "FALLA",
-                    extras: new() { ["Documento"] = documento });
+                    extra: new() { ["Documento"] = documento });
             }
             finally
             {

@@ -315,7 +315,7 @@ public partial class CustomBarcodeControl : System.Windows.Controls.UserControl
         AppLog.Info("Etiquetas", "SeleccionDesdeOrigen",
             "Otra pantalla pidió imprimir etiquetas de unos productos.",
             _dataLoaded ? "LISTADO_CARGADO" : "ESPERA_LISTADO",
-            detalles: new Dictionary<string, string>
+            extra: new Dictionary<string, string>
             {
                 ["Origen"] = origen,
                 ["Productos"] = ids.Count.ToString(CultureInfo.InvariantCulture)
@@ -417,11 +417,11 @@ public partial class CustomBarcodeControl : System.Windows.Controls.UserControl
         detalle["IdsDesconocidos"] = string.Join(",", resultado.UnknownIds);
         if (resultado.UnknownIds.Count == 0)
             AppLog.Info("Etiquetas", "SeleccionDesdeOrigenAplicada", "Se marcaron los productos pedidos por otra pantalla.",
-                "OK", detalles: detalle);
+                "OK", extra: detalle);
         else
             AppLog.Advertencia("Etiquetas", "SeleccionDesdeOrigenAplicada",
                 "Algunos productos pedidos por otra pantalla no están en el listado y se ignoraron.", "IDS_DESCONOCIDOS",
-                detalles: detalle);
+                extra: detalle);
 
         // Devuelve el mayor id marcado, o null si no se marcó ninguno.
         return resultado.Checked == 0

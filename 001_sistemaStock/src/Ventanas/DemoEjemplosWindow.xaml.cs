@@ -101,7 +101,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("DemoEjemplos", "CargaFallo", "No se pudieron cargar los productos de ejemplo.",
-                    "FALLA", error: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                    "FALLA", extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
                 // A failure is turned into a result with zero created, so the flow below shows the
                 // Fallo screen instead of throwing.
                 carga = new DemoEjemplosCarga(_total, 0);

@@ -113,7 +113,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Licencia", "DemoResumenFinal", "No se pudo armar el resumen de la prueba; se oculta.",
-                    "OMITIDO", data: new Dictionary<string, string?> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                    "OMITIDO", extra: new Dictionary<string, string?> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
                 MostrarResumen(null);
             }
         }

@@ -517,7 +517,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             catch (Exception ex)
             {
                 ErrorMessage = ex.Message;
-                AppLog.Error("Notas", "EmitirNota", "Error al obtener numero interno de nota.", ex, "FALLA", context: new Dictionary<string, string>
+                AppLog.Error("Notas", "EmitirNota", "Error al obtener numero interno de nota.", ex, "FALLA", extra: new Dictionary<string, string>
                 {
                     ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture)
                 });
@@ -529,7 +529,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
                 // The note counts as forced only when the service was available and the user chose
                 // non-fiscal anyway. If the service is unavailable, it is a fallback instead.
                 var forzada = _afipDisponible && EmitirComoNoFiscal;
-                AppLog.Info("Notas", "EmitirNotaNoFiscal", "Se emite nota como no fiscal.", "OK", context: new Dictionary<string, string>
+                AppLog.Info("Notas", "EmitirNotaNoFiscal", "Se emite nota como no fiscal.", "OK", extra: new Dictionary<string, string>
                 {
                     ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                     ["Forzada"] = forzada ? "Si" : "No"
@@ -570,7 +570,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
                 }
 
                 ErrorMessage = respuesta.ErrorMsg ?? "ARCA rechazó la nota.";
-                AppLog.Advertencia("Notas", "EmitirNota", "AFIP rechazo la nota.", "FALLA", context: new Dictionary<string, string>
+                AppLog.Advertencia("Notas", "EmitirNota", "AFIP rechazo la nota.", "FALLA", extra: new Dictionary<string, string>
                 {
                     ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                     ["Detalle"] = ErrorMessage ?? "Sin detalle"
@@ -600,7 +600,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             catch (Exception exPdf)
             {
                 ObservacionesAfip.Add("PDF: " + exPdf.Message);
-                AppLog.Advertencia("Notas", "GenerarPdfNota", "No se pudo generar el PDF de la nota.", "FALLA", context: new Dictionary<string, string>
+                AppLog.Advertencia("Notas", "GenerarPdfNota", "No se pudo generar el PDF de la nota.", "FALLA", extra: new Dictionary<string, string>
                 {
                     ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                     ["Detalle"] = exPdf.Message
@@ -640,7 +640,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             ImprimirNotaSiCorresponde(pdfPath);
             await EnviarNotaPorEmailSiCorrespondeAsync(pdfPath, numeroInternoActual, notaId);
 
-            AppLog.Info("Notas", "EmitirNota", "Nota emitida correctamente.", "OK", context: new Dictionary<string, string>
+            AppLog.Info("Notas", "EmitirNota", "Nota emitida correctamente.", "OK", extra: new Dictionary<string, string>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                 ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture),
@@ -657,7 +657,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             // Mostrar un mensaje entendible con detalle técnico cuando está disponible.
             var errorDetalle = ObtenerMensajeErrorUsuario(ex);
             ErrorMessage = errorDetalle;
-            AppLog.Error("Notas", "EmitirNota", "Error inesperado al emitir la nota.", ex, "FALLA", context: new Dictionary<string, string>
+            AppLog.Error("Notas", "EmitirNota", "Error inesperado al emitir la nota.", ex, "FALLA", extra: new Dictionary<string, string>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture)
             });

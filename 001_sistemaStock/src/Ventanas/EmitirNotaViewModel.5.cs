@@ -106,7 +106,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             }
             catch (Exception exNotas)
             {
-                AppLog.Advertencia("Notas", "GuardarNotaPendiente", "No se pudo validar nota pendiente existente.", "FALLA", data: new Dictionary<string, string?>
+                AppLog.Advertencia("Notas", "GuardarNotaPendiente", "No se pudo validar nota pendiente existente.", "FALLA", extra: new Dictionary<string, string?>
                 {
                     ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                     ["Detalle"] = exNotas.Message
@@ -207,7 +207,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             var notaId = await _dbHelper.SaveNotaAfipAsync(notaPendiente, comprobantes, CrearDetallesNotaParaPersistir());
             // The snapshot is written after the save because it needs the id returned by it.
             await PersistirSnapshotAsync(notaId);
-            AppLog.Info("Notas", "GuardarNotaPendiente", "Nota pendiente registrada en historial.", "OK", data: new Dictionary<string, string?>
+            AppLog.Info("Notas", "GuardarNotaPendiente", "Nota pendiente registrada en historial.", "OK", extra: new Dictionary<string, string?>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                 ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture)
@@ -216,7 +216,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
         }
         catch (Exception exPend)
         {
-            AppLog.Error("Notas", "GuardarNotaPendiente", "Error al guardar nota pendiente.", exPend, "FALLA", data: new Dictionary<string, string?>
+            AppLog.Error("Notas", "GuardarNotaPendiente", "Error al guardar nota pendiente.", exPend, "FALLA", extra: new Dictionary<string, string?>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture)
             });
@@ -236,7 +236,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
         if (items.Count == 0)
         {
             ErrorMessage = "La nota no posee ítems seleccionados.";
-            AppLog.Advertencia("Notas", "EmitirNotaNoFiscal", "No hay items seleccionados para la nota.", "FALLA", data: new Dictionary<string, string?>
+            AppLog.Advertencia("Notas", "EmitirNotaNoFiscal", "No hay items seleccionados para la nota.", "FALLA", extra: new Dictionary<string, string?>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture)
             });
@@ -247,7 +247,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
         if (!destino.Success)
         {
             ErrorMessage = destino.WarningMessage ?? "No se pudo preparar la carpeta para guardar la nota.";
-            AppLog.Advertencia("Notas", "EmitirNotaNoFiscal", "No se pudo preparar la carpeta de PDF.", "FALLA", data: new Dictionary<string, string?>
+            AppLog.Advertencia("Notas", "EmitirNotaNoFiscal", "No se pudo preparar la carpeta de PDF.", "FALLA", extra: new Dictionary<string, string?>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                 ["Detalle"] = destino.WarningMessage
@@ -275,7 +275,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
         catch (Exception ex)
         {
             ErrorMessage = ex.Message;
-            AppLog.Error("Notas", "EmitirNotaNoFiscal", "No se pudo obtener numero interno para nota no fiscal.", ex, "FALLA", data: new Dictionary<string, string?>
+            AppLog.Error("Notas", "EmitirNotaNoFiscal", "No se pudo obtener numero interno para nota no fiscal.", ex, "FALLA", extra: new Dictionary<string, string?>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture)
             });
@@ -362,7 +362,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
         catch (Exception ex)
         {
             ObservacionesAfip.Add($"PDF: {ex.Message}");
-            AppLog.Advertencia("Notas", "EmitirNotaNoFiscal", "No se pudo generar el PDF no fiscal.", "FALLA", data: new Dictionary<string, string?>
+            AppLog.Advertencia("Notas", "EmitirNotaNoFiscal", "No se pudo generar el PDF no fiscal.", "FALLA", extra: new Dictionary<string, string?>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                 ["Detalle"] = ex.Message
@@ -401,7 +401,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
         ImprimirNotaSiCorresponde(pdfPath);
         await EnviarNotaPorEmailSiCorrespondeAsync(pdfPath, numeroInterno, notaId);
 
-        AppLog.Info("Notas", "EmitirNotaNoFiscal", "Nota no fiscal emitida correctamente.", "OK", data: new Dictionary<string, string?>
+        AppLog.Info("Notas", "EmitirNotaNoFiscal", "Nota no fiscal emitida correctamente.", "OK", extra: new Dictionary<string, string?>
         {
             ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
             ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture),

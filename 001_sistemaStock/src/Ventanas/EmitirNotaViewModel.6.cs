@@ -25,7 +25,7 @@ namespace sistemaStock.Ventanas
                 ObservacionesAfip.Add("Impresión: No se generó un PDF para imprimir.");
                 AppLog.Advertencia(
                     modulo: "Notas",
-                    operacion: nameof(ImprimirNota),
+                    accion: nameof(ImprimirNota),
                     mensajeUsuario: "No hay PDF para imprimir.",
                     resultado: "FALLA",
                     detalles: new Dictionary<string, string>
@@ -40,7 +40,7 @@ namespace sistemaStock.Ventanas
                 ObservacionesAfip.Add($"Impresión: No se encontró el archivo {Path.GetFileName(pdfPath)} para imprimir.");
                 AppLog.Advertencia(
                     modulo: "Notas",
-                    operacion: nameof(ImprimirNota),
+                    accion: nameof(ImprimirNota),
                     mensajeUsuario: "No se encontro el archivo PDF para imprimir.",
                     resultado: "FALLA",
                     detalles: new Dictionary<string, string>
@@ -92,7 +92,7 @@ namespace sistemaStock.Ventanas
                     ObservacionesAfip.Add($"Impresión: No se pudo analizar el PDF para separar copias. {exSplit.Message}");
                     AppLog.Advertencia(
                         modulo: "Notas",
-                        operacion: nameof(ImprimirNota),
+                        accion: nameof(ImprimirNota),
                         mensajeUsuario: "No se pudo separar copias del PDF.",
                         resultado: "FALLA",
                         detalles: new Dictionary<string, string>
@@ -123,7 +123,7 @@ namespace sistemaStock.Ventanas
                 ObservacionesAfip.Add($"Impresión: {ex.Message}");
                 AppLog.Error(
                     modulo: "Notas",
-                    operacion: nameof(ImprimirNota),
+                    accion: nameof(ImprimirNota),
                     mensajeUsuario: "Error al imprimir la nota.",
                     ex: ex,
                     resultado: "FALLA",

@@ -102,7 +102,7 @@ namespace sistemaStock.Ventanas
                     "AplicarCuentaCorriente",
                     "Crédito de nota aplicado a cuenta corriente.",
                     "OK",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ClienteId"] = clienteId.ToString(CultureInfo.InvariantCulture),
                         ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture),
@@ -121,7 +121,7 @@ namespace sistemaStock.Ventanas
                     "No se pudo aplicar el crédito de la nota a la cuenta corriente.",
                     ex,
                     "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                         ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture)
@@ -217,7 +217,7 @@ namespace sistemaStock.Ventanas
                 "GuardarNota",
                 "Nota fiscal guardada en historial.",
                 "OK",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                     ["NotaId"] = notaIdGuardada.ToString(CultureInfo.InvariantCulture),
@@ -313,7 +313,7 @@ namespace sistemaStock.Ventanas
                 "GuardarNotaNoFiscal",
                 "Nota no fiscal guardada en historial.",
                 "OK",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                     ["NotaId"] = notaIdGuardada.ToString(CultureInfo.InvariantCulture),
@@ -346,7 +346,7 @@ namespace sistemaStock.Ventanas
                     "GuardarSnapshotNota",
                     "No se pudo guardar el snapshot de la nota.",
                     "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = notaId.ToString(CultureInfo.InvariantCulture),
                         ["Detalle"] = ex.Message

@@ -233,7 +233,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 _acreditadoPrevio = null;
-                AppLog.Advertencia("Notas", "TopeAcreditable", "No se pudieron leer las notas previas de la factura.", "FALLA", detalles: new Dictionary<string, string>
+                AppLog.Advertencia("Notas", "TopeAcreditable", "No se pudieron leer las notas previas de la factura.", "FALLA", extra: new Dictionary<string, string>
                 {
                     ["Error"] = ex.Message
                 });

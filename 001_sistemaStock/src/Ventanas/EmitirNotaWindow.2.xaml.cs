@@ -328,8 +328,8 @@ namespace sistemaStock.Ventanas
                     "Notas",
                     nameof(CargarImpresoras),
                     "Impresoras cargadas para emisión de notas.",
-                    codigo: "OK",
-                    contextJson: new Dictionary<string, string?>
+                    resultado: "OK",
+                    extra: new Dictionary<string, string?>
                     {
                         ["Cantidad"] = resultado.Printers.Count.ToString(CultureInfo.InvariantCulture),
                         ["Impresoras"] = resultado.PrinterListSummary,
@@ -347,8 +347,8 @@ namespace sistemaStock.Ventanas
                         "Notas",
                         nameof(CargarImpresoras),
                         resultado.UserMessage ?? "No se pudieron consultar las impresoras.",
-                        codigo: "WARN",
-                        contextJson: new Dictionary<string, string?>
+                        resultado: "WARN",
+                        extra: new Dictionary<string, string?>
                         {
                             ["Codigo"] = resultado.ErrorCode,
                             ["Impresoras"] = resultado.PrinterListSummary
@@ -362,7 +362,7 @@ namespace sistemaStock.Ventanas
                         resultado.UserMessage ?? "No se pudieron consultar las impresoras.",
                         resultado.Exception,
                         "FALLA",
-                        contextJson: new Dictionary<string, string?>
+                        extra: new Dictionary<string, string?>
                         {
                             ["Codigo"] = resultado.ErrorCode,
                             ["Impresoras"] = resultado.PrinterListSummary

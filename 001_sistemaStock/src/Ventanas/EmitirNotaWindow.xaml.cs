@@ -232,7 +232,7 @@ namespace sistemaStock.Ventanas
 
         private void Cancelar_Click(object sender, RoutedEventArgs e)
         {
-            AppLog.Info("Notas", "CancelarAsistente", "El usuario cancelo la emision de la nota.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+            AppLog.Info("Notas", "CancelarAsistente", "El usuario cancelo la emision de la nota.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
             {
                 ["PasoActual"] = _viewModel.CurrentStep.ToString(CultureInfo.InvariantCulture)
             });
@@ -242,7 +242,7 @@ namespace sistemaStock.Ventanas
 
         private void Anterior_Click(object sender, RoutedEventArgs e)
         {
-            AppLog.Info("Notas", "RetrocederPaso", "Se retrocede un paso en el asistente.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+            AppLog.Info("Notas", "RetrocederPaso", "Se retrocede un paso en el asistente.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
             {
                 ["PasoActual"] = _viewModel.CurrentStep.ToString(CultureInfo.InvariantCulture)
             });
@@ -263,7 +263,7 @@ namespace sistemaStock.Ventanas
             // Steps 0 and 1 only move forward; only step 2 (summary) issues the note.
             if (_viewModel.CurrentStep < 2)
             {
-                AppLog.Info("Notas", "AvanzarPaso", "Se avanza un paso en el asistente.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+                AppLog.Info("Notas", "AvanzarPaso", "Se avanza un paso en el asistente.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
                 {
                     ["PasoActual"] = _viewModel.CurrentStep.ToString(CultureInfo.InvariantCulture)
                 });
@@ -309,7 +309,7 @@ namespace sistemaStock.Ventanas
             // step.
             if (!string.IsNullOrWhiteSpace(resultado.Mensaje))
             {
-                AppLog.Advertencia("Notas", "EmitirNota", "La nota no se pudo emitir.", "FALLA", data: new System.Collections.Generic.Dictionary<string, string>
+                AppLog.Advertencia("Notas", "EmitirNota", "La nota no se pudo emitir.", "FALLA", extra: new System.Collections.Generic.Dictionary<string, string>
                 {
                     ["Motivo"] = resultado.Mensaje
                 });
@@ -352,7 +352,7 @@ namespace sistemaStock.Ventanas
                 {
                     var (producto, cantidad, listaId) = dialog.Resultado.Value;
                     await _viewModel.AgregarNuevoItemDesdeProductoAsync(producto, cantidad, listaId);
-                    AppLog.Info("Notas", "AgregarProductoDebito", "Se agrego un producto a la nota de debito.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+                    AppLog.Info("Notas", "AgregarProductoDebito", "Se agrego un producto a la nota de debito.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["ProductoId"] = producto.Id.ToString(CultureInfo.InvariantCulture),
                         ["Cantidad"] = cantidad.ToString(CultureInfo.InvariantCulture),
@@ -388,7 +388,7 @@ namespace sistemaStock.Ventanas
                 if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.ProductoName))
                 {
                     _viewModel.AgregarNuevoItemManual(dialog.ProductoName, dialog.Precio, dialog.Cantidad, dialog.AlicuotaIvaPct);
-                    AppLog.Info("Notas", "AgregarItemManualDebito", "Se agrego un item manual a la nota de debito.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+                    AppLog.Info("Notas", "AgregarItemManualDebito", "Se agrego un item manual a la nota de debito.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["Descripcion"] = dialog.ProductoName,
                         ["Cantidad"] = dialog.Cantidad.ToString(CultureInfo.InvariantCulture),
@@ -463,7 +463,7 @@ namespace sistemaStock.Ventanas
                 // is shown or logged.
                 if (!string.IsNullOrWhiteSpace(mensaje))
                 {
-                    AppLog.Advertencia("Notas", "AjusteDebito", "No se pudo aplicar el ajuste de debito.", "FALLA", data: new System.Collections.Generic.Dictionary<string, string>
+                    AppLog.Advertencia("Notas", "AjusteDebito", "No se pudo aplicar el ajuste de debito.", "FALLA", extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["Motivo"] = mensaje,
                         ["AjusteArs"] = ajuste.ToString(CultureInfo.InvariantCulture)
@@ -478,7 +478,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            AppLog.Info("Notas", "AjusteDebito", "Se aplico un ajuste a la nota de debito.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+            AppLog.Info("Notas", "AjusteDebito", "Se aplico un ajuste a la nota de debito.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
             {
                 ["AjusteArs"] = ajuste.ToString(CultureInfo.InvariantCulture)
             });
@@ -504,7 +504,7 @@ namespace sistemaStock.Ventanas
             if (sender is FrameworkElement element && element.DataContext is PagoDetalle pagoDetalle)
             {
                 _viewModel.QuitarPagoDebito(pagoDetalle);
-                AppLog.Info("Notas", "QuitarPagoDebito", "Se quito un pago de la nota de debito.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+                AppLog.Info("Notas", "QuitarPagoDebito", "Se quito un pago de la nota de debito.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
                 {
                     ["Metodo"] = pagoDetalle.Metodo,
                     ["Monto"] = pagoDetalle.Monto.ToString(CultureInfo.InvariantCulture)

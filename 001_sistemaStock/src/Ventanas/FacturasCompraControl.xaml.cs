@@ -177,7 +177,7 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ListasPrecios", "No se pudieron leer las listas de precios; se usa la lista 1.", "WARN", detalles: new Dictionary<string, string> { ["Detalle"] = ex.Message });
+                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ListasPrecios", "No se pudieron leer las listas de precios; se usa la lista 1.", "WARN", extra: new Dictionary<string, string> { ["Detalle"] = ex.Message });
                 listas = sistemaStock.Helpers.PrecioListaHelper.NormalizeListas(null);
             }
 
@@ -622,7 +622,7 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "AvisoApiKey", "No se pudo comprobar la API Key de Gemini para el aviso.", "WARN", detalles: new Dictionary<string, string> { ["Detalle"] = ex.Message });
+                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "AvisoApiKey", "No se pudo comprobar la API Key de Gemini para el aviso.", "WARN", extra: new Dictionary<string, string> { ["Detalle"] = ex.Message });
                 // If the check fails, the notice is hidden rather than blocking the screen.
                 mostrar = false;
             }
@@ -785,7 +785,7 @@ namespace sistemaStock.Ventanas
 
             _cargaLoteCancelada = false;
             string[] archivos = dialog.FileNames;
-            sistemaStock.Helpers.AppLog.Info("Facturas", "CargarFactura", "Se selecciona archivo de factura.", "OK", detalles: new Dictionary<string, string>
+            sistemaStock.Helpers.AppLog.Info("Facturas", "CargarFactura", "Se selecciona archivo de factura.", "OK", extra: new Dictionary<string, string>
             {
                 ["Archivo"] = string.Join(", ", archivos.Select(x => sistemaStock.Helpers.LogSanitizer.SafePath(x))),
                 ["Cantidad"] = archivos.Length.ToString(),
@@ -961,7 +961,7 @@ namespace sistemaStock.Ventanas
                 sistemaStock.Helpers.CustomMessageBox.Show(
                     "El proceso se canceló antes de finalizar. Si necesitas volver a intentarlo, recargá el archivo.",
                     "Facturas");
-                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "CargarFactura", "Proceso de carga cancelado.", "CANCELADO", detalles: new Dictionary<string, string> { ["Archivo"] = sistemaStock.Helpers.LogSanitizer.SafePath(file) });
+                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "CargarFactura", "Proceso de carga cancelado.", "CANCELADO", extra: new Dictionary<string, string> { ["Archivo"] = sistemaStock.Helpers.LogSanitizer.SafePath(file) });
             }
             catch (Exception ex) when (_cts == cts)
             {
@@ -1001,12 +1001,12 @@ namespace sistemaStock.Ventanas
                 }
 
                 sistemaStock.Helpers.ErrorReportHelper.ShowError(ex, message, "Facturas", false);
-                sistemaStock.Helpers.AppLog.Error("Facturas", "CargarFactura", "Error al procesar factura.", ex, "FALLA", detalles: new Dictionary<string, string> { ["Archivo"] = sistemaStock.Helpers.LogSanitizer.SafePath(file) });
+                sistemaStock.Helpers.AppLog.Error("Facturas", "CargarFactura", "Error al procesar factura.", ex, "FALLA", extra: new Dictionary<string, string> { ["Archivo"] = sistemaStock.Helpers.LogSanitizer.SafePath(file) });
             }
             catch (Exception ex)
             {
                 // Una carga posterior reemplazó a esta; su error no se muestra.
-                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "CargarFacturaDesplazada", "Falló una carga de factura desplazada por otra posterior; se ignora sin mostrar nada.", "IGNORADO", detalles: new Dictionary<string, string>
+                sistemaStock.Helpers.AppLog.Advertencia("Facturas", "CargarFacturaDesplazada", "Falló una carga de factura desplazada por otra posterior; se ignora sin mostrar nada.", "IGNORADO", extra: new Dictionary<string, string>
                 {
                     ["Archivo"] = sistemaStock.Helpers.LogSanitizer.SafePath(file),
                     ["Error"] = ex.GetType().Name,
@@ -1145,7 +1145,7 @@ namespace sistemaStock.Ventanas
             var sw = Stopwatch.StartNew();
             sistemaStock.Helpers.AppLog.Info("Facturas", "ParseInicio",
                 $"ParseGeminiFactura: '{Path.GetFileName(path)}'",
-                detalles: new Dictionary<string, string> { ["archivo"] = Path.GetFileName(path) });
+                extra: new Dictionary<string, string> { ["archivo"] = Path.GetFileName(path) });
 
             var settings = (App.ServiceProvider.GetService<IOptions<sistemaStock.Models.GeminiServiceSettings>>()?.Value
                 ?? new sistemaStock.Models.GeminiServiceSettings()).Clone();
@@ -1412,7 +1412,7 @@ namespace sistemaStock.Ventanas
 
                 sistemaStock.Helpers.AppLog.Error("Facturas", "CargarHistorial",
                     "No se pudo leer el historial de compras.", ex, "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Facturas"] = Facturas.Count.ToString(),
                         ["Copia"] = copia == null ? "NO" : sistemaStock.Helpers.LogSanitizer.SafePath(copia),
@@ -1473,7 +1473,7 @@ namespace sistemaStock.Ventanas
             dgFacturas.SelectedItem = null;
             SelectedFactura = null;
             UpdateVisibilidades();
-            sistemaStock.Helpers.AppLog.Info("Facturas", "EliminarFacturas", "Facturas eliminadas.", "OK", detalles: new Dictionary<string, string> { ["Cantidad"] = seleccionadas.Count.ToString() });
+            sistemaStock.Helpers.AppLog.Info("Facturas", "EliminarFacturas", "Facturas eliminadas.", "OK", extra: new Dictionary<string, string> { ["Cantidad"] = seleccionadas.Count.ToString() });
         }
 
         private async void BtnConfirmar_Click(object sender, RoutedEventArgs e)
@@ -1539,7 +1539,7 @@ namespace sistemaStock.Ventanas
             int confirmadas = 0;
             try
             {
-                sistemaStock.Helpers.AppLog.Info("Facturas", "ConfirmarFacturas", "Inicio de confirmacion de facturas.", "OK", detalles: new Dictionary<string, string> { ["Cantidad"] = seleccionadas.Count.ToString() });
+                sistemaStock.Helpers.AppLog.Info("Facturas", "ConfirmarFacturas", "Inicio de confirmacion de facturas.", "OK", extra: new Dictionary<string, string> { ["Cantidad"] = seleccionadas.Count.ToString() });
                 // La lista de proveedores se carga una sola vez y se mantiene
                 // sincronizada localmente mientras se confirman las facturas.
                 var proveedoresExistentes = await sistemaStock.Helpers.CloudOfflineUiFallbackHelper.ExecuteReadAsync(
@@ -1766,7 +1766,7 @@ namespace sistemaStock.Ventanas
                     UpdateVisibilidades();
                     sistemaStock.Helpers.CustomMessageBox.Show("Facturas confirmadas.", "Facturas");
                     StockActualizado?.Invoke(this, EventArgs.Empty);
-                    sistemaStock.Helpers.AppLog.Info("Facturas", "ConfirmarFacturas", "Facturas confirmadas.", "OK", detalles: new Dictionary<string, string> { ["Confirmadas"] = confirmadas.ToString() });
+                    sistemaStock.Helpers.AppLog.Info("Facturas", "ConfirmarFacturas", "Facturas confirmadas.", "OK", extra: new Dictionary<string, string> { ["Confirmadas"] = confirmadas.ToString() });
                 }
             }
             catch (Exception ex)

@@ -110,7 +110,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Error("Remitos", "GenerarRemito.CargarVenta",
                     "No se pudo cargar la venta para generar el remito.", ex, "FALLA",
-                    contextData: new Dictionary<string, string> { ["VentaId"] = _ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    extra: new Dictionary<string, string> { ["VentaId"] = _ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 _ = ErrorReportHelper.SendErrorReportAsync(ex);
                 CustomMessageBox.Show(this,
                     "No se pudo cargar la venta para generar el remito: " + ex.Message,
@@ -557,7 +557,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Error("Remitos", "GenerarRemito.Finalizar",
                     "No se pudo abrir o finalizar el remito.", ex, "FALLA",
-                    contextData: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = _ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["Filas"] = filas.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -685,14 +685,14 @@ namespace sistemaStock.Ventanas
             catch (InvalidOperationException ex)
             {
                 AppLog.Advertencia("Remitos", "GenerarRemito.ValidarSaldo",
-                    ex.Message, "VALIDACION", contextData: new Dictionary<string, string> { ["VentaId"] = _ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    ex.Message, "VALIDACION", extra: new Dictionary<string, string> { ["VentaId"] = _ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 CustomMessageBox.Show(this, ex.Message, "Saldo insuficiente", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch (Exception ex)
             {
                 AppLog.Error("Remitos", "GenerarRemito.Generar",
                     "No se pudo generar el remito.", ex, "FALLA",
-                    contextData: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = _ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["Filas"] = filas.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -829,7 +829,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Error("Remitos", "GenerarRemito.Pdf",
                     "El remito se guardó pero no se pudo preparar su salida.", ex, "GUARDADO_CON_ADVERTENCIA",
-                    contextData: new Dictionary<string, string> { ["RemitoId"] = remito.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    extra: new Dictionary<string, string> { ["RemitoId"] = remito.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) });
                 CustomMessageBox.Show(this,
                     "El remito se guardó pero no se pudo generar el PDF. Podés reimprimirlo desde Historial.",
                     "Advertencia", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -580,7 +580,7 @@ namespace sistemaStock.Ventanas
                 {
                     await _dbHelper.DeleteClienteAsync(cli.Id);
                     eliminados++;
-                    AppLog.Info("Clientes", "EliminarCliente", "Cliente eliminado.", "OK", details: new Dictionary<string, string>
+                    AppLog.Info("Clientes", "EliminarCliente", "Cliente eliminado.", "OK", extra: new Dictionary<string, string>
                     {
                         ["ClienteId"] = cli.Id.ToString(CultureInfo.InvariantCulture),
                         ["RazonSocial"] = cli.RazonSocial,
@@ -593,7 +593,7 @@ namespace sistemaStock.Ventanas
                     rechazos.Add(ex is InvalidOperationException
                         ? ex.Message
                         : "«" + ClienteIdentidad.NombreVisible(cli) + "»: " + ex.Message);
-                    AppLog.Advertencia("Clientes", "EliminarCliente", "No se eliminó el cliente.", "FALLA", details: new Dictionary<string, string>
+                    AppLog.Advertencia("Clientes", "EliminarCliente", "No se eliminó el cliente.", "FALLA", extra: new Dictionary<string, string>
                     {
                         ["ClienteId"] = cli.Id.ToString(CultureInfo.InvariantCulture),
                         ["RazonSocial"] = cli.RazonSocial,

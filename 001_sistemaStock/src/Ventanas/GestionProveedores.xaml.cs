@@ -359,7 +359,7 @@ namespace sistemaStock.Ventanas
                     if (persistido == null)
                     {
                         AppLog.Advertencia("Proveedores", "GuardarProveedorVerificacion", "El proveedor no apareció al verificar la persistencia.", "FALLA",
-                            datos: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Nombre"] = dlg.ProveedorEditado.Nombre,
                                 ["ProveedorId"] = dlg.ProveedorEditado.Id.ToString()

@@ -234,7 +234,7 @@ namespace sistemaStock.Ventanas
             _filePath = path;
             txtArchivo.Text = _filePath;
             AppLog.Info("Stock", "ImportarProductos", "Archivo seleccionado para importar.", "OK",
-                datos: new Dictionary<string, string> { ["Archivo"] = _filePath });
+                extra: new Dictionary<string, string> { ["Archivo"] = _filePath });
             await LoadFileAsync();
         }
 
@@ -393,7 +393,7 @@ namespace sistemaStock.Ventanas
                 }
 
                 AppLog.Info("Stock", "ImportarProductos", "Archivo cargado correctamente.", "OK",
-                    datos: new Dictionary<string, string> { ["Archivo"] = path, ["Hoja"] = _selectedSheet });
+                    extra: new Dictionary<string, string> { ["Archivo"] = path, ["Hoja"] = _selectedSheet });
             }
             catch (Exception ex)
             {
@@ -403,7 +403,7 @@ namespace sistemaStock.Ventanas
                     WpfMessageBoxButton.OK,
                     WpfMessageBoxImage.Error);
                 AppLog.Error("Stock", "ImportarProductos", "Error al leer archivo de importacion.", ex, "FALLA",
-                    datos: new Dictionary<string, string> { ["Archivo"] = path });
+                    extra: new Dictionary<string, string> { ["Archivo"] = path });
                 ClearLoadedFileState(clearFile: true);
             }
             finally
@@ -1681,7 +1681,7 @@ namespace sistemaStock.Ventanas
                 ErrorReportHelper.ShowError(ex, "Error al importar", "Importar");
                 AppLog.Error("Stock", "ImportarProductos", "Error al importar productos.", ex, "FALLA",
                     duracionMs: importSw.ElapsedMilliseconds,
-                    datos: new Dictionary<string, string> { ["Archivo"] = _filePath! });
+                    extra: new Dictionary<string, string> { ["Archivo"] = _filePath! });
             }
             finally
             {

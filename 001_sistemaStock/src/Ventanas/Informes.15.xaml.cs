@@ -106,7 +106,7 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception)
             {
-                AppLog.Advertencia("Informes", "VentaDetalleRemitos", "No se pudieron cargar los remitos asociados a la venta.", "FALLA", extras: new Dictionary<string, string>
+                AppLog.Advertencia("Informes", "VentaDetalleRemitos", "No se pudieron cargar los remitos asociados a la venta.", "FALLA", extra: new Dictionary<string, string>
                 {
                     ["VentaId"] = ventaId.ToString(CultureInfo.InvariantCulture)
                 });
@@ -323,10 +323,10 @@ namespace sistemaStock.Ventanas
 
                 if (mismatch)
                     AppLog.Advertencia("Informes", "PrepararNotaPdf",
-                        "La fila de historial no coincide con la nota recuperada para PDF.", "MISMATCH", extras: context);
+                        "La fila de historial no coincide con la nota recuperada para PDF.", "MISMATCH", extra: context);
                 else
                     AppLog.Info("Informes", "PrepararNotaPdf", "Nota seleccionada para regenerar PDF.", "OK",
-                        extras: context);
+                        extra: context);
             }
             catch
             {
@@ -366,7 +366,7 @@ namespace sistemaStock.Ventanas
                     return false;
                 }
                 AppLog.Info("Informes", "DescartarPendiente", "Se descartó un comprobante fiscal pendiente desde Historial.", "OK",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = item.VentaId.ToString(CultureInfo.InvariantCulture),
                         ["PendienteId"] = pendienteId.ToString(CultureInfo.InvariantCulture),
@@ -524,7 +524,7 @@ namespace sistemaStock.Ventanas
                 if (Application.Current?.MainWindow is MainWindow main)
                     await main.MostrarNotasDesdeHistorialAsync(item);
                 AppLog.Info("Informes", "EliminarVenta", "Se deriva a Notas desde historial.", "OK",
-                    extras: new Dictionary<string, string> { ["VentaId"] = item.VentaId.ToString() });
+                    extra: new Dictionary<string, string> { ["VentaId"] = item.VentaId.ToString() });
                 return;
             }
 
@@ -554,14 +554,14 @@ namespace sistemaStock.Ventanas
                     "Historial");
 
                 AppLog.Info("Informes", "EliminarVenta", "Venta eliminada del historial.", "OK",
-                    extras: new Dictionary<string, string> { ["VentaId"] = item.VentaId.ToString() });
+                    extra: new Dictionary<string, string> { ["VentaId"] = item.VentaId.ToString() });
             }
             catch (Exception ex)
             {
                 CustomMessageBox.Show("Error al eliminar la venta: " + ex.Message,
                                 "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 AppLog.Error("Informes", "EliminarVenta", "Error al eliminar venta del historial.", ex, "FALLA",
-                    extras: new Dictionary<string, string> { ["VentaId"] = item.VentaId.ToString() });
+                    extra: new Dictionary<string, string> { ["VentaId"] = item.VentaId.ToString() });
             }
             finally
             {
@@ -581,7 +581,7 @@ namespace sistemaStock.Ventanas
             if (Application.Current?.MainWindow is MainWindow main)
                 await main.MostrarNotasDesdeHistorialAsync(null);
             AppLog.Info("Informes", "EliminarNota", "Se deriva a Notas desde historial.", "OK",
-                extras: new Dictionary<string, string> { ["NotaId"] = item.NotaId?.ToString() });
+                extra: new Dictionary<string, string> { ["NotaId"] = item.NotaId?.ToString() });
         }
 
         // Genera el PDF A4 de la venta indicada sin visualizarlo ni imprimirlo y devuelve su ruta.

@@ -316,8 +316,8 @@ namespace sistemaStock.Ventanas
                 {
                     AppLog.Info("Performance", "HistorialDescartado",
                         "La solicitud terminó sin reemplazar la página visible.",
-                        outcome, performanceId, durationMs: loadWatch.ElapsedMilliseconds,
-                        details: new Dictionary<string, string>
+                        outcome, performanceId, duracionMs: loadWatch.ElapsedMilliseconds,
+                        extra: new Dictionary<string, string>
                         {
                             ["Reason"] = reason,
                             ["View"] = viewMode,

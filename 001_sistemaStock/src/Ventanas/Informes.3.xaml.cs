@@ -145,7 +145,7 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                AppLog.Error("Ganancias", "AbrirCuentasCorrientes", "No se pudieron abrir las cuentas corrientes desde Ganancias.", ex, result: "FALLA");
+                AppLog.Error("Ganancias", "AbrirCuentasCorrientes", "No se pudieron abrir las cuentas corrientes desde Ganancias.", ex, resultado: "FALLA");
             }
         }
 
@@ -167,7 +167,7 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                AppLog.Error("Ganancias", "AbrirMovimientosCaja", "No se pudieron abrir los movimientos de Caja desde Ganancias.", ex, result: "FALLA");
+                AppLog.Error("Ganancias", "AbrirMovimientosCaja", "No se pudieron abrir los movimientos de Caja desde Ganancias.", ex, resultado: "FALLA");
             }
         }
 
@@ -449,8 +449,8 @@ namespace sistemaStock.Ventanas
             MergeTimingExtra(details, extra);
 
             AppLog.Info("Informes", action,
-                description: description,
-                result: result,
+                extra: description,
+                extra: result,
                 elapsedMs: stopwatch.ElapsedMilliseconds,
                 extra: details);
         }
@@ -517,7 +517,7 @@ namespace sistemaStock.Ventanas
 
             AppLog.Info("Informes", "CargarImpresorasHistorial",
                 "Impresoras cargadas para historial.",
-                result: "OK", extra: new Dictionary<string, string>
+                resultado: "OK", extra: new Dictionary<string, string>
                 {
                     ["Cantidad"] = discovery.Printers.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     ["Impresoras"] = discovery.PrinterListSummary,

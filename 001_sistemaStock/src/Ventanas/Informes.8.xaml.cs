@@ -235,7 +235,7 @@ namespace sistemaStock.Ventanas
                         ChartsStatus += " No hay ventas en este período; los ajustes se muestran por separado.";
                     }
 
-                    AppLog.Info("Informes", "GenerarInformeVentas", "Informe de ventas generado.", result: "OK", extra: new Dictionary<string, string>
+                    AppLog.Info("Informes", "GenerarInformeVentas", "Informe de ventas generado.", resultado: "OK", extra: new Dictionary<string, string>
                     {
                         ["TopVendidos"] = _topVendidosData.Count.ToString(),
                         ["TopGanancia"] = _topGananciaData.Count.ToString(),
@@ -250,7 +250,7 @@ namespace sistemaStock.Ventanas
                 {
                     _chartsCurrent = false;
                     ChartsStatus = "No se pudo actualizar el informe. Los datos visibles no están confirmados para el período elegido. Revisá la conexión y volvé a Generar; no se reemplazaron por ceros.";
-                    AppLog.Error("Informes", "GenerarInformeVentas", "Error al generar informe de ventas.", ex, outcome: "FALLA");
+                    AppLog.Error("Informes", "GenerarInformeVentas", "Error al generar informe de ventas.", ex, resultado: "FALLA");
                 }
                 finally
                 {

@@ -369,7 +369,7 @@ namespace sistemaStock.Ventanas
         private static void AvisarArchivoEnUso(string modulo, string accion, string path, ExportDestinationInUseException ex)
         {
             // Metadato estructurado con el nombre del archivo que está en uso, en vez de interpolarlo en el texto.
-            AppLog.Advertencia(modulo, accion, "El archivo de destino no se pudo reemplazar.", "ARCHIVO_EN_USO", Metadata: new Dictionary<string, string> { ["Archivo"] = Path.GetFileName(path) });
+            AppLog.Advertencia(modulo, accion, "El archivo de destino no se pudo reemplazar.", "ARCHIVO_EN_USO", extra: new Dictionary<string, string> { ["Archivo"] = Path.GetFileName(path) });
             CustomMessageBox.Show(ex.Message, "Exportar", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 

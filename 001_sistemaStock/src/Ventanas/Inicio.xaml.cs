@@ -69,7 +69,7 @@ namespace sistemaStock.Ventanas
                 // logged only as a warning.
                 PrimerosPasosCard.Visibility = Visibility.Collapsed;
                 AppLog.Advertencia("Inicio", "PrimerosPasosFallo", "No se pudo armar la tarjeta de primeros pasos.",
-                    "FALLA", detalles: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                    "FALLA", extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
             }
         }
 
@@ -85,7 +85,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Inicio", "EjemplosIdsFallo", "No se pudo leer la lista de productos de ejemplo.",
-                    "FALLA", detalles: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
+                    "FALLA", extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name + ": " + ex.Message });
             }
             var hayPropios = DemoEjemplosPolicy.HayPropios(
                 (await db.GetAllProductosAsync(new[] { "Id" }, ejemplos.Count + 1)).Select(p => p.Id), ejemplos);

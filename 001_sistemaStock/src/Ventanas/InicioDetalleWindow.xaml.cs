@@ -325,7 +325,7 @@ public partial class InicioDetalleWindow : Window
         {
             Status.Text = "El comprobante ya no está disponible desde este detalle. Actualizá Inicio y volvé a intentarlo.";
             AppLog.Advertencia("Inicio", "ComprobanteNoDisponible", "El detalle de Inicio no encontró el comprobante para las condiciones actuales.",
-                "NO_DISPONIBLE", tipo: document.Tipo, entidadId: document.Id.ToString());
+                "NO_DISPONIBLE", entidad: document.Tipo, entidadId: document.Id.ToString());
         }
         catch (Exception ex)
         {

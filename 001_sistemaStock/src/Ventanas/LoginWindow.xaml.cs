@@ -224,7 +224,7 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("Seguridad", "LoginWarmup",
                     "Precalentamiento del usuario seleccionado terminado.", "OK",
                     entidad: "Usuario", entidadId: user.Id.ToString(), duracionMs: sw.ElapsedMilliseconds,
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Role"] = esAdministrador ? "Administrador" : "Empleado"
                     });
@@ -237,7 +237,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("Seguridad", "LoginWarmup",
                     "No se pudo precalentar el usuario seleccionado; el login continuará normalmente.", "OMITIDO",
-                    entidad: "Usuario", entidadId: user.Id.ToString(), contexto: new Dictionary<string, string>
+                    entidad: "Usuario", entidadId: user.Id.ToString(), extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = ex.GetType().Name
                     });

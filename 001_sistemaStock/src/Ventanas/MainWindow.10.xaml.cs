@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             // clears the trace context here.
             if (!await HasNavigationPermissionAsync(nameof(Ventas)))
             {
-                AppLog.Advertencia("Navegacion", "AbrirVentasCancelado", "No se pudo abrir Ventas porque el usuario no tiene permiso.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirVentasCancelado", "No se pudo abrir Ventas porque el usuario no tiene permiso.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     nameof(Ventas),
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 "MainWindowButton"));
             if (!await HasNavigationPermissionAsync(nameof(Notas)))
             {
-                AppLog.Advertencia("Navegacion", "AbrirNotasCancelado", "No se pudo abrir Notas porque el usuario no tiene permiso.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirNotasCancelado", "No se pudo abrir Notas porque el usuario no tiene permiso.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     nameof(Notas),
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
                 "MainWindowButton"));
             if (!await HasNavigationPermissionAsync(nameof(Informes)))
             {
-                AppLog.Advertencia("Navegacion", "AbrirInformesCancelado", "No se pudo abrir Informes porque el usuario no tiene permiso.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirInformesCancelado", "No se pudo abrir Informes porque el usuario no tiene permiso.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     nameof(Informes),
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
             // The gate and log use "BuscadorPrecios", but the permission key is "Precios".
             if (!await HasNavigationPermissionAsync("Precios"))
             {
-                AppLog.Advertencia("Navegacion", "AbrirBuscadorPreciosCancelado", "No se pudo abrir Buscador de precios porque el usuario no tiene permiso.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirBuscadorPreciosCancelado", "No se pudo abrir Buscador de precios porque el usuario no tiene permiso.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     "BuscadorPrecios",
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
             // already empty, so a denial must put the home view back.
             if (!await HasNavigationPermissionAsync("Ajustes"))
             {
-                AppLog.Advertencia("Navegacion", "AbrirAjustesCancelado", "No se pudo abrir Ajustes porque el usuario no tiene permiso.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirAjustesCancelado", "No se pudo abrir Ajustes porque el usuario no tiene permiso.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     "Ajustes",
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -619,7 +619,7 @@ public partial class MainWindow : Window
             // reported as disabled even to users without permission.
             if (!Settings.Default.GeminiHabilitado)
             {
-                AppLog.Advertencia("Navegacion", "AbrirGeminiCancelado", "No se pudo abrir Gemini porque la funcionalidad esta deshabilitada.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirGeminiCancelado", "No se pudo abrir Gemini porque la funcionalidad esta deshabilitada.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     "Gemini",
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -635,7 +635,7 @@ public partial class MainWindow : Window
 
             if (!await HasNavigationPermissionAsync("Gemini"))
             {
-                AppLog.Advertencia("Navegacion", "AbrirGeminiCancelado", "No se pudo abrir Gemini porque el usuario no tiene permiso.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirGeminiCancelado", "No se pudo abrir Gemini porque el usuario no tiene permiso.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     "Gemini",
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -678,7 +678,7 @@ public partial class MainWindow : Window
                 "MainWindowButton"));
             if (!await HasNavigationPermissionAsync(nameof(GestionUsuarios)))
             {
-                AppLog.Advertencia("Navegacion", "AbrirUsuariosCancelado", "No se pudo abrir Gestion de usuarios porque el usuario no tiene permiso.", "DENEGADO", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+                AppLog.Advertencia("Navegacion", "AbrirUsuariosCancelado", "No se pudo abrir Gestion de usuarios porque el usuario no tiene permiso.", "DENEGADO", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                     nameof(GestionUsuarios),
                     requestedAtUtc,
                     MainContent.Content?.GetType().Name,
@@ -690,7 +690,7 @@ public partial class MainWindow : Window
             HighlightButton(sender);
 
             MainContent.Content = new GestionUsuarios();
-            AppLog.Info("Navegacion", "AbrirUsuariosVisible", "Gestion de usuarios visible en el contenedor principal.", "OK", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+            AppLog.Info("Navegacion", "AbrirUsuariosVisible", "Gestion de usuarios visible en el contenedor principal.", "OK", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                 nameof(GestionUsuarios),
                 requestedAtUtc,
                 MainContent.Content?.GetType().Name));

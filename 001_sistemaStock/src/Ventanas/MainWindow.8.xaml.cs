@@ -66,7 +66,7 @@ namespace sistemaStock.Ventanas
             var navigationOperationId = BuildNavigationOperationId(prefix);
             _navigationTraceOperationId = navigationOperationId;
             _navigationTraceRequestedAtUtc = DateTime.UtcNow;
-            AppLog.Info("Navegacion", accion + "Click", "Click en " + destino + ".", estado: "PENDIENTE", operationId: navigationOperationId);
+            AppLog.Info("Navegacion", accion + "Click", "Click en " + destino + ".", resultado: "PENDIENTE", operacionId: navigationOperationId);
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace sistemaStock.Ventanas
                 return;
 
             AppLog.Advertencia("Navegacion", accionBase + "Lento", "La apertura de " + destino + " demoró más de lo esperado.",
-                estado: "LENTO", operationId: navigationOperationId, duracionMs: duracionTotalMs,
+                resultado: "LENTO", operacionId: navigationOperationId, duracionMs: duracionTotalMs,
                 extra: BuildNavigationExtra(destino, requestedAtUtc, currentContent, source, note, extra));
         }
 
@@ -195,8 +195,8 @@ namespace sistemaStock.Ventanas
             extra["AttachMs"] = attachSw.ElapsedMilliseconds.ToString();
             AppLog.Info("Navegacion", "InicioVistaAsignada",
                 "Vista de Inicio asignada; la carga de datos continúa por separado.",
-                estado: null,
-                operationId: navigationOperationId,
+                extra: null,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: extra);
         }
@@ -326,7 +326,7 @@ namespace sistemaStock.Ventanas
             if (!await _permissionService.HasPermissionAsync("Stock"))
             {
                 AppLog.Advertencia("Navegacion", "AbrirStockDenegado", "No se pudo abrir Stock porque el usuario no tiene permiso.",
-                    estado: "DENEGADO", operationId: navigationOperationId, duracionMs: GetNavigationDurationMs(requestedAtUtc),
+                    resultado: "DENEGADO", operacionId: navigationOperationId, duracionMs: GetNavigationDurationMs(requestedAtUtc),
                     extra: BuildNavigationExtra("Stock", requestedAtUtc, MainContent.Content?.GetType().Name, "NavegacionInterna"));
                 CustomMessageBox.Show("No tenés permiso para acceder a esta sección.", "Acceso Denegado",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -344,7 +344,7 @@ namespace sistemaStock.Ventanas
             // since products may have changed while another view was shown.
             var refreshOnNavigation = _stockView != null && !ReferenceEquals(MainContent.Content, _stockView);
             AppLog.Info("Navegacion", "AbrirStock", "Se abre Stock.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: new Dictionary<string, string>
                 {
@@ -371,7 +371,7 @@ namespace sistemaStock.Ventanas
             attachSw.Stop();
 
             AppLog.Info("Navegacion", "AbrirStockVisible", "Se muestra Stock en el contenedor principal.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: new Dictionary<string, string>
                 {
@@ -403,11 +403,11 @@ namespace sistemaStock.Ventanas
 
             var extra = BuildNavigationPerfExtra(requestedAtUtc, createSw.ElapsedMilliseconds, attachSw.ElapsedMilliseconds, "GestionContactos");
             AppLog.Info("Navegacion", "AbrirContactos", "Se abre Contactos.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Contactos", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
             AppLog.Info("Navegacion", "AbrirContactosVisible", "Contactos visible en el contenedor principal.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Contactos", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
 
@@ -426,7 +426,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("Navegacion", "AbrirVentasCacheOcupado",
                     "Se reutiliza la instancia de Ventas aunque tenia una operacion interna pendiente.",
-                    estado: "CACHE_BUSY", operationId: navigationOperationId,
+                    resultado: "CACHE_BUSY", operacionId: navigationOperationId,
                     extra: BuildNavigationExtra("Ventas", requestedAtUtc, MainContent.Content?.GetType().Name));
             }
             _ventasView ??= new Ventas();
@@ -446,11 +446,11 @@ namespace sistemaStock.Ventanas
             extra["AlreadyVisible"] = alreadyVisible ? "1" : "0";
 
             AppLog.Info("Navegacion", "AbrirVentas", "Se abre Ventas.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Ventas", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
             AppLog.Info("Navegacion", "AbrirVentasVisible", "Ventas visible en el contenedor principal.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Ventas", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
 
@@ -535,11 +535,11 @@ namespace sistemaStock.Ventanas
             extra["AlreadyVisible"] = alreadyVisible ? "1" : "0";
 
             AppLog.Info("Navegacion", "AbrirBuscadorPrecios", "Se abre Buscador de precios.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("BuscadorPrecios", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
             AppLog.Info("Navegacion", "AbrirBuscadorPreciosVisible", "Buscador de precios visible en el contenedor principal.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("BuscadorPrecios", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
 
@@ -555,7 +555,7 @@ namespace sistemaStock.Ventanas
             if (MainContent.Content is Informes existing)
             {
                 AppLog.Info("Navegacion", "AbrirInformesVisible", "Se reutiliza la vista de Informes ya cargada.",
-                    operationId: navigationOperationId,
+                    operacionId: navigationOperationId,
                     duracionMs: GetNavigationDurationMs(requestedAtUtc),
                     extra: BuildNavigationExtra("Informes", null, MainContent.Content?.GetType().Name, note: "ReusedExisting"));
                 LogNavigationSlowIfNeeded("AbrirInformes", "Informes", navigationOperationId, requestedAtUtc,
@@ -565,7 +565,7 @@ namespace sistemaStock.Ventanas
             }
 
             AppLog.Info("Navegacion", "AbrirInformes", "Se abre Informes.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Informes", requestedAtUtc, MainContent.Content?.GetType().Name));
 
@@ -579,7 +579,7 @@ namespace sistemaStock.Ventanas
 
             var extra = BuildNavigationPerfExtra(requestedAtUtc, createSw.ElapsedMilliseconds, attachSw.ElapsedMilliseconds, "Informes");
             AppLog.Info("Navegacion", "AbrirInformesVisible", "Informes visible en el contenedor principal.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Informes", null, MainContent.Content?.GetType().Name, note: "NewInstance", extra: extra));
             LogNavigationSlowIfNeeded("AbrirInformes", "Informes", navigationOperationId, requestedAtUtc,
@@ -591,7 +591,7 @@ namespace sistemaStock.Ventanas
         private void Informes(string? navigationOperationId = null, DateTime? requestedAtUtc = null)
         {
             AppLog.Info("Navegacion", "AbrirInformesSolicitado", "El usuario solicita abrir Informes.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Informes", requestedAtUtc, MainContent.Content?.GetType().Name));
             AbrirInformesControl(navigationOperationId, requestedAtUtc);
@@ -610,11 +610,11 @@ namespace sistemaStock.Ventanas
 
             var extra = BuildNavigationPerfExtra(requestedAtUtc, createSw.ElapsedMilliseconds, attachSw.ElapsedMilliseconds, "GestionUsuarios");
             AppLog.Info("Navegacion", "AbrirUsuarios", "Se abre Gestion de usuarios.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("GestionUsuarios", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
             AppLog.Info("Navegacion", "AbrirUsuariosVisible", "Gestion de usuarios visible en el contenedor principal.",
-                operationId: navigationOperationId,
+                operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("GestionUsuarios", requestedAtUtc, MainContent.Content?.GetType().Name, extra: extra));
 

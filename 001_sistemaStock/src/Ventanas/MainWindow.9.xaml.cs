@@ -39,8 +39,8 @@ namespace sistemaStock.Ventanas
                 "AbrirNotas",
                 "Se abre Notas.",
                 "OK",
-                operationId: navigationOperationId,
-                durationMs: GetNavigationDurationMs(requestedAtUtc),
+                operacionId: navigationOperationId,
+                duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Notas", requestedAtUtc, MainContent.Content?.GetType().Name, extra: perfExtra));
 
             AppLog.Info(
@@ -48,8 +48,8 @@ namespace sistemaStock.Ventanas
                 "AbrirNotasVisible",
                 "Notas visible en el contenedor principal.",
                 "OK",
-                operationId: navigationOperationId,
-                durationMs: GetNavigationDurationMs(requestedAtUtc),
+                operacionId: navigationOperationId,
+                duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Notas", requestedAtUtc, MainContent.Content?.GetType().Name, extra: perfExtra));
 
             LogNavigationSlowIfNeeded("AbrirNotas", "Notas", navigationOperationId, requestedAtUtc, MainContent.Content?.GetType().Name, extra: perfExtra);
@@ -78,8 +78,8 @@ namespace sistemaStock.Ventanas
                 "AbrirGemini",
                 "Se abre Gemini.",
                 "OK",
-                operationId: navigationOperationId,
-                durationMs: GetNavigationDurationMs(requestedAtUtc),
+                operacionId: navigationOperationId,
+                duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Gemini", requestedAtUtc, MainContent.Content?.GetType().Name, extra: perfExtra));
 
             AppLog.Info(
@@ -87,8 +87,8 @@ namespace sistemaStock.Ventanas
                 "AbrirGeminiVisible",
                 "Gemini visible en el contenedor principal.",
                 "OK",
-                operationId: navigationOperationId,
-                durationMs: GetNavigationDurationMs(requestedAtUtc),
+                operacionId: navigationOperationId,
+                duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: BuildNavigationExtra("Gemini", requestedAtUtc, MainContent.Content?.GetType().Name, extra: perfExtra));
 
             LogNavigationSlowIfNeeded("AbrirGemini", "Gemini", navigationOperationId, requestedAtUtc, MainContent.Content?.GetType().Name, extra: perfExtra);
@@ -735,7 +735,7 @@ namespace sistemaStock.Ventanas
                     "AbrirInicioSolicitado",
                     "El usuario hizo click en Inicio.",
                     "OK",
-                    operationId: navigationOperationId,
+                    operacionId: navigationOperationId,
                     extra: BuildNavigationExtra("Inicio", requestedAtUtc, MainContent.Content?.GetType().Name, "MainWindowButton"));
                 HighlightButton(s);
                 MostrarInicio(navigationOperationId, requestedAtUtc);
@@ -775,7 +775,7 @@ namespace sistemaStock.Ventanas
                     "AbrirStockSolicitado",
                     "El usuario hizo click en Stock.",
                     "OK",
-                    operationId: navigationOperationId,
+                    operacionId: navigationOperationId,
                     extra: new Dictionary<string, string>
                     {
                         ["Source"] = "MainWindowButton",
@@ -807,7 +807,7 @@ namespace sistemaStock.Ventanas
                     "AbrirContactosSolicitado",
                     "El usuario hizo click en Contactos.",
                     "OK",
-                    operationId: navigationOperationId,
+                    operacionId: navigationOperationId,
                     extra: BuildNavigationExtra("Contactos", requestedAtUtc, MainContent.Content?.GetType().Name, "MainWindowButton"));
 
                 // Permission is checked after the request is logged, so denied attempts also
@@ -819,8 +819,8 @@ namespace sistemaStock.Ventanas
                         "AbrirContactosCancelado",
                         "No se pudo abrir Contactos porque el usuario no tiene permiso.",
                         "DENEGADO",
-                        operationId: navigationOperationId,
-                        durationMs: GetNavigationDurationMs(requestedAtUtc),
+                        operacionId: navigationOperationId,
+                        duracionMs: GetNavigationDurationMs(requestedAtUtc),
                         extra: BuildNavigationExtra("Contactos", requestedAtUtc, MainContent.Content?.GetType().Name, "MainWindowButton"));
                     CustomMessageBox.Show("No tenés permiso...", "Acceso Denegado", MessageBoxButton.OK, MessageBoxImage.Warning);
                     ClearNavigationTraceContext(navigationOperationId);

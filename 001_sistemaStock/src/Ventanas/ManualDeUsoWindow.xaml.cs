@@ -185,7 +185,7 @@ namespace sistemaStock.Ventanas
                     }
 
                     AppLog.Info("Manual", "Download", "Manual descargado correctamente.", resultado: "OK",
-                        data: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Url"] = url,
                             ["Path"] = destinationPath
@@ -202,7 +202,7 @@ namespace sistemaStock.Ventanas
 
                     AppLog.Advertencia("Manual", "DownloadAttempt", "Falló un intento de descarga del manual.",
                         resultado: "FALLA",
-                        data: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Url"] = url,
                             ["ErrorType"] = ex.GetType().Name,

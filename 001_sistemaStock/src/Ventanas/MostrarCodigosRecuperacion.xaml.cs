@@ -115,7 +115,7 @@ namespace sistemaStock.Ventanas
                 txtCodes.Visibility = Visibility.Visible;
                 panelSinCodigos.Visibility = Visibility.Collapsed;
 
-                AppLog.Info("Seguridad", "CodigosRecuperacion", "Codigos de recuperacion regenerados.", "OK", meta: new Dictionary<string, string?> { ["UserId"] = _userId.Value.ToString() });
+                AppLog.Info("Seguridad", "CodigosRecuperacion", "Codigos de recuperacion regenerados.", "OK", extra: new Dictionary<string, string?> { ["UserId"] = _userId.Value.ToString() });
                 CustomMessageBox.Show(this, "Se generaron nuevos códigos de recuperación. Guárdelos en un lugar seguro.", "Códigos generados", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (System.Exception ex)

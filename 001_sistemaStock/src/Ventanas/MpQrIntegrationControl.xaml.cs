@@ -177,7 +177,7 @@ namespace sistemaStock.Ventanas
                 catch (Exception ex)
                 {
                     AppLog.Advertencia("MercadoPagoQr", "ConsultarEstado",
-                        "No se pudo consultar el estado del cobro con QR.", error: "FALLA", buyerSupport: null,
+                        "No se pudo consultar el estado del cobro con QR.", resultado: "FALLA", extra: null,
                         extra: MpDiagnostics.BuildExtra(null, ex));
                     // Falla transitoria: no esconde la sección ni borra una caja ya guardada; informa.
                     AplicarVisibilidad(MpQrVisibility.Available);
@@ -492,7 +492,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("MercadoPagoQr", "GuardarConfigLocal",
                     "No se pudo guardar la configuración del cobro con QR de esta PC.",
-                    error: "FALLA", buyerSupport: null,
+                    resultado: "FALLA", extra: null,
                     extra: new Dictionary<string, string> { ["Detalle"] = ex.Message });
                 // Repainting from the unchanged _config puts the switch and the radios back to the
                 // last saved values.
@@ -553,8 +553,8 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("MercadoPagoQr", "ListarSucursales",
-                    "No se pudieron consultar las sucursales de Mercado Pago.", error: "FALLA",
-                    buyerSupport: null, extra: MpDiagnostics.BuildExtra(null, ex));
+                    "No se pudieron consultar las sucursales de Mercado Pago.", resultado: "FALLA",
+                    extra: null, extra: MpDiagnostics.BuildExtra(null, ex));
                 // No wizard was opened, so the switch goes back off to match the saved state.
                 SetSwitch(false);
                 AplicarMensaje(MpQrSetupState.DescribeError(ex), error: true);
@@ -1033,8 +1033,8 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("MercadoPagoQr", "ConfigurarCaja",
-                    "No se pudo preparar la sucursal y la caja del cobro con QR.", error: "FALLA",
-                    buyerSupport: null, extra: MpDiagnostics.BuildExtra(null, ex));
+                    "No se pudo preparar la sucursal y la caja del cobro con QR.", resultado: "FALLA",
+                    extra: null, extra: MpDiagnostics.BuildExtra(null, ex));
                 AplicarMensaje(MpQrSetupState.DescribeError(ex), error: true);
             }
             finally
@@ -1113,7 +1113,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 AppLog.Advertencia("MercadoPagoQr", "PlacaQr", "No se pudo guardar la placa del QR.",
-                    error: "FALLA", buyerSupport: null,
+                    resultado: "FALLA", extra: null,
                     extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                 AplicarMensaje("No pudimos guardar la placa en esa carpeta. Elegí otra ubicación e intentá de nuevo.", error: true);
             }

@@ -73,7 +73,7 @@ internal partial class MySqlLanWizardWindow : Window
             if (ex is not System.OperationCanceledException)
             {
                 AppLog.Advertencia("AsistenteRed", "Buscar", "No se pudo revisar la red.",
-                    evento: "FALLA", extra: new Dictionary<string, string>
+                    resultado: "FALLA", extra: new Dictionary<string, string>
                     {
                         ["ExceptionType"] = ex.GetType().Name,
                     });
@@ -270,7 +270,7 @@ internal partial class MySqlLanWizardWindow : Window
         catch (System.Exception ex)
         {
             AppLog.Advertencia("AsistenteRed", "LeerLocal", "No se pudieron contar los datos de esta PC.",
-                evento: "FALLA", extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                resultado: "FALLA", extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             // The fallback has Known = false, so UploadsLocalData returns false, nothing is
             // uploaded, and the summary warns that the data could not be counted.
             _local = new LanLocalSummary(false, 0, 0, 0, 0, false);

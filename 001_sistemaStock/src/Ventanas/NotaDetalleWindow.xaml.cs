@@ -38,7 +38,7 @@ namespace sistemaStock.Ventanas
             // The initial height is set once the window handle exists, before the first layout
             // shows the window.
             SourceInitialized += (_, _) => WindowWorkAreaHelper.ApplyInitialWorkAreaHeight(this);
-            AppLog.Info("Notas", "AbrirDetalleNota", "Se abre el detalle de la nota.", "OK", detalles: new Dictionary<string, string>
+            AppLog.Info("Notas", "AbrirDetalleNota", "Se abre el detalle de la nota.", "OK", extra: new Dictionary<string, string>
             {
                 ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture),
                 ["TipoNota"] = _nota.TipoNota
@@ -153,7 +153,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Error("Notas", "AbrirPdfNota", "Error al obtener la nota para abrir el PDF.", ex, "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture)
                     });
@@ -265,7 +265,7 @@ namespace sistemaStock.Ventanas
                 // On failure the client line stays hidden, because its description remains null.
                 AppLog.Advertencia("Notas", "CargarClienteCuentaCorriente",
                     "No se pudo cargar el cliente que recibió el crédito de la nota.", "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture)
                     });
@@ -297,7 +297,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Error("Notas", "CargarComprobantesNota", "Error al cargar importes de comprobantes asociados.", ex, "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture)
                     });
@@ -421,7 +421,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Notas", "CargarComprobantesNota", "No se pudo obtener la venta asociada al comprobante.", "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture),
                         ["Comprobante"] = $"{comprobante.TipoCbte}-{comprobante.PuntoVenta:D4}-{comprobante.NumeroComprobante:D8}",

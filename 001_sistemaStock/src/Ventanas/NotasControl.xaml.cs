@@ -458,7 +458,7 @@ namespace sistemaStock.Ventanas
                 }
 
                 AppLog.Info("Notas", "CargarNotas", "Notas cargadas.", "OK",
-                    extraData: new Dictionary<string, string> { ["Cantidad"] = Notas.Count.ToString() });
+                    extra: new Dictionary<string, string> { ["Cantidad"] = Notas.Count.ToString() });
             }
             catch (Exception) when (token.IsCancellationRequested)
             {
@@ -844,7 +844,7 @@ namespace sistemaStock.Ventanas
             {
                 CustomMessageBox.Show($"No se pudo obtener la información de la nota: {ex.Message}", "Notas", MessageBoxButton.OK, MessageBoxImage.Error);
                 AppLog.Error("Notas", "AbrirPdf", "Error al obtener nota para PDF.", ex, "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                 return;
             }
 
@@ -852,7 +852,7 @@ namespace sistemaStock.Ventanas
             {
                 CustomMessageBox.Show("No se encontró la nota seleccionada en la base de datos.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);
                 AppLog.Advertencia("Notas", "AbrirPdf", "Nota no encontrada.", "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                 return;
             }
 
@@ -871,7 +871,7 @@ namespace sistemaStock.Ventanas
             {
                 CustomMessageBox.Show(pdfResult.ErrorMessage ?? "No se pudo regenerar el PDF de la nota.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);
                 AppLog.Advertencia("Notas", "AbrirPdf", "No se pudo regenerar el PDF.", "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                 return;
             }
 
@@ -880,12 +880,12 @@ namespace sistemaStock.Ventanas
             {
                 CustomMessageBox.Show("No se pudo abrir la nota en el visor integrado. Intentá abrir el archivo manualmente.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);
                 AppLog.Advertencia("Notas", "AbrirPdf", "No se pudo abrir el PDF en visor integrado.", "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                 return;
             }
 
             AppLog.Info("Notas", "AbrirPdf", "PDF de nota abierto.", "OK",
-                extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
         }
 
         internal static bool TryOpenPdfInternal(string path, Window? owner)
@@ -922,7 +922,7 @@ namespace sistemaStock.Ventanas
                 CustomMessageBox.Show($"No se pudo obtener la información de la nota: {ex.Message}", "Notas",
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 AppLog.Error("Notas", "EnviarNotaEmail", "Error al obtener nota para email.", ex, "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                 return;
             }
             if (nota is null)
@@ -930,7 +930,7 @@ namespace sistemaStock.Ventanas
                 CustomMessageBox.Show("No se encontró la nota seleccionada en la base de datos.", "Notas",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 AppLog.Advertencia("Notas", "EnviarNotaEmail", "Nota no encontrada.", "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                 return;
             }
 
@@ -1047,7 +1047,7 @@ namespace sistemaStock.Ventanas
                 catch (Exception ex)
                 {
                     AppLog.Error("Email", "NotaEnvioBackground", "Error enviando nota por email en segundo plano.", ex, "FALLA",
-                        extraData: new Dictionary<string, string> { ["Email"] = email });
+                        extra: new Dictionary<string, string> { ["Email"] = email });
                 }
 
                 // The button and the snackbar belong to the UI thread, so the result is marshalled
@@ -1082,7 +1082,7 @@ namespace sistemaStock.Ventanas
             {
                 CustomMessageBox.Show(pdfResult.ErrorMessage ?? "No se pudo regenerar el PDF de la nota.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);
                 AppLog.Advertencia("Notas", "EnviarNotaEmail", "No se pudo regenerar el PDF.", "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                 return null;
             }
 
@@ -1185,7 +1185,7 @@ namespace sistemaStock.Ventanas
                 {
                     CustomMessageBox.Show("No se encontró la nota seleccionada en la base de datos.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);
                     AppLog.Advertencia("Notas", "VerDetalle", "Nota no encontrada.", "FALLA",
-                        extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                        extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
                     return;
                 }
 
@@ -1195,13 +1195,13 @@ namespace sistemaStock.Ventanas
                 };
                 detalle.ShowDialog();
                 AppLog.Info("Notas", "VerDetalle", "Detalle de nota abierto.", "OK",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
             }
             catch (Exception ex)
             {
                 CustomMessageBox.Show($"No fue posible abrir el detalle de la nota: {ex.Message}", "Notas", MessageBoxButton.OK, MessageBoxImage.Error);
                 AppLog.Error("Notas", "VerDetalle", "Error al abrir detalle de nota.", ex, "FALLA",
-                    extraData: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
+                    extra: new Dictionary<string, string> { ["NotaId"] = item.Id.ToString() });
             }
         }
 

@@ -324,7 +324,7 @@ namespace sistemaStock.Ventanas
                     if (imagenEliminadaManualActual && !guardoFamiliaActual &&
                         !string.IsNullOrWhiteSpace(codigoBarraActual))
                     {
-                        AppLog.Info("Stock", "EliminarImagenProducto", "Limpiando imagen compartida por CodigoBarra.", "OK", data: new Dictionary<string, string>
+                        AppLog.Info("Stock", "EliminarImagenProducto", "Limpiando imagen compartida por CodigoBarra.", "OK", extra: new Dictionary<string, string>
                         {
                             ["ProductoId"] = productoIdActual.ToString(CultureInfo.InvariantCulture),
                             ["CodigoBarra"] = codigoBarraActual,

@@ -31,7 +31,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("Stock", "Autocompletar",
                     "GTIN vacío, se omite autocompletado.",
-                    hit: "FALLA");
+                    resultado: "FALLA");
                 return;
             }
 
@@ -59,7 +59,7 @@ namespace sistemaStock.Ventanas
             bool allowExternalLookup = gtin.Length >= 3;
             var fuentesProbadas = new List<string>();
             AppLog.Info("Stock", "Autocompletar", "Inicio de autocompletado.",
-                parametros: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Gtin"]            = gtinMasked,
                     ["Len"]             = gtin.Length.ToString(),
@@ -69,7 +69,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Info("Stock", "Autocompletar",
                     "GTIN corto: se omiten fuentes externas.",
-                    parametros: new Dictionary<string, string> { ["Gtin"] = gtinMasked });
+                    extra: new Dictionary<string, string> { ["Gtin"] = gtinMasked });
             }
 
             try
@@ -127,7 +127,7 @@ namespace sistemaStock.Ventanas
                 if (encontrado != (0, null, null, null, null, null, null, null, null, null, null, null, 0m, false, null))
                 {
                     AppLog.Info("Stock", "Autocompletar", "Encontrado en BD interna.",
-                        parametros: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "BDInterna" });
+                        extra: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "BDInterna" });
 
                     // Encontrado: acumuladores locales que luego se aplican a la UI.
                     string artEnc = encontrado.Articulo;
@@ -296,7 +296,7 @@ namespace sistemaStock.Ventanas
                 else
                 {
                     AppLog.Info("Stock", "Autocompletar", "No encontrado en BD interna.",
-                        parametros: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "BDInterna" });
+                        extra: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "BDInterna" });
                 }
 
                 // ARGENTINA + URUGUAY: Intentar en caché en memoria.
@@ -310,7 +310,7 @@ namespace sistemaStock.Ventanas
                         if (_autocompleteCache.TryGetValue(RegionalAutocompleteKey(gtin), out var cached))
                         {
                             AppLog.Info("Stock", "Autocompletar", "Encontrado en caché.",
-                                parametros: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "Cache" });
+                                extra: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "Cache" });
 
                             SetTextoSilencioso(txtArticulo, cached.Articulo);
                             SetTextoSilencioso(txtMarca, cached.Marca);
@@ -351,7 +351,7 @@ namespace sistemaStock.Ventanas
                         else
                         {
                             AppLog.Info("Stock", "Autocompletar", "No encontrado en caché.",
-                                parametros: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "Cache" });
+                                extra: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuente"] = "Cache" });
                         }
                     }
                     cancellationToken.ThrowIfCancellationRequested();
@@ -372,8 +372,8 @@ namespace sistemaStock.Ventanas
                     {
                         AppLog.Advertencia("Stock", "Autocompletar",
                             "Producto no encontrado en ninguna fuente.",
-                            hit: "FALLA",
-                            parametros: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuentes"] = string.Join(",", fuentesProbadas.Distinct()) });
+                            resultado: "FALLA",
+                            extra: new Dictionary<string, string> { ["Gtin"] = gtinMasked, ["Fuentes"] = string.Join(",", fuentesProbadas.Distinct()) });
                         if (!soloVacios)
                         {
                             LimpiarImagenSeleccionada();
@@ -385,7 +385,7 @@ namespace sistemaStock.Ventanas
             catch (OperationCanceledException)
             {
                 AppLog.Advertencia("Stock", "Autocompletar", "Autocompletado cancelado.",
-                    hit: "WARN", parametros: new Dictionary<string, string> { ["Gtin"] = gtinMasked });
+                    resultado: "WARN", extra: new Dictionary<string, string> { ["Gtin"] = gtinMasked });
             }
             catch (Exception ex)
             {

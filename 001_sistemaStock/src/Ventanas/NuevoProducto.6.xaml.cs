@@ -248,7 +248,7 @@ namespace sistemaStock.Ventanas
                 "EliminarImagenProducto",
                 "Imagen de producto marcada para eliminar al guardar.",
                 "OK",
-                meta: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["ProductoId"] = ProductoId?.ToString(CultureInfo.InvariantCulture) ?? "N/A",
                     ["Articulo"] = txtArticulo.Text.Trim()
@@ -341,18 +341,18 @@ namespace sistemaStock.Ventanas
                 if (deleted)
                 {
                     AppLog.Info("Stock", "EliminarImagenCloud", "Imagen eliminada en S3.", "OK",
-                        meta: new Dictionary<string, string> { ["Key"] = previousKey });
+                        extra: new Dictionary<string, string> { ["Key"] = previousKey });
                 }
                 else
                 {
                     AppLog.Advertencia("Stock", "EliminarImagenCloud", "No se pudo borrar imagen en S3.", "WARN",
-                        meta: new Dictionary<string, string> { ["Key"] = previousKey });
+                        extra: new Dictionary<string, string> { ["Key"] = previousKey });
                 }
             }
             catch (Exception ex)
             {
-                AppLog.Error("Stock", "EliminarImagenCloud", "Error al borrar imagen remota.", exception: ex,
-                    meta: new Dictionary<string, string> { ["Key"] = previousKey });
+                AppLog.Error("Stock", "EliminarImagenCloud", "Error al borrar imagen remota.", ex: ex,
+                    extra: new Dictionary<string, string> { ["Key"] = previousKey });
             }
         }
 

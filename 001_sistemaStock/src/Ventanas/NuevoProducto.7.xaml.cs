@@ -117,7 +117,7 @@ namespace sistemaStock.Ventanas
                         "No se pudo iniciar el guardado porque faltan campos obligatorios.",
                         "FALLA",
                         operationId,
-                        elapsedMs: sw.ElapsedMilliseconds,
+                        duracionMs: sw.ElapsedMilliseconds,
                         extra: new Dictionary<string, string>
                         {
                             ["ProductoId"] = ProductoId?.ToString(CultureInfo.InvariantCulture) ?? "NUEVO",
@@ -144,7 +144,7 @@ namespace sistemaStock.Ventanas
                     "Inicio de guardado de producto.",
                     "OK",
                     operationId,
-                    elapsedMs: sw.ElapsedMilliseconds,
+                    duracionMs: sw.ElapsedMilliseconds,
                     extra: new Dictionary<string, string>
                     {
                         ["ProductoId"] = ProductoId?.ToString(CultureInfo.InvariantCulture) ?? "NUEVO",
@@ -162,7 +162,7 @@ namespace sistemaStock.Ventanas
                         "No se pudo iniciar el guardado porque el código de barras es demasiado corto.",
                         "FALLA",
                         operationId,
-                        elapsedMs: sw.ElapsedMilliseconds,
+                        duracionMs: sw.ElapsedMilliseconds,
                         extra: new Dictionary<string, string>
                         {
                             ["ProductoId"] = ProductoId?.ToString(CultureInfo.InvariantCulture) ?? "NUEVO",
@@ -766,7 +766,7 @@ namespace sistemaStock.Ventanas
                     "Diagnostico de precios al guardar producto.",
                     "TRACE",
                     operationId,
-                    elapsedMs: sw.ElapsedMilliseconds,
+                    duracionMs: sw.ElapsedMilliseconds,
                     extra: new Dictionary<string, string>
                     {
                         ["PrecioCostoRaw"] = precioCostoRaw,
@@ -843,7 +843,7 @@ namespace sistemaStock.Ventanas
                     "Producto guardado correctamente.",
                     "OK",
                     operationId,
-                    elapsedMs: sw.ElapsedMilliseconds,
+                    duracionMs: sw.ElapsedMilliseconds,
                     extra: new Dictionary<string, string>
                     {
                         ["ProductoId"] = productoBase.Id.ToString(CultureInfo.InvariantCulture),
@@ -978,7 +978,7 @@ namespace sistemaStock.Ventanas
                     ex,
                     "FALLA",
                     operationId,
-                    elapsedMs: sw.ElapsedMilliseconds,
+                    duracionMs: sw.ElapsedMilliseconds,
                     extra: new Dictionary<string, string>
                     {
                         ["ProductoId"] = ProductoId?.ToString(CultureInfo.InvariantCulture) ?? "N/A",
@@ -997,7 +997,7 @@ namespace sistemaStock.Ventanas
                         "Finalizó el guardado de producto.",
                         "OK",
                         operationId,
-                        elapsedMs: sw.ElapsedMilliseconds,
+                        duracionMs: sw.ElapsedMilliseconds,
                         extra: new Dictionary<string, string>
                         {
                             ["ProductoId"] = ProductoId?.ToString(CultureInfo.InvariantCulture) ?? "N/A",

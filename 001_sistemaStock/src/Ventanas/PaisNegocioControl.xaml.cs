@@ -222,8 +222,8 @@ namespace sistemaStock.Ventanas
                     "PaisNegocio",
                     "PaisCambiadoRequiereReinicio",
                     "Cambio de país persistido; se reinicia PRIRATO para aplicar el contexto nuevo.",
-                    variant: "OK",
-                    context: new Dictionary<string, string>
+                    resultado: "OK",
+                    extra: new Dictionary<string, string>
                     {
                         ["PaisAnterior"] = paisAnterior,
                         ["PaisNuevo"] = seleccion.SelectedCountryCode

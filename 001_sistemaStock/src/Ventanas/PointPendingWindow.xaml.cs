@@ -109,7 +109,7 @@ namespace sistemaStock.Ventanas
                             "MercadoPagoPoint",
                             "Pendientes",
                             "No se pudieron consultar las operaciones pendientes de Point.",
-                            codigo: "FALLA");
+                            resultado: "FALLA");
                         avisoConsulta = "No se pudo consultar Mercado Pago.";
                     }
 

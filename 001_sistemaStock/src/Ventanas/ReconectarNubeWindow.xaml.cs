@@ -91,7 +91,7 @@ public partial class ReconectarNubeWindow : Window
         {
             AppLog.Advertencia("Startup", "ReconectarNube",
                 "Falló la validación de la cuenta Nube con una excepción inesperada.", "FALLA",
-                extras: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
             if (!_closed)
                 ShowError("No se pudo comprobar la clave", "No pudimos comprobar la clave. Revisá que esté bien copiada y que esta PC tenga internet, y probá de nuevo.");
         }

@@ -159,7 +159,7 @@ namespace sistemaStock.Ventanas
                     AppLog.Advertencia("Reconexion",
                         "BuscarServidores",
                         "La búsqueda de servidores no encontró resultados.",
-                        result: "FALLA");
+                        resultado: "FALLA");
                     break;
                 case LanServerSearchOutcome.SingleFound:
                     var ipUnica = encontrados[0].Ip;
@@ -168,8 +168,8 @@ namespace sistemaStock.Ventanas
                     AppLog.Info("Reconexion",
                         "BuscarServidores",
                         "Un solo servidor encontrado; se selecciona automáticamente.",
-                        result: "OK",
-                        context: new Dictionary<string, string> { ["Host"] = ipUnica });
+                        resultado: "OK",
+                        extra: new Dictionary<string, string> { ["Host"] = ipUnica });
                     await probar();
                     break;
                 default:
@@ -178,8 +178,8 @@ namespace sistemaStock.Ventanas
                     AppLog.Info("Reconexion",
                         "BuscarServidores",
                         "Varios servidores encontrados; el usuario elige cuál probar.",
-                        result: "OK",
-                        context: new Dictionary<string, string> { ["Cantidad"] = encontrados.Count.ToString() });
+                        resultado: "OK",
+                        extra: new Dictionary<string, string> { ["Cantidad"] = encontrados.Count.ToString() });
                     break;
             }
         }
@@ -202,8 +202,8 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("Reconexion",
                     "BuscarServidores",
                     "El usuario eligió un servidor de la lista.",
-                    result: "OK",
-                    context: new Dictionary<string, string> { ["Host"] = elegido.Ip });
+                    resultado: "OK",
+                    extra: new Dictionary<string, string> { ["Host"] = elegido.Ip });
                 await probar();
             });
         }
@@ -267,7 +267,7 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("Reconexion",
                     "AbrirServicios",
                     "El usuario abrió el administrador de Servicios para revisar MySQLPRIRATO.",
-                    result: "OK");
+                    resultado: "OK");
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("services.msc") { UseShellExecute = true });
             }
             catch (Exception error)
@@ -297,8 +297,8 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia("Reconexion",
                     "EstadoServicio",
                     "No se pudo leer el estado del servicio MySQL.",
-                    result: "WARN",
-                    context: new Dictionary<string, string> { ["Error"] = ex.Message });
+                    resultado: "WARN",
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                 return string.Empty;
             }
         }
@@ -409,8 +409,8 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("Reconexion",
                     "Probar",
                     "La reconexión simple funcionó; el arranque continúa al login.",
-                    result: "OK",
-                    context: new Dictionary<string, string>
+                    resultado: "OK",
+                    extra: new Dictionary<string, string>
                     {
                         ["Host"] = _hostActivo,
                         ["Puerto"] = _puertoGuardado.ToString(),
@@ -451,8 +451,8 @@ namespace sistemaStock.Ventanas
             AppLog.Advertencia("Reconexion",
                 "Probar",
                 "La prueba de reconexión no pudo completar la conexión.",
-                result: "FALLA",
-                context: new Dictionary<string, string>
+                resultado: "FALLA",
+                extra: new Dictionary<string, string>
                 {
                     ["Host"] = MaskHost(_hostActivo),
                     ["Puerto"] = _puertoGuardado.ToString(),
@@ -485,7 +485,7 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("Reconexion",
                     "ProbarNube",
                     "El puerto alternativo responde; se reinicia para usarlo.",
-                    result: "PUERTO_ALTERNATIVO");
+                    resultado: "PUERTO_ALTERNATIVO");
                 await Task.Delay(1500);
                 App.Restart("NubePuertoAlternativo", relanzarComoAdmin: false);
                 return;
@@ -497,7 +497,7 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("Reconexion",
                     "ProbarNube",
                     "La nube volvió a responder; el arranque continúa al login.",
-                    result: "OK");
+                    resultado: "OK");
                 TxtEstado.Text = "¡Listo! La conexión con la Nube vuelve a funcionar.";
                 DialogWindowHelper.CerrarConResultado(this, true);
                 return;
@@ -714,7 +714,7 @@ namespace sistemaStock.Ventanas
             AppLog.Info("Reconexion",
                 "TrabajarSinConexion",
                 "El usuario eligió seguir con la copia local.",
-                result: "OK");
+                resultado: "OK");
             DialogResult = false;
         }
 

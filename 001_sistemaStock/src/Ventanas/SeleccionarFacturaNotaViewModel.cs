@@ -452,7 +452,7 @@ WHERE TABLE_SCHEMA = DATABASE()
                     "CargarFacturas",
                     "Facturas cargadas para seleccionar nota.",
                     resultado: "OK",
-                    campos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Cantidad"] = Facturas.Count.ToString(CultureInfo.InvariantCulture)
                     });

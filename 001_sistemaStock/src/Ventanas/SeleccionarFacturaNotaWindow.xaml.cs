@@ -59,7 +59,7 @@ public partial class SeleccionarFacturaNotaWindow : Window
         DataContext = _viewModel;
 
         AppLog.Info(
-            categoria: "Notas",
+            entidad: "Notas",
             accion: "AbrirSelectorFactura",
             mensaje: "Se abre el selector de facturas para notas.",
             resultado: "OK",
@@ -207,7 +207,7 @@ public partial class SeleccionarFacturaNotaWindow : Window
     private void Cancelar_Click(object sender, RoutedEventArgs e)
     {
         AppLog.Info(
-            categoria: "Notas",
+            entidad: "Notas",
             accion: "CancelarSelectorFactura",
             mensaje: "El usuario cancelo la seleccion de factura.",
             resultado: "OK");
@@ -294,7 +294,7 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 if (facturaCompleta == null)
                 {
                     AppLog.Advertencia(
-                        categoria: "Notas",
+                        entidad: "Notas",
                         accion: "SeleccionFactura",
                         mensaje: "No se encontro la factura completa.",
                         resultado: "FALLA",
@@ -309,7 +309,7 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 asistente.Owner = this;
 
                 AppLog.Info(
-                    categoria: "Notas",
+                    entidad: "Notas",
                     accion: "AbrirAsistenteNota",
                     mensaje: "Se abre el asistente de notas desde el selector.",
                     resultado: "OK",
@@ -325,7 +325,7 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 if (notaEmitida == true)
                 {
                     AppLog.Info(
-                        categoria: "Notas",
+                        entidad: "Notas",
                         accion: "AsistenteNota",
                         mensaje: "La nota se emitio correctamente desde el selector.",
                         resultado: "OK",
@@ -339,7 +339,7 @@ public partial class SeleccionarFacturaNotaWindow : Window
                     if (!DialogWindowHelper.CerrarConResultado(this, true))
                     {
                         AppLog.Advertencia(
-                            categoria: "Notas",
+                            entidad: "Notas",
                             accion: "CerrarSelectorFactura",
                             mensaje: "El selector ya no era modal al terminar la nota; se cerró sin resultado.",
                             resultado: "OK",
@@ -357,7 +357,7 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 // The catch reports preparation and issue errors to the user and keeps the
                 // selector open, so another invoice can be picked.
                 AppLog.Error(
-                    categoria: "Notas",
+                    entidad: "Notas",
                     accion: "AbrirAsistenteNota",
                     mensaje: "Error al preparar la nota desde el selector.",
                     excepcion: ex,

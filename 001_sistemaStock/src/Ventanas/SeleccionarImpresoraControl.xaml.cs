@@ -109,7 +109,7 @@ namespace sistemaStock.Ventanas
                     { "Impresoras", discovery.PrinterListSummary },
                     { "SeleccionadaGuardada", Settings.Default.PrinterName },
                 };
-                AppLog.Info("Impresora", "CargarImpresoras", "Impresoras cargadas para configuración.", "OK", data: successData);
+                AppLog.Info("Impresora", "CargarImpresoras", "Impresoras cargadas para configuración.", "OK", extra: successData);
             }
             if (!discovery.Success)
             {
@@ -122,7 +122,7 @@ namespace sistemaStock.Ventanas
                 };
                 if (discovery.IsRpcUnavailable || discovery.IsTransient)
                 {
-                    AppLog.Advertencia("Impresora", "CargarImpresoras", discovery.UserMessage ?? "No se pudieron consultar las impresoras.", "WARN", data: warningData);
+                    AppLog.Advertencia("Impresora", "CargarImpresoras", discovery.UserMessage ?? "No se pudieron consultar las impresoras.", "WARN", extra: warningData);
                     if (discovery.IsTransient)
                     {
                         // Only transient failures are retried. An unavailable RPC service is
@@ -132,7 +132,7 @@ namespace sistemaStock.Ventanas
                 }
                 else if (discovery.Exception != null)
                 {
-                    AppLog.Error("Impresora", "CargarImpresoras", discovery.UserMessage ?? "No se pudieron consultar las impresoras.", discovery.Exception, "FALLA", data: warningData);
+                    AppLog.Error("Impresora", "CargarImpresoras", discovery.UserMessage ?? "No se pudieron consultar las impresoras.", discovery.Exception, "FALLA", extra: warningData);
                 }
             }
 
@@ -297,7 +297,7 @@ namespace sistemaStock.Ventanas
                     ? "No hay impresoras disponibles para seleccionar."
                     : _lastPrinterLoadWarning;
                 CustomMessageBox.Show(warning, "Impresoras no disponibles", MessageBoxButton.OK, MessageBoxImage.Warning);
-                AppLog.Advertencia("Impresora", "GuardarConfiguracion", "Intento de guardar sin una impresora disponible.", "FALLA", data: new Dictionary<string, string> { { "Motivo", warning } });
+                AppLog.Advertencia("Impresora", "GuardarConfiguracion", "Intento de guardar sin una impresora disponible.", "FALLA", extra: new Dictionary<string, string> { { "Motivo", warning } });
                 return;
             }
 
@@ -374,7 +374,7 @@ namespace sistemaStock.Ventanas
                 $"Comprobantes: {selectedPrinter}, {paperWidth}mm\nEtiquetas: {barcodePrinter}, {mediaLabel}\nTamaño etiqueta: {lblW}x{lblH}mm",
                 "Configuración", MessageBoxButton.OK, MessageBoxImage.Information);
 
-            AppLog.Info("Impresora", "GuardarConfiguracion", "Configuracion de impresora guardada.", "OK", data: new Dictionary<string, string>
+            AppLog.Info("Impresora", "GuardarConfiguracion", "Configuracion de impresora guardada.", "OK", extra: new Dictionary<string, string>
             {
                 { "Impresora", selectedPrinter },
                 { "Ancho", paperWidth.ToString() },
@@ -479,7 +479,7 @@ namespace sistemaStock.Ventanas
                 // without waiting for Aceptar.
                 Settings.Default.PaperWidth = w;
                 UserSettingsSaveHelper.TrySaveFromCaller();
-                AppLog.Info("Impresora", "CambiarAnchoPapel", "Ancho de papel actualizado.", "OK", data: new Dictionary<string, string> { { "Ancho", w.ToString() } });
+                AppLog.Info("Impresora", "CambiarAnchoPapel", "Ancho de papel actualizado.", "OK", extra: new Dictionary<string, string> { { "Ancho", w.ToString() } });
             }
         }
 

@@ -163,7 +163,7 @@ namespace sistemaStock.Ventanas
                         ? "Un administrador cambió el país del negocio desde la ventana de selección."
                         : "Se eligió el país inicial del negocio.",
                     "OK",
-                    detalles: new System.Collections.Generic.Dictionary<string, string> { ["CountryCode"] = codigo });
+                    extra: new System.Collections.Generic.Dictionary<string, string> { ["CountryCode"] = codigo });
                 DialogWindowHelper.CerrarConResultado(this, true);
             }
             catch (Exception ex)

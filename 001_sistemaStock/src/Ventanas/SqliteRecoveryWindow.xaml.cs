@@ -110,7 +110,7 @@ namespace sistemaStock.Ventanas
                     "Respaldo",
                     "ImportarDesdeRecuperacion",
                     "El respaldo quedó preparado desde la pantalla de recuperación previa al inicio.",
-                    metadata: new System.Collections.Generic.Dictionary<string, string>
+                    extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["Origen"] = dialog.FileName,
                         ["BaseDañada"] = report.DatabaseFileName,
@@ -128,7 +128,7 @@ namespace sistemaStock.Ventanas
                     "No se pudo preparar el respaldo desde la pantalla de recuperación.",
                     ex,
                     "FALLA",
-                    metadata: new System.Collections.Generic.Dictionary<string, string>
+                    extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["Origen"] = dialog.FileName
                     });
@@ -205,7 +205,7 @@ namespace sistemaStock.Ventanas
                     "Respaldo",
                     "IniciarBaseNueva",
                     "El usuario eligió iniciar una base nueva desde la pantalla de recuperación.",
-                    metadata: new System.Collections.Generic.Dictionary<string, string>
+                    extra: new System.Collections.Generic.Dictionary<string, string>
                     {
                         ["BaseAnterior"] = report.PreservedFileName,
                         ["ClaveRegenerada"] = report.KeyRegenerated ? "SI" : "NO"

@@ -474,7 +474,7 @@ namespace sistemaStock.Ventanas
                     return;
                 }
 
-                AppLog.Info("TiendaNube", "Conectar", "Se abrió el navegador para autorizar TiendaNube.", "OK", detalle: new Dictionary<string, string?>
+                AppLog.Info("TiendaNube", "Conectar", "Se abrió el navegador para autorizar TiendaNube.", "OK", extra: new Dictionary<string, string?>
                 {
                     ["AuthorizeHost"] = authorizeUri.Host
                 });
@@ -597,7 +597,7 @@ namespace sistemaStock.Ventanas
 
                 if (summary == null)
                 {
-                    AppLog.Advertencia("TiendaNube", "SincronizacionInicial", "La sincronización inicial terminó sin respuesta útil.", detalle: new Dictionary<string, string?>
+                    AppLog.Advertencia("TiendaNube", "SincronizacionInicial", "La sincronización inicial terminó sin respuesta útil.", extra: new Dictionary<string, string?>
                     {
                         ["Mode"] = mode
                     });

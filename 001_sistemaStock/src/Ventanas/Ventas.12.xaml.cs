@@ -96,7 +96,7 @@ namespace sistemaStock.Ventanas
                 if (!ignorarStock && producto.Cantidad <= 0 && (!producto.VentaPorPeso || Settings.Default.ModoIndumentaria))
                 {
                     Msg($"Stock ya agotado para '{producto.Articulo}'.", "Stock Agotado", MessageBoxImage.Warning);
-                    AppLog.Advertencia("Ventas", "AgregarProducto", "Stock agotado.", "FALLA", extraJson: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) } });
+                    AppLog.Advertencia("Ventas", "AgregarProducto", "Stock agotado.", "FALLA", extra: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) } });
                     return null;
                 }
 
@@ -172,7 +172,7 @@ namespace sistemaStock.Ventanas
 
                     swTotal.Stop();
                     AppLog.Info("Ventas", "AgregarProducto", "Producto agregado al carrito.", "OK",
-                        extraJson: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) }, { "StockNuevo", nuevoStock.ToString(CultureInfo.InvariantCulture) } });
+                        extra: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) }, { "StockNuevo", nuevoStock.ToString(CultureInfo.InvariantCulture) } });
                     return vm;
                 }
                 catch (StockInsuficienteException sex)
@@ -183,7 +183,7 @@ namespace sistemaStock.Ventanas
                     else { vm.Cantidad = cantidadOriginal; vm.ProductoOriginal.Cantidad = stockOriginal; }
 
                     Msg(sex.Message, "Stock insuficiente", MessageBoxImage.Warning);
-                    AppLog.Advertencia("Ventas", "AgregarProducto", "Stock insuficiente al agregar producto.", "FALLA", extraJson: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) } });
+                    AppLog.Advertencia("Ventas", "AgregarProducto", "Stock insuficiente al agregar producto.", "FALLA", extra: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) } });
                     NotifyTotalChanged();
                     return null;
                 }
@@ -220,7 +220,7 @@ namespace sistemaStock.Ventanas
                 // Only failures that are not classified above are reported as internal errors.
                 Msg("Error agregando producto: " + ex.Message, "Error Interno", MessageBoxImage.Error);
                 AppLog.Error("Ventas", "AgregarProducto", "Error agregando producto al carrito.", ex, "FALLA",
-                    extraJson: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) } });
+                    extra: new Dictionary<string, string> { { "ProductoId", producto.Id.ToString(CultureInfo.InvariantCulture) }, { "Producto", producto.Articulo }, { "Cantidad", cantidad.ToString(CultureInfo.InvariantCulture) } });
                 return null;
             }
         }
@@ -464,7 +464,7 @@ namespace sistemaStock.Ventanas
                 _geminiService?.InvalidateProductCache();
 
                 AppLog.Info("Ventas", "VaciarCarrito", "Carrito vaciado.", "OK",
-                    extraJson: new Dictionary<string, string> { { "Items", itemsSnapshot.Count.ToString(CultureInfo.InvariantCulture) } });
+                    extra: new Dictionary<string, string> { { "Items", itemsSnapshot.Count.ToString(CultureInfo.InvariantCulture) } });
 
                 // Focus is restored at Input priority so it lands after the dialog has closed.
                 // Focus() is the fallback when keyboard focus did not move inside this control.

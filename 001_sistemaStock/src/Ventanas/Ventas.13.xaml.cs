@@ -104,7 +104,7 @@ namespace sistemaStock.Ventanas
                     "EliminarItem",
                     "Item eliminado del carrito.",
                     resultado: "OK",
-                    metadata: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["ProductoId"] = itemVm.VentaItemProductoId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["Producto"] = itemVm.Articulo,

@@ -55,7 +55,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
             // Item manual — no toca stock
             itemVm.Cantidad = nuevaCantidad;
             NotifyTotalChanged();
-			            AppLog.Info("Ventas", "EditarCantidad", "Cantidad editada para item manual.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+			            AppLog.Info("Ventas", "EditarCantidad", "Cantidad editada para item manual.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
 	            {
 	                ["Producto"] = itemVm.Articulo,
 	                ["Cantidad"] = nuevaCantidad.ToString(CultureInfo.InvariantCulture)
@@ -74,7 +74,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
             }
 
             NotifyTotalChanged();
-	            AppLog.Info("Ventas", "EditarCantidad", "Cantidad editada en modo presupuesto sin tocar stock.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+	            AppLog.Info("Ventas", "EditarCantidad", "Cantidad editada en modo presupuesto sin tocar stock.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
 	            {
 	                ["ProductoId"] = itemVm.VentaItemProductoId.ToString(CultureInfo.InvariantCulture),
 	                ["Producto"] = itemVm.Articulo,
@@ -130,7 +130,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
 	                App.RaiseStockLevelsChanged();
 	            }
 	            NotifyTotalChanged();
-	            AppLog.Info("Ventas", "EditarCantidad", "Cantidad editada en carrito.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+	            AppLog.Info("Ventas", "EditarCantidad", "Cantidad editada en carrito.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
 	            {
 	                ["ProductoId"] = itemVm.VentaItemProductoId.ToString(CultureInfo.InvariantCulture),
 	                ["Producto"] = itemVm.Articulo,
@@ -142,7 +142,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
         {
             RestaurarCantidadOriginal(itemVm, tb);
             Msg(ex.Message, "Stock insuficiente", MessageBoxImage.Warning, false);
-	            AppLog.Advertencia("Ventas", "EditarCantidad", "Stock insuficiente al editar cantidad.", "FALLA", data: new System.Collections.Generic.Dictionary<string, string>
+	            AppLog.Advertencia("Ventas", "EditarCantidad", "Stock insuficiente al editar cantidad.", "FALLA", extra: new System.Collections.Generic.Dictionary<string, string>
 	            {
 	                ["ProductoId"] = itemVm.VentaItemProductoId.ToString(CultureInfo.InvariantCulture),
 	                ["Producto"] = itemVm.Articulo,
@@ -154,7 +154,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
 	        {
 	            RestaurarCantidadOriginal(itemVm, tb);
 	            Msg(ex.Message, "Edición Inválida", MessageBoxImage.Warning, false);
-	            AppLog.Advertencia("Ventas", "EditarCantidad", "Cantidad fuera de rango al editar cantidad.", "FALLA", data: new System.Collections.Generic.Dictionary<string, string>
+	            AppLog.Advertencia("Ventas", "EditarCantidad", "Cantidad fuera de rango al editar cantidad.", "FALLA", extra: new System.Collections.Generic.Dictionary<string, string>
 	            {
 	                ["ProductoId"] = itemVm.VentaItemProductoId.ToString(CultureInfo.InvariantCulture),
 	                ["Producto"] = itemVm.Articulo,
@@ -167,7 +167,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
 	        {
 	            RestaurarCantidadOriginal(itemVm, tb);
 	            Msg(ex.Message, "Cantidad fuera de rango", MessageBoxImage.Warning, false);
-	            AppLog.Advertencia("Ventas", "EditarCantidad", "Cantidad fuera de rango para persistencia de stock.", "FALLA", data: new System.Collections.Generic.Dictionary<string, string>
+	            AppLog.Advertencia("Ventas", "EditarCantidad", "Cantidad fuera de rango para persistencia de stock.", "FALLA", extra: new System.Collections.Generic.Dictionary<string, string>
 	            {
 	                ["ProductoId"] = itemVm.VentaItemProductoId.ToString(CultureInfo.InvariantCulture),
 	                ["Producto"] = itemVm.Articulo,
@@ -187,7 +187,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
 	        {
 	            Msg("Error actualizando cantidad: " + ex.Message, "Error Interno", MessageBoxImage.Error, false);
 	            RestaurarCantidadOriginal(itemVm, tb);
-	            AppLog.Error("Ventas", "EditarCantidad", "Error al editar cantidad.", ex, "FALLA", data: new System.Collections.Generic.Dictionary<string, string>
+	            AppLog.Error("Ventas", "EditarCantidad", "Error al editar cantidad.", ex, "FALLA", extra: new System.Collections.Generic.Dictionary<string, string>
 	            {
 	                ["ProductoId"] = itemVm.VentaItemProductoId.ToString(CultureInfo.InvariantCulture),
 	                ["Producto"] = itemVm.Articulo,
@@ -567,7 +567,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
         {
             AppLog.Advertencia("Ventas", "VerificarNotaCredito",
                 "No se pudo comprobar la disponibilidad de la nota de crédito antes de cobrar.", "WARN",
-                data: new Dictionary<string, string> { ["Error"] = ex.GetBaseException().Message });
+                extra: new Dictionary<string, string> { ["Error"] = ex.GetBaseException().Message });
         }
 
         return null;

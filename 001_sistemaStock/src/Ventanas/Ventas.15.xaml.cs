@@ -336,13 +336,13 @@ namespace sistemaStock.Ventanas
                 {
                     AppLog.Info("Ventas", "VentaVerificacion",
                         "La venta quedó registrada pese al corte; se completa normalmente.", "REGISTRADA",
-                        cobroOperationId, elapsedMs: reloj.ElapsedMilliseconds, extra: extra);
+                        cobroOperationId, duracionMs: reloj.ElapsedMilliseconds, extra: extra);
                 }
                 else
                 {
                     AppLog.Advertencia("Ventas", "VentaVerificacion",
                         "La venta no llegó a registrarse; se devuelve el carrito.", "NO_REGISTRADA",
-                        cobroOperationId, elapsedMs: reloj.ElapsedMilliseconds, extra: extra);
+                        cobroOperationId, duracionMs: reloj.ElapsedMilliseconds, extra: extra);
                 }
                 return ventaId;
             }
@@ -350,7 +350,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("Ventas", "VentaVerificacion",
                     "Se interrumpió la verificación de la venta al cerrar PRIRATO.", "INCIERTO",
-                    cobroOperationId, elapsedMs: reloj.ElapsedMilliseconds, extra: extra);
+                    cobroOperationId, duracionMs: reloj.ElapsedMilliseconds, extra: extra);
                 // Cancellation and lookup errors return null, so the sale is neither confirmed nor
                 // reported as found.
                 return null;
@@ -359,7 +359,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Error("Ventas", "VentaVerificacion",
                     "No se pudo verificar si la venta quedó registrada.", exVerif,
-                    "INCIERTO", cobroOperationId, elapsedMs: reloj.ElapsedMilliseconds,
+                    "INCIERTO", cobroOperationId, duracionMs: reloj.ElapsedMilliseconds,
                     extra: extra);
                 return null;
             }

@@ -396,7 +396,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Info("Ventas", "VentasLoadedConversion", "Se conserva el snapshot de precios del remito durante la carga de Ventas.",
                     "OK",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["RemitoId"] = _remitoEnConversion.Id.ToString(CultureInfo.InvariantCulture)
                     });
@@ -437,7 +437,7 @@ namespace sistemaStock.Ventanas
             AppLog.Info("Ventas", "VentasLoaded", "Ventas terminó su carga diferida.",
                 "OK",
                 duracionMs: totalSw.ElapsedMilliseconds,
-                detalles: detalles);
+                extra: detalles);
             // This reuses the slow-collection threshold, so screen load and collection are judged
             // against the same limit.
             if (totalSw.ElapsedMilliseconds >= SlowCobroAfipWarningMs)
@@ -445,7 +445,7 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia("Ventas", "VentasLoadedLento", "La carga diferida de Ventas demoró más de lo esperado.",
                     "LENTO",
                     duracionMs: totalSw.ElapsedMilliseconds,
-                    detalles: detalles);
+                    extra: detalles);
             }
         }
 

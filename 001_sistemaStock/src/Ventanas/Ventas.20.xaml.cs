@@ -224,7 +224,7 @@ namespace sistemaStock.Ventanas
                     "Ventas",
                     "AperturaCajaRapida",
                     $"Sesion de caja abierta desde ventas por el usuario {App.CurrentUser?.Username}.",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["MontoApertura"] = montoApertura.ToString(CultureInfo.InvariantCulture)
                     });

@@ -34,7 +34,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Ventas", "PointPersistencia", "No se pudo marcar el cobro Point como registrado en la base local.", "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["OperationId"] = operationId,
                         ["VentaId"] = ventaId.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -53,7 +53,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Ventas", "PointAck", "No se pudo confirmar al servicio de Point la venta asociada; se reintentará.", "REINTENTO",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["OperationId"] = operationId,
                         ["Error"] = ex.GetBaseException().Message
@@ -86,7 +86,7 @@ namespace sistemaStock.Ventanas
                     catch (Exception ex)
                     {
                         AppLog.Advertencia("Ventas", "QrReanudar", "No se pudo retomar la espera de un cobro QR pendiente.", "FALLA",
-                            data: new Dictionary<string, string> { ["OperationId"] = q.OperationId, ["Error"] = ex.Message });
+                            extra: new Dictionary<string, string> { ["OperationId"] = q.OperationId, ["Error"] = ex.Message });
                     }
                 }
                 if (qrEnEspera.Count > 0)
@@ -113,7 +113,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Ventas", "PointPendientes", "No se pudieron verificar los cobros Point pendientes al entrar a Ventas.", "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message
                     });
@@ -146,7 +146,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Ventas", "PointRecovery", "No se pudo reconciliar con el servicio los cobros Point pendientes; se conservan los datos locales.", "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.GetBaseException().Message
                     });
@@ -164,7 +164,7 @@ namespace sistemaStock.Ventanas
                 catch (Exception ex)
                 {
                     AppLog.Advertencia("Ventas", "PointPendienteEstado", "No se pudo leer el estado local de un cobro Point pendiente.", "FALLA",
-                        data: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["OperationId"] = fila.OperationId,
                             ["Error"] = ex.Message
@@ -187,7 +187,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Ventas", "PointPendientesServicio", "No se pudieron leer los pendientes del servicio de Point.", "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.GetBaseException().Message
                     });
@@ -213,7 +213,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Ventas", "PointPendientes", "No se pudo abrir la ventana de operaciones pendientes de Point.", "FALLA",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message
                     });
@@ -262,7 +262,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex)
             {
                 AppLog.Advertencia("Ventas", "PointPendientesLocales", "No se pudo leer la base; se conservará la consulta del registro local de Point.", "REQUIERE_REVISION",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.GetBaseException().Message
                     });
@@ -521,7 +521,7 @@ namespace sistemaStock.Ventanas
             AppLog.Info("Ventas", "PointRetomarVenta",
                 opcion == 0 ? "Se retoma una venta cuyo cobro Point terminó sin pago." : "Se descartó una venta cuyo cobro Point terminó sin pago.",
                 opcion == 0 ? "RETOMADA" : "DESCARTADA",
-                data: new Dictionary<string, string> { ["OperationId"] = venta.OperationId });
+                extra: new Dictionary<string, string> { ["OperationId"] = venta.OperationId });
             // Option 0 is "Retomar la venta". Any other result, including closing the box,
             // discards the sale.
             return opcion == 0;

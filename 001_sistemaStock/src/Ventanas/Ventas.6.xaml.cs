@@ -377,7 +377,7 @@ namespace sistemaStock.Ventanas
                 ["RuntimeActivationMs"] = runtimeActivationMs.ToString(CultureInfo.InvariantCulture),
                 ["LowEndHardware"] = SystemResourceHelper.IsLowEndHardware ? "SI" : "NO"
             };
-            AppLog.Info("Ventas", "VentasConstructor", "Constructor de Ventas inicializado.", "OK", durationMs: perfSw.ElapsedMilliseconds, details: perfDetails);
+            AppLog.Info("Ventas", "VentasConstructor", "Constructor de Ventas inicializado.", "OK", duracionMs: perfSw.ElapsedMilliseconds, extra: perfDetails);
         }
 
         /// <summary>

@@ -415,7 +415,7 @@ namespace sistemaStock.Ventanas
 
             if (!string.IsNullOrEmpty(secuenciaDescartada))
             {
-                AppLog.Info("Ventas", "ScanSecuenciaDescartada", "Se descartó una secuencia del lector por no ser un código utilizable.", "DESCARTADA", detalles: new Dictionary<string, string>
+                AppLog.Info("Ventas", "ScanSecuenciaDescartada", "Se descartó una secuencia del lector por no ser un código utilizable.", "DESCARTADA", extra: new Dictionary<string, string>
                 {
                     ["Secuencia"] = secuenciaDescartada.Length > 32 ? secuenciaDescartada[..32] : secuenciaDescartada,
                     ["Largo"] = secuenciaDescartada.Length.ToString(CultureInfo.InvariantCulture)
@@ -497,7 +497,7 @@ namespace sistemaStock.Ventanas
             }
 
             AppLog.Info("Ventas", "AtajoCantidad", "Atajo de cantidad aplicado: " + entrada + ".",
-                "OK", detalles: new Dictionary<string, string> { ["Entrada"] = entrada });
+                "OK", extra: new Dictionary<string, string> { ["Entrada"] = entrada });
             FijarCantidadEscaneo(cantidad, avisar: true);
             return true;
         }
@@ -617,7 +617,7 @@ namespace sistemaStock.Ventanas
             // was used.
             AppLog.Info("Ventas", "AtajoCantidad", "Cierre del atajo de cantidad con el asterisco.",
                 HayCantidadPendiente() ? "CON_NUMERO" : "SIN_NUMERO",
-                detalles: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["EnBuffer"] = enBufferInterno,
                     ["EnRespaldo"] = enRespaldoGlobal,

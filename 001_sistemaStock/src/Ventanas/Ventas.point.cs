@@ -323,7 +323,7 @@ public partial class Ventas
             {
                 AppLog.Error("AFIP", "PointCompletarCola",
                     "No se pudo encolar para reintento la factura de un cobro Point completado.",
-                    ex, "FALLA", ventaId: ventaId.ToString(CultureInfo.InvariantCulture));
+                    ex, "FALLA", entidadId: ventaId.ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -344,7 +344,7 @@ public partial class Ventas
             {
                 AppLog.Error("AFIP", "PointCompletarCola",
                     "No se pudo conservar para revisión la emisión incierta de un cobro Point completado.",
-                    ex, "FALLA", ventaId: ventaId.ToString(CultureInfo.InvariantCulture));
+                    ex, "FALLA", entidadId: ventaId.ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -389,7 +389,7 @@ public partial class Ventas
             {
                 AppLog.Error("Ventas", "PointComprobante",
                     "La venta Point quedó registrada, pero no se pudo preparar el comprobante.",
-                    ex, "GUARDADO_CON_ADVERTENCIA", ventaId: ventaId.ToString(CultureInfo.InvariantCulture));
+                    ex, "GUARDADO_CON_ADVERTENCIA", entidadId: ventaId.ToString(CultureInfo.InvariantCulture));
                 return (true, $"La venta quedó registrada (registro {ventaId}), pero no se pudo preparar el comprobante. Regeneralo desde Historial.{(requiereRevisionFiscal ? " El comprobante fiscal quedó pendiente para revisión manual en Informes → Historial." : string.Empty)}");
             }
         }

@@ -360,7 +360,7 @@ public partial class Ventas
                 "ScanCodigoNormalizado",
                 "El código escaneado se encontró normalizando mayúsculas y signos.",
                 "OK",
-                metadata: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["CodigoEscaneado"] = codigo,
                     ["CodigoNormalizado"] = normalizado,
@@ -698,7 +698,7 @@ public partial class Ventas
                 "IngresoMultipleCancelado",
                 "Se cancela la apertura pendiente de ingreso multiple.",
                 "CANCELADO",
-                metadata: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Motivo"] = string.IsNullOrWhiteSpace(reason) ? "UI" : reason!
                 });

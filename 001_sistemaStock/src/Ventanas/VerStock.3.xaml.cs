@@ -689,7 +689,7 @@ namespace sistemaStock.Ventanas
                 "Se abre edicion de producto.",
                 "OK",
                 operationId,
-                timingMs: GetNavigationDurationMs(startedAtUtc),
+                duracionMs: GetNavigationDurationMs(startedAtUtc),
                 extra: new Dictionary<string, string>
                 {
                     ["ProductoId"] = producto.Id.ToString(CultureInfo.InvariantCulture),

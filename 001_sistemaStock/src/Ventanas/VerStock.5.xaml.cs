@@ -436,8 +436,8 @@ namespace sistemaStock.Ventanas
                         "Stock",
                         "PreviewImagen",
                         "Error al cargar la vista previa de imagen.",
-                        exception: previewException,
-                        errorCategory: "FALLA",
+                        ex: previewException,
+                        resultado: "FALLA",
                         operationId: operationId,
                         durationMs: stopwatch.ElapsedMilliseconds,
                         extra: BuildPreviewLogExtra(p, sourceKind, cacheHit, repaired, !latestRequest));
@@ -448,8 +448,8 @@ namespace sistemaStock.Ventanas
                         "Stock",
                         "PreviewImagenLenta",
                         "La vista previa de imagen tardó más de lo esperado.",
-                        errorCategory: "LENTO",
-                        operationId: operationId,
+                        resultado: "LENTO",
+                        operacionId: operationId,
                         durationMs: stopwatch.ElapsedMilliseconds,
                         extra: BuildPreviewLogExtra(p, sourceKind, cacheHit, repaired, !latestRequest));
                 }
@@ -965,7 +965,7 @@ namespace sistemaStock.Ventanas
                 // the typed value. _inlineEditInProgress is always cleared in finally so waiting
                 // clicks and refreshes can continue.
                 grid.CancelEdit();
-                AppLog.Error("Stock", "EditarProductoInline", "No se pudo guardar una edición inline de producto.", ex, "FALLA", entityType: "Producto", entityId: producto.Id.ToString(CultureInfo.InvariantCulture), extra: new Dictionary<string, string> { ["Campo"] = fieldName, ["Valor"] = textoEditado });
+                AppLog.Error("Stock", "EditarProductoInline", "No se pudo guardar una edición inline de producto.", ex, "FALLA", entidad: "Producto", entidadId: producto.Id.ToString(CultureInfo.InvariantCulture), extra: new Dictionary<string, string> { ["Campo"] = fieldName, ["Valor"] = textoEditado });
                 Msg($"No se pudo guardar el cambio en '{fieldName}': {ex.Message}");
             }
             finally

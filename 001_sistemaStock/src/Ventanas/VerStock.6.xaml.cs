@@ -794,8 +794,8 @@ namespace sistemaStock.Ventanas
                     "Stock",
                     "SeleccionStockLenta",
                     "La selección en la grilla de Stock demoró en reflejarse.",
-                    context: "LENTO",
-                    operationId: operationId,
+                    resultado: "LENTO",
+                    operacionId: operationId,
                     elapsedMs: uiMs,
                     extra: BuildSelectionLogExtra(producto, isChecked));
             }, DispatcherPriority.Render);
@@ -811,8 +811,8 @@ namespace sistemaStock.Ventanas
                     "Stock",
                     "EditarProductoSolicitado",
                     "Se solicita editar producto desde menu contextual.",
-                    context: "OK",
-                    operationId: operationId,
+                    resultado: "OK",
+                    operacionId: operationId,
                     extra: new Dictionary<string, string>
                     {
                         ["Source"] = "MenuContextual",
@@ -861,7 +861,7 @@ namespace sistemaStock.Ventanas
                     "Stock",
                     "EliminarProductoSolicitado",
                     "Se solicita confirmacion para eliminar un producto desde el menu contextual.",
-                    context: "PENDIENTE",
+                    resultado: "PENDIENTE",
                     extra: BuildDeleteLogExtra(new[] { producto }, "MenuContextual"));
 
                 var confirmDialog = new DeleteConfirmationWindow(productosValidadosIniciales)
@@ -875,7 +875,7 @@ namespace sistemaStock.Ventanas
                         "Stock",
                         "EliminarProductoCancelado",
                         "El usuario cancelo la eliminacion desde el menu contextual.",
-                        context: "CANCELADO",
+                        resultado: "CANCELADO",
                         extra: BuildDeleteLogExtra(new[] { producto }, "MenuContextual"));
                     return;
                 }
@@ -928,7 +928,7 @@ namespace sistemaStock.Ventanas
                     "EliminarProducto",
                     "Error al eliminar producto desde menu contextual.",
                     ex,
-                    context: "FALLA");
+                    resultado: "FALLA");
             }
             finally
             {

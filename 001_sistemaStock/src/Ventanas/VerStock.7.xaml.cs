@@ -331,7 +331,7 @@ public partial class VerStock : UserControl
             CaptureReturnStateForEditor(producto.Id);
             ClearSelection();
             mainWindow.MainContent.Content = editor;
-            AppLog.Info("Stock", "EditarProductoVisible", "Editor de producto visible en el contenedor principal.", "OK", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: new Dictionary<string, string>
+            AppLog.Info("Stock", "EditarProductoVisible", "Editor de producto visible en el contenedor principal.", "OK", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: new Dictionary<string, string>
             {
                 ["ProductoId"] = producto.Id.ToString(CultureInfo.InvariantCulture),
                 ["Producto"] = producto.Articulo,

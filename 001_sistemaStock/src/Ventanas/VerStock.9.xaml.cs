@@ -52,7 +52,7 @@ namespace sistemaStock.Ventanas
                 {
                     AppLog.Advertencia("Stock", "MetadatosStockLentos",
                         "La carga de metadatos de Stock demoró más de lo esperado.",
-                        estado: "LENTO",
+                        resultado: "LENTO",
                         duracionMs: sw.ElapsedMilliseconds,
                         extra: BuildStockBackgroundLogExtra("Metadata"));
                 }

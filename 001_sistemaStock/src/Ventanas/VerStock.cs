@@ -507,7 +507,7 @@ namespace sistemaStock.Ventanas
                         "La carga de Stock superó el umbral esperado.",
                         "LENTO",
                         operationId,
-                        durationMs: totalMs,
+                        duracionMs: totalMs,
                         extra: BuildStockLoadLogExtra(
                             reloadFilterOptions,
                             showBusyOverlay,
@@ -533,7 +533,7 @@ namespace sistemaStock.Ventanas
                         loadException,
                         "FALLA",
                         operationId,
-                        durationMs: totalMs,
+                        duracionMs: totalMs,
                         extra: BuildStockLoadLogExtra(
                             reloadFilterOptions,
                             showBusyOverlay,
@@ -574,7 +574,7 @@ namespace sistemaStock.Ventanas
                         "La carga de Stock finalizó.",
                         "OK",
                         operationId,
-                        durationMs: totalMs,
+                        duracionMs: totalMs,
                         extra: endExtra);
                 }
 

@@ -68,7 +68,7 @@ namespace sistemaStock.Ventanas
 
                 loadedSw.Stop();
                 AppLog.Info(
-                    area: "Stock",
+                    entidad: "Stock",
                     operation: "VerStockLoaded",
                     userMessage: "VerStock reutilizó el control ya cargado.",
                     status: "OK",
@@ -110,7 +110,7 @@ namespace sistemaStock.Ventanas
             };
             AppendNavigationTraceExtra(loadedExtra);
             AppLog.Info(
-                area: "Stock",
+                entidad: "Stock",
                 operation: "VerStockLoaded",
                 userMessage: "VerStock terminó su carga inicial del control.",
                 status: "OK",
@@ -119,7 +119,7 @@ namespace sistemaStock.Ventanas
             if (loadedSw.ElapsedMilliseconds >= SlowStockLoadWarningMs)
             {
                 AppLog.Advertencia(
-                    area: "Stock",
+                    entidad: "Stock",
                     operation: "VerStockLoadedLento",
                     userMessage: "La apertura inicial del control de Stock demoró más de lo esperado.",
                     status: "LENTO",
@@ -602,7 +602,7 @@ namespace sistemaStock.Ventanas
             // 1. Hilo visual en prioridad de render
             _ = Dispatcher.InvokeAsync(() =>
             {
-                AppLog.Info("Stock", "RenderPrioridadAlcanzada", "El hilo visual alcanzó la prioridad de render.", "OK", operationId, durationMs: sw.ElapsedMilliseconds);
+                AppLog.Info("Stock", "RenderPrioridadAlcanzada", "El hilo visual alcanzó la prioridad de render.", "OK", operationId, duracionMs: sw.ElapsedMilliseconds);
             }, System.Windows.Threading.DispatcherPriority.Render);
 
             // 2. Flujo del ItemContainerGenerator completando todos los containers base
@@ -613,7 +613,7 @@ namespace sistemaStock.Ventanas
             {
                 if (gridProductos.ItemContainerGenerator.Status == System.Windows.Controls.Primitives.GeneratorStatus.ContainersGenerated)
                 {
-                    AppLog.Info("Stock", "RenderContenedoresListos", "Filas de la grilla generadas.", "OK", operationId, durationMs: sw.ElapsedMilliseconds);
+                    AppLog.Info("Stock", "RenderContenedoresListos", "Filas de la grilla generadas.", "OK", operationId, duracionMs: sw.ElapsedMilliseconds);
                     gridProductos.ItemContainerGenerator.StatusChanged -= statusChanged;
                 }
             };
@@ -624,7 +624,7 @@ namespace sistemaStock.Ventanas
             // Removes itself after the first row, so only the first drawn row is timed.
             loadingRow = (_, __) =>
             {
-                AppLog.Info("Stock", "RenderPrimeraFila", "Primera fila de la grilla dibujada.", "OK", operationId, durationMs: sw.ElapsedMilliseconds);
+                AppLog.Info("Stock", "RenderPrimeraFila", "Primera fila de la grilla dibujada.", "OK", operationId, duracionMs: sw.ElapsedMilliseconds);
                 gridProductos.LoadingRow -= loadingRow;
             };
             gridProductos.LoadingRow += loadingRow;
@@ -654,7 +654,7 @@ namespace sistemaStock.Ventanas
                         return;
 
                     AppLog.Advertencia(
-                        area: "Stock",
+                        entidad: "Stock",
                         operation: "RenderStockLento",
                         userMessage: "La grilla de Stock demoró en quedar lista para interactuar.",
                         status: "LENTO",

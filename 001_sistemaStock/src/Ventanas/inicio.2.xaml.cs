@@ -95,7 +95,7 @@ namespace sistemaStock.Ventanas
                 ["CloudMode"] = IsCloudMode ? "1" : "0"
             };
             AppLog.Info("Inicio", "InicioLoaded", "Inicio terminó su carga visual.", "OK",
-                durationMs: _initStopwatch.ElapsedMilliseconds, detalles: detalles);
+                duracionMs: _initStopwatch.ElapsedMilliseconds, extra: detalles);
 
             // Above 3000 ms since construction, a second warning entry is written with the same
             // details.
@@ -103,8 +103,8 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("Inicio", "InicioLoadedLento",
                     "La carga de Inicio demoró más de lo esperado.", "LENTO",
-                    durationMs: _initStopwatch.ElapsedMilliseconds,
-                    detalles: detalles);
+                    duracionMs: _initStopwatch.ElapsedMilliseconds,
+                    extra: detalles);
             }
 
             _refreshTimer.Start();
@@ -202,7 +202,7 @@ namespace sistemaStock.Ventanas
                                 firstSection = false;
                                 AppLog.Info("Performance", "InicioPrimeraSeccion",
                                     "Primera sección de Inicio disponible; otros bloques siguen cargando.",
-                                    durationMs: dashboardWatch.ElapsedMilliseconds);
+                                    duracionMs: dashboardWatch.ElapsedMilliseconds);
                             }
                         }).Task.Unwrap());
                     // The cash action needs an employee, an available register, access to the

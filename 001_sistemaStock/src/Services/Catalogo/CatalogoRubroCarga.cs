@@ -45,7 +45,7 @@ public sealed class CatalogoRubroCarga
         {
             AppLog.Advertencia("Catalogo", "DescartarFoto",
                 "No se pudo borrar una foto preparada que no se usó.", "WARN",
-                extraJson: new Dictionary<string, string?> { ["ExceptionType"] = ex.GetType().Name });
+                extra: new Dictionary<string, string?> { ["ExceptionType"] = ex.GetType().Name });
         }
     }
 
@@ -185,7 +185,7 @@ public sealed class CatalogoRubroCarga
                 sinFoto++;
                 AppLog.Advertencia("Catalogo", "GuardarFoto",
                     "No se pudo guardar la foto de un producto del catálogo.", "WARN",
-                    extraJson: new Dictionary<string, string?>
+                    extra: new Dictionary<string, string?>
                         { ["Producto"] = catalogo.Id, ["ExceptionType"] = ex.GetType().Name });
             }
         }
@@ -237,7 +237,7 @@ public sealed class CatalogoRubroCarga
 
         AppLog.Info("Catalogo", "Agregar", "Se agregaron productos del catálogo.",
             resultadoFinal.Errores.Count == 0 && !resultadoFinal.Cancelado ? "OK" : "PARCIAL",
-            extraJson: new Dictionary<string, string?>
+            extra: new Dictionary<string, string?>
             {
                 ["Elegidos"] = seleccion.Count.ToString(),
                 ["Agregados"] = resultadoFinal.Agregados.ToString(),

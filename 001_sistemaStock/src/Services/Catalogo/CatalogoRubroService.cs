@@ -50,7 +50,7 @@ public sealed class CatalogoRubroService
         var productos = CatalogoManifest.Parse(Encoding.UTF8.GetString(bytes), rubro.Clave);
         AppLog.Info("Catalogo", "CargarManifest",
             "Se descargó el catálogo del rubro.", "OK",
-            extraJson: new Dictionary<string, string?> { ["Rubro"] = rubro.Clave, ["Productos"] = productos.Count.ToString() });
+            extra: new Dictionary<string, string?> { ["Rubro"] = rubro.Clave, ["Productos"] = productos.Count.ToString() });
         return productos;
     }
 
@@ -90,7 +90,7 @@ public sealed class CatalogoRubroService
             // La imagen ya está acá: no guardarla no impide cargar el producto.
             AppLog.Advertencia("Catalogo", "CacheImagen",
                 "No se pudo guardar la imagen del catálogo en la caché.", "WARN",
-                extraJson: new Dictionary<string, string?> { ["Imagen"] = producto.Imagen, ["ExceptionType"] = ex.GetType().Name });
+                extra: new Dictionary<string, string?> { ["Imagen"] = producto.Imagen, ["ExceptionType"] = ex.GetType().Name });
         }
 
         return data;
@@ -141,7 +141,7 @@ public sealed class CatalogoRubroService
             // Con detalle para diagnosticar un archivo que cambió o está mal publicado.
             AppLog.Advertencia("Catalogo", "Descargar",
                 "No se pudo descargar un archivo del catálogo.", "FALLA",
-                extraJson: new Dictionary<string, string?> { ["Url"] = uri.AbsolutePath, ["Detalle"] = ex.InnerException?.Message });
+                extra: new Dictionary<string, string?> { ["Url"] = uri.AbsolutePath, ["Detalle"] = ex.InnerException?.Message });
             // Rethrown unchanged so the caller keeps the specific message.
             throw;
         }
@@ -149,7 +149,7 @@ public sealed class CatalogoRubroService
         {
             AppLog.Advertencia("Catalogo", "Descargar",
                 "No se pudo descargar un archivo del catálogo.", "FALLA",
-                extraJson: new Dictionary<string, string?> { ["Url"] = uri.AbsolutePath, ["ExceptionType"] = ex.GetType().Name });
+                extra: new Dictionary<string, string?> { ["Url"] = uri.AbsolutePath, ["ExceptionType"] = ex.GetType().Name });
             throw new CatalogoRubroException(MensajeSinConexion, ex);
         }
     }
