@@ -19,7 +19,6 @@ using TransformGroup = System.Windows.Media.TransformGroup;
 using Page = System.Windows.Controls.Page;
 using ScaleTransform = System.Windows.Media.ScaleTransform;
 using TranslateTransform = System.Windows.Media.TranslateTransform;
-using MaterialDesignThemes.Wpf.Converters;
 using Rect = System.Windows.Rect;
 using sistemaStock.Pantallas;
 using Path = System.IO.Path;
