@@ -24,7 +24,6 @@ using MSForms = System.Windows.Forms;
 using LiveCharts.Wpf;
 using LiveCharts;
 using LiveCharts.Wpf.Charts.Base;
-using LiveCharts.Defaults;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Drawing;
 using sistemaStock.Data;

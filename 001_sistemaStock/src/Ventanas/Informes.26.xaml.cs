@@ -6,7 +6,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using LiveCharts;
 using LiveCharts.Wpf;
-using LiveCharts.Defaults;
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

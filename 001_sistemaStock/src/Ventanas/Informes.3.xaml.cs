@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using LiveCharts;
-using LiveCharts.Configurations;
 using LiveCharts.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -36,7 +36,6 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Windows.Documents;
-using LiveCharts.Defaults;
 
 namespace sistemaStock.Ventanas
 {

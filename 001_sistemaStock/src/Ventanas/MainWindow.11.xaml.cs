@@ -1,5 +1,4 @@
 using LiveCharts;
-using LiveCharts.Defaults;
 using LiveCharts.Wpf;
 using Microsoft.Win32; // Si no lo tienes ya incluido
 using MySqlConnector;

@@ -14,8 +14,6 @@ using System.Transactions;
 using System.Xml.Serialization;
 using ClosedXML.Excel;
 using LiveCharts;
-using LiveCharts.Configurations;
-using LiveCharts.Defaults;
 using LiveCharts.Wpf;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;

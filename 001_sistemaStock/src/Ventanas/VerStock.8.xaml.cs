@@ -1,4 +1,3 @@
-using LiveCharts.Configurations;
 using Microsoft.Win32;
 using ClosedXML.Excel;
 using sistemaStock.Data;

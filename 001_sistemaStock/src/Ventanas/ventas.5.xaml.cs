@@ -19,8 +19,6 @@ using System.Windows.Input;
 using System.Windows.Resources;
 using System.Windows.Threading;
 using LiveCharts;
-using LiveCharts.Configurations;
-using LiveCharts.Defaults;
 using LiveCharts.Wpf;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
