@@ -23,7 +23,6 @@ using sistemaStock.Helpers.Print;
 using sistemaStock.Helpers.Rubro;
 using sistemaStock.Services;
 using sistemaStock.Ventanas;
-using PdfViewerControl = PdfiumViewer.PdfRenderer;
 
 namespace sistemaStock
 {
