@@ -10,7 +10,6 @@ using MySqlConnector;
 using sistemaStock.Helpers;
 using System.Text.Json;
 using System.Net.Http;
-using Microsoft.WindowsAPICodePack.Shell;
 
 namespace sistemaStock.Ventanas
 {

@@ -56,7 +56,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using Application = System.Windows.Application;
 using static sistemaStock.Ventanas.Arca;
 using System.Net.Security;
-using Microsoft.WindowsAPICodePack.Shell;
 using sistemaStock.Security;
 using UserSecurityService = sistemaStock.Security.SecurityManager;
 using SecurityAdmin = sistemaStock.Seguridad.SecurityManager;

@@ -1,5 +1,4 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Shell;
 using Microsoft.Web.WebView2.Core;
 using QRCoder;
 using System;
