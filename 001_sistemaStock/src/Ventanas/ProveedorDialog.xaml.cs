@@ -4,7 +4,7 @@ using sistemaStock.Helpers;
 
 namespace sistemaStock.Ventanas
 {
-    public partial class ProveedorDialog
+    public partial class ProveedorDialog : Window
     {
         private readonly Proveedor _proveedorOriginal;
         public Proveedor ProveedorEditado { get; private set; }

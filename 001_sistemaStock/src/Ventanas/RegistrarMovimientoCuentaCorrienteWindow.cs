@@ -12,7 +12,6 @@ using Microsoft.Extensions.DependencyInjection;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Services.Integraciones;
 
 namespace sistemaStock.Ventanas
 {
