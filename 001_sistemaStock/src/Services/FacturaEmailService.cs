@@ -77,7 +77,7 @@ public static class FacturaEmailService
             {
                 // NumeroComprobante can be null here, and it is stored in the log details as it
                 // stands.
-                AppLog.Info("Email", "FacturaEnvio", "Factura enviada por email.", "OK", new System.Collections.Generic.Dictionary<string, string> { ["Comprobante"] = datos.NumeroComprobante! });
+                AppLog.Info("Email", "FacturaEnvio", "Factura enviada por email.", "OK", extra: new System.Collections.Generic.Dictionary<string, string> { ["Comprobante"] = datos.NumeroComprobante! });
                 return true;
             }
         }

@@ -533,7 +533,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Info("Clientes", "DatosArcaDescartados",
                     "El usuario mantuvo los datos de la ficha en lugar de los de ARCA.",
-                    "OK", context: new Dictionary<string, string?>
+                    "OK", extra: new Dictionary<string, string?>
                     {
                         ["ClienteId"] = _clienteOriginal.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["NombreFicha"] = nombreFicha,

@@ -191,7 +191,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            var configWindow = new ExportDialog(onlyVertical: false) { Owner = Window.GetWindow(this) ?? Application.Current?.MainWindow, Title = "Exportar cobranza" };
+            var configWindow = new ExportDialog(verticalInicial: false) { Owner = Window.GetWindow(this) ?? Application.Current?.MainWindow, Title = "Exportar cobranza" };
             if (configWindow.ShowDialog() != true) return;
 
             var extension = configWindow.ExportarAExcel ? "xlsx" : "pdf";

@@ -325,7 +325,7 @@ namespace sistemaStock.Ventanas
                 "Revisá o corregí el email antes de enviar el resumen de la cuenta.",
                 emailCliente,
                 emailCliente,
-                guardarDisponible: true);
+                mostrarGuardar: true);
             // A blank result means the operator cancelled or cleared the field, and no message is
             // shown.
             if (string.IsNullOrWhiteSpace(ingresado))
@@ -346,7 +346,7 @@ namespace sistemaStock.Ventanas
                 {
                     // The in-memory client keeps the new email even if the save below fails.
                     _clienteActual.Email = email;
-                    await _dbHelper.SaveClienteAsync(_clienteActual);
+                    await _dbHelper.SaveClienteAsync(_clienteActual, isUpdate: true);
                 }
                 catch (Exception exSave)
                 {
@@ -386,7 +386,7 @@ namespace sistemaStock.Ventanas
                 // PDF generation runs off the UI thread so the window stays responsive.
                 await Task.Run(() =>
                     ReciboCuentaCorrientePdfHelper.GenerarPdf(cliente, movimientos, pdfPath,
-                        "Cuenta Corriente - " + cliente.RazonSocial));
+                        "Cuenta Corriente - " + cliente.RazonSocial, null));
 
                 var datos = new FacturaEmailDatos
                 {
@@ -401,7 +401,7 @@ namespace sistemaStock.Ventanas
                 try
                 {
                     ok = await FacturaEmailService.EnviarFacturaAsync(email, datos, pdfPath,
-                                                                      asuntoTipo: "cuenta corriente");
+                                                                      tipoDocumento: "cuenta corriente");
                 }
                 finally
                 {

@@ -528,7 +528,7 @@ namespace sistemaStock.Ventanas
                     // is built with whatever the out value holds.
                     coordinador.TryGetObservedOrder(operationId, out var orden);
                     var ventanaQr = new MpQrCobroWindow(MpQrCobroWindowOptions.ForCoordinator(
-                        coordinador, request, estadoActual => PersistirEstadoOperacionAsync(operationId, estadoActual)))
+                        coordinador, request, estadoActual => PersistirEstadoOperacionAsync(operationId, estadoActual), allowBackground: true))
                     {
                         Owner = this
                     };
