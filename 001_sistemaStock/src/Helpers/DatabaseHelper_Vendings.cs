@@ -285,7 +285,7 @@ namespace sistemaStock.Helpers
                     var movimientoIds = (await connection.QueryAsync<long>(
                         new CommandDefinition(
                             "SELECT Id FROM MovimientosCuentaCorriente WHERE TipoMovimiento = @TipoVenta AND ReferenciaId = @VentaId ORDER BY Id;",
-                            new { TipoVenta = (int)TipoMovimientoCuentaCorriente.Venta, VentaId = ventaId },
+                            new { TipoVenta = (int)TipoMovimientoCuenta.Venta, VentaId = ventaId },
                             transaction,
                             cancellationToken: cancellationToken))).ToList();
 
