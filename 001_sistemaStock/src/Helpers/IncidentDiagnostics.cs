@@ -484,7 +484,7 @@ public static class IncidentDiagnostics
         catch { /* Clock metadata should not affect incident capture. */ }
         try
         {
-            values["DbRole"] = sistemaStock.Settings.Default.DbRole ?? "Unknown";
+            values["DbRole"] = Properties.Settings.Default.DbRole ?? "Unknown";
         }
         catch { /* Settings may be unavailable before startup completes. */ }
         try

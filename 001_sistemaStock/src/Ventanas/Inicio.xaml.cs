@@ -31,8 +31,8 @@ namespace sistemaStock.Ventanas
                 // With no signed-in user, a user who is not new, or a user who already hid the
                 // card, the card stays collapsed and no database query is made.
                 if (usuario == null
-                    || !GuiaInicialPolicy.EsUsuarioNuevo(usuario.Id, sistemaStock.Settings.Default.GuiaInicialPrimerUsuarioNuevo)
-                    || GuiaInicialPolicy.EstaEnLista(sistemaStock.Settings.Default.PrimerosPasosOcultaUsuarios, usuario.Id))
+                    || !GuiaInicialPolicy.EsUsuarioNuevo(usuario.Id, Properties.Settings.Default.GuiaInicialPrimerUsuarioNuevo)
+                    || GuiaInicialPolicy.EstaEnLista(Properties.Settings.Default.PrimerosPasosOcultaUsuarios, usuario.Id))
                 {
                     PrimerosPasosCard.Visibility = Visibility.Collapsed;
                     return;
@@ -60,7 +60,7 @@ namespace sistemaStock.Ventanas
                 if (revision != _primerosPasosRevision || !ReferenceEquals(App.CurrentUser, usuario) || !IsLoaded)
                     return;
                 var pasos = PrimerosPasosPolicy.Build(puedeStock, tieneProductos, puedeVentas, tieneVenta,
-                    puedeTicket, sistemaStock.Settings.Default.BusinessName, sistemaStock.Settings.Default.BusinessAddress);
+                    puedeTicket, Properties.Settings.Default.BusinessName, Properties.Settings.Default.BusinessAddress);
                 MostrarPrimerosPasos(pasos);
             }
             catch (Exception ex)
