@@ -342,7 +342,7 @@ namespace sistemaStock.Services
                 "Respaldo",
                 "El respaldo automático sigue vencido después de intentar recuperarlo. " +
                 "Revisá Ajustes > Respaldo.",
-                diagnostics: BuildBackupAlertDiagnostics(reasonCode, now));
+                extra: BuildBackupAlertDiagnostics(reasonCode, now));
         }
 
         private static void ReportBackupUnavailable(string message, Exception ex)
@@ -356,7 +356,7 @@ namespace sistemaStock.Services
                 "El respaldo automático no pudo crearse. " +
                 "Revisá la carpeta configurada, el espacio libre y los permisos " +
                 "en Ajustes > Respaldo.",
-                diagnostics: BuildBackupAlertDiagnostics("BACKUP_ATTEMPT_FAILED"));
+                extra: BuildBackupAlertDiagnostics("BACKUP_ATTEMPT_FAILED"));
         }
 
         private static void ClearBackupUnavailableAlert()
@@ -740,7 +740,7 @@ namespace sistemaStock.Services
                 "El respaldo automático no pudo crearse porque la carpeta configurada " +
                 "no está disponible. Revisá la unidad o el recurso de red en " +
                 "Ajustes > Respaldo.",
-                diagnostics: BuildBackupAlertDiagnostics("BACKUP_FOLDER_UNAVAILABLE"));
+                extra: BuildBackupAlertDiagnostics("BACKUP_FOLDER_UNAVAILABLE"));
             // The alert is raised every time, but the dialog appears only once per unavailable
             // folder until a backup succeeds or the folder changes.
             if (_backupFolderAlertShown && string.Equals(_lastUnavailableBackupFolder, folderPath, StringComparison.OrdinalIgnoreCase))
@@ -765,7 +765,7 @@ namespace sistemaStock.Services
                 "Respaldo",
                 "El respaldo automático no pudo crearse por falta de espacio. " +
                 "Liberá espacio o elegí otra carpeta en Ajustes > Respaldo.",
-                diagnostics: BuildBackupAlertDiagnostics("INSUFFICIENT_STORAGE"));
+                extra: BuildBackupAlertDiagnostics("INSUFFICIENT_STORAGE"));
             // No dialog is shown when there is no WPF dispatcher or it is shutting down. The
             // operational alert above is still raised.
             var dispatcher = Application.Current?.Dispatcher;
