@@ -1,4 +1,5 @@
 using System.Globalization;
+using sistemaStock.Helpers;
 
 namespace sistemaStock
 {

@@ -10,17 +10,17 @@ namespace sistemaStock.Services.Notifications
     public sealed class NotificationSection
     {
         public NotificationSection(
-            string id,
+            string sectionId,
             string title,
             NotificationPriority priority,
             IReadOnlyList<NotificationItem>? items = null,
             IReadOnlyList<string>? stableKeys = null,
             int? totalCount = null)
         {
-            if (string.IsNullOrWhiteSpace(id))
-                throw new ArgumentException("La sección necesita un identificador.", nameof(id));
+            if (string.IsNullOrWhiteSpace(sectionId))
+                throw new ArgumentException("La sección necesita un identificador.", nameof(sectionId));
 
-            Id = id;
+            Id = sectionId;
             Title = title ?? string.Empty;
             Priority = priority;
             Items = items ?? Array.Empty<NotificationItem>();
