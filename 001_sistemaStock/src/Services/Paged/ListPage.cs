@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace sistemaStock.Services.Paged;
+namespace sistemaStock.Models;
 
 /// <summary>Pagina leida con LIMIT/OFFSET; Items nunca representa la lista completa.</summary>
 public sealed record ListPage<T>(
