@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
-using sistemaStock.DBContext;
 
 namespace sistemaStock.Helpers
 {

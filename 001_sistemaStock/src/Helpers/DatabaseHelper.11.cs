@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
-using sistemaStock.Interfaces;
 using sistemaStock.Models;
 
 namespace sistemaStock.Helpers

@@ -17,7 +17,6 @@ using Dapper;
 using MySqlConnector;
 using sistemaStock.Cloud;
 using sistemaStock.Services;
-using static sistemaStock.Services.RealTimeNotificationService;
 
 namespace sistemaStock.Helpers
 {

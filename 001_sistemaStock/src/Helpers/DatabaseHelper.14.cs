@@ -16,7 +16,6 @@ using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using Newtonsoft.Json;
 using sistemaStock.Helpers;
-using sistemaStock.Modelos;
 
 namespace sistemaStock.Helpers
 {

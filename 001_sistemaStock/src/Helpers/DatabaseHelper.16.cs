@@ -8,7 +8,6 @@ using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using Dapper;
 using System.Data.Common;
-using static sistemaStock.Helpers.FieldMappingConfig;
 
 namespace sistemaStock.Helpers
 {

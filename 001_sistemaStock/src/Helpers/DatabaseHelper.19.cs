@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
-using sistemaStock.Diagnostics;
-using sistemaStock.Modelos;
 
 namespace sistemaStock.Helpers
 {

@@ -12,9 +12,6 @@ using System.Windows;
 using ClosedXML.Excel;
 using Dapper;
 using sistemaStock.Models;
-using RenderQuality = sistemaStock.Models.RenderQuality;
-using EscposImageCommandMode = sistemaStock.Models.EscposImageCommandMode;
-using PosPrintMode = sistemaStock.Models.PosPrintMode;
 
 namespace sistemaStock.Helpers
 {

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
-using sistemaStock.Forms;
 using sistemaStock.Models;
 
 namespace sistemaStock.Helpers

@@ -18,7 +18,6 @@ using NPOI.XSSF.UserModel;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
-using PdfiumViewer;
 using QRCoder;
 using sistemaStock.Models;
 using sistemaStock.Services;

@@ -311,48 +311,6 @@ namespace sistemaStock.Helpers
         }
 
         /// <summary>
-        /// Returns null for a non-positive user instead of querying. Branch and terminal default to
-        /// the current context. The match is on the exact TerminalId, so a stored NULL terminal
-        /// does not match here.
-        /// </summary>
-        public async Task<CajaSesion> GetCajaSesionActivaAsync(int usuarioId, int? sucursalId = null, string terminalId = null, CancellationToken cancellationToken = default)
-        {
-            if (usuarioId <= 0)
-            {
-                return null;
-            }
-
-            await EnsureDatabaseSetupAsync(cancellationToken);
-            await EnsureCajaSchemaAsync(cancellationToken);
-
-            int sucursal = sucursalId ?? SucursalContextHelper.GetCurrentSucursalId();
-            string terminal = string.IsNullOrWhiteSpace(terminalId)
-                ? SucursalContextHelper.GetCurrentTerminalId()
-                : terminalId.Trim();
-
-            using var conn = CreateConnection();
-            CajaSesion sesionActiva = await conn.QueryFirstOrDefaultAsync<CajaSesion>(new CommandDefinition(
-                SelectCajaSesionBaseSql +
-                @"
-                  WHERE UsuarioId = @UsuarioId
-                    AND SucursalId = @SucursalId
-                    AND TerminalId = @TerminalId
-                    AND Estado = @Estado
-                  ORDER BY FechaApertura DESC
-                  LIMIT 1;",
-                new
-                {
-                    UsuarioId = usuarioId,
-                    SucursalId = sucursal,
-                    TerminalId = terminal,
-                    Estado = "Abierta"
-                },
-                cancellationToken: cancellationToken));
-
-            return sesionActiva;
-        }
-
-        /// <summary>
         /// Opens a session within a transaction. It refuses when any session, from any user, is
         /// already open on the same branch and terminal.
         /// </summary>

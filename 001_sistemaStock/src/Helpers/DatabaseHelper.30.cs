@@ -373,53 +373,6 @@ namespace sistemaStock.Helpers
             }, cancellationToken, ProductWriteMySqlCommandTimeoutSeconds, "SaveProductoConStockAsync");
         }
 
-        /// <summary>
-        /// Busca todas las sucursales (NumeroSucursal) que tienen un producto con el artículo y stock indicados.
-        /// Usado al ingresar por código de barras cuando el mismo código existe en varias sucursales con distinto precio.
-        /// </summary>
-        public async Task<(List<(int ProductId, decimal PrecioVenta)> InStock, decimal TotalCantidad)> QueryStockByArticuloAsync(string articulo, CancellationToken cancellationToken = default)
-        {
-            var inStock = new List<(int ProductId, decimal PrecioVenta)>();
-            var totalCantidad = 0m;
-            try
-            {
-                // Cantidad is cast to REAL in SQLite so it comes back as a number for the decimal
-                // cast below.
-                var sql = _engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase)
-                    ? @"SELECT Id, COALESCE(PrecioVenta, 0) AS PrecioVenta, CAST(Cantidad AS REAL) AS Cantidad FROM Productos WHERE Articulo = @Articulo"
-                    : @"SELECT Id, COALESCE(PrecioVenta, 0) AS PrecioVenta, Cantidad AS Cantidad FROM Productos WHERE Articulo = @Articulo";
-                sql = WithSucursalScopeClause(sql, "Productos", "SucursalId");
-                await WithConnectionAsync(async (connection) =>
-                {
-                    var rows = await connection.QueryAsync<dynamic>(new CommandDefinition(sql, new { Articulo = articulo }, cancellationToken: cancellationToken));
-                    foreach (var row in rows)
-                    {
-                        double cantd = 0;
-                        // Rows with null, zero or negative stock are neither listed nor totaled.
-                        // For example, stocks 3, 0 and 2 give two entries and a total of 5.
-                        if (row.Cantidad != null)
-                        {
-                            var cantSuc = (decimal)row.Cantidad;
-                            cantd = (double)cantSuc;
-                            if (cantd > 0) totalCantidad += cantSuc;
-                        }
-                        if (cantd > 0)
-                            inStock.Add(((int)row.Id, (decimal)row.PrecioVenta));
-                    }
-                });
-                return (inStock, totalCantidad);
-            }
-            catch (Exception ex) when (ex is OperationCanceledException or TimeoutException or System.Threading.Tasks.TaskCanceledException)
-            {
-                return (new List<(int ProductId, decimal PrecioVenta)>(), 0m);
-            }
-            catch (Exception ex)
-            {
-                HandleDbException(ex, nameof(QueryStockByArticuloAsync));
-                return (new List<(int ProductId, decimal PrecioVenta)>(), 0m);
-            }
-        }
-
         public async Task<Producto?> GetProductoPorIdAsync(int productoId, CancellationToken cancellationToken = default)
         {
             // En SQLite Cantidad/StockMinimo se castean a REAL, igual que en los demás SELECT del catálogo.

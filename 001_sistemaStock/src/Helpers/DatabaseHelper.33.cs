@@ -3,7 +3,6 @@ using System.Data.Common;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
-using sistemaStock.Data;
 using sistemaStock.Models;
 using System.Linq;
 using sistemaStock.Services;

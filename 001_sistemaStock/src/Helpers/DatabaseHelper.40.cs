@@ -9,10 +9,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
-using sistemaStock.ViewModel;
 using Microsoft.Win32;
 using sistemaStock.Helpers;
-using sistemaStock.Data;
 using sistemaStock.Services;
 
 namespace sistemaStock.Helpers

@@ -1,14 +1,9 @@
 using Dapper;
-using LiveCharts;
-using LiveCharts.Wpf;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Service;
 using sistemaStock.Services;
-using sistemaStock.Utils;
-using sistemaStock.Views;
 using System;
 using System.Collections.Generic;
 using System.Data;

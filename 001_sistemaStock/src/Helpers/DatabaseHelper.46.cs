@@ -1,4 +1,3 @@
-using sistemaStock.Caja;
 using System;
 using System.Collections.Generic;
 using System.Data;

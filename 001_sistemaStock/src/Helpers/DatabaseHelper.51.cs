@@ -1,8 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Hosting;
 using sistemaStock.Models;
-using sistemaStock.Modules.Stock.Models;
-using sistemaStock.Modules.Clientes.Models;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;

@@ -1,7 +1,5 @@
 using Dapper;
 using MySqlConnector;
-using sistemaStock.Database;
-using sistemaStock.Modelos;
 using sistemaStock.Services;
 using System;
 using System.Collections.Generic;

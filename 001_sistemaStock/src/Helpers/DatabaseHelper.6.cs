@@ -13,7 +13,6 @@ using Dapper;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
-using PdfiumViewer;
 
 namespace sistemaStock.Helpers;
 

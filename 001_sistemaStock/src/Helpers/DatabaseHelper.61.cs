@@ -10,7 +10,6 @@ using System.Windows;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
-using PdfiumViewer;
 using sistemaStock.Models;
 
 namespace sistemaStock.Helpers

@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Dapper;
 using MySqlConnector;
-using sistemaStockShared.Services;
 
 namespace sistemaStock.Helpers
 {

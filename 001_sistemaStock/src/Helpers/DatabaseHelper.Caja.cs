@@ -19,9 +19,6 @@ using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Stores;
-using sistemaStock.Views;
-using sistemaStock.Views.Dialogs;
 
 namespace sistemaStock.Helpers
 {

@@ -19,13 +19,6 @@ namespace sistemaStock.Helpers
 {
     public partial class DatabaseHelper : IDatabaseHelper
     {
-        private readonly string _engine;
-        private const int ProductWriteMySqlCommandTimeoutSeconds = 90;
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> _sequenceLocks =
-         new System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim>();
-
-        private bool IsTiendaNubeCloudSyncEnabled { get; }
-
         public async Task<int> SaveProductoForImportAsync(Producto producto, bool isUpdate, CancellationToken cancellationToken = default)
         {
             if (BusinessRegion.IsUruguay)

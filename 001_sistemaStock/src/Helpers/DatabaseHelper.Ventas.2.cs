@@ -10,8 +10,6 @@ using MySqlConnector;
 using SQLite = Microsoft.Data.Sqlite;
 using System.Windows;
 using sistemaStock.Converters;
-using sistemaStock.Entities;
-using sistemaStock.Exceptions;
 using sistemaStock.Models;
 using sistemaStock.Services;
 

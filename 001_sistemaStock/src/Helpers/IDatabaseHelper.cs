@@ -84,7 +84,7 @@ namespace sistemaStock.Helpers
         /// Takes a whole set of (seccion, permitido) pairs for one role in a single call.
         /// GuardarPermisoExcepcionAsync is the single-entry counterpart.
         /// </summary>
-        Task SavePermisosExcepcionesBatchAsync(string rol, IEnumerable<(string seccion, bool permitido)> permisos, CancellationToken cancellationToken = default);
+        Task SavePermisosExcepcionesBatchAsync(string rol, IEnumerable<(string Seccion, bool Permitido)> permisos, CancellationToken cancellationToken = default);
 
         // ── Telemetría de versión de escritorio + piso de versión de DB ───────
         Task RecordDeviceVersionAsync(string deviceName, string version, CancellationToken cancellationToken = default);
@@ -183,7 +183,7 @@ namespace sistemaStock.Helpers
         /// Returns each matching id with its stock, plus a stockTotal for the articulo. For
         /// example, ids with stock 2 and 3 would give a stockTotal of 5 if the total is their sum.
         /// </summary>
-        Task<(List<(int id, decimal stock)> productos, decimal stockTotal)> QueryStockByArticuloAsync(string articulo, CancellationToken cancellationToken = default);
+        Task<(List<(int Id, decimal Cantidad)> Filas, decimal Total)> QueryStockByArticuloAsync(string articulo, CancellationToken cancellationToken = default);
         /// <summary>
         /// columns narrows the selected fields. null for columns, limit or offset means no
         /// restriction.
@@ -265,7 +265,7 @@ namespace sistemaStock.Helpers
         /// <summary>
         /// marca may be null in each pair. Items grouped with a null marca form their own group.
         /// </summary>
-        Task<List<(string articulo, string? marca)>> GetProductosAgotadosAgrupadosAsync(CancellationToken cancellationToken = default);
+        Task<List<(string Articulo, string? Marca)>> GetProductosAgotadosAgrupadosAsync(CancellationToken cancellationToken = default);
         Task<Proveedor?> GetProveedorPorProductoIdAsync(int productoId, CancellationToken cancellationToken = default);
         Task<List<VentaResumenDto>> GetResumenVentasAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
         /// <summary>
@@ -276,16 +276,16 @@ namespace sistemaStock.Helpers
         /// Returns profit together with the total cost, so that a margin can be derived. For
         /// example, ganancia 300 over costoTotal 1000 is a 30% markup.
         /// </summary>
-        Task<(decimal ganancia, decimal costoTotal)> GetGananciaAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
+        Task<(decimal TotalVenta, decimal TotalGanancia)> GetGananciaAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
         /// <summary>
         /// marca may be null. Both dates bound the range.
         /// </summary>
-        Task<(decimal ganancia, decimal costoTotal)> GetGananciaProductoAsync(string articulo, string? marca, DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
+        Task<(decimal Ventas, decimal Ganancia)> GetGananciaProductoAsync(string articulo, string? marca, DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
         /// <summary>
         /// Returns one (ganancia, costoTotal) pair per input product, matched by position, so the
         /// output order follows the input list.
         /// </summary>
-        Task<List<(decimal ganancia, decimal costoTotal)>> GetGananciasProductosAsync(IReadOnlyList<(string articulo, string? marca)> productos, DateTime desde, DateTime hasta, CancellationToken cancellationToken = default);
+        Task<List<(decimal Ventas, decimal Ganancia)>> GetGananciasProductosAsync(IReadOnlyList<(string Nombre, string? Marca)> productos, DateTime desde, DateTime hasta, CancellationToken cancellationToken = default);
         // Ventas
         Task<List<VentaResumenDto>> GetTopVendidosAsync(DateTime fechaDesde, DateTime fechaHasta, int topN, int? vendedorId = null, CancellationToken cancellationToken = default);
         /// <summary>
@@ -319,7 +319,7 @@ namespace sistemaStock.Helpers
         /// </summary>
         Task<RotacionReporte> GetRotacionReporteAsync(DateTime fechaDesde, DateTime fechaHasta, int umbralVentas, CancellationToken cancellationToken = default);
         // Notas de crédito / débito AFIP
-        Task<(decimal totalNotasCredito, decimal totalNotasDebito)> GetNotaCreditoTotalesAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default, int? vendedorId = null);
+        Task<(decimal MontoTotalArs, decimal CardMontoArs)> GetNotaCreditoTotalesAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default, int? vendedorId = null);
         Task<List<NotasDiaResumen>> GetNotasPorDiaAsync(DateTime desde, DateTime hasta, int? vendedorId = null, CancellationToken cancellationToken = default);
         Task<List<TalleTotal>> GetTopTallesVendidosAsync(DateTime fechaDesde, DateTime fechaHasta, int topN, CancellationToken cancellationToken = default);
         Task<List<ColorTotal>> GetTopColoresVendidosAsync(DateTime fechaDesde, DateTime fechaHasta, int topN, CancellationToken cancellationToken = default);
@@ -444,7 +444,7 @@ namespace sistemaStock.Helpers
         Task<bool> ExisteMovimientoConIdempotencyKeyAsync(string idempotencyKey, CancellationToken cancellationToken = default);
 
         // ── Ventas: consultas ─────────────────────────────────────────────────
-        Task<List<(long id, string fechaHoraRaw, string numeroInterno)>> GetVentasIdPorRangoAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
+        Task<List<(long Id, string FechaHora, string? NumeroInterno)>> GetVentasIdPorRangoAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
         Task<long?> GetVentaIdPorNumeroInternoAsync(string numeroInterno, CancellationToken cancellationToken = default);
         /// <summary>
         /// venta is null when the id is unknown, and items may then be empty.
@@ -454,13 +454,13 @@ namespace sistemaStock.Helpers
         /// <summary>
         /// formatoTicket may be null in each tuple.
         /// </summary>
-        Task<IReadOnlyList<(long ventaId, decimal totalFinal, string? formatoTicket)>> GetVentaImportesAsync(IEnumerable<long> ventaIds, CancellationToken cancellationToken = default);
+        Task<IReadOnlyList<(long ventaId, decimal importe, string articulo)>> GetVentaImportesAsync(IEnumerable<long> ventaIds, CancellationToken cancellationToken = default);
         Task DeleteNotaAfipAsync(long notaId, CancellationToken cancellationToken = default);
-        Task<List<(string articulo, string? marca, decimal cantidadVendida)>> GetProductosConVentasBajasAsync(DateTime fechaDesde, DateTime fechaHasta, int umbralCantidadVendida, CancellationToken cancellationToken = default);
+        Task<List<(string Articulo, string Marca, decimal StockActual)>> GetProductosConVentasBajasAsync(DateTime fechaDesde, DateTime fechaHasta, int umbralCantidadVendida, CancellationToken cancellationToken = default);
         /// <summary>
         /// groupBy is a free string. Its accepted values are decided by the implementation.
         /// </summary>
-        Task<List<(string groupName, decimal ganancia, decimal costoTotal)>> GetGananciaAgrupadaAsync(DateTime fechaDesde, DateTime fechaHasta, string groupBy, CancellationToken cancellationToken = default);
+        Task<List<(string Nombre, decimal Ventas, decimal Ganancia)>> GetGananciaAgrupadaAsync(DateTime fechaDesde, DateTime fechaHasta, string groupBy, CancellationToken cancellationToken = default);
         Task<int> GetVentasCountAsync(DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default);
         Task<List<MetodoPagoTotal>> GetMetodoPagoSummaryAsync(DateTime fechaDesde, DateTime fechaHasta, int? vendedorId = null, CancellationToken cancellationToken = default);
         Task<VentasCabeceraSummary> GetVentasCabeceraSummaryAsync(DateTime fechaDesde, DateTime fechaHasta, int? vendedorId = null, CancellationToken cancellationToken = default);
@@ -551,7 +551,7 @@ namespace sistemaStock.Helpers
         /// <summary>
         /// The result is keyed by the same (tipo, puntoVenta, numero) triple as the input.
         /// </summary>
-        Task<Dictionary<(int tipoComprobanteAfip, int puntoVentaAfip, long numeroComprobanteAfip), ComprobanteImporteInfo>> GetComprobantesImportesAsync(IEnumerable<(int tipoComprobanteAfip, int puntoVentaAfip, long numeroComprobanteAfip)> comprobantes, CancellationToken cancellationToken = default);
+        Task<Dictionary<(int Tipo, int PuntoVenta, long Numero), ComprobanteImporteInfo>> GetComprobantesImportesAsync(IEnumerable<(int Tipo, int PuntoVenta, long Numero)> comprobantes, CancellationToken cancellationToken = default);
         Task<List<NotaComprobanteAsociado>> GetNotaComprobantesAsociadosAsync(long notaId, CancellationToken cancellationToken = default);
         Task<NotasCajaResumen> GetNotasResumenCajaAsync(DateTime fechaDesde, DateTime fechaHasta, int? vendedorId = null, CancellationToken cancellationToken = default);
 

@@ -142,7 +142,7 @@ namespace sistemaStock.Helpers
 
         public System.Threading.Tasks.Task SavePermisosExcepcionesBatchAsync(
             string rol,
-            System.Collections.Generic.IEnumerable<(string Submodulo, bool Permitido)> permisos,
+            System.Collections.Generic.IEnumerable<(string Seccion, bool Permitido)> permisos,
             System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
 
@@ -222,12 +222,12 @@ namespace sistemaStock.Helpers
             System.Threading.Tasks.Task.FromResult(0m);
 
         public System.Threading.Tasks.Task UpdateStocksAsync(
-            System.Collections.Generic.IEnumerable<(int Id,decimal Delta)> cambios,
+            System.Collections.Generic.IEnumerable<(int productoId, decimal delta)> cambios,
             System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.CompletedTask;
 
         public System.Threading.Tasks.Task UpdateStocksForCartAsync(
-            System.Collections.Generic.IEnumerable<(int Id,decimal Delta)> cambios,
+            System.Collections.Generic.IEnumerable<(int productoId, decimal delta)> cambios,
             System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.CompletedTask;
 
@@ -270,7 +270,7 @@ namespace sistemaStock.Helpers
         /// <summary>
         /// This returns an empty id and quantity list together with a total of zero.
         /// </summary>
-        public System.Threading.Tasks.Task<(System.Collections.Generic.List<(int id,decimal cantidad)>,decimal)>
+        public System.Threading.Tasks.Task<(System.Collections.Generic.List<(int Id, decimal Cantidad)> Filas, decimal Total)>
             QueryStockByArticuloAsync(
                 string a,
                 System.Threading.CancellationToken ct = default) =>
@@ -446,7 +446,7 @@ namespace sistemaStock.Helpers
                                         System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.FromResult(new System.Collections.Generic.List<VentaResumenDto>());
 
-        public System.Threading.Tasks.Task<(decimal Ganancia,decimal Costo)> GetGananciaAsync(
+        public System.Threading.Tasks.Task<(decimal TotalVenta, decimal TotalGanancia)> GetGananciaAsync(
             System.DateTime d, System.DateTime h,
             System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.FromResult((0m, 0m));
@@ -517,11 +517,11 @@ namespace sistemaStock.Helpers
             System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.FromResult<Proveedor?>(null);
 
-        public System.Threading.Tasks.Task<System.Collections.Generic.List<(string a,string ca)>>
+        public System.Threading.Tasks.Task<System.Collections.Generic.List<(string Articulo, string? Marca)>>
             GetProductosAgotadosAgrupadosAsync(
                 System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.FromResult(
-                new System.Collections.Generic.List<(string,string)>());
+                new System.Collections.Generic.List<(string, string?)>());
 
         public System.Threading.Tasks.Task SaveProveedorAsync(
             Proveedor proveedor,
@@ -664,11 +664,11 @@ namespace sistemaStock.Helpers
                 Page: new Models.ListPage<Models.Cliente>(
                     Items: System.Array.Empty<Models.Cliente>(),
                     TotalCount: 0,
-                    Page: 1,
+                    PageNumber: 1,
                     PageSize: System.Math.Clamp(request.PageSize, 1, 200),
-                    VersionToken: 0L),
-                TotalSaldo: 0m,
-                Saldos: new System.Collections.Generic.Dictionary<int, decimal>()));
+                    SnapshotId: 0L),
+                SaldoFiltrado: 0m,
+                SelectedBalances: new System.Collections.Generic.Dictionary<int, decimal>()));
 
         public System.Threading.Tasks.Task<Models.Cliente?> GetClienteByIdAsync(
             int clienteId,
@@ -696,8 +696,8 @@ namespace sistemaStock.Helpers
             System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
 
-        public System.Threading.Tasks.Task<(decimal Ganancia,decimal Costo)>
-            GetGananciaProductoAsync(string a,string m,System.DateTime d,System.DateTime h,
+        public System.Threading.Tasks.Task<(decimal Ventas, decimal Ganancia)>
+            GetGananciaProductoAsync(string a,string? m,System.DateTime d,System.DateTime h,
                                      System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.FromResult((0m,0m));
 
@@ -705,14 +705,14 @@ namespace sistemaStock.Helpers
         /// This returns one (0, 0) pair for each requested product, so the result keeps the input's
         /// count and order and callers can match results by index.
         /// </summary>
-        public System.Threading.Tasks.Task<System.Collections.Generic.List<(decimal Costo,decimal Ganancia)>>
+        public System.Threading.Tasks.Task<System.Collections.Generic.List<(decimal Ventas, decimal Ganancia)>>
             GetGananciasProductosAsync(
-                System.Collections.Generic.IReadOnlyList<(string Articulo, string? Marca)> productos,
+                System.Collections.Generic.IReadOnlyList<(string Nombre, string? Marca)> productos,
                 System.DateTime desde,
                 System.DateTime hasta,
                 System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.FromResult(
-                productos.Select(_ => (Costo: 0m, Ganancia: 0m)).ToList());
+                productos.Select(_ => (Ventas: 0m, Ganancia: 0m)).ToList());
 
         public System.Threading.Tasks.Task<int> GetCajaMovimientosCountAsync(long cajaSesionId, System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.FromResult(0);
@@ -764,9 +764,9 @@ namespace sistemaStock.Helpers
             System.Threading.Tasks.Task.FromResult(new Models.ListPage<Models.ProductoSinVentaRow>(
                 Items: Array.Empty<Models.ProductoSinVentaRow>(),
                 TotalCount: 0,
-                Page: 1,
+                PageNumber: 1,
                 PageSize: Math.Max(1, request.PageSize),
-                VersionToken: 0));
+                SnapshotId: 0));
 
         public System.Threading.Tasks.Task<System.Collections.Generic.List<Models.ProductoRotacionRow>>
             GetProductosBajaRotacionAsync(
@@ -797,19 +797,19 @@ namespace sistemaStock.Helpers
             System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.FromResult(new Models.RotacionReporte());
 
-        public System.Threading.Tasks.Task<(decimal Total, decimal Iva)> GetNotaCreditoTotalesAsync(
+        public System.Threading.Tasks.Task<(decimal MontoTotalArs, decimal CardMontoArs)> GetNotaCreditoTotalesAsync(
             System.DateTime fechaDesde,
             System.DateTime fechaHasta,
             System.Threading.CancellationToken cancellationToken = default,
             int? vendedorId = null) =>
             System.Threading.Tasks.Task.FromResult((0m, 0m));
 
-        public System.Threading.Tasks.Task<System.Collections.Generic.List<(long,string,string)>>
+        public System.Threading.Tasks.Task<System.Collections.Generic.List<(long Id, string FechaHora, string? NumeroInterno)>>
             GetVentasIdPorRangoAsync(
                 System.DateTime d,System.DateTime h,
                 System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.FromResult(
-                new System.Collections.Generic.List<(long,string,string)>());
+                new System.Collections.Generic.List<(long, string, string?)>());
 
         public System.Threading.Tasks.Task<long?> GetVentaIdPorNumeroInternoAsync(
             string numeroInterno,
@@ -824,12 +824,12 @@ namespace sistemaStock.Helpers
             System.Threading.Tasks.Task.FromResult(((Models.Venta?)null, new System.Collections.Generic.List<Models.VentaItem>()));
 
 
-        public System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<(long VentaId, decimal ImporteTotal, string? NroTicketInterno)>>
+        public System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<(long ventaId, decimal importe, string articulo)>>
             GetVentaImportesAsync(
                 System.Collections.Generic.IEnumerable<long> ventaIds,
                 System.Threading.CancellationToken cancellationToken = default) =>
-            System.Threading.Tasks.Task.FromResult<System.Collections.Generic.IReadOnlyList<(long VentaId, decimal ImporteTotal, string? NroTicketInterno)>>(
-                Array.Empty<(long VentaId, decimal ImporteTotal, string? NroTicketInterno)>());
+            System.Threading.Tasks.Task.FromResult<System.Collections.Generic.IReadOnlyList<(long ventaId, decimal importe, string articulo)>>(
+                Array.Empty<(long ventaId, decimal importe, string articulo)>());
 
         public System.Threading.Tasks.Task DeleteVentaCompletaAsync(long ventaId, System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
@@ -837,14 +837,14 @@ namespace sistemaStock.Helpers
         public System.Threading.Tasks.Task DeleteNotaAfipAsync(long notaId, System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
 
-        public System.Threading.Tasks.Task<System.Collections.Generic.List<(string,string,decimal)>>
+        public System.Threading.Tasks.Task<System.Collections.Generic.List<(string Articulo, string Marca, decimal StockActual)>>
             GetProductosConVentasBajasAsync(
                 System.DateTime d,System.DateTime h,int u,
                 System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.FromResult(
                 new System.Collections.Generic.List<(string,string,decimal)>());
 
-        public System.Threading.Tasks.Task<System.Collections.Generic.List<(string Label, decimal Ganancia, decimal Costo)>>
+        public System.Threading.Tasks.Task<System.Collections.Generic.List<(string Nombre, decimal Ventas, decimal Ganancia)>>
             GetGananciaAgrupadaAsync(
                 System.DateTime d, System.DateTime h, string gb,
                 System.Threading.CancellationToken ct = default) =>
@@ -877,7 +877,7 @@ namespace sistemaStock.Helpers
         // ====== VENTAS CON STOCK ======
         public System.Threading.Tasks.Task CreateVentaStockOperationAsync(
             string operationId,
-            System.Collections.Generic.IEnumerable<(int Id, decimal Cantidad)> changes,
+            System.Collections.Generic.IEnumerable<(int productoId, decimal cantidad)> changes,
             System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
 
@@ -1352,9 +1352,9 @@ namespace sistemaStock.Helpers
             System.Threading.Tasks.Task.FromResult(new Models.ListPage<Models.NotaAfipResumen>(
                 Items: Array.Empty<Models.NotaAfipResumen>(),
                 TotalCount: 0,
-                Page: 1,
+                PageNumber: 1,
                 PageSize: Math.Clamp(request.PageSize, 1, 200),
-                VersionToken: 0));
+                SnapshotId: 0));
 
         public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<(int, int, long), Models.ComprobanteImporteInfo>> GetComprobantesImportesAsync(
             System.Collections.Generic.IEnumerable<(int, int, long)> comprobantes,
