@@ -132,13 +132,13 @@ public static class MpQrCheckoutRules
         // Not ready locally shows the activation instructions, which take precedence over the
         // unknown-capability wording.
         if (!localReady)
-            return new MpQrCheckoutOffer(VisibleButDisabled: true, Enabled: false, NotActivatedNotice);
+            return new MpQrCheckoutOffer(Show: true, Ready: false, NotActivatedNotice);
 
         // When the capability flag is unknown the method still shows, disabled,
         // with the retry wording.
         return serverQrEnabled is not null
-            ? new MpQrCheckoutOffer(VisibleButDisabled: true, Enabled: true, null)
-            : new MpQrCheckoutOffer(VisibleButDisabled: true, Enabled: false, UnverifiedNotice);
+            ? new MpQrCheckoutOffer(Show: true, Ready: true, null)
+            : new MpQrCheckoutOffer(Show: true, Ready: false, UnverifiedNotice);
     }
 
     public static string? ValidateAmount(decimal amount, string currency = ArgentineCurrency)

@@ -28,9 +28,9 @@ public sealed class MpQrChipViewModel : INotifyPropertyChanged
     public decimal Amount { get; }
     public string Text => _text;
     /// <summary>
-    /// Failed-but-cancelable states are also flagged, not only expired or ambiguous ones.
+    /// Rejected states are also flagged, not only expired or unconfirmed (Unknown) ones.
     /// </summary>
-    public bool NeedsAttention => _state is QrWindowState.Expired or QrWindowState.Ambiguous or QrWindowState.FailedAlwaysCancelable;
+    public bool NeedsAttention => _state is QrWindowState.Expired or QrWindowState.Unknown or QrWindowState.Rejected;
     public QrWindowState State => _state;
 
     public void Update(QrWindowState state, DateTimeOffset? expiresAt, DateTimeOffset now)

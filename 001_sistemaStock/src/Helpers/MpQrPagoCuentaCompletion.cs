@@ -94,11 +94,10 @@ public static class MpQrPagoCuentaCompletion
             // Phase is set to Persisted with ackPending true before acknowledging, so if
             // MarkPersistedAsync fails the local row still records that acknowledgement is owed.
             await database.UpdatePointCheckoutStateAsync(operationId, PointCheckoutPhase.Persisted.ToString(),
-                lastError: null, invoiceFolio: null, invoicePointOfSale: null, selectedDeviceId: null, ackPending: true,
-                null, default, paymentNumber).ConfigureAwait(false);
+                ackPending: true, paymentNumber: paymentNumber).ConfigureAwait(false);
             var transition = await coordinator.MarkPersistedAsync(operationId, LinkId(operationId), null).ConfigureAwait(false);
             await database.UpdatePointCheckoutStateAsync(operationId, transition.Phase.ToString(),
-                lastError: null, invoiceFolio: null, invoicePointOfSale: null, selectedDeviceId: null, ackPending: transition.AckPending).ConfigureAwait(false);
+                ackPending: transition.AckPending).ConfigureAwait(false);
         }
         catch (Exception exAck)
         {

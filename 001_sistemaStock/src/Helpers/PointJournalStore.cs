@@ -175,6 +175,64 @@ public sealed class PointJournalStore : IPointJournalStore
         }
     }
 
+    public async Task<PointCheckoutAttempt> CreateAsync(string operationId, PointCheckoutPreparation preparation, CancellationToken ct = default)
+    {
+        ValidateOperationId(operationId, nameof(operationId));
+        if (preparation == null)
+        {
+            throw new System.ArgumentNullException(nameof(preparation));
+        }
+
+        var now = System.DateTimeOffset.UtcNow;
+        var attempt = new PointCheckoutAttempt
+        {
+            OperationId = operationId,
+            Phase = PointCheckoutPhase.Prepared,
+            Amount = preparation.Amount,
+            Currency = preparation.Currency ?? string.Empty,
+            TerminalId = preparation.TerminalId ?? string.Empty,
+            DatasetId = preparation.DatasetId ?? string.Empty,
+            DraftHash = preparation.DraftHash ?? string.Empty,
+            SourceFingerprint = preparation.SourceFingerprint ?? string.Empty,
+            CreatedUtc = now,
+            UpdatedUtc = now
+        };
+        var payload = ProtectedData.Protect(
+            JsonSerializer.SerializeToUtf8Bytes(attempt, SerializerOptions), null, DataProtectionScope.CurrentUser);
+
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            // Bajo el mismo gate: si otro llamado ya creó la entrada (y se puede leer), se devuelve
+            // la existente sin pisarla.
+            var finalPath = EntryPath(operationId);
+            if (File.Exists(finalPath)
+                && await TryReadEntryAsync(finalPath, ct).ConfigureAwait(false) is { } existing)
+            {
+                return existing;
+            }
+
+            Directory.CreateDirectory(_directory);
+            var tempPath = finalPath + TempExtension;
+            try
+            {
+                await File.WriteAllBytesAsync(tempPath, payload, ct).ConfigureAwait(false);
+                File.Move(tempPath, finalPath, overwrite: true);
+            }
+            catch
+            {
+                TryDelete(tempPath);
+                throw;
+            }
+
+            return attempt;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
     private static void ValidateOperationId(string operationId, string paramName)
     {
         // An empty or blank id would hash to one shared file for every such operation, so it is

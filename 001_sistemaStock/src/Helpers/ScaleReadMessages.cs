@@ -21,7 +21,7 @@ namespace sistemaStock.Helpers
                 case ScaleReadFailure.PortUnavailable:
                     return $"No se pudo abrir el puerto {config.PortName}. Revisá que la balanza esté conectada y que ningún otro programa esté usando ese puerto.";
                 case ScaleReadFailure.NoData:
-                    return config.ModeEnum == ScaleTransmissionMode.Continuous
+                    return config.ModeEnum == ScaleMode.Continuous
                         ? "La balanza no envió el peso. Esperá a que el peso quede quieto y volvé a leer. Si sigue igual, revisá el cable y que la balanza esté configurada para transmitir el peso."
                         : "La balanza no respondió al pedido de peso. Revisá el cable y que la balanza esté configurada para transmitir el peso a pedido.";
                 case ScaleReadFailure.Unreadable:
@@ -41,7 +41,7 @@ namespace sistemaStock.Helpers
             {
                 case ScaleReadFailure.NotConfigured: return "no configurada";
                 case ScaleReadFailure.PortUnavailable: return "puerto no disponible";
-                case ScaleReadFailure.NoData: return config.ModeEnum == ScaleTransmissionMode.Continuous
+                case ScaleReadFailure.NoData: return config.ModeEnum == ScaleMode.Continuous
                     ? "esperando peso estable"
                     : "sin respuesta";
                 case ScaleReadFailure.Unreadable: return "dato no reconocido";

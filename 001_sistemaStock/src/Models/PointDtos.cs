@@ -20,16 +20,22 @@ namespace sistemaStock.Models
         Rejected,
         Expired,
         Error,
-        Unknown
+        Unknown,
+        NotStarted,
+        Prepared,
+        OrderCreated,
+        Approved,
+        Persisted
     }
 
     public static class PointCheckoutPhaseExtensions
     {
         /// <summary>
-        /// Terminal phases end the attempt; Error, Idle and Unknown are not among them.
+        /// Terminal phases end the attempt (Persisted is the sale already recorded); Error, Idle and Unknown are not among them.
         /// </summary>
         public static bool IsTerminal(this PointCheckoutPhase phase) =>
             phase is PointCheckoutPhase.Canceled or PointCheckoutPhase.Charged
+                or PointCheckoutPhase.Persisted
                 or PointCheckoutPhase.Rejected or PointCheckoutPhase.Expired;
 
         /// <summary>
@@ -37,7 +43,9 @@ namespace sistemaStock.Models
         /// </summary>
         public static bool BlocksNewCharge(this PointCheckoutPhase phase) =>
             phase is PointCheckoutPhase.Authorizing or PointCheckoutPhase.ActionRequired
-                or PointCheckoutPhase.Authorized or PointCheckoutPhase.ApprovedPendingPersistence
+                or PointCheckoutPhase.Prepared or PointCheckoutPhase.OrderCreated
+                or PointCheckoutPhase.Authorized or PointCheckoutPhase.Approved
+                or PointCheckoutPhase.ApprovedPendingPersistence
                 or PointCheckoutPhase.Cancelling or PointCheckoutPhase.Unknown;
 
         public static bool RequiresReconciliation(this PointCheckoutPhase phase) =>
@@ -45,10 +53,10 @@ namespace sistemaStock.Models
                 or PointCheckoutPhase.Unknown;
 
         /// <summary>
-        /// Only Idle and the failed or closed outcomes permit retrying; Charged and Error do not.
+        /// Only Idle/NotStarted and the failed or closed outcomes permit retrying; Charged and Error do not.
         /// </summary>
         public static bool AllowsNewAttempt(this PointCheckoutPhase phase) =>
-            phase == PointCheckoutPhase.Idle || phase is PointCheckoutPhase.Canceled
+            phase is PointCheckoutPhase.Idle or PointCheckoutPhase.NotStarted || phase is PointCheckoutPhase.Canceled
                 or PointCheckoutPhase.Rejected or PointCheckoutPhase.Expired;
     }
 

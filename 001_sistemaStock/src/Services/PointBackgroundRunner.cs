@@ -59,8 +59,8 @@ internal static class PointBackgroundRunner
             // This check comes before the phase check, so a changed context neither finalizes nor
             // releases anything.
             if (state.ContextChanged) return "Cambió el contexto del cobro Point. Sigue pendiente para resolver en su instalación original; no vuelvas a cobrar.";
-            if (state.Phase is PointCheckoutPhase.Approved or PointCheckoutPhase.Finished or PointCheckoutPhase.Closed) return await finalize().ConfigureAwait(false);
-            if (state.Phase is PointCheckoutPhase.AbandonedRefunded or PointCheckoutPhase.Error or PointCheckoutPhase.Cancelled)
+            if (state.Phase is PointCheckoutPhase.Approved or PointCheckoutPhase.ApprovedPendingPersistence or PointCheckoutPhase.Persisted) return await finalize().ConfigureAwait(false);
+            if (state.Phase is PointCheckoutPhase.Rejected or PointCheckoutPhase.Canceled or PointCheckoutPhase.Expired)
             { await releaseOriginal().ConfigureAwait(false); return "El cobro Point terminó sin pago. Se liberó sólo su reserva original y se conservó el borrador de la venta. Si había efectivo entregado, conservá ese importe para resolver la venta."; }
             if (delay > TimeSpan.Zero) await Task.Delay(delay).ConfigureAwait(false);
             // The deadline is checked only after a poll and the delay, so at least one poll always

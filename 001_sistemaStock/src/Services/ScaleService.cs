@@ -97,7 +97,7 @@ namespace sistemaStock.Services
                     or ArgumentException or InvalidOperationException)
                 {
                     AppLog.Advertencia("Perifericos", "BalanzaPuerto", "No se pudo abrir el puerto de la balanza.", resultado: "FALLA",
-                        extraJsonObject: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Motivo"] = ex.GetType().Name });
+                        extra: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Motivo"] = ex.GetType().Name });
                     return ScaleReadResult.Fail(ScaleReadFailure.PortUnavailable);
                 }
 
@@ -164,13 +164,13 @@ namespace sistemaStock.Services
             catch (TimeoutException)
             {
                 AppLog.Advertencia("Perifericos", "BalanzaTimeout", "Tiempo de espera al leer la balanza.", resultado: "FALLA",
-                    extraJsonObject: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Protocolo"] = config.Protocol, ["Modo"] = config.Mode });
+                    extra: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Protocolo"] = config.Protocol, ["Modo"] = config.Mode });
                 return ScaleReadResult.Fail(ScaleReadFailure.NoData);
             }
             catch (Exception exception)
             {
                 AppLog.Error("Perifericos", "BalanzaLectura", "Error al leer la balanza.", exception, resultado: "FALLA",
-                    extraJsonObject: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Protocolo"] = config.Protocol, ["Modo"] = config.Mode });
+                    extra: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Protocolo"] = config.Protocol, ["Modo"] = config.Mode });
                 return ScaleReadResult.Fail(ScaleReadFailure.Error);
             }
         }
@@ -290,7 +290,7 @@ namespace sistemaStock.Services
                 return ParseCyvotix(payload, rawFrame, config);
             }
 
-            AppLog.Advertencia("Perifericos", "BalanzaFrame", "La balanza Cyvotix no entregó una trama completa dentro del tiempo de espera.", resultado: "TIMEOUT", extraJsonObject: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Protocolo"] = config.Protocol });
+            AppLog.Advertencia("Perifericos", "BalanzaFrame", "La balanza Cyvotix no entregó una trama completa dentro del tiempo de espera.", resultado: "TIMEOUT", extra: new System.Collections.Generic.Dictionary<string, string> { ["Puerto"] = config.PortName, ["Protocolo"] = config.Protocol });
             return null;
         }
 

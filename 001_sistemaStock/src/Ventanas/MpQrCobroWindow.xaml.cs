@@ -30,7 +30,7 @@ public partial class MpQrCobroWindow : Window
     private readonly DispatcherTimer _approvedTimer = new() { Interval = ApprovedCloseDelay };
 
     private MpQrCobroSnapshot? _snapshot;
-    private QrWindowState _state = QrWindowState.Creating;
+    private QrWindowState _state = QrWindowState.Waiting;
     private string? _renderedQr;
     private bool _busy;
     private bool _fullScreen;
@@ -101,7 +101,7 @@ public partial class MpQrCobroWindow : Window
         var presentation = MpQrCheckoutRules.ResolveQrPresentation(
             _options.PreferPrinted, snapshot.QrMode, _state, _revealedOnScreen);
         var printed = presentation == MpQrPresentation.PrintedCounter;
-        var pending = _state is QrWindowState.Creating or QrWindowState.Unknown;
+        var pending = _state is QrWindowState.Waiting or QrWindowState.Unknown;
 
         // The on-screen code gives way to the "mostrar QR" prompt whenever it
         // is already printed on the counter, so the two never show together.
@@ -120,8 +120,8 @@ public partial class MpQrCobroWindow : Window
 
         // This is the same condition as pending. Action buttons exist only while the charge is
         // still open.
-        var active = _state is QrWindowState.Creating or QrWindowState.Unknown;
-        var error = _state is QrWindowState.Rejected or QrWindowState.Expired or QrWindowState.Cancelled;
+        var active = _state is QrWindowState.Waiting or QrWindowState.Unknown;
+        var error = _state is QrWindowState.Rejected or QrWindowState.Expired or QrWindowState.Canceled;
 
         BtnSegundoPlano.Visibility = active && _options.AllowBackground ? Visibility.Visible : Visibility.Collapsed;
         BtnCancelar.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
@@ -139,7 +139,7 @@ public partial class MpQrCobroWindow : Window
         // actually changes.
         if (_state == QrWindowState.Unknown)
             ShowNotice("No pudimos confirmar el estado con Mercado Pago. Seguimos intentando; no cobres de otra forma todavía.");
-        else if (_state != QrWindowState.Creating)
+        else if (_state != QrWindowState.Waiting)
             HideNotice();
 
         // Refreshes the countdown now instead of up to a second later.
@@ -155,7 +155,7 @@ public partial class MpQrCobroWindow : Window
     {
         // The countdown shows only while Creating with a known expiry. For example, 90 seconds
         // left shows "Vence en" plus the formatted span, and zero or less shows "Venciendo…".
-        if (_state == QrWindowState.Creating && _snapshot?.ExpiresAt is { } expires)
+        if (_state == QrWindowState.Waiting && _snapshot?.ExpiresAt is { } expires)
         {
             var left = expires - now;
             TxtCuentaRegresiva.Text = left > TimeSpan.Zero
@@ -265,7 +265,7 @@ public partial class MpQrCobroWindow : Window
         // Rejected, Expired and Cancelled are final. Only "Generar QR nuevo" leaves them, so
         // polling would add nothing.
         if (_state is QrWindowState.Approved or QrWindowState.Rejected
-            or QrWindowState.Expired or QrWindowState.Cancelled)
+            or QrWindowState.Expired or QrWindowState.Canceled)
         {
             return;
         }
@@ -284,7 +284,7 @@ public partial class MpQrCobroWindow : Window
             // The notice is shown only while Creating. In Unknown, ApplySnapshot already shows its
             // own stronger notice, and overwriting it would weaken the "do not charge another way"
             // message.
-            if (_state == QrWindowState.Creating)
+            if (_state == QrWindowState.Waiting)
                 ShowNotice("No pudimos consultar el estado. Seguimos intentando.");
             AppLog.Advertencia("MercadoPagoQr", "VentanaSondeo",
                 "No se pudo consultar el estado del cobro con QR.",
@@ -310,7 +310,7 @@ public partial class MpQrCobroWindow : Window
             ApplySnapshot(result.Snapshot);
             // Only these outcomes need an explanation. Success is already visible in the applied
             // snapshot.
-            if (result.Feedback is QrCancelFeedback.Failed or QrCancelFeedback.NotConfirmedYet or QrCancelFeedback.CancelledAfterChange)
+            if (result.Feedback is QrCancelFeedback.Failed or QrCancelFeedback.StillPending or QrCancelFeedback.NotAllowedKeepPending)
                 ShowNotice(MpQrCheckoutRules.DescribeCancelResult(result.Feedback, result.Snapshot.ExpiresAt));
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -451,7 +451,7 @@ public partial class MpQrCobroWindow : Window
         Outcome = _state switch
         {
             QrWindowState.Approved => MpQrCobroOutcome.Approved,
-            QrWindowState.Rejected or QrWindowState.Expired or QrWindowState.Cancelled => MpQrCobroOutcome.OtherMethod,
+            QrWindowState.Rejected or QrWindowState.Expired or QrWindowState.Canceled => MpQrCobroOutcome.OtherMethod,
             _ => _options.AllowBackground ? MpQrCobroOutcome.Background : MpQrCobroOutcome.OtherMethod
         };
     }

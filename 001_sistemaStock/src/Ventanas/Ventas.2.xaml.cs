@@ -176,10 +176,11 @@ namespace sistemaStock.Ventanas
                     };
                 }
 
-                // Attempting and Ambiguous hand the wait to the background and do not open the
-                // waiting window, so the same operation is never awaited twice in the foreground.
-                if (estado.Phase == PointCheckoutPhase.Attempting
-                    || estado.Phase == PointCheckoutPhase.Ambiguous)
+                // Prepared (not yet confirmed sent) and Unknown hand the wait to the background and do
+                // not open the waiting window, so the same operation is never awaited twice in the
+                // foreground.
+                if (estado.Phase == PointCheckoutPhase.Prepared
+                    || estado.Phase == PointCheckoutPhase.Unknown)
                 {
                     return new PointCobroResultado { EsperandoEnSegundoPlano = true };
                 }

@@ -414,7 +414,7 @@ namespace sistemaStock.Ventanas
                 // The approved family includes later phases, so a payment already applied or a
                 // sale already committed goes through the pending-registration path instead of
                 // being treated as unfinished.
-                if (state.Phase is PointCheckoutPhase.Approved or PointCheckoutPhase.PaymentApplied or PointCheckoutPhase.SaleCommitted)
+                if (state.Phase is PointCheckoutPhase.Approved or PointCheckoutPhase.ApprovedPendingPersistence or PointCheckoutPhase.Persisted)
                 {
                     (bool registrada, string notaRegistro) = await CompletarRegistroPointPendienteAsync(
                         row, database, coordinator,
@@ -437,7 +437,7 @@ namespace sistemaStock.Ventanas
 
                 // A terminal failure keeps the stock reserved and the chip visible. The cashier
                 // then chooses from the chip to generate a new QR or discard the charge.
-                if (state.Phase is PointCheckoutPhase.Rejected or PointCheckoutPhase.Cancelled or PointCheckoutPhase.Expired)
+                if (state.Phase is PointCheckoutPhase.Rejected or PointCheckoutPhase.Canceled or PointCheckoutPhase.Expired)
                     return "El QR de " + importe + " terminó sin pago. Tocá el aviso en Ventas para generar uno nuevo o descartar el cobro; el stock sigue reservado.";
 
                 // On timeout the loop ends without a verdict and nothing is released; a later chip
