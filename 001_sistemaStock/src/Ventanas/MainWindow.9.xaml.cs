@@ -258,7 +258,7 @@ namespace sistemaStock.Ventanas
                 cierreWindow.Owner = this;
                 cierreWindow.ShowDialog();
 
-                if (cierreWindow.SelectedAction == CajaSesionRapidaAction.Cancelar) return false;
+                if (cierreWindow.SelectedAction == CajaSesionRapidaAction.Cancel) return false;
                 if (cierreWindow.SelectedAction == CajaSesionRapidaAction.Secondary)
                 {
                     // El funcionario eligio dejar la caja abierta. Se sale sin cerrarla.

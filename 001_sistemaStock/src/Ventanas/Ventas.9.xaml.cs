@@ -724,7 +724,7 @@ namespace sistemaStock.Ventanas
                         await GestionarPresupuestoAsync();
                         return true;
                     case Key.F9:
-                        await MostrarControlCajaAsync();
+                        await MostrarControlCajaAsync(null);
                         return true;
                     case Key.F10:
                         await AbrirAgregarProductoInternalAsync(true);
