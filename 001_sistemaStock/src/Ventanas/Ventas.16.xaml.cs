@@ -76,7 +76,7 @@ namespace sistemaStock.Ventanas
             await Dispatcher.InvokeAsync(async () =>
             {
                 var item = _carrito.FirstOrDefault(it =>
-                    it.VentaItemProductoId == e.ProductoId ||
+                    it.VentaItemProductoId == e.ProductId ||
                     (!string.IsNullOrWhiteSpace(it.ProductoOriginal?.CodigoBarra) &&
                      it.ProductoOriginal.CodigoBarra == e.CodigoBarra));
 

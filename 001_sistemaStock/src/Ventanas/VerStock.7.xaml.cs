@@ -496,13 +496,13 @@ public partial class VerStock : UserControl
             return;
 
         var field = StockGridSort.FieldFor(e.Column?.SortMemberPath);
-        if (field == StockSortField.None) return; // columna no ordenable (Item, etc.)
+        if (field == StockSortField.Default) return; // columna no ordenable (Item, etc.)
 
         // Next works out the new field and direction from the current state and the clicked field;
         // the paging restarts at the first page.
         var nuevo = StockGridSort.Next(_stockSortField, _stockSortDescending, field);
-        _stockSortField = nuevo.field;
-        _stockSortDescending = nuevo.descending;
+        _stockSortField = nuevo.Field;
+        _stockSortDescending = nuevo.Descending;
         ApplyStockSortIndicator();
         _scrollToTopOnNextRender = true;
         RefreshPagedResults(resetPage: true);
@@ -515,7 +515,7 @@ public partial class VerStock : UserControl
         {
             // Only the column whose sort member maps to the active field shows an arrow; every
             // other column is cleared.
-            col.SortDirection = _stockSortField != StockSortField.None
+            col.SortDirection = _stockSortField != StockSortField.Default
                 && StockGridSort.FieldFor(col.SortMemberPath) == _stockSortField
                 ? (_stockSortDescending ? System.ComponentModel.ListSortDirection.Descending : System.ComponentModel.ListSortDirection.Ascending)
                 : null;
@@ -534,7 +534,7 @@ public partial class VerStock : UserControl
             if (view == null) return;
 
             // Con orden manual activo no aplicar el orden por defecto (se reordena al recargar).
-            if (_stockSortField != StockSortField.None)
+            if (_stockSortField != StockSortField.Default)
             {
                 // Leftover view sorts would reorder the page again on top of the order
                 // StockGridSort already applied.
