@@ -72,7 +72,7 @@ public static class LogoHelper
         // Height follows the same ratio; a 1278×400 image at 639 px wide becomes 639×200.
         var resizedHeight = (int)Math.Round(flat.Height * (resizedWidth / (double)flat.Width));
         var info = new SKImageInfo(resizedWidth, resizedHeight, SKColorType.Bgra8888, SKAlphaType.Opaque);
-        using var resized = flat.Resize(info, SKFilterQuality.High);
+        using var resized = flat.Resize(info, new SKSamplingOptions(SKCubicResampler.Mitchell));
         if (resized is null)
             throw new InvalidOperationException("No se pudo redimensionar el logo seleccionado.");
 

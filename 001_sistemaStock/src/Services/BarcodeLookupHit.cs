@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Web;
-using sistemaStock.Data;
 
 namespace sistemaStock.Services
 {

@@ -1,7 +1,6 @@
-using sistemaStock.Config;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Ventanas.CustomBarcodeControl;
+using static sistemaStock.Ventanas.CustomBarcodeControl;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

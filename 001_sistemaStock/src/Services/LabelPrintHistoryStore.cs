@@ -11,7 +11,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using sistemaStock.Helpers;
-using sistemaStock.Ventanas.CustomBarcodeControl;
+using static sistemaStock.Ventanas.CustomBarcodeControl;
 
 namespace sistemaStock.Services
 {

@@ -137,22 +137,22 @@ namespace sistemaStock.Ventanas
             // The options are built once. The method also returns early while the grid is not
             // created yet, so a later call can retry.
             if (_columnOptions.Count > 0 || dgCodes == null) return;
-            Add(colSeleccion, "Seleccion", "Selección", true, false);
-            Add(colImagen, "Imagen", "Imagen", true, false);
-            Add(colCodigo, "Codigo", "Código", true, false);
-            Add(colArticulo, "Articulo", "Artículo", true, false);
-            Add(colMarca, "Marca", "Marca", true, false);
-            Add(colCategoria, "Categoria", "Categoría", true, false);
+            AddColumnOption(colSeleccion, "Seleccion", "Selección", true, false);
+            AddColumnOption(colImagen, "Imagen", "Imagen", true, false);
+            AddColumnOption(colCodigo, "Codigo", "Código", true, false);
+            AddColumnOption(colArticulo, "Articulo", "Artículo", true, false);
+            AddColumnOption(colMarca, "Marca", "Marca", true, false);
+            AddColumnOption(colCategoria, "Categoria", "Categoría", true, false);
             // The variant column captions come from the attribute labels, with a numbered caption
             // as fallback when a label is blank.
-            Add(colBarcodeAtributo1, "Variante1",
+            AddColumnOption(colBarcodeAtributo1, "Variante1",
                 string.IsNullOrWhiteSpace(VariantModeHelper.GetAttribute1Label((Producto)null)) ? "Variante 1" : VariantModeHelper.GetAttribute1Label((Producto)null),
                 true, true);
-            Add(colBarcodeAtributo2, "Variante2",
+            AddColumnOption(colBarcodeAtributo2, "Variante2",
                 string.IsNullOrWhiteSpace(VariantModeHelper.GetAttribute2Label((Producto)null)) ? "Variante 2" : VariantModeHelper.GetAttribute2Label((Producto)null),
                 true, true);
-            Add(colPrecioImpresion, "Precio", "Precio", true, false);
-            Add(colCopias, "Copias", "Copias", true, false);
+            AddColumnOption(colPrecioImpresion, "Precio", "Precio", true, false);
+            AddColumnOption(colCopias, "Copias", "Copias", true, false);
         }
 
         private static HashSet<string> ParseHiddenColumns(string raw)
