@@ -183,7 +183,7 @@ public static partial class PdfHelper
     {
         // 58 mm tickets get tighter vertical padding per item so the narrower paper holds more
         // lines.
-        var sectionSpacing = formato == PdfHelper.TicketFormato.Mm58 ? 0.8f : 1.0f;
+        var sectionSpacing = formato == PdfHelper.TicketFormato.T58 ? 0.8f : 1.0f;
         col.Item().PaddingBottom(Mm(0.8f)).Text("DETALLE").SemiBold()
             .FontSize(spec.FontPt - 1).LetterSpacing(0.08f);
 
@@ -371,7 +371,7 @@ public static partial class PdfHelper
 
                     // Only 58 mm tickets use the stacked per-item layout. Every other thermal
                     // format uses the four-column table below.
-                    if (formato == PdfHelper.TicketFormato.Mm58)
+                    if (formato == PdfHelper.TicketFormato.T58)
                     {
                         RenderNoFiscalItemsThermal(col, itemsList, spec, moneda, tasa, itemsEnMonedaDestino, esMonedaExtranjera, formato);
                     }

@@ -260,7 +260,7 @@ namespace sistemaStock.Ventanas
                 // The print format comes from the configured paper width. A width of 200 or more
                 // gives A4, a width from 1 to 60 gives the 58 mm ticket, and everything else gives
                 // the 80 mm ticket, including 0 or a negative value.
-                var format = Settings.Default.PaperWidth >= 200 ? ClienteCuentaPrintFormat.A4 : (Settings.Default.PaperWidth > 0 && Settings.Default.PaperWidth <= 60 ? ClienteCuentaPrintFormat.TicketTermico58 : ClienteCuentaPrintFormat.TicketTermico80);
+                var format = Settings.Default.PaperWidth >= 200 ? ClienteCuentaPrintFormat.A4 : (Settings.Default.PaperWidth > 0 && Settings.Default.PaperWidth <= 60 ? ClienteCuentaPrintFormat.Thermal58 : ClienteCuentaPrintFormat.Thermal80);
                 ReciboCuentaCorrientePdfHelper.GenerarYMostrarResumen(_clienteActual, Movimientos, format);
             }
             catch (Exception ex)

@@ -345,7 +345,7 @@ namespace sistemaStock.Ventanas
                 _ => null
             };
 
-            PrintHelpers.ImprimirSilencioso(pdfPath, copias: 1, anchoMm: ancho, impresora: printerName);
+            PrintHelpers.ImprimirSilencioso(pdfPath, copiasPorArchivo: 1, anchoPapelMm: ancho, impresora: printerName);
         }
 
         private async Task<bool> DescartarPendienteFiscalAsync(VentaHistorialItem item, string motivo, bool silencioso = false)

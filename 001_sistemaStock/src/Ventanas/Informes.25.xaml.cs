@@ -91,7 +91,7 @@ namespace sistemaStock.Ventanas
             // format added later prints as a ticket here until this mapping learns it.
             var formato = formatoHistorial == FormatoHistorial.A4
                 ? PdfHelper.TicketFormato.A4
-                : PdfHelper.TicketFormato.Ticket80mm;
+                : PdfHelper.TicketFormato.T80;
 
             // Copies only count for A4 and are raised to at least one, so 0 or a negative number
             // prints one copy; the 80 mm ticket always gets a single copy whatever copiasA4 says.

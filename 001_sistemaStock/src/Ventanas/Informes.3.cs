@@ -613,7 +613,7 @@ namespace sistemaStock.Ventanas
                     {
                         // One copy per call. Multiple copies for A4 are already built into the PDF
                         // pages.
-                        PrintHelpers.ImprimirSilencioso(pdfTicketCompraPreparado, copiasPorDefecto: 1, tamañoPapelEsperadoMm: ticketWidthMm, nombreImpresora: printerName);
+                        PrintHelpers.ImprimirSilencioso(pdfTicketCompraPreparado, copiasPorArchivo: 1, anchoPapelMm: ticketWidthMm, impresora: printerName);
                     }
                     catch
                     {
@@ -626,7 +626,7 @@ namespace sistemaStock.Ventanas
                 {
                     try
                     {
-                        PrintHelpers.ImprimirSilencioso(pdfTicketCambioPreparado, copiasPorDefecto: 1, tamañoPapelEsperadoMm: ticketWidthMm, nombreImpresora: printerName);
+                        PrintHelpers.ImprimirSilencioso(pdfTicketCambioPreparado, copiasPorArchivo: 1, anchoPapelMm: ticketWidthMm, impresora: printerName);
                     }
                     catch
                     {

@@ -156,7 +156,7 @@ namespace sistemaStock.Ventanas
                     {
                         // The paper width sent to the printer is 58 or 80 mm for thermal paper.
                         // Every other format falls back to 210, the width of A4 in millimetres.
-                        var paperWidthMm = job.FormatoPdf == PdfHelper.TicketFormato.Mm58
+                        var paperWidthMm = job.FormatoPdf == PdfHelper.TicketFormato.T58
                             ? 58
                             : job.FormatoPdf == PdfHelper.TicketFormato.T80 ? 80 : 210;
                         var isA4Print = job.FormatoPdf == PdfHelper.TicketFormato.A4;
@@ -357,7 +357,7 @@ namespace sistemaStock.Ventanas
 
                     if (job.ImprimirDespuesDeGenerar)
                     {
-                        var paperWidthMm = job.FormatoPdf == PdfHelper.TicketFormato.Mm58
+                        var paperWidthMm = job.FormatoPdf == PdfHelper.TicketFormato.T58
                             ? 58
                             : job.FormatoPdf == PdfHelper.TicketFormato.T80 ? 80 : 210;
 

@@ -1,0 +1,7 @@
+namespace sistemaStock.Models;
+
+public enum CajaMovimientosPrintAction
+{
+    Preview,
+    DirectPrint
+}

@@ -1,0 +1,12 @@
+namespace sistemaStock.Models;
+
+public enum CajaMovimientosPrintGrouping
+{
+    None,
+    Tipo,
+    Categoria,
+    Metodo,
+    Usuario,
+    Sesion,
+    Sucursal
+}
