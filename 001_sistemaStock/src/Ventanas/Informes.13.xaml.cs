@@ -32,9 +32,6 @@ namespace sistemaStock.Ventanas
 {
     public partial class Informes : System.Windows.Controls.UserControl, System.ComponentModel.INotifyPropertyChanged
     {
-        private readonly Helpers.IDatabaseHelper _dbHelper;
-        private readonly sistemaStock.Services.PermissionService _permissionService;
-
         // ==========================================
         // LÓGICA DE REMITOS
         // ==========================================

@@ -56,47 +56,14 @@ namespace sistemaStock.Ventanas
     /// </summary>
     public partial class Informes : System.Windows.Controls.UserControl, System.ComponentModel.INotifyPropertyChanged
     {
-        public class VentaHistorialItem : System.ComponentModel.INotifyPropertyChanged
+        public partial class VentaHistorialItem : System.ComponentModel.INotifyPropertyChanged
         {
             public string ContinuityLabel { get; set; } = "";
             public string NumeroInterno { get; init; } = string.Empty;
-            public bool EsNota { get; init; }
-            public string NumeroFiscal { get; init; }
-            public long? NumeroFiscalValor { get; init; }
-            public long? TipoCbteAfip { get; init; }
-            public int? PuntoVentaAfip { get; init; }
             public string MonedaVenta { get; init; } = "ARS";
             public decimal Cotizacion { get; init; } = decimal.One;
-            public decimal TotalMoneda { get; init; }
-            public string MetodoPago { get; init; }
             public string FechaHora { get; init; } = string.Empty;
-            public string RazonSocialReceptor { get; init; }
-            public long? NroDocReceptor { get; init; }
-            public DateTime? FechaOrden { get; init; }
-
-            /// <summary>
-            /// Trazabilidad de AFIP asociada a la fila para permitir reintentos.
-            /// </summary>
-            public AfipPendienteEstado? EstadoAfip { get; set; }
-
-            public string UltimoErrorPendiente { get; init; }
-            public string VendedorNombre { get; init; }
-            public string VendedorRol { get; init; }
-            public bool EsPresupuesto { get; init; }
-            public bool EsRemito { get; init; }
             public RemitoOrigen OrigenRemito { get; init; } = RemitoOrigen.Directo;
-            public string EstadoRemito { get; init; }
-            public string NotaTipo { get; init; }
-            public bool NotaEsFiscal { get; init; }
-            public string NotaLetra { get; init; }
-            public int? NotaPuntoVenta { get; init; }
-            public long? NotaNumeroComprobante { get; init; }
-            public string NotaCreadaPor { get; init; }
-
-            /// <summary>
-            /// Indica si la fila pendiente del historial corresponde a una fiscal no enviada aún.
-            /// </summary>
-            public bool Pendiente { get; }
 
             public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 

@@ -241,7 +241,7 @@ namespace sistemaStock.Ventanas
             PersistirFechasHistorial();
         }
 
-        private async void Informes_Loaded(object? sender, RoutedEventArgs e)
+        private async void InformesDatos_Loaded(object? sender, RoutedEventArgs e)
         {
             var request = new UserDataSnapshotRefreshRequest
             {
