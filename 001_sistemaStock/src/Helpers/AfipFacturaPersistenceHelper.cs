@@ -7,6 +7,23 @@ namespace sistemaStock.Helpers;
 
 internal sealed class AfipVentaFacturaDistintaException : InvalidOperationException
 {
+    public AfipVentaFacturaDistintaException(FacturaAfip existente, FacturaAfip entrante, Exception? inner = null)
+        : base($"La venta {entrante.VentaId} ya tiene registrado el comprobante ARCA {Describir(existente)}, distinto del comprobante {Describir(entrante)}.", inner)
+    {
+        Existente = existente;
+        Entrante = entrante;
+    }
+
+    /// <summary>El comprobante que la venta ya tiene guardado.</summary>
+    public FacturaAfip Existente { get; }
+
+    /// <summary>El comprobante que se intentó guardar.</summary>
+    public FacturaAfip Entrante { get; }
+
+    private static string Describir(FacturaAfip factura)
+        => $"tipo {factura.TipoCbte}, punto de venta {factura.PtoVta}, número {factura.NroCbte}"
+           + (factura.Cae.HasValue ? $", CAE {factura.Cae}" : string.Empty);
+
     /// <summary>
     /// Shown to the user instead of Message, and adds the instruction to keep the pending item.
     /// </summary>

@@ -2212,7 +2212,7 @@ WHERE Estado = @Pendiente;", new
                 extra["VentaId"] = item.VentaId.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 AppLog.Info("AFIP", accionLog, mensajeLog, "OK",
                     entidad: "AfipPendiente", entidadId: item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    data: extra);
+                    extra: extra);
 
                 if (await ProcesarPendienteAsync(item, true, ct, true, reclamo))
                     QueueUpdated?.Invoke();
@@ -2247,7 +2247,7 @@ WHERE Estado = @Pendiente;", new
                 AppLog.Advertencia("AFIP", "LiberarPendienteReclamado",
                     "No se pudo liberar un comprobante que una acción manual había tomado antes de enviarlo; la cola lo recupera como interrumpido.",
                     "FALLA", entidad: "AfipPendiente", entidadId: item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    data: new Dictionary<string, string> { ["ExceptionType"] = lib.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = lib.GetType().Name });
             }
         }
 
@@ -2266,7 +2266,7 @@ WHERE Estado = @Pendiente;", new
                 AppLog.Advertencia("AFIP", "LiberarPendienteDescarte",
                     "No se pudo devolver el comprobante a su estado después de un descarte que falló; la cola lo recupera como interrumpido.",
                     "FALLA", entidad: "AfipPendiente", entidadId: leido.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    data: new Dictionary<string, string> { ["ExceptionType"] = lib.GetType().Name });
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = lib.GetType().Name });
             }
         }
 
@@ -2359,6 +2359,18 @@ WHERE Estado = @Pendiente;", new
                     return true;
             }
             return false;
+        }
+
+        private static string RemoveDiacritics(string texto)
+        {
+            var normalizado = texto.Normalize(System.Text.NormalizationForm.FormD);
+            var sb = new System.Text.StringBuilder(normalizado.Length);
+            foreach (var c in normalizado)
+            {
+                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                    sb.Append(c);
+            }
+            return sb.ToString().Normalize(System.Text.NormalizationForm.FormC);
         }
 
         private static bool ContainsInvariant(string source, string value)

@@ -580,7 +580,8 @@ namespace sistemaStock.Services
                 return new AfipUltimoComprobante(
                     true,
                     proximoResult.LastAuthorizedNumber,
-                    proximoResult.LastAuthorizedDate);
+                    proximoResult.LastAuthorizedDate,
+                    null);
             }
             catch (OperationCanceledException)
             {
@@ -1252,6 +1253,276 @@ namespace sistemaStock.Services
         }
 
         /// <summary>
+        /// Pide el CAE de un comprobante a WSFE. Toma el próximo número bajo el lock de
+        /// numeración del punto de venta y tipo, y reintenta hasta <paramref name="maxAttempts"/>
+        /// veces cuando ARCA indica que el número ya se usó. Si la respuesta se pierde después de
+        /// enviar, consulta el número antes de informar el fallo, para no emitir dos veces.
+        /// </summary>
+        private async Task<AfipFacturaResponse> EmitirFacturaAsync(AfipFacturaRequest req, int maxAttempts, CancellationToken ct)
+        {
+            ArgumentNullException.ThrowIfNull(req);
+            var tipoNota = req.TipoNota != AfipNotaTipo.Ninguna ? req.TipoNota : InferirTipoNota(req.TipoComprobanteAfip);
+
+            var numeracionLock = GetNumeracionLock(req.PuntoVenta, req.TipoComprobanteAfip);
+            await numeracionLock.WaitAsync(ct);
+            try
+            {
+                long numeroSugerido = 0;
+                string ultimoError = null;
+                for (int intento = 1; intento <= Math.Max(1, maxAttempts); intento++)
+                {
+                    FEAuthRequest auth;
+                    ProximoComprobanteResult prox;
+                    try
+                    {
+                        var ta = await ObtenerTicketAccesoAsync("wsfe", ct);
+                        auth = new FEAuthRequest { Cuit = _cuitEmisorLong, Token = ta.Token, Sign = ta.Sign };
+                        prox = TomarProximoPrecargado(req.PuntoVenta, req.TipoComprobanteAfip)
+                            ?? await TryObtenerProximoComprobanteAsync(auth, req, numeroSugerido > 0 ? numeroSugerido : null, ct);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
+                    }
+                    catch (Exception ex) when (EsErrorAutenticacionOConfiguracionAfip(ex) && !EsFallaDeRedPreEnvio(ex))
+                    {
+                        return new AfipFacturaResponse(false, ConstruirMensajeAutenticacionAfip(ex), 0, null, null, "E", TipoNota: tipoNota);
+                    }
+                    catch (Exception ex) when (EsFallaDeRedPreEnvio(ex) || EsReintentable(ex))
+                    {
+                        // Nada se envió todavía: el comprobante sigue libre.
+                        ultimoError = ex.Message;
+                        if (intento < maxAttempts && await EsperarRespetandoCancelacionAsync(TimeSpan.FromSeconds(2 * intento), ct))
+                            continue;
+                        return new AfipFacturaResponse(false, "Sin conexión con ARCA: " + ex.Message, 0, null, null, "E",
+                            TipoNota: tipoNota, NoEnviado: true);
+                    }
+
+                    if (!prox.Success)
+                    {
+                        return new AfipFacturaResponse(false, prox.ErrorMessage ?? "ARCA no informó el próximo número.", 0, null, null, "E",
+                            TipoNota: tipoNota, NoEnviado: true);
+                    }
+
+                    long numero = numeroSugerido > prox.NextNumber ? numeroSugerido : prox.NextNumber;
+                    numeroSugerido = 0;
+                    var detalle = ConstruirDetalleSolicitud(req, numero);
+                    var solicitud = new FECAERequest
+                    {
+                        FeCabReq = new FECAECabRequest { CantReg = 1, PtoVta = req.PuntoVenta, CbteTipo = req.TipoComprobanteAfip },
+                        FeDetReq = new[] { detalle }
+                    };
+                    LogFeDetRequest("FECAESolicitar", detalle);
+
+                    FECAEResponse result;
+                    try
+                    {
+                        var response = await _wsfeClient.FECAESolicitarAsync(auth, solicitud);
+                        result = response?.Body?.FECAESolicitarResult;
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+                    {
+                        // La solicitud pudo llegar a ARCA: se consulta el número antes de informar el fallo.
+                        AppLog.Advertencia(
+                            "AFIP",
+                            "FECAESolicitar",
+                            "Falló la comunicación con WSFE al solicitar el CAE; se consulta el número enviado.",
+                            "INCIERTO",
+                            extra: new Dictionary<string, string>
+                            {
+                                ["PuntoVenta"] = req.PuntoVenta.ToString(CultureInfo.InvariantCulture),
+                                ["TipoComprobanteAfip"] = req.TipoComprobanteAfip.ToString(CultureInfo.InvariantCulture),
+                                ["Numero"] = numero.ToString(CultureInfo.InvariantCulture),
+                                ["ExceptionType"] = ex.GetType().Name
+                            });
+                        var recuperado = await ConfirmarComprobanteTrasFallaAsync(
+                            req, req.PuntoVenta, req.TipoComprobanteAfip, numero, tipoNota, CancellationToken.None);
+                        if (recuperado != null)
+                            return recuperado;
+                        return new AfipFacturaResponse(false, "Error de comunicación con ARCA: " + ex.Message, numero, null, null, "E",
+                            TipoNota: tipoNota);
+                    }
+                    finally
+                    {
+                        _proximoComprobanteCache.TryRemove(ClaveProximo(req.PuntoVenta, req.TipoComprobanteAfip), out _);
+                    }
+
+                    if (result == null)
+                    {
+                        var recuperado = await ConfirmarComprobanteTrasFallaAsync(
+                            req, req.PuntoVenta, req.TipoComprobanteAfip, numero, tipoNota, CancellationToken.None);
+                        return recuperado ?? new AfipFacturaResponse(false, "Error de comunicación con ARCA: respuesta vacía de WSFE.", numero, null, null, "E",
+                            TipoNota: tipoNota);
+                    }
+
+                    var det = result.FeDetResp?.FirstOrDefault();
+                    var problemas = (det?.Observaciones ?? Array.Empty<Obs>())
+                        .Concat((result.Errors ?? Array.Empty<Err>()).Select(e => new Obs { Code = e.Code, Msg = e.Msg }))
+                        .ToList();
+                    string[] textos = problemas.Select(o => $"({o.Code}) {o.Msg}").ToArray();
+                    string resultado = det?.Resultado ?? result.FeCabResp?.Resultado;
+
+                    if (string.Equals(resultado, "A", StringComparison.OrdinalIgnoreCase)
+                        && long.TryParse(det?.CAE, NumberStyles.None, CultureInfo.InvariantCulture, out long cae) && cae > 0)
+                    {
+                        return new AfipFacturaResponse(
+                            true,
+                            null,
+                            det.CbteDesde > 0 ? det.CbteDesde : numero,
+                            cae,
+                            ParseFechaWsfe(det.CAEFchVto),
+                            "A",
+                            TipoNota: tipoNota,
+                            Observaciones: textos.Length != 0 ? textos : null,
+                            ImporteTotalAutorizado: req.ImporteTotal,
+                            CuitEmisorAutorizado: _cuitEmisorLong,
+                            PuntoVentaAutorizado: req.PuntoVenta,
+                            FechaCbteAutorizada: ParseFechaWsfe(det.CbteFch) ?? req.FechaComprobante.Date);
+                    }
+
+                    string detalleArca = string.Join(" ", textos);
+                    ultimoError = detalleArca;
+
+                    // Ticket vencido o rechazado (600): se descarta y se pide otro.
+                    if (problemas.Any(p => p.Code == 600) && intento < maxAttempts)
+                    {
+                        ClearCachedTicket();
+                        continue;
+                    }
+
+                    if (problemas.Any(EsObservacionDatosReceptor))
+                    {
+                        return new AfipFacturaResponse(false,
+                            ConstruirMensajeRectificacionReceptor(req.TipoDocReceptorAfip, req.NumeroDocumentoReceptor, textos),
+                            0, null, null, resultado ?? "R", RequiresDataCorrection: true, TipoNota: tipoNota, Observaciones: textos);
+                    }
+
+                    if (problemas.Any(p => EsRechazoPorFecha(p.Code, p.Msg)))
+                    {
+                        return new AfipFacturaResponse(false, ConstruirMensajeFechaFueraDeRango(detalleArca), 0, null, null, resultado ?? "R",
+                            TipoNota: tipoNota, Observaciones: textos);
+                    }
+
+                    var ambiguo = problemas.FirstOrDefault(p => EsRechazo10016Ambiguo(p.Code, p.Msg));
+                    if (ambiguo != null)
+                    {
+                        var (causa, _) = await DecidirRechazo10016Async(auth, req, numero, req.FechaComprobante, ct);
+                        if (causa == Rechazo10016.Fecha)
+                        {
+                            return new AfipFacturaResponse(false, ConstruirMensajeFechaFueraDeRango(detalleArca), 0, null, null, resultado ?? "R",
+                                TipoNota: tipoNota, Observaciones: textos);
+                        }
+                        if (causa != Rechazo10016.Numeracion)
+                        {
+                            return new AfipFacturaResponse(false, "ARCA rechazó el comprobante: " + detalleArca, 0, null, null, resultado ?? "R",
+                                TipoNota: tipoNota, Observaciones: textos);
+                        }
+                    }
+
+                    if (ambiguo != null || problemas.Any(EsObservacionNumeroEnUso))
+                    {
+                        // Otro equipo tomó el número: se vuelve a pedir el próximo y se reintenta.
+                        if (intento < maxAttempts)
+                        {
+                            numeroSugerido = problemas.Select(p => TryInferProximoDesdeMensaje(p.Msg)).FirstOrDefault(n => n.HasValue) ?? 0;
+                            if (!await EsperarRespetandoCancelacionAsync(TimeSpan.FromMilliseconds(500 * intento), ct))
+                                ct.ThrowIfCancellationRequested();
+                            continue;
+                        }
+                    }
+
+                    return new AfipFacturaResponse(false, "ARCA rechazó el comprobante: " + detalleArca, 0, null, null, resultado ?? "R",
+                        TipoNota: tipoNota, Observaciones: textos.Length != 0 ? textos : null);
+                }
+
+                return new AfipFacturaResponse(false, "ARCA rechazó el comprobante tras varios intentos: " + ultimoError, 0, null, null, "R",
+                    TipoNota: tipoNota);
+            }
+            finally
+            {
+                numeracionLock.Release();
+            }
+        }
+
+        private string ClaveProximo(int puntoVenta, int tipoComprobante) => $"{_environmentKey}:{puntoVenta}:{tipoComprobante}";
+
+        /// <summary>
+        /// Usa una sola vez el próximo número precargado por <see cref="PrefetchProximoComprobanteAsync"/>
+        /// si todavía no venció.
+        /// </summary>
+        private ProximoComprobanteResult? TomarProximoPrecargado(int puntoVenta, int tipoComprobante)
+        {
+            if (!_proximoComprobanteCache.TryRemove(ClaveProximo(puntoVenta, tipoComprobante), out var entry)
+                || entry.ExpiresAt <= DateTime.UtcNow)
+                return null;
+            return new ProximoComprobanteResult(true, entry.NextNumber, entry.LastAuthorizedNumber, entry.LastAuthorizedDate, null);
+        }
+
+        /// <summary>
+        /// Arma el detalle WSFE de un comprobante a partir de la solicitud (importes a 2 decimales,
+        /// fechas yyyyMMdd). Las fechas de servicio solo van cuando el concepto incluye servicios.
+        /// </summary>
+        internal static FECAEDetRequest ConstruirDetalleSolicitud(AfipFacturaRequest req, long numero)
+        {
+            static double Importe(decimal valor) => (double)Math.Round(valor, 2, MidpointRounding.AwayFromZero);
+            static string Fecha(DateTime? valor) => valor?.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+            bool conServicios = req.Concepto != 1;
+
+            return new FECAEDetRequest
+            {
+                Concepto = req.Concepto,
+                DocTipo = req.TipoDocReceptorAfip,
+                DocNro = req.NumeroDocumentoReceptor,
+                CbteDesde = numero,
+                CbteHasta = numero,
+                CbteFch = Fecha(req.FechaComprobante),
+                ImpTotal = Importe(req.ImporteTotal),
+                ImpTotConc = Importe(req.ImpTotConc),
+                ImpNeto = Importe(req.ImporteNetoGravado),
+                ImpOpEx = Importe(req.ImporteExento),
+                ImpTrib = Importe(req.ImporteOtrosTributos),
+                ImpIVA = Importe(req.ImporteIva),
+                FchServDesde = conServicios ? Fecha(req.FechaServicioDesde) : null,
+                FchServHasta = conServicios ? Fecha(req.FechaServicioHasta) : null,
+                FchVtoPago = conServicios ? Fecha(req.FechaVencimientoPago) : null,
+                MonId = string.IsNullOrWhiteSpace(req.MonedaId) ? "PES" : req.MonedaId.Trim().ToUpperInvariant(),
+                MonCotiz = (double)(req.CotizacionMoneda > 0 ? req.CotizacionMoneda : 1m),
+                CondicionIVAReceptorId = ResolverCondicionIvaReceptor(req.CondicionIvaReceptorAfip, req.TipoDocReceptorAfip),
+                CbtesAsoc = req.ComprobantesAsociados is { Count: > 0 } asociados
+                    ? asociados.Select(a => new Arca.Wsfe.CbteAsoc
+                    {
+                        Tipo = a.Tipo,
+                        PtoVta = a.PtoVta,
+                        Nro = a.Nro,
+                        Cuit = a.Cuit?.ToString(CultureInfo.InvariantCulture),
+                        CbteFch = Fecha(a.Fecha)
+                    }).ToArray()
+                    : null,
+                Tributos = req.OtrosTributos is { Count: > 0 } tributos
+                    ? tributos.Select(t => new Arca.Wsfe.Tributo
+                    {
+                        Id = t.Id,
+                        Desc = t.Desc,
+                        BaseImp = Importe(t.BaseImp),
+                        Alic = (double)t.Alic,
+                        Importe = Importe(t.Importe)
+                    }).ToArray()
+                    : null,
+                Iva = req.ItemsIva is { Count: > 0 } alicuotas
+                    ? alicuotas.Select(i => new Arca.Wsfe.AlicIva
+                    {
+                        Id = i.Id,
+                        BaseImp = Importe(i.BaseImp),
+                        Importe = Importe(i.Importe)
+                    }).ToArray()
+                    : null,
+                PeriodoAsoc = req.PeriodoAsociado != null && !(req.ComprobantesAsociados is { Count: > 0 })
+                    ? new Periodo { FchDesde = Fecha(req.PeriodoAsociado.FechaDesde), FchHasta = Fecha(req.PeriodoAsociado.FechaHasta) }
+                    : null
+            };
+        }
+
+        /// <summary>
         /// Consulta el estado de un comprobante puntual en ARCA sin modificar ventas, stock ni
         /// asignar un número nuevo.
         /// </summary>
@@ -1273,7 +1544,8 @@ namespace sistemaStock.Services
                     null,
                     null,
                     null,
-                    Array.Empty<CbteAsoc>());
+                    Array.Empty<CbteAsoc>(),
+                    null);
 
             if (numeroComprobante <= 0)
             {
@@ -1287,7 +1559,8 @@ namespace sistemaStock.Services
                     null,
                     null,
                     null,
-                    Array.Empty<CbteAsoc>());
+                    Array.Empty<CbteAsoc>(),
+                    null);
             }
 
             try
@@ -1343,7 +1616,8 @@ namespace sistemaStock.Services
                         null,
                         null,
                         null,
-                        Array.Empty<CbteAsoc>());
+                        Array.Empty<CbteAsoc>(),
+                    null);
                 }
 
                 var fecha = ParseFechaWsfe(comp.CbteFch);
@@ -1400,7 +1674,8 @@ namespace sistemaStock.Services
                     null,
                     null,
                     null,
-                    Array.Empty<CbteAsoc>());
+                    Array.Empty<CbteAsoc>(),
+                    null);
             }
             catch (Exception ex)
             {
@@ -1427,7 +1702,8 @@ namespace sistemaStock.Services
                     null,
                     null,
                     null,
-                    Array.Empty<CbteAsoc>());
+                    Array.Empty<CbteAsoc>(),
+                    null);
             }
         }
 
@@ -1544,18 +1820,18 @@ namespace sistemaStock.Services
 
             return new AfipFacturaResponse(
                 Ok: true,
-                Error: null,
-                NumeroComprobante: detalle.NumeroComprobante ?? numeroComprobante,
+                ErrorMsg: null,
+                NumeroCbteGenerado: detalle.NumeroComprobante ?? numeroComprobante,
                 Cae: detalle.Cae,
-                VencimientoCae: detalle.VencimientoCae,
-                RawAfipResult: "A",
-                RequiereCorreccion: false,
+                VtoCae: detalle.VencimientoCae,
+                Resultado: "A",
+                RequiresDataCorrection: false,
                 TipoNota: tipoNota,
                 Observaciones: detalle.Observaciones,
-                ImporteTotal: detalle.ImporteTotal,
-                NumeroTicket: null,
-                PuntoVenta: puntoVenta,
-                FechaComprobante: detalle.FechaComprobante);
+                ImporteTotalAutorizado: detalle.ImporteTotal,
+                CuitEmisorAutorizado: null,
+                PuntoVentaAutorizado: puntoVenta,
+                FechaCbteAutorizada: detalle.FechaComprobante);
         }
 
         /// <summary>

@@ -208,7 +208,7 @@ namespace sistemaStock.Services
                 }
                 catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
                 {
-                    throw new ConstanciaInscripcionException("No se pudo conectar con el servicio de ARCA.", innerException: ex);
+                    throw new ConstanciaInscripcionException("No se pudo conectar con el servicio de ARCA.", inner: ex);
                 }
 
                 // The body is read before checking the status so a SOAP fault carried by an error
@@ -396,7 +396,7 @@ namespace sistemaStock.Services
             }
             catch (AfipConfigurationException ex)
             {
-                throw new ConstanciaInscripcionException(ex.Message, innerException: ex);
+                throw new ConstanciaInscripcionException(ex.Message, inner: ex);
             }
 
             Wsaa.loginCmsResponse loginCmsResponse;
@@ -408,11 +408,11 @@ namespace sistemaStock.Services
             }
             catch (FaultException<LoginFault> loginFault)
             {
-                throw new ConstanciaInscripcionException(BuildWsaaFaultMessage(loginFault, serviceName), innerException: loginFault);
+                throw new ConstanciaInscripcionException(BuildWsaaFaultMessage(loginFault, serviceName), inner: loginFault);
             }
             catch (FaultException fault)
             {
-                throw new ConstanciaInscripcionException(BuildWsaaFaultMessage(fault, serviceName), innerException: fault);
+                throw new ConstanciaInscripcionException(BuildWsaaFaultMessage(fault, serviceName), inner: fault);
             }
 
             var rawTicketXml = loginCmsResponse.loginCmsReturn;
