@@ -502,7 +502,7 @@ namespace sistemaStock.Ventanas
                 // Every observed state is persisted, including the first one, before any decision
                 // is made on it.
                 await PersistirEstadoOperacionAsync(operationId, estadoPago);
-                if (estadoPago.Phase is PointCheckoutPhase.Rejected or PointCheckoutPhase.Clausurada
+                if (estadoPago.Phase is PointCheckoutPhase.Rejected or PointCheckoutPhase.Canceled
                     or PointCheckoutPhase.Expired)
                 {
                     CustomMessageBox.Show(
@@ -520,9 +520,9 @@ namespace sistemaStock.Ventanas
                     return;
                 }
 
-                // Only non-final, non-failed phases open the waiting window. Approved or Completed
+                // Only non-final, non-failed phases open the waiting window. Approved or Persisted
                 // go straight to completion.
-                if (estadoPago.Phase is not (PointCheckoutPhase.Approved or PointCheckoutPhase.Completed))
+                if (estadoPago.Phase is not (PointCheckoutPhase.Approved or PointCheckoutPhase.Persisted))
                 {
                     // The return value is ignored. When no order has been observed, the snapshot
                     // is built with whatever the out value holds.
