@@ -914,7 +914,7 @@ namespace sistemaStock
                     });
                 // Cerrar means either nothing is in progress or the wait limit has passed. Either
                 // way, the close is not deferred.
-                if (decision == DemoAvisosPolicy.CierreDemo.Cerrar)
+                if (decision == DemoCierre.Cerrar)
                 {
                     // Si se estaba esperando y ya cerró, dejar rastro explícito
                     if (_demoCierreDiferidoDesdeUtc.HasValue)

@@ -128,7 +128,7 @@ namespace sistemaStock
             {
                 // Past the limit the app closes even if a sale is still open.
                 if (ahoraUtc >= LimiteCierre(expiraUtc)) return DemoCierre.Cerrar;
-                return hayVentaEnCurso() ? DemoCierre.EsperarVenta : DemoCierre.Cerrar;
+                return hayVentaEnCurso() ? DemoCierre.Diferir : DemoCierre.Cerrar;
             }
             catch
             {

@@ -26,14 +26,14 @@ namespace sistemaStock.Ventanas
         /// Yes/No form: "No" is both the cancel button and the default, so Enter and Escape both
         /// answer No and "Sí" needs an explicit click.
         /// </summary>
-        public CustomMessageWindow(string message, string title, bool twoButtons)
+        public CustomMessageWindow(string message, string title, bool isConfirm)
         {
             InitializeComponent();
             InitializeWindowBehavior();
 
             Title = title;
 
-            if (!twoButtons)
+            if (!isConfirm)
             {
                 BtnPrimary.Content = "OK";
                 BtnPrimary.IsDefault = true;
@@ -58,7 +58,7 @@ namespace sistemaStock.Ventanas
         }
 
         // Constructor con opciones dinámicas
-        public CustomMessageWindow(string message, string title, string[] options, double buttonWidth = 70, bool stacked = false)
+        public CustomMessageWindow(string message, string title, string[] options, double buttonWidth = 70, bool stackButtons = false)
         {
             InitializeComponent();
             InitializeWindowBehavior();
@@ -109,7 +109,7 @@ namespace sistemaStock.Ventanas
 
             var visibleButtons = VisibleOptionButtons();
             // A single button is never stacked, since there is nothing to stack it against.
-            var useStackedLayout = stacked && visibleButtons.Length > 1;
+            var useStackedLayout = stackButtons && visibleButtons.Length > 1;
 
             if (useStackedLayout)
             {
