@@ -663,14 +663,5 @@ namespace sistemaStock
                 _watchdogScope.Dispose();
             }
         }
-
-        private partial record PendingStockItem
-        {
-            public PendingStockItem(int ProductoId, decimal Cantidad)
-            {
-                this.ProductoId = ProductoId;
-                this.Cantidad = Cantidad;
-            }
-        }
     }
 }

@@ -239,7 +239,7 @@ namespace sistemaStock
                 "BootstrapCloudConfig",
                 "Intentando hidratar configuración cloud para el arranque.",
                 "PENDIENTE",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Alias"] = alias,
                     ["BaseUri"] = cloudBaseUri.ToString(),
@@ -331,7 +331,7 @@ namespace sistemaStock
                 "BootstrapCloudConfig",
                 "Configuración cloud hidratada correctamente para el arranque.",
                 "OK",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Alias"] = alias,
                     ["Host"] = config.Host,
@@ -360,7 +360,7 @@ namespace sistemaStock
                 "ReconectarNube",
                 "Modo Nube sin clave de activación o sin datos de conexión: se pide la clave para seguir.",
                 "PENDIENTE",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["HasSignApiKey"] = hasApiKey ? "true" : "false",
                     ["HasDbHost"] = string.IsNullOrWhiteSpace(CloudSecretsConfig.GetDbHost()) ? "false" : "true",
@@ -560,7 +560,7 @@ namespace sistemaStock
 
             // The new encrypted file is built from the verified decrypted copy and overwrites
             // whatever is still at the encrypted path.
-            TryEncryptSqliteDatabase(_decryptedDbPath, _encryptedDbPath, _dbKey, overwrite: true);
+            TryEncryptSqliteDatabase(_decryptedDbPath, _encryptedDbPath, _dbKey);
             ErrorReportHelper.ShowError(
                 ex,
                 "Se detecto un archivo cifrado dañado. Se recupero la base local y se re-cifro automaticamente.",
@@ -596,12 +596,12 @@ namespace sistemaStock
             }
 
             AppLog.Error(
-                origen: "BaseDatos",
-                operacion: "EvidenciaLegacyConservada",
-                mensaje: "No se pudo usar la copia legacy; se conservó una copia de la evidencia y no se creó una base vacía.",
-                excepcion: ex,
+                modulo: "BaseDatos",
+                accion: "EvidenciaLegacyConservada",
+                descripcion: "No se pudo usar la copia legacy; se conservó una copia de la evidencia y no se creó una base vacía.",
+                ex: ex,
                 resultado: "FALLA",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Motivo"] = motivo,
                     ["ArchivosPreservados"] = preserved.Count == 0 ? "Ninguno" : string.Join(", ", preserved)
@@ -634,11 +634,11 @@ namespace sistemaStock
                 mensaje += "\n\nNo se pudo recuperar información de: " + string.Join(", ", rescate.TablasOmitidas) + ".";
 
             AppLog.Advertencia(
-                origen: "BaseDatos",
-                operacion: "RescateInformado",
-                mensaje: "Se informó al usuario que la base local fue recuperada parcialmente.",
+                modulo: "BaseDatos",
+                accion: "RescateInformado",
+                descripcion: "Se informó al usuario que la base local fue recuperada parcialmente.",
                 resultado: "OK",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["ArchivoDañado"] = rescate.PreservedFileName,
                     ["TablasRecuperadas"] = rescate.TablasRecuperadas.ToString(CultureInfo.InvariantCulture),

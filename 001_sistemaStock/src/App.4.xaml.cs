@@ -153,7 +153,7 @@ namespace sistemaStock
 
                     // LOG DE DIAGNÓSTICO P3-DIAG
                     bool isMigLocal = IsLocalHost(Settings.Default.DbHost);
-                    AppLog.Info("Configuracion", "MigrarDefaultsHostCheck", "Diagnóstico de DbHost post-migración.", context: new Dictionary<string, string>
+                    AppLog.Info("Configuracion", "MigrarDefaultsHostCheck", "Diagnóstico de DbHost post-migración.", extra: new Dictionary<string, string>
                     {
                         { "AppMode", Settings.Default.AppMode },
                         { "DbHost", Settings.Default.DbHost },
@@ -213,7 +213,7 @@ namespace sistemaStock
                         if (CloudApiEndpointHelper.IsProductionEndpoint(signEndpoint) ||
                             CloudApiEndpointHelper.IsTestingEndpoint(signEndpoint))
                         {
-                            AppLog.Advertencia("Configuracion", "MigrarCloudHostLocal", "Se limpió DbHost local en modo Nube con endpoint cloud configurado.", "RECUPERADO", context: new Dictionary<string, string>
+                            AppLog.Advertencia("Configuracion", "MigrarCloudHostLocal", "Se limpió DbHost local en modo Nube con endpoint cloud configurado.", "RECUPERADO", extra: new Dictionary<string, string>
                             {
                                 { "DbHostAnterior", Settings.Default.DbHost },
                                 { "CloudSignEndpoint", signEndpoint }
@@ -725,7 +725,7 @@ namespace sistemaStock
                 Settings.Default.CountryForCurrencyDefaults = normalizedCountry;
                 UserSettingsSaveHelper.TrySaveFromCaller(true);
 
-                AppLog.Info("Moneda", "DefaultsPorPais", "Se restableció la moneda local y la cotización al cambiar el país del negocio.", "OK", context: new Dictionary<string, string>
+                AppLog.Info("Moneda", "DefaultsPorPais", "Se restableció la moneda local y la cotización al cambiar el país del negocio.", "OK", extra: new Dictionary<string, string>
                 {
                     { "CountryCode", normalizedCountry },
                     { "Moneda", Settings.Default.MonedaId }

@@ -41,7 +41,7 @@ namespace sistemaStock
             if (!Settings.Default.DbEngine.Equals("MySql", StringComparison.OrdinalIgnoreCase))
             {
                 SetMySqlVersionFloor(null);
-                AppLog.Info("Compatibilidad", "RefreshTimer", "Chequeo multi-PC omitido porque el motor activo no es MySQL.", "SKIP", details: new Dictionary<string, string>
+                AppLog.Info("Compatibilidad", "RefreshTimer", "Chequeo multi-PC omitido porque el motor activo no es MySQL.", "SKIP", extra: new Dictionary<string, string>
                 {
                     ["DbEngine"] = Settings.Default.DbEngine,
                     ["AppMode"] = Settings.Default.AppMode
@@ -633,7 +633,7 @@ namespace sistemaStock
             {
                 AppLog.Info("Startup", "ReconexionSimple",
                     "Se abre la pantalla simple de reconexión antes del panel avanzado.",
-                    details: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Host"] = config.Host,
                         ["Port"] = config.Port.ToString(),
@@ -668,7 +668,7 @@ namespace sistemaStock
             }
 
             AppLog.Error("Startup", "MySqlConnect", "Error conectando MySQL al iniciar.", ex, "FALLA",
-                details: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Host"] = config.Host,
                     ["Port"] = config.Port.ToString(),
@@ -724,7 +724,6 @@ namespace sistemaStock
                 return false;
             }
         }
-        internal enum ModoReconexion { Ninguno, Local, Nube }
 
         internal static ModoReconexion ClasificarReconexion(MySqlConfig config)
         {
@@ -754,7 +753,7 @@ namespace sistemaStock
                 // a host and Local for a client. Any mismatch falls through to the advanced
                 // configuration.
                 return (isHost ? apuntaLocal : !apuntaLocal)
-                    ? (isHost ? ModoReconexion.Nube : ModoReconexion.Local)
+                    ? (isHost ? ModoReconexion.Nube : ModoReconexion.Cliente)
                     : ModoReconexion.Ninguno;
             }
             catch

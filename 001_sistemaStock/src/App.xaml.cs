@@ -278,6 +278,307 @@ namespace sistemaStock
                 }));
         }
 
+        /// <summary>Argumento de línea de comandos que convierte los PNG de ../Assets a WebP y sale.</summary>
+        internal const string AssetConverterSwitch = "--convert-assets";
+
+        private static readonly string LocalDataDirectory = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalraFen", "PRIRATO");
+
+        /// <summary>
+        /// Arranque: configuración y cultura, conexión a la base elegida, servicios, licencia y
+        /// demo, aceptación legal, base de datos y país, administrador inicial, login y ventana
+        /// principal; después, los chequeos diferidos.
+        /// </summary>
+        protected override async void OnStartup(StartupEventArgs e)
+        {
+            if (e.Args.Any(a => string.Equals(a, AssetConverterSwitch, StringComparison.OrdinalIgnoreCase)))
+            {
+                Program.RunAssetConverter(e.Args);
+                Shutdown(0);
+                return;
+            }
+
+            BaseOnStartup(e);
+            // Hasta que exista la ventana principal, cerrar un diálogo del arranque no termina el proceso.
+            TrySetShutdownModeSafe(ShutdownMode.OnExplicitShutdown);
+            DispatcherUnhandledException += OnDispatcherUnhandledException;
+            TraceStartup("OnStartup");
+
+            try
+            {
+                RunEnvironmentCleanup();
+                ConfigureCultureAndEncryption();
+                UpgradeSettingsIfNeeded();
+                SanitizeMachineBoundSettingsForCurrentMachine();
+                ResolvePreviousUpdateAttempt();
+                CargarYAplicarTemaGuardado();
+                WarnIfLowDiskSpace();
+
+                bool cloudMode = DbConfigHelper.IsCloudMode;
+                if (cloudMode)
+                {
+                    await TryBootstrapCloudConfigForStartupAsync();
+                    if (!await TryReconnectCloudAtStartupAsync())
+                    {
+                        Shutdown(0);
+                        return;
+                    }
+                }
+
+                string engine = cloudMode || string.Equals(Settings.Default.DbEngine, "MySql", StringComparison.OrdinalIgnoreCase)
+                    ? "MySql"
+                    : "SQLite";
+                Directory.CreateDirectory(LocalDataDirectory);
+                _pendingStockPath = Path.Combine(LocalDataDirectory, "pending-stock.json");
+                _dbLockPath = Path.Combine(LocalDataDirectory, "db.lock");
+                string connectionString = engine == "MySql"
+                    ? BuildStartupMySqlConnectionString()
+                    : PrepareLocalSqliteDatabase();
+
+                _host = Host.CreateDefaultBuilder(e.Args)
+                    .ConfigureAppConfiguration(config => config
+                        .SetBasePath(AppContext.BaseDirectory)
+                        .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false))
+                    .ConfigureServices((context, services) => StartupComposition.ConfigureServices(
+                        services, context.Configuration, connectionString, engine, cloudMode,
+                        CreateTlsCompatibleHttpHandler, new Uri(DemoWebUrl + "/")))
+                    .Build();
+                await _host.StartAsync();
+                ServiceProvider = _host.Services;
+
+                var dbHelper = ServiceProvider.GetRequiredService<IDatabaseHelper>();
+                PointIntegrationFactory.Configure(new DbPointDatasetIdProvider(dbHelper));
+                if (ServiceProvider.GetService<ICloudConnectionService>() is { } cloudConnection)
+                    cloudConnection.TenantSuspended += CloudConnectionService_TenantSuspended;
+
+                // La licencia (completa o demo) y la aceptación legal son obligatorias para seguir.
+                if (!await EnsureLicenseAsync() || !await EnsureLegalAcceptanceAsync())
+                {
+                    Shutdown(0);
+                    return;
+                }
+
+                try
+                {
+                    await dbHelper.EnsureDatabaseSetupAsync();
+                }
+                catch (MySqlException ex)
+                {
+                    if (!await HandleDatabaseErrorAsync(dbHelper, ex))
+                    {
+                        Shutdown(0);
+                        return;
+                    }
+                }
+
+                NotificarRescateDeBaseSiCorresponde();
+                await ResolveBusinessRegionalProfileAsync(dbHelper);
+                await ProcesarStockPendienteEnInicioAsync(dbHelper);
+                await RecuperarCobrosPointEnInicioAsync(dbHelper);
+
+                if (!await EnsureInitialAdminSetupAsync(dbHelper, useGlobalUserCount: false))
+                {
+                    Shutdown(0);
+                    return;
+                }
+
+                var login = new Ventanas.LoginWindow { WindowStartupLocation = WindowStartupLocation.CenterScreen };
+                if (login.ShowDialog() != true || login.AuthenticatedUser == null)
+                {
+                    Shutdown(0);
+                    return;
+                }
+
+                SetCurrentUser(login.AuthenticatedUser);
+                if (!await EnsureBusinessCountryAfterLoginAsync() || !await ResolvePausedPromotionAfterLoginAsync())
+                {
+                    Shutdown(0);
+                    return;
+                }
+
+                var main = new Ventanas.MainWindow();
+                MainWindow = main;
+                TrySetShutdownModeSafe(ShutdownMode.OnMainWindowClose);
+                main.Show();
+                if (IsDemo)
+                    StartDemoTimer();
+
+                StartCompatibilityRefreshTimer();
+                StartUiWatchdog();
+                _ = RunPostLoginWarmups();
+                _ = StartAfipQueueDeferred();
+                _ = PrecargarPreferenciaVistaStockAsync();
+                _ = MaybeWarnAboutDuplicateInstallationsAsync(main);
+                await MaybeOfferRecoveryEmailForAdminAsync(main);
+                await MaybeOfferAutomaticBackupPasswordForAdminAsync(main);
+                AppLog.Info("Startup", "InicioCompleto", "PRIRATO terminó de iniciar.", "OK");
+            }
+            catch (Exception ex)
+            {
+                AppLog.Critico("Startup", "OnStartup", "No se pudo iniciar PRIRATO.", ex, "FALLA");
+                ShowUnhandledExceptionMessage(ex, "Error al iniciar PRIRATO");
+                Shutdown(-1);
+            }
+        }
+
+        /// <summary>
+        /// Licencia completa guardada: se valida en línea (o con el caché sin conexión). Demo
+        /// guardada: se valida y, vencida, se ofrece la licencia completa; una demo ya usada en
+        /// este equipo no se vuelve a dar. Sin nada guardado se pide la clave.
+        /// </summary>
+        private async Task<bool> EnsureLicenseAsync()
+        {
+            string savedFullKey = Settings.Default.LicenseKey?.Trim();
+            if (Settings.Default.LicenseValidated && !string.IsNullOrWhiteSpace(savedFullKey)
+                && !DemoAvisosPolicy.EsClaveDemo(savedFullKey))
+            {
+                return await ValidateFullKeyAsync(savedFullKey, activate: false);
+            }
+
+            string storedKey = LicenseStorageHelper.LoadLicense();
+            if (DemoAvisosPolicy.EsClaveDemo(storedKey))
+            {
+                _demoKey = storedKey;
+                if (await ValidateStoredDemoAsync(storedKey))
+                    return true;
+
+                ClearStoredDemoLicense();
+                return await ShowDemoExpiredOfferAsync();
+            }
+
+            if (DemoWasConsumed)
+                return await ShowDemoExpiredOfferAsync();
+
+            while (true)
+            {
+                string key = InputDialog.Prompt("Activar PRIRATO", "Ingresá tu clave de licencia o de demo:", "", false, null, null, null);
+                if (key == null)
+                    return false;
+
+                key = key.Trim();
+                if (key.Length == 0)
+                    continue;
+
+                if (DemoAvisosPolicy.EsClaveDemo(key))
+                {
+                    if (await ValidateDemoKeyAsync(key, showWelcome: true))
+                    {
+                        _demoKey = key;
+                        LicenseStorageHelper.SaveLicense(key);
+                        return true;
+                    }
+                }
+                else if (await ValidateFullKeyAsync(key, activate: true))
+                {
+                    return true;
+                }
+
+                var dispatcher = Dispatcher;
+                if (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// La demo guardada se revalida con el servidor; sin conexión sirve el caché vigente de la
+        /// última validación, y si tampoco hay caché se avisa y no se abre.
+        /// </summary>
+        private async Task<bool> ValidateStoredDemoAsync(string key)
+        {
+            try
+            {
+                return await CheckDemoValidityAsync();
+            }
+            catch (Exception ex) when (ex is HttpRequestException || IsLicenseRequestTimeout(ex) || ex is TimeoutException)
+            {
+                if (TryUseStoredDemoOfflineCache(key, ex).CanUse)
+                    return true;
+
+                HandleDemoConnectivityIssue(ex);
+                _demoKey = null;
+                Shutdown(0);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Una base sin país confirmado no opera: un administrador lo elige antes de seguir; otro
+        /// usuario recibe el aviso y la sesión se cierra.
+        /// </summary>
+        private async Task<bool> EnsureBusinessCountryAfterLoginAsync()
+        {
+            if (BusinessRegion.IsConfigured)
+                return true;
+
+            if (_canSelectBusinessCountry && DatabaseHelper.IsAdministradorRole(CurrentUser?.Role))
+            {
+                var seleccion = new Ventanas.SeleccionarPaisNegocioWindow { WindowStartupLocation = WindowStartupLocation.CenterScreen };
+                if (seleccion.ShowDialog() == true && !string.IsNullOrWhiteSpace(seleccion.SelectedCountryCode))
+                {
+                    await FinalizeResolvedBusinessRegionAsync();
+                    return BusinessRegion.IsConfigured;
+                }
+
+                return false;
+            }
+
+            MessageBox.Show(
+                "El país del negocio todavía no está configurado. Un administrador tiene que iniciar sesión y elegirlo antes de operar.",
+                "País del negocio",
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
+            return false;
+        }
+
+        /// <summary>
+        /// Base SQLite local cifrada en %LocalAppData%\JalraFen\PRIRATO; trae los archivos de
+        /// instalaciones anteriores y, si el cifrado está dañado pero la copia descifrada es sana,
+        /// lo rehace.
+        /// </summary>
+        private string PrepareLocalSqliteDatabase()
+        {
+            _decryptedDbPath = Path.Combine(LocalDataDirectory, "database.db");
+            _encryptedDbPath = Path.Combine(LocalDataDirectory, "database.db.enc");
+            _keyPath = Path.Combine(LocalDataDirectory, "dbkey.dat");
+            ImportLegacyDatabaseArtifacts(LocalDataDirectory, _decryptedDbPath, _encryptedDbPath, _keyPath);
+            SecureSqliteDatabase.EnsureProviderInitialized();
+            var key = EnsureDatabaseKey();
+            try
+            {
+                return SecureSqliteDatabase.EnsureMainDatabase(LocalDataDirectory, _decryptedDbPath, _encryptedDbPath, _keyPath, key);
+            }
+            catch (Exception ex) when (TryRecoverCorruptedEncryptedDatabase(ex))
+            {
+                return SecureSqliteDatabase.EnsureMainDatabase(LocalDataDirectory, _decryptedDbPath, _encryptedDbPath, _keyPath, key);
+            }
+        }
+
+        /// <summary>
+        /// MySQL de la red o de la Nube según la configuración efectiva; un servidor en esta PC o
+        /// en la red local va sin SSL.
+        /// </summary>
+        private static string BuildStartupMySqlConnectionString()
+        {
+            var config = DbConfigHelper.GetEffectiveMySqlConfig();
+            var builder = new MySqlConnectionStringBuilder
+            {
+                Server = config.Host,
+                Port = (uint)config.Port,
+                Database = config.Database,
+                UserID = config.User,
+                Password = config.Password,
+                AllowPublicKeyRetrieval = true,
+                TreatTinyAsBoolean = false
+            };
+
+            if (!config.IsCloudMode && IsLocalHost(config.Host))
+                builder.SslMode = MySqlSslMode.None;
+            else if (Enum.TryParse<MySqlSslMode>(Settings.Default.DbSslMode, true, out var sslMode))
+                builder.SslMode = sslMode;
+
+            return builder.ConnectionString;
+        }
+
         private static void RegisterGlobalEscapeCloseHandler()
         {
             EventManager.RegisterClassHandler(

@@ -4,7 +4,7 @@ using SkiaSharp;
 
 class Program
 {
-    private static void RunAssetConverter(string[] args)
+    internal static void RunAssetConverter(string[] args)
     {
         // The path is relative to the working directory, so launching from another folder misses
         // the assets.

@@ -852,8 +852,8 @@ namespace sistemaStock.Helpers
                 audit($"Manifiesto rechazado: no se pudo verificar su firma. ManifestUrl={SanitizeUpdateUrl(manifestUrl)}; Reason={ex.Reason}; Decision=MANIFEST_REJECTED");
                 AppLog.Advertencia("Actualizaciones", "CheckForUpdates",
                     $"El manifiesto de actualización no pasó la verificación de firma ({ex.Reason}); no se usó.",
-                    estado: "MANIFIESTO_NO_VERIFICADO",
-                    datosExtra: new Dictionary<string, string>
+                    resultado: "MANIFIESTO_NO_VERIFICADO",
+                    extra: new Dictionary<string, string>
                     {
                         ["Reason"] = ex.Reason,
                         ["ManifestUrl"] = manifestUrl,
@@ -1120,8 +1120,8 @@ namespace sistemaStock.Helpers
             catch (UpdateDiskFullException ex)
             {
                 // No es un problema de red: no tiene sentido ofrecer "abrir el navegador".
-                AppLog.Advertencia("Actualizaciones", "DownloadInstaller", "No hay espacio en disco para descargar el instalador.", estado: "DISCO_LLENO",
-                    datosExtra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                AppLog.Advertencia("Actualizaciones", "DownloadInstaller", "No hay espacio en disco para descargar el instalador.", resultado: "DISCO_LLENO",
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
                 CustomMessageBox.Show("No hay espacio suficiente en el disco para descargar la actualización. Liberá espacio e intentá nuevamente.", "Error al actualizar", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch (TimeoutException ex)

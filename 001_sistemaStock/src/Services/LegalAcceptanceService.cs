@@ -48,8 +48,8 @@ public class LegalAcceptanceService
                 $"TosVersion={documents.Tos.Version} " +
                 $"PrivacyVersion={documents.Privacy.Version}");
         AppLog.Info("LegalAcceptance", "EnviarAceptacion",
-            $"POST {requestUri}", "OK", correlationId: request.RequestId,
-            meta: new Dictionary<string, string>
+            $"POST {requestUri}", "OK", operacionId: request.RequestId,
+            extra: new Dictionary<string, string>
             {
                 ["Endpoint"] = requestUri.ToString(),
                 ["LicenseKey"] = SafeLogRedactor.MaskLicenseKey(request.LicenseKey),

@@ -69,9 +69,9 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia(
                     modulo: "Diagnostico",
                     accion: "AvisoVersion",
-                    mensaje: "No se pudo comprobar si hay una actualización disponible al enviar un diagnóstico.",
+                    descripcion: "No se pudo comprobar si hay una actualización disponible al enviar un diagnóstico.",
                     resultado: "SIN_DATO",
-                    extras: new Dictionary<string, string> { ["Error"] = ex.Message });
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                 // On failure the banner is hidden instead of keeping an earlier result, so a stale
                 // notice cannot stay on screen.
                 AplicarAvisoDeVersion(false, null, null);
@@ -104,9 +104,9 @@ namespace sistemaStock.Ventanas
             AppLog.Info(
                 modulo: "Diagnostico",
                 accion: "AvisoVersion",
-                mensaje: "Se avisó que hay una actualización disponible antes de enviar el diagnóstico.",
+                descripcion: "Se avisó que hay una actualización disponible antes de enviar el diagnóstico.",
                 resultado: "AVISADO",
-                extras: new Dictionary<string, string?>
+                extra: new Dictionary<string, string?>
                 {
                     ["CurrentVersion"] = versionActual,
                     ["LatestVersion"] = versionDisponible
@@ -130,7 +130,7 @@ namespace sistemaStock.Ventanas
             AppLog.Info(
                 modulo: "Diagnostico",
                 accion: "AvisoVersionAccion",
-                mensaje: "El usuario buscó actualizaciones desde el aviso de versión del diagnóstico.");
+                descripcion: "El usuario buscó actualizaciones desde el aviso de versión del diagnóstico.");
             await UpdateChecker.PromptIfUpdateAvailableManualAsync(this);
             // The banner is refreshed after the prompt, so it disappears once the update has been
             // applied or is no longer pending.
@@ -363,7 +363,7 @@ namespace sistemaStock.Ventanas
                     AppLog.Info(
                         modulo: "Diagnostico",
                         accion: "EnvioDiagnostico",
-                        mensaje: "Envio manual finalizado.",
+                        descripcion: "Envio manual finalizado.",
                         resultado: "OK");
                     // The busy flag must be cleared before Close, because OnClosing cancels the
                     // close while _isSending is true; without this line the window would stay open

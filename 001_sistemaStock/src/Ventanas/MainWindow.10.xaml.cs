@@ -544,7 +544,7 @@ public partial class MainWindow : Window
             // its own section, so -1 is never used.
             var tabIndex = destino == null ? await GetDefaultAjustesTabIndexAsync() : -1;
             MainContent.Content = destino != null ? new AjustesControl(destino.Value) : new AjustesControl(tabIndex);
-            AppLog.Info("Navegacion", "AbrirAjustesVisible", "Ajustes visible en el contenedor principal.", "OK", operationId, durationMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
+            AppLog.Info("Navegacion", "AbrirAjustesVisible", "Ajustes visible en el contenedor principal.", "OK", operationId, duracionMs: GetNavigationDurationMs(requestedAtUtc), extra: BuildNavigationExtra(
                 "Ajustes",
                 requestedAtUtc,
                 MainContent.Content?.GetType().Name,

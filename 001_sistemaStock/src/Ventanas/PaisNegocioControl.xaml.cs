@@ -233,10 +233,10 @@ namespace sistemaStock.Ventanas
                     "Cambiar el país del negocio",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
-                // throwOnFailure is false, so a failed restart does not reach the finally block as
-                // an exception. The pending flag still blocks any further correction in this
-                // session.
-                App.Restart("CambioPaisNegocio", throwOnFailure: false);
+                // Restart logs a failed relaunch instead of throwing, so it does not reach the
+                // finally block as an exception. The pending flag still blocks any further
+                // correction in this session.
+                App.Restart("CambioPaisNegocio");
             }
             finally
             {

@@ -89,11 +89,11 @@ public partial class RubrosNegocioWindow : Window
         // and both store lists.
         UserSettingsSaveHelper.TrySaveFromCaller();
         AppLog.Info(
-            categoria: "RubrosNegocio",
+            modulo: "RubrosNegocio",
             accion: "Guardar",
-            mensaje: "Rubros del negocio configurados.",
+            descripcion: "Rubros del negocio configurados.",
             resultado: "OK",
-            parametros: new Dictionary<string, string> { ["Rubros"] = Settings.Default.RubrosNegocio });
+            extra: new Dictionary<string, string> { ["Rubros"] = Settings.Default.RubrosNegocio });
         DialogResult = true;
     }
 

@@ -236,11 +236,11 @@ namespace sistemaStock.Ventanas
                     if (silent)
                         AppLog.Info("Performance", "InicioDatosVisiblesSilencioso",
                             "Resumen de Inicio actualizado en segundo plano sin reiniciar la presentacion.",
-                            durationMs: dashboardWatch.ElapsedMilliseconds,
-                            detalles: new Dictionary<string, string> { ["Rol"] = result.EsAdministrador ? "Administrador" : "Empleado" });
+                            duracionMs: dashboardWatch.ElapsedMilliseconds,
+                            extra: new Dictionary<string, string> { ["Rol"] = result.EsAdministrador ? "Administrador" : "Empleado" });
                     else AppLog.Info("Performance", "InicioDatosVisibles", "Resumen de Inicio aplicado a la interfaz.",
-                        durationMs: dashboardWatch.ElapsedMilliseconds,
-                        detalles: new Dictionary<string, string> { ["HardwareLimitado"] = SystemResourceHelper.IsLowEndHardware.ToString(), ["Rol"] = result.EsAdministrador ? "Administrador" : "Empleado" });
+                        duracionMs: dashboardWatch.ElapsedMilliseconds,
+                        extra: new Dictionary<string, string> { ["HardwareLimitado"] = SystemResourceHelper.IsLowEndHardware.ToString(), ["Rol"] = result.EsAdministrador ? "Administrador" : "Empleado" });
                     // Errors thrown by subscribers are swallowed so they cannot turn a finished
                     // load into a load error.
                     if (!silent) { try { DatosCompletos?.Invoke(this, EventArgs.Empty); } catch { } }
