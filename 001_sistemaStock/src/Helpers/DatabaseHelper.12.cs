@@ -12,7 +12,6 @@ using System.Windows;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
-using sistemaStock.Cloud;
 using sistemaStock.Models;
 using sistemaStock.Properties;
 using sistemaStock.Services;
@@ -270,9 +269,9 @@ namespace sistemaStock.Helpers
                             ["SettingsBranchId"] = settingsBranchId.ToString(CultureInfo.InvariantCulture),
                             ["SettingsBranchName"] = settingsBranchName,
                             ["SettingsCatalogMode"] = settingsCatalogMode,
-                            ["SecretsBranchId"] = cloudSecretPreference.BranchId.ToString(CultureInfo.InvariantCulture),
-                            ["SecretsBranchName"] = cloudSecretPreference.BranchName,
-                            ["SecretsCatalogMode"] = cloudSecretPreference.CatalogMode,
+                            ["SecretsBranchId"] = cloudSecretPreference.branchId.ToString(CultureInfo.InvariantCulture),
+                            ["SecretsBranchName"] = cloudSecretPreference.branchName,
+                            ["SecretsCatalogMode"] = cloudSecretPreference.catalogMode,
                             ["AvailableBranches"] = string.Join(",", branches.Select(branch => $"{branch.Id}:{branch.Nombre}:{(branch.Activa ? "A" : "I")}:{(branch.EsPrincipal ? "P" : "-")}"))
                         });
                     return;
@@ -299,13 +298,13 @@ namespace sistemaStock.Helpers
                 if (selectedBranch.Id == 1
                     && activeBranchCount > 1
                     && settingsBranchId <= 1
-                    && cloudSecretPreference.BranchId <= 1)
+                    && cloudSecretPreference.branchId <= 1)
                 {
                     // Skip warnings are throttled per connection, branch, count and preferences.
                     // For example, repeated startups within CloudBranchDbSyncSkipLogCooldown log
                     // once. The entry is stamped before logging, so a failure during logging does
                     // not cause repeated warnings.
-                    var logKey = $"{_connectionString}|{selectedBranch.Id}|{activeBranchCount}|{settingsBranchId}|{cloudSecretPreference.BranchId}";
+                    var logKey = $"{_connectionString}|{selectedBranch.Id}|{activeBranchCount}|{settingsBranchId}|{cloudSecretPreference.branchId}";
                     var now = DateTime.UtcNow;
                     if (!_cloudBranchDbSyncSkipLogByKey.TryGetValue(logKey, out var lastLoggedAtUtc)
                         || now - lastLoggedAtUtc >= CloudBranchDbSyncSkipLogCooldown)
@@ -320,7 +319,7 @@ namespace sistemaStock.Helpers
                                 ["SelectedBranchName"] = selectedBranch.Nombre,
                                 ["ActiveBranchCount"] = activeBranchCount.ToString(CultureInfo.InvariantCulture),
                                 ["SettingsBranchId"] = settingsBranchId.ToString(CultureInfo.InvariantCulture),
-                                ["SecretsBranchId"] = cloudSecretPreference.BranchId.ToString(CultureInfo.InvariantCulture),
+                                ["SecretsBranchId"] = cloudSecretPreference.branchId.ToString(CultureInfo.InvariantCulture),
                                 ["AvailableBranches"] = string.Join(",", branches.Select(branch => $"{branch.Id}:{branch.Nombre}:{(branch.Activa ? "A" : "I")}:{(branch.EsPrincipal ? "P" : "-")}"))
                             });
                     }
@@ -353,7 +352,7 @@ namespace sistemaStock.Helpers
                         ["CatalogMode"] = catalogMode,
                         ["RuntimeBranchId"] = SucursalContextHelper.GetCurrentSucursalId().ToString(CultureInfo.InvariantCulture),
                         ["SettingsBranchId"] = settingsBranchId.ToString(CultureInfo.InvariantCulture),
-                        ["SecretsBranchId"] = cloudSecretPreference.BranchId.ToString(CultureInfo.InvariantCulture)
+                        ["SecretsBranchId"] = cloudSecretPreference.branchId.ToString(CultureInfo.InvariantCulture)
                     });
             }
             catch (Exception ex)

@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
-using sistemaStock.Cloud;
 using sistemaStock.Services;
 
 namespace sistemaStock.Helpers

@@ -261,7 +261,7 @@ namespace sistemaStock.Helpers
                         "AfipPendientesSchemaDrift",
                         "La tabla AfipPendientes no tenía la columna DedupeKey pese a estar marcada como inicializada. Se reintentará asegurar el esquema.",
                         "RECUPERANDO",
-                        contexto: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Engine"] = _engine,
                             ["Table"] = "AfipPendientes",
@@ -284,7 +284,7 @@ namespace sistemaStock.Helpers
                     "La tabla AfipPendientes recuperó la columna DedupeKey y quedó lista para continuar.",
                     "OK",
                     duracionMs: repairStopwatch.ElapsedMilliseconds,
-                    contexto: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Engine"] = _engine,
                         ["Caller"] = caller,

@@ -39,7 +39,7 @@ namespace sistemaStock.Helpers
                     Username {textType} NOT NULL UNIQUE,
                     PasswordHash {hashType} NOT NULL,
                     Role {hashType} NOT NULL,
-                    SucursalId INT NOT NULL DEFAULT {Session.DefaultSucursalId},
+                    SucursalId INT NOT NULL DEFAULT {SucursalContextHelper.DefaultSucursalId},
                     LastLogin {dateType} NULL,
                     LastLoginWeb {dateType} NULL,
                     LastLoginDesktop {dateType} NULL
@@ -52,7 +52,7 @@ namespace sistemaStock.Helpers
                 await EnsureMySqlColumnAsync(mySqlConn, "Usuarios", "LastLogin", $"{dateType} NULL", cancellationToken);
                 await EnsureMySqlColumnAsync(mySqlConn, "Usuarios", "LastLoginWeb", $"{dateType} NULL", cancellationToken);
                 await EnsureMySqlColumnAsync(mySqlConn, "Usuarios", "LastLoginDesktop", $"{dateType} NULL", cancellationToken);
-                await EnsureMySqlColumnAsync(mySqlConn, "Usuarios", "SucursalId", $"INT NOT NULL DEFAULT {Session.DefaultSucursalId}", cancellationToken);
+                await EnsureMySqlColumnAsync(mySqlConn, "Usuarios", "SucursalId", $"INT NOT NULL DEFAULT {SucursalContextHelper.DefaultSucursalId}", cancellationToken);
             }
             else if (IsSqliteConnection(connection))
             {
@@ -89,7 +89,7 @@ namespace sistemaStock.Helpers
                 if (!userColumns.Contains("SucursalId", StringComparer.OrdinalIgnoreCase))
                 {
                     await connection.ExecuteAsync(new CommandDefinition(
-                        $"ALTER TABLE Usuarios ADD COLUMN SucursalId INTEGER NOT NULL DEFAULT {Session.DefaultSucursalId};",
+                        $"ALTER TABLE Usuarios ADD COLUMN SucursalId INTEGER NOT NULL DEFAULT {SucursalContextHelper.DefaultSucursalId};",
                         cancellationToken: cancellationToken));
                 }
             }
@@ -220,7 +220,7 @@ namespace sistemaStock.Helpers
                     if (!columns.Contains("SucursalId", StringComparer.OrdinalIgnoreCase))
                     {
                         await connection.ExecuteAsync(new CommandDefinition(
-                            $"ALTER TABLE GridLayouts ADD COLUMN SucursalId INTEGER NOT NULL DEFAULT {Session.DefaultSucursalId};",
+                            $"ALTER TABLE GridLayouts ADD COLUMN SucursalId INTEGER NOT NULL DEFAULT {SucursalContextHelper.DefaultSucursalId};",
                             cancellationToken: cancellationToken));
                     }
 
@@ -303,7 +303,7 @@ namespace sistemaStock.Helpers
             // branch the same way to hit the same row.
             var sucursalId = ShouldScopeOperationalDataBySucursal()
                 ? GetScopedOperationalSucursalId()
-                : Session.DefaultSucursalId;
+                : SucursalContextHelper.DefaultSucursalId;
 
             // COALESCE treats a NULL SucursalId as branch 1. Such rows are therefore read as
             // branch-1 rows.
@@ -332,7 +332,7 @@ namespace sistemaStock.Helpers
             await OpenConnectionAsync(connection, cancellationToken);
             var sucursalId = ShouldScopeOperationalDataBySucursal()
                 ? GetScopedOperationalSucursalId()
-                : Session.DefaultSucursalId;
+                : SucursalContextHelper.DefaultSucursalId;
 
             // Each engine needs its own upsert syntax. In both, an existing row for the same user,
             // grid and branch keeps its Id and only gets a new payload and timestamp.
@@ -374,7 +374,7 @@ namespace sistemaStock.Helpers
             await OpenConnectionAsync(connection, cancellationToken);
             var sucursalId = ShouldScopeOperationalDataBySucursal()
                 ? GetScopedOperationalSucursalId()
-                : Session.DefaultSucursalId;
+                : SucursalContextHelper.DefaultSucursalId;
 
             await connection.ExecuteAsync(new CommandDefinition(
                 "DELETE FROM GridLayouts WHERE UserId = @UserId AND GridKey = @GridKey AND COALESCE(SucursalId, 1) = @SucursalId;",

@@ -318,7 +318,7 @@ namespace sistemaStock.Helpers
         /// </summary>
         private async Task SeedCajaCategoriasAsync(DbConnection connection, bool isMySql, CancellationToken cancellationToken)
         {
-            foreach (CajaCategoria categoria in GetDefaultCajaCategorias())
+            foreach (CajaCategoria categoria in CreateDefaultCategorias())
             {
                 var parametros = new
                 {

@@ -398,7 +398,7 @@ namespace sistemaStock.Helpers
                                 throw new InvalidOperationException("Los productos a guardar no coinciden con el carrito confirmado. No se registró la venta.");
                             // Applies the cart's own confirmed targets, which the check above has
                             // just shown to equal the sale's items.
-                            await ApplyCartTargetsInTransactionAsync(conn, tx, cartCheckout.CartId, long.MaxValue, cartCheckout.Targets, reference: null, recordHistory: true, releaseWhenComplete: false, cancellationToken: cancellationToken);
+                            await ApplyCartTargetsInTransactionAsync(conn, tx, cartCheckout.CartId, long.MaxValue, cartCheckout.Targets, null, finalizeSale: true, replay: true, outbox: null, cancellationToken: cancellationToken);
                         }
                         stageSw.Stop();
                         insertItemsMs = stageSw.ElapsedMilliseconds;

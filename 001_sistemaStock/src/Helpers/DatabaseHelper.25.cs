@@ -426,9 +426,6 @@ namespace sistemaStock.Helpers
                 AppLog.Info("AFIP", "EnqueueAfipRequest", "Ya existía una solicitud AFIP pendiente con la misma clave de deduplicación.",
                     resultado: "DUPLICADO",
                     entidadId: null,
-                    monto: null,
-                    idempotencyKey: null,
-                    folio: null,
                     extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = ventaId.ToString(CultureInfo.InvariantCulture),

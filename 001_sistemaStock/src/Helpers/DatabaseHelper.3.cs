@@ -116,8 +116,8 @@ namespace sistemaStock.Helpers
                     "Se corrigio una sesion de caja cerrada con una fecha imposible.",
                     "REPARADA",
                     entidad: "CajaSesion",
-                    registroId: sesion.Id.ToString(CultureInfo.InvariantCulture),
-                    dataJson: new Dictionary<string, string>
+                    entidadId: sesion.Id.ToString(CultureInfo.InvariantCulture),
+                    extra: new Dictionary<string, string>
                     {
                         ["FechaAperturaInvalidaUtc"] = aperturaImposible ? aperturaUtc.ToString("O", CultureInfo.InvariantCulture) : null,
                         ["FechaCierreInvalidaUtc"] = cierreImposible ? cierreUtc!.Value.ToString("O", CultureInfo.InvariantCulture) : null,

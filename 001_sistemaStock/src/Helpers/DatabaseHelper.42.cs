@@ -133,7 +133,7 @@ namespace sistemaStock.Helpers
                     "HistorialAfipPendientesSchemaCheck",
                     "No se pudo verificar/ajustar el esquema de AfipPendientes antes de consultar Historial. Se intentará continuar en modo compatible.",
                     "FALLA",
-                    metadata: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Engine"] = _engine,
                         ["Checked"] = afipPendientesSchemaChecked ? "SI" : "NO"
@@ -161,7 +161,7 @@ namespace sistemaStock.Helpers
                     "HistorialAfipPendientesCompatMode",
                     "Historial se ejecuta en modo compatible porque AfipPendientes no tiene DedupeKey. Se omite el vínculo exacto de pendientes para notas hasta completar la migración.",
                     "COMPAT",
-                    metadata: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Engine"] = _engine,
                         ["SchemaChecked"] = afipPendientesSchemaChecked ? "SI" : "NO"

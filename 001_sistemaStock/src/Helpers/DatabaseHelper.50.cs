@@ -188,7 +188,7 @@ namespace sistemaStock.Helpers
                     data[kvp.Key] = kvp.Value;
             }
 
-            AppLog.Info("DatabaseHelper", "GetVentaCompletaTrace", description, "TRACE", data: data, durationMs: q.stopwatch.ElapsedMilliseconds);
+            AppLog.Info("DatabaseHelper", "GetVentaCompletaTrace", description, "TRACE", duracionMs: q.stopwatch.ElapsedMilliseconds, extra: data);
         }
 
         private static void ProcessMetodoPagoGroup(string metodo, decimal monto, ref MetodoPagoGroupContext ctx)
@@ -448,7 +448,7 @@ namespace sistemaStock.Helpers
                     data[kvp.Key] = kvp.Value;
             }
 
-            AppLog.Info("DatabaseHelper", "GetFacturaAfipByVentaIdTrace", description, "TRACE", data: data, durationMs: q.stopwatch.ElapsedMilliseconds);
+            AppLog.Info("DatabaseHelper", "GetFacturaAfipByVentaIdTrace", description, "TRACE", duracionMs: q.stopwatch.ElapsedMilliseconds, extra: data);
         }
 
         internal static DateTime NormalizeForDateComparison(DateTime value) =>

@@ -102,7 +102,7 @@ namespace sistemaStock.Helpers
             entidad: "CajaSesion",
             entidadId: sesionActiva?.Id.ToString(CultureInfo.InvariantCulture),
             duracionMs: swTotal.ElapsedMilliseconds,
-            datos: new Dictionary<string, string?>
+            extra: new Dictionary<string, string?>
             {
                 ["Target"] = GetDatabaseTargetLabel(),
                 ["SetupMs"] = setupMs.ToString(CultureInfo.InvariantCulture),

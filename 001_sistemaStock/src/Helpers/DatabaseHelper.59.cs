@@ -33,8 +33,8 @@ namespace sistemaStock.Helpers
                     "El reporte por sesion de caja incluye todos los usuarios de la sesion; UsuarioId queda solo como auditoria.",
                     "TRACE",
                     entidad: "CajaSesion",
-                    slotKey: cajaSesionId.Value.ToString(CultureInfo.InvariantCulture),
-                    additionalTags: new Dictionary<string, string?>
+                    entidadId: cajaSesionId.Value.ToString(CultureInfo.InvariantCulture),
+                    extra: new Dictionary<string, string?>
                     {
                         ["VendedorIdRecibido"] = vendedorId.Value.ToString(CultureInfo.InvariantCulture),
                         ["SucursalId"] = sucursalId?.ToString(CultureInfo.InvariantCulture)
@@ -316,8 +316,8 @@ namespace sistemaStock.Helpers
                     "ReporteCajaSlow",
                     "GetReporteCajaAsync lento en MySQL.",
                     "LENTO",
-                    durationMs: elapsedMs,
-                    additionalTags: new Dictionary<string, string?>
+                    duracionMs: elapsedMs,
+                    extra: new Dictionary<string, string?>
                     {
                         ["Target"] = GetDatabaseTargetLabel(),
                         ["CajaSesionId"] = cajaSesionId?.ToString(CultureInfo.InvariantCulture),

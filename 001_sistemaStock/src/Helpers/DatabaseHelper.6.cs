@@ -1,4 +1,5 @@
 using sistemaStock.Models;
+using sistemaStock.Services;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -9,6 +9,7 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using sistemaStock.Models;
+using sistemaStock.Services;
 
 namespace sistemaStock.Helpers
 {

@@ -204,6 +204,18 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
                 patchId: "fast_path_ajustes_negocio_20261022",
                 patchName: "FastPathAjustesNegocio",
                 operation: () => EnsureAjustesNegocioAsync(connection, isMySql, cancellationToken));
+
+            // A patch already recorded under its id is skipped; otherwise it runs and is recorded
+            // only after it succeeds, so a failed patch is retried on the next setup.
+            async Task EnsurePatchAsync(string patchId, string patchName, Func<Task> operation)
+            {
+                if (await patchExists(patchId))
+                    return;
+
+                await operation();
+                await markPatch(patchId);
+                AppLog.Info("DatabaseHelper", "SchemaPatch", $"Parche aplicado: {patchName}", "OK", operacionId: patchId);
+            }
         }
 
         /// <summary>
@@ -240,7 +252,7 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
                 "VentaStockOperaciones",
                 "Estado",
                 unique: false,
-                cancellationToken: cancellationToken);
+                ct: cancellationToken);
         }
 
         /// <summary>
@@ -492,7 +504,7 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
                 "Ventas",
                 isMySql ? "SucursalId, NumeroInterno(191)" : "SucursalId, NumeroInterno",
                 unique: true,
-                cancellationToken: cancellationToken);
+                ct: cancellationToken);
 
             // The older index on NumeroInterno alone is dropped only after the per-branch index
             // exists, so a uniqueness index stays in place throughout.

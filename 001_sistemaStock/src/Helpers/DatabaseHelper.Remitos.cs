@@ -215,12 +215,12 @@ namespace sistemaStock.Helpers
                             conn,
                             tx,
                             syncId,
-                            historyId: long.MaxValue,
-                            targetDeltas: changes.ToDictionary(c => c.Key, c => -c.Item2),
-                            movements: null,
-                            confirmarAlSistemaExternoUrl: null,
-                            allowMissingProducts: true,
-                            throwWhenStockInsufficient: true,
+                            long.MaxValue,
+                            changes.ToDictionary(c => c.Key, c => -c.Item2),
+                            copyStocks: null,
+                            finalizeSale: false,
+                            replay: false,
+                            outbox: null,
                             cancellationToken: cancellationToken);
                     }
                     else if (changes.Count > 0)

@@ -362,7 +362,7 @@ namespace sistemaStock.Helpers
                 "LimitePlan",
                 message,
                 resultado: "BLOQUEADO",
-                extras: BuildPlanLimitExtras(snapshot));
+                extra: BuildPlanLimitExtras(snapshot));
 
             throw new InvalidOperationException(message);
         }
@@ -408,7 +408,7 @@ namespace sistemaStock.Helpers
                     "LimitePlan",
                     message,
                     resultado: "BLOQUEADO",
-                    extras: BuildPlanLimitExtras(snapshot));
+                    extra: BuildPlanLimitExtras(snapshot));
             }
 
             // The exception is returned, not thrown, so the caller decides how to throw it. A null

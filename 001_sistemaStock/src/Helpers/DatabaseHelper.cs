@@ -630,5 +630,607 @@ namespace sistemaStock.Helpers
 
             parameters.Add(name, normalized.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), DbType.String);
         }
+    
+        /// <summary>
+        /// Crea el esquema base (tablas que ningún paso posterior crea) y aplica los parches
+        /// posteriores. Corre una sola vez por base física y proceso: la clave de setup agrupa a
+        /// todos los helpers que apuntan al mismo archivo o servidor. Cada sentencia usa
+        /// IF NOT EXISTS y cada parche queda registrado, así que repetirla no cambia nada.
+        /// </summary>
+        public async Task EnsureDatabaseSetupAsync(CancellationToken cancellationToken = default)
+        {
+            string cacheKey = GetSetupCacheKey();
+            if (_setupCompletedByKey.ContainsKey(cacheKey))
+            {
+                return;
+            }
+
+            SemaphoreSlim setupLock = _setupLocks.GetOrAdd(cacheKey, _ => new SemaphoreSlim(1, 1));
+            await setupLock.WaitAsync(cancellationToken);
+            try
+            {
+                // Otro llamador pudo completar el setup mientras éste esperaba.
+                if (_setupCompletedByKey.ContainsKey(cacheKey))
+                {
+                    return;
+                }
+
+                var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+                await using var connection = CreateConnection();
+                await OpenConnectionAsync(connection, cancellationToken);
+                bool isMySql = connection is MySqlConnection;
+
+                foreach (string sql in BuildCoreSchemaSql(isMySql))
+                {
+                    await connection.ExecuteAsync(new CommandDefinition(sql, cancellationToken: cancellationToken));
+                }
+
+                await EnsureUsuariosTableAsync(cancellationToken);
+                await EnsureCodigosRecuperacionTableAsync(cancellationToken);
+                await EnsureAjustesNegocioTableAsync(connection, isMySql, cancellationToken);
+                await EnsureBusinessRegionalProfileSchemaAsync(connection, isMySql, cancellationToken);
+                await EnsureAfipPendientesStructureAsync(connection, isMySql, cancellationToken);
+                await EnsureGridLayoutsTableAsync(connection, isMySql, cancellationToken);
+                await EnsureNotaPdfSnapshotsTableAsync(connection, isMySql, cancellationToken);
+                await EnsureNotaItemsTableAsync(connection, isMySql, cancellationToken);
+                await ApplyPostSetupPatchesAsync(connection, cancellationToken);
+
+                _setupCompletedByKey[cacheKey] = true;
+                AppLog.Info(
+                    "DatabaseHelper",
+                    "EnsureDatabaseSetup",
+                    "Esquema de base de datos verificado.",
+                    "OK",
+                    duracionMs: stopwatch.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
+                    {
+                        ["Motor"] = _engine,
+                        ["Destino"] = GetDatabaseTargetLabel()
+                    });
+            }
+            finally
+            {
+                setupLock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Sentencias CREATE TABLE IF NOT EXISTS de las tablas base, en orden de dependencia. Las
+        /// columnas agregadas después por los parches también se declaran aquí, para que una base
+        /// nueva nazca completa; los parches sólo agregan lo que falta.
+        /// </summary>
+        internal static IReadOnlyList<string> BuildCoreSchemaSql(bool isMySql)
+        {
+            string id = isMySql ? "INT AUTO_INCREMENT PRIMARY KEY" : "INTEGER PRIMARY KEY AUTOINCREMENT";
+            string bigId = isMySql ? "BIGINT AUTO_INCREMENT PRIMARY KEY" : "INTEGER PRIMARY KEY AUTOINCREMENT";
+            string text = isMySql ? "VARCHAR(255)" : "TEXT";
+            string key = isMySql ? "VARCHAR(191)" : "TEXT";
+            string longText = "TEXT";
+            string date = isMySql ? "DATETIME" : "TEXT";
+            string money = isMySql ? "DECIMAL(31,2)" : "DECIMAL(18,2)";
+            string qty = isMySql ? "DECIMAL(18,3)" : "REAL";
+            string boolean = isMySql ? "TINYINT" : "INTEGER";
+            string bigInt = isMySql ? "BIGINT" : "INTEGER";
+            string now = "CURRENT_TIMESTAMP";
+            string options = isMySql ? " ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci" : string.Empty;
+
+            return new[]
+            {
+                $@"CREATE TABLE IF NOT EXISTS SchemaPatches (
+                    Nombre {key} NOT NULL PRIMARY KEY,
+                    FechaAplicacion {date} NOT NULL DEFAULT {now}
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS Proveedores (
+                    Id {id},
+                    Nombre {text} NOT NULL,
+                    Contacto {text} NULL,
+                    Direccion {text} NULL,
+                    Observaciones {longText} NULL,
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    NumeroSucursal {bigInt} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS Productos (
+                    Id {id},
+                    Articulo {text} NOT NULL,
+                    Marca {text} NULL,
+                    CodigoBarra {text} NULL,
+                    Categoria {text} NULL,
+                    Dato {text} NULL,
+                    UnidadMedida {text} NULL,
+                    Talle {text} NULL,
+                    Color {text} NULL,
+                    VarianteAtributo1Nombre {text} NULL,
+                    VarianteAtributo2Nombre {text} NULL,
+                    ImagenPath {text} NULL,
+                    ImagenUrl {text} NULL,
+                    ImagenKey {text} NULL,
+                    Cantidad {qty} NOT NULL DEFAULT 0,
+                    StockMinimo DECIMAL(18,3) NULL,
+                    IvaGestionPorcentaje DECIMAL(5,2) NULL,
+                    VentaPorPeso {boolean} NOT NULL DEFAULT 0,
+                    ToleranciaPeso {qty} NULL,
+                    AlicuotaIva DECIMAL(5,2) NOT NULL DEFAULT 21.0,
+                    Precio {money} NOT NULL DEFAULT 0,
+                    PrecioUnitario {money} NOT NULL DEFAULT 0,
+                    PrecioVenta {money} NOT NULL DEFAULT 0,
+                    PrecioVenta2 {money} NOT NULL DEFAULT 0,
+                    PrecioVenta3 {money} NOT NULL DEFAULT 0,
+                    PrecioVenta4 {money} NOT NULL DEFAULT 0,
+                    PrecioVenta5 {money} NOT NULL DEFAULT 0,
+                    FechaRegistro {date} NULL DEFAULT {now},
+                    ProveedorPredeterminadoID INT NULL,
+                    PadreID INT NULL,
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    NumeroSucursal {bigInt} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS Clientes (
+                    Id {id},
+                    TipoDoc {text} NULL,
+                    NroDoc {text} NULL,
+                    RazonSocial {text} NOT NULL DEFAULT '',
+                    Nombre {text} NOT NULL DEFAULT '',
+                    CondicionIVA {text} NULL,
+                    Domicilio {text} NULL,
+                    Observaciones {longText} NULL,
+                    Email {text} NULL,
+                    LimiteCredito {money} NULL,
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    NumeroSucursal {bigInt} NULL,
+                    OfflineSyncId VARCHAR(64) NULL,
+                    UpdatedAtUtc {date} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS ListasPrecios (
+                    Id INT NOT NULL PRIMARY KEY,
+                    Nombre {text} NOT NULL,
+                    Porcentaje {money} NOT NULL DEFAULT 0,
+                    BaseListId INT NULL,
+                    Activa {boolean} NOT NULL DEFAULT 1,
+                    Orden INT NOT NULL DEFAULT 0,
+                    FechaMod {date} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS Ventas (
+                    Id {id},
+                    Fecha {date} NULL,
+                    FechaHora {date} NOT NULL DEFAULT {now},
+                    MetodoPago {text} NULL,
+                    AdministradoraTarjeta {text} NULL,
+                    CantidadPagos INT NULL,
+                    Descuento {money} NOT NULL DEFAULT 0,
+                    DescuentoMonto {money} NULL,
+                    DescuentoPorcentaje {money} NULL,
+                    DescuentoNivel {text} NULL,
+                    DescuentoNivelId INT NULL,
+                    Subtotal {money} NULL,
+                    Total {money} NOT NULL DEFAULT 0,
+                    TotalBruto {money} NULL,
+                    TotalFinal {money} NOT NULL DEFAULT 0,
+                    TotalNetoGravado {money} NULL,
+                    TotalIva {money} NULL,
+                    TotalExento {money} NULL,
+                    IvaMonto {money} NULL,
+                    IvaTasa {money} NULL,
+                    NumeroInterno {key} NULL,
+                    NumeroTicket {text} NULL,
+                    FormatoTicket {text} NULL,
+                    TipoComprobante {text} NULL,
+                    TipoComprobanteInterno {text} NULL,
+                    TipoComprobanteAfip INT NULL,
+                    PuntoVentaAfip INT NULL,
+                    PuntoVentaId INT NULL,
+                    NumeroComprobanteAfip {bigInt} NULL,
+                    Cae {bigInt} NULL,
+                    CaeVencimiento {text} NULL,
+                    TipoDocReceptor INT NULL,
+                    NroDocReceptor {bigInt} NULL,
+                    RazonSocialReceptor {text} NULL,
+                    CondicionIva {text} NULL,
+                    CondicionIvaReceptor {text} NULL,
+                    DomicilioReceptor {text} NULL,
+                    ListaPrecioId INT NOT NULL DEFAULT 1,
+                    MonedaId {key} NOT NULL DEFAULT 'PES',
+                    MonedaCotizacion {money} NOT NULL DEFAULT 1,
+                    MontoPagado {money} NOT NULL DEFAULT 0,
+                    Vuelto {money} NOT NULL DEFAULT 0,
+                    SaldoFavor {money} NOT NULL DEFAULT 0,
+                    EnOferta {boolean} NOT NULL DEFAULT 0,
+                    Anulada {boolean} NOT NULL DEFAULT 0,
+                    EsPresupuesto {boolean} NOT NULL DEFAULT 0,
+                    TieneNotasAsociadas INT NOT NULL DEFAULT 0,
+                    UltimaNotaAfipId {bigInt} NULL,
+                    Observaciones {longText} NULL,
+                    ClienteId INT NULL,
+                    VendedorId INT NULL,
+                    UsuarioId INT NULL,
+                    UsuarioNombre {text} NULL,
+                    CajaSesionId {bigInt} NULL,
+                    RemitoOrigenId {bigInt} NULL,
+                    EmisorRazonSocial {text} NULL,
+                    EmisorDomicilio {text} NULL,
+                    EmisorCondicionIva {text} NULL,
+                    EmisorBusinessName {text} NULL,
+                    EmisorBusinessAddress {text} NULL,
+                    EmisorIngresosBrutos {text} NULL,
+                    EmisorProvincia {text} NULL,
+                    EmisorCuit VARCHAR(32) NULL,
+                    EmisorInicioActividades VARCHAR(32) NULL,
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    NumeroSucursal {bigInt} NULL,
+                    OfflineSyncId VARCHAR(64) NULL,
+                    UpdatedAtUtc {date} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS VentaItems (
+                    Id {id},
+                    VentaId INT NOT NULL,
+                    ProductoId INT NULL,
+                    Articulo {text} NULL,
+                    CodigoBarra {text} NULL,
+                    Cantidad {qty} NOT NULL,
+                    Importe {money} NOT NULL,
+                    ListaPrecioId INT NOT NULL DEFAULT 1,
+                    PrecioUnitarioVenta DECIMAL(18,6) NULL,
+                    CostoUnitarioAlVender {money} NOT NULL DEFAULT 0,
+                    AlicuotaIvaAplicada {money} NOT NULL DEFAULT 0,
+                    MontoIvaItem {money} NOT NULL DEFAULT 0,
+                    IvaGestionPorcentaje DECIMAL(5,2) NULL,
+                    VentaPorPeso {boolean} NOT NULL DEFAULT 0,
+                    UnidadMedida {text} NULL,
+                    Talle {text} NULL,
+                    Color {text} NULL,
+                    VarianteAtributo1Nombre {text} NULL,
+                    VarianteAtributo2Nombre {text} NULL,
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    FOREIGN KEY (VentaId) REFERENCES Ventas(Id) ON DELETE CASCADE
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS MovimientosCuentaCorriente (
+                    Id {bigId},
+                    ClienteId INT NOT NULL,
+                    Fecha {date} NOT NULL DEFAULT {now},
+                    CreatedUtc {date} NULL,
+                    TipoMovimiento INT NOT NULL,
+                    Importe {money} NOT NULL DEFAULT 0,
+                    ReferenciaId {bigInt} NULL,
+                    Descripcion {text} NULL,
+                    SaldoHistorico {money} NOT NULL DEFAULT 0,
+                    IdempotencyKey {key} NULL,
+                    MonedaId {key} NULL,
+                    ImporteOriginal {money} NULL,
+                    Cotizacion {money} NULL,
+                    MetodoPago {text} NULL,
+                    SucursalId INT NOT NULL DEFAULT 1
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS NotasAfip (
+                    Id {bigId},
+                    VentaId {bigInt} NULL,
+                    CajaSesionId {bigInt} NULL,
+                    FacturaOrigenId {bigInt} NULL,
+                    FacturaOrigenNumero {text} NULL,
+                    TipoNota {text} NOT NULL,
+                    Letra {text} NULL,
+                    TipoCbte INT NOT NULL DEFAULT 0,
+                    PuntoVenta INT NOT NULL DEFAULT 0,
+                    NumeroComprobante {bigInt} NULL,
+                    NumeroInterno {key} NULL,
+                    Cae {bigInt} NULL,
+                    VencimientoCae {text} NULL,
+                    FechaEmision {date} NULL,
+                    Motivo {longText} NULL,
+                    Observaciones {longText} NULL,
+                    Total {money} NOT NULL DEFAULT 0,
+                    PdfPath {text} NULL,
+                    DocTipoReceptor INT NULL,
+                    DocNroReceptor {bigInt} NULL,
+                    NombreReceptor {text} NULL,
+                    CondicionIvaReceptor INT NULL,
+                    DomicilioReceptor {text} NULL,
+                    EsFiscal {boolean} NOT NULL DEFAULT 0,
+                    MonedaId {key} NOT NULL DEFAULT 'PES',
+                    MonedaCotizacion {money} NOT NULL DEFAULT 1,
+                    MetodoPago {text} NULL,
+                    ModalidadCredito VARCHAR(64) NULL,
+                    CreadaPorUsuario {text} NULL,
+                    CreatedUtc {date} NULL,
+                    UpdatedUtc {date} NULL,
+                    Estado {key} NOT NULL DEFAULT 'emitida',
+                    SaldoAFavorEnVentaId {bigInt} NULL,
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    NumeroSucursal {bigInt} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS NotaComprobantesAsociados (
+                    Id {bigId},
+                    NotaId {bigInt} NOT NULL,
+                    TipoCbte INT NOT NULL,
+                    PuntoVenta INT NOT NULL,
+                    NumeroComprobante {bigInt} NOT NULL,
+                    CuitContraparte {bigInt} NULL,
+                    FechaComprobante {text} NULL,
+                    MonedaId {key} NULL,
+                    Importe {money} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS FacturasAfip (
+                    Id {bigId},
+                    VentaId INT NULL,
+                    TipoCbte INT NOT NULL,
+                    PtoVta INT NOT NULL,
+                    NroCbte {bigInt} NOT NULL,
+                    Concepto INT NULL,
+                    DocTipoReceptor INT NULL,
+                    DocNroReceptor {bigInt} NULL,
+                    NombreReceptor {text} NULL,
+                    DomicilioReceptor {text} NULL,
+                    CondicionIVAReceptor INT NULL,
+                    FechaEmisionCbte {text} NULL,
+                    TotalNeto {money} NULL,
+                    TotalIVA {money} NULL,
+                    TotalCbte {money} NULL,
+                    MonedaId {key} NULL,
+                    MonedaCotizacion {money} NULL,
+                    Cae {bigInt} NULL,
+                    VtoCae {text} NULL,
+                    Resultado {text} NULL,
+                    Observaciones {longText} NULL,
+                    PdfPath {text} NULL
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS TicketSequence (
+                    Id {bigId}
+                ){options};",
+                $@"CREATE TABLE IF NOT EXISTS DispositivosVersion (
+                    DeviceName {key} NOT NULL PRIMARY KEY,
+                    Version {text} NULL,
+                    LastSeen {date} NULL,
+                    SucursalId INT NULL
+                ){options};"
+            };
+        }
+
+        /// <summary>
+        /// Registra un parche aplicado. En MySQL un registro repetido se ignora; en SQLite
+        /// INSERT OR IGNORE cumple lo mismo, así que marcar dos veces no falla.
+        /// </summary>
+        private static Task MarkSchemaPatchAsync(DbConnection connection, string patchName, CancellationToken cancellationToken)
+        {
+            string sql = connection is MySqlConnection
+                ? "INSERT IGNORE INTO SchemaPatches (Nombre) VALUES (@Nombre);"
+                : "INSERT OR IGNORE INTO SchemaPatches (Nombre) VALUES (@Nombre);";
+            return connection.ExecuteAsync(new CommandDefinition(sql, new { Nombre = patchName }, cancellationToken: cancellationToken));
+        }
+
+        /// <summary>
+        /// Crea las tablas de remitos y sus ítems si faltan.
+        /// </summary>
+        private async Task EnsureRemitosSchemaAsync(DbConnection connection, CancellationToken cancellationToken)
+        {
+            bool isMySql = connection is MySqlConnection;
+            string bigId = isMySql ? "BIGINT AUTO_INCREMENT PRIMARY KEY" : "INTEGER PRIMARY KEY AUTOINCREMENT";
+            string text = isMySql ? "VARCHAR(255)" : "TEXT";
+            string key = isMySql ? "VARCHAR(191)" : "TEXT";
+            string date = isMySql ? "DATETIME" : "TEXT";
+            string money = isMySql ? "DECIMAL(31,2)" : "DECIMAL(18,2)";
+            string qty = isMySql ? "DECIMAL(18,3)" : "REAL";
+            string boolean = isMySql ? "TINYINT" : "INTEGER";
+            string bigInt = isMySql ? "BIGINT" : "INTEGER";
+            string options = isMySql ? " ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci" : string.Empty;
+
+            await connection.ExecuteAsync(new CommandDefinition($@"CREATE TABLE IF NOT EXISTS Remitos (
+                    Id {bigId},
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    NumeroSucursal {bigInt} NULL,
+                    NumeroInterno {key} NOT NULL,
+                    NumeroInternoOriginal {key} NULL,
+                    FechaHora {date} NOT NULL DEFAULT CURRENT_TIMESTAMP,
+                    Origen INT NOT NULL DEFAULT 1,
+                    Estado INT NOT NULL DEFAULT 1,
+                    ImpactaStock {boolean} NOT NULL DEFAULT 0,
+                    VentaOrigenId {bigInt} NULL,
+                    MostrarPrecios {boolean} NOT NULL DEFAULT 1,
+                    MonedaId {key} NOT NULL DEFAULT 'PES',
+                    MonedaCotizacion {money} NOT NULL DEFAULT 1,
+                    Subtotal {money} NOT NULL DEFAULT 0,
+                    Descuento {money} NOT NULL DEFAULT 0,
+                    Recargo {money} NOT NULL DEFAULT 0,
+                    TotalFinal {money} NOT NULL DEFAULT 0,
+                    ListaPrecioId INT NOT NULL DEFAULT 1,
+                    ClienteId INT NOT NULL DEFAULT 0,
+                    TipoDocReceptor INT NULL,
+                    NroDocReceptor {text} NULL,
+                    CondicionIvaReceptor {text} NULL,
+                    RazonSocialReceptor {text} NULL,
+                    DomicilioEntrega {text} NULL,
+                    ReceptorNombre {text} NULL,
+                    ReceptorDocumento {text} NULL,
+                    Transportista {text} NULL,
+                    Vehiculo {text} NULL,
+                    Patente {text} NULL,
+                    CantidadBultos INT NULL,
+                    OrdenCompra {text} NULL,
+                    FechaEntrega {date} NULL,
+                    Observaciones TEXT NULL,
+                    Leyenda TEXT NULL,
+                    EmisorRazonSocial {text} NULL,
+                    EmisorDomicilio {text} NULL,
+                    EmisorCondicionIva {text} NULL,
+                    EmisorBusinessName {text} NULL,
+                    EmisorBusinessAddress {text} NULL,
+                    EmisorIngresosBrutos {text} NULL,
+                    EmisorProvincia {text} NULL,
+                    EmisorCuit VARCHAR(32) NULL,
+                    EmisorInicioActividades VARCHAR(32) NULL,
+                    VendedorId INT NULL,
+                    ConvertidoEn {date} NULL,
+                    AnuladoEn {date} NULL,
+                    AnuladoPorUsuarioId INT NULL,
+                    MotivoAnulacion TEXT NULL,
+                    OfflineSyncId VARCHAR(64) NULL,
+                    UpdatedAtUtc {date} NULL
+                ){options};", cancellationToken: cancellationToken));
+
+            await connection.ExecuteAsync(new CommandDefinition($@"CREATE TABLE IF NOT EXISTS RemitoItems (
+                    Id {bigId},
+                    RemitoId {bigInt} NOT NULL,
+                    SucursalId INT NOT NULL DEFAULT 1,
+                    ProductoId INT NULL,
+                    VentaItemOrigenId {bigInt} NULL,
+                    Articulo {text} NOT NULL,
+                    Marca {text} NULL,
+                    Categoria {text} NULL,
+                    CodigoBarra {text} NULL,
+                    ListaPrecioId INT NOT NULL DEFAULT 1,
+                    Cantidad {qty} NOT NULL DEFAULT 0,
+                    PrecioUnitario {money} NOT NULL DEFAULT 0,
+                    Importe {money} NOT NULL DEFAULT 0,
+                    VentaPorPeso {boolean} NOT NULL DEFAULT 0,
+                    UnidadMedida {text} NULL,
+                    Talle {text} NULL,
+                    Color {text} NULL,
+                    VarianteAtributo1Nombre {text} NULL,
+                    VarianteAtributo2Nombre {text} NULL,
+                    AlicuotaIvaAplicada {money} NOT NULL DEFAULT 0,
+                    MontoIvaItem {money} NOT NULL DEFAULT 0,
+                    CostoUnitario {money} NOT NULL DEFAULT 0,
+                    FOREIGN KEY (RemitoId) REFERENCES Remitos(Id) ON DELETE CASCADE
+                ){options};", cancellationToken: cancellationToken));
+
+            await CreateIndexSafeAsync(connection, isMySql, "idx_RemitoItems_RemitoId", "RemitoItems", "RemitoId", false, cancellationToken);
+            await CreateIndexSafeAsync(connection, isMySql, "idx_Remitos_VentaOrigenId", "Remitos", "VentaOrigenId", false, cancellationToken);
+        }
+
+        /// <summary>
+        /// Columnas de AfipPendientes leídas de PRAGMA table_info o INFORMATION_SCHEMA.
+        /// </summary>
+        private static bool HasColumn(string name, ref List<(string Name, string Type)> columns)
+        {
+            foreach (var column in columns)
+            {
+                if (string.Equals(column.Name, name, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            return false;
+        }
+
+        private static string? GetColumnType(string name, ref List<(string Name, string Type)> columns)
+        {
+            foreach (var column in columns)
+            {
+                if (string.Equals(column.Name, name, StringComparison.OrdinalIgnoreCase))
+                    return column.Type;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Avisa que la base principal está dañada y reinicia la aplicación para que el arranque
+        /// ejecute la recuperación.
+        /// </summary>
+        private static void MostrarMensajeCorrupcionYReiniciar()
+        {
+            CustomMessageBox.Show(
+                SqliteCorruptionHelper.BuildRuntimeError(),
+                "Base de datos",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Error);
+
+            try
+            {
+                string? exePath = Environment.ProcessPath;
+                if (!string.IsNullOrWhiteSpace(exePath))
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exePath) { UseShellExecute = true });
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("DatabaseHelper", "ReinicioTrasCorrupcion", "No se pudo reiniciar la aplicación.", ex, "FALLA");
+            }
+
+            System.Windows.Application.Current?.Shutdown();
+        }
+    
+        /// <summary>
+        /// Abre una conexión, ejecuta la acción y reintenta las fallas transitorias de MySQL. Una
+        /// lectura (readOnly) se reintenta siempre; una escritura sólo si falló antes de empezar o
+        /// si canRetryAfterStart lo permite, y nunca más veces que deadlockRetriesRemaining cuando
+        /// el llamador comparte el presupuesto con sus propios reintentos. El límite de
+        /// operaciones concurrentes de MySQL se respeta durante toda la acción.
+        /// </summary>
+        private async Task<T> ExecuteWithRetryAsync<T>(
+            Func<DbConnection, Task<T>> action,
+            CancellationToken cancellationToken,
+            int? commandTimeoutSeconds,
+            string operationName = "",
+            bool readOnly = false,
+            int? deadlockRetriesRemaining = null,
+            Func<bool>? canRetryAfterStart = null)
+        {
+            ThrowIfMonitorReportsOffline(operationName);
+
+            int maxRetries = deadlockRetriesRemaining.HasValue
+                ? Math.Min(_maxRetries, Math.Max(0, deadlockRetriesRemaining.Value))
+                : _maxRetries;
+            var limiter = _connectionLimiter;
+            if (limiter != null)
+            {
+                await limiter.WaitAsync(cancellationToken);
+            }
+
+            try
+            {
+                for (int attempt = 0; ; attempt++)
+                {
+                    bool started = false;
+                    try
+                    {
+                        await using var connection = CreateConnection(commandTimeoutSeconds);
+                        await OpenConnectionAsync(connection, cancellationToken);
+                        started = true;
+                        T result = await action(connection);
+                        Interlocked.Increment(ref _successfulQueries);
+                        return result;
+                    }
+                    catch (MySqlException ex) when (IsMySqlHostBlockedError(ex))
+                    {
+                        Interlocked.Increment(ref _failedQueries);
+                        HandleMySqlHostBlockedError(ex, "DatabaseHelper.HostBloqueado." + operationName, showUserMessage: true);
+                        throw;
+                    }
+                    catch (MySqlException ex) when (attempt < maxRetries
+                        && IsTransientMySqlError(ex)
+                        && (!started || readOnly || canRetryAfterStart?.Invoke() == true))
+                    {
+                        if (ShouldResetMySqlPools(ex))
+                        {
+                            MySqlConnection.ClearAllPools();
+                        }
+
+                        AppLog.Advertencia("DatabaseHelper", "Reintento",
+                            "Falla transitoria de MySQL; la operación se reintenta.",
+                            "REINTENTO",
+                            extra: new Dictionary<string, string>
+                            {
+                                ["Operacion"] = operationName,
+                                ["Intento"] = (attempt + 1).ToString(CultureInfo.InvariantCulture),
+                                ["ErrorNumber"] = ex.Number.ToString(CultureInfo.InvariantCulture)
+                            });
+                        await Task.Delay(TimeSpan.FromMilliseconds(_retryDelay.TotalMilliseconds * (attempt + 1) / 4), cancellationToken);
+                    }
+                    catch (DbException ex) when (IsSqliteException(ex) && SqliteCorruptionHelper.RequiresDatabaseStop(ex))
+                    {
+                        Interlocked.Increment(ref _failedQueries);
+                        HandleSqliteCorruption(ex, operationName);
+                        throw;
+                    }
+                    catch (Exception)
+                    {
+                        Interlocked.Increment(ref _failedQueries);
+                        throw;
+                    }
+                }
+            }
+            finally
+            {
+                limiter?.Release();
+            }
+        }
+
+        private static bool IsSqliteException(DbException ex) =>
+            ex is System.Data.SQLite.SQLiteException || ex is Microsoft.Data.Sqlite.SqliteException;
     }
 }
