@@ -397,7 +397,7 @@ namespace sistemaStock.Helpers
             {
                 await AfipFacturaPersistenceHelper.PersistAsync(conn, tx, facturaAfip, cancellationToken);
                 return null;
-            }, commandTimeoutOverrideSeconds: GetLongWriteCommandTimeoutOverrideSeconds(), cancellationToken: cancellationToken);
+            }, mySqlCommandTimeoutOverrideSeconds: GetLongWriteCommandTimeoutOverrideSeconds(), cancellationToken: cancellationToken);
         }
     }
 }

@@ -55,9 +55,9 @@ namespace sistemaStock.Helpers
             for (var i = 0; i < vendidos.Count; i++)
             {
                 var v = vendidos[i];
-                AddIndex(porArtefacto, ArticuloTalleColorKey(v.Articulo, v.Marca, v.Talle, v.Color), i);
-                AddIndex(porProductoMarca, ArticuloMarcaKey(v.Articulo, v.Marca), i);
-                AddIndex(porProducto, NombreArticuloBaseKey(v.Articulo), i);
+                AddIndex(porArtefacto, NormalizeModelKey(v.Articulo, v.Marca, v.Talle, v.Color), i);
+                AddIndex(porProductoMarca, NormalizeParentKey(v.Articulo, v.Marca), i);
+                AddIndex(porProducto, NormalizeText(v.Articulo), i);
             }
 
             foreach (var aj in ajustes)
@@ -71,12 +71,12 @@ namespace sistemaStock.Helpers
                 List<int>? indices = null;
                 // The cascade stops at the first key that exists, even if every row under it is
                 // already exhausted. Leftover quantity never falls through to the broader key.
-                if (!porArtefacto.TryGetValue(ArticuloTalleColorKey(aj.Articulo, aj.Marca, aj.Talle, aj.Color), out indices)
-                    && !porProductoMarca.TryGetValue(ArticuloMarcaKey(aj.Articulo, aj.Marca), out indices))
+                if (!porArtefacto.TryGetValue(NormalizeModelKey(aj.Articulo, aj.Marca, aj.Talle, aj.Color), out indices)
+                    && !porProductoMarca.TryGetValue(NormalizeParentKey(aj.Articulo, aj.Marca), out indices))
                 {
                     // If none of the three keys matches, indices stays null and the return line is
                     // ignored.
-                    porProducto.TryGetValue(NombreArticuloBaseKey(aj.Articulo), out indices);
+                    porProducto.TryGetValue(NormalizeText(aj.Articulo), out indices);
                 }
 
                 if (indices is null)
@@ -145,8 +145,8 @@ namespace sistemaStock.Helpers
             // Dates are normalised, swapped if reversed, and converted to UTC. This matches
             // CreatedUtc, which is compared as text, so the format must be sortable "yyyy-MM-dd
             // HH:mm:ss".
-            var desde = NormalizarFechaConsulta(fechaDesde);
-            var hasta = NormalizarFechaConsulta(fechaHasta);
+            var desde = NormalizeDateForSaldosLocal(fechaDesde);
+            var hasta = NormalizeDateForSaldosLocal(fechaHasta);
             if (hasta < desde)
             {
                 (desde, hasta) = (hasta, desde);
@@ -272,7 +272,7 @@ namespace sistemaStock.Helpers
 
             foreach (var f in filas)
             {
-                var totalNotaArs = ConvertirAArs(f.MonedaId, f.MonedaCotizacion, f.Total);
+                var totalNotaArs = ToArsMovimiento(f.MonedaId, f.MonedaCotizacion, f.Total);
                 // Notes with a zero or negative ARS total are left out of every total, including
                 // the currency and payment-method impacts.
                 if (totalNotaArs <= 0m)
@@ -310,23 +310,23 @@ namespace sistemaStock.Helpers
                 // This uses the raw note total in its own currency, not totalNotaArs. A
                 // stock-returning note is entered as negative.
                 var montoFirmadoArs = devolverStock ? -f.Total : f.Total;
-                AcumularImpactoMoneda(impactosPorMoneda, monedaKey, montoFirmadoArs);
+                AddMonedaDelta(impactosPorMoneda, monedaKey, montoFirmadoArs);
 
                 // An informal balance credit adds its payments per method. An informal debit
                 // subtracts them. Example: 100 at rate 2 counts as 200 ARS, or −200 ARS for a
                 // debit.
                 if (creditoInformalSaldoAFavor)
                 {
-                    foreach (var pago in ExtraerPagosInformales(f))
+                    foreach (var pago in ParsePagosReporteRow(f))
                     {
-                        AcumularImpactoMetodoPago(impactosPorMetodo, pago.Metodo, NormalizarDineroCaja(pago.Monto * cotizacionNota));
+                        AddMetodoDelta(impactosPorMetodo, pago.Metodo, RoundCaja(pago.Monto * cotizacionNota));
                     }
                 }
                 else if (EsNotaDebitoInformal(f))
                 {
-                    foreach (var pago in ExtraerPagosInformales(f))
+                    foreach (var pago in ParsePagosReporteRow(f))
                     {
-                        AcumularImpactoMetodoPago(impactosPorMetodo, pago.Metodo, NormalizarDineroCaja(-pago.Monto * cotizacionNota));
+                        AddMetodoDelta(impactosPorMetodo, pago.Metodo, RoundCaja(-pago.Monto * cotizacionNota));
                     }
                 }
 
@@ -364,16 +364,16 @@ namespace sistemaStock.Helpers
             // Every total is rounded once at the end, not per note, so rounding does not
             // accumulate. Impacts are sorted by name, ignoring case, to give a stable order.
             return new NotasCajaResumen(
-                NormalizarDineroCaja(totalCreditoFiscalArs),
-                NormalizarDineroCaja(totalCreditoNoFiscalArs),
-                NormalizarDineroCaja(totalDebitoFiscalArs),
-                NormalizarDineroCaja(totalDebitoNoFiscalArs))
+                RoundCaja(totalCreditoFiscalArs),
+                RoundCaja(totalCreditoNoFiscalArs),
+                RoundCaja(totalDebitoFiscalArs),
+                RoundCaja(totalDebitoNoFiscalArs))
             {
-                CreditoIvaFiscalArs = NormalizarDineroCaja(totalCreditoIvaFiscalArs),
-                CreditoIvaNoFiscalArs = NormalizarDineroCaja(totalCreditoIvaNoFiscalArs),
-                DebitoIvaFiscalArs = NormalizarDineroCaja(totalDebitoIvaFiscalArs),
-                DebitoIvaNoFiscalArs = NormalizarDineroCaja(totalDebitoIvaNoFiscalArs),
-                CostoMercaderiaDeltaArs = NormalizarDineroCaja(totalCostoMercaderiaDeltaArs),
+                CreditoIvaFiscalArs = RoundCaja(totalCreditoIvaFiscalArs),
+                CreditoIvaNoFiscalArs = RoundCaja(totalCreditoIvaNoFiscalArs),
+                DebitoIvaFiscalArs = RoundCaja(totalDebitoIvaFiscalArs),
+                DebitoIvaNoFiscalArs = RoundCaja(totalDebitoIvaNoFiscalArs),
+                CostoMercaderiaDeltaArs = RoundCaja(totalCostoMercaderiaDeltaArs),
                 ImpactosPorMetodoPago = impactosPorMetodo.Values.OrderBy(x => x.MetodoPago, StringComparer.OrdinalIgnoreCase).ToList(),
                 ImpactosPorMoneda = impactosPorMoneda.Values.OrderBy(x => x.Moneda, StringComparer.OrdinalIgnoreCase).ToList()
             };

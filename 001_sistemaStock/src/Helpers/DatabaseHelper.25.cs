@@ -70,7 +70,7 @@ namespace sistemaStock.Helpers
             var sql = new StringBuilder($@"FROM NotasAfip n
                                             LEFT JOIN MovimientosCuentaCorriente mcc
                                                 ON mcc.ReferenciaId = n.Id
-                                               AND mcc.TipoMovimiento = {(int)TipoMovCtaCte.NotaCredito}
+                                               AND mcc.TipoMovimiento = {(int)TipoMovimientoCuenta.NotaCredito}
                                                AND mcc.IdempotencyKey = {concatOwn}
                                             LEFT JOIN Clientes ccc ON ccc.Id = mcc.ClienteId
                                             LEFT JOIN Sucursales s ON s.Id = COALESCE(n.SucursalId, 1)

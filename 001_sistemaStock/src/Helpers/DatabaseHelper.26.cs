@@ -203,6 +203,27 @@ namespace sistemaStock.Helpers
                 }
             }
 
+            // Drops a unique index that an older version created. MySQL needs the table in the
+            // statement and has no IF EXISTS, so the catalog read above decides; SQLite drops by
+            // name.
+            async Task DropUniqueIndexIfPresent(string name, string table)
+            {
+                if (isMySql)
+                {
+                    if (existingIndexes == null || !existingIndexes.Contains(table + "." + name))
+                        return;
+                    await connection.ExecuteAsync(new CommandDefinition(
+                        $"ALTER TABLE {table} DROP INDEX {name};",
+                        cancellationToken: cancellationToken));
+                    existingIndexes.Remove(table + "." + name);
+                    return;
+                }
+
+                await connection.ExecuteAsync(new CommandDefinition(
+                    $"DROP INDEX IF EXISTS {name};",
+                    cancellationToken: cancellationToken));
+            }
+
             // Búsqueda frecuente por barra en la tab de venta y al comparar Standard vs Factura A.
             await Idx("idx_Productos_CodigoBarra", "Productos", isMySql ? "CodigoBarra(191)" : "CodigoBarra", false);
             // On MySQL the text columns are indexed on a 191-character prefix. With utf8mb4 at up

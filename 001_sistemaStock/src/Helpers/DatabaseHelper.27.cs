@@ -60,9 +60,9 @@ namespace sistemaStock.Helpers
 
         public async Task<T> RunInTransactionAsync<T>(Func<DbConnection, DbTransaction, Task<T>> action, CancellationToken cancellationToken = default)
         {
-            // The default overload always enables retry and leaves the MySQL command timeout at
+            // The default overload always enforces the compatibility guard and leaves the MySQL command timeout at
             // its configured value.
-            return await RunInTransactionInternalAsync(action, cancellationToken, enableRetry: true, mySqlCommandTimeoutOverrideSeconds: null);
+            return await RunInTransactionInternalAsync(action, cancellationToken, enforceCompatibilityGuard: true, mySqlCommandTimeoutOverrideSeconds: null);
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace sistemaStock.Helpers
         /// </summary>
         public async Task<T> RunInTransactionAsync<T>(Func<DbConnection, DbTransaction, Task<T>> action, int? mySqlCommandTimeoutOverrideSeconds, CancellationToken cancellationToken = default)
         {
-            return await RunInTransactionInternalAsync(action, cancellationToken, enableRetry: true, mySqlCommandTimeoutOverrideSeconds: mySqlCommandTimeoutOverrideSeconds);
+            return await RunInTransactionInternalAsync(action, cancellationToken, enforceCompatibilityGuard: true, mySqlCommandTimeoutOverrideSeconds: mySqlCommandTimeoutOverrideSeconds);
         }
 
         /// <summary>

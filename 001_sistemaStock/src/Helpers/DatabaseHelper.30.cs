@@ -242,7 +242,7 @@ namespace sistemaStock.Helpers
                             imgKey,
                             previousImageKey,
                             cancellationToken,
-                            sharedTrace: sharedTrace);
+                            trace: sharedTrace);
                         await QueueTiendaNubeSyncAsync(connection, transaction, producto.Id, "upsert", producto.PadreID, null, cancellationToken);
                         bool hasChildVariants = false;
                         // Only a product with no parent and no size or color can have variants, so
@@ -315,7 +315,7 @@ namespace sistemaStock.Helpers
                         producto.NumeroSucursal = null;
                         // This runs with no transaction because the failed one was already rolled
                         // back. The resynced sequence must persist even if the retry fails.
-                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: true, moduleKey: "Productos", sucursalId: sucursalId, transaction: null, cancellationToken: cancellationToken);
+                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: true, tabla: "Productos", sucursalId: sucursalId, tx: null, ct: cancellationToken);
                     }
                     catch (Exception ex) when (!isMySql && !repairedNumeroSucursalSequence && IsProductoNumeroSucursalDuplicateSqlite(ex))
                     {
@@ -329,7 +329,7 @@ namespace sistemaStock.Helpers
                         producto.NumeroSucursal = null;
                         // This is the same repair as the MySQL branch, for SQLite's
                         // unique-constraint failure.
-                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: false, moduleKey: "Productos", sucursalId: sucursalId, transaction: null, cancellationToken: cancellationToken);
+                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: false, tabla: "Productos", sucursalId: sucursalId, tx: null, ct: cancellationToken);
                     }
                     catch (MySqlException ex) when (isMySql && IsMySqlCantidadOutOfRangeException(ex))
                     {
@@ -356,7 +356,7 @@ namespace sistemaStock.Helpers
 
                         // Errors that stand for a plan limit are rethrown as their mapped
                         // exception. Everything else is rethrown unchanged.
-                        var mappedPlanLimit = await TryMapPlanLimitExceptionAsync(ex, connection, cancellationToken: cancellationToken);
+                        var mappedPlanLimit = await TryMapPlanLimitExceptionAsync(ex, connection, null, cancellationToken);
                         if (mappedPlanLimit != null)
                             throw mappedPlanLimit;
 

@@ -320,7 +320,7 @@ public partial class DatabaseHelper : IDatabaseHelper
         static StockSortSql text(string column, bool sqlite)
         {
             // Text keys treat null as an empty string and compare without regard to case.
-            return new StockSortSql("COALESCE(" + column + ", '')", useNoCase: true, sqlite);
+            return new StockSortSql("COALESCE(" + column + ", '')", IsText: true, sqlite);
         }
         string arg = productAlias;
         switch (field)
@@ -328,7 +328,7 @@ public partial class DatabaseHelper : IDatabaseHelper
             case StockSortField.Numero:
                 // Products with a positive branch number sort by that number, and the others by
                 // their Id.
-                return new StockSortSql($"CASE WHEN COALESCE({arg}.NumeroSucursal, 0) > 0 THEN {arg}.NumeroSucursal ELSE {arg}.Id END", useNoCase: false, flag);
+                return new StockSortSql($"CASE WHEN COALESCE({arg}.NumeroSucursal, 0) > 0 THEN {arg}.NumeroSucursal ELSE {arg}.Id END", IsText: false, flag);
             case StockSortField.Articulo:
                 return text(arg + ".Articulo", flag);
             case StockSortField.Marca:
@@ -348,27 +348,27 @@ public partial class DatabaseHelper : IDatabaseHelper
             case StockSortField.Proveedor:
                 return text(providerAlias + ".Nombre", flag);
             case StockSortField.Cantidad:
-                return new StockSortSql(StockSortNumberSql(arg + ".Cantidad"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".Cantidad"), IsText: false, flag);
             case StockSortField.StockMinimo:
-                return new StockSortSql(StockSortNumberSql(arg + ".StockMinimo"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".StockMinimo"), IsText: false, flag);
             case StockSortField.Precio:
-                return new StockSortSql(StockSortNumberSql(arg + ".Precio"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".Precio"), IsText: false, flag);
             case StockSortField.PrecioUnitario:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioUnitario"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioUnitario"), IsText: false, flag);
             case StockSortField.PrecioVenta:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta"), IsText: false, flag);
             case StockSortField.PrecioVenta2:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta2"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta2"), IsText: false, flag);
             case StockSortField.PrecioVenta3:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta3"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta3"), IsText: false, flag);
             case StockSortField.PrecioVenta4:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta4"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta4"), IsText: false, flag);
             case StockSortField.PrecioVenta5:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta5"), useNoCase: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta5"), IsText: false, flag);
             case StockSortField.FechaRegistro:
                 // FechaRegistro is compared as stored, with null treated as an empty string, so it
                 // sorts before any date.
-                return new StockSortSql("COALESCE(" + arg + ".FechaRegistro, '')", useNoCase: false, flag);
+                return new StockSortSql("COALESCE(" + arg + ".FechaRegistro, '')", IsText: false, flag);
             default:
                 return null;
         }
@@ -510,7 +510,7 @@ public partial class DatabaseHelper : IDatabaseHelper
             // This pulls in items that share an identity (code, plus size and colour when variants
             // are on) with some other item that is itself low on stock. With variants off, the
             // match is on a non-blank barcode, compared case-insensitively.
-            string text13 = (VariantModeHelper.AreVariantsEnabled() ? $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND NOT ({ProductoIdentidad.SqlSinCodigo("p")})\r\n                    AND EXISTS (\r\n                        SELECT 1\r\n                        FROM Productos groupProduct\r\n                        {text10}\r\n                        WHERE {text12}\r\n                          AND {ProductoIdentidad.SqlCodigo("groupProduct")} = {ProductoIdentidad.SqlCodigo("p")}\r\n                          AND {ProductoIdentidad.SqlTalle("groupProduct", includeSeparador: true)} = {ProductoIdentidad.SqlTalle("p", includeSeparador: true)}\r\n                          AND {ProductoIdentidad.SqlColor("groupProduct", includeSeparador: true)} = {ProductoIdentidad.SqlColor("p", includeSeparador: true)}\r\n                    )" : $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) <> ''\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) IN (\r\n                        SELECT UPPER(COALESCE(groupProduct.CodigoBarra, ''))\r\n                        FROM Productos groupProduct\r\n                        {text10}\r\n                        WHERE {text12}\r\n                          AND UPPER(COALESCE(groupProduct.CodigoBarra, '')) <> ''\r\n                    )");
+            string text13 = (VariantModeHelper.AreVariantsEnabled() ? $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND NOT ({ProductoIdentidad.SqlSinCodigo("p")})\r\n                    AND EXISTS (\r\n                        SELECT 1\r\n                        FROM Productos groupProduct\r\n                        {text10}\r\n                        WHERE {text12}\r\n                          AND {ProductoIdentidad.SqlCodigo("groupProduct")} = {ProductoIdentidad.SqlCodigo("p")}\r\n                          AND {ProductoIdentidad.SqlTalle("groupProduct", variantes: true)} = {ProductoIdentidad.SqlTalle("p", variantes: true)}\r\n                          AND {ProductoIdentidad.SqlColor("groupProduct", variantes: true)} = {ProductoIdentidad.SqlColor("p", variantes: true)}\r\n                    )" : $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) <> ''\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) IN (\r\n                        SELECT UPPER(COALESCE(groupProduct.CodigoBarra, ''))\r\n                        FROM Productos groupProduct\r\n                        {text10}\r\n                        WHERE {text12}\r\n                          AND UPPER(COALESCE(groupProduct.CodigoBarra, '')) <> ''\r\n                    )");
             if (!string.IsNullOrWhiteSpace(text))
             {
                 text13 = text13 + " AND " + text;

@@ -89,32 +89,32 @@ namespace sistemaStock.Helpers
                 totalSql,
                 scopeParams,
                 cancellationToken,
-                operation: nameof(GetStockReportSummaryAsync))).FirstOrDefault() ?? new StockReportSummary();
+                operationName: nameof(GetStockReportSummaryAsync))).FirstOrDefault() ?? new StockReportSummary();
             summary.PorCategoria = await QueryReadAsync<StockReportGroup>(
                 porCategoriaSql,
                 scopeParams,
                 cancellationToken,
-                operation: nameof(GetStockReportSummaryAsync));
+                operationName: nameof(GetStockReportSummaryAsync));
             summary.PorMarca = await QueryReadAsync<StockReportGroup>(
                 porMarcaSql,
                 scopeParams,
                 cancellationToken,
-                operation: nameof(GetStockReportSummaryAsync));
+                operationName: nameof(GetStockReportSummaryAsync));
             summary.ProductosBajoCosto = await QueryReadAsync<StockReportCostIssue>(
                 bajoCostoSql,
                 scopeParams,
                 cancellationToken,
-                operation: nameof(GetStockReportSummaryAsync));
+                operationName: nameof(GetStockReportSummaryAsync));
             summary.ProductosBajoCostoTotal = (await QueryReadAsync<int>(
                 bajoCostoTotalSql,
                 scopeParams,
                 cancellationToken,
-                operation: nameof(GetStockReportSummaryAsync))).FirstOrDefault();
+                operationName: nameof(GetStockReportSummaryAsync))).FirstOrDefault();
             summary.ProductosSinPrecio = (await QueryReadAsync<int>(
                 sinPrecioSql,
                 scopeParams,
                 cancellationToken,
-                operation: nameof(GetStockReportSummaryAsync))).FirstOrDefault();
+                operationName: nameof(GetStockReportSummaryAsync))).FirstOrDefault();
             // On this path margins depend only on overflow. No per-value exclusion tracking
             // happens here.
             summary.MargenesCalculables = TryCalcularMargenesStock(summary.ValorizacionVenta, summary.ValorizacionCosto);
@@ -139,7 +139,7 @@ namespace sistemaStock.Helpers
                     ORDER BY Id",
                 parameters,
                 cancellationToken,
-                operation: nameof(GetStockReportSummarySqliteAsync));
+                operationName: nameof(GetStockReportSummarySqliteAsync));
 
             var totales = new StockReportAccumulator();
             // Keys are compared ordinally, so names that differ only in case or accents form
@@ -541,7 +541,7 @@ namespace sistemaStock.Helpers
             var items = await QueryReadAsync<ListaPrecio>(
                 sql,
                 cancellationToken: cancellationToken,
-                operation: nameof(GetListasPreciosAsync));
+                operationName: nameof(GetListasPreciosAsync));
             // When the table is empty, the default lists are saved first and then returned. The
             // first read therefore also writes, and later reads find rows.
             if (items == null || items.Count == 0)
@@ -629,7 +629,7 @@ namespace sistemaStock.Helpers
                     transaction,
                     productoId,
                     "unlink_remote",
-                    details: new { scope = "single", productoId },
+                    payload: new { scope = "single", productoId },
                     cancellationToken: cancellationToken);
                 await MarkTiendaNubeMapsUnlinkedAsync(connection, transaction, productoId, false, cancellationToken);
 

@@ -46,7 +46,7 @@ namespace sistemaStock.Helpers
                 // The unlink job and the map update share the delete's transaction, so they
                 // persist only if the rows are actually deleted. The job is keyed by the parent
                 // id, so the whole group is unlinked at once.
-                await QueueTiendaNubeSyncAsync(connection, transaction, productoId, "unlink_remote", payloadJson: new { group = "group", productoId = productoId }, cancellationToken: cancellationToken);
+                await QueueTiendaNubeSyncAsync(connection, transaction, productoId, "unlink_remote", payload: new { group = "group", productoId = productoId }, cancellationToken: cancellationToken);
                 await MarkTiendaNubeMapsUnlinkedAsync(connection, transaction, productoId, true, cancellationToken);
 
                 // Eliminar el registro en Productos (o todo su grupo de variantes cuando corresponda)
@@ -110,7 +110,7 @@ namespace sistemaStock.Helpers
                 // (7,5) all give root 5, which is queued once.
                 foreach (var rootId in productos.Select(p => p.PadreID is > 0 ? p.PadreID.Value : p.Id).Distinct())
                 {
-                    await QueueTiendaNubeSyncAsync(connection, transaction, rootId, "unlink_remote", payloadJson: new { group = "group", productoId = rootId }, cancellationToken: cancellationToken);
+                    await QueueTiendaNubeSyncAsync(connection, transaction, rootId, "unlink_remote", payload: new { group = "group", productoId = rootId }, cancellationToken: cancellationToken);
                     await MarkTiendaNubeMapsUnlinkedAsync(connection, transaction, rootId, true, cancellationToken);
                 }
                 
@@ -176,7 +176,7 @@ namespace sistemaStock.Helpers
 
                     foreach (var rootId in gruposEliminar)
                     {
-                        await QueueTiendaNubeSyncAsync(connection, transaction, rootId, "unlink_remote", payloadJson: new { group = "group", productoId = rootId }, cancellationToken: cancellationToken);
+                        await QueueTiendaNubeSyncAsync(connection, transaction, rootId, "unlink_remote", payload: new { group = "group", productoId = rootId }, cancellationToken: cancellationToken);
                         await MarkTiendaNubeMapsUnlinkedAsync(connection, transaction, rootId, true, cancellationToken);
                     }
                 }

@@ -428,7 +428,7 @@ namespace sistemaStock.Helpers
 
         public Task<int> SaveProductoAsync(Producto producto, bool isUpdate, CancellationToken cancellationToken = default)
         {
-            return SaveProductoAsync(producto, isUpdate, syncLoadHistoryToCloud: true, cancellationToken: cancellationToken);
+            return SaveProductoAsync(producto, isUpdate, queueTiendaNubeSync: true, cancellationToken: cancellationToken);
         }
 
         /// <summary>Solo pruebas: se ejecuta antes del Commit del guardado.</summary>

@@ -360,7 +360,7 @@ namespace sistemaStock.Helpers
             var shouldSyncSharedBarcodePricing = ShouldSyncSharedBarcodePricing(producto, isParent);
             // Los productos que no son padre ni variante registran una traza compartida que se vuelca al final.
             var sharedTrace = !isParent && !VariantModeHelper.HasParentLink(producto) ? new SharedBarcodeTrace() : null;
-            await SyncLotesPreciosAsync(connection, transaction, producto, isParent, scopeBySucursal, sucursalId, tolerancia, preciosPrevios, forceSharedInsert: false, cancellationToken, trace: sharedTrace);
+            await SyncLotesPreciosAsync(connection, transaction, producto, isParent, scopeBySucursal, sucursalId, tolerancia, preciosPrevios, soloPrecios: false, cancellationToken, trace: sharedTrace);
             await SyncSharedImageAsync(connection, transaction, producto, img, previousImageFile, imgUrl, previousImageUrl, imgKey, previousImageKey, cancellationToken, isFamilyParent: isFamilyParent, trace: sharedTrace);
 
             sharedTrace?.Flush(producto.Id, producto.CodigoBarra);

@@ -147,15 +147,15 @@ namespace sistemaStock.Helpers
             }
 
             string codigo = producto.CodigoBarra.Trim();
-            // currentId is 0 and excludeCurrentId is false, so the product itself is among the
-            // family Ids and is updated along with the rest.
+            // The family is looked up in every branch; the product itself is left out of the
+            // Ids because its own image was already written by the save.
             var familyIds = await GetSameFamilySharedCodeIdsAsync(
                 connection,
                 transaction,
                 producto,
                 codigo,
-                excludeCurrentId: false,
-                currentId: 0,
+                scopeBySucursal: false,
+                sucursalId: producto.SucursalId,
                 cancellationToken,
                 isFamilyParent: isFamilyParent);
 

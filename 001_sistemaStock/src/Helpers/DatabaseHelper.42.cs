@@ -42,8 +42,8 @@ namespace sistemaStock.Helpers
                         usuario,
                         cancellationToken,
                         readContext),
-                    label: "Historial",
-                    cancellationToken: cancellationToken);
+                    operation: "Historial",
+                    token: cancellationToken);
             }
 
             // El caller ya está en contexto de fondo — ejecutar directamente.
@@ -365,7 +365,7 @@ namespace sistemaStock.Helpers
                     RazonSocialReceptor = ClienteNombreHelper.NormalizarNombrePersistido(
                         row.RazonSocialReceptor,
                         row.MetodoPago,
-                        nroDocReceptor: row.NroDocReceptor),
+                        nroDoc: row.NroDocReceptor),
                     NroDocReceptor = row.NroDocReceptor,
                     FormatoTicket = row.FormatoTicket,
                     EsPresupuesto = row.EsPresupuesto == 1,

@@ -110,19 +110,19 @@ namespace sistemaStock.Helpers
             {
                 // Old codes are marked used, not deleted, so a leaked old code still finds its row
                 // and is rejected as used.
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE CodigosRecuperacion SET IsUsed = 1 WHERE UserId = @UserId AND IsUsed = 0",
                     new { UserId = userId },
                     tx,
-                    cancellationToken: ct);
+                    cancellationToken: ct));
 
                 foreach (var hash in hashes)
                 {
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "INSERT INTO CodigosRecuperacion (UserId, CodeHash, IsUsed) VALUES (@UserId, @CodeHash, 0)",
                         new { UserId = userId, CodeHash = hash },
                         tx,
-                        cancellationToken: ct);
+                        cancellationToken: ct));
                 }
 
                 // The return value has no meaning here. The generic overload of
@@ -234,8 +234,7 @@ namespace sistemaStock.Helpers
                 "UPDATE CodigosRecuperacion SET IsUsed = 0 WHERE Id = @Id AND UserId = @UserId AND IsUsed = 1",
                 new { Id = consumido.CodigoId, UserId = consumido.UserId },
                 ct,
-                retornarRowCount: true,
-                nameof(DevolverCodigoRecuperacionAsync));
+                operationName: nameof(DevolverCodigoRecuperacionAsync));
             if (filas <= 0)
             {
                 return false;
@@ -259,8 +258,7 @@ namespace sistemaStock.Helpers
                 "UPDATE CodigosRecuperacion SET IsUsed = 1 WHERE Id = @Id AND IsUsed = 0",
                 new { Id = codeId },
                 ct,
-                retornarRowCount: true,
-                nameof(MarcarCodigoRecuperacionUsadoAsync));
+                operationName: nameof(MarcarCodigoRecuperacionUsadoAsync));
             return filas > 0;
         }
 
@@ -278,7 +276,7 @@ namespace sistemaStock.Helpers
                 ? " ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci"
                 : "";
 
-            await connection.ExecuteAsync(
+            await connection.ExecuteAsync(new CommandDefinition(
                 $"""
                 CREATE TABLE IF NOT EXISTS RecuperacionEmail (
                     Id {identityType},
@@ -291,7 +289,7 @@ namespace sistemaStock.Helpers
                     UpdatedAtUtc {textType} NULL
                 ){mysqlOptions};
                 """,
-                cancellationToken: cancellationToken);
+                cancellationToken: cancellationToken));
         }
 
         public async Task<RecuperacionEmailInfo?> ObtenerRecuperacionEmailAsync(CancellationToken ct = default)
@@ -425,7 +423,7 @@ namespace sistemaStock.Helpers
         {
             // A null SucursalId is treated as 1 both when grouping and when matching, so rows with
             // no branch clash with those of branch 1.
-            var duplicados = await conn.QueryAsync<(int SucursalId, string Numero)>(
+            var duplicados = await conn.QueryAsync<(int SucursalId, string Numero)>(new CommandDefinition(
                 """
                 SELECT COALESCE(SucursalId, 1) AS SucursalId, NumeroInterno
                                     FROM Ventas
@@ -433,7 +431,7 @@ namespace sistemaStock.Helpers
                                     GROUP BY COALESCE(SucursalId, 1), NumeroInterno
                                     HAVING COUNT(*) > 1
                 """,
-                cancellationToken: ct);
+                cancellationToken: ct));
 
             foreach (var dup in duplicados)
             {
@@ -469,13 +467,13 @@ namespace sistemaStock.Helpers
         {
             // Grouping uses equality, so rows whose type or point of sale is null never form a
             // duplicate group and are left untouched.
-            var duplicados = await conn.QueryAsync<(int Tipo, int Pto, long Nro)>(
+            var duplicados = await conn.QueryAsync<(int Tipo, int Pto, long Nro)>(new CommandDefinition(
                 @"SELECT TipoComprobanteAfip AS Tipo, PuntoVentaAfip AS Pto, NumeroComprobanteAfip AS Nro
                                     FROM Ventas
                                     WHERE NumeroComprobanteAfip IS NOT NULL
                                     GROUP BY TipoComprobanteAfip, PuntoVentaAfip, NumeroComprobanteAfip
                                     HAVING COUNT(*) > 1",
-                cancellationToken: ct);
+                cancellationToken: ct));
 
             foreach (var dup in duplicados)
             {
@@ -499,12 +497,12 @@ namespace sistemaStock.Helpers
 
         private async Task NormalizeFacturasAfipAsync(DbConnection conn, CancellationToken ct)
         {
-            var duplicados = await conn.QueryAsync<(int TipoCbte, int PtoVta, long NroCbte)>(
+            var duplicados = await conn.QueryAsync<(int TipoCbte, int PtoVta, long NroCbte)>(new CommandDefinition(
                 @"SELECT TipoCbte, PtoVta, NroCbte
                                     FROM FacturasAfip
                                     GROUP BY TipoCbte, PtoVta, NroCbte
                                     HAVING COUNT(*) > 1",
-                cancellationToken: ct);
+                cancellationToken: ct));
 
             foreach (var dup in duplicados)
             {

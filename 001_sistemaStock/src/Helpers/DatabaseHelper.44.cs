@@ -62,8 +62,8 @@ namespace sistemaStock.Helpers
 
             // Both ends are normalised before binding so the <= on Hasta keeps the whole last day
             // in range.
-            var desdeInclusivo = NormalizarFechaConsulta(desde);
-            var hastaInclusivo = NormalizarFechaConsulta(hasta);
+            var desdeInclusivo = NormalizeDateForSaldosLocal(desde);
+            var hastaInclusivo = NormalizeDateForSaldosLocal(hasta);
 
             var useMySqlParameters = _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase);
             var parameters = new DynamicParameters();
@@ -140,8 +140,8 @@ namespace sistemaStock.Helpers
             {
                 parameters.Add("Talle", (talle ?? string.Empty).Trim());
                 parameters.Add("Color", (color ?? string.Empty).Trim());
-                where += $" AND {ProductoIdentidad.SqlTalle("p", aplicarVariantes: true)} = UPPER(TRIM(@Talle))" +
-                         $" AND {ProductoIdentidad.SqlColor("p", aplicarVariantes: true)} = UPPER(TRIM(@Color))";
+                where += $" AND {ProductoIdentidad.SqlTalle("p", variantes: true)} = UPPER(TRIM(@Talle))" +
+                         $" AND {ProductoIdentidad.SqlColor("p", variantes: true)} = UPPER(TRIM(@Color))";
             }
 
             var sucursalWhere = BuildSucursalScopeClause("p");

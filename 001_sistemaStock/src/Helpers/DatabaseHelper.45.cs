@@ -52,7 +52,7 @@ namespace sistemaStock.Helpers
                 ctx,
                 ventanas,
                 consulta.IncluirRankings,
-                incluirDiario: true,
+                extras: true,
                 cancellationToken: cancellationToken);
 
             var rangos = GananciaCalendario.BuildBuckets(desde, hasta, consulta.Agrupacion);

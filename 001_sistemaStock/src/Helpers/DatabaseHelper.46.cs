@@ -91,6 +91,8 @@ GROUP BY {categoriaSql};";
             var movimientos = await GetCajaMovimientoResumenesAsync(
                 desde,
                 hasta,
+                usuarioId: null,
+                cajaSesionId: null,
                 cancellationToken: cancellationToken,
                 sucursalId: ctx.SucursalId);
 
@@ -179,7 +181,7 @@ WHERE t.Saldo > 0;";
                 },
                 token,
                 nameof(VisitRowsAsync),
-                shouldRetry: () => !visitorStarted);
+                canRetryAfterStart: () => !visitorStarted);
         }
 
         public async Task VisitVentasAnalyticsAsync(
@@ -256,7 +258,7 @@ WHERE t.Saldo > 0;";
             (string sql, DynamicParameters parameters) = BuildLowStockQuery(
                 threshold,
                 includeCodigoGroupMembers,
-                includeOrdering: true);
+                onlyAlertFields: false);
 
             await VisitRowsAsync(
                 sql,
@@ -491,7 +493,7 @@ WHERE t.Saldo > 0;";
                 },
                 cancellationToken,
                 nameof(GetClientesPageAsync),
-                shouldRetry: null);
+                canRetryAfterStart: null);
         }
 
         public async Task<int> GetCajaMovimientosCountAsync(long cajaSesionId, CancellationToken cancellationToken = default)

@@ -20,7 +20,7 @@ public partial class DatabaseHelper : IDatabaseHelper
         if (productos.Count == 0)
             return resultado;
 
-        var consulta    = CrearConsultaGananciaPeriodo(desde, hasta, incluirCostoConfigurado: true);
+        var consulta    = CrearConsultaGananciaPeriodo(desde, hasta, incluirRankings: true);
         var reporte     = await GetGananciaReporteAsync(consulta, cancellationToken);
         var catalogoPorId = await GetGananciaProductosArticuloMarcaAsync(reporte.PorProducto, cancellationToken);
 

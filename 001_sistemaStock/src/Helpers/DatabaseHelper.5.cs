@@ -21,8 +21,7 @@ namespace sistemaStock.Helpers
                 vendedorId,
                 cajaSesionId,
                 sucursalId,
-                cancellationToken,
-                incluirItems: true);
+                cancellationToken);
 
             // When there are no notes, the result is all zeros, and the tax, cost and breakdown
             // properties keep their defaults.
@@ -455,10 +454,10 @@ namespace sistemaStock.Helpers
         {
             if (item.VentaPorPeso)
             {
-                return PesoHelper.Format(item.Cantidad, agregarUnidad: true, incluirPesoRef: true);
+                return PesoHelper.Format(item.Cantidad, ventaPorPeso: true, incluirSufijo: true);
             }
 
-            var numero = PesoHelper.Format(item.Cantidad, agregarUnidad: false, incluirPesoRef: false);
+            var numero = PesoHelper.Format(item.Cantidad, ventaPorPeso: false, incluirSufijo: false);
             // When the item has no unit, it is written as "u". Weighed items instead take their
             // unit from PesoHelper.
             var unidad = string.IsNullOrWhiteSpace(item.UnidadMedida) ? "u" : item.UnidadMedida.Trim();

@@ -56,7 +56,7 @@ namespace sistemaStock.Helpers
                 dict[key] = new MetodoPagoImpactoCaja
                 {
                     MetodoPago = key,
-                    TotalDelta = RoundMonetaryCaja(delta),
+                    TotalDelta = RoundCaja(delta),
                     CantidadMovimientos = 1
                 };
                 return;
@@ -64,7 +64,7 @@ namespace sistemaStock.Helpers
 
             // The running total is rounded again after each addition, so every intermediate value
             // stays at the cash rounding scale.
-            row.TotalDelta = RoundMonetaryCaja(row.TotalDelta + delta);
+            row.TotalDelta = RoundCaja(row.TotalDelta + delta);
             row.CantidadMovimientos++;
         }
 
@@ -76,11 +76,11 @@ namespace sistemaStock.Helpers
             var key = CurrencyFormatter.GetDisplayCode(monedaId);
             if (!dict.TryGetValue(key, out var row))
             {
-                dict[key] = new MonedaImpactoCaja { Moneda = key, TotalDelta = RoundMonetaryCaja(delta) };
+                dict[key] = new MonedaImpactoCaja { Moneda = key, TotalDelta = RoundCaja(delta) };
                 return;
             }
 
-            row.TotalDelta = RoundMonetaryCaja(row.TotalDelta + delta);
+            row.TotalDelta = RoundCaja(row.TotalDelta + delta);
         }
 
         internal static string ResolvePreferredTextValue(string? preferredValue, string fallbackValue)

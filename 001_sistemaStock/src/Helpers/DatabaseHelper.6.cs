@@ -38,6 +38,7 @@ public partial class DatabaseHelper : IDatabaseHelper
         var notasActivas = await GetNotasResumenCajaInternalAsync(
             sesion.FechaApertura,
             DateTime.UtcNow,
+            vendedorId: null,
             cajaSesionId: sesion.Id,
             sucursalId: sesion.SucursalId,
             cancellationToken: cancellationToken);
@@ -215,7 +216,7 @@ public partial class DatabaseHelper : IDatabaseHelper
                                 totalCobrado += netoACobrar;
                             }
 
-                            AcumularMetodoPago(pagosDetalle[0].Metodo, netoACobrar, ref efectivoVentas);
+                            AddEfectivoFisicoVentas(pagosDetalle[0].Metodo, netoACobrar, ref efectivoVentas);
                             continue;
                         }
 
@@ -229,15 +230,15 @@ public partial class DatabaseHelper : IDatabaseHelper
                                 totalCobrado += pago.Monto;
                             }
 
-                            AcumularMetodoPago(pago.Metodo, pago.Monto, ref efectivoVentas);
+                            AddEfectivoFisicoVentas(pago.Metodo, pago.Monto, ref efectivoVentas);
                         }
                         continue;
                     }
                     catch
                     {
                         // A null method is passed on, so how it is grouped depends on
-                        // AcumularMetodoPago.
-                        AcumularMetodoPago(null, netoACobrar, ref efectivoVentas);
+                        // AddEfectivoFisicoVentas.
+                        AddEfectivoFisicoVentas(null, netoACobrar, ref efectivoVentas);
                         continue;
                     }
                 }
@@ -247,7 +248,7 @@ public partial class DatabaseHelper : IDatabaseHelper
                     totalCobrado += netoACobrar;
                 }
 
-                AcumularMetodoPago(venta.MetodoPago, netoACobrar, ref efectivoVentas);
+                AddEfectivoFisicoVentas(venta.MetodoPago, netoACobrar, ref efectivoVentas);
             }
 
             decimal totalIngresos = 0m;

@@ -58,10 +58,9 @@ namespace sistemaStock.Helpers
                 return;
             }
 
-            // updateSessionState is passed as true, so building the report may itself write to the
-            // session. The end of the report range uses FechaCierre only if it is already set; for
-            // an open session it is the current time.
-            var reporte = await GetReporteCajaAsync(session.FechaApertura, session.FechaCierre ?? DateTime.UtcNow, session.UsuarioId, sesionId, session.SucursalId, cancellationToken, updateSessionState: true);
+            // The report is built without the per-product detail. The end of the report range uses
+            // FechaCierre only if it is already set; for an open session it is the current time.
+            var reporte = await GetReporteCajaAsync(session.FechaApertura, session.FechaCierre ?? DateTime.UtcNow, session.UsuarioId, sesionId, session.SucursalId, cancellationToken, incluirDetalleProductos: false);
             var esperado = reporte.CajaEsperada;
             // The difference is positive when there is surplus cash and negative when cash is
             // short. For example, 980 counted against 1000 expected gives -20. Only the difference

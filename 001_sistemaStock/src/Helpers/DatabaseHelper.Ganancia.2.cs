@@ -42,7 +42,7 @@ public partial class DatabaseHelper
         var descuentosTotal = descuentosVendedor.Sum(f => f.Descuentos);
 
         var bajoCosto = await QueryVentasBajoCostoAsync(ctx, ventana, cancellationToken);
-        var notas = await CargarNotasGananciaAsync(ctx, ventana, incluirStock: true, cancellationToken);
+        var notas = await CargarNotasGananciaAsync(ctx, ventana, conItems: true, cancellationToken);
 
         var (precios, preciosMonto) = await LeerPreciosAtrasadosAsync(ctx, ventana, reporte, cancellationToken);
         var rendimiento = await LeerRendimientoCategoriasAsync(ctx, reporte, cancellationToken);

@@ -161,7 +161,7 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
             await EnsurePatchAsync(
                 patchId: "fast_path_afip_pendientes_20260702",
                 patchName: "FastPathAfipPendientesSchema",
-                operation: () => EnsureAfipPendientesSchemaAsync(connection, isMySql, cancellationToken));
+                operation: () => EnsureAfipPendientesStructureAsync(connection, isMySql, cancellationToken));
 
             await EnsurePatchAsync(
                 patchId: "fast_path_venta_stock_operaciones_20260805",
@@ -181,12 +181,12 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
             await EnsurePatchAsync(
                 patchId: "fast_path_nota_pdf_snapshots_20260702",
                 patchName: "FastPathNotaPdfSnapshots",
-                operation: () => EnsureNotaPdfSnapshotTableAsync(connection, isMySql, cancellationToken));
+                operation: () => EnsureNotaPdfSnapshotsTableAsync(connection, isMySql, cancellationToken));
 
             await EnsurePatchAsync(
                 patchId: "fast_path_numero_interno_sequences_20260702",
                 patchName: "FastPathNumeroInternoSequences",
-                operation: () => EnsureNumeroInternoSequenceTablesAsync(connection, isMySql, cancellationToken));
+                operation: () => EnsureNumeroInternoSucursalSequencesCurrentAsync(connection, isMySql, cancellationToken));
 
             // Runs after the NumeroInterno column patch, because the index is created on that
             // column.
@@ -203,7 +203,7 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
             await EnsurePatchAsync(
                 patchId: "fast_path_ajustes_negocio_20261022",
                 patchName: "FastPathAjustesNegocio",
-                operation: () => EnsureAjustesNegocioAsync(connection, isMySql, cancellationToken));
+                operation: () => EnsureAjustesNegocioTableAsync(connection, isMySql, cancellationToken));
 
             // A patch already recorded under its id is skipped; otherwise it runs and is recorded
             // only after it succeeds, so a failed patch is retried on the next setup.

@@ -30,7 +30,7 @@ namespace sistemaStock.Helpers
 
             // Details are always loaded because grouping by brand needs the per-product rows.
             var reporte = await GetGananciaReporteAsync(
-                CrearConsultaGananciaPeriodo(fechaDesde, fechaHasta, incluirDetalles: true),
+                CrearConsultaGananciaPeriodo(fechaDesde, fechaHasta, incluirRankings: true),
                 cancellationToken);
 
             if (porCategoria)
@@ -219,7 +219,7 @@ namespace sistemaStock.Helpers
             try
             {
                 var notasCaja = await GetNotasResumenCajaInternalAsync(
-                    fechaDesde, fechaHasta, vendedorId, sucursalId: GetOperationalSucursalIdForNotas(), cancellationToken: cancellationToken);
+                    fechaDesde, fechaHasta, vendedorId, cajaSesionId: null, sucursalId: GetOperationalSucursalIdForNotas(), cancellationToken: cancellationToken);
 
                 foreach (var impacto in notasCaja.ImpactosPorMetodoPago)
                 {
@@ -553,7 +553,7 @@ namespace sistemaStock.Helpers
         public async Task<(decimal MontoTotalArs, decimal CardMontoArs)> GetNotaCreditoTotalesAsync(
             DateTime fechaDesde, DateTime fechaHasta, CancellationToken cancellationToken = default, int? vendedorId = null)
         {
-            var notasCaja = await GetNotasResumenCajaInternalAsync(fechaDesde, fechaHasta, vendedorId, sucursalId: GetOperationalSucursalIdForNotas(), cancellationToken: cancellationToken);
+            var notasCaja = await GetNotasResumenCajaInternalAsync(fechaDesde, fechaHasta, vendedorId, cajaSesionId: null, sucursalId: GetOperationalSucursalIdForNotas(), cancellationToken: cancellationToken);
             // The note totals are negated so the caller gets them with the sign reversed from the
             // cash-summary convention.
             return (

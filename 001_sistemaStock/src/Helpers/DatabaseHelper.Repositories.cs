@@ -135,7 +135,7 @@ namespace sistemaStock.Helpers
                         // clothing mode. In every other case it is stored as null, and producto is
                         // updated to match what was saved.
                         var toleranciaPeso = producto.VentaPorPeso && !Settings.Default.ModoIndumentaria
-                            ? PesoHelper.ObtenerToleranciaEfectiva(requerida: true, producto.ToleranciaPeso)
+                            ? PesoHelper.ObtenerToleranciaEfectiva(ventaPorPeso: true, producto.ToleranciaPeso)
                             : (decimal?)null;
                         producto.ToleranciaPeso = toleranciaPeso;
 
@@ -156,8 +156,8 @@ namespace sistemaStock.Helpers
                         parameters.Add("ImagenPath", imagenPathFileName, DbType.String);
                         parameters.Add("ImagenUrl", imagenUrl, DbType.String);
                         parameters.Add("ImagenKey", imagenKey, DbType.String);
-                        AddDecimalParameter(parameters, "Cantidad", producto.Cantidad, storageScale: 7, precision: 18);
-                        AddDecimalParameter(parameters, "StockMinimo", producto.StockMinimo, storageScale: 7, precision: 18);
+                        AddDecimalParameter(parameters, "Cantidad", producto.Cantidad, scale: 7, precision: 18);
+                        AddDecimalParameter(parameters, "StockMinimo", producto.StockMinimo, scale: 7, precision: 18);
                         AddDecimalParameter(parameters, "IvaGestionPorcentaje", producto.IvaGestionPorcentaje, storageScale: 2, precision: 18);
                         AddDecimalParameter(parameters, "AlicuotaIva", producto.AlicuotaIva, storageScale: 2, precision: 18);
                         AddDecimalParameter(parameters, "Precio", producto.Precio, storageScale: 2, precision: 18);
@@ -170,7 +170,7 @@ namespace sistemaStock.Helpers
                         parameters.Add("ProveedorPredeterminadoID", producto.ProveedorPredeterminadoID, DbType.Int32);
                         parameters.Add("PadreID", producto.PadreID, DbType.Int32);
                         parameters.Add("VentaPorPeso", producto.VentaPorPeso ? 1 : 0, DbType.Int32);
-                        AddDecimalParameter(parameters, "ToleranciaPeso", toleranciaPeso, storageScale: 7, precision: 18);
+                        AddDecimalParameter(parameters, "ToleranciaPeso", toleranciaPeso, scale: 7, precision: 18);
                         try
                         {
                             await connection.ExecuteAsync(new CommandDefinition(sql, parameters, transaction, cancellationToken: cancellationToken));
@@ -301,10 +301,10 @@ namespace sistemaStock.Helpers
                             throw mappedLimitException;
                         }
                         AppLog.Error("Stock", "ImportarProductoDb", "No se pudo importar el producto en la base de datos.", ex,
-                            codigo: "FALLA",
-                            dominio: "Producto",
+                            resultado: "FALLA",
+                            entidad: "Producto",
                             entidadId: producto.Id > 0 ? producto.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) : null,
-                            extras: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["IsUpdate"] = isUpdate ? "SI" : "NO",
                                 ["Engine"] = _engine

@@ -141,7 +141,7 @@ public partial class DatabaseHelper
     }
 
     public Task<IEnumerable<HistorialVentaDto>> GetHistorialVentasAsync(DateTime desde, DateTime hasta, CancellationToken cancellationToken = default)
-        => ReadHistorialAsync(desde, hasta, limit: null, cancellationToken: cancellationToken);
+        => ReadHistorialAsync(desde, hasta, previewLimit: null, usuario: null, cancellationToken: cancellationToken);
 
     /// <summary>
     /// The limit is forced into 1..MaxProductosBajoCostoInforme, so zero or negative values still
@@ -156,7 +156,7 @@ public partial class DatabaseHelper
         => ReadHistorialAsync(
             desde,
             hasta,
-            limit: Math.Clamp(limit, 1, MaxProductosBajoCostoInforme),
+            previewLimit: Math.Clamp(limit, 1, MaxProductosBajoCostoInforme),
             usuario: usuario,
             cancellationToken: cancellationToken);
 }
