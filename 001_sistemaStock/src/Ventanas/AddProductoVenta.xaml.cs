@@ -2817,6 +2817,173 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
             }
         }
 
+        /// <summary>
+        /// Toma el producto seleccionado y la cantidad (o el peso, en g/kg o por monto) y lo entrega:
+        /// con la ventana en modo "mantener abierta" lo agrega al carrito desde acá y deja la ventana
+        /// lista para el próximo; si no, deja el <see cref="Resultado"/> y cierra para que lo agregue
+        /// la venta.
+        /// </summary>
+        private async Task AceptarSeleccionActualAsync()
+        {
+            if (gridResultados.SelectedItem is not Producto producto)
+            {
+                CustomMessageBox.Show("Seleccioná un producto de la lista.", "Agregar producto", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            if (_selectionOnly)
+            {
+                Resultado = (producto, 1m, ListaPrecioSeleccionadaId);
+                CerrarVentanaDeFormaSegura(true);
+                return;
+            }
+
+            if (EsPadreConVariantes(producto))
+            {
+                CustomMessageBox.Show("Seleccione una de las variantes disponibles.", "Variantes disponibles", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            bool esPeso = !_modoIndumentaria && producto.VentaPorPeso;
+            if (!TryObtenerCantidadIngresada(producto, esPeso, out var cantidad, out var error))
+            {
+                CustomMessageBox.Show(error, "Cantidad", MessageBoxButton.OK, MessageBoxImage.Warning);
+                txtCantidad.Focus();
+                txtCantidad.SelectAll();
+                return;
+            }
+
+            if (!_permitirSinStock && cantidad > producto.Cantidad)
+            {
+                await RefrescarCantidadAntesDeRechazarAsync(producto, cantidad);
+                if (_cerrada)
+                    return;
+
+                if (cantidad > producto.Cantidad)
+                {
+                    CustomMessageBox.Show(
+                        $"Stock insuficiente: hay {PesoHelper.Format(Math.Max(0m, producto.Cantidad), esPeso, true)} disponibles.",
+                        "Stock",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
+                    return;
+                }
+            }
+
+            if (esPeso)
+            {
+                Settings.Default.LastPesoUnidad = EsUnidadMonedaSeleccionada() ? MoneyUnidadSettingValue : ObtenerUnidadPesoSeleccionada();
+                UserSettingsSaveHelper.TrySave("AddProductoVenta.UnidadPeso");
+            }
+
+            bool agregaDesdeVentana = DebeMantenerVentanaAbierta
+                                      && (_agregarProductoFifo != null || PuedeUsarAgregadoDirectoRapido(producto));
+            if (!agregaDesdeVentana)
+            {
+                Resultado = (producto, cantidad, ListaPrecioSeleccionadaId);
+                CerrarVentanaDeFormaSegura(true);
+                return;
+            }
+
+            decimal agregada;
+            try
+            {
+                if (PuedeUsarAgregadoDirectoRapido(producto))
+                {
+                    agregada = await _agregarProductoSimpleAsync(producto, cantidad, ListaPrecioSeleccionadaId);
+                }
+                else
+                {
+                    // Los lotes del mismo código salen por FIFO, como al escanear en la venta.
+                    var lotes = string.IsNullOrWhiteSpace(producto.CodigoBarra)
+                        ? new List<Producto> { producto }
+                        : (_cachedProductos ?? _cachedVista ?? new List<Producto> { producto })
+                            .Where(p => string.Equals(p.CodigoBarra, producto.CodigoBarra, StringComparison.OrdinalIgnoreCase))
+                            .DefaultIfEmpty(producto)
+                            .ToList();
+                    var tolerancia = PesoHelper.ObtenerToleranciaEfectiva(producto.VentaPorPeso, producto.ToleranciaPeso);
+                    agregada = await _agregarProductoFifo(lotes, cantidad, tolerancia, producto.Articulo, ListaPrecioSeleccionadaId);
+                }
+            }
+            catch (Exception ex) when (RegistrarFalloTrasCerrar(ex, "AgregarProducto"))
+            {
+                return;
+            }
+
+            if (_cerrada || agregada <= 0m)
+                return;
+
+            NotificarProductoAgregado(producto, agregada);
+            MostrarProductoAgregadoSnackbar(producto, agregada);
+            await ActualizarStockVisibleDespuesDeAgregarAsync(producto, esperarCommitExterno: true);
+            if (!_cerrada)
+                PrepararVentanaParaNuevoIngreso();
+        }
+
+        /// <summary>
+        /// Cantidad de la caja de texto: unidades enteras o decimales; para productos por peso, en
+        /// gramos, kilos o un monto que se pasa a kilos con el precio de la lista elegida.
+        /// </summary>
+        private bool TryObtenerCantidadIngresada(Producto producto, bool esPeso, out decimal cantidad, out string error)
+        {
+            cantidad = 0m;
+            error = null;
+            var texto = txtCantidad.Text?.Trim() ?? string.Empty;
+
+            if (esPeso && EsUnidadMonedaSeleccionada())
+            {
+                if (!NumberParsingHelper.TryParseDecimalFlexible(texto, out var monto) || monto <= 0m)
+                {
+                    error = "Ingresá un monto válido.";
+                    return false;
+                }
+
+                var factor = ObtenerFactorConversionMoneda();
+                if (factor is null)
+                {
+                    error = "Configurá la cotización de USD antes de vender por monto.";
+                    return false;
+                }
+
+                var precioPorKg = PrecioListaHelper.GetPrecioVenta(producto, _listaPrecioSeleccionadaId);
+                if (precioPorKg <= 0m)
+                {
+                    error = "El producto no tiene un precio por kilogramo configurado.";
+                    return false;
+                }
+
+                cantidad = PesoHelper.ConvertirMontoAKilos(Math.Round(monto * factor.Value, 4), precioPorKg);
+            }
+            else if (!NumberParsingHelper.TryParseCantidad(texto, out var valor) || valor <= 0m)
+            {
+                error = esPeso ? "Ingresá un peso válido." : "Ingresá una cantidad válida.";
+                return false;
+            }
+            else
+            {
+                cantidad = esPeso && !ObtenerUnidadPesoSeleccionada().Equals("kg", StringComparison.OrdinalIgnoreCase)
+                    ? valor / 1000m
+                    : valor;
+            }
+
+            if (esPeso)
+                cantidad = PesoHelper.AjustarAPeso(cantidad);
+
+            if (cantidad <= 0m)
+            {
+                error = esPeso ? "El peso ingresado es demasiado bajo." : "Ingresá una cantidad válida.";
+                return false;
+            }
+
+            return true;
+        }
+
+        private string ObtenerUnidadPesoSeleccionada()
+            => (cmbUnidadPeso.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "g";
+
+        private bool EsUnidadMonedaSeleccionada()
+            => ReferenceEquals(cmbUnidadPeso.SelectedItem, cmbUnidadPesoMoneda);
+
         private static bool EsSesionDeCarritoCambiada(Exception ex) => FindCartSessionChange(ex) != null;
 
         private static Exception? FindCartSessionChange(Exception? error)

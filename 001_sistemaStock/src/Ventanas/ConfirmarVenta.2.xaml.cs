@@ -16,7 +16,6 @@ using System.Windows.Threading;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using static sistemaStock.Services.ImpresoraTermicaPuenteHelper;
 
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using sistemaStock.Data.Repositories;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Ventanas.Controles;

@@ -1,4 +1,3 @@
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using System;
 using System.Collections.Generic;

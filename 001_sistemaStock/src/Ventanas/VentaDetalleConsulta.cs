@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using sistemaStock.Helpers;
-using sistemaStock.Informes;
 using sistemaStock.Models;
 
 namespace sistemaStock.Ventanas;

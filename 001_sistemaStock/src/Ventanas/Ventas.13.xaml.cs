@@ -20,7 +20,6 @@ using ClosedXML.Excel;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using sistemaStock.Helpers;
-using sistemaStock.Utilities.Custom;
 using QRCoder;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;

@@ -18,7 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using static sistemaStock.Helpers.ReportImageEmbeddingHelper;
 using Application = System.Windows.Application;
 using MessageBox = sistemaStock.Helpers.CustomMessageBox;
 

@@ -67,24 +67,6 @@ namespace sistemaStock.Ventanas
             DesconectarChipsQr();
         }
 
-        /// <summary>Refresca los ítems del carrito cuando el producto se actualiza en otro módulo.</summary>
-        private async void ProductEventService_ProductUpdated(object sender, ProductUpdatedEventArgs e)
-        {
-            if (ConversionRemitoDirectaActiva)
-                return;
-
-            await Dispatcher.InvokeAsync(async () =>
-            {
-                var item = _carrito.FirstOrDefault(it =>
-                    it.VentaItemProductoId == e.ProductoId ||
-                    (!string.IsNullOrWhiteSpace(it.ProductoOriginal?.CodigoBarra) &&
-                     it.ProductoOriginal.CodigoBarra == e.CodigoBarra));
-
-                if (item != null)
-                    await RefreshStockEnCarritoAsync(item);
-            });
-        }
-
         /// <summary>Reacciona a cambios en los settings para aplicarlos en la sesión actual.</summary>
         private void Settings_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {

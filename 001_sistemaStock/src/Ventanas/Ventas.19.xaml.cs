@@ -2,7 +2,6 @@ using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Properties;
 using sistemaStock.Services;
-using sistemaStock.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,10 +1,7 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using sistemaStock.Controles;
 using sistemaStock.Helpers;
-using sistemaStock.Main;
 using sistemaStock.Models;
-using sistemaStock.Permisos;
 using sistemaStock.Services;
 using System;
 using System.Collections.Concurrent;

@@ -1,7 +1,6 @@
 using LiveCharts;
 using Microsoft.Win32;
 using sistemaStock.Helpers;
-using sistemaStock.Helpers.Pos;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using System;
@@ -14,7 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static sistemaStock.Helpers.JsonData.JsonBackup;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Clipboard = System.Windows.Clipboard;
 using ComboBox = System.Windows.Controls.ComboBox;

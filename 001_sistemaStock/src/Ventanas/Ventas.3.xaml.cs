@@ -9,15 +9,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using AFIP_Integration;
 using Microsoft.Win32;
 using sistemaStock.Helpers;
-using sistemaStock.Helpers.Afip;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Services.Contracts;
 using MaterialDesignThemes.Wpf;
-using Afip = sistemaStock.Helpers.Afip;
 
 namespace sistemaStock.Ventanas
 {

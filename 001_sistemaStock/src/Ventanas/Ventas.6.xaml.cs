@@ -25,15 +25,10 @@ using Microsoft.Extensions.Options;
 using System.Threading;
 using System.Threading.Tasks;
 using MaterialDesignThemes.Wpf;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Printing;
-using sistemaStock.Processing;
 using sistemaStock.Services;
-using sistemaStock.Views;
-using AdmStockApp.Views;
-using AdmStockApp.Views;
 
 namespace sistemaStock.Ventanas
 {

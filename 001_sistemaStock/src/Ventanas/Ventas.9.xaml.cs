@@ -1,16 +1,12 @@
-using ClientesApp;
 using LiveCharts;
 using LiveCharts.Wpf;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Configuration;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.Win32;
-using MovilesApp;
 using Newtonsoft.Json;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
-using ProveedoresApp;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using System;

@@ -36,7 +36,6 @@ using QRCoder;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.ViewModels;
 using Window = System.Windows.Window;
 using Page = System.Windows.Controls.Page;
 using TextBox = System.Windows.Controls.TextBox;
