@@ -1,6 +1,5 @@
 namespace sistemaStock.Models;
 
-/// <summary>Formato de impresión de los movimientos de caja.</summary>
 public enum CajaMovimientosPrintFormat
 {
     A4,

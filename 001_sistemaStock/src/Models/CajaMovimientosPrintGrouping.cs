@@ -1,6 +1,5 @@
 namespace sistemaStock.Models;
 
-/// <summary>Agrupación de los movimientos de caja al imprimirlos.</summary>
 public enum CajaMovimientosPrintGrouping
 {
     None,
