@@ -1476,7 +1476,7 @@ namespace sistemaStock.Ventanas
                         "ImportarProductosCodigosCortos",
                         "El usuario canceló la importación tras el aviso de códigos de barras cortos.",
                         "CANCELADO",
-                        datos: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Filas"] = preimportNotice.Filas.ToString(System.Globalization.CultureInfo.InvariantCulture),
                             ["MinimoRequerido"] = preimportNotice.MinimoRequerido.ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -1489,7 +1489,7 @@ namespace sistemaStock.Ventanas
                     "ImportarProductosCodigosCortos",
                     "Se confirmó la importación completando códigos de barras cortos con ceros.",
                     "OK",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Filas"] = preimportNotice.Filas.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["MinimoRequerido"] = preimportNotice.MinimoRequerido.ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -1500,7 +1500,7 @@ namespace sistemaStock.Ventanas
             // teaches nothing.
             RememberChangedLinks();
             AppLog.Info("Stock", "ImportarProductos", "Inicio de importacion.", "OK",
-                datos: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Archivo"] = _filePath!,
                     ["Hoja"] = _selectedSheet,
@@ -1547,14 +1547,14 @@ namespace sistemaStock.Ventanas
                                 if (dlg.ShowDialog() == true)
                                 {
                                     AppLog.Info("Importacion", "DuplicadoElegido", "Se eligió qué hacer con un producto que ya existe.", "OK",
-                                        datos: new Dictionary<string, string>
+                                        extra: new Dictionary<string, string>
                                         {
                                             ["Accion"] = dlg.Result.ToString(),
                                             ["CasillaPrecios"] = dlg.UpdatePrices ? "SI" : "NO",
                                             ["CodigoBarra"] = dbProd.CodigoBarra
                                         });
                                     if (dlg.Result is DuplicateAction.SkipAll or DuplicateAction.ReplaceAll
-                                        or DuplicateAction.AddAll or DuplicateAction.AddAllWithPrices)
+                                        or DuplicateAction.SumAll or DuplicateAction.SumAllAndUpdatePrices)
                                         globalChoice = dlg.Result;
                                     return dlg.Result;
                                 }
@@ -1641,7 +1641,7 @@ namespace sistemaStock.Ventanas
 
                 AppLog.Info("Stock", "ImportarProductos", "Importacion finalizada.", result.Errors.Any() ? "FALLA" : "OK",
                     duracionMs: importSw.ElapsedMilliseconds,
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Importados"] = result.Imported.ToString(),
                         ["Reemplazados"] = result.Replaced.ToString(),
@@ -1669,7 +1669,7 @@ namespace sistemaStock.Ventanas
                 // when a ledger exists.
                 if (result.Errors.Count == 0)
                 {
-                    this.CerrarConResultado(true);
+                    DialogWindowHelper.CerrarConResultado(this, true);
                 }
                 else
                 {
