@@ -3,6 +3,7 @@ using System.Text;
 using NPOI.SS.UserModel;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
+using sistemaStock.Ventanas;
 
 namespace sistemaStock.Services
 {

@@ -261,7 +261,7 @@ namespace sistemaStock.Ventanas
         {
             var window = new LabelPrinterSetupWindow(
                 new LabelPrinterActions(
-                    () => PrintTestLabelAsync(),
+                    () => PrintTestLabelAsync(allowDemoItem: true),
                     () => CopyThermalCommands(),
                     PreviewZplAsync))
             {
@@ -274,7 +274,7 @@ namespace sistemaStock.Ventanas
         private void OpenPrinterWizard()
         {
             var window = new LabelPrinterWizardWindow(
-                () => PrintTestLabelAsync(confirm: true))
+                () => PrintTestLabelAsync(allowDemoItem: true))
             {
                 Owner = Window.GetWindow(this)
             };
@@ -457,8 +457,8 @@ namespace sistemaStock.Ventanas
             // las "terminales" del modelo: lo que muestra y cómo es cada bloque de la etiqueta
             var blocks = LoadBlocks(modelo);
             var lettering = LoadLettering(modelo);
-            // When the typeface and bold are not used, the family stays null and bold and line
-            // breaks are null in each block, so only uppercase carries over.
+            // When the typeface and bold are not used, the family stays null and each block keeps
+            // its default bold, so only uppercase carries over.
             var weight = TypefaceAndBoldApply(Settings.Default);
 
             return new sistemaStock.Models.BarcodeLabelTemplate
@@ -470,8 +470,8 @@ namespace sistemaStock.Ventanas
                 FormatoBloques = blocks.ToDictionary(
                     b => b.Kind,
                     b => weight
-                        ? new BarcodeBlockFormat(b.Uppercase, b.Bold, b.LineBreakBefore)
-                        : new BarcodeBlockFormat(b.Uppercase, null, null)),
+                        ? new BarcodeBlockFormat(b.Bold, b.Uppercase)
+                        : new BarcodeBlockFormat(BarcodeLabelLayouts.DefaultBold(b.Kind), b.Uppercase)),
                 DigitosEspaciados = modelo == "Clasica",
                 // CAMBIO 2026-05-28 v3.6.57: estilo del talle independiente, persistido en todos los modelos.
                 TalleEstilo = BarcodeLabelLayouts.NormalizeTalleEstilo(Settings.Default.BarcodeTalleEstilo),

@@ -366,8 +366,8 @@ namespace sistemaStock.Ventanas
         private static BarcodeItemVM SampleItem()
         {
             if (!VariantModeHelper.IsApparelMode())
-                return new BarcodeItemVM("7791234567890", "Yerba mate 500 g", 1500m, 21m, false, null, null, null, null, null, null, null, null, "Marca", movimientoId: null);
-            return new BarcodeItemVM("2001000000123", "Remera básica", 12900m, 21m, false, null, null, null, null, null, null, "M", "Azul", "Marca", movimientoId: null);
+                return new BarcodeItemVM("7791234567890", "Yerba mate 500 g", 1500m, 21m, false, null, null, null, null, null, null, null, null, "Marca");
+            return new BarcodeItemVM("2001000000123", "Remera básica", 12900m, 21m, false, null, null, null, null, null, null, "M", "Azul", "Marca");
         }
 
         /// <summary>Arma la miniatura de cada diseño con las medidas actuales del papel.</summary>

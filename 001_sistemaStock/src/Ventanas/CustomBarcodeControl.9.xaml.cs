@@ -168,8 +168,6 @@ namespace sistemaStock.Ventanas
             public PackIcon Check { get; }
         }
 
-        private sealed record LabelPage(IReadOnlyList<BarcodeItemVM> Rows, int Matching, int PageNumber);
-
         /// <summary>
         /// Value equality over every listed field means two rows with the same text, price, tax and
         /// variant data share one key, so a fit result can be reused for both.

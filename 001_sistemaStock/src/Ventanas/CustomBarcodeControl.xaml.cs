@@ -44,8 +44,6 @@ public partial class CustomBarcodeControl : System.Windows.Controls.UserControl
     private bool _pendingSelectAll;
     internal const int IdBatchSize = 500;
     private Task _priceListsLoadTask;
-    private sealed record PendingLabelSelection(
-        IReadOnlyCollection<int> ProductIds, string Origen, int MinimumLoad);
     private PendingLabelSelection _pendingLabelSelection;
     private int _productLoadsStarted;
     private const string AllCategories = "Todas las categorías";
@@ -146,17 +144,17 @@ public partial class CustomBarcodeControl : System.Windows.Controls.UserControl
     internal static BarcodeItemVM CreateProductItem(Producto p, bool loadImages, IReadOnlyCollection<int> activeListIds)
     {
         var item = new BarcodeItemVM(
-            cb: p.CodigoBarra ?? string.Empty,
-            art: p.Articulo ?? string.Empty,
-            precio: p.PrecioVenta,
-            ivaPorc: p.AlicuotaIva,
-            sel: false,
-            precio2: p.PrecioVenta2,
-            precio3: p.PrecioVenta3,
-            precio4: p.PrecioVenta4,
-            precio5: p.PrecioVenta5,
+            code: p.CodigoBarra ?? string.Empty,
+            articulo: p.Articulo ?? string.Empty,
+            price: p.PrecioVenta,
+            iva: p.AlicuotaIva,
+            isCustom: false,
+            price2: p.PrecioVenta2,
+            price3: p.PrecioVenta3,
+            price4: p.PrecioVenta4,
+            price5: p.PrecioVenta5,
             dato: p.Dato,
-            unidad: p.UnidadMedida,
+            unidadMedida: p.UnidadMedida,
             talle: p.Talle,
             color: p.Color,
             marca: p.Marca,
@@ -165,7 +163,7 @@ public partial class CustomBarcodeControl : System.Windows.Controls.UserControl
             imagenUrl: p.ImagenUrl,
             imagenPath: p.ImagenPath,
             productId: p.Id,
-            loadImages: loadImages,
+            loadThumbnail: loadImages,
             parentProductId: p.PadreID);
         RestorePrintChoices(item, activeListIds);
         return item;
