@@ -64,16 +64,6 @@ namespace sistemaStock.Helpers
            || it.Descripcion.Equals("Saldo a Favor", StringComparison.OrdinalIgnoreCase);
 }
 
-        /// <summary>
-        /// Returns the first argument with visible text, trimmed; null entries are skipped, and an
-        /// empty list or all-blank input yields an empty string.
-        /// </summary>
-        internal static string PrimerValorNoVacio(params string[] valores)
-{
-    foreach (var valor in valores)
-        if (!string.IsNullOrWhiteSpace(valor)) return valor.Trim();
-    return string.Empty;
-}
 
 
 

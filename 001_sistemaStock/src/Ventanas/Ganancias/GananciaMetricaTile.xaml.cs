@@ -79,7 +79,7 @@ namespace sistemaStock.Ventanas.Ganancias
             // up is success and down is danger, whatever the metric means.
             var clave = !direccionConColor || chip.Tendencia == GananciasTendencia.Igual
                 ? "AppMutedTextBrush"
-                : chip.Tendencia == GananciasTendencia.Subio
+                : chip.Tendencia == GananciasTendencia.Sube
                     ? "AppSuccessForegroundBrush"
                     : "AppDangerForegroundBrush";
             bloque.SetResourceReference(TextBlock.ForegroundProperty, clave);
