@@ -201,19 +201,19 @@ namespace sistemaStock.Helpers
                 @"<p class=""customer-associated-date""><strong>Fecha del comprobante asociado: </strong>{0}</p>");
 
             // Ítems (omitimos líneas especiales)
-            var itemsLocal = (items ?? Enumerable.Empty<VentaItem>()).Where(i => !IsItemBonificacionGlobal(i) && !IsItemRecargoGlobal(i) && !IsItemSeguroCaucion(i)).ToList();
+            var itemsLocal = (items ?? Enumerable.Empty<VentaItem>()).Where(i => !EsItemDescuento(i) && !EsItemRecargo(i) && !IsItemSeguroCaucion(i)).ToList();
             var itemsTotalAntesAjustes = itemsLocal.Sum(it => it.Total);
             // An explicit global discount argument takes priority. Only when it is zero or
             // negative is the discount taken from the special bonus lines, whose totals are
             // negative, hence the absolute value.
             var descuentoGlobalFinal = descuentoGlobal > 0
                 ? Math.Round(descuentoGlobal, 2, MidpointRounding.AwayFromZero)
-                : items?.Where(IsItemBonificacionGlobal).Sum(it => Math.Abs(Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))) ?? 0m;
+                : items?.Where(EsItemDescuento).Sum(it => Math.Abs(Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))) ?? 0m;
             // Same rule as the discount: the argument wins when positive, otherwise the surcharge
             // lines are summed. Negative surcharge lines count as zero.
             var recargoGlobalFinal = recargoGlobal > 0
                 ? Math.Round(recargoGlobal, 2, MidpointRounding.AwayFromZero)
-                : items?.Where(IsItemRecargoGlobal).Sum(it => Math.Max(0, Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))) ?? 0m;
+                : items?.Where(EsItemRecargo).Sum(it => Math.Max(0, Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))) ?? 0m;
 
             // IVA is recomputed from quantity, unit price and rate, not from stored line totals.
             var lineasIva = itemsLocal
@@ -279,13 +279,13 @@ namespace sistemaStock.Helpers
             var subtotal = itemsLocal.Select(it => Math.Round(it.Total, 2, MidpointRounding.AwayFromZero)).ToList();
             // Discounts are listed per bonus line. If there are none, the single global discount
             // is used so the row still appears.
-            var descuentos = itemsList.Where(IsItemBonificacionGlobal).Select(it => Math.Abs(Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))).ToList();
+            var descuentos = itemsList.Where(EsItemDescuento).Select(it => Math.Abs(Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))).ToList();
             if (!descuentos.Any() && descuentoGlobalFinal > 0)
             {
                 descuentos.Add(Math.Round(descuentoGlobalFinal, 2, MidpointRounding.AwayFromZero));
             }
             // Same fallback for surcharges. Negative surcharge lines count as zero.
-            var recargos = itemsList.Where(IsItemRecargoGlobal).Select(it => Math.Max(0, Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))).ToList();
+            var recargos = itemsList.Where(EsItemRecargo).Select(it => Math.Max(0, Math.Round(it.Total, 2, MidpointRounding.AwayFromZero))).ToList();
             if (!recargos.Any() && recargoGlobalFinal > 0)
             {
                 recargos.Add(Math.Round(recargoGlobalFinal, 2, MidpointRounding.AwayFromZero));

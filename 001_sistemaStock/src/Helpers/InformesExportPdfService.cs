@@ -218,7 +218,7 @@ namespace sistemaStock.Helpers
                             column.Item().PaddingTop(7)
                                 .Text("Los kg y las unidades se muestran por producto; no se suman entre sí.")
                                 .FontSize(7.5f)
-                                .FontColor(ReportPdfDesign.TextMuted);
+                                .FontColor(ReportPdfDesign.Muted);
                         }
 
                         // The section title and its count are drawn before the empty check, so an
@@ -272,7 +272,7 @@ namespace sistemaStock.Helpers
                                     : "Nunca", i, derecha: true);
                                 Celda(table, FormatearMoneda(fila.InmovilizadoVenta), i, derecha: true);
                                 Celda(table, FormatearMoneda(fila.MargenInmovilizado), i, derecha: true,
-                                    color: fila.MargenInmovilizado < 0 ? ReportPdfDesign.Negative : null);
+                                    color: fila.MargenInmovilizado < 0 ? ReportPdfDesign.Danger : null);
                                 Celda(table, fila.Sugerencia, i);
                             }
                         });
@@ -436,7 +436,7 @@ namespace sistemaStock.Helpers
                                     Celda(table, FmtMoneda(fila.Ventas), i, derecha: true);
                                     Celda(table, FmtMoneda(fila.Costo), i, derecha: true);
                                     Celda(table, FmtMoneda(fila.Ganancia), i, derecha: true, fuerte: true,
-                                        color: fila.Ganancia < 0 ? ReportPdfDesign.Negative : null);
+                                        color: fila.Ganancia < 0 ? ReportPdfDesign.Danger : null);
                                     Celda(table, fila.Margen, i, derecha: true);
                                     // A zero no-cost amount is left blank instead of printing a
                                     // zero currency value, both per row and in the total.
@@ -465,7 +465,7 @@ namespace sistemaStock.Helpers
 
                         if (!string.IsNullOrWhiteSpace(datos.Nota))
                         {
-                            column.Item().PaddingTop(10).Text(datos.Nota).FontSize(7.5f).FontColor(ReportPdfDesign.TextMuted);
+                            column.Item().PaddingTop(10).Text(datos.Nota).FontSize(7.5f).FontColor(ReportPdfDesign.Muted);
                         }
                     });
 
@@ -483,7 +483,7 @@ namespace sistemaStock.Helpers
             page.Size(size);
             page.Margin(12, Unit.Millimetre);
             page.PageColor(Colors.White);
-            page.DefaultTextStyle(x => x.FontFamily("Segoe UI").FontSize(FuenteBase).FontColor(ReportPdfDesign.TextPrimary));
+            page.DefaultTextStyle(x => x.FontFamily("Segoe UI").FontSize(FuenteBase).FontColor(ReportPdfDesign.Ink));
         }
 
         /// <summary>
@@ -504,24 +504,24 @@ namespace sistemaStock.Helpers
 
             column.Item()
                 .PaddingTop(13)
-                .Background(ReportPdfDesign.Panel)
+                .Background(ReportPdfDesign.Surface)
                 .BorderLeft(3)
                 .BorderColor(ReportPdfDesign.Accent)
                 .PaddingHorizontal(9)
                 .PaddingVertical(6)
                 .Text(text =>
                 {
-                    text.Span("FILTROS   ").FontSize(7).SemiBold().FontColor(ReportPdfDesign.TextMuted).LetterSpacing(0.4f);
+                    text.Span("FILTROS   ").FontSize(7).SemiBold().FontColor(ReportPdfDesign.Muted).LetterSpacing(0.4f);
 
                     for (var i = 0; i < aplicables.Count; i++)
                     {
                         if (i > 0)
                         {
-                            text.Span("   ·   ").FontSize(8).FontColor(ReportPdfDesign.BorderLight);
+                            text.Span("   ·   ").FontSize(8).FontColor(ReportPdfDesign.Line);
                         }
 
-                        text.Span(aplicables[i].Etiqueta + ": ").FontSize(8).SemiBold().FontColor(ReportPdfDesign.TextMuted);
-                        text.Span(aplicables[i].Valor).FontSize(FuenteBase).FontColor(ReportPdfDesign.TextPrimary);
+                        text.Span(aplicables[i].Etiqueta + ": ").FontSize(8).SemiBold().FontColor(ReportPdfDesign.Muted);
+                        text.Span(aplicables[i].Valor).FontSize(FuenteBase).FontColor(ReportPdfDesign.Ink);
                     }
                 });
         }
@@ -587,20 +587,20 @@ namespace sistemaStock.Helpers
                              && !string.Equals(kpi.Valor, "No calculable", StringComparison.Ordinal)
                              && !string.Equals(kpi.Valor, "—", StringComparison.Ordinal);
 
-            var acento = tieneValor ? ReportPdfDesign.Accent : ReportPdfDesign.TextMuted;
+            var acento = tieneValor ? ReportPdfDesign.Accent : ReportPdfDesign.Muted;
 
-            container.Background(ReportPdfDesign.Panel)
+            container.Background(ReportPdfDesign.Surface)
                 .BorderBottom(2)
                 .BorderColor(acento)
                 .Padding(9)
                 .Column(column =>
                 {
-                    column.Item().Text(kpi.Etiqueta.ToUpperInvariant()).FontSize(7).SemiBold().FontColor(ReportPdfDesign.TextMuted).LetterSpacing(0.3f);
+                    column.Item().Text(kpi.Etiqueta.ToUpperInvariant()).FontSize(7).SemiBold().FontColor(ReportPdfDesign.Muted).LetterSpacing(0.3f);
                     column.Item().PaddingTop(4).Text(kpi.Valor).FontSize(13).SemiBold().FontColor(acento);
 
                     if (!string.IsNullOrWhiteSpace(kpi.Detalle))
                     {
-                        column.Item().PaddingTop(3).Text(kpi.Detalle).FontSize(7).FontColor(ReportPdfDesign.TextMuted);
+                        column.Item().PaddingTop(3).Text(kpi.Detalle).FontSize(7).FontColor(ReportPdfDesign.Muted);
                     }
                 });
         }
@@ -609,7 +609,7 @@ namespace sistemaStock.Helpers
         {
             column.Item().PaddingTop(16).Text(text =>
             {
-                text.Span(titulo).FontSize(11).SemiBold().FontColor(ReportPdfDesign.TextPrimary);
+                text.Span(titulo).FontSize(11).SemiBold().FontColor(ReportPdfDesign.Ink);
 
                 if (cantidad.HasValue)
                 {
@@ -620,25 +620,25 @@ namespace sistemaStock.Helpers
                 }
             });
 
-            column.Item().PaddingTop(3).LineHorizontal(1).LineColor(ReportPdfDesign.BorderLight);
+            column.Item().PaddingTop(3).LineHorizontal(1).LineColor(ReportPdfDesign.Line);
         }
 
         private static void SinDatos(ColumnDescriptor column, string mensaje)
         {
-            column.Item().PaddingTop(8).Text(mensaje).FontSize(9).FontColor(ReportPdfDesign.TextMuted);
+            column.Item().PaddingTop(8).Text(mensaje).FontSize(9).FontColor(ReportPdfDesign.Muted);
         }
 
         private static void Aviso(ColumnDescriptor column, string mensaje)
         {
             column.Item().PaddingTop(11)
-                .Background(ReportPdfDesign.Panel)
+                .Background(ReportPdfDesign.Surface)
                 .BorderLeft(3)
-                .BorderColor(ReportPdfDesign.Caution)
+                .BorderColor(ReportPdfDesign.Warning)
                 .PaddingHorizontal(9)
                 .PaddingVertical(6)
                 .Text(mensaje)
                 .FontSize(8)
-                .FontColor(ReportPdfDesign.Caution);
+                .FontColor(ReportPdfDesign.Warning);
         }
 
         /// <summary>
@@ -647,7 +647,7 @@ namespace sistemaStock.Helpers
         private static void Destacado(ColumnDescriptor column, string mensaje)
         {
             column.Item().PaddingTop(11)
-                .Background(ReportPdfDesign.Panel)
+                .Background(ReportPdfDesign.Surface)
                 .BorderLeft(3)
                 .BorderColor(ReportPdfDesign.Accent)
                 .PaddingHorizontal(9)
@@ -666,24 +666,24 @@ namespace sistemaStock.Helpers
         {
             column.Item()
                 .PaddingTop(11)
-                .Background(ReportPdfDesign.Panel)
+                .Background(ReportPdfDesign.Surface)
                 .BorderLeft(3)
-                .BorderColor(ReportPdfDesign.Caution)
+                .BorderColor(ReportPdfDesign.Warning)
                 .PaddingHorizontal(9)
                 .PaddingVertical(7)
                 .Column(bloque =>
                 {
-                    bloque.Item().Text("Informe parcial").FontSize(10).SemiBold().FontColor(ReportPdfDesign.Caution);
-                    bloque.Item().PaddingTop(3).Text("Los totales son subtotales de los aportes que pudieron representarse; los que quedaron afuera se listan al final del informe.").FontSize(8).FontColor(ReportPdfDesign.TextPrimary);
+                    bloque.Item().Text("Informe parcial").FontSize(10).SemiBold().FontColor(ReportPdfDesign.Warning);
+                    bloque.Item().PaddingTop(3).Text("Los totales son subtotales de los aportes que pudieron representarse; los que quedaron afuera se listan al final del informe.").FontSize(8).FontColor(ReportPdfDesign.Ink);
 
                     if (datos.MetricasParciales.Count > 0)
                     {
-                        bloque.Item().PaddingTop(3).Text("Métricas parciales: " + string.Join(", ", datos.MetricasParciales.Select(DescribirMetricaParcial))).FontSize(8).FontColor(ReportPdfDesign.TextMuted);
+                        bloque.Item().PaddingTop(3).Text("Métricas parciales: " + string.Join(", ", datos.MetricasParciales.Select(DescribirMetricaParcial))).FontSize(8).FontColor(ReportPdfDesign.Muted);
                     }
 
                     if (!datos.MargenesCalculables)
                     {
-                        bloque.Item().PaddingTop(3).Text("Ganancia y margen: No calculable; costo y venta no comparten el mismo conjunto de renglones.").FontSize(8).SemiBold().FontColor(ReportPdfDesign.Caution);
+                        bloque.Item().PaddingTop(3).Text("Ganancia y margen: No calculable; costo y venta no comparten el mismo conjunto de renglones.").FontSize(8).SemiBold().FontColor(ReportPdfDesign.Warning);
                     }
                 });
         }
@@ -766,7 +766,7 @@ namespace sistemaStock.Helpers
                 ? celda.AlignRight().Text(texto)
                 : celda.Text(texto);
 
-            var estilo = bloque.FontSize(8).FontColor(color ?? ReportPdfDesign.TextPrimary);
+            var estilo = bloque.FontSize(8).FontColor(color ?? ReportPdfDesign.Ink);
 
             if (fuerte)
             {
@@ -777,16 +777,16 @@ namespace sistemaStock.Helpers
         private static void CeldaTotal(TableDescriptor table, string texto, bool derecha = true)
         {
             var celda = table.Cell()
-                .Background(ReportPdfDesign.Panel)
+                .Background(ReportPdfDesign.Surface)
                 .BorderTop(1)
-                .BorderColor(ReportPdfDesign.BorderLight)
+                .BorderColor(ReportPdfDesign.Line)
                 .PaddingVertical(6)
                 .PaddingHorizontal(8);
             var bloque = derecha
                 ? celda.AlignRight().Text(texto)
                 : celda.Text(texto);
 
-            bloque.FontSize(8).SemiBold().FontColor(ReportPdfDesign.TextPrimary);
+            bloque.FontSize(8).SemiBold().FontColor(ReportPdfDesign.Ink);
         }
 
         #endregion
@@ -915,7 +915,7 @@ namespace sistemaStock.Helpers
                     Celda(table, FormatearMoneda(issue.PrecioVenta), i, derecha: true);
                     // A positive difference is drawn in the negative colour, since here it
                     // measures how far sale price falls under cost.
-                    Celda(table, FormatearMoneda(issue.Diferencia), i, derecha: true, fuerte: true, color: issue.Diferencia > 0 ? ReportPdfDesign.Negative : ReportPdfDesign.TextPrimary);
+                    Celda(table, FormatearMoneda(issue.Diferencia), i, derecha: true, fuerte: true, color: issue.Diferencia > 0 ? ReportPdfDesign.Danger : ReportPdfDesign.Ink);
                 }
 
                 CeldaTotal(table, "IMPACTO LISTADO", derecha: false);
@@ -974,14 +974,14 @@ namespace sistemaStock.Helpers
 
             if (grupo.MetricasParciales.Count == 0)
             {
-                celda.Text("Completo").FontSize(7.5f).FontColor(ReportPdfDesign.TextMuted);
+                celda.Text("Completo").FontSize(7.5f).FontColor(ReportPdfDesign.Muted);
                 return;
             }
 
             celda.Column(bloque =>
             {
-                bloque.Item().Text("Parcial").FontSize(8).SemiBold().FontColor(ReportPdfDesign.Caution);
-                bloque.Item().PaddingTop(2).Text(string.Join(", ", grupo.MetricasParciales.Select(DescribirMetricaGrupo))).FontSize(7).FontColor(ReportPdfDesign.TextMuted);
+                bloque.Item().Text("Parcial").FontSize(8).SemiBold().FontColor(ReportPdfDesign.Warning);
+                bloque.Item().PaddingTop(2).Text(string.Join(", ", grupo.MetricasParciales.Select(DescribirMetricaGrupo))).FontSize(7).FontColor(ReportPdfDesign.Muted);
             });
         }
 
@@ -1075,11 +1075,11 @@ namespace sistemaStock.Helpers
             // The potential value is the sum of stock times sale price over the listed rows, e.g.
             // 3 units at 100 plus 2.5 kg at 40 gives 400.
             column.Item().PaddingTop(6)
-                .Background(ReportPdfDesign.Panel)
+                .Background(ReportPdfDesign.Surface)
                 .Padding(8)
                 .AlignRight()
                 .Text("Valor potencial del stock listado a precio de venta: " + FormatearMoneda(filas.Sum(f => f.Stock * f.Precio)))
-                .FontSize(8).SemiBold().FontColor(ReportPdfDesign.TextPrimary);
+                .FontSize(8).SemiBold().FontColor(ReportPdfDesign.Ink);
         }
 
         private static void TablaMasVendidos(ColumnDescriptor column, IReadOnlyList<InformeVentasPdfFilaProducto> filas, CancellationToken token)
@@ -1160,7 +1160,7 @@ namespace sistemaStock.Helpers
                     Celda(table, FormatearMoneda(fila.Ventas), i, derecha: true);
                     Celda(table, FormatearMoneda(fila.Costo), i, derecha: true);
                     Celda(table, FormatearMoneda(fila.Ganancia), i, derecha: true, fuerte: true,
-                        color: fila.Ganancia < 0 ? ReportPdfDesign.Negative : ReportPdfDesign.Positive);
+                        color: fila.Ganancia < 0 ? ReportPdfDesign.Danger : ReportPdfDesign.Positive);
                     // The percentage is formatted as a plain amount with a sign appended, not as a
                     // currency.
                     Celda(table, ReportPdfDesign.FormatAmount(fila.Porcentaje) + "%", i, derecha: true);
@@ -1318,7 +1318,7 @@ namespace sistemaStock.Helpers
                     var fila = filas[i];
                     Celda(table, fila.Nombre, i, fuerte: true);
                     Celda(table, dinero(fila.Ganancia), i, derecha: true, fuerte: true,
-                        color: fila.Ganancia < 0 ? ReportPdfDesign.Negative : ReportPdfDesign.Positive);
+                        color: fila.Ganancia < 0 ? ReportPdfDesign.Danger : ReportPdfDesign.Positive);
                     Celda(table, fila.Margen, i, derecha: true);
                     Celda(table, dinero(fila.Ventas), i, derecha: true);
                 }
@@ -1339,7 +1339,7 @@ namespace sistemaStock.Helpers
             if (ranking.TotalFilas > filas.Count)
             {
                 column.Item().PaddingTop(6).Text($"Se listan los {filas.Count.ToString("N0", Cultura)} de mayor ganancia de {ranking.TotalFilas.ToString("N0", Cultura)}.")
-                    .FontSize(7.5f).FontColor(ReportPdfDesign.TextMuted);
+                    .FontSize(7.5f).FontColor(ReportPdfDesign.Muted);
             }
         }
 

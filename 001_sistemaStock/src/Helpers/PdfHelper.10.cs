@@ -267,8 +267,8 @@ namespace sistemaStock.Helpers
                 {
                     if (contexto.mostrarIvaEscalonado)
                     {
-                        var ivaEscalonado = new PdfHelper.fnt();
-                        ivaEscalonado.awcd = estadoFiscal;
+                        var ivaEscalonado = new PdfHelper.IvaDiscriminadoContexto();
+                        ivaEscalonado.ticket = estadoFiscal;
                         // All three VAT columns get equal relative widths. Thermal formats use 6
                         // for each and A4 uses 5.
                         var (aliCol, baseCol, ivaCol) = contexto.formato switch
@@ -283,7 +283,7 @@ namespace sistemaStock.Helpers
 
                         col.Item()
                             .PaddingVertical(Mm(1))
-                            .Column(ivaEscalonado.awcg);
+                            .Column(ivaEscalonado.ComponerIvaDiscriminado);
                     }
                     else
                     {

@@ -72,19 +72,19 @@ namespace sistemaStock.Helpers
                     c.RelativeColumn(4f);
                 });
                 t.Cell().AlignLeft().Text("Subtotal");
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.subtotalConv, awbv.contexto.moneda, simboloDesdeConfig: true));
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.subtotalConv, awbv.contexto.moneda, sufijo: true));
                 // Discounts and surcharges print only when strictly positive. Discounts get a
                 // literal "-" prefix, so the stored amount is expected to be non-negative.
                 if (awbv.contexto.descuentosConv > 0m)
                 {
                     t.Cell().AlignLeft().Text("Descuentos:");
-                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(awbv.contexto.descuentosConv, awbv.contexto.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(awbv.contexto.descuentosConv, awbv.contexto.moneda, sufijo: true));
                 }
 
                 if (awbv.contexto.recargoConv > 0m)
                 {
                     t.Cell().AlignLeft().Text("Recargos:");
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.recargoConv, awbv.contexto.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.recargoConv, awbv.contexto.moneda, sufijo: true));
                 }
 
                 // The operation total and the balance line appear only when a positive fiscal
@@ -93,9 +93,9 @@ namespace sistemaStock.Helpers
                 if (saldoFavorFiscalConv > 0m)
                 {
                     t.Cell().AlignLeft().Text("Total de la operación:");
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.totalConv, awbv.contexto.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.totalConv, awbv.contexto.moneda, sufijo: true));
                     t.Cell().AlignLeft().Text("Saldo a favor aplicado:");
-                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(saldoFavorFiscalConv, awbv.contexto.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(saldoFavorFiscalConv, awbv.contexto.moneda, sufijo: true));
                 }
 
                 // The label switches to "A PAGAR" under the same condition as the balance rows, so
@@ -103,7 +103,7 @@ namespace sistemaStock.Helpers
                 // other format gets 3 pt.
                 t.Cell().AlignLeft().PaddingTop(PdfHelper.Mm(1.0)).Text((saldoFavorFiscalConv > 0m) ? "A PAGAR" : "TOTAL")
                     .Bold().FontSize((awbv.contexto.formato == TicketFormato.T80) ? (awbv.contexto.spec.FontPt + 4f) : (awbv.contexto.spec.FontPt + 3f));
-                t.Cell().AlignRight().PaddingTop(PdfHelper.Mm(1.0)).Text(PdfHelper.monedas.Formato(netoFinalFiscalConv, awbv.contexto.moneda, simboloDesdeConfig: true))
+                t.Cell().AlignRight().PaddingTop(PdfHelper.Mm(1.0)).Text(PdfHelper.monedas.Formato(netoFinalFiscalConv, awbv.contexto.moneda, sufijo: true))
                     .Bold().FontSize((awbv.contexto.formato == TicketFormato.T80) ? (awbv.contexto.spec.FontPt + 4f) : (awbv.contexto.spec.FontPt + 3f));
             }
 
@@ -127,10 +127,10 @@ namespace sistemaStock.Helpers
                         cd.RelativeColumn(valorColumn);
                     });
                     t.Cell().AlignLeft().Text((saldoFavorFiscalConv > 0m) ? "IVA incluido en la operación:" : "IVA incluido:").FontSize(awbv.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.ivaConv, awbv.contexto.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.ivaConv, awbv.contexto.moneda, sufijo: true));
                     t.Cell().AlignLeft().Text("Otros impuestos nacionales indirectos:").FontSize(awbv.contexto.spec.FontPt - 1f);
                     // The other-taxes amount is always printed as zero.
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, awbv.contexto.moneda, simboloDesdeConfig: true));
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, awbv.contexto.moneda, sufijo: true));
                 });
             }
         }
@@ -168,11 +168,11 @@ namespace sistemaStock.Helpers
             internal void ComponerTablaIva(TableDescriptor t)
             {
                 t.ColumnsDefinition(definirColumnas ?? (definirColumnas = DefinirColumnasIva));
-                // The header delegate is assigned from awbo the first time and then reused from
-                // awbg.
-                t.Header(ticket.awbv.contexto.awbg ?? (ticket.awbv.contexto.awbg = ticket.awbv.contexto.awbo));
+                // The header delegate is assigned from ComponerEncabezadoAlicuotas the first time and
+                // then reused from encabezadoAlicuotas.
+                t.Header(ticket.awbv.contexto.encabezadoAlicuotas ?? (ticket.awbv.contexto.encabezadoAlicuotas = ticket.awbv.contexto.ComponerEncabezadoAlicuotas));
                 t.Cell().ColumnSpan(2u).Text("Importe Neto Gravado").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.importeNetoGravadoConvertido, ticket.awbv.contexto.moneda, simboloDesdeConfig: true))
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.importeNetoGravadoConvertido, ticket.awbv.contexto.moneda, sufijo: true))
                     .SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
                 foreach (IvaCalculationHelper.AlicuotaResumen item in ticket.awbv.contexto.resumenAlicuotas)
                 {
@@ -180,7 +180,7 @@ namespace sistemaStock.Helpers
                     // rather than with their own figure.
                     bool flag = item.Alicuota <= 0m;
                     decimal num;
-                    hs<decimal, decimal, decimal> value;
+                    ConversionAlicuota value;
                     // A per-rate entry in conversionPorAlicuota takes precedence over converting
                     // the raw base here. When no entry exists, the base and the VAT are each
                     // converted separately with the ticket's currency and rate.
@@ -210,21 +210,21 @@ namespace sistemaStock.Helpers
                     // 10.5%".
                     string text = (flag ? "IVA 0%" : $"IVA {item.Alicuota:0.##}%");
                     t.Cell().Text(text).FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num, ticket.awbv.contexto.moneda, simboloDesdeConfig: true))
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num, ticket.awbv.contexto.moneda, sufijo: true))
                         .FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num2, ticket.awbv.contexto.moneda, simboloDesdeConfig: true))
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num2, ticket.awbv.contexto.moneda, sufijo: true))
                         .FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
                 }
 
                 t.Cell().ColumnSpan(2u).Text("IVA total").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.ivaTotalConvertido, ticket.awbv.contexto.moneda, simboloDesdeConfig: true))
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.ivaTotalConvertido, ticket.awbv.contexto.moneda, sufijo: true))
                     .SemiBold()
                     .FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
                 t.Cell().ColumnSpan(2u).Text("Importe Otros Tributos").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, ticket.awbv.contexto.moneda, simboloDesdeConfig: true))
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, ticket.awbv.contexto.moneda, sufijo: true))
                     .SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
                 t.Cell().ColumnSpan(2u).Text("Importe total").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.totalConIvaConvertido, ticket.awbv.contexto.moneda, simboloDesdeConfig: true))
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.totalConIvaConvertido, ticket.awbv.contexto.moneda, sufijo: true))
                     .SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
             }
 

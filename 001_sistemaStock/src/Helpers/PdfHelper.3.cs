@@ -57,7 +57,7 @@ namespace sistemaStock.Helpers
             // The province comes from the sale's issuer first and falls back to the configured
             // billing province; the notice is printed only when a text is found for it.
             bool tieneLeyendaProvincia = TryObtenerLeyendaProvincia(
-                Coalesce(datos.EmisorProvincia, Properties.Settings.Default.ProvinciaFacturacion),
+                PrimerValorNoVacio(datos.EmisorProvincia, Properties.Settings.Default.ProvinciaFacturacion),
                 out string leyendaProvincia);
 
             // Calcular alto según formato
@@ -164,8 +164,8 @@ namespace sistemaStock.Helpers
                             // address are shown.
                             if (datos.EsFiscal && MostrarDatosFiscales)
                             {
-                                string businessName = Coalesce(datos.EmisorRazonSocial, Properties.Settings.Default.RazonSocialEmisor);
-                                string businessAddress = Coalesce(datos.EmisorDomicilio, Properties.Settings.Default.DomicilioComercial);
+                                string businessName = PrimerValorNoVacio(datos.EmisorRazonSocial, Properties.Settings.Default.RazonSocialEmisor);
+                                string businessAddress = PrimerValorNoVacio(datos.EmisorDomicilio, Properties.Settings.Default.DomicilioComercial);
                                 if (!string.IsNullOrWhiteSpace(businessName))
                                     col.Item().AlignCenter().Text(businessName).SemiBold();
                                 if (!string.IsNullOrWhiteSpace(businessAddress))
@@ -174,14 +174,14 @@ namespace sistemaStock.Helpers
                                 // CUIT from the sale wins; the configured number is used only when
                                 // positive, so zero means not configured; the result keeps digits
                                 // only.
-                                string emisorCuit = NormalizarSoloDigitos(Coalesce(
+                                string emisorCuit = NormalizarSoloDigitos(PrimerValorNoVacio(
                                     datos.EmisorCuit,
                                     Properties.Settings.Default.CuitEmisor > 0
                                         ? Properties.Settings.Default.CuitEmisor.ToString()
                                         : null));
                                 if (!string.IsNullOrWhiteSpace(emisorCuit))
                                     infoFiscal.Add($"CUIT: {emisorCuit}");
-                                string ingresosBrutos = Coalesce(
+                                string ingresosBrutos = PrimerValorNoVacio(
                                     datos.EmisorIngresosBrutos,
                                     Properties.Settings.Default.IngresosBrutos > 0
                                         ? Properties.Settings.Default.IngresosBrutos.ToString()
@@ -200,7 +200,7 @@ namespace sistemaStock.Helpers
                                     infoFiscal.Add($"Inicio Act.: {inicioActividades:dd/MM/yyyy}");
                                 if (infoFiscal.Any())
                                     col.Item().AlignCenter().Text(string.Join("  ", infoFiscal));
-                                string condIva = Coalesce(
+                                string condIva = PrimerValorNoVacio(
                                     datos.EmisorCondicionIva,
                                     IvaHelper.NormalizarCondicionIvaEmisor(Properties.Settings.Default.CondicionIvaEmisor));
                                 if (!string.IsNullOrWhiteSpace(condIva))
@@ -210,8 +210,8 @@ namespace sistemaStock.Helpers
                             {
                                 // Non-fiscal names fall back from the business name to the legal
                                 // name to the configured value, in that order.
-                                string businessName = Coalesce(datos.EmisorBusinessName, datos.EmisorRazonSocial, Properties.Settings.Default.BusinessName);
-                                string businessAddress = Coalesce(datos.EmisorBusinessAddress, datos.EmisorDomicilio, Properties.Settings.Default.BusinessAddress);
+                                string businessName = PrimerValorNoVacio(datos.EmisorBusinessName, datos.EmisorRazonSocial, Properties.Settings.Default.BusinessName);
+                                string businessAddress = PrimerValorNoVacio(datos.EmisorBusinessAddress, datos.EmisorDomicilio, Properties.Settings.Default.BusinessAddress);
                                 if (!string.IsNullOrWhiteSpace(businessName))
                                     col.Item().AlignCenter().Text(businessName).SemiBold();
                                 if (!string.IsNullOrWhiteSpace(businessAddress))

@@ -232,7 +232,7 @@ namespace sistemaStock.Helpers
             // Global discount, global surcharge and card surcharge lines are left out of the item
             // list. They appear only as separate totals, so showing them here would count them
             // twice.
-            var itemsParaMostrar = itemsList.Where(it => !EsDescuentoGeneral(it) && !EsRecargoGeneral(it) && !EsRecargoTarjeta(it)).ToList();
+            var itemsParaMostrar = itemsList.Where(it => !EsItemDescuento(it) && !EsItemRecargo(it) && !EsRecargoTarjeta(it)).ToList();
 
             var spec     = SFiscal(formato);          // Font/Width/Height base
             var notaLineas = ConstruirLineasNotaFiscal(notaMetadata);
@@ -277,14 +277,14 @@ namespace sistemaStock.Helpers
             var arcaLogo     = LoadArcaLogoBytes();
 
             // Datos fiscales del EMISOR desde la venta o desde Settings.
-            var razonEmisor  = First(cfg.EmisorRazonSocial, Settings.Default.RazonSocialEmisor);
-            var domicilioEmisor = First(cfg.EmisorDomicilio, Settings.Default.DomicilioComercial);
-            var condicionEmisor = First(cfg.EmisorCondicionIva, IvaHelper.NormalizarCondicionIvaEmisor(Settings.Default.CondicionIvaEmisor));
-            var ingresosBrutosEmisor = First(
+            var razonEmisor  = PrimerValorNoVacio(cfg.EmisorRazonSocial, Settings.Default.RazonSocialEmisor);
+            var domicilioEmisor = PrimerValorNoVacio(cfg.EmisorDomicilio, Settings.Default.DomicilioComercial);
+            var condicionEmisor = PrimerValorNoVacio(cfg.EmisorCondicionIva, IvaHelper.NormalizarCondicionIvaEmisor(Settings.Default.CondicionIvaEmisor));
+            var ingresosBrutosEmisor = PrimerValorNoVacio(
                 cfg.EmisorIngresosBrutos,
                 Settings.Default.IngresosBrutos > 0 ? Settings.Default.IngresosBrutos.ToString() : string.Empty);
-            var provinciaEmisor = First(cfg.EmisorProvincia, Settings.Default.ProvinciaFacturacion);
-            var cuitEmisor = First(
+            var provinciaEmisor = PrimerValorNoVacio(cfg.EmisorProvincia, Settings.Default.ProvinciaFacturacion);
+            var cuitEmisor = PrimerValorNoVacio(
                 cfg.EmisorCuit,
                 Settings.Default.CuitEmisor > 0 ? Settings.Default.CuitEmisor.ToString() : string.Empty);
             DateTime? inicioActEmisor = cfg.EmisorFechaInicioActividades
@@ -339,12 +339,12 @@ namespace sistemaStock.Helpers
             // so the absolute value turns them into a positive amount to subtract.
             var descuentosRaw = descuentoGlobal > 0m
                 ? decimal.Round(descuentoGlobal, 2, MidpointRounding.AwayFromZero)
-                : Math.Abs(itemsList.Where(EsDescuentoGeneral).Sum(it => decimal.Round(it.Total, 2, MidpointRounding.AwayFromZero)));
+                : Math.Abs(itemsList.Where(EsItemDescuento).Sum(it => decimal.Round(it.Total, 2, MidpointRounding.AwayFromZero)));
             // Works the same way as the discount. Each surcharge line is clamped at zero, so a
             // negative surcharge line can never lower the total.
             var recargoGlobalRaw = recargoGlobal > 0m
                 ? decimal.Round(recargoGlobal, 2, MidpointRounding.AwayFromZero)
-                : itemsList.Where(EsRecargoGeneral)
+                : itemsList.Where(EsItemRecargo)
                     .Sum(it => Math.Max(0m, decimal.Round(it.Total, 2, MidpointRounding.AwayFromZero)));
             // The floor at zero keeps the total from going negative when the discount exceeds
             // subtotal plus surcharge. This value is replaced a few lines below by the total from
@@ -414,7 +414,7 @@ namespace sistemaStock.Helpers
                 .ToList();
 
             var descuentosOriginales = itemsList
-                .Where(EsDescuentoGeneral)
+                .Where(EsItemDescuento)
                 .Select(it => Math.Abs(decimal.Round(it.Total, 2, MidpointRounding.AwayFromZero)))
                 .ToList();
 
@@ -424,7 +424,7 @@ namespace sistemaStock.Helpers
                 descuentosOriginales.Add(decimal.Round(descuentosRaw, 2, MidpointRounding.AwayFromZero));
 
             var recargosOriginales = itemsList
-                .Where(EsRecargoGeneral)
+                .Where(EsItemRecargo)
                 .Select(it => Math.Max(0m, decimal.Round(it.Total, 2, MidpointRounding.AwayFromZero)))
                 .ToList();
 

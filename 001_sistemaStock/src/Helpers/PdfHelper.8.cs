@@ -50,7 +50,7 @@ namespace sistemaStock.Helpers
         {
             QuestPDF.Settings.License = LicenseType.Community;
             // ---- 1. Dimensiones de página -----------------------------------------------------
-            var spec = GetSpec(formato);
+            var spec = SNF(formato);
 
             // Without a date the ticket is stamped with the local time at generation.
             DateTime fechaEmi = fecha ?? DateTime.Now;

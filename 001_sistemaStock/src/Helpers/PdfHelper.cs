@@ -36,6 +36,56 @@ namespace sistemaStock.Helpers
 
         internal static bool MostrarDatosFiscales => BusinessRegion.FiscalEnabled;
 
+        internal static bool EsItemRecargo(VentaItem it)
+        {
+            return (it.Articulo != null && string.Equals(it.Articulo, "Recargo", StringComparison.OrdinalIgnoreCase)) ||
+                   (it.Descripcion != null && string.Equals(it.Descripcion, "Recargo", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Líneas artificiales de descuento o recargo global: no son productos.</summary>
+        internal static bool EsItemAjuste(VentaItem it) => EsItemDescuento(it) || EsItemRecargo(it);
+
+        /// <summary>Recargo por pago con tarjeta: una línea «Recargo …» que nombra la tarjeta.</summary>
+        private static bool EsRecargoTarjeta(VentaItem it)
+        {
+            var texto = it.Descripcion ?? it.Articulo;
+            return texto != null
+                && texto.TrimStart().StartsWith("Recargo", StringComparison.OrdinalIgnoreCase)
+                && texto.Contains("tarjeta", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// True cuando los importes de los items ya están en la moneda del comprobante (moneda
+        /// extranjera cuyo precio guardado coincide con el original), así no se convierten dos veces.
+        /// </summary>
+        private static bool ItemsAlreadyInTargetCurrency(IReadOnlyList<VentaItem> items, string moneda)
+        {
+            if (SaleAmountsHelper.IsLocal(moneda))
+                return false;
+            var lista = (items ?? Array.Empty<VentaItem>()).Where(it => it != null && !EsItemAjuste(it)).ToList();
+            if (lista.Count == 0)
+                return false;
+            return lista.All(it => string.Equals(it.MonedaId, moneda, StringComparison.OrdinalIgnoreCase)
+                && it.PrecioOriginal != 0m
+                && it.PrecioVenta == it.PrecioOriginal);
+        }
+
+        /// <summary>
+        /// Tasa única del comprobante: la cotización guardada en los items de la venta (la histórica),
+        /// 1 en moneda local.
+        /// </summary>
+        private static decimal ResolveComprobanteExchangeRate(IConfirmarVentaData datos)
+        {
+            var moneda = datos.MonedaReferencia;
+            if (!SaleAmountsHelper.IsUsd(moneda))
+                return 1m;
+            var cotizacion = (datos.Items ?? new List<VentaItem>())
+                .Where(it => it != null && it.MonedaCotizacion > 1m)
+                .Select(it => it.MonedaCotizacion)
+                .FirstOrDefault();
+            return SaleAmountsHelper.HistoricalRate(moneda, cotizacion);
+        }
+
         private static string GetTicketFontFamily(TicketFormato formato)
         {
             return formato switch
