@@ -12,7 +12,7 @@ using System;
 internal sealed record GananciasHistorialSolicitud(
     DateTime Desde,
     DateTime Hasta,
-    string Vendedor);
+    string Vendedor = null);
 
 /// <summary>Solicitud inmutable para cargar la tabla de caja del período.</summary>
 internal sealed record GananciasCajaSolicitud(

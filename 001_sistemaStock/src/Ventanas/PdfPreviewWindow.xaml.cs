@@ -102,6 +102,20 @@ namespace sistemaStock.Ventanas
             await LoadDocumentAsync(_loadCts.Token);
         }
 
+        private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            // Con un diálogo propio abierto (por ejemplo «Guardar como») la ventana queda
+            // deshabilitada o con un popup habilitado: cerrarla dejaría ese diálogo huérfano, así
+            // que el cierre se cancela hasta que el diálogo termine.
+            var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            if (handle == IntPtr.Zero)
+                return;
+
+            var popup = GetWindow(handle, GwEnabledPopup);
+            if (!IsWindowEnabled(handle) || (popup != IntPtr.Zero && popup != handle))
+                e.Cancel = true;
+        }
+
         private void OnClosed(object? sender, EventArgs e)
         {
             // Cancelling makes the pending load dispose its result rather than attach it to a
