@@ -571,7 +571,7 @@ namespace sistemaStock.Helpers
                     {
                         new ComprobanteA4Moderno.Campo(tipoDocCliente, ComprobanteA4Moderno.FormatearDocumento(tipoDocCliente, nroDocCliente)),
                         new ComprobanteA4Moderno.Campo("Condición frente al IVA", dataLocal.CondicionIvaReceptorSeleccionada ?? string.Empty),
-                        new ComprobanteA4Moderno.Campo(pagoDatosModerno.Etiqueta.Trim().TrimEnd(':'), HttpUtility.HtmlDecode(pagoDatosModerno.Valor)),
+                        new ComprobanteA4Moderno.Campo(pagoDatosModerno.Label.Trim().TrimEnd(':'), HttpUtility.HtmlDecode(pagoDatosModerno.Valor)),
                     },
                     ClienteDerecha = new[]
                     {
@@ -625,7 +625,7 @@ namespace sistemaStock.Helpers
 
             var pagoDatos = ConstruirMetodoPagoHtml(dataLocal, monedaCodigo);
             html = html
-                .Replace("{PAGO_TITULO}", pagoDatos.Etiqueta)
+                .Replace("{PAGO_TITULO}", pagoDatos.Label)
                 .Replace("{CONDICION_VENTA}", pagoDatos.Valor)
                 .Replace("{VENDEDOR_BLOQUE}", vendedorBloque)
                 .Replace("{ITEMS_ROWS}", itemsRows)

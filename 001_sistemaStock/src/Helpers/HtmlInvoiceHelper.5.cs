@@ -598,7 +598,7 @@ namespace sistemaStock.Helpers
             var filas = new List<FilaItemNoFiscal>();
             foreach (var it in items)
             {
-                var cantidadTexto = HttpUtility.HtmlEncode(PesoHelper.Format(it.Cantidad, it.VentaPorPeso, showThousands: true));
+                var cantidadTexto = HttpUtility.HtmlEncode(PesoHelper.Format(it.Cantidad, it.VentaPorPeso));
                 // Amounts already in the target currency are only rounded. All others are
                 // converted with the rate at two decimals.
                 var precioItem = itemsEnMonedaDestino

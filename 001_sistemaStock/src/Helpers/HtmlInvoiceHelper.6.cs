@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using sistemaStock.Services;
-using static sistemaStock.Helpers.GeneradorFacturaDinamica;
 
 namespace sistemaStock.Helpers
 {
@@ -124,8 +123,10 @@ namespace sistemaStock.Helpers
                     columnas.Add(new("Importe", true, true));
                 }
                 var filas = remito.Items.Select(item => new ComprobanteA4Moderno.Fila(
-                    new[] { item.DescripcionCompleta, FirstNonEmpty(item.CodigoBarra, "-"), FormatearCantidadRemitoA4(item) },
-                    remito.MostrarPrecios ? new[] { FormatearImporteItemRemitoA4(item.PrecioUnitario, remito), FormatearImporteItemRemitoA4(item.Importe, remito) } : Array.Empty<string>())).ToList();
+                    new[] { item.DescripcionCompleta, FirstNonEmpty(item.CodigoBarra, "-"), FormatearCantidadRemitoA4(item) }
+                        .Concat(remito.MostrarPrecios ? new[] { FormatearImporteItemRemitoA4(item.PrecioUnitario, remito), FormatearImporteItemRemitoA4(item.Importe, remito) } : Array.Empty<string>())
+                        .Select(celda => System.Web.HttpUtility.HtmlEncode(celda))
+                        .ToArray())).ToList();
                 var totales = new List<ComprobanteA4Moderno.LineaTotal>();
                 ComprobanteA4Moderno.LineaTotal? total = null;
                 if (remito.MostrarPrecios)
@@ -520,7 +521,7 @@ namespace sistemaStock.Helpers
             return CurrencyHelper.ConvertAmount(monto, moneda, tasa, 2);
         }
 
-        private static string FormatearMoneda(decimal value, string moneda, bool incluirSufijo)
+        private static string FormatearMoneda(decimal value, string moneda, bool incluirSufijo = false)
         {
             // USD amounts use the plain number with a "USD" suffix; every other currency uses the
             // local currency format and ignores the suffix flag.
