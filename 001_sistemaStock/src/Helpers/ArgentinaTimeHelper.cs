@@ -155,7 +155,7 @@ namespace sistemaStock.Helpers
         /// </summary>
         /// <param name="dt">Fecha y hora a convertir. Se asume UTC si el Kind es Unspecified.</param>
         /// <returns>Fecha y hora convertida.</returns>
-        public static DateTime ToArgentinaTime(DateTime dt)
+        public static DateTime ToArgentinaTime(this DateTime dt)
         {
             var tz = ArgentinaTimeZone;
             // Utc and Local kinds are converted from their real instant; Unspecified is treated as

@@ -81,7 +81,7 @@ public static class NotaPdfRegenerator
         // sources are read.
         if (!forceRegenerate && !string.IsNullOrWhiteSpace(objetivo) && File.Exists(objetivo))
         {
-            return NotaPdfEnsureResult.CreateSuccess(objetivo, regenerated: false);
+            return NotaPdfEnsureResult.CreateSuccess(objetivo, generated: false);
         }
 
         string destino;
@@ -117,7 +117,7 @@ public static class NotaPdfRegenerator
         {
             if (!forceRegenerate && File.Exists(destino))
             {
-                return NotaPdfEnsureResult.CreateSuccess(destino, regenerated: false);
+                return NotaPdfEnsureResult.CreateSuccess(destino, generated: false);
             }
 
             // Fallback chain when the destination cannot be prepared. For a reused stored path,
@@ -313,7 +313,7 @@ public static class NotaPdfRegenerator
                 }
             }
 
-            return NotaPdfEnsureResult.CreateSuccess(destino, regenerated: true);
+            return NotaPdfEnsureResult.CreateSuccess(destino, generated: true);
         }
         finally
         {
@@ -1483,8 +1483,8 @@ public static class NotaPdfRegenerator
                     destino,
                     descuentoGlobal: descuento,
                     recargoGlobal: recargo,
-                    monedaId: moneda,
-                    cotizacion: cotizacion,
+                    moneda: moneda,
+                    tasa: cotizacion,
                     fechaEmision: fechaEmision,
                     tipoCbte: (PdfHelper.TipoCbte)snapshot.Context.TipoComprobanteAfip,
                     notaMetadata: metadata,
@@ -1501,12 +1501,11 @@ public static class NotaPdfRegenerator
                     destino,
                     formato,
                     (PdfHelper.TipoCbte)snapshot.Context.TipoComprobanteAfip,
-                    monedaId: moneda,
-                    cotizacion: cotizacion,
+                    moneda: moneda,
+                    tasa: cotizacion,
                     descuentoGlobal: descuento,
                     recargoGlobal: recargo,
                     copias: 1,
-                    nvLocal: false,
                     fechaEmision: fechaEmision,
                     notaMetadata: metadata,
                     itemsEnMonedaDestino: itemsEnMonedaDestino);
@@ -1529,10 +1528,10 @@ public static class NotaPdfRegenerator
                     destino,
                     descuentoGlobal: descuento,
                     recargoGlobal: recargo,
-                    monedaId: moneda,
-                    cotizacion: cotizacion,
+                    moneda: moneda,
+                    tasa: cotizacion,
                     fechaEmision: fechaEmision,
-                    numeroInterno: numeroInterno,
+                    ticketId: numeroInterno,
                     copias: 1,
                     notaMetadata: metadata,
                     itemsEnMonedaDestino: itemsEnMonedaDestino), cancellationToken).ConfigureAwait(false);
@@ -1551,7 +1550,6 @@ public static class NotaPdfRegenerator
                     descuento,
                     recargo,
                     copias: 1,
-                    nvLocal: false,
                     fechaEmision: fechaEmision,
                     notaMetadata: metadata,
                     itemsEnMonedaDestino: itemsEnMonedaDestino);

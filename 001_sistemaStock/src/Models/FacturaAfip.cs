@@ -5,6 +5,7 @@ namespace sistemaStock.Models
     /// </summary>
     public class FacturaAfip
     {
+        public long Id { get; set; }
         public long VentaId { get; set; }
         public int? PtoVta { get; set; }
         public int? TipoCbte { get; set; }

@@ -2790,7 +2790,7 @@ WHERE Estado = @Pendiente;", new
             {
                 AppLog.Advertencia("AFIP", "ReplayNotaPendiente",
                     "No se encontró una nota pendiente unívoca para actualizar después de emitir AFIP.", "DATO_INCOMPLETO",
-                    data: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = pendiente.VentaId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         ["PendienteId"] = pendiente.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),

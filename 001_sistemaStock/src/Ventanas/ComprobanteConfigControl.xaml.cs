@@ -54,7 +54,7 @@ namespace sistemaStock.Ventanas
 
             // Resolving with fallback may create the client folder; on failure the stored value is
             // still shown so the user can correct it.
-            var resolution = FileHelpers.ResolveDestinoPdf(false, createClientFolder: true, provideFallback: true);
+            var resolution = FileHelpers.ResolveDestinoPdf(false, includeConfiguredPath: true, persistResolvedPath: true);
             if (!resolution.Success)
             {
                 CustomMessageBox.Show(resolution.WarningMessage ?? "No se pudo preparar la carpeta de comprobantes no fiscales. Revise la configuración.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -114,14 +114,14 @@ namespace sistemaStock.Ventanas
             Settings.Default.BusinessWebsite = txtBusinessWebsite.Text.Trim();
 
             Settings.Default.NoFiscalA4Diseno = ComprobanteA4Diseno.ToSetting(
-                cmbDisenoA4.SelectedIndex == 1 ? DisenoComprobanteA4.Clasico : DisenoComprobanteA4.Profesional);
+                cmbDisenoA4.SelectedIndex == 1 ? DisenoComprobanteA4.Clasico : DisenoComprobanteA4.Moderno);
 
             var folder = txtNoFiscalFolder.Text.Trim();
             // An empty folder box means the default destination, resolved without creating folders
             // or falling back; failure aborts the whole save.
             if (string.IsNullOrWhiteSpace(folder))
             {
-                var defaultResolution = FileHelpers.ResolveDestinoPdf(false, createClientFolder: false, provideFallback: false);
+                var defaultResolution = FileHelpers.ResolveDestinoPdf(false, includeConfiguredPath: false, persistResolvedPath: false);
                 if (!defaultResolution.Success)
                 {
                     CustomMessageBox.Show(defaultResolution.WarningMessage ?? "No se pudo preparar la carpeta predeterminada para los comprobantes.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -187,7 +187,7 @@ namespace sistemaStock.Ventanas
         private void ResetNoFiscalFolder_Click(object s, RoutedEventArgs e)
         {
             // Only fills the box; the default takes effect when Guardar is pressed.
-            var defaultResolution = FileHelpers.ResolveDestinoPdf(false, createClientFolder: false, provideFallback: false);
+            var defaultResolution = FileHelpers.ResolveDestinoPdf(false, includeConfiguredPath: false, persistResolvedPath: false);
             if (!defaultResolution.Success)
             {
                 CustomMessageBox.Show(defaultResolution.WarningMessage ?? "No se pudo preparar la carpeta predeterminada.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -186,7 +186,7 @@ namespace sistemaStock.Ventanas
             {
                 // On open, a fallback folder is allowed so the screen still gets a usable path.
                 // The user is warned whenever the fallback was used.
-                var destinoFiscal = FileHelpers.ResolveDestinoPdf(autoCreate: true, useFallback: true, true);
+                var destinoFiscal = FileHelpers.ResolveDestinoPdf(esFiscal: true, includeConfiguredPath: true, true);
                 if (!destinoFiscal.Success)
                 {
                     CustomMessageBox.Show(
@@ -426,7 +426,7 @@ namespace sistemaStock.Ventanas
 
         private void BtnResetFiscalFolder_Click(object s, RoutedEventArgs e)
         {
-            var destino = FileHelpers.ResolveDestinoPdf(autoCreate: true, useFallback: false, false);
+            var destino = FileHelpers.ResolveDestinoPdf(esFiscal: true, includeConfiguredPath: false, false);
             if (!destino.Success)
             {
                 CustomMessageBox.Show(
@@ -590,7 +590,7 @@ namespace sistemaStock.Ventanas
             {
                 // No fallback is allowed here. If the default folder cannot be prepared, the save
                 // stops.
-                var destino = FileHelpers.ResolveDestinoPdf(autoCreate: true, useFallback: false, false);
+                var destino = FileHelpers.ResolveDestinoPdf(esFiscal: true, includeConfiguredPath: false, false);
                 if (!destino.Success)
                 {
                     CustomMessageBox.Show(
@@ -626,7 +626,7 @@ namespace sistemaStock.Ventanas
             Settings.Default.FacturaA4Diseno = ComprobanteA4Diseno.ToSetting(
                 cmbDisenoA4.SelectedIndex == 1
                     ? DisenoComprobanteA4.Clasico
-                    : DisenoComprobanteA4.Ticket);
+                    : DisenoComprobanteA4.Moderno);
             // Mirrors the load step. With the selector hidden, the value is always production, and
             // otherwise it is production only when item 1 is selected.
             Settings.Default.AfipModoProduccion = !_mostrarSelectorAmbiente || cmbAmbiente.SelectedIndex == 1;
@@ -671,7 +671,7 @@ namespace sistemaStock.Ventanas
             {
                 // The reload clears the ticket itself. The static clear is used only when no
                 // manager is registered.
-                await afipManager.ReloadAsync("Datos ARCA guardados", clearCachedTicket: limpiarTicketAcceso);
+                await afipManager.ReloadAsync("Datos ARCA guardados", limpiarTicket: limpiarTicketAcceso);
             }
             else if (limpiarTicketAcceso)
             {

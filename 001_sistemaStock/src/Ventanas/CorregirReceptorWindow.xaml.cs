@@ -45,6 +45,11 @@ public partial class CorregirReceptorWindow : Window
     /// Si se ofrece "Buscar en ARCA". Nulo lo deriva de la región fiscal, de las
     /// credenciales locales de AFIP y de que haya un servicio de constancia real.
     /// </param>
+    internal CorregirReceptorWindow(AfipCorreccionReceptorOferta oferta)
+        : this(oferta, App.ServiceProvider?.GetService(typeof(IConstanciaInscripcionService)) as IConstanciaInscripcionService, null)
+    {
+    }
+
     internal CorregirReceptorWindow(AfipCorreccionReceptorOferta oferta,
         IConstanciaInscripcionService? constancia, bool? busquedaDisponible)
     {

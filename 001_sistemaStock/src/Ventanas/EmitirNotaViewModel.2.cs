@@ -296,7 +296,7 @@ namespace sistemaStock.Ventanas
                     return $"Ya existe un cliente con la razón social '{nuevoCliente.RazonSocial}'.";
                 }
 
-                await _dbHelper.SaveClienteAsync(nuevoCliente);
+                await _dbHelper.SaveClienteAsync(nuevoCliente, isUpdate: false);
 
                 // An id that stays at zero or below after saving means the store gave no key back,
                 // so the customer is not added to the list.
@@ -545,7 +545,8 @@ namespace sistemaStock.Ventanas
                     _monedaFacturaDisplay,
                     null,
                     null,
-                    RecalcularTotales);
+                    RecalcularTotales,
+                    null);
 
                 NuevosItems.Add(nuevoItem);
             }

@@ -173,8 +173,8 @@ namespace sistemaStock.Ventanas
                 producto.Categoria,
                 producto.Talle,
                 producto.Color,
-                incluirSinStock: true,
-                soloConCodigoBarra: string.IsNullOrWhiteSpace(producto.CodigoBarra)), producto);
+                soloConStock: false,
+                soloSinCodigo: string.IsNullOrWhiteSpace(producto.CodigoBarra)), producto);
 
             // No matching variant rows were found, so the stock comes straight off the product
             // itself, as in the direct path.

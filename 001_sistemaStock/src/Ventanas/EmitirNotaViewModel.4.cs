@@ -549,7 +549,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             {
                 // A transport exception may have happened after the authority received the
                 // request, so the result is marked uncertain rather than rejected.
-                return await ManejarFalloDeConexionAsync(request, asociadosParsed, ex.Message, resultadoIncierto: true);
+                return await ManejarFallaConexionAfipAsync(request, asociadosParsed, ex.Message, null, resultadoIncierto: true, numeroIntentado: 0);
             }
 
             if (!respuesta.Ok)
@@ -557,7 +557,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
                 // The result is uncertain only if the request was sent and a voucher number came
                 // back. If it was not sent, the number passed on is 0.
                 if (respuesta.NoEnviado || EsErrorDeComunicacion(respuesta))
-                    return await ManejarFalloDeConexionAsync(request, asociadosParsed, respuesta.ErrorMsg, respuesta.Observaciones, !respuesta.NoEnviado && respuesta.NumeroCbteGenerado > 0, respuesta.NoEnviado ? 0 : respuesta.NumeroCbteGenerado);
+                    return await ManejarFallaConexionAfipAsync(request, asociadosParsed, respuesta.ErrorMsg, respuesta.Observaciones, !respuesta.NoEnviado && respuesta.NumeroCbteGenerado > 0, respuesta.NoEnviado ? 0 : respuesta.NumeroCbteGenerado);
 
                 // Observations are kept even on rejection so the user can see the authority's
                 // reasons.
@@ -595,7 +595,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             // and the error is added as an observation.
             try
             {
-                pdfPath = await GenerarNotaPdfAsync(respuesta, request, asociadosParsed);
+                pdfPath = await GenerarPdfNotaAsync(request, respuesta, asociadosParsed);
             }
             catch (Exception exPdf)
             {

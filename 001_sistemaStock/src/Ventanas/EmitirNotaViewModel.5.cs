@@ -485,7 +485,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
                     if (!string.Equals(cliente.Email?.Trim(), email, StringComparison.OrdinalIgnoreCase))
                     {
                         cliente.Email = email;
-                        await _dbHelper.SaveClienteAsync(cliente, guardarHistorial: true);
+                        await _dbHelper.SaveClienteAsync(cliente, isUpdate: true);
                     }
                 }
             }
@@ -607,9 +607,9 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
                 return pdfPath;
             }
 
-            // overwriteExisting forces a fresh A4 file even if one already exists at the target
+            // forceRegenerate forces a fresh A4 file even if one already exists at the target
             // path.
-            var ensure = await NotaPdfRegenerator.EnsurePdfAsync(nota, PdfHelper.TicketFormato.A4, overwriteExisting: true, dbHelper: _dbHelper);
+            var ensure = await NotaPdfRegenerator.EnsurePdfAsync(nota, PdfHelper.TicketFormato.A4, forceRegenerate: true, database: _dbHelper);
             return ensure.Success ? ensure.PdfPath : pdfPath;
         }
         catch (Exception)

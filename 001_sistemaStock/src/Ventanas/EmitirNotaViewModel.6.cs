@@ -26,9 +26,9 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia(
                     modulo: "Notas",
                     accion: nameof(ImprimirNota),
-                    mensajeUsuario: "No hay PDF para imprimir.",
+                    descripcion: "No hay PDF para imprimir.",
                     resultado: "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture)
                     });
@@ -41,9 +41,9 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia(
                     modulo: "Notas",
                     accion: nameof(ImprimirNota),
-                    mensajeUsuario: "No se encontro el archivo PDF para imprimir.",
+                    descripcion: "No se encontro el archivo PDF para imprimir.",
                     resultado: "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                         ["Archivo"] = Path.GetFileName(pdfPath)
@@ -93,9 +93,9 @@ namespace sistemaStock.Ventanas
                     AppLog.Advertencia(
                         modulo: "Notas",
                         accion: nameof(ImprimirNota),
-                        mensajeUsuario: "No se pudo separar copias del PDF.",
+                        descripcion: "No se pudo separar copias del PDF.",
                         resultado: "FALLA",
-                        detalles: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                             ["Detalle"] = exSplit.Message
@@ -124,10 +124,10 @@ namespace sistemaStock.Ventanas
                 AppLog.Error(
                     modulo: "Notas",
                     accion: nameof(ImprimirNota),
-                    mensajeUsuario: "Error al imprimir la nota.",
+                    descripcion: "Error al imprimir la nota.",
                     ex: ex,
                     resultado: "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                         ["Archivo"] = Path.GetFileName(pdfPath)

@@ -646,7 +646,7 @@ namespace sistemaStock.Ventanas
                 NotaLetra = string.Empty;
             }
 
-            if (!TryConstruirComprobantes(out asociadosParsed, requerirImporte: true))
+            if (!TryConstruirComprobantes(out asociadosParsed, setMessage: true))
                 throw new InvalidOperationException("No se pudieron validar los comprobantes asociados.");
 
             // Linked documents with Tipo 0 or less are left out of CbtesAsoc but can still appear
@@ -743,22 +743,22 @@ namespace sistemaStock.Ventanas
                 FechaVencimientoPago: null,
                 _monedaFactura,
                 ObtenerCotizacionPreferida(null),
-                CbtesAsociados: cbtesAsoc,
-                Tributos: null,
+                ComprobantesAsociados: cbtesAsoc,
+                OtrosTributos: null,
                 TipoNota: _tipoNota,
-                Motivo: string.IsNullOrWhiteSpace(_motivo) ? null : _motivo.Trim(),
-                AnulacionDirecta: false,
-                Periodo: null,
-                EmitirNotaCredito: true,
-                Observaciones: string.IsNullOrWhiteSpace(_observaciones) ? null : new[] { _observaciones.Trim() },
-                ImportesAsociados: importesAsociados,
+                MotivoNota: string.IsNullOrWhiteSpace(_motivo) ? null : _motivo.Trim(),
+                EsAnulacion: false,
+                PeriodoAsociado: null,
+                RequiereValidacionMontoAsociado: true,
+                MensajesPrevios: string.IsNullOrWhiteSpace(_observaciones) ? null : new[] { _observaciones.Trim() },
+                ComprobantesAsociadosMontos: importesAsociados,
                 UsuarioEmisor: App.CurrentUser?.Username?.Trim(),
-                MetodoPagoDb: MetodoPagoDb,
-                CuentaCorrienteModo: null,
+                MetodoPago: MetodoPagoDb,
+                NotaNumeroInterno: null,
                 ModalidadCredito: ModalidadCreditoParaPersistir,
-                ClienteId: EsCreditoCuentaCorrienteSeleccionado ? _clienteIdReceptor : null,
-                MockMode: false,
-                AltaAutomatica: false);
+                ClienteIdCuentaCorriente: EsCreditoCuentaCorrienteSeleccionado ? _clienteIdReceptor : null,
+                RequiereRevisionAntesDeReemitir: false,
+                ReceptorCorregido: false);
         }
     }
 }

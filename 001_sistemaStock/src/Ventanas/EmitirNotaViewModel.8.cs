@@ -611,15 +611,15 @@ namespace sistemaStock.Ventanas
             }
 
             var stub = new MappingExtensions.ConfirmarVentaStub(
-                letraComprobante: string.IsNullOrWhiteSpace(letra)
+                tipoCbteLetra: string.IsNullOrWhiteSpace(letra)
                     ? AfipNotaHelper.ObtenerLetraDesdeCodigo(request.TipoComprobanteAfip)
                     : letra,
-                tipoCbteAfip: request.TipoComprobanteAfip,
-                receptorNombre: _factura.NombreReceptor,
-                receptorTipoDocDesc: tipoDocDescripcion,
-                nroDocumento: (_factura.DocNroReceptor ?? 0).ToString(),
-                tipoPago: tipoPago,
-                clienteDomicilio: _factura.DomicilioReceptor ?? string.Empty,
+                tipoCbteCodigoAfip: request.TipoComprobanteAfip,
+                razonSocial: _factura.NombreReceptor,
+                tipoDocDesc: tipoDocDescripcion,
+                nroDoc: (_factura.DocNroReceptor ?? 0).ToString(),
+                metodoPagoRaw: tipoPago,
+                domicilioReceptor: _factura.DomicilioReceptor ?? string.Empty,
                 condicionIvaReceptor: condicionIvaDesc)
             {
                 PuntoVentaAfip = request.PuntoVenta,
@@ -666,16 +666,12 @@ namespace sistemaStock.Ventanas
                         var ventaItem = new VentaItem(
                             productoId: itemNuevo.ProductoId ?? 0,
                             articulo: descripcion,
-                            codigoBarras: null,
-                            codigoInterno: null,
-                            precioPublico: itemNuevo.PrecioUnitario,
-                            cantidad: itemNuevo.Cantidad,
-                            unidadMedida: null,
-                            ivaCodigoAfip: null,
+                            marca: string.Empty,
+                            categoria: string.Empty,
+                            precioVentaUnitario: itemNuevo.PrecioUnitario,
+                            cantidadInicial: itemNuevo.Cantidad,
                             ventaPorPeso: itemNuevo.VentaPorPeso,
-                            monedaId: null,
-                            cotizacion: null,
-                            descripcion: null);
+                            unidadMedida: null);
                         ventaItem.AlicuotaIva = itemNuevo.AlicuotaIva;
 
                         items.Add(ventaItem);

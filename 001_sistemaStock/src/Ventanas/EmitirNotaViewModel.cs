@@ -11,6 +11,18 @@ namespace sistemaStock.Ventanas
 {
     internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
     {
+        private static string RemoveDiacritics(string texto)
+        {
+            var normalizado = texto.Normalize(System.Text.NormalizationForm.FormD);
+            var sb = new System.Text.StringBuilder(normalizado.Length);
+            foreach (var c in normalizado)
+            {
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
+                    sb.Append(c);
+            }
+            return sb.ToString().Normalize(System.Text.NormalizationForm.FormC);
+        }
+
         private bool TryConstruirComprobantes(out List<AsociadoParsed> asociados, bool setMessage)
         {
             asociados = new List<AsociadoParsed>();

@@ -32,7 +32,7 @@ namespace sistemaStock.Ventanas
             SizeChanged += OnWindowSizeChanged;
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
-            AppLog.Info("Notas", "AbrirAsistente", "Se abrio el asistente de notas.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+            AppLog.Info("Notas", "AbrirAsistente", "Se abrio el asistente de notas.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
             {
                 ["VentaId"] = ventaId.ToString(CultureInfo.InvariantCulture),
                 ["FacturaId"] = factura.Id.ToString(CultureInfo.InvariantCulture),

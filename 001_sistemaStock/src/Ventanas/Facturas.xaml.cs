@@ -297,20 +297,20 @@ namespace sistemaStock.Ventanas
                 // This response is rebuilt from stored data only, so nothing is sent to AFIP; a
                 // missing number becomes 0 and a missing result is taken as "A".
                 var resp = new AfipFacturaResponse(
-                    success: true,
-                    errorMessage: null,
-                    cbteNro: afip.NroCbte ?? 0,
-                    cae: afip.Cae,
-                    vtoCae: ventoCae,
-                    resultado: afip.Resultado ?? "A",
-                    reusadoDeCache: false,
-                    notaTipo: AfipNotaTipo.None,
-                    observaciones: null,
-                    importeTotalSnapshot: afip.TotalCbte,
-                    emisorCuitSnapshot: long.TryParse(venta?.EmisorCuit, out var cuit) ? cuit : null,
-                    puntoVentaSnapshot: afip.PtoVta,
-                    fechaComprobanteSnapshot: null,
-                    tolerarComprobanteFiscalIncompleto: false
+                    Ok: true,
+                    ErrorMsg: null,
+                    NumeroCbteGenerado: afip.NroCbte ?? 0,
+                    Cae: afip.Cae,
+                    VtoCae: ventoCae,
+                    Resultado: afip.Resultado ?? "A",
+                    RequiresDataCorrection: false,
+                    TipoNota: AfipNotaTipo.Ninguna,
+                    Observaciones: null,
+                    ImporteTotalAutorizado: afip.TotalCbte,
+                    CuitEmisorAutorizado: long.TryParse(venta?.EmisorCuit, out var cuit) ? cuit : null,
+                    PuntoVentaAutorizado: afip.PtoVta,
+                    FechaCbteAutorizada: null,
+                    NoEnviado: false
                 );
 
                 // A4 asks for 3 copies, while receipt sizes ask for one.
@@ -333,22 +333,19 @@ namespace sistemaStock.Ventanas
                     cotizacionHistorica);
 
                 PdfHelper.GenerarFiscal(
-                    carrito: items,
-                    aer: resp,
-                    datosConfirmacion: stub,
-                    totalVenta: totalHistorico,
-                    filePath: fullPath,
+                    items: items,
+                    afip: resp,
+                    cfg: stub,
+                    total: totalHistorico,
+                    path: fullPath,
                     formato: ticket,
                     tipoCbte: (PdfHelper.TipoCbte)afip.TipoCbte.GetValueOrDefault(),
-                    monedaId: monedaHistorica,
-                    cotizacionUsada: cotizacionHistorica,
-                    descuento: descuentoHistorico,
-                    interes: interesHistorico,
-                    copiasAfip: copias,
-                    esPresupuesto: false,
-                    ventaFechaHoraUtc: venta?.FechaHora.ToLocalTime(),
-                    ticketTipoOverride: null,
-                    mostrarEnPreview: false
+                    moneda: monedaHistorica,
+                    tasa: cotizacionHistorica,
+                    descuentoGlobal: descuentoHistorico,
+                    recargoGlobal: interesHistorico,
+                    copias: copias,
+                    fechaEmision: venta?.FechaHora.ToLocalTime()
                 );
                 // Guardar la ruta del PDF generado
                 vm.PdfPath = fullPath;
@@ -387,7 +384,7 @@ namespace sistemaStock.Ventanas
                 var owner = Window.GetWindow(this);
                 // This dialog always opens as a credit note for the row's sale and blocks until it
                 // is closed.
-                var win = new EmitirNotaWindow(ventaId: vm.Id, master, esNC: true) { Owner = owner };
+                var win = new EmitirNotaWindow(ventaId: vm.Id, master, facturaEsFiscal: true) { Owner = owner };
                 win.ShowDialog();
             }
             catch (Exception ex)

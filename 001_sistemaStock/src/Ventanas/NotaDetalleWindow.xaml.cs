@@ -184,12 +184,12 @@ namespace sistemaStock.Ventanas
                 notaInfo,
                 formato,
                 forceRegenerate: true,
-                db: _dbHelper);
+                database: _dbHelper);
             if (!ensureResult.Success || string.IsNullOrWhiteSpace(ensureResult.PdfPath))
             {
                 var mensaje = ensureResult.ErrorMessage ?? "No se pudo regenerar el PDF de la nota.";
                 AppLog.Advertencia("Notas", "AbrirPdfNota", "No se pudo regenerar el PDF de la nota.", "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture),
                         ["Detalle"] = mensaje
@@ -223,7 +223,7 @@ namespace sistemaStock.Ventanas
                 catch (Exception ex)
                 {
                     AppLog.Error("Notas", "AbrirPdfNota", "Error al abrir el PDF de la nota.", ex, "FALLA",
-                        detalles: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture),
                             ["Archivo"] = Path.GetFileName(pdfResuelto)
@@ -235,7 +235,7 @@ namespace sistemaStock.Ventanas
                 }
             }
 
-            AppLog.Info("Notas", "AbrirPdfNota", "PDF de nota abierto.", "OK", detalles: new Dictionary<string, string>
+            AppLog.Info("Notas", "AbrirPdfNota", "PDF de nota abierto.", "OK", extra: new Dictionary<string, string>
             {
                 ["NotaId"] = _nota.Id.ToString(CultureInfo.InvariantCulture),
                 ["Archivo"] = Path.GetFileName(pdfResuelto)

@@ -225,7 +225,7 @@ internal sealed class NotaLineaViewModel : INotifyPropertyChanged
 
     public bool PuedeRestaurar => Math.Abs(_cantidadSeleccionada - CantidadOriginal) > 0.0005m;
 
-    public string PasoEdicionTooltip => "Ajustar " + PesoHelper.Format(_pasoEdicion, _ventaPorPeso, includeUnit: true) + " por clic";
+    public string PasoEdicionTooltip => "Ajustar " + PesoHelper.Format(_pasoEdicion, _ventaPorPeso, incluirSufijo: true) + " por clic";
 
     public decimal PrecioUnitario { get; }
 

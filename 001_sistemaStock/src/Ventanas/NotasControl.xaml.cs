@@ -435,7 +435,7 @@ namespace sistemaStock.Ventanas
                 // The empty-state view distinguishes "no notes at all" from "nothing matches the
                 // chosen filters". The filter check uses the applied request, not the fields on
                 // screen.
-                noteCards.SetEmptyState(CardGridHost.ResolveEmptyState(hasResults: Notas.Count > 0, filtered: TieneFiltrosElegidos(_appliedPage, DateTime.Today)));
+                noteCards.SetEmptyState(CardGridHost.ResolveEmptyState(hasItems: Notas.Count > 0, filtersActive: TieneFiltrosElegidos(_appliedPage, DateTime.Today)));
 
                 // Selection is cleared first, so the previous page's item never stays selected.
                 // Then the old Id is restored, the first row is used as a fallback, and an empty
@@ -866,7 +866,7 @@ namespace sistemaStock.Ventanas
             }
 
             // The path is persisted, so a regenerated PDF is reused the next time it is opened.
-            var pdfResult = await NotaPdfRegenerator.EnsurePdfAsync(nota, formato, persistPath: true, _dbHelper).ConfigureAwait(true);
+            var pdfResult = await NotaPdfRegenerator.EnsurePdfAsync(nota, formato, database: _dbHelper).ConfigureAwait(true);
             if (!pdfResult.Success || string.IsNullOrWhiteSpace(pdfResult.PdfPath))
             {
                 CustomMessageBox.Show(pdfResult.ErrorMessage ?? "No se pudo regenerar el PDF de la nota.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -956,7 +956,7 @@ namespace sistemaStock.Ventanas
                 "Revisá o corregí el email antes de enviar la nota.",
                 emailSugerido,
                 emailSugerido,
-                permitirGuardar: cliente != null);
+                mostrarGuardar: cliente != null);
             // An empty answer means the dialog was cancelled, and nothing is sent.
             if (string.IsNullOrWhiteSpace(email)) return;
             email = email.Trim();
@@ -974,7 +974,7 @@ namespace sistemaStock.Ventanas
                 try
                 {
                     cliente.Email = email;
-                    await _dbHelper.SaveClienteAsync(cliente, synchronizeWithBackup: true);
+                    await _dbHelper.SaveClienteAsync(cliente, isUpdate: true);
                 }
                 catch (Exception) { }
             }
@@ -1041,8 +1041,8 @@ namespace sistemaStock.Ventanas
                         email,
                         datos,
                         pdfPath,
-                        operationScope: null,
-                        documentType: "nota").ConfigureAwait(false);
+                        progress: null,
+                        tipoDocumento: "nota").ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -1077,7 +1077,7 @@ namespace sistemaStock.Ventanas
                 nota.PdfPath = pdfPath;
             }
 
-            var pdfResult = await NotaPdfRegenerator.EnsurePdfAsync(nota, formato, persistPath: true, _dbHelper).ConfigureAwait(true);
+            var pdfResult = await NotaPdfRegenerator.EnsurePdfAsync(nota, formato, database: _dbHelper).ConfigureAwait(true);
             if (!pdfResult.Success || string.IsNullOrWhiteSpace(pdfResult.PdfPath))
             {
                 CustomMessageBox.Show(pdfResult.ErrorMessage ?? "No se pudo regenerar el PDF de la nota.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);

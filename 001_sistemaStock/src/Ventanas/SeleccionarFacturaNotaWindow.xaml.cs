@@ -59,11 +59,11 @@ public partial class SeleccionarFacturaNotaWindow : Window
         DataContext = _viewModel;
 
         AppLog.Info(
-            entidad: "Notas",
+            modulo: "Notas",
             accion: "AbrirSelectorFactura",
-            mensaje: "Se abre el selector de facturas para notas.",
+            descripcion: "Se abre el selector de facturas para notas.",
             resultado: "OK",
-            parametros: new Dictionary<string, string>
+            extra: new Dictionary<string, string>
             {
                 ["Prefiltro"] = prefiltro == null ? "No" : "Si"
             });
@@ -207,9 +207,9 @@ public partial class SeleccionarFacturaNotaWindow : Window
     private void Cancelar_Click(object sender, RoutedEventArgs e)
     {
         AppLog.Info(
-            entidad: "Notas",
+            modulo: "Notas",
             accion: "CancelarSelectorFactura",
-            mensaje: "El usuario cancelo la seleccion de factura.",
+            descripcion: "El usuario cancelo la seleccion de factura.",
             resultado: "OK");
         DialogResult = false;
         Close();
@@ -294,11 +294,11 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 if (facturaCompleta == null)
                 {
                     AppLog.Advertencia(
-                        entidad: "Notas",
+                        modulo: "Notas",
                         accion: "SeleccionFactura",
-                        mensaje: "No se encontro la factura completa.",
+                        descripcion: "No se encontro la factura completa.",
                         resultado: "FALLA",
-                        parametros: new Dictionary<string, string> { ["VentaId"] = comprobante.VentaId.ToString(CultureInfo.InvariantCulture) });
+                        extra: new Dictionary<string, string> { ["VentaId"] = comprobante.VentaId.ToString(CultureInfo.InvariantCulture) });
                     CustomMessageBox.Show("No se encontró la información completa del comprobante seleccionado.", "Notas", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
@@ -309,11 +309,11 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 asistente.Owner = this;
 
                 AppLog.Info(
-                    entidad: "Notas",
+                    modulo: "Notas",
                     accion: "AbrirAsistenteNota",
-                    mensaje: "Se abre el asistente de notas desde el selector.",
+                    descripcion: "Se abre el asistente de notas desde el selector.",
                     resultado: "OK",
-                    parametros: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = comprobante.VentaId.ToString(CultureInfo.InvariantCulture),
                         ["EsFiscal"] = comprobante.EsFiscal ? "Si" : "No"
@@ -325,11 +325,11 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 if (notaEmitida == true)
                 {
                     AppLog.Info(
-                        entidad: "Notas",
+                        modulo: "Notas",
                         accion: "AsistenteNota",
-                        mensaje: "La nota se emitio correctamente desde el selector.",
+                        descripcion: "La nota se emitio correctamente desde el selector.",
                         resultado: "OK",
-                        parametros: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["VentaId"] = comprobante.VentaId.ToString(CultureInfo.InvariantCulture)
                         });
@@ -339,11 +339,11 @@ public partial class SeleccionarFacturaNotaWindow : Window
                     if (!DialogWindowHelper.CerrarConResultado(this, true))
                     {
                         AppLog.Advertencia(
-                            entidad: "Notas",
+                            modulo: "Notas",
                             accion: "CerrarSelectorFactura",
-                            mensaje: "El selector ya no era modal al terminar la nota; se cerró sin resultado.",
+                            descripcion: "El selector ya no era modal al terminar la nota; se cerró sin resultado.",
                             resultado: "OK",
-                            parametros: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["VentaId"] = comprobante.VentaId.ToString(CultureInfo.InvariantCulture),
                                 ["IsLoaded"] = IsLoaded ? "Si" : "No",
@@ -357,12 +357,12 @@ public partial class SeleccionarFacturaNotaWindow : Window
                 // The catch reports preparation and issue errors to the user and keeps the
                 // selector open, so another invoice can be picked.
                 AppLog.Error(
-                    entidad: "Notas",
+                    modulo: "Notas",
                     accion: "AbrirAsistenteNota",
-                    mensaje: "Error al preparar la nota desde el selector.",
-                    excepcion: ex,
+                    descripcion: "Error al preparar la nota desde el selector.",
+                    ex: ex,
                     resultado: "FALLA",
-                    parametros: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["VentaId"] = comprobante?.VentaId.ToString(CultureInfo.InvariantCulture)
                     });
