@@ -450,7 +450,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
     {
         if (!ValidarPaso(2, true, false, false))
         {
-            AppLog.Advertencia("Notas", "ValidarEmision", "Faltan datos obligatorios para emitir la nota.", "FALLA", context: new Dictionary<string, string>
+            AppLog.Advertencia("Notas", "ValidarEmision", "Faltan datos obligatorios para emitir la nota.", "FALLA", extra: new Dictionary<string, string>
             {
                 ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
                 ["TipoNota"] = _tipoNota.ToString()
@@ -458,7 +458,7 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
             return new EmitirNotaResultado(false, ErrorMessage ?? "Falta completar datos obligatorios.");
         }
 
-        AppLog.Info("Notas", "EmitirNota", "Se inicia la emision de la nota.", "OK", context: new Dictionary<string, string>
+        AppLog.Info("Notas", "EmitirNota", "Se inicia la emision de la nota.", "OK", extra: new Dictionary<string, string>
         {
             ["VentaId"] = _ventaId.ToString(CultureInfo.InvariantCulture),
             ["TipoNota"] = _tipoNota.ToString(),

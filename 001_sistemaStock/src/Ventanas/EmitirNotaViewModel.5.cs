@@ -331,8 +331,8 @@ internal sealed partial class EmitirNotaViewModel : INotifyPropertyChanged
                     copiasParaPdf,
                     false,
                     fechaEmision,
-                    metadata: metadata,
-                    usarMonedaAlternativa: _itemsEnMonedaDestino);
+                    notaMetadata: metadata,
+                    itemsEnMonedaDestino: _itemsEnMonedaDestino);
             }
 
             // pdfPath is set only after the PDF is generated, so a failure leaves it null. The

@@ -195,7 +195,7 @@ namespace sistemaStock.Ventanas
                 var cotizacionUsadaParaPdf = SaleAmountsHelper.HistoricalRate(
                     request.MonedaId,
                     request.CotizacionMoneda,
-                    fallback: 0m);
+                    cotizacionFiscal: 0m);
 
                 // Capture the precise emission timestamp once, so the printed PDF
                 // and the saved snapshot share the exact same date.
@@ -226,16 +226,15 @@ namespace sistemaStock.Ventanas
                 else
                 {
                     PdfHelper.GenerarFiscal(itemsPdf, respuestaParaPdf, stub, TotalSeleccionado, rutaArchivoPdf,
-                        ticketFormato: formato, tipoComprobante: (PdfHelper.TipoCbte)request.TipoComprobanteAfip,
-                        monedaId: request.MonedaId,
-                        cotizacionMoneda: cotizacionUsadaParaPdf,
-                        descuento: descuentoPdf,
-                        recargo: recargoPdf,
+                        formato: formato, tipoCbte: (PdfHelper.TipoCbte)request.TipoComprobanteAfip,
+                        moneda: request.MonedaId,
+                        tasa: cotizacionUsadaParaPdf,
+                        descuentoGlobal: descuentoPdf,
+                        recargoGlobal: recargoPdf,
                         copias: CantidadCopias,
-                        mostrarMonedaOriginal: false,
-                        manualTimestamp: fechaEmisionCapturada,
+                        fechaEmision: fechaEmisionCapturada,
                         notaMetadata: notaMetadata,
-                        itemsOriginales: _itemsEnMonedaDestino);
+                        itemsEnMonedaDestino: _itemsEnMonedaDestino);
                 }
 
                 // The snapshot repeats the same items, totals, adjustments and timestamp as the
