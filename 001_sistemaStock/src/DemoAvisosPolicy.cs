@@ -1,4 +1,5 @@
 using System.Globalization;
+using sistemaStock.Helpers;
 using System.Text.RegularExpressions;
 
 namespace sistemaStock
@@ -127,7 +128,7 @@ namespace sistemaStock
             {
                 // Past the limit the app closes even if a sale is still open.
                 if (ahoraUtc >= LimiteCierre(expiraUtc)) return DemoCierre.Cerrar;
-                return hayVentaEnCurso() ? DemoCierre.EsperarVenta : DemoCierre.Cerrar;
+                return hayVentaEnCurso() ? DemoCierre.Diferir : DemoCierre.Cerrar;
             }
             catch
             {

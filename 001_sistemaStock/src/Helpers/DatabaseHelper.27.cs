@@ -18,7 +18,6 @@ using NPOI.XSSF.UserModel;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
-using PdfiumViewer;
 using QRCoder;
 using sistemaStock.Models;
 using sistemaStock.Services;
@@ -61,9 +60,9 @@ namespace sistemaStock.Helpers
 
         public async Task<T> RunInTransactionAsync<T>(Func<DbConnection, DbTransaction, Task<T>> action, CancellationToken cancellationToken = default)
         {
-            // The default overload always enables retry and leaves the MySQL command timeout at
+            // The default overload always enforces the compatibility guard and leaves the MySQL command timeout at
             // its configured value.
-            return await RunInTransactionInternalAsync(action, cancellationToken, enableRetry: true, mySqlCommandTimeoutOverrideSeconds: null);
+            return await RunInTransactionInternalAsync(action, cancellationToken, enforceCompatibilityGuard: true, mySqlCommandTimeoutOverrideSeconds: null);
         }
 
         /// <summary>
@@ -72,7 +71,7 @@ namespace sistemaStock.Helpers
         /// </summary>
         public async Task<T> RunInTransactionAsync<T>(Func<DbConnection, DbTransaction, Task<T>> action, int? mySqlCommandTimeoutOverrideSeconds, CancellationToken cancellationToken = default)
         {
-            return await RunInTransactionInternalAsync(action, cancellationToken, enableRetry: true, mySqlCommandTimeoutOverrideSeconds: mySqlCommandTimeoutOverrideSeconds);
+            return await RunInTransactionInternalAsync(action, cancellationToken, enforceCompatibilityGuard: true, mySqlCommandTimeoutOverrideSeconds: mySqlCommandTimeoutOverrideSeconds);
         }
 
         /// <summary>

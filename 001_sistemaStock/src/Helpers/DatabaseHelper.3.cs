@@ -116,8 +116,8 @@ namespace sistemaStock.Helpers
                     "Se corrigio una sesion de caja cerrada con una fecha imposible.",
                     "REPARADA",
                     entidad: "CajaSesion",
-                    registroId: sesion.Id.ToString(CultureInfo.InvariantCulture),
-                    dataJson: new Dictionary<string, string>
+                    entidadId: sesion.Id.ToString(CultureInfo.InvariantCulture),
+                    extra: new Dictionary<string, string>
                     {
                         ["FechaAperturaInvalidaUtc"] = aperturaImposible ? aperturaUtc.ToString("O", CultureInfo.InvariantCulture) : null,
                         ["FechaCierreInvalidaUtc"] = cierreImposible ? cierreUtc!.Value.ToString("O", CultureInfo.InvariantCulture) : null,
@@ -308,48 +308,6 @@ namespace sistemaStock.Helpers
                 await RollbackQuietlyAsync(transaction, cancellationToken, "RepararCajaSesionesDuplicadas");
                 throw;
             }
-        }
-
-        /// <summary>
-        /// Returns null for a non-positive user instead of querying. Branch and terminal default to
-        /// the current context. The match is on the exact TerminalId, so a stored NULL terminal
-        /// does not match here.
-        /// </summary>
-        public async Task<CajaSesion> GetCajaSesionActivaAsync(int usuarioId, int? sucursalId = null, string terminalId = null, CancellationToken cancellationToken = default)
-        {
-            if (usuarioId <= 0)
-            {
-                return null;
-            }
-
-            await EnsureDatabaseSetupAsync(cancellationToken);
-            await EnsureCajaSchemaAsync(cancellationToken);
-
-            int sucursal = sucursalId ?? SucursalContextHelper.GetCurrentSucursalId();
-            string terminal = string.IsNullOrWhiteSpace(terminalId)
-                ? SucursalContextHelper.GetCurrentTerminalId()
-                : terminalId.Trim();
-
-            using var conn = CreateConnection();
-            CajaSesion sesionActiva = await conn.QueryFirstOrDefaultAsync<CajaSesion>(new CommandDefinition(
-                SelectCajaSesionBaseSql +
-                @"
-                  WHERE UsuarioId = @UsuarioId
-                    AND SucursalId = @SucursalId
-                    AND TerminalId = @TerminalId
-                    AND Estado = @Estado
-                  ORDER BY FechaApertura DESC
-                  LIMIT 1;",
-                new
-                {
-                    UsuarioId = usuarioId,
-                    SucursalId = sucursal,
-                    TerminalId = terminal,
-                    Estado = "Abierta"
-                },
-                cancellationToken: cancellationToken));
-
-            return sesionActiva;
         }
 
         /// <summary>

@@ -242,7 +242,7 @@ namespace sistemaStock.Helpers
                             imgKey,
                             previousImageKey,
                             cancellationToken,
-                            sharedTrace: sharedTrace);
+                            trace: sharedTrace);
                         await QueueTiendaNubeSyncAsync(connection, transaction, producto.Id, "upsert", producto.PadreID, null, cancellationToken);
                         bool hasChildVariants = false;
                         // Only a product with no parent and no size or color can have variants, so
@@ -315,7 +315,7 @@ namespace sistemaStock.Helpers
                         producto.NumeroSucursal = null;
                         // This runs with no transaction because the failed one was already rolled
                         // back. The resynced sequence must persist even if the retry fails.
-                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: true, moduleKey: "Productos", sucursalId: sucursalId, transaction: null, cancellationToken: cancellationToken);
+                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: true, tabla: "Productos", sucursalId: sucursalId, tx: null, ct: cancellationToken);
                     }
                     catch (Exception ex) when (!isMySql && !repairedNumeroSucursalSequence && IsProductoNumeroSucursalDuplicateSqlite(ex))
                     {
@@ -329,7 +329,7 @@ namespace sistemaStock.Helpers
                         producto.NumeroSucursal = null;
                         // This is the same repair as the MySQL branch, for SQLite's
                         // unique-constraint failure.
-                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: false, moduleKey: "Productos", sucursalId: sucursalId, transaction: null, cancellationToken: cancellationToken);
+                        await SyncBranchSequenceFromCurrentMaxAsync(connection, isMySql: false, tabla: "Productos", sucursalId: sucursalId, tx: null, ct: cancellationToken);
                     }
                     catch (MySqlException ex) when (isMySql && IsMySqlCantidadOutOfRangeException(ex))
                     {
@@ -356,7 +356,7 @@ namespace sistemaStock.Helpers
 
                         // Errors that stand for a plan limit are rethrown as their mapped
                         // exception. Everything else is rethrown unchanged.
-                        var mappedPlanLimit = await TryMapPlanLimitExceptionAsync(ex, connection, cancellationToken: cancellationToken);
+                        var mappedPlanLimit = await TryMapPlanLimitExceptionAsync(ex, connection, null, cancellationToken);
                         if (mappedPlanLimit != null)
                             throw mappedPlanLimit;
 
@@ -371,53 +371,6 @@ namespace sistemaStock.Helpers
                     }
                 }
             }, cancellationToken, ProductWriteMySqlCommandTimeoutSeconds, "SaveProductoConStockAsync");
-        }
-
-        /// <summary>
-        /// Busca todas las sucursales (NumeroSucursal) que tienen un producto con el artículo y stock indicados.
-        /// Usado al ingresar por código de barras cuando el mismo código existe en varias sucursales con distinto precio.
-        /// </summary>
-        public async Task<(List<(int ProductId, decimal PrecioVenta)> InStock, decimal TotalCantidad)> QueryStockByArticuloAsync(string articulo, CancellationToken cancellationToken = default)
-        {
-            var inStock = new List<(int ProductId, decimal PrecioVenta)>();
-            var totalCantidad = 0m;
-            try
-            {
-                // Cantidad is cast to REAL in SQLite so it comes back as a number for the decimal
-                // cast below.
-                var sql = _engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase)
-                    ? @"SELECT Id, COALESCE(PrecioVenta, 0) AS PrecioVenta, CAST(Cantidad AS REAL) AS Cantidad FROM Productos WHERE Articulo = @Articulo"
-                    : @"SELECT Id, COALESCE(PrecioVenta, 0) AS PrecioVenta, Cantidad AS Cantidad FROM Productos WHERE Articulo = @Articulo";
-                sql = WithSucursalScopeClause(sql, "Productos", "SucursalId");
-                await WithConnectionAsync(async (connection) =>
-                {
-                    var rows = await connection.QueryAsync<dynamic>(new CommandDefinition(sql, new { Articulo = articulo }, cancellationToken: cancellationToken));
-                    foreach (var row in rows)
-                    {
-                        double cantd = 0;
-                        // Rows with null, zero or negative stock are neither listed nor totaled.
-                        // For example, stocks 3, 0 and 2 give two entries and a total of 5.
-                        if (row.Cantidad != null)
-                        {
-                            var cantSuc = (decimal)row.Cantidad;
-                            cantd = (double)cantSuc;
-                            if (cantd > 0) totalCantidad += cantSuc;
-                        }
-                        if (cantd > 0)
-                            inStock.Add(((int)row.Id, (decimal)row.PrecioVenta));
-                    }
-                });
-                return (inStock, totalCantidad);
-            }
-            catch (Exception ex) when (ex is OperationCanceledException or TimeoutException or System.Threading.Tasks.TaskCanceledException)
-            {
-                return (new List<(int ProductId, decimal PrecioVenta)>(), 0m);
-            }
-            catch (Exception ex)
-            {
-                HandleDbException(ex, nameof(QueryStockByArticuloAsync));
-                return (new List<(int ProductId, decimal PrecioVenta)>(), 0m);
-            }
         }
 
         public async Task<Producto?> GetProductoPorIdAsync(int productoId, CancellationToken cancellationToken = default)

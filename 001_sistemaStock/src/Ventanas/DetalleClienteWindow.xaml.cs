@@ -260,7 +260,7 @@ namespace sistemaStock.Ventanas
                 // The print format comes from the configured paper width. A width of 200 or more
                 // gives A4, a width from 1 to 60 gives the 58 mm ticket, and everything else gives
                 // the 80 mm ticket, including 0 or a negative value.
-                var format = Settings.Default.PaperWidth >= 200 ? ClienteCuentaPrintFormat.A4 : (Settings.Default.PaperWidth > 0 && Settings.Default.PaperWidth <= 60 ? ClienteCuentaPrintFormat.TicketTermico58 : ClienteCuentaPrintFormat.TicketTermico80);
+                var format = Settings.Default.PaperWidth >= 200 ? ClienteCuentaPrintFormat.A4 : (Settings.Default.PaperWidth > 0 && Settings.Default.PaperWidth <= 60 ? ClienteCuentaPrintFormat.Thermal58 : ClienteCuentaPrintFormat.Thermal80);
                 ReciboCuentaCorrientePdfHelper.GenerarYMostrarResumen(_clienteActual, Movimientos, format);
             }
             catch (Exception ex)
@@ -325,7 +325,7 @@ namespace sistemaStock.Ventanas
                 "Revisá o corregí el email antes de enviar el resumen de la cuenta.",
                 emailCliente,
                 emailCliente,
-                guardarDisponible: true);
+                mostrarGuardar: true);
             // A blank result means the operator cancelled or cleared the field, and no message is
             // shown.
             if (string.IsNullOrWhiteSpace(ingresado))
@@ -346,7 +346,7 @@ namespace sistemaStock.Ventanas
                 {
                     // The in-memory client keeps the new email even if the save below fails.
                     _clienteActual.Email = email;
-                    await _dbHelper.SaveClienteAsync(_clienteActual);
+                    await _dbHelper.SaveClienteAsync(_clienteActual, isUpdate: true);
                 }
                 catch (Exception exSave)
                 {
@@ -386,7 +386,7 @@ namespace sistemaStock.Ventanas
                 // PDF generation runs off the UI thread so the window stays responsive.
                 await Task.Run(() =>
                     ReciboCuentaCorrientePdfHelper.GenerarPdf(cliente, movimientos, pdfPath,
-                        "Cuenta Corriente - " + cliente.RazonSocial));
+                        "Cuenta Corriente - " + cliente.RazonSocial, null));
 
                 var datos = new FacturaEmailDatos
                 {
@@ -401,7 +401,7 @@ namespace sistemaStock.Ventanas
                 try
                 {
                     ok = await FacturaEmailService.EnviarFacturaAsync(email, datos, pdfPath,
-                                                                      asuntoTipo: "cuenta corriente");
+                                                                      tipoDocumento: "cuenta corriente");
                 }
                 finally
                 {

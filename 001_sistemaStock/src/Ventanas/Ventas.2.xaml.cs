@@ -1,10 +1,7 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using sistemaStock.Controles;
 using sistemaStock.Helpers;
-using sistemaStock.Main;
 using sistemaStock.Models;
-using sistemaStock.Permisos;
 using sistemaStock.Services;
 using System;
 using System.Collections.Concurrent;
@@ -176,10 +173,11 @@ namespace sistemaStock.Ventanas
                     };
                 }
 
-                // Attempting and Ambiguous hand the wait to the background and do not open the
-                // waiting window, so the same operation is never awaited twice in the foreground.
-                if (estado.Phase == PointCheckoutPhase.Attempting
-                    || estado.Phase == PointCheckoutPhase.Ambiguous)
+                // Prepared (not yet confirmed sent) and Unknown hand the wait to the background and do
+                // not open the waiting window, so the same operation is never awaited twice in the
+                // foreground.
+                if (estado.Phase == PointCheckoutPhase.Prepared
+                    || estado.Phase == PointCheckoutPhase.Unknown)
                 {
                     return new PointCobroResultado { EsperandoEnSegundoPlano = true };
                 }
