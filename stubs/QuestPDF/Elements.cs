@@ -470,7 +470,26 @@ namespace QuestPDF.Elements
         internal ImageScaling Scaling = ImageScaling.FitWidth;
         private XImage? _image;
 
-        private XImage Image => _image ??= XImage.FromStream(new MemoryStream(Data));
+        private XImage Image => _image ??= Load(Data);
+
+        /// <summary>
+        /// PDFsharp reads JPEG, BMP and most PNGs; other images (palette or grey PNGs, GIF, WebP…)
+        /// are decoded by SkiaSharp and handed over as a 32-bit PNG.
+        /// </summary>
+        private static XImage Load(byte[] data)
+        {
+            try
+            {
+                return XImage.FromStream(new MemoryStream(data));
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException or NotImplementedException or ArgumentException)
+            {
+                using var decoded = SkiaSharp.SKBitmap.Decode(data) ?? throw new InvalidOperationException("Formato de imagen no reconocido.");
+                using var rgba = decoded.Copy(SkiaSharp.SKColorType.Rgba8888) ?? decoded;
+                using var encoded = rgba.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+                return XImage.FromStream(new MemoryStream(encoded.ToArray()));
+            }
+        }
 
         internal override Size Measure(RenderContext ctx, float width, float height)
         {
