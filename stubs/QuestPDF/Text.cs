@@ -31,7 +31,21 @@ namespace QuestPDF.Elements
             return span.Style.Over(style);
         }
 
+        // Lines already laid out, by width and surrounding style (not for spans with page numbers).
+        private readonly Dictionary<(float, TextStyle), List<Line>> _layouts = new();
+
         private List<Line> Layout(RenderContext ctx, float width)
+        {
+            var cacheable = Spans.All(s => s.Kind == SpanKind.Text);
+            if (cacheable && _layouts.TryGetValue((width, ctx.Style), out var cached))
+                return cached;
+            var lines = LayoutLines(ctx, width);
+            if (cacheable)
+                _layouts[(width, ctx.Style)] = lines;
+            return lines;
+        }
+
+        private List<Line> LayoutLines(RenderContext ctx, float width)
         {
             var lines = new List<Line>();
             var current = new List<Piece>();
