@@ -15,9 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
-using sistemaStock.Cloud;
 using sistemaStock.Services;
-using static sistemaStock.Services.RealTimeNotificationService;
 
 namespace sistemaStock.Helpers
 {

@@ -137,22 +137,22 @@ namespace sistemaStock.Ventanas
             // The options are built once. The method also returns early while the grid is not
             // created yet, so a later call can retry.
             if (_columnOptions.Count > 0 || dgCodes == null) return;
-            Add(colSeleccion, "Seleccion", "Selección", true, false);
-            Add(colImagen, "Imagen", "Imagen", true, false);
-            Add(colCodigo, "Codigo", "Código", true, false);
-            Add(colArticulo, "Articulo", "Artículo", true, false);
-            Add(colMarca, "Marca", "Marca", true, false);
-            Add(colCategoria, "Categoria", "Categoría", true, false);
+            AddColumnOption(colSeleccion, "Seleccion", "Selección", true, false);
+            AddColumnOption(colImagen, "Imagen", "Imagen", true, false);
+            AddColumnOption(colCodigo, "Codigo", "Código", true, false);
+            AddColumnOption(colArticulo, "Articulo", "Artículo", true, false);
+            AddColumnOption(colMarca, "Marca", "Marca", true, false);
+            AddColumnOption(colCategoria, "Categoria", "Categoría", true, false);
             // The variant column captions come from the attribute labels, with a numbered caption
             // as fallback when a label is blank.
-            Add(colBarcodeAtributo1, "Variante1",
+            AddColumnOption(colBarcodeAtributo1, "Variante1",
                 string.IsNullOrWhiteSpace(VariantModeHelper.GetAttribute1Label((Producto)null)) ? "Variante 1" : VariantModeHelper.GetAttribute1Label((Producto)null),
                 true, true);
-            Add(colBarcodeAtributo2, "Variante2",
+            AddColumnOption(colBarcodeAtributo2, "Variante2",
                 string.IsNullOrWhiteSpace(VariantModeHelper.GetAttribute2Label((Producto)null)) ? "Variante 2" : VariantModeHelper.GetAttribute2Label((Producto)null),
                 true, true);
-            Add(colPrecioImpresion, "Precio", "Precio", true, false);
-            Add(colCopias, "Copias", "Copias", true, false);
+            AddColumnOption(colPrecioImpresion, "Precio", "Precio", true, false);
+            AddColumnOption(colCopias, "Copias", "Copias", true, false);
         }
 
         private static HashSet<string> ParseHiddenColumns(string raw)
@@ -366,8 +366,8 @@ namespace sistemaStock.Ventanas
         private static BarcodeItemVM SampleItem()
         {
             if (!VariantModeHelper.IsApparelMode())
-                return new BarcodeItemVM("7791234567890", "Yerba mate 500 g", 1500m, 21m, false, null, null, null, null, null, null, null, null, "Marca", movimientoId: null);
-            return new BarcodeItemVM("2001000000123", "Remera básica", 12900m, 21m, false, null, null, null, null, null, null, "M", "Azul", "Marca", movimientoId: null);
+                return new BarcodeItemVM("7791234567890", "Yerba mate 500 g", 1500m, 21m, false, null, null, null, null, null, null, null, null, "Marca");
+            return new BarcodeItemVM("2001000000123", "Remera básica", 12900m, 21m, false, null, null, null, null, null, null, "M", "Azul", "Marca");
         }
 
         /// <summary>Arma la miniatura de cada diseño con las medidas actuales del papel.</summary>

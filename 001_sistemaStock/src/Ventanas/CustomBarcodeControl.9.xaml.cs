@@ -19,7 +19,6 @@ using TransformGroup = System.Windows.Media.TransformGroup;
 using Page = System.Windows.Controls.Page;
 using ScaleTransform = System.Windows.Media.ScaleTransform;
 using TranslateTransform = System.Windows.Media.TranslateTransform;
-using MaterialDesignThemes.Wpf.Converters;
 using Rect = System.Windows.Rect;
 using sistemaStock.Pantallas;
 using Path = System.IO.Path;
@@ -168,8 +167,6 @@ namespace sistemaStock.Ventanas
             public System.Windows.Controls.Viewbox Preview { get; }
             public PackIcon Check { get; }
         }
-
-        private sealed record LabelPage(IReadOnlyList<BarcodeItemVM> Rows, int Matching, int PageNumber);
 
         /// <summary>
         /// Value equality over every listed field means two rows with the same text, price, tax and

@@ -20,9 +20,7 @@ using SkiaSharp;
 using MaterialDesignThemes.Wpf;
 using LiveCharts;
 using LiveCharts.Wpf;
-using LiveCharts.Defaults;
 using LiveCharts.Wpf.Charts.Base;
-using CoreAxisOrientation = LiveCharts.AxisOrientation;
 using ClosedXML.Excel;
 using sistemaStock.Models;
 using Microsoft.Extensions.Options;
@@ -32,9 +30,6 @@ namespace sistemaStock.Ventanas
 {
     public partial class Informes : System.Windows.Controls.UserControl, System.ComponentModel.INotifyPropertyChanged
     {
-        private readonly Helpers.IDatabaseHelper _dbHelper;
-        private readonly sistemaStock.Services.PermissionService _permissionService;
-
         // ==========================================
         // LÓGICA DE REMITOS
         // ==========================================

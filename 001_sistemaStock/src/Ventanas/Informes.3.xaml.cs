@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using LiveCharts;
-using LiveCharts.Configurations;
 using LiveCharts.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -241,7 +240,7 @@ namespace sistemaStock.Ventanas
             PersistirFechasHistorial();
         }
 
-        private async void Informes_Loaded(object? sender, RoutedEventArgs e)
+        private async void InformesDatos_Loaded(object? sender, RoutedEventArgs e)
         {
             var request = new UserDataSnapshotRefreshRequest
             {

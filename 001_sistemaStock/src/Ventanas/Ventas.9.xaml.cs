@@ -1,16 +1,12 @@
-using ClientesApp;
 using LiveCharts;
 using LiveCharts.Wpf;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Configuration;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.Win32;
-using MovilesApp;
 using Newtonsoft.Json;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
-using ProveedoresApp;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using System;
@@ -724,7 +720,7 @@ namespace sistemaStock.Ventanas
                         await GestionarPresupuestoAsync();
                         return true;
                     case Key.F9:
-                        await MostrarControlCajaAsync();
+                        await MostrarControlCajaAsync(null);
                         return true;
                     case Key.F10:
                         await AbrirAgregarProductoInternalAsync(true);
