@@ -396,7 +396,7 @@ namespace sistemaStock
                         cancellationToken);
                 // Only a setting read from the backend can hold the promotion; any other source
                 // clears the hold so the floor keeps rising as usual.
-                if (ambiente.Origen != ActualizacionesNegocioOrigen.Backend)
+                if (ambiente.Origen != ActualizacionesOrigen.Base)
                 {
                     // Control no disponible (sin nube, error de lectura o legado): nunca retener una
                     // promoción por falta de certeza sobre la pausa.

@@ -33,7 +33,7 @@ namespace sistemaStock.Converters
                         // The "kg" parameter is passed to PesoHelper and not appended again; any
                         // other unit is appended after its output.
                         var esKilogramo = unidad.Trim() == "kg";
-                        formatted = PesoHelper.Format(cantidad, incluirUnidad: true, forzarKg: esKilogramo);
+                        formatted = PesoHelper.Format(cantidad, ventaPorPeso: true, incluirSufijo: esKilogramo);
 
                         if (!esKilogramo && !string.IsNullOrEmpty(unidad))
                         {

@@ -151,8 +151,8 @@ internal static class DemoEjemplosStore {
             // The window runs from the fixed lower bound to the start of tomorrow, exclusive, so
             // sales entered later today still count.
             VentasCabeceraSummary summary = await db.GetVentasCabeceraSummaryAsync(
-                desde: PrimeraVentaPosible,
-                hastaExclusivo: DateTime.Now.AddDays(1),
+                fechaDesde: PrimeraVentaPosible,
+                fechaHasta: DateTime.Now.AddDays(1),
                 cancellationToken: cancellationToken);
             ventas = summary.Count;
             total = summary.TotalNeto;
@@ -226,7 +226,7 @@ internal static class DemoEjemplosStore {
             progreso?.Report(intentados++);
             try {
                 int id = await db.SaveProductoAsync(
-                    ToProducto(ejemplo, rubro, uruguay), cancellationToken: cancellationToken);
+                    ToProducto(ejemplo, rubro, uruguay), isUpdate: false, cancellationToken: cancellationToken);
                 // A non-positive id is treated as nothing created and is not remembered.
                 if (id > 0) {
                     creados.Add(id);

@@ -394,7 +394,7 @@ namespace sistemaStock.Helpers
             {
                 Owner = owner
             };
-            progressWindow.SetStatus("Descargando actualización", contextStatus, contextDetail, isIndeterminate: true);
+            progressWindow.SetStatus("Descargando actualización", contextStatus, contextDetail, indeterminate: true);
             progressWindow.Show();
 
             try

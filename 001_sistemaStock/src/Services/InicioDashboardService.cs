@@ -46,8 +46,8 @@ namespace sistemaStock.Services
                             () => MovementRow(row, visible, desde, false),
                             () => MovementRow(row, visible, desde, true).Detalles);
                     },
-                    source: HistorialSources.Todas,
-                    token: token);
+                    sources: HistorialSources.Todas,
+                    cancellationToken: token);
 
                 return page.Complete();
             }, "Inicio.MovimientosPagina", token);
@@ -159,13 +159,15 @@ namespace sistemaStock.Services
             var page = new InicioDetalleCollector(query);
             await _db.VisitInicioCajaAsync(sesionId, m => page.Add(new InicioDetalleClave(-m.Fecha.Ticks, string.Empty, m.Id.ToString("D20")), string.Empty, () =>
             {
-                var fila = new InicioFila { Titulo = m.Tipo };
                 var local = ArgentinaTimeHelper.ToArgentinaTime(m.Fecha);
-                fila.Fecha = local.ToString("dd/MM HH:mm");
-                fila.Valor = Currency(m.Monto, m.MonedaId, visible);
-                fila.Icono = PackIconKind.Cash;
-                fila.Clave = new InicioDetalleClave(-m.Fecha.Ticks, string.Empty, m.Id.ToString("D20"));
-                return fila;
+                return new InicioFila
+                {
+                    Titulo = m.Tipo,
+                    Fecha = local.ToString("dd/MM HH:mm"),
+                    Valor = Currency(m.Monto, m.MonedaId, visible),
+                    Icono = PackIconKind.Cash,
+                    Clave = new InicioDetalleClave(-m.Fecha.Ticks, string.Empty, m.Id.ToString("D20"))
+                };
             }), token);
             return page.Complete();
         }, "Inicio.CajaPagina", token);

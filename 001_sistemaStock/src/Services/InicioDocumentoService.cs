@@ -85,7 +85,7 @@ internal static class InicioDocumentoService
             var remito = await db.GetRemitoAsync(document.Id);
             return remito == null ? null : DiaLocalDeMarcaGuardada(remito.FechaHora);
         }
-        var venta = (await db.GetVentaCompletaAsync(document.Id)).Venta;
+        var venta = (await db.GetVentaCompletaAsync(document.Id)).venta;
         return venta == null ? null : DiaLocalDeMarcaGuardada(venta.FechaHora);
     }
 

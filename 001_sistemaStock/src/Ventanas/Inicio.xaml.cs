@@ -96,7 +96,12 @@ namespace sistemaStock.Ventanas
         {
             // The policy may decide not to show the card at all, for example when nothing is left
             // to do; the card is then collapsed instead of showing an empty list.
-            if (!PrimerosPasosPolicy.Mostrar(pasos))
+            var usuario = App.CurrentUser;
+            bool usuarioNuevo = usuario != null
+                && GuiaInicialPolicy.EsUsuarioNuevo(usuario.Id, Settings.Default.GuiaInicialPrimerUsuarioNuevo);
+            bool oculta = usuario != null
+                && GuiaInicialPolicy.EstaEnLista(Settings.Default.PrimerosPasosOcultaUsuarios, usuario.Id);
+            if (!PrimerosPasosPolicy.Mostrar(pasos, usuarioNuevo, oculta))
             {
                 PrimerosPasosCard.Visibility = Visibility.Collapsed;
                 return;

@@ -96,7 +96,7 @@ namespace sistemaStock.Ventanas
                     bool aceptado = false;
                     if (Application.Current is App appActual)
                     {
-                        aceptado = await appActual.EnsureInitialAdminSetupAsync(_dbHelper);
+                        aceptado = await appActual.EnsureInitialAdminSetupAsync(_dbHelper, useGlobalUserCount: false);
                     }
 
                     if (aceptado)

@@ -607,7 +607,7 @@ namespace sistemaStock.Ventanas
                     // cancelled login leaves this false and the current session stays as it was.
                     sesionTerminada = false;
                     AppLog.Info("Seguridad", "LoginExitoso", "Sesión autenticada y permisos actualizados.", "OK");
-                    _ = OfrecerGuiaInicialSiCorrespondeAsync();
+                    _ = OfrecerGuiaInicialSiCorrespondeAsync(instalacionNueva: false);
                 }
             }
             catch (Exception ex)
@@ -680,7 +680,7 @@ namespace sistemaStock.Ventanas
                         await AplicarVisibilidadInicialAsync();
                         MostrarInicio();
                         HighlightButton(btnInicioBarra);
-                        _ = OfrecerGuiaInicialSiCorrespondeAsync();
+                        _ = OfrecerGuiaInicialSiCorrespondeAsync(instalacionNueva: false);
                         return true;
                     }
 

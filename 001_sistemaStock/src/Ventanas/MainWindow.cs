@@ -70,7 +70,7 @@ namespace sistemaStock.Ventanas
 
             // Se anota antes de abrir: si el proceso se cierra mientras el aviso está abierto no vuelve a aparecer.
             Settings.Default.DemoAvisosVistos = DemoAvisosPolicy.MarcarVisto(Settings.Default.DemoAvisosVistos, expira, momento.Value);
-            UserSettingsSaveHelper.TrySave("DemoAvisosVistos", throwOnError: false);
+            UserSettingsSaveHelper.TrySave("DemoAvisosVistos");
 
             // The flag is reset in finally so that an exception from the dialog cannot block every
             // later notice.
@@ -499,7 +499,7 @@ namespace sistemaStock.Ventanas
                         ultimoUsuario = usuarios.Count == 0 ? usuario.Id : usuarios.Max(u => u.Id);
                     }
                     Settings.Default.GuiaInicialPrimerUsuarioNuevo = GuiaInicialPolicy.PrimerUsuarioNuevo(instalacionNueva, ultimoUsuario);
-                    UserSettingsSaveHelper.TrySave("GuiaInicialUsuarios", throwOnError: false);
+                    UserSettingsSaveHelper.TrySave("GuiaInicialUsuarios");
 
                     // The Inicio first-steps panel reloads, since it may depend on the threshold
                     // that was just saved.

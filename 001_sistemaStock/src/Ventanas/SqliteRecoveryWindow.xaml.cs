@@ -104,7 +104,7 @@ namespace sistemaStock.Ventanas
                 // The flag is set only after staging succeeded; if staging throws, the catch runs
                 // and no restart is requested, so the damaged database stays in place.
                 Settings.Default.DbRestartPending = true;
-                UserSettingsSaveHelper.TrySaveFromCaller(logOnFailure: true);
+                UserSettingsSaveHelper.TrySaveFromCaller(reportFailure: true);
 
                 AppLog.Info(
                     "Respaldo",

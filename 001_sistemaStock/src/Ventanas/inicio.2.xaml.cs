@@ -552,7 +552,7 @@ namespace sistemaStock.Ventanas
             // The tour opens after the help window closes, and only if the owner is the main
             // window.
             if (help.VerRecorridoSolicitado && owner is MainWindow main)
-                main.AbrirGuiaInicial();
+                main.AbrirGuiaInicial(ofrecida: false);
         }
 
         void CloudPromo_Click(object sender, RoutedEventArgs e)
