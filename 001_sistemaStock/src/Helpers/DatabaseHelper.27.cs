@@ -324,9 +324,7 @@ namespace sistemaStock.Helpers
                         cancellationToken: cancellationToken))).ToList();
                     var floorSnapshot = ToHighestDatabaseVersionFloorInfo(floorsInTx);
 
-                    var currentFloor = floorSnapshot?.RequiredVersion is { Length: > 0 } requiredText
-                        ? TryParseVersionValue(requiredText)
-                        : null;
+                    var currentFloor = floorSnapshot?.RequiredVersion;
                     currentFloor ??= new Version(0, 0, 0, 0);
 
                     DatabaseVersionFloorInfo? updatedFloor;
@@ -412,7 +410,8 @@ namespace sistemaStock.Helpers
                     }
 
                     var message = "No se pudo actualizar el floor de versión de la base de datos.";
-                    AppLog.Warn(nameof(DatabaseHelper), nameof(UpdateDeviceVersionAndPromoteFloorAsync), message, ex);
+                    AppLog.Advertencia(nameof(DatabaseHelper), nameof(UpdateDeviceVersionAndPromoteFloorAsync), message, "FALLA",
+                        extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                     // Every failure is wrapped, and the retry wrapper decides whether to try the
                     // whole transaction again. Retrying is safe because the upsert and the
                     // promotion can be repeated without harm.

@@ -300,7 +300,7 @@ namespace sistemaStock.Helpers
             // attempt.
             await EnsureCompatibilityForWriteAsync(cancellationToken);
             return await ExecuteWithRetryAsync(
-                conn => GetNextNumeroInternoInternalAsync(conn, isMySql, cancellationToken, sucursalId),
+                conn => GetNextNumeroInternoAsync(conn, isMySql, cancellationToken, null, sucursalId),
                 cancellationToken,
                 nameof(GetNextNumeroInternoAsync));
         }

@@ -216,7 +216,7 @@ namespace sistemaStock.Helpers
                 // Stock is changed inside the caller's transaction, so a failure rolls back the
                 // movement and its items together. The non-null assertion assumes a transaction is
                 // always passed whenever waste lines reach this point.
-                await ApplyStockChangesInTransactionAsync(connection, transaction!, consolidated, cancellationToken, flushProductosCache: false);
+                await ApplyStockChangesInTransactionAsync(connection, transaction!, consolidated, cancellationToken, missingMode: false);
             }
 
             return movimientoId;

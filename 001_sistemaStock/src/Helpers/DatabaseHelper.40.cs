@@ -40,6 +40,17 @@ namespace sistemaStock.Helpers
 
             bool hasCorrelativos;
 
+            // Column names of a SQLite table, compared without case.
+            async Task<HashSet<string>> GetSQLiteColumnNamesAsync(string table)
+            {
+                var columnas = await conn.QueryAsync<dynamic>(new CommandDefinition(
+                    $"PRAGMA table_info({table});",
+                    cancellationToken: ct));
+                return new HashSet<string>(
+                    columnas.Select(c => (string)c.name),
+                    StringComparer.OrdinalIgnoreCase);
+            }
+
             if (isMySql && conn is MySqlConnection mySql)
             {
                 hasVentas = await MySqlTableExistsAsync(mySql, "Ventas", ct);

@@ -337,7 +337,7 @@ namespace sistemaStock.Helpers
 
             var ventas = new List<HistorialVentaDto>();
             var ventasKeysSql = "SELECT v.Id FROM Ventas v LEFT JOIN Usuarios u ON u.Id=v.VendedorId\r\n                WHERE v.FechaHora BETWEEN @Desde AND @Hasta" + ventasBranchFilter;
-            await foreach (var rows in ReadHistorialSourceAsync<HistorialVentaRaw>(sqlVentas, ventasKeysSql, "v.Id", HistorialSources.Ventas, r => r.VentaId, parametros, readContext, historialCt))
+            await foreach (var rows in ReadHistorialSourceAsync<HistorialVentaRaw>(HistorialSources.Ventas, sqlVentas, ventasKeysSql, "v.Id", parametros, r => r.VentaId, readContext, historialCt))
             {
             foreach (var row in rows)
             {
@@ -351,7 +351,7 @@ namespace sistemaStock.Helpers
                     NumeroInterno = row.NumeroInterno,
                     TipoCbte = row.TipoCbte,
                     NumeroFiscal = row.NumeroFiscal,
-                    PuntoVentaAfip = NormalizePuntoVentaAfip(row.PuntoVentaAfip),
+                    PuntoVentaAfip = TryParseNullableInt32(row.PuntoVentaAfip),
                     TotalFinal = row.TotalFinal,
                     SaldoFavor = row.SaldoFavor,
                     Descuento = row.Descuento,
@@ -391,7 +391,7 @@ namespace sistemaStock.Helpers
                 }
                 // A pending entry whose request describes a note belongs to that note, not to the
                 // sale, so it is dropped from the sale row too.
-                if (dto.AfipPendienteId.HasValue && DetectarTipoNotaDesdeRequestJson(dto.AfipPendienteRequestJson) != AfipNotaTipo.Ninguna)
+                if (dto.AfipPendienteId.HasValue && ParseAfipRequestTipoNota(dto.AfipPendienteRequestJson) != AfipNotaTipo.Ninguna)
                 {
                     dto.AfipPendienteId = null;
                     dto.EstadoAfip = null;
@@ -405,7 +405,7 @@ namespace sistemaStock.Helpers
 
                 // When an order date can be derived, FechaHora is rewritten in the same ISO form
                 // used for notes so all sources display and sort alike.
-                var fechaOrden = ObtenerFechaOrdenVentaHistorial(row);
+                var fechaOrden = ResolveVentaBaseDate(row);
                 if (fechaOrden.HasValue)
                 {
                     dto.FechaOrden = fechaOrden.Value;
@@ -417,7 +417,7 @@ namespace sistemaStock.Helpers
             }
 
             var notasKeysSql = "SELECT n.Id FROM NotasAfip n WHERE n.FechaEmision BETWEEN @DesdeIso AND @HastaIso" + notasBranchFilter;
-            await foreach (var rows in ReadHistorialSourceAsync<HistorialNotaRaw>(sqlNotas, notasKeysSql, "n.Id", HistorialSources.Notas, r => r.Id, parametros, readContext, historialCt))
+            await foreach (var rows in ReadHistorialSourceAsync<HistorialNotaRaw>(HistorialSources.Notas, sqlNotas, notasKeysSql, "n.Id", parametros, r => r.Id, readContext, historialCt))
             {
             foreach (var notaRow in rows)
             {
@@ -444,12 +444,12 @@ namespace sistemaStock.Helpers
                         });
                 }
 
-                var fechaOrden = NormalizeFechaHoraValue(notaRow.FechaEmision);
+                var fechaOrden = TryParseAfipStoredDate(notaRow.FechaEmision);
                 var fechaHora = fechaOrden?.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture)
                                 ?? notaRow.FechaEmision
                                 ?? string.Empty;
 
-                var tipoPendiente = DetectarTipoNotaDesdeRequestJson(notaRow.AfipPendienteRequestJson);
+                var tipoPendiente = ParseAfipRequestTipoNota(notaRow.AfipPendienteRequestJson);
                 // A note counts as issued only when its comment number is greater than zero; null
                 // or zero leaves it eligible to show a pending entry.
                 bool tieneFiscalEmitida = notaRow.NumeroComprobante is > 0;
@@ -470,10 +470,10 @@ namespace sistemaStock.Helpers
                     SucursalId = notaRow.SucursalId,
                     NumeroSucursal = notaRow.NumeroSucursal,
                     SucursalCodigo = notaRow.SucursalCodigo,
-                    NumeroInterno = NormalizarNumeroNotaInterno(notaRow),
+                    NumeroInterno = ResolveNumeroNotaHistorial(notaRow),
                     NumeroFiscal = notaRow.FacturaOrigenNumero,
                     TipoCbte = notaRow.EsFiscal ? notaRow.TipoCbte : null,
-                    TotalFinal = ObtenerTotalNotaHistorial(notaRow),
+                    TotalFinal = ResolveTotalNotaHistorial(notaRow),
                     MonedaId = string.IsNullOrWhiteSpace(notaRow.MonedaId) ? "PES" : notaRow.MonedaId,
                     MonedaCotizacion = notaRow.MonedaCotizacion <= 0m ? 1m : notaRow.MonedaCotizacion,
                     FechaHora = fechaHora,
@@ -541,7 +541,7 @@ namespace sistemaStock.Helpers
                         {(previewLimit.HasValue ? " ORDER BY r.FechaHora DESC, r.Id DESC LIMIT @PreviewLimit" : string.Empty)}";
                 var remitosKeysSql = "SELECT r.Id FROM Remitos r LEFT JOIN Usuarios u ON u.Id=r.VendedorId\r\n                    WHERE r.FechaHora BETWEEN @Desde AND @Hasta" + remitoSucursalFilter + (usuario == null ? string.Empty : " AND LOWER(TRIM(u.Username)) = @PreviewUsuario");
 
-                await foreach (var rows in ReadHistorialSourceAsync<dynamic>(sqlRemitos, remitosKeysSql, "r.Id", HistorialSources.Remitos, (dynamic row) => (long)row.RemitoId, parametros, readContext, historialCt))
+                await foreach (var rows in ReadHistorialSourceAsync<dynamic>(HistorialSources.Remitos, sqlRemitos, remitosKeysSql, "r.Id", parametros, (dynamic row) => (long)row.RemitoId, readContext, historialCt))
                 {
                     foreach (var row in rows)
                     {
@@ -577,12 +577,12 @@ namespace sistemaStock.Helpers
                                 : null,
                             SucursalCodigo = registro.TryGetValue("SucursalCodigo", out var codigoValue) ? codigoValue?.ToString() : null,
                             FechaHora = registro.TryGetValue("FechaHora", out var fechaValue) ? fechaValue?.ToString() ?? string.Empty : string.Empty,
-                            FechaOrden = NormalizeFechaHoraValue(registro.TryGetValue("FechaHora", out var fechaOrderValue) ? fechaOrderValue?.ToString() : null),
+                            FechaOrden = TryParseAfipStoredDate(registro.TryGetValue("FechaHora", out var fechaOrderValue) ? fechaOrderValue?.ToString() : null),
                             TotalFinal = Convert.ToDecimal(registro.TryGetValue("TotalFinal", out var totalValue) ? totalValue ?? 0m : 0m),
                             MonedaId = registro.TryGetValue("MonedaId", out var monedaValue) ? monedaValue?.ToString() ?? "ARS" : "ARS",
                             MonedaCotizacion = Convert.ToDecimal(registro.TryGetValue("MonedaCotizacion", out var cotizacionValue) ? cotizacionValue ?? 1m : 1m),
                             RazonSocialReceptor = registro.TryGetValue("RazonSocialReceptor", out var razonValue) ? razonValue?.ToString() : null,
-                            NroDocReceptor = NormalizarDocumentoReceptor(registro.TryGetValue("NroDocReceptor", out var docValue) ? docValue?.ToString() : null),
+                            NroDocReceptor = TryExtractDocumentoReceptor(registro.TryGetValue("NroDocReceptor", out var docValue) ? docValue?.ToString() : null),
                             MetodoPago = null,
                             Vendedor = registro.TryGetValue("Vendedor", out var vendedorValue) ? vendedorValue?.ToString() : null,
                             VendedorRol = null
@@ -614,7 +614,7 @@ namespace sistemaStock.Helpers
             // and then DateTime.MinValue, so rows with unreadable dates sink to the end; ties
             // break by the Id of the row's own source (NotaId, RemitoId or VentaId), highest
             // first.
-            return ventas.OrderByDescending(v => v.FechaOrden ?? NormalizeFechaHoraValue(v.FechaHora) ?? DateTime.MinValue)
+            return ventas.OrderByDescending(v => v.FechaOrden ?? TryParseAfipStoredDate(v.FechaHora) ?? DateTime.MinValue)
                 .ThenByDescending(v => v.EsNota ? v.NotaId : (v.EsRemito ? v.RemitoId : v.VentaId))
                 .Take(previewLimit ?? int.MaxValue)
                 .ToList();

@@ -435,7 +435,7 @@ namespace sistemaStock.Helpers
 
             foreach (var dup in duplicados)
             {
-                var ventasDuplicadas = await conn.QueryAsync<long>(
+                var ventasDuplicadas = await conn.QueryAsync<long>(new CommandDefinition(
                     """
                     SELECT Id
                                             FROM Ventas
@@ -444,7 +444,7 @@ namespace sistemaStock.Helpers
                                             ORDER BY Id
                     """,
                     new { Numero = dup.Numero, SucursalId = dup.SucursalId },
-                    cancellationToken: ct);
+                    cancellationToken: ct));
 
                 var ids = ventasDuplicadas.ToList();
                 // The loop starts at 1, so the lowest Id keeps its number and every later
@@ -454,11 +454,11 @@ namespace sistemaStock.Helpers
                 {
                     // The next number is asked for on every pass so that each renumbered sale gets
                     // a distinct value.
-                    var nuevoNum = await GetNextNumeroInternoInternalAsync(conn, isMySql, ct, null);
-                    await conn.ExecuteAsync(
+                    var nuevoNum = await GetNextNumeroInternoAsync(conn, isMySql, ct);
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "UPDATE Ventas SET NumeroInterno = @Nuevo WHERE Id = @Id",
                         new { Nuevo = nuevoNum, Id = ids[i] },
-                        cancellationToken: ct);
+                        cancellationToken: ct));
                 }
             }
         }
@@ -477,20 +477,20 @@ namespace sistemaStock.Helpers
 
             foreach (var dup in duplicados)
             {
-                var ventas = await conn.QueryAsync<long>(
+                var ventas = await conn.QueryAsync<long>(new CommandDefinition(
                     "SELECT Id FROM Ventas WHERE TipoComprobanteAfip=@Tipo AND PuntoVentaAfip=@Pto AND NumeroComprobanteAfip=@Nro ORDER BY Id",
                     new { dup.Tipo, dup.Pto, dup.Nro },
-                    cancellationToken: ct);
+                    cancellationToken: ct));
 
                 var ids = ventas.ToList();
                 // Apart from the lowest Id, the duplicates lose their whole tax-authority
                 // identity, including the CAE and its expiry, instead of being renumbered.
                 for (int i = 1; i < ids.Count; i++)
                 {
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "UPDATE Ventas SET TipoComprobanteAfip=NULL, PuntoVentaAfip=NULL, NumeroComprobanteAfip=NULL, Cae=NULL, CaeVencimiento=NULL WHERE Id=@Id",
                         new { Id = ids[i] },
-                        cancellationToken: ct);
+                        cancellationToken: ct));
                 }
             }
         }
@@ -506,10 +506,10 @@ namespace sistemaStock.Helpers
 
             foreach (var dup in duplicados)
             {
-                var ventaIds = await conn.QueryAsync<long>(
+                var ventaIds = await conn.QueryAsync<long>(new CommandDefinition(
                     "SELECT VentaId FROM FacturasAfip WHERE TipoCbte=@Tipo AND PtoVta=@Pto AND NroCbte=@Nro ORDER BY VentaId",
                     new { Tipo = dup.TipoCbte, Pto = dup.PtoVta, Nro = dup.NroCbte },
-                    cancellationToken: ct);
+                    cancellationToken: ct));
 
                 var ids = ventaIds.ToList();
                 // Every FacturasAfip row except the one with the lowest VentaId in each group is
@@ -517,10 +517,10 @@ namespace sistemaStock.Helpers
                 // sale, including any under other numbers.
                 for (int i = 1; i < ids.Count; i++)
                 {
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "DELETE FROM FacturasAfip WHERE VentaId=@VentaId",
                         new { VentaId = ids[i] },
-                        cancellationToken: ct);
+                        cancellationToken: ct));
                 }
             }
         }
@@ -549,7 +549,7 @@ namespace sistemaStock.Helpers
                     // The index, table and column names are spliced into the SQL text because
                     // identifiers cannot be bound as parameters. Callers must pass fixed names.
                     var createSql = $"{(unique ? "CREATE UNIQUE INDEX" : "CREATE INDEX")} {indexName} ON {tableName}({columnList});";
-                    await conn.ExecuteAsync(createSql, cancellationToken: ct);
+                    await conn.ExecuteAsync(new CommandDefinition(createSql, cancellationToken: ct));
                 }
             }
             else
@@ -563,7 +563,7 @@ namespace sistemaStock.Helpers
                 {
                     try
                     {
-                        await conn.ExecuteAsync(create, cancellationToken: ct);
+                        await conn.ExecuteAsync(new CommandDefinition(create, cancellationToken: ct));
                         break;
                     }
                     catch (SQLiteException ex) when (ex.ResultCode == SQLiteErrorCode.Schema && attempt < 2)

@@ -111,7 +111,7 @@ namespace sistemaStock.Helpers
                 NotasDebito = decimal.Round(debitoTotal, 2, MidpointRounding.AwayFromZero),
                 CostoDevuelto = decimal.Round(devueltoTotal, 2, MidpointRounding.AwayFromZero),
                 Periodos = rangos.Select(r => porBucket[r.Desde].ToPeriodo(
-                    r.Desde, r.Hasta, GananciaCalendario.Etiqueta(r, consulta.Agrupacion))).ToList(),
+                    r.Desde, r.Hasta, GananciaCalendario.Etiqueta(r.Desde, r.Hasta, consulta.Agrupacion))).ToList(),
                 Descuentos = decimal.Round(montos
                     .Where(f => f.Tipo == "X" && f.Ventana == 0).Sum(f => f.Ventas), 2, MidpointRounding.AwayFromZero),
                 ProductosSinCosto = montos
@@ -235,10 +235,10 @@ namespace sistemaStock.Helpers
             List<dynamic> filas;
             // If the full environment query fails, it is retried with the reduced form.
             // Cancellation is never swallowed, so a cancelled request does not trigger the retry.
-            try { filas = await QueryReadAsync<dynamic>(BuildGananciaEntornoSql(true), null, cancellationToken); }
+            try { filas = await QueryReadAsync<dynamic>(BuildGananciaResumenEmpresaSql(true), null, cancellationToken); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                filas = await QueryReadAsync<dynamic>(BuildGananciaEntornoSql(false), null, cancellationToken);
+                filas = await QueryReadAsync<dynamic>(BuildGananciaResumenEmpresaSql(false), null, cancellationToken);
             }
 
             string? emisor = null;

@@ -290,45 +290,6 @@ WHERE t.Saldo > 0;";
             return context.Snapshot;
         }
 
-        private async IAsyncEnumerable<IReadOnlyList<T>> ReadHistorialSourceAsync<T>(
-            string sql,
-            string keysSql,
-            string idColumn,
-            HistorialSources source,
-            Func<T, long> getId,
-            DynamicParameters parameters,
-            HistorialReadContext context,
-            [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
-        {
-            int offset = 0;
-            // A request already cancelled selects nothing, so no query is issued.
-            int selectCount = cancellationToken.IsCancellationRequested ? 0 : context.NextSelectionCount();
-            while (selectCount > 0)
-            {
-                IEnumerable<T> rows = await QueryReadAsync<T>(
-                    context.GetSql(source, sql, keysSql, idColumn, offset, selectCount),
-                    parameters,
-                    cancellationToken,
-                    nameof(ReadHistorialAsync));
-                // Take guards against the query returning more rows than the batch size asked for.
-                List<T> selected = rows.Take(selectCount).ToList();
-                if (selected.Count != 0)
-                {
-                    // A batch yields only when the context returns a visible selection for it.
-                    // Batches for which it returns null are dropped.
-                    if (context.VisitSelection(selected, getId) is { } visible)
-                        yield return visible;
-                }
-                offset += selectCount;
-                // Paging stops when a batch comes back shorter than requested, which means the
-                // source is exhausted, or when cancellation is requested. Otherwise the context
-                // decides the next batch size.
-                selectCount = selected.Count < selectCount || cancellationToken.IsCancellationRequested
-                    ? 0
-                    : context.NextSelectionCount();
-            }
-        }
-
         internal static string BuildHistorialItemsBatchSql(string selectedIds, bool isMySql)
             => isMySql
                 ? "SELECT /*+ JOIN_INDEX(vi idx_VentaItems_VentaId) */ vi.VentaId, vi.Importe, COALESCE(vi.Articulo, '') AS Articulo FROM " +

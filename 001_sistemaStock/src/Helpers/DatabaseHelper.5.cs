@@ -428,9 +428,9 @@ namespace sistemaStock.Helpers
         {
             var detalle = string.IsNullOrWhiteSpace(item.Articulo) ? "Producto" : item.Articulo.Trim();
             var varianteResumen = VariantModeHelper.GetVariantSummary(
-                VariantModeHelper.GetAttribute1Label(null),
+                VariantModeHelper.GetAttribute1Label((Producto?)null),
                 item.Variante1,
-                VariantModeHelper.GetAttribute2Label(null),
+                VariantModeHelper.GetAttribute2Label((Producto?)null),
                 item.Variante2);
             // The variant summary is added only when variants are enabled and the item has any,
             // which excludes the "Sin variantes" result.

@@ -257,6 +257,10 @@ namespace sistemaStock.Helpers
             /// </summary>
             public decimal GananciaSinRedondear => Ventas - SinCosto - SinIva - Costo;
 
+            /// <summary>Los montos acumulados como un período del informe, con su rango y etiqueta.</summary>
+            public GananciaPeriodo ToPeriodo(DateTime desde, DateTime hasta, string etiqueta) =>
+                Fill(new GananciaPeriodo { Desde = desde, Hasta = hasta, Etiqueta = etiqueta });
+
             public T Fill<T>(T montos) where T : GananciaMontos
             {
                 // Cost-bearing sales exclude sales without cost and sales without VAT. Example:

@@ -318,7 +318,7 @@ namespace sistemaStock.Helpers
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var raw = parse(reader);
-                var prioridad = (ResolveHistorialFecha(raw) ?? DateTime.MinValue, raw.VentaId);
+                var prioridad = (ResolveVentaBaseDate(raw) ?? DateTime.MinValue, raw.VentaId);
                 queue.Enqueue(raw.VentaId, prioridad);
                 // previewLimit must have a value here, or reading .Value throws. A limit of 0
                 // evicts every row and returns an empty array.

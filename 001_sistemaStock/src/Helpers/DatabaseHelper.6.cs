@@ -354,11 +354,11 @@ public partial class DatabaseHelper : IDatabaseHelper
                 nameof(DatabaseHelper),
                 "ResumenCajaSesionActivaSlow",
                 "Resumen liviano de caja activa lento en MySQL.",
-                logType: "LENTO",
-                relatedEntityType: "CajaSesion",
-                relatedEntityId: sesion.Id.ToString(CultureInfo.InvariantCulture),
-                durationMs: swTotal.ElapsedMilliseconds,
-                data: new Dictionary<string, string>
+                "LENTO",
+                entidad: "CajaSesion",
+                entidadId: sesion.Id.ToString(CultureInfo.InvariantCulture),
+                duracionMs: swTotal.ElapsedMilliseconds,
+                extra: new Dictionary<string, string>
                 {
                     ["Target"] = GetDatabaseTargetLabel(),
                     ["SucursalId"] = sesion.SucursalId.ToString(CultureInfo.InvariantCulture),

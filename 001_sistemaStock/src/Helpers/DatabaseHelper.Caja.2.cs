@@ -44,8 +44,8 @@ namespace sistemaStock.Helpers
             }
 
             var rango = NormalizeFechaHoraRangeUtc(fechaDesde, fechaHasta);
-            string fechaDesdeStr = rango.FechaDesdeStr;
-            string fechaHastaStr = rango.FechaHastaStr;
+            string fechaDesdeStr = rango.Desde;
+            string fechaHastaStr = rango.Hasta;
 
             var ventasParams = new { Desde = fechaDesdeStr, Hasta = fechaHastaStr, VendedorId = vendedorId, CajaSesionId = cajaSesionId, SucursalId = sucursalId };
             var swVentas = Stopwatch.StartNew();
@@ -115,8 +115,8 @@ namespace sistemaStock.Helpers
                 ventasWhere);
 
             var rango = NormalizeFechaHoraRangeUtc(fechaDesde, fechaHasta);
-            string fechaDesdeStr = rango.FechaDesdeStr;
-            string fechaHastaStr = rango.FechaHastaStr;
+            string fechaDesdeStr = rango.Desde;
+            string fechaHastaStr = rango.Hasta;
             bool emisorGenera = EmisorGeneraCreditoFiscal(GetCondicionIvaEmisorFallback());
 
             var rows = await QueryReadAsync<(long Conteo, decimal? Bruto, decimal? DescBruto, decimal? Neto, decimal? Recargos)>(
@@ -174,8 +174,8 @@ namespace sistemaStock.Helpers
                 ventasWhere);
 
             var rango = NormalizeFechaHoraRangeUtc(fechaDesde, fechaHasta);
-            string fechaDesdeStr = rango.FechaDesdeStr;
-            string fechaHastaStr = rango.FechaHastaStr;
+            string fechaDesdeStr = rango.Desde;
+            string fechaHastaStr = rango.Hasta;
             bool emisorGenera = EmisorGeneraCreditoFiscal(GetCondicionIvaEmisorFallback());
 
             var rows = await QueryReadAsync<(long Conteo, decimal? Bruto, decimal? DescBruto, decimal? Neto, decimal? Recargos, decimal? ImpNF, decimal? ImpF)>(
@@ -235,8 +235,8 @@ namespace sistemaStock.Helpers
                 sql,
                 new
                 {
-                    Desde = rango.FechaDesdeStr,
-                    Hasta = rango.FechaHastaStr,
+                    Desde = rango.Desde,
+                    Hasta = rango.Hasta,
                     MonedaLocal = CurrencyFormatter.GetLocalDisplayCode(),
                     VendedorId = vendedorId,
                     SucursalId = sucursalId
@@ -293,7 +293,7 @@ namespace sistemaStock.Helpers
                                    AND (@SucursalId IS NULL OR COALESCE(SucursalId, 1) = @SucursalId)
                                    AND COALESCE(EsPresupuesto, 0) = 0";
             var rango = NormalizeFechaHoraRangeUtc(fechaDesde, fechaHasta);
-            var rows = await QueryReadAsync<MetodoPagoRow>(sqlMetodo, new { Desde = rango.FechaDesdeStr, Hasta = rango.FechaHastaStr, VendedorId = vendedorId, CajaSesionId = cajaSesionId, SucursalId = sucursalId }, cancellationToken, nameof(GetMetodoPagoYMonedasInternalAsync));
+            var rows = await QueryReadAsync<MetodoPagoRow>(sqlMetodo, new { Desde = rango.Desde, Hasta = rango.Hasta, VendedorId = vendedorId, CajaSesionId = cajaSesionId, SucursalId = sucursalId }, cancellationToken, nameof(GetMetodoPagoYMonedasInternalAsync));
 
             var dict = new Dictionary<string, MetodoPagoTotal>(StringComparer.OrdinalIgnoreCase);
             // Method names are merged ignoring case, and a blank name is filed under
@@ -304,7 +304,7 @@ namespace sistemaStock.Helpers
                     metodo = "Desconocido";
                 if (!dict.TryGetValue(metodo, out var item))
                 {
-                    item = new MetodoPagoTotal { Metodo = metodo, Total = 0 };
+                    item = new MetodoPagoTotal { MetodoPago = metodo, Total = 0 };
                     dict[metodo] = item;
                 }
                 item.Total += monto;

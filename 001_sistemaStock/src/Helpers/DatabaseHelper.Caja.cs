@@ -100,7 +100,8 @@ namespace sistemaStock.Helpers
                        COALESCE(cs.SucursalNombre, '') AS SucursalNombre, COALESCE(cs.TerminalId, '') AS TerminalId,
                        COALESCE(cs.TerminalNombre, '') AS TerminalNombre, cs.Estado, cs.FechaApertura, cs.FechaCierre,
                        cs.MontoApertura, cs.MontoEsperadoCierre, cs.MontoContadoCierre, cs.DiferenciaCierre,
-                       cs.ObservacionApertura, cs.ObservacionCierre
+                       cs.ObservacionApertura, cs.ObservacionCierre,
+                       (SELECT COUNT(*) FROM Ventas v WHERE v.CajaSesionId = cs.Id) AS CantidadVentas
                 FROM CajaSesiones cs
                 LEFT JOIN Usuarios u ON u.Id = cs.UsuarioId
                 WHERE 1=1");

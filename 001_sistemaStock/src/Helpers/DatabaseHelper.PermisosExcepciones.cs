@@ -35,6 +35,23 @@ public partial class DatabaseHelper
         var sql = "SELECT Seccion, Permitido FROM RolPermisosExcepciones WHERE UPPER(TRIM(Rol)) = UPPER(@Rol) "
                   + orderByClause;
 
+        // Reads the rows stored under one role key; a repeated Seccion keeps the last row read.
+        async Task<Dictionary<string, bool>> BuildMap(string rolKey)
+        {
+            var filas = await QueryReadAsync<(string Seccion, bool Permitido)>(
+                sql,
+                new { Rol = rolKey },
+                cancellationToken,
+                nameof(GetPermisosExcepcionesParaRolAsync));
+            var mapa = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+            foreach (var fila in filas)
+            {
+                if (!string.IsNullOrWhiteSpace(fila.Seccion))
+                    mapa[fila.Seccion.Trim()] = fila.Permitido;
+            }
+            return mapa;
+        }
+
         var swGlobal = Stopwatch.StartNew();
         var permisos = await BuildMap(rol);
         swGlobal.Stop();
@@ -81,7 +98,7 @@ public partial class DatabaseHelper
                 "DbLoadSlow",
                 "Carga de excepciones de permisos lenta en Nube.",
                 "LENTO",
-                detail: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Rol"] = rol,
                     ["EnsureMs"] = swEnsure.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture),
@@ -90,7 +107,7 @@ public partial class DatabaseHelper
                     ["PermisosCount"] = permisos.Count.ToString(CultureInfo.InvariantCulture),
                     ["SucursalId"] = SucursalContextHelper.GetCurrentSucursalId().ToString(CultureInfo.InvariantCulture)
                 },
-                ms: swTotal.ElapsedMilliseconds);
+                duracionMs: swTotal.ElapsedMilliseconds);
         }
 
         return permisos;

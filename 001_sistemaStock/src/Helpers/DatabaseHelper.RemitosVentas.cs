@@ -59,7 +59,7 @@ public partial class DatabaseHelper
                     string numeroInterno = remito.NumeroInterno;
                     if (string.IsNullOrWhiteSpace(numeroInterno))
                     {
-                        var next = await GetNextNumeroInternoInternalAsync(conn, isMySql, cancellationToken, sucursalId, tx);
+                        var next = await GetNextNumeroInternoAsync(conn, isMySql, cancellationToken, tx, sucursalId);
                         numeroInterno = next ?? throw new InvalidOperationException("No se pudo obtener el numero interno del remito.");
                     }
 

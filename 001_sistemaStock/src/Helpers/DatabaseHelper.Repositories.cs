@@ -158,15 +158,15 @@ namespace sistemaStock.Helpers
                         parameters.Add("ImagenKey", imagenKey, DbType.String);
                         AddDecimalParameter(parameters, "Cantidad", producto.Cantidad, scale: 7, precision: 18);
                         AddDecimalParameter(parameters, "StockMinimo", producto.StockMinimo, scale: 7, precision: 18);
-                        AddDecimalParameter(parameters, "IvaGestionPorcentaje", producto.IvaGestionPorcentaje, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "AlicuotaIva", producto.AlicuotaIva, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "Precio", producto.Precio, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "PrecioUnitario", producto.PrecioUnitario, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "PrecioVenta", producto.PrecioVenta, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "PrecioVenta2", producto.PrecioVenta2, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "PrecioVenta3", producto.PrecioVenta3, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "PrecioVenta4", producto.PrecioVenta4, storageScale: 2, precision: 18);
-                        AddDecimalParameter(parameters, "PrecioVenta5", producto.PrecioVenta5, storageScale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "IvaGestionPorcentaje", producto.IvaGestionPorcentaje, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "AlicuotaIva", producto.AlicuotaIva, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "Precio", producto.Precio, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "PrecioUnitario", producto.PrecioUnitario, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "PrecioVenta", producto.PrecioVenta, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "PrecioVenta2", producto.PrecioVenta2, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "PrecioVenta3", producto.PrecioVenta3, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "PrecioVenta4", producto.PrecioVenta4, scale: 2, precision: 18);
+                        AddDecimalParameter(parameters, "PrecioVenta5", producto.PrecioVenta5, scale: 2, precision: 18);
                         parameters.Add("ProveedorPredeterminadoID", producto.ProveedorPredeterminadoID, DbType.Int32);
                         parameters.Add("PadreID", producto.PadreID, DbType.Int32);
                         parameters.Add("VentaPorPeso", producto.VentaPorPeso ? 1 : 0, DbType.Int32);
@@ -179,7 +179,7 @@ namespace sistemaStock.Helpers
                         {
                             var fallbackIva = BusinessRegion.IsUruguay ? 0m : 21m;
                             producto.AlicuotaIva = fallbackIva;
-                            AddDecimalParameter(parameters, "AlicuotaIva", fallbackIva, storageScale: 2, precision: 18);
+                            AddDecimalParameter(parameters, "AlicuotaIva", fallbackIva, scale: 2, precision: 18);
                             await connection.ExecuteAsync(new CommandDefinition(sql, parameters, transaction, cancellationToken: cancellationToken));
                         }
 

@@ -8,8 +8,10 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.Globalization;
+using System.Linq;
 using System.Net.Security;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using sistemaStock.Models;
@@ -1232,5 +1234,917 @@ namespace sistemaStock.Helpers
 
         private static bool IsSqliteException(DbException ex) =>
             ex is System.Data.SQLite.SQLiteException || ex is Microsoft.Data.Sqlite.SqliteException;
+    
+        private const int MySqlDuplicateIndexErrorNumber = 1061;
+        private const int CommandTimeoutSeconds = 30;
+
+        /// <summary>Número de error de MySQL de la excepción o de alguna interna; 0 si no hay.</summary>
+        private static int GetMySqlErrorNumber(Exception ex)
+        {
+            for (Exception? current = ex; current != null; current = current.InnerException)
+            {
+                if (current is MySqlException mySqlException)
+                {
+                    return mySqlException.Number;
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Lee las filas con Dapper. Si SQLite devuelve una columna como texto que Dapper no puede
+        /// convertir al tipo del modelo, vuelve a leer las filas sin tipo y copia cada valor
+        /// convertido con la cultura invariante a la propiedad del mismo nombre.
+        /// </summary>
+        private static async Task<List<T>> QueryToListWithTextReaderFallbackAsync<T>(DbConnection connection, CommandDefinition command)
+        {
+            try
+            {
+                return (await connection.QueryAsync<T>(command)).AsList();
+            }
+            catch (Exception ex) when (IsSqliteConnection(connection)
+                && ex is DataException or InvalidCastException or FormatException
+                && typeof(T).IsClass && typeof(T) != typeof(string) && typeof(T).GetConstructor(Type.EmptyTypes) != null)
+            {
+                var filas = await connection.QueryAsync(command);
+                var propiedades = typeof(T).GetProperties()
+                    .Where(p => p.CanWrite)
+                    .ToDictionary(p => p.Name, StringComparer.OrdinalIgnoreCase);
+                var resultado = new List<T>();
+                foreach (IDictionary<string, object?> fila in filas)
+                {
+                    var item = Activator.CreateInstance<T>();
+                    foreach (var (columna, valor) in fila)
+                    {
+                        if (valor is null || !propiedades.TryGetValue(columna, out var propiedad))
+                            continue;
+                        var destino = Nullable.GetUnderlyingType(propiedad.PropertyType) ?? propiedad.PropertyType;
+                        object convertido = destino.IsEnum
+                            ? Enum.ToObject(destino, Convert.ToInt64(valor, CultureInfo.InvariantCulture))
+                            : destino == typeof(DateTime) && valor is string texto
+                                ? DateTime.Parse(texto, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces)
+                                : Convert.ChangeType(valor, destino, CultureInfo.InvariantCulture);
+                        propiedad.SetValue(item, convertido);
+                    }
+                    resultado.Add(item);
+                }
+                return resultado;
+            }
+        }
+
+        /// <summary>
+        /// Lleva una columna monetaria a DECIMAL en MySQL cuando quedó con otro tipo. Una tabla o
+        /// columna inexistente se ignora; SQLite guarda los decimales con afinidad numérica y no
+        /// necesita cambio.
+        /// </summary>
+        private static async Task EnsureDecimalColumnAsync(DbConnection connection, bool isMySql, string table, string column, CancellationToken cancellationToken)
+        {
+            if (!isMySql || connection is not MySqlConnection mySql)
+            {
+                return;
+            }
+
+            var dataType = await mySql.ExecuteScalarAsync<string?>(new CommandDefinition(
+                @"SELECT DATA_TYPE FROM INFORMATION_SCHEMA.COLUMNS
+                  WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @Table AND COLUMN_NAME = @Column;",
+                new { Table = table, Column = column },
+                cancellationToken: cancellationToken));
+            if (dataType is null || dataType.Equals("decimal", StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
+            await mySql.ExecuteAsync(new CommandDefinition(
+                $"ALTER TABLE {table} MODIFY COLUMN {column} DECIMAL(31,2) NOT NULL DEFAULT 0;",
+                cancellationToken: cancellationToken));
+        }
+
+        /// <summary>
+        /// Índices de los identificadores del comprobante de un cobro Point, que se buscan al
+        /// conciliar un cobro con su venta.
+        /// </summary>
+        private async Task EnsurePointReceiptIdentifierIndexesAsync(DbConnection connection, bool isMySql, CancellationToken cancellationToken)
+        {
+            await CreateIndexSafeAsync(connection, isMySql, "idx_PointCobros_PaymentNumber", "PointCobros", "PaymentNumber", false, cancellationToken);
+            await CreateIndexSafeAsync(connection, isMySql, "idx_PointCobros_PaymentId", "PointCobros", isMySql ? "PaymentId(191)" : "PaymentId", false, cancellationToken);
+        }
+
+        /// <summary>Los datos maestros se numeran por sucursal cuando los datos operativos se separan por sucursal.</summary>
+        private static bool ShouldMasterDataUseSucursalNumbers(DbConnection connection) =>
+            ShouldScopeOperationalDataBySucursal();
+
+        /// <summary>
+        /// Próximo número por sucursal de una tabla de datos maestros, tomado del correlativo de la
+        /// sucursal de escritura dentro de la transacción del alta.
+        /// </summary>
+        private async Task<int> GetNextSucursalNumberAsync(DbConnection connection, DbTransaction transaction, string table, string sucursalColumn)
+        {
+            long numero = await GetNextNumeroSucursalAsync(
+                connection,
+                connection is MySqlConnection,
+                table,
+                GetMasterDataWriteSucursalId(),
+                transaction,
+                CancellationToken.None);
+            return checked((int)numero);
+        }
+
+        private static void AppendMasterDataSucursalNumberDiagnostics(
+            DbConnection connection,
+            DbTransaction transaction,
+            string entidad,
+            int requestedSucursalId,
+            int sucursalId,
+            int numeroSucursal,
+            string detalle)
+        {
+            AppLog.Info(
+                "DatabaseHelper",
+                "NumeroSucursalMaestro",
+                $"{entidad}: número por sucursal asignado.",
+                "OK",
+                entidad: entidad,
+                extra: new Dictionary<string, string>
+                {
+                    ["Motor"] = connection is MySqlConnection ? "MySql" : "SQLite",
+                    ["SucursalSolicitada"] = requestedSucursalId.ToString(CultureInfo.InvariantCulture),
+                    ["Sucursal"] = sucursalId.ToString(CultureInfo.InvariantCulture),
+                    ["NumeroSucursal"] = numeroSucursal.ToString(CultureInfo.InvariantCulture),
+                    ["Detalle"] = detalle
+                });
+        }
+
+        /// <summary>Una nota fiscal con tipo de comprobante puede consultarse contra AFIP como factura.</summary>
+        private static bool PuedeConsultarComoFacturaFiscal(NotaCajaRaw fila) =>
+            fila.EsFiscalFlag != 0 && fila.TipoCbte > 0;
+
+        /// <summary>
+        /// Nota de crédito que devuelve mercadería o dinero: no queda como saldo a favor ni va a la
+        /// cuenta corriente del cliente.
+        /// </summary>
+        private static bool EsNotaDevolucionStock(NotaCajaRaw fila) =>
+            string.Equals(fila.TipoNota, "Credito", StringComparison.OrdinalIgnoreCase)
+            && !fila.SaldoAFavorEnVentaId.HasValue
+            && !string.Equals(fila.ModalidadCredito, "SaldoAFavor", StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(fila.ModalidadCredito, "CuentaCorriente", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Nota de crédito no fiscal que deja su importe como saldo a favor del cliente.</summary>
+        private static bool EsNotaCreditoInformalPorSaldo(NotaCajaRaw fila) =>
+            fila.EsFiscalFlag == 0
+            && string.Equals(fila.TipoNota, "Credito", StringComparison.OrdinalIgnoreCase)
+            && (fila.SaldoAFavorEnVentaId.HasValue
+                || string.Equals(fila.ModalidadCredito, "SaldoAFavor", StringComparison.OrdinalIgnoreCase));
+
+        private static bool EsNotaDebitoInformal(NotaCajaRaw fila) =>
+            fila.EsFiscalFlag == 0
+            && string.Equals(fila.TipoNota, "Debito", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// IVA contenido en los ítems de una nota fiscal, en moneda local. Los ítems guardados
+        /// mandan; sin ellos se usan los del snapshot del PDF. Los precios incluyen IVA, así que
+        /// el IVA de una línea es importe − importe / (1 + alícuota / 100).
+        /// </summary>
+        private static decimal ResolverCreditoIvaItemsFiscalesArs(NotaCajaRaw fila, NotaPdfSnapshot? snapshot, IReadOnlyList<NotaItemDetalle>? items)
+        {
+            if (fila.EsFiscalFlag == 0)
+            {
+                return 0m;
+            }
+
+            IEnumerable<(decimal Importe, decimal Alicuota)> lineas = items is { Count: > 0 }
+                ? items.Select(i => (i.Importe, i.AlicuotaIva))
+                : snapshot?.Items?.Select(i => (i.Cantidad * i.PrecioUnitario, i.AlicuotaIva))
+                  ?? Enumerable.Empty<(decimal, decimal)>();
+
+            decimal iva = 0m;
+            foreach (var (importe, alicuota) in lineas)
+            {
+                if (importe <= 0m || alicuota <= 0m)
+                    continue;
+                iva += importe - importe / (1m + alicuota / 100m);
+            }
+
+            return iva == 0m ? 0m : ToArsMovimiento(fila.MonedaId, fila.MonedaCotizacion, RoundCaja(iva));
+        }
+
+        /// <summary>
+        /// Cambio en el costo de la mercadería vendida por una nota: la mercadería que una nota de
+        /// crédito reingresa al stock resta su costo; una nota de débito no mueve mercadería.
+        /// </summary>
+        private static decimal ResolverCostoMercaderiaDeltaArs(NotaCajaRaw fila, IReadOnlyList<NotaItemDetalle>? items)
+        {
+            if (items is null || !string.Equals(fila.TipoNota, "Credito", StringComparison.OrdinalIgnoreCase))
+            {
+                return 0m;
+            }
+
+            decimal costo = items
+                .Where(i => i.ReingresarAlStock && i.CostoUnitario is > 0m)
+                .Sum(i => i.Cantidad * i.CostoUnitario!.Value);
+            return -RoundCaja(costo);
+        }
+    
+        public async Task InsertVentaItemsBatchAsync(long ventaId, IEnumerable<VentaItemInsertRequest> items, CancellationToken cancellationToken = default)
+        {
+            var lista = items?.ToList() ?? new List<VentaItemInsertRequest>();
+            if (lista.Count == 0)
+            {
+                return;
+            }
+
+            await RunInTransactionAsync<object?>(async (conn, tx) =>
+            {
+                // Los ítems toman la sucursal de su venta; una venta inexistente usa la sucursal 1.
+                int sucursalId = await conn.ExecuteScalarAsync<int?>(new CommandDefinition(
+                    "SELECT COALESCE(SucursalId, 1) FROM Ventas WHERE Id = @Id",
+                    new { Id = ventaId },
+                    tx,
+                    cancellationToken: cancellationToken)) ?? 1;
+                await InsertVentaItemsInternalAsync(conn, tx, ventaId, sucursalId, lista, cancellationToken);
+                return null;
+            }, cancellationToken);
+        }
+
+        private const string VentaStockOperacionPendiente = "Pendiente";
+        private const string VentaStockOperacionAplicada = "Aplicada";
+        private const string VentaStockOperacionCompletada = "Completada";
+        private const string VentaStockOperacionLiberada = "Liberada";
+
+        private sealed class VentaStockOperacionRow
+        {
+            public string OperationId { get; set; } = string.Empty;
+            public string Estado { get; set; } = string.Empty;
+            public string CambiosJson { get; set; } = "[]";
+        }
+
+        private sealed class VentaStockCambio
+        {
+            public int ProductoId { get; set; }
+            public decimal Cantidad { get; set; }
+        }
+
+        /// <summary>
+        /// Registra los cambios de stock de una venta antes de aplicarlos. Repetir el alta con el
+        /// mismo id no crea otra operación.
+        /// </summary>
+        public async Task CreateVentaStockOperationAsync(string operationId, IEnumerable<(int productoId, decimal cantidad)> changes, CancellationToken cancellationToken = default)
+        {
+            if (string.IsNullOrWhiteSpace(operationId))
+                throw new ArgumentException("La operación de stock requiere un identificador.", nameof(operationId));
+
+            var cambios = (changes ?? Enumerable.Empty<(int productoId, decimal cantidad)>())
+                .Where(c => c.productoId > 0 && c.cantidad != 0m)
+                .Select(c => new VentaStockCambio { ProductoId = c.productoId, Cantidad = c.cantidad })
+                .ToList();
+            var isMySql = _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase);
+            var sql = (isMySql ? "INSERT IGNORE" : "INSERT OR IGNORE") +
+                      " INTO VentaStockOperaciones (OperationId, Estado, CambiosJson) VALUES (@OperationId, @Estado, @CambiosJson);";
+            await ExecuteNonQueryAsync(sql, new
+            {
+                OperationId = operationId.Trim(),
+                Estado = VentaStockOperacionPendiente,
+                CambiosJson = System.Text.Json.JsonSerializer.Serialize(cambios)
+            }, cancellationToken, true, nameof(CreateVentaStockOperationAsync));
+        }
+
+        public Task MarkVentaStockOperationAppliedAsync(string operationId, CancellationToken cancellationToken = default) =>
+            ExecuteNonQueryAsync(
+                "UPDATE VentaStockOperaciones SET Estado = @Estado, UpdatedAtUtc = CURRENT_TIMESTAMP WHERE OperationId = @OperationId AND Estado = @Pendiente;",
+                new { OperationId = operationId?.Trim(), Estado = VentaStockOperacionAplicada, Pendiente = VentaStockOperacionPendiente },
+                cancellationToken,
+                true,
+                nameof(MarkVentaStockOperationAppliedAsync));
+
+        public Task CompleteVentaStockOperationAsync(string operationId, long ventaId, CancellationToken cancellationToken = default) =>
+            ExecuteNonQueryAsync(
+                "UPDATE VentaStockOperaciones SET Estado = @Estado, VentaId = @VentaId, UpdatedAtUtc = CURRENT_TIMESTAMP WHERE OperationId = @OperationId AND Estado <> @Liberada;",
+                new { OperationId = operationId?.Trim(), VentaId = ventaId, Estado = VentaStockOperacionCompletada, Liberada = VentaStockOperacionLiberada },
+                cancellationToken,
+                true,
+                nameof(CompleteVentaStockOperationAsync));
+
+        /// <summary>
+        /// Libera una operación que no terminó en venta: si su stock ya se había aplicado, lo
+        /// devuelve en la misma transacción que la marca como liberada.
+        /// </summary>
+        public async Task ReleaseVentaStockOperationAsync(string operationId, CancellationToken cancellationToken = default)
+        {
+            if (string.IsNullOrWhiteSpace(operationId))
+                return;
+
+            await RunInTransactionAsync<object?>(async (conn, tx) =>
+            {
+                var row = await conn.QueryFirstOrDefaultAsync<VentaStockOperacionRow>(new CommandDefinition(
+                    "SELECT OperationId, Estado, CambiosJson FROM VentaStockOperaciones WHERE OperationId = @OperationId;",
+                    new { OperationId = operationId.Trim() },
+                    tx,
+                    cancellationToken: cancellationToken));
+                if (row != null)
+                {
+                    await LiberarVentaStockOperacionAsync(conn, tx, row, cancellationToken);
+                }
+                return null;
+            }, cancellationToken);
+        }
+
+        /// <summary>
+        /// Libera todas las operaciones que quedaron sin terminar (pendientes o aplicadas sin venta),
+        /// por ejemplo tras un corte durante el cobro.
+        /// </summary>
+        public async Task RecoverVentaStockOperationsAsync(CancellationToken cancellationToken = default)
+        {
+            var abiertas = await QueryAsync<VentaStockOperacionRow>(
+                "SELECT OperationId, Estado, CambiosJson FROM VentaStockOperaciones WHERE Estado IN (@Pendiente, @Aplicada);",
+                new { Pendiente = VentaStockOperacionPendiente, Aplicada = VentaStockOperacionAplicada },
+                cancellationToken,
+                nameof(RecoverVentaStockOperationsAsync));
+            foreach (var operacion in abiertas)
+            {
+                await RunInTransactionAsync<object?>(async (conn, tx) =>
+                {
+                    await LiberarVentaStockOperacionAsync(conn, tx, operacion, cancellationToken);
+                    return null;
+                }, cancellationToken);
+            }
+
+            if (abiertas.Count > 0)
+            {
+                AppLog.Info("Ventas", "RecuperarOperacionesStock",
+                    "Se liberaron operaciones de stock de ventas que no terminaron.", "OK",
+                    extra: new Dictionary<string, string> { ["Operaciones"] = abiertas.Count.ToString(CultureInfo.InvariantCulture) });
+            }
+        }
+
+        private async Task LiberarVentaStockOperacionAsync(DbConnection conn, DbTransaction tx, VentaStockOperacionRow row, CancellationToken cancellationToken)
+        {
+            int marcadas = await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE VentaStockOperaciones SET Estado = @Liberada, UpdatedAtUtc = CURRENT_TIMESTAMP WHERE OperationId = @OperationId AND Estado = @Estado;",
+                new { OperationId = row.OperationId, Estado = row.Estado, Liberada = VentaStockOperacionLiberada },
+                tx,
+                cancellationToken: cancellationToken));
+            // Sólo quien cambió el estado devuelve el stock, así dos liberaciones simultáneas no
+            // lo devuelven dos veces.
+            if (marcadas == 0 || !string.Equals(row.Estado, VentaStockOperacionAplicada, StringComparison.Ordinal))
+                return;
+
+            var cambios = System.Text.Json.JsonSerializer.Deserialize<List<VentaStockCambio>>(row.CambiosJson ?? "[]") ?? new List<VentaStockCambio>();
+            var sql = "UPDATE Productos SET Cantidad = Cantidad - @Delta" +
+                      (IsTiendaNubeCloudSyncEnabled ? ", UpdatedAtUtc = UTC_TIMESTAMP()" : string.Empty) +
+                      " WHERE Id = @Id;";
+            foreach (var cambio in cambios)
+            {
+                var p = new DynamicParameters();
+                p.Add("Id", cambio.ProductoId, DbType.Int32);
+                AddDecimalParameter(p, "Delta", cambio.Cantidad, 3);
+                await conn.ExecuteAsync(new CommandDefinition(sql, p, tx, cancellationToken: cancellationToken));
+            }
+        }
+
+        public async Task<bool> IsPointOperationBlockedAsync(string operationId, CancellationToken cancellationToken = default)
+        {
+            if (string.IsNullOrWhiteSpace(operationId))
+                return false;
+
+            var count = await ExecuteScalarAsync<long>(
+                $"SELECT COUNT(1) FROM PointCobros WHERE OperationId = @OperationId AND Estado IN ({PointEstadosBloqueantesSql});",
+                new { OperationId = operationId.Trim() },
+                cancellationToken,
+                nameof(IsPointOperationBlockedAsync));
+            return count > 0;
+        }
+
+        /// <summary>
+        /// El país sólo puede corregirse antes de operar: cada tabla con datos comerciales es un
+        /// motivo de bloqueo. Una lista vacía permite el cambio.
+        /// </summary>
+        public async Task<IReadOnlyList<string>> TryGetBusinessCountryChangeBlockersAsync(CancellationToken cancellationToken = default)
+        {
+            await EnsureDatabaseSetupAsync(cancellationToken);
+            return await ExecuteReadAsync(conn => GetBusinessCountryChangeBlockersAsync(conn, null, cancellationToken), cancellationToken);
+        }
+
+        private static readonly (string Tabla, string Motivo)[] BusinessCountryChangeBlockerTables =
+        {
+            ("Productos", "Ya hay productos cargados."),
+            ("Ventas", "Ya hay ventas registradas."),
+            ("Clientes", "Ya hay clientes cargados."),
+            ("NotasAfip", "Ya hay notas de crédito o débito emitidas."),
+            ("Remitos", "Ya hay remitos emitidos."),
+            ("CajaSesiones", "Ya hay sesiones de caja."),
+            ("MovimientosCuentaCorriente", "Ya hay movimientos de cuenta corriente.")
+        };
+
+        private async Task<IReadOnlyList<string>> GetBusinessCountryChangeBlockersAsync(DbConnection conn, DbTransaction? tx, CancellationToken cancellationToken)
+        {
+            bool isMySql = conn is MySqlConnection;
+            var motivos = new List<string>();
+            foreach (var (tabla, motivo) in BusinessCountryChangeBlockerTables)
+            {
+                if (!await TableExistsForEngineAsync(conn, isMySql, tabla, cancellationToken))
+                    continue;
+                var hayFilas = await conn.ExecuteScalarAsync<int?>(new CommandDefinition(
+                    "SELECT 1 FROM " + tabla + " LIMIT 1;", transaction: tx, cancellationToken: cancellationToken));
+                if (hayFilas.HasValue)
+                    motivos.Add(motivo);
+            }
+            return motivos;
+        }
+
+        /// <summary>
+        /// Corrige el país de un negocio que todavía no operó. Con datos comerciales cargados el
+        /// cambio se rechaza con los motivos.
+        /// </summary>
+        public async Task ChangeBusinessCountryAsync(string countryCode, CancellationToken cancellationToken = default)
+        {
+            var normalized = BusinessRegion.NormalizeCountryCode(countryCode);
+            await EnsureDatabaseSetupAsync(cancellationToken);
+            await RunInTransactionAsync<object?>(async (connection, transaction) =>
+            {
+                var bloqueos = await GetBusinessCountryChangeBlockersAsync(connection, transaction, cancellationToken);
+                if (bloqueos.Count > 0)
+                {
+                    throw new InvalidOperationException(
+                        "No se puede cambiar el país del negocio: " + string.Join(" ", bloqueos));
+                }
+
+                var upsert = _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase)
+                    ? "INSERT INTO BusinessRegionalProfile (Id, CountryCode, Confirmed) VALUES (1, @CountryCode, 1) ON DUPLICATE KEY UPDATE CountryCode = VALUES(CountryCode), Confirmed = 1;"
+                    : "INSERT INTO BusinessRegionalProfile (Id, CountryCode, Confirmed) VALUES (1, @CountryCode, 1) ON CONFLICT(Id) DO UPDATE SET CountryCode = excluded.CountryCode, Confirmed = 1;";
+                await connection.ExecuteAsync(new CommandDefinition(upsert, new { CountryCode = normalized }, transaction, cancellationToken: cancellationToken));
+                if (string.Equals(normalized, "UY", StringComparison.Ordinal))
+                    await PromoteUruguayDatabaseVersionFloorAsync(connection, transaction, cancellationToken, true);
+                await SyncSqliteWriteProtectionAsync(connection, transaction, new BusinessRegionalProfile { CountryCode = normalized, Confirmed = true }, cancellationToken);
+                AppLog.Info("PaisNegocio", "PaisNegocioCambiado", "Se corrigió el país del negocio.", "OK",
+                    extra: new Dictionary<string, string> { ["CountryCode"] = normalized });
+                return null;
+            }, cancellationToken);
+        }
+
+        /// <summary>
+        /// En una base MySQL compartida, un negocio de Uruguay exige al menos la versión de
+        /// escritorio que conoce sus reglas: el piso de versión sube a UruguayMinimumDesktopVersion
+        /// si estaba por debajo. SQLite no comparte la base y no tiene piso.
+        /// </summary>
+        private async Task PromoteUruguayDatabaseVersionFloorAsync(DbConnection connection, DbTransaction? transaction, CancellationToken cancellationToken, bool throwOnFailure)
+        {
+            if (connection is not MySqlConnection)
+                return;
+
+            try
+            {
+                var filas = (await connection.QueryAsync<DatabaseVersionFloorRow>(new CommandDefinition(
+                    "SELECT Id, RequiredVersion, DeviceName, UpdatedAt FROM DatabaseVersionFloor;",
+                    transaction: transaction,
+                    cancellationToken: cancellationToken))).ToList();
+                var actual = ToHighestDatabaseVersionFloorInfo(filas)?.RequiredVersion ?? new Version(0, 0, 0, 0);
+                var minimo = Version.Parse(UruguayMinimumDesktopVersion);
+                if (actual >= minimo)
+                    return;
+
+                await connection.ExecuteAsync(new CommandDefinition(
+                    @"INSERT INTO DatabaseVersionFloor (Id, RequiredVersion, DeviceName, UpdatedAt)
+                      VALUES (1, @RequiredVersion, @DeviceName, CURRENT_TIMESTAMP)
+                      ON DUPLICATE KEY UPDATE RequiredVersion = VALUES(RequiredVersion), DeviceName = VALUES(DeviceName), UpdatedAt = CURRENT_TIMESTAMP;",
+                    new { RequiredVersion = UruguayMinimumDesktopVersion, DeviceName = Environment.MachineName },
+                    transaction,
+                    cancellationToken: cancellationToken));
+            }
+            catch (Exception ex) when (!throwOnFailure && ex is not OperationCanceledException)
+            {
+                AppLog.Advertencia("PaisNegocio", "PisoVersionUruguay",
+                    "No se pudo elevar el piso de versión para Uruguay; se reintentará en el próximo arranque.", "FALLA",
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
+            }
+        }
+
+        /// <summary>
+        /// En SQLite, un negocio de Uruguay confirmado lleva los triggers que frenan a escritores
+        /// viejos; cualquier otro perfil quita los triggers propios.
+        /// </summary>
+        private static Task SyncSqliteWriteProtectionAsync(DbConnection connection, DbTransaction? transaction, BusinessRegionalProfile profile, CancellationToken cancellationToken)
+        {
+            if (!IsSqliteConnection(connection))
+                return Task.CompletedTask;
+
+            return profile.Confirmed && string.Equals(profile.CountryCode, "UY", StringComparison.Ordinal)
+                ? RegionalSqliteGuard.EnsureUyWriteProtectionAsync(connection, transaction, cancellationToken)
+                : RegionalSqliteGuard.RemoveOwnWriteProtectionAsync(connection, transaction, cancellationToken);
+        }
+    
+        /// <summary>
+        /// Suma stock a un producto existente y, si se indican, actualiza sus precios y los de los
+        /// productos iguales, todo en una transacción.
+        /// </summary>
+        public async Task<SumarStockResultado> SumarStockAProductoExistenteAsync(
+            int productoId,
+            decimal cantidad,
+            SumarStockPrecios? precios = null,
+            CancellationToken cancellationToken = default)
+        {
+            // The quantity is adjusted before the retried delegate, so every attempt adds the same
+            // amount.
+            cantidad = PesoHelper.AjustarAPeso(cantidad);
+            await EnsureCompatibilityForWriteAsync(cancellationToken);
+            await EnsureDatabaseSetupAsync(cancellationToken);
+            var state = new SumarStockState(this, productoId, cantidad, precios, cancellationToken);
+            return await ExecuteWithRetryAsync(state.SumarStockAsync, cancellationToken, nameof(SumarStockAProductoExistenteAsync));
+        }
+
+        private sealed partial class SumarStockState
+        {
+            private readonly DatabaseHelper helper;
+            private readonly int productoId;
+            private readonly decimal cantidad;
+            private readonly SumarStockPrecios? precios;
+            private readonly CancellationToken cancellationToken;
+
+            internal SumarStockState(DatabaseHelper helper, int productoId, decimal cantidad, SumarStockPrecios? precios, CancellationToken cancellationToken)
+            {
+                this.helper = helper;
+                this.productoId = productoId;
+                this.cantidad = cantidad;
+                this.precios = precios;
+                this.cancellationToken = cancellationToken;
+            }
+        }
+
+        private sealed partial class IndexMaintenanceScope
+        {
+            private readonly DatabaseHelper owner;
+            private readonly DbConnection connection;
+            private readonly bool isMySql;
+            private readonly HashSet<string>? existingIndexes;
+            private readonly CancellationToken cancellationToken;
+
+            /// <summary>
+            /// existingIndexes holds "Tabla.Indice" keys read from the MySQL catalog; SQLite does
+            /// not need it.
+            /// </summary>
+            internal IndexMaintenanceScope(DatabaseHelper owner, DbConnection connection, bool isMySql, HashSet<string>? existingIndexes, CancellationToken cancellationToken)
+            {
+                this.owner = owner;
+                this.connection = connection;
+                this.isMySql = isMySql;
+                this.existingIndexes = existingIndexes;
+                this.cancellationToken = cancellationToken;
+            }
+
+            private bool IndexExists(string tableName, string indexName) =>
+                existingIndexes != null && existingIndexes.Contains(tableName + "." + indexName);
+        }
+
+        private struct VentaItemInsertFieldsContext
+        {
+            public long ventaId;
+            public string articulo;
+            public string? codigoBarra;
+            public decimal cantidad;
+            public decimal costoUnitarioAlVender;
+            public decimal alicuotaIvaAplicada;
+            public decimal montoIvaItem;
+            public bool ventaPorPeso;
+            public string? unidadMedida;
+            public string? talle;
+            public string? color;
+            public string? atributo1Nombre;
+            public string? atributo2Nombre;
+            public int listaPrecioId;
+            public decimal? precioUnitarioVenta;
+            public decimal precioVentaUnitario;
+        }
+
+        private struct VentaItemInsertAmountsContext
+        {
+            public decimal importe;
+            public int ventaSucursalId;
+        }
+
+        private struct VentaItemInsertBuildContext
+        {
+            public long ventaId;
+            public int fallbackSucursalId;
+        }
+
+        private struct VentaCompletaQueryContext
+        {
+            public long ventaId;
+            public System.Diagnostics.Stopwatch stopwatch;
+        }
+
+        private struct GetFacturaAfipTraceContext
+        {
+            public long ventaId;
+            public System.Diagnostics.Stopwatch stopwatch;
+        }
+
+        private struct MetodoPagoGroupContext
+        {
+            public Dictionary<string, MetodoPagoTotal> dict;
+        }
+
+        private struct DiaCierreState
+        {
+            public Dictionary<string, GrupoGananciaTemp> grupos;
+        }
+
+        private struct VentaCompletaRawRow
+        {
+            public IDictionary<string, object> row;
+        }
+
+        /// <summary>Motor de la consulta de códigos de barras.</summary>
+        private struct eip
+        {
+            public bool isSqlite;
+        }
+
+        private sealed class HistorialVentaKey
+        {
+            public long VentaId { get; set; }
+        }
+
+        private DynamicParameters BuildVentaItemInsertParameters(VentaItemInsertRequest item, object? productoIdParam, long ventaId, int fallbackSucursalId)
+        {
+            var context = new VentaItemInsertBuildContext { ventaId = ventaId, fallbackSucursalId = fallbackSucursalId };
+            return BuildVentaItemInsertParams(item, productoIdParam!, ref context)!;
+        }
+
+        private static string BarcodeComparisonSql(string alias, bool isSqlite)
+        {
+            var context = new eip { isSqlite = isSqlite };
+            return NormalizedBarcodeSql(alias, ref context);
+        }
+
+        private static string BuildLimitOffsetClause(DynamicParameters parameters, int pageSize, int offset, StockPageQuery query)
+        {
+            var clause = new StringBuilder();
+            AppendLimitOffset(clause, parameters, pageSize, offset, query.IncludeAllRows);
+            return clause.ToString();
+        }
+
+        /// <summary>
+        /// Filas de producto de una página de grupos: la fila visible de cada grupo y todos los
+        /// productos cuyo padre es ese grupo.
+        /// </summary>
+        private string BuildStockPageSourceSql(StringBuilder pageGroupsSql) =>
+            $@"SELECT
+                    {BuildProductoProjectionSql("p", "pr", true)},
+                    1 AS EsVisibilidadAgrupada
+                FROM Productos p
+                INNER JOIN (
+                    SELECT VisibleRowId FROM ({pageGroupsSql}) pageRows
+                ) pageGroups ON p.Id = pageGroups.VisibleRowId OR COALESCE(p.PadreID, p.Id) = pageGroups.VisibleRowId
+                LEFT JOIN Proveedores pr ON p.ProveedorPredeterminadoID = pr.Id
+                ORDER BY COALESCE(p.PadreID, p.Id), p.Id";
+
+        /// <summary>El límite superior de un rango de fechas llega hasta el último segundo de su día.</summary>
+        private static DateTime AdjustAsEndOfDay(DateTime value) =>
+            value.TimeOfDay == TimeSpan.Zero ? value.Date.AddDays(1).AddSeconds(-1) : value;
+
+        /// <summary>Las fechas de caja se guardan en UTC normalizado.</summary>
+        private static DateTime NormalizeCajaDateForDatabase(DateTime value) =>
+            value == default ? value : DateTimeUtcHandler.NormalizeDateTime(value);
+
+        private static void LogQuery(string descripcion, Dictionary<string, string> extra, System.Diagnostics.Stopwatch stopwatch)
+        {
+            AppLog.Info("DatabaseHelper", "ConsultaFacturaAfip", descripcion, "TRACE",
+                duracionMs: stopwatch.ElapsedMilliseconds, extra: extra);
+        }
+
+        private static async Task<bool> ExisteTablaRemitosAsync(DbConnection connection, DbTransaction? transaction, CancellationToken cancellationToken)
+        {
+            string sql = connection is MySqlConnection
+                ? "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'Remitos';"
+                : "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'Remitos';";
+            return await connection.ExecuteScalarAsync<long>(new CommandDefinition(sql, transaction: transaction, cancellationToken: cancellationToken)) > 0;
+        }
+
+        /// <summary>Sucursal de la sesión actual para el historial de precios.</summary>
+        private static int ObtenerSucursalIdSesionActual() => SucursalContextHelper.GetCurrentSucursalId();
+
+        /// <summary>
+        /// Aplica cambios de stock (deltas) dentro de la transacción del llamador. Un producto
+        /// inexistente o sin stock suficiente detiene todo; en modo réplica o copia
+        /// (missingMode) el producto faltante se saltea y el stock puede quedar en negativo.
+        /// </summary>
+        private async Task ApplyStockChangesInTransactionAsync(
+            DbConnection connection,
+            DbTransaction transaction,
+            IEnumerable<(int ProductoId, decimal Cantidad)> changes,
+            CancellationToken cancellationToken,
+            bool missingMode = false,
+            bool enforceAvailable = true)
+        {
+            bool isSqlite = _engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase);
+            string sql = isSqlite
+                ? "SELECT Id, Articulo, Marca, Talle, Color, CAST(Cantidad AS REAL) AS Cantidad FROM Productos WHERE Id = @Id"
+                : "SELECT Id, Articulo, Marca, Talle, Color, Cantidad FROM Productos WHERE Id = @Id";
+            // Products are locked in Id order so two transactions never wait on each other in
+            // opposite order.
+            foreach (var grupo in changes.GroupBy(c => c.ProductoId).OrderBy(g => g.Key))
+            {
+                decimal delta = PesoHelper.AjustarAPeso(grupo.Sum(c => c.Cantidad));
+                if (delta == 0m)
+                    continue;
+
+                var actual = await connection.QueryFirstOrDefaultAsync<StockProductoRow>(new CommandDefinition(
+                    sql, new { Id = grupo.Key }, transaction, cancellationToken: cancellationToken));
+                if (actual == null)
+                {
+                    if (missingMode)
+                        continue;
+                    throw new CartProductDeletedException(new[] { grupo.Key });
+                }
+
+                if (!missingMode && enforceAvailable && delta < 0m && PesoHelper.AjustarAPeso(actual.Cantidad + delta) < 0m)
+                {
+                    throw new StockInsuficienteException(actual.Id, actual.Articulo ?? string.Empty, actual.Marca, actual.Talle, actual.Color, actual.Cantidad, delta);
+                }
+
+                await ApplyCatalogStockDeltaAsync(connection, transaction, actual.Id, actual.Articulo ?? string.Empty, delta, IsTiendaNubeCloudSyncEnabled, cancellationToken);
+            }
+        }
+
+        private sealed class StockProductoRow
+        {
+            public int Id { get; set; }
+            public string? Articulo { get; set; }
+            public string? Marca { get; set; }
+            public string? Talle { get; set; }
+            public string? Color { get; set; }
+            public decimal Cantidad { get; set; }
+        }
+
+        /// <summary>
+        /// Cambia el stock de un producto y devuelve el stock resultante. El carrito exige stock
+        /// suficiente; un ajuste común aplica el delta tal cual.
+        /// </summary>
+        private async Task<decimal> UpdateStockCoreAsync(int productoId, decimal delta, bool forCart, CancellationToken cancellationToken)
+        {
+            return await RunInTransactionAsync(async (conn, tx) =>
+            {
+                await ApplyStockChangesInTransactionAsync(conn, tx, new[] { (productoId, delta) }, cancellationToken, missingMode: false, enforceAvailable: forCart);
+                string sql = _engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase)
+                    ? "SELECT CAST(Cantidad AS REAL) FROM Productos WHERE Id = @Id"
+                    : "SELECT Cantidad FROM Productos WHERE Id = @Id";
+                decimal stock = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition(sql, new { Id = productoId }, tx, cancellationToken: cancellationToken));
+                return PesoHelper.AjustarAPeso(stock);
+            }, cancellationToken);
+        }
+
+        private async Task UpdateStocksCoreAsync(IEnumerable<(int productoId, decimal delta)> cambios, bool forCart, CancellationToken cancellationToken)
+        {
+            var lista = (cambios ?? Enumerable.Empty<(int productoId, decimal delta)>())
+                .Select(c => (ProductoId: c.productoId, Cantidad: c.delta))
+                .ToList();
+            if (lista.Count == 0)
+                return;
+
+            await RunInTransactionAsync<object?>(async (conn, tx) =>
+            {
+                await ApplyStockChangesInTransactionAsync(conn, tx, lista, cancellationToken, missingMode: false, enforceAvailable: forCart);
+                return null;
+            }, cancellationToken);
+        }
+
+        /// <summary>
+        /// Parámetros de la escritura principal de un producto. Lleva el producto para que la
+        /// escritura le asigne el Id generado en un alta.
+        /// </summary>
+        private sealed class ProductWriteParameters
+        {
+            public ProductWriteParameters(Producto producto, DynamicParameters parameters)
+            {
+                Producto = producto;
+                Parameters = parameters;
+            }
+
+            public Producto Producto { get; }
+            public DynamicParameters Parameters { get; }
+        }
+
+        private object BuildProductWriteParameters(
+            Producto producto,
+            long numeroSucursal,
+            int sucursalId,
+            string? imagenPath,
+            string? imagenUrl,
+            string? imagenKey,
+            decimal? toleranciaPeso)
+        {
+            var p = new DynamicParameters();
+            p.Add("Id", producto.Id, DbType.Int32);
+            p.Add("SucursalId", sucursalId, DbType.Int32);
+            p.Add("NumeroSucursal", numeroSucursal > 0 ? numeroSucursal : null, DbType.Int64);
+            p.Add("Articulo", producto.Articulo?.Trim() ?? string.Empty, DbType.String);
+            p.Add("Marca", producto.Marca, DbType.String);
+            p.Add("CodigoBarra", producto.CodigoBarra?.Trim(), DbType.String);
+            p.Add("Categoria", producto.Categoria, DbType.String);
+            p.Add("Dato", producto.Dato, DbType.String);
+            p.Add("UnidadMedida", producto.UnidadMedida, DbType.String);
+            p.Add("Talle", producto.Talle, DbType.String);
+            p.Add("Color", producto.Color, DbType.String);
+            p.Add("VarianteAtributo1Nombre", producto.VarianteAtributo1Nombre, DbType.String);
+            p.Add("VarianteAtributo2Nombre", producto.VarianteAtributo2Nombre, DbType.String);
+            p.Add("ImagenPath", imagenPath, DbType.String);
+            p.Add("ImagenUrl", imagenUrl, DbType.String);
+            p.Add("ImagenKey", imagenKey, DbType.String);
+            AddDecimalParameter(p, "Cantidad", producto.Cantidad, scale: 7);
+            AddDecimalParameter(p, "StockMinimo", producto.StockMinimo, scale: 3);
+            p.Add("VentaPorPeso", toleranciaPeso.HasValue ? 1 : 0, DbType.Int32);
+            AddDecimalParameter(p, "ToleranciaPeso", toleranciaPeso, scale: 3);
+            AddDecimalParameter(p, "AlicuotaIva", producto.AlicuotaIva);
+            AddDecimalParameter(p, "IvaGestionPorcentaje", producto.IvaGestionPorcentaje);
+            AddDecimalParameter(p, "Precio", producto.Precio);
+            AddDecimalParameter(p, "PrecioUnitario", producto.PrecioUnitario);
+            AddDecimalParameter(p, "PrecioVenta", producto.PrecioVenta);
+            AddDecimalParameter(p, "PrecioVenta2", producto.PrecioVenta2);
+            AddDecimalParameter(p, "PrecioVenta3", producto.PrecioVenta3);
+            AddDecimalParameter(p, "PrecioVenta4", producto.PrecioVenta4);
+            AddDecimalParameter(p, "PrecioVenta5", producto.PrecioVenta5);
+            p.Add("ProveedorPredeterminadoID", producto.ProveedorPredeterminadoID is > 0 ? producto.ProveedorPredeterminadoID : null, DbType.Int32);
+            p.Add("PadreID", producto.PadreID is > 0 ? producto.PadreID : null, DbType.Int32);
+            return new ProductWriteParameters(producto, p);
+        }
+
+        /// <summary>
+        /// Ejecuta el INSERT o UPDATE principal del producto. En un alta, el Id generado se lee en
+        /// la misma conexión y se asigna al producto.
+        /// </summary>
+        private async Task ExecutePrimaryProductWriteAsync(
+            DbConnection connection,
+            DbTransaction transaction,
+            string sql,
+            object parameters,
+            bool isMySql,
+            CancellationToken cancellationToken)
+        {
+            var write = (ProductWriteParameters)parameters;
+            await connection.ExecuteAsync(new CommandDefinition(
+                sql,
+                write.Parameters,
+                transaction,
+                isMySql ? ProductWriteMySqlCommandTimeoutSeconds : null,
+                cancellationToken: cancellationToken));
+
+            if (sql.TrimStart().StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
+            {
+                var id = await connection.ExecuteScalarAsync<long>(new CommandDefinition(
+                    isMySql ? "SELECT LAST_INSERT_ID();" : "SELECT last_insert_rowid();",
+                    transaction: transaction,
+                    cancellationToken: cancellationToken));
+                write.Producto.Id = checked((int)id);
+            }
+        }
+
+        /// <summary>
+        /// En un catálogo compartido entre sucursales, las filas del mismo producto en las otras
+        /// sucursales (mismo número por sucursal y código) toman los precios recién guardados.
+        /// </summary>
+        private async Task UpsertSucursalPriceOverridesAsync(DbConnection connection, DbTransaction transaction, Producto producto, CancellationToken cancellationToken)
+        {
+            if (producto.Id <= 0
+                || string.IsNullOrWhiteSpace(producto.CodigoBarra)
+                || !string.Equals(SucursalContextHelper.GetCurrentCatalogMode(), "shared", StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
+            var p = new DynamicParameters();
+            p.Add("Id", producto.Id, DbType.Int32);
+            p.Add("CodigoBarra", producto.CodigoBarra.Trim(), DbType.String);
+            p.Add("NumeroSucursal", producto.NumeroSucursal, DbType.Int64);
+            AddDecimalParameter(p, "PrecioVenta", producto.PrecioVenta);
+            AddDecimalParameter(p, "PrecioVenta2", producto.PrecioVenta2);
+            AddDecimalParameter(p, "PrecioVenta3", producto.PrecioVenta3);
+            AddDecimalParameter(p, "PrecioVenta4", producto.PrecioVenta4);
+            AddDecimalParameter(p, "PrecioVenta5", producto.PrecioVenta5);
+            await connection.ExecuteAsync(new CommandDefinition(
+                "UPDATE Productos SET PrecioVenta = @PrecioVenta, PrecioVenta2 = @PrecioVenta2, PrecioVenta3 = @PrecioVenta3, PrecioVenta4 = @PrecioVenta4, PrecioVenta5 = @PrecioVenta5" +
+                (IsTiendaNubeCloudSyncEnabled ? ", UpdatedAtUtc = UTC_TIMESTAMP()" : string.Empty) +
+                " WHERE Id <> @Id AND CodigoBarra = @CodigoBarra AND NumeroSucursal = @NumeroSucursal;",
+                p,
+                transaction,
+                cancellationToken: cancellationToken));
+        }
+
+        /// <summary>
+        /// Una sesión abierta sigue abierta ahora si no tiene cierre y su apertura no está en el
+        /// futuro más allá del margen tolerado.
+        /// </summary>
+        private static bool IsCashSessionOpenNow(CajaSesion sesion, DateTime ahoraUtc)
+        {
+            if (!string.Equals(sesion.Estado, "Abierta", StringComparison.OrdinalIgnoreCase) || sesion.FechaCierre.HasValue)
+                return false;
+            var apertura = DateTimeUtcHandler.NormalizeDateTime(sesion.FechaApertura);
+            return apertura <= ahoraUtc + CajaFechaAperturaMargenFuturo;
+        }
+    
+        private const int SucursalPrincipalId = SucursalContextHelper.DefaultSucursalId;
+
+        private static void LogVentasTelemetry(string descripcion, Dictionary<string, string> extra)
+        {
+            AppLog.Info("Ventas", "GetVentaCompleta", descripcion, "TRACE", extra: extra);
+        }
     }
 }

@@ -18,6 +18,10 @@ public sealed class CajaSesion
     public decimal DiferenciaCierre { get; set; }
     public string? ObservacionApertura { get; set; }
     public string? ObservacionCierre { get; set; }
+    /// <summary>Ventas registradas en la sesión.</summary>
+    public int CantidadVentas { get; set; }
+    /// <summary>Efectivo que debería haber en la caja al cerrar la sesión.</summary>
+    public decimal CajaEsperada => MontoEsperadoCierre;
     /// <summary>
     /// Estado is compared case-insensitively, so "abierta" from storage still counts as open. Any
     /// other value, including null, counts as closed.

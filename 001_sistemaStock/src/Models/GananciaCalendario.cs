@@ -86,7 +86,7 @@ public static class GananciaCalendario
     /// abarca un mes calendario entero; si no, una ventana de igual duración que termina un día
     /// antes del consultado.
     /// </summary>
-    public static (DateTime desde, DateTime hasta) PeriodoAnterior(DateTime desde, DateTime hasta)
+    public static (DateTime Desde, DateTime Hasta) PeriodoAnterior(DateTime desde, DateTime hasta)
     {
         desde = desde.Date;
         hasta = hasta.Date;
@@ -128,7 +128,7 @@ public static class GananciaCalendario
     }
 
     /// <summary>El mismo período caminado exactamente un año atrás (29 de febrero -> 28/2).</summary>
-    public static (DateTime desde, DateTime hasta) MismoPeriodoAnioAnterior(DateTime desde, DateTime hasta)
+    public static (DateTime Desde, DateTime Hasta) MismoPeriodoAnioAnterior(DateTime desde, DateTime hasta)
         => (desde.Date.AddYears(-1), hasta.Date.AddYears(-1));
 
     /// <summary>
