@@ -194,7 +194,7 @@ namespace sistemaStock.Helpers
                     throw new SqliteRecoveryRequiredException(
                         SqliteCorruptionHelper.BuildKeyMismatchError(),
                         securePath,
-                        role: SqliteDatabaseRole.MainLocal);
+                        databaseRole: SqliteDatabaseRole.MainLocal);
                 }
 
                 if (validation.FailureKind is SqliteFailureKind.AccessOrIo or SqliteFailureKind.DiskFull)
@@ -222,7 +222,7 @@ namespace sistemaStock.Helpers
                 throw new SqliteRecoveryRequiredException(
                     SqliteCorruptionHelper.BuildUnrecoverableMessage(),
                     securePath,
-                    role: SqliteDatabaseRole.MainLocal);
+                    databaseRole: SqliteDatabaseRole.MainLocal);
             }
 
             // The old encrypted copy is decrypted back to plain only when no plain file exists and
@@ -967,7 +967,7 @@ namespace sistemaStock.Helpers
             {
                 var kind = SqliteCorruptionHelper.ClassifyFailure(ex);
                 AppLog.Advertencia("SecureSqlite", "Integridad", $"Integridad fallida para {Path.GetFileName(path)}.", "FALLA",
-                    customValues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Error"] = ex.Message,
                         ["FailureKind"] = kind.ToString()
@@ -1236,7 +1236,7 @@ namespace sistemaStock.Helpers
         private static void LogInvalidSecureDatabase(string securePath, string legacyPlainPath, string legacyEncryptedPath, SqliteFailureKind failureKind, string detail)
         {
             AppLog.Advertencia("SecureSqlite", "BaseInvalida", "La base SQLCipher local no pasó la verificación de integridad.", "FALLA",
-                customValues: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["SecureFile"] = Path.GetFileName(securePath),
                     ["SecureSizeBytes"] = TryGetLength(securePath)?.ToString(CultureInfo.InvariantCulture),

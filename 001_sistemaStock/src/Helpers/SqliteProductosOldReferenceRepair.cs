@@ -1,4 +1,5 @@
 using System;
+using sistemaStock.Services;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;

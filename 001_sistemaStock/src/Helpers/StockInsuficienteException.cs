@@ -33,11 +33,11 @@ public class StockInsuficienteException : InvalidOperationException
         if (!string.IsNullOrWhiteSpace(marca)) identificador += $" · {marca}";
         if (!string.IsNullOrWhiteSpace(talle))
         {
-            identificador += $" · {VariantModeHelper.GetAttribute1Label(null)} {talle}";
+            identificador += $" · {VariantModeHelper.GetAttribute1Label((sistemaStock.Models.Producto?)null)} {talle}";
         }
         if (!string.IsNullOrWhiteSpace(color))
         {
-            identificador += $" · {VariantModeHelper.GetAttribute2Label(null)} {color}";
+            identificador += $" · {VariantModeHelper.GetAttribute2Label((sistemaStock.Models.Producto?)null)} {color}";
         }
 
         var cultura = CultureInfo.GetCultureInfo("es-AR");

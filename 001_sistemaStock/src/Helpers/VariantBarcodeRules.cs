@@ -78,14 +78,14 @@ internal static class VariantBarcodeRules
             {
                 // Returns at the first problem found, so at most one issue is reported per call.
                 // -1 marks that there is no other variant involved.
-                return new VariantBarcodeIssue(VariantBarcodeIssueKind.TooShort, i, code, -1);
+                return new VariantBarcodeIssue(VariantBarcodeIssueKind.Invalid, i, code, -1);
             }
             var key = Key(code);
             // Repeats are detected on the normalised key, not the raw text. The issue carries the
             // index of the first variant that used the key.
             if (seen.TryGetValue(key, out var first))
             {
-                return new VariantBarcodeIssue(VariantBarcodeIssueKind.DuplicateInVariants, i, code, first);
+                return new VariantBarcodeIssue(VariantBarcodeIssueKind.DuplicateInRequest, i, code, first);
             }
             seen[key] = i;
         }
@@ -109,7 +109,7 @@ internal static class VariantBarcodeRules
         string? otherLabel,
         int minLength)
     {
-        return issue.Kind == VariantBarcodeIssueKind.TooShort
+        return issue.Kind == VariantBarcodeIssueKind.Invalid
             ? $"El código de barras de la variante {variantLabel} debe tener al menos {minLength.ToString(CultureInfo.InvariantCulture)} caracteres, o quedar vacío."
             : $"El código de barras {issue.Code} está repetido en las variantes {otherLabel ?? "anteriores"} y {variantLabel}. Cada variante necesita un código distinto o debe quedar vacío.";
     }

@@ -1,0 +1,11 @@
+namespace sistemaStock.Helpers;
+
+/// <summary>Resultado de leer un archivo de secretos protegido.</summary>
+internal enum SecretsFileReadStatus
+{
+    Ok,
+    Missing,
+    RecoveredFromBackup,
+    Unreadable,
+    Unavailable
+}
