@@ -18,15 +18,15 @@ namespace sistemaStock.Helpers
         public static string GetLocalDisplayCode() => BusinessRegion.IsUruguay ? "UYU" : "ARS";
 
         /// <summary>
-        /// Código visible de una moneda: vacío, PES, ARS o $ son la moneda local; DOL, USD y U$S son USD.
+        /// Código visible de una moneda: vacío, PES o $ son la moneda local del negocio; ARS y UYU
+        /// quedan como tales; DOL, USD y U$S son USD.
         /// </summary>
         public static string GetDisplayCode(string? monedaId)
         {
             var codigo = (monedaId ?? string.Empty).Trim().ToUpperInvariant();
             return codigo switch
             {
-                "" or "PES" or "ARS" or "$" => GetLocalDisplayCode(),
-                "UYU" => "UYU",
+                "" or "PES" or "$" => GetLocalDisplayCode(),
                 "DOL" or "USD" or "U$S" or "US$" => "USD",
                 _ => codigo
             };

@@ -508,7 +508,7 @@ public static partial class DatabaseMigrator
             ON DUPLICATE KEY UPDATE
                 UserId = VALUES(UserId),
                 CodeHash = VALUES(CodeHash),
-                IsUsed = VALUES(IsUsed);", r);
+                IsUsed = VALUES(IsUsed);", (object)r);
                 }
             }
 

@@ -268,7 +268,7 @@ namespace sistemaStock.Helpers
                     // GetValue takes the first of the listed column names the row has, so legacy
                     // names such as Pesable or EsPorPeso are mapped onto VentaPorPeso.
                     int ventaPorPeso = NormalizeFlag(GetValue(row, "VentaPorPeso", "Pesable", "EsPorPeso", "PorPeso"));
-                    decimal toleranciaPeso = NormalizeDecimal(GetValue(row, "ToleranciaPeso", "MargenPeso", "Tolerancia"), 0, decimals: 3);
+                    decimal toleranciaPeso = NormalizeDecimal(GetValue(row, "ToleranciaPeso", "MargenPeso", "Tolerancia"), 0, scale: 3);
                     // Tolerance is stored only for products sold by weight; otherwise it is NULL.
                     // Negative values become 0. For example, VentaPorPeso 0 with tolerance 0.5
                     // gives NULL, and VentaPorPeso 1 with tolerance -0.2 gives 0.
@@ -300,8 +300,8 @@ namespace sistemaStock.Helpers
                         ImagenPath = imagenPath,
                         ImagenUrl = imagenUrlNormalizada,
                         ImagenKey = imagenKey,
-                        Cantidad = NormalizeDecimal(GetValue(row, "Cantidad", "Stock", "Existencia", "Disponible"), 0, decimals: 3),
-                        StockMinimo = NormalizeNullableDecimal(GetValue(row, "StockMinimo", "MinimoStock"), decimals: 3),
+                        Cantidad = NormalizeDecimal(GetValue(row, "Cantidad", "Stock", "Existencia", "Disponible"), 0, scale: 3),
+                        StockMinimo = NormalizeNullableDecimal(GetValue(row, "StockMinimo", "MinimoStock"), scale: 3),
                         IvaGestionPorcentaje = NormalizeNullableDecimal(GetValue(row, "IvaGestionPorcentaje"), 2),
                         VentaPorPeso = ventaPorPeso,
                         ToleranciaPeso = toleranciaPesoNullable,

@@ -189,7 +189,7 @@ namespace sistemaStock.Helpers
 
                 copiedAny = true;
                 var updatedAt = destination is SQLiteConnection
-                    ? NormalizeFechaRegistroForSqlite(GetValue(stock, "UpdatedAtUtc"))
+                    ? (object?)NormalizeFechaRegistroForSqlite(GetValue(stock, "UpdatedAtUtc"))
                     : NormalizeDateTime(GetValue(stock, "UpdatedAtUtc"));
 
                 // Upsert keyed on (ProductoId, SucursalId), so rerunning the copy overwrites
@@ -315,16 +315,16 @@ namespace sistemaStock.Helpers
                         Observacion = NormalizeOptionalString(GetValue(transferencia, "Observacion")),
                         CreadoPorUsuarioId = NormalizeNullableInt(GetValue(transferencia, "CreadoPorUsuarioId")),
                         FechaSolicitudUtc = destination is SQLiteConnection
-                            ? NormalizeFechaRegistroForSqlite(GetValue(transferencia, "FechaSolicitudUtc"))
+                            ? (object?)NormalizeFechaRegistroForSqlite(GetValue(transferencia, "FechaSolicitudUtc"))
                             : NormalizeDateTime(GetValue(transferencia, "FechaSolicitudUtc")),
                         FechaEnvioUtc = destination is SQLiteConnection
-                            ? NormalizeFechaRegistroForSqlite(GetValue(transferencia, "FechaEnvioUtc"))
+                            ? (object?)NormalizeFechaRegistroForSqlite(GetValue(transferencia, "FechaEnvioUtc"))
                             : NormalizeDateTime(GetValue(transferencia, "FechaEnvioUtc")),
                         FechaRecepcionUtc = destination is SQLiteConnection
-                            ? NormalizeFechaRegistroForSqlite(GetValue(transferencia, "FechaRecepcionUtc"))
+                            ? (object?)NormalizeFechaRegistroForSqlite(GetValue(transferencia, "FechaRecepcionUtc"))
                             : NormalizeDateTime(GetValue(transferencia, "FechaRecepcionUtc")),
                         UpdatedAtUtc = destination is SQLiteConnection
-                            ? NormalizeFechaRegistroForSqlite(GetValue(transferencia, "UpdatedAtUtc"))
+                            ? (object?)NormalizeFechaRegistroForSqlite(GetValue(transferencia, "UpdatedAtUtc"))
                             : NormalizeDateTime(GetValue(transferencia, "UpdatedAtUtc"))
                     });
             }

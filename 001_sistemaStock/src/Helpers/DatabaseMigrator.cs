@@ -311,5 +311,21 @@ namespace sistemaStock.Helpers
                       ON DUPLICATE KEY UPDATE UltimoNumero = GREATEST(UltimoNumero, VALUES(UltimoNumero));", new { t = tabla, b = branchId, d = _defSucursal });
             }
         }
+    
+        private const int LegacySucursalId = SucursalContextHelper.DefaultSucursalId;
+
+        /// <summary>
+        /// True when the column already is DECIMAL(precision, scale), or does not exist and so
+        /// cannot be altered; false when its type has to be widened.
+        /// </summary>
+        private static bool NeedsDecimal(IReadOnlyCollection<MySqlColumnInfo> columns, string columnName, int precision, int scale)
+        {
+            var column = columns.FirstOrDefault(c => string.Equals(c.ColumnName, columnName, StringComparison.OrdinalIgnoreCase));
+            if (column is null)
+                return true;
+            return string.Equals(column.DataType, "decimal", StringComparison.OrdinalIgnoreCase)
+                && column.NumericPrecision == precision
+                && column.NumericScale == scale;
+        }
     }
 }
