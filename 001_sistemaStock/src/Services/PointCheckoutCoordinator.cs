@@ -338,6 +338,25 @@ namespace sistemaStock.Services
             }
         }
 
+        /// <summary>
+        /// Respuesta a un pedido de cobro que choca con un intento ya registrado con otros datos: se
+        /// informa como rechazado, con el motivo, sin guardar nada en el journal (el intento
+        /// existente queda como estaba).
+        /// </summary>
+        private PointCheckoutState RejectPreparedAttempt(PointCheckoutAttempt existing, string motivo)
+            => new PointCheckoutState
+            {
+                OperationId = existing.OperationId,
+                Phase = PointCheckoutPhase.Rejected,
+                Amount = existing.Amount,
+                Currency = existing.Currency,
+                TerminalId = existing.TerminalId,
+                AttemptSequence = existing.AttemptSequence,
+                StatusDetail = "request_mismatch",
+                LastError = motivo,
+                UpdatedUtc = Now()
+            };
+
         public async Task<PointCheckoutState> StartAsync(PointCheckoutRequest request, CancellationToken ct = default)
         {
             ValidateRequest(request);

@@ -315,8 +315,8 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                     "Performance",
                     "SelectorDatosVisibles",
                     "Primera carga del selector presentada.",
-                    durationMs: visibleWatch.ElapsedMilliseconds,
-                    datos: new Dictionary<string, string>
+                    duracionMs: visibleWatch.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["VisibleRows"] = gridResultados.Items.Count.ToString(CultureInfo.InvariantCulture)
                     });
@@ -472,7 +472,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                 snapshot ??= BuildGridResultadosTraceSnapshot();
                 var gridKey = DataGridLayoutBehavior.GetGridLayoutKey(gridResultados) ?? "<null>";
                 var msg = $"[AddProductoVenta.GridTrace] {evento} | GridKey={gridKey} | IsLoaded={gridResultados.IsLoaded} | ItemsSource={gridResultados.ItemsSource?.GetType().Name ?? "<null>"} | Columns={gridResultados.Columns.Count} | Snapshot={snapshot}";
-                AppLog.Info("GridLayout", "AddProductoVentaTrace", evento, resultado: "TRACE", datos:
+                AppLog.Info("GridLayout", "AddProductoVentaTrace", evento, resultado: "TRACE", extra:
                     new Dictionary<string, string>
                     {
                         ["GridKey"] = gridKey,
@@ -853,7 +853,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                     "LeerBalanza",
                     "Sin lectura de balanza.",
                     "FALLA",
-                    datos: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Motivo"] = lectura.Failure.ToString()
                     });
@@ -877,7 +877,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                 "LeerBalanza",
                 "Lectura de balanza aplicada.",
                 "OK",
-                datos: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Peso"] = lectureValue.WeightKg.ToString(CultureInfo.InvariantCulture)
                 });
@@ -976,8 +976,8 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                             "IngresoMultipleCargaLenta",
                             "La carga paginada de productos superó el umbral esperado.",
                             resultado: "LENTO",
-                            durationMs: sw.ElapsedMilliseconds,
-                            datos: new Dictionary<string, string>
+                            duracionMs: sw.ElapsedMilliseconds,
+                            extra: new Dictionary<string, string>
                             {
                                 ["QueryMs"] = queryWatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture),
                                 ["SearchLength"] = _searchTerm.Length.ToString(CultureInfo.InvariantCulture),
@@ -1441,7 +1441,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                 "FiltrarProductos",
                 "Filtro aplicado en agregar producto.",
                 "OK",
-                datos: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Tipo"] = cmbFiltroTipo.SelectedItem?.ToString(),
                     ["Valor"] = cmbFiltroValor.SelectedItem?.ToString()

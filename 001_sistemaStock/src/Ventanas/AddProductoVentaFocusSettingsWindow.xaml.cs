@@ -51,7 +51,7 @@ namespace sistemaStock.Ventanas
                 Settings.Default.AddProductoVentaMantenerAbierta = ChkMantenerAbierta.IsChecked == true;
                 UserSettingsSaveHelper.TrySaveFromCaller();
 
-                AppLog.Info("Ventas", "ConfigurarFoco", "Preferencias de foco guardadas.", "OK", data: new System.Collections.Generic.Dictionary<string, string>
+                AppLog.Info("Ventas", "ConfigurarFoco", "Preferencias de foco guardadas.", "OK", extra: new System.Collections.Generic.Dictionary<string, string>
                 {
                     ["Foco"] = foco,
                     ["MantenerAbierta"] = Settings.Default.AddProductoVentaMantenerAbierta ? "SI" : "NO"

@@ -49,7 +49,7 @@ namespace sistemaStock.Ventanas
             var secretsBranch = CloudSecretsConfig.GetCloudBranchPreference();
 
             AppLog.Info("Caja", "CajaInformesSucursalContexto", "Contexto de sucursal usado por informes de caja.",
-                phase: "TRACE",
+                resultado: "TRACE",
                 extra: new Dictionary<string, string>
                 {
                     ["Reason"] = reason,

@@ -176,9 +176,9 @@ namespace sistemaStock.Ventanas
                 AppLog.Info(
                     modulo: "Caja",
                     accion: "CargarImpresorasMovimientos",
-                    detalle: "Impresoras cargadas para impresión de movimientos de caja.",
+                    descripcion: "Impresoras cargadas para impresión de movimientos de caja.",
                     resultado: "OK",
-                    extraJson: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Cantidad"] = discovery.Printers.Count.ToString(CultureInfo.InvariantCulture),
                         ["Impresoras"] = discovery.PrinterListSummary
@@ -189,9 +189,9 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia(
                     modulo: "Caja",
                     accion: "CargarImpresorasMovimientos",
-                    detalle: discovery.UserMessage ?? "No se pudieron consultar las impresoras.",
+                    descripcion: discovery.UserMessage ?? "No se pudieron consultar las impresoras.",
                     resultado: "WARN",
-                    extraJson: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Codigo"] = discovery.ErrorCode,
                         ["Impresoras"] = discovery.PrinterListSummary
@@ -202,10 +202,10 @@ namespace sistemaStock.Ventanas
                 AppLog.Error(
                     modulo: "Caja",
                     accion: "CargarImpresorasMovimientos",
-                    detalle: discovery.UserMessage ?? "No se pudieron consultar las impresoras.",
+                    descripcion: discovery.UserMessage ?? "No se pudieron consultar las impresoras.",
                     ex: discovery.Exception,
                     resultado: "FALLA",
-                    extraJson: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Codigo"] = discovery.ErrorCode,
                         ["Impresoras"] = discovery.PrinterListSummary

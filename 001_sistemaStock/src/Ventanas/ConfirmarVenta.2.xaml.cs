@@ -412,7 +412,7 @@ new(AfipReceptorValidacion.CondicionesIva);
                 _ = LogFirstIdleAsync(nameof(ConfirmarVenta));
             }), DispatcherPriority.Background);
 
-            AppLog.Info("Ventas", "ConfirmarVentaInit", "Métricas de inicialización de ConfirmarVenta.", "OK", durationMs: firstFrameMs, extra: new Dictionary<string, string>
+            AppLog.Info("Ventas", "ConfirmarVentaInit", "Métricas de inicialización de ConfirmarVenta.", "OK", duracionMs: firstFrameMs, extra: new Dictionary<string, string>
             {
                 ["InitToLoadedMs"] = _loadedMs.ToString(CultureInfo.InvariantCulture),
                 ["InitToContentRenderedMs"] = firstFrameMs.ToString(CultureInfo.InvariantCulture),

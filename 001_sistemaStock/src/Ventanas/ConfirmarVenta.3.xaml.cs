@@ -280,12 +280,12 @@ public partial class ConfirmarVenta : Window, INotifyPropertyChanged, sistemaSto
 
         sw.Stop();
         AppLog.Info(
-            entidad: "Ventas",
+            modulo: "Ventas",
             accion: "ConfirmarVentaCargarImpresoras",
-            mensaje: "Carga diferida de impresoras para ConfirmarVenta completada.",
+            descripcion: "Carga diferida de impresoras para ConfirmarVenta completada.",
             resultado: discovery.Success ? "OK" : "WARN",
-            elapsedMs: sw.ElapsedMilliseconds,
-            datos: new Dictionary<string, string>
+            duracionMs: sw.ElapsedMilliseconds,
+            extra: new Dictionary<string, string>
             {
                 ["Success"] = discovery.Success ? "SI" : "NO",
                 ["Codigo"] = discovery.ErrorCode,

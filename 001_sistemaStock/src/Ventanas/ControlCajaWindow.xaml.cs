@@ -156,8 +156,8 @@ namespace sistemaStock.Ventanas
                 "ControlCajaWindowFirstIdle",
                 "La ventana llegó al primer ContextIdle posterior al render.",
                 "OK",
-                durationMs: idleMs,
-                extraData: new Dictionary<string, string>
+                duracionMs: idleMs,
+                extra: new Dictionary<string, string>
                 {
                     ["ActualWidth"] = ActualWidth.ToString("0.##", CultureInfo.InvariantCulture),
                     ["ActualHeight"] = ActualHeight.ToString("0.##", CultureInfo.InvariantCulture),
@@ -307,7 +307,7 @@ namespace sistemaStock.Ventanas
                     "IGNORADO",
                     entidad: "CajaSesion",
                     entidadId: _sesionActiva.Id.ToString(CultureInfo.InvariantCulture),
-                    extraData: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SesionSucursalId"] = _sesionActiva.SucursalId.ToString(CultureInfo.InvariantCulture),
                         ["CurrentSucursalId"] = sucursalId.ToString(CultureInfo.InvariantCulture),
@@ -592,7 +592,7 @@ namespace sistemaStock.Ventanas
                 "CajaSucursalContextoControl",
                 "Contexto de sucursal usado por Control de caja.",
                 "TRACE",
-                extraData: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Reason"] = reason,
                     ["ResolvedSucursalId"] = resolvedSucursalId.ToString(CultureInfo.InvariantCulture),

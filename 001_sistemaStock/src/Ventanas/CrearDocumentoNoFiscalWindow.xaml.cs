@@ -783,7 +783,7 @@ public partial class CrearDocumentoNoFiscalWindow : Window, INotifyPropertyChang
                 return;
             }
 
-            await _dbHelper.SaveClienteAsync(nuevoCliente);
+            await _dbHelper.SaveClienteAsync(nuevoCliente, isUpdate: false);
         }
         catch (Exception ex)
         {

@@ -1037,19 +1037,19 @@ namespace sistemaStock.Ventanas
             if (impresorasDisponibles.Success)
             {
                 Info("Presupuestos", nameof(CargarImpresoras), "Impresoras cargadas.", "OK",
-                    extra: new() { ["Cantidad"] = Impresoras.Count.ToString(CultureInfo.InvariantCulture), ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
+                    extra: new Dictionary<string, string> { ["Cantidad"] = Impresoras.Count.ToString(CultureInfo.InvariantCulture), ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
             }
             else
             {
                 if (impresorasDisponibles.IsRpcUnavailable)
                 {
                     Advertencia("Presupuestos", nameof(CargarImpresoras), impresorasDisponibles.UserMessage ?? "No se pudieron consultar las impresoras.", "WARN",
-                        extra: new() { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
+                        extra: new Dictionary<string, string> { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
                 }
                 else if (impresorasDisponibles.Exception != null)
                 {
                     Error("Presupuestos", nameof(CargarImpresoras), impresorasDisponibles.UserMessage ?? "Error al cargar impresoras.", impresorasDisponibles.Exception, "FALLA",
-                        extra: new() { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
+                        extra: new Dictionary<string, string> { ["Codigo"] = impresorasDisponibles.ErrorCode, ["Impresoras"] = impresorasDisponibles.PrinterListSummary });
                 }
             }
         }
@@ -1086,7 +1086,7 @@ namespace sistemaStock.Ventanas
             {
                 Resultado = solicitud;
                 Info("Presupuestos", "GuardarPresupuesto", "Presupuesto guardado.", "OK",
-                    extra: new() { ["Imprimir"] = "NO", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture) });
+                    extra: new Dictionary<string, string> { ["Imprimir"] = "NO", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture) });
                 DialogResult = true;
                 Close();
             }
@@ -1098,7 +1098,7 @@ namespace sistemaStock.Ventanas
             {
                 Resultado = solicitud;
                 Info("Presupuestos", "GuardarPresupuesto", "Presupuesto guardado e imprimir.", "OK",
-                    extra: new() { ["Imprimir"] = "SI", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture), ["Impresora"] = solicitud.Impresora });
+                    extra: new Dictionary<string, string> { ["Imprimir"] = "SI", ["EnviarEmail"] = solicitud!.EnviarPorEmail ? "SI" : "NO", ["Formato"] = solicitud.Formato?.Codigo, ["Copias"] = solicitud.Copias.ToString(CultureInfo.InvariantCulture), ["Impresora"] = solicitud.Impresora });
                 DialogResult = true;
                 Close();
             }
@@ -1284,7 +1284,7 @@ namespace sistemaStock.Ventanas
             {
                 BuscandoConstancia = true;
                 Mouse.OverrideCursor = Cursors.Wait;
-                Info("Presupuestos", "BuscarConstancia", "Inicio de busqueda AFIP.", "OK", extra: new() { ["Documento"] = documento });
+                Info("Presupuestos", "BuscarConstancia", "Inicio de busqueda AFIP.", "OK", extra: new Dictionary<string, string> { ["Documento"] = documento });
 
                 var resultado = await _constanciaService.BuscarPersonaAsync(documento, _constanciaCts.Token);
 
@@ -1297,13 +1297,13 @@ namespace sistemaStock.Ventanas
                         MessageBoxImage.Information);
 
                     Advertencia("Presupuestos", "BuscarConstancia", "Sin resultados AFIP.", "FALLA",
-                        extra: new() { ["Documento"] = documento });
+                        extra: new Dictionary<string, string> { ["Documento"] = documento });
                     return;
                 }
 
                 AplicarDatosConstancia(resultado, documento);
                 Info("Presupuestos", "BuscarConstancia", "Datos AFIP aplicados.", "OK",
-                    extra: new() { ["Documento"] = documento });
+                    extra: new Dictionary<string, string> { ["Documento"] = documento });
             }
             catch (OperationCanceledException)
             {
@@ -1318,7 +1318,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxImage.Warning);
 
                 Advertencia("Presupuestos", "BuscarConstancia", "Respuesta AFIP con advertencia.", "FALLA",
-                    extra: new() { ["Documento"] = documento });
+                    extra: new Dictionary<string, string> { ["Documento"] = documento });
             }
             catch (Exception ex)
             {
@@ -1329,7 +1329,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxImage.Error);
 
                 Error("Presupuestos", "BuscarConstancia", "Error al consultar AFIP.", ex, "FALLA",
-                    extra: new() { ["Documento"] = documento });
+                    extra: new Dictionary<string, string> { ["Documento"] = documento });
             }
             finally
             {

@@ -739,7 +739,7 @@ namespace sistemaStock.Ventanas
                     && !string.Equals(cliente.Email?.Trim(), solicitud.EmailDestinatario.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     cliente.Email = solicitud.EmailDestinatario.Trim();
-                    await _dbHelper.SaveClienteAsync(cliente);
+                    await _dbHelper.SaveClienteAsync(cliente, isUpdate: true);
                 }
             }
             catch (Exception ex)

@@ -554,7 +554,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("MercadoPagoQr", "ListarSucursales",
                     "No se pudieron consultar las sucursales de Mercado Pago.", resultado: "FALLA",
-                    extra: null, extra: MpDiagnostics.BuildExtra(null, ex));
+                    extra: MpDiagnostics.BuildExtra(null, ex));
                 // No wizard was opened, so the switch goes back off to match the saved state.
                 SetSwitch(false);
                 AplicarMensaje(MpQrSetupState.DescribeError(ex), error: true);
@@ -1034,7 +1034,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("MercadoPagoQr", "ConfigurarCaja",
                     "No se pudo preparar la sucursal y la caja del cobro con QR.", resultado: "FALLA",
-                    extra: null, extra: MpDiagnostics.BuildExtra(null, ex));
+                    extra: MpDiagnostics.BuildExtra(null, ex));
                 AplicarMensaje(MpQrSetupState.DescribeError(ex), error: true);
             }
             finally

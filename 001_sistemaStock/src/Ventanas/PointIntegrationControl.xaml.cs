@@ -123,7 +123,7 @@ namespace sistemaStock.Ventanas
                     catch (Exception ex)
                     {
                         // Detalle para diagnosticar; el mensaje al usuario queda amistoso abajo.
-                        AppLog.Advertencia("MercadoPagoPoint", "ConsultarEstado", "No se pudo consultar el estado de Mercado Pago Point.", "FALLA", extra: MpDiagnostics.BuildExtra(ex: ex));
+                        AppLog.Advertencia("MercadoPagoPoint", "ConsultarEstado", "No se pudo consultar el estado de Mercado Pago Point.", "FALLA", extra: MpDiagnostics.BuildExtra(null, ex: ex));
                         // Mensaje amistoso: el detalle técnico no ayuda al usuario.
                         AplicarEstado(null, error: "No se pudo consultar el estado de Mercado Pago Point. Revisá tu conexión a Internet e intentá de nuevo.", mensajeEsError: true);
                         return;
@@ -421,7 +421,7 @@ namespace sistemaStock.Ventanas
                     // Mercado Pago.
                     if (string.IsNullOrWhiteSpace(url) || !EsUrlDeVinculacionOficial(url))
                     {
-                        AppLog.Advertencia("MercadoPagoPoint", "Vincular", "Se recibió una dirección de vinculación no válida.", "FALLA", extra: MpDiagnostics.BuildExtra());
+                        AppLog.Advertencia("MercadoPagoPoint", "Vincular", "Se recibió una dirección de vinculación no válida.", "FALLA", extra: MpDiagnostics.BuildExtra(null));
                         AplicarMensaje("No recibimos una dirección de vinculación válida de Mercado Pago. Intentá de nuevo.", error: true);
                         return;
                     }
@@ -440,7 +440,7 @@ namespace sistemaStock.Ventanas
                 }
                 catch (Exception ex)
                 {
-                    AppLog.Error("MercadoPagoPoint", "Vincular", "No se pudo iniciar la vinculación con Mercado Pago.", ex, "FALLA", extra: MpDiagnostics.BuildExtra(ex: ex));
+                    AppLog.Error("MercadoPagoPoint", "Vincular", "No se pudo iniciar la vinculación con Mercado Pago.", ex, "FALLA", extra: MpDiagnostics.BuildExtra(null, ex: ex));
                     AplicarMensaje("No se pudo abrir la vinculación de Mercado Pago. Intentá de nuevo en unos segundos.", error: true);
                     return;
                 }
@@ -748,7 +748,7 @@ namespace sistemaStock.Ventanas
                 }
                 catch (Exception ex)
                 {
-                    AppLog.Error("MercadoPagoPoint", "Terminales", "No se pudieron consultar las terminales de Mercado Pago.", ex, "FALLA", extra: MpDiagnostics.BuildExtra(ex: ex));
+                    AppLog.Error("MercadoPagoPoint", "Terminales", "No se pudieron consultar las terminales de Mercado Pago.", ex, "FALLA", extra: MpDiagnostics.BuildExtra(null, ex: ex));
                     AplicarMensaje("No se pudieron consultar las terminales de la cuenta. Intentá de nuevo.", error: true);
                     return;
                 }
@@ -827,7 +827,7 @@ namespace sistemaStock.Ventanas
                 }
                 catch (Exception ex)
                 {
-                    AppLog.Error("MercadoPagoPoint", "AsignarTerminal", "No se pudo asignar la terminal de Mercado Pago.", ex, "FALLA", extra: MpDiagnostics.BuildExtra(ex: ex));
+                    AppLog.Error("MercadoPagoPoint", "AsignarTerminal", "No se pudo asignar la terminal de Mercado Pago.", ex, "FALLA", extra: MpDiagnostics.BuildExtra(null, ex: ex));
                     AplicarMensaje("No se pudo asignar la terminal. Intentá de nuevo.", error: true);
                     return;
                 }

@@ -638,7 +638,7 @@ namespace sistemaStock.Ventanas
                                 StringComparison.OrdinalIgnoreCase))
                         {
                             cliente.Email = email;
-                            await _dbHelper.SaveClienteAsync(cliente);
+                            await _dbHelper.SaveClienteAsync(cliente, isUpdate: true);
                         }
 
                         nombreCliente = cliente?.Nombre ?? nombreCliente;

@@ -215,8 +215,8 @@ namespace sistemaStock.Ventanas
                 // Cualquier falla de comunicación queda registrada en el log con el
                 // OperationId y se informa con un mensaje breve.
                 AppLog.Error("Ventas", "QrCobro", "No se pudo completar el cobro con el QR de Mercado Pago.", exception, "FALLA",
-                    additionalData: MpDiagnostics.BuildExtra(solicitud.Moneda, exception: exception,
-                        extras: new Dictionary<string, string> { ["OperationId"] = solicitud.OperationId }));
+                    extra: MpDiagnostics.BuildExtra(solicitud.Moneda, ex: exception,
+                        more: new Dictionary<string, string> { ["OperationId"] = solicitud.OperationId }));
                 // Any other exception may have happened after an order was created, so the result
                 // is uncertain and a new charge is discouraged.
                 return new PointCobroResultado
@@ -363,8 +363,8 @@ namespace sistemaStock.Ventanas
                             // A failure does not release stock or remove the chip. The charge
                             // stays pending so it can be resolved from the chip.
                             AppLog.Error("Ventas", "QrBackground", "El cobro con QR se conserva pendiente para revisión.",
-                                exception, "PENDIENTE", additionalData: MpDiagnostics.BuildExtra(row.Currency, exception: exception,
-                                    extras: new Dictionary<string, string> { ["OperationId"] = row.OperationId }));
+                                exception, "PENDIENTE", extra: MpDiagnostics.BuildExtra(row.Currency, ex: exception,
+                                    more: new Dictionary<string, string> { ["OperationId"] = row.OperationId }));
                             await Dispatcher.InvokeAsync(() =>
                                 EnqueueSnackbar("El QR quedó pendiente de registro. No vuelvas a cobrar. " + exception.GetBaseException().Message));
                         }

@@ -41,7 +41,7 @@ public partial class Ventas
             AppLog.Advertencia("Ventas", "PointCompletarContexto",
                 "No se pudo verificar el cobro Point con el servicio antes de completarlo.",
                 resultado: "FALLA",
-                detalle: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["OperationId"] = fila.OperationId,
                     ["Error"] = ex.GetBaseException().Message
@@ -111,7 +111,7 @@ public partial class Ventas
             AppLog.Advertencia("Ventas", "PointCompletar",
                 "No se pudo verificar si la venta del cobro Point ya estaba registrada.",
                 resultado: "FALLA",
-                detalle: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["OperationId"] = fila.OperationId,
                     ["Error"] = ex.Message
@@ -136,7 +136,7 @@ public partial class Ventas
                 AppLog.Advertencia("Ventas", "PointCompletarStock",
                     "No se pudo marcar como completada la operación de stock de un cobro Point recuperado.",
                     resultado: "FALLA",
-                    detalle: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["OperationId"] = fila.OperationId,
                         ["Error"] = ex.Message
@@ -228,7 +228,7 @@ public partial class Ventas
                 AppLog.Advertencia("Ventas", "PointCompletarAfip",
                     "No se pudo confirmar la emisión de ARCA al completar un cobro Point; la venta se registrará y la factura quedará para revisión.",
                     resultado: "INCIERTO",
-                    detalle: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["OperationId"] = fila.OperationId,
                         ["Error"] = ex.GetBaseException().Message
@@ -262,7 +262,7 @@ public partial class Ventas
                 AppLog.Advertencia("Ventas", "PointDetalleFiscal",
                     "No se pudo guardar el detalle fiscal del cobro Point.",
                     resultado: "FALLA",
-                    detalle: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["OperationId"] = fila.OperationId,
                         ["Error"] = ex.Message
@@ -360,7 +360,7 @@ public partial class Ventas
             AppLog.Advertencia("Ventas", "PointCompletarStock",
                 "No se pudo marcar como completada la operación de stock de un cobro Point recuperado.",
                 resultado: "FALLA",
-                detalle: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["OperationId"] = fila.OperationId,
                     ["Error"] = ex.Message
