@@ -177,7 +177,7 @@ namespace sistemaStock.Ventanas
                 catch (Exception ex)
                 {
                     AppLog.Advertencia("MercadoPagoQr", "ConsultarEstado",
-                        "No se pudo consultar el estado del cobro con QR.", resultado: "FALLA", extra: null,
+                        "No se pudo consultar el estado del cobro con QR.", resultado: "FALLA",
                         extra: MpDiagnostics.BuildExtra(null, ex));
                     // Falla transitoria: no esconde la sección ni borra una caja ya guardada; informa.
                     AplicarVisibilidad(MpQrVisibility.Available);
@@ -492,7 +492,7 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Advertencia("MercadoPagoQr", "GuardarConfigLocal",
                     "No se pudo guardar la configuración del cobro con QR de esta PC.",
-                    resultado: "FALLA", extra: null,
+                    resultado: "FALLA",
                     extra: new Dictionary<string, string> { ["Detalle"] = ex.Message });
                 // Repainting from the unchanged _config puts the switch and the radios back to the
                 // last saved values.
@@ -1113,7 +1113,7 @@ namespace sistemaStock.Ventanas
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 AppLog.Advertencia("MercadoPagoQr", "PlacaQr", "No se pudo guardar la placa del QR.",
-                    resultado: "FALLA", extra: null,
+                    resultado: "FALLA",
                     extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                 AplicarMensaje("No pudimos guardar la placa en esa carpeta. Elegí otra ubicación e intentá de nuevo.", error: true);
             }
