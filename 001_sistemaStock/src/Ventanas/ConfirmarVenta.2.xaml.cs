@@ -48,7 +48,7 @@ namespace sistemaStock.Ventanas
 
         //Métodos de pago disponibles en el control de dinero
         public ObservableCollection<string> MetodosPago { get; } = new ObservableCollection<string>(
-            PaymentMethodsSettingsHelper.LoadPaymentMethods(isCuentaCorriente: false)
+            PaymentMethodsSettingsHelper.LoadPaymentMethods(includePoint: false)
                 .Where(m => !EsMetodoPagoPoint(m) && !MpQrCheckoutRules.EsMetodoPagoQr(m))
         );
 

@@ -60,8 +60,8 @@ namespace sistemaStock.Ventanas
                     null,
                     false,
                     CarritoSinReservaStock,
-                    externalCancellationToken: cancellationToken,
-                    dbHelper: CartDatabaseSession.Capture(_dbHelper))
+                    externalLoadCancellationToken: cancellationToken,
+                    database: CartDatabaseSession.Capture(_dbHelper))
                 { Owner = owner };
 
                 // The token slot and busy flag are released before the modal dialog opens, so the

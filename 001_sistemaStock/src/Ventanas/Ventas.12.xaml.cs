@@ -33,7 +33,7 @@ namespace sistemaStock.Ventanas
             using var cartMutation = CheckoutGate.TryBeginMutation();
             if (cartMutation == null)
                 return null;
-            if (RechazarMutacionDuranteConversion(showWarning: false))
+            if (RechazarMutacionDuranteConversion(mostrarMensaje: false))
                 return null;
 
             var swTotal = Stopwatch.StartNew();

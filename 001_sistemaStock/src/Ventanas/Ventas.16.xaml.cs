@@ -651,7 +651,7 @@ namespace sistemaStock.Ventanas
 
         private async Task GestionarPresupuestoAsync()
         {
-            if (RechazarMutacionDuranteConversion(mostrarAviso: true))
+            if (RechazarMutacionDuranteConversion(mostrarMensaje: true))
                 return;
 
             // Null while the cart is being loaded or edited. The mode must not change

@@ -413,7 +413,7 @@ namespace sistemaStock.Ventanas
 
             void Add(DataGridColumn column, string id, string label, bool isOptional, bool requiresVariants, bool requiresMultiplePriceLists)
             {
-                _carritoColumnOptions.Add(new CarritoColumnVisibilityOption(column, id, label, isOptional, requiresVariants, requiresMultiplePriceLists));
+                _carritoColumnOptions.Add(new CarritoColumnVisibilityOption(id, label, column, isOptional, requiresVariants, requiresMultiplePriceLists));
             }
 
             Add(colVentaImagen, "Imagen", "Imagen", true, false, false);

@@ -667,11 +667,11 @@ namespace sistemaStock.Ventanas
                     BusinessName: Settings.Default.BusinessName,
                     BusinessAddress: Settings.Default.BusinessAddress,
                     PrinterName: Settings.Default.PrinterName,
-                    MercadoPagoConfigurado: BusinessRegion.IsConfigured,
-                    MercadoPagoEstado: mpEstado,
-                    PuedeAbrirDatosNoFiscales: _setupPuedeDatosNoFiscales,
-                    PuedeAbrirImpresora: _setupPuedeImpresora,
-                    PuedeAbrirIntegraciones: _setupPuedeIntegraciones));
+                    PointAvailable: BusinessRegion.IsConfigured,
+                    MercadoPago: mpEstado,
+                    CanEditTicketData: _setupPuedeDatosNoFiscales,
+                    CanEditPrinter: _setupPuedeImpresora,
+                    CanOpenIntegrations: _setupPuedeIntegraciones));
 
                 VentasSetupPanel.DataContext = estado;
                 VentasSetupPanel.Visibility = estado.ShowPanel ? Visibility.Visible : Visibility.Collapsed;

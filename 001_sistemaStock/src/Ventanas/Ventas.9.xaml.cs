@@ -705,7 +705,7 @@ namespace sistemaStock.Ventanas
                         await AplicarAjusteAsync();
                         return true;
                     case Key.F4:
-                        await ToggleEsperaAsync();
+                        await ToggleEsperaAsync(null);
                         return true;
                     case Key.F5:
                         await OnChangeCurrencyAsync();

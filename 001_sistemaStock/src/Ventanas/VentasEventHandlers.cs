@@ -194,7 +194,7 @@ public partial class Ventas
                         pesoAjustado,
                         ObtenerToleranciaEfectiva(respVenta),
                         respVenta.Articulo,
-                        showDuplicateSnackbar: true);
+                        mostrarMensaje: true);
                 }
 
                 Focus();
@@ -210,7 +210,7 @@ public partial class Ventas
                     CantidadEscaneoPorDefecto, 
                     0m, //Tolerancia
                     productos[0].Articulo,
-                    showDuplicateSnackbar: true);
+                    mostrarMensaje: true);
 
                 ConsumirCantidadEscaneo();
                 Focus();
@@ -226,7 +226,7 @@ public partial class Ventas
                     CantidadEscaneoPorDefecto,
                     tolerancia,
                     productos[0].Articulo,
-                    showDuplicateSnackbar: true);
+                    mostrarMensaje: true);
 
                 ConsumirCantidadEscaneo();
                 Focus();
@@ -261,13 +261,13 @@ public partial class Ventas
                 var agregado = new AddProductoVenta(
                         productos,
                         (vars, cant, tol, nombre, listaId) =>
-                            AgregarProductoFIFOAsync(vars, cant, tol, nombre, showDuplicateSnackbar: false, listaPrecioId: listaId),
+                            AgregarProductoFIFOAsync(vars, cant, tol, nombre, mostrarMensaje: false, listaPrecioId: listaId),
                         (prod, cant, listaId) =>
                             AgregarProductoDesdeSelectorRapidoAsync(prod, cant, listaId),
                         codigo,
                         listaPrecioId: ListaPrecioSeleccionadaId,
-                        sinReservaStock: CarritoSinReservaStock,
-                        databaseHelper: CartDatabaseSession.Capture(_dbHelper))
+                        permitirSinStock: CarritoSinReservaStock,
+                        database: CartDatabaseSession.Capture(_dbHelper))
                 {
                     Owner = Window.GetWindow(this)
                 };
@@ -456,7 +456,7 @@ public partial class Ventas
             var toleranciaMismos = PesoHelper.ObtenerToleranciaEfectiva(
                 producto.VentaPorPeso && !Settings.Default.ModoIndumentaria,
                 producto.ToleranciaPeso);
-            return await AgregarProductoFIFOAsync(mismos, cantidadDeseada, toleranciaMismos, producto.Articulo, showDuplicateSnackbar: true, listaPrecioId: listaId);
+            return await AgregarProductoFIFOAsync(mismos, cantidadDeseada, toleranciaMismos, producto.Articulo, mostrarMensaje: true, listaPrecioId: listaId);
         }
 
         if (!string.IsNullOrWhiteSpace(codigoDeBarras))
@@ -479,7 +479,7 @@ public partial class Ventas
                 cantidadDeseada,
                 tolerancia,
                 producto.Articulo,
-                showDuplicateSnackbar: true,
+                mostrarMensaje: true,
                 listaPrecioId: listaId);
         }
 
@@ -503,7 +503,7 @@ public partial class Ventas
             producto.VentaPorPeso && !Settings.Default.ModoIndumentaria,
             producto.ToleranciaPeso);
 
-        return await AgregarProductoFIFOAsync(relacionados, cantidadDeseada, toleranciaGeneral, producto.Articulo, showDuplicateSnackbar: true, listaPrecioId: listaId);
+        return await AgregarProductoFIFOAsync(relacionados, cantidadDeseada, toleranciaGeneral, producto.Articulo, mostrarMensaje: true, listaPrecioId: listaId);
     }
     private async Task<decimal> AgregarProductoDesdeSelectorRapidoAsync(
         Producto producto,
@@ -668,7 +668,7 @@ public partial class Ventas
 
     private async Task AbrirAgregarProducto_ExecutedAsync(object sender, ExecutedRoutedEventArgs e)
     {
-        await AbrirAgregarProductoInternalAsync(abrirConLectorBalanza: false);
+        await AbrirAgregarProductoInternalAsync(autoReadScale: false);
     }
     private async Task AbrirAgregarProductoBalanza_ExecutedAsync(object sender, ExecutedRoutedEventArgs e)
     {
@@ -678,7 +678,7 @@ public partial class Ventas
             return;
         }
 
-        await AbrirAgregarProductoInternalAsync(abrirConLectorBalanza: true);
+        await AbrirAgregarProductoInternalAsync(autoReadScale: true);
     }
 
     public void CancelPendingIngresoMultipleOpen(string? reason = null)
