@@ -814,7 +814,7 @@ public class BarcodePrintService
             var (calH, calV, calW) = PrintHelpers.GetCalibrationMm(queueName);
             AppLog.Info("Etiquetas", "AreaImprimibleDriver",
                 "Area imprimible reportada por el driver y desplazamiento aplicado a la etiqueta.",
-                "TRACE", payload: new Dictionary<string, string>
+                "TRACE", extra: new Dictionary<string, string>
                 {
                     ["Impresora"] = string.IsNullOrWhiteSpace(queueName) ? "(predeterminada)" : queueName,
                     ["EtiquetaAnchoMm"] = Mm(labelWidthMm),

@@ -1,7 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using sistemaStock.Data;
 using sistemaStock.Helpers;
-using sistemaStock.Interfaces;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using System;

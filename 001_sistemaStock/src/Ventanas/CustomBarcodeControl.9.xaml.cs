@@ -1,4 +1,3 @@
-using sistemaStock.Externas;
 using sistemaStock.Helpers;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Documents;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using sistemaStock.Data_Base_Control;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using Microsoft.Win32;
@@ -20,7 +18,6 @@ using Page = System.Windows.Controls.Page;
 using ScaleTransform = System.Windows.Media.ScaleTransform;
 using TranslateTransform = System.Windows.Media.TranslateTransform;
 using Rect = System.Windows.Rect;
-using sistemaStock.Pantallas;
 using Path = System.IO.Path;
 using Size = System.Windows.Size;
 

@@ -215,7 +215,7 @@ public partial class VerStock : UserControl
             ClearSelection();
             // First reload the grid, then read the examples again, so the notice matches the rows
             // the user now sees.
-            await CargarProductosAsync(forceReload: true, quickSearch: false);
+            await CargarProductosAsync(reloadFilterOptions: true, prioritizeGridResponse: false);
             await ActualizarAvisoEjemplosAsync();
             // Reset the cursor before the result message, because the message blocks until closed.
             // The finally block resets it again on every path, including a cancel inside the
@@ -337,7 +337,7 @@ public partial class VerStock : UserControl
             // reload waits until the control is loaded.
             this.InvalidateQuickSearchCache(rebuildInBackground: true);
             if (this._isControlLoaded)
-                await this.CargarProductosAsync(forceReload: true, quickSearch: false);
+                await this.CargarProductosAsync(reloadFilterOptions: true, prioritizeGridResponse: false);
         });
         long phaseMs10 = sw.ElapsedMilliseconds - phaseMs1;
         sw.Stop();

@@ -4,8 +4,6 @@ using sistemaStock.Helpers;
 using sistemaStock.Models;
 using QRCoder;
 using sistemaStock.Services;
-using sistemaStock.Services.Imagenes;
-using sistemaStock.Services.ImagenesProductos;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using sistemaStock.Dialogs;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;

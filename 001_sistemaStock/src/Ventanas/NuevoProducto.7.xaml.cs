@@ -8,7 +8,6 @@ using sistemaStock.Models;
 using sistemaStock.Modelos;
 using sistemaStock.Models;
 using System;
-using sistemaStock.Serialization;
 using sistemaStock.Services;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -878,7 +877,7 @@ namespace sistemaStock.Ventanas
                                 "GuardarProducto",
                                 "No se pudo disparar el worker de TiendaNube tras el guardado.",
                                 "SYNC_ERROR",
-                                detail: exSync.Message);
+                                extra: new Dictionary<string, string> { ["Error"] = exSync.Message });
                         }
                     });
                 }
@@ -926,7 +925,7 @@ namespace sistemaStock.Ventanas
                                     // When local deletion throws, the result still lists the paths
                                     // with the exception, and a warning is logged.
                                     localDelete = RemoveImageResult.FromPaths(archivosObsoletos, ex);
-                                    AppLog.Advertencia("Stock", "LocalImageBackgroundCleanup", "No se completó la limpieza local de objetos reemplazados.", "LOCAL_IMAGE_ERROR", detail: ex.Message);
+                                    AppLog.Advertencia("Stock", "LocalImageBackgroundCleanup", "No se completó la limpieza local de objetos reemplazados.", "LOCAL_IMAGE_ERROR", extra: new Dictionary<string, string> { ["Error"] = ex.Message });
                                 }
                             }
                         }

@@ -28,7 +28,6 @@ using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Logging;
 using sistemaStock.Services;
 using sistemaStock.Helpers;
-using sistemaStock.MpFiscalLink;
 
 namespace sistemaStock.Ventanas
 {

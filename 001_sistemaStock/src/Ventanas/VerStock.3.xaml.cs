@@ -58,7 +58,7 @@ namespace sistemaStock.Ventanas
         private void ChkOcultarSinStock_Changed(object sender, RoutedEventArgs e)
         {
             if (_initializing || !_isControlLoaded) return;
-            this.RefreshFilterView(resetPageIndex: true);
+            RefreshPagedResults(resetPage: true);
         }
         private async void FiltroCombo_Changed(object sender, SelectionChangedEventArgs e)
         {
@@ -69,7 +69,7 @@ namespace sistemaStock.Ventanas
             // The dependent options are awaited before the view refresh, so the product list is
             // filtered against options that match the new selection.
             await RefreshDependentFilterOptionsAsync();
-            this.RefreshFilterView(resetPageIndex: true);
+            RefreshPagedResults(resetPage: true);
         }
         private void BtnToggleFiltros_Click(object sender, RoutedEventArgs e)
         {
@@ -122,7 +122,7 @@ namespace sistemaStock.Ventanas
             cmbVariante2.SelectedItem = null;
             CaptureFilterStateFromControls();
             await RefreshDependentFilterOptionsAsync();
-            this.RefreshFilterView(resetPageIndex: true);
+            RefreshPagedResults(resetPage: true);
         }
         private void CmbFilasPorPagina_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -140,7 +140,7 @@ namespace sistemaStock.Ventanas
             _sessionRowsPerPage = newRowsPerPage;
             _scrollToTopOnNextRender = true;
             // A new page size changes the page count, so paging restarts at the first page.
-            RefreshPagedResults(resetPageIndex: true);
+            RefreshPagedResults(resetPage: true);
         }
         private void CmbPaginaActual_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -214,7 +214,7 @@ namespace sistemaStock.Ventanas
 
             _currentPage = clampedPage;
             _scrollToTopOnNextRender = true;
-            RefreshPagedResults(resetPageIndex: false);
+            RefreshPagedResults(resetPage: false);
         }
 
         private void BtnPaginaAnterior_Click(object sender, RoutedEventArgs e)
@@ -226,7 +226,7 @@ namespace sistemaStock.Ventanas
 
             _currentPage--;
             _scrollToTopOnNextRender = true;
-            RefreshPagedResults(resetPageIndex: false);
+            RefreshPagedResults(resetPage: false);
         }
 
         private void BtnPaginaSiguiente_Click(object sender, RoutedEventArgs e)
@@ -236,7 +236,7 @@ namespace sistemaStock.Ventanas
 
             _currentPage++;
             _scrollToTopOnNextRender = true;
-            RefreshPagedResults(resetPageIndex: false);
+            RefreshPagedResults(resetPage: false);
         }
         private void FiltroListaPrecio_Click(object sender, RoutedEventArgs e)
         {
@@ -265,7 +265,7 @@ namespace sistemaStock.Ventanas
             // Column preferences are reapplied because the visible price columns depend on the
             // chosen price list.
             ApplyColumnPreferences(true);
-            this.RefreshFilterView(resetPageIndex: true);
+            RefreshPagedResults(resetPage: true);
         }
 
         internal static bool StockTieneFiltros(StockPageQuery query)
@@ -598,7 +598,7 @@ namespace sistemaStock.Ventanas
         }
         private void AplicarFiltrosPredeterminados(bool resetPage = false)
         {
-            this.RefreshFilterView(resetPageIndex: resetPage);
+            RefreshPagedResults(resetPage: resetPage);
         }
         private async void ChkDesglose_Changed(object sender, RoutedEventArgs e)
         {
@@ -609,7 +609,7 @@ namespace sistemaStock.Ventanas
             // changes which rows the query returns.
             Settings.Default.MostrarDesgloseStock = _mostrarDesglose;
             UserSettingsSaveHelper.TrySaveFromCaller();
-            await CargarProductosAsync(preserveScroll: true);
+            await CargarProductosAsync();
         }
         private void btnNuevo_Click(object sender, RoutedEventArgs e)
         {
@@ -804,7 +804,7 @@ namespace sistemaStock.Ventanas
                 }
 
                 ClearSelection();
-                await CargarProductosAsync(preserveScroll: true);
+                await CargarProductosAsync();
             }
             catch (Exception ex)
             {

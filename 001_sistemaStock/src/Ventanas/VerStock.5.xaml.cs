@@ -27,11 +27,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using sistemaStock.Clases;
 using sistemaStock.Converters;
 using sistemaStock.Helpers;
-using sistemaStock.HistorialComprobantesWS;
-using sistemaStock.Interfaces;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using sistemaStock.Views;
@@ -438,8 +435,8 @@ namespace sistemaStock.Ventanas
                         "Error al cargar la vista previa de imagen.",
                         ex: previewException,
                         resultado: "FALLA",
-                        operationId: operationId,
-                        durationMs: stopwatch.ElapsedMilliseconds,
+                        operacionId: operationId,
+                        duracionMs: stopwatch.ElapsedMilliseconds,
                         extra: BuildPreviewLogExtra(p, sourceKind, cacheHit, repaired, !latestRequest));
                 }
                 else if (latestRequest && stopwatch.ElapsedMilliseconds >= SlowPreviewWarningMs && !string.Equals(sourceKind, "Placeholder", StringComparison.Ordinal))
@@ -450,7 +447,7 @@ namespace sistemaStock.Ventanas
                         "La vista previa de imagen tardó más de lo esperado.",
                         resultado: "LENTO",
                         operacionId: operationId,
-                        durationMs: stopwatch.ElapsedMilliseconds,
+                        duracionMs: stopwatch.ElapsedMilliseconds,
                         extra: BuildPreviewLogExtra(p, sourceKind, cacheHit, repaired, !latestRequest));
                 }
             }

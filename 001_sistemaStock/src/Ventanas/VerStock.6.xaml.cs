@@ -35,7 +35,6 @@ using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using UserControl = System.Windows.Controls.UserControl;
 using Image = System.Windows.Controls.Image;
-using AccesoWeb.Config;
 using sistemaStock.Services;
 using System.Net.Http.Headers;
 using System.Windows.Threading;
@@ -44,7 +43,6 @@ using System.Windows.Media.Animation;
 using Color = System.Windows.Media.Color;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using ClosedXML.Excel;
-using sistemaStock.Ventanas.Compras;
 using QRCoder;
 using System.Collections.Concurrent;
 
@@ -796,7 +794,7 @@ namespace sistemaStock.Ventanas
                     "La selección en la grilla de Stock demoró en reflejarse.",
                     resultado: "LENTO",
                     operacionId: operationId,
-                    elapsedMs: uiMs,
+                    duracionMs: uiMs,
                     extra: BuildSelectionLogExtra(producto, isChecked));
             }, DispatcherPriority.Render);
         }
@@ -912,7 +910,8 @@ namespace sistemaStock.Ventanas
                 InvalidateQuickSearchCache();
 
                 ClearSelection();
-                await CargarProductosAsync(resetPage: true, useSearch: false);
+                _currentPage = 1;
+                await CargarProductosAsync();
                 AppLog.Info(
                     "Stock",
                     "EliminarProducto",

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 using MySqlConnector;
-using sistemaStock.Dialogs;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
@@ -107,7 +106,7 @@ public partial class VerStock : UserControl
 
         if (reloadPage)
         {
-            RefreshFilterView(resetPage: false);
+            RefreshPagedResults(resetPage: false);
         }
 
         // Queued at background priority because the filter buttons come from the item generator

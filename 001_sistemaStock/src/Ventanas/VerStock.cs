@@ -26,7 +26,7 @@ namespace sistemaStock.Ventanas
         /// Each load gets a new generation number, and any earlier load still running is cancelled.
         /// A stale load drops its result instead of overwriting a newer one.
         /// </summary>
-        private async Task CargarProductos(
+        private async Task CargarProductosAsync(
             bool reloadFilterOptions = false,
             bool prioritizeGridResponse = false)
         {

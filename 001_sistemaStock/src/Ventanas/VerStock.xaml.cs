@@ -9,11 +9,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using sistemaStock.Interactions;
 using sistemaStock.Properties;
 using sistemaStock.Services;
-using sistemaStock.Services.Products;
-using sistemaStock.Services.Stock;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -68,11 +65,11 @@ namespace sistemaStock.Ventanas
 
                 loadedSw.Stop();
                 AppLog.Info(
-                    entidad: "Stock",
-                    operation: "VerStockLoaded",
-                    userMessage: "VerStock reutilizó el control ya cargado.",
-                    status: "OK",
-                    durationMs: loadedSw.ElapsedMilliseconds,
+                    modulo: "Stock",
+                    accion: "VerStockLoaded",
+                    descripcion: "VerStock reutilizó el control ya cargado.",
+                    resultado: "OK",
+                    duracionMs: loadedSw.ElapsedMilliseconds,
                     extra: new Dictionary<string, string>
                     {
                         ["InitialLoadMs"] = initialLoadMs.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -110,20 +107,20 @@ namespace sistemaStock.Ventanas
             };
             AppendNavigationTraceExtra(loadedExtra);
             AppLog.Info(
-                entidad: "Stock",
-                operation: "VerStockLoaded",
-                userMessage: "VerStock terminó su carga inicial del control.",
-                status: "OK",
-                durationMs: loadedSw.ElapsedMilliseconds,
+                modulo: "Stock",
+                accion: "VerStockLoaded",
+                descripcion: "VerStock terminó su carga inicial del control.",
+                resultado: "OK",
+                duracionMs: loadedSw.ElapsedMilliseconds,
                 extra: loadedExtra);
             if (loadedSw.ElapsedMilliseconds >= SlowStockLoadWarningMs)
             {
                 AppLog.Advertencia(
-                    entidad: "Stock",
-                    operation: "VerStockLoadedLento",
-                    userMessage: "La apertura inicial del control de Stock demoró más de lo esperado.",
-                    status: "LENTO",
-                    durationMs: loadedSw.ElapsedMilliseconds,
+                    modulo: "Stock",
+                    accion: "VerStockLoadedLento",
+                    descripcion: "La apertura inicial del control de Stock demoró más de lo esperado.",
+                    resultado: "LENTO",
+                    duracionMs: loadedSw.ElapsedMilliseconds,
                     extra: loadedExtra);
             }
         }
@@ -654,12 +651,12 @@ namespace sistemaStock.Ventanas
                         return;
 
                     AppLog.Advertencia(
-                        entidad: "Stock",
-                        operation: "RenderStockLento",
-                        userMessage: "La grilla de Stock demoró en quedar lista para interactuar.",
-                        status: "LENTO",
-                        durationMs: renderElapsedMs,
-                        operationId: operationId,
+                        modulo: "Stock",
+                        accion: "RenderStockLento",
+                        descripcion: "La grilla de Stock demoró en quedar lista para interactuar.",
+                        resultado: "LENTO",
+                        duracionMs: renderElapsedMs,
+                        operacionId: operationId,
                         extra: BuildStockRenderLogExtra(imageColumnVisible, loadGeneration, visibleItems, filteredItems, visibleImageItems));
                 },
                 System.Windows.Threading.DispatcherPriority.Render);

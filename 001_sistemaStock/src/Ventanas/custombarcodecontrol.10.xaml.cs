@@ -6,9 +6,7 @@ using sistemaStock;
 using System.Windows.Forms;
 using System.Net.Http;
 using Newtonsoft.Json;
-using static sistemaStock.BarcodeGenerator;
 using Microsoft.VisualBasic;
-using sistemaStock.Ventanas.Suggests;
 
 namespace sistemaStock.Ventanas
 {
