@@ -92,7 +92,7 @@ namespace sistemaStock.Ventanas
             bool incluirCambio = incluirTicketCambio && Settings.Default.ModoIndumentaria;
             // These current-settings emisor values are only fallbacks. The snapshot stored on the
             // sale wins below through ObtenerTextoEmisor.
-            string emisorRazonSocial = ObtenerTextoEmisor(Settings.Default.RazonSocialEmisor, Settings.Default.BusinessName);
+            string emisorRazonSocial = PrimerValorNoVacio(Settings.Default.RazonSocialEmisor, Settings.Default.BusinessName);
             string emisorDomicilio = Settings.Default.DomicilioComercial ?? string.Empty;
             string emisorCondicionIva = IvaHelper.NormalizarCondicionIvaEmisor(Settings.Default.CondicionIvaEmisor);
             string emisorBusinessName = Settings.Default.BusinessName ?? string.Empty;
@@ -174,14 +174,14 @@ namespace sistemaStock.Ventanas
                     stubFiscal.VendedorNombre = ventaFuente.VendedorNombre ?? stubFiscal.VendedorNombre;
                     stubFiscal.MostrarVendedorEnComprobante = UserRoleHelper.DebeMostrarVendedorEnComprobante(ventaFuente.VendedorRol);
                     // Snapshot del emisor: si la venta está persistida con datos, usamos esos por defecto.
-                    stubFiscal.EmisorRazonSocial = ObtenerTextoEmisor(ventaFuente.EmisorRazonSocial, emisorRazonSocial);
-                    stubFiscal.EmisorDomicilio = ObtenerTextoEmisor(ventaFuente.EmisorDomicilio, emisorDomicilio);
-                    stubFiscal.EmisorCondicionIva = ObtenerTextoEmisor(ventaFuente.EmisorCondicionIva, emisorCondicionIva);
-                    stubFiscal.EmisorBusinessName = ObtenerTextoEmisor(ventaFuente.EmisorBusinessName, emisorBusinessName);
-                    stubFiscal.EmisorBusinessAddress = ObtenerTextoEmisor(ventaFuente.EmisorBusinessAddress, emisorBusinessAddress);
-                    stubFiscal.EmisorIngresosBrutos = ObtenerTextoEmisor(ventaFuente.EmisorIngresosBrutos, emisorIngresosBrutos);
-                    stubFiscal.EmisorProvincia = ObtenerTextoEmisor(ventaFuente.EmisorProvincia, emisorProvincia);
-                    stubFiscal.EmisorCuit = ObtenerTextoEmisor(ventaFuente.EmisorCuit, emisorCuit);
+                    stubFiscal.EmisorRazonSocial = PrimerValorNoVacio(ventaFuente.EmisorRazonSocial, emisorRazonSocial);
+                    stubFiscal.EmisorDomicilio = PrimerValorNoVacio(ventaFuente.EmisorDomicilio, emisorDomicilio);
+                    stubFiscal.EmisorCondicionIva = PrimerValorNoVacio(ventaFuente.EmisorCondicionIva, emisorCondicionIva);
+                    stubFiscal.EmisorBusinessName = PrimerValorNoVacio(ventaFuente.EmisorBusinessName, emisorBusinessName);
+                    stubFiscal.EmisorBusinessAddress = PrimerValorNoVacio(ventaFuente.EmisorBusinessAddress, emisorBusinessAddress);
+                    stubFiscal.EmisorIngresosBrutos = PrimerValorNoVacio(ventaFuente.EmisorIngresosBrutos, emisorIngresosBrutos);
+                    stubFiscal.EmisorProvincia = PrimerValorNoVacio(ventaFuente.EmisorProvincia, emisorProvincia);
+                    stubFiscal.EmisorCuit = PrimerValorNoVacio(ventaFuente.EmisorCuit, emisorCuit);
                     stubFiscal.EmisorFechaInicioActividades = ventaFuente.EmisorInicioActividades?.Date ?? emisorFechaInicioActividades;
                     // Point of sale priority: the sale's stored value, then the invoice's, then
                     // the configured default.
@@ -401,15 +401,15 @@ namespace sistemaStock.Ventanas
                     MostrarVendedorEnComprobante = UserRoleHelper.DebeMostrarVendedorEnComprobante(ventaFuente.VendedorRol),
                     EsPresupuesto = ventaFuente.EsPresupuesto
                 };
-                infoVenta.EmisorRazonSocial = ObtenerTextoEmisor(ventaFuente.EmisorRazonSocial, emisorRazonSocial);
-                infoVenta.EmisorDomicilio = ObtenerTextoEmisor(ventaFuente.EmisorDomicilio, emisorDomicilio);
-                infoVenta.EmisorCondicionIva = ObtenerTextoEmisor(ventaFuente.EmisorCondicionIva, emisorCondicionIva);
+                infoVenta.EmisorRazonSocial = PrimerValorNoVacio(ventaFuente.EmisorRazonSocial, emisorRazonSocial);
+                infoVenta.EmisorDomicilio = PrimerValorNoVacio(ventaFuente.EmisorDomicilio, emisorDomicilio);
+                infoVenta.EmisorCondicionIva = PrimerValorNoVacio(ventaFuente.EmisorCondicionIva, emisorCondicionIva);
                 {
-                    infoVenta.EmisorBusinessName = ObtenerTextoEmisor(ventaFuente.EmisorBusinessName, emisorBusinessName);
-                    infoVenta.EmisorBusinessAddress = ObtenerTextoEmisor(ventaFuente.EmisorBusinessAddress, emisorBusinessAddress);
-                    infoVenta.EmisorIngresosBrutos = ObtenerTextoEmisor(ventaFuente.EmisorIngresosBrutos, emisorIngresosBrutos);
-                    infoVenta.EmisorProvincia = ObtenerTextoEmisor(ventaFuente.EmisorProvincia, emisorProvincia);
-                    infoVenta.EmisorCuit = ObtenerTextoEmisor(ventaFuente.EmisorCuit, emisorCuit);
+                    infoVenta.EmisorBusinessName = PrimerValorNoVacio(ventaFuente.EmisorBusinessName, emisorBusinessName);
+                    infoVenta.EmisorBusinessAddress = PrimerValorNoVacio(ventaFuente.EmisorBusinessAddress, emisorBusinessAddress);
+                    infoVenta.EmisorIngresosBrutos = PrimerValorNoVacio(ventaFuente.EmisorIngresosBrutos, emisorIngresosBrutos);
+                    infoVenta.EmisorProvincia = PrimerValorNoVacio(ventaFuente.EmisorProvincia, emisorProvincia);
+                    infoVenta.EmisorCuit = PrimerValorNoVacio(ventaFuente.EmisorCuit, emisorCuit);
                     infoVenta.EmisorFechaInicioActividades = ventaFuente.EmisorInicioActividades?.Date ?? emisorFechaInicioActividades;
                     // Unlike the fiscal branch, there is no invoice point of sale to fall back to.
                     infoVenta.PuntoVentaAfip = ventaFuente.PuntoVentaAfip ?? puntoVentaAfipDefault;

@@ -38,25 +38,25 @@ namespace sistemaStock.Ventanas
             // ticket is that same sum divided by the sale count, e.g. 120000 over 40 sales gives
             // 3000, and 0 when there are no sales, which avoids a division by zero.
             var kpisActual = (
-                rango: rowsActual.Facturacion + notasActual.boleta + notasActual.agregados,
-                ventas: rowsActual.VentasCount,
-                ticket: (rowsActual.VentasCount > 0)
-                    ? (rowsActual.Facturacion + notasActual.boleta + notasActual.agregados)
-                    / rowsActual.VentasCount
+                rango: rowsActual.TotalArs + notasActual.boleta + notasActual.agregados,
+                ventas: rowsActual.Cantidad,
+                ticket: (rowsActual.Cantidad > 0)
+                    ? (rowsActual.TotalArs + notasActual.boleta + notasActual.agregados)
+                    / rowsActual.Cantidad
                     : 0m,
                 ganancia: gananciaActual != null
-                    ? (gananciaActual.GananciaBruta ?? 0)
+                    ? (gananciaActual.Totales?.Ganancia ?? 0)
                     : 0m);
 
             var kpisPrevio = (
-                rango: rowsPrevio.Facturacion + notasPrevio.boleta + notasPrevio.agregados,
-                ventas: rowsPrevio.VentasCount,
-                ticket: (rowsPrevio.VentasCount > 0)
-                    ? (rowsPrevio.Facturacion + notasPrevio.boleta + notasPrevio.agregados)
-                    / rowsPrevio.VentasCount
+                rango: rowsPrevio.TotalArs + notasPrevio.boleta + notasPrevio.agregados,
+                ventas: rowsPrevio.Cantidad,
+                ticket: (rowsPrevio.Cantidad > 0)
+                    ? (rowsPrevio.TotalArs + notasPrevio.boleta + notasPrevio.agregados)
+                    / rowsPrevio.Cantidad
                     : 0m,
                 ganancia: gananciaPrevio != null
-                    ? (gananciaPrevio.GananciaBruta ?? 0)
+                    ? (gananciaPrevio.Totales?.Ganancia ?? 0)
                     : 0m);
 
             // Profit is only shown when the current report exists; otherwise its value reads "—"
@@ -105,14 +105,14 @@ namespace sistemaStock.Ventanas
             _analyticsTendencia = rowsActual.Tendencia
                 .Select(t => (
                     Etiqueta: porMes ? t.Fecha.ToString("MMM yyyy", CulturaArs) : t.Fecha.ToString("dd MMM", CulturaArs),
-                    t.Total,
+                    Facturacion: t.TotalArs,
                     Ganancia: gananciaPorDia.TryGetValue(t.Fecha.Date, out var g) ? g : 0m,
-                    t.Ventas))
+                    Ventas: t.Cantidad))
                 .ToList();
 
             TendenciaLabels = _analyticsTendencia.Select(t => t.Etiqueta).ToList();
             TendenciaSeries.Clear();
-            TendenciaSeries.Add(new LineSeries { Title = "Facturación", Values = new ChartValues<decimal>(_analyticsTendencia.Select(t => t.Total)), PointGeometrySize = 6 });
+            TendenciaSeries.Add(new LineSeries { Title = "Facturación", Values = new ChartValues<decimal>(_analyticsTendencia.Select(t => t.Facturacion)), PointGeometrySize = 6 });
             if (hayGanancia)
                 TendenciaSeries.Add(new LineSeries { Title = "Ganancia", Values = new ChartValues<decimal>(_analyticsTendencia.Select(t => t.Ganancia)), PointGeometrySize = 6 });
             OnProp(nameof(TendenciaLabels)); OnProp(nameof(TendenciaSeries));
@@ -120,44 +120,46 @@ namespace sistemaStock.Ventanas
             string[] nombresDias = { "Lunes", "Martes", "Miércoles", "Jueves", "Viernes", "Sábado", "Domingo" };
             // Days are listed Monday to Sunday on purpose, not in DayOfWeek order, which starts on
             // Sunday; the names array must stay aligned with this order by index.
+            var porDia = rowsActual.Dias.ToDictionary(d => d.Dia, d => (Total: d.TotalArs, Ventas: d.Cantidad));
             _analyticsDiaSemana = new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday, DayOfWeek.Saturday, DayOfWeek.Sunday }
                 .Select((dow, i) => (
-                    Dia: nombresDias[i],
-                    Total: rowsActual.VentasPorDiaSemana.TryGetValue(dow, out var t) ? t.Total : 0m,
-                    Ventas: rowsActual.VentasPorDiaSemana.TryGetValue(dow, out t) ? t.Ventas : 0))
+                    Etiqueta: nombresDias[i],
+                    Monto: porDia.TryGetValue(dow, out var t) ? t.Total : 0m,
+                    Cantidad: porDia.TryGetValue(dow, out t) ? t.Ventas : 0))
                 .ToList();
 
-            DiaSemanaLabels = _analyticsDiaSemana.Select(d => d.Dia).ToList();
+            DiaSemanaLabels = _analyticsDiaSemana.Select(d => d.Etiqueta).ToList();
             DiaSemanaSeries.Clear();
-            DiaSemanaSeries.Add(new ColumnSeries { Title = "Facturación", Values = new ChartValues<decimal>(_analyticsDiaSemana.Select(d => d.Total)) });
+            DiaSemanaSeries.Add(new ColumnSeries { Title = "Facturación", Values = new ChartValues<decimal>(_analyticsDiaSemana.Select(d => d.Monto)) });
             OnProp(nameof(DiaSemanaLabels)); OnProp(nameof(DiaSemanaSeries));
 
             // All 24 hours are always present so the chart keeps a fixed axis; hours without sales
             // show 0.
+            var porHora = rowsActual.Horas.ToDictionary(h => h.Hora, h => (Total: h.TotalArs, Ventas: h.Cantidad));
             _analyticsHoras = Enumerable.Range(0, 24)
                 .Select(h => (Hora: h,
-                    Total: rowsActual.VentasPorHora.TryGetValue(h, out var t) ? t.Total : 0m,
-                    Ventas: rowsActual.VentasPorHora.TryGetValue(h, out t) ? t.Ventas : 0))
+                    Monto: porHora.TryGetValue(h, out var t) ? t.Total : 0m,
+                    Cantidad: porHora.TryGetValue(h, out t) ? t.Ventas : 0))
                 .ToList();
 
             HorasLabels = _analyticsHoras.Select(h => $"{h.Hora:00}").ToList();
             HorasSeries.Clear();
-            HorasSeries.Add(new ColumnSeries { Title = "Ventas", Values = new ChartValues<int>(_analyticsHoras.Select(h => h.Ventas)) });
+            HorasSeries.Add(new ColumnSeries { Title = "Ventas", Values = new ChartValues<int>(_analyticsHoras.Select(h => h.Cantidad)) });
             OnProp(nameof(HorasLabels)); OnProp(nameof(HorasSeries));
 
-            _analyticsVendedores = rowsActual.Vendedores.Select(g => (g.Vendedor, g.Total, g.Ventas)).ToList();
+            _analyticsVendedores = rowsActual.Vendedores.Select(g => (Nombre: g.Vendedor, Monto: g.TotalArs, Cantidad: g.Cantidad)).ToList();
             VendedoresSeries.Clear();
             // Slices are rounded to 2 decimals; the featured seller is the first row, so it
             // depends on the order the sellers arrive in.
             foreach (var v in _analyticsVendedores)
-                VendedoresSeries.Add(new PieSeries { Title = v.Vendedor, Values = new ChartValues<decimal> { Math.Round(v.Total, 2) }, DataLabels = true, LabelPoint = point => ReportPdfDesign.FormatMoney((decimal)point.Y) });
+                VendedoresSeries.Add(new PieSeries { Title = v.Nombre, Values = new ChartValues<decimal> { Math.Round(v.Monto, 2) }, DataLabels = true, LabelPoint = point => ReportPdfDesign.FormatMoney((decimal)point.Y) });
             VendedorDestacado = _analyticsVendedores.Count > 0
-                ? $"Vendedor destacado: {_analyticsVendedores[0].Vendedor} — {_analyticsVendedores[0].Total.ToCurrencyClean(CulturaArs)} ({_analyticsVendedores[0].Ventas} ventas)"
+                ? $"Vendedor destacado: {_analyticsVendedores[0].Nombre} — {_analyticsVendedores[0].Monto.ToCurrencyClean(CulturaArs)} ({_analyticsVendedores[0].Cantidad} ventas)"
                 : "Sin ventas en el período.";
             OnProp(nameof(VendedoresSeries)); OnProp(nameof(VendedorDestacado));
 
             _analyticsClientesTodos = rowsActual.Clientes
-                .Select(g => new TopClienteVm { Cliente = g.Cliente, Cantidad = g.Ventas, Monto = g.Total })
+                .Select(g => new TopClienteVm { Cliente = g.Cliente, Cantidad = g.Cantidad, Monto = g.TotalArs })
                 .ToList();
 
             // The on-screen list keeps only the first TopRankingPantalla customers, while the full

@@ -124,10 +124,10 @@ namespace sistemaStock.Ventanas
         private List<GananciaGrupo> _gananciaPositivaTodos = new();
         private List<TopClienteVm> _analyticsClientesTodos = new();
         private List<MetodoPagoTotal> _metodosPagoData = new();
-        private List<(string Mes, decimal Neto, decimal Facturacion, int Ventas)> _analyticsTendencia = new();
-        private List<(string Dia, decimal Monto, int Ventas)> _analyticsDiaSemana = new();
-        private List<(int Hora, decimal Monto, int Ventas)> _analyticsHoras = new();
-        private List<(string Nombre, decimal Monto, int Ventas)> _analyticsVendedores = new();
+        private List<(string Etiqueta, decimal Facturacion, decimal Ganancia, int Ventas)> _analyticsTendencia = new();
+        private List<(string Etiqueta, decimal Monto, int Cantidad)> _analyticsDiaSemana = new();
+        private List<(int Hora, decimal Monto, int Cantidad)> _analyticsHoras = new();
+        private List<(string Nombre, decimal Monto, int Cantidad)> _analyticsVendedores = new();
         private List<TopClienteVm> _analyticsTopClientes = new();
         private List<ProductoSinVentaRow> _productosSinVentasData = new();
         private List<ProductoSinVentaRow> _productosSinVentasPageData = new();
@@ -142,7 +142,7 @@ namespace sistemaStock.Ventanas
         private int _rotacionCurrentPage = 1;
         private int _rotacionTotalPages = 1;
         private readonly ObservableCollection<int> _rotacionPageJumpOptions = new();
-        private (string Productos, string Ventas, string Ticket, string Ganancia) _analyticsKpisVar =
+        private (string Fact, string Ops, string Ticket, string Margen) _analyticsKpisVar =
             ("", "", "", "");
 
         public ObservableCollection<string> HistorialPrinters { get; } = new();

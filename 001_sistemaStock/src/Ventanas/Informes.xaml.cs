@@ -82,7 +82,7 @@ namespace sistemaStock.Ventanas
         private bool _suppressRotacionPageJumpSelectionChanged;
         private int _rotacionFilteredItemsCount;
         private int _lastRotacionPageJumpTotal;
-        private (decimal Ingreso, int Cantidad, decimal Costo, decimal Ganancia) _analyticsKpisActual;
+        private (decimal Facturacion, int Operaciones, decimal TicketPromedio, decimal Margen) _analyticsKpisActual;
         
         // Persistir las fechas del historial entre usos
         private static DateTime? _ultimaFechaHistorialDesde;
