@@ -10,6 +10,40 @@ namespace sistemaStock.Helpers
 {
     public static partial class HtmlInvoiceHelper
     {
+        /// <summary>
+        /// Línea de seguro de caución: no es un producto, se factura aparte del detalle de items.
+        /// </summary>
+        private static bool IsItemSeguroCaucion(VentaItem it)
+        {
+            var texto = it?.Descripcion ?? it?.Articulo;
+            return texto != null
+                && (texto.Contains("caución", StringComparison.OrdinalIgnoreCase)
+                    || texto.Contains("caucion", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Un candidato sirve si, sin espacios ni comillas alrededor, apunta a un archivo existente;
+        /// devuelve su ruta completa.
+        /// </summary>
+        private static bool TryResolveChromeBinaryCandidate(string? candidate, out string? chromeBinary)
+        {
+            chromeBinary = null;
+            var ruta = candidate?.Trim().Trim('"');
+            if (string.IsNullOrWhiteSpace(ruta))
+                return false;
+            try
+            {
+                if (!System.IO.File.Exists(ruta))
+                    return false;
+                chromeBinary = System.IO.Path.GetFullPath(ruta);
+                return true;
+            }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException)
+            {
+                return false;
+            }
+        }
+
         private const string LegacyChromeDriverVersion = "109.0.5414.74";
         private const string EstilosCompatibilidadNRecoA4 = @".nf-page {
     display: -webkit-box !important;
