@@ -340,7 +340,7 @@ public static partial class PdfHelper
                         var logoPath = ConfiguracionLocalService.ObtenerLogoPathActual();
                         // A logo is used only on 80 mm tickets that have a configured logo path.
                         // The caption is shown only in that case as well.
-                        var useLogo = formato == PdfHelper.TicketFormato.Mm80 && !string.IsNullOrWhiteSpace(logoPath);
+                        var useLogo = formato == PdfHelper.TicketFormato.T80 && !string.IsNullOrWhiteSpace(logoPath);
                         // The QR is generated at 40 when a logo accompanies it and at 150
                         // otherwise. Either way it is drawn into a square of the paper width minus
                         // 8 mm.

@@ -38,7 +38,7 @@ internal static class VentaDetalleConsulta
         // Checked after the payment query so that a cancellation raised during it stops the flow
         // before any window is built.
         cancellationToken.ThrowIfCancellationRequested();
-        VentaHistorialItem historial;
+        Informes.VentaHistorialItem historial;
         try
         {
             historial = ConstruirHistorial(venta, items, factura);
@@ -65,7 +65,7 @@ internal static class VentaDetalleConsulta
     /// <summary>Reconstruye la vista completa con la SNAPSHOT histórica de la venta:
     /// tasa efectiva, totales en pesos y cabecera se derivan de la venta y su fiscal,
     /// nunca de la cotización actual. Pura y determinista.</summary>
-    internal static VentaHistorialItem ConstruirHistorial(
+    internal static Informes.VentaHistorialItem ConstruirHistorial(
         Venta venta, IReadOnlyList<VentaItem>? items, FacturaAfip? factura = null)
     {
         var totalMoneda = venta.TotalFinal;
@@ -102,7 +102,7 @@ internal static class VentaDetalleConsulta
                      || string.Equals(venta.MonedaId, "PES", StringComparison.OrdinalIgnoreCase)
             ? totalMoneda
             : Math.Round(totalMoneda * cotizacion, 2, MidpointRounding.AwayFromZero);
-        return new VentaHistorialItem
+        return new Informes.VentaHistorialItem
         {
             VentaId = venta.Id,
             IdentitySucursalId = venta.SucursalId,
