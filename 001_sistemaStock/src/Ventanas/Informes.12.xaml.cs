@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MaterialDesignThemes.Wpf;
 using sistemaStock.Helpers;
-using sistemaStock.Modelo;
 using sistemaStock.Properties;
 using sistemaStock.Services;
 using MessageBox = System.Windows.MessageBox;

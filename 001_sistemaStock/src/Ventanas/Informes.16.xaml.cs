@@ -30,7 +30,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using static sistemaStock.Helpers.AfipHelper;
 using static sistemaStock.Helpers.SaleAmountsHelper;
 using static sistemaStock.Models.VentaItem;
 using Clipboard = System.Windows.Clipboard;

@@ -26,7 +26,6 @@ using LiveCharts;
 using LiveCharts.Wpf.Charts.Base;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Drawing;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using System.Text.Encodings.Web;
 using System.Windows.Data;

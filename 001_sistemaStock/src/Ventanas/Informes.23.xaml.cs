@@ -30,8 +30,6 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using PdfiumViewer;
-using sistemaStock.AFIP;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
@@ -234,8 +232,8 @@ namespace sistemaStock.Ventanas
                 outcome = "APPLIED";
                 tBind = bindSw.ElapsedMilliseconds;
                 var appliedMs = loadWatch.ElapsedMilliseconds;
-                AppLog.Info("Informes", "BuscarHistorial", "Página y totales del historial cargados.", "OK", performanceId, durationMs: loadWatch.ElapsedMilliseconds,
-                    details: new Dictionary<string, string>
+                AppLog.Info("Informes", "BuscarHistorial", "Página y totales del historial cargados.", "OK", operacionId: performanceId, duracionMs: loadWatch.ElapsedMilliseconds,
+                    extra: new Dictionary<string, string>
                     {
                         ["Documentos"] = page.TotalCount.ToString(),
                         ["Filas"] = page.Rows.Count.ToString(),

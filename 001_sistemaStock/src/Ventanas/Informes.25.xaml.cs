@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 

@@ -19,7 +19,6 @@ using sistemaStock.Helpers;
 using static sistemaStock.Ventanas.Ventas;
 using System.Security.Policy;
 using System.Runtime.CompilerServices;
-using sistemaStock.Dialogs;
 using sistemaStock.Models;
 
 namespace sistemaStock.Ventanas

@@ -3,12 +3,9 @@ using LiveCharts;
 using LiveCharts.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.ViewModels;
-using sistemaStock.Users;
 using Brushes = System.Windows.Media.Brushes;
 using SkiaSharp;
 using System;
@@ -80,9 +77,9 @@ namespace sistemaStock.Ventanas
             MergeTimingExtra(details, extra);
 
             AppLog.Info("Informes", "TabRenderTiming",
-                description: $"Tab informes: {stageDescription} ({tabName}).",
-                result: result,
-                elapsedMs: elapsed,
+                descripcion: $"Tab informes: {stageDescription} ({tabName}).",
+                resultado: result,
+                duracionMs: elapsed,
                 extra: details);
         }
         /// <summary>
@@ -448,9 +445,9 @@ namespace sistemaStock.Ventanas
             MergeTimingExtra(details, extra);
 
             AppLog.Info("Informes", action,
-                extra: description,
-                extra: result,
-                elapsedMs: stopwatch.ElapsedMilliseconds,
+                description,
+                resultado: result,
+                duracionMs: stopwatch.ElapsedMilliseconds,
                 extra: details);
         }
 

@@ -3,7 +3,6 @@ using sistemaStock.Converters;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Services.Sheets;
 using sistemaStock.Ventanas;
 using sistemaStock.Ventanas.Exportacion;
 using System;
@@ -377,10 +376,8 @@ namespace sistemaStock.Ventanas
                         PropertyName = c.Columna.ToString(),
                         IsSelected = c.Marcada
                     }).ToList(),
-                allowGroupByColumns: false,
-                showSortOptions: true,
-                allowOutputChoice: false,
-                showGroupingOptions: false)
+                mostrarFiltros: false,
+                mostrarColumnas: true)
             {
                 Owner = Window.GetWindow(this) ?? Application.Current?.MainWindow,
                 Title = "Exportar reposición"

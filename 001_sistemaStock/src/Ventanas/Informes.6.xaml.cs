@@ -34,7 +34,6 @@ using sistemaStock.Converters;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Services.Approval;
 using sistemaStock.Ventanas;
 
 namespace sistemaStock.Ventanas

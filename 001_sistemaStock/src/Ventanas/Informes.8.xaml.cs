@@ -50,7 +50,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            AppLog.Info("Informes", "GenerarInformeVentas", "Inicio de generacion de informe de ventas.", result: "OK", extra: new Dictionary<string, string>
+            AppLog.Info("Informes", "GenerarInformeVentas", "Inicio de generacion de informe de ventas.", resultado: "OK", extra: new Dictionary<string, string>
             {
                 ["Desde"] = desde.ToString("yyyy-MM-dd"),
                 ["Hasta"] = hasta.ToString("yyyy-MM-dd")

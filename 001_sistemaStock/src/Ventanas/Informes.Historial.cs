@@ -15,7 +15,6 @@ using QRCoder;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Ventanas.Dialogs;
 
 namespace sistemaStock.Ventanas
 {

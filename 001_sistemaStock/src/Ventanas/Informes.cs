@@ -179,6 +179,93 @@ namespace sistemaStock.Ventanas
             Array.Empty<Helpers.IvaGestionSummaryHelper.FilaInformativa>();
         public string IvaGestionInformativoTitulo { get; } = "IVA incluido en las ventas del período (informativo)";
 
+        private void AddHistorialColumnOption(DataGridColumn column, string id, string displayName, bool defaultVisible = true)
+        {
+            // A column missing from the view is simply not offered.
+            if (column == null)
+                return;
+            _historialColumnOptions.Add(new HistorialColumnOption(id, displayName, column, defaultVisible));
+        }
+
+        /// <summary>
+        /// Variación contra el período anterior: "+25,0% vs período anterior" en verde si sube o
+        /// se mantiene, en rojo si baja; sin base (anterior en cero) queda neutra.
+        /// </summary>
+        private static (string text, Brush brush) CalcVar(decimal actual, decimal previo)
+        {
+            if (previo == decimal.Zero)
+                return ("— sin período anterior", ThemeBrush("AppNeutralBrush"));
+            decimal variacion = (actual - previo) / Math.Abs(previo) * 100m;
+            string signo = variacion >= decimal.Zero ? "+" : "";
+            Brush brush = variacion >= decimal.Zero ? ThemeBrush("AppSuccessForegroundBrush") : ThemeBrush("AppDangerBrush");
+            return (signo + variacion.ToString("N1", CulturaArs) + "% vs período anterior", brush);
+        }
+
+        /// <summary>Detalle de una tarjeta del PDF: la variación en pantalla, o nada si no hay.</summary>
+        private static string? FormatVariation(string? variacion)
+            => string.IsNullOrWhiteSpace(variacion) ? null : variacion.Trim();
+
+        /// <summary>
+        /// Fecha que se imprime al reimprimir: la guardada en UTC (o local) pasa a hora argentina;
+        /// una sin tipo ya está en hora argentina y queda igual.
+        /// </summary>
+        private static DateTime ObtenerFechaRegistroHistorial(DateTime fecha)
+            => fecha.Kind != DateTimeKind.Unspecified ? Helpers.ArgentinaTimeHelper.ToArgentinaTime(fecha) : fecha;
+
+        /// <summary>Fecha de ARCA (yyyyMMdd) o ISO; vacía o ilegible da null.</summary>
+        private static DateTime? ParseDateNullable(string? valor)
+        {
+            if (string.IsNullOrWhiteSpace(valor))
+                return null;
+            var texto = valor.Trim();
+            if (DateTime.TryParseExact(texto, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var afip))
+                return afip;
+            return DateTime.TryParse(texto, CultureInfo.InvariantCulture, DateTimeStyles.None, out var iso) ? iso : null;
+        }
+
+        /// <summary>Importe de un texto de pantalla ("$ 1.234,56", "US$ 12,50"); ilegible da null.</summary>
+        private static decimal? ParseCurrency(string? texto)
+        {
+            if (string.IsNullOrWhiteSpace(texto))
+                return null;
+            var limpio = new string(texto.Where(c => char.IsDigit(c) || c is ',' or '.' or '-').ToArray());
+            return decimal.TryParse(limpio, NumberStyles.Number, CulturaArs, out var valor) ? valor : null;
+        }
+
+        /// <summary>Un filtro de combo sin elegir: vacío o su opción "todos".</summary>
+        private static bool Same(string? valor, string opcionTodos)
+            => string.IsNullOrWhiteSpace(valor) || string.Equals(valor.Trim(), opcionTodos, StringComparison.OrdinalIgnoreCase);
+
+        private static bool EsFiltroElegido(string? valor) => !Same(valor, "Todos");
+
+        /// <summary>Une los PDF en uno solo, en el orden dado.</summary>
+        private static void MergePdfs(string destino, IReadOnlyList<string> archivos)
+        {
+            using var salida = new PdfDocument();
+            foreach (var archivo in archivos)
+            {
+                using var origen = PdfSharp.Pdf.IO.PdfReader.Open(archivo, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+                foreach (var pagina in origen.Pages)
+                    salida.AddPage(pagina);
+            }
+            salida.Save(destino);
+        }
+
+        private void LogHistorialError(
+            string action,
+            Exception ex,
+            Stopwatch stopwatch,
+            VentaHistorialItem item,
+            string origin,
+            Helpers.PdfHelper.TicketFormato? formato = null,
+            IDictionary<string, string>? extra = null)
+        {
+            var details = CreateHistorialTimingExtra(item, origin, formato);
+            MergeTimingExtra(details, extra);
+            Helpers.AppLog.Error("Informes", action, "Fallo en una acción del historial.", ex, "FALLA",
+                duracionMs: stopwatch.ElapsedMilliseconds, extra: details);
+        }
+
         public Informes()
         {
             // InitializeComponent must run first. Every named control used below is null until it

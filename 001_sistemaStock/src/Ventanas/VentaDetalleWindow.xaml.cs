@@ -308,7 +308,7 @@ namespace sistemaStock.Ventanas
                             "GenerarRemitoVenta",
                             "Remito parcial generado desde el detalle de venta.",
                             resultado: "OK",
-                            extraData: new System.Collections.Generic.Dictionary<string, string>
+                            extra: new System.Collections.Generic.Dictionary<string, string>
                             {
                                 ["VentaId"] = vm.VentaId.ToString(),
                                 ["RemitoId"] = ventana.RemitoGeneradoId.ToString()
