@@ -21,10 +21,12 @@ namespace sistemaStock.Tests
         {
             private readonly HttpListener _listener = new();
             private readonly string _respuesta;
+            private readonly int _estado;
 
-            public ServidorLocal(string respuesta)
+            public ServidorLocal(string respuesta, int estado = 200)
             {
                 _respuesta = respuesta;
+                _estado = estado;
                 var libre = new TcpListener(IPAddress.Loopback, 0);
                 libre.Start();
                 Puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
@@ -46,6 +48,7 @@ namespace sistemaStock.Tests
                 using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
                     Cuerpo = await reader.ReadToEndAsync();
                 var bytes = Encoding.UTF8.GetBytes(_respuesta);
+                ctx.Response.StatusCode = _estado;
                 ctx.Response.ContentType = "text/xml; charset=utf-8";
                 ctx.Response.ContentLength64 = bytes.Length;
                 await ctx.Response.OutputStream.WriteAsync(bytes);
@@ -122,7 +125,7 @@ namespace sistemaStock.Tests
         {
             const string ticket = "<loginTicketResponse><header><expirationTime>2026-03-21T03:00:00-03:00</expirationTime></header><credentials><token>T</token><sign>S</sign></credentials></loginTicketResponse>";
             using var servidor = new ServidorLocal(string.Format(Sobre,
-                "<ns1:loginCmsResponse xmlns:ns1=\"http://wsaa.view.sua.dif.afip.gov/\"><ns1:loginCmsReturn>"
+                "<ns1:loginCmsResponse xmlns:ns1=\"http://wsaa.view.sua.dvadac.desein.afip.gov\"><ns1:loginCmsReturn>"
                 + WebUtility.HtmlEncode(ticket) + "</ns1:loginCmsReturn></ns1:loginCmsResponse>"));
             var cliente = new LoginCMSClient(new BasicHttpBinding(), new EndpointAddress($"http://127.0.0.1:{servidor.Puerto}/ws/services/LoginCms"));
 
@@ -134,6 +137,21 @@ namespace sistemaStock.Tests
             var parsed = sistemaStock.Helpers.LoginTicket.Parse(respuesta.loginCmsReturn);
             Assert.Equal("T", parsed.Token);
             Assert.Equal("S", parsed.Sign);
+        }
+
+        [Fact]
+        public async Task LoginCms_ConTicketVigente_LlegaComoFallaSoapConSuMensaje()
+        {
+            using var servidor = new ServidorLocal(string.Format(Sobre,
+                "<soap:Fault xmlns:ns1=\"http://wsaa.view.sua.dvadac.desein.afip.gov\"><faultcode>ns1:coe.alreadyAuthenticated</faultcode>" +
+                "<faultstring>El CEE ya posee un TA valido para el acceso al WSN solicitado</faultstring></soap:Fault>"), 500);
+            var cliente = new LoginCMSClient(new BasicHttpBinding(), new EndpointAddress($"http://127.0.0.1:{servidor.Puerto}/ws/services/LoginCms"));
+
+            var falla = await Assert.ThrowsAnyAsync<FaultException>(() => cliente.loginCmsAsync("Q01T"));
+            await servidor.Atendido;
+            cliente.Abort();
+
+            Assert.Contains("ya posee un TA valido", falla.Message);
         }
     }
 }

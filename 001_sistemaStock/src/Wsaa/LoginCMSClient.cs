@@ -8,7 +8,7 @@ namespace Wsaa
     /// </summary>
     public class LoginCMSClient : ClientBase<LoginCMS>
     {
-        internal const string ServiceNamespace = "http://wsaa.view.sua.dif.afip.gov/";
+        internal const string ServiceNamespace = "http://wsaa.view.sua.dvadac.desein.afip.gov";
 
         public LoginCMSClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)
