@@ -1387,6 +1387,7 @@ namespace sistemaStock.Services
                     if (problemas.Any(p => p.Code == 600) && intento < maxAttempts)
                     {
                         ClearCachedTicket();
+                        await _ticketStore.DeleteAsync(_environmentKey, "wsfe", ct);
                         continue;
                     }
 
