@@ -940,8 +940,7 @@ namespace sistemaStock
             // compare the running version with the target version.
             UpdateAttemptTracker.TryRecordAttempt(
                 targetVersion,
-                Helpers.UpdateChecker.GetCurrentVersion(),
-                isRollbackToPrevious: false);
+                Helpers.UpdateChecker.GetCurrentVersion());
         }
 
         public void ClearInstallerLaunchOnExit()

@@ -156,7 +156,7 @@ public static class IncidentReporting
             outbox.UpdateExamples(identity, observation.BuildBody(), observation.BuildBody());
             AppLog.Info("Soporte", "ReportePersistido",
                 "Incidente conservado localmente.", report.State, operationId,
-                operacionId: report.Id,
+                entidadId: report.Id,
                 extra: new Dictionary<string, string>
                 {
                     ["EventoId"] = identity,
@@ -611,14 +611,12 @@ public static class IncidentReporting
         // send.
         var support = info ?? await SupportInstallInfo.ResolveAsync().ConfigureAwait(false);
         return await ApiEmailSender.TrySendSupportAsync(new SupportMessage(
-            Source: "incident",
+            Kind: "incident",
             Subject: $"PRIRATO · Incidente {report.Id}",
-            Body: BuildMailContent(report, licenseLabel),
-            Contact: null,
+            Text: BuildMailContent(report, licenseLabel),
+            ReplyTo: null,
             InstallId: support.InstallId,
-            AppVersion: support.AppVersion,
-            OutcomeStatus: null,
-            Attachments: null), token, client, baseUri).ConfigureAwait(false);
+            AppVersion: support.AppVersion), token, client, baseUri).ConfigureAwait(false);
     }
 
     /// <summary>

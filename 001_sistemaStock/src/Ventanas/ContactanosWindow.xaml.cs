@@ -175,13 +175,11 @@ namespace sistemaStock.Ventanas
             return await ApiEmailSender.TrySendSupportAsync(
                 new SupportMessage(
                     Kind: "contact",
-                    Asunto: asunto,
-                    Mensaje: formattedBody,
-                    Nombre: null,
+                    Subject: asunto,
+                    Text: formattedBody,
+                    ReplyTo: null,
                     InstallId: installInfo.InstallId,
-                    AppVersion: installInfo.AppVersion,
-                    CanalPreferido: null,
-                    Imagen: null),
+                    AppVersion: installInfo.AppVersion),
                 token,
                 client,
                 baseUri);
@@ -246,7 +244,9 @@ namespace sistemaStock.Ventanas
                 "PRIRATO Contacto",
                 DestinoContacto,
                 asunto,
-                BuildApiHtmlBody(formattedBody));
+                BuildApiHtmlBody(formattedBody),
+                imagenesInline: null,
+                adjuntoPath: null);
         }
 
         /// <summary>
