@@ -1,14 +1,17 @@
-namespace sistemaStock.Helpers;
+using System;
 
-/// <summary>Datos del equipo que deciden cargas más livianas en máquinas chicas.</summary>
-public static class SystemResourceHelper
+namespace sistemaStock.Helpers
 {
-    private const long MemoriaMinimaBytes = 4L * 1024 * 1024 * 1024;
+    /// <summary>Recursos del equipo que deciden si conviene trabajar en modo liviano.</summary>
+    public static class SystemResourceHelper
+    {
+        private const long MinimumMemoryBytes = 4L * 1024 * 1024 * 1024;
 
-    private static readonly Lazy<bool> LowEnd = new(() =>
-        Environment.ProcessorCount <= 2
-        || GC.GetGCMemoryInfo().TotalAvailableMemoryBytes is > 0 and < MemoriaMinimaBytes);
+        private static readonly Lazy<bool> LowEndHardware = new(() =>
+            Environment.ProcessorCount <= 2
+            || GC.GetGCMemoryInfo().TotalAvailableMemoryBytes is > 0 and < MinimumMemoryBytes);
 
-    /// <summary>Dos núcleos o menos, o menos de 4 GB de memoria: se calcula una vez por proceso.</summary>
-    public static bool IsLowEndHardware => LowEnd.Value;
+        /// <summary>Dos núcleos o menos, o menos de 4 GB de memoria disponible.</summary>
+        public static bool IsLowEndHardware => LowEndHardware.Value;
+    }
 }
