@@ -38,7 +38,7 @@ namespace sistemaStock.Helpers
                     AppLog.Info("SQLite", "RepararReferenciasProductosOld",
                         "Se elimino un objeto SQLite residual que referenciaba Productos_old.",
                         "OK",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Tipo"] = droppedObject.Type,
                             ["Nombre"] = droppedObject.Name
@@ -50,7 +50,7 @@ namespace sistemaStock.Helpers
                     AppLog.Info("SQLite", "RepararFkVentaItemsProductosOld",
                         "Se reparo VentaItems porque su clave foranea de ProductoId apuntaba a Productos_old.",
                         "OK",
-                        detail: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["TablaTemporal"] = repair.TempTable,
                             ["ProductoRefsHuerfanas"] = repair.OrphanProductoRefs.ToString(CultureInfo.InvariantCulture)

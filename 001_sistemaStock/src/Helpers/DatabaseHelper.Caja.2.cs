@@ -121,7 +121,7 @@ namespace sistemaStock.Helpers
 
             var rows = await QueryReadAsync<(long Conteo, decimal? Bruto, decimal? DescBruto, decimal? Neto, decimal? Recargos)>(
                 sql,
-                new { Desde = fechaDesdeStr, Hasta = fechaHastaStr, VendedorId = vendedorId, CajaSesionId = cajaSesionId, SucursalId = sucursalId, EmisorGeneraCreditoFiscal = emisorGenera ? 1 : 0 },
+                new { Desde = fechaDesdeStr, Hasta = fechaHastaStr, VendedorId = vendedorId, CajaSesionId = cajaSesionId, SucursalId = sucursalId, EmisorGeneraCreditoFiscalFallback = emisorGenera ? 1 : 0 },
                 cancellationToken,
                 nameof(GetVentasCabeceraSummaryInternalAsync));
 
@@ -180,7 +180,7 @@ namespace sistemaStock.Helpers
 
             var rows = await QueryReadAsync<(long Conteo, decimal? Bruto, decimal? DescBruto, decimal? Neto, decimal? Recargos, decimal? ImpNF, decimal? ImpF)>(
                 sql,
-                new { Desde = fechaDesdeStr, Hasta = fechaHastaStr, VendedorId = vendedorId, CajaSesionId = cajaSesionId, SucursalId = sucursalId, EmisorGeneraCreditoFiscal = emisorGenera ? 1 : 0 },
+                new { Desde = fechaDesdeStr, Hasta = fechaHastaStr, VendedorId = vendedorId, CajaSesionId = cajaSesionId, SucursalId = sucursalId, EmisorGeneraCreditoFiscalFallback = emisorGenera ? 1 : 0 },
                 cancellationToken,
                 nameof(GetVentasCabeceraEImpuestosInternalAsync));
 

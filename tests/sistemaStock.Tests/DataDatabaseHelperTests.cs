@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
+using sistemaStock.Helpers;
+using sistemaStock.Models;
+using Xunit;
+
+namespace sistemaStock.Tests
+{
+    /// <summary>
+    /// DatabaseHelper sobre un archivo SQLite temporal, creado como lo crea el programa.
+    /// </summary>
+    public sealed class DataDatabaseHelperTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("data-db-").FullName;
+
+        private DatabaseHelper NewHelper(string file = "stock.db") =>
+            new DatabaseHelper($"Data Source={Path.Combine(_dir, file)}", "SQLite");
+
+        /// <summary>Como al arrancar el programa: el esquema se asegura antes de operar.</summary>
+        private async Task<DatabaseHelper> OpenAsync()
+        {
+            var db = NewHelper();
+            await db.EnsureDatabaseSetupAsync();
+            return db;
+        }
+
+        public void Dispose()
+        {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private static async Task<List<string>> SchemaAsync(DatabaseHelper db)
+        {
+            await using var conn = db.GetConnection();
+            await conn.OpenAsync();
+            return (await conn.QueryAsync<string>(
+                "SELECT type || ':' || name || ':' || COALESCE(sql, '') FROM sqlite_master WHERE name NOT LIKE 'sqlite_%' ORDER BY type, name")).ToList();
+        }
+
+        private static Producto NuevoProducto(string articulo, decimal cantidad) => new()
+        {
+            Articulo = articulo,
+            Marca = "Prueba",
+            CodigoBarra = "779" + articulo.Length.ToString("D10"),
+            Cantidad = cantidad,
+            PrecioUnitario = 50m,
+            PrecioVenta = 100m,
+            AlicuotaIva = 21m
+        };
+
+        [Fact]
+        public async Task Esquema_SeCreaCompleto_YRepetirElSetupNoCambiaNada()
+        {
+            var db = NewHelper();
+            await db.EnsureDatabaseSetupAsync();
+            var primero = await SchemaAsync(db);
+
+            db.ResetSetupState();
+            await db.EnsureDatabaseSetupAsync();
+            var segundo = await SchemaAsync(db);
+
+            foreach (var tabla in new[] { "Productos", "Ventas", "VentaItems", "Clientes", "Usuarios", "CajaSesiones", "Remitos", "NotasAfip", "SchemaPatches", "VentaStockOperaciones" })
+                Assert.Contains(primero, s => s.StartsWith("table:" + tabla + ":", StringComparison.Ordinal));
+            Assert.Equal(primero, segundo);
+        }
+
+        [Fact]
+        public async Task Producto_SeGuarda_SeEncuentra_YSuStockSeAjusta()
+        {
+            var db = await OpenAsync();
+            var producto = NuevoProducto("Remera", 10m);
+            int id = await db.SaveProductoAsync(producto, false);
+
+            var leido = await db.GetProductoPorIdAsync(id);
+            Assert.NotNull(leido);
+            Assert.Equal("Remera", leido.Articulo);
+            Assert.Equal(100m, leido.PrecioVenta);
+
+            Assert.Equal(13m, await db.UpdateStockAsync(id, 3m));
+            Assert.Equal(13m, await db.GetStockAsync(id));
+        }
+
+        [Fact]
+        public async Task Venta_ConItems_BajaElStock_YLiberarUnaOperacionLoDevuelve()
+        {
+            var db = await OpenAsync();
+            int id = await db.SaveProductoAsync(NuevoProducto("Pantalon", 10m), false);
+
+            // El carrito reserva el stock y la operación de la venta lo registra; la venta lo
+            // consume al completarse.
+            await db.CreateVentaStockOperationAsync("op-venta", new[] { (id, -2m) });
+            await db.UpdateStocksForCartAsync(new[] { (id, -2m) });
+            await db.MarkVentaStockOperationAppliedAsync("op-venta");
+            long ventaId = await db.InsertVentaConItemsAsync(
+                "Efectivo", 0m, 200m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
+                null, null, "PES", 1m, 200m, 0m, 0m, null, null, null, null, null, null, null, null, null,
+                new[] { new VentaItemInsertRequest { ProductoId = id, Articulo = "Pantalon", Cantidad = 2m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m } });
+            await db.CompleteVentaStockOperationAsync("op-venta", ventaId);
+
+            Assert.True(ventaId > 0);
+            Assert.Equal(8m, await db.GetStockAsync(id));
+            var (venta, items) = await db.GetVentaCompletaAsync(ventaId);
+            Assert.NotNull(venta);
+            Assert.Single(items);
+
+            // Una operación aplicada que no llega a venta devuelve el stock una sola vez.
+            await db.CreateVentaStockOperationAsync("op-abandonada", new[] { (id, -3m) });
+            await db.UpdateStocksForCartAsync(new[] { (id, -3m) });
+            await db.MarkVentaStockOperationAppliedAsync("op-abandonada");
+            Assert.Equal(5m, await db.GetStockAsync(id));
+            await db.ReleaseVentaStockOperationAsync("op-abandonada");
+            await db.ReleaseVentaStockOperationAsync("op-abandonada");
+            Assert.Equal(8m, await db.GetStockAsync(id));
+        }
+
+        [Fact]
+        public async Task ReservaDelCarrito_SinStockSuficiente_SeRechaza()
+        {
+            var db = await OpenAsync();
+            int id = await db.SaveProductoAsync(NuevoProducto("Campera", 1m), false);
+
+            await Assert.ThrowsAsync<StockInsuficienteException>(() => db.UpdateStocksForCartAsync(new[] { (id, -2m) }));
+            Assert.Equal(1m, await db.GetStockAsync(id));
+        }
+
+        [Fact]
+        public async Task Caja_SeAbreYSeCierra()
+        {
+            var db = await OpenAsync();
+            await db.AddUserAsync(new User { Username = "cajero", PasswordHash = "x", Role = "Administrador" });
+            var usuario = await db.GetUserByUsernameAsync("cajero");
+
+            long sesionId = await db.AbrirCajaSesionAsync(new CajaSesion { UsuarioId = usuario.Id, MontoApertura = 1000m, TerminalId = "T1" });
+            var abierta = await db.GetCajaSesionActivaAsync(usuario.Id, null, "T1");
+            Assert.Equal(sesionId, abierta?.Id);
+
+            await db.CerrarCajaSesionAsync(sesionId, 1000m, "Cierre de prueba");
+            Assert.Null(await db.GetCajaSesionActivaAsync(usuario.Id, null, "T1"));
+        }
+
+        [Fact]
+        public async Task CodigoDeRecuperacion_SeConsumeUnaSolaVez()
+        {
+            var db = await OpenAsync();
+            await db.AddUserAsync(new User { Username = "admin", PasswordHash = "x", Role = "Administrador" });
+            var usuario = await db.GetUserByUsernameAsync("admin");
+            await db.InsertarCodigosRecuperacionAsync(usuario.Id, new[] { "hash-1", "hash-2" });
+
+            var codigos = await db.ObtenerCodigosRecuperacionSinUsarAsync(usuario.Id);
+            Assert.Equal(2, codigos.Count);
+
+            Assert.True(await db.MarcarCodigoRecuperacionUsadoAsync(codigos[0].Id));
+            Assert.False(await db.MarcarCodigoRecuperacionUsadoAsync(codigos[0].Id));
+            Assert.Single(await db.ObtenerCodigosRecuperacionSinUsarAsync(usuario.Id));
+        }
+    }
+}
