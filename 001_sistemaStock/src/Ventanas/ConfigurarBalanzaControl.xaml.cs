@@ -15,7 +15,7 @@ using sistemaStock.Services;
 
 namespace sistemaStock.Ventanas;
 
-public partial class ConfigurarBalanzaControl
+public partial class ConfigurarBalanzaControl : UserControl
 {
 private readonly ScalePresetService _presetService;
 private readonly ScaleService _scaleService;

@@ -193,7 +193,7 @@ new(AfipReceptorValidacion.CondicionesIva);
             {
                 var res = await CloudOfflineUiFallbackHelper.ExecuteReadAsync(
                     _dbHelper,
-                    (db, ct) => db.SearchClientesAsync(search, limit: 50, ct: ct),
+                    (db, ct) => db.SearchClientesAsync(search, limit: 50, cancellationToken: ct),
                     "ConfirmarVenta.BuscarCliente",
                     token);
                 // The "Nuevo" entry is always first in suggestions; the current unsaved customer
@@ -470,7 +470,7 @@ new(AfipReceptorValidacion.CondicionesIva);
 
                 var clientes = await CloudOfflineUiFallbackHelper.ExecuteReadAsync(
                     _dbHelper,
-                    (db, ct) => db.SearchClientesAsync(string.Empty, limit: 50, ct: ct),
+                    (db, ct) => db.SearchClientesAsync(string.Empty, limit: 50, cancellationToken: ct),
                     "ConfirmarVenta.Clientes",
                     _viewReadCts.Token);
                 // The first 50 results may not include the current customer, so it is fetched by

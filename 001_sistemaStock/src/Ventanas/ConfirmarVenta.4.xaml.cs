@@ -932,7 +932,7 @@ namespace sistemaStock.Ventanas
                 // The financial amounts are checked only after the client is saved, and the client
                 // is saved before the credit limit check. A later rejection leaves the client
                 // already stored.
-                if (!PagosValidos(validarMontosFinancieros: true))
+                if (!PagosValidos(validarCliente: true))
                 {
                     e.Handled = true;
                     CancelarAceptacion();
@@ -1032,7 +1032,7 @@ namespace sistemaStock.Ventanas
                 }
 
                 var swFinanciero = Stopwatch.StartNew();
-                if (!PagosValidos(validarMontosFinancieros: true))
+                if (!PagosValidos(validarCliente: true))
                 {
                     CancelarAceptacion();
                     swFinanciero.Stop();

@@ -128,7 +128,7 @@ namespace sistemaStock.Ventanas
             _impresoraSeleccionada = Settings.Default.ImpresoraPredeterminada;
 
             Pagos = new ObservableCollection<PagoDetalle>();
-            Pagos.CollectionChanged += OnPagosCollectionChanged;
+            Pagos.CollectionChanged += Pagos_CollectionChanged;
 
             // The dialog opens with one cash payment for the whole total, so a single-method sale
             // can be confirmed without typing an amount.
@@ -163,15 +163,15 @@ namespace sistemaStock.Ventanas
                 _loadedMs = Environment.TickCount64;
                 ClienteAutocomplete?.FocusPrimerCampo();
                 UpdateDetallePanel();
-                UpdateWindowHeightLimit();
-                _ = RefrescarImpresorasAsync();
+                UpdateWindowHeightConstraints();
+                _ = CargarImpresorasAsync();
                 _ = PrefetchComprobanteAsync();
                 // PDF cache warm-up runs at Background priority, after layout and input, so the
                 // first paint and the initial focus are not delayed.
                 Dispatcher.BeginInvoke(DispatcherPriority.Background,
                     new Action(() => _ = PrecargarPdfCache()));
             };
-            SizeChanged += (_, _) => UpdateWindowHeightLimit();
+            SizeChanged += (_, _) => UpdateWindowHeightConstraints();
 
             ClientesDisponibles = new ObservableCollection<Cliente>();
             ListasPrecioDisponibles = new ObservableCollection<ListaPrecio>();
