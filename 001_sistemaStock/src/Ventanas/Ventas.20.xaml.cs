@@ -118,7 +118,7 @@ namespace sistemaStock.Ventanas
                 return null;
             }
 
-            var usuarioId = App.CurrentUser.Id!.Value;
+            var usuarioId = App.CurrentUser.Id;
             var sucursalId = SucursalContextHelper.GetCurrentSucursalId();
             var terminalId = SucursalContextHelper.GetCurrentTerminalId();
             var sesionActiva = await _dbHelper.GetCajaSesionActivaAsync(usuarioId, sucursalId, terminalId);

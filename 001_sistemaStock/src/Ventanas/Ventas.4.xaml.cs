@@ -125,8 +125,8 @@ namespace sistemaStock.Ventanas
                && !MpQrCheckoutRules.IsPagoCuentaOperation(fila.OperationId)
                && fila.Estado is "OrderCreated" or "ActionRequired";
 
-        internal static Task<IReadOnlyList<PointCheckoutDbRow>> ReadPendingPointCheckoutsAsync(IDatabaseHelper cartDatabase)
-            => CartDatabaseSession.Unwrap(cartDatabase).GetPointCheckoutsPendientesAsync();
+        internal static async Task<IReadOnlyList<PointCheckoutDbRow>> ReadPendingPointCheckoutsAsync(IDatabaseHelper cartDatabase)
+            => await CartDatabaseSession.Unwrap(cartDatabase).GetPointCheckoutsPendientesAsync();
 
         /// <summary>
         /// With no local pending rows this returns at once and never contacts the service.

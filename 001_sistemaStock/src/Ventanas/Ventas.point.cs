@@ -14,7 +14,7 @@ namespace sistemaStock.Ventanas;
 public partial class Ventas
 {
     private async Task<(bool afirmativo, string mensaje)> CompletarRegistroPointPendienteCoreAsync(
-        PendingPointSaleRecord fila,
+        PointCheckoutDbRow fila,
         IDatabaseHelper database,
         PointCheckoutCoordinator coordinator,
         Func<Task>? validar = null)

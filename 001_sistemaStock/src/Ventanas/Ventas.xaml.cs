@@ -305,6 +305,10 @@ namespace sistemaStock.Ventanas
                 return null;
             }
         }
+        // Clave de moneda de los totales de caja: vacía cuenta como "PES"; si no, recortada y en mayúsculas.
+        private static string NormalizarMoneda(string? moneda)
+            => string.IsNullOrWhiteSpace(moneda) ? "PES" : moneda.Trim().ToUpperInvariant();
+
         // Solo "PES" y el codigo de la moneda del pais se normalizan; cualquier otra moneda devuelve null.
         internal static string NormalizarMonedaParaPoint(string moneda)
             => (moneda ?? string.Empty).Trim().ToUpperInvariant() switch
