@@ -305,6 +305,35 @@ namespace sistemaStock.Ventanas
                 return null;
             }
         }
+        /// <summary>
+        /// Deshace lo que un agregado FIFO ya sumó al carrito cuando no se pudo reservar el stock:
+        /// resta a cada línea lo agregado (devolviendo el stock visible) y quita la que queda en cero.
+        /// </summary>
+        private void RevertItemsAgregados(
+            List<(VentaItemViewModel Item, decimal Agregado)> itemsAgregados,
+            (VentaItemViewModel Item, decimal Agregado)? itemTolerancia)
+        {
+            var aRevertir = new List<(VentaItemViewModel Item, decimal Agregado)>(itemsAgregados);
+            if (itemTolerancia is { } tolerancia)
+                aRevertir.Add(tolerancia);
+
+            for (int i = aRevertir.Count - 1; i >= 0; i--)
+            {
+                var (item, agregado) = aRevertir[i];
+                if (item is null || agregado <= 0m)
+                    continue;
+
+                item.ProductoOriginal.Cantidad = PesoHelper.AjustarAPeso(item.ProductoOriginal.Cantidad + agregado);
+                var restante = PesoHelper.AjustarAPeso(item.Cantidad - agregado);
+                if (restante <= 0m)
+                    _carrito.Remove(item);
+                else
+                    item.Cantidad = restante;
+            }
+
+            NotifyTotalChanged();
+        }
+
         // Clave de moneda de los totales de caja: vacía cuenta como "PES"; si no, recortada y en mayúsculas.
         private static string NormalizarMoneda(string? moneda)
             => string.IsNullOrWhiteSpace(moneda) ? "PES" : moneda.Trim().ToUpperInvariant();
