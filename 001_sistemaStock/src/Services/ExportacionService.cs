@@ -30,6 +30,16 @@ namespace sistemaStock.Services
             StreamingExcelExporter.Write(items, columnas, filePath, SanitizeWorksheetName(sheetName), cancellationToken);
         }
 
+        public void ExportarHistorialVentasAExcel(string filePath, IEnumerable<sistemaStock.Ventanas.Informes.VentaHistorialItem> filas, List<ColumnSelection> columnas)
+        {
+            ExportarExcel(filas, columnas, filePath, "Historial de ventas");
+        }
+
+        public void ExportarHistorialVentasAPdf(string filePath, IEnumerable<sistemaStock.Ventanas.Informes.VentaHistorialItem> filas, List<ColumnSelection> columnas, bool vertical = false)
+        {
+            ExportarPdf(filas, columnas, filePath, "Historial de ventas", vertical);
+        }
+
         public void ExportarPdf(IEnumerable<Producto> productos, List<ColumnSelection> columnas, string filePath)
         {
             ExportarPdf<Producto>(productos, columnas, filePath, "Reporte de Stock");

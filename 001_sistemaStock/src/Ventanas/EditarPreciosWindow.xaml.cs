@@ -576,7 +576,7 @@ namespace sistemaStock.Ventanas
             Settings.Default.OcultarCostoEditarPrecio = oculto;
             UserSettingsSaveHelper.TrySaveFromCaller();
 
-            _ = AppLog.Info("Stock", "EditarPrecio", "Cambio de visibilidad del costo.", extra: new Dictionary<string,string?>{
+            AppLog.Info("Stock", "EditarPrecio", "Cambio de visibilidad del costo.", extra: new Dictionary<string,string?>{
                 ["OcultarCosto"] = oculto ? "SI" : "NO"
             });
         }
@@ -684,7 +684,7 @@ namespace sistemaStock.Ventanas
                     App.RaiseProductPriceChanged(codigoBarra, precioNuevo, listaId);
                 }
                 NuevoPrecioGuardado = precioNuevo;
-                _ = AppLog.Info("Stock", "EditarPrecio", "Precio actualizado.", extra: new Dictionary<string,string?>{
+                AppLog.Info("Stock", "EditarPrecio", "Precio actualizado.", extra: new Dictionary<string,string?>{
                     ["CodigoBarra"] = _ean,
                     ["ProductoIds"] = string.Join(",", idsActualizados),
                     ["Lotes"] = idsActualizados.Count.ToString(CultureInfo.InvariantCulture),
@@ -706,7 +706,7 @@ namespace sistemaStock.Ventanas
                             MessageBoxImage.Information);
                     }
                 }
-                DialogWindowHelper.CerrarConResultado(this);
+                DialogWindowHelper.CerrarConResultado(this, true);
             }
             catch (Exception ex)
             {
@@ -716,7 +716,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
                 BtnGuardar.IsEnabled = true;
-                _ = AppLog.Error("Stock", "EditarPrecio", "Error al guardar precio.", ex, resultado: "FALLA", extra: new Dictionary<string,string?>{
+                AppLog.Error("Stock", "EditarPrecio", "Error al guardar precio.", ex, resultado: "FALLA", extra: new Dictionary<string,string?>{
                     ["CodigoBarra"] = _ean
                 });
             }

@@ -1623,7 +1623,7 @@ namespace sistemaStock.Ventanas
                                 try
                                 {
                                     await ErrorReportHelper.SendErrorReportAsync(
-                                        string.Join("\n", nonPlanCritical));
+                                        new InvalidOperationException(string.Join("\n", nonPlanCritical)));
                                 }
                                 catch (Exception ex)
                                 {

@@ -248,13 +248,13 @@ namespace sistemaStock.Ventanas
             }
 
             List<string?> codigosAtributos = Variantes.Select(v => v.CodigoBarra).ToList();
-            // The maximum barcode length here must match the maxLen given to Describe below, or
+            // The minimum barcode length here must match the minLength given to Describe below, or
             // the message will not match the check.
             var issue = VariantBarcodeRules.Validate(
                 _codigoBarra,                                        
                 codigosAtributos,
-                maxLen: 5,
-                poseCodigoPropio: codigo => _codigosPropiosIniciales.Contains(codigo));
+                minLength: 5,
+                canKeepShortCode: codigo => _codigosPropiosIniciales.Contains(codigo));
 
             if (issue != null)
             {
@@ -263,7 +263,7 @@ namespace sistemaStock.Ventanas
                         issue,
                         VariantBarcodeRules.DescribeVariant(Variantes[issue.Index]),
                         issue.OtherIndex >= 0 ? VariantBarcodeRules.DescribeVariant(Variantes[issue.OtherIndex]) : null,
-                        maxLen: 5),
+                        minLength: 5),
                     "Variantes",
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
