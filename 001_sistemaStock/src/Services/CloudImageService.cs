@@ -517,6 +517,24 @@ public class CloudImageService
 		return Convert.ToHexString(bytes).Substring(0, 10);
 	}
 
+	/// <summary>
+	/// Una URL de imagen se acepta si es https hacia un host público y, cuando se conoce la clave
+	/// del objeto, la ruta de la URL termina en esa clave.
+	/// </summary>
+	public bool IsApprovedImageUri(string? url, string? key)
+	{
+		if (!IsPublicHttpsEndpoint(url) || !Uri.TryCreate(url!.Trim(), UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps)
+		{
+			return false;
+		}
+		if (string.IsNullOrWhiteSpace(key))
+		{
+			return true;
+		}
+		string path = Uri.UnescapeDataString(uri.AbsolutePath).TrimEnd('/');
+		return path.EndsWith("/" + key.Trim().TrimStart('/'), StringComparison.Ordinal);
+	}
+
 	internal static bool IsPublicHttpsEndpoint(string? url)
 	{
 		if (string.IsNullOrWhiteSpace(url))

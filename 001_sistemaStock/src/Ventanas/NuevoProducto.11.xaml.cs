@@ -277,7 +277,7 @@ namespace sistemaStock.Ventanas
                     // Argentina can skip the database; the price is stored even when it is zero.
                     _autocompleteCache[RegionalAutocompleteKey(gtin)] = (
                         artEnc, marEnc ?? "", catEnc ?? "", datEnc ?? "", uniEnc ?? "", talleEnc ?? "", colorEnc ?? "",
-                        (UnicaVariante: esUnicaVariante, VentaPorPeso: ventaPorPesoEnc, ToleranciaPeso: tolPesoEnc, PrecioVenta: (decimal?)precioEnc));
+                        esUnicaVariante, ventaPorPesoEnc, tolPesoEnc, (decimal?)precioEnc);
 
                     existeEnBd = true;
 
@@ -326,16 +326,16 @@ namespace sistemaStock.Ventanas
                                 SetTextoSilencioso(txtTalleEdit, cached.Talle);
                                 SetTextoSilencioso(txtColorEdit, cached.Color);
                             }
-                            UnicaVariante = cached.Flags.UnicaVariante;
+                            UnicaVariante = cached.UnicaVariante;
 
                             // Flags de VentaPorPeso/Tolerancia desde la última búsqueda del mismo GTIN.
-                            VentaPorPeso = cached.Flags.VentaPorPeso;
+                            VentaPorPeso = cached.VentaPorPeso;
                             if (chkVentaPorPeso != null) chkVentaPorPeso.IsChecked = VentaPorPeso;
                             // Tolerance follows the weight flag: a stored value when selling by
                             // weight, 0 when selling by weight without one, and null otherwise.
-                            if (cached.Flags.VentaPorPeso && cached.Flags.ToleranciaPeso.HasValue)
-                                ToleranciaPeso = cached.Flags.ToleranciaPeso.Value;
-                            else if (cached.Flags.VentaPorPeso)
+                            if (cached.VentaPorPeso && cached.ToleranciaPeso.HasValue)
+                                ToleranciaPeso = cached.ToleranciaPeso.Value;
+                            else if (cached.VentaPorPeso)
                                 ToleranciaPeso = 0m;
                             else
                                 ToleranciaPeso = null;

@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace sistemaStock.Ventanas
 {
-    public partial class NuevoProducto : System.Windows.Controls.UserControl, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector
+    public partial class NuevoProducto : System.Windows.Controls.UserControl, System.ComponentModel.INotifyPropertyChanged
     {
         private async System.Threading.Tasks.Task CargarArticulosAsync()
         {

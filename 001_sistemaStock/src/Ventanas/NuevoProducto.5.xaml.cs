@@ -20,7 +20,7 @@ using sistemaStock.Services;
 
 namespace sistemaStock.Ventanas;
 
-public partial class NuevoProducto : UserControl, INotifyPropertyChanged, IComponentConnector
+public partial class NuevoProducto : UserControl, INotifyPropertyChanged
 {
 	/// <summary>
 	/// True only when no other row shares this product's family or, for an unlinked product, its

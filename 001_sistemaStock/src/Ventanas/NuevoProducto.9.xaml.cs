@@ -37,7 +37,7 @@ namespace sistemaStock.Ventanas
         /// This is static, so the cache is shared by every instance of this screen for the life of
         /// the process.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, (string, string, string, string, string, string, string, bool, bool, decimal?, decimal?)> _autocompleteCache = new();
+        private static readonly ConcurrentDictionary<string, (string Articulo, string Marca, string Categoria, string Descripcion, string Unidad, string Talle, string Color, bool UnicaVariante, bool VentaPorPeso, decimal? ToleranciaPeso, decimal? PrecioVenta)> _autocompleteCache = new();
 
         /// <summary>
         /// The default price lists are built once per process and shared read-only.
@@ -689,7 +689,7 @@ namespace sistemaStock.Ventanas
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
-        protected virtual void OnPropertyChanged(string propertyName)
+        protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }

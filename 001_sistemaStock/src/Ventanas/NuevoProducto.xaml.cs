@@ -691,5 +691,37 @@ LIMIT 1");
             ActualizarSeleccionarTodas();
             ActualizarVisibilidadListasPrecios();
         }
+
+        /// <summary>URL de imagen sin espacios alrededor; vacía cuenta como sin URL.</summary>
+        private static string? NormalizarImagenUrl(string? url)
+            => string.IsNullOrWhiteSpace(url) ? null : url.Trim();
+
+        /// <summary>Clave del objeto en la nube sin espacios ni barra inicial; vacía cuenta como sin clave.</summary>
+        private static string? NormalizeImageKey(string? key)
+        {
+            var limpia = key?.Trim().TrimStart('/');
+            return string.IsNullOrEmpty(limpia) ? null : limpia;
+        }
+
+        /// <summary>
+        /// Carga el valor encontrado en el campo según <see cref="DebeRellenarCampo"/>: con
+        /// <paramref name="soloVacios"/> solo completa campos vacíos.
+        /// </summary>
+        private static void SetCampoSiVacio(TextBox campo, string valor, bool soloVacios)
+        {
+            if (campo != null && DebeRellenarCampo(campo.Text, valor, soloVacios))
+            {
+                campo.Text = valor;
+            }
+        }
+
+        /// <summary>Igual que <see cref="SetCampoSiVacio"/>, para la unidad de medida.</summary>
+        private void SetCampoSiVacioUnidad(string valor, bool soloVacios)
+        {
+            if (cmbUnidadMedida != null && DebeRellenarCampo(cmbUnidadMedida.Text, valor, soloVacios))
+            {
+                cmbUnidadMedida.Text = valor;
+            }
+        }
     }
 }
