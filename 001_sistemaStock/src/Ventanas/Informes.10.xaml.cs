@@ -150,10 +150,10 @@ namespace sistemaStock.Ventanas
             var notas = notasExportadas
                 .OrderBy(h => h.FechaOrden ?? TryParseFecha(h.FechaHora) ?? DateTime.MinValue)
                 .Select(nota => new InformeVentasPdfFilaNota(
-                        FechaHora: nota.FechaHoraFormateada,
+                        Fecha: nota.FechaHoraFormateada,
                         Tipo: nota.Tipo,
-                        Fiscal: nota.NotaEsFiscal ? "Fiscal" : "No fiscal",
-                        Comprobante: nota.NotaNumeroComprobante.HasValue
+                        Modo: nota.NotaEsFiscal ? "Fiscal" : "No fiscal",
+                        NumeroFiscal: nota.NotaNumeroComprobante.HasValue
                             ? $"{(nota.NotaPuntoVenta ?? 0):D4}-{nota.NotaNumeroComprobante.Value:D8}"
                             : "-",
                         NumeroInterno: string.IsNullOrWhiteSpace(nota.NotaNumeroInterno) ? "-" : nota.NotaNumeroInterno,
@@ -164,17 +164,17 @@ namespace sistemaStock.Ventanas
             var datos = new InformeVentasPdfDatos(
                 Desde: ventasDesde,
                 Hasta: ventasHasta,
-                IncluirDashboard: incluirDashboard,
+                TieneAnalitica: incluirDashboard,
                 Filtros: filtros,
                 Kpis: kpis,
                 Vendedores: vendedores,
                 Clientes: clientes,
-                TopProductos: topVendidos,
-                TopGanancia: topGanancia,
+                MasVendidos: topVendidos,
+                Ganancias: topGanancia,
                 MetodosPago: metodos,
                 SinVentas: sinVentasDatos,
                 Notas: notas,
-                FechaGeneracion: DateTime.Now
+                Generado: DateTime.Now
             );
 
             // The PDF is generated into a temporary path that the writer places at the final path,

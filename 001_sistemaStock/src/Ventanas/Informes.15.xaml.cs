@@ -60,7 +60,7 @@ namespace sistemaStock.Ventanas
                     stopwatch,
                     item,
                     "NotaDetalle",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Stage"] = "LoadNota"
                     });
@@ -82,7 +82,7 @@ namespace sistemaStock.Ventanas
                     item,
                     "HistorialVerNotaTrace",
                     "NotaDetalle",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Stage"] = "WindowFirstRender"
                     });

@@ -101,7 +101,7 @@ namespace sistemaStock.Ventanas
                         () => _dbHelper.GetProductosSinVentasPageAsync(
                             query, cts.Token),
                         operation: "Graficos.SinVentasPagina",
-                        cancellationToken: cts.Token);
+                        token: cts.Token);
                 // Covers a cancellation that arrived after the read completed without throwing, so
                 // a superseded result is never applied.
                 cts.Token.ThrowIfCancellationRequested();

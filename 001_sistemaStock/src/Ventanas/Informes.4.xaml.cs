@@ -510,7 +510,7 @@ namespace sistemaStock.Ventanas
             {
                 // The number of below-cost rows fetched is capped by MaxFilasBajoCostoInforme, so
                 // the panel and the log count reflect at most that many issues.
-                var summary = await _dbHelper.GetStockReportSummaryAsync(maxCostIssues: MaxFilasBajoCostoInforme);
+                var summary = await _dbHelper.GetStockReportSummaryAsync(limiteBajoCosto: MaxFilasBajoCostoInforme);
                 _ultimoInformeStock = summary;
 
                 StockTotalProductos = summary.TotalProductos;

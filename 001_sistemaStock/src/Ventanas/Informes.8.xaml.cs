@@ -88,7 +88,7 @@ namespace sistemaStock.Ventanas
                     var topVendidosTask = CargarMasVendidosAsync(desde, hasta, TopRankingPantalla, token);
 
                     var metodosPagoTask = UiReadScheduler.RunAsync(
-                        () => _dbHelper.GetMetodoPagoSummaryAsync(desde, hasta, token: token),
+                        () => _dbHelper.GetMetodoPagoSummaryAsync(desde, hasta, cancellationToken: token),
                         "Graficos.Pagos",
                         token);
 

@@ -195,12 +195,12 @@ namespace sistemaStock.Ventanas
             var porArticulo = filas
                 .GroupBy(v => new { v.Articulo, v.Marca })
                 .Select(g => new VentaResumenDto(
-                    articulo: g.Key.Articulo,
-                    marca: g.Key.Marca,
-                    talle: null,
-                    color: null,
-                    cantidadVendida: g.Sum(x => x.CantidadVendida),
-                    ventaPorPeso: g.Any(x => x.VentaPorPeso))
+                    Articulo: g.Key.Articulo,
+                    Marca: g.Key.Marca,
+                    Talle: null,
+                    Color: null,
+                    CantidadVendida: g.Sum(x => x.CantidadVendida),
+                    VentaPorPeso: g.Any(x => x.VentaPorPeso))
                 {
                     ProductoId = g.Max(x => x.ProductoId)
                 })
