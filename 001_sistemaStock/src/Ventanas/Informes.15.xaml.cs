@@ -596,6 +596,16 @@ namespace sistemaStock.Ventanas
             return archivos.Count > 0 ? archivos[0] : null;
         }
 
+        private Task ShowVentaPdfCoreAsync(long ventaId, PdfHelper.TicketFormato formato, bool soloCopia, string? numeroInterno,
+            DateTime? fechaVentaOverride, bool incluirTicketCompra, bool incluirTicketCambio, int copiasA4,
+            string? printerName, VentaHistorialItem? traceItem, Stopwatch? traceStopwatch, List<string>? capturarArchivos)
+        {
+            // Sale ids come from the history rows, which read them as int; a larger value cannot
+            // belong to a stored sale.
+            return AbrirVentaDesdeHistorialAsync(checked((int)ventaId), formato, copiasA4, incluirTicketCompra, incluirTicketCambio,
+                printerName, fechaVentaOverride, numeroInterno, capturarArchivos, soloCopia, traceItem, traceStopwatch);
+        }
+
         private async Task ShowVentaPdfAsync(long ventaId, PdfHelper.TicketFormato formato, bool soloCopia = false, string? numeroInterno = null,
             DateTime? fechaVentaOverride = null, bool incluirTicketCompra = true, bool incluirTicketCambio = false, int copiasA4 = 1,
             string? printerName = null, VentaHistorialItem? traceItem = null, Stopwatch? traceStopwatch = null,

@@ -94,18 +94,23 @@ namespace sistemaStock.Ventanas
 
             // Copies only count for A4 and are raised to at least one, so 0 or a negative number
             // prints one copy; the 80 mm ticket always gets a single copy whatever copiasA4 says.
-            await ReimprimirDesdeHistorialInternoAsync(
-                item,
+            // Without a row there is nothing to reprint.
+            if (item == null)
+                return;
+
+            await ShowVentaPdfAsync(
+                item.VentaId,
                 formato,
-                formatoHistorial == FormatoHistorial.A4 ? Math.Max(1, copiasA4) : 1,
-                new List<string>(),
                 soloCopia,
-                capturarArchivos,
+                numeroInterno,
+                fechaVentaOverride,
                 incluirTicketCompra,
                 incluirTicketCambio,
-                fechaVentaOverride,
-                numeroInterno,
-                printerName);
+                formatoHistorial == FormatoHistorial.A4 ? Math.Max(1, copiasA4) : 1,
+                printerName,
+                item,
+                null,
+                capturarArchivos);
         }
     }
 }

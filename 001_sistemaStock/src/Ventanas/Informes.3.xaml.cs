@@ -237,38 +237,6 @@ namespace sistemaStock.Ventanas
             PersistirFechasHistorial();
         }
 
-        private async void InformesDatos_Loaded(object? sender, RoutedEventArgs e)
-        {
-            var request = new UserDataSnapshotRefreshRequest
-            {
-                CurrentUser = SessionManager.CurrentUser,
-                CashOpen = CashSessionManager.IsOpen,
-                CurrentCashSessionId = CashSessionManager.CurrentSessionId
-            };
-            // The snapshot refresh starts first and runs alongside the permission checks; it is
-            // awaited only after tabs are shown or hidden.
-            var refreshTask = UserDataSnapshotService.Instance.RefreshAsync(request);
-            await AplicarPermisosTabsInformesAsync();
-            var dataAlreadyRefreshed = await refreshTask;
-
-            // Reposición is applied from runtime data only when the refresh reports fresh data;
-            // the task is not awaited, so later loading steps do not wait on it.
-            if (dataAlreadyRefreshed)
-                _ = ApplyReposicionFromRuntimeAsync();
-
-            ActualizarNavegacionTabsInformes();
-            await CargarCajaResumenAsync();
-            // Sellers are reloaded from the source only when the snapshot did not already refresh
-            // them.
-            await CargarVendedoresHistorialAsync(!dataAlreadyRefreshed);
-            await CargarGananciasDelDiaAsync();
-            // Printers and charts load in the background; CargarImpresorasHistorialAsync discards
-            // its result if the control unloads meanwhile.
-            _ = CargarImpresorasHistorialAsync();
-            _ = CargarGraficosPrintersAsync();
-            SubscribeHistoryContinuity();
-        }
-
         private async Task AplicarPermisosTabsInformesAsync()
         {
             // Ganancias uses a separate access check instead of a single permission key.

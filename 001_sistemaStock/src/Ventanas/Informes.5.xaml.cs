@@ -405,7 +405,7 @@ namespace sistemaStock.Ventanas
 
                 // Products without sales are loaded before any report state is replaced. If this
                 // step throws, the previous data, dates and threshold stay as they were.
-                await CargarProductosSinVentasRotacionAsync(desdeRotacion, hastaRotacion);
+                await BuscarSinVentasRotacionAsync(desdeRotacion, hastaRotacion);
                 // These fields record which range and threshold the data on screen belongs to.
                 // They are set together so they always describe the same query.
                 _productosRotacionData = items;
