@@ -24,6 +24,13 @@ namespace sistemaStock.Ventanas
     {
         private sealed partial class atv
         {
+            public Informes tio;
+            public CancellationToken token;
+            public HistorialQuery query;
+            public sistemaStock.Helpers.UiReadContext context;
+            public Comparison<HistorialOrder> tip;
+            public Func<VentaHistorialItem, HistorialOrder> tiq;
+
             internal async Task<List<VentaHistorialItem>> ReadHistorialAsync()
             {
                 sistemaStock.Services.CloudOfflineRuntimeService runtime = sistemaStock.Helpers.CloudOfflineHybridDatabaseHelper.GetRuntime(tio._dbHelper);

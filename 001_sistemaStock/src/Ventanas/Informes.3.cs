@@ -554,7 +554,7 @@ namespace sistemaStock.Ventanas
                     if (traceItem != null && stopwatch != null)
                         LogHistorialTiming("HistorialAbrirVentaPdfTrace", "Solicitando apertura del visor PDF.", stopwatch, traceItem, "VentaPdf", formato,
                             new Dictionary<string, string?> { ["Stage"] = "ViewerShowRequested", ["Path"] = LogSanitizer.SafePath(pdfsGenerados[0]) });
-                    if (!LabelPrintingHelper.MostrarDocumento(pdfsGenerados[0]))
+                    if (!PdfViewerHelper.ShowPdf(pdfsGenerados[0]))
                     {
                         CustomMessageBox.Show("No se pudo abrir el ticket seleccionado. Intente abrir el archivo manualmente.", "Historial de ventas",
                             MessageBoxButton.OK, MessageBoxImage.Error);
@@ -577,7 +577,7 @@ namespace sistemaStock.Ventanas
                             LogHistorialTiming("HistorialAbrirVentaPdfTrace", "Solicitando apertura del visor PDF combinado.", stopwatch, traceItem, "VentaPdf", formato,
                                 new Dictionary<string, string?> { ["Stage"] = "ViewerShowRequested", ["Path"] = LogSanitizer.SafePath(mergedPath) });
                         }
-                        if (!LabelPrintingHelper.MostrarDocumento(mergedPath))
+                        if (!PdfViewerHelper.ShowPdf(mergedPath))
                         {
                             CustomMessageBox.Show("No se pudo abrir el ticket combinado. Se intentarán abrir los archivos por separado.", "Historial de ventas",
                                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -598,7 +598,7 @@ namespace sistemaStock.Ventanas
                     foreach (var archivo in pdfsGenerados)
                     {
                         if (!string.IsNullOrWhiteSpace(archivo))
-                            LabelPrintingHelper.MostrarDocumento(archivo);
+                            PdfViewerHelper.ShowPdf(archivo);
                     }
                 }
             }
