@@ -343,7 +343,7 @@ namespace sistemaStock.Ventanas
             // Only an explicit USD filter shows the amount in USD. Every other currency filter
             // formats it as Argentine pesos.
             txtTotalVentas.Text = _historialQuery?.Filter.Moneda == "USD"
-                ? $"{monto.FormatNumber()} USD"
+                ? $"{CurrencyFormatter.FormatNumber(monto)} USD"
                 : monto.ToCurrencyClean(new CultureInfo("es-AR"));
         }
 

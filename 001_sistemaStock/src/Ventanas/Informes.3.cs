@@ -45,14 +45,14 @@ namespace sistemaStock.Ventanas
             var stopwatch = traceStopwatch ?? (traceItem != null ? Stopwatch.StartNew() : null);
             Window? ownerWindow = null;
             // Logs exchange-ticket generation failures. The historial trace entry is written only
-            // when tracing is active; BackupHelper.LogError always runs.
+            // when tracing is active; the application log entry always runs.
             void RegistrarDiagnostico(Exception ex)
             {
                 if (traceItem != null && stopwatch != null)
                     LogHistorialError("HistorialAbrirVentaPdfError", ex, stopwatch, traceItem, "VentaPdf", formato,
                         new Dictionary<string, string> { ["Stage"] = "GeneratePdf" });
 
-                BackupHelper.LogError(ex);
+                AppLog.Error("Informes", "HistorialAbrirVentaPdf", "No se pudo generar un comprobante de la venta.", ex, "FALLA");
             }
 
             var (venta, detalle) = await _dbHelper.GetVentaCompletaAsync(ventaId);
@@ -182,7 +182,7 @@ namespace sistemaStock.Ventanas
                     stubFiscal.EmisorIngresosBrutos = PrimerValorNoVacio(ventaFuente.EmisorIngresosBrutos, emisorIngresosBrutos);
                     stubFiscal.EmisorProvincia = PrimerValorNoVacio(ventaFuente.EmisorProvincia, emisorProvincia);
                     stubFiscal.EmisorCuit = PrimerValorNoVacio(ventaFuente.EmisorCuit, emisorCuit);
-                    stubFiscal.EmisorFechaInicioActividades = ventaFuente.EmisorInicioActividades?.Date ?? emisorFechaInicioActividades;
+                    stubFiscal.EmisorFechaInicioActividades = ParseDateNullable(ventaFuente.EmisorInicioActividades)?.Date ?? emisorFechaInicioActividades;
                     // Point of sale priority: the sale's stored value, then the invoice's, then
                     // the configured default.
                     stubFiscal.PuntoVentaAfip = ventaFuente.PuntoVentaAfip ?? facturaEmitida?.PtoVta ?? puntoVentaAfipDefault;
@@ -410,7 +410,7 @@ namespace sistemaStock.Ventanas
                     infoVenta.EmisorIngresosBrutos = PrimerValorNoVacio(ventaFuente.EmisorIngresosBrutos, emisorIngresosBrutos);
                     infoVenta.EmisorProvincia = PrimerValorNoVacio(ventaFuente.EmisorProvincia, emisorProvincia);
                     infoVenta.EmisorCuit = PrimerValorNoVacio(ventaFuente.EmisorCuit, emisorCuit);
-                    infoVenta.EmisorFechaInicioActividades = ventaFuente.EmisorInicioActividades?.Date ?? emisorFechaInicioActividades;
+                    infoVenta.EmisorFechaInicioActividades = ParseDateNullable(ventaFuente.EmisorInicioActividades)?.Date ?? emisorFechaInicioActividades;
                     // Unlike the fiscal branch, there is no invoice point of sale to fall back to.
                     infoVenta.PuntoVentaAfip = ventaFuente.PuntoVentaAfip ?? puntoVentaAfipDefault;
                 }

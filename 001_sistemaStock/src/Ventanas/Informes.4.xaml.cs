@@ -374,7 +374,7 @@ namespace sistemaStock.Ventanas
                     {
                         Header = ReposicionExportPlan.Titulo(c.Columna, reporte.DiasVentas, etiqueta1, etiqueta2),
                         PropertyName = c.Columna.ToString(),
-                        IsSelected = c.Marcada
+                        IsSelected = c.Defecto
                     }).ToList(),
                 mostrarFiltros: false,
                 mostrarColumnas: true)
@@ -552,7 +552,7 @@ namespace sistemaStock.Ventanas
                 var diferenciaBajoCostoTotal = FormatearSumaStock(
                     summary.ProductosBajoCosto.Select(issue => issue.Diferencia),
                     "0.##");
-                AppLog.Info("Informes", "GenerarInformeStock", "Informe de stock generado.", "OK", data: new Dictionary<string, string>
+                AppLog.Info("Informes", "GenerarInformeStock", "Informe de stock generado.", "OK", extra: new Dictionary<string, string>
                 {
                     ["Productos"] = summary.TotalProductos.ToString(),
                     ["Categorias"] = summary.PorCategoria.Count.ToString(),

@@ -379,7 +379,7 @@ namespace sistemaStock.Ventanas
                     desdeRot,
                     hastaRot.AddDays(1).AddTicks(-1),
                     umbralVentas,
-                    default);
+                    CancellationToken.None);
                 // Awaiting a null task would throw a NullReferenceException, so a null query is
                 // turned into a clearer error here.
                 if (consulta == null)

@@ -33,6 +33,7 @@ namespace sistemaStock.Ventanas
                 new HistorialFilter(),
                 "FechaHora",
                 true,
+                Snapshot: null,
                 Sources: HistorialSources.Notas);
 
             return await ReadHistorialExportAsync(query, token);
