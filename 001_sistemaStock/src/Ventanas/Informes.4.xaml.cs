@@ -374,7 +374,7 @@ namespace sistemaStock.Ventanas
                     {
                         Header = ReposicionExportPlan.Titulo(c.Columna, reporte.DiasVentas, etiqueta1, etiqueta2),
                         PropertyName = c.Columna.ToString(),
-                        IsSelected = c.Marcada
+                        IsSelected = c.Defecto
                     }).ToList(),
                 mostrarFiltros: false,
                 mostrarColumnas: true)
@@ -510,7 +510,7 @@ namespace sistemaStock.Ventanas
             {
                 // The number of below-cost rows fetched is capped by MaxFilasBajoCostoInforme, so
                 // the panel and the log count reflect at most that many issues.
-                var summary = await _dbHelper.GetStockReportSummaryAsync(maxCostIssues: MaxFilasBajoCostoInforme);
+                var summary = await _dbHelper.GetStockReportSummaryAsync(limiteBajoCosto: MaxFilasBajoCostoInforme);
                 _ultimoInformeStock = summary;
 
                 StockTotalProductos = summary.TotalProductos;
@@ -552,7 +552,7 @@ namespace sistemaStock.Ventanas
                 var diferenciaBajoCostoTotal = FormatearSumaStock(
                     summary.ProductosBajoCosto.Select(issue => issue.Diferencia),
                     "0.##");
-                AppLog.Info("Informes", "GenerarInformeStock", "Informe de stock generado.", "OK", data: new Dictionary<string, string>
+                AppLog.Info("Informes", "GenerarInformeStock", "Informe de stock generado.", "OK", extra: new Dictionary<string, string>
                 {
                     ["Productos"] = summary.TotalProductos.ToString(),
                     ["Categorias"] = summary.PorCategoria.Count.ToString(),
