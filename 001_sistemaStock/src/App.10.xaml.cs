@@ -17,10 +17,6 @@ using System.Xml;
 using Microsoft.Extensions.DependencyInjection;
 using sistemaStock;
 using sistemaStock.Helpers;
-using sistemaStock.Helpers.Camera;
-using sistemaStock.Helpers.Numbering;
-using sistemaStock.Helpers.Print;
-using sistemaStock.Helpers.Rubro;
 using sistemaStock.Services;
 using sistemaStock.Ventanas;
 
@@ -59,6 +55,7 @@ namespace sistemaStock
                     "Licencia",
                     "FullKeyBlockedWhileDemoSessionOpen",
                     "No se puede activar una licencia completa porque no hay contexto de demo activo.",
+                    null,
                     "PARCIAL");
                 CustomMessageBox.Show("No se pudo identificar la demo activa. El proceso fue cancelado.", "Licencia", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
@@ -718,7 +715,7 @@ namespace sistemaStock
                     GuardarStockPendiente(pendientes);
                 }
 
-                await Task.Run(() => Ventas.LiberarStockPendienteAsync(dbHelper)).ConfigureAwait(true);
+                await Task.Run(() => Ventas.LiberarStockPendienteAsync(dbHelper, pendientes)).ConfigureAwait(true);
 
                 var pendientesRestantes = await Ventas.ObtenerStockPendienteAsync().ConfigureAwait(true);
                 var hayNotasCredito = Ventas.PendingCloudCartIds.Count > 0;

@@ -29,7 +29,6 @@ using MaterialDesignThemes.Wpf;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static sistemaStock.Helpers.ComandasHelper;
 
 namespace sistemaStock
 {
@@ -646,11 +645,11 @@ namespace sistemaStock
                 });
 
             // Reporte de errores (no bloquea).
-            _ = ErrorReportHelper.SendErrorReportAsync(
+            _ = ErrorReportHelper.SendErrorReportAsync(new InvalidOperationException(
                 "Rescate automático de una base SQLite dañada. Archivo conservado: " + rescate.PreservedFileName
                 + ". Tablas recuperadas: " + rescate.TablasRecuperadas.ToString(CultureInfo.InvariantCulture)
                 + ". Tablas omitidas: " + (rescate.TablasOmitidas.Count == 0 ? "ninguna" : string.Join(", ", rescate.TablasOmitidas))
-                + ". Filas omitidas: " + rescate.FilasOmitidas.ToString(CultureInfo.InvariantCulture) + ".");
+                + ". Filas omitidas: " + rescate.FilasOmitidas.ToString(CultureInfo.InvariantCulture) + "."));
 
             // El aviso va al final de la cola del Dispatcher.
             Current?.Dispatcher.BeginInvoke(new Action(() =>

@@ -6,8 +6,6 @@ using sistemaStock.Controls;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.ViewModel;
-using sistemaStock.Views;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

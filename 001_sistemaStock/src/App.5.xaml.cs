@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using sistemaStock.Data;
 using sistemaStock.Helpers; // Para DatabaseHelper y SecurityHelper
 using sistemaStock.Models;
 using sistemaStock.Services;
@@ -536,7 +535,7 @@ namespace sistemaStock
                 var eleccion = CustomMessageBox.ShowOptions(
                     ActualizacionesNegocioPolicy.TextoPromocionRetenida(hold.PausaHastaUtc, hold.EstaPc, hold.Suelo),
                     "Actualizaciones en pausa",
-                    botones: new[] { "Continuar", "Cerrar PRIRATO" });
+                    options: new[] { "Continuar", "Cerrar PRIRATO" });
                 // Any choice other than the first button, "Continuar", including closing the box,
                 // ends the session.
                 if (eleccion != 0)

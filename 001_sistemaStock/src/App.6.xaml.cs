@@ -118,7 +118,7 @@ namespace sistemaStock
                         using var refreshCts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                         try
                         {
-                            await RefreshCompatibilityStatusAsync(dbHelper, forceCloudRemoteRefresh: true, refreshCts.Token);
+                            await RefreshCompatibilityStatusAsync(dbHelper, cancellationToken: refreshCts.Token);
                             // A success clears both the next-attempt gate and the failure streak,
                             // so a later failure starts over at the base backoff.
                             _nextCompatibilityRefreshAttemptUtc = DateTime.MinValue;
@@ -378,7 +378,7 @@ namespace sistemaStock
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-                await RefreshCompatibilityStatusAsync(dbHelper, forceCloudRemoteRefresh: true, cts.Token);
+                await RefreshCompatibilityStatusAsync(dbHelper, cancellationToken: cts.Token);
                 ShowHeldPausedPromotionIfNeeded(dbHelper);
             }
             catch (OperationCanceledException)

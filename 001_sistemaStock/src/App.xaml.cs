@@ -22,10 +22,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using MySqlConnector;
 using sistemaStock.Helpers;
-using sistemaStock.Modelo;
-using sistemaStock.Repositories;
 using sistemaStock.Services;
-using sistemaStock.DAL;
 using Brushes = System.Windows.Media.Brushes;
 using MessageBox = sistemaStock.Helpers.CustomMessageBox;
 using Timer = System.Threading.Timer;
@@ -413,6 +410,20 @@ namespace sistemaStock
                 await MaybeOfferAutomaticBackupPasswordForAdminAsync(main);
                 AppLog.Info("Startup", "InicioCompleto", "PRIRATO terminó de iniciar.", "OK");
             }
+            catch (Exception ex) when (SqliteCorruptionHelper.FindRecoveryRequiredError(ex) is { } recovery)
+            {
+                // Base local dañada o con otra clave: la pantalla de recuperación deja importar una
+                // copia o empezar sin datos, y PRIRATO vuelve a abrir sobre la base resultante.
+                AppLog.Critico("Startup", "SqliteRecuperacion", "La base local necesita recuperación antes de iniciar.", ex, "FALLA");
+                var recoveryWindow = new Ventanas.SqliteRecoveryWindow(recovery.DatabasePath, false, recovery.LocalDataLikelyCopied)
+                {
+                    WindowStartupLocation = WindowStartupLocation.CenterScreen
+                };
+                if (recoveryWindow.ShowDialog() == true || Settings.Default.DbRestartPending)
+                    RestartForDatabaseRecovery("BaseSQLiteDañada.Inicio");
+                else
+                    Shutdown(-1);
+            }
             catch (Exception ex)
             {
                 AppLog.Critico("Startup", "OnStartup", "No se pudo iniciar PRIRATO.", ex, "FALLA");
@@ -577,6 +588,57 @@ namespace sistemaStock
                 builder.SslMode = sslMode;
 
             return builder.ConnectionString;
+        }
+
+        /// <summary>
+        /// Una falla de SQLite que exige detener la base (corrupción) durante el uso: se avisa y
+        /// PRIRATO se reinicia en modo recuperación, conservando el archivo dañado.
+        /// </summary>
+        private static void ApplyDatabaseRecoveryPolicyAfterSqliteFailure()
+        {
+            if (IsRestarting)
+                return;
+
+            AppLog.Critico("BaseDatos", "SqliteDetenida", "La base local está dañada; se reinicia para recuperarla.",
+                new InvalidOperationException(SqliteCorruptionHelper.BuildRuntimeError()), "FALLA");
+            MessageBox.Show(SqliteCorruptionHelper.BuildRuntimeError(), "Base de datos dañada", MessageBoxButton.OK, MessageBoxImage.Error);
+            RestartForDatabaseRecovery("BaseSQLiteDañada.Uso");
+        }
+
+        /// <summary>
+        /// Stock reservado que quedó guardado en disco por un cierre anterior; solo vale si se
+        /// guardó contra esta misma base, motor y sucursal.
+        /// </summary>
+        private (List<(int ProductId, decimal Quantity)> items, List<string> cloudCartIds)? TryLoadPendingStockQueueFromFile()
+        {
+            if (string.IsNullOrEmpty(_pendingStockPath) || !File.Exists(_pendingStockPath))
+                return null;
+
+            try
+            {
+                var payload = JsonSerializer.Deserialize<PendingStockPayload>(File.ReadAllText(_pendingStockPath));
+                if (payload == null)
+                    return null;
+
+                if (!PendingStockContextMatches(payload))
+                {
+                    AppLog.Advertencia("Stock", "StockPendienteOtroContexto",
+                        "El stock pendiente guardado pertenece a otra base o sucursal; no se aplica.", "OMITIDO");
+                    return null;
+                }
+
+                var items = (payload.Items ?? new List<PendingStockItem>())
+                    .Where(i => i.Cantidad != 0)
+                    .Select(i => (i.ProductoId, i.Cantidad))
+                    .ToList();
+                return (items, payload.CloudCartIds ?? new List<string>());
+            }
+            catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+            {
+                AppLog.Advertencia("Stock", "LeerStockPendiente", "No se pudo leer el stock pendiente guardado.", "FALLA",
+                    extra: new Dictionary<string, string> { ["Error"] = ex.GetType().Name });
+                return null;
+            }
         }
 
         private static void RegisterGlobalEscapeCloseHandler()

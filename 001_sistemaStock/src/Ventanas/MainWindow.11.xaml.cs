@@ -25,11 +25,9 @@ using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using IOPath = System.IO.Path;
-using sistemaStock.Commands;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using sistemaStock.Helpers;
-using sistemaStock.Data;
 using sistemaStock.Ventanas;
 using MaterialDesignThemes.Wpf;
 using System.Diagnostics.CodeAnalysis;
@@ -54,16 +52,11 @@ using ProgressBar = System.Windows.Controls.ProgressBar;
 using System.Net.Http.Json;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Application = System.Windows.Application;
-using static sistemaStock.Ventanas.Arca;
 using System.Net.Security;
-using sistemaStock.Security;
 using UserSecurityService = sistemaStock.Security.SecurityManager;
 using SecurityAdmin = sistemaStock.Seguridad.SecurityManager;
 using System.ServiceProcess;
-using sistemaStock.Redes;
 using Microsoft.Data.Sqlite;
-using static sistemaStock.Services.StorageUsageScanner;
-using sistemaStock.Codigos;
 
 
 namespace sistemaStock.Ventanas

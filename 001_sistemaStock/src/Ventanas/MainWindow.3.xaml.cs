@@ -7,7 +7,6 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Web.WebView2.Core;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;

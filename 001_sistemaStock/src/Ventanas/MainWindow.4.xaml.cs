@@ -1,6 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.DependencyInjection;
-using sistemaStock.Infrastructure;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;

@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Ventanas;
-using sistemaStock.Ventanas.StockManagement;
 using sistemaStock.Services;
 using sistemaStock.Services.Notifications;
 using System;
