@@ -158,5 +158,52 @@ namespace sistemaStock.Tests
             Assert.False(await db.MarcarCodigoRecuperacionUsadoAsync(codigos[0].Id));
             Assert.Single(await db.ObtenerCodigosRecuperacionSinUsarAsync(usuario.Id));
         }
+
+        /// <summary>
+        /// Rama MySQL/MariaDB: la conexión viene de SISTEMASTOCK_TEST_MYSQL (la base de prueba que
+        /// arma .ci/run en 127.0.0.1). Sin la variable no hay servidor y la prueba no corre.
+        /// </summary>
+        [Fact]
+        public async Task MySql_EsquemaIdempotente_YUnaVentaBajaElStock()
+        {
+            var connectionString = Environment.GetEnvironmentVariable("SISTEMASTOCK_TEST_MYSQL");
+            if (string.IsNullOrWhiteSpace(connectionString))
+                return;
+
+            await using (var limpiar = new MySqlConnector.MySqlConnection(connectionString))
+            {
+                await limpiar.OpenAsync();
+                var tablas = (await limpiar.QueryAsync<string>("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_SCHEMA = DATABASE()")).ToList();
+                await limpiar.ExecuteAsync("SET FOREIGN_KEY_CHECKS = 0");
+                foreach (var tabla in tablas)
+                    await limpiar.ExecuteAsync($"DROP TABLE IF EXISTS `{tabla}`");
+                await limpiar.ExecuteAsync("SET FOREIGN_KEY_CHECKS = 1");
+            }
+
+            const string columnasSql = "SELECT CONCAT(TABLE_NAME, '.', COLUMN_NAME, ':', COLUMN_TYPE) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() ORDER BY TABLE_NAME, COLUMN_NAME";
+            var db = new DatabaseHelper(connectionString, "MySql");
+            await db.EnsureDatabaseSetupAsync();
+            var primero = await db.QueryReadAsync<string>(columnasSql);
+            db.ResetSetupState();
+            await db.EnsureDatabaseSetupAsync();
+            Assert.Contains(primero, c => c.StartsWith("Productos.Cantidad:", StringComparison.Ordinal));
+            Assert.Equal(primero, await db.QueryReadAsync<string>(columnasSql));
+
+            int id = await db.SaveProductoAsync(NuevoProducto("Zapatilla", 10m), false);
+            await db.CreateVentaStockOperationAsync("op-mysql", new[] { (id, -4m) });
+            await db.UpdateStocksForCartAsync(new[] { (id, -4m) });
+            await db.MarkVentaStockOperationAppliedAsync("op-mysql");
+            long ventaId = await db.InsertVentaConItemsAsync(
+                "Efectivo", 0m, 400m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
+                null, null, "PES", 1m, 400m, 0m, 0m, null, null, null, null, null, null, null, null, null,
+                new[] { new VentaItemInsertRequest { ProductoId = id, Articulo = "Zapatilla", Cantidad = 4m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m } });
+            await db.CompleteVentaStockOperationAsync("op-mysql", ventaId);
+
+            Assert.Equal(6m, await db.GetStockAsync(id));
+            var (venta, items) = await db.GetVentaCompletaAsync(ventaId);
+            Assert.NotNull(venta);
+            Assert.Single(items);
+            MySqlConnector.MySqlConnection.ClearAllPools();
+        }
     }
 }

@@ -901,7 +901,7 @@ namespace sistemaStock.Helpers
                     SucursalId INT NOT NULL DEFAULT 1
                 ){options};",
                 $@"CREATE TABLE IF NOT EXISTS NotasAfip (
-                    Id {bigId},
+                    Id {id},
                     VentaId {bigInt} NULL,
                     CajaSesionId {bigInt} NULL,
                     FacturaOrigenId {bigInt} NULL,
