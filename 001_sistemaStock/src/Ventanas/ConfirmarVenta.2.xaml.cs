@@ -16,7 +16,6 @@ using System.Windows.Threading;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using static sistemaStock.Services.ImpresoraTermicaPuenteHelper;
 
 using Microsoft.Extensions.DependencyInjection;
 
@@ -49,7 +48,7 @@ namespace sistemaStock.Ventanas
 
         //Métodos de pago disponibles en el control de dinero
         public ObservableCollection<string> MetodosPago { get; } = new ObservableCollection<string>(
-            PaymentMethodsSettingsHelper.LoadPaymentMethods(isCuentaCorriente: false)
+            PaymentMethodsSettingsHelper.LoadPaymentMethods(includePoint: false)
                 .Where(m => !EsMetodoPagoPoint(m) && !MpQrCheckoutRules.EsMetodoPagoQr(m))
         );
 
@@ -194,7 +193,7 @@ new(AfipReceptorValidacion.CondicionesIva);
             {
                 var res = await CloudOfflineUiFallbackHelper.ExecuteReadAsync(
                     _dbHelper,
-                    (db, ct) => db.SearchClientesAsync(search, limit: 50, ct: ct),
+                    (db, ct) => db.SearchClientesAsync(search, limit: 50, cancellationToken: ct),
                     "ConfirmarVenta.BuscarCliente",
                     token);
                 // The "Nuevo" entry is always first in suggestions; the current unsaved customer
@@ -413,7 +412,7 @@ new(AfipReceptorValidacion.CondicionesIva);
                 _ = LogFirstIdleAsync(nameof(ConfirmarVenta));
             }), DispatcherPriority.Background);
 
-            AppLog.Info("Ventas", "ConfirmarVentaInit", "Métricas de inicialización de ConfirmarVenta.", "OK", durationMs: firstFrameMs, extra: new Dictionary<string, string>
+            AppLog.Info("Ventas", "ConfirmarVentaInit", "Métricas de inicialización de ConfirmarVenta.", "OK", duracionMs: firstFrameMs, extra: new Dictionary<string, string>
             {
                 ["InitToLoadedMs"] = _loadedMs.ToString(CultureInfo.InvariantCulture),
                 ["InitToContentRenderedMs"] = firstFrameMs.ToString(CultureInfo.InvariantCulture),
@@ -471,7 +470,7 @@ new(AfipReceptorValidacion.CondicionesIva);
 
                 var clientes = await CloudOfflineUiFallbackHelper.ExecuteReadAsync(
                     _dbHelper,
-                    (db, ct) => db.SearchClientesAsync(string.Empty, limit: 50, ct: ct),
+                    (db, ct) => db.SearchClientesAsync(string.Empty, limit: 50, cancellationToken: ct),
                     "ConfirmarVenta.Clientes",
                     _viewReadCts.Token);
                 // The first 50 results may not include the current customer, so it is fetched by

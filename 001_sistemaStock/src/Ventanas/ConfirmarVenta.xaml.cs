@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Print;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -18,7 +17,6 @@ using System.Windows.Threading;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Utils;
 using sistemaStock.Ventanas.Controles;
 
 namespace sistemaStock.Ventanas
@@ -130,7 +128,7 @@ namespace sistemaStock.Ventanas
             _impresoraSeleccionada = Settings.Default.ImpresoraPredeterminada;
 
             Pagos = new ObservableCollection<PagoDetalle>();
-            Pagos.CollectionChanged += OnPagosCollectionChanged;
+            Pagos.CollectionChanged += Pagos_CollectionChanged;
 
             // The dialog opens with one cash payment for the whole total, so a single-method sale
             // can be confirmed without typing an amount.
@@ -165,15 +163,15 @@ namespace sistemaStock.Ventanas
                 _loadedMs = Environment.TickCount64;
                 ClienteAutocomplete?.FocusPrimerCampo();
                 UpdateDetallePanel();
-                UpdateWindowHeightLimit();
-                _ = RefrescarImpresorasAsync();
+                UpdateWindowHeightConstraints();
+                _ = CargarImpresorasAsync();
                 _ = PrefetchComprobanteAsync();
                 // PDF cache warm-up runs at Background priority, after layout and input, so the
                 // first paint and the initial focus are not delayed.
                 Dispatcher.BeginInvoke(DispatcherPriority.Background,
                     new Action(() => _ = PrecargarPdfCache()));
             };
-            SizeChanged += (_, _) => UpdateWindowHeightLimit();
+            SizeChanged += (_, _) => UpdateWindowHeightConstraints();
 
             ClientesDisponibles = new ObservableCollection<Cliente>();
             ListasPrecioDisponibles = new ObservableCollection<ListaPrecio>();

@@ -1,4 +1,3 @@
-using sistemaStock.Externas;
 using sistemaStock.Helpers;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Documents;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using sistemaStock.Data_Base_Control;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using Microsoft.Win32;
@@ -20,7 +18,6 @@ using Page = System.Windows.Controls.Page;
 using ScaleTransform = System.Windows.Media.ScaleTransform;
 using TranslateTransform = System.Windows.Media.TranslateTransform;
 using Rect = System.Windows.Rect;
-using sistemaStock.Pantallas;
 using Path = System.IO.Path;
 using Size = System.Windows.Size;
 
@@ -167,8 +164,6 @@ namespace sistemaStock.Ventanas
             public System.Windows.Controls.Viewbox Preview { get; }
             public PackIcon Check { get; }
         }
-
-        private sealed record LabelPage(IReadOnlyList<BarcodeItemVM> Rows, int Matching, int PageNumber);
 
         /// <summary>
         /// Value equality over every listed field means two rows with the same text, price, tax and

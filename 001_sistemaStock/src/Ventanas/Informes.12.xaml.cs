@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MaterialDesignThemes.Wpf;
 using sistemaStock.Helpers;
-using sistemaStock.Modelo;
 using sistemaStock.Properties;
 using sistemaStock.Services;
 using MessageBox = System.Windows.MessageBox;
@@ -344,7 +343,7 @@ namespace sistemaStock.Ventanas
             // Only an explicit USD filter shows the amount in USD. Every other currency filter
             // formats it as Argentine pesos.
             txtTotalVentas.Text = _historialQuery?.Filter.Moneda == "USD"
-                ? $"{monto.FormatNumber()} USD"
+                ? $"{CurrencyFormatter.FormatNumber(monto)} USD"
                 : monto.ToCurrencyClean(new CultureInfo("es-AR"));
         }
 

@@ -60,7 +60,7 @@ namespace sistemaStock.Ventanas
                     stopwatch,
                     item,
                     "NotaDetalle",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Stage"] = "LoadNota"
                     });
@@ -82,7 +82,7 @@ namespace sistemaStock.Ventanas
                     item,
                     "HistorialVerNotaTrace",
                     "NotaDetalle",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Stage"] = "WindowFirstRender"
                     });
@@ -594,6 +594,16 @@ namespace sistemaStock.Ventanas
             // ticket.
             await ShowVentaPdfAsync(ventaId, PdfHelper.TicketFormato.A4, true, null, null, true, false, 1, null, null, null, archivos);
             return archivos.Count > 0 ? archivos[0] : null;
+        }
+
+        private Task ShowVentaPdfCoreAsync(long ventaId, PdfHelper.TicketFormato formato, bool soloCopia, string? numeroInterno,
+            DateTime? fechaVentaOverride, bool incluirTicketCompra, bool incluirTicketCambio, int copiasA4,
+            string? printerName, VentaHistorialItem? traceItem, Stopwatch? traceStopwatch, List<string>? capturarArchivos)
+        {
+            // Sale ids come from the history rows, which read them as int; a larger value cannot
+            // belong to a stored sale.
+            return AbrirVentaDesdeHistorialAsync(checked((int)ventaId), formato, copiasA4, incluirTicketCompra, incluirTicketCambio,
+                printerName, fechaVentaOverride, numeroInterno, capturarArchivos, soloCopia, traceItem, traceStopwatch);
         }
 
         private async Task ShowVentaPdfAsync(long ventaId, PdfHelper.TicketFormato formato, bool soloCopia = false, string? numeroInterno = null,

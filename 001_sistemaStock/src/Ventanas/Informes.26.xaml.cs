@@ -6,7 +6,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using LiveCharts;
 using LiveCharts.Wpf;
-using LiveCharts.Defaults;
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -20,7 +19,6 @@ using sistemaStock.Helpers;
 using static sistemaStock.Ventanas.Ventas;
 using System.Security.Policy;
 using System.Runtime.CompilerServices;
-using sistemaStock.Dialogs;
 using sistemaStock.Models;
 
 namespace sistemaStock.Ventanas

@@ -1,15 +1,11 @@
 using ClosedXML.Excel;
 using LiveCharts;
-using LiveCharts.Configurations;
 using LiveCharts.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.ViewModels;
-using sistemaStock.Users;
 using Brushes = System.Windows.Media.Brushes;
 using SkiaSharp;
 using System;
@@ -81,9 +77,9 @@ namespace sistemaStock.Ventanas
             MergeTimingExtra(details, extra);
 
             AppLog.Info("Informes", "TabRenderTiming",
-                description: $"Tab informes: {stageDescription} ({tabName}).",
-                result: result,
-                elapsedMs: elapsed,
+                descripcion: $"Tab informes: {stageDescription} ({tabName}).",
+                resultado: result,
+                duracionMs: elapsed,
                 extra: details);
         }
         /// <summary>
@@ -239,38 +235,6 @@ namespace sistemaStock.Ventanas
             _remitoOrigenIdFiltroTemporal = null;
             _historialDocumentReference = null;
             PersistirFechasHistorial();
-        }
-
-        private async void InformesDatos_Loaded(object? sender, RoutedEventArgs e)
-        {
-            var request = new UserDataSnapshotRefreshRequest
-            {
-                CurrentUser = SessionManager.CurrentUser,
-                CashOpen = CashSessionManager.IsOpen,
-                CurrentCashSessionId = CashSessionManager.CurrentSessionId
-            };
-            // The snapshot refresh starts first and runs alongside the permission checks; it is
-            // awaited only after tabs are shown or hidden.
-            var refreshTask = UserDataSnapshotService.Instance.RefreshAsync(request);
-            await AplicarPermisosTabsInformesAsync();
-            var dataAlreadyRefreshed = await refreshTask;
-
-            // Reposición is applied from runtime data only when the refresh reports fresh data;
-            // the task is not awaited, so later loading steps do not wait on it.
-            if (dataAlreadyRefreshed)
-                _ = ApplyReposicionFromRuntimeAsync();
-
-            ActualizarNavegacionTabsInformes();
-            await CargarCajaResumenAsync();
-            // Sellers are reloaded from the source only when the snapshot did not already refresh
-            // them.
-            await CargarVendedoresHistorialAsync(!dataAlreadyRefreshed);
-            await CargarGananciasDelDiaAsync();
-            // Printers and charts load in the background; CargarImpresorasHistorialAsync discards
-            // its result if the control unloads meanwhile.
-            _ = CargarImpresorasHistorialAsync();
-            _ = CargarGraficosPrintersAsync();
-            SubscribeHistoryContinuity();
         }
 
         private async Task AplicarPermisosTabsInformesAsync()
@@ -449,9 +413,9 @@ namespace sistemaStock.Ventanas
             MergeTimingExtra(details, extra);
 
             AppLog.Info("Informes", action,
-                extra: description,
-                extra: result,
-                elapsedMs: stopwatch.ElapsedMilliseconds,
+                description,
+                resultado: result,
+                duracionMs: stopwatch.ElapsedMilliseconds,
                 extra: details);
         }
 

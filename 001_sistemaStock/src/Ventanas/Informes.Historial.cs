@@ -15,7 +15,6 @@ using QRCoder;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Ventanas.Dialogs;
 
 namespace sistemaStock.Ventanas
 {
@@ -34,6 +33,7 @@ namespace sistemaStock.Ventanas
                 new HistorialFilter(),
                 "FechaHora",
                 true,
+                Snapshot: null,
                 Sources: HistorialSources.Notas);
 
             return await ReadHistorialExportAsync(query, token);

@@ -36,7 +36,6 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Windows.Documents;
-using LiveCharts.Defaults;
 
 namespace sistemaStock.Ventanas
 {
@@ -82,7 +81,7 @@ namespace sistemaStock.Ventanas
         private bool _suppressRotacionPageJumpSelectionChanged;
         private int _rotacionFilteredItemsCount;
         private int _lastRotacionPageJumpTotal;
-        private (decimal Ingreso, int Cantidad, decimal Costo, decimal Ganancia) _analyticsKpisActual;
+        private (decimal Facturacion, int Operaciones, decimal TicketPromedio, decimal Margen) _analyticsKpisActual;
         
         // Persistir las fechas del historial entre usos
         private static DateTime? _ultimaFechaHistorialDesde;

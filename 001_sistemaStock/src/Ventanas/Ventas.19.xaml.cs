@@ -2,7 +2,6 @@ using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Properties;
 using sistemaStock.Services;
-using sistemaStock.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -639,7 +638,7 @@ namespace sistemaStock.Ventanas
                                 StringComparison.OrdinalIgnoreCase))
                         {
                             cliente.Email = email;
-                            await _dbHelper.SaveClienteAsync(cliente);
+                            await _dbHelper.SaveClienteAsync(cliente, isUpdate: true);
                         }
 
                         nombreCliente = cliente?.Nombre ?? nombreCliente;

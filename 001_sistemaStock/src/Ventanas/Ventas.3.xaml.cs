@@ -9,15 +9,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using AFIP_Integration;
 using Microsoft.Win32;
 using sistemaStock.Helpers;
-using sistemaStock.Helpers.Afip;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Services.Contracts;
 using MaterialDesignThemes.Wpf;
-using Afip = sistemaStock.Helpers.Afip;
 
 namespace sistemaStock.Ventanas
 {
@@ -219,8 +215,8 @@ namespace sistemaStock.Ventanas
                 // Cualquier falla de comunicación queda registrada en el log con el
                 // OperationId y se informa con un mensaje breve.
                 AppLog.Error("Ventas", "QrCobro", "No se pudo completar el cobro con el QR de Mercado Pago.", exception, "FALLA",
-                    additionalData: MpDiagnostics.BuildExtra(solicitud.Moneda, exception: exception,
-                        extras: new Dictionary<string, string> { ["OperationId"] = solicitud.OperationId }));
+                    extra: MpDiagnostics.BuildExtra(solicitud.Moneda, ex: exception,
+                        more: new Dictionary<string, string> { ["OperationId"] = solicitud.OperationId }));
                 // Any other exception may have happened after an order was created, so the result
                 // is uncertain and a new charge is discouraged.
                 return new PointCobroResultado
@@ -367,8 +363,8 @@ namespace sistemaStock.Ventanas
                             // A failure does not release stock or remove the chip. The charge
                             // stays pending so it can be resolved from the chip.
                             AppLog.Error("Ventas", "QrBackground", "El cobro con QR se conserva pendiente para revisión.",
-                                exception, "PENDIENTE", additionalData: MpDiagnostics.BuildExtra(row.Currency, exception: exception,
-                                    extras: new Dictionary<string, string> { ["OperationId"] = row.OperationId }));
+                                exception, "PENDIENTE", extra: MpDiagnostics.BuildExtra(row.Currency, ex: exception,
+                                    more: new Dictionary<string, string> { ["OperationId"] = row.OperationId }));
                             await Dispatcher.InvokeAsync(() =>
                                 EnqueueSnackbar("El QR quedó pendiente de registro. No vuelvas a cobrar. " + exception.GetBaseException().Message));
                         }

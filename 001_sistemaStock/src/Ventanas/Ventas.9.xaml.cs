@@ -1,16 +1,12 @@
-using ClientesApp;
 using LiveCharts;
 using LiveCharts.Wpf;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Configuration;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.Win32;
-using MovilesApp;
 using Newtonsoft.Json;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
-using ProveedoresApp;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using System;
@@ -709,7 +705,7 @@ namespace sistemaStock.Ventanas
                         await AplicarAjusteAsync();
                         return true;
                     case Key.F4:
-                        await ToggleEsperaAsync();
+                        await ToggleEsperaAsync(null);
                         return true;
                     case Key.F5:
                         await OnChangeCurrencyAsync();
