@@ -2146,5 +2146,96 @@ namespace sistemaStock.Helpers
         {
             AppLog.Info("Ventas", "GetVentaCompleta", descripcion, "TRACE", extra: extra);
         }
+    
+        /// <summary>Crea o completa el esquema de un archivo SQLite antes de migrar datos a él.</summary>
+        internal static async Task EnsureSchemaReadyAsync(string sqlitePath, CancellationToken cancellationToken = default)
+        {
+            var helper = new DatabaseHelper($"Data Source={sqlitePath}", "SQLite");
+            await helper.EnsureDatabaseSetupAsync(cancellationToken);
+        }
+
+        /// <summary>
+        /// Un alcance por sucursal sin una sucursal válida se trata como la base completa.
+        /// </summary>
+        internal static Task<DatabaseMigrator.MigrationScopeOptions> NormalizeRemoteMySqlScopeAsync(
+            DatabaseMigrator.MigrationScopeOptions scope,
+            CancellationToken cancellationToken = default)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var normalizado = scope.ScopeBySucursal && scope.SucursalId > 0
+                ? scope
+                : scope with { ScopeBySucursal = false, SucursalId = SucursalContextHelper.DefaultSucursalId };
+            return Task.FromResult(normalizado);
+        }
+
+        private static readonly string[] RemoteMigrationTables =
+        {
+            "VentaItems", "Ventas", "MovimientosCuentaCorriente", "CajaMovimientos", "CajaSesiones",
+            "StockPorSucursal", "Productos", "Clientes", "AjustesNegocio", "GridLayouts", "Usuarios", "Sucursales"
+        };
+
+        /// <summary>
+        /// Vacía la base local antes de traer los datos de la nube: con alcance por sucursal sólo
+        /// se borran las filas de esa sucursal en las tablas que la tienen.
+        /// </summary>
+        internal static async Task ClearForRemoteMigrationAsync(SQLiteConnection connection, DatabaseMigrator.MigrationScopeOptions scope, CancellationToken cancellationToken = default)
+        {
+            var existentes = await GetSqliteTableNamesAsync(connection);
+            foreach (var tabla in RemoteMigrationTables)
+            {
+                if (!existentes.Contains(tabla))
+                    continue;
+                var columnas = (await connection.QueryAsync<dynamic>(new CommandDefinition($"PRAGMA table_info({tabla});", cancellationToken: cancellationToken)))
+                    .Select(row => (string)row.name);
+                bool porSucursal = scope.ScopeBySucursal && columnas.Contains("SucursalId", StringComparer.OrdinalIgnoreCase);
+                await connection.ExecuteAsync(new CommandDefinition(
+                    porSucursal ? $"DELETE FROM {tabla} WHERE COALESCE(SucursalId, 1) = @SucursalId;" : $"DELETE FROM {tabla};",
+                    new { scope.SucursalId },
+                    cancellationToken: cancellationToken));
+            }
+        }
+
+        internal static async Task<HashSet<string>> GetSqliteTableNamesAsync(SQLiteConnection connection)
+        {
+            var nombres = await connection.QueryAsync<string>("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%';");
+            return new HashSet<string>(nombres, StringComparer.OrdinalIgnoreCase);
+        }
+
+        private static bool? _rubroGastronomia;
+
+        /// <summary>El negocio trabaja en el rubro gastronomía según su configuración de rubros.</summary>
+        internal static Task<bool> IsRubroGastronomiaAsync()
+        {
+            _rubroGastronomia ??= (Properties.Settings.Default.RubrosNegocio ?? string.Empty)
+                .IndexOf("Gastronom", StringComparison.OrdinalIgnoreCase) >= 0;
+            return Task.FromResult(_rubroGastronomia.Value);
+        }
+
+        internal static void InvalidateRubroGastronomiaCache() => _rubroGastronomia = null;
+
+        /// <summary>
+        /// Diferencia entre la hora local del equipo y UTC, con la que se pasan a hora local las
+        /// columnas que el programa guarda en hora local.
+        /// </summary>
+        internal static Task<TimeSpan> GetTimeZoneOffsetAsync() =>
+            Task.FromResult(TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow));
+
+        /// <summary>
+        /// FechaRegistro de Productos es la única fecha que el programa guarda en hora local
+        /// (datetime('now','localtime')); los datos que llegan en UTC se corrigen con el desfase.
+        /// </summary>
+        internal static async Task ConvertDatabaseToLocalTimeAsync(SQLiteConnection connection, TimeSpan offset)
+        {
+            var minutos = ((int)offset.TotalMinutes).ToString("+0;-0", CultureInfo.InvariantCulture);
+            await connection.ExecuteAsync(
+                $"UPDATE Productos SET FechaRegistro = datetime(FechaRegistro, '{minutos} minutes') WHERE FechaRegistro IS NOT NULL;");
+        }
+
+        /// <summary>Borra las tablas que dejaron las reconstrucciones de esquema anteriores.</summary>
+        internal static async Task RemoveRemovedTablesFromSqliteAsync(SQLiteConnection connection)
+        {
+            foreach (var tabla in new[] { "Productos_old", "VentaItems_old", "AfipPendientes_old" })
+                await connection.ExecuteAsync($"DROP TABLE IF EXISTS {tabla};");
+        }
     }
 }

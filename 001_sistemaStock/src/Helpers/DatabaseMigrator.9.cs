@@ -49,7 +49,11 @@ namespace sistemaStock.Helpers
         public sealed record MigrationScopeOptions(
             bool ScopeBySucursal,
             int SucursalId,
-            int? HistoryDays = null);
+            int? HistoryDays = null)
+        {
+            /// <summary>Toda la base, sin filtro de sucursal ni de historial.</summary>
+            public static MigrationScopeOptions Complete() => new(false, SucursalContextHelper.DefaultSucursalId);
+        }
 
         /// <summary>
         /// Estado interno del filtrado por sucursal/historial durante la migración.
@@ -133,10 +137,10 @@ namespace sistemaStock.Helpers
         /// </summary>
         private sealed class TransactionBoundConnection : IDbConnection
         {
-            private readonly MySqlConnection connection;
-            private readonly MySqlTransaction transaction;
+            private readonly System.Data.Common.DbConnection connection;
+            private readonly System.Data.Common.DbTransaction transaction;
 
-            public TransactionBoundConnection(MySqlConnection connection, MySqlTransaction transaction)
+            public TransactionBoundConnection(System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction transaction)
             {
                 this.connection = connection;
                 this.transaction = transaction;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -326,6 +328,109 @@ namespace sistemaStock.Helpers
             return string.Equals(column.DataType, "decimal", StringComparison.OrdinalIgnoreCase)
                 && column.NumericPrecision == precision
                 && column.NumericScale == scale;
+        }
+    
+        /// <summary>
+        /// Copia una tabla de MySQL a la base de destino con las columnas que ambas tienen. Una
+        /// tabla que falta en el origen o en el destino se saltea. Sin keepIdentity el destino
+        /// asigna sus propios Id; scopedSourceExpression filtra las filas del origen.
+        /// </summary>
+        private static async Task CopyTableAsync(
+            MySqlConnection source,
+            IDbConnection destination,
+            string sourceTable,
+            string destinationTable,
+            IProgress<string>? progress,
+            bool keepIdentity = true,
+            string? scopedSourceExpression = null)
+        {
+            SetMigrationTable(destinationTable);
+            var sourceColumns = (await source.QueryAsync<(string TableName, string ColumnName)>(
+                @"SELECT TABLE_NAME AS TableName, COLUMN_NAME AS ColumnName FROM INFORMATION_SCHEMA.COLUMNS
+                  WHERE TABLE_SCHEMA = DATABASE() AND LOWER(TABLE_NAME) = LOWER(@Table)
+                  ORDER BY ORDINAL_POSITION;",
+                new { Table = sourceTable })).ToList();
+            var destinationColumns = (await destination.QueryAsync<dynamic>($"PRAGMA table_info({destinationTable});"))
+                .Select(row => (string)row.name)
+                .ToList();
+            if (sourceColumns.Count == 0 || destinationColumns.Count == 0)
+            {
+                progress?.Report($"Sin datos para migrar en {destinationTable}.");
+                return;
+            }
+
+            var columnas = destinationColumns
+                .Where(c => sourceColumns.Any(s => string.Equals(s.ColumnName, c, StringComparison.OrdinalIgnoreCase)))
+                .Where(c => keepIdentity || !string.Equals(c, "Id", StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (columnas.Count == 0)
+                return;
+
+            progress?.Report($"Migrando tablas: {destinationTable}...");
+            string selectSql = $"SELECT {string.Join(", ", columnas.Select(c => "`" + c + "`"))} FROM `{sourceColumns[0].TableName}`"
+                + (string.IsNullOrWhiteSpace(scopedSourceExpression) ? string.Empty : " WHERE " + scopedSourceExpression);
+            string insertSql = $"INSERT OR REPLACE INTO {destinationTable} ({string.Join(", ", columnas)}) VALUES ({string.Join(", ", columnas.Select((_, i) => "@p" + i))});";
+
+            int copiadas = 0;
+            foreach (IDictionary<string, object> fila in await source.QueryAsync(selectSql))
+            {
+                var parametros = new DynamicParameters();
+                for (int i = 0; i < columnas.Count; i++)
+                {
+                    fila.TryGetValue(columnas[i], out var valor);
+                    parametros.Add("p" + i, valor is DateTime fecha
+                        ? fecha.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
+                        : valor);
+                }
+                await destination.ExecuteAsync(insertSql, parametros);
+                copiadas++;
+            }
+
+            progress?.Report($"{destinationTable}: {copiadas.ToString(CultureInfo.InvariantCulture)} filas migradas.");
+        }
+
+        private static Task CopyGridLayoutsFromMySqlAsync(MySqlConnection source, IDbConnection destination, IProgress<string>? progress) =>
+            CopyTableAsync(source, destination, "GridLayouts", "GridLayouts", progress);
+
+        /// <summary>Sólo la configuración de la sucursal de este equipo.</summary>
+        private static string CurrentConfigurationSourceExpression() =>
+            "COALESCE(SucursalId, 1) = " + SucursalContextHelper.GetCurrentSucursalId().ToString(CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// Las filas copiadas sin sucursal (o con una no válida) quedan en la sucursal principal.
+        /// </summary>
+        private static async Task FinalizeSucursalMigrationValuesAsync(IDbConnection destination)
+        {
+            foreach (var tabla in new[] { "Productos", "Clientes", "Proveedores", "Ventas", "VentaItems", "Usuarios", "NotasAfip", "MovimientosCuentaCorriente", "CajaSesiones", "CajaMovimientos", "Remitos" })
+            {
+                var columnas = (await destination.QueryAsync<dynamic>($"PRAGMA table_info({tabla});")).Select(row => (string)row.name);
+                if (!columnas.Contains("SucursalId", StringComparer.OrdinalIgnoreCase))
+                    continue;
+                await destination.ExecuteAsync(
+                    $"UPDATE {tabla} SET SucursalId = @SucursalId WHERE SucursalId IS NULL OR SucursalId <= 0;",
+                    new { SucursalId = LegacySucursalId });
+            }
+        }
+
+        /// <summary>El destino SQLite tiene el esquema base completo antes de recibir filas.</summary>
+        private static async Task EnsureMigrationWriteSchemaAsync(SQLiteConnection destination)
+        {
+            foreach (var sql in DatabaseHelper.BuildCoreSchemaSql(isMySql: false))
+                await destination.ExecuteAsync(sql);
+        }
+
+        private static void ClearSqliteMigrationWarnings(SQLiteConnection destination) =>
+            ResetMigrationContext("MySql->SQLite " + System.IO.Path.GetFileName(destination.FileName));
+
+        private static void DisableSqliteForeignKeyChecks(SQLiteConnection connection) => SetSqliteForeignKeys(connection, false);
+
+        private static void EnableSqliteForeignKeyChecks(SQLiteConnection connection) => SetSqliteForeignKeys(connection, true);
+
+        private static void SetSqliteForeignKeys(SQLiteConnection connection, bool enabled)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = enabled ? "PRAGMA foreign_keys = ON;" : "PRAGMA foreign_keys = OFF;";
+            command.ExecuteNonQuery();
         }
     }
 }
