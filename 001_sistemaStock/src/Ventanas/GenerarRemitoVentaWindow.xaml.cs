@@ -541,7 +541,7 @@ namespace sistemaStock.Ventanas
                 var wizard = new CrearDocumentoNoFiscalWindow(
                     subtotal, moneda, prefijo, sufijo, false, false, true,
                     CrearDocumentoNoFiscalWindow.DocumentoNoFiscal.Remito,
-                    jumpToProcessing: true,
+                    bloquearTab: true,
                     remitoInicial: datosIniciales);
                 wizard.Owner = this;
                 // Cancelling the wizard, or closing it without a delivery request, leaves this

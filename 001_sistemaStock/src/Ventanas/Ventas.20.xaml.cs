@@ -131,9 +131,9 @@ namespace sistemaStock.Ventanas
                     "VentasUsaCajaCompartidaUsuarioDistinto",
                     "La venta usara una caja abierta por otro usuario en la misma sucursal y terminal.",
                     "OK",
-                    entidadTipo: "CajaSesion",
+                    entidad: "CajaSesion",
                     entidadId: sesionActiva.Id.ToString(CultureInfo.InvariantCulture),
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["UsuarioActualId"] = usuarioId.ToString(CultureInfo.InvariantCulture),
                         ["UsuarioActual"] = App.CurrentUser?.Username,
@@ -154,9 +154,9 @@ namespace sistemaStock.Ventanas
                     "CajaSesionContextMismatch",
                     "Se ignora una sesion de caja porque no coincide con la sucursal efectiva de Ventas.",
                     resultado: "IGNORADO",
-                    entidadTipo: "CajaSesion",
+                    entidad: "CajaSesion",
                     entidadId: sesionActiva.Id.ToString(CultureInfo.InvariantCulture),
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["SesionSucursalId"] = sesionActiva.SucursalId.ToString(CultureInfo.InvariantCulture),
                         ["CurrentSucursalId"] = sucursalId.ToString(CultureInfo.InvariantCulture),

@@ -381,7 +381,7 @@ public partial class Ventas
             return await CloudOfflineFastReadHelper.ExecuteReadAsync(
                 _dbHelper,
                 (db, ct) => db.GetVariantesAsync(
-                    codigoBarras: codigo,
+                    codigoBarra: codigo,
                     soloConStock: soloConStock,
                     cancellationToken: ct),
                 "Ventas.ProcessScanCode.VariantesPorCodigo",
@@ -396,7 +396,7 @@ public partial class Ventas
             IList<Producto> variantes = await CloudOfflineFastReadHelper.ExecuteReadAsync(
                 _dbHelper,
                 (db, ct) => db.GetVariantesAsync(
-                    codigoBarras: candidato,
+                    codigoBarra: candidato,
                     soloConStock: soloConStock,
                     cancellationToken: ct),
                 "Ventas.ProcessScanCode.VariantesPorCodigoCeros",
@@ -464,7 +464,7 @@ public partial class Ventas
             var variantes = ExcluirPadresConVariantes(await CloudOfflineFastReadHelper.ExecuteReadAsync(
                 _dbHelper,
                 (db, ct) => db.GetVariantesAsync(
-                    codigoBarras: codigoDeBarras,
+                    codigoBarra: codigoDeBarras,
                     soloConStock: filtrarPorStock,
                     cancellationToken: ct),
                 "Ventas.AgregarProductoPeso.VariantesPorCodigo",
@@ -555,7 +555,7 @@ public partial class Ventas
             (db, ct) => db.GetVariantesAsync(
                 articulo: art,
                 marca: marca,
-                codigoBarras: cod,
+                codigoBarra: cod,
                 soloConStock: false,
                 ignorarFiltroCodigo: true,
                 cancellationToken: ct),
