@@ -14,6 +14,9 @@ namespace sistemaStock.Ventanas
     {
         private sealed partial class CronometroContexto
         {
+            // Arranca al crear el contexto del cobro.
+            private readonly System.Diagnostics.Stopwatch reloj = System.Diagnostics.Stopwatch.StartNew();
+
             internal TimeSpan ObtenerTiempoTranscurrido()
             {
                 return reloj.Elapsed;
@@ -132,7 +135,7 @@ namespace sistemaStock.Ventanas
                 // cart line is shown with stock that was never discounted.
                 if (reservaCarritoPerdida)
                 {
-                    control.LimpiarCobro();
+                    control.LimpiarVentaActual();
                     return;
                 }
 
