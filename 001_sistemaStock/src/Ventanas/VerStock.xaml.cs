@@ -736,5 +736,147 @@ namespace sistemaStock.Ventanas
                 },
                 System.Windows.Threading.DispatcherPriority.ContextIdle);
         }
+
+        /// <summary>Cada cuánto el watchdog de la carga de stock deja registrado el paso en curso.</summary>
+        private const int StockLoadProgressWatchdogMs = 5000;
+
+        /// <summary>
+        /// Arma una vez la lista de columnas configurables, con su id (el mismo de la exportación), su
+        /// nombre, si arranca visible y en qué modo aplica.
+        /// </summary>
+        private void InitializeColumnOptions()
+        {
+            if (_columnOptions.Count > 0 || gridProductos == null)
+                return;
+
+            AddColumnOption(colImagen, "Imagen", "Imagen", true, true, true);
+            AddColumnOption(colId, "Id", "N°", true, true, true);
+            AddColumnOption(colArticulo, "Articulo", "Artículo", true, true, true);
+            AddColumnOption(colMarca, "Marca", "Marca", true, true, true);
+            AddColumnOption(colCodigoBarra, "CodigoBarra", "Código de barras", true, true, true);
+            AddColumnOption(colCategoria, "Categoria", "Categoría", true, true, true);
+            AddColumnOption(colIva, "Iva", "IVA", false, true, true);
+            AddColumnOption(colTalle, "Talle", VariantModeHelper.GetAttribute1Label(), true, true, true);
+            AddColumnOption(colColor, "Color", VariantModeHelper.GetAttribute2Label(), true, true, true);
+            AddColumnOption(colDato, "Dato", "Dato", true, false, true);
+            AddColumnOption(colUnidad, "Unidad", "Unidad", true, false, true);
+            AddColumnOption(colProveedor, "Proveedor", "Proveedor", false, true, true);
+            AddColumnOption(colCantidad, "Cantidad", "Cantidad", true, true, true);
+            AddColumnOption(colStockMinimo, "StockMinimo", "Stock mínimo", false, true, true);
+            AddColumnOption(colPrecioCosto, "PrecioCosto", "Costo", true, true, true);
+            AddColumnOption(colPrecioUnitarioCosto, "PrecioUnitarioCosto", "Costo unitario", false, true, true);
+            AddColumnOption(colPrecioVenta, "PrecioVenta", BuildPrecioHeader(1, false), true, true, true);
+            AddColumnOption(colPrecioVenta2, "PrecioVenta2", BuildPrecioHeader(2, false), true, true, true);
+            AddColumnOption(colPrecioVenta3, "PrecioVenta3", BuildPrecioHeader(3, false), true, true, true);
+            AddColumnOption(colPrecioVenta4, "PrecioVenta4", BuildPrecioHeader(4, false), true, true, true);
+            AddColumnOption(colPrecioVenta5, "PrecioVenta5", BuildPrecioHeader(5, false), true, true, true);
+            AddColumnOption(colFechaRegistro, "FechaRegistro", "Fecha de alta", false, true, true);
+        }
+
+        /// <summary>Ids separados por coma o punto y coma, sin distinguir mayúsculas.</summary>
+        private static HashSet<string> ParseHiddenColumns(string raw)
+        {
+            if (string.IsNullOrWhiteSpace(raw))
+                return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            return new HashSet<string>(
+                raw.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Las columnas ocultas se guardan aparte para el modo indumentaria y el general.</summary>
+        private static void SaveHiddenColumns(bool modoIndumentaria, IEnumerable<string> hiddenIds)
+        {
+            var valor = string.Join(",", (hiddenIds ?? Enumerable.Empty<string>())
+                .Where(id => !string.IsNullOrWhiteSpace(id))
+                .Select(id => id.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase));
+            if (modoIndumentaria)
+                Settings.Default.VerStockColumnasOcultasIndumentaria = valor;
+            else
+                Settings.Default.VerStockColumnasOcultasGeneral = valor;
+            UserSettingsSaveHelper.TrySaveFromCaller();
+        }
+
+        /// <summary>Una columna de precio de venta solo se ofrece si su lista está activa.</summary>
+        private bool IsColumnEnabledForLista(string columnId)
+        {
+            if (!columnId.StartsWith("PrecioVenta", StringComparison.OrdinalIgnoreCase))
+                return true;
+            var sufijo = columnId.Substring("PrecioVenta".Length);
+            var listaId = sufijo.Length == 0 ? 1 : int.TryParse(sufijo, out var n) ? n : 1;
+            return IsListaPrecioActiva(listaId);
+        }
+
+        /// <summary>Las columnas de variantes solo existen con el modo variantes activo.</summary>
+        private static bool IsColumnAvailableForCurrentContext(string columnId)
+        {
+            if (string.Equals(columnId, "Talle", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(columnId, "Color", StringComparison.OrdinalIgnoreCase))
+            {
+                return VariantModeHelper.AreVariantsEnabled();
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Muestra cada columna según el modo, la lista de precios, el contexto y lo que ocultó la
+        /// persona; sin nada guardado vale la visibilidad por defecto de cada columna. Con
+        /// <paramref name="persistWidths"/> el diseño de la grilla se vuelve a aplicar y guardar.
+        /// </summary>
+        private void ApplyColumnPreferences(bool persistWidths)
+        {
+            InitializeColumnOptions();
+            if (_columnOptions.Count == 0)
+                return;
+
+            var modoIndumentaria = Settings.Default.ModoIndumentaria;
+            var guardado = modoIndumentaria
+                ? Settings.Default.VerStockColumnasOcultasIndumentaria
+                : Settings.Default.VerStockColumnasOcultasGeneral;
+            var hidden = ParseHiddenColumns(guardado);
+            foreach (var option in _columnOptions)
+            {
+                bool visible = option.AppliesToModo(modoIndumentaria)
+                               && IsColumnEnabledForLista(option.Id)
+                               && IsColumnAvailableForCurrentContext(option.Id)
+                               && (string.IsNullOrWhiteSpace(guardado) ? option.DefaultVisible : !hidden.Contains(option.Id));
+                var visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+                if (option.Column.Visibility != visibility)
+                    option.Column.Visibility = visibility;
+            }
+
+            if (persistWidths && gridProductos != null)
+                DataGridLayoutBehavior.RefreshLayout(gridProductos);
+        }
+
+        /// <summary>
+        /// Encabezados y filtros de variantes según el modo: con variantes se ven los dos atributos con
+        /// sus nombres configurados; sin variantes se ocultan sus filtros.
+        /// </summary>
+        private void AplicarModoVariantesUi()
+        {
+            bool variantes = VariantModeHelper.AreVariantsEnabled();
+            var etiqueta1 = VariantModeHelper.GetAttribute1Label();
+            var etiqueta2 = VariantModeHelper.GetAttribute2Label();
+            if (colTalle != null) colTalle.Header = etiqueta1;
+            if (colColor != null) colColor.Header = etiqueta2;
+            UpdateColumnOptionDisplayName("Talle", etiqueta1);
+            UpdateColumnOptionDisplayName("Color", etiqueta2);
+
+            var visibilidad = variantes ? Visibility.Visible : Visibility.Collapsed;
+            if (lblFiltroVariante1 != null)
+            {
+                lblFiltroVariante1.Content = etiqueta1;
+                lblFiltroVariante1.Visibility = visibilidad;
+            }
+            if (cmbVariante1 != null) cmbVariante1.Visibility = visibilidad;
+            if (lblFiltroVariante2 != null)
+            {
+                lblFiltroVariante2.Content = etiqueta2;
+                lblFiltroVariante2.Visibility = visibilidad;
+            }
+            if (cmbVariante2 != null) cmbVariante2.Visibility = visibilidad;
+        }
     }
 }
