@@ -67,3 +67,42 @@ public class StockReposicionTests
         Calculo = ReposicionCalculator.Calcular(stock, ventas is null ? 10m : null, ventas, false, 30, 20)
     };
 }
+
+public class StockReposicionExportPlanTests
+{
+    [Fact]
+    public void Crear_AgrupaPorProveedorConSinProveedorAlFinalYColumnasEnOrdenFijo()
+    {
+        var items = new[]
+        {
+            Item("Yerba", "Zeta SA"),
+            Item("Azúcar", null),
+            Item("Café", "acme"),
+            Item("Té", "ACME"),
+        };
+
+        var plan = ReposicionExportPlan.Crear(
+            items,
+            new[] { ReposicionColumna.Sugerido, ReposicionColumna.Codigo, ReposicionColumna.CostoEstimado },
+            ReposicionAgrupacion.Proveedor,
+            variantes: false,
+            diasVentas: 30,
+            etiquetaAtributo1: null,
+            etiquetaAtributo2: null);
+
+        Assert.Equal(new[] { "Proveedor: acme", "Proveedor: Zeta SA", "Sin proveedor" }, plan.Grupos.Select(g => g.Titulo));
+        Assert.Equal(2, plan.Grupos[0].Items.Count);
+        // Sin "Ver costos" el costo se descarta y el resto sigue el orden del reporte.
+        Assert.Equal(new[] { ReposicionColumna.Codigo, ReposicionColumna.Sugerido }, plan.Columnas);
+        Assert.Equal(1, plan.IndiceSugerido);
+    }
+
+    private static ReposicionItem Item(string articulo, string proveedor) => new()
+    {
+        StableKey = articulo,
+        Articulo = articulo,
+        CodigoBarra = articulo,
+        Proveedor = proveedor,
+        Calculo = ReposicionCalculator.Calcular(0m, 2m, null, false, 30, 30)
+    };
+}
