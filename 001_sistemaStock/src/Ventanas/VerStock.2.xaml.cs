@@ -691,7 +691,7 @@ namespace sistemaStock.Ventanas
                     overlayWasShown = true;
                     // Re-queries every row that matches the current filters including variants, so
                     // the export is not limited to the current page.
-                    var productosTodos = await db.GetStockExportItemsAsync(BuildCurrentStockQuery(includeVariantes: true));
+                    var productosTodos = await db.GetStockExportItemsAsync(BuildCurrentStockQuery(includeAllRows: true));
 
                     List<sistemaStock.Models.Producto> productosExportar = productosTodos;
 

@@ -291,7 +291,7 @@ namespace sistemaStock.Ventanas
                 FiltroListaPrecio_Click(btnFiltroTodas, e);
             ResetFiltros_Click(sender, e);
         }
-        private StockPageQuery BuildCurrentStockQuery(bool includeAllRows)
+        private StockPageQuery BuildCurrentStockQuery(bool includeAllRows = false)
         {
             return new StockPageQuery
             {

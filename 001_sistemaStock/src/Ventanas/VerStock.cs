@@ -285,7 +285,7 @@ namespace sistemaStock.Ventanas
 
                 MarkStep("Consultando stock paginado");
                 // With _rowsPerPage <= 0 the query asks for every row, as the parameter name says.
-                var stockQuery = BuildCurrentStockQuery(fetchAllForThumbnailWarmup: _rowsPerPage <= 0);
+                var stockQuery = BuildCurrentStockQuery(includeAllRows: _rowsPerPage <= 0);
                 var backgroundReadMs = 0L;
                 var queryWatch = Stopwatch.StartNew();
                 var pageResult = await ExecuteStockInteractiveReadAsync(
