@@ -207,11 +207,9 @@ namespace sistemaStock.Ventanas
                 await ShowVentaPdfAsync(
                     item.VentaId,
                     PdfHelper.TicketFormato.A4,
-                    imprimirDirecto: true,
-                    historialInvoiceNumber: item.NumeroInterno,
-                    historialFechaVenta: item.FechaOrden,
-                    abrirVisor: true,
-                    incluirTalleColor: Settings.Default.ModoIndumentaria && !item.EsPresupuesto);
+                    soloCopia: true,
+                    numeroInterno: item.NumeroInterno,
+                    fechaVentaOverride: item.FechaOrden);
             }
         }
 
@@ -526,11 +524,9 @@ namespace sistemaStock.Ventanas
             await ShowVentaPdfAsync(
                 sel.VentaId,
                 fmt,
-                imprimirDirecto: true,
-                historialInvoiceNumber: sel.NumeroInterno,
-                historialFechaVenta: sel.FechaOrden,
-                abrirVisor: true,
-                incluirTalleColor: Settings.Default.ModoIndumentaria && !sel.EsPresupuesto);
+                soloCopia: true,
+                numeroInterno: sel.NumeroInterno,
+                fechaVentaOverride: sel.FechaOrden);
 
             if (sender is ComboBox combo)
             {
@@ -628,12 +624,11 @@ namespace sistemaStock.Ventanas
                 await ShowVentaPdfAsync(
                     it.VentaId,
                     formato,
-                    abrirVisor: true,
-                    historialInvoiceNumber: it.NumeroInterno,
-                    historialFechaVenta: it.FechaOrden,
-                    incluirTalleColor: Settings.Default.ModoIndumentaria && !it.EsPresupuesto,
-                    historialItem: it,
-                    timingSw: sw);
+                    soloCopia: true,
+                    numeroInterno: it.NumeroInterno,
+                    fechaVentaOverride: it.FechaOrden,
+                    traceItem: it,
+                    traceStopwatch: sw);
             }
             finally
             {

@@ -88,7 +88,7 @@ namespace sistemaStock.Ventanas
                 var selection = _query.Selection;
                 if (selection is not null && MayBeSameHistoryDocument(selection, row))
                 {
-                    var probe = CreateHistorialItem(row, imports, fullHydration: false);
+                    var probe = CreateHistorialItem(row, imports, comprobarPdf: false);
                     DocumentOriginScope.Stamp(probe);
                     if (SameHistoryDocument(selection, probe) && MatchesHistorial(probe, _query.Filter))
                     {
@@ -104,7 +104,7 @@ namespace sistemaStock.Ventanas
                 if (!_deferPresentation || row.EsNota || row.EsRemito)
                 {
                     PresentationCount++;
-                    AddItem(CreateHistorialItem(row, imports, fullHydration: false));
+                    AddItem(CreateHistorialItem(row, imports, comprobarPdf: false));
                     return;
                 }
                 _sequence++;

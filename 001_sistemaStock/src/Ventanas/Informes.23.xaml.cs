@@ -125,7 +125,7 @@ namespace sistemaStock.Ventanas
                         Sources: canSeeRemito
                             ? HistorialSources.All
                             : HistorialSources.Ventas,
-                        DocumentReference: _historialDocumentReference);
+                        OriginReference: _historialDocumentReference);
                 }
 
                 if (transition)

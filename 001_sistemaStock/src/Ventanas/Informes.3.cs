@@ -230,7 +230,7 @@ namespace sistemaStock.Ventanas
                             tasaFiscal,
                             fechaRegistro,
                             (PdfHelper.TipoCbte)(facturaEmitida?.TipoCbte ?? 0),
-                            copiasTotal: copiasA4Total);
+                            copias: copiasA4Total);
                     }
                     else
                     {
