@@ -226,12 +226,7 @@ namespace sistemaStock.Ventanas
 
             // The filter is flipped before the search so the query is built with the new value.
             SincronizarFiltroComprobantesConProblema(!_soloComprobantesConProblema);
-            await BuscarHistorialAsync(
-                null,
-                reinicioPorFiltro: false,
-                reemplazoInmediato: false,
-                declaredPageChange: false,
-                source: "BtnHistorialProblemasAfip_Click");
+            await BuscarHistorialAsync(null, reason: "BtnHistorialProblemasAfip_Click");
         }
 
         private void SincronizarFiltroComprobantesConProblema(bool activo)

@@ -229,7 +229,7 @@ namespace sistemaStock.Ventanas
             SeleccionarTabHistorial();
             var desde = await DesdeComprobantesConProblemaAsync(_dbHelper, DateTime.Today, CancellationToken.None);
             PrepararHistorialComprobantesConProblema(desde);
-            await BuscarHistorialAsync();
+            await BuscarHistorialAsync(null);
         }
 
         private void PrepararHistorialComprobantesConProblema(DateTime desde)
@@ -385,7 +385,7 @@ namespace sistemaStock.Ventanas
 
             await WaitForHistorialCargaAsync();
 
-            await BuscarHistorialAsync();
+            await BuscarHistorialAsync(null);
 
             await SeleccionarVentaObjetivoAsync(fechaLocal);
         }
@@ -478,7 +478,7 @@ namespace sistemaStock.Ventanas
 
             PersistirFechasHistorial();
 
-            await BuscarHistorialAsync();
+            await BuscarHistorialAsync(null);
 
             // Success means a delivery note in the results points to this sale, or is the
             // specified originating note.
@@ -571,7 +571,7 @@ namespace sistemaStock.Ventanas
 
             await WaitForHistorialCargaAsync();
 
-            await BuscarHistorialAsync();
+            await BuscarHistorialAsync(null);
 
             return HistorialVentasList?.Any(v => !v.EsNota && v.VentaId == ventaId) == true;
         }
@@ -628,7 +628,7 @@ namespace sistemaStock.Ventanas
             // The current read is cancelled and the new search is debounced, so fast filter edits
             // produce a single final search.
             _historialReadCts?.Cancel();
-            _historialFilterDebouncer.RunAsync(_ => BuscarHistorialAsync());
+            _historialFilterDebouncer.RunAsync(_ => BuscarHistorialAsync(null));
         }
 
         private static bool EsNotaCreditoODebito(VentaHistorialItem item)

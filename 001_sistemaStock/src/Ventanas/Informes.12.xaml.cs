@@ -134,7 +134,7 @@ namespace sistemaStock.Ventanas
 
             PersistirFechasHistorial();
             // Fire-and-forget: exceptions from this search are not observed by this handler.
-            _ = BuscarHistorialAsync(trackMetrics: false, loadFiscalStatuses: false, applyFiscalFilters: false, origen: nameof(DpHistorial_SelectedDateChanged));
+            _ = BuscarHistorialAsync(null, reason: nameof(DpHistorial_SelectedDateChanged));
         }
 
         private async Task AplicarRangoHistorialAsync(DateTime desde, DateTime hasta)
@@ -161,7 +161,7 @@ namespace sistemaStock.Ventanas
             // Runs after suspension ends, so the temporary sale filters are fully cleared.
             LimpiarVentaFiltroTemporal();
             PersistirFechasHistorial();
-            await BuscarHistorialAsync(trackMetrics: false, origen: nameof(AplicarRangoHistorialAsync));
+            await BuscarHistorialAsync(null, reason: nameof(AplicarRangoHistorialAsync));
         }
 
         private async void BtnHistorialHoy_Click(object sender, RoutedEventArgs e)
@@ -309,7 +309,7 @@ namespace sistemaStock.Ventanas
             LimpiarVentaFiltroTemporal();
             RestablecerFiltrosHistorial(HistorialDesdeDefault, HistorialHastaDefault);
             PersistirFechasHistorial();
-            _ = BuscarHistorialAsync(trackMetrics: false, origen: nameof(BtnLimpiarFiltros_Click));
+            _ = BuscarHistorialAsync(null, reason: nameof(BtnLimpiarFiltros_Click));
         }
 
         private void BtnToggleFiltros_Click(object sender, RoutedEventArgs e)

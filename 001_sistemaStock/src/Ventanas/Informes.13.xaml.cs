@@ -82,7 +82,7 @@ namespace sistemaStock.Ventanas
                         ["VentaId"] = item.VentaId.ToString(),
                         ["RemitoId"] = window.RemitoGeneradoId.ToString()
                     });
-                    await BuscarHistorialAsync();
+                    await BuscarHistorialAsync(null);
                 }
             }
             catch (Exception ex)
@@ -151,7 +151,7 @@ namespace sistemaStock.Ventanas
                 Helpers.DocumentOriginScope.Stamp(remito);
                 // The history is reloaded only when the conversion reports that it completed.
                 if (await mainWindow.ConvertirRemitoEnVentasAsync(remito))
-                    await BuscarHistorialAsync();
+                    await BuscarHistorialAsync(null);
             }
             catch (Exception ex)
             {
@@ -303,7 +303,7 @@ namespace sistemaStock.Ventanas
                 {
                     try
                     {
-                        await BuscarHistorialAsync();
+                        await BuscarHistorialAsync(null);
                     }
                     catch
                     {
@@ -362,7 +362,7 @@ namespace sistemaStock.Ventanas
                     {
                         ["RemitoId"] = item.RemitoId.ToString()
                     });
-                    await BuscarHistorialAsync();
+                    await BuscarHistorialAsync(null);
                 }
                 else
                 {

@@ -199,7 +199,7 @@ namespace sistemaStock.Ventanas
                 // El intento quedó registrado (con número nuevo o con el emitido por ARCA): la columna
                 // "Último intento" muestra ahora.
                 item.UltimoIntentoPendiente = DateTime.UtcNow;
-                await BuscarHistorialAsync(preservarScroll: false);
+                await BuscarHistorialAsync(null);
 
                 // The service may find the invoice already authorized and matching; then that
                 // invoice is recorded and no new one is issued, which is what the user is told.
@@ -213,7 +213,7 @@ namespace sistemaStock.Ventanas
             catch (AfipPendienteRevisionRequeridaException revisionEx)
             {
                 CustomMessageBox.Show(revisionEx.Message, "Revisión de comprobante ARCA", MessageBoxButton.OK, MessageBoxImage.Warning);
-                await BuscarHistorialAsync(preservarScroll: false);
+                await BuscarHistorialAsync(null);
             }
             catch (Exception ex)
             {
@@ -275,7 +275,7 @@ namespace sistemaStock.Ventanas
             {
                 AfipEmisionConFechaDeHoyResultado resultado = await _afipQueueService.EmitirConFechaDeHoyAsync(pendienteId);
                 item.UltimoIntentoPendiente = DateTime.UtcNow;
-                await BuscarHistorialAsync(preservarScroll: false);
+                await BuscarHistorialAsync(null);
 
                 if (resultado == AfipEmisionConFechaDeHoyResultado.NoEmitido)
                 {
@@ -287,7 +287,7 @@ namespace sistemaStock.Ventanas
             catch (AfipPendienteRevisionRequeridaException revisionEx)
             {
                 CustomMessageBox.Show(revisionEx.Message, "Revisión de comprobante ARCA", MessageBoxButton.OK, MessageBoxImage.Warning);
-                await BuscarHistorialAsync(preservarScroll: false);
+                await BuscarHistorialAsync(null);
             }
             catch (Exception ex)
             {
@@ -376,7 +376,7 @@ namespace sistemaStock.Ventanas
             {
                 AfipCorreccionReceptorResultado emision = await _afipQueueService.CorregirReceptorYEmitirAsync(pendienteId, ventana.Datos!);
                 item.UltimoIntentoPendiente = DateTime.UtcNow;
-                await BuscarHistorialAsync(preservarScroll: false);
+                await BuscarHistorialAsync(null);
                 if (emision == AfipCorreccionReceptorResultado.NoEmitido)
                 {
                     CustomMessageBox.Show("No se pudo emitir el comprobante con los datos corregidos. El motivo quedó guardado en el Historial.",
@@ -386,7 +386,7 @@ namespace sistemaStock.Ventanas
             catch (AfipPendienteRevisionRequeridaException ex)
             {
                 CustomMessageBox.Show(ex.Message, "Revisión de comprobante ARCA", MessageBoxButton.OK, MessageBoxImage.Warning);
-                await BuscarHistorialAsync(preservarScroll: false);
+                await BuscarHistorialAsync(null);
             }
             catch (Exception ex)
             {
@@ -471,7 +471,7 @@ namespace sistemaStock.Ventanas
                     // Other sale: reissued with a new number; the occupying sale keeps its number.
                     await _afipQueueService.ReemitirConNumeroNuevoAsync(item.AfipPendienteId.Value);
                     item.UltimoIntentoPendiente = DateTime.UtcNow;
-                    await BuscarHistorialAsync(preservarScroll: false);
+                    await BuscarHistorialAsync(null);
                 }
                 catch (AfipPendienteRevisionRequeridaException revisionEx)
                 {

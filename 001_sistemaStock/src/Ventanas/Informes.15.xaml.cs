@@ -377,7 +377,7 @@ namespace sistemaStock.Ventanas
                 if (!silencioso)
                 {
                     MostrarSnackbar("Se descartó el comprobante pendiente; la venta queda como no fiscal.", PackIconKind.BroomSilent);
-                    await BuscarHistorialAsync(restablecerPagina: false, mostrarMarcaAntesDeRender: false, traceRefresh: false, nombreMetodoRefresco: "DescartarPendienteFiscalAsync");
+                    await BuscarHistorialAsync(null, reason: "DescartarPendienteFiscalAsync");
                 }
                 return true;
             }
@@ -391,7 +391,7 @@ namespace sistemaStock.Ventanas
                 CustomMessageBox.Show(ex.Message, "Comprobante fiscal", MessageBoxButton.OK, MessageBoxImage.Warning);
                 if (!silencioso)
                 {
-                    await BuscarHistorialAsync(restablecerPagina: false, mostrarMarcaAntesDeRender: false, traceRefresh: false, nombreMetodoRefresco: "DescartarPendienteFiscalAsync");
+                    await BuscarHistorialAsync(null, reason: "DescartarPendienteFiscalAsync");
                 }
                 return false;
             }
@@ -406,7 +406,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 if (!silencioso)
                 {
-                    await BuscarHistorialAsync(restablecerPagina: false, mostrarMarcaAntesDeRender: false, traceRefresh: false, nombreMetodoRefresco: "DescartarPendienteFiscalAsync");
+                    await BuscarHistorialAsync(null, reason: "DescartarPendienteFiscalAsync");
                 }
                 return false;
             }

@@ -91,7 +91,7 @@ namespace sistemaStock.Ventanas
                     // note was issued; closing it otherwise leaves the list unchanged.
                     if (ventaDetalleWindow.RemitoGenerado)
                     {
-                        await BuscarHistorialAsync();
+                        await BuscarHistorialAsync(null);
                     }
                 }
                 catch (Exception ex)
@@ -222,7 +222,7 @@ namespace sistemaStock.Ventanas
                     // The attempt time is stored in UTC and set only after the reprocess returns
                     // without an exception.
                     item.UltimoIntentoPendiente = DateTime.UtcNow;
-                    await BuscarHistorialAsync();
+                    await BuscarHistorialAsync(null);
                 }
                 catch (AfipPendienteNumeroInexistenteException)
                 {
@@ -244,7 +244,7 @@ namespace sistemaStock.Ventanas
                 // still run outside that handler.
                 if (numeroInexistente)
                 {
-                    await BuscarHistorialAsync();
+                    await BuscarHistorialAsync(null);
                     await OfrecerEmitirConNumeroNuevoAsync(item);
                 }
             }

@@ -95,12 +95,7 @@ namespace sistemaStock.Ventanas
 
             // The first row of the page is the anchor that the search pages backward from; the
             // last row is the anchor for going forward.
-            await BuscarHistorialAsync(
-                _historialPage!.Rows.First(),
-                previousPage: true,
-                rememberPage: true,
-                searchCurrentPeriod: false,
-                reason: "PreviousHistorialPage_Click");
+            await BuscarHistorialAsync(_historialPage!.Rows.First(), before: true, keepFilter: true, reason: "PreviousHistorialPage_Click");
         }
 
         private async void NextHistorialPage_Click(object sender, RoutedEventArgs e)
@@ -110,12 +105,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            await BuscarHistorialAsync(
-                _historialPage!.Rows.Last(),
-                previousPage: false,
-                rememberPage: true,
-                searchCurrentPeriod: false,
-                reason: "NextHistorialPage_Click");
+            await BuscarHistorialAsync(_historialPage!.Rows.Last(), before: false, keepFilter: true, reason: "NextHistorialPage_Click");
         }
 
         private async void HistorialPageSize_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -125,8 +115,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            await BuscarHistorialAsync(
-                reason: "HistorialPageSize_SelectionChanged");
+            await BuscarHistorialAsync(null, reason: "HistorialPageSize_SelectionChanged");
         }
 
         private async void Historial_Sorting(object? sender, DataGridSortingEventArgs e)
@@ -157,10 +146,7 @@ namespace sistemaStock.Ventanas
 
             _historialSortDescending = direction == ListSortDirection.Descending;
             _historialSortKey = key;
-            await BuscarHistorialAsync(
-                rememberPage: true,
-                searchCurrentPeriod: false,
-                reason: "SortHistoryAsync");
+            await BuscarHistorialAsync(null, keepFilter: true, reason: "SortHistoryAsync");
         }
 
         internal static bool HistorialTieneFiltrosElegidos(HistorialQuery query, DateTime desdeDefault, DateTime hastaDefault)
