@@ -219,8 +219,8 @@ namespace sistemaStock.Ventanas
                     string baseNombre = ClienteNombreHelper.ObtenerNombreVisible(
                         RazonSocialReceptor,
                         MetodoPago,
-                        nroDocReceptor: NroDocReceptor,
-                        defaultNombre: "Consumidor Final");
+                        nroDoc: NroDocReceptor,
+                        fallback: "Consumidor Final");
 
                     // The document number is appended only when it is positive, e.g. "Juan
                     // (20123456789)".

@@ -122,6 +122,7 @@ namespace sistemaStock.Ventanas
                         CaptureHistorialFilter(),
                         _historialSortKey,
                         _historialSortDescending,
+                        Snapshot: null,
                         Sources: canSeeRemito
                             ? HistorialSources.All
                             : HistorialSources.Ventas,

@@ -237,7 +237,7 @@ namespace sistemaStock.Ventanas
                         // This is the non-A4 branch, so this is always 1 here. The A4 check only
                         // matters if the branch structure changes.
                         int copiasTicketFiscal = formato == PdfHelper.TicketFormato.A4 ? copiasA4Total : 1;
-                        PdfHelper.GenerarFiscal(detalleFisc, afipResponse, confirmarVentaData, intFiscal, pdfPath, formato, (PdfHelper.TipoCbte)(facturaEmitida?.TipoCbte ?? 0), monedaFac, tasaFiscal, descFiscal, descuentoAplicado, copiasTicketFiscal, fechaOperacionOverride: fechaRegistro, sucursalNombre: null);
+                        PdfHelper.GenerarFiscal(detalleFisc, afipResponse, confirmarVentaData, intFiscal, pdfPath, formato, (PdfHelper.TipoCbte)(facturaEmitida?.TipoCbte ?? 0), monedaFac, tasaFiscal, descFiscal, descuentoAplicado, copiasTicketFiscal, fechaEmision: fechaRegistro);
                     }
                     // The path is recorded only after generation returns. A throw above escapes
                     // the method with nothing shown.
@@ -454,10 +454,10 @@ namespace sistemaStock.Ventanas
                         catch (Exception) { }
                     }
 
-                    PdfHelper.GenerarNoFiscal(detalleNF, infoVenta, intNF, pdfPath, formato, numeroInternoHistorial, moneda, tasaHist, descNF, descGlobal, copiasA4: formato == PdfHelper.TicketFormato.A4 ? copiasA4Total : 1, fechaOperacionOverride: fechaRegistro, nota: notaCortesia,
-                        estadoDocumento: ventaFuente.EsPresupuesto ? "PRESUPUESTO" : null,
-                        qrPayload: qrPayloadNF,
-                        qrCaption: ventaFuente.EsPresupuesto ? PresupuestoBarcodeCaption : null);
+                    PdfHelper.GenerarNoFiscal(detalleNF, infoVenta, intNF, pdfPath, formato, numeroInternoHistorial, moneda, tasaHist, descNF, descGlobal, copias: formato == PdfHelper.TicketFormato.A4 ? copiasA4Total : 1, fechaEmision: fechaRegistro, notaMetadata: notaCortesia,
+                        encabezadoPersonalizado: ventaFuente.EsPresupuesto ? "PRESUPUESTO" : null,
+                        barcodePayload: qrPayloadNF,
+                        barcodeCaption: ventaFuente.EsPresupuesto ? PresupuestoBarcodeCaption : null);
 
                     pdfTicketCompraPreparado = pdfPath;
                 }
