@@ -491,17 +491,34 @@ namespace sistemaStock.Helpers
             var labels = new[] { "ORIGINAL", "DUPLICADO", "TRIPLICADO" };
             int copiasAImprimir = Math.Clamp(copias, 1, labels.Length);
             var disenoElegido = ComprobanteA4Diseno.NoFiscal;
+            // One HTML page per printed copy, each labelled ORIGINAL, DUPLICADO or TRIPLICADO.
+            IReadOnlyList<string> ArmarCopiasHtmlNoFiscal(DisenoComprobanteA4 diseno)
+                => labels.Take(copiasAImprimir)
+                    .Select(etiqueta => GenerarNoFiscalA4Html(items, datos, total, descuentoGlobal, recargoGlobal, moneda, tasa,
+                        fechaEmision, ticketId, etiqueta, notaMetadata, itemsEnMonedaDestino, encabezadoPersonalizado,
+                        barcodePayload, barcodeCaption, diseno))
+                    .ToList();
             var copiasHtml = ArmarCopiasHtmlNoFiscal(disenoElegido);
             // Chromium is tried first; the NReco renderer runs only when the Chromium failure
             // qualifies as a driver exception.
             var pdfBytes = GenerarNoFiscalA4PdfConFallback(
                 copiasHtml,
-                htmlCopies => GenerarNoFiscalA4PdfConChromium(copiasHtml, tmpDir),
-                htmlCopies => GenerarNoFiscalA4PdfConNReco(CopiasParaGeneradorAlternativo(
+                htmlCopies => GenerarPdfA4ConChromium(copiasHtml, tmpDir),
+                htmlCopies => GenerarPdfA4ConNReco(CopiasParaGeneradorAlternativo(
                     disenoElegido,
                     htmlCopies,
                     () => copiasHtml.Select(BuildNcrPageDocument).ToArray())));
             File.WriteAllBytes(pathPdf, pdfBytes);
+        }
+
+        /// <summary>
+        /// The alternative renderer needs a whole page document; an HTML fragment is wrapped in one.
+        /// </summary>
+        private static string BuildNcrPageDocument(string html)
+        {
+            if (html != null && html.Contains("<html", StringComparison.OrdinalIgnoreCase))
+                return html;
+            return "<!DOCTYPE html><html><head><meta charset=\"utf-8\"></head><body>" + html + "</body></html>";
         }
 
         internal static IReadOnlyList<string> CopiasParaGeneradorAlternativo(

@@ -26,26 +26,25 @@ namespace sistemaStock.Helpers
         /// </summary>
         private static string ResolveDriverViaSeleniumManager(string browserName, string browserVersion, string browserBinary)
         {
-            var arguments = new List<string>
-            {
-                $"--browser \"{browserName}\""
-            };
+            var opciones = new OpenQA.Selenium.Manager.BrowserDiscoveryOptions();
 
             if (!string.IsNullOrWhiteSpace(browserVersion))
             {
-                arguments.Add($"--browser-version \"{browserVersion}\"");
+                opciones.BrowserVersion = browserVersion;
             }
 
             if (!string.IsNullOrWhiteSpace(browserBinary))
             {
-                arguments.Add($"--browser-path \"{browserBinary}\"");
+                opciones.BrowserPath = browserBinary;
             }
 
-            // Arguments are joined into one string, and each value is wrapped in quotes so paths
-            // containing spaces survive.
-            var driverPath = SeleniumManager.BinaryPaths(string.Join(" ", arguments));
-            if (driverPath.TryGetValue("driver_path", out var path) &&
-                !string.IsNullOrWhiteSpace(path) &&
+            // Selenium Manager resolves (and downloads when needed) the driver for this browser
+            // version; the call is synchronous here because the callers build the driver inline.
+            var resultado = OpenQA.Selenium.Manager.SeleniumManager
+                .DiscoverBrowserAsync(browserName, opciones, System.Threading.CancellationToken.None)
+                .GetAwaiter().GetResult();
+            var path = resultado?.DriverPath;
+            if (!string.IsNullOrWhiteSpace(path) &&
                 File.Exists(path))
             {
                 return path;
