@@ -298,10 +298,9 @@ internal static class GeminiConnectivityHelper
         return new GeminiServiceException(
             friendlyMessage,
             innerException,
-            isConnectivityIssue: true,
+            isTransient: true,
             isRateLimited: false,
-            isAuthFailure: false,
-            isQuotaOrBillingIssue: false);
+            isConfiguration: false);
     }
 
     private static void LogProbeFailure(Exception ex, string friendlyMessage, string resultado)

@@ -25,7 +25,7 @@ using System.Collections.Specialized;
 
 internal class NullGeminiService : IGeminiService
 {
-    public Task<QueryResult> GenerateContentAsync(
+    public Task<QueryResult> ProcesarConsultaAsync(
         string consulta,
         CancellationToken cancellationToken = default,
         string previousContext = null)

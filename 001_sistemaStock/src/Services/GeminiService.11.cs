@@ -140,7 +140,7 @@ namespace sistemaStock.Services
             else mensaje.Append(" ¿Podés intentar con otro nombre o marca?");
 
             return new QueryResult(mensaje.ToString(), ReportType.None,
-                AutoSearchAlternative: true, SuggestedTerm: autoSugerencia);
+                RequiresClarification: true, SuggestedTerm: autoSugerencia);
         }
 
         private static NotaFiltro ObtenerFiltroNotas(string consulta)

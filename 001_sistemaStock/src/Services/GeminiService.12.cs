@@ -727,7 +727,7 @@ namespace sistemaStock.Services
                         : "El modelo activo está saturado y no se pudo activar el modelo alternativo. Revisá la configuración.",
                     ex,
                     isTransient: !isRateLimited,
-                    isFatal: false,
+                    isConfiguration: false,
                     isRateLimited: isRateLimited);
                 return false;
             }
@@ -819,7 +819,7 @@ namespace sistemaStock.Services
                         : "El modelo activo está saturado y no se pudo activar el modelo alternativo. Revisá la configuración.",
                     ex,
                     isTransient: !isRateLimited,
-                    isFatal: false,
+                    isConfiguration: false,
                     isRateLimited: isRateLimited);
                 return false;
             }

@@ -108,14 +108,14 @@ public partial class GeminiService : IGeminiService
             return new QueryResult(
                 "Puedo ayudarte con el uso de PRIRATO, sus productos, ventas, stock, caja e informes. " +
                 "Reformulá la consulta sobre alguna de esas funciones.",
-                reportType: ReportType.None,
-                reportData: null,
-                subject: "out_of_scope");
+                Report: ReportType.None,
+                Data: null,
+                SupportRoute: "out_of_scope");
         }
 
         // Logged for every route except DatabaseQuery, including Mixed. TopScore comes from the
         // first evidence item and is null when there is none.
-        if (supportRoute != SupportKnowledgeQueryRoute.DatabaseQuery)
+        if (supportRoute != SupportKnowledgeQueryRoute.Data)
         {
             AppLog.Info("Gemini", "SupportKnowledgeRoute", "Se detectó una consulta funcional de soporte.", metadata: new Dictionary<string, string>
             {
@@ -224,7 +224,7 @@ public partial class GeminiService : IGeminiService
         var hasPermission = await HasPermissionForIntentAsync(finalIntent);
         if (!hasPermission)
         {
-            return new QueryResult("No tenés permiso para consultar esa información.", metadata: new Dictionary<string, string>(
+            return new QueryResult("No tenés permiso para consultar esa información.", ResolvedEntities: new Dictionary<string, string>(
                 StringComparer.OrdinalIgnoreCase)
             {
                 ["intent"] = finalIntent
@@ -280,7 +280,7 @@ public partial class GeminiService : IGeminiService
             }
             else
             {
-                return new QueryResult("Necesito un poco más de contexto para ayudarte. ¿Podés indicarme el producto, marca o proveedor?", requiresClarification: true, ambiguousValue: termino, metadata: (IReadOnlyDictionary<string, string>)baseMetadata, assumedContextNote: assumptionNote);
+                return new QueryResult("Necesito un poco más de contexto para ayudarte. ¿Podés indicarme el producto, marca o proveedor?", RequiresClarification: true, SuggestedTerm: termino, ResolvedEntities: (IReadOnlyDictionary<string, string>)baseMetadata, AssumedContextNote: assumptionNote);
             }
         }
 
@@ -291,7 +291,7 @@ public partial class GeminiService : IGeminiService
             baseMetadata.Remove("term");
             baseMetadata.Remove("product");
             baseMetadata.Remove("date_range");
-            return new QueryResult("¿De qué período querés consultar la información? Podés indicarme una fecha, un rango, hoy, ayer, esta semana o el mes pasado.", requiresClarification: true, metadata: (IReadOnlyDictionary<string, string>)baseMetadata, assumedContextNote: assumptionNote);
+            return new QueryResult("¿De qué período querés consultar la información? Podés indicarme una fecha, un rango, hoy, ayer, esta semana o el mes pasado.", RequiresClarification: true, ResolvedEntities: (IReadOnlyDictionary<string, string>)baseMetadata, AssumedContextNote: assumptionNote);
         }
 
         try
@@ -525,7 +525,7 @@ public partial class GeminiService : IGeminiService
                 case "proveedor_info":
                     if (string.IsNullOrWhiteSpace(effectiveTerm))
                     {
-                        result = new QueryResult("Necesito el nombre del proveedor para darte una mano, ¿me lo pasás?", requiresClarification: true);
+                        result = new QueryResult("Necesito el nombre del proveedor para darte una mano, ¿me lo pasás?", RequiresClarification: true);
                         break;
                     }
                     baseMetadata["provider"] = effectiveTerm;
@@ -535,7 +535,7 @@ public partial class GeminiService : IGeminiService
                 case "proveedor_productos":
                     if (string.IsNullOrWhiteSpace(effectiveTerm))
                     {
-                        result = new QueryResult("¿De qué proveedor queres ver los productos?", requiresClarification: true);
+                        result = new QueryResult("¿De qué proveedor queres ver los productos?", RequiresClarification: true);
                         break;
                     }
                     baseMetadata["provider"] = effectiveTerm;
@@ -545,7 +545,7 @@ public partial class GeminiService : IGeminiService
                 case "producto_proveedor":
                     if (string.IsNullOrWhiteSpace(effectiveTerm))
                     {
-                        result = new QueryResult("¿De qué producto queres saber el proveedor?", requiresClarification: true);
+                        result = new QueryResult("¿De qué producto queres saber el proveedor?", RequiresClarification: true);
                         break;
                     }
                     baseMetadata["product"] = effectiveTerm;

@@ -62,7 +62,7 @@ namespace sistemaStock.Services
             {
                 result = new QueryResult(
                     "PRIRATO permite administrar usuarios y permisos, pero no ofrece una consulta para contar empleados registrados. Si querés revisar altas o permisos, entrá en **Usuarios**.",
-                    ReportType.None, (object?)null, true, support_route: "support");
+                    ReportType.None, (object?)null, true, SupportRoute: "support");
                 return true;
             }
 
@@ -82,7 +82,7 @@ namespace sistemaStock.Services
                 !normalized.Contains("marca", StringComparison.Ordinal) &&
                 !normalized.Contains("codigo", StringComparison.Ordinal))
             {
-                result = new QueryResult("¿De qué producto o marca querés saber si el precio está barato?", ReportType.None, (object?)null, true, support_route: "support");
+                result = new QueryResult("¿De qué producto o marca querés saber si el precio está barato?", ReportType.None, (object?)null, true, SupportRoute: "support");
                 return true;
             }
 
@@ -171,7 +171,7 @@ namespace sistemaStock.Services
             // module or action rather than the model being called.
             if (matches == null || matches.Count <= 0)
             {
-                return new QueryResult("No encontré un procedimiento confirmado para esa consulta. ¿Podés indicarme el módulo o la acción que querés realizar?", ReportType.None, (object?)null, true, support_route: "support");
+                return new QueryResult("No encontré un procedimiento confirmado para esa consulta. ¿Podés indicarme el módulo o la acción que querés realizar?", ReportType.None, (object?)null, true, SupportRoute: "support");
             }
 
             var prompt = BuildSupportPrompt(query, matches);
@@ -182,7 +182,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Info("Gemini", "SoporteDirecto", "Se respondió el procedimiento local verificado sin llamar al modelo.", "DIRECTO",
                     extra: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
-                return new QueryResult(directAnswer, ReportType.None, (object?)null, false, support_article_ids: GetSupportArticleIds(matches), support_route: "support");
+                return new QueryResult(directAnswer, ReportType.None, (object?)null, false, SupportArticleIds: GetSupportArticleIds(matches), SupportRoute: "support");
             }
 
             try
@@ -199,7 +199,7 @@ namespace sistemaStock.Services
                 // A model reply that fails validation is replaced by the local article text, so
                 // the user never sees an unvalidated model answer.
                 var safeAnswer = (parsed ? answer : BuildSafeSupportFallback(query, matches)).Trim();
-                return new QueryResult(safeAnswer, ReportType.None, (object?)null, false, support_article_ids: GetSupportArticleIds(matches), support_route: "support");
+                return new QueryResult(safeAnswer, ReportType.None, (object?)null, false, SupportArticleIds: GetSupportArticleIds(matches), SupportRoute: "support");
             }
             catch (GeminiServiceException ex) when (ex.IsConfiguration)
             {
@@ -209,7 +209,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Error("Gemini", "SoporteRespuesta", "No se pudo generar la respuesta de soporte funcional; se usa fallback local.", ex, "FALLBACK",
                     extra: new Dictionary<string, string> { ["Articulos"] = matches.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
-                return new QueryResult(BuildSafeSupportFallback(query, matches), ReportType.None, (object?)null, false, support_article_ids: GetSupportArticleIds(matches), support_route: "support");
+                return new QueryResult(BuildSafeSupportFallback(query, matches), ReportType.None, (object?)null, false, SupportArticleIds: GetSupportArticleIds(matches), SupportRoute: "support");
             }
         }
 

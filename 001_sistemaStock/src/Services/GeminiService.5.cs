@@ -603,9 +603,9 @@ namespace sistemaStock.Services
                     mensajeAmbiguedad.ToString().Trim(),
                     ReportType.None,
                     null,
-                    requiresClarification: true,
-                    suggestedTerm: ambigOptionsJson,
-                    resolvedEntities: ambiguedadMetadata);
+                    RequiresClarification: true,
+                    SuggestedTerm: ambigOptionsJson,
+                    ResolvedEntities: ambiguedadMetadata);
             }
 
             var mejorCoincidencia = evaluacion.Principal;

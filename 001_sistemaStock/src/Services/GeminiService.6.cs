@@ -41,7 +41,7 @@ namespace sistemaStock.Services
                 sb.AppendLine($"  • {p.Articulo} ({p.Marca ?? "Sin marca"})");
             }
 
-            return new QueryResult(sb.ToString().Trim(), data: productos);
+            return new QueryResult(sb.ToString().Trim(), Data: productos);
         }
 
         /// <summary>

@@ -357,7 +357,7 @@ namespace sistemaStock.Services
                 AppLog.Advertencia("Gemini", "AiSqlErrorPlan", $"Error solicitando plan SQL: {ex.GetType().Name}: {ex.Message}");
                 return new QueryResult(
                     "No pude procesar la consulta en este momento. Probá de nuevo en unos momentos.",
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusError, "Fallo al generar el plan"));
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusError, "Fallo al generar el plan"));
             }
 
             if (plan == null)
@@ -371,7 +371,7 @@ namespace sistemaStock.Services
             {
                 return new QueryResult(
                     "No tenés permiso para consultar esa información.",
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusRejected, "Permiso insuficiente"));
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusRejected, "Permiso insuficiente"));
             }
 
             // Cost visibility is read once and used twice: for the column denial check, and as the
@@ -383,7 +383,7 @@ namespace sistemaStock.Services
                 AppLog.Advertencia("Gemini", "AiSqlPermisoColumna", "Plan SQL bloqueado por permisos de caja o de costo.", "RECHAZADA", extra: new Dictionary<string, string> { ["Tabla"] = plan.Table });
                 return new QueryResult(
                     accessDenial,
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusForbidden, "Permiso insuficiente"));
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusForbidden, "Permiso insuficiente"));
             }
 
             // Normalization can add or replace a VentaId filter. For that reason the blind-caja
@@ -396,7 +396,7 @@ namespace sistemaStock.Services
             {
                 return new QueryResult(
                     "No tenés permiso para consultar esa información.",
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusRejected, "Permiso insuficiente"));
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusRejected, "Permiso insuficiente"));
             }
 
             AppLog.Info("Gemini", "AiSqlPlan", "Plan SQL recibido para ejecución segura.");
@@ -411,14 +411,14 @@ namespace sistemaStock.Services
                 AppLog.Advertencia("Gemini", "AiSqlTimeout", $"Plan SQL excedió {_settings.AiSqlTimeoutSeconds}s en tabla {plan.Table}");
                 return new QueryResult(
                     $"La consulta demoró más de {_settings.AiSqlTimeoutSeconds} segundos y se canceló para mantener la app estable.",
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusTimeout, "Se alcanzó el límite de tiempo"));
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusTimeout, "Se alcanzó el límite de tiempo"));
             }
             catch (Exception ex)
             {
                 AppLog.Error("Gemini", "AiSqlExecError", "Error ejecutando plan SQL en tabla " + plan.Table, ex);
                 return new QueryResult(
                     "No pude procesar la información de la consulta. Probá nuevamente con más contexto o menos filtros.",
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusError, "Error interno del ejecutor"));
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusError, "Error interno del ejecutor"));
             }
 
             // A plan that ran without throwing but was refused by the executor gets a rejection
@@ -427,7 +427,7 @@ namespace sistemaStock.Services
             {
                 return new QueryResult(
                     "No pude completar esa consulta. Probá reformularla con otros términos.",
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusRejected, "Consulta rechazada por el modo seguro de IA"));
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusRejected, "Consulta rechazada por el modo seguro de IA"));
             }
 
             // The empty row set is still passed along as raw data.
@@ -435,8 +435,8 @@ namespace sistemaStock.Services
             {
                 return new QueryResult(
                     "No encontré datos que coincidan con lo que pediste.",
-                    rawData: execution.Rows,
-                    aiSqlNote: ComposeAiSqlNote(AiSqlStatusNoRows, "Sin resultados en modo lectura"));
+                    Data: execution.Rows,
+                    AssumedContextNote: ComposeAiSqlNote(AiSqlStatusNoRows, "Sin resultados en modo lectura"));
             }
 
             var formulacionDetails = $"resumir los resultados obtenidos de {plan.Table} con las columnas solicitadas ({string.Join(", ", plan.Columns)})";

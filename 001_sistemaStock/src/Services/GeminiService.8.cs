@@ -375,7 +375,7 @@ namespace sistemaStock.Services
         {
             if (productTerms is null || productTerms.Count < 2)
             {
-                return new QueryResult("Para comparar necesito que indiques al menos dos productos o variantes. ¿Podés compartir ambos nombres?", ReportType.None, RequiresUserInput: true);
+                return new QueryResult("Para comparar necesito que indiques al menos dos productos o variantes. ¿Podés compartir ambos nombres?", ReportType.None, RequiresClarification: true);
             }
 
             var productosEncontrados = new List<(string Term, Producto Producto)>();
@@ -454,9 +454,9 @@ namespace sistemaStock.Services
                 return new QueryResult(
                     sb.ToString().Trim(),
                     ReportType.None,
-                    RequiresUserInput: true,
-                    AmbiguityDetail: ambiguityJson,
-                    ActionHints: new Dictionary<string, string>
+                    RequiresClarification: true,
+                    SuggestedTerm: ambiguityJson,
+                    ResolvedEntities: new Dictionary<string, string>
                     {
                         ["ambiguity_options"] = ambiguityJson,
                         ["term"] = string.Join("|", productTerms)
@@ -489,7 +489,7 @@ namespace sistemaStock.Services
                     sb.Append("¿Podés indicarme exactamente qué productos querés comparar?");
                 }
 
-                return new QueryResult(sb.ToString().Trim(), ReportType.None, RequiresUserInput: true);
+                return new QueryResult(sb.ToString().Trim(), ReportType.None, RequiresClarification: true);
             }
 
             var comparativa = productosEncontrados.Select(item => new

@@ -472,7 +472,7 @@ namespace sistemaStock.Ventanas
                 }
                 else if (isAppMode)
                 {
-                    var appResponse = await service.GenerateContentAsync(sanitizedPrompt, cancellationToken, serializedHistory);
+                    var appResponse = await service.ProcesarConsultaAsync(sanitizedPrompt, cancellationToken, serializedHistory);
                     if (!IsCurrentRequest(requestGeneration)) return;
 
                     respuesta = appResponse.TextResponse;

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace sistemaStock.Models;
+
+/// <summary>
+/// Factura de compra leída de un archivo (imagen, PDF o XML) con sus ítems.
+/// Una factura nueva queda "Pendiente" hasta verificarla o rechazarla.
+/// </summary>
+public class FacturaCompra : INotifyPropertyChanged
+{
+    private string? _proveedor;
+    private string? _numero;
+    private DateTime? _fecha;
+    private decimal? _total;
+    private string _estado = "Pendiente";
+    private bool _isSelected;
+
+    public string? Proveedor { get => _proveedor; set => Set(ref _proveedor, value); }
+
+    public string? Numero { get => _numero; set => Set(ref _numero, value); }
+
+    public DateTime? Fecha { get => _fecha; set => Set(ref _fecha, value); }
+
+    public decimal? Total { get => _total; set => Set(ref _total, value); }
+
+    public string Estado { get => _estado; set => Set(ref _estado, value); }
+
+    public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
+
+    public string? Archivo { get; set; }
+
+    public DateTime? FechaCarga { get; set; }
+
+    public ObservableCollection<FacturaCompraItem> Items { get; set; } = new();
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    private void Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+    {
+        if (Equals(field, value))
+            return;
+        field = value;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}

@@ -1,0 +1,11 @@
+namespace sistemaStock.Services;
+
+/// <summary>
+/// Disponibilidad del puente de mercados de Uruguay.
+/// </summary>
+public enum UruguayBridgeAvailabilityStatus
+{
+    Available,
+    Unavailable,
+    Failed
+}
