@@ -158,7 +158,7 @@ public partial class MainWindow : Window
                 // The refreshes are fire-and-forget and run concurrently. Their exceptions are not
                 // observed here.
                 MarkAllNotificationsAsSeen();
-                _ = RefreshLowStockNotificationsAsync(force: true);
+                _ = RefreshLowStockNotificationsAsync(invokedFromUser: true);
                 _ = RefreshOtherNotificationsAsync();
             }
         }
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
     {
         // Both refreshes run concurrently. The handler resumes only after both finish.
         await Task.WhenAll(
-            RefreshLowStockNotificationsAsync(force: true),
+            RefreshLowStockNotificationsAsync(invokedFromUser: true),
             RefreshOtherNotificationsAsync());
     }
 
@@ -548,8 +548,8 @@ public partial class MainWindow : Window
                 "Ajustes",
                 requestedAtUtc,
                 MainContent.Content?.GetType().Name,
-                extraDetails: destino == null ? $"TabIndex={tabIndex}" : $"Destino={destino}"));
-            LogNavigationSlowIfNeeded("AbrirAjustes", "Ajustes", operationId, requestedAtUtc, MainContent.Content?.GetType().Name, extraDetails: destino == null ? $"TabIndex={tabIndex}" : $"Destino={destino}");
+                note: destino == null ? $"TabIndex={tabIndex}" : $"Destino={destino}"));
+            LogNavigationSlowIfNeeded("AbrirAjustes", "Ajustes", operationId, requestedAtUtc, MainContent.Content?.GetType().Name, note: destino == null ? $"TabIndex={tabIndex}" : $"Destino={destino}");
         }
         finally
         {

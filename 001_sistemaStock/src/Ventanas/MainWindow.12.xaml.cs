@@ -127,7 +127,7 @@ namespace sistemaStock.Ventanas
             // Both lists refresh in parallel. The low-stock list is rebuilt from scratch rather
             // than patched.
             await Task.WhenAll(
-                RefreshLowStockNotificationsAsync(forceRebuild: true),
+                RefreshLowStockNotificationsAsync(invokedFromUser: true),
                 RefreshOtherNotificationsAsync());
         }
 

@@ -220,9 +220,9 @@ namespace sistemaStock.Ventanas
                         return;
                     }
                     CerrarConsejo();
-                    if (MainContent.Content is FrameworkElement vista)
+                    if (MainContent.Content is FrameworkElement)
                     {
-                        _ = MostrarConsejoSiCorrespondeAsync(GuiaInicialPolicy.SeccionDeControl(vista.GetType()), vista);
+                        Guia_ContenidoMostrado(this, EventArgs.Empty);
                     }
                 });
         }

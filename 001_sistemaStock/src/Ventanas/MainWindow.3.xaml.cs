@@ -146,7 +146,7 @@ namespace sistemaStock.Ventanas
             // directly.
             if (_currentLowStockSnapshot is not null)
             {
-                UpdateLowStockNotificationUi(_currentLowStockSnapshot);
+                UpdateLowStockNotificationUi(_currentLowStockSnapshot, _lowStockStatusMessage, _lowStockStatusIsError);
                 return;
             }
             UpdateNotificationCenterUi();

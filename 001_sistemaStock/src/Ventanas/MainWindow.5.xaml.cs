@@ -84,14 +84,14 @@ namespace sistemaStock.Ventanas
                 // raises this handler again for the same property; the second pass finds the value
                 // already normalized and makes no further write.
                 await Dispatcher.InvokeAsync(SyncLowStockNotificationControlsFromSettings);
-                await RefreshLowStockNotificationsAsync(forceLogDecision: false);
+                await RefreshLowStockNotificationsAsync(invokedFromUser: false);
             }
             else if (e.PropertyName == nameof(Settings.Default.PeriodicidadNotificacionBajoStockMinutos))
             {
                 UserSettingsSaveHelper.TrySaveFromCaller();
                 await Dispatcher.InvokeAsync(SyncLowStockNotificationControlsFromSettings);
                 RestartLowStockNotificationTimer();
-                await RefreshLowStockNotificationsAsync(forceLogDecision: false);
+                await RefreshLowStockNotificationsAsync(invokedFromUser: false);
             }
             else if (e.PropertyName == nameof(Settings.Default.AutomaticUpdateCheckIntervalMinutes))
             {
@@ -712,7 +712,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            _ = RefreshLowStockNotificationsAsync(forceLogDecision: false);
+            _ = RefreshLowStockNotificationsAsync(invokedFromUser: false);
         }
     }
 }

@@ -252,12 +252,12 @@ public partial class MainWindow
         // dictionary, separate from later changes to the field.
         await AbrirInformesControl().OpenLowStockAsync(
             Settings.Default.UmbralBajoStock,
-            autoRefresh: true,
-            highlightStableKey: stableKey,
-            previewRecencyOrder: new Dictionary<string, long>(
+            autoGenerate: true,
+            stableKey: stableKey,
+            alertRecencyOrder: new Dictionary<string, long>(
                 _lowStockPreviewRecencyOrder,
                 StringComparer.Ordinal),
-            applyPreviewRecencyOrder: true);
+            usarAlertasRecientes: true);
     }
 
     private void LowStockNotificationTimer_Tick(object? sender, EventArgs e)

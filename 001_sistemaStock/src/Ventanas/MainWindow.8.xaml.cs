@@ -195,7 +195,7 @@ namespace sistemaStock.Ventanas
             extra["AttachMs"] = attachSw.ElapsedMilliseconds.ToString();
             AppLog.Info("Navegacion", "InicioVistaAsignada",
                 "Vista de Inicio asignada; la carga de datos continúa por separado.",
-                extra: null,
+                resultado: null,
                 operacionId: navigationOperationId,
                 duracionMs: GetNavigationDurationMs(requestedAtUtc),
                 extra: extra);
@@ -486,7 +486,7 @@ namespace sistemaStock.Ventanas
             Ventas();
             // Ventas() keeps _ventasView, so after a navigation it is normally non-null; the null
             // test only guards the return.
-            return _ventasView != null && await _ventasView.RestaurarPresupuestoAsync(presupuestoId, agregar: true);
+            return _ventasView != null && await _ventasView.RestaurarPresupuestoAsync(presupuestoId, true);
         }
 
         public async Task<bool> ConvertirRemitoEnVentasAsync(Remito remito)

@@ -113,8 +113,8 @@ namespace sistemaStock.Ventanas
         private BuscadorPrecios? _preciosView;
         private readonly ProductEventService _productEventService = new();
         private readonly CloudOfflineRuntimeService _cloudOfflineRuntime;
-        private readonly AfipQueueService _afipQueueService = new();
-        private readonly AfipHealthMonitorService _afipHealthMonitor = new();
+        private readonly AfipQueueService _afipQueueService;
+        private readonly AfipHealthMonitorService _afipHealthMonitor;
         private CloudOfflineSnapshot _cloudOfflineSnapshot = CloudOfflineSnapshot.Empty;
         private const string MensajeBannerSinConexionPorDefecto =
             "El sistema sigue intentando reconectar cada 10 segundos. Las pantallas que dependen de la base quedan limitadas hasta que vuelva la conexión.";
