@@ -60,7 +60,7 @@ namespace sistemaStock.Ventanas
                     stopwatch,
                     item,
                     "NotaDetalle",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Stage"] = "LoadNota"
                     });
@@ -82,7 +82,7 @@ namespace sistemaStock.Ventanas
                     item,
                     "HistorialVerNotaTrace",
                     "NotaDetalle",
-                    extras: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Stage"] = "WindowFirstRender"
                     });
@@ -377,7 +377,7 @@ namespace sistemaStock.Ventanas
                 if (!silencioso)
                 {
                     MostrarSnackbar("Se descartó el comprobante pendiente; la venta queda como no fiscal.", PackIconKind.BroomSilent);
-                    await BuscarHistorialAsync(restablecerPagina: false, mostrarMarcaAntesDeRender: false, traceRefresh: false, nombreMetodoRefresco: "DescartarPendienteFiscalAsync");
+                    await BuscarHistorialAsync(null, reason: "DescartarPendienteFiscalAsync");
                 }
                 return true;
             }
@@ -391,7 +391,7 @@ namespace sistemaStock.Ventanas
                 CustomMessageBox.Show(ex.Message, "Comprobante fiscal", MessageBoxButton.OK, MessageBoxImage.Warning);
                 if (!silencioso)
                 {
-                    await BuscarHistorialAsync(restablecerPagina: false, mostrarMarcaAntesDeRender: false, traceRefresh: false, nombreMetodoRefresco: "DescartarPendienteFiscalAsync");
+                    await BuscarHistorialAsync(null, reason: "DescartarPendienteFiscalAsync");
                 }
                 return false;
             }
@@ -406,7 +406,7 @@ namespace sistemaStock.Ventanas
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 if (!silencioso)
                 {
-                    await BuscarHistorialAsync(restablecerPagina: false, mostrarMarcaAntesDeRender: false, traceRefresh: false, nombreMetodoRefresco: "DescartarPendienteFiscalAsync");
+                    await BuscarHistorialAsync(null, reason: "DescartarPendienteFiscalAsync");
                 }
                 return false;
             }
@@ -594,6 +594,16 @@ namespace sistemaStock.Ventanas
             // ticket.
             await ShowVentaPdfAsync(ventaId, PdfHelper.TicketFormato.A4, true, null, null, true, false, 1, null, null, null, archivos);
             return archivos.Count > 0 ? archivos[0] : null;
+        }
+
+        private Task ShowVentaPdfCoreAsync(long ventaId, PdfHelper.TicketFormato formato, bool soloCopia, string? numeroInterno,
+            DateTime? fechaVentaOverride, bool incluirTicketCompra, bool incluirTicketCambio, int copiasA4,
+            string? printerName, VentaHistorialItem? traceItem, Stopwatch? traceStopwatch, List<string>? capturarArchivos)
+        {
+            // Sale ids come from the history rows, which read them as int; a larger value cannot
+            // belong to a stored sale.
+            return AbrirVentaDesdeHistorialAsync(checked((int)ventaId), formato, copiasA4, incluirTicketCompra, incluirTicketCambio,
+                printerName, fechaVentaOverride, numeroInterno, capturarArchivos, soloCopia, traceItem, traceStopwatch);
         }
 
         private async Task ShowVentaPdfAsync(long ventaId, PdfHelper.TicketFormato formato, bool soloCopia = false, string? numeroInterno = null,
