@@ -65,6 +65,73 @@ namespace sistemaStock.Helpers
         private static extern int WinVerifyTrust(IntPtr hwnd,
             [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WintrustData pWVTData);
 
+        private const uint WtdUiNone = 2;
+        private const uint WtdRevokeNone = 0;
+        private const uint WtdChoiceFile = 1;
+        private const uint WtdStateActionVerify = 1;
+        private const uint WtdStateActionClose = 2;
+
+        /// <summary>
+        /// WinVerifyTrust sobre el archivo (sin interfaz ni revocación en línea) y, si trae firma,
+        /// el sujeto y la huella del certificado firmante.
+        /// </summary>
+        private static (int Trust, string? Subject, string? Thumbprint) VerifyTrust(string path)
+        {
+            var pathPtr = Marshal.StringToCoTaskMemUni(path);
+            var fileInfoPtr = IntPtr.Zero;
+            try
+            {
+                var fileInfo = new WintrustFileInfo
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WintrustFileInfo>(),
+                    pcwszFilePath = pathPtr
+                };
+                fileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf<WintrustFileInfo>());
+                Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+
+                var data = new WintrustData
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WintrustData>(),
+                    dwUIChoice = WtdUiNone,
+                    fdwRevocationChecks = WtdRevokeNone,
+                    dwUnionChoice = WtdChoiceFile,
+                    pFile = fileInfoPtr,
+                    dwStateAction = WtdStateActionVerify
+                };
+
+                int trust;
+                try
+                {
+                    trust = WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
+                }
+                finally
+                {
+                    data.dwStateAction = WtdStateActionClose;
+                    WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
+                }
+
+                string? subject = null;
+                string? thumbprint = null;
+                try
+                {
+                    using var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+                    subject = signer.Subject;
+                    thumbprint = signer.Thumbprint;
+                }
+                catch (System.Security.Cryptography.CryptographicException)
+                {
+                    // Sin firma embebida: no hay certificado que leer.
+                }
+
+                return (trust, subject, thumbprint);
+            }
+            finally
+            {
+                if (fileInfoPtr != IntPtr.Zero) Marshal.FreeCoTaskMem(fileInfoPtr);
+                Marshal.FreeCoTaskMem(pathPtr);
+            }
+        }
+
         /// <summary>
         /// A zero result means trusted. Any signer data with a nonzero result means signed but not
         /// trusted. The three listed codes mean unsigned. Anything else is Error.

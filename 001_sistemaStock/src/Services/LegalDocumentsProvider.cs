@@ -243,6 +243,20 @@ public partial class LegalDocumentsProvider
                ex is InvalidOperationException;
     }
 
+    /// <summary>
+    /// Texto apto para nombre de carpeta o archivo: los caracteres inválidos y los espacios pasan
+    /// a "_"; un texto vacío queda como "documento".
+    /// </summary>
+    private static string SanitizeForPath(string value)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+            return "documento";
+
+        var invalid = Path.GetInvalidFileNameChars();
+        var chars = value.Trim().Select(c => invalid.Contains(c) || char.IsWhiteSpace(c) ? '_' : c).ToArray();
+        return new string(chars);
+    }
+
     private static async Task<string> PersistAsync(Uri uri, string title, string version, byte[] bytes)
     {
         // The file is stored under the temp folder, one subfolder per document title. It is
