@@ -2237,5 +2237,56 @@ namespace sistemaStock.Helpers
             foreach (var tabla in new[] { "Productos_old", "VentaItems_old", "AfipPendientes_old" })
                 await connection.ExecuteAsync($"DROP TABLE IF EXISTS {tabla};");
         }
+
+        /// <summary>Hay una cadena de conexión con la que abrir la base.</summary>
+        public bool IsValid => !string.IsNullOrWhiteSpace(_connectionString);
+
+        public async Task<long?> GetVentaIdPorOperacionAsync(string operationId, CancellationToken cancellationToken = default)
+        {
+            if (string.IsNullOrWhiteSpace(operationId))
+                return null;
+
+            var id = operationId.Trim();
+            var porOperacion = await ExecuteReadScalarAsync<long?>(
+                "SELECT VentaId FROM VentaStockOperaciones WHERE OperationId = @Id AND VentaId IS NOT NULL LIMIT 1;",
+                new { Id = id },
+                cancellationToken,
+                nameof(GetVentaIdPorOperacionAsync));
+            return porOperacion ?? await ExecuteReadScalarAsync<long?>(
+                "SELECT Id FROM Ventas WHERE OfflineSyncId = @Id ORDER BY Id LIMIT 1;",
+                new { Id = id },
+                cancellationToken,
+                nameof(GetVentaIdPorOperacionAsync));
+        }
+
+        /// <summary>Sólo Ventas y Remitos llevan identidad offline que se consulte por tabla.</summary>
+        private static string ValidarTablaOfflineSync(string table) =>
+            string.Equals(table, "Ventas", StringComparison.OrdinalIgnoreCase) ? "Ventas"
+            : string.Equals(table, "Remitos", StringComparison.OrdinalIgnoreCase) ? "Remitos"
+            : throw new ArgumentOutOfRangeException(nameof(table), table, "Tabla sin identidad offline.");
+
+        public async Task<string?> GetOfflineSyncIdAsync(string table, long? id, CancellationToken cancellationToken = default)
+        {
+            var tabla = ValidarTablaOfflineSync(table);
+            if (id is not > 0)
+                return null;
+            return await ExecuteReadScalarAsync<string?>(
+                $"SELECT OfflineSyncId FROM {tabla} WHERE Id = @Id;",
+                new { Id = id.Value },
+                cancellationToken,
+                nameof(GetOfflineSyncIdAsync));
+        }
+
+        public async Task<long?> GetEntityIdByOfflineSyncIdAsync(string table, string offlineSyncId, CancellationToken cancellationToken = default)
+        {
+            var tabla = ValidarTablaOfflineSync(table);
+            if (string.IsNullOrWhiteSpace(offlineSyncId))
+                return null;
+            return await ExecuteReadScalarAsync<long?>(
+                $"SELECT Id FROM {tabla} WHERE OfflineSyncId = @SyncId ORDER BY Id LIMIT 1;",
+                new { SyncId = offlineSyncId.Trim() },
+                cancellationToken,
+                nameof(GetEntityIdByOfflineSyncIdAsync));
+        }
     }
 }

@@ -754,5 +754,17 @@ namespace sistemaStock.Helpers
             CancellationToken cancellationToken = default)
             => Task.FromException<ProductoFamiliaSaveResult>(
                 new NotSupportedException("Este proveedor no admite guardar una familia de variantes."));
+
+        /// <summary>False when the helper has no database behind it.</summary>
+        bool IsValid { get; }
+        /// <summary>
+        /// The sale recorded by a checkout operation: the operation's stock record first, then the
+        /// sale whose OfflineSyncId is the operation id; null when none was recorded.
+        /// </summary>
+        Task<long?> GetVentaIdPorOperacionAsync(string operationId, CancellationToken cancellationToken = default);
+        /// <summary>OfflineSyncId of a Ventas or Remitos row; null for a null id or a row without one.</summary>
+        Task<string?> GetOfflineSyncIdAsync(string table, long? id, CancellationToken cancellationToken = default);
+        /// <summary>Local id of the Ventas or Remitos row with that OfflineSyncId; null when none.</summary>
+        Task<long?> GetEntityIdByOfflineSyncIdAsync(string table, string offlineSyncId, CancellationToken cancellationToken = default);
     }
 }

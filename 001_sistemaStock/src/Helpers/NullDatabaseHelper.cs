@@ -1683,5 +1683,16 @@ namespace sistemaStock.Helpers
 
         public System.Threading.Tasks.Task MarcarNotaComoConsumidaAsync(long notaId, long ventaId, System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
+
+        public bool IsValid => false;
+
+        public System.Threading.Tasks.Task<long?> GetVentaIdPorOperacionAsync(string operationId, System.Threading.CancellationToken cancellationToken = default) =>
+            System.Threading.Tasks.Task.FromResult<long?>(null);
+
+        public System.Threading.Tasks.Task<string?> GetOfflineSyncIdAsync(string table, long? id, System.Threading.CancellationToken cancellationToken = default) =>
+            System.Threading.Tasks.Task.FromResult<string?>(null);
+
+        public System.Threading.Tasks.Task<long?> GetEntityIdByOfflineSyncIdAsync(string table, string offlineSyncId, System.Threading.CancellationToken cancellationToken = default) =>
+            System.Threading.Tasks.Task.FromResult<long?>(null);
     }
 }

@@ -371,7 +371,7 @@ namespace sistemaStock.Ventanas
                 var query = CurrentPageQuery(variants);
                 var products = await CloudOfflineFastReadHelper.ExecuteReadAsync(
                     _dbHelper,
-                    (db, ct) => db.GetProductosPorFiltroAsync(query, ct),
+                    (db, ct) => db.GetStockExportItemsAsync(query, ct),
                     "CustomBarcode.SeleccionarTodo");
                 var history = PrintHistory;
                 // Building the items runs on a worker thread so that large result sets do not
@@ -395,7 +395,7 @@ namespace sistemaStock.Ventanas
             var allQuery = CurrentPageQuery(variants);
             var all = await CloudOfflineFastReadHelper.ExecuteReadAsync(
                 _dbHelper,
-                (db, ct) => db.GetProductosPorFiltroAsync(allQuery, ct),
+                (db, ct) => db.GetStockExportItemsAsync(allQuery, ct),
                 "CustomBarcode.SeleccionarTodo");
             return await Task.Run(() => (all ?? new List<Producto>()).Select(producto =>
             {

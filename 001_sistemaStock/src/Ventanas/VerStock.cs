@@ -232,7 +232,7 @@ namespace sistemaStock.Ventanas
                     var locateWatch = Stopwatch.StartNew();
                     var locateResult = await ExecuteStockInteractiveReadAsync(
                         dbHelper,
-                        (helper, token) => helper.LocateStockProductoPageAsync(
+                        (helper, token) => helper.LocateStockPageAsync(
                             BuildCurrentStockQuery(),
                             highlightedProductId,
                             _rowsPerPage,
@@ -290,7 +290,7 @@ namespace sistemaStock.Ventanas
                 var queryWatch = Stopwatch.StartNew();
                 var pageResult = await ExecuteStockInteractiveReadAsync(
                     dbHelper,
-                    (helper, token) => helper.GetStockProductosPageAsync(stockQuery, token),
+                    (helper, token) => helper.GetStockPageAsync(stockQuery, token),
                     "VerStock.Page",
                     ct,
                     readMs => backgroundReadMs = readMs);
