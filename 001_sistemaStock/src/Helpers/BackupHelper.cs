@@ -2124,7 +2124,7 @@ namespace sistemaStock.Helpers
                     RestoreSafetyCopy(safetyDirectory, dataDirectory, userConfigPath);
                     AppLog.Advertencia("Respaldo", "RollbackImportacion",
                         "La importación falló y se repusieron los datos anteriores desde la copia de seguridad.",
-                        "OK", metadata: new Dictionary<string, string>
+                        "OK", extra: new Dictionary<string, string>
                         {
                             ["Error"] = SafeLogRedactor.RedactText(originalFailure.Message)
                         });
@@ -2464,9 +2464,9 @@ namespace sistemaStock.Helpers
 
             try
             {
-                // With allowThrow true, save errors reach these handlers instead of being hidden
-                // by the helper.
-                UserSettingsSaveHelper.TrySaveFromCaller(allowThrow: true);
+                // The helper reports a failed save itself; errors it lets through reach these
+                // handlers.
+                UserSettingsSaveHelper.TrySaveFromCaller(reportFailure: true);
             }
             catch (ConfigurationErrorsException ex)
             {

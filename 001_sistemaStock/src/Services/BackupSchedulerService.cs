@@ -424,7 +424,7 @@ namespace sistemaStock.Services
                     SqliteCorruptionHelper.RequiresDatabaseStop(ex))
                 {
                     LogError("La base SQLite no pudo leerse durante el respaldo automático", ex);
-                    App.HandleSqliteFailureDuringBackup(ex);
+                    App.HandleSqliteFailureDuringBackup(ex, "RespaldoAutomatico");
                 }
                 catch (Exception ex)
                 {
@@ -636,7 +636,7 @@ namespace sistemaStock.Services
                   SqliteCorruptionHelper.RequiresDatabaseStop(ex))
             {
                 LogError("La base SQLite no pudo leerse durante el respaldo automático", ex);
-                App.HandleSqliteFailureDuringBackup(ex);
+                App.HandleSqliteFailureDuringBackup(ex, "RespaldoAutomatico");
                 return;
             }
             catch (BackupHelper.BackupStorageException ex)
