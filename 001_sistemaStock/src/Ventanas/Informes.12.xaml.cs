@@ -134,7 +134,7 @@ namespace sistemaStock.Ventanas
 
             PersistirFechasHistorial();
             // Fire-and-forget: exceptions from this search are not observed by this handler.
-            _ = BuscarHistorialAsync(trackMetrics: false, loadFiscalStatuses: false, applyFiscalFilters: false, origen: nameof(DpHistorial_SelectedDateChanged));
+            _ = BuscarHistorialAsync(null, reason: nameof(DpHistorial_SelectedDateChanged));
         }
 
         private async Task AplicarRangoHistorialAsync(DateTime desde, DateTime hasta)
@@ -161,7 +161,7 @@ namespace sistemaStock.Ventanas
             // Runs after suspension ends, so the temporary sale filters are fully cleared.
             LimpiarVentaFiltroTemporal();
             PersistirFechasHistorial();
-            await BuscarHistorialAsync(trackMetrics: false, origen: nameof(AplicarRangoHistorialAsync));
+            await BuscarHistorialAsync(null, reason: nameof(AplicarRangoHistorialAsync));
         }
 
         private async void BtnHistorialHoy_Click(object sender, RoutedEventArgs e)
@@ -207,11 +207,9 @@ namespace sistemaStock.Ventanas
                 await ShowVentaPdfAsync(
                     item.VentaId,
                     PdfHelper.TicketFormato.A4,
-                    imprimirDirecto: true,
-                    historialInvoiceNumber: item.NumeroInterno,
-                    historialFechaVenta: item.FechaOrden,
-                    abrirVisor: true,
-                    incluirTalleColor: Settings.Default.ModoIndumentaria && !item.EsPresupuesto);
+                    soloCopia: true,
+                    numeroInterno: item.NumeroInterno,
+                    fechaVentaOverride: item.FechaOrden);
             }
         }
 
@@ -311,7 +309,7 @@ namespace sistemaStock.Ventanas
             LimpiarVentaFiltroTemporal();
             RestablecerFiltrosHistorial(HistorialDesdeDefault, HistorialHastaDefault);
             PersistirFechasHistorial();
-            _ = BuscarHistorialAsync(trackMetrics: false, origen: nameof(BtnLimpiarFiltros_Click));
+            _ = BuscarHistorialAsync(null, reason: nameof(BtnLimpiarFiltros_Click));
         }
 
         private void BtnToggleFiltros_Click(object sender, RoutedEventArgs e)
@@ -526,11 +524,9 @@ namespace sistemaStock.Ventanas
             await ShowVentaPdfAsync(
                 sel.VentaId,
                 fmt,
-                imprimirDirecto: true,
-                historialInvoiceNumber: sel.NumeroInterno,
-                historialFechaVenta: sel.FechaOrden,
-                abrirVisor: true,
-                incluirTalleColor: Settings.Default.ModoIndumentaria && !sel.EsPresupuesto);
+                soloCopia: true,
+                numeroInterno: sel.NumeroInterno,
+                fechaVentaOverride: sel.FechaOrden);
 
             if (sender is ComboBox combo)
             {
@@ -628,12 +624,11 @@ namespace sistemaStock.Ventanas
                 await ShowVentaPdfAsync(
                     it.VentaId,
                     formato,
-                    abrirVisor: true,
-                    historialInvoiceNumber: it.NumeroInterno,
-                    historialFechaVenta: it.FechaOrden,
-                    incluirTalleColor: Settings.Default.ModoIndumentaria && !it.EsPresupuesto,
-                    historialItem: it,
-                    timingSw: sw);
+                    soloCopia: true,
+                    numeroInterno: it.NumeroInterno,
+                    fechaVentaOverride: it.FechaOrden,
+                    traceItem: it,
+                    traceStopwatch: sw);
             }
             finally
             {

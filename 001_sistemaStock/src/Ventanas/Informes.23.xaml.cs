@@ -122,10 +122,11 @@ namespace sistemaStock.Ventanas
                         CaptureHistorialFilter(),
                         _historialSortKey,
                         _historialSortDescending,
+                        Snapshot: null,
                         Sources: canSeeRemito
                             ? HistorialSources.All
                             : HistorialSources.Ventas,
-                        DocumentReference: _historialDocumentReference);
+                        OriginReference: _historialDocumentReference);
                 }
 
                 if (transition)
