@@ -360,7 +360,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
                 // A price typed in USD is converted to pesos with the sale rate before the line is
                 // built. Example: 10 at rate 900 gives 9000.
                 decimal p = SaleCurrency == "USD" ? dlg.Precio * SaleRate : dlg.Precio;
-                var vm = new VentaItemViewModel(dlg.ProductoName, p, dlg.Cantidad, ivaPercent: dlg.AlicuotaIvaPct, ivaGestionPercent: dlg.IvaGestionPorcentaje);
+                var vm = new VentaItemViewModel(dlg.ProductoName, p, dlg.Cantidad, alicuotaIvaPct: dlg.AlicuotaIvaPct, ivaGestionPorcentaje: dlg.IvaGestionPorcentaje);
                 vm.UpdateCurrency(SaleCurrency, SaleRate);
                 // Insert at 0 puts the new line at the top of the cart.
                 _carrito.Insert(0, vm);

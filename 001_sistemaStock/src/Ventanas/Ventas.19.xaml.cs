@@ -447,7 +447,7 @@ namespace sistemaStock.Ventanas
                 // rows.
                 if (descuento > 0.01m)
                 {
-                    var ajuste = new VentaItemViewModel(AjusteDescuentoLabel, -descuento);
+                    var ajuste = new VentaItemViewModel(AjusteDescuentoLabel, -descuento, 1m, 0m);
                     ajuste.UpdateCurrency(SaleCurrency, SaleRate);
                     // The discount row goes first and adds to the existing discount, while the
                     // surcharge row goes last.
@@ -464,7 +464,7 @@ namespace sistemaStock.Ventanas
 
                 if (recargo > 0.01m)
                 {
-                    var ajuste = new VentaItemViewModel(AjusteRecargoLabel, recargo);
+                    var ajuste = new VentaItemViewModel(AjusteRecargoLabel, recargo, 1m, 0m);
                     ajuste.UpdateCurrency(SaleCurrency, SaleRate);
                     _carrito.Add(ajuste);
                 }
