@@ -638,7 +638,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                 var detail = _inlinePriceEdit
                     ? "Elegí qué columnas querés ver. En este modo, la columna de precio permanece visible para poder editarla."
                     : "Elegí qué columnas querés ver en Ingreso múltiple.";
-                var window = new ColumnVisibilitySettingsWindow(options, detail, "Columnas de ingreso múltiple", allowResetWidths: true) { Owner = this };
+                var window = new ColumnVisibilitySettingsWindow(options, detail, "Columnas de ingreso múltiple", canResetWidths: true) { Owner = this };
                 if (window.ShowDialog() != true)
                     return;
 

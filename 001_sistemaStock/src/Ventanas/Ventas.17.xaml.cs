@@ -440,7 +440,7 @@ namespace sistemaStock.Ventanas
                     razonSocialDb,
                     documentoTexto,
                     solicitud.IdentificarCliente ? solicitud.Cliente.Domicilio : null,
-                    vendedor: App.CurrentUser?.Username,
+                    vendedorNombre: App.CurrentUser?.Username,
                     mostrarVendedor: sistemaStock.Helpers.UserRoleHelper.DebeMostrarVendedorEnComprobante(
                         App.CurrentUser?.Role),
                     emisorRazonSocial: emisorRazonSocial,

@@ -62,7 +62,7 @@ namespace sistemaStock.Ventanas
                     // Vino de un cobro con Point (otro TerminalId en la fila durable): se cancela la
                     // orden del lector y se crea la de QR bajo el MISMO OperationId. Point ya aprobado → no abrir
                     // QR (evita cobro duplicado); Point pendiente de revisión → no abrir QR y decirlo.
-                    QrSwitchResult sw = await coordinator.SwitchPointToQrAsync(request, reemplazarFilaTxBoundDbAsync: reemplazarFilaPoint).ConfigureAwait(true);
+                    QrSwitchResult sw = await coordinator.SwitchPointToQrAsync(request, beforeCreate: reemplazarFilaPoint).ConfigureAwait(true);
                     switch (sw.Outcome)
                     {
                         case QrSwitchOutcome.PointApproved:

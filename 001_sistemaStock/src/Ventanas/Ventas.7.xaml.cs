@@ -526,7 +526,7 @@ namespace sistemaStock.Ventanas
                     selections,
                     "Elegí qué columnas querés ver en el carrito de ventas.",
                     "Columnas del carrito",
-                    allowReset: true);
+                    canResetWidths: true);
 
                 var owner = Window.GetWindow(this);
                 if (owner != null)

@@ -198,7 +198,7 @@ namespace sistemaStock.Ventanas
                             ventaId: job.VentaId,
                             itemsCount: job.ItemsCount,
                             emitirFactura: false,
-                            imprimirTicket: job.ImprimirDespuesDeGenerar,
+                            imprimir: job.ImprimirDespuesDeGenerar,
                             formatoTicket: job.FormatoTicket,
                             etapa: job.ImprimirDespuesDeGenerar ? "GeneracionPdfNoFiscalSegundoPlanoConImpresion" : "GeneracionPdfNoFiscalSegundoPlano"));
                 }
@@ -396,7 +396,7 @@ namespace sistemaStock.Ventanas
                             ventaId: job.VentaId,
                             itemsCount: job.ItemsCount,
                             emitirFactura: true,
-                            imprimirTicket: job.ImprimirDespuesDeGenerar,
+                            imprimir: job.ImprimirDespuesDeGenerar,
                             formatoTicket: job.FormatoTicket,
                             etapa: job.ImprimirDespuesDeGenerar ? "GeneracionPdfFiscalSegundoPlanoConImpresion" : "GeneracionPdfFiscalSegundoPlano"));
                 }
@@ -482,7 +482,7 @@ namespace sistemaStock.Ventanas
                             ventaId,
                             itemsCount,
                             emitirFactura,
-                            imprimirTicket: true,
+                            imprimir: true,
                             formatoTicket: formatoTicket,
                             etapa: "ImpresionSegundoPlano"));
                 }
@@ -494,7 +494,7 @@ namespace sistemaStock.Ventanas
                             ventaId,
                             itemsCount,
                             emitirFactura,
-                            imprimirTicket: true,
+                            imprimir: true,
                             formatoTicket: formatoTicket,
                             etapa: "ImpresionSegundoPlano"));
                 }
