@@ -531,7 +531,7 @@ namespace sistemaStock.Ventanas
                     selections,
                     scopeDescription,
                     "Columnas de stock",
-                    enableWidthReset: true);
+                    canResetWidths: true);
 
                 var owner = Window.GetWindow(this);
                 if (owner != null)
@@ -652,7 +652,7 @@ namespace sistemaStock.Ventanas
                 // IVA is always offered last, whether or not a grid column exists for it.
                 columnasDisponibles.Add(BuildIvaExportColumn());
 
-                var dialog = new ExportDialog(columnasDisponibles, allowRangeFilter: true, allowSpecificFilter: true, useRangeTerminology: false, usePdfOrientationOptions: false)
+                var dialog = new ExportDialog(columnasDisponibles, mostrarFiltros: true, mostrarColumnas: true)
                 {
                     Owner = Window.GetWindow(this)
                 };
@@ -759,7 +759,7 @@ namespace sistemaStock.Ventanas
                                         colSelected,
                                         path,
                                         "Reporte de Stock",
-                                        usarOrientacionVertical: pdfVertical);
+                                        vertical: pdfVertical);
                                 }
 
                                 Dispatcher.Invoke(() =>

@@ -880,7 +880,7 @@ namespace sistemaStock.Ventanas
             try
             {
                 var db = _dbHelper ?? CreateStockDatabaseHelper(App.ServiceProvider?.GetService<IDatabaseHelper>() ?? new NullDatabaseHelper());
-                var preparation = await PrepareInlineEditAsync(producto, e.Column, textoEditado, db);
+                var preparation = await PrepareInlineEditAsync(producto, e.Column, textoEditado, db, CancellationToken.None);
 
                 if (!preparation.IsValid)
                 {
@@ -917,11 +917,11 @@ namespace sistemaStock.Ventanas
                     // sends -2.5 after weight rounding. Moving this below the apply step would
                     // make the delta zero.
                     var deltaCantidad = PesoHelper.AjustarAPeso(updated.Cantidad - producto.Cantidad);
-                    await db.SaveProductoConStockAsync(updated, deltaCantidad);
+                    await db.SaveProductoConStockAsync(updated, deltaCantidad, isUpdate: true);
                 }
                 else
                 {
-                    await db.SaveProductoAsync(updated);
+                    await db.SaveProductoAsync(updated, isUpdate: true);
                 }
 
                 // The in-memory product is updated only after the save succeeds, so a failed save
@@ -932,7 +932,7 @@ namespace sistemaStock.Ventanas
 
                 if (e.Column == colCantidad)
                 {
-                    await RefreshParentQuantityAfterVariantEditAsync(updated, db);
+                    await RefreshParentQuantityAfterVariantEditAsync(updated, db, CancellationToken.None);
                 }
 
                 // Invalidar contexto IA para que la próxima consulta use datos frescos

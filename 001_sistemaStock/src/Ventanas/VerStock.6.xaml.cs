@@ -159,7 +159,7 @@ namespace sistemaStock.Ventanas
                 }
 
                 updated.Categoria = nuevaCategoria;
-                return InlineEditPreparationResult.Changed(updated, invalidateQuickSearchCache: true);
+                return InlineEditPreparationResult.Changed(updated, refreshMetadata: true);
             }
 
             if (ReferenceEquals(column, colDato))
@@ -190,7 +190,7 @@ namespace sistemaStock.Ventanas
                 {
                     updated.NombreProveedor = null;
                     updated.ProveedorPredeterminadoID = null;
-                    return InlineEditPreparationResult.Changed(updated, invalidateQuickSearchCache: true);
+                    return InlineEditPreparationResult.Changed(updated, refreshMetadata: true);
                 }
 
                 Proveedor? proveedor = await db.GetProveedorPorNombreAsync(nombreProveedor, cancellationToken);
@@ -203,7 +203,7 @@ namespace sistemaStock.Ventanas
                 // grid shows the stored spelling and casing.
                 updated.NombreProveedor = proveedor.Nombre;
                 updated.ProveedorPredeterminadoID = proveedor.Id;
-                return InlineEditPreparationResult.Changed(updated, invalidateQuickSearchCache: true);
+                return InlineEditPreparationResult.Changed(updated, refreshMetadata: true);
             }
 
             if (ReferenceEquals(column, colCantidad))
@@ -916,8 +916,8 @@ namespace sistemaStock.Ventanas
                     "Stock",
                     "EliminarProducto",
                     "Producto eliminado desde menu contextual.",
-                    context: "OK",
-                    extra: BuildDeleteLogExtra(new[] { producto }, "MenuContextual", requested: 1, deleted: 0));
+                    resultado: "OK",
+                    extra: BuildDeleteLogExtra(new[] { producto }, "MenuContextual", eliminados: 1, errores: 0));
             }
             catch (Exception ex)
             {

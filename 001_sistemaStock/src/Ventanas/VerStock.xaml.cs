@@ -687,9 +687,9 @@ namespace sistemaStock.Ventanas
         private void GridProductos_Loaded(object sender, RoutedEventArgs e)
         {
             InitializeColumnOptions();
-            // saveIfMissing is false, so this load only applies saved column preferences and does
-            // not write defaults.
-            ApplyColumnPreferences(saveIfMissing: false);
+            // persistWidths is false, so this load only applies saved column preferences and does
+            // not reapply the grid layout.
+            ApplyColumnPreferences(persistWidths: false);
             // The snapshot is taken once the grid exists, so image loading can read column
             // visibility from background threads.
             RefreshImageColumnVisibilitySnapshot();
