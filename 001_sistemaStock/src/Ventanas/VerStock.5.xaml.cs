@@ -940,7 +940,7 @@ namespace sistemaStock.Ventanas
 
                 if (preparation.RefreshMetadata)
                 {
-                    _ = CargarMetadatosStockAsync();
+                    _ = LoadStockMetadataAsync();
                 }
                 _productEventService?.NotifyProductUpdated(updated.Id);
 

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using sistemaStock.Properties;
+using sistemaStock.Models;
 using sistemaStock.Services;
 using System.Windows;
 using System.Windows.Controls;
@@ -139,7 +140,7 @@ namespace sistemaStock.Ventanas
                     // state is checked again here instead of relying on the check made by the
                     // caller.
                     if (_isControlLoaded)
-                        _ = CargarMetadatosStockAsync();
+                        _ = LoadStockMetadataAsync();
                 },
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
@@ -575,8 +576,8 @@ namespace sistemaStock.Ventanas
             // values left over from an earlier load.
             if (enableVariants)
             {
-                _cachedVariantes1 = BuildVariantFilterValues(filterOptions.Variantes1, usarTallePorDefecto: true);
-                _cachedVariantes2 = BuildVariantFilterValues(filterOptions.Variantes2, usarTallePorDefecto: false);
+                _cachedVariantes1 = BuildVariantFilterValues(filterOptions.Variantes1, isVariant1: true);
+                _cachedVariantes2 = BuildVariantFilterValues(filterOptions.Variantes2, isVariant1: false);
             }
             else
             {
@@ -877,6 +878,181 @@ namespace sistemaStock.Ventanas
                 lblFiltroVariante2.Visibility = visibilidad;
             }
             if (cmbVariante2 != null) cmbVariante2.Visibility = visibilidad;
+        }
+
+        /// <summary>Versión del último pedido de opciones dependientes; uno más viejo se descarta.</summary>
+        private int _stockFilterOptionsSnapshotVersion;
+
+        /// <summary>Opciones de cada combo de filtro, armadas con lo elegido en los demás.</summary>
+        private sealed record FilterOptionsSnapshot(
+            List<string> Categorias,
+            List<string> Proveedores,
+            List<string> Variantes1,
+            List<string> Variantes2);
+
+        /// <summary>Toma de los controles los filtros elegidos (un combo sin selección no filtra).</summary>
+        private void CaptureFilterStateFromControls()
+        {
+            _filterCategoria = cmbCategoria?.SelectedItem as string;
+            _filterProveedor = cmbProveedor?.SelectedItem as string;
+            _filterVariante1 = cmbVariante1?.SelectedItem as string;
+            _filterVariante2 = cmbVariante2?.SelectedItem as string;
+            _filterOcultarSinStock = chkOcultarSinStock?.IsChecked == true;
+            _filterTerm = txtBusqueda?.Text?.Trim() ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Carga los combos con las listas en caché y vuelve a marcar lo elegido si sigue en la lista;
+        /// mientras tanto sus eventos no disparan recargas.
+        /// </summary>
+        private void CargarCombosFiltros()
+        {
+            var inicializando = _initializing;
+            _initializing = true;
+            try
+            {
+                LlenarComboFiltro(cmbCategoria, _cachedCategorias, _filterCategoria);
+                LlenarComboFiltro(cmbProveedor, _cachedProveedores, _filterProveedor);
+                LlenarComboFiltro(cmbVariante1, _cachedVariantes1, _filterVariante1);
+                LlenarComboFiltro(cmbVariante2, _cachedVariantes2, _filterVariante2);
+            }
+            finally
+            {
+                _initializing = inicializando;
+            }
+        }
+
+        private static void LlenarComboFiltro(ComboBox combo, List<string> valores, string seleccion)
+        {
+            if (combo == null)
+                return;
+            combo.ItemsSource = valores;
+            combo.SelectedItem = string.IsNullOrWhiteSpace(seleccion)
+                ? null
+                : valores?.FirstOrDefault(v => string.Equals(v, seleccion, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Valores distintos y sin vacíos. Los del primer atributo (talles) van en orden numérico
+        /// cuando son números (38, 40, 42) y después los de texto; los del segundo, alfabéticos.
+        /// </summary>
+        private static List<string> BuildVariantFilterValues(IEnumerable<string> valores, bool isVariant1)
+        {
+            var distintos = (valores ?? Enumerable.Empty<string>())
+                .Where(v => !string.IsNullOrWhiteSpace(v))
+                .Select(v => v.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase);
+            if (!isVariant1)
+                return distintos.OrderBy(v => v, StringComparer.CurrentCultureIgnoreCase).ToList();
+
+            return distintos
+                .OrderBy(v => decimal.TryParse(v, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out _) ? 0 : 1)
+                .ThenBy(v => decimal.TryParse(v, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : 0m)
+                .ThenBy(v => v, StringComparer.CurrentCultureIgnoreCase)
+                .ToList();
+        }
+
+        /// <summary>
+        /// Consulta de todas las filas con la búsqueda y los filtros actuales, salvo los de los combos,
+        /// que se pasan aparte para dejar afuera el del propio combo.
+        /// </summary>
+        private StockPageQuery BuildFilterOptionsQuery(string categoria, string proveedor, string variante1, string variante2)
+        {
+            return new StockPageQuery
+            {
+                SearchTerm = _filterTerm,
+                Categoria = categoria,
+                Proveedor = proveedor,
+                Variante1 = variante1,
+                Variante2 = variante2,
+                OcultarSinStock = _filterOcultarSinStock,
+                ListaPrecioFiltroId = _listaPrecioFiltroId,
+                MostrarDesglose = _mostrarDesglose,
+                PageSize = 0,
+                PageNumber = 1,
+                IncludeAllRows = true
+            };
+        }
+
+        /// <summary>
+        /// Lee las opciones de cada combo sin su propio filtro, así elegir un valor no deja su combo
+        /// con una sola entrada. null si se canceló, no hay base o falló la lectura.
+        /// </summary>
+        private async Task<FilterOptionsSnapshot> LoadDependentFilterOptionsSnapshotAsync()
+        {
+            var db = _dbHelper;
+            if (db == null || db is NullDatabaseHelper)
+                return null;
+
+            try
+            {
+                _dependentFilterCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+
+            var cts = new CancellationTokenSource();
+            _dependentFilterCts = cts;
+            var ct = cts.Token;
+            bool variantes = VariantModeHelper.AreVariantsEnabled();
+            try
+            {
+                var tCats = db.GetStockExportItemsAsync(BuildFilterOptionsQuery(null, _filterProveedor, _filterVariante1, _filterVariante2), ct);
+                var tProvs = db.GetStockExportItemsAsync(BuildFilterOptionsQuery(_filterCategoria, null, _filterVariante1, _filterVariante2), ct);
+                var tV1 = variantes
+                    ? db.GetStockExportItemsAsync(BuildFilterOptionsQuery(_filterCategoria, _filterProveedor, null, _filterVariante2), ct)
+                    : Task.FromResult(new List<Producto>());
+                var tV2 = variantes
+                    ? db.GetStockExportItemsAsync(BuildFilterOptionsQuery(_filterCategoria, _filterProveedor, _filterVariante1, null), ct)
+                    : Task.FromResult(new List<Producto>());
+                await Task.WhenAll(tCats, tProvs, tV1, tV2);
+                ct.ThrowIfCancellationRequested();
+
+                return new FilterOptionsSnapshot(
+                    BuildDistinctFilterValues(tCats.Result, p => p.Categoria),
+                    BuildDistinctFilterValues(tProvs.Result, p => p.NombreProveedor),
+                    BuildVariantFilterValues(tV1.Result.Select(p => p.Talle), isVariant1: true),
+                    BuildVariantFilterValues(tV2.Result.Select(p => p.Color), isVariant1: false));
+            }
+            catch (OperationCanceledException)
+            {
+                return null;
+            }
+            catch (Exception ex)
+            {
+                AppLog.Advertencia("Stock", "FiltrosDependientes", "No se pudieron actualizar las opciones de los filtros.", "WARN",
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
+                return null;
+            }
+            finally
+            {
+                if (ReferenceEquals(_dependentFilterCts, cts))
+                    _dependentFilterCts = null;
+                cts.Dispose();
+            }
+        }
+
+        /// <summary>Reemplaza las listas en caché con las nuevas opciones y recarga los combos.</summary>
+        private void ApplyDependentFilterOptionsSnapshot(FilterOptionsSnapshot snapshot)
+        {
+            if (snapshot == null)
+                return;
+
+            _cachedCategorias = snapshot.Categorias;
+            _cachedProveedores = snapshot.Proveedores;
+            if (VariantModeHelper.AreVariantsEnabled())
+            {
+                _cachedVariantes1 = snapshot.Variantes1;
+                _cachedVariantes2 = snapshot.Variantes2;
+            }
+            else
+            {
+                _cachedVariantes1 = new List<string>();
+                _cachedVariantes2 = new List<string>();
+            }
+
+            CargarCombosFiltros();
         }
     }
 }
