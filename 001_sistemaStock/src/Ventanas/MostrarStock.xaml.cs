@@ -335,7 +335,7 @@ public partial class VerStock : UserControl
         {
             // The quick-search cache is cleared even while the view is not loaded. Only the grid
             // reload waits until the control is loaded.
-            this.InvalidateQuickSearchCache(rebuildInBackground: true);
+            this.InvalidateQuickSearchCache(warmAfterLoad: true);
             if (this._isControlLoaded)
                 await this.CargarProductosAsync(reloadFilterOptions: true, prioritizeGridResponse: false);
         });

@@ -159,7 +159,7 @@ namespace sistemaStock.Ventanas
             // the reuse path and makes any soft-refresh age check pass.
             _pendingExternalRefresh = true;
             _lastSuccessfulLoadUtc = DateTime.MinValue;
-            InvalidateQuickSearchCache(clearSourceRows: true);
+            InvalidateQuickSearchCache();
 
             // When the control is not loaded, no reload happens here; the pending flag makes the
             // next Loaded event do the full load.
@@ -1053,6 +1053,171 @@ namespace sistemaStock.Ventanas
             }
 
             CargarCombosFiltros();
+        }
+
+        /// <summary>Si después de la próxima carga completa se vuelve a armar el caché de búsqueda rápida.</summary>
+        private bool _quickSearchWarmAfterLoad = true;
+
+        /// <summary>Filtros (sin el texto buscado) con los que se armó el caché de búsqueda rápida.</summary>
+        private string _quickSearchCacheFiltersKey;
+
+        /// <summary>
+        /// Descarta el caché de búsqueda rápida (y su armado en curso). Con
+        /// <paramref name="warmAfterLoad"/> se vuelve a armar después de la próxima carga.
+        /// </summary>
+        private void InvalidateQuickSearchCache(bool warmAfterLoad = true)
+        {
+            try
+            {
+                _quickSearchCacheCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+
+            _quickSearchCacheCts = null;
+            _quickSearchSourceProducts = null;
+            _quickSearchCacheFiltersKey = null;
+            _quickSearchCacheLoading = false;
+            _quickSearchCacheVersion++;
+            _quickSearchWarmAfterLoad = warmAfterLoad;
+        }
+
+        /// <summary>Hay que armar el caché: no existe, no se está armando y la grilla pagina.</summary>
+        private bool CanUseQuickSearchCache()
+            => _quickSearchWarmAfterLoad
+               && !_quickSearchCacheLoading
+               && _quickSearchSourceProducts == null
+               && _rowsPerPage > 0
+               && _dbHelper != null
+               && _dbHelper is not NullDatabaseHelper;
+
+        private static string QuickSearchFiltersKey(StockPageQuery query)
+            => string.Join("|",
+                query.Categoria ?? string.Empty,
+                query.Proveedor ?? string.Empty,
+                query.Variante1 ?? string.Empty,
+                query.Variante2 ?? string.Empty,
+                query.OcultarSinStock ? "1" : "0",
+                query.ListaPrecioFiltroId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
+                query.MostrarDesglose ? "1" : "0",
+                ((int)query.SortField).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                query.SortDescending ? "1" : "0");
+
+        /// <summary>
+        /// Pasado un momento sin otras cargas, lee en segundo plano todas las filas de los filtros
+        /// actuales (sin el texto buscado), para que tipear en la búsqueda responda sin ir a la base.
+        /// </summary>
+        private void ScheduleQuickSearchCacheWarmup(int loadGeneration)
+        {
+            var db = _dbHelper;
+            var version = _quickSearchCacheVersion;
+            var query = BuildCurrentStockQuery(includeAllRows: true);
+            query.SearchTerm = string.Empty;
+            var filtersKey = QuickSearchFiltersKey(query);
+            var cts = new CancellationTokenSource();
+            _quickSearchCacheCts = cts;
+            _quickSearchCacheLoading = true;
+
+            _ = Task.Run(async () =>
+            {
+                List<Producto> filas = null;
+                try
+                {
+                    await Task.Delay(QuickSearchCacheWarmupDelayMs, cts.Token);
+                    filas = await db.GetStockExportItemsAsync(query, cts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    AppLog.Advertencia("Stock", "CacheBusquedaRapida", "No se pudo armar el caché de búsqueda rápida.", "WARN",
+                        extra: new Dictionary<string, string>
+                        {
+                            ["Error"] = ex.Message,
+                            ["LoadGeneration"] = loadGeneration.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                        });
+                }
+
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    // Un caché invalidado mientras se leía no se guarda.
+                    if (filas != null && version == _quickSearchCacheVersion)
+                    {
+                        _quickSearchSourceProducts = filas;
+                        _quickSearchCacheFiltersKey = filtersKey;
+                    }
+
+                    if (ReferenceEquals(_quickSearchCacheCts, cts))
+                    {
+                        _quickSearchCacheCts = null;
+                        _quickSearchCacheLoading = false;
+                    }
+
+                    cts.Dispose();
+                });
+            });
+        }
+
+        /// <summary>
+        /// Resuelve la búsqueda en memoria cuando el caché corresponde a los filtros actuales: cada
+        /// palabra tiene que aparecer (sin distinguir mayúsculas ni acentos) en el artículo, la marca,
+        /// el código, la categoría o las variantes. Devuelve false si hay que consultar la base.
+        /// </summary>
+        private bool TryApplyQuickSearchFromCache()
+        {
+            var cache = _quickSearchSourceProducts;
+            if (cache == null || _rowsPerPage <= 0 || _inlineEditInProgress)
+                return false;
+
+            var query = BuildCurrentStockQuery();
+            var termino = query.SearchTerm ?? string.Empty;
+            query.SearchTerm = string.Empty;
+            if (!string.Equals(QuickSearchFiltersKey(query), _quickSearchCacheFiltersKey, StringComparison.Ordinal))
+                return false;
+
+            var compare = System.Globalization.CultureInfo.CurrentCulture.CompareInfo;
+            const System.Globalization.CompareOptions opciones = System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.IgnoreNonSpace;
+            bool Contiene(string texto, string palabra) => !string.IsNullOrEmpty(texto) && compare.IndexOf(texto, palabra, opciones) >= 0;
+            var palabras = termino.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var filtradas = cache
+                .Where(p => palabras.All(w =>
+                    Contiene(p.Articulo, w) || Contiene(p.Marca, w) || Contiene(p.CodigoBarra, w) ||
+                    Contiene(p.Categoria, w) || Contiene(p.Talle, w) || Contiene(p.Color, w)))
+                .ToList();
+
+            _filteredItemsCount = filtradas.Count;
+            _totalPages = _filteredItemsCount == 0 ? 1 : Math.Max(1, (int)Math.Ceiling(_filteredItemsCount / (double)_rowsPerPage));
+            _currentPage = Math.Clamp(_currentPage, 1, _totalPages);
+            var pagina = filtradas.Skip((_currentPage - 1) * _rowsPerPage).Take(_rowsPerPage).ToList();
+            foreach (var producto in pagina)
+            {
+                if (_selectedProductsById.TryGetValue(producto.Id, out var seleccionado))
+                {
+                    producto.IsSelected = true;
+                    _selectedProductsById[producto.Id] = MergeSelectionSnapshot(seleccionado, producto);
+                }
+                else
+                {
+                    producto.IsSelected = false;
+                }
+            }
+
+            _currentSourceProducts.Clear();
+            _currentSourceProducts.AddRange(filtradas);
+            _pagedProducts.ReplaceRange(pagina);
+            EnforceDefaultDescendingSort();
+            UpdatePaginationUi();
+            return true;
+        }
+
+        /// <summary>La búsqueda se aplica cuando se deja de tipear; primero se intenta con el caché.</summary>
+        private void SearchDebounce_Tick(object sender, EventArgs e)
+        {
+            _searchDebounce.Stop();
+            _filterTerm = txtBusqueda?.Text?.Trim() ?? string.Empty;
+            RefreshPagedResults(resetPage: true, prioritizeGridResponse: true);
         }
     }
 }
