@@ -174,7 +174,7 @@ namespace sistemaStock.Helpers
                                 // CUIT from the sale wins; the configured number is used only when
                                 // positive, so zero means not configured; the result keeps digits
                                 // only.
-                                string emisorCuit = NormalizarSoloDigitos(PrimerValorNoVacio(
+                                string emisorCuit = AfipReceptorValidacion.SoloDigitos(PrimerValorNoVacio(
                                     datos.EmisorCuit,
                                     Properties.Settings.Default.CuitEmisor > 0
                                         ? Properties.Settings.Default.CuitEmisor.ToString()
@@ -308,8 +308,8 @@ namespace sistemaStock.Helpers
                                             t.Cell().Text(text =>
                                             {
                                                 var itemParts = BuildTicketItemDescriptionParts(it);
-                                                string mainText = itemParts.mainText;
-                                                string barcodeText = itemParts.barcodeText;
+                                                string mainText = itemParts.Titulo;
+                                                string barcodeText = itemParts.Codigo;
 
                                                 if (!string.IsNullOrWhiteSpace(mainText))
                                                     text.Span(mainText).FontSize(rowFont);
@@ -355,8 +355,8 @@ namespace sistemaStock.Helpers
                                                     ? string.Empty
                                                     : it.ProductoId.ToString(CultureInfo.InvariantCulture);
                                             var itemParts = BuildTicketItemDescriptionParts(it);
-                                            string mainText = itemParts.mainText;
-                                            string barcodeText = itemParts.barcodeText;
+                                            string mainText = itemParts.Titulo;
+                                            string barcodeText = itemParts.Codigo;
                                             detalle.Item()
                                                 .PaddingVertical(Mm(0.8f))
                                                 .Column(itemColumn =>

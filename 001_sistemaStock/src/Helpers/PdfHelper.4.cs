@@ -466,7 +466,7 @@ namespace sistemaStock.Helpers
                         p.ContinuousSize(spec.WidthMm);
                     }
                     p.Margin(spec.Margin);
-                    p.DefaultTextStyle(t => t.FontSize(spec.FontSize).SemiBold());
+                    p.DefaultTextStyle(t => t.FontSize(spec.FontPt).SemiBold());
                     // A4 replaces the margin from the spec with fixed 15 mm margins on all sides.
                     // This has to come after p.Margin, otherwise the spec margin would win.
                     if (formato == PdfHelper.TicketFormato.A4)
@@ -657,14 +657,14 @@ namespace sistemaStock.Helpers
                         {
                             col.Item().Text($"{"Import. Bonif/Desc:",-23} {CurrencyFormatter.Format((decimal)descuentosConv, moneda),16}")
                                .FontFamily("Lucida Console")
-                               .FontSize(spec.FontSize + 1);
+                               .FontSize(spec.FontPt + 1);
                         }
 
                         if (decimal.Round(recargoConv, 2, MidpointRounding.AwayFromZero) > 0m)
                         {
                             col.Item().Text($"{"Import. Recargo:",-23} {CurrencyFormatter.Format((decimal)recargoConv, moneda),16}")
                                .FontFamily("Lucida Console")
-                               .FontSize(spec.FontSize + 1);
+                               .FontSize(spec.FontPt + 1);
                         }
 
                         // Si hay conversión de moneda, mostramos el total en la moneda seleccionada
@@ -674,14 +674,14 @@ namespace sistemaStock.Helpers
                             // symbol. The local total is printed as a bare number.
                             col.Item().Text($"{"TOTAL:",-20} {SymbolMonedaPdfFonts.agregarSymbol(moneda)}{subtotalConv,16:0.00}")
                                .FontFamily("Lucida Console")
-                               .FontSize(spec.FontSize + 3)
+                               .FontSize(spec.FontPt + 3)
                                .Bold();
                         }
                         else
                         {
                             col.Item().Text($"{"TOTAL:",-20} {subtotalConv,16:0.00}")
                                .FontFamily("Lucida Console")
-                               .FontSize(spec.FontSize + 3)
+                               .FontSize(spec.FontPt + 3)
                                .Bold();
                         }
 
@@ -694,10 +694,10 @@ namespace sistemaStock.Helpers
 
                             col.Item().Text($"{"RATE:",-20} ${tasa,16:0.00}")
                                .FontFamily("Lucida Console")
-                               .FontSize(spec.FontSize + 2);
+                               .FontSize(spec.FontPt + 2);
                             col.Item().Text($"{"Total $:",-20} ${subtotalPesos,16:0.00}")
                                .FontFamily("Lucida Console")
-                               .FontSize(spec.FontSize + 2);
+                               .FontSize(spec.FontPt + 2);
                         }
 
                         col.Item().Height(8);

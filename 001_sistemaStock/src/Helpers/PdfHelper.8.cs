@@ -244,18 +244,18 @@ namespace sistemaStock.Helpers
                          // ------------------------------------------------------------------------------------
                          // Totales
                          // ------------------------------------------------------------------------------------
-                         decimal subVal  = itemsList.Where(x => x.TasaIva <= 0).Sum(x => x.Importe);
+                         decimal subVal  = itemsList.Where(x => x.AlicuotaIva <= 0).Sum(x => x.Importe);
                          // A positive global discount wins and is rounded half away from zero. For
                          // example, 12.345 becomes 12.35. If it is zero or negative, the discount
-                         // comes from item rows marked with TasaIva -9999 instead.
+                         // comes from item rows marked with AlicuotaIva -9999 instead.
                          decimal descVal = (descuentoGlobal > 0)
                              ? Math.Round(descuentoGlobal, 2, MidpointRounding.AwayFromZero)
-                             : itemsList.Where(x => x.TasaIva == -9999).Sum(x => x.Importe);
+                             : itemsList.Where(x => x.AlicuotaIva == -9999).Sum(x => x.Importe);
                          // Same rule as the discount, for surcharges. A positive global value
-                         // wins; otherwise rows marked with TasaIva -9998 are summed.
+                         // wins; otherwise rows marked with AlicuotaIva -9998 are summed.
                          decimal recVal  = (recargoGlobal > 0)
                              ? Math.Round(recargoGlobal, 2, MidpointRounding.AwayFromZero)
-                             : itemsList.Where(x => x.TasaIva == -9998).Sum(x => x.Importe);
+                             : itemsList.Where(x => x.AlicuotaIva == -9998).Sum(x => x.Importe);
                          // Clamped at zero, so a discount larger than subtotal plus surcharge
                          // never prints a negative amount to pay.
                          decimal totalApagarImporte = Math.Max(0m, subVal - descVal + recVal);
@@ -275,12 +275,12 @@ namespace sistemaStock.Helpers
 
                          // Listas convertidas para mantener paridad línea a línea
                          var subtotalesConv = itemsList
-                             .Where(x => x.TasaIva <= 0)
+                             .Where(x => x.AlicuotaIva <= 0)
                              .Select(x => x.Importe)
                              .ToList();
 
                          var descuentosConv = itemsList
-                             .Where(x => x.TasaIva == -9999)
+                             .Where(x => x.AlicuotaIva == -9999)
                              .Select(x => x.Importe)
                              .ToList();
                          // If there are no discount rows but a global discount applies, one entry
@@ -292,7 +292,7 @@ namespace sistemaStock.Helpers
                          }
 
                          var recargosConv = itemsList
-                             .Where(x => x.TasaIva == -9998)
+                             .Where(x => x.AlicuotaIva == -9998)
                              .Select(x => x.Importe)
                          .ToList();
                          // Same fallback for surcharges: with no -9998 rows, the rounded global
