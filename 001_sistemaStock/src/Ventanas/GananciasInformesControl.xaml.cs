@@ -1913,8 +1913,8 @@ namespace sistemaStock.Ventanas
                 else
                 {
                     GananciasExportacion.GuardarPdf(ruta, _reporte, Cultura, AgrupacionElegida(),
-                        sucursalElegida: pnlSucursal.Visibility == Visibility.Visible ? sucursalTexto : null,
-                        enVertical: elegir.PdfEnVertical);
+                        sucursal: pnlSucursal.Visibility == Visibility.Visible ? sucursalTexto : null,
+                        vertical: elegir.PdfEnVertical);
                 }
 
                 // Opening is offered only after the file was written. A failure jumps to the catch
