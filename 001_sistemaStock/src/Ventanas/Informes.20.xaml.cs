@@ -17,6 +17,13 @@ namespace sistemaStock.Ventanas
             public long? VentaOrigenId { get; init; }
             public long? RemitoOrigenId { get; init; }
             /// <summary>
+            /// Offline sync ids of the linked documents, kept so that after a cloud/local switch the
+            /// ids above can be checked against the same documents.
+            /// </summary>
+            public string VentaOfflineSyncId { get; init; }
+            public string VentaOrigenOfflineSyncId { get; init; }
+            public string RemitoOrigenOfflineSyncId { get; init; }
+            /// <summary>
             /// "TODAS" is the all-currencies marker; the other text filters use an empty string for
             /// no filter.
             /// </summary>

@@ -139,15 +139,16 @@ namespace sistemaStock.Ventanas
 
                 // Each id is resolved separately against its own table and linked value; ids that
                 // are missing go to the resolver as they are.
+                var rebind = new HistorialRebindScope { db = db, token = token };
                 return query with
                 {
                     TransitionFrom = null,
                     OriginReference = null,
                     Filter = filter with
                     {
-                        VentaId = await ResolverIdVinculadoAsync(db, "Ventas", filter.VentaId, value.Sale, token),
-                        VentaOrigenId = await ResolverIdVinculadoAsync(db, "Ventas", filter.VentaOrigenId, value.OriginSale, token),
-                        RemitoOrigenId = await ResolverIdVinculadoAsync(db, "Remitos", filter.RemitoOrigenId, value.Remito, token)
+                        VentaId = await rebind.RebindIdAsync("Ventas", filter.VentaId, value.Sale),
+                        VentaOrigenId = await rebind.RebindIdAsync("Ventas", filter.VentaOrigenId, value.OriginSale),
+                        RemitoOrigenId = await rebind.RebindIdAsync("Remitos", filter.RemitoOrigenId, value.Remito)
                     }
                 };
             }
