@@ -15,9 +15,7 @@ using System.Security.Principal;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Globalization;
-using sistemaStock.ViewModels;
 using sistemaStock.Models;
-using sistemaStock.Stores;
 using sistemaStock.Services;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Wpf;
@@ -25,7 +23,7 @@ using System.Collections.Specialized;
 
 internal class NullGeminiService : IGeminiService
 {
-    public Task<QueryResult> GenerateContentAsync(
+    public Task<QueryResult> ProcesarConsultaAsync(
         string consulta,
         CancellationToken cancellationToken = default,
         string previousContext = null)
