@@ -1,7 +1,7 @@
 using System.Globalization;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Ventanas.Facturas;
+using static sistemaStock.Ventanas.Facturas;
 
 namespace sistemaStock.Helpers
 {
@@ -25,13 +25,12 @@ namespace sistemaStock.Helpers
             // aún no tenemos FechaHoraEmision, dejamos null
             return new AfipFacturaResponse
                 (
-                    Success: true,
+                    Ok: true,
                     Resultado: "A",
-                    NroCbte: vm.NroCbte.GetValueOrDefault(),
+                    NumeroCbteGenerado: vm.NroCbte.GetValueOrDefault(),
                     Cae: vm.Cae,
-                    FechaCae: fechaCae,        // 👈 sigue null si no viene info
-                    ObservacionResumen: null,
-                    EsObservado: false
+                    VtoCae: fechaCae,        // 👈 sigue null si no viene info
+                    ErrorMsg: null
                 );
         }
 
@@ -50,15 +49,14 @@ namespace sistemaStock.Helpers
 
             return new AfipFacturaResponse
                 (
-                    Success: ok,
-                    ObservacionResumen: ok ? null : f.Observaciones,
-                    NroCbte: f.NroCbte ?? 0,
+                    Ok: ok,
+                    ErrorMsg: ok ? null : f.Observaciones,
+                    NumeroCbteGenerado: f.NroCbte ?? 0,
                     Cae: f.Cae,
-                    FechaCae: fechaCae,
+                    VtoCae: fechaCae,
                     Resultado: f.Resultado,
-                    EsObservado: false,
-                    TotalCbte: f.TotalCbte,
-                    PtoVta: f.PtoVta
+                    ImporteTotalAutorizado: f.TotalCbte,
+                    PuntoVentaAutorizado: f.PtoVta
                 );
         }
         /// <summary>
@@ -208,15 +206,14 @@ namespace sistemaStock.Helpers
 
             return new AfipFacturaResponse
             (
-                Success: true,
-                ObservacionResumen: null,
-                NroCbte: f.NroCbte ?? 0,
+                Ok: true,
+                ErrorMsg: null,
+                NumeroCbteGenerado: f.NroCbte ?? 0,
                 Cae: f.Cae,
-                FechaCae: fechaCae,
+                VtoCae: fechaCae,
                 Resultado: f.Resultado ?? "A",
-                EsObservado: false,
-                TotalCbte: f.TotalCbte,
-                PtoVta: f.PtoVta
+                ImporteTotalAutorizado: f.TotalCbte,
+                PuntoVentaAutorizado: f.PtoVta
 
             );
         }
