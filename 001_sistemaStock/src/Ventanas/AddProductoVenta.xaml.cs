@@ -1298,7 +1298,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                         Color = productoSeleccionado.Color ?? string.Empty,
                         SucursalId = GetScopedProductosSucursalId()
                     },
-                    caller: "ObtenerStockVisibleActualAsync") ?? 0m;
+                    operationName: "ObtenerStockVisibleActualAsync") ?? 0m;
             }
 
             if (!string.IsNullOrWhiteSpace(productoSeleccionado.CodigoBarra))
@@ -1312,7 +1312,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                 return await _dbHelper.ExecuteScalarAsync<decimal?>(
                     sqlCodigo,
                     new { CodigoBarra = productoSeleccionado.CodigoBarra, SucursalId = GetScopedProductosSucursalId() },
-                    caller: "ObtenerStockVisibleActualAsync") ?? 0m;
+                    operationName: "ObtenerStockVisibleActualAsync") ?? 0m;
             }
 
             var sucursalClauseArticulo = ProductosSucursalClause();
@@ -1333,7 +1333,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                     Categoria = productoSeleccionado.Categoria ?? string.Empty,
                     SucursalId = GetScopedProductosSucursalId()
                 },
-                caller: "ObtenerStockVisibleActualAsync");
+                operationName: "ObtenerStockVisibleActualAsync");
 
             return total ?? 0m;
         }

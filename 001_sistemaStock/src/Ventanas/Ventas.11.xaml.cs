@@ -81,7 +81,7 @@ namespace sistemaStock.Ventanas
             }
             catch (Exception ex)
             {
-                ErrorReportHelper.ShowError(ex, "No se pudo preparar 'Agregar Producto'.", "Error UI", showToUser: false);
+                ErrorReportHelper.ShowError(ex, "No se pudo preparar 'Agregar Producto'.", "Error UI", mostrarUsuario: false);
                 AppLog.Error("Ventas", "IngresoMultiple", "Error preparando agregar producto.", ex, "FALLA");
             }
             finally
@@ -265,7 +265,7 @@ namespace sistemaStock.Ventanas
                 var sqlRefreshSucursal = sqlRefresh + (string.IsNullOrWhiteSpace(sucursalClause) ? string.Empty : " AND " + sucursalClause);
                 var refrescados = await _dbHelper.QueryAsync<Producto>(sqlRefreshSucursal,
                     new { Ids = ids, SucursalId = GetScopedProductosSucursalId() },
-                    methodName: nameof(AgregarProductoFIFOAsync));
+                    operationName: nameof(AgregarProductoFIFOAsync));
 
                 foreach (var pRef in refrescados)
                 {

@@ -238,7 +238,7 @@ namespace sistemaStock.Ventanas
                     _dbHelper,
                     (db, ct) => db.GetListasPreciosAsync(ct),
                     "Ventas.ListasPrecios",
-                    cloudTimeoutMs: 2500);
+                    timeoutMs: 2500);
                 _listasPrecios = PrecioListaHelper.NormalizeListas(listasPrecios).ToList();
                 // An Orden of 0 means unset, and the Id is used as the sort key instead. For
                 // example, list Id 3 with Orden 0 sorts as 3 and list Id 2 with Orden 5 sorts as
