@@ -510,7 +510,7 @@ namespace sistemaStock.Ventanas
             var (widthMm, heightMm) = FitLabelSizeMm();
             int dpi = Settings.Default.BarcodeDpi > 0 ? Settings.Default.BarcodeDpi : 203;
             // El alto del código de barras se calcula sobre la parte imprimible del papel.
-            int maxImageHeight = MmToDiu(heightMm * PrintableRatio);
+            int maxImageHeight = (int)Math.Round(MmToDiu(heightMm * PrintableRatio));
 
             var cursorPrevio = Mouse.OverrideCursor;
             Mouse.OverrideCursor = Cursors.Wait;

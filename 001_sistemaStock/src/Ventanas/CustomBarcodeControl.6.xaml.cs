@@ -345,7 +345,7 @@ namespace sistemaStock.Ventanas
 			var details = new StackPanel();
 			foreach (var (item, issues) in problems)
 			{
-				details.Children.Add(Wrap(
+				details.Children.Add(CreateWarningText(
 					FitLineText(item, issues),
 					"FitLine",
 					11.756,
@@ -354,7 +354,7 @@ namespace sistemaStock.Ventanas
 			}
 
 			var body = new StackPanel();
-			body.Children.Add(Wrap(
+			body.Children.Add(CreateWarningText(
 				FitSummaryText(problems.Count),
 				"FitSummary",
 				12.825,
@@ -371,7 +371,7 @@ namespace sistemaStock.Ventanas
 				VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
 				Content = details
 			});
-			body.Children.Add(Wrap(
+			body.Children.Add(CreateWarningText(
 				"Podés imprimir igual, pero conviene revisar esas etiquetas.",
 				"FitDetail",
 				11.756,

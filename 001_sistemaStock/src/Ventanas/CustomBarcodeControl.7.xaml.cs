@@ -122,10 +122,9 @@ namespace sistemaStock.Ventanas
                 e.PropertyName == nameof(Settings.LabelGap) ||
                 e.PropertyName == nameof(Settings.BarcodeA4Grid))
             {
-                // While an A4 custom value is being edited, the preview is not rebuilt inside
-                // SyncA4Grid and a deferred refresh is queued instead, so each keystroke does not
-                // redraw.
-                SyncA4Grid(suppressPreview: _editingA4Custom == 0);
+                // While an A4 custom value is being edited, SyncA4Grid does not reload the boxes
+                // from the stored grid, so what is being typed is not overwritten.
+                SyncA4Grid(refreshFields: _editingA4Custom == 0);
                 if (e.PropertyName == nameof(Settings.BarcodeMediaMode))
                 {
                     UpdatePreview();

@@ -162,6 +162,26 @@ public partial class CustomBarcodeControl : UserControl
 
         public event EventHandler? SelectedChanged;
 
+        /// <summary>
+        /// El historial de impresión indica que conviene reimprimir la etiqueta: nunca se imprimió o
+        /// cambió el precio desde la última vez.
+        /// </summary>
+        public bool MostrarSoloNuevaImpresion
+        {
+            get => _mostrarSoloNuevaImpresion;
+            private set
+            {
+                if (_mostrarSoloNuevaImpresion == value) return;
+                _mostrarSoloNuevaImpresion = value;
+                OnProp(nameof(MostrarSoloNuevaImpresion));
+            }
+        }
+        private bool _mostrarSoloNuevaImpresion;
+
+        /// <summary>Vuelve a consultar el historial para saber si hay que reimprimir.</summary>
+        internal void RefreshReprintBadge(LabelPrintHistoryStore history)
+            => MostrarSoloNuevaImpresion = history != null && history.NeedsReprint(this);
+
         /// <summary>Lista activa del producto. Por defecto Venta 1.</summary>
         public int SelectedListaPrecioId
         {

@@ -552,8 +552,8 @@ namespace sistemaStock.Ventanas
                 CancellationToken.None,
                 2500);
             // A null result leaves empty filter lists rather than null ones.
-            _catalogCategories = options?.Categorias ?? Array.Empty<string>();
-            _catalogBrands = options?.Marcas ?? Array.Empty<string>();
+            _catalogCategories = (IReadOnlyList<string>)options?.Categorias ?? Array.Empty<string>();
+            _catalogBrands = (IReadOnlyList<string>)options?.Marcas ?? Array.Empty<string>();
             _filterOptionsDirty = false;
         }
     }
