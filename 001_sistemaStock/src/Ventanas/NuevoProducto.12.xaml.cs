@@ -29,7 +29,7 @@ namespace sistemaStock.Ventanas
             long lastMs = 0;
             // Logs the time since the previous stage (delta) and since the start (total). For
             // example, stages at 40 ms and 95 ms log delta=55 and total=95.
-            void MarcarPerfEdit(string etapa) { var ms=swTotal.ElapsedMilliseconds; Log($"[PERF][EditarProducto] {etapa} | delta={ms-lastMs} ms | total={ms} ms"); lastMs=ms; }
+            void MarcarPerfEdit(string etapa) { var ms=swTotal.ElapsedMilliseconds; AppLog.Info("Stock", "EditarProductoPerf", $"{etapa} | delta={ms-lastMs} ms | total={ms} ms", "TRACE", duracionMs: ms); lastMs=ms; }
             try
             {
                 var productos = await _dbHelper.QueryAsync<Producto>(

@@ -62,7 +62,7 @@ namespace sistemaStock.Ventanas
         private readonly List<string> _archivosImagenSesion = new();
         private readonly HashSet<string> _clavesNubeSesion = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<string> _archivosPendientesDeBorrado = new();
-        private readonly Dictionary<int, (string, string, string)> _imagenesVariantesOriginales = new();
+        private readonly Dictionary<int, (string Path, string Url, string Key)> _imagenesVariantesOriginales = new();
         private readonly HashSet<string> _codigosPropiosCargados = new(StringComparer.Ordinal);
         private List<DetallePrecioMarket> _ultimosPreciosDetalle = new();
 

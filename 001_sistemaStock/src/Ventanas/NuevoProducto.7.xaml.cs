@@ -826,7 +826,7 @@ namespace sistemaStock.Ventanas
 
                     UserSettingsSaveHelper.TrySaveFromCaller();
                     // Producto nuevo: ofrecer imprimir la etiqueta con el producto recién creado.
-                    if (DebeOfrecerEtiqueta(esNuevo: !edicionOriginal, productoNuevoId))
+                    if (DebeOfrecerEtiqueta(esProductoNuevo: !edicionOriginal, productoNuevoId))
                         SnackConEtiqueta(mensaje, productoNuevoId);
                     else
                         SnackAsync(mensaje);
