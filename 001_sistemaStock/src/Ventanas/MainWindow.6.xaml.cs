@@ -9,17 +9,12 @@ using Microsoft.Web.WebView2.Core;
 using MaterialDesignThemes.Wpf;
 using System.Linq;
 using System.Collections.Generic;
-using sistemaStock.Data;
 using sistemaStock.Models;
 using sistemaStock.Properties;
 using sistemaStock.Helpers;
-using sistemaStock.Documents;
 using System.Text.Json;
 using System.Globalization;
 using System.Windows.Media.Effects;
-using sistemaStock.ArcaHomologacion.Services;
-using sistemaStock.ArcaHomologacion.Models;
-using sistemaStock.ArcaService;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using QRCoder;
@@ -257,12 +252,12 @@ public partial class MainWindow
         // dictionary, separate from later changes to the field.
         await AbrirInformesControl().OpenLowStockAsync(
             Settings.Default.UmbralBajoStock,
-            autoRefresh: true,
-            highlightStableKey: stableKey,
-            previewRecencyOrder: new Dictionary<string, long>(
+            autoGenerate: true,
+            stableKey: stableKey,
+            alertRecencyOrder: new Dictionary<string, long>(
                 _lowStockPreviewRecencyOrder,
                 StringComparer.Ordinal),
-            applyPreviewRecencyOrder: true);
+            usarAlertasRecientes: true);
     }
 
     private void LowStockNotificationTimer_Tick(object? sender, EventArgs e)
