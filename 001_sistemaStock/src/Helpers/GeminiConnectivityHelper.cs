@@ -306,11 +306,11 @@ internal static class GeminiConnectivityHelper
     private static void LogProbeFailure(Exception ex, string friendlyMessage, string resultado)
     {
         AppLog.Advertencia(
-            contexto: "Gemini",
-            operacion: "ConnectivityProbe",
-            mensaje: friendlyMessage,
+            modulo: "Gemini",
+            accion: "ConnectivityProbe",
+            descripcion: friendlyMessage,
             resultado: resultado,
-            contextDetails: new Dictionary<string, string?>
+            extra: new Dictionary<string, string>
             {
                 ["exceptionType"] = ex.GetType().Name,
                 ["exceptionMessage"] = ex.Message

@@ -15,9 +15,7 @@ using System.Security.Principal;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Globalization;
-using sistemaStock.ViewModels;
 using sistemaStock.Models;
-using sistemaStock.Stores;
 using sistemaStock.Services;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Wpf;
@@ -66,15 +64,14 @@ internal class NullAfipService : IAfipService
 
     private static AfipFacturaResponse CrearRespuesta(string error, AfipNotaTipo tipoNota = sistemaStock.Models.AfipNotaTipo.Ninguna)
         => new(
-            Exitoso: false,
-            MensajeError: error,
-            Cae: 0,
-            CaeVencimiento: null,
-            FechaEmision: null,
-            UrlPdf: null,
-            EsHomologacion: false,
+            Ok: false,
+            ErrorMsg: error,
+            NumeroCbteGenerado: 0,
+            Cae: null,
+            VtoCae: null,
+            Resultado: null,
             TipoNota: tipoNota,
-            Array.Empty<string>());
+            Observaciones: Array.Empty<string>());
 
     /// <summary>
     /// Every issuing call fails with the configured message. The note type from the request is
@@ -91,20 +88,20 @@ internal class NullAfipService : IAfipService
 
     public Task<AfipComprobanteDetalle> ConsultarComprobanteAsync(int puntoVenta, int tipoComprobanteAfip, long numeroComprobante, CancellationToken ct = default)
         => Task.FromResult(new AfipComprobanteDetalle(
-            Exitoso: false,
-            EsHomologacion: false,
-            MensajeError: _error,
+            Success: false,
+            Existe: false,
+            Mensaje: _error,
             Cae: null,
-            TipoComprobanteAfip: tipoComprobanteAfip,
+            TipoComprobante: tipoComprobanteAfip,
             PuntoVenta: puntoVenta,
             NumeroComprobante: numeroComprobante,
-            CaeVencimiento: null,
-            FechaEmision: null,
+            VencimientoCae: null,
+            FechaComprobante: null,
             ImporteTotal: null,
-            CbtesAsoc: Array.Empty<CbteAsoc>(),
-            Events: Array.Empty<string>(),
-            DocTipoReceptor: null,
-            DocNroReceptor: null));
+            ComprobantesAsociados: Array.Empty<CbteAsoc>(),
+            Observaciones: Array.Empty<string>(),
+            TipoDocReceptor: null,
+            NumeroDocReceptor: null));
 
     public Task PrefetchProximoComprobanteAsync(int tipoCbte, CancellationToken ct = default)
         => Task.CompletedTask;

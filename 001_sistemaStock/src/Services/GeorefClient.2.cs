@@ -232,11 +232,11 @@ public sealed class GeorefClient {
             // result with coordinates is used.
             if ((exact ?? fallback) is { } chosen) {
                 return new GeoResolution(
-                    chosen.Latitude!.Value, chosen.Longitude!.Value, GeoSource.Locality);
+                    chosen.Latitude!.Value, chosen.Longitude!.Value, GeoSource.Locality, chosen.Name);
             }
         }
 
-        return new GeoResolution(info.Latitude, info.Longitude, GeoSource.Province);
+        return new GeoResolution(info.Latitude, info.Longitude, GeoSource.Province, info.Name);
     }
 
     private static void AppendProvince(StringBuilder query, string? province) {

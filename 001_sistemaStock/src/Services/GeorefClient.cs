@@ -28,5 +28,7 @@ namespace sistemaStock.Services
         /// the street field alike.
         /// </summary>
         public string StreetLine => GeorefClient.FormatStreetLine(Street, Number, Normalized);
+
+        public bool HasUsablePosition => Latitude is not null && Longitude is not null;
     }
 }

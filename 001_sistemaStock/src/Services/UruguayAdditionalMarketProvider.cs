@@ -140,18 +140,18 @@ public sealed class UruguayAdditionalMarketProvider
             Price: offer.Price,
             Name: offer.Name,
             Image: offer.Image,
-            Link: offer.Link,
+            Url: offer.Link,
             OriginalPrice: offer.OriginalPrice,
-            StoreItemId: null,
-            Pais: CountryCodeUy,
-            Moneda: CurrencyCodeUsd,
-            Codigo: requestedCode,
+            Selection: null,
+            CountryCode: CountryCodeUy,
+            CurrencyCode: CurrencyCodeUsd,
+            MatchedCode: requestedCode,
             Presentation: offer.Presentation,
             PriceCondition: offer.PriceCondition,
-            ServedAt: DateTimeOffset.UtcNow,
-            UnitPriceConfirmed: !offer.IsReference,
+            RetrievedAtUtc: DateTimeOffset.UtcNow,
+            IsComparable: !offer.IsReference,
             PriceBasis: MarketPriceBasis.PublicGeneralUnit,
-            Conversion: null);
+            CurrencyConversion: null);
     }
 
     private static string? NormalizeRequestedCode(string? ean)

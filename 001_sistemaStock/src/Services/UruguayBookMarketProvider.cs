@@ -124,18 +124,18 @@ public sealed class UruguayBookMarketProvider
             Price: offer.Price,
             Name: offer.Name,
             Image: offer.Image,
-            Link: offer.Link,
+            Url: offer.Link,
             OriginalPrice: offer.OriginalPrice,
-            Error: null,
+            Selection: null,
             CountryCode: CountryCodeUy,
-            Currency: CurrencyCodeUyu,
+            CurrencyCode: CurrencyCodeUyu,
             MatchedCode: offer.MatchedCode,
             Presentation: UnitPresentation,
             PriceCondition: offer.PriceCondition,
-            CheckedAt: DateTimeOffset.UtcNow,
-            hasStock: true,
-            priceBasis: MarketPriceBasis.PublicGeneralUnit,
-            conversion: null);
+            RetrievedAtUtc: DateTimeOffset.UtcNow,
+            IsComparable: true,
+            PriceBasis: MarketPriceBasis.PublicGeneralUnit,
+            CurrencyConversion: null);
     }
 
     private static string? NormalizeRequestedIsbn(string? ean)

@@ -220,19 +220,19 @@ public sealed class UruguayBuscalibreMarketProvider
         // No cost price or purchase currency exists on a public listing, so those stay null. The
         // price is stamped with the collection time in UTC.
         return new ResultadoMarket(
-            Precio: price,
-            Titulo: title,
-            ImageUrl: ReadImageUrl(product),
-            MarketUrl: finalUri.AbsoluteUri,
-            PrecioCosto: null,
-            CurrencyPurchase: null,
+            Price: price,
+            Name: title,
+            Image: ReadImageUrl(product),
+            Url: finalUri.AbsoluteUri,
+            OriginalPrice: null,
+            Selection: null,
             CountryCode: CountryCodeUy,
-            CurrencyMarket: currency,
-            EAN: isbn,
+            CurrencyCode: currency,
+            MatchedCode: isbn,
             Presentation: UnitPresentation,
             PriceCondition: GeneralPriceCondition,
-            PriceCollectedAt: DateTimeOffset.UtcNow,
-            PriceRegularized: true,
+            RetrievedAtUtc: DateTimeOffset.UtcNow,
+            IsComparable: true,
             PriceBasis: MarketPriceBasis.PublicGeneralUnit);
     }
 

@@ -156,20 +156,20 @@ namespace sistemaStock.Services
             }
 
             return new ResultadoMarket(
-                precio: offer.Price,
-                nombreOficial: offer.Name,
-                linkImagen: offer.Image,
-                productLink: storeLink,
-                precioAnterior: offer.OriginalPrice,
-                fecha: null,
-                countryCode: CountryCodeUy,
-                currencyCode: CurrencyCodeUyu,
-                barcodeHit: offer.MatchedCode,
-                presentation: offer.Presentation,
-                priceCondition: offer.PriceCondition,
-                priceObservedAt: DateTimeOffset.UtcNow,
-                sustitucionPdpAutorizada: true,
-                priceBasis: MarketPriceBasis.PublicGeneralUnit);
+                Price: offer.Price,
+                Name: offer.Name,
+                Image: offer.Image,
+                Url: storeLink,
+                OriginalPrice: offer.OriginalPrice,
+                Selection: null,
+                CountryCode: CountryCodeUy,
+                CurrencyCode: CurrencyCodeUyu,
+                MatchedCode: offer.MatchedCode,
+                Presentation: offer.Presentation,
+                PriceCondition: offer.PriceCondition,
+                RetrievedAtUtc: DateTimeOffset.UtcNow,
+                IsComparable: true,
+                PriceBasis: MarketPriceBasis.PublicGeneralUnit);
         }
 
         private static bool TryResolveEndpoints(
