@@ -232,7 +232,7 @@ namespace sistemaStock.Ventanas
                     var locateWatch = Stopwatch.StartNew();
                     var locateResult = await ExecuteStockInteractiveReadAsync(
                         dbHelper,
-                        (helper, token) => helper.LocateStockProductoPageAsync(
+                        (helper, token) => helper.LocateStockPageAsync(
                             BuildCurrentStockQuery(),
                             highlightedProductId,
                             _rowsPerPage,
@@ -285,12 +285,12 @@ namespace sistemaStock.Ventanas
 
                 MarkStep("Consultando stock paginado");
                 // With _rowsPerPage <= 0 the query asks for every row, as the parameter name says.
-                var stockQuery = BuildCurrentStockQuery(fetchAllForThumbnailWarmup: _rowsPerPage <= 0);
+                var stockQuery = BuildCurrentStockQuery(includeAllRows: _rowsPerPage <= 0);
                 var backgroundReadMs = 0L;
                 var queryWatch = Stopwatch.StartNew();
                 var pageResult = await ExecuteStockInteractiveReadAsync(
                     dbHelper,
-                    (helper, token) => helper.GetStockProductosPageAsync(stockQuery, token),
+                    (helper, token) => helper.GetStockPageAsync(stockQuery, token),
                     "VerStock.Page",
                     ct,
                     readMs => backgroundReadMs = readMs);
