@@ -27,13 +27,15 @@ namespace sistemaStock.Tests
             Assert.Equal(SupportKnowledgeQueryRoute.Support, SupportKnowledgeQueryRouter.Classify(consulta, matches));
         }
 
-        [Theory]
-        [InlineData("total de ventas de hoy y como lo exporto a excel", SupportKnowledgeQueryRoute.Mixed)]
-        [InlineData("cuanto vendi hoy", SupportKnowledgeQueryRoute.Data)]
-        [InlineData("quien gano el partido", SupportKnowledgeQueryRoute.OutOfScope)]
-        public void ConsultasDeDatosMixtasYFueraDeAlcance(string consulta, SupportKnowledgeQueryRoute esperado)
+        [Fact]
+        public void ConsultasDeDatosMixtasYFueraDeAlcance()
         {
-            Assert.Equal(esperado, SupportKnowledgeQueryRouter.Classify(consulta, Soporte.Search(consulta)));
+            Assert.Equal(SupportKnowledgeQueryRoute.Mixed, Clasificar("total de ventas de hoy y como lo exporto a excel"));
+            Assert.Equal(SupportKnowledgeQueryRoute.Data, Clasificar("cuanto vendi hoy"));
+            Assert.Equal(SupportKnowledgeQueryRoute.OutOfScope, Clasificar("quien gano el partido"));
         }
+
+        private static SupportKnowledgeQueryRoute Clasificar(string consulta) =>
+            SupportKnowledgeQueryRouter.Classify(consulta, Soporte.Search(consulta));
     }
 }
