@@ -209,7 +209,7 @@ public static class IncidentDiagnostics
         {
             using var process = Process.GetCurrentProcess();
             Volatile.Write(ref stallStart, new StallStart(
-                process.TotalProcessorTime, Environment.TickCount64, IncidentObservation.RecentCodes()));
+                process.TotalProcessorTime, Environment.TickCount64, IncidentObservation.RecentCodes(6)));
         }
         catch
         {

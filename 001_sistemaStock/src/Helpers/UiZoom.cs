@@ -281,6 +281,10 @@ public static partial class UiZoom
     private static bool HasZoomTransform(Window window) =>
         window.Content is FrameworkElement content && HasZoomTransform(content);
 
+    /// <summary>The window already has its Win32 handle (SourceInitialized ran).</summary>
+    private static bool HasHandle(Window window) =>
+        new System.Windows.Interop.WindowInteropHelper(window).Handle != IntPtr.Zero;
+
     private static bool HasZoomTransform(FrameworkElement content) => (bool)content.GetValue(ZoomedProperty);
 
     /// <summary>

@@ -632,7 +632,7 @@ namespace sistemaStock.Ventanas
                 // The hash is stored with a 15-minute expiry before the mail is sent;
                 // _emailDelCodigo is set right after storing, so it records the address even if
                 // sending then fails.
-                await db.GuardarOtpRecuperacionEmailAsync(email, otpHash, DateTime.UtcNow.AddMinutes(15));
+                await db.GuardarOtpRecuperacionEmailAsync(email, otpHash, DateTime.UtcNow.AddMinutes(15), crearSiNoExiste: true);
                 _emailDelCodigo = email;
 
                 if (await BrevoEmailHelper.EnviarOtpAsync(email, otp))
@@ -676,7 +676,7 @@ namespace sistemaStock.Ventanas
                 string otp = SecurityHelper.GenerarOtpNumerico(6);
                 string otpHash = BCrypt.Net.BCrypt.HashPassword(otp);
                 var db = App.ServiceProvider.GetRequiredService<IDatabaseHelper>();
-                await db.GuardarOtpRecuperacionEmailAsync(email, otpHash, DateTime.UtcNow.AddMinutes(15));
+                await db.GuardarOtpRecuperacionEmailAsync(email, otpHash, DateTime.UtcNow.AddMinutes(15), crearSiNoExiste: true);
                 _emailDelCodigo = email;
                 bool enviado = await BrevoEmailHelper.EnviarOtpAsync(email, otp);
                 MostrarEstadoEmail(enviado ? "Te reenviamos un nuevo código." : "No se pudo reenviar el correo.");
