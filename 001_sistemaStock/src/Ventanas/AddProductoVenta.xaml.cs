@@ -638,7 +638,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                 var detail = _inlinePriceEdit
                     ? "Elegí qué columnas querés ver. En este modo, la columna de precio permanece visible para poder editarla."
                     : "Elegí qué columnas querés ver en Ingreso múltiple.";
-                var window = new ColumnVisibilitySettingsWindow(options, detail, "Columnas de ingreso múltiple", allowResetWidths: true) { Owner = this };
+                var window = new ColumnVisibilitySettingsWindow(options, detail, "Columnas de ingreso múltiple", canResetWidths: true) { Owner = this };
                 if (window.ShowDialog() != true)
                     return;
 
@@ -1298,7 +1298,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                         Color = productoSeleccionado.Color ?? string.Empty,
                         SucursalId = GetScopedProductosSucursalId()
                     },
-                    caller: "ObtenerStockVisibleActualAsync") ?? 0m;
+                    operationName: "ObtenerStockVisibleActualAsync") ?? 0m;
             }
 
             if (!string.IsNullOrWhiteSpace(productoSeleccionado.CodigoBarra))
@@ -1312,7 +1312,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                 return await _dbHelper.ExecuteScalarAsync<decimal?>(
                     sqlCodigo,
                     new { CodigoBarra = productoSeleccionado.CodigoBarra, SucursalId = GetScopedProductosSucursalId() },
-                    caller: "ObtenerStockVisibleActualAsync") ?? 0m;
+                    operationName: "ObtenerStockVisibleActualAsync") ?? 0m;
             }
 
             var sucursalClauseArticulo = ProductosSucursalClause();
@@ -1333,7 +1333,7 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
                     Categoria = productoSeleccionado.Categoria ?? string.Empty,
                     SucursalId = GetScopedProductosSucursalId()
                 },
-                caller: "ObtenerStockVisibleActualAsync");
+                operationName: "ObtenerStockVisibleActualAsync");
 
             return total ?? 0m;
         }

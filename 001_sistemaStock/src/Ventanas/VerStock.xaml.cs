@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using sistemaStock.Properties;
+using sistemaStock.Models;
 using sistemaStock.Services;
 using System.Windows;
 using System.Windows.Controls;
@@ -139,7 +140,7 @@ namespace sistemaStock.Ventanas
                     // state is checked again here instead of relying on the check made by the
                     // caller.
                     if (_isControlLoaded)
-                        _ = CargarMetadatosStockAsync();
+                        _ = LoadStockMetadataAsync();
                 },
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
@@ -158,7 +159,7 @@ namespace sistemaStock.Ventanas
             // the reuse path and makes any soft-refresh age check pass.
             _pendingExternalRefresh = true;
             _lastSuccessfulLoadUtc = DateTime.MinValue;
-            InvalidateQuickSearchCache(clearSourceRows: true);
+            InvalidateQuickSearchCache();
 
             // When the control is not loaded, no reload happens here; the pending flag makes the
             // next Loaded event do the full load.
@@ -575,8 +576,8 @@ namespace sistemaStock.Ventanas
             // values left over from an earlier load.
             if (enableVariants)
             {
-                _cachedVariantes1 = BuildVariantFilterValues(filterOptions.Variantes1, usarTallePorDefecto: true);
-                _cachedVariantes2 = BuildVariantFilterValues(filterOptions.Variantes2, usarTallePorDefecto: false);
+                _cachedVariantes1 = BuildVariantFilterValues(filterOptions.Variantes1, isVariant1: true);
+                _cachedVariantes2 = BuildVariantFilterValues(filterOptions.Variantes2, isVariant1: false);
             }
             else
             {
@@ -687,9 +688,9 @@ namespace sistemaStock.Ventanas
         private void GridProductos_Loaded(object sender, RoutedEventArgs e)
         {
             InitializeColumnOptions();
-            // saveIfMissing is false, so this load only applies saved column preferences and does
-            // not write defaults.
-            ApplyColumnPreferences(saveIfMissing: false);
+            // persistWidths is false, so this load only applies saved column preferences and does
+            // not reapply the grid layout.
+            ApplyColumnPreferences(persistWidths: false);
             // The snapshot is taken once the grid exists, so image loading can read column
             // visibility from background threads.
             RefreshImageColumnVisibilitySnapshot();
@@ -877,6 +878,346 @@ namespace sistemaStock.Ventanas
                 lblFiltroVariante2.Visibility = visibilidad;
             }
             if (cmbVariante2 != null) cmbVariante2.Visibility = visibilidad;
+        }
+
+        /// <summary>Versión del último pedido de opciones dependientes; uno más viejo se descarta.</summary>
+        private int _stockFilterOptionsSnapshotVersion;
+
+        /// <summary>Opciones de cada combo de filtro, armadas con lo elegido en los demás.</summary>
+        private sealed record FilterOptionsSnapshot(
+            List<string> Categorias,
+            List<string> Proveedores,
+            List<string> Variantes1,
+            List<string> Variantes2);
+
+        /// <summary>Toma de los controles los filtros elegidos (un combo sin selección no filtra).</summary>
+        private void CaptureFilterStateFromControls()
+        {
+            _filterCategoria = cmbCategoria?.SelectedItem as string;
+            _filterProveedor = cmbProveedor?.SelectedItem as string;
+            _filterVariante1 = cmbVariante1?.SelectedItem as string;
+            _filterVariante2 = cmbVariante2?.SelectedItem as string;
+            _filterOcultarSinStock = chkOcultarSinStock?.IsChecked == true;
+            _filterTerm = txtBusqueda?.Text?.Trim() ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Carga los combos con las listas en caché y vuelve a marcar lo elegido si sigue en la lista;
+        /// mientras tanto sus eventos no disparan recargas.
+        /// </summary>
+        private void CargarCombosFiltros()
+        {
+            var inicializando = _initializing;
+            _initializing = true;
+            try
+            {
+                LlenarComboFiltro(cmbCategoria, _cachedCategorias, _filterCategoria);
+                LlenarComboFiltro(cmbProveedor, _cachedProveedores, _filterProveedor);
+                LlenarComboFiltro(cmbVariante1, _cachedVariantes1, _filterVariante1);
+                LlenarComboFiltro(cmbVariante2, _cachedVariantes2, _filterVariante2);
+            }
+            finally
+            {
+                _initializing = inicializando;
+            }
+        }
+
+        private static void LlenarComboFiltro(ComboBox combo, List<string> valores, string seleccion)
+        {
+            if (combo == null)
+                return;
+            combo.ItemsSource = valores;
+            combo.SelectedItem = string.IsNullOrWhiteSpace(seleccion)
+                ? null
+                : valores?.FirstOrDefault(v => string.Equals(v, seleccion, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Valores distintos y sin vacíos. Los del primer atributo (talles) van en orden numérico
+        /// cuando son números (38, 40, 42) y después los de texto; los del segundo, alfabéticos.
+        /// </summary>
+        private static List<string> BuildVariantFilterValues(IEnumerable<string> valores, bool isVariant1)
+        {
+            var distintos = (valores ?? Enumerable.Empty<string>())
+                .Where(v => !string.IsNullOrWhiteSpace(v))
+                .Select(v => v.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase);
+            if (!isVariant1)
+                return distintos.OrderBy(v => v, StringComparer.CurrentCultureIgnoreCase).ToList();
+
+            return distintos
+                .OrderBy(v => decimal.TryParse(v, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out _) ? 0 : 1)
+                .ThenBy(v => decimal.TryParse(v, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : 0m)
+                .ThenBy(v => v, StringComparer.CurrentCultureIgnoreCase)
+                .ToList();
+        }
+
+        /// <summary>
+        /// Consulta de todas las filas con la búsqueda y los filtros actuales, salvo los de los combos,
+        /// que se pasan aparte para dejar afuera el del propio combo.
+        /// </summary>
+        private StockPageQuery BuildFilterOptionsQuery(string categoria, string proveedor, string variante1, string variante2)
+        {
+            return new StockPageQuery
+            {
+                SearchTerm = _filterTerm,
+                Categoria = categoria,
+                Proveedor = proveedor,
+                Variante1 = variante1,
+                Variante2 = variante2,
+                OcultarSinStock = _filterOcultarSinStock,
+                ListaPrecioFiltroId = _listaPrecioFiltroId,
+                MostrarDesglose = _mostrarDesglose,
+                PageSize = 0,
+                PageNumber = 1,
+                IncludeAllRows = true
+            };
+        }
+
+        /// <summary>
+        /// Lee las opciones de cada combo sin su propio filtro, así elegir un valor no deja su combo
+        /// con una sola entrada. null si se canceló, no hay base o falló la lectura.
+        /// </summary>
+        private async Task<FilterOptionsSnapshot> LoadDependentFilterOptionsSnapshotAsync()
+        {
+            var db = _dbHelper;
+            if (db == null || db is NullDatabaseHelper)
+                return null;
+
+            try
+            {
+                _dependentFilterCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+
+            var cts = new CancellationTokenSource();
+            _dependentFilterCts = cts;
+            var ct = cts.Token;
+            bool variantes = VariantModeHelper.AreVariantsEnabled();
+            try
+            {
+                var tCats = db.GetStockExportItemsAsync(BuildFilterOptionsQuery(null, _filterProveedor, _filterVariante1, _filterVariante2), ct);
+                var tProvs = db.GetStockExportItemsAsync(BuildFilterOptionsQuery(_filterCategoria, null, _filterVariante1, _filterVariante2), ct);
+                var tV1 = variantes
+                    ? db.GetStockExportItemsAsync(BuildFilterOptionsQuery(_filterCategoria, _filterProveedor, null, _filterVariante2), ct)
+                    : Task.FromResult(new List<Producto>());
+                var tV2 = variantes
+                    ? db.GetStockExportItemsAsync(BuildFilterOptionsQuery(_filterCategoria, _filterProveedor, _filterVariante1, null), ct)
+                    : Task.FromResult(new List<Producto>());
+                await Task.WhenAll(tCats, tProvs, tV1, tV2);
+                ct.ThrowIfCancellationRequested();
+
+                return new FilterOptionsSnapshot(
+                    BuildDistinctFilterValues(tCats.Result, p => p.Categoria),
+                    BuildDistinctFilterValues(tProvs.Result, p => p.NombreProveedor),
+                    BuildVariantFilterValues(tV1.Result.Select(p => p.Talle), isVariant1: true),
+                    BuildVariantFilterValues(tV2.Result.Select(p => p.Color), isVariant1: false));
+            }
+            catch (OperationCanceledException)
+            {
+                return null;
+            }
+            catch (Exception ex)
+            {
+                AppLog.Advertencia("Stock", "FiltrosDependientes", "No se pudieron actualizar las opciones de los filtros.", "WARN",
+                    extra: new Dictionary<string, string> { ["Error"] = ex.Message });
+                return null;
+            }
+            finally
+            {
+                if (ReferenceEquals(_dependentFilterCts, cts))
+                    _dependentFilterCts = null;
+                cts.Dispose();
+            }
+        }
+
+        /// <summary>Reemplaza las listas en caché con las nuevas opciones y recarga los combos.</summary>
+        private void ApplyDependentFilterOptionsSnapshot(FilterOptionsSnapshot snapshot)
+        {
+            if (snapshot == null)
+                return;
+
+            _cachedCategorias = snapshot.Categorias;
+            _cachedProveedores = snapshot.Proveedores;
+            if (VariantModeHelper.AreVariantsEnabled())
+            {
+                _cachedVariantes1 = snapshot.Variantes1;
+                _cachedVariantes2 = snapshot.Variantes2;
+            }
+            else
+            {
+                _cachedVariantes1 = new List<string>();
+                _cachedVariantes2 = new List<string>();
+            }
+
+            CargarCombosFiltros();
+        }
+
+        /// <summary>Si después de la próxima carga completa se vuelve a armar el caché de búsqueda rápida.</summary>
+        private bool _quickSearchWarmAfterLoad = true;
+
+        /// <summary>Filtros (sin el texto buscado) con los que se armó el caché de búsqueda rápida.</summary>
+        private string _quickSearchCacheFiltersKey;
+
+        /// <summary>
+        /// Descarta el caché de búsqueda rápida (y su armado en curso). Con
+        /// <paramref name="warmAfterLoad"/> se vuelve a armar después de la próxima carga.
+        /// </summary>
+        private void InvalidateQuickSearchCache(bool warmAfterLoad = true)
+        {
+            try
+            {
+                _quickSearchCacheCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+
+            _quickSearchCacheCts = null;
+            _quickSearchSourceProducts = null;
+            _quickSearchCacheFiltersKey = null;
+            _quickSearchCacheLoading = false;
+            _quickSearchCacheVersion++;
+            _quickSearchWarmAfterLoad = warmAfterLoad;
+        }
+
+        /// <summary>Hay que armar el caché: no existe, no se está armando y la grilla pagina.</summary>
+        private bool CanUseQuickSearchCache()
+            => _quickSearchWarmAfterLoad
+               && !_quickSearchCacheLoading
+               && _quickSearchSourceProducts == null
+               && _rowsPerPage > 0
+               && _dbHelper != null
+               && _dbHelper is not NullDatabaseHelper;
+
+        private static string QuickSearchFiltersKey(StockPageQuery query)
+            => string.Join("|",
+                query.Categoria ?? string.Empty,
+                query.Proveedor ?? string.Empty,
+                query.Variante1 ?? string.Empty,
+                query.Variante2 ?? string.Empty,
+                query.OcultarSinStock ? "1" : "0",
+                query.ListaPrecioFiltroId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
+                query.MostrarDesglose ? "1" : "0",
+                ((int)query.SortField).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                query.SortDescending ? "1" : "0");
+
+        /// <summary>
+        /// Pasado un momento sin otras cargas, lee en segundo plano todas las filas de los filtros
+        /// actuales (sin el texto buscado), para que tipear en la búsqueda responda sin ir a la base.
+        /// </summary>
+        private void ScheduleQuickSearchCacheWarmup(int loadGeneration)
+        {
+            var db = _dbHelper;
+            var version = _quickSearchCacheVersion;
+            var query = BuildCurrentStockQuery(includeAllRows: true);
+            query.SearchTerm = string.Empty;
+            var filtersKey = QuickSearchFiltersKey(query);
+            var cts = new CancellationTokenSource();
+            _quickSearchCacheCts = cts;
+            _quickSearchCacheLoading = true;
+
+            _ = Task.Run(async () =>
+            {
+                List<Producto> filas = null;
+                try
+                {
+                    await Task.Delay(QuickSearchCacheWarmupDelayMs, cts.Token);
+                    filas = await db.GetStockExportItemsAsync(query, cts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    AppLog.Advertencia("Stock", "CacheBusquedaRapida", "No se pudo armar el caché de búsqueda rápida.", "WARN",
+                        extra: new Dictionary<string, string>
+                        {
+                            ["Error"] = ex.Message,
+                            ["LoadGeneration"] = loadGeneration.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                        });
+                }
+
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    // Un caché invalidado mientras se leía no se guarda.
+                    if (filas != null && version == _quickSearchCacheVersion)
+                    {
+                        _quickSearchSourceProducts = filas;
+                        _quickSearchCacheFiltersKey = filtersKey;
+                    }
+
+                    if (ReferenceEquals(_quickSearchCacheCts, cts))
+                    {
+                        _quickSearchCacheCts = null;
+                        _quickSearchCacheLoading = false;
+                    }
+
+                    cts.Dispose();
+                });
+            });
+        }
+
+        /// <summary>
+        /// Resuelve la búsqueda en memoria cuando el caché corresponde a los filtros actuales: cada
+        /// palabra tiene que aparecer (sin distinguir mayúsculas ni acentos) en el artículo, la marca,
+        /// el código, la categoría o las variantes. Devuelve false si hay que consultar la base.
+        /// </summary>
+        private bool TryApplyQuickSearchFromCache()
+        {
+            var cache = _quickSearchSourceProducts;
+            if (cache == null || _rowsPerPage <= 0 || _inlineEditInProgress)
+                return false;
+
+            var query = BuildCurrentStockQuery();
+            var termino = query.SearchTerm ?? string.Empty;
+            query.SearchTerm = string.Empty;
+            if (!string.Equals(QuickSearchFiltersKey(query), _quickSearchCacheFiltersKey, StringComparison.Ordinal))
+                return false;
+
+            var compare = System.Globalization.CultureInfo.CurrentCulture.CompareInfo;
+            const System.Globalization.CompareOptions opciones = System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.IgnoreNonSpace;
+            bool Contiene(string texto, string palabra) => !string.IsNullOrEmpty(texto) && compare.IndexOf(texto, palabra, opciones) >= 0;
+            var palabras = termino.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var filtradas = cache
+                .Where(p => palabras.All(w =>
+                    Contiene(p.Articulo, w) || Contiene(p.Marca, w) || Contiene(p.CodigoBarra, w) ||
+                    Contiene(p.Categoria, w) || Contiene(p.Talle, w) || Contiene(p.Color, w)))
+                .ToList();
+
+            _filteredItemsCount = filtradas.Count;
+            _totalPages = _filteredItemsCount == 0 ? 1 : Math.Max(1, (int)Math.Ceiling(_filteredItemsCount / (double)_rowsPerPage));
+            _currentPage = Math.Clamp(_currentPage, 1, _totalPages);
+            var pagina = filtradas.Skip((_currentPage - 1) * _rowsPerPage).Take(_rowsPerPage).ToList();
+            foreach (var producto in pagina)
+            {
+                if (_selectedProductsById.TryGetValue(producto.Id, out var seleccionado))
+                {
+                    producto.IsSelected = true;
+                    _selectedProductsById[producto.Id] = MergeSelectionSnapshot(seleccionado, producto);
+                }
+                else
+                {
+                    producto.IsSelected = false;
+                }
+            }
+
+            _currentSourceProducts.Clear();
+            _currentSourceProducts.AddRange(filtradas);
+            _pagedProducts.ReplaceRange(pagina);
+            EnforceDefaultDescendingSort();
+            UpdatePaginationUi();
+            return true;
+        }
+
+        /// <summary>La búsqueda se aplica cuando se deja de tipear; primero se intenta con el caché.</summary>
+        private void SearchDebounce_Tick(object sender, EventArgs e)
+        {
+            _searchDebounce.Stop();
+            _filterTerm = txtBusqueda?.Text?.Trim() ?? string.Empty;
+            RefreshPagedResults(resetPage: true, prioritizeGridResponse: true);
         }
     }
 }
