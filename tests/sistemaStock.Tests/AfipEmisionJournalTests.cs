@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using sistemaStock.Helpers;
 using Xunit;
@@ -15,14 +16,17 @@ namespace sistemaStock.Tests
     {
         private const long Cuit = 20123456786;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), $"afip-journal-{Guid.NewGuid():N}");
-        private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"afip-journal-{Guid.NewGuid():N}.db");
+
+        /// <summary>Base sin datos salvo la venta que ya guardó el comprobante 6/3/125.</summary>
+        private sealed class BaseConUnaVentaFacturada : NullDatabaseHelper, IDatabaseHelper
+        {
+            public new Task<long?> GetVentaIdPorAfipAsync(int tipo, int puntoVenta, long numero, CancellationToken cancellationToken = default)
+                => Task.FromResult<long?>(tipo == 6 && puntoVenta == 3 && numero == 125 ? 10 : null);
+        }
 
         public void Dispose()
         {
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
             try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
-            foreach (var f in new[] { _dbPath, _dbPath + "-wal", _dbPath + "-shm" })
-                try { File.Delete(f); } catch (IOException) { }
         }
 
         private static AfipEmisionJournalEntry Cae(long numero, DateTime registrado) => new(
@@ -41,19 +45,16 @@ namespace sistemaStock.Tests
             Assert.Equal(new long[] { 125, 126, 127 }, journal.Listar(Cuit, false).Select(e => e.Numero));
             Assert.Empty(journal.Listar(Cuit, true));
 
-            var db = new DatabaseHelper($"Data Source={_dbPath}");
-            await db.EnsureDatabaseSetupAsync();
-            await db.ExecuteAsync("INSERT INTO Ventas (Total, TotalFinal) VALUES (1210, 1210);");
-            var ventaId = await db.ExecuteScalarAsync<long>("SELECT MAX(Id) FROM Ventas;");
-            await db.UpdateVentaAfipDataAsync(ventaId, 6, 3, 125, 74123456789125, "20260330");
-
-            var rec = await journal.ReconciliarAsync(db, Cuit, false, DateTime.UtcNow);
+            var rec = await journal.ReconciliarAsync(new BaseConUnaVentaFacturada(), Cuit, false, DateTime.UtcNow);
 
             Assert.Equal(125, Assert.Single(rec.Cerradas).Numero);
             // El 126 no está en la base: se avisa y se conserva; el 127 es reciente y no se toca.
             Assert.Equal(126, Assert.Single(rec.SinRegistrar).Numero);
             Assert.Equal(new long[] { 126, 127 }, journal.Listar(Cuit, false).Select(e => e.Numero));
             Assert.Contains("00003-00000126", AfipEmisionJournal.ConstruirAvisoSinRegistrar(rec.SinRegistrar));
+
+            journal.MarcarPersistida(Cuit, false, 6, 3, 127);
+            Assert.Equal(126, Assert.Single(journal.Listar(Cuit, false)).Numero);
         }
     }
 }
