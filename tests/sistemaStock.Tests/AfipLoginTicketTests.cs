@@ -14,6 +14,7 @@ namespace sistemaStock.Tests
     /// <summary>
     /// El pedido de ticket de acceso (TRA) firmado en CMS con el certificado PFX configurado.
     /// </summary>
+    [Collection("AfipSettings")]
     public class AfipLoginTicketTests : IDisposable
     {
         private readonly string _pfxPath = Path.Combine(Path.GetTempPath(), $"afip-prueba-{Guid.NewGuid():N}.pfx");
