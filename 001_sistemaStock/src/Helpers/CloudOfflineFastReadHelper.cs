@@ -1,5 +1,6 @@
 namespace sistemaStock.Helpers
 {
+    using sistemaStock.Models;
     using sistemaStock.Services;
     using System;
     using System.Threading;
@@ -60,7 +61,7 @@ namespace sistemaStock.Helpers
             // devuelve precios VIEJOS. El fallback de lectura sigue aplicando en los listados.
             if (primaryDb is not CartDatabaseSession.BoundProxy &&
                 hasMirror && mirrorDb != null &&
-                (runtime == null || !runtime.IsConnected || runtime.Snapshot.Mode != CloudOfflineMode.CloudPrimary))
+                (runtime == null || !runtime.IsConnected || runtime.Snapshot.Mode != CloudOfflineMode.Online))
             {
                 return await UiReadScheduler.RunAsync(
                     () => operation(mirrorDb, cancellationToken), operationName, cancellationToken, null).ConfigureAwait(false);

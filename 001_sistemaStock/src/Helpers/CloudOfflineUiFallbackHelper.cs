@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using sistemaStock.Models;
 
 namespace sistemaStock.Helpers
 {
@@ -53,9 +54,9 @@ namespace sistemaStock.Helpers
             }
 
             var mirrorDb = runtime.MirrorDb;
-            // Already offline, or the snapshot not in Nube mode: the mirror is read directly
+            // Already offline, or the snapshot not Online: the mirror is read directly
             // without trying the cloud.
-            if (!runtime.IsConnected || runtime.Snapshot.Mode != CloudOfflineMode.Nube)
+            if (!runtime.IsConnected || runtime.Snapshot.Mode != CloudOfflineMode.Online)
             {
                 LogMirrorUsage(operationName, "direct");
                 return await UiReadScheduler.RunAsync(() => operation(mirrorDb, cancellationToken), operationName, cancellationToken).ConfigureAwait(false);
@@ -99,7 +100,7 @@ namespace sistemaStock.Helpers
             }
 
             var mirrorDb = runtime.MirrorDb;
-            if (!runtime.IsConnected || runtime.Snapshot.Mode != CloudOfflineMode.Nube)
+            if (!runtime.IsConnected || runtime.Snapshot.Mode != CloudOfflineMode.Online)
             {
                 LogMirrorUsage(operationName, "direct");
                 await operation(mirrorDb, cancellationToken).ConfigureAwait(false);

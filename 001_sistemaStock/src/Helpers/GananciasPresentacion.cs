@@ -328,7 +328,7 @@ internal static class GananciasPresentacion
 
     /// <summary>Aviso claro de copia local, sin logs ni mensajes técnicos.</summary>
     internal static string? AvisoCopiaLocal(CloudOfflineMode? modo)
-        => modo is null or CloudOfflineMode.None
+        => modo is null or CloudOfflineMode.Online
             ? null
             : "Trabajando con copia local. Las cifras pueden no incluir lo vendido en otras PC ni las ventas más antiguas hasta que vuelva la conexión.";
 

@@ -396,7 +396,7 @@ namespace sistemaStock.Services
                 new { local.Id },
                 cancellationToken,
                 "GetLocalProductRoleAsync").ConfigureAwait(false);
-            return children > 0 ? OfflineProductRole.Parent : OfflineProductRole.Simple;
+            return children > 0 ? OfflineProductRole.FamilyParent : OfflineProductRole.Standalone;
         }
 
         private async Task<int> ResolveCloudParentIdAsync(Producto variant, CancellationToken cancellationToken)

@@ -1,0 +1,10 @@
+namespace sistemaStock.Helpers;
+
+/// <summary>Causa probable de una falla de conexión segura.</summary>
+public enum TlsFailureKind
+{
+    Tls,
+    Certificate,
+    OldWindows,
+    Interfered
+}
