@@ -1116,7 +1116,7 @@ namespace sistemaStock.Helpers
                 case SecretsFileReadStatus.Unavailable:
                     AppLog.Advertencia("CloudSecrets", "LoadSecrets",
                         "No se pudo abrir el archivo de secretos; se deja como está y no se escribe encima.",
-                        "NO_DISPONIBLE", extras: new Dictionary<string, string> { ["Tipo"] = result.Kind.ToString() });
+                        "NO_DISPONIBLE", extra: new Dictionary<string, string> { ["Tipo"] = result.Kind.ToString() });
                     return true;
                 case SecretsFileReadStatus.Unreadable:
                     LogUnreadableSecrets(result, false);

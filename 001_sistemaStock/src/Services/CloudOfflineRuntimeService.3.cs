@@ -33,7 +33,7 @@ namespace sistemaStock.Services
             }
             catch (Exception ex)
             {
-                AppLog.Advertencia("CloudOffline", "RepairSyncedSaleDate", "No se pudo revisar la fecha de ventas offline ya sincronizadas.", "FALLA", detalles: new Dictionary<string, string>
+                AppLog.Advertencia("CloudOffline", "RepairSyncedSaleDate", "No se pudo revisar la fecha de ventas offline ya sincronizadas.", "FALLA", extra: new Dictionary<string, string>
                 {
                     ["Alias"] = _tenantAlias,
                     ["Motivo"] = reason,
@@ -176,7 +176,7 @@ namespace sistemaStock.Services
                     nameof(RepairSyncedOfflineSaleDatesCoreAsync)).ConfigureAwait(false);
 
                 repaired++;
-                AppLog.Info("CloudOffline", "RepairSyncedSaleDate", "Se corrigió la fecha UTC de una venta offline ya sincronizada.", "OK", detalles: new Dictionary<string, string>
+                AppLog.Info("CloudOffline", "RepairSyncedSaleDate", "Se corrigió la fecha UTC de una venta offline ya sincronizada.", "OK", extra: new Dictionary<string, string>
                 {
                     ["Alias"] = _tenantAlias,
                     ["OutboxId"] = row.Id.ToString(CultureInfo.InvariantCulture),
@@ -555,7 +555,7 @@ namespace sistemaStock.Services
             // call.
             await _onlineDb.EnsureCloudOfflineSchemaReadyAsync(cancellationToken).ConfigureAwait(false);
             _onlineCloudOfflineSchemaEnsured = true;
-            AppLog.Info("CloudOffline", "OnlineSchemaReady", "El esquema cloud requerido por la sincronización offline quedó verificado.", "OK", detalles: new Dictionary<string, string>
+            AppLog.Info("CloudOffline", "OnlineSchemaReady", "El esquema cloud requerido por la sincronización offline quedó verificado.", "OK", extra: new Dictionary<string, string>
             {
                 ["Alias"] = _tenantAlias
             });
@@ -589,7 +589,7 @@ namespace sistemaStock.Services
                     "El esquema offline del mirror quedó verificado antes de operar con la outbox.",
                     "OK",
                     duracionMs: stopwatch.ElapsedMilliseconds,
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Alias"] = _tenantAlias,
                         ["MirrorSwapInProgress"] = _mirrorSwapInProgress ? "SI" : "NO",
@@ -603,7 +603,7 @@ namespace sistemaStock.Services
                     "EnsureMirrorCloudOfflineSchema",
                     "No se pudo asegurar el esquema offline del mirror local.",
                     "FALLA",
-                    detalles: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Alias"] = _tenantAlias,
                         ["MirrorSwapInProgress"] = _mirrorSwapInProgress ? "SI" : "NO",

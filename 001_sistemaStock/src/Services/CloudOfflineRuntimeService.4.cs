@@ -114,7 +114,7 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
                 "CloudOffline",
                 "SyncClientUpsert",
                 "Cliente offline creado en nube con correlativo remoto reservado.",
-                metadata: new Dictionary<string, string?>
+                extra: new Dictionary<string, string?>
                 {
                     ["Alias"] = _tenantAlias,
                     ["LocalClienteId"] = payload.LocalId.ToString(CultureInfo.InvariantCulture),

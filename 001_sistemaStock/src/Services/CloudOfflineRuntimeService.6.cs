@@ -92,7 +92,7 @@ namespace sistemaStock.Services
                     "ReplayVentaProductoEliminado",
                     "Una venta offline referencia productos eliminados en la nube; sus líneas se sincronizan sin producto y sin descontar stock.",
                     "DEGRADADO",
-                    more: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         { "Alias", _tenantAlias },
                         { "ProductosLocales", string.Join(",", deletedLocalIds.OrderBy(id => id)) },
@@ -503,7 +503,7 @@ namespace sistemaStock.Services
                 "SyncOutbox",
                 message,
                 severity,
-                more: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     { "Alias", _tenantAlias },
                     { "CommandType", commandType },

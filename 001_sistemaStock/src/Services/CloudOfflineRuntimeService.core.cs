@@ -82,7 +82,7 @@ namespace sistemaStock.Services
                     // attempted.
                     if (_mirrorKey == null)
                     {
-                        AppLog.Advertencia("CloudOffline", "SeedMirror", "Se omite la descarga de la copia local: no hay clave para cifrarla.", "OMITIDO", tags: new Dictionary<string, string>
+                        AppLog.Advertencia("CloudOffline", "SeedMirror", "Se omite la descarga de la copia local: no hay clave para cifrarla.", "OMITIDO", extra: new Dictionary<string, string>
                         {
                             ["Alias"] = _tenantAlias, ["Motivo"] = reason
                         });
@@ -107,7 +107,7 @@ namespace sistemaStock.Services
 
                         AppLog.Info("CloudOffline", "SeedMirrorInicio",
                             "Se inicia la reconstrucción de la copia local del tenant cloud.", "INICIO",
-                            tags: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Alias"] = _tenantAlias,
                                 ["Motivo"] = reason,
@@ -172,7 +172,7 @@ namespace sistemaStock.Services
                             AppLog.Advertencia("CloudOffline", "MirrorSwapGateContention",
                                 $"El swap del mirror esperó {swapGateWaitMs} ms por consumidores activos.",
                                 "CONTENTION",
-                                durationMs: swapGateWaitMs,
+                                duracionMs: swapGateWaitMs,
                                 tags: new Dictionary<string, string>
                                 {
                                     ["Alias"] = _tenantAlias,
@@ -256,7 +256,7 @@ namespace sistemaStock.Services
                         _lastSyncUtc = _lastMirrorSeedUtc;
                         AppLog.Info("CloudOffline", "SeedMirrorAvanzado",
                             "El mirror se actualizó y se avanzó la fecha de último seed.", "OK",
-                            tags: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Alias"] = _tenantAlias,
                                 ["Motivo"] = reason,
@@ -294,7 +294,7 @@ namespace sistemaStock.Services
                     }
 
                     AppLog.Info("CloudOffline", "SeedMirror", "Se actualizo la copia local del tenant cloud.", "OK",
-                        tags: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Alias"] = _tenantAlias,
                             ["Motivo"] = reason,
@@ -314,7 +314,7 @@ namespace sistemaStock.Services
                     {
                         AppLog.Advertencia("CloudOffline", "SeedMirrorLento",
                             "La reconstrucción de la copia local cloud demoró más de lo esperado.", "LENTO",
-                            durationMs: totalStopwatch.ElapsedMilliseconds, tags: new Dictionary<string, string>
+                            duracionMs: totalStopwatch.ElapsedMilliseconds, tags: new Dictionary<string, string>
                             {
                                 ["Alias"] = _tenantAlias, ["Motivo"] = reason,
                                 ["StageDurationsMs"] = String.Join(";", stageDurations.Select(x => $"{x.Key}={x.Value}"))
@@ -335,7 +335,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Info("CloudOffline", "RefreshMirrorCoalesced",
                     "Se omitió un refresco de mirror porque ya hay uno en curso.", "COALESCED",
-                    tags: new Dictionary<String, String> { ["Alias"] = _tenantAlias, ["Motivo"] = reason });
+                    extra: new Dictionary<String, String> { ["Alias"] = _tenantAlias, ["Motivo"] = reason });
                 return;
             }
             try
@@ -367,7 +367,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Info("CloudOffline", "RefreshMirrorIfStale",
                     "Se difiere el refresco de copia local porque hay una operacion sensible en curso.",
-                    "SKIP", durationMs: refreshStopwatch.ElapsedMilliseconds, tags: new Dictionary<String, String>
+                    "SKIP", duracionMs: refreshStopwatch.ElapsedMilliseconds, tags: new Dictionary<String, String>
                     {
                         ["Alias"] = _tenantAlias,
                         ["Motivo"] = reason,
@@ -386,7 +386,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Info("CloudOffline", "RefreshMirrorIfStale",
                     "Se omitió el refresco de copia local porque hay pendientes offline.", "SKIP",
-                    durationMs: refreshStopwatch.ElapsedMilliseconds, tags: new Dictionary<String, String>
+                    duracionMs: refreshStopwatch.ElapsedMilliseconds, tags: new Dictionary<String, String>
                     {
                         ["Alias"] = _tenantAlias,
                         ["Motivo"] = reason,
@@ -397,7 +397,7 @@ namespace sistemaStock.Services
 
             AppLog.Info("CloudOffline", "RefreshMirrorIfStale",
                 "Se inicia refresco periódico de copia local cloud.",
-                "INICIO", tags: new Dictionary<String, String>
+                "INICIO", extra: new Dictionary<String, String>
                 {
                     ["Alias"] = _tenantAlias,
                     ["Motivo"] = reason,
@@ -417,7 +417,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Advertencia("CloudOffline", "RefreshMirrorLento",
                     "El refresco periódico de copia local cloud demoró más de lo esperado.", "LENTO",
-                    durationMs: refreshDurationMs, tags: new Dictionary<String, String>
+                    duracionMs: refreshDurationMs, tags: new Dictionary<String, String>
                     {
                         ["Alias"] = _tenantAlias,
                         ["Motivo"] = reason,
@@ -546,7 +546,7 @@ namespace sistemaStock.Services
                 {
                     AppLog.Info("CloudOffline", "SyncOutboxSeedOk",
                         "El reseed posterior a la sincronización de pendientes se completó exitosamente.",
-                        "OK", tags: new Dictionary<string, string>
+                        "OK", extra: new Dictionary<string, string>
                         {
                             ["Alias"] = _tenantAlias,
                             ["Motivo"] = reason,
@@ -558,7 +558,7 @@ namespace sistemaStock.Services
                     // SI DIFERIMOS EL SEED FINAL POR OPERACION SENSIBLE, PROGRAMAR RE-INTENTO
                     AppLog.Advertencia("CloudOffline", "SyncOutboxSeedDiferido",
                         "El reseed posterior a la sincronización de pendientes se difirió (operaciones sensibles). Se reintentará en breve.",
-                        "DIFERIDO", tags: new Dictionary<string, string>
+                        "DIFERIDO", extra: new Dictionary<string, string>
                         {
                             ["Alias"] = _tenantAlias,
                             ["Motivo"] = reason,
@@ -577,7 +577,7 @@ namespace sistemaStock.Services
                     String stillPending = String.Join(" | ", remainingPending.Take(3).Select(row => $"{row.CommandType}#{row.Id}:{Truncate(row.LastError, 120) ?? "pendiente"}"));
                     AppLog.Advertencia("CloudOffline", "SyncOutboxRemaining",
                         "La reconexión terminó con operaciones offline aún pendientes para reintentar.",
-                        "PENDIENTE", tags: new Dictionary<string, string>
+                        "PENDIENTE", extra: new Dictionary<string, string>
                         {
                             ["Alias"] = _tenantAlias,
                             ["Motivo"] = reason,
@@ -613,7 +613,7 @@ namespace sistemaStock.Services
                 AfipReplayQueued?.Invoke();
                 AppLog.Info("CloudOffline", nameof(AfipReplayQueued),
                     "Se notificó al procesador AFIP que hay comprobantes offline sincronizados pendientes de emisión.",
-                    "OK", tags: new Dictionary<string, string>
+                    "OK", extra: new Dictionary<string, string>
                     {
                         ["Alias"] = _tenantAlias,
                         ["Motivo"] = reason

@@ -12,6 +12,179 @@ namespace sistemaStock.Services
 {
     public sealed partial class CloudOfflineRuntimeService : BackgroundService
     {
+        private const string DefaultWriterPolicy = "single_device_per_branch";
+
+        private readonly string _onlineConnectionString;
+        private readonly ConnectionMonitor? _monitor;
+        private readonly int? _maxConcurrentOps;
+        private readonly string _tenantAlias;
+        private readonly bool _enabled;
+        private readonly int _historyDays;
+        private readonly string _writerPolicy;
+        private readonly int _branchId;
+        private readonly int _scopedSucursalId;
+        private readonly string _branchName;
+        private readonly string _catalogMode;
+        private readonly bool _scopeBySucursal;
+        private readonly string _deviceId;
+        private readonly string _deviceLabel;
+        private readonly DatabaseHelper _onlineDb;
+        private readonly IDatabaseHelper _mirrorDbProxy;
+        private readonly string _mirrorDirectory;
+        private readonly string _mirrorDecryptedPath;
+        private readonly string _mirrorEncryptedPath;
+        private readonly string _mirrorSecurePath;
+        private readonly string _mirrorKeyPath;
+
+        private volatile DatabaseHelper? _mirrorDb;
+        private volatile CloudOfflineSnapshot _snapshot;
+        private volatile string _activeMirrorPath;
+        private byte[]? _mirrorKey;
+        private volatile bool _mirrorReady;
+        private volatile bool _mirrorSwapInProgress;
+        private volatile bool _writesPausedForSync;
+        private bool _mirrorIdentityConflict;
+        private bool _mirrorCloudOfflineSchemaEnsured;
+        private bool _onlineCloudOfflineSchemaEnsured;
+        private int _mirrorRefreshInProgress;
+        private int _mirrorStockRefreshRunning;
+        private int _mirrorStockRefreshCursor;
+        private CancellationTokenSource? _activeMirrorSeedCts;
+        private DateTime? _lastMirrorSeedUtc;
+        private DateTime? _lastSyncUtc;
+        private DateTime? _lastSyncedSaleDateRepairUtc;
+        private string? _lastPublishedBlockedReport;
+        private volatile bool _writerLeaseGranted;
+        private bool _writerLeaseRecordStored;
+        private DateTime? _writerLeaseExpiresAtUtc;
+        private DateTime? _offlineWriterSessionStartedUtc;
+        private DateTime? _lastLeaseRenewedUtc;
+
+        /// <summary>
+        /// Command types are stored trimmed and in upper case, so "sale_create " and
+        /// "SALE_CREATE" name the same command.
+        /// </summary>
+        private static string NormalizeCommandType(string? commandType)
+            => (commandType ?? string.Empty).Trim().ToUpperInvariant();
+
+        /// <summary>
+        /// A decision on a blocked row is valid only while the row keeps the state it had when it
+        /// was read: any retry, error or status change gives another token.
+        /// </summary>
+        private static string DecisionToken(OfflineOutboxRow row)
+            => string.Join("|",
+                row.Id.ToString(CultureInfo.InvariantCulture),
+                row.Status,
+                row.Attempts.ToString(CultureInfo.InvariantCulture),
+                row.UpdatedAtUtc.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture),
+                row.LastError ?? string.Empty);
+
+        /// <summary>Null stays null; longer text is cut to <paramref name="maxLength"/> characters.</summary>
+        private static string? Truncate(string? value, int maxLength)
+            => value == null || value.Length <= maxLength ? value : value[..maxLength];
+
+        /// <summary>
+        /// Folder name for the tenant's mirror: lower case, with every character that is not a
+        /// letter, digit, '-' or '_' replaced by '_'.
+        /// </summary>
+        private static string NormalizeAliasForPath(string? alias)
+        {
+            var trimmed = (alias ?? string.Empty).Trim().ToLowerInvariant();
+            if (trimmed.Length == 0) return "sin-alias";
+            var chars = trimmed.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_').ToArray();
+            return new string(chars);
+        }
+
+        private static bool TryConvertToInt64(object? value, out long result)
+        {
+            switch (value)
+            {
+                case null:
+                    result = 0;
+                    return false;
+                case long l:
+                    result = l;
+                    return true;
+                case int i:
+                    result = i;
+                    return true;
+                case string text:
+                    return long.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
+                case IConvertible convertible:
+                    try
+                    {
+                        result = convertible.ToInt64(CultureInfo.InvariantCulture);
+                        return true;
+                    }
+                    catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
+                    {
+                        result = 0;
+                        return false;
+                    }
+                default:
+                    result = 0;
+                    return false;
+            }
+        }
+
+        private static bool TryConvertToDecimal(object? value, out decimal result)
+        {
+            switch (value)
+            {
+                case null:
+                    result = 0m;
+                    return false;
+                case decimal d:
+                    result = d;
+                    return true;
+                case string text:
+                    return decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out result);
+                case IConvertible convertible:
+                    try
+                    {
+                        result = convertible.ToDecimal(CultureInfo.InvariantCulture);
+                        return true;
+                    }
+                    catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
+                    {
+                        result = 0m;
+                        return false;
+                    }
+                default:
+                    result = 0m;
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// True when the outbox payload has <paramref name="propertyName"/> (any letter case) equal
+        /// to <paramref name="id"/>, as a number or as numeric text.
+        /// </summary>
+        private static bool PayloadHasId(string? payloadJson, string propertyName, long id)
+        {
+            if (string.IsNullOrWhiteSpace(payloadJson)) return false;
+            try
+            {
+                using var document = System.Text.Json.JsonDocument.Parse(payloadJson);
+                if (document.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object) return false;
+                foreach (var property in document.RootElement.EnumerateObject())
+                {
+                    if (!string.Equals(property.Name, propertyName, StringComparison.OrdinalIgnoreCase)) continue;
+                    return property.Value.ValueKind switch
+                    {
+                        System.Text.Json.JsonValueKind.Number => property.Value.TryGetInt64(out var number) && number == id,
+                        System.Text.Json.JsonValueKind.String => long.TryParse(property.Value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) && parsed == id,
+                        _ => false
+                    };
+                }
+                return false;
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return false;
+            }
+        }
+
         private static Task<int> CommitReviewedDecisionAsync(
             sistemaStock.Helpers.DatabaseHelper mirror,
             CloudOfflineBlockedCommand selected,
@@ -447,7 +620,7 @@ namespace sistemaStock.Services
                     AppLog.Info("CloudOffline", "ReservaBloqueadaLiberada",
                         "Se devolvió automáticamente el stock de una reserva de carrito bloqueada que dejó un proceso cerrado de este equipo.",
                         "OK",
-                        data: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Alias"] = _tenantAlias,
                             ["CartId"] = cart.CartId,
@@ -473,7 +646,7 @@ namespace sistemaStock.Services
                         AppLog.Advertencia("CloudOffline", "ReservaBloqueadaLiberacion",
                             "No se pudo devolver automáticamente el stock de una reserva de carrito bloqueada; se conserva bloqueada para revisión.",
                             "FALLA",
-                            data: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Alias"] = _tenantAlias,
                                 ["CartId"] = cart.CartId,

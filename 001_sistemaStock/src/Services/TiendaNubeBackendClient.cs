@@ -201,7 +201,7 @@ namespace sistemaStock.Services
                 "Enviando request al backend de integración.",
                 resultado: "PENDIENTE",
                 operacionId: operationId,
-                context: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Method"] = request.Method.Method,
                     ["RequestUri"] = requestUri,
@@ -226,7 +226,7 @@ namespace sistemaStock.Services
                         "El backend de integración respondió con estado no exitoso.",
                         resultado: "HTTP_ERROR",
                         operacionId: operationId,
-                        durationMs: stopwatch.ElapsedMilliseconds,
+                        duracionMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,
@@ -243,7 +243,7 @@ namespace sistemaStock.Services
                         "Request al backend de integración completado.",
                         resultado: "OK",
                         operacionId: operationId,
-                        durationMs: stopwatch.ElapsedMilliseconds,
+                        duracionMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,
@@ -262,7 +262,7 @@ namespace sistemaStock.Services
                     "Timeout llamando al backend de integración.",
                     resultado: "TIMEOUT",
                     operacionId: operationId,
-                    durationMs: stopwatch.ElapsedMilliseconds,
+                    duracionMs: stopwatch.ElapsedMilliseconds,
                     context: new Dictionary<string, string>
                     {
                         ["Method"] = request.Method.Method,
@@ -295,7 +295,7 @@ namespace sistemaStock.Services
                         descripcion,
                         extra: resultado,
                         operacionId: operationId,
-                        durationMs: stopwatch.ElapsedMilliseconds,
+                        duracionMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,
@@ -312,7 +312,7 @@ namespace sistemaStock.Services
                         ex,
                         extra: resultado,
                         operacionId: operationId,
-                        durationMs: stopwatch.ElapsedMilliseconds,
+                        duracionMs: stopwatch.ElapsedMilliseconds,
                         context: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,

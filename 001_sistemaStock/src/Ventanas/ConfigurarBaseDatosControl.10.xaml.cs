@@ -146,7 +146,7 @@ namespace sistemaStock.Ventanas
             AppLog.Info("ConfigurarBD", "ConfigServidorMySqlTuning", "Se aplicó la configuración de rendimiento recomendada para el servidor MySQL local.",
                 resultado: "OK",
                 extra: null,
-                datosDespues: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["BufferPoolSize"] = bp,
                     ["SkipNameResolve"] = "1"
@@ -161,7 +161,7 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("ConfigurarBD", "ConfigServidorFirewall", "Regla de firewall del servidor aplicada.",
                     resultado: "OK",
                     extra: null,
-                    datosDespues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Puerto"] = port.ToString(),
                         ["RedPublica"] = firewallResult.PublicNetwork ? "1" : "0"
@@ -207,7 +207,7 @@ namespace sistemaStock.Ventanas
                     "Configuración cancelada: ya hay otro servidor en la red.",
                     resultado: "CANCELADO",
                     extra: null,
-                    datosDespues: null);
+                    extra: null);
                 return;
             }
 
@@ -264,7 +264,7 @@ namespace sistemaStock.Ventanas
                     "Configuración de MySQL cancelada por el usuario.",
                     resultado: "CANCELADO",
                     extra: null,
-                    datosDespues: null);
+                    extra: null);
                 return;
             }
             catch (Exception ex)

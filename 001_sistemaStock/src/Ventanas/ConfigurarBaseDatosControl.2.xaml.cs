@@ -84,7 +84,7 @@ namespace sistemaStock.Ventanas
             // Reuse keeps the existing service's port (3306 if it is unknown). Every other kind
             // takes the port the inspection suggests.
             var port = kind == LanInstallKind.Reuse ? inspection.PriratoPort ?? 3306 : inspection.SuggestedPort;
-            AppLog.Info("AsistenteRed", "Requisitos", "Requisitos de la PC principal revisados.", "OK", details: new Dictionary<string, string>
+            AppLog.Info("AsistenteRed", "Requisitos", "Requisitos de la PC principal revisados.", "OK", extra: new Dictionary<string, string>
             {
                 ["Tipo"] = kind.ToString(),
                 ["Puerto"] = port.ToString(),

@@ -458,7 +458,7 @@ namespace sistemaStock.Ventanas
                 "CloudBranchUiSync",
                 "Se sincronizo el panel con la sucursal elegida en la validacion cloud.",
                 "OK",
-                detalles: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Reason"] = reason,
                     ["BranchId"] = branchSelection.BranchId.ToString(),

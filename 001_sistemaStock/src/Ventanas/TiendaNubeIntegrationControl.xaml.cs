@@ -568,7 +568,7 @@ namespace sistemaStock.Ventanas
                 var syncImages = chkSyncImages.IsChecked == true;
                 var syncCategories = chkSyncCategories.IsChecked == true;
 
-                AppLog.Info("TiendaNube", "SincronizacionInicial", "Se inició la sincronización inicial de TiendaNube.", "PENDIENTE", detalle: new Dictionary<string, string?>
+                AppLog.Info("TiendaNube", "SincronizacionInicial", "Se inició la sincronización inicial de TiendaNube.", "PENDIENTE", extra: new Dictionary<string, string?>
                 {
                     ["Mode"] = mode,
                     ["PriceListId"] = priceListId.ToString(CultureInfo.InvariantCulture),
@@ -607,7 +607,7 @@ namespace sistemaStock.Ventanas
 
                 // The run is logged as PARCIAL when any item failed, even though the request
                 // itself succeeded.
-                AppLog.Info("TiendaNube", "SincronizacionInicial", "La sincronización inicial terminó.", summary.Errors > 0 ? "PARCIAL" : "OK", detalle: new Dictionary<string, string?>
+                AppLog.Info("TiendaNube", "SincronizacionInicial", "La sincronización inicial terminó.", summary.Errors > 0 ? "PARCIAL" : "OK", extra: new Dictionary<string, string?>
                 {
                     ["Mode"] = summary.Mode,
                     ["Created"] = summary.Created.ToString(CultureInfo.InvariantCulture),
