@@ -113,14 +113,14 @@ internal static class MySqlServerSetup
         var choosable = configuredPort ?? Safe(() => ChoosePort(DefaultPort, PortAvailability(env, others)), FirstFallbackPort);
         return new MySqlInstallInspection(
             State: state,
-            ConfiguredPort: configuredPort,
-            OtherMysqlServices: others,
+            PriratoPort: configuredPort,
+            OtherServices: others,
             VisualCppInstalled: Safe(env.IsVisualCppInstalled, false),
-            ChoosablePort: choosable,
-            Administrator: Safe(env.IsAdministrator, false),
-            OsSupported: Safe(() => IsSupportedWindows(env.WindowsVersion()), false),
-            FreeBytes: Safe(env.FreeBytes, 0L),
-            RequiredBytes: RequiredFreeBytes);
+            SuggestedPort: choosable,
+            IsAdministrator: Safe(env.IsAdministrator, false),
+            SupportedWindows: Safe(() => IsSupportedWindows(env.WindowsVersion()), false),
+            FreeBytesOnSystemDrive: Safe(env.FreeBytes, 0L),
+            RequiredFreeBytes: RequiredFreeBytes);
     }
 
     /// La inspección corre en 3.er plano: un fallo inesperado de WMI o del registro
