@@ -3,7 +3,7 @@ namespace sistemaStock.Helpers;
 /// <summary>Causa probable de una falla de conexión segura.</summary>
 public enum TlsFailureKind
 {
-    Tls,
+    Tls12Disabled,
     Certificate,
     OldWindows,
     Interfered
