@@ -117,7 +117,7 @@ public partial class GeminiService : IGeminiService
         // first evidence item and is null when there is none.
         if (supportRoute != SupportKnowledgeQueryRoute.Data)
         {
-            AppLog.Info("Gemini", "SupportKnowledgeRoute", "Se detectó una consulta funcional de soporte.", metadata: new Dictionary<string, string>
+            AppLog.Info("Gemini", "SupportKnowledgeRoute", "Se detectó una consulta funcional de soporte.", extra: new Dictionary<string, string>
             {
                 ["Route"] = supportRoute.ToString(),
                 ["ArticleIds"] = string.Join(",", supportEvidence.Select(match => match.Article.Id)),

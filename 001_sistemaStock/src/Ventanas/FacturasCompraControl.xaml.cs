@@ -944,7 +944,7 @@ namespace sistemaStock.Ventanas
                         "Factura ya confirmada",
                         MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                     {
-                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "DuplicadaConfirmada", "Carga cancelada: factura ya confirmada.", "CANCELADO", detalles: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
+                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "DuplicadaConfirmada", "Carga cancelada: factura ya confirmada.", "CANCELADO", extra: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
                         return;
                     }
                 }
@@ -954,7 +954,7 @@ namespace sistemaStock.Ventanas
                 Facturas.Add(factura);
                 dgFacturas.SelectedItem = factura;
                 sistemaStock.Helpers.CustomMessageBox.Show("Factura cargada", "Facturas");
-                sistemaStock.Helpers.AppLog.Info("Facturas", "CargarFactura", "Factura cargada correctamente.", "OK", detalles: new Dictionary<string, string> { ["Archivo"] = sistemaStock.Helpers.LogSanitizer.SafePath(file), ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
+                sistemaStock.Helpers.AppLog.Info("Facturas", "CargarFactura", "Factura cargada correctamente.", "OK", extra: new Dictionary<string, string> { ["Archivo"] = sistemaStock.Helpers.LogSanitizer.SafePath(file), ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
             }
             catch (OperationCanceledException)
             {
@@ -1569,7 +1569,7 @@ namespace sistemaStock.Ventanas
                                 "Factura ya confirmada",
                                 MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                         {
-                            sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Factura ya confirmada, omitida por el usuario.", "OMITIDA", detalles: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
+                            sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Factura ya confirmada, omitida por el usuario.", "OMITIDA", extra: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
                             continue;
                         }
                     }
@@ -1623,7 +1623,7 @@ namespace sistemaStock.Ventanas
                             $"La factura {factura.Numero} tiene {itemsInvalidos.Count} renglón(es) inválido(s).\n" +
                             "Verifique los datos de las columnas de los items.",
                             "Facturas", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Factura con renglones invalidos.", "FALLA", detalles: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
+                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Factura con renglones invalidos.", "FALLA", extra: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
                         continue;
                     }
 
@@ -1637,7 +1637,7 @@ namespace sistemaStock.Ventanas
                         sistemaStock.Helpers.CustomMessageBox.Show(
                             $"La factura {factura.Numero} tiene descuentos iguales o mayores que el total de los productos.\nRevisá los renglones de descuento.",
                             "Facturas", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Descuentos mayores que los productos.", "FALLA", detalles: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
+                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Descuentos mayores que los productos.", "FALLA", extra: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
                         continue;
                     }
 
@@ -1721,7 +1721,7 @@ namespace sistemaStock.Ventanas
                         sistemaStock.Helpers.CustomMessageBox.Show(
                             $"La factura {factura.Numero} no se confirmó: un renglón corresponde a un producto con variantes y hay que elegir la variante que recibe el stock.",
                             "Facturas");
-                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Factura sin confirmar: falta elegir la variante.", "CANCELADA", detalles: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
+                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Factura sin confirmar: falta elegir la variante.", "CANCELADA", extra: new Dictionary<string, string> { ["Numero"] = factura.Numero, ["Proveedor"] = factura.Proveedor });
                         continue;
                     }
 
@@ -1737,7 +1737,7 @@ namespace sistemaStock.Ventanas
                             "Límite del plan",
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
-                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Límite de plan alcanzado al importar factura.", "BLOQUEADO", detalles: new Dictionary<string, string>
+                        sistemaStock.Helpers.AppLog.Advertencia("Facturas", "ConfirmarFacturas", "Límite de plan alcanzado al importar factura.", "BLOQUEADO", extra: new Dictionary<string, string>
                         {
                             ["Numero"] = factura.Numero,
                             ["Proveedor"] = factura.Proveedor,

@@ -308,7 +308,7 @@ namespace sistemaStock.Ventanas
                         ["CurrentPage"] = stockQuery.PageNumber.ToString(CultureInfo.InvariantCulture),
                         ["VisibleItems"] = pageResult.Items.Count.ToString(CultureInfo.InvariantCulture)
                     },
-                    durationMs: queryMs);
+                    duracionMs: queryMs);
                 MarkStep($"Stock paginado recibido: items={pageResult.Items.Count}, source={pageResult.SourceItems.Count}, total={pageResult.TotalItems}");
                 ct.ThrowIfCancellationRequested();
 
