@@ -173,7 +173,7 @@ namespace sistemaStock.Services
                                 $"El swap del mirror esperó {swapGateWaitMs} ms por consumidores activos.",
                                 "CONTENTION",
                                 duracionMs: swapGateWaitMs,
-                                tags: new Dictionary<string, string>
+                                extra: new Dictionary<string, string>
                                 {
                                     ["Alias"] = _tenantAlias,
                                     ["Motivo"] = reason,
@@ -314,7 +314,7 @@ namespace sistemaStock.Services
                     {
                         AppLog.Advertencia("CloudOffline", "SeedMirrorLento",
                             "La reconstrucción de la copia local cloud demoró más de lo esperado.", "LENTO",
-                            duracionMs: totalStopwatch.ElapsedMilliseconds, tags: new Dictionary<string, string>
+                            duracionMs: totalStopwatch.ElapsedMilliseconds, extra: new Dictionary<string, string>
                             {
                                 ["Alias"] = _tenantAlias, ["Motivo"] = reason,
                                 ["StageDurationsMs"] = String.Join(";", stageDurations.Select(x => $"{x.Key}={x.Value}"))
@@ -367,7 +367,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Info("CloudOffline", "RefreshMirrorIfStale",
                     "Se difiere el refresco de copia local porque hay una operacion sensible en curso.",
-                    "SKIP", duracionMs: refreshStopwatch.ElapsedMilliseconds, tags: new Dictionary<String, String>
+                    "SKIP", duracionMs: refreshStopwatch.ElapsedMilliseconds, extra: new Dictionary<String, String>
                     {
                         ["Alias"] = _tenantAlias,
                         ["Motivo"] = reason,
@@ -386,7 +386,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Info("CloudOffline", "RefreshMirrorIfStale",
                     "Se omitió el refresco de copia local porque hay pendientes offline.", "SKIP",
-                    duracionMs: refreshStopwatch.ElapsedMilliseconds, tags: new Dictionary<String, String>
+                    duracionMs: refreshStopwatch.ElapsedMilliseconds, extra: new Dictionary<String, String>
                     {
                         ["Alias"] = _tenantAlias,
                         ["Motivo"] = reason,
@@ -417,7 +417,7 @@ namespace sistemaStock.Services
             {
                 AppLog.Advertencia("CloudOffline", "RefreshMirrorLento",
                     "El refresco periódico de copia local cloud demoró más de lo esperado.", "LENTO",
-                    duracionMs: refreshDurationMs, tags: new Dictionary<String, String>
+                    duracionMs: refreshDurationMs, extra: new Dictionary<String, String>
                     {
                         ["Alias"] = _tenantAlias,
                         ["Motivo"] = reason,

@@ -227,7 +227,7 @@ namespace sistemaStock.Services
                         resultado: "HTTP_ERROR",
                         operacionId: operationId,
                         duracionMs: stopwatch.ElapsedMilliseconds,
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,
                             ["RequestUri"] = requestUri,
@@ -244,7 +244,7 @@ namespace sistemaStock.Services
                         resultado: "OK",
                         operacionId: operationId,
                         duracionMs: stopwatch.ElapsedMilliseconds,
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,
                             ["RequestUri"] = requestUri,
@@ -263,7 +263,7 @@ namespace sistemaStock.Services
                     resultado: "TIMEOUT",
                     operacionId: operationId,
                     duracionMs: stopwatch.ElapsedMilliseconds,
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Method"] = request.Method.Method,
                         ["RequestUri"] = requestUri,
@@ -296,7 +296,7 @@ namespace sistemaStock.Services
                         extra: resultado,
                         operacionId: operationId,
                         duracionMs: stopwatch.ElapsedMilliseconds,
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,
                             ["RequestUri"] = requestUri,
@@ -313,7 +313,7 @@ namespace sistemaStock.Services
                         extra: resultado,
                         operacionId: operationId,
                         duracionMs: stopwatch.ElapsedMilliseconds,
-                        context: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
                             ["Method"] = request.Method.Method,
                             ["RequestUri"] = requestUri
