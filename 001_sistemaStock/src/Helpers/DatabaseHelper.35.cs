@@ -321,7 +321,7 @@ namespace sistemaStock.Helpers
                 imgKey = previousImageKey;
             }
 
-            object p = BuildProductWriteParameters(producto, numeroSucursal, sucursalId, img, imgUrl, imgKey, toleranciaPersistente);
+            var p = BuildProductoParameters(producto, sucursalId, numeroSucursal, img, imgUrl, imgKey, toleranciaPersistente);
             // En actualizaciones se leen los precios de venta guardados antes de escribir.
             decimal[]? preciosPrevios = null;
             if (isUpdate)
@@ -332,14 +332,14 @@ namespace sistemaStock.Helpers
             }
             try
             {
-                await ExecutePrimaryProductWriteAsync(connection, transaction, sql, p, isMySql, cancellationToken);
+                await ExecuteProductoSaveAsync(producto, sql, p, connection, transaction, isUpdate, cancellationToken);
             }
             catch (Exception ex) when (ex.Message.Contains("AlicuotaIVA", StringComparison.OrdinalIgnoreCase))
             {
                 // Si la escritura falla por AlicuotaIva, se reintenta con la alícuota por defecto de la región.
                 producto.AlicuotaIva = BusinessRegion.IsUruguay ? 0m : 21m;
-                p = BuildProductWriteParameters(producto, numeroSucursal, sucursalId, img, imgUrl, imgKey, toleranciaPersistente);
-                await ExecutePrimaryProductWriteAsync(connection, transaction, sql, p, isMySql, cancellationToken);
+                p = BuildProductoParameters(producto, sucursalId, numeroSucursal, img, imgUrl, imgKey, toleranciaPersistente);
+                await ExecuteProductoSaveAsync(producto, sql, p, connection, transaction, isUpdate, cancellationToken);
             }
 
             // The lock is released here and not earlier, because the primary write is the step
