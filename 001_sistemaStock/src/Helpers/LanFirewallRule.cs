@@ -79,18 +79,18 @@ internal static class LanFirewallRule
             if (registradas.Count != 1 || !Matches(registradas[0], expected))
                 return NotOpened(port, "la regla no quedó registrada");
 
-            // A public profile still counts as Success: the rule exists, but NetworkWillNotConnect
+            // A public profile still counts as Opened: the rule exists, but PublicNetwork
             // tells the caller to warn the user. With CurrentProfiles 0x2|0x4 = 6, the bit test is
             // non-zero and the warning branch runs.
             return (store.CurrentProfiles & ProfilePublic) != 0
                 ? new FirewallRuleResult(
-                    Success: true,
-                    NetworkWillNotConnect: true,
+                    Opened: true,
+                    PublicNetwork: true,
                     Message: $"Se abrió el puerto {port} del firewall para las redes privadas, pero Windows marca esta red como pública y ahí la regla no se aplica. " +
                              "Para que las otras PC se conecten, cambiá la red a privada: Configuración › Red e Internet › propiedades de la red › Red privada.")
                 : new FirewallRuleResult(
-                    Success: true,
-                    NetworkWillNotConnect: false,
+                    Opened: true,
+                    PublicNetwork: false,
                     Message: $"Se abrió el puerto {port} del firewall de Windows solo para las PC de esta red.");
         }
         catch (Exception ex)
@@ -115,8 +115,8 @@ internal static class LanFirewallRule
     /// </summary>
     private static FirewallRuleResult NotOpened(int port, string reason) =>
         new(
-            Success: false,
-            NetworkWillNotConnect: false,
+            Opened: false,
+            PublicNetwork: false,
             Message: $"No se pudo abrir el puerto {port} en el firewall de Windows ({reason.TrimEnd('.')}). " +
                      $"Las otras PC no se van a poder conectar hasta que lo abras a mano: Firewall de Windows › Configuración avanzada › Reglas de entrada › Nueva regla › Puerto TCP {port}.");
 
@@ -169,7 +169,7 @@ internal static class LanFirewallRule
         {
             var rules = new List<FirewallRuleSpec>();
             // The COM collection is cast to IEnumerable so foreach works on the dynamic value.
-            foreach (var rule in (System.Collections.IEnumerable)_policy.Rules)
+            foreach (dynamic rule in (System.Collections.IEnumerable)_policy.Rules)
             {
                 if (!string.Equals((string)rule.Name, name, StringComparison.OrdinalIgnoreCase))
                     continue;

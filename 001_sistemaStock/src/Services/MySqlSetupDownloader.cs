@@ -143,8 +143,10 @@ internal sealed class MySqlSetupDownloader
         }
 
         // This is only reached when every source failed. An empty source list gives "sin
-        // respuesta." and a null inner exception.
-        throw new IOException(
+        // respuesta." and a null inner exception. It is reported under the Download step; the
+        // Visual C++ step rewraps it under its own.
+        throw new MySqlSetupException(MySqlSetupStep.Download,
+            "No se pudo descargar MySQL",
             "No se pudo descargar el instalador de MySQL: " + (lastError?.Message ?? "sin respuesta."),
             lastError);
     }

@@ -1,8 +1,13 @@
+using System.Diagnostics;
 using System.Management;
 using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using sistemaStock.Helpers;
 
 namespace sistemaStock.Services;
 
@@ -19,6 +24,24 @@ internal sealed class MySqlSetupEnvironment
     public Func<Version> WindowsVersion { get; init; } = () => Environment.OSVersion.Version;
     public Func<long> FreeBytes { get; init; } = () => 0L;
     public Func<int, bool> IsPortFree { get; init; } = MySqlServerSetup.IsPortFree;
+
+    // Lo que la instalación usa además de la inspección: carpetas, descarga, procesos, servicio y firewall.
+    public string ProgramFilesDir { get; init; } = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+    public string CommonDataDir { get; init; } = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+    public Func<string, bool> IsOccupied { get; init; } = MySqlServerSetup.IsOccupied;
+    public string WorkDir { get; init; } = Path.Combine(Path.GetTempPath(), "PRIRATO", "MySqlSetup");
+    public IReadOnlyList<Uri> ZipSources { get; init; } = MySqlServerSetup.ZipSources;
+    public string ZipSha256 { get; init; } = MySqlServerSetup.ZipSha256;
+    public long ZipBytes { get; init; } = MySqlServerSetup.ZipBytes;
+    /// <summary>null = la red real; los tests ponen un handler que responde sin salir de la PC.</summary>
+    public HttpMessageHandler? HttpHandler { get; init; }
+    public TimeSpan RetryDelay { get; init; } = TimeSpan.FromSeconds(2);
+    public TimeSpan PortWaitTimeout { get; init; } = TimeSpan.FromSeconds(60);
+    public Func<string, bool> VerifyMicrosoftSignature { get; init; } = _ => false;
+    public Func<string, string, TimeSpan, CancellationToken, Task<MySqlProcessOutcome>> RunProcess { get; init; } = RunProcessAsync;
+    public IMySqlServiceControl Services { get; init; }
+    /// <summary>null = no se toca el firewall.</summary>
+    public Func<int, FirewallRuleResult>? ApplyFirewall { get; init; }
 
     private static readonly Regex DefaultsFileRegex = new(
         "--defaults-file\\s*=\\s*(?:\"(?<path>[^\"]+)\"|(?<path>\\S+))",
@@ -43,8 +66,78 @@ internal sealed class MySqlSetupEnvironment
             var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             return new DriveInfo(Path.GetPathRoot(programData) ?? programData).AvailableFreeSpace;
         },
-        IsPortFree = MySqlServerSetup.IsPortFree
+        IsPortFree = MySqlServerSetup.IsPortFree,
+        VerifyMicrosoftSignature = IsSignedByMicrosoft,
+        Services = new WindowsMySqlServiceControl(),
+        ApplyFirewall = port => LanFirewallRule.Apply(port, MySqlServerSetup.ServiceName)
     };
+
+    /// <summary>
+    /// Corre un programa sin ventana y junta su salida. Al vencer el plazo lo termina y
+    /// devuelve TimedOut (el código de salida queda en -1).
+    /// </summary>
+    internal static async Task<MySqlProcessOutcome> RunProcessAsync(
+        string fileName, string arguments, TimeSpan timeout, CancellationToken ct)
+    {
+        using var process = new Process
+        {
+            StartInfo = new ProcessStartInfo(fileName, arguments)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            }
+        };
+        var output = new StringBuilder();
+        void Append(object _, DataReceivedEventArgs e)
+        {
+            if (e.Data == null) return;
+            lock (output) output.AppendLine(e.Data);
+        }
+        process.OutputDataReceived += Append;
+        process.ErrorDataReceived += Append;
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+
+        using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeoutCts.CancelAfter(timeout);
+        try
+        {
+            await process.WaitForExitAsync(timeoutCts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            ct.ThrowIfCancellationRequested();
+            lock (output) return new MySqlProcessOutcome(-1, true, output.ToString());
+        }
+        // Vacía los eventos de salida pendientes antes de leer el texto.
+        process.WaitForExit();
+        lock (output) return new MySqlProcessOutcome(process.ExitCode, false, output.ToString());
+    }
+
+    /// <summary>
+    /// El archivo tiene una firma Authenticode válida (WinVerifyTrust) y el certificado que
+    /// firma es de Microsoft Corporation.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static bool IsSignedByMicrosoft(string path)
+    {
+        if (!File.Exists(path) || WinTrust.Verify(path) != 0) return false;
+        try
+        {
+            using var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+            return signer.GetNameInfo(X509NameType.SimpleName, false)
+                .StartsWith("Microsoft ", StringComparison.Ordinal)
+                && signer.Subject.Contains("O=Microsoft Corporation", StringComparison.Ordinal);
+        }
+        catch (CryptographicException)
+        {
+            return false;
+        }
+    }
 
     /// <summary>El my.ini que el servicio recibe con --defaults-file en su línea de arranque.</summary>
     internal static string? ParseDefaultsFile(string? servicePathName)

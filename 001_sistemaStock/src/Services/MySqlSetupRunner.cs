@@ -558,6 +558,9 @@ internal sealed class MySqlSetupRunner
         }
     }
 
+    /// <summary>ER_ACCESS_DENIED_NO_PASSWORD_ERROR (1698): MySqlConnector no le da nombre.</summary>
+    private const MySqlErrorCode AccessDeniedNoPassword = (MySqlErrorCode)1698;
+
     // Un error de credenciales o permisos no se reintenta; cualquier otro error
     // se reintenta mientras MySQL arranca.
     private static bool IsAuthenticationError(MySqlException ex) =>
@@ -565,7 +568,7 @@ internal sealed class MySqlSetupRunner
                      or MySqlErrorCode.AccessDenied
                      or MySqlErrorCode.HostNotPrivileged
                      or MySqlErrorCode.NotSupportedAuthMode
-                     or MySqlErrorCode.AccessDeniedNoPassword;
+                     or AccessDeniedNoPassword;
 
     /// <summary>
     /// Abre una conexión TCP a 127.0.0.1 con máximo 8 intentos. El caller es dueño de la
