@@ -124,7 +124,7 @@ namespace sistemaStock
             }
         }
 
-        private static bool IsTestingCloudEndpoint()
+        internal static bool IsTestingCloudEndpoint()
         {
             if (CloudApiEndpointHelper.IsTestingEndpoint(CloudSecretsConfig.GetSignEndpoint() ?? string.Empty))
                 return true;

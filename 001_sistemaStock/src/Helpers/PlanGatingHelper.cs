@@ -81,7 +81,7 @@ public static class PlanGatingHelper
     }
 
     // 'personalizado' y 'custom' son sinónimos equivalentes para habilitar correo y Tienda Nube.
-    private static string NormalizePlanCode(string? value)
+    internal static string NormalizePlanCode(string? value)
     {
         // Matching ignores case and surrounding spaces. For example, " Personalizado " becomes
         // "custom".

@@ -70,8 +70,8 @@ namespace sistemaStock.Ventanas
                 catch (MySqlException ex) when (ex.Number == 1045)
                 {
                     throw MySqlLocalSetupHelper.CredentialsRejected(
-                        retryable: true,
-                        inner: ex);
+                        root: true,
+                        innerException: ex);
                 }
 
                 using (var cmdRootCreate = new MySqlCommand(@"CREATE USER IF NOT EXISTS 'root'@'127.0.0.1' IDENTIFIED BY @rpw;", conn))
@@ -145,7 +145,6 @@ namespace sistemaStock.Ventanas
             MySqlIniFile.Upsert(ini, iniReqValues);
             AppLog.Info("ConfigurarBD", "ConfigServidorMySqlTuning", "Se aplicó la configuración de rendimiento recomendada para el servidor MySQL local.",
                 resultado: "OK",
-                extra: null,
                 extra: new Dictionary<string, string>
                 {
                     ["BufferPoolSize"] = bp,
@@ -160,7 +159,6 @@ namespace sistemaStock.Ventanas
             if (firewallResult.Opened)
                 AppLog.Info("ConfigurarBD", "ConfigServidorFirewall", "Regla de firewall del servidor aplicada.",
                     resultado: "OK",
-                    extra: null,
                     extra: new Dictionary<string, string>
                     {
                         ["Puerto"] = port.ToString(),
@@ -206,7 +204,6 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("ConfigurarBD", "ConfigServidor",
                     "Configuración cancelada: ya hay otro servidor en la red.",
                     resultado: "CANCELADO",
-                    extra: null,
                     extra: null);
                 return;
             }
@@ -263,7 +260,6 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("ConfigurarBD", "ConfigServidor",
                     "Configuración de MySQL cancelada por el usuario.",
                     resultado: "CANCELADO",
-                    extra: null,
                     extra: null);
                 return;
             }
@@ -354,9 +350,9 @@ namespace sistemaStock.Ventanas
             string alias = txtCloudAlias.Text.Trim();
             string apiKey = GetCloudApiKeyFromUiOrStored();
             AppLog.Info("ConfigurarBD", "TestCloudConn", "Iniciando prueba de conexion Cloud.",
-                datosDespues: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
-                    ["Alias"] = MaskAliasForLog(alias),
+                    ["Alias"] = LogSanitizer.MaskAlias(alias),
                     ["KeyLen"] = string.IsNullOrWhiteSpace(apiKey) ? "0" : apiKey.Length.ToString(),
                     ["KeySource"] = GetCloudApiKeySourceLabel()
                 });
@@ -386,12 +382,12 @@ namespace sistemaStock.Ventanas
             try
             {
                 string signEndpoint = GetCloudSignEndpointFromUiOrSettings();
-                bool isLocalEndpoint = IsLocalEndpoint(signEndpoint);
+                bool isLocalEndpoint = CloudApiEndpointHelper.IsLocalEndpoint(signEndpoint);
                 Uri cloudBase = GetCloudBaseUriFromEndpoint(signEndpoint, out bool usedFallback);
                 if (usedFallback)
                     AppLog.Info("ConfigurarBD", "TestCloudConn", $"Usando endpoint fallback (settings vacio o invalido): {cloudBase}");
                 Uri endpoint = new Uri(cloudBase, CloudConnectionMessages.TenantConfigPath(alias));
-                AppLog.Info("ConfigurarBD", "TestCloudConn", $"Enviando GET a {RedactTenantInUrl(endpoint.ToString(), alias)}");
+                AppLog.Info("ConfigurarBD", "TestCloudConn", $"Enviando GET a {LogSanitizer.RedactTenantInUrl(endpoint.ToString(), alias)}");
 
                 CloudAccountResult fetch = await CloudSetupService.FetchTenantConfigAsync(
                     endpoint,
@@ -442,11 +438,11 @@ namespace sistemaStock.Ventanas
                         "TestCloudConn",
                         "La API respondió, pero no se pudo abrir la conexión MySQL real del tenant.",
                         "FALLA",
-                        datosDespues: new Dictionary<string, string>
+                        extra: new Dictionary<string, string>
                         {
-                            ["Host"] = MaskValue(config.Host),
+                            ["Host"] = LogSanitizer.MaskValue(config.Host),
                             ["Port"] = config.Port.ToString(),
-                            ["Database"] = MaskDbNameForLog(config.Database),
+                            ["Database"] = LogSanitizer.MaskDbName(config.Database),
                             ["SslMode"] = effectiveSslMode,
                             ["Error"] = failure.Detail
                         });
@@ -477,15 +473,15 @@ namespace sistemaStock.Ventanas
 
                 // The user count is cached together with the alias and key it belongs to, so it
                 // can be matched to these credentials later.
-                _cloudTenantUserCount = await TryGetTenantUserCountAsync(cloudConnStr, TimeSpan.FromSeconds(8));
+                _cloudTenantUserCount = await TryCountUsuariosAsync(TimeSpan.FromSeconds(8), cloudConnStr);
                 _cloudTenantUserCountAlias = alias;
                 _cloudTenantUserCountKey = apiKey;
 
                 AppLog.Info("ConfigurarBD", "TestCloudConn", "Conexion Nube verificada, config obtenida.", "OK",
-                    datosDespues: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
-                        ["Host"] = MaskValue(config.Host),
-                        ["DB"] = MaskDbNameForLog(config.Database)
+                        ["Host"] = LogSanitizer.MaskValue(config.Host),
+                        ["DB"] = LogSanitizer.MaskDbName(config.Database)
                     });
 
                 await UpdateDetectedPlanAsync(config);

@@ -18,20 +18,11 @@ using Microsoft.Extensions.Hosting;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Ventanas.Config;
 
 namespace sistemaStock.Ventanas
 {
     public partial class ConfigurarBaseDatosControl : UserControl, ICloudConnectionWizardHost, IMySqlLanWizardHost
     {
-        private sealed record PendingCloudConnection(
-            string Alias,
-            string ApiKey,
-            CloudParamsDto Config,
-            string SignEndpoint,
-            bool IsLocalEndpoint,
-            CloudBranchSelectionResult Branch);
-
         /// <summary>Aplica el cambio de sucursal sin cerrar la ventana ni reiniciar la app.</summary>
         private static async Task AplicarCambioSucursalEnVivoAsync(
             int previousBranchId, int newBranchId, string newBranchName, string newCatalogMode)

@@ -193,7 +193,7 @@ namespace sistemaStock.Ventanas
             txtDb.Text = database;
             txtUser.Text = user;
             txtPassword.Password = password;
-            AplicarConfiguracion(guardarYCerrar: true, newPort: port);
+            AplicarConfiguracion(useMySql: true, port: port);
             // Set after AplicarConfiguracion and before the save, so the pending restart is stored
             // together with the new connection.
             Settings.Default.DbRestartPending = true;

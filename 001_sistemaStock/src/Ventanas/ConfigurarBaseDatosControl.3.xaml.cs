@@ -1,4 +1,3 @@
-using CloudCsClient = sistemaStock.Services.SupabaseCloudClient;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
@@ -66,7 +65,7 @@ namespace sistemaStock.Ventanas
                 "CloudEndpoint",
                 $"Endpoint local ignorado ({context}); se fuerza producción.",
                 "WARN",
-                data: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Endpoint"] = LogSanitizer.SanitizeUrl(resolved),
                     ["EnvAllowLocal"] = IsLocalEndpointAllowedByEnv() ? "true" : "false",
@@ -94,7 +93,7 @@ namespace sistemaStock.Ventanas
                 ? DefaultCloudSignEndpoint
                 : endpoint;
 
-            if (!IsLocalEndpoint(resolved))
+            if (!CloudApiEndpointHelper.IsLocalEndpoint(resolved))
             {
                 return resolved;
             }
@@ -389,7 +388,7 @@ namespace sistemaStock.Ventanas
                 ? "127.0.0.1"
                 : cmbHost.Text.Trim();
             // A non-numeric or non-positive port keeps the previously stored port.
-            if (int.TryParse(txtPort.Text, out var port) && port > 0)
+            if (int.TryParse(txtPort.Text, out int port) && port > 0)
                 Properties.Settings.Default.LocalDbPort = port;
             Properties.Settings.Default.LocalDbName = txtDb.Text.Trim();
             Properties.Settings.Default.LocalDbUser = txtUser.Text.Trim();
@@ -642,7 +641,7 @@ namespace sistemaStock.Ventanas
 
         private bool ShouldShowCloudEnvironmentSelector()
         {
-            return GetCloudEnvironmentSelectorFlag();
+            return CloudApiEndpointHelper.IsCloudEnvironmentSelectorEnabled();
         }
 
         /// <summary>

@@ -366,7 +366,7 @@ namespace sistemaStock.Ventanas
 
             var tempPlainPath = CreateMigrationTempSqlitePath("sqlite-export");
             var key = DatabaseEncryption.GetOrCreateKey(GetSqliteKeyPath(sqliteDir));
-            SecureSqliteDatabase.ExportEncryptedToPlainDatabase(securePath, tempPlainPath, key);
+            SecureSqliteDatabase.ExportEncryptedToPlainDatabase(securePath, tempPlainPath, key, overwrite: true);
             return tempPlainPath;
         }
 
@@ -374,7 +374,8 @@ namespace sistemaStock.Ventanas
         {
             var sqliteDir = GetLocalSqliteDirectory();
             var key = DatabaseEncryption.GetOrCreateKey(GetSqliteKeyPath(sqliteDir));
-            SecureSqliteDatabase.ExportPlainToEncryptedDatabase(plainTempPath, GetSecureSqlitePath(sqliteDir), key);
+            SecureSqliteDatabase.ExportPlainToEncryptedDatabase(plainTempPath, GetSecureSqlitePath(sqliteDir), key,
+                deletePlain: false, quarantinePrefix: string.Empty);
             DeleteSqliteFiles(plainTempPath);
         }
 
@@ -588,14 +589,14 @@ namespace sistemaStock.Ventanas
                             "Certificados SSL encontrados y configurados automaticamente.", null, null, null, null, null,
                             new Dictionary<string, string>
                             {
-                                ["Path"] = SafePathForLog(candidate)
+                                ["Path"] = LogSanitizer.SafePath(candidate)
                             });
                         break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    AppLog.Advertencia("ConfigurarBD", "AutoLoadSsl", "Error buscando certs en " + SafePathForLog(candidate) + ": " + ex.Message);
+                    AppLog.Advertencia("ConfigurarBD", "AutoLoadSsl", "Error buscando certs en " + LogSanitizer.SafePath(candidate) + ": " + ex.Message);
                 }
             }
         }
@@ -662,7 +663,7 @@ namespace sistemaStock.Ventanas
             Settings.Default.CloudAlias = string.Empty;
             Settings.Default.CloudAliasLocked = false;
             Settings.Default.CloudSignEndpoint = string.Empty;
-            CloudSecretsConfig.ClearTenantConnectionState(preserveEndpoint: preserveEndpoint);
+            CloudSecretsConfig.ClearTenantConnectionState(preserveSignEndpoint: preserveEndpoint);
 
             SucursalContextHelper.ResetCloudBranch();
         }

@@ -150,7 +150,7 @@ namespace sistemaStock.Ventanas
             SetPlanInfo(planName, limitsText);
 
             // Persistir el plan detectado en Settings locales
-            var planCode = NormalizePlanCode(cloudConfig.PlanCode);
+            var planCode = PlanGatingHelper.NormalizePlanCode(cloudConfig.PlanCode);
             if (string.IsNullOrWhiteSpace(planCode))
             {
                 // Fallback: inferir por límites
@@ -439,7 +439,7 @@ namespace sistemaStock.Ventanas
             if (currentBranch != null)
             {
                 cmbCloudBranchConnected.SelectedItem = currentBranch;
-                txtCloudBranchCurrent.Text = "Sucursal actual: " + (currentBranch.Nombre ?? branchSelection.BranchName ?? SucursalContextHelper.GetCurrentSucursalNombre());
+                txtCloudBranchCurrent.Text = "Sucursal actual: " + (currentBranch.Name ?? branchSelection.BranchName ?? SucursalContextHelper.GetCurrentSucursalNombre());
             }
             else
             {
@@ -484,7 +484,7 @@ namespace sistemaStock.Ventanas
             string previousBranchName = Properties.Settings.Default.CloudBranchName ?? string.Empty;
 
             if (Properties.Settings.Default.CloudBranchId == selectedBranch.Id &&
-                string.Equals(previousBranchName, selectedBranch.Nombre ?? string.Empty, StringComparison.Ordinal) &&
+                string.Equals(previousBranchName, selectedBranch.Name ?? string.Empty, StringComparison.Ordinal) &&
                 string.Equals(currentMode, normalizedMode, StringComparison.OrdinalIgnoreCase))
             {
                 return;
@@ -495,20 +495,20 @@ namespace sistemaStock.Ventanas
             int previousBranchId = Properties.Settings.Default.CloudBranchId;
             string previousCatalogMode = currentMode;
 
-            SucursalContextHelper.SaveCloudBranch(selectedBranch.Id, selectedBranch.Nombre, normalizedMode);
+            SucursalContextHelper.SaveCloudBranch(selectedBranch.Id, selectedBranch.Name, normalizedMode);
             AppLog.Info(
                 "ConfigurarBD",
                 "CloudBranchAutoSync",
                 "Se sincronizo la sucursal cloud local con la configuracion del tenant.",
                 "OK",
-                detalles: new Dictionary<string, string>
+                extra: new Dictionary<string, string>
                 {
                     ["Reason"] = reason,
                     ["PreviousBranchId"] = previousBranchId.ToString(),
                     ["PreviousBranchName"] = previousBranchName,
                     ["PreviousCatalogMode"] = previousCatalogMode,
                     ["BranchId"] = selectedBranch.Id.ToString(),
-                    ["BranchName"] = selectedBranch.Nombre,
+                    ["BranchName"] = selectedBranch.Name,
                     ["CatalogMode"] = normalizedMode
                 });
         }
@@ -548,7 +548,7 @@ namespace sistemaStock.Ventanas
             var match = _connectedCloudBranches.FirstOrDefault(b => b.Id == currentBranchId) ?? _connectedCloudBranches.FirstOrDefault();
             cmbCloudBranchConnected.SelectedItem = match;
 
-            txtCloudBranchCurrent.Text = "Sucursal actual: " + (match?.Nombre ?? SucursalContextHelper.GetCurrentSucursalNombre());
+            txtCloudBranchCurrent.Text = "Sucursal actual: " + (match?.Name ?? SucursalContextHelper.GetCurrentSucursalNombre());
             txtCloudCatalogModeConnected.Text = "Modo catálogo: " + TranslateCatalogMode(_connectedCloudCatalogMode);
             if (txtCloudBranchHint != null)
             {
@@ -605,7 +605,7 @@ namespace sistemaStock.Ventanas
                     cmbCloudBranchConnected.SelectedItem = match;
 
                 if (txtCloudBranchCurrent != null)
-                    txtCloudBranchCurrent.Text = "Sucursal actual: " + (match?.Nombre ?? SucursalContextHelper.GetCurrentSucursalNombre());
+                    txtCloudBranchCurrent.Text = "Sucursal actual: " + (match?.Name ?? SucursalContextHelper.GetCurrentSucursalNombre());
 
                 if (txtCloudCatalogModeConnected != null)
                     txtCloudCatalogModeConnected.Text = "Modo catálogo: " + TranslateCatalogMode(_connectedCloudCatalogMode);
@@ -652,9 +652,8 @@ namespace sistemaStock.Ventanas
                 : 1;
 
             return new DatabaseMigrator.MigrationScopeOptions(
-                IsolateBySucursal: true,
-                BranchId: branchId,
-                CategoryId: null);
+                ScopeBySucursal: true,
+                SucursalId: branchId);
         }
 
         private void ClearPlanInfo()

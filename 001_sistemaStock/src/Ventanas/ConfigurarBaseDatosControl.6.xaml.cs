@@ -72,10 +72,10 @@ namespace sistemaStock.Ventanas
             AppLog.Info("BaseDatos", "ProbarConexion", "Iniciando prueba de conexion.", "OK", null, null, null, null,
                 new Dictionary<string, string?>
                 {
-                    ["Host"] = MaskValue(hostInput, 3, 3),
+                    ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                     ["HostResolved"] = string.Equals(hostForConnect, hostInput, StringComparison.OrdinalIgnoreCase)
                         ? null
-                        : MaskValue(hostForConnect, 3, 3),
+                        : LogSanitizer.MaskValue(hostForConnect, 3, 3),
                     ["Puerto"] = port.ToString()
                 });
 
@@ -104,10 +104,10 @@ namespace sistemaStock.Ventanas
                 AppLog.Info("BaseDatos", "ProbarConexion", "Conexion exitosa.", "OK", null, null, null, null,
                     new Dictionary<string, string?>
                     {
-                        ["Host"] = MaskValue(hostInput, 3, 3),
+                        ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                         ["HostResolved"] = string.Equals(hostForConnect, hostInput, StringComparison.OrdinalIgnoreCase)
                             ? null
-                            : MaskValue(hostForConnect, 3, 3),
+                            : LogSanitizer.MaskValue(hostForConnect, 3, 3),
                         ["Puerto"] = port.ToString()
                     });
             }
@@ -138,12 +138,12 @@ namespace sistemaStock.Ventanas
                     AppLog.Error("BaseDatos", "ProbarConexion", "Base inexistente y creación fallida.", createEx, "FALLA", null, null, null, null,
                         new Dictionary<string, string?>
                         {
-                            ["Host"] = MaskValue(hostInput, 3, 3),
+                            ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                             ["HostResolved"] = string.Equals(hostForConnect, hostInput, StringComparison.OrdinalIgnoreCase)
                                 ? null
-                                : MaskValue(hostForConnect, 3, 3),
+                                : LogSanitizer.MaskValue(hostForConnect, 3, 3),
                             ["Puerto"] = port.ToString(),
-                            ["Database"] = MaskDbNameForLog(txtDb.Text.Trim())
+                            ["Database"] = LogSanitizer.MaskDbName(txtDb.Text.Trim())
                         });
                 }
             }
@@ -161,10 +161,10 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia("BaseDatos", "ProbarConexion", "Acceso denegado.", "FALLA", null, null, null, null,
                     new Dictionary<string, string?>
                     {
-                        ["Host"] = MaskValue(hostInput, 3, 3),
+                        ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                         ["HostResolved"] = string.Equals(hostForConnect, hostInput, StringComparison.OrdinalIgnoreCase)
                             ? null
-                            : MaskValue(hostForConnect, 3, 3),
+                            : LogSanitizer.MaskValue(hostForConnect, 3, 3),
                         ["Puerto"] = port.ToString()
                     });
             }
@@ -174,10 +174,10 @@ namespace sistemaStock.Ventanas
                 AppLog.Advertencia("BaseDatos", "ProbarConexion", "Timeout en prueba de conexion.", "FALLA", null, null, null, null,
                     new Dictionary<string, string?>
                     {
-                        ["Host"] = MaskValue(hostInput, 3, 3),
+                        ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                         ["HostResolved"] = string.Equals(hostForConnect, hostInput, StringComparison.OrdinalIgnoreCase)
                             ? null
-                            : MaskValue(hostForConnect, 3, 3),
+                            : LogSanitizer.MaskValue(hostForConnect, 3, 3),
                         ["Puerto"] = port.ToString()
                     });
             }
@@ -190,10 +190,10 @@ namespace sistemaStock.Ventanas
                 AppLog.Error("BaseDatos", "ProbarConexion", "Error en prueba de conexion.", ex, "FALLA", null, null, null, null,
                     new Dictionary<string, string?>
                     {
-                        ["Host"] = MaskValue(hostInput, 3, 3),
+                        ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                         ["HostResolved"] = string.Equals(hostForConnect, hostInput, StringComparison.OrdinalIgnoreCase)
                             ? null
-                            : MaskValue(hostForConnect, 3, 3),
+                            : LogSanitizer.MaskValue(hostForConnect, 3, 3),
                         ["Puerto"] = port.ToString()
                     });
             }
@@ -257,14 +257,14 @@ namespace sistemaStock.Ventanas
                         "para crear la base, el usuario y los permisos, y luego volvé a presionar «Migrar a MySQL».",
                         "Base no configurada");
                     AppLog.Advertencia("BaseDatos", "MigrarMySql", "Base MySQL inexistente; se requiere Configurar servidor.", "FALLA",
-                        extraDatos: new Dictionary<string, string?> { ["Database"] = txtDb.Text.Trim() });
+                        extra: new Dictionary<string, string?> { ["Database"] = txtDb.Text.Trim() });
                     return;
                 }
                 catch (Mysql.MySqlException ex) when (ex.Number == 1044 || ex.Number == 1045)
                 {
                     // Credential errors become MySqlSetupRequiredException, which the outer catch
                     // shows with its own title and reason instead of the generic error report.
-                    throw MySqlLocalSetupHelper.CredentialsRejected(layoutExists: false, ex);
+                    throw MySqlLocalSetupHelper.CredentialsRejected(root: false, ex);
                 }
 
                 // beforeMigrate is only invoked after the guard allows the copy, so the progress
@@ -292,7 +292,7 @@ namespace sistemaStock.Ventanas
                 // replace; Settings are not touched in that case.
                 if (verdict != CloudMigrationVerdict.Allowed)
                 {
-                    var (title, message) = MySqlLanGuard.Describe(verdict.Value, txtDb.Text.Trim());
+                    var (title, message) = MySqlLanGuard.Describe(verdict.Value, (string)txtDb.Text.Trim());
                     CustomMessageBox.ShowInfo(message, title);
                     AppLog.Advertencia("BaseDatos", "MigrarMySql", "Se bloqueó la migración para no reemplazar datos del servidor.", "BLOQUEADO",
                         extra: new Dictionary<string, string?> { ["Motivo"] = verdict.ToString() });
@@ -429,8 +429,8 @@ namespace sistemaStock.Ventanas
 
                 // The same formatted line is forwarded to whichever wizard is currently open, if
                 // any, so the panel and the wizard show identical progress.
-                _wizardRun?.Progress?.Report(new CloudWizardProgress(formatted));
-                _lanWizardProgress?.Report(new CloudWizardProgress(formatted));
+                _wizardRun?.Progress?.Report(new CloudWizardProgress(formatted, false));
+                _lanWizardProgress?.Report(new CloudWizardProgress(formatted, false));
             });
         }
 
@@ -520,12 +520,12 @@ namespace sistemaStock.Ventanas
                 try
                 {
                     var endpoint = GetCloudSignEndpointFromUiOrSettings();
-                    bool isLocal = IsLocalEndpoint(endpoint);
+                    bool isLocal = CloudApiEndpointHelper.IsLocalEndpoint(endpoint);
                     string sslMode = isLocal ? Mysql.MySqlSslMode.None.ToString() : (Settings.Default.DbSslMode ?? Mysql.MySqlSslMode.Required.ToString());
                     bool allowInvalidCertificates = !isLocal && CloudApiEndpointHelper.IsTestingEndpoint(endpoint);
-                    userCount = await TryGetTenantUserCountAsync(
-                        BuildMySqlConnectionStringFromCloudConfig(host, port, db, user, pass, sslMode, allowInvalidCertificates),
-                        TimeSpan.FromSeconds(8));
+                    userCount = await TryCountUsuariosAsync(
+                        TimeSpan.FromSeconds(8),
+                        BuildMySqlConnectionStringFromCloudConfig(host, port, db, user, pass, sslMode, allowInvalidCertificates));
                 }
                 finally
                 {
@@ -541,7 +541,7 @@ namespace sistemaStock.Ventanas
             if (userCount is null)
             {
                 AppLog.Advertencia("BaseDatos", "GuardarConfiguracion", "No se pudo comprobar si el tenant Nube tiene usuarios: no se guarda.", "FALLA",
-                    extraDatos: new Dictionary<string, string?> { ["Alias"] = MaskAliasForLog(alias) });
+                    extra: new Dictionary<string, string?> { ["Alias"] = LogSanitizer.MaskAlias(alias) });
                 CustomMessageBox.ShowInfo(
                     "No se pudo comprobar si la cuenta Nube tiene usuarios, así que no se guardó nada y esta PC sigue como estaba.\n\n" +
                     "Volvé a tocar «Probar conexión»; si sigue pasando, escribinos a soporte.",
@@ -550,7 +550,7 @@ namespace sistemaStock.Ventanas
             }
 
             AppLog.Advertencia("BaseDatos", "GuardarConfiguracion", "El tenant Nube no tiene datos: se ofrece migrar antes de guardar.", "VACIO",
-                extraDatos: new Dictionary<string, string?> { ["Alias"] = MaskAliasForLog(alias) });
+                extra: new Dictionary<string, string?> { ["Alias"] = LogSanitizer.MaskAlias(alias) });
             var answer = CustomMessageBox.Show(
                 $"Se detectó que la cuenta Nube '{alias}' todavía no tiene datos cargados.\n\n" +
                 "Antes de guardar tenés que migrar tus datos con 'Migrar a Nube'; si no, al reiniciar no vas a poder ingresar.\n\n" +
@@ -568,7 +568,7 @@ namespace sistemaStock.Ventanas
             }
 
             AppLog.Info("BaseDatos", "GuardarConfiguracion", "El usuario no migró a un tenant Nube vacío: no se guarda.", "CANCELADO",
-                extraDatos: new Dictionary<string, string?> { ["Alias"] = MaskAliasForLog(alias) });
+                extra: new Dictionary<string, string?> { ["Alias"] = LogSanitizer.MaskAlias(alias) });
             CustomMessageBox.ShowInfo(
                 "No se guardó nada: esta PC sigue trabajando como hasta ahora.\n\n" +
                 "Cuando quieras pasar a la nube, tocá «Migrar a Nube» para subir tus datos.",

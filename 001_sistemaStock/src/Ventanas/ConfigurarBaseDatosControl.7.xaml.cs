@@ -96,7 +96,7 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         if (cmbCloudBranchConnected?.SelectedItem is CloudBranchInfo selectedBranch)
                         {
                             targetBranchId = selectedBranch.Id;
-                            targetBranchName = selectedBranch.Nombre;
+                            targetBranchName = selectedBranch.Name;
                         }
                         else if (Settings.Default.CloudBranchId > 0)
                         {
@@ -127,7 +127,7 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                             CustomMessageBox.ShowInfo("Configuración de Nube guardada. Reinicie la aplicación para aplicar los cambios.", "Conexión Nube");
                             AppLog.Info("BaseDatos", "GuardarConfiguracion", "Configuracion Nube guardada.", "OK", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                             {
-                                ["Alias"] = MaskAliasForLog(alias)
+                                ["Alias"] = LogSanitizer.MaskAlias(alias)
                             });
                         }
                         else
@@ -151,7 +151,7 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                             }
                             AppLog.Info("BaseDatos", "GuardarConfiguracion", "Cambio de sucursal cloud aplicado en vivo y sesión iniciada nuevamente en la nueva sucursal.", "OK", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                             {
-                                ["Alias"] = MaskAliasForLog(alias),
+                                ["Alias"] = LogSanitizer.MaskAlias(alias),
                                 ["PreviousBranchId"] = previousSelectedBranchId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                                 ["NewBranchId"] = (targetBranchId ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture),
                                 ["NewBranchName"] = targetBranchName ?? string.Empty,
@@ -165,7 +165,7 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         CustomMessageBox.ShowInfo("Ingrese el Alias y la Clave de Activación, luego use 'Probar conexión'.", "Validación");
                         AppLog.Advertencia("BaseDatos", "GuardarConfiguracion", "Faltan credenciales de nube para guardar.", "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                         {
-                            ["Alias"] = MaskAliasForLog(alias),
+                            ["Alias"] = LogSanitizer.MaskAlias(alias),
                             ["KeyLen"] = ((!string.IsNullOrWhiteSpace(apiKey)) ? apiKey.Length.ToString() : "0")
                         });
                         return;
@@ -237,8 +237,8 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         CustomMessageBox.ShowInfo($"Acceso denegado al conectar a {hostDescription}.\nVerifica credenciales y permisos para {clientIp}.", "Conexión en red");
                         AppLog.Advertencia("BaseDatos", "GuardarConfiguracion", "Acceso denegado al conectar.", "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                         {
-                            ["Host"] = MaskValue(hostInput, 3, 3),
-                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : MaskValue(hostForConnect, 3, 3)),
+                            ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
+                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
                             ["Puerto"] = port.ToString()
                         });
                         return;
@@ -251,8 +251,8 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         ErrorReportHelper.ShowError(ex3, "No se pudo conectar a la base de datos. El sistema intentará recuperarse automáticamente.", "Conexión en red", false);
                         AppLog.Advertencia("BaseDatos", "GuardarConfiguracionHostBlocked", "MySQL bloqueó temporalmente este equipo por demasiados errores de conexión.", "RECUPERANDO", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                         {
-                            ["Host"] = MaskValue(hostInput, 3, 3),
-                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : MaskValue(hostForConnect, 3, 3)),
+                            ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
+                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
                             ["Puerto"] = port.ToString(),
                             ["ErrorCode"] = ex3.Number.ToString()
                         });
@@ -263,8 +263,8 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         CustomMessageBox.ShowInfo("La conexión fue cancelada por tiempo de espera.", "Conexión en red");
                         AppLog.Advertencia("BaseDatos", "GuardarConfiguracion", "Timeout al conectar.", "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                         {
-                            ["Host"] = MaskValue(hostInput, 3, 3),
-                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : MaskValue(hostForConnect, 3, 3)),
+                            ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
+                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
                             ["Puerto"] = port.ToString()
                         });
                         return;
@@ -275,8 +275,8 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         ErrorReportHelper.ShowError(ex3, "Error al conectar a " + hostDescription + ".", "Conexión en red");
                         AppLog.Error("BaseDatos", "GuardarConfiguracion", "Error al conectar.", ex3, "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                         {
-                            ["Host"] = MaskValue(hostInput, 3, 3),
-                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : MaskValue(hostForConnect, 3, 3)),
+                            ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
+                            ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
                             ["Puerto"] = port.ToString()
                         });
                         return;
@@ -302,10 +302,10 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                                 ErrorReportHelper.ShowError(ex3, "La base de datos no existe y no se pudo crear automáticamente.", "Conexión en red");
                                 AppLog.Error("BaseDatos", "GuardarConfiguracion", "Base inexistente y creación fallida.", ex3, "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                                 {
-                                    ["Host"] = MaskValue(hostInput, 3, 3),
-                                    ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : MaskValue(hostForConnect, 3, 3)),
+                                    ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
+                                    ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
                                     ["Puerto"] = port.ToString(),
-                                    ["Database"] = MaskDbNameForLog(txtDb.Text.Trim())
+                                    ["Database"] = LogSanitizer.MaskDbName(txtDb.Text.Trim())
                                 });
                                 return;
                             }
@@ -515,7 +515,7 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
             Settings.Default.AppMode = (IsCloudMode ? "Nube" : "Local");
             if (!IsCloudMode)
             {
-                ClearPersistedCloudTenantContext(clearUsers: true);
+                ClearPersistedCloudTenantContext(true);
                 SucursalContextHelper.ResetLocalBranchFocus();
             }
         }

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using sistemaStock.Helpers;
-using sistemaStock.Services.Cloud;
 using Microsoft.Data.Sqlite;
 using System.Data.SQLite;
 using MySqlConnector;
@@ -38,9 +37,9 @@ namespace sistemaStock.Ventanas
                     nameof(ValidateCloudMode),
                     "Validación rechazada: modo Nube sin credenciales cloud y host local.",
                     "FALLA",
-                    data: new System.Collections.Generic.Dictionary<string, string?>
+                    extra: new System.Collections.Generic.Dictionary<string, string?>
                     {
-                        ["Alias"] = MaskAliasForLog(alias),
+                        ["Alias"] = LogSanitizer.MaskAlias(alias),
                         ["HasApiKey"] = string.IsNullOrWhiteSpace(existingApiKey) ? "false" : "true",
                         ["Host"] = host,
                         ["DbSslMode"] = GetSslModeRaw(),
@@ -76,15 +75,15 @@ namespace sistemaStock.Ventanas
                     nameof(ValidateCloudMode),
                     "Validación rechazada: modo Nube sin SSL/TLS válido.",
                     "FALLA",
-                    data: new System.Collections.Generic.Dictionary<string, string?>
+                    extra: new System.Collections.Generic.Dictionary<string, string?>
                     {
-                        ["Alias"] = MaskAliasForLog(alias),
+                        ["Alias"] = LogSanitizer.MaskAlias(alias),
                         ["HasApiKey"] = string.IsNullOrWhiteSpace(existingApiKey) ? "false" : "true",
                         ["Host"] = host,
                         ["SslModeRaw"] = sslRequested,
                         ["CloudSignEndpoint"] = CloudSecretsConfig.GetSignEndpoint(),
                         ["CloudDbHost"] = CloudSecretsConfig.GetDbHost(),
-                        ["DbSslCa"] = SafePathForLog(CloudSecretsConfig.GetDbSslCa())
+                        ["DbSslCa"] = LogSanitizer.SafePath(CloudSecretsConfig.GetDbSslCa())
                     });
                 CustomMessageBox.ShowInfo(
                     "En modo Nube se requiere SSL/TLS. Configure el modo SSL o PRIRATO_DB_SSLMODE.",
@@ -205,7 +204,7 @@ namespace sistemaStock.Ventanas
             var verdict = CloudMigrationGuard.Decide(guardCounts);
             var guardCtx = new System.Collections.Generic.Dictionary<string, string?>
             {
-                ["Alias"] = MaskAliasForLog(alias),
+                ["Alias"] = LogSanitizer.MaskAlias(alias),
                 ["Verdict"] = verdict.ToString(),
                 ["BranchMerge"] = useBranchMerge.ToString(),
                 ["CloudUsers"] = guardCounts.CloudUsers?.ToString() ?? "?",
@@ -215,7 +214,7 @@ namespace sistemaStock.Ventanas
                 ["CloudBranchRows"] = guardCounts.CloudBranchRows?.ToString() ?? "-"
             };
 
-            if (verdict != CloudMigrationVerdict.Proceed)
+            if (verdict != CloudMigrationVerdict.Allowed)
             {
                 AppLog.Advertencia(
                     "ConfigurarBD",
@@ -476,7 +475,7 @@ namespace sistemaStock.Ventanas
                 sslMode = MySqlSslMode.Required;
 
             // The testing endpoint is the only way cloud mode keeps Preferred.
-            var cloudTestingMode = IsCloudMode && IsTestingCloudEndpoint();
+            var cloudTestingMode = IsCloudMode && App.IsTestingCloudEndpoint();
             if (IsCloudMode && !cloudTestingMode && sslMode == MySqlSslMode.Preferred)
                 sslMode = MySqlSslMode.Required;
 
@@ -648,7 +647,7 @@ namespace sistemaStock.Ventanas
                 user,
                 password,
                 Settings.Default.DbSslMode,
-                IsTestingCloudEndpoint());
+                App.IsTestingCloudEndpoint());
         }
     }
 }

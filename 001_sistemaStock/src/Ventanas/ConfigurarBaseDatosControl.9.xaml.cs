@@ -247,9 +247,9 @@ namespace sistemaStock.Ventanas
                     {
                         failed++;
                         AppLog.Advertencia("ConfigurarBD", "MaterializarImagenesCloudSQLite",
-                            $"No se pudo descargar una imagen cloud para SQLite: {SafePathForLog(imageUrl)}",
+                            $"No se pudo descargar una imagen cloud para SQLite: {LogSanitizer.SafePath(imageUrl)}",
                             "WARN",
-                            parametros: new Dictionary<string, string>
+                            extra: new Dictionary<string, string>
                             {
                                 ["Detalle"] = ex.Message,
                                 ["ProductoId"] = producto.Id.ToString()
@@ -351,7 +351,7 @@ namespace sistemaStock.Ventanas
         {
             // A port that does not parse falls back to 3306, while a parsed zero or negative value
             // is passed as is.
-            var port = int.TryParse(txtPort.Text, out var parsedPort) ? parsedPort : 3306;
+            var port = int.TryParse(txtPort.Text, out int parsedPort) ? parsedPort : 3306;
             var found = await Helpers.LanServerScanner.ScanAsync(port, CancellationToken.None, true);
 
             foreach (var server in found)
@@ -377,7 +377,7 @@ namespace sistemaStock.Ventanas
                 cmbHost.Text = cmbHost.SelectedItem?.ToString() ?? string.Empty;
                 cmbHost.IsDropDownOpen = true;
             }
-            AppLog.Info("BaseDatos", "BuscarServidores", "Busqueda de servidores finalizada.", "OK", parametros:new Dictionary<string, string> { ["Encontrados"] = found.Count.ToString() });
+            AppLog.Info("BaseDatos", "BuscarServidores", "Busqueda de servidores finalizada.", "OK", extra: new Dictionary<string, string> { ["Encontrados"] = found.Count.ToString() });
         }
 
         private async Task<bool> ConfirmNoOtherServerAsync(int port)

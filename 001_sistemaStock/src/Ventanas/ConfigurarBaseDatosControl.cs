@@ -19,7 +19,7 @@ namespace sistemaStock.Ventanas
         /// <summary>
         /// Crea el MySQL de esta PC, el usuario de la app y la base, y deja la conexión guardada.
         /// </summary>
-        private async Task<LanServerOutcome> SetUpServerAsync(
+        async Task<LanServerOutcome> IMySqlLanWizardHost.SetUpServerAsync(
             LanServerPlan plan,
             IProgress<CloudWizardProgress> progress)
         {
@@ -57,7 +57,7 @@ namespace sistemaStock.Ventanas
 
             // This is reported before the elevated call because Windows shows its consent prompt
             // at that point and the wizard would otherwise look frozen.
-            progress.Report(new CloudWizardProgress("Pedir permiso de administrador a Windows"));
+            progress.Report(new CloudWizardProgress("Pedir permiso de administrador a Windows", true));
 
             var setup = await MySqlSetupElevation.RunElevatedAsync(
                 request, new SetupProgress(progress));
@@ -82,8 +82,8 @@ namespace sistemaStock.Ventanas
                 // from a real failure.
                 AppLog.Advertencia(
                     "AsistenteRed", "Servidor", "La instalación de MySQL no terminó.",
-                    result: setup.AdminDeclined ? "CANCELADO" : "FALLA",
-                    details: new Dictionary<string, string>
+                    resultado: setup.AdminDeclined ? "CANCELADO" : "FALLA",
+                    extra: new Dictionary<string, string>
                     {
                         ["Paso"] = setup.FailedStep?.ToString() ?? "-",
                     });
@@ -112,7 +112,7 @@ namespace sistemaStock.Ventanas
             CloudMigrationVerdict? leftover = null;
             if (uploadsData)
             {
-                progress.Report(new CloudWizardProgress("Pasar los datos de esta PC al servidor"));
+                progress.Report(new CloudWizardProgress("Pasar los datos de esta PC al servidor", true));
                 // The field is set only while the migration runs so that it reports to this
                 // wizard's progress, and the finally block always clears it, even when the copy
                 // throws.
@@ -180,12 +180,12 @@ namespace sistemaStock.Ventanas
                 if (plan.Reuse?.ServerHasData == true && plan.Local.IsMySql == false &&
                     (!plan.Local.Known || plan.Local.HasBusinessData))
                 {
-                    progress.Report(new CloudWizardProgress("Guardar un respaldo de esta PC"));
+                    progress.Report(new CloudWizardProgress("Guardar un respaldo de esta PC", true));
                     safetyBackup = CreateLocalSafetyBackup("antes-de-usar-el-servidor");
                 }
             }
 
-            progress.Report(new CloudWizardProgress("Guardar la conexión en esta PC"));
+            progress.Report(new CloudWizardProgress("Guardar la conexión en esta PC", true));
             // The connection is saved only after a successful setup and copy, so any earlier
             // return leaves the old connection in place.
             SaveLanConnectionFromWizard(true, "127.0.0.1", port, schema, appUser,
@@ -218,8 +218,8 @@ namespace sistemaStock.Ventanas
 
             AppLog.Info(
                 "AsistenteRed", "Servidor", "PC principal configurada.",
-                result: "OK",
-                details: new Dictionary<string, string>
+                resultado: "OK",
+                extra: new Dictionary<string, string>
                 {
                     ["Puerto"] = port.ToString(),
                     ["Reutilizado"] = setup.ReusedExisting ? "1" : "0",

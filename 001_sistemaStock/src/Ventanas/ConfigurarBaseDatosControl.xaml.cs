@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Security;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -141,7 +142,7 @@ namespace sistemaStock.Ventanas
             try
             {
                 var signEndpoint = GetCloudSignEndpointFromUiOrSettings();
-                var isLocalEndpoint = IsLocalEndpoint(signEndpoint);
+                var isLocalEndpoint = CloudApiEndpointHelper.IsLocalEndpoint(signEndpoint);
                 var baseUri = GetCloudBaseUriFromEndpoint(signEndpoint, out _);
                 var url = new Uri(baseUri, CloudConnectionMessages.TenantConfigPath(alias));
                 var message = await CloudSetupService.FetchTenantConfigAsync(
@@ -165,8 +166,8 @@ namespace sistemaStock.Ventanas
                 var allowPublicKeyRetrieval = !isLocalEndpoint && CloudApiEndpointHelper.IsTestingEndpoint(signEndpoint);
                 var cloudConnStr = BuildMySqlConnectionStringFromCloudConfig(
                     config.Host, config.Port, config.Database, config.User, config.Password,
-                    sslMode: sslMode,
-                    allowPublicKeyRetrieval: allowPublicKeyRetrieval);
+                    sslModeRawOverride: sslMode,
+                    allowInsecureCloudTesting: allowPublicKeyRetrieval);
                 // A quick open with an 8 second limit runs first so a failure comes back as advice
                 // and detail, including whether TLS 1.2 is off, instead of as a raw exception from
                 // the longer read below.
@@ -190,16 +191,16 @@ namespace sistemaStock.Ventanas
                 await using (var cloudConn = new MySqlConnection(cloudConnStr))
                 {
                     await cloudConn.OpenAsync(cloudCts.Token);
-                    cloud = await CloudMigrationGuard.ReadSideAsync(cloudConn, token: cloudCts.Token);
+                    cloud = await CloudMigrationGuard.ReadSideAsync(cloudConn, null, cloudCts.Token);
                 }
                 var local = await ReadLocalForWizardAsync(cloudCts.Token);
                 // The path chosen here from both sides' users and business rows decides later
                 // whether UploadAsync or JoinAsync may run.
                 var path = CloudSetupService.Recommend(cloud, local.side);
-                AppLog.Info("AsistenteNube", "Comprobar", "Cuenta Nube verificada.", result: "OK",
-                    extraData: new Dictionary<string, string?>
+                AppLog.Info("AsistenteNube", "Comprobar", "Cuenta Nube verificada.", resultado: "OK",
+                    extra: new Dictionary<string, string?>
                     {
-                        ["Alias"] = MaskAliasForLog(alias),
+                        ["Alias"] = LogSanitizer.MaskAlias(alias),
                         ["Camino"] = path.ToString(),
                         ["CloudUsers"] = cloud.Users?.ToString() ?? "?",
                         ["CloudRows"] = cloud.BusinessRows?.ToString() ?? "?",
@@ -232,7 +233,7 @@ namespace sistemaStock.Ventanas
                 // check with a described message rather than reaching the wizard.
                 AppLog.Error("AsistenteNube", "Comprobar", "Error al comprobar la cuenta Nube desde el asistente.", ex);
                 var described = CloudConnectionMessages.DescribeFailure(ex);
-                return CloudWizardCheck.Failed(described.Title, described.Message);
+                return CloudWizardCheck.Failed(described.Titulo, described.Detalle);
             }
         }
 
@@ -288,7 +289,7 @@ namespace sistemaStock.Ventanas
         private static async Task<(CloudMigrationSide side, int products, int sales, int clients, int images)>
             ReadLocalCountsAsync(System.Data.Common.DbConnection conn, CancellationToken ct)
         {
-            var side = await CloudMigrationGuard.ReadSideAsync(conn, token: ct);
+            var side = await CloudMigrationGuard.ReadSideAsync(conn, null, ct);
             // A missing table comes back as null and counts as zero.
             var products = await CloudMigrationGuard.CountTableAsync(conn, "Productos", ct) ?? 0;
             var sales = await CloudMigrationGuard.CountTableAsync(conn, "Ventas", ct) ?? 0;
@@ -298,7 +299,7 @@ namespace sistemaStock.Ventanas
             var images = 0;
             try
             {
-                images = (await GetProductImageCountsFromOpenConnectionAsync(conn, ct)).openedCount;
+                images = (await GetProductImageCountsFromOpenConnectionAsync(conn, ct)).ImageCount;
             }
             catch (Exception ex)
             {
@@ -324,10 +325,10 @@ namespace sistemaStock.Ventanas
 
             // While _wizardRun is set the migration reports to the wizard and uses this branch;
             // the finally clears it so a later manual migration does not use a stale branch.
-            _wizardRun = new CloudWizardRun(branch.Id, branch.Nombre, progress);
+            _wizardRun = new CloudWizardRun(branch.Id, branch.Name, progress);
             try
             {
-                progress.Report(new CloudWizardProgress("Subir los datos de esta PC a la nube", active: true));
+                progress.Report(new CloudWizardProgress("Subir los datos de esta PC a la nube", IsStep: true));
                 var ok = await MigrarNubeCoreAsync();
                 return ok
                     ? new CloudWizardOutcome(true, "Se subieron los datos de esta PC y la conexión quedó guardada.", null)
@@ -359,7 +360,7 @@ namespace sistemaStock.Ventanas
             if (check.Path == CloudSetupPath.JoinPcWithLocalData
                 && !string.Equals(Settings.Default.DbEngine, "MySql", StringComparison.OrdinalIgnoreCase))
             {
-                progress.Report(new CloudWizardProgress("Guardar un respaldo de esta PC", active: true));
+                progress.Report(new CloudWizardProgress("Guardar un respaldo de esta PC", IsStep: true));
                 try
                 {
                     backup = await Task.Run(CreateBeforeCloudBackup);
@@ -374,13 +375,13 @@ namespace sistemaStock.Ventanas
                 }
             }
 
-            progress.Report(new CloudWizardProgress("Guardar la conexión a la nube en esta PC", active: true));
+            progress.Report(new CloudWizardProgress("Guardar la conexión a la nube en esta PC", IsStep: true));
             txtCloudAlias.Text = check.Alias;
             txtCloudApiKey.Password = check.ApiKey;
             var selection = new CloudBranchSelectionResult
             {
                 BranchId = branch.Id,
-                BranchName = branch.Nombre,
+                BranchName = branch.Name,
                 CatalogMode = CatalogModeOf(hostState.Config),
                 WasAutoSelected = true
             };
@@ -406,10 +407,10 @@ namespace sistemaStock.Ventanas
             // keeps the cloud connection.
             UserSettingsSaveHelper.TrySaveFromCaller(true);
             txtRestartMessage.Visibility = Visibility.Visible;
-            AppLog.Info("AsistenteNube", "SumarPc", "PC sumada a PRIRATO Nube desde el asistente.", result: "OK",
-                extraData: new Dictionary<string, string?>
+            AppLog.Info("AsistenteNube", "SumarPc", "PC sumada a PRIRATO Nube desde el asistente.", resultado: "OK",
+                extra: new Dictionary<string, string?>
                 {
-                    ["Alias"] = MaskAliasForLog(check.Alias),
+                    ["Alias"] = LogSanitizer.MaskAlias(check.Alias),
                     ["BranchId"] = branch.Id.ToString(),
                     ["Respaldo"] = backup == null ? "NO" : "SI"
                 });
@@ -453,7 +454,7 @@ namespace sistemaStock.Ventanas
             }
         }
 
-        public void Restart() => App.Restart("AsistenteNube", logEvent: false);
+        public void Restart() => App.Restart("AsistenteNube");
 
         /// <summary>Abre el asistente para conectar varias PC del negocio por la red (MySQL en la PC principal).</summary>
         internal void OpenLanWizard()
@@ -516,5 +517,431 @@ namespace sistemaStock.Ventanas
         private static bool IsLocalMySqlConfigured =>
             string.Equals(Settings.Default.DbEngine, "MySql", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(Settings.Default.AppMode, "Nube", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Reutilizar el MySQL de esta PC: prueba la contraseña de root, mira si la base de PRIRATO
+        /// ya tiene datos y si la clave guardada del usuario de la app todavía entra.
+        /// </summary>
+        async Task<LanReuseCheck> IMySqlLanWizardHost.CheckExistingServerAsync(string rootPassword)
+        {
+            var (schema, appUser, savedPassword) = LanTarget();
+            // The inspection from InspectServer gives the service's port; without it 3306 is assumed.
+            int port = _lanInspection?.PriratoPort ?? 3306;
+            try
+            {
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                await using var root = new MySqlConnection(
+                    LanConnectionString("127.0.0.1", port, string.Empty, "root", rootPassword ?? string.Empty));
+                await root.OpenAsync(cts.Token);
+
+                bool schemaExists;
+                await using (var cmd = new MySqlCommand(
+                    "SELECT COUNT(*) FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = @db", root))
+                {
+                    cmd.Parameters.AddWithValue("@db", schema);
+                    schemaExists = Convert.ToInt32(await cmd.ExecuteScalarAsync(cts.Token)) > 0;
+                }
+
+                bool serverHasData = false;
+                if (schemaExists)
+                {
+                    await root.ChangeDatabaseAsync(schema, cts.Token);
+                    var side = await CloudMigrationGuard.ReadSideAsync(root, null, cts.Token);
+                    // Unknown counts are not read as an empty server: that could overwrite data.
+                    if (side.Users is null || side.BusinessRows is null)
+                    {
+                        return new LanReuseCheck(false, "No se pudo revisar el servidor",
+                            $"No se pudo contar lo que tiene la base «{schema}» del MySQL de esta PC. Intentá de nuevo.",
+                            false, false);
+                    }
+                    serverHasData = side.Users > 0 || side.BusinessRows > 0;
+                }
+
+                bool userExists;
+                await using (var cmd = new MySqlCommand("SELECT COUNT(*) FROM mysql.user WHERE User = @user", root))
+                {
+                    cmd.Parameters.AddWithValue("@user", appUser);
+                    userExists = Convert.ToInt32(await cmd.ExecuteScalarAsync(cts.Token)) > 0;
+                }
+
+                // SetUpServerAsync keeps the app password only when the saved one still works.
+                _lanSavedPasswordWorks = savedPassword != null &&
+                    await CanLogInAsync(LanConnectionString("127.0.0.1", port, schema, appUser, savedPassword));
+                bool changesAppPassword = userExists && !_lanSavedPasswordWorks;
+
+                AppLog.Info("AsistenteRed", "Reutilizar", "Servidor MySQL de esta PC revisado.", "OK",
+                    extra: new Dictionary<string, string>
+                    {
+                        ["Puerto"] = port.ToString(),
+                        ["ConDatos"] = serverHasData ? "1" : "0",
+                        ["CambiaClave"] = changesAppPassword ? "1" : "0"
+                    });
+                return new LanReuseCheck(true, string.Empty, string.Empty, serverHasData, changesAppPassword);
+            }
+            catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.AccessDenied)
+            {
+                AppLog.Advertencia("AsistenteRed", "Reutilizar", "MySQL rechazó la contraseña de root.", "FALLA");
+                return new LanReuseCheck(false, "Contraseña de root incorrecta",
+                    "MySQL rechazó la contraseña de root de esta PC. Revisala e intentá de nuevo: no se cambió nada en el servidor.",
+                    false, false);
+            }
+            catch (Exception ex) when (ex is MySqlException or OperationCanceledException or SocketException)
+            {
+                AppLog.Advertencia("AsistenteRed", "Reutilizar", "No se pudo revisar el MySQL de esta PC.", "FALLA",
+                    extra: new Dictionary<string, string> { ["ExceptionType"] = ex.GetType().Name });
+                return new LanReuseCheck(false, "No se pudo revisar el servidor MySQL",
+                    $"No se pudo entrar al MySQL de esta PC en el puerto {port}. Revisá que el servicio MySQLPRIRATO esté iniciado.\n\nDetalle: {ex.Message}",
+                    false, false);
+            }
+        }
+
+        /// <summary>
+        /// Sube los datos de esta PC a la base de la cuenta Nube y deja la conexión guardada para
+        /// el próximo inicio. true solo si la copia terminó y la conexión quedó guardada.
+        /// </summary>
+        private async Task<bool> MigrarNubeCoreAsync(Button? button = null)
+        {
+            if (!await PermissionGuard.RequireAsync("Ajustes.BaseDeDatos", "migrar los datos a PRIRATO Nube"))
+                return false;
+            if (_isMigratingNube)
+            {
+                AppLog.Advertencia("ConfigurarBD", "MigrarNube", "Se ignoró una segunda migración a Nube porque ya había una en curso.", "IGNORADO");
+                return false;
+            }
+
+            var alias = GetTrimmedText(txtCloudAlias) ?? string.Empty;
+            var apiKey = GetCloudApiKeyFromUiOrStored() ?? string.Empty;
+            if (alias.Length == 0 || apiKey.Length == 0)
+            {
+                CustomMessageBox.ShowInfo("Ingresá el alias y la clave de activación de tu cuenta Nube.", "Faltan datos");
+                return false;
+            }
+
+            // The wizard already asked; the manual button asks here.
+            if (_wizardRun == null &&
+                CustomMessageBox.Show(
+                    $"Se subirán los datos de esta PC a la cuenta Nube '{alias}' y esta PC quedará conectada a la nube. ¿Desea continuar?",
+                    "Migrar a Nube", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                return false;
+
+            _isMigratingNube = true;
+            if (button != null) button.IsEnabled = false;
+            string? snapshot = null;
+            ShowLoading("Conectando con PRIRATO Nube...");
+            try
+            {
+                var signEndpoint = GetCloudSignEndpointFromUiOrSettings();
+                var isLocalEndpoint = CloudApiEndpointHelper.IsLocalEndpoint(signEndpoint);
+                var baseUri = GetCloudBaseUriFromEndpoint(signEndpoint, out _);
+                var fetch = await CloudSetupService.FetchTenantConfigAsync(
+                    new Uri(baseUri, CloudConnectionMessages.TenantConfigPath(alias)),
+                    apiKey,
+                    CloudApiEndpointHelper.GetCloudHttpTimeout(TimeSpan.FromSeconds(15)));
+                if (!fetch.IsOk)
+                {
+                    AppLog.Advertencia("ConfigurarBD", "MigrarNube", $"La consulta de la cuenta Nube falló: {fetch.Status}.", "FALLA");
+                    HideLoading();
+                    CustomMessageBox.ShowInfo(fetch.Message, fetch.Title);
+                    return false;
+                }
+
+                var config = fetch.Config!;
+                var sslMode = isLocalEndpoint
+                    ? "None"
+                    : (string.IsNullOrWhiteSpace(config.SslMode) ? (Settings.Default.DbSslMode ?? "Required") : config.SslMode);
+                var cloudConnStr = BuildMySqlConnectionStringFromCloudConfig(
+                    config.Host, config.Port, config.Database, config.User, config.Password,
+                    sslMode, !isLocalEndpoint && CloudApiEndpointHelper.IsTestingEndpoint(signEndpoint));
+                var cloudOpen = await TryOpenMySqlWithErrorAsync(cloudConnStr, TimeSpan.FromSeconds(8), "MigrarNube");
+                if (cloudOpen != null)
+                {
+                    HideLoading();
+                    CustomMessageBox.ShowInfo(
+                        (cloudOpen.Advice ?? "No se pudo abrir la base de datos de tu cuenta Nube.") + "\n\nDetalle: " + cloudOpen.Detail,
+                        "No se pudo abrir la base de la nube");
+                    return false;
+                }
+
+                var branch = _wizardRun != null
+                    ? WizardBranchSelection(config, _wizardRun)
+                    : ResolveCloudBranchSelection(config, alias);
+                if (branch.WasCancelled)
+                    return false;
+
+                snapshot = CreatePlainSqliteSnapshotForLegacyMigrator();
+                var (productCount, imageCount) = await GetLocalProductImageCountsAsync(snapshot);
+                if (!ValidatePlanLimits(config, productCount, imageCount))
+                    return false;
+
+                // With one shared catalog for several branches only this PC's branch is replaced;
+                // otherwise the whole account database receives the copy.
+                bool useBranchMerge = CatalogModeOf(config) == "shared" && GetActiveCloudBranches(config).Count > 1;
+                if (!await PassCloudMigrationGuardAsync(alias, cloudConnStr, branch, useBranchMerge, snapshot, null))
+                    return false;
+
+                HideLoading();
+                panelProgress.Visibility = Visibility.Visible;
+                progressBar.IsIndeterminate = true;
+                txtProgress.Clear();
+                txtProgress.AppendText("Iniciando migración a PRIRATO Nube..." + Environment.NewLine);
+                var progress = CreateMigrationProgressReporter();
+
+                await PrepareSqliteImagesForCloudTenantAsync(snapshot, alias, progress);
+                await DatabaseMigrator.MigrateSqliteToMySqlAsync(
+                    snapshot, cloudConnStr, progress, useBranchMerge ? branch.BranchId : null);
+                await MigrarImagenesANubeAsync(cloudConnStr, progress, new CloudImageCredentials(signEndpoint, apiKey));
+
+                PersistPendingCloudConnection(new PendingCloudConnection(
+                    alias, apiKey, config, signEndpoint, isLocalEndpoint, branch));
+                App.ApplyCloudVersionPolicy(config.MinDesktopVersion, config.RecommendedDesktopVersion, "Cloud");
+                // Same switch as JoinAsync: the new engine only takes effect after the restart.
+                Settings.Default.AppMode = "Nube";
+                Settings.Default.DbEngine = "MySql";
+                Settings.Default.DbRole = "Client";
+                Settings.Default.DbRestartPending = true;
+                UserSettingsSaveHelper.TrySaveFromCaller(true);
+                txtRestartMessage.Visibility = Visibility.Visible;
+
+                AppLog.Info("ConfigurarBD", "MigrarNube", "Migración a Nube completa.", "OK",
+                    extra: new Dictionary<string, string>
+                    {
+                        ["Alias"] = LogSanitizer.MaskAlias(alias),
+                        ["BranchId"] = branch.BranchId.ToString(),
+                        ["BranchMerge"] = useBranchMerge ? "1" : "0"
+                    });
+                if (_wizardRun == null)
+                    CustomMessageBox.ShowInfo("Migración completa. Reinicie la aplicación para trabajar con PRIRATO Nube.", "Migración");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                HideLoading();
+                if (TryHandlePlanLimitMigration(ex, "ConfigurarBD", "MigrarNube"))
+                    return false;
+
+                ErrorReportHelper.ShowError(ex, "Error durante la migración a Nube. " + DatabaseMigrator.GetMigrationContextSummary(), "Migración");
+                AppLog.Error("ConfigurarBD", "MigrarNube", "Error durante la migración a Nube.", ex, "FALLA",
+                    extra: DatabaseMigrator.GetMigrationContextForLog());
+                return false;
+            }
+            finally
+            {
+                HideLoading();
+                if (snapshot != null)
+                {
+                    System.Data.SQLite.SQLiteConnection.ClearAllPools();
+                    DeleteSqliteFiles(snapshot);
+                }
+                _isMigratingNube = false;
+                if (button != null) button.IsEnabled = true;
+                panelProgress.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>
+        /// Refresca el panel de la nube conectada: plan, sucursales y PC que escribe sin conexión.
+        /// Tras un fallo la consulta automática espera <see cref="AutomaticCloudRefreshFailureCooldown"/>.
+        /// </summary>
+        private async void UpdateCloudConnectedInfo()
+        {
+            if (Interlocked.Exchange(ref _updatingCloudConnectedInfo, 1) == 1)
+                return;
+
+            _cloudInfoRefreshCts?.Cancel();
+            _cloudInfoRefreshCts?.Dispose();
+            var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            _cloudInfoRefreshCts = cts;
+            try
+            {
+                var alias = Settings.Default.CloudAlias?.Trim() ?? string.Empty;
+                var apiKey = CloudSecretsConfig.GetSignApiKey() ?? string.Empty;
+                bool due;
+                lock (CloudRefreshCooldownLock)
+                    due = DateTime.UtcNow >= _nextAutomaticCloudRefreshUtc;
+
+                CloudParamsDto? config = null;
+                if (due && alias.Length > 0 && apiKey.Length > 0)
+                {
+                    var signEndpoint = EnforceCloudEndpointForSettings(CloudSecretsConfig.GetSignEndpoint());
+                    var baseUri = GetCloudBaseUriFromEndpoint(signEndpoint, out _);
+                    var fetch = await CloudSetupService.FetchTenantConfigAsync(
+                        new Uri(baseUri, CloudConnectionMessages.TenantConfigPath(alias)),
+                        apiKey,
+                        CloudApiEndpointHelper.GetCloudHttpTimeout(TimeSpan.FromSeconds(15)),
+                        null,
+                        cts.Token);
+                    if (fetch.IsOk)
+                        config = fetch.Config;
+                    else
+                        AppLog.Advertencia("ConfigurarBD", "RefrescarNube", $"La consulta de la cuenta Nube falló: {fetch.Status}.", "FALLA");
+
+                    lock (CloudRefreshCooldownLock)
+                        _nextAutomaticCloudRefreshUtc = config == null
+                            ? DateTime.UtcNow + AutomaticCloudRefreshFailureCooldown
+                            : DateTime.MinValue;
+                }
+
+                if (cts.IsCancellationRequested)
+                    return;
+
+                if (config != null)
+                {
+                    await UpdateDetectedPlanAsync(config);
+                    SyncCloudBranchSelectionToPanel(config, ResolveCloudBranchSelection(config, alias), "RefrescarNube");
+                }
+                else
+                {
+                    if (!string.IsNullOrWhiteSpace(Settings.Default.CloudPlanName))
+                        SetPlanInfo(Settings.Default.CloudPlanName, null);
+                    UpdateCloudBranchPanel(null);
+                    await TryLoadCloudBranchesFromCurrentDbAsync();
+                }
+
+                await RefreshOfflineWriterPanelAsync(cts.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                // El panel se cerró o llegó otra actualización.
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("ConfigurarBD", "RefrescarNube", "No se pudo actualizar la información de la nube conectada.", ex);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _updatingCloudConnectedInfo, 0);
+            }
+        }
+
+        /// <summary>
+        /// Endpoint de firma a usar: el escrito en el panel si hay uno; si no, el guardado.
+        /// </summary>
+        private string GetCloudSignEndpointFromUiOrSettings()
+        {
+            var fromUi = GetTrimmedText(txtS3SignEndpoint);
+            return !string.IsNullOrWhiteSpace(fromUi)
+                ? EnforceCloudEndpointForUi(fromUi, "Uso")
+                : EnforceCloudEndpointForSettings(CloudSecretsConfig.GetSignEndpoint());
+        }
+
+        /// <summary>
+        /// Base de la API (esquema y host) del endpoint de firma. Si el endpoint está vacío o no es
+        /// una URL absoluta se usa la base de producción y <paramref name="usedFallback"/> es true.
+        /// </summary>
+        private static Uri GetCloudBaseUriFromEndpoint(string? signEndpoint, out bool usedFallback)
+        {
+            usedFallback = string.IsNullOrWhiteSpace(signEndpoint) ||
+                           !Uri.TryCreate(signEndpoint, UriKind.Absolute, out _);
+            return CloudApiEndpointHelper.GetBaseUriFromSignEndpoint(signEndpoint ?? string.Empty, new Uri(DefaultCloudApiBaseUrl));
+        }
+
+        private static bool IsDefaultCloudEndpoint(string? endpoint)
+            => !string.IsNullOrWhiteSpace(endpoint)
+               && (string.Equals(endpoint.Trim().TrimEnd('/'), DefaultCloudSignEndpoint, StringComparison.OrdinalIgnoreCase)
+                   || CloudApiEndpointHelper.IsProductionEndpoint(endpoint));
+
+        /// <summary>
+        /// Un endpoint local (localhost) solo se acepta en modo diagnóstico, el mismo que muestra el
+        /// selector de entorno.
+        /// </summary>
+        private static bool IsLocalEndpointAllowedByEnv()
+            => CloudApiEndpointHelper.IsCloudEnvironmentSelectorEnabled();
+
+        private bool IsTestingEndpointSelectedInUi()
+            => string.Equals((cmbCloudEnvironment?.SelectedItem as ComboBoxItem)?.Tag?.ToString(), "testing", StringComparison.OrdinalIgnoreCase);
+
+        private static bool TryGetCurrentCloudDbHost(out string host)
+        {
+            host = CloudSecretsConfig.GetDbHost() ?? string.Empty;
+            return !string.IsNullOrWhiteSpace(host);
+        }
+
+        /// <summary>Sucursales válidas de la cuenta (Id positivo, sin repetir), la principal primero.</summary>
+        private static List<CloudBranchInfo> GetActiveCloudBranches(CloudParamsDto? config)
+            => (config?.Branches ?? new List<CloudBranchInfo>())
+                .Where(b => b != null && b.Id > 0)
+                .GroupBy(b => b.Id)
+                .Select(g => g.First())
+                .OrderByDescending(b => b.IsPrimary)
+                .ThenBy(b => b.Id)
+                .ToList();
+
+        /// <summary>
+        /// Sucursal a la que queda fija esta PC: la elegida en el panel, si es de esta cuenta; si no,
+        /// la guardada para el mismo alias; si no, la principal. Sin sucursales la cuenta usa la 1.
+        /// Lanza InvalidOperationException si la cuenta informa sucursales pero ninguna es válida.
+        /// </summary>
+        private CloudBranchSelectionResult ResolveCloudBranchSelection(CloudParamsDto config, string alias)
+        {
+            var catalogMode = CatalogModeOf(config);
+            var branches = GetActiveCloudBranches(config);
+            if (branches.Count == 0)
+            {
+                if (config.Branches is { Count: > 0 })
+                    throw new InvalidOperationException("La cuenta Nube no informó ninguna sucursal válida. Escribinos a soporte.");
+                return new CloudBranchSelectionResult
+                {
+                    BranchId = 1,
+                    BranchName = string.IsNullOrWhiteSpace(config.Nombre) ? alias : config.Nombre.Trim(),
+                    CatalogMode = catalogMode,
+                    WasAutoSelected = true
+                };
+            }
+
+            CloudBranchInfo? chosen = null;
+            if (cmbCloudBranchConnected?.SelectedItem is CloudBranchInfo picked)
+                chosen = branches.FirstOrDefault(b => b.Id == picked.Id);
+            if (chosen == null && string.Equals(Settings.Default.CloudAlias?.Trim(), alias, StringComparison.OrdinalIgnoreCase))
+                chosen = branches.FirstOrDefault(b => b.Id == Settings.Default.CloudBranchId);
+
+            var selected = chosen ?? branches[0];
+            return new CloudBranchSelectionResult
+            {
+                BranchId = selected.Id,
+                BranchName = selected.Name,
+                CatalogMode = catalogMode,
+                WasAutoSelected = chosen == null
+            };
+        }
+
+        /// <summary>Guarda el CA del certificado de la cuenta y lo deja como CA de la conexión.</summary>
+        private static void PersistCloudCaPem(string alias, string? caPem, string context)
+        {
+            try
+            {
+                var savedCa = CloudCaStore.Save(alias, caPem, null);
+                if (savedCa != null)
+                    CloudSecretsConfig.SetDbSslCa(savedCa);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                AppLog.Advertencia("ConfigurarBD", context, "No se pudo guardar el CA de la Nube: " + ex.Message, "FALLA");
+            }
+        }
+
+        /// <summary>
+        /// Código de plan por sus límites: el del catálogo con los mismos tres límites, «custom» si
+        /// ninguno coincide, null si la cuenta no informa límites.
+        /// </summary>
+        private static string? InferPlanCodeFromLimits(CloudParamsDto cloudConfig)
+        {
+            if (!HasAnyPlanLimit(cloudConfig))
+                return null;
+            var name = MatchPlanName(BuildFallbackPlans(), cloudConfig);
+            return name == null ? "custom" : name.Replace("Plan ", string.Empty).Trim().ToLowerInvariant();
+        }
+
+        /// <summary>Direcciones de la subred de esta PC (x.y.z.1 a x.y.z.254), sin las propias.</summary>
+        private static IEnumerable<string> EnumerateLanScanTargets()
+        {
+            var subnetBaseIp = DetermineLocalSubnetBaseIp();
+            var own = GetLocalIpv4Strings();
+            for (int i = 1; i <= 254; i++)
+            {
+                var ip = subnetBaseIp + i;
+                if (!own.Contains(ip))
+                    yield return ip;
+            }
+        }
     }
 }

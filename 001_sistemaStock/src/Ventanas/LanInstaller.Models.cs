@@ -33,7 +33,8 @@ internal sealed record LanServerPlan(
 
 /// <summary>
 /// Optional fields stay null unless set; FirewallOk defaults to true, so a result that never
-/// reports on the firewall reads as passing.
+/// reports on the firewall reads as passing. RequiresReset marks a failure after which the wizard
+/// starts over, since this PC kept its previous connection.
 /// </summary>
 internal sealed record LanServerOutcome(
     bool Success,
@@ -42,6 +43,7 @@ internal sealed record LanServerOutcome(
     string? RootPassword = null,
     string? FirewallMessage = null,
     bool FirewallOk = true,
-    string? BackupPath = null);
+    string? BackupPath = null,
+    bool RequiresReset = false);
 
 internal sealed record LanClientCheck(bool Ok, string Title, string Message);

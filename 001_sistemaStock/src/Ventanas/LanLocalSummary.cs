@@ -1,9 +1,7 @@
 using System.Text.Json;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Data.Sqlite;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
-using sistemaStock.Logica;
 using sistemaStock.Models;
 
 namespace sistemaStock.Ventanas

@@ -325,7 +325,7 @@ internal partial class MySqlLanWizardWindow : Window
         // selected.
         if (TxtCode.Text.Trim().Length > 0)
         {
-            if (!LanConnectionCode.TryParse(TxtCode.Text, out info, out var why))
+            if (!LanConnectionCode.TryParse(TxtCode.Text, out info, out string why))
             {
                 ShowClientError("Revisá el código", why);
                 return;

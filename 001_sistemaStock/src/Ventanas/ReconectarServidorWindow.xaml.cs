@@ -401,7 +401,7 @@ namespace sistemaStock.Ventanas
                 ? await Task.Run(() => ProbarCredenciales(_hostActivo, _puertoGuardado))
                 : new ResultadoPaso(false, "sin probar: el servidor no responde todavía");
             MarcarPaso(IcoCredenciales, TxtCredenciales, "Usuario y clave de MySQL",
-                servidor.Ok ? credenciales.Ok : null, credenciales.Detalle);
+                servidor.Ok ? credenciales.Ok : (bool?)null, credenciales.Detalle);
 
             if (servidor.Ok && credenciales.Ok)
             {
@@ -467,7 +467,7 @@ namespace sistemaStock.Ventanas
         private async Task ProbarConexionNubeAsync()
         {
             var internet = await Task.Run(InternetStatusHelper.IsConnected);
-            MarcarPaso(IcoRed, TxtRed, "Internet de esta PC", internet == true ? true : (internet == false ? false : null),
+            MarcarPaso(IcoRed, TxtRed, "Internet de esta PC", internet == true ? true : (internet == false ? false : (bool?)null),
                 internet == false ? "sin Internet: revisá WiFi o cable y Reintentá"
                   : internet == true ? "conectada a Internet"
                   : "no se pudo verificar; si tenés navegador, probá abrir una página");
@@ -487,7 +487,7 @@ namespace sistemaStock.Ventanas
                     "El puerto alternativo responde; se reinicia para usarlo.",
                     resultado: "PUERTO_ALTERNATIVO");
                 await Task.Delay(1500);
-                App.Restart("NubePuertoAlternativo", relanzarComoAdmin: false);
+                App.Restart("NubePuertoAlternativo");
                 return;
             }
 
@@ -542,8 +542,8 @@ namespace sistemaStock.Ventanas
             AppLog.Advertencia("Reconexion",
                 "ProbarNube",
                 "La prueba de reconexión con la Nube no pudo completar la conexión.",
-                result: "FALLA",
-                context: new Dictionary<string, string>
+                resultado: "FALLA",
+                extra: new Dictionary<string, string>
                 {
                     ["Internet"] = internet?.ToString() ?? "desconocido",
                     ["Vpn"] = vpn ?? "NO",
@@ -613,15 +613,14 @@ namespace sistemaStock.Ventanas
                 var error = new InvalidOperationException($"Esta PC llega a PRIRATO Nube pero no a su base: {causa}.");
                 var observation = IncidentObservation.Create(error,
                     "Reconexion", "NubeBloqueadaDesdeEstaPC", "FALLA",
-                    tracePreview: null, query: null, route: null, exitCode: null,
-                    context: new Dictionary<string, string>
+                    extra: new Dictionary<string, string>
                     {
                         ["Causa"] = causa,
                         ["PuertoBase"] = puerto.ToString(),
                         ["Antivirus"] = antivirus ?? "NO_DETECTADO",
                         ["Vpn"] = vpn ?? "NO"
                     },
-                    problemSummary: "El arranque no pudo conectar con la base de la Nube aunque el servicio responde.");
+                    description: "El arranque no pudo conectar con la base de la Nube aunque el servicio responde.");
                 IncidentReporting.CaptureObservation(error, observation);
                 IncidentReporting.AttemptDeliveryAsync();
             }
