@@ -80,6 +80,22 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task Proceso_QueNoTermina_SeCortaAlVencerElPlazo()
+        {
+            if (OperatingSystem.IsWindows()) return;
+            var reloj = System.Diagnostics.Stopwatch.StartNew();
+
+            var colgado = await MySqlSetupEnvironment.RunProcessAsync("/bin/sh", "-c \"echo inicio; sleep 30\"", TimeSpan.FromMilliseconds(500), CancellationToken.None);
+            var normal = await MySqlSetupEnvironment.RunProcessAsync("/bin/sh", "-c \"echo listo; exit 3\"", TimeSpan.FromSeconds(20), CancellationToken.None);
+
+            Assert.True(colgado.TimedOut);
+            Assert.True(reloj.Elapsed < TimeSpan.FromSeconds(20));
+            Assert.False(normal.TimedOut);
+            Assert.Equal(3, normal.ExitCode);
+            Assert.Contains("listo", normal.Output);
+        }
+
+        [Fact]
         public void Firewall_EnRedPublica_AbreLaReglaYAvisa()
         {
             var store = new MemoryFirewallStore { CurrentProfiles = LanFirewallRule.ProfilePrivate | LanFirewallRule.ProfilePublic };
