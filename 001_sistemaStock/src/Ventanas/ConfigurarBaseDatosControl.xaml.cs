@@ -751,6 +751,8 @@ namespace sistemaStock.Ventanas
             _cloudInfoRefreshCts?.Dispose();
             var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             _cloudInfoRefreshCts = cts;
+            // Unloaded disposes the source, so the token is taken while it is alive.
+            var token = cts.Token;
             try
             {
                 var alias = Settings.Default.CloudAlias?.Trim() ?? string.Empty;
@@ -769,7 +771,7 @@ namespace sistemaStock.Ventanas
                         apiKey,
                         CloudApiEndpointHelper.GetCloudHttpTimeout(TimeSpan.FromSeconds(15)),
                         null,
-                        cts.Token);
+                        token);
                     if (fetch.IsOk)
                         config = fetch.Config;
                     else
@@ -781,7 +783,7 @@ namespace sistemaStock.Ventanas
                             : DateTime.MinValue;
                 }
 
-                if (cts.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                     return;
 
                 if (config != null)
@@ -797,7 +799,7 @@ namespace sistemaStock.Ventanas
                     await TryLoadCloudBranchesFromCurrentDbAsync();
                 }
 
-                await RefreshOfflineWriterPanelAsync(cts.Token);
+                await RefreshOfflineWriterPanelAsync(token);
             }
             catch (OperationCanceledException)
             {
@@ -867,8 +869,8 @@ namespace sistemaStock.Ventanas
                 .ToList();
 
         /// <summary>
-        /// Sucursal a la que queda fija esta PC: la elegida en el panel, si es de esta cuenta; si no,
-        /// la guardada para el mismo alias; si no, la principal. Sin sucursales la cuenta usa la 1.
+        /// Sucursal a la que queda fija esta PC: para la cuenta ya conectada, la elegida en el panel o
+        /// la guardada; si no, la principal. Sin sucursales la cuenta usa la 1.
         /// Lanza InvalidOperationException si la cuenta informa sucursales pero ninguna es válida.
         /// </summary>
         private CloudBranchSelectionResult ResolveCloudBranchSelection(CloudParamsDto config, string alias)
@@ -888,11 +890,15 @@ namespace sistemaStock.Ventanas
                 };
             }
 
+            // The panel and the stored id belong to the connected account, so they only count for
+            // that same alias.
             CloudBranchInfo? chosen = null;
-            if (cmbCloudBranchConnected?.SelectedItem is CloudBranchInfo picked)
-                chosen = branches.FirstOrDefault(b => b.Id == picked.Id);
-            if (chosen == null && string.Equals(Settings.Default.CloudAlias?.Trim(), alias, StringComparison.OrdinalIgnoreCase))
-                chosen = branches.FirstOrDefault(b => b.Id == Settings.Default.CloudBranchId);
+            if (string.Equals(Settings.Default.CloudAlias?.Trim(), alias, StringComparison.OrdinalIgnoreCase))
+            {
+                if (cmbCloudBranchConnected?.SelectedItem is CloudBranchInfo picked)
+                    chosen = branches.FirstOrDefault(b => b.Id == picked.Id);
+                chosen ??= branches.FirstOrDefault(b => b.Id == Settings.Default.CloudBranchId);
+            }
 
             var selected = chosen ?? branches[0];
             return new CloudBranchSelectionResult
