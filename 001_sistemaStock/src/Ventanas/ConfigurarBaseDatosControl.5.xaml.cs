@@ -583,7 +583,16 @@ namespace sistemaStock.Ventanas
                       WHERE Activa = 1 OR Id = 1
                       ORDER BY Nombre;";
 
-                var branches = (await conn.QueryAsync<CloudBranchInfo>(sql)).ToList();
+                // The table's Spanish columns are mapped by hand to the branch fields.
+                var branches = (await conn.QueryAsync(sql))
+                    .Select(row => new CloudBranchInfo
+                    {
+                        Id = Convert.ToInt32(row.Id),
+                        Name = (string?)row.Nombre ?? string.Empty,
+                        Alias = (string?)row.Codigo ?? string.Empty,
+                        IsPrimary = row.EsPrincipal != null && Convert.ToBoolean(row.EsPrincipal)
+                    })
+                    .ToList();
                 if (branches.Count == 0)
                     return false;
 
