@@ -8,7 +8,7 @@ using System.Threading;
 /// Identifica de forma auditable a una venta abierta para que el stock reservado
 /// se recupere sólo si su proceso propietario terminó sin completar la confirmación.
 /// </summary>
-internal sealed record CartReservationOwnership(
+public sealed record CartReservationOwnership(
     string DeviceId,
     string TenantAlias,
     int    BranchId,

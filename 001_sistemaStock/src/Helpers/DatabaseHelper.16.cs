@@ -322,6 +322,20 @@ namespace sistemaStock.Helpers
             }
         }
 
+        public async Task EnsureTiendaNubeSyncQueuedAsync(int productoId, CancellationToken cancellationToken = default)
+        {
+            if (productoId <= 0)
+            {
+                return;
+            }
+
+            await using var connection = GetConnection();
+            await OpenConnectionAsync(connection, cancellationToken);
+            // The queue step checks the store connection itself and files the product under its
+            // parent, so one row stands for the whole family.
+            await QueueTiendaNubeSyncAsync(connection, null, productoId, "upsert", cancellationToken: cancellationToken);
+        }
+
         private async Task MarkTiendaNubeMapsUnlinkedAsync(DbConnection connection, DbTransaction? transaction, int productoId, bool includeChildren, CancellationToken cancellationToken)
         {
             if (!IsTiendaNubeCloudSyncEnabled || connection is not MySqlConnection mySqlConnection)

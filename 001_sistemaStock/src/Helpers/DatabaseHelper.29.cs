@@ -17,7 +17,7 @@ namespace sistemaStock.Helpers
 {
     public partial class DatabaseHelper : IDatabaseHelper
     {
-        public async Task<IList<Producto>> GetVariantesAsync(string? codigoBarra = null, string? articulo = null, string? marca = null, string? categoria = null, string? talle = null, string? color = null, bool soloConStock = false, bool soloSinCodigo = false, CancellationToken cancellationToken = default)
+        public async Task<IList<Producto>> GetVariantesAsync(string? codigoBarra = null, string? articulo = null, string? marca = null, string? categoria = null, string? talle = null, string? color = null, bool soloConStock = false, bool soloSinCodigo = false, CancellationToken cancellationToken = default, bool ignorarFiltroCodigo = false)
         {
             StringBuilder sql = new StringBuilder(@"SELECT Id, SucursalId, NumeroSucursal, Articulo, Marca, Categoria, Talle, Color, CodigoBarra, PadreID, PrecioVenta,
                                          PrecioVenta2, PrecioVenta3, PrecioVenta4, PrecioVenta5,
@@ -33,7 +33,9 @@ namespace sistemaStock.Helpers
                 p.Add("SucursalId", GetScopedOperationalSucursalId(), DbType.Int32);
             }
 
-            if (!string.IsNullOrEmpty(codigoBarra))
+            // ignorarFiltroCodigo leaves the barcode out of the match, so rows are found by the
+            // other filters whatever code they carry.
+            if (!string.IsNullOrEmpty(codigoBarra) && !ignorarFiltroCodigo)
             {
                 // A barcode on its own also brings in every child whose PadreID points at a
                 // product carrying that code, so scanning a parent lists all its variants. Once

@@ -154,21 +154,6 @@ namespace sistemaStock.Helpers
             public DateTime? PrimeraFecha { get; set; }
             public DateTime? UltimaFecha { get; set; }
         }
-        /// <summary>
-        /// Stock targets per product id, together with the revision and owner of a cart
-        /// reservation. Targets starts empty rather than null.
-        /// </summary>
-        internal sealed class CartStockReceipt
-        {
-            public long Revision { get; set; }
-            public CartReservationOwnership Owner { get; set; }
-            public Dictionary<int, decimal> Targets { get; set; } = new();
-        }
-        /// <summary>
-        /// Updated is the number of rows changed. Blocked reports that the mirror apply did not go
-        /// ahead.
-        /// </summary>
-        internal readonly record struct MirrorStockApplyResult(int Updated, bool Blocked);
 
         private sealed class DatabaseVersionFloorRow
         {

@@ -27,17 +27,6 @@ namespace sistemaStock.Helpers
             Delete = 1
         }
 
-        /// <summary>
-        /// Outcome of releasing a cart's reserved stock; values are pinned explicitly so reordering
-        /// members cannot change their codes.
-        /// </summary>
-        internal enum CartReleaseResult : int
-        {
-            Released = 0,
-            AlreadyReleased = 1,
-            RequiresReview = 2
-        }
-
         private enum GananciaGrupoKind
         {
             Categoria,

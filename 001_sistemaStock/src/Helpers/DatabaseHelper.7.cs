@@ -150,6 +150,106 @@ namespace sistemaStock.Helpers
             }, cancellationToken).ConfigureAwait(false);
         }
 
+        public CartStockReceipt? GetPersistedCartStockReceipt(string cartId)
+        {
+            if (string.IsNullOrWhiteSpace(cartId)) return null;
+            using var connection = GetConnection();
+            connection.Open();
+            string? raw;
+            try
+            {
+                raw = connection.QuerySingleOrDefault<string>(
+                    "SELECT StateValue FROM CloudOfflineSyncState WHERE StateKey=@Key",
+                    new { Key = "cart_stock_reserved:" + cartId });
+            }
+            catch (Exception ex) when (CloudMigrationGuard.IsMissingTable(ex))
+            {
+                // Sin tabla de estado no hay reservas guardadas.
+                return null;
+            }
+            return raw == null ? null : JsonSerializer.Deserialize<CartStockReceipt>(raw);
+        }
+
+        /// <summary>Libera en esta base una reserva cuya liberación ya se confirmó en la nube.</summary>
+        public async Task<CartReleaseResult> ReleaseConfirmedCartStockAsync(string cartId, CartStockReceipt expected, CancellationToken cancellationToken = default)
+        {
+            if (string.IsNullOrWhiteSpace(cartId) || expected?.Targets == null) return CartReleaseResult.RequiresReview;
+            await EnsureDatabaseSetupAsync(cancellationToken).ConfigureAwait(false);
+            return await RunInTransactionAsync(async (connection, transaction) =>
+            {
+                bool mysql = _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase);
+                var receiptKey = "cart_stock_reserved:" + cartId;
+                var releasedKey = "cart_stock_released:" + cartId;
+                var raw = await connection.QuerySingleOrDefaultAsync<string>(new CommandDefinition(
+                    "SELECT StateValue FROM CloudOfflineSyncState WHERE StateKey=@Key" + (mysql ? " FOR UPDATE" : ""),
+                    new { Key = receiptKey }, transaction, cancellationToken: cancellationToken));
+                if (raw == null) return CartReleaseResult.RequiresReview;
+                var receipt = JsonSerializer.Deserialize<CartStockReceipt>(raw);
+                if (receipt == null) return CartReleaseResult.RequiresReview;
+                if (await connection.ExecuteScalarAsync<int>(new CommandDefinition("SELECT COUNT(*) FROM CloudOfflineSyncState WHERE StateKey=@Key", new { Key = releasedKey }, transaction, cancellationToken: cancellationToken)) != 0)
+                    return receipt.Revision == long.MaxValue && receipt.Targets?.Count == 0 ? CartReleaseResult.AlreadyReleased : CartReleaseResult.RequiresReview;
+                // A sale or remito recorded here for this cart consumed the stock; it is not given
+                // back even though the cloud released its copy.
+                if (await connection.ExecuteScalarAsync<int>(new CommandDefinition(
+                    "SELECT (SELECT COUNT(*) FROM Ventas WHERE OfflineSyncId=@CartId) + (SELECT COUNT(*) FROM Remitos WHERE OfflineSyncId=@CartId) + (SELECT COUNT(*) FROM CloudOfflineSyncState WHERE StateKey IN (@SaleKey, @RemitoKey))",
+                    new { CartId = cartId, SaleKey = "sale_stock_applied:" + cartId, RemitoKey = "remito_stock_applied:" + cartId },
+                    transaction, cancellationToken: cancellationToken)) != 0) return CartReleaseResult.RequiresReview;
+                // Only the exact reservation the cloud released is returned here.
+                if (receipt.Owner != expected.Owner || receipt.Revision != expected.Revision || receipt.Revision == long.MaxValue || receipt.Targets == null
+                    || !SameTargets(receipt.Targets, expected.Targets) || receipt.Targets.Any(p => p.Key <= 0 || p.Value < 0)) return CartReleaseResult.RequiresReview;
+                var ids = receipt.Targets.Keys.OrderBy(id => id).ToArray();
+                var existing = await ReadCartStocksAsync(connection, transaction, ids, mysql, cancellationToken, allowMissing: true);
+                await ApplyStockChangesInTransactionAsync(connection, transaction, receipt.Targets.Where(p => existing.ContainsKey(p.Key)).Select(p => (p.Key, p.Value)).ToList(), cancellationToken, false);
+                var owner = receipt.Owner;
+                receipt.Revision = long.MaxValue; receipt.Targets = new();
+                await connection.ExecuteAsync(new CommandDefinition("UPDATE CloudOfflineSyncState SET StateValue=@Value, UpdatedAtUtc=CURRENT_TIMESTAMP WHERE StateKey=@Key", new { Key = receiptKey, Value = JsonSerializer.Serialize(receipt) }, transaction, cancellationToken: cancellationToken));
+                await connection.ExecuteAsync(new CommandDefinition("INSERT INTO CloudOfflineSyncState (StateKey,StateValue,UpdatedAtUtc) VALUES (@Key,@Value,CURRENT_TIMESTAMP)", new { Key = releasedKey, Value = JsonSerializer.Serialize(owner) }, transaction, cancellationToken: cancellationToken));
+                return CartReleaseResult.Released;
+            }, cancellationToken).ConfigureAwait(false);
+        }
+
+        public async Task<MirrorStockApplyResult> UpdateMirrorStockIfLocalValueUnchangedAsync(
+            IReadOnlyList<(int Id, decimal Qty, decimal Before)> changes,
+            int expectedUnknownProductOutboxRows,
+            int expectedPendingOutboxRows,
+            CancellationToken cancellationToken = default)
+        {
+            if (!_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("El refresco de stock solo aplica a la copia local SQLite.");
+            if (changes.Count == 0) return new MirrorStockApplyResult(0, false);
+            await EnsureDatabaseSetupAsync(cancellationToken).ConfigureAwait(false);
+
+            const byte scale = 7;
+            const string pendingWhereSql = "COALESCE(Status, '') NOT IN ('synced', 'dismissed')";
+            // Same rule as the snapshot apply: a row is written only while it still holds the
+            // value it was read with and no outbox work is waiting.
+            var update =
+                $"UPDATE Productos SET Cantidad = ROUND(@Cantidad, {scale})\r\n            WHERE Id = @Id AND ROUND(CAST(Cantidad AS REAL), {scale}) <> ROUND(@Cantidad, {scale})\r\n              AND ROUND(CAST(Cantidad AS REAL), {scale}) = ROUND(@Before, {scale})\r\n              AND NOT EXISTS (SELECT 1 FROM CloudOfflineOutbox WHERE {pendingWhereSql})";
+
+            return await RunInTransactionAsync(async (connection, transaction) =>
+            {
+                var pending = await connection.ExecuteScalarAsync<int>(new CommandDefinition(
+                    "SELECT COUNT(1) FROM CloudOfflineOutbox WHERE " + pendingWhereSql, transaction: transaction, cancellationToken: cancellationToken));
+                var unknownProduct = await connection.ExecuteScalarAsync<int>(new CommandDefinition(
+                    "SELECT COUNT(1) FROM CloudOfflineOutbox WHERE " + pendingWhereSql + " AND ProductId IS NULL", transaction: transaction, cancellationToken: cancellationToken));
+                // Outbox work that appeared since the counts were taken means the cloud values may
+                // be stale for this copy; nothing is written.
+                if (pending != expectedPendingOutboxRows || unknownProduct != expectedUnknownProductOutboxRows)
+                    return new MirrorStockApplyResult(0, true);
+
+                int updated = 0;
+                foreach (var (id, qty, before) in changes)
+                {
+                    var parameters = new DynamicParameters();
+                    AddDecimalParameter(parameters, "Cantidad", qty, scale);
+                    AddDecimalParameter(parameters, "Before", before, scale);
+                    parameters.Add("Id", id, DbType.Int32);
+                    updated += await connection.ExecuteAsync(new CommandDefinition(update, parameters, transaction, cancellationToken: cancellationToken));
+                }
+                return new MirrorStockApplyResult(updated, false);
+            }, cancellationToken).ConfigureAwait(false);
+        }
+
         /// <summary>Bloquea borrar un producto si un carrito abierto (en cualquier
         /// dispositivo) todavia lo reserva.</summary>
         private static async Task EnsureProductsNotInOpenCartsAsync(

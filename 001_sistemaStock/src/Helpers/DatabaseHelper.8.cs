@@ -419,6 +419,17 @@ namespace sistemaStock.Helpers
             return new SQLiteConnection(_connectionString);
         }
 
+        public SQLiteCommand CreateCommand(string sql)
+        {
+            var connection = GetSqliteConnection();
+            connection.Open();
+            connection.BindFunction(new SQLiteFunctionAttribute("prirato_normalize", 1, FunctionType.Scalar), new SqliteProductKeywordSearchFunction());
+            var command = new SQLiteCommand(sql, connection);
+            // The command owns the connection it opened, so disposing the command closes it.
+            command.Disposed += (_, _) => connection.Dispose();
+            return command;
+        }
+
         /// <summary>
         /// Clears both instance flags and the shared per-key entries so the next use repeats the
         /// schema checks.

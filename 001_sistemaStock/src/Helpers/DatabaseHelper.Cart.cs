@@ -5,6 +5,36 @@ using sistemaStock.Models;
 
 namespace sistemaStock.Helpers;
 
+public partial class DatabaseHelper
+{
+    /// <summary>
+    /// Stock targets per product id, together with the revision and owner of a cart
+    /// reservation. Targets starts empty rather than null.
+    /// </summary>
+    public sealed class CartStockReceipt
+    {
+        public long Revision { get; set; }
+        public CartReservationOwnership Owner { get; set; }
+        public Dictionary<int, decimal> Targets { get; set; } = new();
+    }
+    /// <summary>
+    /// Updated is the number of rows changed. Blocked reports that the mirror apply did not go
+    /// ahead.
+    /// </summary>
+    public readonly record struct MirrorStockApplyResult(int Updated, bool Blocked);
+
+    /// <summary>
+    /// Outcome of releasing a cart's reserved stock; values are pinned explicitly so reordering
+    /// members cannot change their codes.
+    /// </summary>
+    public enum CartReleaseResult : int
+    {
+        Released = 0,
+        AlreadyReleased = 1,
+        RequiresReview = 2
+    }
+}
+
 /// <summary>
 /// Fila persistida de un cobro por Point (tabla PointCobros).
 /// </summary>

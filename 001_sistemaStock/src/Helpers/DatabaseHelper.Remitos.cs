@@ -134,6 +134,85 @@ namespace sistemaStock.Helpers
             }, cancellationToken);
         }
 
+        public async Task FinalizarRemitoCuentaCorrienteAsync(
+            int clienteId,
+            long remitoId,
+            decimal total,
+            string tipoComprobante,
+            string numeroComprobante,
+            string metodoPago,
+            string operationId,
+            CancellationToken cancellationToken = default)
+        {
+            if (clienteId <= 0) throw new ArgumentOutOfRangeException(nameof(clienteId));
+            if (string.IsNullOrWhiteSpace(operationId)) throw new ArgumentException("La operación es obligatoria.", nameof(operationId));
+
+            await EnsureDatabaseSetupAsync(cancellationToken);
+            await EnsureNotaItemsTableAsync(cancellationToken);
+
+            var isMySql = _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase);
+            var nowFunc = isMySql ? "UTC_TIMESTAMP()" : "datetime('now')";
+            var lastId = isMySql ? "LAST_INSERT_ID()" : "last_insert_rowid()";
+            var importe = Math.Abs(total);
+            var cargoKey = operationId + ":cargo";
+
+            await RunInTransactionAsync(async (conn, tx) =>
+            {
+                // The payment carries the operation id; once it is stored the remito was already
+                // settled on the account and a retry changes nothing.
+                var existentes = await conn.ExecuteScalarAsync<int>(new CommandDefinition(
+                    "SELECT COUNT(*) FROM MovimientosCuentaCorriente WHERE IdempotencyKey = @Key;",
+                    new { Key = operationId }, tx, cancellationToken: cancellationToken));
+                if (existentes > 0)
+                    return true;
+
+                // The sale the remito turned into is the reference of both movements.
+                var ventaId = await conn.ExecuteScalarAsync<long?>(new CommandDefinition(
+                    "SELECT Id FROM Ventas WHERE RemitoOrigenId = @RemitoId ORDER BY Id DESC LIMIT 1;",
+                    new { RemitoId = remitoId }, tx, cancellationToken: cancellationToken));
+                var comprobante = $"{tipoComprobante} Nro: {numeroComprobante}";
+                var fecha = DateTime.UtcNow;
+
+                // The remito's amount is charged to the account as the voucher of the sale...
+                var cargoRegistrado = await conn.ExecuteScalarAsync<int>(new CommandDefinition(
+                    "SELECT COUNT(*) FROM MovimientosCuentaCorriente WHERE IdempotencyKey = @Key;",
+                    new { Key = cargoKey }, tx, cancellationToken: cancellationToken));
+                if (cargoRegistrado == 0)
+                {
+                    await InsertMovimientoCuentaCorrienteAsync(conn, tx, new MovimientoCuentaCorriente
+                    {
+                        ClienteId = clienteId,
+                        SucursalId = 0,
+                        Fecha = fecha,
+                        TipoMovimiento = TipoMovimientoCuenta.Venta,
+                        Importe = importe,
+                        ReferenciaId = ventaId,
+                        Descripcion = comprobante + $" (Remito {remitoId})",
+                        IdempotencyKey = cargoKey,
+                        MonedaId = "PES",
+                        MetodoPago = metodoPago
+                    }, nowFunc, lastId, cancellationToken);
+                }
+
+                // ...and the collection that paid it in full takes the same amount off again, so
+                // the pending balance of the remito leaves the account.
+                await InsertMovimientoCuentaCorrienteAsync(conn, tx, new MovimientoCuentaCorriente
+                {
+                    ClienteId = clienteId,
+                    SucursalId = 0,
+                    Fecha = fecha,
+                    TipoMovimiento = TipoMovimientoCuenta.Pago,
+                    Importe = -importe,
+                    ReferenciaId = ventaId,
+                    Descripcion = "Cobro " + comprobante,
+                    IdempotencyKey = operationId,
+                    MonedaId = "PES",
+                    MetodoPago = metodoPago
+                }, nowFunc, lastId, cancellationToken);
+                return true;
+            }, cancellationToken);
+        }
+
         /// <summary>
         /// Applies or reverts a synced note's stock movement at most once per syncId and direction,
         /// using a marker row in CloudOfflineSyncState.

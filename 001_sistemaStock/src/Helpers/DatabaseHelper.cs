@@ -1465,6 +1465,56 @@ namespace sistemaStock.Helpers
             }, cancellationToken);
         }
 
+        public async Task EnsureVentaItemsBatchIdempotentAsync(long ventaId, IReadOnlyList<VentaItemInsertRequest> items, CancellationToken cancellationToken = default)
+        {
+            if (items == null || items.Count == 0)
+            {
+                return;
+            }
+
+            await RunInTransactionAsync<object?>(async (conn, tx) =>
+            {
+                // The sale row is read in the same transaction as the items, so a retry sees the
+                // items a previous attempt committed and does not insert them twice.
+                var sucursalId = await conn.ExecuteScalarAsync<int?>(new CommandDefinition(
+                    "SELECT COALESCE(SucursalId, 1) FROM Ventas WHERE Id = @Id",
+                    new { Id = ventaId },
+                    tx,
+                    cancellationToken: cancellationToken))
+                    ?? throw new InvalidOperationException($"No se encontró la venta con ID {ventaId}.");
+                var existentes = await conn.ExecuteScalarAsync<int>(new CommandDefinition(
+                    "SELECT COUNT(*) FROM VentaItems WHERE VentaId = @Id",
+                    new { Id = ventaId },
+                    tx,
+                    cancellationToken: cancellationToken));
+                if (existentes == items.Count)
+                {
+                    return null;
+                }
+                if (existentes > 0)
+                {
+                    throw new InvalidOperationException("Venta con items parciales; requiere revision manual.");
+                }
+
+                await InsertVentaItemsInternalAsync(conn, tx, ventaId, sucursalId, items, cancellationToken);
+                return null;
+            }, cancellationToken);
+        }
+
+        public string GetNombreVendedor(int? vendedorId)
+        {
+            if (!vendedorId.HasValue || vendedorId.Value <= 0)
+            {
+                return string.Empty;
+            }
+
+            using var connection = GetConnection();
+            connection.Open();
+            return connection.ExecuteScalar<string?>(
+                "SELECT Username FROM Usuarios WHERE Id = @Id",
+                new { Id = vendedorId.Value }) ?? string.Empty;
+        }
+
         private const string VentaStockOperacionPendiente = "Pendiente";
         private const string VentaStockOperacionAplicada = "Aplicada";
         private const string VentaStockOperacionCompletada = "Completada";

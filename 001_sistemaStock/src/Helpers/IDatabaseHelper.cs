@@ -31,6 +31,11 @@ namespace sistemaStock.Helpers
         /// </summary>
         SQLiteConnection GetSqliteConnection();
         /// <summary>
+        /// A System.Data.SQLite command over a connection that is already open; disposing the
+        /// command closes that connection. SQLite only, like GetSqliteConnection.
+        /// </summary>
+        SQLiteCommand CreateCommand(string sql);
+        /// <summary>
         /// The token is optional, so callers may pass none and get a setup that cannot be
         /// cancelled.
         /// </summary>
@@ -131,6 +136,11 @@ namespace sistemaStock.Helpers
         /// by the interface.
         /// </summary>
         Task QueueTiendaNubeSyncBatchAsync(IEnumerable<int> productoIds, string actionType, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// Queues one 'upsert' of the product (or of its parent) for Tienda Nube; does nothing
+        /// when no store is connected.
+        /// </summary>
+        Task EnsureTiendaNubeSyncQueuedAsync(int productoId, CancellationToken cancellationToken = default);
 
         // ── Stock ─────────────────────────────────────────────────────────────
         Task<decimal> GetStockAsync(int productoId, CancellationToken cancellationToken = default);
@@ -155,7 +165,7 @@ namespace sistemaStock.Helpers
         Task UpdateStocksForCartAsync(IEnumerable<(int productoId, decimal delta)> cambios, CancellationToken cancellationToken = default);
 
         // ── Productos: lectura ────────────────────────────────────────────────
-        Task<IList<Producto>> GetVariantesAsync(string? codigoBarra = null, string? articulo = null, string? marca = null, string? categoria = null, string? talle = null, string? color = null, bool soloConStock = false, bool soloSinCodigo = false, CancellationToken cancellationToken = default);
+        Task<IList<Producto>> GetVariantesAsync(string? codigoBarra = null, string? articulo = null, string? marca = null, string? categoria = null, string? talle = null, string? color = null, bool soloConStock = false, bool soloSinCodigo = false, CancellationToken cancellationToken = default, bool ignorarFiltroCodigo = false);
         /// <summary>
         /// Only checks that the id exists. It does not load the row.
         /// </summary>
@@ -335,6 +345,11 @@ namespace sistemaStock.Helpers
         /// </summary>
         Task InsertVentaItemsBatchAsync(long ventaId, IEnumerable<VentaItemInsertRequest> items, CancellationToken cancellationToken = default);
         /// <summary>
+        /// Inserts the items only when the sale has none yet; a sale that already holds all of
+        /// them is left as is, and one holding only part of them is refused.
+        /// </summary>
+        Task EnsureVentaItemsBatchIdempotentAsync(long ventaId, IReadOnlyList<VentaItemInsertRequest> items, CancellationToken cancellationToken = default);
+        /// <summary>
         /// Records the stock changes under a string operationId. The calls below refer to the same
         /// id.
         /// </summary>
@@ -475,6 +490,10 @@ namespace sistemaStock.Helpers
 
         // ── Usuarios ──────────────────────────────────────────────────────────
         Task<User?> GetUserByUsernameAsync(string username, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// Username of the seller; empty when no id is given or no user has it.
+        /// </summary>
+        string GetNombreVendedor(int? vendedorId);
         Task<int> GetUserCountAsync(CancellationToken cancellationToken = default);
         /// <summary>
         /// GetUserCountAsync and GetGlobalUserCountAsync are separate counts. The one used must
@@ -701,6 +720,11 @@ namespace sistemaStock.Helpers
         Task<bool> AnularRemitoAsync(long remitoId, int? usuarioId, string motivo, CancellationToken ct = default);
         Task MarcarRemitoConvertidoAsync(long remitoId, long ventaDestinoId, CancellationToken ct = default);
         /// <summary>
+        /// Records on the client's current account the charge of a remito converted into a sale
+        /// and the payment that settled it, once per operationId.
+        /// </summary>
+        Task FinalizarRemitoCuentaCorrienteAsync(int clienteId, long remitoId, decimal total, string tipoComprobante, string numeroComprobante, string metodoPago, string operationId, CancellationToken cancellationToken = default);
+        /// <summary>
         /// syncId identifies the application. revertir chooses between applying and reverting.
         /// usuarioId and motivo come after ct.
         /// </summary>
@@ -734,6 +758,31 @@ namespace sistemaStock.Helpers
             CancellationToken cancellationToken = default)
             => Task.FromException<Dictionary<int, decimal>>(
                 new NotSupportedException("Este proveedor no admite reservas identificadas."));
+
+        /// <summary>
+        /// The cart's stored reservation receipt; null when the cart has none.
+        /// </summary>
+        DatabaseHelper.CartStockReceipt? GetPersistedCartStockReceipt(string cartId);
+
+        /// <summary>
+        /// Gives back the stock of a cart reservation whose release was already confirmed
+        /// elsewhere, when the stored receipt is exactly the expected one.
+        /// </summary>
+        Task<DatabaseHelper.CartReleaseResult> ReleaseConfirmedCartStockAsync(
+            string cartId,
+            DatabaseHelper.CartStockReceipt expected,
+            CancellationToken cancellationToken = default);
+
+        /// <summary>
+        /// Writes each new stock only where the row still holds the value it was read with and no
+        /// outbox work is pending for it; nothing is written when the pending outbox counts differ
+        /// from the expected ones.
+        /// </summary>
+        Task<DatabaseHelper.MirrorStockApplyResult> UpdateMirrorStockIfLocalValueUnchangedAsync(
+            IReadOnlyList<(int Id, decimal Qty, decimal Before)> changes,
+            int expectedUnknownProductOutboxRows,
+            int expectedPendingOutboxRows,
+            CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Crea, actualiza y suma stock para varias filas como una unidad atómica. La

@@ -73,6 +73,17 @@ namespace sistemaStock.Helpers
             throw ex;
         }
 
+        /// <summary>
+        /// Same rule as GetSqliteConnection: there is no connection to build a command on.
+        /// </summary>
+        public System.Data.SQLite.SQLiteCommand CreateCommand(string sql)
+        {
+            var ex = new System.NotSupportedException(
+                "NullDatabaseHelper does not provide a SQLite connection.");
+            OnConnectionError?.Invoke(ex);
+            throw ex;
+        }
+
         public System.Threading.Tasks.Task EnsureDatabaseSetupAsync(
             System.Threading.CancellationToken ct = default) => System.Threading.Tasks.Task.CompletedTask;
         public void ResetSetupState() { }
@@ -204,6 +215,11 @@ namespace sistemaStock.Helpers
             string actionType,
             System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
+
+        public System.Threading.Tasks.Task EnsureTiendaNubeSyncQueuedAsync(
+            int productoId,
+            System.Threading.CancellationToken cancellationToken = default) =>
+            System.Threading.Tasks.Task.CompletedTask;
         public System.Threading.Tasks.Task<decimal> GetStockAsync(
             int id,
             System.Threading.CancellationToken ct = default) =>
@@ -245,7 +261,8 @@ namespace sistemaStock.Helpers
                               string? color = null,
                               bool soloConStock = false,
                               bool soloSinCodigo = false,
-                              System.Threading.CancellationToken cancellationToken = default) =>
+                              System.Threading.CancellationToken cancellationToken = default,
+                              bool ignorarFiltroCodigo = false) =>
             System.Threading.Tasks.Task.FromResult<System.Collections.Generic.IList<Models.Producto>>(new System.Collections.Generic.List<Models.Producto>());
 
 
@@ -874,6 +891,11 @@ namespace sistemaStock.Helpers
             System.Collections.Generic.IEnumerable<Models.VentaItemInsertRequest> items,
             System.Threading.CancellationToken cancellationToken = default) =>
             System.Threading.Tasks.Task.CompletedTask;
+        public System.Threading.Tasks.Task EnsureVentaItemsBatchIdempotentAsync(
+            long ventaId,
+            System.Collections.Generic.IReadOnlyList<Models.VentaItemInsertRequest> items,
+            System.Threading.CancellationToken cancellationToken = default) =>
+            System.Threading.Tasks.Task.CompletedTask;
         // ====== VENTAS CON STOCK ======
         public System.Threading.Tasks.Task CreateVentaStockOperationAsync(
             string operationId,
@@ -1102,6 +1124,8 @@ namespace sistemaStock.Helpers
             string u,
             System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.FromResult<Models.User?>(null);
+
+        public string GetNombreVendedor(int? vendedorId) => string.Empty;
 
         public System.Threading.Tasks.Task<int> GetUserCountAsync(
             System.Threading.CancellationToken ct = default) =>
@@ -1402,6 +1426,30 @@ namespace sistemaStock.Helpers
         public System.Threading.Tasks.Task MarcarRemitoConvertidoAsync(long remitoId,
                 long ventaDestinoId, System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.CompletedTask;
+
+        public System.Threading.Tasks.Task FinalizarRemitoCuentaCorrienteAsync(int clienteId,
+                long remitoId, decimal total, string tipoComprobante, string numeroComprobante,
+                string metodoPago, string operationId, System.Threading.CancellationToken ct = default) =>
+            System.Threading.Tasks.Task.CompletedTask;
+
+        /// <summary>
+        /// No cart reservation is ever stored, so there is no receipt, nothing to release and no
+        /// mirror row to update.
+        /// </summary>
+        public DatabaseHelper.CartStockReceipt? GetPersistedCartStockReceipt(string cartId) => null;
+
+        public System.Threading.Tasks.Task<DatabaseHelper.CartReleaseResult> ReleaseConfirmedCartStockAsync(
+            string cartId,
+            DatabaseHelper.CartStockReceipt expected,
+            System.Threading.CancellationToken ct = default) =>
+            System.Threading.Tasks.Task.FromResult(DatabaseHelper.CartReleaseResult.AlreadyReleased);
+
+        public System.Threading.Tasks.Task<DatabaseHelper.MirrorStockApplyResult> UpdateMirrorStockIfLocalValueUnchangedAsync(
+            System.Collections.Generic.IReadOnlyList<(int Id, decimal Qty, decimal Before)> changes,
+            int expectedUnknownProductOutboxRows,
+            int expectedPendingOutboxRows,
+            System.Threading.CancellationToken ct = default) =>
+            System.Threading.Tasks.Task.FromResult(new DatabaseHelper.MirrorStockApplyResult(0, false));
 
         public System.Threading.Tasks.Task ApplyRemitoStockOnceAsync(
             long remitoId,

@@ -485,8 +485,7 @@ namespace sistemaStock.Ventanas
                         hasta,
                         cajaSesionId: sesion.Id,
                         sucursalId: sesion.SucursalId,
-                        cancellationToken: refreshToken,
-                        invalidateCache: false),
+                        cancellationToken: refreshToken),
                     "Caja.ControlResumen",
                     refreshToken);
                 long reporteMs = swRefrescar.ElapsedMilliseconds;
@@ -1585,8 +1584,7 @@ namespace sistemaStock.Ventanas
                 _sesionActiva.FechaApertura,
                 hasta,
                 cajaSesionId: _sesionActiva.Id,
-                sucursalId: _sesionActiva.SucursalId,
-                invalidateCache: true);
+                sucursalId: _sesionActiva.SucursalId);
             // The report is labelled with the session owner, which may differ from the current
             // user.
             reporte.UsuarioFiltro = _sesionActiva.UsuarioNombre;

@@ -1598,7 +1598,7 @@ namespace sistemaStock.Ventanas
                         if (proveedor == null)
                         {
                             var nuevoProv = new sistemaStock.Helpers.Proveedor { Nombre = nombreProv };
-                            await _db.SaveProveedorAsync(nuevoProv);
+                            await _db.SaveProveedorAsync(nuevoProv, isUpdate: false);
                             proveedor = await _db.GetProveedorPorNombreAsync(nombreProv);
                             // The new supplier is added to the local list, so later invoices in
                             // this batch match it without a new read.

@@ -80,7 +80,7 @@ namespace sistemaStock.Ventanas
                 try
                 {
                     cliente.Email = email;
-                    await _dbHelper.SaveClienteAsync(cliente, sincronizar: true);
+                    await _dbHelper.SaveClienteAsync(cliente, isUpdate: true);
                 }
                 catch (Exception)
                 {

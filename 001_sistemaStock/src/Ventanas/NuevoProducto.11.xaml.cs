@@ -117,7 +117,7 @@ namespace sistemaStock.Ventanas
                     bool VentaPorPeso,
                     decimal? ToleranciaPeso)>(
                     sqlBaseInterna,
-                    new { CodigoBarra = gtin, SucursalActual = GetAutocompleteSucursalId(), ExcluirId = ProductoId ?? 0 }, ct: default);
+                    new { CodigoBarra = gtin, SucursalActual = GetAutocompleteSucursalId(), ExcluirId = ProductoId ?? 0 }, cancellationToken: default);
                 var encontrado = resp.FirstOrDefault();
 
                 // A default tuple means no row came back; an actual product whose every column is

@@ -35,7 +35,7 @@ namespace sistemaStock.Ventanas
                 return localDbHelper.SaveProductoAsync(
                     producto,
                     isUpdate,
-                    recordPendingUpload: false,
+                    queueTiendaNubeSync: false,
                     cancellationToken: cancellationToken);
             }
 

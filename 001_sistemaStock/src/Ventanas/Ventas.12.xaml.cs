@@ -74,8 +74,7 @@ namespace sistemaStock.Ventanas
                         producto.CodigoBarra,
                         producto.Articulo, producto.Marca, producto.Categoria,
                         producto.Talle, producto.Color,
-                        !ignorarStock,
-                        preferVariantCodeFallback: string.IsNullOrWhiteSpace(producto.CodigoBarra)));
+                        !ignorarStock));
 
                     if (variantes.Count > 0)
                     {
@@ -317,8 +316,7 @@ namespace sistemaStock.Ventanas
                 usarFallbackTexto ? producto.Categoria : null,
                 compararTalleColor || string.IsNullOrWhiteSpace(codigoBarra) ? producto.Talle : null,
                 compararTalleColor || string.IsNullOrWhiteSpace(codigoBarra) ? producto.Color : null,
-                incluirConStock: true,
-                preferVariantCodeFallback: string.IsNullOrWhiteSpace(codigoBarra));
+                soloConStock: true);
 
             if (compararTalleColor)
                 variantes = VariantModeHelper.FilterSameVariantIdentity(variantes, producto);

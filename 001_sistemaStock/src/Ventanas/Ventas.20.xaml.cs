@@ -75,8 +75,7 @@ namespace sistemaStock.Ventanas
                     desde,
                     hasta,
                     vendedorId,
-                    sucursalId: SucursalContextHelper.GetCurrentSucursalId(),
-                    includePedidos: true);
+                    sucursalId: SucursalContextHelper.GetCurrentSucursalId());
 
                 // Actualizar el UsuarioFiltro en el DTO para que se refleje en el reporte
                 dto.UsuarioFiltro = usuarioFiltro;

@@ -670,13 +670,11 @@ namespace sistemaStock.Ventanas
                     borrador.CajaSesionId,
                     null,
                     borrador.Items,
-                    reason: "Convertida desde remito (cobro Point recuperado)",
-                    onNumeroInternoFinalized: reconciliarTicket,
-                    registerGmv: true,
-                    remitoId: borrador.RemitoId,
-                    frontendInstanceId: null,
-                    operationId: operationId,
-                    pointDraftHash: draftHashEconomico);
+                    observaciones: "Convertida desde remito (cobro Point recuperado)",
+                    onNumeroInternoChanged: reconciliarTicket,
+                    remitoOrigenId: borrador.RemitoId,
+                    pointOperationId: operationId,
+                    pointDraftHashEconomico: draftHashEconomico);
             }
 
             return await database.InsertVentaConItemsAsync(
