@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
@@ -139,8 +140,48 @@ namespace sistemaStock.Tests
             var abierta = await db.GetCajaSesionActivaAsync(usuario.Id, null, "T1");
             Assert.Equal(sesionId, abierta?.Id);
 
-            await db.CerrarCajaSesionAsync(sesionId, 1000m, "Cierre de prueba");
+            // Sin ventas ni movimientos la caja esperada es la apertura; contar 980 deja -20.
+            await db.CerrarCajaSesionAsync(sesionId, 980m, "Cierre de prueba");
             Assert.Null(await db.GetCajaSesionActivaAsync(usuario.Id, null, "T1"));
+            var cerrada = (await db.GetCajaSesionesAsync()).Single(s => s.Id == sesionId);
+            Assert.Equal("Cerrada", cerrada.Estado);
+            Assert.Equal(1000m, cerrada.MontoEsperadoCierre);
+            Assert.Equal(980m, cerrada.MontoContadoCierre);
+            Assert.Equal(-20m, cerrada.DiferenciaCierre);
+        }
+
+        [Fact]
+        public async Task Respaldo_SeRestaura_YUnoDanadoNoTocaLosDatosActuales()
+        {
+            // El respaldo lleva una base con un producto; la carpeta de datos tiene otra base.
+            var origen = NewHelper("origen.db");
+            await origen.EnsureDatabaseSetupAsync();
+            await origen.SaveProductoAsync(NuevoProducto("Respaldada", 4m), false);
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            string copia = Path.Combine(_dir, "copia.zip");
+            using (var zip = ZipFile.Open(copia, ZipArchiveMode.Create))
+                zip.CreateEntryFromFile(Path.Combine(_dir, "origen.db"), "Datos/database.db");
+            string danada = Path.Combine(_dir, "danada.zip");
+            using (var zip = ZipFile.Open(danada, ZipArchiveMode.Create))
+                using (var w = new StreamWriter(zip.CreateEntry("Datos/database.db").Open()))
+                    w.Write("no es una base");
+
+            string datos = Directory.CreateDirectory(Path.Combine(_dir, "datos")).FullName;
+            string actual = Path.Combine(datos, "database.db");
+            string config = Path.Combine(_dir, "user.config");
+            File.WriteAllText(actual, "datos actuales");
+            Action extraer(ZipArchive zip) => () => zip.GetEntry("Datos/database.db")!.ExtractToFile(actual, true);
+
+            using (var zip = ZipFile.OpenRead(danada))
+                Assert.Throws<BackupHelper.BackupDatabaseInvalidException>(() =>
+                    BackupHelper.RestoreWithValidationAndSafetyCopy(zip, datos, config, null, extraer(zip)));
+            Assert.Equal("datos actuales", File.ReadAllText(actual));
+
+            using (var zip = ZipFile.OpenRead(copia))
+                BackupHelper.RestoreWithValidationAndSafetyCopy(zip, datos, config, null, extraer(zip));
+            await using var conn = new System.Data.SQLite.SQLiteConnection($"Data Source={actual}");
+            await conn.OpenAsync();
+            Assert.Equal(1L, await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM Productos WHERE Articulo = 'Respaldada'"));
         }
 
         [Fact]
