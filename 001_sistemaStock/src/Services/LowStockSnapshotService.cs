@@ -24,18 +24,16 @@ public sealed class LowStockSnapshotService
         // Negative thresholds are clamped to zero, so a caller passing -5 gets the same snapshot
         // as one passing 0.
         var normalizedThreshold = Math.Max(0, threshold);
-        // Inactive categories and inactive products are both requested here, which means the
-        // grouper sees every member of an identity group before it decides whether the merged
-        // total is low.
+        // The members of each barcode group are requested here, which means the grouper sees
+        // every member of an identity group before it decides whether the merged total is low.
         var items = BuildItems(
             await CloudOfflineUiFallbackHelper.ExecuteReadAsync(
                 _dbHelper,
                 (db, ct) =>
                     db.GetProductosBajoStockAsync(
                         normalizedThreshold,
-                        includeInactiveCategories: true,
-                        ct,
-                        includeInactiveProducts: true),
+                        includeCodigoGroupMembers: true,
+                        ct),
                 "LowStockSnapshotService.GetSnapshot",
                 cancellationToken),
             normalizedThreshold,
@@ -91,7 +89,7 @@ public sealed class LowStockSnapshotService
                         () => InicioDashboardService.StockRow(item));
                 });
                 await db.VisitProductosBajoStockAsync(normalizedThreshold,
-                    includeInactiveCategories: true, accumulator.Add, ct);
+                    includeCodigoGroupMembers: true, accumulator.Add, ct);
                 // Complete must run after the visit finishes, since groups are emitted only at the
                 // end and the page would otherwise be missing them.
                 accumulator.Complete();
