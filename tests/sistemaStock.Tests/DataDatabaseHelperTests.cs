@@ -120,6 +120,41 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task ItemsDeUnaVentaSincronizada_SeInsertanUnaSolaVez_YUnaCargaParcialSeRechaza()
+        {
+            var db = await OpenAsync();
+            int id = await db.SaveProductoAsync(NuevoProducto("Medias", 10m), false);
+            var item = new VentaItemInsertRequest { ProductoId = id, Articulo = "Medias", Cantidad = 1m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m };
+            long ventaId = await db.InsertVentaConItemsAsync(
+                "Efectivo", 0m, 100m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
+                null, null, "PES", 1m, 100m, 0m, 0m, null, null, null, null, null, null, null, null, null,
+                Array.Empty<VentaItemInsertRequest>());
+
+            await db.EnsureVentaItemsBatchIdempotentAsync(ventaId, new[] { item });
+            await db.EnsureVentaItemsBatchIdempotentAsync(ventaId, new[] { item });
+            Assert.Single((await db.GetVentaCompletaAsync(ventaId)).items);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => db.EnsureVentaItemsBatchIdempotentAsync(ventaId, new[] { item, item }));
+        }
+
+        [Fact]
+        public async Task RemitoCobradoEnCuentaCorriente_SeAsientaUnaVez_YNoDejaSaldo()
+        {
+            var db = await OpenAsync();
+            var cliente = new Cliente { RazonSocial = "Cliente de prueba", Nombre = "Cliente de prueba" };
+            await db.SaveClienteAsync(cliente, false);
+
+            await db.FinalizarRemitoCuentaCorrienteAsync(cliente.Id, 7, 1500m, "Ticket", "0001-00000010", "CUENTA_CORRIENTE", "op-remito");
+            await db.FinalizarRemitoCuentaCorrienteAsync(cliente.Id, 7, 1500m, "Ticket", "0001-00000010", "CUENTA_CORRIENTE", "op-remito");
+
+            var movimientos = await db.GetMovimientosCuentaCorrienteAsync(cliente.Id);
+            Assert.Equal(2, movimientos.Count);
+            Assert.Contains(movimientos, m => m.TipoMovimiento == TipoMovimientoCuenta.Venta && m.Importe == 1500m);
+            Assert.Contains(movimientos, m => m.TipoMovimiento == TipoMovimientoCuenta.Pago && m.Importe == -1500m);
+            Assert.Equal(0m, await db.GetSaldoClienteAsync(cliente.Id));
+        }
+
+        [Fact]
         public async Task ReservaDelCarrito_SinStockSuficiente_SeRechaza()
         {
             var db = await OpenAsync();
