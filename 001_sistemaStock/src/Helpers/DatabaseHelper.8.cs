@@ -105,6 +105,7 @@ namespace sistemaStock.Helpers
                     UsuarioId INT NULL,
                     DeviceId {textNullable} NOT NULL,
                     CommandType {textCode} NOT NULL,
+                    ProductId INT NULL,
                     PayloadJson {longText} NOT NULL,
                     CreatedAtUtc {dateType} NOT NULL DEFAULT {nowExpr},
                     Status {textEnum} NOT NULL DEFAULT 'pending',
@@ -129,6 +130,7 @@ namespace sistemaStock.Helpers
                 await EnsureMySqlColumnAsync(mySql, "CajaMovimientos", "OfflineSyncId", "VARCHAR(64) NULL", cancellationToken);
                 await EnsureMySqlColumnAsync(mySql, "CajaMovimientos", "UpdatedAtUtc", "DATETIME NULL", cancellationToken);
                 await EnsureMySqlColumnAsync(mySql, "Productos", "OfflineSyncId", "VARCHAR(64) NULL", cancellationToken);
+                await EnsureMySqlColumnAsync(mySql, "CloudOfflineOutbox", "ProductId", "INT NULL", cancellationToken);
                 await connection.ExecuteAsync(new CommandDefinition("UPDATE Clientes SET UpdatedAtUtc = UTC_TIMESTAMP() WHERE UpdatedAtUtc IS NULL;", cancellationToken: cancellationToken));
                 // Existing rows take their own business date when present and the current UTC time
                 // otherwise; on SQLite the same fallback uses datetime('now'), which is also UTC.
@@ -154,6 +156,10 @@ namespace sistemaStock.Helpers
                     ("UpdatedAtUtc", "TEXT NULL"));
                 await EnsureSqliteColumnsIfMissingAsync(connection, "Productos", cancellationToken,
                     ("OfflineSyncId", "TEXT NULL"));
+                // The product an outbox command touches, when it touches one, so the stock refresh
+                // can keep exactly those products; NULL means the command was not tied to one.
+                await EnsureSqliteColumnsIfMissingAsync(connection, "CloudOfflineOutbox", cancellationToken,
+                    ("ProductId", "INTEGER NULL"));
                 await connection.ExecuteAsync(new CommandDefinition("UPDATE Clientes SET UpdatedAtUtc = datetime('now') WHERE UpdatedAtUtc IS NULL;", cancellationToken: cancellationToken));
                 await connection.ExecuteAsync(new CommandDefinition("UPDATE Ventas SET UpdatedAtUtc = COALESCE(FechaHora, datetime('now')) WHERE UpdatedAtUtc IS NULL;", cancellationToken: cancellationToken));
                 await connection.ExecuteAsync(new CommandDefinition("UPDATE CajaSesiones SET UpdatedAtUtc = COALESCE(FechaCierre, FechaApertura, datetime('now')) WHERE UpdatedAtUtc IS NULL;", cancellationToken: cancellationToken));
