@@ -70,6 +70,45 @@ internal sealed class CloudCartStockState : IDisposable
         }
     }
 
+    /// <summary>
+    /// True once this cart sent a reservation, so its stock no longer matches the snapshot the
+    /// state started from.
+    /// </summary>
+    internal bool HasSnapshotBeenMutated => Interlocked.Read(ref revision) > 0;
+
+    /// <summary>
+    /// Applies stock deltas of the cart (negative takes stock, positive returns it) as new
+    /// reservation targets, and returns the stock per product that the server confirmed.
+    /// </summary>
+    internal async Task<Dictionary<int, decimal>> ApplyAsync(
+        IDatabaseHelper database, IEnumerable<(int ProductoId, decimal Delta)> changes,
+        CancellationToken cancellationToken = default)
+    {
+        await gate.WaitAsync(cancellationToken);
+        try
+        {
+            var requested = new Dictionary<int, decimal>(targets);
+            foreach (var (productoId, delta) in changes)
+            {
+                if (productoId <= 0 || delta == 0m)
+                {
+                    continue;
+                }
+
+                // A reservation never goes below zero: returning more than was taken only frees
+                // what this cart holds.
+                requested[productoId] = Math.Max(0m,
+                    PesoHelper.AjustarAPeso(requested.GetValueOrDefault(productoId) - delta));
+            }
+
+            return await SetAsync(database, requested, cancellationToken);
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
     internal async Task ReleaseAsync(IDatabaseHelper database, CancellationToken cancellationToken = default)
     {
         await gate.WaitAsync(cancellationToken);

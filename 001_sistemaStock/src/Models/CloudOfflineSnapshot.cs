@@ -19,6 +19,9 @@ namespace sistemaStock.Models
         public int PendingCommands { get; init; }
         public int BlockedCommands { get; init; }
         public int PendingAfip { get; init; }
+        public int FailedAfip { get; init; }
+        public int ProcessingAfip { get; init; }
+        public DateTime? PendingAfipOldestUtc { get; init; }
         public string StatusMessage { get; init; } = string.Empty;
         public string LastError { get; init; } = string.Empty;
         public DateTime? LastSyncUtc { get; init; }

@@ -238,6 +238,26 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
         public string DedupeKey { get; set; } = string.Empty;
         public string? LastError { get; set; }
         public DateTime UpdatedAtUtc { get; set; }
+
+        /// <summary>The client a CLIENT_UPSERT row carries; 0 for any other row.</summary>
+        public int LocalClientId => PayloadLocalId("CLIENT_UPSERT");
+
+        /// <summary>The product a PRODUCT_UPSERT row carries; 0 for any other row.</summary>
+        public int LocalProductId => PayloadLocalId("PRODUCT_UPSERT");
+
+        private int PayloadLocalId(string commandType)
+        {
+            if (!string.Equals(CommandType?.Trim(), commandType, StringComparison.OrdinalIgnoreCase))
+                return 0;
+            try
+            {
+                return JsonSerializer.Deserialize<OfflineClientPayload>(PayloadJson, JsonOptions)?.LocalId ?? 0;
+            }
+            catch (JsonException)
+            {
+                return 0;
+            }
+        }
     }
 
     private sealed class NumeroInternoConflictRow

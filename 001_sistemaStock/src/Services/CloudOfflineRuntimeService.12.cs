@@ -6,7 +6,7 @@ namespace sistemaStock.Services
 {
     public sealed partial class CloudOfflineRuntimeService : BackgroundService
     {
-        internal readonly partial struct StaleStockCopyDecision
+        internal readonly partial record struct StaleStockCopyDecision
         {
             /// <summary>
             /// Lets callers unpack a stale-stock decision positionally; the out parameters follow

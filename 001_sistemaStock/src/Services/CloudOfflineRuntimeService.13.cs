@@ -5,9 +5,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using sistemaStock.Helpers;
-using sistemaStock.Interfaces;
 using sistemaStock.Models;
-using sistemaStock.Repositories;
 using static sistemaStock.Helpers.DatabaseHelper;
 
 namespace sistemaStock.Services;

@@ -42,7 +42,7 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
                 // rows already retried, resolved or blocked for another reason are left untouched
                 // and count as zero.
                 cleared = await UseMirrorAccessAsync(async mirror =>
-                    await mirror.ExecuteAsync(
+                    await mirror.ExecuteNonQueryAsync(
                             "UPDATE CloudOfflineOutbox SET LastError=@ResolvedError, NextAttemptUnixMs=@Now, UpdatedAtUtc=@Updated WHERE Id=@Id AND Status='blocked' AND LastError=@BlockedError",
                             new
                             {

@@ -16,13 +16,12 @@ using Microsoft.Win32;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Views;
 
 namespace sistemaStock.Services
 {
     public sealed partial class CloudOfflineRuntimeService : BackgroundService
     {
-        private async Task EnqueueProductUpsertAsync(string methodName, object[]? args, object? result, CancellationToken cancellationToken)
+        private async Task EnqueueProductUpsertCoreAsync(string methodName, object?[]? args, object? result, CancellationToken cancellationToken)
         {
             if (args == null || args.Length == 0 || args[0] is not Producto producto) return;
 
@@ -80,7 +79,7 @@ namespace sistemaStock.Services
         {
             var rows = await mirror.QueryAsync<(string CommandType, string PayloadJson)>(
                 "SELECT CommandType, PayloadJson FROM CloudOfflineOutbox WHERE COALESCE(Status, '') = 'blocked' AND CommandType IN ('SALE_CREATE','REMITO_CREATE','REMITO_VOID','PRODUCT_UPSERT','CART_STOCK_TARGETS')",
-                token: cancellationToken).ConfigureAwait(false);
+                cancellationToken: cancellationToken).ConfigureAwait(false);
             var ids = new HashSet<int>();
             // With no blocked rows, an empty set is returned and no parent lookup is run.
             if (rows.Count == 0) return ids;
@@ -116,7 +115,7 @@ namespace sistemaStock.Services
             {
                 var parentIds = await mirror.QueryAsync<int>(
                     "SELECT DISTINCT PadreID FROM Productos WHERE Id IN @Ids AND PadreID IS NOT NULL AND PadreID > 0",
-                    new { Ids = ids.ToArray() }, token: cancellationToken).ConfigureAwait(false);
+                    new { Ids = ids.ToArray() }, cancellationToken: cancellationToken).ConfigureAwait(false);
                 ids.UnionWith(parentIds);
             }
 
@@ -144,7 +143,7 @@ namespace sistemaStock.Services
                     await mirror.ExecuteScalarAsync<int>(
                         $"SELECT COUNT(*) FROM {source.Item1} WHERE Id=@Id AND OfflineSyncId=@SyncId",
                         new { Id = source.Item2, SyncId = row.EntitySyncId },
-                        token: token).ConfigureAwait(false) != 1)
+                        cancellationToken: token).ConfigureAwait(false) != 1)
                     return false;
                 // Clients and products need only the row match. Sales and remitos must also have
                 // usable items.
@@ -156,14 +155,14 @@ namespace sistemaStock.Services
                 var idColumn = source.Item1 == "Ventas" ? "VentaId" : "RemitoId";
                 var itemCount = await mirror.ExecuteScalarAsync<int>(
                     $"SELECT COUNT(*) FROM {table} WHERE {idColumn}=@Id",
-                    new { Id = source.Item2 }, token: token).ConfigureAwait(false);
+                    new { Id = source.Item2 }, cancellationToken: token).ConfigureAwait(false);
                 // An item is counted as orphaned when its product no longer exists locally or its
                 // quantity is zero or less.
                 var orphanCount = await mirror.ExecuteScalarAsync<int>(
                     $@"SELECT COUNT(*) FROM {table} i
                     LEFT JOIN Productos p ON p.Id=i.ProductoId WHERE i.{idColumn}=@Id
                     AND (p.Id IS NULL OR COALESCE(i.Cantidad,0)<=0)",
-                    new { Id = source.Item2 }, token: token).ConfigureAwait(false);
+                    new { Id = source.Item2 }, cancellationToken: token).ConfigureAwait(false);
                 // A document with no items is rejected even when it has no orphaned items.
                 return itemCount > 0 && orphanCount == 0;
             }

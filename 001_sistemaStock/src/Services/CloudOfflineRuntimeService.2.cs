@@ -350,7 +350,7 @@ namespace sistemaStock.Services
                 };
         }
 
-        internal IDatabaseHelper GetMirrorDbCoreOrThrow()
+        internal DatabaseHelper GetMirrorDbCoreOrThrow()
         {
             if (IsMirrorReady && _mirrorDb != null)
                 return _mirrorDb;
@@ -389,7 +389,7 @@ namespace sistemaStock.Services
         /// throws instead of being used.
         /// </summary>
         internal async Task<T> UseMirrorAccessAsync<T>(
-            Func<IDatabaseHelper, Task<T>> operation,
+            Func<DatabaseHelper, Task<T>> operation,
             CancellationToken cancellationToken = default)
         {
             await _mirrorAccessGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -404,7 +404,7 @@ namespace sistemaStock.Services
         }
 
         internal async Task UseMirrorAccessAsync(
-            Func<IDatabaseHelper, Task> operation,
+            Func<DatabaseHelper, Task> operation,
             CancellationToken cancellationToken = default)
         {
             await _mirrorAccessGate.WaitAsync(cancellationToken).ConfigureAwait(false);

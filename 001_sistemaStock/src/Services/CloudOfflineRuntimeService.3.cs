@@ -220,14 +220,11 @@ namespace sistemaStock.Services
             out CloudOfflineInvocationPlan plan)
         {
             plan = new CloudOfflineInvocationPlan(
-                UseLocalMirror: false,
-                QueueForSync: false,
-                Command: CloudOfflineCommandKind.None,
-                Payload: null,
-                AllowMirrorWrite: false,
-                AllowErrorCountWrite: false,
-                AllowRateCacheWrite: false,
-                AllowUserSessionWrite: false);
+                    useLocal: false,
+                    allowed: false,
+                    postCommandKind: CloudOfflineCommandKind.None,
+                    errorMessage: null,
+                    isWrite: false);
 
             if (!IsMirrorReady || !CanWriteOffline())
             {
@@ -239,14 +236,11 @@ namespace sistemaStock.Services
             if (IsPendingFiscalNotaSaveInvocation(methodName, args))
             {
                 plan = new CloudOfflineInvocationPlan(
-                    UseLocalMirror: true,
-                    QueueForSync: true,
-                    Command: CloudOfflineCommandKind.None,
-                    Payload: null,
-                    AllowMirrorWrite: true,
-                    AllowErrorCountWrite: false,
-                    AllowRateCacheWrite: false,
-                    AllowUserSessionWrite: false);
+                    useLocal: true,
+                    allowed: true,
+                    postCommandKind: CloudOfflineCommandKind.None,
+                    errorMessage: null,
+                    isWrite: true);
                 return true;
             }
 
@@ -255,42 +249,33 @@ namespace sistemaStock.Services
                 // Only methods in the writable list get a post command resolved from their
                 // arguments.
                 plan = new CloudOfflineInvocationPlan(
-                    UseLocalMirror: true,
-                    QueueForSync: true,
-                    Command: ResolvePostCommand(methodName, args),
-                    Payload: null,
-                    AllowMirrorWrite: true,
-                    AllowErrorCountWrite: false,
-                    AllowRateCacheWrite: false,
-                    AllowUserSessionWrite: false);
+                    useLocal: true,
+                    allowed: true,
+                    postCommandKind: ResolvePostCommand(methodName, args),
+                    errorMessage: null,
+                    isWrite: true);
                 return true;
             }
 
             if (_offlineTransientLocalWriteMethods.Contains(methodName))
             {
                 plan = new CloudOfflineInvocationPlan(
-                    UseLocalMirror: true,
-                    QueueForSync: true,
-                    Command: CloudOfflineCommandKind.None,
-                    Payload: null,
-                    AllowMirrorWrite: true,
-                    AllowErrorCountWrite: false,
-                    AllowRateCacheWrite: false,
-                    AllowUserSessionWrite: false);
+                    useLocal: true,
+                    allowed: true,
+                    postCommandKind: CloudOfflineCommandKind.None,
+                    errorMessage: null,
+                    isWrite: true);
                 return true;
             }
 
             if (IsAllowedOfflineSqlWrite(methodName, args))
             {
                 plan = new CloudOfflineInvocationPlan(
-                    UseLocalMirror: true,
-                    QueueForSync: true,
-                    Command: CloudOfflineCommandKind.None,
-                    Payload: null,
-                    AllowMirrorWrite: true,
-                    AllowErrorCountWrite: false,
-                    AllowRateCacheWrite: false,
-                    AllowUserSessionWrite: false);
+                    useLocal: true,
+                    allowed: true,
+                    postCommandKind: CloudOfflineCommandKind.None,
+                    errorMessage: null,
+                    isWrite: true);
                 return true;
             }
 
@@ -654,7 +639,7 @@ namespace sistemaStock.Services
         private static string BuildAfipOutboxDedupeKey(string saleSyncId, AfipFacturaRequest req)
         {
             var baseKey = "AFIP_REQUEST_ENQUEUE:" + saleSyncId;
-            if (req.TipoNota == TipoNotaAfip.Ninguna)
+            if (req.TipoNota == AfipNotaTipo.Ninguna)
             {
                 return baseKey;
             }

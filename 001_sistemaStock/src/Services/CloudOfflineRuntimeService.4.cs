@@ -174,7 +174,7 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
                 adoptedSyncId = adoption.Adopted;
                 remoteId = adoption.RemoteId;
                 // Si un cierre abrupto dejó la identidad adoptada en otra fila del espejo, se libera.
-                await EnsureAdoptedSyncIdIsFreeInMirrorAsync(payload.LocalId, adoptedSyncId, dropOwn: true, cancellationToken).ConfigureAwait(false);
+                await EnsureAdoptedSyncIdIsFreeInMirrorAsync(payload.LocalId, adoptedSyncId, duringReplay: true, cancellationToken).ConfigureAwait(false);
             }
             else
             {
@@ -191,10 +191,10 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
                 // fails later at the conflict check.
                 adoptedSyncId = await FindCloudSyncIdToAdoptAsync(
                     local, role, cloudParentId, cancellationToken,
-                    ownSyncId: ownSyncId, excludeUpdateConflicts: false, preEdit: payload.PreEdit).ConfigureAwait(false);
+                    ownSyncIdUnknownToCloud: ownSyncId, requireSameName: false, preEdit: payload.PreEdit).ConfigureAwait(false);
                 if (adoptedSyncId is not null)
                 {
-                    await EnsureAdoptedSyncIdIsFreeInMirrorAsync(payload.LocalId, adoptedSyncId, dropOwn: true, cancellationToken).ConfigureAwait(false);
+                    await EnsureAdoptedSyncIdIsFreeInMirrorAsync(payload.LocalId, adoptedSyncId, duringReplay: true, cancellationToken).ConfigureAwait(false);
                     // After a successful search, the remote ID is taken from local.Id.
                     remoteId = local.Id;
                 }
@@ -459,9 +459,7 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
                     sale.ClienteId,
                     sale.CajaSesionId,
                     offlineSyncId: syncId,
-                    confirmCommit: null,
-                    onNumeroInternoConflict: n => sale.NumeroInterno = n,
-                    lockSucursal: false).ConfigureAwait(false);
+                    onNumeroInternoChanged: n => sale.NumeroInterno = n).ConfigureAwait(false);
                 break;
             }
             catch (Exception ex) when (IsDuplicateNumeroInternoException(ex) && ticketAttempts < 3)
@@ -475,8 +473,8 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
                     "CloudOffline",
                     "SyncSaleNumeroInternoDuplicado",
                     "El número interno de una venta offline ya existía en nube; se reservó otro antes de reintentar.",
-                    outcome: "RECUPERADO",
-                    metadata: new Dictionary<string, string?>
+                    resultado: "RECUPERADO",
+                    extra: new Dictionary<string, string?>
                     {
                         ["Alias"] = _tenantAlias,
                         ["LocalVentaId"] = payload.LocalSaleId.ToString(CultureInfo.InvariantCulture),
@@ -492,16 +490,7 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
         // them.
         await _onlineDb.EnsureVentaItemsBatchIdempotentAsync(
             remoteSaleId,
-            items.Select(it => new VentaItemInsertRequest(
-                it.ProductoId,
-                it.ProductoNombre,
-                it.ProductoCodigoBarras,
-                it.Cantidad,
-                it.PrecioUnitario,
-                it.CostoUnitario,
-                it.DescuentoUnitario,
-                lightweight: false,
-                combo: null)).ToList(),
+            items.Select(ToVentaItemInsertRequest).ToList(),
             cancellationToken).ConfigureAwait(false);
 
         if (!payload.IsBudget && !payload.SkipStock)
@@ -550,7 +539,7 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
             "CloudOffline",
             "SyncSaleCreate",
             "Venta offline sincronizada con la base cloud.",
-            metadata: new Dictionary<string, string?>
+            extra: new Dictionary<string, string?>
             {
                 ["Alias"] = _tenantAlias,
                 ["LocalVentaId"] = payload.LocalSaleId.ToString(CultureInfo.InvariantCulture),

@@ -79,17 +79,7 @@ namespace sistemaStock.Services
             // item list is sent as one batch.
             await _onlineDb.EnsureVentaItemsBatchIdempotentAsync(
                 remoteSaleId,
-                items.Select(item => new VentaItemInsertRequest
-                {
-                    ProductoId = item.ProductoId,
-                    Articulo = item.Articulo,
-                    Cantidad = item.Cantidad,
-                    PrecioUnitario = item.PrecioUnitario,
-                    Subtotal = item.Subtotal,
-                    Cancelado = item.Cancelado,
-                    CantDevuelta = item.CantDevuelta,
-                    FechaCreacion = DateTime.UtcNow
-                }).ToList(),
+                items.Select(ToVentaItemInsertRequest).ToList(),
                 cancellationToken).ConfigureAwait(false);
 
             if (!payload.IsBudget && !payload.SkipStock)

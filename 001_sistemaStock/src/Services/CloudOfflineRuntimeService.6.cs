@@ -303,7 +303,7 @@ namespace sistemaStock.Services
                 }
 
                 await SaveIdMapAsync("CajaSesion", localSessionId, syncId, remoteByNaturalKey.Id, cancellationToken);
-                AppLog.Info("CloudOffline", "ResolveCajaSesionRemota", "Se recuperó el vínculo remoto de una sesión de caja preexistente en la copia local.", "RECUPERADO", more: new Dictionary<string, string>
+                AppLog.Info("CloudOffline", "ResolveCajaSesionRemota", "Se recuperó el vínculo remoto de una sesión de caja preexistente en la copia local.", "RECUPERADO", extra: new Dictionary<string, string>
                 {
                     { "Alias", _tenantAlias },
                     { "LocalCajaSesionId", localSessionId.ToString(CultureInfo.InvariantCulture) },

@@ -123,7 +123,7 @@ namespace sistemaStock.Services
 
                     // Local products with no mapped remote id get no entry here and are left alone
                     // further down.
-                    var remoteByLocal = await UseMirrorAccessAsync(mirror => ReadMirroredRemotesAsync(mirror, page.Select(p => p.LocalId).ToArray(), cancellationToken), cancellationToken).ConfigureAwait(false);
+                    var remoteByLocal = await UseMirrorAccessAsync(mirror => ResolveRemoteProductIdsAsync(mirror, page.Select(p => p.LocalId).ToArray(), cancellationToken), cancellationToken).ConfigureAwait(false);
                     Dictionary<int, decimal> cloud;
                     try
                     {
@@ -529,7 +529,7 @@ namespace sistemaStock.Services
                     ? adoptedSyncId : null;
         }
 
-        private async Task<OfflineProductPreEdit?> ResolvePreEditAsync(string syncId, int localId, object[]? args, CancellationToken cancellationToken)
+        private async Task<OfflineProductPreEdit?> ResolvePreEditAsync(string syncId, int localId, object?[]? args, CancellationToken cancellationToken)
         {
             var queued = await _mirrorDb.QueryAsync<string>(
                 @"SELECT PayloadJson FROM CloudOfflineOutbox
@@ -603,7 +603,7 @@ namespace sistemaStock.Services
         /// </summary>
         internal static string FingerprintCatalogue(Producto p)
         {
-            var parts = ProductSaveColumns.Select(c => c.Selector(p)).ToArray();
+            var parts = ProductSaveColumns.Select(c => c.Of(p)).ToArray();
             // Joining with the unit separator U+001F keeps neighbouring values from running
             // together. For example, "ab"+"c" and "a"+"bc" give different hashes.
             return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\u001F", parts))));

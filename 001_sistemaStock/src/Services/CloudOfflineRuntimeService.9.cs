@@ -1,4 +1,3 @@
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using Microsoft.Extensions.Hosting;

@@ -119,17 +119,16 @@ namespace sistemaStock.Services
 
                         await Task.Run(async () =>
                         {
-                            await new DatabaseMigrator(_connectionString)
-                                .MigrateMySqlToSqliteAsync(stagingPlainPath, historyDays: _historyDays,
-                                    clearExistingData: true, seedIncrementals: true,
-                                    scopeOptions: scopeOptions, forceFreshRebuild: false,
+                            await DatabaseMigrator
+                                .MigrateMySqlToSqliteAsync(_onlineConnectionString, stagingPlainPath,
+                                    scopeOptions: scopeOptions,
                                     cancellationToken: seedToken)
                                 .ConfigureAwait(false);
                         }, seedToken).ConfigureAwait(false);
                         LogSeedStep("DatabaseMigrator.MigrateMySqlToSqliteAsync completado");
 
                         var stagedPath = SecureSqliteDatabase.ExportPlainToEncryptedDatabase(stagingPlainPath, stagingPath, _mirrorKey,
-                            overwrite: true, "mirror.staging", false);
+                            deletePlain: true, "mirror.staging", false);
                         LogSeedStep("Mirror staging cifrado");
 
                         // Migration and encryption can take long, so the sensitive-operation check

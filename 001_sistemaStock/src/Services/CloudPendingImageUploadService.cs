@@ -53,7 +53,7 @@ namespace sistemaStock.Services
             // grouping by the trimmed path, ignoring case, means each file is converted and
             // uploaded once. Blank paths are dropped here as well as in the SQL because the SQL
             // does not trim.
-            var rows = await db.QueryAsync<(int Id, string? ImagenPath)>(PendingImagesSql, cancellationToken: cancellationToken, botonNombre: "UploadAsync");
+            var rows = await db.QueryAsync<(int Id, string? ImagenPath)>(PendingImagesSql, cancellationToken: cancellationToken, operationName: "UploadAsync");
             var pending = rows
                 .Where(x => !string.IsNullOrWhiteSpace(x.ImagenPath))
                 .GroupBy(x => x.ImagenPath!.Trim(), StringComparer.OrdinalIgnoreCase)
@@ -140,7 +140,7 @@ namespace sistemaStock.Services
                     // products with an identical path cost one statement.
                     foreach (var path in group.Select(x => x.ImagenPath).Distinct(StringComparer.Ordinal))
                     {
-                        await db.ExecuteAsync(LinkUploadedImageSql, new { Url = persistedUrl, Key = upload.Key, Path = path }, cancellationToken: cancellationToken, botonNombre: "UploadAsync");
+                        await db.ExecuteAsync(LinkUploadedImageSql, new { Url = persistedUrl, Key = upload.Key, Path = path }, cancellationToken: cancellationToken, operationName: "UploadAsync");
                     }
                     uploaded++;
 

@@ -293,7 +293,7 @@ namespace sistemaStock.Services
                         "TiendaNube",
                         action,
                         descripcion,
-                        extra: resultado,
+                        resultado: resultado,
                         operacionId: operationId,
                         duracionMs: stopwatch.ElapsedMilliseconds,
                         extra: new Dictionary<string, string>
@@ -310,7 +310,7 @@ namespace sistemaStock.Services
                         action,
                         descripcion,
                         ex,
-                        extra: resultado,
+                        resultado: resultado,
                         operacionId: operationId,
                         duracionMs: stopwatch.ElapsedMilliseconds,
                         extra: new Dictionary<string, string>

@@ -141,15 +141,15 @@ public partial class CloudConnectionWizardWindow : Window
             var content = new StackPanel();
             content.Children.Add(new TextBlock
             {
-                Text = branch.Nombre,
+                Text = branch.Name,
                 FontWeight = FontWeights.SemiBold,
                 TextWrapping = System.Windows.TextWrapping.Wrap
             });
-            if (!string.IsNullOrWhiteSpace(branch.Codigo))
+            if (!string.IsNullOrWhiteSpace(branch.Alias))
             {
                 var code = new TextBlock
                 {
-                    Text = branch.Codigo,
+                    Text = branch.Alias,
                     TextWrapping = System.Windows.TextWrapping.Wrap
                 };
                 code.SetResourceReference(FrameworkElement.StyleProperty, "ModernHelp");
@@ -176,7 +176,7 @@ public partial class CloudConnectionWizardWindow : Window
     {
         var check = _check!;
         var branch = _branch ?? check.Branches.FirstOrDefault();
-        ListSummary.ItemsSource = SummaryLines(check, branch?.Nombre ?? "Sucursal principal");
+        ListSummary.ItemsSource = SummaryLines(check, branch?.Name ?? "Sucursal principal");
         BtnNext.Content = PrimaryActionLabel(check.Path);
 
         // No ofrecer un ida y vuelta al servidor si a simple vista el plan no alcanza (pedido #141).
