@@ -39,6 +39,8 @@ namespace sistemaStock
             if (cloudMode)
             {
                 services.AddSingleton(sp => new CloudOfflineRuntimeService(connectionString, sp.GetRequiredService<ConnectionMonitor>()));
+                // El host arranca su ciclo de fondo (copia local, permiso offline, sincronización).
+                services.AddHostedService(sp => sp.GetRequiredService<CloudOfflineRuntimeService>());
                 services.AddSingleton<IDatabaseHelper>(sp =>
                     CloudOfflineHybridDatabaseHelper.Create(sp.GetRequiredService<CloudOfflineRuntimeService>()));
             }

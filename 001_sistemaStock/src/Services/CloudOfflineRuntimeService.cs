@@ -1216,8 +1216,7 @@ namespace sistemaStock.Services
                     retryableResyncPause: true);
             }
 
-            if (TryResolveOfflinePlan(methodName, args, out var plan))
-                return plan;
+            TryResolveOfflinePlan(methodName, args, out var plan);
             return plan;
         }
 
@@ -1390,7 +1389,8 @@ namespace sistemaStock.Services
                 return null;
             var isBudget = commandKind == CloudOfflineCommandKind.PresupuestoCreate;
             var command = isBudget ? OfflineCommandTypes.PresupuestoCreate : OfflineCommandTypes.SaleCreate;
-            var skipStock = args is { Length: > 0 } && args[^1] is bool flag && flag;
+            var skipStock = ReadBoolArgument(nameof(IDatabaseHelper.InsertVentaConDatosFiscalesAsync), args, "skipStockAlReplay")
+                || ReadBoolArgument(nameof(IDatabaseHelper.InsertVentaConItemsAsync), args, "skipStockAlReplay");
             return new CloudOfflineSaleOutboxEntry(
                 command,
                 command,
@@ -1401,11 +1401,14 @@ namespace sistemaStock.Services
                 ventaId => JsonSerializer.Serialize(new OfflineSalePayload(ventaId, isBudget, skipStock), JsonOptions));
         }
 
+        /// <summary>The signed-in user; tests may replace it where no App runs.</summary>
+        internal static Func<int?> CurrentUserIdProvider { get; set; } = static () => App.CurrentUser?.Id;
+
         private static int? TryGetCurrentUserId()
         {
             try
             {
-                return App.CurrentUser?.Id;
+                return CurrentUserIdProvider();
             }
             catch (Exception ex) when (ex is InvalidOperationException or NullReferenceException)
             {
@@ -1467,6 +1470,12 @@ namespace sistemaStock.Services
         {
             var command = isBudget ? OfflineCommandTypes.PresupuestoCreate : OfflineCommandTypes.SaleCreate;
             var syncId = await EnsureLocalEntitySyncIdAsync("Ventas", localSaleId, null, cancellationToken).ConfigureAwait(false);
+            // The sale insert usually queued its row in its own transaction already; that row is
+            // kept as written.
+            if (await _mirrorDb!.ExecuteScalarAsync<int>(
+                    "SELECT COUNT(*) FROM CloudOfflineOutbox WHERE DedupeKey = @Key",
+                    new { Key = $"{command}:{syncId}" }, cancellationToken).ConfigureAwait(false) > 0)
+                return;
             await InsertOutboxAsync(command, syncId, new OfflineSalePayload(localSaleId, isBudget, reserveInventory),
                 _scopedSucursalId, TryGetCurrentUserId(), $"{command}:{syncId}", cancellationToken).ConfigureAwait(false);
         }
