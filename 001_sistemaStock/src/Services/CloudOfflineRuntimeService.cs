@@ -1058,7 +1058,7 @@ namespace sistemaStock.Services
                 {
                     preferredSeenUtc = (await GetKnownDevicesAsync(cancellationToken).ConfigureAwait(false))
                         .Where(d => string.Equals(d.DeviceName?.Trim(), preferred.Trim(), StringComparison.OrdinalIgnoreCase))
-                        .Select(d => d.LastSeenUtc)
+                        .Select(d => (DateTime?)d.LastSeenUtc)
                         .Max();
                 }
 
@@ -1076,12 +1076,15 @@ namespace sistemaStock.Services
                 if (granted)
                 {
                     var expires = now.Add(WriterPresenceWindow);
+                    // AcquiredAtUtc is assigned first: MySQL applies the assignments in order, so
+                    // it still compares against the previous holder's DeviceId.
                     await _onlineDb.ExecuteAsync(
                         @"INSERT INTO CloudOfflineLeases (SucursalId, DeviceId, DeviceLabel, GrantedMode, AcquiredAtUtc, ExpiresAtUtc, UpdatedAtUtc)
                           VALUES (@SucursalId, @DeviceId, @DeviceLabel, 'writer', @Now, @Expires, @Now)
-                          ON DUPLICATE KEY UPDATE DeviceId = VALUES(DeviceId), DeviceLabel = VALUES(DeviceLabel),
-                              GrantedMode = VALUES(GrantedMode),
+                          ON DUPLICATE KEY UPDATE
                               AcquiredAtUtc = CASE WHEN DeviceId = VALUES(DeviceId) THEN AcquiredAtUtc ELSE VALUES(AcquiredAtUtc) END,
+                              DeviceId = VALUES(DeviceId), DeviceLabel = VALUES(DeviceLabel),
+                              GrantedMode = VALUES(GrantedMode),
                               ExpiresAtUtc = VALUES(ExpiresAtUtc), UpdatedAtUtc = VALUES(UpdatedAtUtc)",
                         new { SucursalId = _scopedSucursalId, DeviceId = _deviceId, DeviceLabel = _deviceLabel, Now = now, Expires = expires },
                         cancellationToken).ConfigureAwait(false);

@@ -490,7 +490,7 @@ namespace sistemaStock.Ventanas
         {
             // Lost-connection and unknown-outcome failures get a connectivity hint. Any other
             // failure shows its own message.
-            if (DatabaseOutcomeUnknownException.Contains(ex) || CloudOfflineExceptionFilter.IsCloudOfflineException(ex))
+            if (DatabaseOutcomeUnknownException.Contains(ex) || CloudOfflinePolicyHelper.EsBloqueoDeEscrituraOffline(ex))
             {
                 return
                     "No se pudo obtener el número del comprobante. La venta no se registró y el carrito se conserva: volvé a cobrar.\n\n" +

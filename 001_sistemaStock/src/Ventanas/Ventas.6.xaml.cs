@@ -424,7 +424,7 @@ namespace sistemaStock.Ventanas
             var cloudRuntimeRemito = App.ServiceProvider?.GetService<CloudOfflineRuntimeService>();
             if (cloudRuntimeRemito != null
                 && cloudRuntimeRemito.Enabled
-                && (!cloudRuntimeRemito.IsConnected || cloudRuntimeRemito.Snapshot.Mode != CloudRuntimeMode.Cloud))
+                && (!cloudRuntimeRemito.IsConnected || cloudRuntimeRemito.Snapshot.Mode != CloudOfflineMode.Online))
             {
                 mensaje = "La conversión de remitos requiere conexión con PRIRATO Nube cuando trabajás en modo Nube. Reconectate e intentá nuevamente.";
                 return false;
