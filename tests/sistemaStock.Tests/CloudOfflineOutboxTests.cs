@@ -164,6 +164,27 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task HistorialSinConexion_SeLeeDeLaCopiaYDiceQueQuedaPendiente()
+        {
+            var runtime = NuevoRuntime();
+            var mirror = await CopiaLocalAsync(runtime, conPermiso: false);
+            const string insert = "INSERT INTO CloudOfflineOutbox (OperationId, EntitySyncId, TenantAlias, SucursalId, DeviceId, CommandType, PayloadJson, Status, DedupeKey) " +
+                                  "VALUES (@Op, @Sync, 'prueba', 1, 'pc', @Command, '{}', @Status, @Op)";
+            await mirror.ExecuteAsync(insert, new { Op = "a", Sync = "venta1", Command = "SALE_CREATE", Status = "blocked" });
+            await mirror.ExecuteAsync(insert, new { Op = "b", Sync = "cliente1", Command = "CLIENT_UPSERT", Status = "pending" });
+            await mirror.ExecuteAsync(insert, new { Op = "c", Sync = "venta2", Command = "SALE_CREATE", Status = "synced" });
+            runtime.MarkConnectionLostFromInvocationFailure();
+
+            var estado = await runtime.ReadHistoryAsync((db, state) => Task.FromResult(state), CancellationToken.None, true);
+
+            Assert.True(estado.Local);
+            Assert.Equal(1, estado.Pending);
+            Assert.Equal(1, estado.Blocked);
+            Assert.Equal("blocked", Assert.Single(estado.Operations, op => op.Key == "venta1").Value);
+            Assert.DoesNotContain("cliente1", estado.Operations.Keys);
+        }
+
+        [Fact]
         public void FallasDelReplay_ConflictoBloquea_CorteNoCuentaIntento()
         {
             Assert.Equal(CloudOfflineRuntimeService.OutboxFailureKind.Blocked,
