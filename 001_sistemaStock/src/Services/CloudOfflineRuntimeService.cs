@@ -753,6 +753,9 @@ namespace sistemaStock.Services
         {
             if (!_enabled)
                 return;
+            // The host waits for ExecuteAsync up to its first await; opening the mirror is left
+            // out of the program's start.
+            await Task.Yield();
 
             try
             {
