@@ -1210,10 +1210,10 @@ namespace sistemaStock.Services
             if (!_enabled)
                 return CloudOfflineInvocationPlan.Online;
 
-            var isRead = IsOfflineReadMethod(methodName) && !IsAllowedOfflineSqlWrite(methodName, args) && !IsSqlWrite(methodName, args);
             if (IsConnected)
             {
-                if (!_writesPausedForSync || isRead)
+                if (!_writesPausedForSync
+                    || IsOfflineReadMethod(methodName) && !IsSqlWrite(methodName, args))
                     return CloudOfflineInvocationPlan.Online;
                 if (IsCriticalWriteInvocation(methodName, args) && TryResolveSyncPauseLocalPlan(methodName, args, out var pausePlan))
                     return pausePlan;
