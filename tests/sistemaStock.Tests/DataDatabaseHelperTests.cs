@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
@@ -119,6 +120,41 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task ItemsDeUnaVentaSincronizada_SeInsertanUnaSolaVez_YUnaCargaParcialSeRechaza()
+        {
+            var db = await OpenAsync();
+            int id = await db.SaveProductoAsync(NuevoProducto("Medias", 10m), false);
+            var item = new VentaItemInsertRequest { ProductoId = id, Articulo = "Medias", Cantidad = 1m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m };
+            long ventaId = await db.InsertVentaConItemsAsync(
+                "Efectivo", 0m, 100m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
+                null, null, "PES", 1m, 100m, 0m, 0m, null, null, null, null, null, null, null, null, null,
+                Array.Empty<VentaItemInsertRequest>());
+
+            await db.EnsureVentaItemsBatchIdempotentAsync(ventaId, new[] { item });
+            await db.EnsureVentaItemsBatchIdempotentAsync(ventaId, new[] { item });
+            Assert.Single((await db.GetVentaCompletaAsync(ventaId)).items);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => db.EnsureVentaItemsBatchIdempotentAsync(ventaId, new[] { item, item }));
+        }
+
+        [Fact]
+        public async Task RemitoCobradoEnCuentaCorriente_SeAsientaUnaVez_YNoDejaSaldo()
+        {
+            var db = await OpenAsync();
+            var cliente = new Cliente { RazonSocial = "Cliente de prueba", Nombre = "Cliente de prueba" };
+            await db.SaveClienteAsync(cliente, false);
+
+            await db.FinalizarRemitoCuentaCorrienteAsync(cliente.Id, 7, 1500m, "Ticket", "0001-00000010", "CUENTA_CORRIENTE", "op-remito");
+            await db.FinalizarRemitoCuentaCorrienteAsync(cliente.Id, 7, 1500m, "Ticket", "0001-00000010", "CUENTA_CORRIENTE", "op-remito");
+
+            var movimientos = await db.GetMovimientosCuentaCorrienteAsync(cliente.Id);
+            Assert.Equal(2, movimientos.Count);
+            Assert.Contains(movimientos, m => m.TipoMovimiento == TipoMovimientoCuenta.Venta && m.Importe == 1500m);
+            Assert.Contains(movimientos, m => m.TipoMovimiento == TipoMovimientoCuenta.Pago && m.Importe == -1500m);
+            Assert.Equal(0m, await db.GetSaldoClienteAsync(cliente.Id));
+        }
+
+        [Fact]
         public async Task ReservaDelCarrito_SinStockSuficiente_SeRechaza()
         {
             var db = await OpenAsync();
@@ -139,8 +175,48 @@ namespace sistemaStock.Tests
             var abierta = await db.GetCajaSesionActivaAsync(usuario.Id, null, "T1");
             Assert.Equal(sesionId, abierta?.Id);
 
-            await db.CerrarCajaSesionAsync(sesionId, 1000m, "Cierre de prueba");
+            // Sin ventas ni movimientos la caja esperada es la apertura; contar 980 deja -20.
+            await db.CerrarCajaSesionAsync(sesionId, 980m, "Cierre de prueba");
             Assert.Null(await db.GetCajaSesionActivaAsync(usuario.Id, null, "T1"));
+            var cerrada = (await db.GetCajaSesionesAsync()).Single(s => s.Id == sesionId);
+            Assert.Equal("Cerrada", cerrada.Estado);
+            Assert.Equal(1000m, cerrada.MontoEsperadoCierre);
+            Assert.Equal(980m, cerrada.MontoContadoCierre);
+            Assert.Equal(-20m, cerrada.DiferenciaCierre);
+        }
+
+        [Fact]
+        public async Task Respaldo_SeRestaura_YUnoDanadoNoTocaLosDatosActuales()
+        {
+            // El respaldo lleva una base con un producto; la carpeta de datos tiene otra base.
+            var origen = NewHelper("origen.db");
+            await origen.EnsureDatabaseSetupAsync();
+            await origen.SaveProductoAsync(NuevoProducto("Respaldada", 4m), false);
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            string copia = Path.Combine(_dir, "copia.zip");
+            using (var zip = ZipFile.Open(copia, ZipArchiveMode.Create))
+                zip.CreateEntryFromFile(Path.Combine(_dir, "origen.db"), "Datos/database.db");
+            string danada = Path.Combine(_dir, "danada.zip");
+            using (var zip = ZipFile.Open(danada, ZipArchiveMode.Create))
+                using (var w = new StreamWriter(zip.CreateEntry("Datos/database.db").Open()))
+                    w.Write("no es una base");
+
+            string datos = Directory.CreateDirectory(Path.Combine(_dir, "datos")).FullName;
+            string actual = Path.Combine(datos, "database.db");
+            string config = Path.Combine(_dir, "user.config");
+            File.WriteAllText(actual, "datos actuales");
+            Action extraer(ZipArchive zip) => () => zip.GetEntry("Datos/database.db")!.ExtractToFile(actual, true);
+
+            using (var zip = ZipFile.OpenRead(danada))
+                Assert.Throws<BackupHelper.BackupDatabaseInvalidException>(() =>
+                    BackupHelper.RestoreWithValidationAndSafetyCopy(zip, datos, config, null, extraer(zip)));
+            Assert.Equal("datos actuales", File.ReadAllText(actual));
+
+            using (var zip = ZipFile.OpenRead(copia))
+                BackupHelper.RestoreWithValidationAndSafetyCopy(zip, datos, config, null, extraer(zip));
+            await using var conn = new System.Data.SQLite.SQLiteConnection($"Data Source={actual}");
+            await conn.OpenAsync();
+            Assert.Equal(1L, await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM Productos WHERE Articulo = 'Respaldada'"));
         }
 
         [Fact]
