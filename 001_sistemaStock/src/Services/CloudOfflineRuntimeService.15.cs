@@ -16,13 +16,12 @@ using Microsoft.Win32;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Views;
 
 namespace sistemaStock.Services
 {
     public sealed partial class CloudOfflineRuntimeService : BackgroundService
     {
-        private async Task EnqueueProductUpsertAsync(string methodName, object[]? args, object? result, CancellationToken cancellationToken)
+        private async Task EnqueueProductUpsertCoreAsync(string methodName, object?[]? args, object? result, CancellationToken cancellationToken)
         {
             if (args == null || args.Length == 0 || args[0] is not Producto producto) return;
 
