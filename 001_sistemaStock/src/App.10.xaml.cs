@@ -120,6 +120,11 @@ namespace sistemaStock
                 // Always reset, even after an exception, so a later activation attempt is not
                 // refused.
                 Interlocked.Exchange(ref _demoActivacionAbierta, 0);
+                // Without an activation the demo goes on, and so does its expiry check.
+                if (!string.IsNullOrWhiteSpace(_demoKey))
+                {
+                    StartDemoTimer();
+                }
             }
         }
 

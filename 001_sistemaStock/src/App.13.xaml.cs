@@ -109,7 +109,7 @@ public partial class App : Application
     /// returns false. When activate is false, a timeout, an HTTP exception or a transient status
     /// may fall back to the stored offline licence.
     /// </summary>
-    private async Task<bool> ValidateFullKeyAsync(string key, bool activate)
+    internal async Task<bool> ValidateFullKeyAsync(string key, bool activate)
     {
         HttpClient httpClient = ServiceProvider.GetRequiredService<IHttpClientFactory>().CreateClient("LicenseUpdateAuth");
         string endpointForLog = null;

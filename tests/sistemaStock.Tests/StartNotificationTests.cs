@@ -49,6 +49,28 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task Arca_RechazadosPrimero_YFaltaDeCertificadoEnElResumen()
+        {
+            var hoy = new DateTime(2026, 3, 15, 12, 0, 0);
+            var cola = new List<sistemaStock.Models.AfipPendiente>
+            {
+                new() { Id = 1, VentaId = 10, Estado = sistemaStock.Models.AfipPendienteEstado.Pendiente, FechaCreacion = new DateTime(2026, 3, 14, 13, 0, 0, DateTimeKind.Utc) },
+                new() { Id = 2, VentaId = 11, Estado = sistemaStock.Models.AfipPendienteEstado.Error, UltimoError = "10016: fecha fuera de rango", FechaCreacion = new DateTime(2026, 3, 15, 13, 0, 0, DateTimeKind.Utc) },
+            };
+            var provider = new ArcaNotificationProvider(_ => Task.FromResult<IReadOnlyList<sistemaStock.Models.AfipPendiente>>(cola), () => hoy, () => false);
+
+            var section = await provider.GetSectionAsync(CancellationToken.None);
+
+            Assert.Equal(2, section.TotalCount);
+            Assert.Equal("Venta #11 · Rechazado por ARCA", section.Items[0].Title);
+            Assert.Equal("10016: fecha fuera de rango", section.Items[0].Detail);
+            Assert.Equal("hoy 10:00", section.Items[0].Trailing);
+            Assert.Equal("14/03 10:00", section.Items[1].Trailing);
+            Assert.Equal("1 rechazado · 1 pendiente · falta configurar el certificado de ARCA en esta PC", section.Summary);
+            Assert.Equal(NotificationTargetKind.ArcaHistorialConProblemas, section.ViewAllTarget.Kind);
+        }
+
+        [Fact]
         public void Badge_SeCortaEnNueveMas()
         {
             Assert.Equal(string.Empty, NotificationCenter.FormatBadge(0));

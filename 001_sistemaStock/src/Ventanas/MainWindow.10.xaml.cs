@@ -157,7 +157,7 @@ public partial class MainWindow : Window
             {
                 // The refreshes are fire-and-forget and run concurrently. Their exceptions are not
                 // observed here.
-                MarkAllNotificationsAsSeen();
+                MarkAllNotificationsSeenOnOpen();
                 _ = RefreshLowStockNotificationsAsync(invokedFromUser: true);
                 _ = RefreshOtherNotificationsAsync();
             }

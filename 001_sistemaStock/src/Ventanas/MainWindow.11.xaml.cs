@@ -53,8 +53,6 @@ using System.Net.Http.Json;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Application = System.Windows.Application;
 using System.Net.Security;
-using UserSecurityService = sistemaStock.Security.SecurityManager;
-using SecurityAdmin = sistemaStock.Seguridad.SecurityManager;
 using System.ServiceProcess;
 using Microsoft.Data.Sqlite;
 
@@ -77,7 +75,7 @@ namespace sistemaStock.Ventanas
             var seccion = MainContent.Content switch
             {
                 BuscadorPrecios => GuiaSeccion.Precios,
-                Informes => GuiaSeccion.Informes,
+                Ventanas.Informes => GuiaSeccion.Informes,
                 Gemini => GuiaSeccion.Gemini,
                 NotasControl => GuiaSeccion.Notas,
                 _ => (GuiaSeccion?)null

@@ -599,7 +599,7 @@ namespace sistemaStock.Ventanas
                     && TryRememberLowStockItemRecency(e.Descripcion, ParsearStockParaCondicionMinimo()))
                 {
                     _lastRefreshPolicy = StockLevelRefreshPolicy.Decide(TiposModuloStock.Productos, _moduloStockPrincipalActivo, mustRefreshBrand);
-                    _ = ActualizarTarjetaBajoStockAsync();
+                    _ = RefreshLowStockNotificationsAsync();
                     return;
                 }
                 // Beyond that, only price or brand changes applied to all branches go on to resize
@@ -620,7 +620,7 @@ namespace sistemaStock.Ventanas
                 }
 
                 RecalcularTodosLosAnchos();
-                var tabla = DBHelper.NormalizarNombreTablaStock(TablaStock);
+                var tabla = TablaStock;
                 if (StockLevelRefreshPolicy.DebeRecargarTabla(tabla, e.RecordarRow))
                 {
                     RecargarTablaPreservandoPosicion(tabla);

@@ -274,7 +274,7 @@ namespace sistemaStock.Ventanas
 
             // The generation, the still-null _stockView and the visible Inicio instance must all
             // match, and so must the user, role and branch; one mismatch skips building VerStock.
-            bool CanRunStockPreconstruction(int expectedGeneration, Inicio expectedInicio, UserModel? expectedUser,
+            bool CanRunStockPreconstruction(int expectedGeneration, Inicio expectedInicio, Models.User? expectedUser,
                 string? expectedRole, int expectedBranch, bool expectedScoped)
             {
                 return expectedGeneration == _stockPreconstructionGeneration

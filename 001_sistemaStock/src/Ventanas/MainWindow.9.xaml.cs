@@ -123,8 +123,8 @@ namespace sistemaStock.Ventanas
                     ["CurrentSucursalName"] = SucursalContextHelper.GetCurrentSucursalNombre(),
                     ["SettingsBranchId"] = Settings.Default.CloudBranchId.ToString(CultureInfo.InvariantCulture),
                     ["SettingsBranchName"] = Settings.Default.CloudBranchName,
-                    ["SecretsBranchId"] = cloudBranchPreference.BranchId.ToString(CultureInfo.InvariantCulture),
-                    ["SecretsBranchName"] = cloudBranchPreference.BranchName,
+                    ["SecretsBranchId"] = cloudBranchPreference.branchId.ToString(CultureInfo.InvariantCulture),
+                    ["SecretsBranchName"] = cloudBranchPreference.branchName,
                     ["UserSucursalId"] = App.CurrentUser.SucursalId.ToString(CultureInfo.InvariantCulture),
                     ["TerminalId"] = terminalId
                 });
@@ -341,10 +341,10 @@ namespace sistemaStock.Ventanas
             if (sesion.SucursalId > 1 && (string.IsNullOrWhiteSpace(nombre) || nombreEsPrincipalGenerico))
             {
                 var cloudBranchPreference = CloudSecretsConfig.GetCloudBranchPreference();
-                if (cloudBranchPreference.BranchId == sesion.SucursalId &&
-                    !string.IsNullOrWhiteSpace(cloudBranchPreference.BranchName))
+                if (cloudBranchPreference.branchId == sesion.SucursalId &&
+                    !string.IsNullOrWhiteSpace(cloudBranchPreference.branchName))
                 {
-                    return cloudBranchPreference.BranchName.Trim();
+                    return cloudBranchPreference.branchName.Trim();
                 }
 
                 if (Settings.Default.CloudBranchId == sesion.SucursalId &&
@@ -525,7 +525,7 @@ namespace sistemaStock.Ventanas
             {
                 // Blocks the change while Ventas holds pending work, or when its cached view
                 // cannot be reused. The cart and stock are left untouched.
-                if (Ventas.HasPendingSessionWork || _ventasView?.CanReuseCachedInstance == false)
+                if (Ventanas.Ventas.HasPendingSessionWork || _ventasView?.CanReuseCachedInstance == false)
                 {
                     CustomMessageBox.Show(
                         this,

@@ -104,7 +104,7 @@ namespace sistemaStock.Ventanas
             {
                 // Any failure while checking windows is treated as an open checkout, so the notice
                 // is held back instead of interrupting a sale.
-                return Ventas.IsCheckoutOpen || System.Windows.Application.Current.Windows.OfType<ConfirmarVenta>().Any(w => w.IsVisible);
+                return Ventanas.Ventas.IsCheckoutOpen || System.Windows.Application.Current.Windows.OfType<ConfirmarVenta>().Any(w => w.IsVisible);
             }
             catch
             {
@@ -167,7 +167,7 @@ namespace sistemaStock.Ventanas
             if (demo == null || _demoActivando) return;
 
             // No se ingresa la licencia con una venta en curso.
-            if (Ventas.HasPendingSessionWork)
+            if (Ventanas.Ventas.HasPendingSessionWork)
             {
                 AppLog.Info("DemoActivacion", "VentaEnCurso", "Se pidió ingresar la licencia con una venta en curso; se pide terminarla antes.", "PENDIENTE");
                 CustomMessageBox.ShowInfo("Terminá la venta que tenés en curso y después tocá «Ya tengo mi clave».", "Licencia");

@@ -126,6 +126,11 @@ namespace sistemaStock.Ventanas
         private Gemini? _geminiView;
         private bool _changingSession;
 
+        // Módulo de stock que muestra la pantalla principal y la última decisión de refresco que
+        // tomó un cambio de producto.
+        private TiposModuloStock _moduloStockPrincipalActivo = TiposModuloStock.Productos;
+        private StockLevelRefreshPolicy? _lastRefreshPolicy;
+
         private void IniciarAvisoActualizaciones()
         {
             try
@@ -681,6 +686,98 @@ namespace sistemaStock.Ventanas
             catch
             {
             }
+        }
+
+        /// <summary>Tabla de stock que lista el módulo principal.</summary>
+        private string TablaStock => _moduloStockPrincipalActivo == TiposModuloStock.StockPorSucursal
+            ? "StockPorSucursal"
+            : "Productos";
+
+        /// <summary>El umbral general de bajo stock con que se evalúa la condición de mínimo.</summary>
+        private int ParsearStockParaCondicionMinimo()
+        {
+            return NormalizeLowStockThreshold(Settings.Default.UmbralBajoStock);
+        }
+
+        /// <summary>
+        /// Si el producto cambiado está en la tarjeta de bajo stock (leída con ese umbral), lo pasa
+        /// al frente de la vista previa como el cambio más reciente. Devuelve si lo encontró.
+        /// </summary>
+        private bool TryRememberLowStockItemRecency(string? descripcion, int umbral)
+        {
+            var snapshot = _currentLowStockSnapshot;
+            if (string.IsNullOrWhiteSpace(descripcion) || snapshot is null || snapshot.Threshold != umbral)
+            {
+                return false;
+            }
+
+            var nombre = descripcion.Trim();
+            var items = snapshot.Items
+                .Where(item => string.Equals(item.Articulo?.Trim(), nombre, StringComparison.CurrentCultureIgnoreCase)
+                    || string.Equals(item.DisplayName?.Trim(), nombre, StringComparison.CurrentCultureIgnoreCase))
+                .ToList();
+            if (items.Count == 0)
+            {
+                return false;
+            }
+
+            foreach (var item in items)
+            {
+                _lowStockPreviewRecencyOrder[item.StableKey] = ++_lowStockPreviewRecencyCounter;
+            }
+            return true;
+        }
+
+        /// <summary>Las vistas de Stock vivas: la guardada y la que esté a la vista si es otra.</summary>
+        private IEnumerable<VerStock> VistasDeStockAbiertas()
+        {
+            if (_stockView != null)
+            {
+                yield return _stockView;
+            }
+            if (MainContent?.Content is VerStock actual && actual != _stockView)
+            {
+                yield return actual;
+            }
+        }
+
+        /// <summary>
+        /// Vuelve a medir las columnas de las grillas de Stock: un precio o una marca nuevos pueden
+        /// pedir otro ancho.
+        /// </summary>
+        private void RecalcularTodosLosAnchos()
+        {
+            foreach (var vista in VistasDeStockAbiertas())
+            {
+                var pendientes = new Stack<DependencyObject>();
+                pendientes.Push(vista);
+                while (pendientes.Count > 0)
+                {
+                    var nodo = pendientes.Pop();
+                    if (nodo is DataGrid grilla)
+                    {
+                        DataGridLayoutBehavior.RefreshLayout(grilla);
+                    }
+                    for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(nodo); i++)
+                    {
+                        pendientes.Push(System.Windows.Media.VisualTreeHelper.GetChild(nodo, i));
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Recarga los productos de las vistas de Stock; cada vista conserva sus filtros y su
+        /// búsqueda al recargar.
+        /// </summary>
+        private void RecargarTablaPreservandoPosicion(string tabla)
+        {
+            foreach (var vista in VistasDeStockAbiertas())
+            {
+                vista.NotifyExternalProductMutation(0);
+            }
+            AppLog.Info("Stock", "RecargarTablaPorCambioProducto", "Se recarga la tabla de stock por un cambio de producto.", "OK",
+                extra: new Dictionary<string, string> { ["Tabla"] = tabla });
         }
     }
 }
