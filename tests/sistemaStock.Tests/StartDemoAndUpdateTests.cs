@@ -31,6 +31,21 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public void Actualizaciones_AvisoPorVencerYVencidas_UnaVezPorFecha()
+        {
+            using var json = System.Text.Json.JsonDocument.Parse("{\"updates_until_epoch\":\"" + Expira.ToUnixTimeSeconds() + "\"}");
+            Assert.Equal(Expira, ActualizacionesAvisoPolicy.LeerHastaUtc(json.RootElement));
+
+            Assert.Equal(ActualizacionesAvisoMomento.PorVencer, ActualizacionesAvisoPolicy.AvisoPendiente(Expira, Expira.AddDays(-3), null));
+            var vistos = ActualizacionesAvisoPolicy.MarcarVisto(null, Expira, ActualizacionesAvisoMomento.PorVencer);
+            Assert.Null(ActualizacionesAvisoPolicy.AvisoPendiente(Expira, Expira.AddDays(-2), vistos));
+            Assert.Equal(ActualizacionesAvisoMomento.Vencidas, ActualizacionesAvisoPolicy.AvisoPendiente(Expira, Expira, vistos));
+
+            Assert.False(ActualizacionesAvisoPolicy.DebeMostrarLinea(true, Expira, Expira.AddDays(1)));
+            Assert.True(ActualizacionesAvisoPolicy.DebeMostrarLinea(false, Expira, Expira.AddDays(1)));
+        }
+
+        [Fact]
         public void Demo_ClaveConFormaDeDemo()
         {
             Assert.True(DemoAvisosPolicy.EsClaveDemo(" 12345-67890-12345-67890 "));

@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace sistemaStock.Ventanas
 {
-    public partial class ProgressWindow
+    public partial class ProgressWindow : Window
     {
         public ProgressWindow()
         {
