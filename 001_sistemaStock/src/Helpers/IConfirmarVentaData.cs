@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using sistemaStock.Models;
 
 namespace sistemaStock.Helpers;
@@ -41,4 +42,36 @@ public interface IConfirmarVentaData
     int PuntoVentaAfip { get; }
     decimal SaldoFavor { get; }
     bool EsPresupuesto { get; }
+
+    /// <summary>Moneda del comprobante ("PES" o "USD").</summary>
+    string MonedaReferencia => "PES";
+    /// <summary>Ítems de la venta cuando el origen los conserva; vacío si no.</summary>
+    List<VentaItem> Items => new();
+    /// <summary>Datos de nota de crédito/débito; null en una venta.</summary>
+    NotaPdfMetadata? NotaMetadata => null;
+    string ClienteRazonSocial => RazonSocialReceptor;
+    string SelectedClienteNombre => RazonSocialReceptor;
+    string ClienteDomicilioFiscal => DomicilioReceptor;
+    string ClienteCondicionIva => CondicionIvaReceptorSeleccionada;
+    string ReceptorDocNroAfip => NroDocReceptor;
+    string ClienteCuit => string.Equals(TipoDocReceptorSeleccionado, "CUIT", StringComparison.OrdinalIgnoreCase)
+        ? NroDocReceptor
+        : string.Empty;
+    string Vendedor => VendedorNombre;
+
+    /// <summary>
+    /// Pagos tal como se registraron: el vuelto sólo existe con un único pago en efectivo, y se
+    /// descuenta de lo recibido para obtener el importe aplicado a la venta.
+    /// </summary>
+    IReadOnlyList<PagoRegistrado> PagosRegistrados
+    {
+        get
+        {
+            var pagos = (PagosDetalle ?? Enumerable.Empty<PagoDetalle>()).Where(p => p != null).ToList();
+            var vuelto = pagos.Count == 1 ? Math.Max(0m, Vuelto) : 0m;
+            return pagos
+                .Select(p => new PagoRegistrado(p.Metodo, p.Monto - vuelto, MonedaReferencia, p.Monto, vuelto))
+                .ToList();
+        }
+    }
 }

@@ -688,6 +688,21 @@ namespace sistemaStock.Ventanas
             }
         }
 
+        /// <summary>Moneda del comprobante según la moneda de la venta.</summary>
+        public string MonedaReferencia => SaleAmountsHelper.IsUsd(_monedaId) ? "USD" : "PES";
+
+        /// <summary>Nombre del cliente elegido en la lista; vacío sin cliente.</summary>
+        public string SelectedClienteNombre =>
+            (!string.IsNullOrWhiteSpace(ClienteSeleccionado?.RazonSocial) ? ClienteSeleccionado!.RazonSocial : ClienteSeleccionado?.Nombre ?? string.Empty).Trim();
+
+        /// <summary>CUIT del receptor: el cargado como documento, o el del cliente elegido.</summary>
+        public string ClienteCuit =>
+            string.Equals(TipoDocReceptorSeleccionado, "CUIT", StringComparison.OrdinalIgnoreCase)
+                ? NroDocReceptor
+                : string.Equals(ClienteSeleccionado?.TipoDoc, "CUIT", StringComparison.OrdinalIgnoreCase)
+                    ? (ClienteSeleccionado!.NroDoc ?? string.Empty).Trim()
+                    : string.Empty;
+
         public Cliente? ClienteSeleccionado
         {
             get => _clienteSeleccionado;

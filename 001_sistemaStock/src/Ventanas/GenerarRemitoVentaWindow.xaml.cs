@@ -751,7 +751,7 @@ namespace sistemaStock.Ventanas
 
         private async Task GenerarSalidaRemitoAsync(Remito remito, CrearDocumentoNoFiscalWindow.RemitoSolicitud solicitud)
         {
-            var destino = FileHelpers.ResolveDestinoPdf(autoGuardar: false, allowFallbackToProjectFolder: true, requestedFolderIsManual: true);
+            var destino = FileHelpers.ResolveDestinoPdf(esFiscal: false);
             // Without a folder no PDF is created; the remito is already saved, so this only warns.
             if (!destino.Success)
             {
@@ -868,7 +868,7 @@ namespace sistemaStock.Ventanas
                         ? sistemaStock.Helpers.CurrencyFormatter.FormatNumber(remito.TotalFinal) + " USD"
                         : sistemaStock.Helpers.DecimalFormatExtensions.ToCurrencyClean(remito.TotalFinal, System.Globalization.CultureInfo.GetCultureInfo("es-AR"))
                 };
-                var ok = await FacturaEmailService.EnviarFacturaAsync(solicitud.EmailDestinatario, datos, pdfPath, documentType: "remito");
+                var ok = await FacturaEmailService.EnviarFacturaAsync(solicitud.EmailDestinatario, datos, pdfPath, tipoDocumento: "remito");
                 CustomMessageBox.Show(this,
                     ok ? "Remito enviado por email a " + solicitud.EmailDestinatario + "." : "No se pudo enviar el email del remito.",
                     "Envío por email", MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);

@@ -172,7 +172,7 @@ namespace sistemaStock.Ventanas
                 var tomar = PesoHelper.AjustarAPeso(Math.Min(varProd.Cantidad, restante));
                 if (tomar <= 0) continue;
 
-                var itemAgregado = await AgregarProductoAsync(varProd, tomar, fromSelector: false, isTolerance: false, listaPrecioId: listaPrecioIdSeleccionada);
+                var itemAgregado = await AgregarProductoAsync(varProd, tomar, listaPrecioId: listaPrecioIdSeleccionada, usarProductoSeleccionadoDirectamente: true);
                 // If the cart refuses the item, neither its stock change nor the remaining amount
                 // is touched, so the next variant is tried for the same quantity.
                 if (itemAgregado is null) continue;
@@ -207,7 +207,7 @@ namespace sistemaStock.Ventanas
                     }
                     else
                     {
-                        var itemAgregadoTolerancia = await AgregarProductoAsync(ultimo, tomar, fromSelector: false, isTolerance: true, listaPrecioId: listaPrecioIdTolerancia);
+                        var itemAgregadoTolerancia = await AgregarProductoAsync(ultimo, tomar, ignorarStock: true, listaPrecioId: listaPrecioIdTolerancia, usarProductoSeleccionadoDirectamente: true);
                         if (itemAgregadoTolerancia is not null)
                         {
                             itemTolerancia = (itemAgregadoTolerancia, tomar);
@@ -329,9 +329,9 @@ namespace sistemaStock.Ventanas
                 return 0;
             }
 
-            // isTolerance is true here, presumably so the add is not limited by stock, since a
+            // ignorarStock is true here, so the add is not limited by stock, since a
             // quote reserves nothing.
-            var item = await AgregarProductoAsync(producto, cantidadDeseada, fromSelector: false, isTolerance: true, listaPrecioId: listaPrecioId);
+            var item = await AgregarProductoAsync(producto, cantidadDeseada, ignorarStock: true, listaPrecioId: listaPrecioId, usarProductoSeleccionadoDirectamente: true);
             if (item is null)
                 return 0;
 

@@ -430,7 +430,7 @@ namespace sistemaStock.Ventanas
                     }
                     else
                     {
-                        await UpdateCartStocksAsync(ajustesPendientes, bounded: true);
+                        await UpdateCartStocksAsync(ajustesPendientes, fastLocalCartCommit: true);
                     }
 
                     foreach (var ajuste in ajustesStock)

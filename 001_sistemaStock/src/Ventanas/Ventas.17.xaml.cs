@@ -396,21 +396,16 @@ namespace sistemaStock.Ventanas
                 {
                     var notaPlana = string.Join(Environment.NewLine, observacionesNota);
                     notaPdfMetadata = new sistemaStock.Models.NotaPdfMetadata(
-                        tipo: sistemaStock.Models.AfipNotaTipo.Ninguna,
-                        numero: null,
-                        comprobantesAsociados: null,
-                        motivoTexto: null,
-                        condicionOperacionTexto: null,
-                        periodoTexto: null,
-                        observacionesTexto: notaPlana,
-                        importesAsociados: null,
-                        monedaOriginal: SaleCurrency);
+                        TipoNota: sistemaStock.Models.AfipNotaTipo.Ninguna,
+                        Letra: string.Empty,
+                        Observaciones: notaPlana,
+                        MonedaId: SaleCurrency);
                 }
 
                 string? pdfFolder = null;
                 string? filePath = null;
                 var pdfDestination = FileHelpers.ResolveDestinoPdf(
-                    incluirUsuario: false, incluirSucursal: true, crearCarpeta: true);
+                    esFiscal: false);
                 // When the folder cannot be prepared, filePath stays null. The PDF, printing and
                 // email are then skipped, but the quote is still reported as generated.
                 if (!pdfDestination.Success)
@@ -451,7 +446,7 @@ namespace sistemaStock.Ventanas
                     emisorIngresosBrutos: emisorIngresosBrutos,
                     emisorProvincia: emisorProvincia,
                     emisorCuit: emisorCuit,
-                    emisorPuntoVenta: Properties.Settings.Default.PuntoVentaAfip > 0
+                    puntoVentaAfip: Properties.Settings.Default.PuntoVentaAfip > 0
                         ? Properties.Settings.Default.PuntoVentaAfip
                         : 1,
                     emisorFechaInicio: emisorFechaInicio);
@@ -474,12 +469,10 @@ namespace sistemaStock.Ventanas
                             SaleRate,
                             Conv(descuentoGlobalAplicado),
                             Conv(recargoGlobalAplicado),
-                            copies: selectedFormat == PdfHelper.TicketFormato.A4 ? Math.Clamp(solicitud.Copias, 1, 3) : solicitud.Copias,
-                            esVistaPrevia: false,
-                            fechaHora: fechaPresupuesto,
-                            AfipNotaMetadata: notaPdfMetadata,
-                            mostrarConversionUsd: SaleCurrency == "USD",
-                            tipoDocumento: "PRESUPUESTO",
+                            copias: selectedFormat == PdfHelper.TicketFormato.A4 ? Math.Clamp(solicitud.Copias, 1, 3) : solicitud.Copias,
+                            fechaEmision: fechaPresupuesto,
+                            notaMetadata: notaPdfMetadata,
+                            encabezadoPersonalizado: "PRESUPUESTO",
                             barcodePayload: barcodePayload,
                             barcodeCaption: PresupuestoBarcodeCaption);
 
@@ -505,12 +498,10 @@ namespace sistemaStock.Ventanas
                                     SaleRate,
                                     Conv(descuentoGlobalAplicado),
                                     Conv(recargoGlobalAplicado),
-                                    copies: 1,
-                                    esVistaPrevia: false,
-                                    fechaHora: fechaPresupuesto,
-                                    AfipNotaMetadata: notaPdfMetadata,
-                                    mostrarConversionUsd: SaleCurrency == "USD",
-                                    tipoDocumento: "PRESUPUESTO",
+                                    copias: 1,
+                                    fechaEmision: fechaPresupuesto,
+                                    notaMetadata: notaPdfMetadata,
+                                    encabezadoPersonalizado: "PRESUPUESTO",
                                     barcodePayload: barcodePayload,
                                     barcodeCaption: PresupuestoBarcodeCaption);
                             }
@@ -717,11 +708,11 @@ namespace sistemaStock.Ventanas
                     SaleCurrency,
                     PrefixCurrencyLabel,
                     SuffixCurrencyLabel,
-                    modoPresupuesto: false,
-                    modoRemito: false,
-                    modoCliente: true,
-                    documentoForzado: CrearDocumentoNoFiscalWindow.DocumentoNoFiscal.Remito,
-                    configurarProductosEnlazados: true);
+                    modoSeleccion: false,
+                    permitirPresupuesto: false,
+                    permitirRemito: true,
+                    tabInicial: CrearDocumentoNoFiscalWindow.DocumentoNoFiscal.Remito,
+                    bloquearTab: true);
 
                 if (owner != null && owner.IsLoaded) win.Owner = owner;
                 if (win.ShowDialog() == true && win.ResultadoRemito != null)

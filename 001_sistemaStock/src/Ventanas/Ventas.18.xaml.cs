@@ -222,7 +222,7 @@ public partial class Ventas : UserControl, INotifyPropertyChanged
             }
 
             string? pdfPath = null;
-            var destinoPdf = Helpers.FileHelpers.ResolveDestinoPdf(false, createIfMissing: true, usarPersonalizada: true);
+            var destinoPdf = Helpers.FileHelpers.ResolveDestinoPdf(false, includeConfiguredPath: true);
             // If the folder cannot be prepared, pdfPath stays null and PDF generation, printing
             // and e-mail are all skipped. The note itself is already saved.
             if (!destinoPdf.Success)

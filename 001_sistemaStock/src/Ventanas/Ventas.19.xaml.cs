@@ -404,8 +404,6 @@ namespace sistemaStock.Ventanas
                             var vmAgregado = await AgregarProductoAsync(
                                 producto,
                                 tomar,
-                                mostrarCartelSinStock: true,
-                                elevarExcedente: false,
                                 listaPrecioId: item.ListaPrecioId);
 
                             if (vmAgregado != null)
@@ -605,7 +603,7 @@ namespace sistemaStock.Ventanas
                     await Task.Run(() => HtmlInvoiceHelper.GenerarFiscalA4PdfAsync(
                         items, afipResp, datos, total, tmpPath,
                         descuento, recargo, moneda, tasa, fechaVenta, (PdfHelper.TipoCbte)tipoCbteAfip,
-                        printCopies: 1, printOriginalCopy: false));
+                        copias: 1));
                 }
                 else
                 {

@@ -174,7 +174,7 @@ namespace sistemaStock.Ventanas
                 }
 
                 coordinator.TryGetObservedOrder(solicitud.OperationId, out PointOrderDto? orden);
-                MpQrCobroWindowOptions qrOpciones = CrearOpcionesVentanaQr(coordinator, _dbHelper, request, permitirOtroMedio: true);
+                MpQrCobroWindowOptions qrOpciones = CrearOpcionesVentanaQr(coordinator, _dbHelper, request, permitirSegundoPlano: true);
                 MpQrCobroOutcome qrResultado = MostrarVentanaQr(qrOpciones, MpQrCobroSnapshot.From(existing, orden));
                 // The window's Approved outcome is not trusted on its own. Only a durable phase in
                 // the approved family completes the sale here; otherwise the background observer
@@ -535,7 +535,7 @@ namespace sistemaStock.Ventanas
                 TerminalId = fila.TerminalId ?? string.Empty,
                 DraftHash = fila.DraftHash ?? string.Empty,
             };
-            MpQrCobroWindowOptions qrOpciones = CrearOpcionesVentanaQr(coordinator, _dbHelper, chequeo, permitirOtroMedio: true);
+            MpQrCobroWindowOptions qrOpciones = CrearOpcionesVentanaQr(coordinator, _dbHelper, chequeo, permitirSegundoPlano: true);
             // Unless the cashier switched to another method, observation is restarted. TryStart
             // avoids a second runner if one is still active.
             if (MostrarVentanaQr(qrOpciones, MpQrCobroSnapshot.From(estado, orden)) != MpQrCobroOutcome.OtherMethod)

@@ -538,7 +538,7 @@ namespace sistemaStock.Ventanas
                 restaurado = await RestaurarCarritoParaRetomarAsync(
                     venta,
                     _carrito,
-                    cambios => UpdateCartStocksAsync(cambios, applyChanges: true));
+                    cambios => UpdateCartStocksAsync(cambios, fastLocalCartCommit: true));
                 if (restaurado)
                 {
                     _sharedClientePresupuesto = venta.Cliente;

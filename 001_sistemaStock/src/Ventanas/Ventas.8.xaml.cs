@@ -61,22 +61,16 @@ namespace sistemaStock.Ventanas
 
                     PdfHelper.GenerarNoFiscal(
                         items: job.Items,
-                        datosVenta: job.DatosVenta,
+                        cv: job.DatosVenta,
                         total: job.Total,
                         path: job.PathPdf,
-                        formatoPdf: job.FormatoPdf,
+                        formato: job.FormatoPdf,
                         ticketId: job.TicketId,
                         moneda: job.Moneda,
                         tasa: job.Tasa,
                         descuentoGlobal: job.DescuentoGlobal,
                         recargoGlobal: job.RecargoGlobal,
-                        copias: job.Copias,
-                        mostrarPago: false,
-                        fechaVenta: (DateTime?)null,
-                        usdValores: null,
-                        esFiscalA4: false,
-                        vendedorNombre: null,
-                        mostrarVendedor: null);
+                        copias: job.Copias);
 
                     // The exchange ticket is optional and depends on the destination folder. When
                     // that folder is blank the ticket is skipped without any log entry. If
@@ -256,38 +250,33 @@ namespace sistemaStock.Ventanas
                         await HtmlInvoiceHelper.GenerarFiscalA4PdfAsync(
                             items: job.Items,
                             afip: job.Afip,
-                            datosVenta: job.DatosVenta,
+                            datos: job.DatosVenta,
                             total: job.Total,
-                            path: job.PathPdf,
+                            pathPdf: job.PathPdf,
                             descuentoGlobal: job.DescuentoGlobal,
                             recargoGlobal: job.RecargoGlobal,
                             moneda: job.Moneda,
                             tasa: job.Tasa,
-                            fechaVenta: job.FechaVenta,
+                            fechaEmision: job.FechaVenta,
                             tipoCbte: job.TipoCbte,
-                            qrUrl: null,
-                            copias: job.Copias,
-                            esCopia: false).ConfigureAwait(false);
+                            copias: job.Copias).ConfigureAwait(false);
                     }
                     else
                     {
                         PdfHelper.GenerarFiscal(
                             items: job.Items,
                             afip: job.Afip,
-                            datosVenta: job.DatosVenta,
+                            cfg: job.DatosVenta,
                             total: job.Total,
                             path: job.PathPdf,
-                            formatoPdf: job.FormatoPdf,
+                            formato: job.FormatoPdf,
                             tipoCbte: job.TipoCbte,
                             moneda: job.Moneda,
                             tasa: job.Tasa,
                             descuentoGlobal: job.DescuentoGlobal,
                             recargoGlobal: job.RecargoGlobal,
                             copias: job.Copias,
-                            esCopia: false,
-                            fechaVenta: job.FechaVenta,
-                            usdValores: null,
-                            esFiscalA4: false);
+                            fechaEmision: job.FechaVenta);
                     }
 
                     if (job.GenerarTicketCambio && !string.IsNullOrWhiteSpace(job.CarpetaDestino))

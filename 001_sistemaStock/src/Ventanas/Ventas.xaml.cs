@@ -104,6 +104,41 @@ namespace sistemaStock.Ventanas
                 : PesoHelper.ObtenerToleranciaEfectiva(producto.VentaPorPeso && !Properties.Settings.Default.ModoIndumentaria, producto.ToleranciaPeso);
         private static decimal ObtenerToleranciaEfectiva(VentaItemViewModel item)
             => ObtenerToleranciaEfectiva(item?.ProductoOriginal);
+
+        /// <summary>
+        /// Raising the quantity of a variant line beyond that variant's own stock spreads the
+        /// extra over its sibling rows (same article, size and colour) the way adding does.
+        /// NoAplica leaves the edit to the plain reservation; Rechazado restores the line.
+        /// </summary>
+        private async Task<AjusteCantidadResultado> TryAjustarCantidadConFifoAsync(VentaItemViewModel itemVm, decimal nuevaCantidad, TextBox? tb)
+        {
+            var producto = itemVm.ProductoOriginal;
+            var delta = PesoHelper.AjustarAPeso(nuevaCantidad - _cantidadOriginal);
+            if (delta <= 0m || !EsVarianteParaFifo(producto) || delta <= producto.Cantidad)
+                return AjusteCantidadResultado.NoAplica;
+
+            var variantes = ExcluirPadresConVariantes(await _dbHelper.GetVariantesAsync(
+                producto.CodigoBarra,
+                producto.Articulo, producto.Marca, producto.Categoria,
+                producto.Talle, producto.Color,
+                soloConStock: true));
+            // With no sibling row holding stock the edit stays a plain reservation on this line.
+            if (!variantes.Any(v => v.Id != producto.Id))
+                return AjusteCantidadResultado.NoAplica;
+
+            var agregado = await AgregarProductoFIFOAsync(
+                variantes, delta, ObtenerToleranciaEfectiva(producto), producto.Articulo, true, itemVm.ListaPrecioId);
+            if (agregado <= 0m)
+            {
+                RestaurarCantidadOriginal(itemVm, tb);
+                return AjusteCantidadResultado.Rechazado;
+            }
+
+            if (tb is not null)
+                tb.Text = FormatCantidadEditable(itemVm, itemVm.Cantidad);
+            NotifyTotalChanged();
+            return AjusteCantidadResultado.Aplicado;
+        }
         private void GuardarEstadoPointCache(PointStatusDto status)
         {
             // Only whether a terminal id exists is cached, not the id itself. A null status clears

@@ -240,10 +240,7 @@ public partial class Ventas
                 await AgregarProductoAsync(
                     productos[0],
                     CantidadEscaneoPorDefecto,
-                    showDuplicateSnackbar: true,
-                    promptIfInsufficient: false,
-                    ignorarStockDisponible: true,
-                    allowPriceDecimals: true);
+                    ignorarStock: true);
                 // The scan quantity is consumed only after the add, so a failed add leaves the
                 // chosen quantity for the next scan.
                 ConsumirCantidadEscaneo();
