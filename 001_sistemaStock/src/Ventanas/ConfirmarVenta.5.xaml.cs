@@ -118,7 +118,7 @@ namespace sistemaStock.Ventanas
                         AppLog.Info("Clientes", "ClienteConOtroNombre",
                             "El nombre de la venta no es el del cliente encontrado.",
                             decision.ToString(),
-                            payloadSummary: new()
+                            extra: new Dictionary<string, string>
                             {
                                 ["ClienteId"] = conflicto.Id.ToString(CultureInfo.InvariantCulture),
                                 ["NombreGuardado"] = conflicto.RazonSocial,

@@ -600,8 +600,8 @@ namespace sistemaStock.Ventanas
                     ["CurrentSucursalName"] = SucursalContextHelper.GetCurrentSucursalNombre(),
                     ["SettingsBranchId"] = Settings.Default.CloudBranchId.ToString(CultureInfo.InvariantCulture),
                     ["SettingsBranchName"] = Settings.Default.CloudBranchName,
-                    ["SecretsBranchId"] = preference.BranchId.ToString(CultureInfo.InvariantCulture),
-                    ["SecretsBranchName"] = preference.BranchName,
+                    ["SecretsBranchId"] = preference.branchId.ToString(CultureInfo.InvariantCulture),
+                    ["SecretsBranchName"] = preference.branchName,
                     ["UserSucursalId"] = userSucursalId.ToString(CultureInfo.InvariantCulture),
                     ["CatalogMode"] = SucursalContextHelper.GetCurrentCatalogMode()
                 });
@@ -638,9 +638,9 @@ namespace sistemaStock.Ventanas
             if (sesion.SucursalId > 1 && (string.IsNullOrWhiteSpace(sesionNombre) || nombreGenerico))
             {
                 var preference = CloudSecretsConfig.GetCloudBranchPreference();
-                if (preference.BranchId == sesion.SucursalId && !string.IsNullOrWhiteSpace(preference.BranchName))
+                if (preference.branchId == sesion.SucursalId && !string.IsNullOrWhiteSpace(preference.branchName))
                 {
-                    return preference.BranchName.Trim();
+                    return preference.branchName.Trim();
                 }
 
                 if (Settings.Default.CloudBranchId == sesion.SucursalId

@@ -190,37 +190,6 @@ namespace sistemaStock.Ventanas
             }
 
             /// <summary>
-            /// Produces the same request as MapearItemInsertRequest, built in separate steps, and
-            /// keeps the same fallback from the delivery-note item to the cart line.
-            /// </summary>
-            internal VentaItemInsertRequest MapearItemInsertRequestConversion(VentaItemViewModel vm, int index)
-            {
-                var request = new VentaItemInsertRequest
-                {
-                    ProductoId = vm.VentaItemProductoId,
-                    Articulo = vm.Articulo,
-                    Cantidad = vm.Cantidad,
-                    PrecioVentaUnitario = vm.PrecioVentaUnitario,
-                    CostoUnitarioAlVender = vm.CostoUnitarioAlVender,
-                    IvaGestionPorcentaje = vm.IvaGestionPorcentaje
-                };
-                var itemRemito = esConversionRemito ? remitoEnConversion?.Items.ElementAtOrDefault(index) : null;
-                request.AlicuotaIvaAplicada = (esConversionRemito ? itemRemito?.AlicuotaIvaAplicada : null) ?? vm.AlicuotaIvaPct;
-                request.MontoIvaItem = (esConversionRemito ? itemRemito?.MontoIvaItem : null) ?? vm.MontoIva;
-                request.VentaPorPeso = vm.ProductoOriginal.VentaPorPeso && !Settings.Default.ModoIndumentaria;
-                request.UnidadMedida = vm.ProductoOriginal.UnidadMedida;
-                request.Talle = vm.Talle;
-                request.Color = vm.Color;
-                request.Atributo1Nombre = vm.ProductoOriginal.VarianteAtributo1Nombre;
-                request.Atributo2Nombre = vm.ProductoOriginal.VarianteAtributo2Nombre;
-                request.CodigoBarra = vm.ProductoOriginal.CodigoBarra;
-                request.ListaPrecioId = vm.ListaPrecioId;
-                request.PrecioUnitarioVenta = vm.PrecioVentaUnitario;
-                request.SucursalId = sesionCajaActiva.SucursalId;
-                return request;
-            }
-
-            /// <summary>
             /// An empty or blank number is ignored, so an already assigned ticket number is never
             /// overwritten by one.
             /// </summary>
@@ -306,6 +275,36 @@ namespace sistemaStock.Ventanas
                 contextoVenta.ventaId = ventaId.Value;
                 await CompletarVentaExistenteAsync(contextoVenta.ventaId);
                 return true;
+            }
+
+            /// <summary>
+            /// Attaches the authorised voucher to a sale that was already saved (an earlier try
+            /// whose confirmation was lost): its fiscal data is written and the stock operation
+            /// that reserved this cart is completed against that sale, so nothing is saved twice
+            /// and the reserved stock is not given back.
+            /// </summary>
+            internal async Task CompletarVentaExistenteAsync(long ventaId)
+            {
+                var venta = contextoVenta;
+                var db = venta.control._dbHelper;
+                ventaRegistradaPreviamente = true;
+                if (afipResp?.Ok == true)
+                {
+                    await db.UpdateVentaAfipDataAsync(
+                        ventaId,
+                        venta.dlg.TipoComprobanteAfipCodigo,
+                        afipResp.PuntoVentaAutorizado ?? Settings.Default.PuntoVentaAfip,
+                        afipResp.NumeroCbteGenerado,
+                        afipResp.Cae,
+                        afipResp.VtoCae?.ToString("yyyyMMdd"));
+                }
+
+                if (venta.ventaStockOperationCreated && !venta.ventaStockOperationCompleted
+                    && !string.IsNullOrWhiteSpace(venta.ventaOperationId))
+                {
+                    await db.CompleteVentaStockOperationAsync(venta.ventaOperationId, ventaId);
+                    venta.ventaStockOperationCompleted = true;
+                }
             }
 
             internal async Task<long> InsertarVentaAsync()

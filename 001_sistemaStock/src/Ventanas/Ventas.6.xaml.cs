@@ -27,7 +27,6 @@ using System.Threading.Tasks;
 using MaterialDesignThemes.Wpf;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Printing;
 using sistemaStock.Services;
 
 namespace sistemaStock.Ventanas
@@ -127,6 +126,10 @@ namespace sistemaStock.Ventanas
                     await _cloudCartStock.ReleaseAsync(dbHelper, cancellationToken).ConfigureAwait(false);
                     if (_cloudCartStockEnEspera != null)
                         await _cloudCartStockEnEspera.ReleaseAsync(dbHelper, cancellationToken).ConfigureAwait(false);
+                    // Carts of an earlier session are not live in this process, so the cloud
+                    // runtime's sweep of abandoned reservations releases them.
+                    lock (_pendingCloudCartIdsArchivo)
+                        _pendingCloudCartIdsArchivo.Clear();
                     return;
                 }
 
@@ -141,11 +144,19 @@ namespace sistemaStock.Ventanas
             }
         }
 
-        internal static List<string> PendingCloudCartIds =>
-            new[] { _cloudCartStock, _cloudCartStockEnEspera }
-                .Where(cart => cart?.HasPendingRelease == true)
-                .Select(cart => cart!.Id)
-                .ToList();
+        internal static List<string> PendingCloudCartIds
+        {
+            get
+            {
+                var ids = new[] { _cloudCartStock, _cloudCartStockEnEspera }
+                    .Where(cart => cart?.HasPendingRelease == true)
+                    .Select(cart => cart!.Id)
+                    .ToList();
+                lock (_pendingCloudCartIdsArchivo)
+                    ids.AddRange(_pendingCloudCartIdsArchivo.Where(id => !ids.Contains(id)));
+                return ids;
+            }
+        }
 
         internal static void CompletarLiberacionStockPendiente()
         {
@@ -424,7 +435,7 @@ namespace sistemaStock.Ventanas
             var cloudRuntimeRemito = App.ServiceProvider?.GetService<CloudOfflineRuntimeService>();
             if (cloudRuntimeRemito != null
                 && cloudRuntimeRemito.Enabled
-                && (!cloudRuntimeRemito.IsConnected || cloudRuntimeRemito.Snapshot.Mode != CloudRuntimeMode.Cloud))
+                && (!cloudRuntimeRemito.IsConnected || cloudRuntimeRemito.Snapshot.Mode != CloudOfflineMode.Online))
             {
                 mensaje = "La conversión de remitos requiere conexión con PRIRATO Nube cuando trabajás en modo Nube. Reconectate e intentá nuevamente.";
                 return false;

@@ -377,13 +377,18 @@ public partial class Ventas
         // cannot keep the device retrying a charge that was already recorded.
         await MarcarPointPersistidoSeguroAsync(fila.OperationId, ventaId, database, coordinator);
 
-        if (borrador.Receipt is { } receipt)
+        if (borrador.Receipt is not null)
         {
             try
             {
                 // The receipt is built on the UI thread through the dispatcher. If it fails, the
                 // result is still success, because the sale is already persisted.
-                await Dispatcher.InvokeAsync(() => _saleReceipt.ImportarVentaPoint(ventaId, receipt));
+                await Dispatcher.InvokeAsync(() => QueuePointReceiptFromDraft(
+                    borrador,
+                    ventaId,
+                    borrador.EmitirFactura && arcaOk
+                        ? (caeFiscal, caeVtoFiscal ?? string.Empty, numeroFiscal)
+                        : (null, string.Empty, null)));
             }
             catch (Exception ex)
             {

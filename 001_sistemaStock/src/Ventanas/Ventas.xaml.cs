@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -48,6 +49,8 @@ namespace sistemaStock.Ventanas
         private static int _openProductSelectors;
         private static CloudCartStockState _cloudCartStock = new CloudCartStockState();
         private static CloudCartStockState _cloudCartStockEnEspera;
+        // Cloud carts that an earlier session left reserved, read back from the pending-stock file.
+        private static readonly HashSet<string> _pendingCloudCartIdsArchivo = new(StringComparer.Ordinal);
 
         // Point: estados del ciclo de vida del cobro con tarjeta.
         internal const string PointEstadoPreparado = "Prepared";
@@ -104,6 +107,459 @@ namespace sistemaStock.Ventanas
                 : PesoHelper.ObtenerToleranciaEfectiva(producto.VentaPorPeso && !Properties.Settings.Default.ModoIndumentaria, producto.ToleranciaPeso);
         private static decimal ObtenerToleranciaEfectiva(VentaItemViewModel item)
             => ObtenerToleranciaEfectiva(item?.ProductoOriginal);
+
+        /// <summary>
+        /// Cobra el carrito: abre la confirmación, pasa el stock reservado por el carrito a la
+        /// operación de la venta, emite la factura si se pidió, guarda la venta con sus ítems y
+        /// pagos y encola el comprobante. Si la venta no se guarda, el stock vuelve al carrito y
+        /// el carrito queda como estaba.
+        /// </summary>
+        private async Task CobrarVentaCoreAsync()
+        {
+            var itemsReales = _carrito.Where(vm => vm != null && !EsItemAjuste(vm)).ToList();
+            if (itemsReales.Count == 0)
+            {
+                Msg("Agregá artículos al carrito antes de cobrar.", "Cobrar", MessageBoxImage.Information);
+                return;
+            }
+
+            var sesionCaja = await AsegurarCajaActivaParaCobroAsync();
+            if (sesionCaja == null)
+                return;
+
+            // Las reservas que el carrito tiene en memoria se escriben antes de tomar el stock
+            // para la venta.
+            if (!await FlushCartStockReservationsAsync())
+            {
+                Msg(CloudResyncStockMessage, "Stock", MessageBoxImage.Information, false);
+                return;
+            }
+
+            decimal totalSinSaldoArs = GetCartAmountsArs().Sum();
+            decimal saldoAFavorArs = Math.Abs(_carrito.Where(EsItemSaldoAFavor).Sum(i => i.SubtotalConIva));
+            var errorSaldo = await VerificarSaldoAFavorAplicadoAsync(totalSinSaldoArs, saldoAFavorArs);
+            if (errorSaldo != null)
+            {
+                Msg(errorSaldo, "Saldo a favor", MessageBoxImage.Warning);
+                return;
+            }
+
+            // Mientras dure el cobro nadie más cambia el carrito.
+            using var checkout = CheckoutGate.TryBeginCheckout();
+            if (checkout == null)
+                return;
+
+            bool nube = CloudCartStockState.Supports(_dbHelper);
+            var venta = new ConfirmacionVentaContexto
+            {
+                control = this,
+                // En la nube la venta cierra la reserva del carrito con su mismo id.
+                ventaOperationId = nube ? _cloudCartStock.Id : VentaOperacionIdentidad.Nueva(),
+                carritoSnapshot = _carrito.ToList(),
+                clientePresupuestoSnapshot = _sharedClientePresupuesto,
+                descuentoSnapshot = _descuento,
+                itemsReales = itemsReales,
+                esConversionRemito = ConversionRemitoDirectaActiva,
+                remitoEnConversion = _remitoEnConversion,
+                sesionCajaActiva = sesionCaja,
+                descuentoGlobalAplicado = Math.Abs(_carrito.Where(EsItemDescuento).Sum(i => i.SubtotalConIva)),
+                recargoGlobalAplicado = _carrito.Where(EsItemRecargo).Sum(i => i.SubtotalConIva),
+                saldoAFavorAplicado = saldoAFavorArs,
+                mostrarVendedorEnComprobante = UserRoleHelper.DebeMostrarVendedorEnComprobante(App.CurrentUser?.Role),
+                itemsOriginalesParaPdfYCliente = itemsReales.Select(vm => vm.ToVentaItem()).ToList()
+            };
+
+            var dlg = new ConfirmarVenta(
+                0,
+                string.Empty,
+                totalSinSaldoArs,
+                CurrencyHelper.SumConvertedAmounts(GetCartAmountsArs(), SaleCurrency, SaleRate),
+                SaleCurrency,
+                SaleRate,
+                _listasPrecios,
+                ObtenerListaPrecioCabeceraVenta(),
+                lista => RecalcularTotalesCarritoPorLista(lista),
+                saldoAFavorArs,
+                bloquearDatosCliente: venta.esConversionRemito,
+                database: _dbHelper)
+            {
+                Owner = Window.GetWindow(this)
+            };
+            if (_prefillAplicarEnCobro != null)
+                dlg.AplicarPrefill(_prefillAplicarEnCobro);
+            // El saldo a favor aplicado pertenece al cliente del carrito.
+            if (saldoAFavorArs > 0m && _sharedClientePresupuesto?.Id is int clienteSaldo && clienteSaldo > 0)
+                dlg.FijarClienteBloqueadoPorSaldoFavor(clienteSaldo);
+            if (dlg.ShowDialog() != true)
+                return;
+
+            venta.dlg = dlg;
+            venta.fechaVenta = DateTime.Now;
+            venta.metodoPago = dlg.MetodoPagoDb;
+            venta.emitirFactura = dlg.EmitirFactura;
+            venta.formatoElegido = (dlg.FormatoSeleccionado?.PaperWidthMm ?? Settings.Default.TamanoHojaTicket)
+                .ToString(CultureInfo.InvariantCulture);
+            venta.imprimir = dlg.ImprimirAhora;
+            venta.copias = Math.Max(1, dlg.CantCopias);
+            venta.tipoDocDb = dlg.TipoDocReceptorAfipCodigo;
+            venta.nroDocDb = dlg.NumeroDocumentoReceptorLong > 0 ? dlg.NumeroDocumentoReceptorLong : null;
+            venta.razonSocialDb = dlg.RazonSocialReceptor;
+            venta.condIvaDb = dlg.CondicionIvaReceptorSeleccionada;
+            venta.domicilio = dlg.DomicilioReceptor;
+            venta.clienteVentaId = await ResolveClienteVentaIdAsync(dlg);
+
+            try
+            {
+                venta.ticketId = await NextTicketIdAsync(sesionCaja.SucursalId);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Ventas", "NumeroTicket", "No se pudo obtener el número del comprobante.", ex, "FALLA",
+                    venta.ventaOperationId);
+                Msg(MensajeVentaSinNumero(ex), "Venta no registrada", MessageBoxImage.Warning, true);
+                return;
+            }
+            dlg.ActualizarNumeroInterno(venta.ticketId);
+            venta.datosClienteParaPdf = new CobroVentaDataSnapshot(
+                dlg, venta.ticketId, venta.imprimir, venta.copias,
+                App.CurrentUser?.Username, venta.mostrarVendedorEnComprobante, venta.saldoAFavorAplicado);
+
+            // El stock que reservó el carrito pasa a la operación de la venta: si la venta no se
+            // guarda, la operación lo devuelve una sola vez.
+            venta.ventaStockChanges = itemsReales
+                .Where(vm => vm.VentaItemProductoId > 0 && vm.Cantidad > 0m)
+                .GroupBy(vm => vm.VentaItemProductoId)
+                .Select(g => (Id: g.Key, Delta: -PesoHelper.AjustarAPeso(g.Sum(vm => vm.Cantidad))))
+                .ToList();
+            using var cartCheckout = nube && !venta.esConversionRemito
+                ? new CartStockCheckoutScope(venta.ventaOperationId,
+                    venta.ventaStockChanges.ToDictionary(c => c.Id, c => -c.Delta))
+                : null;
+            if (!nube && !CarritoSinReservaStock && venta.ventaStockChanges.Count > 0)
+            {
+                await _dbHelper.CreateVentaStockOperationAsync(venta.ventaOperationId,
+                    venta.ventaStockChanges.Select(c => (c.Id, c.Delta)));
+                venta.ventaStockOperationCreated = true;
+                await _dbHelper.MarkVentaStockOperationAppliedAsync(venta.ventaOperationId);
+                venta.ventaStockOperationApplied = true;
+            }
+
+            var registro = new RegistroVentaContexto
+            {
+                contextoVenta = venta,
+                emisorRazonSocial = dlg.EmisorRazonSocial,
+                emisorDomicilio = dlg.EmisorDomicilio,
+                emisorCondicionIva = dlg.EmisorCondicionIva,
+                emisorBusinessName = dlg.EmisorBusinessName,
+                emisorBusinessAddress = dlg.EmisorBusinessAddress,
+                emisorIngresosBrutos = dlg.EmisorIngresosBrutos,
+                emisorProvincia = dlg.EmisorProvincia,
+                emisorCuit = dlg.EmisorCuit,
+                emisorInicioActividades = dlg.EmisorFechaInicioActividades?.ToString("yyyy-MM-dd"),
+                itemRequestsParaInsert = venta.CrearItemsInsertRequest(),
+                calculoIva = IvaCalculationHelper.Calcular(
+                    itemsReales.Select(vm => new IvaCalculationHelper.LineaInput(vm.Cantidad, vm.PrecioVentaUnitario, vm.AlicuotaIvaPct)),
+                    venta.descuentoGlobalAplicado,
+                    venta.recargoGlobalAplicado)
+            };
+            registro.impTotalUSD = Conv(totalSinSaldoArs);
+            registro.netoGravUSD = Conv(registro.calculoIva.SubtotalNeto);
+            registro.ivaUSD = Conv(registro.calculoIva.IvaTotal);
+
+            if (venta.emitirFactura && !await EmitirFacturaVentaAsync(registro))
+            {
+                await venta.LiberarStockOperacionVentaAsync();
+                venta.RestaurarVentaSnapshot();
+                return;
+            }
+
+            try
+            {
+                MostrarProgresoGeneracion("Guardando la venta…");
+                if (!await registro.ReutilizarVentaAfipRegistradaAsync())
+                    venta.ventaId = await registro.InsertarVentaAsync();
+            }
+            catch (Exception ex) when (DatabaseOutcomeUnknownException.Contains(ex))
+            {
+                // Se perdió la confirmación del guardado: se busca la venta por su operación.
+                var verificada = await VerificarVentaTrasCorteAsync(venta.ventaOperationId, venta.ventaOperationId);
+                if (verificada is not > 0)
+                {
+                    _ventaResultadoIncierto = verificada == null;
+                    await venta.LiberarStockOperacionVentaAsync();
+                    venta.RestaurarVentaSnapshot();
+                    Msg("No se pudo confirmar que la venta quedó registrada. Revisá el historial antes de volver a cobrar.",
+                        "Venta", MessageBoxImage.Warning, true);
+                    return;
+                }
+                venta.ventaId = verificada.Value;
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Ventas", "GuardarVenta", "No se pudo registrar la venta.", ex, "FALLA",
+                    venta.ventaOperationId, entidad: "Venta");
+                await venta.LiberarStockOperacionVentaAsync();
+                venta.RestaurarVentaSnapshot();
+                Msg(ContieneNotaCreditoYaUtilizada(ex)
+                        ? "La nota de crédito aplicada como saldo a favor ya fue utilizada. La venta no se registró."
+                        : "No se pudo registrar la venta: " + ex.GetBaseException().Message,
+                    "Venta no registrada", MessageBoxImage.Error, true);
+                return;
+            }
+            finally
+            {
+                OcultarProgresoGeneracion();
+            }
+
+            if (venta.ventaStockOperationCreated && !venta.ventaStockOperationCompleted)
+            {
+                await _dbHelper.CompleteVentaStockOperationAsync(venta.ventaOperationId, venta.ventaId);
+                venta.ventaStockOperationCompleted = true;
+            }
+            // La factura que no llegó a enviarse queda en cola con la venta ya guardada.
+            if (venta.emitirFactura && registro.falloRedAfip && registro.afipReq != null)
+                await _dbHelper.EnqueueAfipRequestAsync(venta.ventaId, registro.afipReq with { VentaId = venta.ventaId });
+            if (venta.esConversionRemito)
+                CompletarContextoConversionRemito();
+            if (nube)
+            {
+                // La reserva quedó cerrada con la venta; el próximo carrito usa una nueva.
+                _cloudCartStock.Dispose();
+                _cloudCartStock = new CloudCartStockState();
+            }
+
+            EncolarComprobanteVenta(registro);
+            if (dlg.EnviarFacturaPorEmail && !string.IsNullOrWhiteSpace(dlg.EmailDestinatario))
+            {
+                _ = EnviarFacturaEmailPostVentaAsync(
+                    dlg.EmailDestinatario, venta.clienteVentaId, venta.emitirFactura && registro.afipResp?.Ok == true,
+                    venta.itemsOriginalesParaPdfYCliente, venta.datosClienteParaPdf, registro.afipResp,
+                    Conv(totalSinSaldoArs), SaleCurrency, SaleRate,
+                    Conv(venta.descuentoGlobalAplicado), Conv(venta.recargoGlobalAplicado),
+                    venta.fechaVenta, dlg.TipoComprobanteAfipCodigo, venta.ticketId,
+                    registro.afipResp?.Ok == true ? $"{Settings.Default.PuntoVentaAfip:D4}-{registro.afipResp.NumeroCbteGenerado:D8}" : null,
+                    dlg.GuardarEmailEnCliente);
+            }
+
+            AppLog.Info("Ventas", "Cobrar", "Venta registrada.", "OK", venta.ventaOperationId,
+                entidad: "Venta", entidadId: venta.ventaId.ToString(CultureInfo.InvariantCulture),
+                extra: new Dictionary<string, string>
+                {
+                    ["Ticket"] = venta.ticketId ?? string.Empty,
+                    ["Items"] = itemsReales.Count.ToString(CultureInfo.InvariantCulture),
+                    ["Factura"] = venta.emitirFactura ? "SI" : "NO"
+                });
+            LimpiarVentaActual();
+            EnqueueSnackbar($"Venta registrada. Ticket: {venta.ticketId}");
+        }
+
+        /// <summary>
+        /// Pide el CAE antes de guardar la venta. Devuelve false si ARCA rechazó el comprobante
+        /// (la venta no se guarda); si no se pudo enviar, la venta se guarda y la factura queda
+        /// en cola para reintentarla.
+        /// </summary>
+        private async Task<bool> EmitirFacturaVentaAsync(RegistroVentaContexto registro)
+        {
+            var venta = registro.contextoVenta;
+            var dlg = venta.dlg;
+            var calculo = registro.calculoIva;
+            registro.afipReq = new AfipFacturaRequest(
+                0L,
+                Settings.Default.PuntoVentaAfip,
+                dlg.TipoComprobanteAfipCodigo,
+                0L,
+                1,
+                dlg.TipoDocReceptorAfipCodigo,
+                dlg.NumeroDocumentoReceptorLong,
+                dlg.RazonSocialReceptor,
+                dlg.CondIvaRecCodigo,
+                dlg.DomicilioReceptor,
+                dlg.EnviarFacturaPorEmail ? dlg.EmailDestinatario : null,
+                registro.impTotalUSD,
+                registro.netoGravUSD,
+                registro.ivaUSD,
+                0m,
+                0m,
+                0m,
+                calculo.TotalesPorAlicuota
+                    .Select(a => new AlicIva(MapearAlicuotaPorcentajeACodigoAfip(a.Alicuota), Conv(a.BaseNeta), Conv(a.Iva)))
+                    .ToList(),
+                venta.fechaVenta,
+                null,
+                null,
+                null,
+                MapMonedaToAfip(SaleCurrency),
+                SaleRate,
+                MetodoPago: venta.metodoPago,
+                UsuarioEmisor: App.CurrentUser?.Username);
+
+            try
+            {
+                MostrarProgresoGeneracion("Solicitando el CAE a ARCA…");
+                var timeoutSegundos = _cfgAfip.TimeoutSeconds > 0 ? _cfgAfip.TimeoutSeconds : 60;
+                using var afipTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSegundos));
+                registro.afipResp = await _afipService.EmitirFacturaAsync(registro.afipReq, afipTimeout.Token);
+            }
+            catch (Exception ex) when (EsErrorDeConexion(ex) || ex is OperationCanceledException)
+            {
+                registro.afipResp = null;
+                AppLog.Advertencia("Ventas", "FacturaSinEnviar",
+                    "ARCA no respondió; la venta se guarda y la factura queda en cola.", "PENDIENTE",
+                    venta.ventaOperationId, extra: new Dictionary<string, string> { ["Error"] = ex.GetBaseException().Message });
+            }
+            finally
+            {
+                OcultarProgresoGeneracion();
+            }
+
+            if (registro.afipResp?.Ok == true)
+            {
+                RegistrarCaeAutorizado("Venta", venta.ticketId, dlg.TipoComprobanteAfipCodigo, registro.afipResp, registro.impTotalUSD);
+                return true;
+            }
+
+            if (registro.afipResp == null || registro.afipResp.NoEnviado)
+            {
+                registro.falloRedAfip = true;
+                return true;
+            }
+
+            MsgBoxAfipError(registro.afipResp.ErrorMsg, ventaGuardada: false);
+            return false;
+        }
+
+        /// <summary>Encola el PDF del comprobante (fiscal o no) y su impresión.</summary>
+        private void EncolarComprobanteVenta(RegistroVentaContexto registro)
+        {
+            var venta = registro.contextoVenta;
+            bool fiscal = venta.emitirFactura && registro.afipResp?.Ok == true;
+            var destino = FileHelpers.ResolveDestinoPdf(fiscal);
+            if (!destino.Success || string.IsNullOrWhiteSpace(destino.Path))
+            {
+                EnqueueSnackbar("La venta quedó registrada, pero no se pudo preparar el comprobante. Regeneralo desde Historial.");
+                return;
+            }
+
+            registro.formatoPdf = venta.formatoElegido switch
+            {
+                "58" => PdfHelper.TicketFormato.T58,
+                "80" => PdfHelper.TicketFormato.T80,
+                _ => PdfHelper.TicketFormato.A4
+            };
+            registro.pathPdfFinal = Path.Combine(destino.Path, $"ticket-{venta.ticketId}.pdf");
+            decimal total = registro.impTotalUSD;
+            if (fiscal)
+            {
+                QueueFiscalPdfGeneration(new CobroFiscalPdfJob
+                {
+                    Afip = registro.afipResp,
+                    DatosVenta = venta.datosClienteParaPdf,
+                    Items = venta.itemsOriginalesParaPdfYCliente,
+                    Total = total,
+                    PathPdf = registro.pathPdfFinal,
+                    CarpetaDestino = destino.Path,
+                    FormatoPdf = registro.formatoPdf,
+                    TipoCbte = (PdfHelper.TipoCbte)venta.dlg.TipoComprobanteAfipCodigo,
+                    DescuentoGlobal = Conv(venta.descuentoGlobalAplicado),
+                    RecargoGlobal = Conv(venta.recargoGlobalAplicado),
+                    TicketId = venta.ticketId,
+                    GenerarTicketCambio = venta.dlg.ImprimirTicketCambio,
+                    Moneda = SaleCurrency,
+                    Tasa = SaleRate,
+                    Copias = venta.copias,
+                    VentaId = venta.ventaId,
+                    FechaVenta = venta.fechaVenta,
+                    VendedorNombre = App.CurrentUser?.Username,
+                    MostrarVendedor = venta.mostrarVendedorEnComprobante,
+                    OperacionId = venta.ventaOperationId,
+                    ItemsCount = venta.itemsReales.Count,
+                    NumeroFiscal = $"{Settings.Default.PuntoVentaAfip:D4}-{registro.afipResp.NumeroCbteGenerado:D8}",
+                    TipoComprobante = venta.dlg.TipoCbte,
+                    ImprimirDespuesDeGenerar = venta.imprimir,
+                    FormatoTicket = venta.formatoElegido
+                });
+                return;
+            }
+
+            QueueNoFiscalPdfGeneration(new CobroNoFiscalPdfJob
+            {
+                Items = venta.itemsOriginalesParaPdfYCliente,
+                DatosVenta = venta.datosClienteParaPdf,
+                Total = total,
+                PathPdf = registro.pathPdfFinal,
+                CarpetaDestino = destino.Path,
+                FormatoPdf = registro.formatoPdf,
+                TicketId = venta.ticketId,
+                Moneda = SaleCurrency,
+                Tasa = SaleRate,
+                DescuentoGlobal = Conv(venta.descuentoGlobalAplicado),
+                RecargoGlobal = Conv(venta.recargoGlobalAplicado),
+                Copias = venta.copias,
+                GenerarTicketCambio = venta.dlg.ImprimirTicketCambio,
+                VentaId = venta.ventaId,
+                FechaVenta = venta.fechaVenta,
+                VendedorNombre = App.CurrentUser?.Username,
+                MostrarVendedor = venta.mostrarVendedorEnComprobante,
+                OperacionId = venta.ventaOperationId,
+                ItemsCount = venta.itemsReales.Count,
+                FormatoTicket = venta.formatoElegido,
+                ImprimirDespuesDeGenerar = venta.imprimir
+            });
+        }
+
+        /// <summary>
+        /// Merges the stock this session still holds with the lines saved in the pending-stock
+        /// file by a session that closed early. A product in both keeps the larger quantity, so
+        /// the same reservation is never given back twice; products that no longer exist are
+        /// dropped, because releasing them would fail the whole batch.
+        /// </summary>
+        internal static async Task<List<(int ProductoId, decimal Cantidad)>> ConsolidarStockPendienteAsync(
+            IDatabaseHelper dbHelper,
+            IEnumerable<(int ProductId, decimal Quantity)> itemsArchivo,
+            CancellationToken cancellationToken = default)
+        {
+            if (dbHelper == null) throw new ArgumentNullException(nameof(dbHelper));
+            var enMemoria = await ObtenerStockPendienteAsync(cancellationToken).ConfigureAwait(false);
+            var consolidado = enMemoria
+                .GroupBy(p => p.ProductoId)
+                .ToDictionary(g => g.Key, g => g.Sum(p => p.Cantidad));
+            foreach (var grupo in (itemsArchivo ?? Enumerable.Empty<(int ProductId, decimal Quantity)>())
+                         .Where(p => p.ProductId > 0 && p.Quantity > 0m)
+                         .GroupBy(p => p.ProductId))
+            {
+                var cantidadArchivo = PesoHelper.AjustarAPeso(grupo.Sum(p => p.Quantity));
+                consolidado[grupo.Key] = Math.Max(consolidado.GetValueOrDefault(grupo.Key), cantidadArchivo);
+            }
+
+            var resultado = new List<(int ProductoId, decimal Cantidad)>();
+            foreach (var (productoId, cantidad) in consolidado)
+            {
+                if (cantidad <= 0m) continue;
+                if (!await dbHelper.ExisteProductoAsync(productoId, cancellationToken).ConfigureAwait(false))
+                {
+                    AppLog.Advertencia("Ventas", "ConsolidarStockPendiente",
+                        "Se descartó stock pendiente de un producto que ya no existe.", "OMITIDO",
+                        entidad: "Producto", entidadId: productoId.ToString(CultureInfo.InvariantCulture));
+                    continue;
+                }
+                resultado.Add((productoId, PesoHelper.AjustarAPeso(cantidad)));
+            }
+
+            return resultado;
+        }
+
+        /// <summary>Registers cloud carts that an earlier session left reserved.</summary>
+        internal static void AddPendingCloudCartIds(IEnumerable<string> cartIds)
+        {
+            lock (_pendingCloudCartIdsArchivo)
+            {
+                foreach (var id in cartIds ?? Enumerable.Empty<string>())
+                {
+                    if (!string.IsNullOrWhiteSpace(id))
+                        _pendingCloudCartIdsArchivo.Add(id.Trim());
+                }
+            }
+        }
 
         /// <summary>
         /// Raising the quantity of a variant line beyond that variant's own stock spreads the
