@@ -266,6 +266,32 @@ namespace sistemaStock.Ventanas
             registro.netoGravUSD = Conv(registro.calculoIva.SubtotalNeto);
             registro.ivaUSD = Conv(registro.calculoIva.IvaTotal);
 
+            // La parte cobrada con Mercado Pago (lector Point o QR) se cobra antes de facturar y
+            // guardar, para no registrar una venta que el cliente no pagó.
+            if (dlg.UsaPagoPoint || dlg.UsaPagoQr)
+            {
+                var cobroMp = await CobrarConMercadoPagoAsync(venta, registro);
+                if (cobroMp.EsperandoEnSegundoPlano || (!cobroMp.Continuar && cobroMp.Incierto))
+                {
+                    // El stock queda con la operación del cobro pendiente, que registra la venta
+                    // o lo libera cuando se conoce el resultado.
+                    LimpiarVentaActual();
+                    Msg(string.IsNullOrWhiteSpace(cobroMp.Mensaje)
+                            ? "El cobro con Mercado Pago sigue en curso. La venta se registrará al confirmarse el pago."
+                            : cobroMp.Mensaje,
+                        "Mercado Pago", MessageBoxImage.Information);
+                    return;
+                }
+                if (!cobroMp.Continuar || !cobroMp.Aprobado)
+                {
+                    await venta.LiberarStockOperacionVentaAsync();
+                    venta.RestaurarVentaSnapshot();
+                    Msg(cobroMp.Mensaje, "Mercado Pago", MessageBoxImage.Warning);
+                    return;
+                }
+                venta.pointAprobado = true;
+            }
+
             if (venta.emitirFactura && !await EmitirFacturaVentaAsync(registro))
             {
                 await venta.LiberarStockOperacionVentaAsync();
@@ -316,6 +342,8 @@ namespace sistemaStock.Ventanas
                 await _dbHelper.CompleteVentaStockOperationAsync(venta.ventaOperationId, venta.ventaId);
                 venta.ventaStockOperationCompleted = true;
             }
+            if (venta.pointAprobado)
+                await MarcarPointPersistidoSeguroAsync(venta.pointOperacionId, venta.ventaId, _dbHelper);
             // La factura que no llegó a enviarse queda en cola con la venta ya guardada.
             if (venta.emitirFactura && registro.falloRedAfip && registro.afipReq != null)
                 await _dbHelper.EnqueueAfipRequestAsync(venta.ventaId, registro.afipReq with { VentaId = venta.ventaId });
@@ -381,9 +409,7 @@ namespace sistemaStock.Ventanas
                 0m,
                 0m,
                 0m,
-                calculo.TotalesPorAlicuota
-                    .Select(a => new AlicIva(MapearAlicuotaPorcentajeACodigoAfip(a.Alicuota), Conv(a.BaseNeta), Conv(a.Iva)))
-                    .ToList(),
+                ConstruirAlicuotasAfip(calculo),
                 venta.fechaVenta,
                 null,
                 null,
@@ -426,6 +452,104 @@ namespace sistemaStock.Ventanas
 
             MsgBoxAfipError(registro.afipResp.ErrorMsg, ventaGuardada: false);
             return false;
+        }
+
+        /// <summary>Las alícuotas de IVA de la venta en la moneda del comprobante.</summary>
+        private List<AlicIva> ConstruirAlicuotasAfip(IvaCalculationHelper.Resultado calculo)
+            => calculo.TotalesPorAlicuota
+                .Select(a => new AlicIva(MapearAlicuotaPorcentajeACodigoAfip(a.Alicuota), Conv(a.BaseNeta), Conv(a.Iva)))
+                .ToList();
+
+        /// <summary>
+        /// Cobra con Mercado Pago la parte de los pagos elegida con el lector Point o con QR. Antes
+        /// de enviar el cobro se guarda la fila durable con el borrador de la venta, para poder
+        /// registrarla o liberar su stock si el resultado llega más tarde.
+        /// </summary>
+        private async Task<PointCobroResultado> CobrarConMercadoPagoAsync(ConfirmacionVentaContexto venta, RegistroVentaContexto registro)
+        {
+            var dlg = venta.dlg;
+            bool esQr = dlg.UsaPagoQr;
+            decimal importe = CalcularPointPorcion(
+                dlg.PagosDetalle.Select(p => (p.Metodo, p.Monto)),
+                esQr ? ConfirmarVenta.MetodoPagoQr : ConfirmarVenta.MetodoPagoPoint);
+            string moneda = NormalizarMonedaParaPoint(SaleCurrency);
+            string? terminal;
+            if (esQr)
+            {
+                var config = MpQrLocalConfig.Load();
+                if (!config.ListoParaCobrar)
+                    return new PointCobroResultado { Continuar = false, Mensaje = "El cobro con QR de Mercado Pago no está configurado en esta caja." };
+                terminal = MpQrCheckoutRules.EncodeTarget(config.CajaExternalId!);
+            }
+            else
+            {
+                bool disponible;
+                (disponible, terminal) = await ResolverPointParaCobroAsync();
+                if (!disponible || string.IsNullOrWhiteSpace(terminal))
+                    return new PointCobroResultado { Continuar = false, Mensaje = "El lector Mercado Pago Point no está disponible para cobrar." };
+            }
+
+            string operationId = ConstruirPointOperationId(venta.esConversionRemito, venta.remitoEnConversion?.Id, venta.ventaOperationId, null);
+            string hashEconomico = CalcularPointDraftHashEconomico(
+                importe, moneda, terminal, registro.impTotalUSD, venta.metodoPago,
+                ConstruirMaterialItemsPoint(registro.itemRequestsParaInsert),
+                venta.sesionCajaActiva.Id.ToString(CultureInfo.InvariantCulture));
+            string hash = CalcularPointDraftHashCompleto(hashEconomico, ConstruirMaterialClientePoint(
+                venta.clienteVentaId, dlg.TipoDocReceptorAfipCodigo, dlg.NumeroDocumentoReceptorLong,
+                dlg.RazonSocialReceptor, dlg.CondIvaRecCodigo));
+            venta.pointOperacionId = operationId;
+            venta.pointHashAsociacion = hashEconomico;
+
+            var draft = ConstruirPointSaleDraft(
+                operationId, dlg, venta.esConversionRemito, venta.remitoEnConversion?.Id, venta.metodoPago,
+                venta.descuentoGlobalAplicado, venta.ticketId, venta.formatoElegido, venta.saldoAFavorAplicado,
+                venta.clienteVentaId, venta.sesionCajaActiva.Id, venta.sesionCajaActiva.SucursalId,
+                registro.impTotalUSD, registro.netoGravUSD, registro.ivaUSD, 0m, 0m, 0m,
+                ConstruirAlicuotasAfip(registro.calculoIva),
+                venta.tipoDocDb, venta.nroDocDb, venta.razonSocialDb, venta.condIvaDb, venta.domicilio,
+                dlg.TipoDocReceptorAfipCodigo, dlg.NumeroDocumentoReceptorLong, dlg.RazonSocialReceptor, dlg.CondIvaRecCodigo);
+            draft.Items = registro.itemRequestsParaInsert.ToList();
+            draft.ReceiptItems = venta.itemsOriginalesParaPdfYCliente.ToList();
+            draft.Receipt = PointReceiptSnapshot.Capture(venta.datosClienteParaPdf);
+            draft.Recargo = Conv(venta.recargoGlobalAplicado);
+            draft.ImprimirTicketCambio = dlg.ImprimirTicketCambio;
+            draft.PointTerminalId = esQr ? string.Empty : terminal;
+
+            var fila = new PointCheckoutDbRow
+            {
+                OperationId = operationId,
+                OriginId = venta.ventaOperationId,
+                Amount = importe,
+                Currency = moneda,
+                TerminalId = terminal,
+                DraftHash = hash,
+                DraftHashEconomico = hashEconomico,
+                SaleDraftJson = SerializarPointSaleDraft(draft)
+            };
+            bool insertada = await _dbHelper.TryInsertPointCheckoutAsync(fila);
+            var solicitud = new PointCobroSolicitud
+            {
+                Importe = importe,
+                FilaYaExistia = !insertada,
+                DraftHashPersistido = insertada ? null : (await _dbHelper.GetPointCheckoutAsync(operationId))?.DraftHash,
+                OperationId = operationId,
+                Moneda = moneda,
+                TerminalId = terminal,
+                DraftHash = hash
+            };
+            if (!esQr)
+                return await EjecutarCobroPointAsync(solicitud);
+
+            var resultado = await EjecutarCobroQrAsync(solicitud, async ct =>
+            {
+                // Una fila Point cerrada sin venta deja lugar a la fila del QR bajo la misma operación.
+                await _dbHelper.DiscardClosedPointChargeForQrAsync(operationId, ct);
+                await _dbHelper.TryInsertPointCheckoutAsync(fila, ct);
+            });
+            // El QR que sigue abierto se observa en segundo plano con su chip.
+            if (resultado.EsperandoEnSegundoPlano)
+                AsegurarObservadorQr(fila);
+            return resultado;
         }
 
         /// <summary>Encola el PDF del comprobante (fiscal o no) y su impresión.</summary>
