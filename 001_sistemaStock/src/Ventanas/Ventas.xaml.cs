@@ -344,11 +344,10 @@ namespace sistemaStock.Ventanas
             }
             if (venta.pointAprobado)
                 await MarcarPointPersistidoSeguroAsync(venta.pointOperacionId, venta.ventaId, _dbHelper);
-            // La factura que no llegó a enviarse queda en cola con la venta ya guardada.
-            if (venta.emitirFactura && registro.falloRedAfip && registro.afipReq != null)
+            // La factura que no llegó a enviarse queda en cola con la venta ya guardada (la
+            // conversión de un remito la encola al guardar).
+            if (venta.emitirFactura && registro.falloRedAfip && registro.afipReq != null && !venta.esConversionRemito)
                 await _dbHelper.EnqueueAfipRequestAsync(venta.ventaId, registro.afipReq with { VentaId = venta.ventaId });
-            if (venta.esConversionRemito)
-                CompletarContextoConversionRemito();
             if (nube)
             {
                 // La reserva quedó cerrada con la venta; el próximo carrito usa una nueva.
@@ -378,6 +377,11 @@ namespace sistemaStock.Ventanas
                     ["Factura"] = venta.emitirFactura ? "SI" : "NO"
                 });
             LimpiarVentaActual();
+            // La conversión de un remito termina con su venta: vuelven la moneda y el contexto
+            // que había antes de cargarlo, después de encolar el comprobante en la moneda de la
+            // venta.
+            if (venta.esConversionRemito)
+                CompletarContextoConversionRemito();
             EnqueueSnackbar($"Venta registrada. Ticket: {venta.ticketId}");
         }
 
