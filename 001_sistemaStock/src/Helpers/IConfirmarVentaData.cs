@@ -60,6 +60,12 @@ public interface IConfirmarVentaData
     string Vendedor => VendedorNombre;
 
     /// <summary>
+    /// Imagen PNG que se imprime al pie del ticket. Los orígenes de una venta no traen ninguna,
+    /// así que el ticket sale sin gráfico salvo que el origen la exponga.
+    /// </summary>
+    byte[]? GraficoTicket => null;
+
+    /// <summary>
     /// Pagos tal como se registraron: el vuelto sólo existe con un único pago en efectivo, y se
     /// descuenta de lo recibido para obtener el importe aplicado a la venta.
     /// </summary>
