@@ -144,29 +144,19 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            // Mientras dure el cobro nadie más cambia el carrito.
-            using var checkout = CheckoutGate.TryBeginCheckout();
-            if (checkout == null)
-                return;
-
             bool nube = CloudCartStockState.Supports(_dbHelper);
             var venta = new ConfirmacionVentaContexto
             {
                 control = this,
                 // En la nube la venta cierra la reserva del carrito con su mismo id.
                 ventaOperationId = nube ? _cloudCartStock.Id : VentaOperacionIdentidad.Nueva(),
-                carritoSnapshot = _carrito.ToList(),
                 clientePresupuestoSnapshot = _sharedClientePresupuesto,
                 descuentoSnapshot = _descuento,
-                itemsReales = itemsReales,
                 esConversionRemito = ConversionRemitoDirectaActiva,
                 remitoEnConversion = _remitoEnConversion,
                 sesionCajaActiva = sesionCaja,
-                descuentoGlobalAplicado = Math.Abs(_carrito.Where(EsItemDescuento).Sum(i => i.SubtotalConIva)),
-                recargoGlobalAplicado = _carrito.Where(EsItemRecargo).Sum(i => i.SubtotalConIva),
                 saldoAFavorAplicado = saldoAFavorArs,
-                mostrarVendedorEnComprobante = UserRoleHelper.DebeMostrarVendedorEnComprobante(App.CurrentUser?.Role),
-                itemsOriginalesParaPdfYCliente = itemsReales.Select(vm => vm.ToVentaItem()).ToList()
+                mostrarVendedorEnComprobante = UserRoleHelper.DebeMostrarVendedorEnComprobante(App.CurrentUser?.Role)
             };
 
             var dlg = new ConfirmarVenta(
@@ -193,7 +183,24 @@ namespace sistemaStock.Ventanas
             if (dlg.ShowDialog() != true)
                 return;
 
+            // Desde que se confirma hasta que termina el cobro nadie más cambia el carrito (la
+            // lista de precios elegida en la confirmación ya quedó aplicada).
+            using var checkout = CheckoutGate.TryBeginCheckout();
+            if (checkout == null)
+            {
+                Msg("El carrito se está actualizando. Volvé a cobrar en unos segundos.", "Cobrar", MessageBoxImage.Information);
+                return;
+            }
+
             venta.dlg = dlg;
+            // Los ítems y los importes se toman de nuevo con la lista de precios elegida.
+            itemsReales = _carrito.Where(vm => vm != null && !EsItemAjuste(vm)).ToList();
+            totalSinSaldoArs = GetCartAmountsArs().Sum();
+            venta.itemsReales = itemsReales;
+            venta.carritoSnapshot = _carrito.ToList();
+            venta.descuentoGlobalAplicado = Math.Abs(_carrito.Where(EsItemDescuento).Sum(i => i.SubtotalConIva));
+            venta.recargoGlobalAplicado = _carrito.Where(EsItemRecargo).Sum(i => i.SubtotalConIva);
+            venta.itemsOriginalesParaPdfYCliente = itemsReales.Select(vm => vm.ToVentaItem()).ToList();
             venta.fechaVenta = DateTime.Now;
             venta.metodoPago = dlg.MetodoPagoDb;
             venta.emitirFactura = dlg.EmitirFactura;
