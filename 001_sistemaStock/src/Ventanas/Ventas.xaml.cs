@@ -549,7 +549,29 @@ namespace sistemaStock.Ventanas
                 DraftHash = hash
             };
             if (!esQr)
-                return await EjecutarCobroPointAsync(solicitud);
+            {
+                var resultadoPoint = await EjecutarCobroPointAsync(solicitud);
+                // El cobro que todavía no se confirmó se sigue en segundo plano con su aviso, y la
+                // venta queda registrada o su stock liberado cuando llega el resultado.
+                if (resultadoPoint.EsperandoEnSegundoPlano
+                    && PointBackgroundRunner.TryOwnTerminal(terminal, out var terminalOwnership)
+                    && terminalOwnership != null)
+                {
+                    var (database, retention) = CartDatabaseSession.Retain(_dbHelper);
+                    string importeTexto = "$ " + importe.ToString("N2", CultureInfo.GetCultureInfo("es-AR"));
+                    var aviso = new PointEsperaWindow { Owner = Window.GetWindow(this) };
+                    aviso.Actualizar(importeTexto, "Esperando el pago. Podés continuar con otra venta.", "Terminal: " + terminal);
+                    aviso.CancelarSolicitado += (_, _) =>
+                    {
+                        aviso.MarcarCancelacionSolicitada();
+                        _ = SolicitarCancelacionPointSeguraAsync(operationId);
+                    };
+                    aviso.Show();
+                    SeguirCobroPointEnSegundoPlano(fila, database, PointIntegrationFactory.Coordinator, draft,
+                        UiReadContext.Capture(), null, retention, terminalOwnership, aviso, importeTexto, null);
+                }
+                return resultadoPoint;
+            }
 
             var resultado = await EjecutarCobroQrAsync(solicitud, async ct =>
             {
