@@ -301,9 +301,16 @@ namespace sistemaStock.Ventanas
 
             if (venta.emitirFactura && !await EmitirFacturaVentaAsync(registro))
             {
-                await venta.LiberarStockOperacionVentaAsync();
-                venta.RestaurarVentaSnapshot();
-                return;
+                if (!venta.pointAprobado)
+                {
+                    await venta.LiberarStockOperacionVentaAsync();
+                    venta.RestaurarVentaSnapshot();
+                    return;
+                }
+                // Ya cobrada con Mercado Pago, la venta se guarda igual y la factura rechazada
+                // queda en cola para revisarla antes de volver a emitirla.
+                registro.falloRedAfip = true;
+                registro.afipReq = registro.afipReq with { RequiereRevisionAntesDeReemitir = true };
             }
 
             try
@@ -393,9 +400,8 @@ namespace sistemaStock.Ventanas
         }
 
         /// <summary>
-        /// Pide el CAE antes de guardar la venta. Devuelve false si ARCA rechazó el comprobante
-        /// (la venta no se guarda); si no se pudo enviar, la venta se guarda y la factura queda
-        /// en cola para reintentarla.
+        /// Pide el CAE antes de guardar la venta. Devuelve false si ARCA rechazó el comprobante;
+        /// si no se pudo enviar, la venta se guarda y la factura queda en cola para reintentarla.
         /// </summary>
         private async Task<bool> EmitirFacturaVentaAsync(RegistroVentaContexto registro)
         {
@@ -461,7 +467,7 @@ namespace sistemaStock.Ventanas
                 return true;
             }
 
-            MsgBoxAfipError(registro.afipResp.ErrorMsg, ventaGuardada: false);
+            MsgBoxAfipError(registro.afipResp.ErrorMsg, ventaGuardada: venta.pointAprobado);
             return false;
         }
 
