@@ -326,6 +326,11 @@ namespace sistemaStock.Ventanas
                 if (verificada is not > 0)
                 {
                     _ventaResultadoIncierto = verificada == null;
+                    if (venta.pointAprobado)
+                    {
+                        DejarVentaCobradaParaRegistrar();
+                        return;
+                    }
                     await venta.LiberarStockOperacionVentaAsync();
                     venta.RestaurarVentaSnapshot();
                     Msg("No se pudo confirmar que la venta quedó registrada. Revisá el historial antes de volver a cobrar.",
@@ -338,6 +343,11 @@ namespace sistemaStock.Ventanas
             {
                 AppLog.Error("Ventas", "GuardarVenta", "No se pudo registrar la venta.", ex, "FALLA",
                     venta.ventaOperationId, entidad: "Venta");
+                if (venta.pointAprobado)
+                {
+                    DejarVentaCobradaParaRegistrar();
+                    return;
+                }
                 await venta.LiberarStockOperacionVentaAsync();
                 venta.RestaurarVentaSnapshot();
                 Msg(ContieneNotaCreditoYaUtilizada(ex)
@@ -397,6 +407,19 @@ namespace sistemaStock.Ventanas
             if (venta.esConversionRemito)
                 CompletarContextoConversionRemito();
             EnqueueSnackbar($"Venta registrada. Ticket: {venta.ticketId}");
+        }
+
+        /// <summary>
+        /// El cliente ya pagó con Mercado Pago pero la venta no se pudo guardar: el stock queda con
+        /// la operación del cobro y la venta se registra desde su borrador en los cobros
+        /// pendientes, así que el carrito se vacía para no cobrarla dos veces.
+        /// </summary>
+        private void DejarVentaCobradaParaRegistrar()
+        {
+            LimpiarVentaActual();
+            Msg("El pago con Mercado Pago quedó aprobado, pero la venta no se pudo guardar. " +
+                "No vuelvas a cobrar: se registrará desde los cobros pendientes de Mercado Pago.",
+                "Venta cobrada", MessageBoxImage.Warning, true);
         }
 
         /// <summary>
