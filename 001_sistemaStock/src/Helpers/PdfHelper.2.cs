@@ -2,6 +2,7 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using sistemaStock.Models;
+using sistemaStock.Services;
 using SkiaSharp;
 using System;
 using System.Collections.Concurrent;
@@ -319,7 +320,7 @@ public static partial class PdfHelper
                         TryAgregarLineasTexto(col, spec, asociadosClienteLineas);
                         // The observation is printed only when the client block was shown. The
                         // anonymous branch passes just the custom legend.
-                        TryAgregarNota(col, spec, notaMetadata?.LeyendaPersonalizada, notaMetadata?.Observacion);
+                        TryAgregarNota(col, spec, notaMetadata?.LeyendaPersonalizada, notaMetadata?.Observaciones);
                         if (mostrarVendedor)
                         {
                             col.Item().PaddingTop(Mm(1.5f))
@@ -469,6 +470,6 @@ public static partial class PdfHelper
         });
 
         // The document is written through SavePdfAtomic instead of directly to path.
-        SavePdfAtomic(doc, path);
+        SavePdfAtomic(doc.GeneratePdf(), path);
     }
 }

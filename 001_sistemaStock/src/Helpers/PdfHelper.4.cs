@@ -593,7 +593,7 @@ namespace sistemaStock.Helpers
                                        var docNro = !string.IsNullOrWhiteSpace(cfg.ReceptorDocNroAfip) ? cfg.ReceptorDocNroAfip.Trim() :
                                                     (!string.IsNullOrWhiteSpace(cfg.ClienteCuit) ? cfg.ClienteCuit.Trim() : null);
 
-                                       var tipoDocReceptor = cfg.TipoDocReceptorAfipCodigo;
+                                       int? tipoDocReceptor = cfg.TipoDocReceptorAfipCodigo > 0 ? cfg.TipoDocReceptorAfipCodigo : null;
                                        // When the document type is missing, it is guessed from the
                                        // length of the number without dashes: 11 digits means
                                        // CUIT, anything else means DNI.
@@ -644,7 +644,7 @@ namespace sistemaStock.Helpers
                                       ? it.Cantidad.ToString("0")        // sin decimales
                                       : it.Cantidad.ToString("0.00");    // con 2 decimales
                             
-                            col.Item().Text($"{qty,6}   {it.Nombre,-70} {CurrencyFormatter.Format((decimal)it.Total, moneda),14}\n {CurrencyFormatter.Format((decimal)it.PrecioVenta, moneda),14}")
+                            col.Item().Text($"{qty,6}   {it.Descripcion,-70} {CurrencyFormatter.Format((decimal)it.Total, moneda),14}\n {CurrencyFormatter.Format((decimal)it.PrecioVenta, moneda),14}")
                                .FontFamily("Lucida Console"); // monoespaciada
                         }
 
@@ -713,9 +713,9 @@ namespace sistemaStock.Helpers
                             cotizacion: tasa,
                             TipoDocReceptor: cfg.TipoDocReceptorAfipCodigo,
                             NroDocReceptor: ObtenerNroDocReceptor(cfg),
-                            codigoAutorizacion: afip.Token,
+                            codigoAutorizacion: afip.Cae?.ToString(),
                             moneda: moneda,
-                            tipoCodigoAutorizacion: string.IsNullOrWhiteSpace(afip.Token) ? null : "E");
+                            tipoCodigoAutorizacion: afip.Cae is > 0 ? "E" : null);
                     
 
                         col.Item().Row(row =>
@@ -743,9 +743,9 @@ namespace sistemaStock.Helpers
                                         // A4: autorizado an AFIP + CAE
                                         textcol.Item().Text("Comprobante autorizado");
                                         textcol.Item().Text("Esta Administración Federal no se responsabiliza por los datos ingresados en el detalle de la operación").FontSize(8);
-                                        textcol.Item().Text("CAE: " + (afip.Cae ?? "-"));
-                                        if (afip.CaeFchVto.HasValue)
-                                            textcol.Item().Text("Vto. CAE: " + afip.CaeFchVto.Value.ToString("dd/MM/yyyy"));
+                                        textcol.Item().Text("CAE: " + (afip.Cae?.ToString() ?? "-"));
+                                        if (afip.VtoCae.HasValue)
+                                            textcol.Item().Text("Vto. CAE: " + afip.VtoCae.Value.ToString("dd/MM/yyyy"));
                                     }
                                 });
 

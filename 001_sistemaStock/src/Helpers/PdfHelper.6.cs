@@ -8,7 +8,13 @@ namespace sistemaStock.Helpers
 {
     public static partial class PdfHelper
     {
-        private record Spec(float WidthMm, float HeightMm, float FontPt);
+        private record Spec(float WidthMm, float HeightMm, float FontPt)
+        {
+            /// <summary>
+            /// Page margin in points: 2 mm on every side; A4 callers replace it with their own.
+            /// </summary>
+            public float Margin => Mm(2);
+        }
 
         internal static string NormalizarCuit(string valor)
 {

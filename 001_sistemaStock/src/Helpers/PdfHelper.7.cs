@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -12,6 +13,53 @@ namespace sistemaStock.Helpers
     {
         private sealed partial class RemitoLayout
         {
+            /// <summary>Width of the barcode under the items on thermal rolls.</summary>
+            private const float ThermalBarcodeWidthMm = 44f;
+
+            public Remito remito;
+            public TicketFormato formato;
+            public float anchoMm;
+            public float altoMm;
+            public bool esA4;
+            public string fontFamily;
+            public float basePt;
+            public string? vendedorNombre;
+            public bool mostrarVendedor;
+            public List<(string Titulo, string Valor)> logisticas;
+            public bool tieneObservaciones;
+            public bool tieneLeyenda;
+
+            private static IContainer HeadCell(IContainer c) =>
+                c.Background(PdfColors.Grey.Lighten3).BorderBottom(1).PaddingVertical(3).PaddingHorizontal(2).DefaultTextStyle(t => t.SemiBold());
+
+            private static IContainer BodyCell(IContainer c) =>
+                c.BorderBottom(0.5f).BorderColor(PdfColors.Grey.Lighten2).PaddingVertical(2).PaddingHorizontal(2);
+
+            /// <summary>Item amount in the remito currency (converted for dollar remitos).</summary>
+            private string FormatearPrecio(decimal importe) =>
+                CurrencyFormatter.FormatDisplay(ImporteItemRemitoEnMoneda(importe, remito), remito.MonedaId, remito.MonedaSimbolo);
+
+            /// <summary>Header total in the remito currency (converted only for dollar remitos from a sale).</summary>
+            private string FormatearMonto(decimal importe) =>
+                CurrencyFormatter.FormatDisplay(ImporteCabeceraRemitoEnMoneda(importe, remito), remito.MonedaId, remito.MonedaSimbolo);
+
+            /// <summary>
+            /// CODE_128 barcode of the remito number with the number printed under it.
+            /// </summary>
+            private static class Barcode
+            {
+                internal static void RenderRemito(IContainer c, string numero)
+                {
+                    var imagen = TryGenerateBarcodeImage(numero, ThermalBarcodeWidthMm, 10f);
+                    c.Column(col =>
+                    {
+                        if (imagen != null)
+                            col.Item().AlignCenter().Width(Mm(imagen.WidthMm)).Image(imagen.Bytes).FitWidth();
+                        col.Item().AlignCenter().Text(numero ?? string.Empty).FontSize(7);
+                    });
+                }
+            }
+
             internal void ComponerPagina(PageDescriptor page)
             {
                 page.Size(Mm(anchoMm), Mm(altoMm));
@@ -272,7 +320,7 @@ namespace sistemaStock.Helpers
                             .PaddingVertical(4).PaddingHorizontal(3)
                             .AlignCenter()
                             .Text(remito.Leyenda!.Trim())
-                            .FontSize(Math.Max(1f, basePt - (formato == RemitoFormat.Ticket80mm ? 0.4f : 0.2f)))
+                            .FontSize(Math.Max(1f, basePt - (formato == TicketFormato.T80 ? 0.4f : 0.2f)))
                             .LineHeight(1.15f);
                     }
 

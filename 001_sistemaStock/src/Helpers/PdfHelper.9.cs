@@ -2,7 +2,6 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using sistemaStock.Models;
-using sistemaStock.Services.Afip;
 using System;
 using System.Collections.Generic;
 

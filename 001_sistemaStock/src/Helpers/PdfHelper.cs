@@ -560,10 +560,10 @@ namespace sistemaStock.Helpers
                             .FontSize(basePt + 3)
                             .Bold()
                             .AlignCenter();
-                        col.Item().Text(remito.FormatoNro).FontFamily(continuousFont).Bold().AlignCenter();
+                        col.Item().Text(remito.NumeroInterno).FontFamily(continuousFont).Bold().AlignCenter();
                         col.Item().Text(TraducirEstadoRemito(remito.Estado)).FontFamily(regularFont).FontSize(basePt - 1).AlignCenter();
                         col.Item().Text(remito.PlazoRenovacionVenta?.ToString("dd/MM/yyyy") is { } vigencia ? $"Vigencia hasta {vigencia}" : "Sin vigencia definida").FontFamily(boldFont).FontSize(basePt - 1).AlignCenter();
-                        col.Item().Text($"Fecha y hora: {remito.Fecha:dd/MM/yyyy HH:mm}").FontFamily(regularFont).FontSize(basePt - 1).AlignCenter();
+                        col.Item().Text($"Fecha y hora: {remito.FechaHora:dd/MM/yyyy HH:mm}").FontFamily(regularFont).FontSize(basePt - 1).AlignCenter();
                         col.Item().Text($"Vendedor: {(mostrarVendedor && !string.IsNullOrWhiteSpace(vendedorNombre) ? vendedorNombre.Trim() : "Sin datos")}")
                             .FontFamily(regularFont)
                             .FontSize(basePt - 1)
@@ -575,11 +575,11 @@ namespace sistemaStock.Helpers
                             {
                                 c.Item().Text(BuildTicketPocLine(remito.EmisorRazonSocial));
                                 c.Item().Text(BuildTicketPocLine(remito.EmisorDomicilio));
-                                var condIvaEmisor = FormatearCondicionIva(remito.EmisorCondicionIvaCodigo, remito.EmisorCondicionIvaDescripcion);
+                                var condIvaEmisor = FormatearCondicionIva(remito.EmisorCondicionIvaCodigo, remito.EmisorCondicionIva);
                                 if (MostrarDatosFiscales && !string.IsNullOrWhiteSpace(condIvaEmisor))
                                     c.Item().Text(BuildTicketPocLine(condIvaEmisor));
                                 if (PrintBranding.IsEnabled)
-                                    PrintBranding.Compose(c);
+                                    PrintBranding.Compose(c.Item(), esA4 ? 50f : formato == TicketFormato.T58 ? 32f : 40f);
                             });
 
 
@@ -588,14 +588,14 @@ namespace sistemaStock.Helpers
                             .Padding(6).Column(c =>
                             {
                                 c.Item().Text("Datos del Receptor:").Bold();
-                                c.Item().Text(BuildTicketPocLine($"Razón Social: {remito.ReceptorRazonSocial}"));
-                                c.Item().Text(BuildTicketPocLine($"Domicilio: {remito.ReceptorDomicilio}"));
+                                c.Item().Text(BuildTicketPocLine($"Razón Social: {remito.RazonSocialReceptor}"));
+                                c.Item().Text(BuildTicketPocLine($"Domicilio: {remito.DomicilioEntrega}"));
                                 if (MostrarDatosFiscales)
                                     c.Item().Text(BuildTicketPocLine($"CUIT: {remito.ReceptorDocumento}"));
                                 else
-                                    c.Item().Text(BuildTicketPocLine($"{DescribirDocumentoRemito(remito.ReceptorTipoDocCodigo)}: {remito.ReceptorDocumento}"));
+                                    c.Item().Text(BuildTicketPocLine($"{DescribirDocumentoRemito(remito.TipoDocReceptor)}: {remito.ReceptorDocumento}"));
 
-                                var leyendaN = MostrarDatosFiscales ? Constants.FiscalConfig.LegendNR : null;
+                                var leyendaN = MostrarDatosFiscales ? AfipReceptorValidacion.NombreCondicionIva(remito.ReceptorCondIvaCodigo) : null;
                                 if (MostrarDatosFiscales && remito.ReceptorCondIvaCodigo > 0 && !string.IsNullOrWhiteSpace(leyendaN))
                                 {
                                     c.Item().Text(BuildTicketPocLine($"Condición IVA receptor: {leyendaN}"));
@@ -605,7 +605,7 @@ namespace sistemaStock.Helpers
 
 
                         col.Item()
-                            .Text($"{DescribirTipoComprobante(remito.TipoComprobanteInterno)} {remito.FormatoNro}")
+                            .Text($"{DescribirTipoComprobante(remito.TipoComprobanteInterno)} {remito.NumeroInterno}")
                             .FontFamily(continuousFont)
                             .FontSize(basePt + 1)
                             .Bold();
@@ -633,11 +633,11 @@ namespace sistemaStock.Helpers
                         {
                             col.Item().Row(r =>
                             {
-                                r.RelativeItem().Text(TicketTextNormalizer.Normalize(it.Descripcion));
+                                r.RelativeItem().Text(TicketTextNormalizer.Normalize(it.DescripcionCompleta));
                                 if (remito.MostrarPrecios)
                                 {
                                     var importeItemMostrar = ImporteItemRemitoEnMoneda(it.Importe, remito);
-                                    r.ConstantItem(TicketLayoutMetrics.DetailValueColumnWidthMm).PaddingRight(TicketLayoutMetrics.DetailValueRightGapMm).AlignRight().Text(BuildTicketValueText(CurrencyFormatter.FormatDisplay(importeItemMostrar, remito.MonedaId, remito.MonedaSimbolo)));
+                                    r.ConstantItem(TicketLayoutMetrics.DetailValueColumnWidthMm, Unit.Millimetre).PaddingRight(TicketLayoutMetrics.DetailValueRightGapMm, Unit.Millimetre).AlignRight().Text(BuildTicketValueText(CurrencyFormatter.FormatDisplay(importeItemMostrar, remito.MonedaId, remito.MonedaSimbolo)));
                                 }
                             });
                             col.Item().Row(r =>
@@ -671,7 +671,7 @@ namespace sistemaStock.Helpers
 
                         if (remito.MostrarPrecios)
                         {
-                            var totalRemitoMostrar = ImporteCabeceraRemitoEnMoneda(remito.Total, remito);
+                            var totalRemitoMostrar = ImporteCabeceraRemitoEnMoneda(remito.TotalFinal, remito);
                             var desglose = BuildTicketTotalDesglose(remito.Subtotal, remito.IvaTotal, remito.Otros, totalRemitoMostrar, remito.MonedaId, remito.MonedaSimbolo);
                             col.Item().Text(BuildTicketPocLine(desglose.Desglose));
                             ComposeTicketTotalLabelValue(col, string.Empty, CurrencyFormatter.FormatDisplay(totalRemitoMostrar, remito.MonedaId, remito.MonedaSimbolo), basePt + 2);
@@ -712,6 +712,145 @@ namespace sistemaStock.Helpers
             if (string.IsNullOrWhiteSpace(item.UnidadMedida) || !item.VentaPorPeso)
                 return cantidad;
             return $"{cantidad} {item.UnidadMedida}";
+        }
+
+        /// <summary>
+        /// Title of an internal (non-fiscal) document kind: "R" is a remito; any other code prints
+        /// as a non-fiscal voucher.
+        /// </summary>
+        private static string DescribirTipoComprobante(string? tipoInterno) =>
+            (tipoInterno ?? string.Empty).Trim().ToUpperInvariant() switch
+            {
+                "R" => "REMITO",
+                _ => "COMPROBANTE NO FISCAL"
+            };
+
+        /// <summary>
+        /// The stored description wins; without one the AFIP code is turned into its name. Both
+        /// blank gives an empty string.
+        /// </summary>
+        private static string FormatearCondicionIva(int codigo, string? descripcion)
+        {
+            if (!string.IsNullOrWhiteSpace(descripcion))
+                return descripcion.Trim();
+            return AfipReceptorValidacion.NombreCondicionIva(codigo) ?? string.Empty;
+        }
+
+        private static string ResolveTicketRegularFont(TicketFormato formato) => GetTicketFontFamily(formato);
+
+        private static string ResolveTicketBoldFont(TicketFormato formato) => GetTicketFontFamily(formato);
+
+        /// <summary>
+        /// Numbers and document ids use a monospaced face so their digits line up on the roll.
+        /// </summary>
+        private static string ResolveTicketContinuousFont(TicketFormato formato) =>
+            formato == TicketFormato.A4 ? GetTicketFontFamily(formato) : "Lucida Console";
+
+        /// <summary>
+        /// Colour given as hex text ("#RRGGBB"); a missing '#' is added.
+        /// </summary>
+        private static string C(string hex) =>
+            hex.StartsWith('#') ? hex.ToUpperInvariant() : "#" + hex.ToUpperInvariant();
+
+        /// <summary>
+        /// One printable ticket line: thermal-safe characters and single spaces; null prints as an
+        /// empty line.
+        /// </summary>
+        private static string BuildTicketPocLine(string? texto) => TicketTextNormalizer.Normalize(texto);
+
+        /// <summary>
+        /// An amount printed in the value column: its spaces become non-breaking so the symbol
+        /// never wraps away from the number.
+        /// </summary>
+        private static string BuildTicketValueText(string valor) =>
+            TicketTextNormalizer.Normalize(valor).Replace(' ', '\u00A0');
+
+        /// <summary>
+        /// Breakdown line printed above the total: subtotal, VAT and other adjustments, each in
+        /// the document currency. Zero VAT or zero adjustments are left out of the line.
+        /// </summary>
+        private static (string Desglose, string TotalTexto) BuildTicketTotalDesglose(
+            decimal subtotal, decimal ivaTotal, decimal otros, decimal total, string? monedaId, string? simbolo)
+        {
+            var partes = new List<string> { $"Subtotal: {CurrencyFormatter.FormatDisplay(subtotal, monedaId, simbolo)}" };
+            if (ivaTotal != 0m)
+                partes.Add($"IVA: {CurrencyFormatter.FormatDisplay(ivaTotal, monedaId, simbolo)}");
+            if (otros != 0m)
+                partes.Add($"Otros: {CurrencyFormatter.FormatDisplay(otros, monedaId, simbolo)}");
+            return (string.Join(" · ", partes), CurrencyFormatter.FormatDisplay(total, monedaId, simbolo));
+        }
+
+        /// <summary>
+        /// The total row: label on the left (may be empty), the value right-aligned in bold.
+        /// </summary>
+        private static void ComposeTicketTotalLabelValue(ColumnDescriptor col, string etiqueta, string valor, float fontPt)
+        {
+            col.Item().Row(r =>
+            {
+                r.RelativeItem().Text(etiqueta ?? string.Empty).Bold().FontSize(fontPt);
+                r.AutoItem().AlignRight().Text(BuildTicketValueText(valor)).Bold().FontSize(fontPt);
+            });
+        }
+
+        /// <summary>
+        /// Adds the non-blank lines in a smaller size. Returns whether any line was added.
+        /// </summary>
+        private static bool TryAgregarLineasTexto(ColumnDescriptor col, Spec spec, IReadOnlyList<string>? lineas)
+        {
+            var visibles = (lineas ?? Array.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
+            foreach (var linea in visibles)
+                col.Item().Text(linea.Trim()).FontSize(spec.FontPt - 0.5f);
+            return visibles.Count > 0;
+        }
+
+        /// <summary>
+        /// Adds the custom legend and then the observation, each only when it has text. Returns
+        /// whether anything was added.
+        /// </summary>
+        private static bool TryAgregarNota(ColumnDescriptor col, Spec spec, string? leyenda, string? observacion = null)
+        {
+            var agregado = false;
+            if (!string.IsNullOrWhiteSpace(leyenda))
+            {
+                col.Item().PaddingTop(Mm(1)).Text(leyenda.Trim()).FontSize(spec.FontPt - 0.5f);
+                agregado = true;
+            }
+            if (!string.IsNullOrWhiteSpace(observacion))
+            {
+                col.Item().PaddingTop(Mm(1)).Text($"Observación: {observacion.Trim()}").FontSize(spec.FontPt - 0.5f);
+                agregado = true;
+            }
+            return agregado;
+        }
+
+        /// <summary>
+        /// Line amount after a percentage discount, rounded to 2 decimals; 0 % leaves price times
+        /// quantity.
+        /// </summary>
+        private static decimal PrecioConDescuento(decimal precioUnitario, decimal cantidad, decimal porcentajeDescuento) =>
+            Math.Round(precioUnitario * cantidad * (1m - porcentajeDescuento / 100m), 2, MidpointRounding.AwayFromZero);
+
+        private static bool EsDolar(string? moneda) => CurrencyFormatter.IsUsdCurrency(moneda);
+
+        /// <summary>
+        /// Name printed under the ticket heading: the configured business name, blank when unset.
+        /// </summary>
+        private static string ObtenerNombreSistema() => (Settings.Default.BusinessName ?? string.Empty).Trim();
+
+        /// <summary>
+        /// Closing message of non-fiscal tickets: the configured legend for non-fiscal documents.
+        /// </summary>
+        internal static string ObtenerMensajeTicket() => (Settings.Default.NotasNoFiscalesLeyenda ?? string.Empty).Trim();
+
+        /// <summary>
+        /// Receptor document number for the fiscal QR: the typed number when positive, otherwise
+        /// the digits of the document text; null when neither gives a number.
+        /// </summary>
+        private static long? ObtenerNroDocReceptor(IConfirmarVentaData cfg)
+        {
+            if (cfg.NumeroDocumentoReceptorLong > 0)
+                return cfg.NumeroDocumentoReceptorLong;
+            return ParseCuitQr(cfg.NroDocReceptor);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace sistemaStock.Models;
 
@@ -98,6 +99,37 @@ public class Remito
 
     // Items
     public List<RemitoItem> Items { get; set; } = new();
+
+    // Impresión en ticket
+    /// <summary>
+    /// Internal document kind printed as the ticket title: "R" (remito, non-fiscal).
+    /// </summary>
+    public string TipoComprobanteInterno => "R";
+
+    /// <summary>
+    /// Date up to which the remito can still be turned into a sale; null when it has no limit.
+    /// </summary>
+    public System.DateTime? PlazoRenovacionVenta { get; set; }
+
+    /// <summary>
+    /// Symbol for amounts in a foreign currency (US$ for dollars); null for the local currency,
+    /// whose symbol comes from the culture.
+    /// </summary>
+    public string? MonedaSimbolo => sistemaStock.Helpers.CurrencyFormatter.IsUsdCurrency(MonedaId) ? "US$" : null;
+
+    /// <summary>VAT of all items (sum of each item's MontoIvaItem).</summary>
+    public decimal IvaTotal => Items.Sum(i => i.MontoIvaItem);
+
+    /// <summary>Adjustments besides the items: surcharge minus discount.</summary>
+    public decimal Otros => Recargo - Descuento;
+
+    /// <summary>AFIP code of the issuer's VAT condition, 0 when the text is not a known one.</summary>
+    public int EmisorCondicionIvaCodigo =>
+        sistemaStock.Helpers.AfipReceptorValidacion.CodigoCondicionIva(EmisorCondicionIva?.Trim() ?? string.Empty);
+
+    /// <summary>AFIP code of the receptor's VAT condition, 0 when the text is not a known one.</summary>
+    public int ReceptorCondIvaCodigo =>
+        sistemaStock.Helpers.AfipReceptorValidacion.CodigoCondicionIva(CondicionIvaReceptor?.Trim() ?? string.Empty);
 }
 
 /// <summary>

@@ -280,6 +280,11 @@ namespace sistemaStock.Models
         /// </summary>
         public decimal Total => PrecioVenta > 0 ? PrecioVenta * Cantidad : Importe;
         public decimal AlicuotaIva { get; set; }
+        /// <summary>
+        /// Line discount in percent applied on top of PrecioVenta when the ticket prints the unit
+        /// price; 0 when PrecioVenta is already the final price.
+        /// </summary>
+        public decimal PorcentajeDescuento { get; set; }
         public decimal? IvaGestionPorcentaje { get; set; }
         public DateTime FechaVenta { get; set; }
         public string? NumeroInterno { get; set; }
