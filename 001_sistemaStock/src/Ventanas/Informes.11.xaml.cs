@@ -241,7 +241,7 @@ namespace sistemaStock.Ventanas
             try
             {
                 RestablecerFiltrosHistorial(desde, DateTime.Today);
-                SincronizarFiltroComprobantesConProblema(soloAfip: true);
+                SincronizarFiltroComprobantesConProblema(activo: true);
             }
             finally
             {

@@ -604,9 +604,9 @@ namespace sistemaStock.Ventanas
 
             if (it.EsRemito)
             {
-                // Remitos bypass the row's format combo and always use this remito path with the
-                // 58 mm ticket not forced.
-                await GenerarYSalirRemitoPdfAsync(btn, it, forzarTicket58: false);
+                // Remitos bypass the sale PDF path and go through the remito path, which opens the
+                // PDF without printing it.
+                await GenerarYSalirRemitoPdfAsync(btn, it, imprimir: false);
                 return;
             }
 

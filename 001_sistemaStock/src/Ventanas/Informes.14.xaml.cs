@@ -63,8 +63,8 @@ namespace sistemaStock.Ventanas
                 "Revisá o corregí el email antes de enviar la nota.",
                 emailActual,
                 emailActual,
-                clienteAsociado: cliente != null,
-                mostrarAviso: false);
+                mostrarGuardar: cliente != null,
+                guardarPorDefecto: false);
             if (string.IsNullOrWhiteSpace(email)) return;
             email = email.Trim();
             if (!EmailValido(email))
@@ -80,7 +80,7 @@ namespace sistemaStock.Ventanas
                 try
                 {
                     cliente.Email = email;
-                    await _dbHelper.SaveClienteAsync(cliente, sincronizar: true);
+                    await _dbHelper.SaveClienteAsync(cliente, isUpdate: true);
                 }
                 catch (Exception)
                 {
@@ -461,8 +461,7 @@ namespace sistemaStock.Ventanas
                 // sale is left as is.
                 await DescartarPendienteFiscalAsync(
                     item,
-                    $"Misma venta que la {ocupante}: descartado desde Historial",
-                    advertirInciertoLocal: false);
+                    $"Misma venta que la {ocupante}: descartado desde Historial");
             }
             else if (opcion == 1)
             {

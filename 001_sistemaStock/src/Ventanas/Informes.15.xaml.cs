@@ -273,9 +273,9 @@ namespace sistemaStock.Ventanas
                 }
             }
 
-            // The emitted PDF is required; the result path replaces the note path because
-            // regeneration may produce a file other than the one chosen above.
-            var ensureResult = await NotaPdfRegenerator.EnsurePdfAsync(nota, formato, requireEmittedPdf: true, _dbHelper, cancellationToken);
+            // The PDF is regenerated in the chosen format; the result path replaces the note path
+            // because regeneration may produce a file other than the one chosen above.
+            var ensureResult = await NotaPdfRegenerator.EnsurePdfAsync(nota, formato, forceRegenerate: true, _dbHelper, cancellationToken);
             if (!ensureResult.Success || string.IsNullOrWhiteSpace(ensureResult.PdfPath))
                 throw new InvalidOperationException(ensureResult.ErrorMessage ?? "No se pudo regenerar el PDF de la nota.");
 

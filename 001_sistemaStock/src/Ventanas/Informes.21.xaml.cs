@@ -35,7 +35,6 @@ using QRCoder;
 using SkiaSharp;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Services.Print;
 using sistemaStock.Ventanas.Exportacion;
 using Microsoft.Win32;
 using System.Security.Cryptography.X509Certificates;

@@ -143,8 +143,8 @@ namespace sistemaStock.Ventanas
                 var pageSize = HistorialPageSize;
                 var querySw = Stopwatch.StartNew();
                 var page = await UiReadScheduler.RunAsync(
-                        () => _services.AppServices.HistorialReadService.GetPageAsync(
-                            queryActual, pageSize, historyCards.PageQueryLimit, token),
+                        () => ReadHistorialPageAsync(
+                            _dbHelper, queryActual, pageSize, anchor, before, token),
                         "Historial.Pagina", token, readMeasurement)
                     .ConfigureAwait(true);
                 tQuery = querySw.ElapsedMilliseconds;
@@ -219,7 +219,7 @@ namespace sistemaStock.Ventanas
                 {
                     ActualizarOpcionesVendedor();
                     if (txtCliente.SearchProvider is null)
-                        txtCliente.SearchProvider = (q, ct) => _services.AppServices.HistorialReadService.SearchClientsAsync(q, 20, ct);
+                        txtCliente.SearchProvider = new HistorialLoadScope { owner = this, token = token }.SearchClientesAsync;
                     foreach (var column in dgHistorialVentas.Columns)
                     {
                         column.SortDirection = DataGridLayoutBehavior.GetColumnLayoutKey(column) == queryActual.SortKey
@@ -365,7 +365,7 @@ namespace sistemaStock.Ventanas
                     Descending = _sinVentasDescending
                 };
                 var page = await UiReadScheduler.RunAsync(
-                    () => _services.AppServices.ListReadService.GetUnsoldProductsAsync(
+                    () => _dbHelper.GetProductosSinVentasPageAsync(
                         query, cts.Token),
                     "Rotacion.SinVentas", cts.Token).ConfigureAwait(true);
 

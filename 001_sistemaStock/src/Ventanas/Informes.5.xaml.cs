@@ -529,7 +529,7 @@ namespace sistemaStock.Ventanas
             // up with its bar.
             RotacionInmovilizadoLabels = items
                 .Take(12)
-                .Select(item => WrapLabel(FormatearProductoConVariantes(item.Articulo, item.Marca, null, null, incluirId: true), 18))
+                .Select(item => WrapLabel(FormatearProductoConVariantes(item.Articulo, item.Marca, null, null, incluirMarcaSiSimple: true), 18))
                 .ToList();
             RotacionInmovilizadoSeries.Clear();
             RotacionInmovilizadoSeries.Add(new ColumnSeries

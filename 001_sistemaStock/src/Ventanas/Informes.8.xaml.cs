@@ -173,7 +173,7 @@ namespace sistemaStock.Ventanas
                     // profit-less run can be told apart from a label not yet resolved.
                     _etiquetaBaseResuelta = gananciaActual != null;
 
-                    TopVendidosLabels = topV.Select(x => WrapLabel(FormatearProductoConVariantes(x.Articulo, x.Marca, x.Talle, x.Color, preferirInterno: false), 18)).ToList();
+                    TopVendidosLabels = topV.Select(x => WrapLabel(FormatearProductoConVariantes(x.Articulo, x.Marca, x.Talle, x.Color, incluirMarcaSiSimple: false), 18)).ToList();
                     TopVendidosSeries.Clear();
                     TopVendidosSeries.Add(new ColumnSeries
                     {

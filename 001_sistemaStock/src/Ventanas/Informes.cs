@@ -427,9 +427,10 @@ namespace sistemaStock.Ventanas
             cmbMetodoPagoHistorial.Items.Clear();
             cmbMetodoPagoHistorial.Items.Add("Todos");
 
-            // ensureDefaultMethods asks the helper to include the default methods even when
-            // settings hold none.
-            var metodos = Helpers.PaymentMethodsSettingsHelper.LoadPaymentMethods(ensureDefaultMethods: true);
+            // includePoint keeps the integrated methods (Point, QR) in the filter, since past sales
+            // may have used them; the helper itself falls back to the defaults when settings hold
+            // none.
+            var metodos = Helpers.PaymentMethodsSettingsHelper.LoadPaymentMethods(includePoint: true);
             foreach (var metodo in metodos)
             {
                 cmbMetodoPagoHistorial.Items.Add(metodo);

@@ -530,44 +530,16 @@ namespace sistemaStock.Ventanas
         }
 
         /// <summary>
-        /// The whole period is read before filtering, and rows whose origin sync id differs from
-        /// their own are kept only if they still match the filter scope and amounts.
+        /// The whole period is read, every row is checked against the filter and the rows come
+        /// back in the query's order. With cloud offline mode on, the read goes through its
+        /// runtime so the local mirror answers while the server is away.
         /// </summary>
         private async Task<List<VentaHistorialItem>> ReadHistorialExportAsync(
             HistorialQuery query, CancellationToken token = default)
         {
             var context = UiReadContext.Capture();
-            return await UiReadScheduler.RunAsync(async () =>
-            {
-                var parsedEvents = new List<HistorialRowParsed>();
-                var snapshot = await DocumentOriginScope.Bind(_dbHelper).VisitHistorialAsync(
-                    query.Desde, query.Hasta,
-                    (row, amounts) => parsedEvents.Add(
-                        new HistorialRowParsed(row, amounts.IngresoTotalReal,
-                            amounts.TotalEnBaseVenta, amounts.IngresoBaseCalculado)),
-                    query.Snapshot, query.Sources, token);
-                token.ThrowIfCancellationRequested();
-                var rows = new List<VentaHistorialItem>();
-                foreach (var parsed in parsedEvents)
-                {
-                    token.ThrowIfCancellationRequested();
-                    var item = CreateHistorialItem(
-                        parsed.Row, parsed.IngresoTotalReal,
-                        parsed.IngresoBaseCalculado ? parsed.TotalEnBaseVenta : null);
-                    item.CaptureOriginFrom(snapshot);
-                    if (!string.Equals(item.OriginOfflineSyncId, item.OfflineSyncId,
-                            StringComparison.OrdinalIgnoreCase)
-                        && !HistoryScopeMatcher.Same(query.Filter, parsed.Row,
-                            amounts: item.IngresoTotalReal,
-                            displayTotal: ParseCurrency(
-                                TotalDisplayConverter.GetTotalTextForBaseDisplay(
-                                    item, query.Filter.Moneda)),
-                            cancellationToken: token))
-                        continue;
-                    rows.Add(item);
-                }
-                return rows;
-            }, "Historial.Exportacion", token);
+            var lectura = new atv { tio = this, token = token, query = query, context = context };
+            return await UiReadScheduler.RunAsync(lectura.ReadHistorialAsync, "Historial.Exportacion", token);
         }
     }
 }
