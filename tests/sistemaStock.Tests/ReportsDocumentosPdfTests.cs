@@ -1,0 +1,132 @@
+using System.Reflection;
+using System.Text;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
+using PdfSharp.Pdf.IO;
+using sistemaStock.Helpers;
+using sistemaStock.Models;
+using Xunit;
+
+namespace sistemaStock.Tests;
+
+/// <summary>
+/// Comprobante no fiscal y remito en ticket de 80 mm, hechos por PdfHelper y leídos de vuelta.
+/// </summary>
+public class ReportsDocumentosPdfTests
+{
+    private static string LeerTexto(string path)
+    {
+        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        var texto = new StringBuilder();
+        foreach (var page in doc.Pages)
+            foreach (var op in ContentReader.ReadContent(page).OfType<COperator>().Where(o => o.OpCode.Name == "Tj"))
+                texto.Append(((CString)op.Operands[0]).Value).Append(' ');
+        return texto.ToString().Replace('\u00A0', ' ');
+    }
+
+    /// <summary>
+    /// Datos de la venta como los da la pantalla de confirmación: cada propiedad pedida sale del
+    /// diccionario, y la que no está, vacía (texto "", número 0, lista sin elementos).
+    /// </summary>
+    public class DatosVenta : DispatchProxy
+    {
+        internal Dictionary<string, object> Valores = new();
+
+        public static IConfirmarVentaData Crear(Dictionary<string, object> valores)
+        {
+            var datos = Create<IConfirmarVentaData, DatosVenta>();
+            ((DatosVenta)(object)datos).Valores = valores;
+            return datos;
+        }
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args)
+        {
+            var nombre = targetMethod.Name.StartsWith("get_") ? targetMethod.Name[4..] : targetMethod.Name;
+            if (Valores.TryGetValue(nombre, out var valor))
+                return valor;
+            var tipo = targetMethod.ReturnType;
+            if (tipo == typeof(void)) return null;
+            if (tipo == typeof(string)) return string.Empty;
+            if (tipo.IsValueType) return Activator.CreateInstance(tipo);
+            if (tipo.IsArray) return Array.CreateInstance(tipo.GetElementType()!, 0);
+            if (tipo.IsInterface && tipo.IsGenericType)
+                return Array.CreateInstance(tipo.GetGenericArguments()[0], 0);
+            return tipo.GetConstructor(Type.EmptyTypes) is not null ? Activator.CreateInstance(tipo) : null;
+        }
+    }
+
+    [Fact]
+    public void ComprobanteNoFiscal_Ticket80_LeidoDeVuelta_TraeNumeroItemsYTotal()
+    {
+        var items = new List<VentaItem>
+        {
+            new() { Articulo = "Yerba", Cantidad = 2m, PrecioVenta = 500m },
+            new() { Articulo = "Azucar", Cantidad = 1m, PrecioVenta = 300m }
+        };
+        var datos = DatosVenta.Crear(new Dictionary<string, object>
+        {
+            ["TipoCbte"] = "X",
+            ["MetodoPago"] = "Efectivo",
+            ["TipoDocReceptorAfipCodigo"] = 99
+        });
+        var path = Path.Combine(Path.GetTempPath(), $"ticket-nf-{Guid.NewGuid():N}.pdf");
+        try
+        {
+            PdfHelper.GenerarNoFiscal(items, datos, 1300m, path, PdfHelper.TicketFormato.T80, "0001-00000042",
+                "ARS", 1m, 0m, 0m, fechaEmision: new DateTime(2026, 5, 2, 9, 30, 0));
+
+            var texto = LeerTexto(path);
+            Assert.Contains("TICKET 0001-00000042", texto);
+            Assert.Contains("Yerba", texto);
+            Assert.Contains("Azucar", texto);
+            // El TOTAL es la suma de las líneas: 2 × 500 + 300.
+            var total = texto[texto.IndexOf("TOTAL", StringComparison.Ordinal)..];
+            Assert.Contains(CurrencyFormatter.Format(1300m, "ARS").Replace('\u00A0', ' '), total);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void Remito_Ticket80_LeidoDeVuelta_TraeNumeroReceptorItemsYTotal()
+    {
+        var remito = new Remito
+        {
+            NumeroInterno = "R-000123",
+            FechaHora = new DateTime(2026, 5, 3, 11, 0, 0),
+            RazonSocialReceptor = "Ferreteria Sur",
+            MostrarPrecios = true,
+            Subtotal = 900m,
+            TotalFinal = 900m,
+            Items = new()
+            {
+                new RemitoItem { Articulo = "Tornillos", Cantidad = 3m, PrecioUnitario = 300m, Importe = 900m }
+            }
+        };
+        var path = Path.Combine(Path.GetTempPath(), $"remito-{Guid.NewGuid():N}.pdf");
+        try
+        {
+            PdfHelper.GenerarRemito(remito, path, PdfHelper.TicketFormato.T80);
+
+            var texto = LeerTexto(path);
+            Assert.Contains("REMITO", texto);
+            Assert.Contains("R-000123", texto);
+            Assert.Contains("Ferreteria Sur", texto);
+            Assert.Contains("Tornillos", texto);
+            Assert.Contains(CurrencyFormatter.Format(900m, "ARS").Replace('\u00A0', ' '), texto);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void Remito_SinPath_SeRechaza()
+    {
+        Assert.Throws<ArgumentException>(() =>
+            PdfHelper.GenerarRemito(new Remito(), " ", PdfHelper.TicketFormato.T58));
+    }
+}
