@@ -105,6 +105,7 @@ public class ReportsDocumentosPdfTests
                 new RemitoItem { Articulo = "Tornillos", Cantidad = 3m, PrecioUnitario = 300m, Importe = 900m }
             }
         };
+        sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
         var path = Path.Combine(Path.GetTempPath(), $"remito-{Guid.NewGuid():N}.pdf");
         try
         {
