@@ -10,7 +10,8 @@ using Xunit;
 namespace sistemaStock.Tests;
 
 /// <summary>
-/// Comprobante no fiscal y remito en ticket de 80 mm, hechos por PdfHelper y leídos de vuelta.
+/// Comprobante no fiscal, factura B y remito en ticket de 80 mm, hechos por PdfHelper y leídos de
+/// vuelta.
 /// </summary>
 public class ReportsDocumentosPdfTests
 {
@@ -82,6 +83,51 @@ public class ReportsDocumentosPdfTests
             // El TOTAL es la suma de las líneas: 2 × 500 + 300.
             var total = texto[texto.IndexOf("TOTAL", StringComparison.Ordinal)..];
             Assert.Contains(CurrencyFormatter.Format(1300m, "ARS").Replace('\u00A0', ' '), total);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void FacturaB_Ticket80_LeidoDeVuelta_TraeNumeroFiscalItemsYTotal()
+    {
+        sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
+        // El logo de ARCA que el programa instala junto al ejecutable.
+        var logo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Imagenes", "arca-logo.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(logo)!);
+        if (!File.Exists(logo))
+            File.WriteAllBytes(logo, new QRCoder.PngByteQRCode(new QRCoder.QRCodeGenerator().CreateQrCode("ARCA", QRCoder.QRCodeGenerator.ECCLevel.L)).GetGraphic(2));
+
+        var items = new List<VentaItem>
+        {
+            new() { Articulo = "Yerba", Cantidad = 2m, PrecioVenta = 500m, AlicuotaIva = 21m },
+            new() { Articulo = "Azucar", Cantidad = 1m, PrecioVenta = 300m, AlicuotaIva = 21m }
+        };
+        var datos = DatosVenta.Crear(new Dictionary<string, object>
+        {
+            ["TipoCbte"] = "B",
+            ["MetodoPago"] = "Efectivo",
+            ["TipoDocReceptorAfipCodigo"] = 99,
+            ["CondIvaRecCodigo"] = 5,
+            ["EmisorCuit"] = "20123456786",
+            ["PuntoVentaAfip"] = 3
+        });
+        var afip = new AfipFacturaResponse(true, string.Empty, 42, 74123456789012, new DateTime(2026, 5, 12), "A");
+        var path = Path.Combine(Path.GetTempPath(), $"factura-b-{Guid.NewGuid():N}.pdf");
+        try
+        {
+            PdfHelper.GenerarFiscal(items, afip, datos, 1300m, path, PdfHelper.TicketFormato.T80, PdfHelper.TipoCbte.B,
+                "ARS", 1m, 0m, 0m, fechaEmision: new DateTime(2026, 5, 2, 9, 30, 0));
+
+            var texto = LeerTexto(path);
+            Assert.Contains("42", texto[texto.IndexOf("NRO:", StringComparison.Ordinal)..]);
+            Assert.Contains("Yerba", texto);
+            Assert.Contains("Azucar", texto);
+            // El TOTAL es la suma de las líneas con IVA incluido: 2 × 500 + 300.
+            var total = texto[texto.IndexOf("TOTAL:", StringComparison.Ordinal)..];
+            Assert.Contains(1300m.ToString("0.00"), total);
         }
         finally
         {

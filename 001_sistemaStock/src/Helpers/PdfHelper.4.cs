@@ -463,7 +463,7 @@ namespace sistemaStock.Helpers
                     // grow instead of splitting into pages.
                     if (formato != TicketFormato.A4)
                     {
-                        p.ContinuousSize(spec.WidthMm);
+                        p.ContinuousSize(spec.WidthMm, Unit.Millimetre);
                     }
                     p.Margin(spec.Margin);
                     p.DefaultTextStyle(t => t.FontSize(spec.FontPt).SemiBold());
