@@ -629,6 +629,18 @@ public sealed class CardGridHost : Grid
         UpdateToolbar();
     }
 
+    /// <summary>
+    /// Vuelve a armar las tarjetas con las filas que la tabla tiene ahora, en su orden. En modo
+    /// Tabla no hace nada; con una edición pendiente que no se puede confirmar, tampoco.
+    /// </summary>
+    public void RebuildFromOrderedRows()
+    {
+        if (_table == null || !_cards) return;
+        if (!_table.CommitEdit(DataGridEditingUnit.Row, true)) return;
+        _table.Items.Refresh();
+        UpdateToolbar();
+    }
+
     private static ToggleButton CreateModeButton(PackIconKind icon, string name)
     {
         var button = new ToggleButton

@@ -530,33 +530,33 @@ namespace sistemaStock.Ventanas
             tileVentas.Mostrar(
                 totales.Ventas.ToCurrencyClean(cultura),
                 GananciasPresentacion.Chips(reporte, GananciasMetrica.Ventas, cultura),
-                account: true, danger: false, aclaracion);
+                direccionConColor: true, valorNegativo: false, aclaracion);
             tileCosto.Mostrar(
                 totales.Costo.ToCurrencyClean(cultura),
                 GananciasPresentacion.Chips(reporte, GananciasMetrica.Costo, cultura),
-                account: false, danger: false,
-                aclaracion: "El costo que tenía cada producto el día que lo vendiste, por la " +
+                direccionConColor: false, valorNegativo: false,
+                comoSeCalcula: "El costo que tenía cada producto el día que lo vendiste, por la " +
                             "cantidad. Si te devuelven mercadería que vuelve al stock, su " +
                             "costo se descuenta.");
             tileGanancia.Mostrar(
                 totales.Ganancia.ToCurrencyClean(cultura),
                 GananciasPresentacion.Chips(reporte, GananciasMetrica.Ganancia, cultura),
-                account: true, danger: totales.Ganancia < 0,
-                aclaracion: "Lo que vendiste menos lo que te costó. Lo vendido sin costo cargado " +
+                direccionConColor: true, valorNegativo: totales.Ganancia < 0,
+                comoSeCalcula: "Lo que vendiste menos lo que te costó. Lo vendido sin costo cargado " +
                             "no cuenta.");
             tileMargen.Mostrar(
                 GananciasPresentacion.Porcentaje(totales.Margen, cultura),
                 GananciasPresentacion.Chips(reporte, GananciasMetrica.Margen, cultura),
-                account: true, danger: totales.Margen < 0,
-                aclaracion: "Qué parte de cada peso vendido te queda de ganancia.");
+                direccionConColor: true, valorNegativo: totales.Margen < 0,
+                comoSeCalcula: "Qué parte de cada peso vendido te queda de ganancia.");
             tileUnidades.Mostrar(
                 GananciasPresentacion.Cantidad(totales.Unidades, cultura),
                 GananciasPresentacion.Chips(reporte, GananciasMetrica.Unidades, cultura),
-                account: true, danger: false);
+                direccionConColor: true, valorNegativo: false);
             tileCantidadVentas.Mostrar(
                 totales.CantidadVentas.ToString("N0", cultura),
                 GananciasPresentacion.Chips(reporte, GananciasMetrica.CantidadVentas, cultura),
-                account: true, danger: false);
+                direccionConColor: true, valorNegativo: false);
             PonerLinea(tbFrase, GananciasPresentacion.FraseComparacion(reporte), margenSuperior: 4);
 
             // The list of products without cost is set here too, before the lookup that reads its

@@ -33,7 +33,7 @@ namespace sistemaStock.Ventanas.Ganancias
         /// <summary>Llena la tarjeta para la métrica que le toca: el valor, los chips pintados según su tendencia y, si hay
         /// texto, la explicación detrás del botón — colapsada, que se abre al tocarlo.</summary>
         internal void Mostrar(
-            string valor, GananciasMetricaChips chips, bool direccionConColor, bool valorNegativo, string? comoSeCalcula)
+            string valor, GananciasMetricaChips chips, bool direccionConColor, bool valorNegativo, string? comoSeCalcula = null)
         {
             tbValor.Text = valor;
 
