@@ -4,6 +4,7 @@ using LiveCharts;
 using LiveCharts.Wpf;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using sistemaStock.Helpers;
 using sistemaStock.Models;
 using System;
 using System.Collections.Generic;
