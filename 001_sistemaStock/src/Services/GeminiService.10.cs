@@ -286,11 +286,11 @@ public partial class GeminiService : IGeminiService
         {
             if (totalPeso > 0 && totalUnidades > 0)
             {
-                respuesta.AppendLine($"Stock total encontrado: {totalUnidades} unidades y {PesoHelper.Format(totalPeso, conPesoTexto: true, sinDecimalesX: true)}.");
+                respuesta.AppendLine($"Stock total encontrado: {totalUnidades} unidades y {PesoHelper.Format(totalPeso, ventaPorPeso: true)}.");
             }
             else if (totalPeso > 0)
             {
-                respuesta.AppendLine($"Stock total encontrado: {PesoHelper.Format(totalPeso, conPesoTexto: true, sinDecimalesX: true)}.");
+                respuesta.AppendLine($"Stock total encontrado: {PesoHelper.Format(totalPeso, ventaPorPeso: true)}.");
             }
             else
             {

@@ -14,21 +14,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using sistemaStock;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Services.AI;
-using sistemaStock.Services.AI.Execution;
-using sistemaStock.Services.AI.Intents;
-using GeminiExt = sistemaStock.Services.AI.GeminiServiceExtensions;
-using sistemaStock.Services.AI.Sql;
-using AiExecutionOptions = sistemaStock.Services.AI.Execution.AiExecutionOptions;
-using AiExecutionResult = sistemaStock.Services.AI.Execution.AiExecutionResult;
 using System.Data;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
 using MySqlConnector;
-using sistemaStock.Services.AI.Models;
 
 
 namespace sistemaStock.Services
@@ -326,7 +317,7 @@ namespace sistemaStock.Services
         private static string FormatearCantidad(decimal cantidad, bool ventaPorPeso)
         {
             bool mostrarComoPeso = ventaPorPeso && !Settings.Default.ModoIndumentaria;
-            string baseValue = PesoHelper.Format(cantidad, mostrarComoPeso, trimTrailingZeros: true);
+            string baseValue = PesoHelper.Format(cantidad, mostrarComoPeso);
             return mostrarComoPeso ? baseValue : baseValue + " unid.";
         }
 
@@ -429,7 +420,7 @@ namespace sistemaStock.Services
             if (correccionTrim.Length < 3)
                 return false;
 
-            if (LooksLikePromptLeakage(correccionTrim) ||
+            if (PromptLeakageSanitizer.LooksLikePromptLeakage(correccionTrim) ||
                 correccionTrim.StartsWith("No pude generar una respuesta confiable", StringComparison.OrdinalIgnoreCase))
             {
                 return false;

@@ -89,8 +89,7 @@ public partial class GeminiService : IGeminiService
             var greetingResponse = await GenerateContentDirectAsync(
                 greetingPrompt,
                 cancellationToken,
-                remoteContext,
-                storeInChatHistory: true);
+                remoteContext);
 
             return new QueryResult(greetingResponse);
         }
@@ -383,11 +382,11 @@ public partial class GeminiService : IGeminiService
                         // Exclusions are matched as substrings of the normalized article name,
                         // case-insensitively, so excluding "rem" would also drop "remera".
                         resultado = resultado
-                            .Where(venta => !exclusionTerms.Any(term => NormalizeEntityValue(venta.Articulo).Contains(term, StringComparison.OrdinalIgnoreCase)))
+                            .Where(venta => !exclusionTerms.Any(term => NormalizePlainText(venta.Articulo).Contains(term, StringComparison.OrdinalIgnoreCase)))
                             .ToList();
                     }
 
-                    var ventasEnriquecidas = await EnrichSalesSummariesWithProductDataAsync(resultado, cancellationToken);
+                    var ventasEnriquecidas = await AugmentVentasWithListaPrecioAsync(resultado, cancellationToken);
                     baseMetadata["date_range"] = $"{fechaInicioVenta:yyyy-MM-dd}|{fechaFinVenta:yyyy-MM-dd}";
                     if (exclusionTerms.Count > 0)
                     {
@@ -400,7 +399,7 @@ public partial class GeminiService : IGeminiService
 
                     // The model writes from the filtered list, but the report gets the enriched
                     // copy of that same filtered list.
-                    result = await FormulateResponseWithDataAsync(consulta, $"resumir las ventas entre {fechaInicioVenta:d} y {fechaFinVenta:d}: total del período, cantidad de ventas, promedio por venta y los movimientos más relevantes (los de mayor importe o los más recientes)", resultado, mensajeSinVentas, cancellationToken, ReportType.SalesListExcel, storeInChatHistory: false, reportData: ventasEnriquecidas);
+                    result = await FormulateResponseWithDataAsync(consulta, $"resumir las ventas entre {fechaInicioVenta:d} y {fechaFinVenta:d}: total del período, cantidad de ventas, promedio por venta y los movimientos más relevantes (los de mayor importe o los más recientes)", resultado, mensajeSinVentas, cancellationToken, ReportType.SalesListExcel, promptDataOverride: ventasEnriquecidas);
                     break;
 
                 case "ganancia":
@@ -482,9 +481,9 @@ public partial class GeminiService : IGeminiService
                 case "top":
                     var (fechaInicioTop, fechaFinTop) = ParseRangoFechas(consulta);
                     var topVendidos = await _dbHelper.GetTopVendidosAsync(fechaInicioTop, AjustarFechaHasta(fechaFinTop), _settings.DefaultTopN, null, cancellationToken);
-                    var ventasTopEnriquecidas = await EnrichSalesSummariesWithProductDataAsync(topVendidos, cancellationToken);
+                    var ventasTopEnriquecidas = await AugmentVentasWithListaPrecioAsync(topVendidos, cancellationToken);
                     baseMetadata["date_range"] = $"{fechaInicioTop:yyyy-MM-dd}|{fechaFinTop:yyyy-MM-dd}";
-                    result = await FormulateResponseWithDataAsync(consulta, $"mostrar los {_settings.DefaultTopN} productos más vendidos entre {fechaInicioTop:d} y {fechaFinTop:d}", topVendidos, $"No se vendió nada entre {fechaInicioTop:d} y {fechaFinTop:d}.", cancellationToken, ReportType.TopSoldChart, storeInChatHistory: false, reportData: ventasTopEnriquecidas);
+                    result = await FormulateResponseWithDataAsync(consulta, $"mostrar los {_settings.DefaultTopN} productos más vendidos entre {fechaInicioTop:d} y {fechaFinTop:d}", topVendidos, $"No se vendió nada entre {fechaInicioTop:d} y {fechaFinTop:d}.", cancellationToken, ReportType.TopSoldChart, promptDataOverride: ventasTopEnriquecidas);
                     break;
 
                 case "precio":

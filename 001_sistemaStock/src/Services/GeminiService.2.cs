@@ -24,9 +24,9 @@ namespace sistemaStock.Services
                 return false;
 
             // The == true comparisons make a null Columns or Filters list count as "not touching".
-            var touchesSensitiveColumn = plan.Columns?.Any(IsSensitiveCajaColumn) == true ||
-                                         plan.Filters?.Any(f => IsSensitiveCajaColumn(f.Column)) == true ||
-                                         IsSensitiveCajaColumn(plan.OrderBy);
+            var touchesSensitiveColumn = plan.Columns?.Any(IsExpectedOrDifferenceColumn) == true ||
+                                         plan.Filters?.Any(f => IsExpectedOrDifferenceColumn(f.Column)) == true ||
+                                         IsExpectedOrDifferenceColumn(plan.OrderBy ?? string.Empty);
             if (!touchesSensitiveColumn)
                 return false;
 
@@ -187,7 +187,7 @@ namespace sistemaStock.Services
 
             try
             {
-                var rawResponse = await GenerateContentDirectAsyncCore(prompt, cancellationToken, SerializeChatHistory(history));
+                var rawResponse = await GenerateContentDirectAsyncCore(prompt, cancellationToken, SerializeChatHistory(history), pureMode: true, structuredResponse: true, supportAnswerResponse: true, structuredJsonOnly: true);
                 var parsed = TryParseSupportAnswer(rawResponse, query, matches, out var answer);
                 if (!parsed)
                 {
@@ -273,7 +273,7 @@ namespace sistemaStock.Services
             var prompt = BuildSupportPrompt(query, matches, dataSummary);
             try
             {
-                var rawResponse = await GenerateContentDirectAsyncCore(prompt, cancellationToken, SerializeChatHistory(history), includeAllSources: false);
+                var rawResponse = await GenerateContentDirectAsyncCore(prompt, cancellationToken, SerializeChatHistory(history), pureMode: true, structuredResponse: true, supportAnswerResponse: true, structuredJsonOnly: true);
                 var parsed = TryParseSupportAnswer(rawResponse, query, matches, out var supportAnswer);
                 if (!parsed)
                 {
@@ -408,7 +408,7 @@ namespace sistemaStock.Services
                     return false;
                 }
 
-                var candidate = StripPromptLeakage(element.GetString() ?? string.Empty, includeAllSources: false);
+                var candidate = PromptLeakageSanitizer.ExtractSafeResponse(element.GetString() ?? string.Empty, allowStructuredJson: false);
                 // Each check rejects one way a reply can fail: too long, a heading, an article
                 // copied from its title down, leaked prompt text, a required fact missing, or a
                 // reply cut off after a trailing ',' or ':'.
@@ -416,7 +416,7 @@ namespace sistemaStock.Services
                     candidate.Length > 4000 ||
                     ContainsMarkdownHeading(candidate) ||
                     LooksLikeWholeSupportArticle(candidate, matches) ||
-                    PromptLeakageSanitizer.LooksLikePromptLeakage(candidate, includeAllSources: false) ||
+                    PromptLeakageSanitizer.LooksLikePromptLeakage(candidate, allowStructuredJson: false) ||
                     !SupportAnswerCoversExplicitRequirement(query, candidate) ||
                     candidate.TrimEnd().EndsWith(",", StringComparison.Ordinal) ||
                     candidate.TrimEnd().EndsWith(":", StringComparison.Ordinal))
@@ -510,8 +510,8 @@ namespace sistemaStock.Services
                 .ToArray();
             var allSections = ParseSupportSections(content);
             var selected = SelectSupportSection(query, allSections);
-            var relevantPart = selected.Section;
-            var missingRequestedTopic = selected.MissingRequestedTopic;
+            var relevantPart = selected.Text;
+            var missingRequestedTopic = selected.Ambiguous;
             var normalizedQuery = LocalSupportKnowledgeService.Normalize(query);
 
             // A query that hits one of these known cases returns the exact section named here,

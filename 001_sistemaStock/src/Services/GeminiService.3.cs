@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Pages;
 
 namespace sistemaStock.Services
 {
@@ -134,7 +133,7 @@ namespace sistemaStock.Services
             try
             {
                 var context = SerializeChatHistory(history);
-                jsonResponse = await GenerateContentDirectAsyncCore(prompt.ToString(), cancellationToken, context: context, pureMode: false, forceJson: true, skipPermissionCheck: false, suppressFreeSpeechGuard: false, fastExecution: true);
+                jsonResponse = await GenerateContentDirectAsyncCore(prompt.ToString(), cancellationToken, context: context, pureMode: false, structuredResponse: true, preferFastModel: true);
 
                 // Limpiar la respuesta: Gemini a veces agrega ```json y ``` alrededor
                 jsonResponse = jsonResponse.Trim();
@@ -169,7 +168,7 @@ namespace sistemaStock.Services
                     var raw = ReadElementAsString(reasonElement).Trim();
                     // The reason is kept only if it passes the generated-value check with a
                     // 320-character limit; otherwise it becomes null.
-                    reason = IsSafeGeneratedValue(raw, 320) ? raw : null;
+                    reason = PromptLeakageSanitizer.IsSafeGeneratedValue(raw, 320) ? raw : null;
                 }
                 var entities = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 if (root.TryGetProperty("entities", out var entitiesElement) && entitiesElement.ValueKind == JsonValueKind.Object)
@@ -185,7 +184,7 @@ namespace sistemaStock.Services
                         // the 512-character check, and it is neither a placeholder nor a
                         // non-specific product value.
                         if (AllowedInterpretationEntityKeys.Contains(normalizedKey)
-                            && IsSafeGeneratedValue(value.Trim(), 512)
+                            && PromptLeakageSanitizer.IsSafeGeneratedValue(value.Trim(), 512)
                             && !IsPlaceholderEntityValue(value)
                             && !IsNonSpecificProductEntity(normalizedKey, value))
                         {
@@ -336,7 +335,7 @@ namespace sistemaStock.Services
             try
             {
                 var promptText = sb.ToString();
-                var responseText = await GenerateContentDirectAsyncCore(promptText, cancellationToken, forceJson: forceJson, skipPermissionCheck: false);
+                var responseText = await GenerateContentDirectAsyncCore(promptText, cancellationToken, null, pureMode: false, structuredResponse: forceJson);
 
                 // The consistency check compares the reply with the serialized data. Only text
                 // replies get one retry, with the mismatched items listed in the prompt; JSON
@@ -348,7 +347,7 @@ namespace sistemaStock.Services
                     retryPrompt.AppendLine("\nIMPORTANTE: asegurate de mencionar explícitamente:");
                     foreach (var m in mismatches)
                         retryPrompt.AppendLine($"- {m}");
-                    responseText = await GenerateContentDirectAsyncCore(retryPrompt.ToString(), cancellationToken, forceJson: forceJson, skipPermissionCheck: false);
+                    responseText = await GenerateContentDirectAsyncCore(retryPrompt.ToString(), cancellationToken, null, pureMode: false, structuredResponse: forceJson);
                     var stillMismatches = CheckResponseConsistency(dataString, responseText);
                     if (stillMismatches.Count > 0)
                     {
@@ -393,7 +392,7 @@ namespace sistemaStock.Services
             // A user without the "Gemini" permission gets a refusal message as a normal return
             // value, not an exception.
             if (!await HasPermissionAsync("Gemini")) return "No tenés permiso para usar el asistente de IA.";
-            return await GenerateContentDirectAsyncCore(prompt, cancellationToken, context, pureMode: pureMode, forceJson: false, skipPermissionCheck: false);
+            return await GenerateContentDirectAsyncCore(prompt, cancellationToken, context, pureMode: pureMode, structuredResponse: false);
         }
 
         /// <summary>
@@ -402,7 +401,7 @@ namespace sistemaStock.Services
         /// </summary>
         private async Task<string> GenerateContentDirectFastAsync(string prompt, CancellationToken cancellationToken = default, string? context = null, bool pureMode = false)
         {
-            return await GenerateContentDirectAsyncCore(prompt, cancellationToken, context, pureMode: pureMode, forceJson: false, skipPermissionCheck: false, suppressFreeSpeechGuard: false, fastExecution: true);
+            return await GenerateContentDirectAsyncCore(prompt, cancellationToken, context, pureMode: pureMode, structuredResponse: false, preferFastModel: true);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace sistemaStock.Services
 
             var lastFailureDetail = string.Empty;
 
-            var totalSw = Stopwatch.StartNew();
+            var totalSw = _chainStopwatch = Stopwatch.StartNew();
             while (true)
             {
                 var attemptSw = Stopwatch.StartNew();
@@ -420,7 +420,7 @@ namespace sistemaStock.Services
             // exceed MaxTotalMediaAttachmentBytes. The sum is taken as long so large files cannot
             // overflow int. A null list, an empty list or 6 files are all rejected with the same
             // message.
-            if (attachments is null || attachments.Count == 0 || attachments.Count > 5 || attachments.Any(a => a.Bytes.Length == 0) || attachments.Sum(a => (long)a.Bytes.Length) > MaxTotalMediaAttachmentBytes)
+            if (attachments is null || attachments.Count == 0 || attachments.Count > 5 || attachments.Any(a => a.Data.Length == 0) || attachments.Sum(a => (long)a.Data.Length) > MaxTotalMediaAttachmentBytes)
                 return "Los archivos adjuntos superan el límite permitido. Usá hasta 5 archivos y 20 MB en total.";
 
 
@@ -458,7 +458,7 @@ namespace sistemaStock.Services
             var attemptedModels = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { _currentModelName };
 
             var fallbackPriority = _chatModelChain;
-            var totalSw = Stopwatch.StartNew();
+            var totalSw = _chainStopwatch = Stopwatch.StartNew();
             while (true)
             {
                 var attemptSw = Stopwatch.StartNew();

@@ -565,7 +565,7 @@ namespace sistemaStock.Services
             if (quotedTerms.Count > 0 && searchTerms.Count == 1)
             {
                 var singleTerm = searchTerms.First();
-                var quotedPreferred = SelectBestMatchForTerm(singleTerm, matches, fuzzyMatches, isQuoted: true);
+                var quotedPreferred = SelectBestMatchForTerm(singleTerm, matches, fuzzyMatches, enforceStrictMatch: true);
                 if (quotedPreferred != null)
                 {
                     matches = new List<Producto> { quotedPreferred };
@@ -622,7 +622,7 @@ namespace sistemaStock.Services
             {
                 // When a single result is preferred and the evaluation gave no principal, the best
                 // match for the term is chosen from the whole list.
-                var preferred = evaluacion.Principal ?? SelectBestMatchForTerm(terminoBusqueda, matches, fuzzyMatches, isQuoted: false);
+                var preferred = evaluacion.Principal ?? SelectBestMatchForTerm(terminoBusqueda, matches, fuzzyMatches, enforceStrictMatch: false);
                 if (preferred != null)
                 {
                     matches = new List<Producto> { preferred };

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using FuzzySharp;
-using sistemaStock.Exceptions;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 

@@ -455,9 +455,8 @@ namespace sistemaStock.Services
                 consulta,
                 formulacionDetails,
                 execution.Rows,
-                fallbackMessage: "No encontré datos que coincidan con lo que pediste.",
-                cancellationToken: cancellationToken,
-                clarifyForLimitedResults: true);
+                fallbackText: "No encontré datos que coincidan con lo que pediste.",
+                cancellationToken: cancellationToken);
 
             return new QueryResult(response.TextResponse, response.Report, execution.Rows, response.RequiresClarification, response.SuggestedTerm, response.ResolvedEntities, response.FollowUpHints, response.AssumedContextNote);
         }

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Globalization;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Services.Reporting;
 
 namespace sistemaStock.Services
 {
@@ -85,11 +84,10 @@ namespace sistemaStock.Services
             var raw = await GenerateContentDirectAsyncCore(
                 promptBuilder.ToString(),
                 cancellationToken,
-                includeInventoryContext: false,
-                allowUniversalKnowledgeFallback: true,
-                bypassCache: true,
-                skipLeakageRetry: true,
-                skipSanitizeResponse: true);
+                null,
+                pureMode: true,
+                structuredResponse: true,
+                structuredJsonOnly: true);
 
             var normalized = NormalizeJsonPayload(raw);
 
@@ -124,8 +122,7 @@ namespace sistemaStock.Services
                     filters,
                     dto.Limit,
                     dto.OrderBy?.Trim(),
-                    dto.OrderDescending ?? false,
-                    allowFallback: false);
+                    dto.OrderDescending ?? false);
 
                 // At 64 entries the whole cache is cleared rather than evicting single entries,
                 // which keeps its size bounded with no ordering bookkeeping.
@@ -138,10 +135,10 @@ namespace sistemaStock.Services
             }
             catch (Exception ex)
             {
-                AppLog.Error("Gemini", "AiSqlPlanParse", "No se pudo interpretar el plan SQL generado por Gemini.", ex, details: new Dictionary<string, string>
+                AppLog.Error("Gemini", "AiSqlPlanParse", "No se pudo interpretar el plan SQL generado por Gemini.", ex, extra: new Dictionary<string, string>
                 {
                     ["LongitudRespuesta"] = raw.Length.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    ["LeakageDetectado"] = LooksLikePromptLeakage(raw).ToString(),
+                    ["LeakageDetectado"] = PromptLeakageSanitizer.LooksLikePromptLeakage(raw).ToString(),
                     ["VistaPrevia"] = raw.Length > 400 ? raw[..400] : raw
                 });
                 return null;

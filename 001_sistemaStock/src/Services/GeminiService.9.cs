@@ -1,5 +1,4 @@
 using sistemaStock.Helpers;
-using sistemaStock.Modules.Ventas.Domain;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,8 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Documents;
 using sistemaStock.Models;
-using sistemaStock.Modules.Ventas.Viewmodels;
-using sistemaStock.ViewModels;
 using static sistemaStock.Services.GeminiService;
 
 namespace sistemaStock.Services
@@ -331,7 +328,7 @@ namespace sistemaStock.Services
             var fallbackMsg = $"¡Buenas noticias! Parece que todos los productos con stock tuvieron al menos {umbralVentasBajas} ventas entre {desdeProductosLentos:d} y {hastaProductosLentos:d}.";
 
             // Передаем как List<(string, string, decimal)>
-            return await FormulateResponseWithDataAsync(consulta, promptInstruction, productosLentosData, fallbackMsg, cancellationToken, slowMovingProducts: enrichedSlowMoving);
+            return await FormulateResponseWithDataAsync(consulta, promptInstruction, productosLentosData, fallbackMsg, cancellationToken, promptDataOverride: enrichedSlowMoving);
         }
 
         private async Task<QueryResult> HandleReponerUrgenteAsync(string consulta, CancellationToken cancellationToken)

@@ -482,7 +482,7 @@ namespace sistemaStock.Ventanas
                     // two parts are joined with a blank line, and empty parts are skipped.
                     if (!string.IsNullOrWhiteSpace(appResponse.AssumedContextNote)
                         && !appResponse.AssumedContextNote.StartsWith("AI_SQL:", StringComparison.OrdinalIgnoreCase)
-                        && GeminiService.IsSafeGeneratedValue(appResponse.AssumedContextNote, 512))
+                        && PromptLeakageSanitizer.IsSafeGeneratedValue(appResponse.AssumedContextNote, 512))
                     {
                         respuesta = string.Join("\n\n", new[] { respuesta.TrimEnd(), appResponse.AssumedContextNote }.Where(part => !string.IsNullOrWhiteSpace(part)));
                     }
@@ -499,7 +499,7 @@ namespace sistemaStock.Ventanas
                     {
                         // The suggested term must pass IsSafeGeneratedValue within 256 characters
                         // before it can later be sent verbatim as the user's prompt.
-                        if (!hasStructuredOptions && GeminiService.IsSafeGeneratedValue(appResponse.SuggestedTerm, 256))
+                        if (!hasStructuredOptions && PromptLeakageSanitizer.IsSafeGeneratedValue(appResponse.SuggestedTerm, 256))
                         {
                             _pendingSuggestedTerm = appResponse.SuggestedTerm;
                             _awaitingConfirmation = true; // pedimos confirmación al usuario
@@ -637,7 +637,7 @@ namespace sistemaStock.Ventanas
                 // spaces make ToDictionary throw.
                 normalizedEntities = entities
                     .Where(kvp => !string.IsNullOrWhiteSpace(kvp.Key) && !string.IsNullOrWhiteSpace(kvp.Value))
-                    .Where(kvp => GeminiService.IsSafeGeneratedValue(kvp.Value.Trim(), 1024))
+                    .Where(kvp => PromptLeakageSanitizer.IsSafeGeneratedValue(kvp.Value.Trim(), 1024))
                     .ToDictionary(kvp => kvp.Key.Trim(), kvp => kvp.Value.Trim(), StringComparer.OrdinalIgnoreCase);
             }
 
@@ -1080,7 +1080,7 @@ namespace sistemaStock.Ventanas
                 var suggestions = raw
                     .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .Select(s => GeminiService.SanitizeForDisplay(s))
-                    .Where(s => s.Length > 5 && s.Length < 80 && GeminiService.IsSafeGeneratedValue(s, 80))
+                    .Where(s => s.Length > 5 && s.Length < 80 && PromptLeakageSanitizer.IsSafeGeneratedValue(s, 80))
                     .Take(5)
                     .ToList();
 
@@ -1277,7 +1277,7 @@ namespace sistemaStock.Ventanas
 
             // The whole payload must pass IsSafeGeneratedValue within 4096 characters before it is
             // parsed.
-            if (!GeminiService.IsSafeGeneratedValue(payload, 4096))
+            if (!PromptLeakageSanitizer.IsSafeGeneratedValue(payload, 4096))
             {
                 return null;
             }
@@ -1305,10 +1305,10 @@ namespace sistemaStock.Ventanas
                     // checked only when non-blank. Limits are 160 characters for articulo and
                     // marca, and 80 for color and talle; an element that fails is skipped rather
                     // than failing the whole list.
-                    if (articulo.Length > 160 || !GeminiService.IsSafeGeneratedValue(articulo, 160) ||
-                        marca.Length > 160 || (!string.IsNullOrWhiteSpace(marca) && !GeminiService.IsSafeGeneratedValue(marca, 160)) ||
-                        color.Length > 80 || (!string.IsNullOrWhiteSpace(color) && !GeminiService.IsSafeGeneratedValue(color, 80)) ||
-                        talle.Length > 80 || (!string.IsNullOrWhiteSpace(talle) && !GeminiService.IsSafeGeneratedValue(talle, 80)))
+                    if (articulo.Length > 160 || !PromptLeakageSanitizer.IsSafeGeneratedValue(articulo, 160) ||
+                        marca.Length > 160 || (!string.IsNullOrWhiteSpace(marca) && !PromptLeakageSanitizer.IsSafeGeneratedValue(marca, 160)) ||
+                        color.Length > 80 || (!string.IsNullOrWhiteSpace(color) && !PromptLeakageSanitizer.IsSafeGeneratedValue(color, 80)) ||
+                        talle.Length > 80 || (!string.IsNullOrWhiteSpace(talle) && !PromptLeakageSanitizer.IsSafeGeneratedValue(talle, 80)))
                         continue;
 
                     var parts = new List<string>();
@@ -2647,7 +2647,7 @@ namespace sistemaStock.Ventanas
                 if (_consumedFollowUpHints.Contains(hint))
                     continue;
 
-                if (!GeminiService.IsSafeGeneratedValue(hint, 160))
+                if (!PromptLeakageSanitizer.IsSafeGeneratedValue(hint, 160))
                     continue;
 
                 if (unique.Any(existing => existing.Equals(hint, StringComparison.OrdinalIgnoreCase)))
