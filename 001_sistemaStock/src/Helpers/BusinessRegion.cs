@@ -16,6 +16,9 @@ namespace sistemaStock.Helpers
         /// </summary>
         private static string? _countryCode = "AR";
 
+        public const string CountryArgentina = "AR";
+        public const string CountryUruguay = "UY";
+
         /// <summary>
         /// Volatile is used so a code written by one thread is seen by readers on other threads.
         /// </summary>

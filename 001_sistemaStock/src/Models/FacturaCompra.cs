@@ -36,6 +36,31 @@ public class FacturaCompra : INotifyPropertyChanged
 
     public ObservableCollection<FacturaCompraItem> Items { get; set; } = new();
 
+    /// <summary>True cuando el total impreso no coincide con la suma de los ítems (con o sin IVA).</summary>
+    public bool TotalNoConcilia { get; private set; }
+
+    /// <summary>Explicación breve de la diferencia, vacía si el total concilia.</summary>
+    public string TotalAviso { get; private set; } = string.Empty;
+
+    /// <summary>
+    /// Vuelve a conciliar el total impreso contra los ítems actuales: los productos suman su
+    /// subtotal y los renglones de descuento lo restan.
+    /// </summary>
+    public void ActualizarConciliacion(decimal tolerancia)
+    {
+        var lineas = Items
+            .Where(i => i != null)
+            .Select(i => new sistemaStock.Services.InvoiceTotalLine(i.EsDescuento ? -Math.Abs(i.Subtotal) : i.Subtotal, null))
+            .ToList();
+        var conciliacion = sistemaStock.Services.InvoiceTotalReconciler.Reconcile(Total, lineas, tolerancia);
+        TotalNoConcilia = !conciliacion.Reconciles;
+        TotalAviso = TotalNoConcilia
+            ? $"La suma de los ítems da {conciliacion.ItemsNet:N2}."
+            : string.Empty;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TotalNoConcilia)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TotalAviso)));
+    }
+
     public event PropertyChangedEventHandler? PropertyChanged;
 
     private void Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)

@@ -27,6 +27,9 @@ public class FacturaCompraItem : INotifyPropertyChanged
 
     public string? MatchTipo { get => _matchTipo; set => Set(ref _matchTipo, value); }
 
+    /// <summary>El producto se asoció por parecido de nombre y conviene revisarlo.</summary>
+    public bool EsFuzzy => sistemaStock.Services.InvoiceProductMatcher.Classify(MatchTipo!).Kind == sistemaStock.Services.InvoiceMatchKind.Fuzzy;
+
     public event PropertyChangedEventHandler? PropertyChanged;
 
     private void Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)

@@ -314,12 +314,12 @@ namespace sistemaStock.Services
                 SupermarketSettingsHelper.ReadStoredConfiguration(!modoIndumentaria), !modoIndumentaria);
 
             // Solo tomar del secundario mercados que no estén habilitados en el primario
-            var yaIncluidos = rawPrimary.Select(c => c.Nombre).ToHashSet(StringComparer.Ordinal);
+            var yaIncluidos = rawPrimary.Select(c => c.Key).ToHashSet(StringComparer.Ordinal);
             // Entries from the primary list keep their own enabled flag even when it is off. The
             // other mode can therefore add only names the primary list lacks, never re-enable one
             // that it disables.
             rawPrimary = rawPrimary
-                .Concat(rawSecondary.Where(c => c.Habilitado && !yaIncluidos.Contains(c.Nombre)))
+                .Concat(rawSecondary.Where(c => c.Enabled && !yaIncluidos.Contains(c.Key)))
                 .ToList();
 
             // Determinar cuál config está activa para la zona actual
@@ -327,7 +327,7 @@ namespace sistemaStock.Services
             // MercadoLibre is allowed only in Argentina, and only when that configuration enables
             // it.
             bool mercadoLibreHabilitado = countryCode == BusinessRegion.CountryArgentina
-                && zonaActual.Any(c => c.Nombre == "MercadoLibre" && c.Habilitado);
+                && zonaActual.Any(c => c.Key == "MercadoLibre" && c.Enabled);
 
             // The business categories are stored as one comma-separated setting. Empty pieces are
             // dropped, so "a,,b" yields two categories.

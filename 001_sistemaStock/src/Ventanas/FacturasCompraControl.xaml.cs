@@ -1598,7 +1598,7 @@ namespace sistemaStock.Ventanas
                         if (proveedor == null)
                         {
                             var nuevoProv = new sistemaStock.Helpers.Proveedor { Nombre = nombreProv };
-                            await _db.SaveProveedorAsync(nuevoProv);
+                            await _db.SaveProveedorAsync(nuevoProv, isUpdate: false);
                             proveedor = await _db.GetProveedorPorNombreAsync(nombreProv);
                             // The new supplier is added to the local list, so later invoices in
                             // this batch match it without a new read.
@@ -1701,7 +1701,7 @@ namespace sistemaStock.Ventanas
                             // The stored quantity is re-read just before saving so the line is
                             // built on the current stock.
                             destino.Cantidad = actualizado?.Cantidad ?? destino.Cantidad;
-                            lineas.Add(new Models.ProductoConStockLinea(destino, item.Cantidad, existe: true));
+                            lineas.Add(new Models.ProductoConStockLinea(destino, item.Cantidad, esEdicion: true));
                         }
                         else
                         {
@@ -1710,7 +1710,7 @@ namespace sistemaStock.Ventanas
                             prod.Id = 0;
                             prod.Cantidad = 0;
                             sistemaStock.Helpers.PrecioListaHelper.CompletarListasDerivadas(prod, ListasPreciosActivas);
-                            lineas.Add(new Models.ProductoConStockLinea(prod, item.Cantidad, existe: false));
+                            lineas.Add(new Models.ProductoConStockLinea(prod, item.Cantidad, esEdicion: false));
                         }
                     }
 

@@ -78,7 +78,7 @@ namespace sistemaStock.Ventanas
             {
                 BuscadorPrecios => GuiaSeccion.Precios,
                 Informes => GuiaSeccion.Informes,
-                Gemini => GuiaSeccion.Gemini,
+                GeminiChatControl => GuiaSeccion.Gemini,
                 NotasControl => GuiaSeccion.Notas,
                 _ => (GuiaSeccion?)null
             };

@@ -64,14 +64,14 @@ namespace sistemaStock.Ventanas
             // The Gemini view is created once and reused, so its state survives navigation until
             // ResetGeminiView. Notas is rebuilt on every visit.
             if (_geminiView == null)
-                _geminiView = new Gemini();
+                _geminiView = new GeminiChatControl();
             createSw.Stop();
 
             var showSw = Stopwatch.StartNew();
             MainContent.Content = _geminiView;
             showSw.Stop();
 
-            var perfExtra = BuildNavigationPerfExtra(requestedAtUtc, createSw.ElapsedMilliseconds, showSw.ElapsedMilliseconds, nameof(Gemini));
+            var perfExtra = BuildNavigationPerfExtra(requestedAtUtc, createSw.ElapsedMilliseconds, showSw.ElapsedMilliseconds, nameof(GeminiChatControl));
 
             AppLog.Info(
                 "Navegacion",

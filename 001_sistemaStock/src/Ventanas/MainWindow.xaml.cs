@@ -123,7 +123,7 @@ namespace sistemaStock.Ventanas
         private static DateTime? _navigationTraceRequestedAtUtc;
         private const int NavigationSlowThresholdMs = 3000;
 
-        private Gemini? _geminiView;
+        private GeminiChatControl? _geminiView;
         private bool _changingSession;
 
         private void IniciarAvisoActualizaciones()
