@@ -178,14 +178,12 @@ public static class PreciosClarosDataSource
         try
         {
             Directory.CreateDirectory(LocalDbDir);
-            // Because overwrite is false, an existing local encrypted copy is kept.
             SecureSqliteDatabase.ExportPlainToEncryptedDatabase(
                 legacySourcePath,
                 LocalDbPath,
                 GetPreciosClarosKey(),
-                overwrite: false,
-                databaseName: "preciosclaros",
-                deleteLegacyPlain: true);
+                deletePlain: true,
+                quarantinePrefix: "preciosclaros");
             // The plain file and its -wal and -shm side files are all removed, so no unencrypted
             // data stays in LocalAppData.
             DeleteLegacyLocalPlain();

@@ -337,11 +337,11 @@ namespace sistemaStock.Services
                 .ToList();
             var visiblesPorRubro = RubrosHelper.GetMercadosParaRubros(rubrosActivos);
             return rawPrimary
-                .Where(c => c.Habilitado
-                    && (c.Nombre != "MercadoLibre" || mercadoLibreHabilitado)
-                    && IsKnownMarket(c.Nombre, countryCode)
-                    && visiblesPorRubro.Contains(c.Nombre))
-                .Select(c => c.Nombre)
+                .Where(c => c.Enabled
+                    && (c.Key != "MercadoLibre" || mercadoLibreHabilitado)
+                    && IsKnownMarket(c.Key, countryCode)
+                    && visiblesPorRubro.Contains(c.Key))
+                .Select(c => c.Key)
                 .ToList();
         }
 
@@ -1386,7 +1386,7 @@ namespace sistemaStock.Services
                         // Suggested URLs outside the trusted host list are skipped and never
                         // fetched.
                         if (!MarketUrlTrustHelper.TryGetTrustedUri(
-                            nameof(MarketListMeta.SoloDeportes), rawProductUrl, out var productUri))
+                            "SoloDeportes", rawProductUrl, out var productUri))
                             continue;
                         var html = await SendRequestWithHeadersAsync(
                                 productUri.AbsoluteUri,
@@ -1415,7 +1415,7 @@ namespace sistemaStock.Services
         {
             if (string.IsNullOrWhiteSpace(html)
                 || !MarketUrlTrustHelper.TryGetTrustedUri(
-                    nameof(MarketListMeta.SoloDeportes), productUrl, out var trustedProductUri))
+                    "SoloDeportes", productUrl, out var trustedProductUri))
                 return null;
 
             var doc = new HtmlDocument();

@@ -380,6 +380,7 @@ namespace sistemaStock.Ventanas
                 var resultado = await sistemaStock.Services.InvoiceProductAutocomplete.RunAsync(
                     items,
                     (ean, ct) => Task.Run(() => sistemaStock.Services.InvoiceProductAutocomplete.DefaultLookupAsync(ean, ct), ct),
+                    sistemaStock.Services.InvoiceProductAutocomplete.DefaultConcurrency,
                     progress: progreso,
                     cancellationToken: cts.Token);
 
@@ -1165,8 +1166,8 @@ namespace sistemaStock.Ventanas
             sw.Stop();
             sistemaStock.Helpers.AppLog.Info("Facturas", "GeminiDevolvio",
                 $"items={factura.Items.Count}, proveedor='{factura.Proveedor}', total={factura.Total} en {sw.Elapsed.TotalSeconds:F1}s",
-                duracion_ms: (long)sw.Elapsed.TotalMilliseconds,
-                detalles: new Dictionary<string, string>
+                duracionMs: (long)sw.Elapsed.TotalMilliseconds,
+                extra: new Dictionary<string, string>
                 {
                     ["items"] = factura.Items.Count.ToString(),
                     ["total"] = factura.Total?.ToString() ?? "",

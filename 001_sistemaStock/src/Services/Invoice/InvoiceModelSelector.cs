@@ -94,6 +94,138 @@ namespace sistemaStock.Services.Invoice
         }
 
         /// <summary>
+        /// Prueba los modelos en orden hasta obtener una respuesta utilizable. Cada modelo respeta
+        /// su cupo por minuto y por día, tiene su propio tiempo por intento y admite un reintento
+        /// ante una falla transitoria del proveedor; el que falla queda marcado para el resto de la
+        /// factura. Una clave inválida o un archivo demasiado grande cortan la cadena enseguida.
+        /// </summary>
+        private async Task<GenerateContentResponse> RunChainAsync(
+            (Func<GenerateContentRequest, Task<GenerateContentResponse>> Call, string Name, GeminiModelQuota.Quota Quota)[] models,
+            GenerateContentRequest req,
+            int perCallTimeoutSeconds,
+            CancellationToken ct)
+        {
+            var thinkingOriginal = req.GenerationConfig?.ThinkingConfig;
+            var budget = ChainBudgetFor(models.Select(m => m.Name), perCallTimeoutSeconds);
+            var chainClock = Stopwatch.StartNew();
+            Exception lastException = null;
+            var soloCupo = true;
+            var todasExternas = true;
+
+            for (var index = 0; index < models.Length; index++)
+            {
+                var (call, name, quota) = models[index];
+                if (call == null || _failedThisInvoice.Value?.Contains(name) == true)
+                {
+                    continue;
+                }
+
+                var daily = _dailyCounters.GetOrAdd(name, _ => new DailyCounter());
+                // A negative daily quota means no daily limit.
+                if (quota.RequestsPerDay > 0 && daily.TodayCount >= quota.RequestsPerDay)
+                {
+                    lastException ??= new GeminiServiceException(MensajeGoogleLimite, null, true, false, true, false);
+                    continue;
+                }
+
+                for (var intento = 0; intento < 2; intento++)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var left = InvoiceTimeLeft(perCallTimeoutSeconds);
+                    if (left is TimeSpan restante && restante <= TimeSpan.Zero)
+                    {
+                        throw new GeminiServiceException("La lectura de la factura superó el tiempo máximo de espera. Probá de nuevo en unos minutos.", lastException, true, false, false, false);
+                    }
+
+                    if (budget != Timeout.InfiniteTimeSpan && chainClock.Elapsed >= budget)
+                    {
+                        throw new GeminiServiceException("La lectura de la factura superó el tiempo máximo de espera. Probá de nuevo en unos minutos.", lastException, true, false, false, false);
+                    }
+
+                    await ThrottleRpmAsync(name, quota.RequestsPerMinute, ct);
+                    daily.Increment();
+                    PrepararPedidoParaModelo(req, name, thinkingOriginal);
+                    _invoiceClock.Value?.Start();
+
+                    var timeoutSeconds = AttemptTimeoutFor(name, perCallTimeoutSeconds);
+                    var attemptClock = Stopwatch.StartNew();
+                    var callTask = call(req);
+                    try
+                    {
+                        if (timeoutSeconds > 0)
+                        {
+                            var completed = await Task.WhenAny(callTask, Task.Delay(TimeSpan.FromSeconds(timeoutSeconds), ct));
+                            ct.ThrowIfCancellationRequested();
+                            if (!ReferenceEquals(completed, callTask))
+                            {
+                                ObserveFaultedCall(callTask);
+                                throw new TimeoutException($"El modelo '{name}' no respondió en {timeoutSeconds}s.");
+                            }
+                        }
+
+                        var response = await callTask;
+                        var unusable = DescribeUnusableResponse(response);
+                        if (unusable != null)
+                        {
+                            throw new UnusableResponseException($"El modelo '{name}' devolvió una respuesta que no se puede usar: {unusable}.");
+                        }
+
+                        ActiveModelName = name;
+                        if (_logCalls)
+                        {
+                            AppLog.Info("Facturas", "ModeloFacturaOK", $"'{name}' respondió en {attemptClock.Elapsed.TotalSeconds:F1}s.", "OK",
+                                duracionMs: (long)attemptClock.Elapsed.TotalMilliseconds);
+                        }
+
+                        return response;
+                    }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                    {
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        lastException = ex;
+                        AppLog.Advertencia("Facturas", "ModeloFacturaFalla", $"'{name}' falló en {attemptClock.Elapsed.TotalSeconds:F1}s: {DetalleError(ex)}", "FALLA",
+                            extra: new Dictionary<string, string> { ["modelo"] = name, ["intento"] = (intento + 1).ToString() });
+
+                        if (IsSharedFailureForEveryModel(ex, out var reason))
+                        {
+                            throw reason == "api_key_invalida"
+                                ? new GeminiServiceException("La API Key de Gemini no es válida. Verificala en Ajustes.", ex, false, false, false, true)
+                                : new GeminiServiceException("El archivo de la factura es demasiado grande para leerlo con inteligencia artificial. Probá con una imagen o un PDF más liviano.", ex, false, false, false, true);
+                        }
+
+                        soloCupo &= IsRateLimitOrQuota(ex);
+                        todasExternas &= EsFallaTransitoriaDelProveedor(ex);
+                        if (intento == 0 && MerecerReintentoMismoModelo(ex))
+                        {
+                            await RetrySameModelDelayAsync(ct);
+                            continue;
+                        }
+
+                        MarkFailedThisInvoice(name);
+                        break;
+                    }
+                }
+
+                if (index < models.Length - 1)
+                {
+                    await BackoffAsync(ct);
+                }
+            }
+
+            // Every model failed on Google's side (quota, outage, timeouts): the message says so,
+            // so the user does not blame the invoice.
+            if (lastException != null && todasExternas)
+            {
+                throw BuildExternalFailure(lastException, soloCupo);
+            }
+
+            throw BuildFinalFailure(lastException);
+        }
+
+        /// <summary>
         /// Arma la etapa que llama a un modelo concreto, con el cupo del
         /// modelo en el plan gratuito.
         /// </summary>

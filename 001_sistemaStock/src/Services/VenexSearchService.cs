@@ -1,0 +1,18 @@
+namespace sistemaStock.Services;
+
+/// <summary>
+/// Consulta el precio de un producto en Venex por código de barras, con los datos estructurados
+/// (JSON-LD) que publica el sitio.
+/// </summary>
+internal static class VenexSearchService
+{
+    private const string SearchUrl = "https://www.venex.com.ar/resultado-busqueda.htm?keywords={0}";
+    private const string ProductLinkXPath = "//div[contains(@class,'product')]//a[@href]";
+
+    /// <summary>Null si no hay un producto con ese código o el sitio no responde; la cancelación se propaga.</summary>
+    public static async Task<VenexProductResult?> BuscarAsync(HttpClient httpClient, string ean, CancellationToken token = default)
+    {
+        var product = await MarketJsonLdSearch.BuscarAsync(httpClient, SearchUrl, ean, ProductLinkXPath, token).ConfigureAwait(false);
+        return product == null ? null : new VenexProductResult { Name = product.Name, Price = product.Price, Image = product.Image, Url = product.Url ?? string.Empty };
+    }
+}
