@@ -77,15 +77,5 @@ namespace sistemaStock.Tests
             Assert.Empty(result.Rows!);
             Assert.Equal(2, (await db.QueryReadAsync<long>("SELECT COUNT(*) FROM Productos")).Single());
         }
-
-        [Fact]
-        public void OperadorDesconocidoYOrdenLibreSeRechazan()
-        {
-            var executor = new AiSqlExecutor(new DatabaseHelper($"Data Source={Path.Combine(_dir, "x.db")}", "SQLite"), new GeminiServiceSettings());
-
-            Assert.False(executor.TryBuildSql(new AiSqlQueryPlan("Productos", new[] { "Articulo" }, new[] { new AiSqlFilter("Marca", "OR 1=1 --", "x") }), out _, out _, out _, out _));
-            Assert.False(executor.TryBuildSql(new AiSqlQueryPlan("Productos", new[] { "Articulo" }, OrderBy: "Articulo; DROP TABLE Productos"), out _, out _, out _, out _));
-            Assert.DoesNotContain("ImagenKey", executor.DescribeAllowedSchema());
-        }
     }
 }

@@ -97,6 +97,35 @@ public sealed class AiSqlExecutor : IAiSqlExecutor
             : AllowedSchema.Keys;
     }
 
+    internal Func<DateTime> Now { get; set; } = () => DateTime.Now;
+
+    /// <summary>
+    /// Las fechas relativas que usa el planificador (today, this_week, end_of_month …) pasan a la
+    /// fecha que nombran; "end_of_*" es el último instante de ese día. Otro valor queda igual.
+    /// </summary>
+    internal static object? ResolveValue(string? value, DateTime now)
+    {
+        var today = now.Date;
+        var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+        var firstOfMonth = new DateTime(today.Year, today.Month, 1);
+        var endOfDay = TimeSpan.FromDays(1) - TimeSpan.FromSeconds(1);
+        return value?.Trim().ToLowerInvariant() switch
+        {
+            "today" => today,
+            "yesterday" => today.AddDays(-1),
+            "this_week" => monday,
+            "this_month" => firstOfMonth,
+            "this_year" => new DateTime(today.Year, 1, 1),
+            "last_week" => monday.AddDays(-7),
+            "last_month" => firstOfMonth.AddMonths(-1),
+            "last_year" => new DateTime(today.Year - 1, 1, 1),
+            "end_of_week" => monday.AddDays(6) + endOfDay,
+            "end_of_month" => firstOfMonth.AddMonths(1).AddDays(-1) + endOfDay,
+            "end_of_year" => new DateTime(today.Year, 12, 31) + endOfDay,
+            _ => value
+        };
+    }
+
     /// <summary>
     /// Arma el SELECT del plan. Rechaza tablas o columnas fuera del esquema permitido, operadores
     /// desconocidos y un orden que no sea una columna permitida; los valores van como parámetros.
@@ -148,8 +177,14 @@ public sealed class AiSqlExecutor : IAiSqlExecutor
                 return false;
             }
             var name = "p" + index.ToString(CultureInfo.InvariantCulture);
-            parameters.Add(name, filter!.Value);
-            where.Add($"{column} {op.ToUpperInvariant()} @{name}");
+            parameters.Add(name, ResolveValue(filter!.Value, Now()));
+            // El planificador busca texto de productos con LIKE y cada palabra puede estar en el
+            // artículo o en la marca, así que ese filtro mira las dos columnas.
+            where.Add(string.Equals(table, "Productos", StringComparison.OrdinalIgnoreCase)
+                      && string.Equals(op, "LIKE", StringComparison.OrdinalIgnoreCase)
+                      && column is "Articulo" or "Marca"
+                ? $"(Articulo LIKE @{name} OR Marca LIKE @{name})"
+                : $"{column} {op.ToUpperInvariant()} @{name}");
             index++;
         }
 
