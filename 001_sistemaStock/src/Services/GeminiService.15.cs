@@ -81,8 +81,7 @@ public partial class GeminiService : IGeminiService
             remoteContext = previousContext;
         }
 
-        // Greetings skip the knowledge-base search and SQL attempts, and are the one reply here
-        // saved to chat history.
+        // Greetings skip the knowledge-base search and SQL attempts.
         if (IsGreetingQuery(consultaSegura))
         {
             var greetingPrompt = BuildGreetingPrompt();
