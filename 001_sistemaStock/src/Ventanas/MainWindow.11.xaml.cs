@@ -75,8 +75,13 @@ namespace sistemaStock.Ventanas
             var seccion = MainContent.Content switch
             {
                 BuscadorPrecios => GuiaSeccion.Precios,
+<<<<<<< HEAD
+                Informes => GuiaSeccion.Informes,
+                GeminiChatControl => GuiaSeccion.Gemini,
+=======
                 Ventanas.Informes => GuiaSeccion.Informes,
                 Gemini => GuiaSeccion.Gemini,
+>>>>>>> main
                 NotasControl => GuiaSeccion.Notas,
                 _ => (GuiaSeccion?)null
             };
