@@ -75,13 +75,8 @@ namespace sistemaStock.Ventanas
             var seccion = MainContent.Content switch
             {
                 BuscadorPrecios => GuiaSeccion.Precios,
-<<<<<<< HEAD
-                Informes => GuiaSeccion.Informes,
-                GeminiChatControl => GuiaSeccion.Gemini,
-=======
                 Ventanas.Informes => GuiaSeccion.Informes,
-                Gemini => GuiaSeccion.Gemini,
->>>>>>> main
+                GeminiChatControl => GuiaSeccion.Gemini,
                 NotasControl => GuiaSeccion.Notas,
                 _ => (GuiaSeccion?)null
             };
