@@ -123,6 +123,11 @@ namespace sistemaStock.Models
             Items = items ?? Array.Empty<LowStockItem>();
         }
 
+        /// <summary>
+        /// A snapshot with no items, for the time before the first read.
+        /// </summary>
+        public static LowStockSnapshot Empty(int threshold) => new(threshold, null);
+
         public int Threshold { get; }
         public IReadOnlyList<LowStockItem> Items { get; }
         public int TotalCount => Items.Count;

@@ -489,6 +489,33 @@ namespace sistemaStock.Services
         }
 
         /// <summary>
+        /// Arma la etiqueta de cada muestra con la plantilla dada y la mide como quedaría impresa.
+        /// Sin bloques visibles no hay nada que pueda desbordarse.
+        /// </summary>
+        public static BarcodeWidthFit GetWidthFit(
+            IEnumerable<sistemaStock.Ventanas.CustomBarcodeControl.BarcodeItemVM> samples,
+            IEnumerable<sistemaStock.Ventanas.CustomBarcodeControl.BlockRowVM> blockRows,
+            double widthMm,
+            double heightMm,
+            int dpi,
+            BarcodeLabelTemplate template)
+        {
+            if (!blockRows.Any(r => r.Visible))
+                return new BarcodeWidthFit(false, Array.Empty<BarcodeFitIssue>());
+
+            var issues = new List<BarcodeFitIssue>();
+            foreach (var item in samples)
+            {
+                var barcode = new CustomBarcode(item.Code ?? string.Empty, item.Articulo, item.Price, item.VentaPorPeso);
+                var panel = BuildBarcodePanel(barcode, template, widthMm, heightMm,
+                    item.Iva, item.Dato, item.UnidadMedida, item.Talle, item.Color, item.Marca);
+                issues.AddRange(BarcodeFitChecker.Evaluate(panel, template, dpi));
+            }
+
+            return new BarcodeWidthFit(!BarcodeAutoFit.Fits(issues), issues);
+        }
+
+        /// <summary>
         /// Builds the visual barcode label panel, dispatching to the layout corresponding to the
         /// template model type.
         /// </summary>

@@ -24,7 +24,7 @@ public sealed class LowStockSnapshotService
         // Negative thresholds are clamped to zero, so a caller passing -5 gets the same snapshot
         // as one passing 0.
         var normalizedThreshold = Math.Max(0, threshold);
-        // Inactive categories and inactive products are both requested here, which means the
+        // The members of each low item's identity group are requested too, which means the
         // grouper sees every member of an identity group before it decides whether the merged
         // total is low.
         var items = BuildItems(
@@ -33,9 +33,8 @@ public sealed class LowStockSnapshotService
                 (db, ct) =>
                     db.GetProductosBajoStockAsync(
                         normalizedThreshold,
-                        includeInactiveCategories: true,
-                        ct,
-                        includeInactiveProducts: true),
+                        includeCodigoGroupMembers: true,
+                        ct),
                 "LowStockSnapshotService.GetSnapshot",
                 cancellationToken),
             normalizedThreshold,
@@ -91,7 +90,7 @@ public sealed class LowStockSnapshotService
                         () => InicioDashboardService.StockRow(item));
                 });
                 await db.VisitProductosBajoStockAsync(normalizedThreshold,
-                    includeInactiveCategories: true, accumulator.Add, ct);
+                    includeCodigoGroupMembers: true, accumulator.Add, ct);
                 // Complete must run after the visit finishes, since groups are emitted only at the
                 // end and the page would otherwise be missing them.
                 accumulator.Complete();
@@ -326,7 +325,7 @@ public sealed class LowStockSnapshotService
         private void AddVariant(Producto product)
         {
             var key = ProductoIdentidad.Clave(product.CodigoBarra, product.Talle,
-                product.Color, separarTalleYColor: true);
+                product.Color, variantes: true);
             // A null identity key always starts a new group that is never stored for lookup, so
             // such products stay on their own.
             if (key == null || !groups.TryGetValue(key, out var group))

@@ -436,7 +436,7 @@ namespace sistemaStock.Ventanas
                     ProductImageStore.SaveCatalogImageAsync);
                 // No token is passed here: this refresh runs after the batch ends and is
                 // independent of the closed load's cancellation.
-                var ya = await Task.Run(() => carga.GetNombresCargadosAsync());
+                var ya = await Task.Run(() => carga.GetNombresCargadosAsync(CancellationToken.None));
                 foreach (var item in _items)
                 {
                     if (ya.Contains(CatalogoManifest.NormalizarNombre(item.Nombre)))

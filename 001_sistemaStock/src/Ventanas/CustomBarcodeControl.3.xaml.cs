@@ -1,5 +1,4 @@
 using MaterialDesignThemes.Wpf;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
@@ -520,7 +519,7 @@ namespace sistemaStock.Ventanas
                 // FindScale tries candidate scales and judges each one by whether a label rendered
                 // at that scale still needs more ink width than the paper allows. The wait cursor
                 // is put back in the finally block even if rendering throws.
-                found = BarcodeAutoFit.FindScale(scale => sistemaStock.Services.BarcodeLabelRenderer.GetWidthFit(
+                found = BarcodeAutoFit.FindScale(scale => !sistemaStock.Services.BarcodeLabelRenderer.GetWidthFit(
                     samples, BlockRows, widthMm, heightMm, dpi, BuildTemplateWithHeight(scale, maxImageHeight)).InkNeeded);
             }
             finally

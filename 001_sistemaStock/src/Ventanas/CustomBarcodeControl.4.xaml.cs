@@ -62,7 +62,7 @@ namespace sistemaStock.Ventanas
 
             // When initialization changed any setting, all scopes are saved right away.
             if (BarcodePrintSettingsHelper.EnsureInitialized(Settings.Default))
-                UserSettingsSaveHelper.TrySaveFromCaller(saveAllScopes: true);
+                UserSettingsSaveHelper.TrySaveFromCaller(reportFailure: true);
 
             // If the service provider cannot supply the database helper, a null helper stands in
             // so the control still builds.
@@ -450,7 +450,7 @@ namespace sistemaStock.Ventanas
                 _barcodeSize.HeightText = FormatMm(Math.Clamp(currentHeightMm * sheet.CellHeightMm / before.CellHeightMm, 1, height));
 
             // A failed save is ignored, so the grid still applies for this session.
-            try { UserSettingsSaveHelper.TrySaveFromCaller(saveAllScopes: true); }
+            try { UserSettingsSaveHelper.TrySaveFromCaller(reportFailure: true); }
             catch (Exception) { }
 
             if (immediate)

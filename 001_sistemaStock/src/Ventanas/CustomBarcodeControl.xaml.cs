@@ -459,4 +459,15 @@ public partial class CustomBarcodeControl : System.Windows.Controls.UserControl
     /// <summary>Milímetros con hasta dos decimales.</summary>
     internal static string FormatMm(double mm)
         => Math.Round(mm, 2, MidpointRounding.AwayFromZero).ToString("0.##", CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// La plantilla actual a la escala dada; la altura del código de barras nunca pasa de
+    /// <paramref name="maxImageHeight"/>.
+    /// </summary>
+    private sistemaStock.Models.BarcodeLabelTemplate BuildTemplateWithHeight(double scale, double maxImageHeight)
+    {
+        var template = BuildCurrentTemplate();
+        BarcodeAutoFit.ApplyScale(template, scale, maxImageHeight);
+        return template;
+    }
 }

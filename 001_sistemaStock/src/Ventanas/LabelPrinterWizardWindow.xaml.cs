@@ -355,7 +355,7 @@ namespace sistemaStock.Ventanas
         {
             LabelPrinterSetup.Apply(Settings.Default, _state.ToConfig());
             // Recién acá se guardan de verdad los ajustes: al cancelar o cerrar con la X nunca llegan a persistirse.
-            UserSettingsSaveHelper.TrySaveFromCaller(warnUser: true);
+            UserSettingsSaveHelper.TrySaveFromCaller(reportFailure: true);
             // Must be set before DialogResult closes the window, so that Window_Closing sees a
             // finished wizard and does not restore the original settings.
             _finished = true;
@@ -384,7 +384,7 @@ namespace sistemaStock.Ventanas
             LabelPrinterSetup.Restore(Settings.Default, _original);
             // The restore is also persisted, because Finish's save may not be the only save; if
             // this runs, the original values are written back rather than left in memory.
-            UserSettingsSaveHelper.TrySaveFromCaller(warnUser: true);
+            UserSettingsSaveHelper.TrySaveFromCaller(reportFailure: true);
         }
 
         #endregion

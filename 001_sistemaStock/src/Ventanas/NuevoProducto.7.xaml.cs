@@ -5,7 +5,6 @@ using PdfiumViewer;
 using sistemaStock.Controls;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Modelos;
 using sistemaStock.Models;
 using System;
 using sistemaStock.Services;
@@ -810,7 +809,7 @@ namespace sistemaStock.Ventanas
 
                     if (returnsDirectlyToStock && mainWindow is not null)
                     {
-                        await mainWindow.MostrarStockAsync(refreshList: false);
+                        await mainWindow.MostrarStockAsync(forceRefresh: false);
                     }
 
                     TraceAsync("Retorno a Stock solicitado");
@@ -885,13 +884,21 @@ namespace sistemaStock.Ventanas
                 // These values are captured before the background task starts, because the fields
                 // they come from are reset right after (_imagenEliminadaManual below) or by
                 // Limpiar.
-                var eliminoImagenManualmente = _imagenEliminadaManual;
-                var guardoFamilia = Variantes.Any() || VariantModeHelper.HasParentLink(productoBase.PadreID);
-                var cloudMode = IsCloudMode;
-                var codigoBarraStock = productoBase.CodigoBarra;
-                var talleStock = productoBase.Talle;
-                var colorStock = productoBase.Color;
-                var productoIdStock = productoBase.Id;
+                var seguimiento = new SeguimientoGuardado
+                {
+                    productoRaizSyncId = productoRaizSyncId,
+                    archivosObsoletos = archivosObsoletos,
+                    imagenesVariantesObsoletas = imagenesVariantesObsoletas,
+                    imagenModificada = imagenModificada,
+                    imagenEliminadaManualActual = _imagenEliminadaManual,
+                    guardoFamiliaActual = Variantes.Any() || VariantModeHelper.HasParentLink(productoBase.PadreID),
+                    codigoBarraActual = productoBase.CodigoBarra,
+                    productoIdActual = productoBase.Id,
+                    talleActual = productoBase.Talle,
+                    colorActual = productoBase.Color,
+                    isCloudModeActual = IsCloudMode,
+                    guardado = new GuardadoEstado { sw = sw, owner = this }
+                };
 
                 // Image cleanup runs after the product is saved and never blocks or fails the
                 // save. Errors are logged only.
@@ -901,33 +908,7 @@ namespace sistemaStock.Ventanas
                     {
                         if (archivosObsoletos.Count > 0 || imagenesVariantesObsoletas.Count > 0)
                         {
-                            if (cloudMode)
-                            {
-                                await CloudImageManagementService.LimpiarObsoletosCloudAsync(
-                                    productoIdStock,
-                                    _imagenOriginalKeyCloud,
-                                    eliminoImagenManualmente,
-                                    guardoFamilia,
-                                    codigoBarraStock,
-                                    talleStock,
-                                    colorStock);
-                            }
-                            else
-                            {
-                                RemoveImageResult localDelete;
-
-                                try
-                                {
-                                    localDelete = await LocalImageManagementService.DeleteAssetsAsync(archivosObsoletos);
-                                }
-                                catch (Exception ex)
-                                {
-                                    // When local deletion throws, the result still lists the paths
-                                    // with the exception, and a warning is logged.
-                                    localDelete = RemoveImageResult.FromPaths(archivosObsoletos, ex);
-                                    AppLog.Advertencia("Stock", "LocalImageBackgroundCleanup", "No se completó la limpieza local de objetos reemplazados.", "LOCAL_IMAGE_ERROR", extra: new Dictionary<string, string> { ["Error"] = ex.Message });
-                                }
-                            }
+                            await seguimiento.LimpiarImagenesAsync();
                         }
                     }
                     catch (Exception ex)

@@ -1,5 +1,4 @@
 using Microsoft.Web.WebView2.Wpf;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using System;
@@ -593,7 +592,7 @@ namespace sistemaStock.Ventanas
                 {
                     // A cloud object is deleted only when no other use of it is found. Deleting a
                     // shared key would break other products' images.
-                    var compartida = await IsImageSharedAsync(cloudKey, imagen.Detalle);
+                    var compartida = await IsImageSharedAsync(cloudKey, imagen.Detalle, excludeId: null);
                     if (!compartida)
                         await _cloudImageService.DeleteImageAsync(cloudKey);
                 }

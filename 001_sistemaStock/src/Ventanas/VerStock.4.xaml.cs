@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Views;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -219,14 +218,14 @@ namespace sistemaStock.Ventanas
                             MessageBoxButton.YesNo,
                             MessageBoxImage.Question,
                             MessageBoxResult.None) == MessageBoxResult.Yes,
-                    (ids, origen) => MostrarEtiquetas(ids, origen, imprimirAutomatico: true));
+                    (ids, origen) => MostrarEtiquetas(ids, origen, recargarListado: true));
             }
         }
 
         private void btnImprimirEtiquetas_Click(object sender, RoutedEventArgs e)
         {
             ImprimirEtiquetasDeSeleccion(Seleccionados(),
-                (ids, origen) => MostrarEtiquetas(ids, origen, imprimirAutomatico: false), Msg);
+                (ids, origen) => MostrarEtiquetas(ids, origen, recargarListado: false), Msg);
         }
 
         internal static bool ImprimirEtiquetasDeSeleccion(

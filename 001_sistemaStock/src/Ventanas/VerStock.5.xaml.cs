@@ -31,7 +31,6 @@ using sistemaStock.Converters;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
-using sistemaStock.Views;
 using System.Windows.Media.Animation;
 using Button = System.Windows.Controls.Button;
 using Cursors = System.Windows.Input.Cursors;

@@ -1,8 +1,6 @@
 using Microsoft.Win32;
 using ClosedXML.Excel;
-using sistemaStock.Data;
 using sistemaStock.Helpers;
-using sistemaStock.Helpers.Printing;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using System;
@@ -19,7 +17,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
 using Path = System.IO.Path;
-using QrSvgPrinter = sistemaStock.Helpers.Printing.SvgPrinter;
 
 namespace sistemaStock.Ventanas
 {

@@ -235,7 +235,6 @@ namespace sistemaStock.Ventanas
                         (helper, token) => helper.LocateStockPageAsync(
                             BuildCurrentStockQuery(),
                             highlightedProductId,
-                            _rowsPerPage,
                             token),
                         "VerStock.LocatePage",
                         ct);

@@ -1,7 +1,5 @@
 using QRCoder;
 using sistemaStock.Helpers;
-using sistemaStock.Cloud.Contracts.Access;
-using sistemaStock.Cloud.Contracts.Sync;
 using System;
 using System.Collections.Generic;
 using System.Linq;

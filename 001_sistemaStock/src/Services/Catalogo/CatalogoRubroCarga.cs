@@ -138,7 +138,7 @@ public sealed class CatalogoRubroCarga
             });
         }
 
-        ProductImageRef? FotoPreparada(Producto producto)
+        Task<ProductImageRef> FotoPreparada(Producto producto)
         {
             // Starts downloads up to FotosPorDelante positions past the current product; with 10
             // products and FotosPorDelante 4, saving product 0 starts photos 0 to 3, and saving
@@ -233,7 +233,7 @@ public sealed class CatalogoRubroCarga
             SinPrecio: cargadosAhora.Count(p => p.PrecioVenta <= 0m),
             Cancelado: ct.IsCancellationRequested,
             Errores: resultado.CriticalErrors.Concat(resultado.ValidationErrors).ToList(),
-            BackupPath: resultado.BackupPath);
+            RespaldoPath: resultado.BackupPath);
 
         AppLog.Info("Catalogo", "Agregar", "Se agregaron productos del catálogo.",
             resultadoFinal.Errores.Count == 0 && !resultadoFinal.Cancelado ? "OK" : "PARCIAL",

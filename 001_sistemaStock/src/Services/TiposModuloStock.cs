@@ -1,0 +1,10 @@
+namespace sistemaStock.Services;
+
+/// <summary>
+/// Módulos de la pantalla principal que muestran stock.
+/// </summary>
+public enum TiposModuloStock
+{
+    Productos,
+    StockPorSucursal
+}
