@@ -527,6 +527,8 @@ namespace sistemaStock.Ventanas
             var tabs = new TabControl();
             tabs.Items.Add(new TabItem { Content = stockPageScroll });
             tabs.Items.Add(tabFacturas);
+            // MostrarEtiquetas busca esta pestaña por su contenido para pasarle los productos.
+            tabs.Items.Add(new TabItem { Header = "Etiquetas", Content = new CustomBarcodeControl() });
             Content = tabs;
         }
 
