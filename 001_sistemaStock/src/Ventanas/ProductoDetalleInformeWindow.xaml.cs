@@ -53,7 +53,7 @@ namespace sistemaStock.Ventanas
         public string UnidadMedida { get; set; }
     }
 
-    public partial class ProductoDetalleInformeWindow
+    public partial class ProductoDetalleInformeWindow : Window
     {
         /// <summary>
         /// Argentine culture: "." groups thousands and "," is the decimal separator in every amount
