@@ -2,7 +2,6 @@ using LiveCharts;
 using LiveCharts.Wpf;
 using QRCoder;
 using sistemaStock.Helpers;
-using sistemaStock.Helpers.Sync;
 using sistemaStock.Models;
 using sistemaStock.Models.Afip;
 using sistemaStock.Services;
@@ -316,7 +315,7 @@ namespace sistemaStock.Ventanas
                     selections,
                     "Elegí qué columnas querés ver en el historial.",
                     "Columnas del historial",
-                    showResetWidthOption: true);
+                    canResetWidths: true);
 
                 // The dialog is owned by the window hosting this control, or the main window if
                 // the control is not in a window yet.
