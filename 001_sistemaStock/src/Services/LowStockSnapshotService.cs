@@ -24,9 +24,8 @@ public sealed class LowStockSnapshotService
         // Negative thresholds are clamped to zero, so a caller passing -5 gets the same snapshot
         // as one passing 0.
         var normalizedThreshold = Math.Max(0, threshold);
-        // The members of each low item's identity group are requested too, which means the
-        // grouper sees every member of an identity group before it decides whether the merged
-        // total is low.
+        // The members of each barcode group are requested here, which means the grouper sees
+        // every member of an identity group before it decides whether the merged total is low.
         var items = BuildItems(
             await CloudOfflineUiFallbackHelper.ExecuteReadAsync(
                 _dbHelper,
