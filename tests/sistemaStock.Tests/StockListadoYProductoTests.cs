@@ -1,0 +1,70 @@
+using sistemaStock.Helpers;
+using sistemaStock.Models;
+using sistemaStock.Services;
+using sistemaStock.Ventanas;
+using Xunit;
+
+namespace sistemaStock.Tests;
+
+public class StockListadoYProductoTests
+{
+    [Fact]
+    public void OrdenDelListado_AlternaAscendenteDescendenteYVuelveAlOrdenPorDefecto()
+    {
+        var campo = StockGridSort.FieldFor("PrecioVenta");
+        Assert.Equal(StockSortField.PrecioVenta, campo);
+        Assert.Equal(StockSortField.Default, StockGridSort.FieldFor("ColumnaNueva"));
+
+        var paso1 = StockGridSort.Next(StockSortField.Default, false, campo);
+        var paso2 = StockGridSort.Next(paso1.Field, paso1.Descending, campo);
+        var paso3 = StockGridSort.Next(paso2.Field, paso2.Descending, campo);
+        Assert.Equal((StockSortField.PrecioVenta, false), paso1);
+        Assert.Equal((StockSortField.PrecioVenta, true), paso2);
+        Assert.Equal(StockSortField.Default, paso3.Field);
+        // Otra columna arranca ascendente.
+        Assert.Equal((StockSortField.Marca, false), StockGridSort.Next(StockSortField.PrecioVenta, true, StockSortField.Marca));
+    }
+
+    [Fact]
+    public void EdicionEnLaGrilla_CodigoCortoSoloSiYaEraElGuardado()
+    {
+        Assert.Null(StockInlineEditRules.ValidateCodigo("", "7790001"));
+        Assert.Null(StockInlineEditRules.ValidateCodigo("7790001", null));
+        Assert.Null(StockInlineEditRules.ValidateCodigo(" 123 ", "123"));
+        Assert.NotNull(StockInlineEditRules.ValidateCodigo("123", "7790001"));
+    }
+
+    [Fact]
+    public void CodigoEscaneado_CoincideConElGuardadoConOtrosCerosALaIzquierda()
+    {
+        Assert.True(BarcodeLookupHelper.CoincideConCeros("00013", "13"));
+        Assert.False(BarcodeLookupHelper.CoincideConCeros("A13", "13"));
+        Assert.Equal(new[] { "123", "00123", "00000123", "000000000123", "0000000000123", "00000000000123" },
+            BarcodeLookupHelper.GenerarCandidatos("123"));
+        Assert.Equal("00013", BarcodeLookupHelper.CompletarConCeros("13"));
+    }
+
+    [Fact]
+    public void PrecioDesdeLaGanancia_RedondeaSiempreHaciaArriba()
+    {
+        Assert.Equal(100m, GananciaPrecio.PrecioDesdePorcentaje(80m, 25m, RedondeoPrecio.Ninguno));
+        Assert.Equal(130m, GananciaPrecio.PrecioDesdePorcentaje(100m, 23.4m, RedondeoPrecio.A10));
+        Assert.Equal(25m, GananciaPrecio.PorcentajeSobreCosto(100m, 80m));
+        Assert.True(GananciaPrecio.TryCostoDesdePaquete(1000m, 12m, out var costo));
+        Assert.Equal(83.33m, costo);
+        Assert.False(GananciaPrecio.TryCostoDesdePaquete(1000m, 0m, out _));
+        Assert.True(GananciaPrecio.VendeABajoCosto(70m, 80m));
+    }
+
+    [Fact]
+    public void AjusteDeEtiqueta_BuscaLaMayorEscalaQueEntra()
+    {
+        // La etiqueta entra hasta 1,5x: la búsqueda queda a menos de una centésima por debajo.
+        var escala = BarcodeAutoFit.FindScale(s => s <= 1.5);
+        Assert.InRange(escala!.Value, 1.49, 1.5);
+        Assert.Equal(BarcodeAutoFit.MaxScale, BarcodeAutoFit.FindScale(_ => true));
+        Assert.Null(BarcodeAutoFit.FindScale(_ => false));
+        Assert.Equal(6d, BarcodeAutoFit.ScaledSize(12, 0.5));
+        Assert.Equal(1d, BarcodeAutoFit.ScaledSize(12, 0.01));
+    }
+}
