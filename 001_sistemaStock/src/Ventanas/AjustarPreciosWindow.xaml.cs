@@ -971,8 +971,8 @@ namespace sistemaStock.Ventanas
                 "Stock",
                 "AjustarPrecios",
                 "Ajuste masivo finalizado.",
-                codigo: errores == 0 ? "OK" : "FALLA",
-                detalles: new Dictionary<string, string>
+                resultado: errores == 0 ? "OK" : "FALLA",
+                extra: new Dictionary<string, string>
                 {
                     ["Actualizados"] = actualizados.ToString(CultureInfo.InvariantCulture),
                     ["Errores"] = errores.ToString(CultureInfo.InvariantCulture),
