@@ -606,6 +606,16 @@ namespace sistemaStock.Ventanas.Controles
             _isUpdatingText = false;
         }
 
+        /// <summary>
+        /// Pone el foco en el primer campo del control, el botón que muestra la selección. Sin
+        /// habilitar no toma el foco.
+        /// </summary>
+        public void FocusPrimerCampo()
+        {
+            if (!IsEnabled) return;
+            MainButton.Focus();
+        }
+
         public void ClosePopup()
         {
             if (PopupResults.IsOpen)
