@@ -1,92 +1,82 @@
 namespace sistemaStock.Helpers;
 
 /// <summary>
-/// Rubros del negocio y los supermercados del comparador de precios que corresponden a cada uno.
-/// Mercado Libre es transversal: se muestra con cualquier rubro.
+/// Rubros del negocio y qué mercados del comparador de precios corresponden a cada uno.
 /// </summary>
 public static class RubrosHelper
 {
-    private const string RubroOtro = "Otro";
-    private const string MercadoLibre = "MercadoLibre";
+    public sealed record Rubro(string Key, string Nombre);
 
-    // Rubros en el orden en que se muestran, con los supermercados de Argentina de cada uno. Las
-    // claves son las mismas que usa el catálogo de comercios de Uruguay.
-    private static readonly (string Key, string Nombre, string[] Mercados)[] Rubros =
+    public const string RubroOtro = "Otro";
+    private const string MercadoTransversal = "MercadoLibre";
+
+    private static readonly IReadOnlyList<Rubro> Rubros = new[]
     {
-        ("Alimentacion", "Almacén / Supermercado", new[] { "Coto", "Carrefour", "Masonline", "Jumbo", "Vea", "Disco", "Dia", "LaAnonima", "Todo", "Vital" }),
-        ("Kiosco", "Kiosco", new[] { "Coto", "Carrefour", "Masonline", "Dia", "Todo", "Vital" }),
-        ("Limpieza", "Limpieza", new[] { "Coto", "Carrefour", "Masonline", "Jumbo", "Vea", "Disco", "Dia" }),
-        ("Perfumeria", "Perfumería / Farmacia", new[] { "Farmacity", "Pigmento", "GetTheLook", "Juleriaque", "Rouge", "Colorshop", "Prestigio" }),
-        ("Bebes", "Bebés", new[] { "Farmacity", "Carrefour", "Jumbo" }),
-        ("Hogar", "Hogar", new[] { "Easy", "Blaisten" }),
-        ("Ferreteria", "Ferretería / Construcción", new[] { "Easy", "Blaisten", "Bulonfer" }),
-        ("Electro", "Electrodomésticos", new[] { "Fravega", "Cetrogar", "OnCity", "Naldo", "Coppel" }),
-        ("Computacion", "Computación", new[] { "Maximus", "Venex" }),
-        ("Automotor", "Repuestos y accesorios del automotor", new[] { "Norauto" }),
-        ("Indumentaria", "Indumentaria y calzado", new[] { "Sportline", "Coppel", "SoloDeportes" }),
-        ("Pets", "Mascotas", new[] { "Puppis" }),
-        ("Jugueteria", "Juguetería", new[] { "Cebra", "ElMundoDelJuguete" }),
-        ("Libreria", "Librería", new[] { "Buscalibre", "Cuspide", "ElNuevoPalacio", "SBS" }),
-        (RubroOtro, "Otro", Array.Empty<string>()),
+        new Rubro("Almacen", "Almacén y supermercado"),
+        new Rubro("Ferreteria", "Ferretería, construcción y pinturería"),
+        new Rubro("Perfumeria", "Farmacia y perfumería"),
+        new Rubro("Tecnologia", "Electrodomésticos y tecnología"),
+        new Rubro("Libreria", "Librería"),
+        new Rubro("Jugueteria", "Juguetería"),
+        new Rubro("Mascotas", "Mascotas"),
+        new Rubro("Automotor", "Automotor"),
+        new Rubro("Indumentaria", "Indumentaria y deportes"),
+        new Rubro(RubroOtro, "Otro")
     };
 
-    // Mercados que no buscan por código de barras sino por el código interno del sitio.
-    private static readonly HashSet<string> SinBusquedaPorEan = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, string[]> MercadosPorRubro = new(StringComparer.Ordinal)
     {
-        MercadoLibre,
-        "Norauto",
+        ["Almacen"] = new[] { "Coto", "Carrefour", "Masonline", "Jumbo", "Vea", "Disco", "Dia", "LaAnonima", "Todo", "Vital" },
+        ["Ferreteria"] = new[] { "Easy", "Blaisten", "Bulonfer", "Colorshop", "Prestigio" },
+        ["Perfumeria"] = new[] { "Farmacity", "Pigmento", "GetTheLook", "Juleriaque", "Rouge" },
+        ["Tecnologia"] = new[] { "Fravega", "Cetrogar", "OnCity", "Naldo", "Venex", "Maximus", "ElNuevoPalacio" },
+        ["Libreria"] = new[] { "SBS", "Buscalibre", "Cuspide" },
+        ["Jugueteria"] = new[] { "Cebra", "ElMundoDelJuguete" },
+        ["Mascotas"] = new[] { "Puppis" },
+        ["Automotor"] = new[] { "Norauto" },
+        ["Indumentaria"] = new[] { "Sportline", "Coppel", "SoloDeportes" }
     };
 
-    public static IReadOnlyList<(string Key, string Nombre)> GetRubros()
-        => Rubros.Select(r => (r.Key, r.Nombre)).ToList();
+    // Estos mercados buscan por su propio código o SKU, no por el EAN.
+    private static readonly HashSet<string> MercadosSinEan = new(StringComparer.Ordinal) { "Norauto", MercadoTransversal };
 
-    public static bool EsRubroOtro(string? rubro)
-        => string.Equals(rubro?.Trim(), RubroOtro, StringComparison.OrdinalIgnoreCase);
+    public static IReadOnlyList<Rubro> GetRubros() => Rubros;
 
-    /// <summary>Supermercados del rubro; el rubro "Otro" y uno desconocido no tienen.</summary>
-    public static IReadOnlyList<string> GetMercadosDeRubro(string? rubro)
-    {
-        var clave = rubro?.Trim();
-        foreach (var r in Rubros)
-        {
-            if (string.Equals(r.Key, clave, StringComparison.OrdinalIgnoreCase))
-                return r.Mercados;
-        }
-        return Array.Empty<string>();
-    }
+    public static bool EsRubroOtro(string? key) => string.Equals(key?.Trim(), RubroOtro, StringComparison.Ordinal);
 
     /// <summary>
-    /// Supermercados visibles para los rubros activos, más Mercado Libre. Sin rubros elegidos, o
-    /// con el rubro "Otro" entre ellos, no se filtra por rubro y entran todos.
+    /// Los mercados propios del rubro, más Mercado Libre, que vale para todos. Un rubro
+    /// desconocido u "Otro" no tiene mercados propios.
     /// </summary>
-    public static IReadOnlyList<string> GetMercadosParaRubros(IEnumerable<string>? rubros)
+    public static IReadOnlyList<string> GetMercadosDeRubro(string? key)
+        => key != null && MercadosPorRubro.TryGetValue(key.Trim(), out var mercados)
+            ? mercados.Append(MercadoTransversal).ToList()
+            : Array.Empty<string>();
+
+    /// <summary>
+    /// Los mercados visibles para los rubros elegidos. Sin rubros, o con "Otro" entre ellos, no se
+    /// filtra por rubro: son todos los mercados.
+    /// </summary>
+    public static IReadOnlySet<string> GetMercadosParaRubros(IEnumerable<string>? rubros)
     {
-        var activos = rubros?.Where(r => !string.IsNullOrWhiteSpace(r)).Select(r => r.Trim()).ToList() ?? new List<string>();
-        var sinFiltro = activos.Count == 0 || activos.Any(EsRubroOtro);
-        var mercados = new List<string>();
-        foreach (var r in Rubros)
-        {
-            if (!sinFiltro && !activos.Contains(r.Key, StringComparer.OrdinalIgnoreCase))
-                continue;
-            foreach (var mercado in r.Mercados)
-            {
-                if (!mercados.Contains(mercado))
-                    mercados.Add(mercado);
-            }
-        }
-        // Los comercios de Uruguay declaran sus rubros en su catálogo.
-        foreach (var mercado in UruguayMarketCatalog.All)
-        {
-            if (sinFiltro || mercado.Rubros.Any(r => activos.Contains(r, StringComparer.OrdinalIgnoreCase)))
-                mercados.Add(mercado.Key);
-        }
-        mercados.Add(MercadoLibre);
-        return mercados;
+        var elegidos = (rubros ?? Enumerable.Empty<string>())
+            .Where(r => !string.IsNullOrWhiteSpace(r))
+            .Select(r => r.Trim())
+            .ToList();
+
+        IEnumerable<string> claves = elegidos.Count == 0 || elegidos.Any(EsRubroOtro)
+            ? MercadosPorRubro.Keys
+            : elegidos;
+
+        var resultado = new HashSet<string>(StringComparer.Ordinal) { MercadoTransversal };
+        foreach (var clave in claves)
+            resultado.UnionWith(GetMercadosDeRubro(clave));
+        return resultado;
     }
 
     public static bool EsMercadoIndumentaria(string? mercado)
-        => mercado != null && GetMercadosDeRubro("Indumentaria").Contains(mercado);
+        => mercado != null && MercadosPorRubro["Indumentaria"].Contains(mercado, StringComparer.Ordinal);
 
     public static bool BuscaPorEan(string? mercado)
-        => !string.IsNullOrWhiteSpace(mercado) && !SinBusquedaPorEan.Contains(mercado);
+        => !string.IsNullOrWhiteSpace(mercado) && !MercadosSinEan.Contains(mercado);
 }
