@@ -122,36 +122,6 @@ internal sealed class CloudCartStockState : IDisposable
         }
     }
 
-    /// <summary>
-    /// Applies stock deltas to the cart's reservation: a negative delta takes stock into the cart
-    /// (reserves more), a positive one gives it back. Returns the stock per product as the server
-    /// left it.
-    /// </summary>
-    internal async Task<Dictionary<int, decimal>> ApplyAsync(
-        IDatabaseHelper database, IEnumerable<(int Id, decimal CantidadDelta)> changes,
-        CancellationToken cancellationToken = default)
-    {
-        await gate.WaitAsync(cancellationToken);
-        try
-        {
-            var requested = new Dictionary<int, decimal>(targets);
-            foreach (var (id, delta) in changes ?? Enumerable.Empty<(int, decimal)>())
-            {
-                if (id <= 0 || delta == 0m) continue;
-                decimal reservado = PesoHelper.AjustarAPeso(requested.GetValueOrDefault(id) - delta);
-                // A reservation never goes below zero: giving back more than was reserved only
-                // clears it.
-                requested[id] = Math.Max(0m, reservado);
-            }
-
-            return await SetAsync(database, requested, cancellationToken);
-        }
-        finally
-        {
-            gate.Release();
-        }
-    }
-
     private async Task<Dictionary<int, decimal>> SetAsync(
         IDatabaseHelper database, Dictionary<int, decimal> requested, CancellationToken cancellationToken)
     {
