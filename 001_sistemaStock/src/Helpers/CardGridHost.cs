@@ -248,6 +248,31 @@ public sealed class CardGridHost : Grid
         }
     }
 
+    // Sin tabla, el host muestra sus ítems con ItemTemplate uno al lado del otro (así lo usa GestionUsuarios).
+    public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
+        nameof(ItemsSource), typeof(System.Collections.IEnumerable), typeof(CardGridHost),
+        new PropertyMetadata(null, (d, e) => ((CardGridHost)d).Items.ItemsSource = (System.Collections.IEnumerable?)e.NewValue));
+
+    public System.Collections.IEnumerable? ItemsSource
+    {
+        get => (System.Collections.IEnumerable?)GetValue(ItemsSourceProperty);
+        set => SetValue(ItemsSourceProperty, value);
+    }
+
+    public DataTemplate? ItemTemplate { get => Items.ItemTemplate; set => Items.ItemTemplate = value; }
+
+    private ItemsControl? _items;
+    private ItemsControl Items
+    {
+        get
+        {
+            if (_items != null) return _items;
+            _items = new ItemsControl { ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))) };
+            SetRow(_items, 1); Children.Add(_items);
+            return _items;
+        }
+    }
+
     // ¿Está activo el modo mosaico?
     public bool IsCards => _cards;
 

@@ -29,6 +29,10 @@ public static class DataGridLayoutBehavior
     private const int CloudGridLayoutSaveTimeoutMs = 1200;
     private const int MaxDeferredLayoutRefreshRetries = 5;
 
+    // Orden para cerrar el popup abierto sobre una grilla (la capa de fondo de NotasControl la envía).
+    public static readonly System.Windows.Input.RoutedUICommand ClosePopupCommand =
+        new("Cerrar", nameof(ClosePopupCommand), typeof(DataGridLayoutBehavior));
+
     public static readonly DependencyProperty IsEnabledProperty =
         DependencyProperty.RegisterAttached(
             "IsEnabled",
