@@ -39,6 +39,8 @@ namespace sistemaStock
             if (cloudMode)
             {
                 services.AddSingleton(sp => new CloudOfflineRuntimeService(connectionString, sp.GetRequiredService<ConnectionMonitor>()));
+                // El host arranca su ciclo de fondo (copia local, permiso offline, sincronización).
+                services.AddHostedService(sp => sp.GetRequiredService<CloudOfflineRuntimeService>());
                 services.AddSingleton<IDatabaseHelper>(sp =>
                     CloudOfflineHybridDatabaseHelper.Create(sp.GetRequiredService<CloudOfflineRuntimeService>()));
             }
@@ -75,6 +77,7 @@ namespace sistemaStock
             services.AddSingleton<LegalAcceptanceService>();
             services.AddSingleton<LegalAcceptanceCoordinator>();
 
+            services.AddSingleton<IAiSqlExecutor>(sp => new AiSqlExecutor(sp.GetRequiredService<IDatabaseHelper>(), sp.GetRequiredService<IOptions<GeminiServiceSettings>>().Value));
             services.AddSingleton<IGeminiService>(sp => new GeminiService(
                 CloudSecretsConfig.GetGeminiApiKey() ?? string.Empty,
                 sp.GetRequiredService<IDatabaseHelper>(),

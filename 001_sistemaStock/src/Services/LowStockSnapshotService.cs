@@ -324,7 +324,7 @@ public sealed class LowStockSnapshotService
         private void AddVariant(Producto product)
         {
             var key = ProductoIdentidad.Clave(product.CodigoBarra, product.Talle,
-                product.Color, separarTalleYColor: true);
+                product.Color, variantes: true);
             // A null identity key always starts a new group that is never stored for lookup, so
             // such products stay on their own.
             if (key == null || !groups.TryGetValue(key, out var group))
