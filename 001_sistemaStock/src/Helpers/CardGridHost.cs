@@ -61,6 +61,10 @@ public sealed class CardGridHost : Grid
     public string NoResultsText { get; set; } = "Probá con otra búsqueda o limpiá los filtros.";
     public string NoResultsActionText { get; set; } = "Limpiar filtros";
     public event RoutedEventHandler? EmptyActionClick;
+    // La acción del estado vacío también puede ser un comando enlazado (NotasControl).
+    public static readonly DependencyProperty EmptyCommandProperty = DependencyProperty.Register(
+        nameof(EmptyCommand), typeof(ICommand), typeof(CardGridHost));
+    public ICommand? EmptyCommand { get => (ICommand?)GetValue(EmptyCommandProperty); set => SetValue(EmptyCommandProperty, value); }
     public event RoutedEventHandler? EmptySecondaryActionClick;
     public event RoutedEventHandler? NoResultsActionClick;
 
@@ -186,6 +190,8 @@ public sealed class CardGridHost : Grid
                 ? NoResultsActionClick
                 : EmptyActionClick;
             handler?.Invoke(this, e);
+            if (_emptyState != CardGridEmptyState.NoResults && EmptyCommand?.CanExecute(null) == true)
+                EmptyCommand.Execute(null);
         };
         _emptySecondaryAction = new()
         {
