@@ -230,6 +230,41 @@ public sealed class CardGridHost : Grid
         Loaded += RestorePreference; Unloaded += (_, _) => _preferenceGeneration++; UpdateToolbar();
     }
 
+    public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
+        nameof(ItemsSource), typeof(System.Collections.IEnumerable), typeof(CardGridHost),
+        new PropertyMetadata(null, (d, e) => ((CardGridHost)d).EnsureItems().ItemsSource = (System.Collections.IEnumerable?)e.NewValue));
+
+    /// <summary>
+    /// Sin tabla, el listado es solo de tarjetas: cada registro de ItemsSource con ItemTemplate, en
+    /// el mismo mosaico que el modo tarjetas.
+    /// </summary>
+    public System.Collections.IEnumerable? ItemsSource
+    {
+        get => (System.Collections.IEnumerable?)GetValue(ItemsSourceProperty);
+        set => SetValue(ItemsSourceProperty, value);
+    }
+
+    public DataTemplate? ItemTemplate
+    {
+        get => _items?.ItemTemplate;
+        set => EnsureItems().ItemTemplate = value;
+    }
+
+    private ItemsControl? _items;
+
+    private ItemsControl EnsureItems()
+    {
+        if (_items != null) return _items;
+        _items = new ItemsControl
+        {
+            ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))),
+            Focusable = false
+        };
+        SetRow(_items, 1);
+        Children.Add(_items);
+        return _items;
+    }
+
     public DataGrid? Table
     {
         get => _table;

@@ -97,6 +97,35 @@ public static class DataGridLayoutBehavior
         }
     }
 
+    /// <summary>
+    /// Cierra los popups abiertos de la ventana activa (la capa que oscurece el fondo mientras un
+    /// popup de la grilla está abierto lo usa al hacer clic fuera).
+    /// </summary>
+    public static readonly System.Windows.Input.ICommand ClosePopupCommand = new ClosePopupsCommand();
+
+    private sealed class ClosePopupsCommand : System.Windows.Input.ICommand
+    {
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
+
+        public bool CanExecute(object? parameter) => true;
+
+        public void Execute(object? parameter)
+        {
+            var ventana = parameter as Window
+                ?? Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
+            // Each open popup is hosted in its own presentation source; its root's logical parent
+            // is the Popup itself.
+            foreach (var source in PresentationSource.CurrentSources.OfType<PresentationSource>().ToList())
+            {
+                if ((source.RootVisual as FrameworkElement)?.Parent is not System.Windows.Controls.Primitives.Popup popup || !popup.IsOpen)
+                    continue;
+                var duenio = popup.PlacementTarget != null ? Window.GetWindow(popup.PlacementTarget) : Window.GetWindow(popup);
+                if (ventana == null || duenio == null || ReferenceEquals(duenio, ventana))
+                    popup.IsOpen = false;
+            }
+        }
+    }
+
     public static bool GetIsEnabled(DataGrid element)
         => (bool)element.GetValue(IsEnabledProperty);
 

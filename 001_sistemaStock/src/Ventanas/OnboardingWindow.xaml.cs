@@ -884,7 +884,7 @@ namespace sistemaStock.Ventanas
                     var backupWindow = new BackupPasswordWindow(
                         "Contraseña de respaldos automáticos",
                         "Ingresá la contraseña que se usará para los respaldos automáticos. Será necesaria para restaurarlos en esta u otra PC.",
-                        confirmar: true)
+                        requireConfirmation: true)
                     {
                         Owner = this
                     };
