@@ -29,10 +29,6 @@ public static class DataGridLayoutBehavior
     private const int CloudGridLayoutSaveTimeoutMs = 1200;
     private const int MaxDeferredLayoutRefreshRetries = 5;
 
-    // Orden para cerrar el popup abierto sobre una grilla (la capa de fondo de NotasControl la envía).
-    public static readonly System.Windows.Input.RoutedUICommand ClosePopupCommand =
-        new("Cerrar", nameof(ClosePopupCommand), typeof(DataGridLayoutBehavior));
-
     public static readonly DependencyProperty IsEnabledProperty =
         DependencyProperty.RegisterAttached(
             "IsEnabled",
@@ -98,6 +94,35 @@ public static class DataGridLayoutBehavior
                 new RoutedEventHandler(DataGrid_Unloaded),
                 true);
             _initialized = true;
+        }
+    }
+
+    /// <summary>
+    /// Cierra los popups abiertos de la ventana activa (la capa que oscurece el fondo mientras un
+    /// popup de la grilla está abierto lo usa al hacer clic fuera).
+    /// </summary>
+    public static readonly System.Windows.Input.ICommand ClosePopupCommand = new ClosePopupsCommand();
+
+    private sealed class ClosePopupsCommand : System.Windows.Input.ICommand
+    {
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
+
+        public bool CanExecute(object? parameter) => true;
+
+        public void Execute(object? parameter)
+        {
+            var ventana = parameter as Window
+                ?? Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
+            // Each open popup is hosted in its own presentation source; its root's logical parent
+            // is the Popup itself.
+            foreach (var source in PresentationSource.CurrentSources.OfType<PresentationSource>().ToList())
+            {
+                if ((source.RootVisual as FrameworkElement)?.Parent is not System.Windows.Controls.Primitives.Popup popup || !popup.IsOpen)
+                    continue;
+                var duenio = popup.PlacementTarget != null ? Window.GetWindow(popup.PlacementTarget) : Window.GetWindow(popup);
+                if (ventana == null || duenio == null || ReferenceEquals(duenio, ventana))
+                    popup.IsOpen = false;
+            }
         }
     }
 
