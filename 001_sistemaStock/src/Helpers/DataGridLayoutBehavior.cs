@@ -57,6 +57,10 @@ public static class DataGridLayoutBehavior
             typeof(DataGridLayoutBehavior),
             new PropertyMetadata(null));
 
+    // A locked column keeps the width the view gives it: its layout is never persisted.
+    public static readonly DependencyProperty IsColumnLockedProperty =
+        DependencyProperty.RegisterAttached("IsColumnLocked", typeof(bool), typeof(DataGridLayoutBehavior), new PropertyMetadata(false));
+
     private static readonly DependencyPropertyDescriptor? WidthDescriptor =
         DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn));
 
@@ -149,6 +153,10 @@ public static class DataGridLayoutBehavior
 
     public static void SetPersistWidth(DataGridColumn element, bool? value)
         => element.SetValue(PersistWidthProperty, value);
+
+    public static bool GetIsColumnLocked(DataGridColumn element) => (bool)element.GetValue(IsColumnLockedProperty);
+
+    public static void SetIsColumnLocked(DataGridColumn element, bool value) => element.SetValue(IsColumnLockedProperty, value);
 
     public static void RefreshLayout(DataGrid grid)
     {
@@ -1263,11 +1271,14 @@ public static class DataGridLayoutBehavior
     }
 
     /// <summary>
-    /// An explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
+    /// A locked column is never persisted. An explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
     /// untitled and listed action columns are not persisted.
     /// </summary>
     private static bool ShouldPersistColumn(DataGridColumn column)
     {
+        if (GetIsColumnLocked(column))
+            return false;
+
         var explicitFlag = GetPersistWidth(column);
         if (explicitFlag.HasValue)
             return explicitFlag.Value;
