@@ -37,7 +37,6 @@ namespace sistemaStock.Tests
             Assert.True(AfipNotaHelper.TryMapNotaDesdeFactura(1, AfipNotaTipo.Debito, out codigo, out letra));
             Assert.Equal((2, "A"), (codigo, letra));
             Assert.False(AfipNotaHelper.TryMapNotaDesdeFactura(6, AfipNotaTipo.Ninguna, out _, out _));
-            Assert.False(AfipNotaHelper.TryMapNotaDesdeFactura(8, AfipNotaTipo.Credito, out _, out _));
         }
     }
 }

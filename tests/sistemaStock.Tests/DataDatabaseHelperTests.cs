@@ -70,7 +70,7 @@ namespace sistemaStock.Tests
             Assert.Equal(primero, segundo);
         }
 
-        [Fact]
+        [WindowsFact]
         public async Task Producto_SeGuarda_SeEncuentra_YSuStockSeAjusta()
         {
             var db = await OpenAsync();
@@ -86,7 +86,7 @@ namespace sistemaStock.Tests
             Assert.Equal(13m, await db.GetStockAsync(id));
         }
 
-        [Fact]
+        [WindowsFact]
         public async Task Venta_ConItems_BajaElStock_YLiberarUnaOperacionLoDevuelve()
         {
             var db = await OpenAsync();
@@ -119,7 +119,7 @@ namespace sistemaStock.Tests
             Assert.Equal(8m, await db.GetStockAsync(id));
         }
 
-        [Fact]
+        [WindowsFact]
         public async Task ItemsDeUnaVentaSincronizada_SeInsertanUnaSolaVez_YUnaCargaParcialSeRechaza()
         {
             var db = await OpenAsync();
@@ -154,7 +154,7 @@ namespace sistemaStock.Tests
             Assert.Equal(0m, await db.GetSaldoClienteAsync(cliente.Id));
         }
 
-        [Fact]
+        [WindowsFact]
         public async Task ReservaDelCarrito_SinStockSuficiente_SeRechaza()
         {
             var db = await OpenAsync();
@@ -164,7 +164,7 @@ namespace sistemaStock.Tests
             Assert.Equal(1m, await db.GetStockAsync(id));
         }
 
-        [Fact]
+        [WindowsFact]
         public async Task Caja_SeAbreYSeCierra()
         {
             var db = await OpenAsync();
@@ -185,7 +185,7 @@ namespace sistemaStock.Tests
             Assert.Equal(-20m, cerrada.DiferenciaCierre);
         }
 
-        [Fact]
+        [WindowsFact]
         public async Task Respaldo_SeRestaura_YUnoDanadoNoTocaLosDatosActuales()
         {
             // El respaldo lleva una base con un producto; la carpeta de datos tiene otra base.
@@ -239,7 +239,7 @@ namespace sistemaStock.Tests
         /// Rama MySQL/MariaDB: la conexión viene de SISTEMASTOCK_TEST_MYSQL (la base de prueba que
         /// arma .ci/run en 127.0.0.1). Sin la variable no hay servidor y la prueba no corre.
         /// </summary>
-        [Fact]
+        [WindowsFact]
         public async Task MySql_EsquemaIdempotente_YUnaVentaBajaElStock()
         {
             var connectionString = Environment.GetEnvironmentVariable("SISTEMASTOCK_TEST_MYSQL");

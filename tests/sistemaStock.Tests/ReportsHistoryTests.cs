@@ -40,7 +40,7 @@ public sealed class ReportsHistoryTests : IDisposable
             null, null, "PES", 1m, cantidad * precio, 0m, 0m, null, null, null, null, null, null, null, null, null,
             new[] { new VentaItemInsertRequest { ProductoId = productoId, Articulo = articulo, Cantidad = cantidad, PrecioVentaUnitario = precio, CostoUnitarioAlVender = costo } });
 
-    [Fact]
+    [WindowsFact]
     public async Task Historial_FiltraPorFechaYPorOrigen()
     {
         var db = await OpenAsync();
@@ -66,7 +66,7 @@ public sealed class ReportsHistoryTests : IDisposable
         Assert.Empty(notasVisitadas);
     }
 
-    [Fact]
+    [WindowsFact]
     public async Task Analitica_DelPeriodo_SumaFacturacionYCostoDeLasVentas()
     {
         var db = await OpenAsync();
@@ -83,7 +83,7 @@ public sealed class ReportsHistoryTests : IDisposable
         Assert.Equal(270m, resumen.TotalArs - resumen.CostoArs);
     }
 
-    [Fact]
+    [WindowsFact]
     public async Task InformeStock_ValorizaYListaLosProductosBajoCosto()
     {
         var db = await OpenAsync();

@@ -40,7 +40,7 @@ namespace sistemaStock.Tests
             return (await db.GetClientePorNroDocAsync(documento))!;
         }
 
-        [Fact]
+        [WindowsFact]
         public async Task Cobro_BajaElStock_GuardaLosPagos_YCargaLaCuentaCorriente()
         {
             var db = await OpenAsync();

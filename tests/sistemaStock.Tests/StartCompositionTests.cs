@@ -24,7 +24,8 @@ namespace sistemaStock.Tests
                 .SetBasePath(AppContext.BaseDirectory)
                 .AddJsonFile("appsettings.json", optional: false)
                 .Build();
-            var services = new ServiceCollection();
+            // The host registers its configuration itself.
+            var services = new ServiceCollection().AddSingleton<IConfiguration>(configuration);
             StartupComposition.ConfigureServices(
                 services, configuration, $"Data Source={Path.Combine(_dir, "database.db")}", "SQLite", cloudMode: false,
                 () => new HttpClientHandler(), new Uri("http://127.0.0.1:9/"));

@@ -5,7 +5,7 @@ namespace sistemaStock.Tests;
 
 public class StockEtiquetaZplTests
 {
-    [Fact]
+    [WindowsFact]
     public void Etiqueta_SeArmaEnZpl_ConElTamanoEnPuntosYElCodigoDeBarras()
     {
         // 50 x 30 mm a 203 dpi: 400 x 240 puntos.

@@ -24,7 +24,7 @@ public sealed class StockProductoGuardadoTests : IDisposable
         return db;
     }
 
-    [Fact]
+    [WindowsFact]
     public async Task ProductoEditado_GuardaElCambioDeStock_YSumarAlExistenteActualizaElPrecio()
     {
         var db = await OpenAsync();

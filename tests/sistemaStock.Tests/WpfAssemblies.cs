@@ -1,3 +1,4 @@
+using Xunit;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
@@ -16,5 +17,16 @@ internal static class WpfAssemblies
             var path = Path.Combine(AppContext.BaseDirectory, "wpf", name.Name + ".dll");
             return File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
         };
+    }
+}
+
+// Runs only on Windows: for tests whose path runs WPF code (App's static constructor registers class
+// handlers, the label renderer encodes PNGs); PresentationCore's native start has no Linux counterpart.
+public sealed class WindowsFactAttribute : FactAttribute
+{
+    public WindowsFactAttribute()
+    {
+        if (!OperatingSystem.IsWindows())
+            Skip = "Necesita WPF, que corre en Windows.";
     }
 }
