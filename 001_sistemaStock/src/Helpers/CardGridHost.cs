@@ -186,6 +186,9 @@ public sealed class CardGridHost : Grid
                 ? NoResultsActionClick
                 : EmptyActionClick;
             handler?.Invoke(this, e);
+            // Without data, the listing's command (for example "create") runs too.
+            if (_emptyState == CardGridEmptyState.NoData && EmptyCommand?.CanExecute(null) == true)
+                EmptyCommand.Execute(null);
         };
         _emptySecondaryAction = new()
         {
@@ -228,6 +231,16 @@ public sealed class CardGridHost : Grid
         Children.Add(_emptyOverlay);
         // Unloaded raises the generation so that a restore still in flight is discarded.
         Loaded += RestorePreference; Unloaded += (_, _) => _preferenceGeneration++; UpdateToolbar();
+    }
+
+    public static readonly DependencyProperty EmptyCommandProperty = DependencyProperty.Register(
+        nameof(EmptyCommand), typeof(ICommand), typeof(CardGridHost));
+
+    /// <summary>Comando de la acción del estado vacío sin datos.</summary>
+    public ICommand? EmptyCommand
+    {
+        get => (ICommand?)GetValue(EmptyCommandProperty);
+        set => SetValue(EmptyCommandProperty, value);
     }
 
     public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
