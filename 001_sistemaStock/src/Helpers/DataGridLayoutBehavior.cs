@@ -57,6 +57,29 @@ public static class DataGridLayoutBehavior
             typeof(DataGridLayoutBehavior),
             new PropertyMetadata(null));
 
+    /// <summary>Columna fija: su ancho no se guarda ni se restaura.</summary>
+    public static readonly DependencyProperty IsColumnLockedProperty =
+        DependencyProperty.RegisterAttached(
+            "IsColumnLocked",
+            typeof(bool),
+            typeof(DataGridLayoutBehavior),
+            new PropertyMetadata(false));
+
+    /// <summary>Límites del ancho guardado o restaurado de la columna (NaN: sin límite propio).</summary>
+    public static readonly DependencyProperty MinWidthProperty =
+        DependencyProperty.RegisterAttached(
+            "MinWidth",
+            typeof(double),
+            typeof(DataGridLayoutBehavior),
+            new PropertyMetadata(double.NaN));
+
+    public static readonly DependencyProperty MaxWidthProperty =
+        DependencyProperty.RegisterAttached(
+            "MaxWidth",
+            typeof(double),
+            typeof(DataGridLayoutBehavior),
+            new PropertyMetadata(double.NaN));
+
     private static readonly DependencyPropertyDescriptor? WidthDescriptor =
         DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn));
 
@@ -143,6 +166,24 @@ public static class DataGridLayoutBehavior
 
     public static void SetColumnLayoutKey(DataGridColumn element, string? value)
         => element.SetValue(ColumnLayoutKeyProperty, value);
+
+    public static bool GetIsColumnLocked(DataGridColumn element)
+        => (bool)element.GetValue(IsColumnLockedProperty);
+
+    public static void SetIsColumnLocked(DataGridColumn element, bool value)
+        => element.SetValue(IsColumnLockedProperty, value);
+
+    public static double GetMinWidth(DataGridColumn element)
+        => (double)element.GetValue(MinWidthProperty);
+
+    public static void SetMinWidth(DataGridColumn element, double value)
+        => element.SetValue(MinWidthProperty, value);
+
+    public static double GetMaxWidth(DataGridColumn element)
+        => (double)element.GetValue(MaxWidthProperty);
+
+    public static void SetMaxWidth(DataGridColumn element, double value)
+        => element.SetValue(MaxWidthProperty, value);
 
     public static bool? GetPersistWidth(DataGridColumn element)
         => (bool?)element.GetValue(PersistWidthProperty);
@@ -552,7 +593,7 @@ public static class DataGridLayoutBehavior
                     {
                         // A restored width is also clamped to the current effective minimum, so a
                         // header that got longer since saving still fits.
-                        var width = Math.Round(Math.Max(GetEffectiveMinWidth(state, column), layout.WidthPx), 2);
+                        var width = Math.Round(Math.Min(GetEffectiveMaxWidth(column), Math.Max(GetEffectiveMinWidth(state, column), layout.WidthPx)), 2);
                         column.Width = new DataGridLength(width, DataGridLengthUnitType.Pixel);
                         restoredPersisted = true;
                     }
@@ -963,7 +1004,7 @@ public static class DataGridLayoutBehavior
 
         // A stored width is never below the effective minimum. For example, a header "Precio"
         // gives 30 + 6 × 7.2 = 73.2, so a column dragged to 60 px is stored as 73.2.
-        width = Math.Round(Math.Max(GetEffectiveMinWidth(state, column), width), 2);
+        width = Math.Round(Math.Min(GetEffectiveMaxWidth(column), Math.Max(GetEffectiveMinWidth(state, column), width)), 2);
 
         // Pass markUserSized as false to refresh only columns the user already resized. Widths
         // that were never user-sized are not stored, so a later change to a column's default still
@@ -1209,7 +1250,14 @@ public static class DataGridLayoutBehavior
             ? cachedMin
             : column.MinWidth;
 
-        return Math.Max(explicitMin, EstimateHeaderMinWidth(column));
+        var behaviorMin = GetMinWidth(column);
+        return Math.Max(double.IsNaN(behaviorMin) ? 0 : behaviorMin, Math.Max(explicitMin, EstimateHeaderMinWidth(column)));
+    }
+
+    private static double GetEffectiveMaxWidth(DataGridColumn column)
+    {
+        var behaviorMax = GetMaxWidth(column);
+        return double.IsNaN(behaviorMax) || behaviorMax <= 0 ? double.PositiveInfinity : behaviorMax;
     }
 
     private static double EstimateHeaderMinWidth(DataGridColumn column)
@@ -1263,11 +1311,14 @@ public static class DataGridLayoutBehavior
     }
 
     /// <summary>
-    /// An explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
+    /// A locked column is never persisted; otherwise an explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
     /// untitled and listed action columns are not persisted.
     /// </summary>
     private static bool ShouldPersistColumn(DataGridColumn column)
     {
+        if (GetIsColumnLocked(column))
+            return false;
+
         var explicitFlag = GetPersistWidth(column);
         if (explicitFlag.HasValue)
             return explicitFlag.Value;
