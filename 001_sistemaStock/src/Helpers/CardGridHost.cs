@@ -61,6 +61,10 @@ public sealed class CardGridHost : Grid
     public string NoResultsText { get; set; } = "Probá con otra búsqueda o limpiá los filtros.";
     public string NoResultsActionText { get; set; } = "Limpiar filtros";
     public event RoutedEventHandler? EmptyActionClick;
+    // La acción del estado vacío también puede ser un comando enlazado (NotasControl).
+    public static readonly DependencyProperty EmptyCommandProperty = DependencyProperty.Register(
+        nameof(EmptyCommand), typeof(ICommand), typeof(CardGridHost));
+    public ICommand? EmptyCommand { get => (ICommand?)GetValue(EmptyCommandProperty); set => SetValue(EmptyCommandProperty, value); }
     public event RoutedEventHandler? EmptySecondaryActionClick;
     public event RoutedEventHandler? NoResultsActionClick;
 
@@ -186,8 +190,7 @@ public sealed class CardGridHost : Grid
                 ? NoResultsActionClick
                 : EmptyActionClick;
             handler?.Invoke(this, e);
-            // Without data, the listing's command (for example "create") runs too.
-            if (_emptyState == CardGridEmptyState.NoData && EmptyCommand?.CanExecute(null) == true)
+            if (_emptyState != CardGridEmptyState.NoResults && EmptyCommand?.CanExecute(null) == true)
                 EmptyCommand.Execute(null);
         };
         _emptySecondaryAction = new()
@@ -231,16 +234,6 @@ public sealed class CardGridHost : Grid
         Children.Add(_emptyOverlay);
         // Unloaded raises the generation so that a restore still in flight is discarded.
         Loaded += RestorePreference; Unloaded += (_, _) => _preferenceGeneration++; UpdateToolbar();
-    }
-
-    public static readonly DependencyProperty EmptyCommandProperty = DependencyProperty.Register(
-        nameof(EmptyCommand), typeof(ICommand), typeof(CardGridHost));
-
-    /// <summary>Comando de la acción del estado vacío sin datos.</summary>
-    public ICommand? EmptyCommand
-    {
-        get => (ICommand?)GetValue(EmptyCommandProperty);
-        set => SetValue(EmptyCommandProperty, value);
     }
 
     public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
@@ -674,6 +667,18 @@ public sealed class CardGridHost : Grid
 
     public void RefreshSortStatus()
     {
+        UpdateToolbar();
+    }
+
+    /// <summary>
+    /// Vuelve a armar las tarjetas con las filas que la tabla tiene ahora, en su orden. En modo
+    /// Tabla no hace nada; con una edición pendiente que no se puede confirmar, tampoco.
+    /// </summary>
+    public void RebuildFromOrderedRows()
+    {
+        if (_table == null || !_cards) return;
+        if (!_table.CommitEdit(DataGridEditingUnit.Row, true)) return;
+        _table.Items.Refresh();
         UpdateToolbar();
     }
 

@@ -57,13 +57,9 @@ public static class DataGridLayoutBehavior
             typeof(DataGridLayoutBehavior),
             new PropertyMetadata(null));
 
-    /// <summary>Columna fija: su ancho no se guarda ni se restaura.</summary>
+    // A locked column keeps the width the view gives it: its layout is never persisted.
     public static readonly DependencyProperty IsColumnLockedProperty =
-        DependencyProperty.RegisterAttached(
-            "IsColumnLocked",
-            typeof(bool),
-            typeof(DataGridLayoutBehavior),
-            new PropertyMetadata(false));
+        DependencyProperty.RegisterAttached("IsColumnLocked", typeof(bool), typeof(DataGridLayoutBehavior), new PropertyMetadata(false));
 
     /// <summary>Límites del ancho guardado o restaurado de la columna (NaN: sin límite propio).</summary>
     public static readonly DependencyProperty MinWidthProperty =
@@ -167,12 +163,6 @@ public static class DataGridLayoutBehavior
     public static void SetColumnLayoutKey(DataGridColumn element, string? value)
         => element.SetValue(ColumnLayoutKeyProperty, value);
 
-    public static bool GetIsColumnLocked(DataGridColumn element)
-        => (bool)element.GetValue(IsColumnLockedProperty);
-
-    public static void SetIsColumnLocked(DataGridColumn element, bool value)
-        => element.SetValue(IsColumnLockedProperty, value);
-
     public static double GetMinWidth(DataGridColumn element)
         => (double)element.GetValue(MinWidthProperty);
 
@@ -190,6 +180,10 @@ public static class DataGridLayoutBehavior
 
     public static void SetPersistWidth(DataGridColumn element, bool? value)
         => element.SetValue(PersistWidthProperty, value);
+
+    public static bool GetIsColumnLocked(DataGridColumn element) => (bool)element.GetValue(IsColumnLockedProperty);
+
+    public static void SetIsColumnLocked(DataGridColumn element, bool value) => element.SetValue(IsColumnLockedProperty, value);
 
     public static void RefreshLayout(DataGrid grid)
     {
@@ -1311,7 +1305,7 @@ public static class DataGridLayoutBehavior
     }
 
     /// <summary>
-    /// A locked column is never persisted; otherwise an explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
+    /// A locked column is never persisted. An explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
     /// untitled and listed action columns are not persisted.
     /// </summary>
     private static bool ShouldPersistColumn(DataGridColumn column)

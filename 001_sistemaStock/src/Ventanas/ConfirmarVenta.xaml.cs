@@ -78,170 +78,6 @@ namespace sistemaStock.Ventanas
         private bool _guardarCliente;
         private string _numeroInterno;
 
-        public ConfirmarVenta(decimal total, decimal saldoFavor, int clienteId,
-            sistemaStock.Helpers.IDatabaseHelper dbHelper,
-            string monedaId,
-            decimal monedaCotizacion,
-            sistemaStock.Helpers.ConnectionMonitor connectionMonitor,
-            IConstanciaInscripcionService? constanciaService = null,
-            bool clienteBloqueadoPorSaldoFavor = false,
-            ConfirmarVentaPrefill? prefill = null,
-            bool bloquearDatosCliente = false,
-            string vendedorNombre = "",
-            bool mostrarVendedorEnComprobante = false,
-            decimal cae = 0,
-            Func<int, (decimal subtotal, decimal iva)>? totalsProvider = null)
-        {
-            InitializeComponent();
-
-            // Outside Latin America the "always invoice" setting is forced off and persisted, so a
-            // value saved in another region cannot turn on fiscal emission here.
-            if (!AppLocalization.IsLatinAmerica)
-            {
-                Settings.Default.FacturarSiempreParaLatam = false;
-                UserSettingsSaveHelper.TrySaveFromCaller(true, nameof(ConfirmarVenta));
-            }
-
-            _dbHelper = dbHelper ?? throw new ArgumentNullException(nameof(dbHelper));
-            _connectionMonitor = connectionMonitor ?? throw new ArgumentNullException(nameof(connectionMonitor));
-            _totalsProvider = totalsProvider ?? throw new ArgumentNullException(nameof(totalsProvider));
-            _monedaId = monedaId ?? "1";
-            // A zero or negative exchange rate is replaced by 1, so the currency total below is
-            // never a division by zero.
-            _monedaCotizacion = monedaCotizacion > 0 ? monedaCotizacion : 1m;
-            _vendedorNombre = vendedorNombre?.Trim() ?? string.Empty;
-            _mostrarVendedorEnComprobante = mostrarVendedorEnComprobante;
-            _constanciaService = constanciaService ?? new NullConstanciaInscripcionService();
-            // This runs before the fiscal defaults are set below, so a non-fiscal region has its
-            // invoice controls hidden and EmitirFactura cleared from the start.
-            ConfigurarModoRegional();
-            Total = total;
-            // Total in the sale currency, rounded to 2 places; for example 12,500 at a rate of 250
-            // gives 50.00.
-            _totalEnMoneda = Math.Round(_monedaCotizacion <= 0 ? total : total / _monedaCotizacion, 2);
-            _saldoFavor = saldoFavor;
-            // The lock applies only when it is requested and the id is positive; otherwise the
-            // field stays null and ClienteBloqueadoPorSaldoFavor is false.
-            _clienteBloqueadoPorSaldoFavorId = clienteBloqueadoPorSaldoFavor && clienteId > 0 ? clienteId : (int?)null;
-            _bloquearDatosCliente = bloquearDatosCliente;
-
-            _impresoraSeleccionada = Settings.Default.ImpresoraPredeterminada;
-
-            Pagos = new ObservableCollection<PagoDetalle>();
-            Pagos.CollectionChanged += Pagos_CollectionChanged;
-
-            // The dialog opens with one cash payment for the whole total, so a single-method sale
-            // can be confirmed without typing an amount.
-            Pagos.Add(new PagoDetalle
-            {
-                Metodo = "Efectivo",
-                MontoText = Total.ToString("N2", AppCultures.Spanish)
-            });
-
-            ImprimirTicketCambio = true;
-            CantCopiasText = Settings.Default.CopiasImpresionA4.ToString(CultureInfo.InvariantCulture);
-            SelectedA4CopyPreset = ResolveCopyPreset(Settings.Default.PresetCopiasA4);
-            // The flag keeps UpdateCopyPresetState from treating the preset applied at
-            // construction as a user change.
-            _inicializandoCopiasA4 = true;
-            UpdateCopyPresetState(SelectedA4CopyPreset);
-            _inicializandoCopiasA4 = false;
-
-            FormatosDisponibles = new ObservableCollection<TicketFormatoOption>(TicketFormatoOption.CreateDefaultOptions());
-            AgregarFormatosDesdeSettings(Settings.Default.FormatosTicket);
-            AgregarFormatoSiNoExiste(Settings.Default.TamanoHojaTicket);
-            // Fallback order: the saved ticket width, then the automatic format, then the first
-            // option, so a selection is always made even when the saved width matches nothing.
-            FormatoSeleccionado = FormatosDisponibles.FirstOrDefault(f => f.PaperWidthMm == Settings.Default.TamanoHojaTicket)
-                                  ?? FormatosDisponibles.FirstOrDefault(f => TicketFormatoOption.EsAutomatico(f.PaperWidthMm))
-                                  ?? FormatosDisponibles.First();
-
-            Loaded += (_, _) =>
-            {
-                // Loaded time is stored as a monotonic tick count, so elapsed time since opening
-                // is not affected by clock changes.
-                _loadedMs = Environment.TickCount64;
-                ClienteAutocomplete?.FocusPrimerCampo();
-                UpdateDetallePanel();
-                UpdateWindowHeightConstraints();
-                _ = CargarImpresorasAsync();
-                _ = PrefetchComprobanteAsync();
-                // PDF cache warm-up runs at Background priority, after layout and input, so the
-                // first paint and the initial focus are not delayed.
-                Dispatcher.BeginInvoke(DispatcherPriority.Background,
-                    new Action(() => _ = PrecargarPdfCache()));
-            };
-            SizeChanged += (_, _) => UpdateWindowHeightConstraints();
-
-            ClientesDisponibles = new ObservableCollection<Cliente>();
-            ListasPrecioDisponibles = new ObservableCollection<ListaPrecio>();
-            CambiosDetalle = new ObservableCollection<CambioDetalle>();
-            CondicionesIvaReceptorDisponibles = new List<string>
-            {
-                "Consumidor Final",
-                "IVA Responsable Inscripto",
-                "Monotributo",
-                "Exento"
-            };
-            TipoDocReceptorDisponibles = BusinessRegion.IsUruguay
-                ? new List<string> { "CI", "RUT", "Pasaporte", "Cons. Final" }
-                : new List<string> { "DNI", "CUIT", "CUIL", "Cons. Final" };
-            CondicionIvaReceptorSeleccionada = "Consumidor Final";
-            TipoDocReceptorSeleccionado = BusinessRegion.IsUruguay ? "CI" : "Cons. Final";
-
-            GuardarCliente = false;
-            _mostrarGuardarCliente = false;
-            if (!AppLocalization.IsLatinAmerica)
-            {
-                EmitirFactura = false;
-                IdentificarClienteNoFiscal = false;
-            }
-            else
-            {
-                EmitirFactura = Settings.Default.FacturarSiempreParaLatam;
-                // Identifying the customer is implied when invoicing is always on, so the
-                // non-fiscal option is offered only when invoicing is not forced.
-                IdentificarClienteNoFiscal = Settings.Default.IdentificarClienteParaLatam && !Settings.Default.FacturarSiempreParaLatam;
-            }
-            EnviarFacturaPorEmail = false;
-            EmailDestinatario = "";
-            GuardarEmailEnCliente = false;
-
-            TipoCbte = Settings.Default.TipoFacturaDefecto;
-
-            // The prefill is applied after the defaults, so every value it carries overrides them.
-            if (prefill != null)
-            {
-                AplicarPrefill(prefill);
-            }
-
-            // Runs after the prefill so that the receptor VAT condition matches the final invoice
-            // type.
-            SyncIvaReceptorFromTipoCbte();
-
-            // Button colors reflect only the initial EmitirFactura value, because this constructor
-            // branch does not run again.
-            if (EmitirFactura)
-            {
-                BrushConverter converter = new BrushConverter();
-                BtnGuardar.Background = (System.Windows.Media.Brush)converter.ConvertFromString("#1976D2");
-                BtnGuardar.BorderBrush = (System.Windows.Media.Brush)converter.ConvertFromString("#1976D2");
-                BtnGuardar.Foreground = System.Windows.Media.Brushes.White;
-                BtnImprimir.Background = System.Windows.Media.Brushes.LightGreen;
-                BtnImprimir.FontWeight = FontWeights.Bold;
-            }
-            else
-            {
-                BrushConverter converter = new BrushConverter();
-                BtnGuardar.Background = (System.Windows.Media.Brush)converter.ConvertFromString("#4CAF50");
-                BtnGuardar.BorderBrush = (System.Windows.Media.Brush)converter.ConvertFromString("#4CAF50");
-                BtnGuardar.Foreground = System.Windows.Media.Brushes.White;
-                BtnImprimir.Background = new SolidColorBrush(Color.FromRgb(249, 115, 22));
-                BtnImprimir.Foreground = System.Windows.Media.Brushes.White;
-                BtnImprimir.FontWeight = FontWeights.Normal;
-            }
-        }
-
         public bool BuscandoConstancia
         {
             get => _buscandoConstancia;
@@ -687,6 +523,21 @@ namespace sistemaStock.Ventanas
                 ClienteSeleccionado = cliente;
             }
         }
+
+        /// <summary>Moneda del comprobante según la moneda de la venta.</summary>
+        public string MonedaReferencia => SaleAmountsHelper.IsUsd(_monedaId) ? "USD" : "PES";
+
+        /// <summary>Nombre del cliente elegido en la lista; vacío sin cliente.</summary>
+        public string SelectedClienteNombre =>
+            (!string.IsNullOrWhiteSpace(ClienteSeleccionado?.RazonSocial) ? ClienteSeleccionado!.RazonSocial : ClienteSeleccionado?.Nombre ?? string.Empty).Trim();
+
+        /// <summary>CUIT del receptor: el cargado como documento, o el del cliente elegido.</summary>
+        public string ClienteCuit =>
+            string.Equals(TipoDocReceptorSeleccionado, "CUIT", StringComparison.OrdinalIgnoreCase)
+                ? NroDocReceptor
+                : string.Equals(ClienteSeleccionado?.TipoDoc, "CUIT", StringComparison.OrdinalIgnoreCase)
+                    ? (ClienteSeleccionado!.NroDoc ?? string.Empty).Trim()
+                    : string.Empty;
 
         public Cliente? ClienteSeleccionado
         {

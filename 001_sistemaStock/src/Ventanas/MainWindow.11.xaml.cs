@@ -76,7 +76,7 @@ namespace sistemaStock.Ventanas
             {
                 BuscadorPrecios => GuiaSeccion.Precios,
                 Ventanas.Informes => GuiaSeccion.Informes,
-                Gemini => GuiaSeccion.Gemini,
+                GeminiChatControl => GuiaSeccion.Gemini,
                 NotasControl => GuiaSeccion.Notas,
                 _ => (GuiaSeccion?)null
             };

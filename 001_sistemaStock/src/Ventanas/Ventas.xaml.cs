@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -48,6 +49,8 @@ namespace sistemaStock.Ventanas
         private static int _openProductSelectors;
         private static CloudCartStockState _cloudCartStock = new CloudCartStockState();
         private static CloudCartStockState _cloudCartStockEnEspera;
+        // Cloud carts that an earlier session left reserved, read back from the pending-stock file.
+        private static readonly HashSet<string> _pendingCloudCartIdsArchivo = new(StringComparer.Ordinal);
 
         // Point: estados del ciclo de vida del cobro con tarjeta.
         internal const string PointEstadoPreparado = "Prepared";
@@ -104,6 +107,680 @@ namespace sistemaStock.Ventanas
                 : PesoHelper.ObtenerToleranciaEfectiva(producto.VentaPorPeso && !Properties.Settings.Default.ModoIndumentaria, producto.ToleranciaPeso);
         private static decimal ObtenerToleranciaEfectiva(VentaItemViewModel item)
             => ObtenerToleranciaEfectiva(item?.ProductoOriginal);
+
+        /// <summary>
+        /// Cobra el carrito: abre la confirmación, pasa el stock reservado por el carrito a la
+        /// operación de la venta, emite la factura si se pidió, guarda la venta con sus ítems y
+        /// pagos y encola el comprobante. Si la venta no se guarda, el stock vuelve al carrito y
+        /// el carrito queda como estaba.
+        /// </summary>
+        private async Task CobrarVentaCoreAsync()
+        {
+            var itemsReales = _carrito.Where(vm => vm != null && !EsItemAjuste(vm)).ToList();
+            if (itemsReales.Count == 0)
+            {
+                Msg("Agregá artículos al carrito antes de cobrar.", "Cobrar", MessageBoxImage.Information);
+                return;
+            }
+
+            var sesionCaja = await AsegurarCajaActivaParaCobroAsync();
+            if (sesionCaja == null)
+                return;
+
+            // Las reservas que el carrito tiene en memoria se escriben antes de tomar el stock
+            // para la venta.
+            if (!await FlushCartStockReservationsAsync())
+            {
+                Msg(CloudResyncStockMessage, "Stock", MessageBoxImage.Information, false);
+                return;
+            }
+
+            decimal totalSinSaldoArs = GetCartAmountsArs().Sum();
+            decimal saldoAFavorArs = Math.Abs(_carrito.Where(EsItemSaldoAFavor).Sum(i => i.SubtotalConIva));
+            var errorSaldo = await VerificarSaldoAFavorAplicadoAsync(totalSinSaldoArs, saldoAFavorArs);
+            if (errorSaldo != null)
+            {
+                Msg(errorSaldo, "Saldo a favor", MessageBoxImage.Warning);
+                return;
+            }
+
+            bool nube = CloudCartStockState.Supports(_dbHelper);
+            var venta = new ConfirmacionVentaContexto
+            {
+                control = this,
+                // En la nube la venta cierra la reserva del carrito con su mismo id.
+                ventaOperationId = nube ? _cloudCartStock.Id : VentaOperacionIdentidad.Nueva(),
+                clientePresupuestoSnapshot = _sharedClientePresupuesto,
+                descuentoSnapshot = _descuento,
+                esConversionRemito = ConversionRemitoDirectaActiva,
+                remitoEnConversion = _remitoEnConversion,
+                sesionCajaActiva = sesionCaja,
+                saldoAFavorAplicado = saldoAFavorArs,
+                mostrarVendedorEnComprobante = UserRoleHelper.DebeMostrarVendedorEnComprobante(App.CurrentUser?.Role)
+            };
+
+            var dlg = new ConfirmarVenta(
+                0,
+                string.Empty,
+                totalSinSaldoArs,
+                CurrencyHelper.SumConvertedAmounts(GetCartAmountsArs(), SaleCurrency, SaleRate),
+                SaleCurrency,
+                SaleRate,
+                _listasPrecios,
+                ObtenerListaPrecioCabeceraVenta(),
+                lista => RecalcularTotalesCarritoPorLista(lista),
+                saldoAFavorArs,
+                bloquearDatosCliente: venta.esConversionRemito,
+                database: _dbHelper)
+            {
+                Owner = Window.GetWindow(this)
+            };
+            if (_prefillAplicarEnCobro != null)
+                dlg.AplicarPrefill(_prefillAplicarEnCobro);
+            // El saldo a favor aplicado pertenece al cliente del carrito.
+            if (saldoAFavorArs > 0m && _sharedClientePresupuesto?.Id is int clienteSaldo && clienteSaldo > 0)
+                dlg.FijarClienteBloqueadoPorSaldoFavor(clienteSaldo);
+            if (dlg.ShowDialog() != true)
+                return;
+
+            // Desde que se confirma hasta que termina el cobro nadie más cambia el carrito (la
+            // lista de precios elegida en la confirmación ya quedó aplicada).
+            using var checkout = CheckoutGate.TryBeginCheckout();
+            if (checkout == null)
+            {
+                Msg("El carrito se está actualizando. Volvé a cobrar en unos segundos.", "Cobrar", MessageBoxImage.Information);
+                return;
+            }
+
+            venta.dlg = dlg;
+            // Los ítems y los importes se toman de nuevo con la lista de precios elegida.
+            itemsReales = _carrito.Where(vm => vm != null && !EsItemAjuste(vm)).ToList();
+            totalSinSaldoArs = GetCartAmountsArs().Sum();
+            venta.itemsReales = itemsReales;
+            venta.carritoSnapshot = _carrito.ToList();
+            venta.descuentoGlobalAplicado = Math.Abs(_carrito.Where(EsItemDescuento).Sum(i => i.SubtotalConIva));
+            venta.recargoGlobalAplicado = _carrito.Where(EsItemRecargo).Sum(i => i.SubtotalConIva);
+            venta.itemsOriginalesParaPdfYCliente = itemsReales.Select(vm => vm.ToVentaItem()).ToList();
+            venta.fechaVenta = DateTime.Now;
+            venta.metodoPago = dlg.MetodoPagoDb;
+            venta.emitirFactura = dlg.EmitirFactura;
+            venta.formatoElegido = (dlg.FormatoSeleccionado?.PaperWidthMm ?? Settings.Default.TamanoHojaTicket)
+                .ToString(CultureInfo.InvariantCulture);
+            venta.imprimir = dlg.ImprimirAhora;
+            venta.copias = Math.Max(1, dlg.CantCopias);
+            venta.tipoDocDb = dlg.TipoDocReceptorAfipCodigo;
+            venta.nroDocDb = dlg.NumeroDocumentoReceptorLong > 0 ? dlg.NumeroDocumentoReceptorLong : null;
+            venta.razonSocialDb = dlg.RazonSocialReceptor;
+            venta.condIvaDb = dlg.CondicionIvaReceptorSeleccionada;
+            venta.domicilio = dlg.DomicilioReceptor;
+            venta.clienteVentaId = await ResolveClienteVentaIdAsync(dlg);
+
+            try
+            {
+                venta.ticketId = await NextTicketIdAsync(sesionCaja.SucursalId);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Ventas", "NumeroTicket", "No se pudo obtener el número del comprobante.", ex, "FALLA",
+                    venta.ventaOperationId);
+                Msg(MensajeVentaSinNumero(ex), "Venta no registrada", MessageBoxImage.Warning, true);
+                return;
+            }
+            dlg.ActualizarNumeroInterno(venta.ticketId);
+            venta.datosClienteParaPdf = new CobroVentaDataSnapshot(
+                dlg, venta.ticketId, venta.imprimir, venta.copias,
+                App.CurrentUser?.Username, venta.mostrarVendedorEnComprobante, venta.saldoAFavorAplicado);
+
+            // El stock que reservó el carrito pasa a la operación de la venta: si la venta no se
+            // guarda, la operación lo devuelve una sola vez.
+            venta.ventaStockChanges = itemsReales
+                .Where(vm => vm.VentaItemProductoId > 0 && vm.Cantidad > 0m)
+                .GroupBy(vm => vm.VentaItemProductoId)
+                .Select(g => (Id: g.Key, Delta: -PesoHelper.AjustarAPeso(g.Sum(vm => vm.Cantidad))))
+                .ToList();
+            using var cartCheckout = nube && !venta.esConversionRemito
+                ? new CartStockCheckoutScope(venta.ventaOperationId,
+                    venta.ventaStockChanges.ToDictionary(c => c.Id, c => -c.Delta))
+                : null;
+            if (!nube && !CarritoSinReservaStock && venta.ventaStockChanges.Count > 0)
+            {
+                await _dbHelper.CreateVentaStockOperationAsync(venta.ventaOperationId,
+                    venta.ventaStockChanges.Select(c => (c.Id, c.Delta)));
+                venta.ventaStockOperationCreated = true;
+                await _dbHelper.MarkVentaStockOperationAppliedAsync(venta.ventaOperationId);
+                venta.ventaStockOperationApplied = true;
+            }
+
+            var registro = new RegistroVentaContexto
+            {
+                contextoVenta = venta,
+                emisorRazonSocial = dlg.EmisorRazonSocial,
+                emisorDomicilio = dlg.EmisorDomicilio,
+                emisorCondicionIva = dlg.EmisorCondicionIva,
+                emisorBusinessName = dlg.EmisorBusinessName,
+                emisorBusinessAddress = dlg.EmisorBusinessAddress,
+                emisorIngresosBrutos = dlg.EmisorIngresosBrutos,
+                emisorProvincia = dlg.EmisorProvincia,
+                emisorCuit = dlg.EmisorCuit,
+                emisorInicioActividades = dlg.EmisorFechaInicioActividades?.ToString("yyyy-MM-dd"),
+                itemRequestsParaInsert = venta.CrearItemsInsertRequest(),
+                calculoIva = IvaCalculationHelper.Calcular(
+                    itemsReales.Select(vm => new IvaCalculationHelper.LineaInput(vm.Cantidad, vm.PrecioVentaUnitario, vm.AlicuotaIvaPct)),
+                    venta.descuentoGlobalAplicado,
+                    venta.recargoGlobalAplicado)
+            };
+            registro.impTotalUSD = Conv(totalSinSaldoArs);
+            registro.netoGravUSD = Conv(registro.calculoIva.SubtotalNeto);
+            registro.ivaUSD = Conv(registro.calculoIva.IvaTotal);
+
+            // La parte cobrada con Mercado Pago (lector Point o QR) se cobra antes de facturar y
+            // guardar, para no registrar una venta que el cliente no pagó.
+            if (dlg.UsaPagoPoint || dlg.UsaPagoQr)
+            {
+                var cobroMp = await CobrarConMercadoPagoAsync(venta, registro);
+                if (cobroMp.EsperandoEnSegundoPlano || (!cobroMp.Continuar && cobroMp.Incierto))
+                {
+                    // El stock queda con la operación del cobro pendiente, que registra la venta
+                    // o lo libera cuando se conoce el resultado.
+                    LimpiarVentaActual();
+                    Msg(string.IsNullOrWhiteSpace(cobroMp.Mensaje)
+                            ? "El cobro con Mercado Pago sigue en curso. La venta se registrará al confirmarse el pago."
+                            : cobroMp.Mensaje,
+                        "Mercado Pago", MessageBoxImage.Information);
+                    return;
+                }
+                if (!cobroMp.Continuar || !cobroMp.Aprobado)
+                {
+                    await venta.LiberarStockOperacionVentaAsync();
+                    venta.RestaurarVentaSnapshot();
+                    Msg(cobroMp.Mensaje, "Mercado Pago", MessageBoxImage.Warning);
+                    return;
+                }
+                venta.pointAprobado = true;
+            }
+
+            if (venta.emitirFactura && !await EmitirFacturaVentaAsync(registro))
+            {
+                if (!venta.pointAprobado)
+                {
+                    await venta.LiberarStockOperacionVentaAsync();
+                    venta.RestaurarVentaSnapshot();
+                    return;
+                }
+                // Ya cobrada con Mercado Pago, la venta se guarda igual y la factura rechazada
+                // queda en cola para revisarla antes de volver a emitirla.
+                registro.falloRedAfip = true;
+                registro.afipReq = registro.afipReq with { RequiereRevisionAntesDeReemitir = true };
+            }
+
+            try
+            {
+                MostrarProgresoGeneracion("Guardando la venta…");
+                if (!await registro.ReutilizarVentaAfipRegistradaAsync())
+                    venta.ventaId = await registro.InsertarVentaAsync();
+            }
+            catch (Exception ex) when (DatabaseOutcomeUnknownException.Contains(ex))
+            {
+                // Se perdió la confirmación del guardado: se busca la venta por su operación.
+                var verificada = await VerificarVentaTrasCorteAsync(venta.ventaOperationId, venta.ventaOperationId);
+                if (verificada is not > 0)
+                {
+                    _ventaResultadoIncierto = verificada == null;
+                    if (venta.pointAprobado)
+                    {
+                        DejarVentaCobradaParaRegistrar();
+                        return;
+                    }
+                    await venta.LiberarStockOperacionVentaAsync();
+                    venta.RestaurarVentaSnapshot();
+                    Msg("No se pudo confirmar que la venta quedó registrada. Revisá el historial antes de volver a cobrar.",
+                        "Venta", MessageBoxImage.Warning, true);
+                    return;
+                }
+                venta.ventaId = verificada.Value;
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Ventas", "GuardarVenta", "No se pudo registrar la venta.", ex, "FALLA",
+                    venta.ventaOperationId, entidad: "Venta");
+                if (venta.pointAprobado)
+                {
+                    DejarVentaCobradaParaRegistrar();
+                    return;
+                }
+                await venta.LiberarStockOperacionVentaAsync();
+                venta.RestaurarVentaSnapshot();
+                Msg(ContieneNotaCreditoYaUtilizada(ex)
+                        ? "La nota de crédito aplicada como saldo a favor ya fue utilizada. La venta no se registró."
+                        : "No se pudo registrar la venta: " + ex.GetBaseException().Message,
+                    "Venta no registrada", MessageBoxImage.Error, true);
+                return;
+            }
+            finally
+            {
+                OcultarProgresoGeneracion();
+            }
+
+            if (venta.ventaStockOperationCreated && !venta.ventaStockOperationCompleted)
+            {
+                await _dbHelper.CompleteVentaStockOperationAsync(venta.ventaOperationId, venta.ventaId);
+                venta.ventaStockOperationCompleted = true;
+            }
+            if (venta.pointAprobado)
+                await MarcarPointPersistidoSeguroAsync(venta.pointOperacionId, venta.ventaId, _dbHelper);
+            // La factura que no llegó a enviarse queda en cola con la venta ya guardada (la
+            // conversión de un remito la encola al guardar).
+            if (venta.emitirFactura && registro.falloRedAfip && registro.afipReq != null && !venta.esConversionRemito)
+                await _dbHelper.EnqueueAfipRequestAsync(venta.ventaId, registro.afipReq with { VentaId = venta.ventaId });
+            if (nube)
+            {
+                // La reserva quedó cerrada con la venta; el próximo carrito usa una nueva.
+                _cloudCartStock.Dispose();
+                _cloudCartStock = new CloudCartStockState();
+            }
+
+            EncolarComprobanteVenta(registro);
+            if (dlg.EnviarFacturaPorEmail && !string.IsNullOrWhiteSpace(dlg.EmailDestinatario))
+            {
+                _ = EnviarFacturaEmailPostVentaAsync(
+                    dlg.EmailDestinatario, venta.clienteVentaId, venta.emitirFactura && registro.afipResp?.Ok == true,
+                    venta.itemsOriginalesParaPdfYCliente, venta.datosClienteParaPdf, registro.afipResp,
+                    Conv(totalSinSaldoArs), SaleCurrency, SaleRate,
+                    Conv(venta.descuentoGlobalAplicado), Conv(venta.recargoGlobalAplicado),
+                    venta.fechaVenta, dlg.TipoComprobanteAfipCodigo, venta.ticketId,
+                    registro.afipResp?.Ok == true ? $"{Settings.Default.PuntoVentaAfip:D4}-{registro.afipResp.NumeroCbteGenerado:D8}" : null,
+                    dlg.GuardarEmailEnCliente);
+            }
+
+            AppLog.Info("Ventas", "Cobrar", "Venta registrada.", "OK", venta.ventaOperationId,
+                entidad: "Venta", entidadId: venta.ventaId.ToString(CultureInfo.InvariantCulture),
+                extra: new Dictionary<string, string>
+                {
+                    ["Ticket"] = venta.ticketId ?? string.Empty,
+                    ["Items"] = itemsReales.Count.ToString(CultureInfo.InvariantCulture),
+                    ["Factura"] = venta.emitirFactura ? "SI" : "NO"
+                });
+            LimpiarVentaActual();
+            // La conversión de un remito termina con su venta: vuelven la moneda y el contexto
+            // que había antes de cargarlo, después de encolar el comprobante en la moneda de la
+            // venta.
+            if (venta.esConversionRemito)
+                CompletarContextoConversionRemito();
+            EnqueueSnackbar($"Venta registrada. Ticket: {venta.ticketId}");
+        }
+
+        /// <summary>
+        /// El cliente ya pagó con Mercado Pago pero la venta no se pudo guardar: el stock queda con
+        /// la operación del cobro y la venta se registra desde su borrador en los cobros
+        /// pendientes, así que el carrito se vacía para no cobrarla dos veces.
+        /// </summary>
+        private void DejarVentaCobradaParaRegistrar()
+        {
+            LimpiarVentaActual();
+            Msg("El pago con Mercado Pago quedó aprobado, pero la venta no se pudo guardar. " +
+                "No vuelvas a cobrar: se registrará desde los cobros pendientes de Mercado Pago.",
+                "Venta cobrada", MessageBoxImage.Warning, true);
+        }
+
+        /// <summary>
+        /// Pide el CAE antes de guardar la venta. Devuelve false si ARCA rechazó el comprobante;
+        /// si no se pudo enviar, la venta se guarda y la factura queda en cola para reintentarla.
+        /// </summary>
+        private async Task<bool> EmitirFacturaVentaAsync(RegistroVentaContexto registro)
+        {
+            var venta = registro.contextoVenta;
+            var dlg = venta.dlg;
+            var calculo = registro.calculoIva;
+            registro.afipReq = new AfipFacturaRequest(
+                0L,
+                Settings.Default.PuntoVentaAfip,
+                dlg.TipoComprobanteAfipCodigo,
+                0L,
+                1,
+                dlg.TipoDocReceptorAfipCodigo,
+                dlg.NumeroDocumentoReceptorLong,
+                dlg.RazonSocialReceptor,
+                dlg.CondIvaRecCodigo,
+                dlg.DomicilioReceptor,
+                dlg.EnviarFacturaPorEmail ? dlg.EmailDestinatario : null,
+                registro.impTotalUSD,
+                registro.netoGravUSD,
+                registro.ivaUSD,
+                0m,
+                0m,
+                0m,
+                ConstruirAlicuotasAfip(calculo),
+                venta.fechaVenta,
+                null,
+                null,
+                null,
+                MapMonedaToAfip(SaleCurrency),
+                SaleRate,
+                MetodoPago: venta.metodoPago,
+                UsuarioEmisor: App.CurrentUser?.Username);
+
+            try
+            {
+                MostrarProgresoGeneracion("Solicitando el CAE a ARCA…");
+                var timeoutSegundos = _cfgAfip.TimeoutSeconds > 0 ? _cfgAfip.TimeoutSeconds : 60;
+                using var afipTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSegundos));
+                registro.afipResp = await _afipService.EmitirFacturaAsync(registro.afipReq, afipTimeout.Token);
+            }
+            catch (Exception ex) when (EsErrorDeConexion(ex) || ex is OperationCanceledException)
+            {
+                registro.afipResp = null;
+                AppLog.Advertencia("Ventas", "FacturaSinEnviar",
+                    "ARCA no respondió; la venta se guarda y la factura queda en cola.", "PENDIENTE",
+                    venta.ventaOperationId, extra: new Dictionary<string, string> { ["Error"] = ex.GetBaseException().Message });
+            }
+            finally
+            {
+                OcultarProgresoGeneracion();
+            }
+
+            if (registro.afipResp?.Ok == true)
+            {
+                RegistrarCaeAutorizado("Venta", venta.ticketId, dlg.TipoComprobanteAfipCodigo, registro.afipResp, registro.impTotalUSD);
+                return true;
+            }
+
+            if (registro.afipResp == null || registro.afipResp.NoEnviado)
+            {
+                registro.falloRedAfip = true;
+                return true;
+            }
+
+            MsgBoxAfipError(registro.afipResp.ErrorMsg, ventaGuardada: venta.pointAprobado);
+            return false;
+        }
+
+        /// <summary>Las alícuotas de IVA de la venta en la moneda del comprobante.</summary>
+        private List<AlicIva> ConstruirAlicuotasAfip(IvaCalculationHelper.Resultado calculo)
+            => calculo.TotalesPorAlicuota
+                .Select(a => new AlicIva(MapearAlicuotaPorcentajeACodigoAfip(a.Alicuota), Conv(a.BaseNeta), Conv(a.Iva)))
+                .ToList();
+
+        /// <summary>
+        /// Cobra con Mercado Pago la parte de los pagos elegida con el lector Point o con QR. Antes
+        /// de enviar el cobro se guarda la fila durable con el borrador de la venta, para poder
+        /// registrarla o liberar su stock si el resultado llega más tarde.
+        /// </summary>
+        private async Task<PointCobroResultado> CobrarConMercadoPagoAsync(ConfirmacionVentaContexto venta, RegistroVentaContexto registro)
+        {
+            var dlg = venta.dlg;
+            bool esQr = dlg.UsaPagoQr;
+            decimal importe = CalcularPointPorcion(
+                dlg.PagosDetalle.Select(p => (p.Metodo, p.Monto)),
+                esQr ? ConfirmarVenta.MetodoPagoQr : ConfirmarVenta.MetodoPagoPoint);
+            string moneda = NormalizarMonedaParaPoint(SaleCurrency);
+            string? terminal;
+            if (esQr)
+            {
+                var config = MpQrLocalConfig.Load();
+                if (!config.ListoParaCobrar)
+                    return new PointCobroResultado { Continuar = false, Mensaje = "El cobro con QR de Mercado Pago no está configurado en esta caja." };
+                terminal = MpQrCheckoutRules.EncodeTarget(config.CajaExternalId!);
+            }
+            else
+            {
+                bool disponible;
+                (disponible, terminal) = await ResolverPointParaCobroAsync();
+                if (!disponible || string.IsNullOrWhiteSpace(terminal))
+                    return new PointCobroResultado { Continuar = false, Mensaje = "El lector Mercado Pago Point no está disponible para cobrar." };
+            }
+
+            string operationId = ConstruirPointOperationId(venta.esConversionRemito, venta.remitoEnConversion?.Id, venta.ventaOperationId, null);
+            string hashEconomico = CalcularPointDraftHashEconomico(
+                importe, moneda, terminal, registro.impTotalUSD, venta.metodoPago,
+                ConstruirMaterialItemsPoint(registro.itemRequestsParaInsert),
+                venta.sesionCajaActiva.Id.ToString(CultureInfo.InvariantCulture));
+            string hash = CalcularPointDraftHashCompleto(hashEconomico, ConstruirMaterialClientePoint(
+                venta.clienteVentaId, dlg.TipoDocReceptorAfipCodigo, dlg.NumeroDocumentoReceptorLong,
+                dlg.RazonSocialReceptor, dlg.CondIvaRecCodigo));
+            venta.pointOperacionId = operationId;
+            venta.pointHashAsociacion = hashEconomico;
+
+            var draft = ConstruirPointSaleDraft(
+                operationId, dlg, venta.esConversionRemito, venta.remitoEnConversion?.Id, venta.metodoPago,
+                venta.descuentoGlobalAplicado, venta.ticketId, venta.formatoElegido, venta.saldoAFavorAplicado,
+                venta.clienteVentaId, venta.sesionCajaActiva.Id, venta.sesionCajaActiva.SucursalId,
+                registro.impTotalUSD, registro.netoGravUSD, registro.ivaUSD, 0m, 0m, 0m,
+                ConstruirAlicuotasAfip(registro.calculoIva),
+                venta.tipoDocDb, venta.nroDocDb, venta.razonSocialDb, venta.condIvaDb, venta.domicilio,
+                dlg.TipoDocReceptorAfipCodigo, dlg.NumeroDocumentoReceptorLong, dlg.RazonSocialReceptor, dlg.CondIvaRecCodigo);
+            draft.Items = registro.itemRequestsParaInsert.ToList();
+            draft.ReceiptItems = venta.itemsOriginalesParaPdfYCliente.ToList();
+            draft.Receipt = PointReceiptSnapshot.Capture(venta.datosClienteParaPdf);
+            draft.Recargo = Conv(venta.recargoGlobalAplicado);
+            draft.ImprimirTicketCambio = dlg.ImprimirTicketCambio;
+            draft.PointTerminalId = esQr ? string.Empty : terminal;
+
+            var fila = new PointCheckoutDbRow
+            {
+                OperationId = operationId,
+                OriginId = venta.ventaOperationId,
+                Amount = importe,
+                Currency = moneda,
+                TerminalId = terminal,
+                DraftHash = hash,
+                DraftHashEconomico = hashEconomico,
+                SaleDraftJson = SerializarPointSaleDraft(draft)
+            };
+            bool insertada = await _dbHelper.TryInsertPointCheckoutAsync(fila);
+            var solicitud = new PointCobroSolicitud
+            {
+                Importe = importe,
+                FilaYaExistia = !insertada,
+                DraftHashPersistido = insertada ? null : (await _dbHelper.GetPointCheckoutAsync(operationId))?.DraftHash,
+                OperationId = operationId,
+                Moneda = moneda,
+                TerminalId = terminal,
+                DraftHash = hash
+            };
+            if (!esQr)
+            {
+                var resultadoPoint = await EjecutarCobroPointAsync(solicitud);
+                // El cobro que todavía no se confirmó se sigue en segundo plano con su aviso, y la
+                // venta queda registrada o su stock liberado cuando llega el resultado.
+                if (resultadoPoint.EsperandoEnSegundoPlano
+                    && PointBackgroundRunner.TryOwnTerminal(terminal, out var terminalOwnership)
+                    && terminalOwnership != null)
+                {
+                    var (database, retention) = CartDatabaseSession.Retain(_dbHelper);
+                    string importeTexto = "$ " + importe.ToString("N2", CultureInfo.GetCultureInfo("es-AR"));
+                    var aviso = new PointEsperaWindow { Owner = Window.GetWindow(this) };
+                    aviso.Actualizar(importeTexto, "Esperando el pago. Podés continuar con otra venta.", "Terminal: " + terminal);
+                    aviso.CancelarSolicitado += (_, _) =>
+                    {
+                        aviso.MarcarCancelacionSolicitada();
+                        _ = SolicitarCancelacionPointSeguraAsync(operationId);
+                    };
+                    aviso.Show();
+                    SeguirCobroPointEnSegundoPlano(fila, database, PointIntegrationFactory.Coordinator, draft,
+                        UiReadContext.Capture(), null, retention, terminalOwnership, aviso, importeTexto, null);
+                }
+                return resultadoPoint;
+            }
+
+            var resultado = await EjecutarCobroQrAsync(solicitud, async ct =>
+            {
+                // Una fila Point cerrada sin venta deja lugar a la fila del QR bajo la misma operación.
+                await _dbHelper.DiscardClosedPointChargeForQrAsync(operationId, ct);
+                await _dbHelper.TryInsertPointCheckoutAsync(fila, ct);
+            });
+            // El QR que sigue abierto se observa en segundo plano con su chip.
+            if (resultado.EsperandoEnSegundoPlano)
+                AsegurarObservadorQr(fila);
+            return resultado;
+        }
+
+        /// <summary>Encola el PDF del comprobante (fiscal o no) y su impresión.</summary>
+        private void EncolarComprobanteVenta(RegistroVentaContexto registro)
+        {
+            var venta = registro.contextoVenta;
+            bool fiscal = venta.emitirFactura && registro.afipResp?.Ok == true;
+            var destino = FileHelpers.ResolveDestinoPdf(fiscal);
+            if (!destino.Success || string.IsNullOrWhiteSpace(destino.Path))
+            {
+                EnqueueSnackbar("La venta quedó registrada, pero no se pudo preparar el comprobante. Regeneralo desde Historial.");
+                return;
+            }
+
+            registro.formatoPdf = venta.formatoElegido switch
+            {
+                "58" => PdfHelper.TicketFormato.T58,
+                "80" => PdfHelper.TicketFormato.T80,
+                _ => PdfHelper.TicketFormato.A4
+            };
+            registro.pathPdfFinal = Path.Combine(destino.Path, $"ticket-{venta.ticketId}.pdf");
+            decimal total = registro.impTotalUSD;
+            if (fiscal)
+            {
+                QueueFiscalPdfGeneration(new CobroFiscalPdfJob
+                {
+                    Afip = registro.afipResp,
+                    DatosVenta = venta.datosClienteParaPdf,
+                    Items = venta.itemsOriginalesParaPdfYCliente,
+                    Total = total,
+                    PathPdf = registro.pathPdfFinal,
+                    CarpetaDestino = destino.Path,
+                    FormatoPdf = registro.formatoPdf,
+                    TipoCbte = (PdfHelper.TipoCbte)venta.dlg.TipoComprobanteAfipCodigo,
+                    DescuentoGlobal = Conv(venta.descuentoGlobalAplicado),
+                    RecargoGlobal = Conv(venta.recargoGlobalAplicado),
+                    TicketId = venta.ticketId,
+                    GenerarTicketCambio = venta.dlg.ImprimirTicketCambio,
+                    Moneda = SaleCurrency,
+                    Tasa = SaleRate,
+                    Copias = venta.copias,
+                    VentaId = venta.ventaId,
+                    FechaVenta = venta.fechaVenta,
+                    VendedorNombre = App.CurrentUser?.Username,
+                    MostrarVendedor = venta.mostrarVendedorEnComprobante,
+                    OperacionId = venta.ventaOperationId,
+                    ItemsCount = venta.itemsReales.Count,
+                    NumeroFiscal = $"{Settings.Default.PuntoVentaAfip:D4}-{registro.afipResp.NumeroCbteGenerado:D8}",
+                    TipoComprobante = venta.dlg.TipoCbte,
+                    ImprimirDespuesDeGenerar = venta.imprimir,
+                    FormatoTicket = venta.formatoElegido
+                });
+                return;
+            }
+
+            QueueNoFiscalPdfGeneration(new CobroNoFiscalPdfJob
+            {
+                Items = venta.itemsOriginalesParaPdfYCliente,
+                DatosVenta = venta.datosClienteParaPdf,
+                Total = total,
+                PathPdf = registro.pathPdfFinal,
+                CarpetaDestino = destino.Path,
+                FormatoPdf = registro.formatoPdf,
+                TicketId = venta.ticketId,
+                Moneda = SaleCurrency,
+                Tasa = SaleRate,
+                DescuentoGlobal = Conv(venta.descuentoGlobalAplicado),
+                RecargoGlobal = Conv(venta.recargoGlobalAplicado),
+                Copias = venta.copias,
+                GenerarTicketCambio = venta.dlg.ImprimirTicketCambio,
+                VentaId = venta.ventaId,
+                FechaVenta = venta.fechaVenta,
+                VendedorNombre = App.CurrentUser?.Username,
+                MostrarVendedor = venta.mostrarVendedorEnComprobante,
+                OperacionId = venta.ventaOperationId,
+                ItemsCount = venta.itemsReales.Count,
+                FormatoTicket = venta.formatoElegido,
+                ImprimirDespuesDeGenerar = venta.imprimir
+            });
+        }
+
+        /// <summary>
+        /// Merges the stock this session still holds with the lines saved in the pending-stock
+        /// file by a session that closed early. A product in both keeps the larger quantity, so
+        /// the same reservation is never given back twice; products that no longer exist are
+        /// dropped, because releasing them would fail the whole batch.
+        /// </summary>
+        internal static async Task<List<(int ProductoId, decimal Cantidad)>> ConsolidarStockPendienteAsync(
+            IDatabaseHelper dbHelper,
+            IEnumerable<(int ProductId, decimal Quantity)> itemsArchivo,
+            CancellationToken cancellationToken = default)
+        {
+            if (dbHelper == null) throw new ArgumentNullException(nameof(dbHelper));
+            var enMemoria = await ObtenerStockPendienteAsync(cancellationToken).ConfigureAwait(false);
+            var consolidado = enMemoria
+                .GroupBy(p => p.ProductoId)
+                .ToDictionary(g => g.Key, g => g.Sum(p => p.Cantidad));
+            foreach (var grupo in (itemsArchivo ?? Enumerable.Empty<(int ProductId, decimal Quantity)>())
+                         .Where(p => p.ProductId > 0 && p.Quantity > 0m)
+                         .GroupBy(p => p.ProductId))
+            {
+                var cantidadArchivo = PesoHelper.AjustarAPeso(grupo.Sum(p => p.Quantity));
+                consolidado[grupo.Key] = Math.Max(consolidado.GetValueOrDefault(grupo.Key), cantidadArchivo);
+            }
+
+            var resultado = new List<(int ProductoId, decimal Cantidad)>();
+            foreach (var (productoId, cantidad) in consolidado)
+            {
+                if (cantidad <= 0m) continue;
+                if (!await dbHelper.ExisteProductoAsync(productoId, cancellationToken).ConfigureAwait(false))
+                {
+                    AppLog.Advertencia("Ventas", "ConsolidarStockPendiente",
+                        "Se descartó stock pendiente de un producto que ya no existe.", "OMITIDO",
+                        entidad: "Producto", entidadId: productoId.ToString(CultureInfo.InvariantCulture));
+                    continue;
+                }
+                resultado.Add((productoId, PesoHelper.AjustarAPeso(cantidad)));
+            }
+
+            return resultado;
+        }
+
+        /// <summary>Registers cloud carts that an earlier session left reserved.</summary>
+        internal static void AddPendingCloudCartIds(IEnumerable<string> cartIds)
+        {
+            lock (_pendingCloudCartIdsArchivo)
+            {
+                foreach (var id in cartIds ?? Enumerable.Empty<string>())
+                {
+                    if (!string.IsNullOrWhiteSpace(id))
+                        _pendingCloudCartIdsArchivo.Add(id.Trim());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Raising the quantity of a variant line beyond that variant's own stock spreads the
+        /// extra over its sibling rows (same article, size and colour) the way adding does.
+        /// NoAplica leaves the edit to the plain reservation; Rechazado restores the line.
+        /// </summary>
+        private async Task<AjusteCantidadResultado> TryAjustarCantidadConFifoAsync(VentaItemViewModel itemVm, decimal nuevaCantidad, TextBox? tb)
+        {
+            var producto = itemVm.ProductoOriginal;
+            var delta = PesoHelper.AjustarAPeso(nuevaCantidad - _cantidadOriginal);
+            if (delta <= 0m || !EsVarianteParaFifo(producto) || delta <= producto.Cantidad)
+                return AjusteCantidadResultado.NoAplica;
+
+            var variantes = ExcluirPadresConVariantes(await _dbHelper.GetVariantesAsync(
+                producto.CodigoBarra,
+                producto.Articulo, producto.Marca, producto.Categoria,
+                producto.Talle, producto.Color,
+                soloConStock: true));
+            // With no sibling row holding stock the edit stays a plain reservation on this line.
+            if (!variantes.Any(v => v.Id != producto.Id))
+                return AjusteCantidadResultado.NoAplica;
+
+            var agregado = await AgregarProductoFIFOAsync(
+                variantes, delta, ObtenerToleranciaEfectiva(producto), producto.Articulo, true, itemVm.ListaPrecioId);
+            if (agregado <= 0m)
+            {
+                RestaurarCantidadOriginal(itemVm, tb);
+                return AjusteCantidadResultado.Rechazado;
+            }
+
+            if (tb is not null)
+                tb.Text = FormatCantidadEditable(itemVm, itemVm.Cantidad);
+            NotifyTotalChanged();
+            return AjusteCantidadResultado.Aplicado;
+        }
         private void GuardarEstadoPointCache(PointStatusDto status)
         {
             // Only whether a terminal id exists is cached, not the id itself. A null status clears
