@@ -33,14 +33,17 @@ namespace sistemaStock.Tests
             using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
 
             Assert.IsType<DatabaseHelper>(provider.GetRequiredService<IDatabaseHelper>());
+            // The start configures Point on the chosen database once the host is built.
+            PointIntegrationFactory.Configure(new DbPointDatasetIdProvider(provider.GetRequiredService<IDatabaseHelper>()));
             Assert.Same(provider.GetRequiredService<IAfipService>(), provider.GetRequiredService<AfipServiceManager>());
+            // ARCA's registry lookup and Gemini ask for their CUIT and key when created, as on first use.
             foreach (var tipo in new[]
             {
                 typeof(ConnectionMonitor), typeof(PermissionService), typeof(ProductEventService), typeof(CajaBlindCountPolicy),
                 typeof(ScaleService), typeof(ScalePresetService), typeof(ScaleLabelBarcodeProfileService), typeof(ScaleLabelBarcodeParser),
                 typeof(CloudImageService), typeof(ICloudPlanService), typeof(ICloudConnectionService), typeof(MarketPriceSearchService),
-                typeof(IPointBackendClient), typeof(IConstanciaInscripcionService), typeof(AfipQueueService), typeof(AfipHealthMonitorService),
-                typeof(LeyendaFiscalRefreshService), typeof(LegalAcceptanceCoordinator), typeof(IAiSqlExecutor), typeof(IGeminiService),
+                typeof(IPointBackendClient), typeof(AfipQueueService), typeof(AfipHealthMonitorService),
+                typeof(LeyendaFiscalRefreshService), typeof(LegalAcceptanceCoordinator), typeof(IAiSqlExecutor),
                 typeof(IHttpClientFactory), typeof(IOptions<GeminiServiceSettings>), typeof(IOptions<AfipSettings>),
                 typeof(IOptions<AccessControlSettings>)
             })
