@@ -239,12 +239,42 @@ namespace sistemaStock.Tests
         /// Rama MySQL/MariaDB: la conexión viene de SISTEMASTOCK_TEST_MYSQL (la base de prueba que
         /// arma .ci/run en 127.0.0.1). Sin la variable no hay servidor y la prueba no corre.
         /// </summary>
+        [Fact]
+        public async Task MySql_EsquemaIdempotente()
+        {
+            await EsquemaMySqlAsync();
+            MySqlConnector.MySqlConnection.ClearAllPools();
+        }
+
         [WindowsFact]
-        public async Task MySql_EsquemaIdempotente_YUnaVentaBajaElStock()
+        public async Task MySql_UnaVentaBajaElStock()
+        {
+            var db = await EsquemaMySqlAsync();
+            if (db == null)
+                return;
+            int id = await db.SaveProductoAsync(NuevoProducto("Zapatilla", 10m), false);
+            await db.CreateVentaStockOperationAsync("op-mysql", new[] { (id, -4m) });
+            await db.UpdateStocksForCartAsync(new[] { (id, -4m) });
+            await db.MarkVentaStockOperationAppliedAsync("op-mysql");
+            long ventaId = await db.InsertVentaConItemsAsync(
+                "Efectivo", 0m, 400m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
+                null, null, "PES", 1m, 400m, 0m, 0m, null, null, null, null, null, null, null, null, null,
+                new[] { new VentaItemInsertRequest { ProductoId = id, Articulo = "Zapatilla", Cantidad = 4m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m } });
+            await db.CompleteVentaStockOperationAsync("op-mysql", ventaId);
+
+            Assert.Equal(6m, await db.GetStockAsync(id));
+            var (venta, items) = await db.GetVentaCompletaAsync(ventaId);
+            Assert.NotNull(venta);
+            Assert.Single(items);
+            MySqlConnector.MySqlConnection.ClearAllPools();
+        }
+
+        // The schema is made twice on the server and comes out the same; null without a server.
+        private static async Task<DatabaseHelper> EsquemaMySqlAsync()
         {
             var connectionString = Environment.GetEnvironmentVariable("SISTEMASTOCK_TEST_MYSQL");
             if (string.IsNullOrWhiteSpace(connectionString))
-                return;
+                return null;
 
             await using (var limpiar = new MySqlConnector.MySqlConnection(connectionString))
             {
@@ -265,21 +295,7 @@ namespace sistemaStock.Tests
             Assert.Contains(primero, c => c.StartsWith("Productos.Cantidad:", StringComparison.Ordinal));
             Assert.Equal(primero, await db.QueryReadAsync<string>(columnasSql));
 
-            int id = await db.SaveProductoAsync(NuevoProducto("Zapatilla", 10m), false);
-            await db.CreateVentaStockOperationAsync("op-mysql", new[] { (id, -4m) });
-            await db.UpdateStocksForCartAsync(new[] { (id, -4m) });
-            await db.MarkVentaStockOperationAppliedAsync("op-mysql");
-            long ventaId = await db.InsertVentaConItemsAsync(
-                "Efectivo", 0m, 400m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
-                null, null, "PES", 1m, 400m, 0m, 0m, null, null, null, null, null, null, null, null, null,
-                new[] { new VentaItemInsertRequest { ProductoId = id, Articulo = "Zapatilla", Cantidad = 4m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m } });
-            await db.CompleteVentaStockOperationAsync("op-mysql", ventaId);
-
-            Assert.Equal(6m, await db.GetStockAsync(id));
-            var (venta, items) = await db.GetVentaCompletaAsync(ventaId);
-            Assert.NotNull(venta);
-            Assert.Single(items);
-            MySqlConnector.MySqlConnection.ClearAllPools();
+            return db;
         }
     }
 }
