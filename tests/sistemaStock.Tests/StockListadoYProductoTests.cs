@@ -57,6 +57,22 @@ public class StockListadoYProductoTests
     }
 
     [Fact]
+    public void AjusteDePrecios_PorPorcentajeOMonto_NuncaDejaUnPrecioEnCero()
+    {
+        Assert.True(PrecioRedondeo.TryAjustar(200m, 10m, porMonto: false, incrementar: true, out var nuevo));
+        Assert.Equal(220m, nuevo);
+        Assert.True(PrecioRedondeo.TryAjustar(200m, 50m, porMonto: true, incrementar: false, out nuevo));
+        Assert.Equal(150m, nuevo);
+        // Bajar más que el precio no se acepta.
+        Assert.False(PrecioRedondeo.TryAjustar(100m, 150m, porMonto: true, incrementar: false, out nuevo));
+        Assert.Equal(0m, nuevo);
+
+        Assert.True(PrecioRedondeo.TryParseNuevoPrecio("-25%", 80m, out nuevo));
+        Assert.Equal(60m, nuevo);
+        Assert.False(PrecioRedondeo.TryParseNuevoPrecio("-100%", 80m, out _));
+    }
+
+    [Fact]
     public void AjusteDeEtiqueta_BuscaLaMayorEscalaQueEntra()
     {
         // La etiqueta entra hasta 1,5x: la búsqueda queda a menos de una centésima por debajo.
