@@ -3,7 +3,6 @@ using LiveCharts.Wpf;
 using QRCoder;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
-using sistemaStock.Models.Afip;
 using sistemaStock.Services;
 using sistemaStock.Ventanas.Exportacion;
 using System.Collections.ObjectModel;
