@@ -61,6 +61,10 @@ public sealed class CardGridHost : Grid
     public string NoResultsText { get; set; } = "Probá con otra búsqueda o limpiá los filtros.";
     public string NoResultsActionText { get; set; } = "Limpiar filtros";
     public event RoutedEventHandler? EmptyActionClick;
+    // La acción del estado vacío también puede ser un comando enlazado (NotasControl).
+    public static readonly DependencyProperty EmptyCommandProperty = DependencyProperty.Register(
+        nameof(EmptyCommand), typeof(ICommand), typeof(CardGridHost));
+    public ICommand? EmptyCommand { get => (ICommand?)GetValue(EmptyCommandProperty); set => SetValue(EmptyCommandProperty, value); }
     public event RoutedEventHandler? EmptySecondaryActionClick;
     public event RoutedEventHandler? NoResultsActionClick;
 
@@ -186,6 +190,8 @@ public sealed class CardGridHost : Grid
                 ? NoResultsActionClick
                 : EmptyActionClick;
             handler?.Invoke(this, e);
+            if (_emptyState != CardGridEmptyState.NoResults && EmptyCommand?.CanExecute(null) == true)
+                EmptyCommand.Execute(null);
         };
         _emptySecondaryAction = new()
         {
@@ -228,6 +234,41 @@ public sealed class CardGridHost : Grid
         Children.Add(_emptyOverlay);
         // Unloaded raises the generation so that a restore still in flight is discarded.
         Loaded += RestorePreference; Unloaded += (_, _) => _preferenceGeneration++; UpdateToolbar();
+    }
+
+    public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
+        nameof(ItemsSource), typeof(System.Collections.IEnumerable), typeof(CardGridHost),
+        new PropertyMetadata(null, (d, e) => ((CardGridHost)d).EnsureItems().ItemsSource = (System.Collections.IEnumerable?)e.NewValue));
+
+    /// <summary>
+    /// Sin tabla, el listado es solo de tarjetas: cada registro de ItemsSource con ItemTemplate, en
+    /// el mismo mosaico que el modo tarjetas.
+    /// </summary>
+    public System.Collections.IEnumerable? ItemsSource
+    {
+        get => (System.Collections.IEnumerable?)GetValue(ItemsSourceProperty);
+        set => SetValue(ItemsSourceProperty, value);
+    }
+
+    public DataTemplate? ItemTemplate
+    {
+        get => _items?.ItemTemplate;
+        set => EnsureItems().ItemTemplate = value;
+    }
+
+    private ItemsControl? _items;
+
+    private ItemsControl EnsureItems()
+    {
+        if (_items != null) return _items;
+        _items = new ItemsControl
+        {
+            ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))),
+            Focusable = false
+        };
+        SetRow(_items, 1);
+        Children.Add(_items);
+        return _items;
     }
 
     public DataGrid? Table

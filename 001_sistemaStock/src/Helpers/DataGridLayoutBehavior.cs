@@ -57,6 +57,10 @@ public static class DataGridLayoutBehavior
             typeof(DataGridLayoutBehavior),
             new PropertyMetadata(null));
 
+    // A locked column keeps the width the view gives it: its layout is never persisted.
+    public static readonly DependencyProperty IsColumnLockedProperty =
+        DependencyProperty.RegisterAttached("IsColumnLocked", typeof(bool), typeof(DataGridLayoutBehavior), new PropertyMetadata(false));
+
     private static readonly DependencyPropertyDescriptor? WidthDescriptor =
         DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn));
 
@@ -97,6 +101,35 @@ public static class DataGridLayoutBehavior
         }
     }
 
+    /// <summary>
+    /// Cierra los popups abiertos de la ventana activa (la capa que oscurece el fondo mientras un
+    /// popup de la grilla está abierto lo usa al hacer clic fuera).
+    /// </summary>
+    public static readonly System.Windows.Input.ICommand ClosePopupCommand = new ClosePopupsCommand();
+
+    private sealed class ClosePopupsCommand : System.Windows.Input.ICommand
+    {
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
+
+        public bool CanExecute(object? parameter) => true;
+
+        public void Execute(object? parameter)
+        {
+            var ventana = parameter as Window
+                ?? Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
+            // Each open popup is hosted in its own presentation source; its root's logical parent
+            // is the Popup itself.
+            foreach (var source in PresentationSource.CurrentSources.OfType<PresentationSource>().ToList())
+            {
+                if ((source.RootVisual as FrameworkElement)?.Parent is not System.Windows.Controls.Primitives.Popup popup || !popup.IsOpen)
+                    continue;
+                var duenio = popup.PlacementTarget != null ? Window.GetWindow(popup.PlacementTarget) : Window.GetWindow(popup);
+                if (ventana == null || duenio == null || ReferenceEquals(duenio, ventana))
+                    popup.IsOpen = false;
+            }
+        }
+    }
+
     public static bool GetIsEnabled(DataGrid element)
         => (bool)element.GetValue(IsEnabledProperty);
 
@@ -120,6 +153,10 @@ public static class DataGridLayoutBehavior
 
     public static void SetPersistWidth(DataGridColumn element, bool? value)
         => element.SetValue(PersistWidthProperty, value);
+
+    public static bool GetIsColumnLocked(DataGridColumn element) => (bool)element.GetValue(IsColumnLockedProperty);
+
+    public static void SetIsColumnLocked(DataGridColumn element, bool value) => element.SetValue(IsColumnLockedProperty, value);
 
     public static void RefreshLayout(DataGrid grid)
     {
@@ -1234,11 +1271,14 @@ public static class DataGridLayoutBehavior
     }
 
     /// <summary>
-    /// An explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
+    /// A locked column is never persisted. An explicit PersistWidth setting overrides every other rule. Otherwise fixed-size, checkbox,
     /// untitled and listed action columns are not persisted.
     /// </summary>
     private static bool ShouldPersistColumn(DataGridColumn column)
     {
+        if (GetIsColumnLocked(column))
+            return false;
+
         var explicitFlag = GetPersistWidth(column);
         if (explicitFlag.HasValue)
             return explicitFlag.Value;
