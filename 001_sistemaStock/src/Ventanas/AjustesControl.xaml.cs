@@ -336,8 +336,7 @@ public partial class AjustesControl : UserControl
         if (BusinessRegion.IsUruguay && ReferenceEquals(selectedTab, tabDatosArca))
             return;
 
-        // A tab whose Tag holds a DataTemplate gets its content from that template. Today only the
-        // database tab uses this.
+        // A tab whose Tag holds a DataTemplate gets its content from that template.
         if (selectedTab.Tag is DataTemplate tabTemplate)
         {
             selectedTab.Content = tabTemplate.LoadContent();
