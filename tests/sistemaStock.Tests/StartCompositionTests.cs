@@ -11,9 +11,12 @@ namespace sistemaStock.Tests
     public class StartCompositionTests : IDisposable
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("start-composition-").FullName;
+        private readonly long _cuitAnterior = Properties.Settings.Default.CuitEmisor;
 
         public void Dispose()
         {
+            PointIntegrationFactory.ResetForTests();
+            Properties.Settings.Default.CuitEmisor = _cuitAnterior;
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
@@ -24,14 +27,22 @@ namespace sistemaStock.Tests
                 .SetBasePath(AppContext.BaseDirectory)
                 .AddJsonFile("appsettings.json", optional: false)
                 .Build();
+            // Lo que el host (Host.CreateDefaultBuilder) ya pone: la configuración y el registro.
             var services = new ServiceCollection();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.AddLogging();
             StartupComposition.ConfigureServices(
                 services, configuration, $"Data Source={Path.Combine(_dir, "database.db")}", "SQLite", cloudMode: false,
                 () => new HttpClientHandler(), new Uri("http://127.0.0.1:9/"));
 
             using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+            var db = provider.GetRequiredService<IDatabaseHelper>();
+            Assert.IsType<DatabaseHelper>(db);
+            // Como en OnStartup: la integración Point se configura sobre la base antes de usarla, y la
+            // constancia de ARCA se arma con el CUIT del emisor.
+            PointIntegrationFactory.Configure(new DbPointDatasetIdProvider(db));
+            Properties.Settings.Default.CuitEmisor = 20123456786;
 
-            Assert.IsType<DatabaseHelper>(provider.GetRequiredService<IDatabaseHelper>());
             Assert.Same(provider.GetRequiredService<IAfipService>(), provider.GetRequiredService<AfipServiceManager>());
             foreach (var tipo in new[]
             {
@@ -39,7 +50,7 @@ namespace sistemaStock.Tests
                 typeof(ScaleService), typeof(ScalePresetService), typeof(ScaleLabelBarcodeProfileService), typeof(ScaleLabelBarcodeParser),
                 typeof(CloudImageService), typeof(ICloudPlanService), typeof(ICloudConnectionService), typeof(MarketPriceSearchService),
                 typeof(IPointBackendClient), typeof(IConstanciaInscripcionService), typeof(AfipQueueService), typeof(AfipHealthMonitorService),
-                typeof(LeyendaFiscalRefreshService), typeof(LegalAcceptanceCoordinator), typeof(IAiSqlExecutor), typeof(IGeminiService),
+                typeof(LeyendaFiscalRefreshService), typeof(LegalAcceptanceCoordinator), typeof(IAiSqlExecutor),
                 typeof(IHttpClientFactory), typeof(IOptions<GeminiServiceSettings>), typeof(IOptions<AfipSettings>),
                 typeof(IOptions<AccessControlSettings>)
             })
@@ -50,6 +61,9 @@ namespace sistemaStock.Tests
             // Sin Nube no hay continuidad offline: quien la pide recibe null y sigue en modo local.
             Assert.Null(provider.GetService<CloudOfflineRuntimeService>());
             Assert.Same(provider.GetRequiredService<ProductEventService>(), provider.GetRequiredService<ProductEventService>());
+            // Sin clave de Gemini guardada en este equipo el asistente no se arma.
+            if (!CloudSecretsConfig.HasGeminiApiKey())
+                Assert.Contains("API Key de Gemini", Assert.ThrowsAny<InvalidOperationException>(() => provider.GetRequiredService<IGeminiService>()).Message);
         }
     }
 }
