@@ -8,6 +8,8 @@ using Xunit;
 
 namespace sistemaStock.Tests
 {
+    // Changes the issuer's CUIT in Settings, like the ARCA tests: they run one after the other.
+    [Collection("AfipSettings")]
     public class StartCompositionTests : IDisposable
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("start-composition-").FullName;
