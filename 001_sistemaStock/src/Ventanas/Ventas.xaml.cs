@@ -462,6 +462,9 @@ namespace sistemaStock.Ventanas
             try
             {
                 MostrarProgresoGeneracion("Solicitando el CAE a ARCA…");
+                // Pasado el umbral, un aviso no modal avisa que se sigue esperando a ARCA; se cierra solo.
+                using var avisoEspera = new AfipEsperaAviso(Window.GetWindow(this));
+                avisoEspera.Iniciar();
                 var timeoutSegundos = _cfgAfip.TimeoutSeconds > 0 ? _cfgAfip.TimeoutSeconds : 60;
                 using var afipTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSegundos));
                 registro.afipResp = await _afipService.EmitirFacturaAsync(registro.afipReq, afipTimeout.Token);
