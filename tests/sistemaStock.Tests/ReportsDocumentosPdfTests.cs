@@ -94,11 +94,7 @@ public class ReportsDocumentosPdfTests
     public void FacturaB_Ticket80_LeidoDeVuelta_TraeNumeroFiscalItemsYTotal()
     {
         sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
-        // El logo de ARCA que el programa instala junto al ejecutable.
-        var logo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Imagenes", "arca-logo.png");
-        Directory.CreateDirectory(Path.GetDirectoryName(logo)!);
-        if (!File.Exists(logo))
-            File.WriteAllBytes(logo, new QRCoder.PngByteQRCode(new QRCoder.QRCodeGenerator().CreateQrCode("ARCA", QRCoder.QRCodeGenerator.ECCLevel.L)).GetGraphic(2));
+        // El logo de ARCA que el programa instala junto al ejecutable (Imagenes/arca-logo.png).
 
         var items = new List<VentaItem>
         {
