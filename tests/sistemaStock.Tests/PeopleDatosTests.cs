@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using sistemaStock.Helpers;
 using sistemaStock.Models;
+using sistemaStock.Services;
 using Xunit;
 
 namespace sistemaStock.Tests
@@ -68,6 +69,10 @@ namespace sistemaStock.Tests
             await db.AnularMovimientoCuentaCorrienteAsync(pagoId);
             Assert.Equal(1000m, await db.GetSaldoClienteAsync(cliente.Id));
             Assert.Equal(3, (await db.GetMovimientosCuentaCorrienteAsync(cliente.Id)).Count);
+
+            // Cobranza lista al cliente con su deuda.
+            var cartera = await db.GetCarteraClientesAsync(null);
+            Assert.Equal(1000m, Assert.Single(cartera, c => c.ClienteId == cliente.Id).Saldo);
         }
 
         [Fact]
@@ -96,10 +101,30 @@ namespace sistemaStock.Tests
             Assert.True(SecurityHelper.VerifyPassword("secreta1", usuario.PasswordHash));
             Assert.False(SecurityHelper.VerifyPassword("otra", usuario.PasswordHash));
 
+            // Modificar el usuario sin escribir contraseña conserva la que tenía.
+            await db.UpdateUserAsync(usuario.Id, "cajero", "Empleado", null);
+            Assert.True(SecurityHelper.VerifyPassword("secreta1", (await db.GetUserByUsernameAsync("cajero")).PasswordHash));
+
             await db.UpdateUserPasswordAsync(usuario.Id, SecurityHelper.HashPassword("nueva123"));
             var cambiado = await db.GetUserByUsernameAsync("cajero");
             Assert.True(SecurityHelper.VerifyPassword("nueva123", cambiado.PasswordHash));
             Assert.False(SecurityHelper.VerifyPassword("secreta1", cambiado.PasswordHash));
+        }
+
+        [Fact]
+        public async Task PermisosDelEmpleado_GuardadosPorConfigurarPermisos_GananAlDefecto()
+        {
+            var db = await OpenAsync();
+            await db.SavePermisosExcepcionesBatchAsync("Empleado", new[] { ("Contactos.Clientes", false), ("Contactos.Cobranza", true) });
+
+            var defaults = new AccessControlSettings { ["Contactos.Clientes"] = new() { "Empleado" }, ["Contactos.Proveedores"] = new() { "Empleado" } };
+            var permisos = new PermissionService(db, Microsoft.Extensions.Options.Options.Create(defaults));
+            var excepciones = await db.GetPermisosExcepcionesParaRolAsync("Empleado");
+
+            Assert.False(permisos.Resolver("Empleado", "Contactos.Clientes", excepciones));
+            Assert.True(permisos.Resolver("Empleado", "Contactos.Cobranza", excepciones));
+            Assert.True(permisos.Resolver("Empleado", "Contactos.Proveedores", excepciones));
+            Assert.False(permisos.Resolver("Empleado", "GestionUsuarios", excepciones));
         }
 
         [Fact]
@@ -115,6 +140,23 @@ namespace sistemaStock.Tests
             Assert.NotNull(await db.ConsumirCodigoRecuperacionAsync(admin.Id, " " + codigos[0].ToLowerInvariant() + " "));
             Assert.Null(await db.ConsumirCodigoRecuperacionAsync(admin.Id, codigos[0]));
             Assert.Equal(codigos.Count - 1, (await db.ObtenerCodigosRecuperacionSinUsarAsync(admin.Id)).Count);
+        }
+
+        [Fact]
+        public async Task EmailDeRecuperacion_SeConfirmaConSuCodigo_YLuegoRecuperaConOtro()
+        {
+            var db = await OpenAsync();
+            var alta = SecurityHelper.GenerarOtpNumerico();
+            await db.GuardarOtpEmailPendienteAsync("duenio@example.com", BCrypt.Net.BCrypt.HashPassword(alta), DateTime.UtcNow.AddMinutes(15));
+            Assert.True(await db.ConfirmarEmailRecuperacionAsync(alta, "duenio@example.com"));
+            var info = await db.ObtenerRecuperacionEmailAsync();
+            Assert.True(info is { Email: "duenio@example.com", Verificado: true });
+
+            var otp = SecurityHelper.GenerarOtpNumerico(6);
+            await db.GuardarOtpRecuperacionEmailAsync(info!.Email, BCrypt.Net.BCrypt.HashPassword(otp), DateTime.UtcNow.AddMinutes(15), false);
+            Assert.False(await db.VerificarOtpRecuperacionEmailAsync(otp == "000000" ? "111111" : "000000"));
+            Assert.True(await db.VerificarOtpRecuperacionEmailAsync(otp));
+            Assert.False(await db.VerificarOtpRecuperacionEmailAsync(otp));
         }
     }
 }
