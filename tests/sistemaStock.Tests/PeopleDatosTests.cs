@@ -140,6 +140,12 @@ namespace sistemaStock.Tests
             Assert.NotNull(await db.ConsumirCodigoRecuperacionAsync(admin.Id, " " + codigos[0].ToLowerInvariant() + " "));
             Assert.Null(await db.ConsumirCodigoRecuperacionAsync(admin.Id, codigos[0]));
             Assert.Equal(codigos.Count - 1, (await db.ObtenerCodigosRecuperacionSinUsarAsync(admin.Id)).Count);
+
+            // Regenerarlos desde Gestión de usuarios deja sin valor a los anteriores.
+            var nuevos = SecurityHelper.GenerarCodigosRecuperacion();
+            await db.ReemplazarCodigosRecuperacionAsync(admin.Id, nuevos.Select(c => BCrypt.Net.BCrypt.HashPassword(c)));
+            Assert.Null(await db.ConsumirCodigoRecuperacionAsync(admin.Id, codigos[1]));
+            Assert.NotNull(await db.ConsumirCodigoRecuperacionAsync(admin.Id, nuevos[0]));
         }
 
         [Fact]
