@@ -8,12 +8,17 @@ using Xunit;
 
 namespace sistemaStock.Tests
 {
+    // Changes the issuer's CUIT in Settings, like the ARCA tests: they run one after the other.
+    [Collection("AfipSettings")]
     public class StartCompositionTests : IDisposable
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("start-composition-").FullName;
+        private readonly long _cuitAnterior = Properties.Settings.Default.CuitEmisor;
 
         public void Dispose()
         {
+            PointIntegrationFactory.ResetForTests();
+            Properties.Settings.Default.CuitEmisor = _cuitAnterior;
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
@@ -24,25 +29,29 @@ namespace sistemaStock.Tests
                 .SetBasePath(AppContext.BaseDirectory)
                 .AddJsonFile("appsettings.json", optional: false)
                 .Build();
-            // The host registers its configuration itself.
-            var services = new ServiceCollection().AddSingleton<IConfiguration>(configuration);
+            // Lo que el host (Host.CreateDefaultBuilder) ya pone: la configuración y el registro.
+            var services = new ServiceCollection();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.AddLogging();
             StartupComposition.ConfigureServices(
                 services, configuration, $"Data Source={Path.Combine(_dir, "database.db")}", "SQLite", cloudMode: false,
                 () => new HttpClientHandler(), new Uri("http://127.0.0.1:9/"));
 
             using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+            var db = provider.GetRequiredService<IDatabaseHelper>();
+            Assert.IsType<DatabaseHelper>(db);
+            // Como en OnStartup: la integración Point se configura sobre la base antes de usarla, y la
+            // constancia de ARCA se arma con el CUIT del emisor.
+            PointIntegrationFactory.Configure(new DbPointDatasetIdProvider(db));
+            Properties.Settings.Default.CuitEmisor = 20123456786;
 
-            Assert.IsType<DatabaseHelper>(provider.GetRequiredService<IDatabaseHelper>());
-            // The start configures Point on the chosen database once the host is built.
-            PointIntegrationFactory.Configure(new DbPointDatasetIdProvider(provider.GetRequiredService<IDatabaseHelper>()));
             Assert.Same(provider.GetRequiredService<IAfipService>(), provider.GetRequiredService<AfipServiceManager>());
-            // ARCA's registry lookup and Gemini ask for their CUIT and key when created, as on first use.
             foreach (var tipo in new[]
             {
                 typeof(ConnectionMonitor), typeof(PermissionService), typeof(ProductEventService), typeof(CajaBlindCountPolicy),
                 typeof(ScaleService), typeof(ScalePresetService), typeof(ScaleLabelBarcodeProfileService), typeof(ScaleLabelBarcodeParser),
                 typeof(CloudImageService), typeof(ICloudPlanService), typeof(ICloudConnectionService), typeof(MarketPriceSearchService),
-                typeof(IPointBackendClient), typeof(AfipQueueService), typeof(AfipHealthMonitorService),
+                typeof(IPointBackendClient), typeof(IConstanciaInscripcionService), typeof(AfipQueueService), typeof(AfipHealthMonitorService),
                 typeof(LeyendaFiscalRefreshService), typeof(LegalAcceptanceCoordinator), typeof(IAiSqlExecutor),
                 typeof(IHttpClientFactory), typeof(IOptions<GeminiServiceSettings>), typeof(IOptions<AfipSettings>),
                 typeof(IOptions<AccessControlSettings>)
@@ -54,6 +63,9 @@ namespace sistemaStock.Tests
             // Sin Nube no hay continuidad offline: quien la pide recibe null y sigue en modo local.
             Assert.Null(provider.GetService<CloudOfflineRuntimeService>());
             Assert.Same(provider.GetRequiredService<ProductEventService>(), provider.GetRequiredService<ProductEventService>());
+            // Sin clave de Gemini guardada en este equipo el asistente no se arma.
+            if (!CloudSecretsConfig.HasGeminiApiKey())
+                Assert.Contains("API Key de Gemini", Assert.ThrowsAny<InvalidOperationException>(() => provider.GetRequiredService<IGeminiService>()).Message);
         }
     }
 }
