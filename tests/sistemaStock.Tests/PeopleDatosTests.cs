@@ -164,5 +164,29 @@ namespace sistemaStock.Tests
             Assert.True(await db.VerificarOtpRecuperacionEmailAsync(otp));
             Assert.False(await db.VerificarOtpRecuperacionEmailAsync(otp));
         }
+
+        [Fact]
+        public async Task CodigosPorEmail_SeLimitanACincoPorHora()
+        {
+            var db = await OpenAsync();
+            var ahora = DateTime.UtcNow;
+            RecuperacionEmailReenvioLimiter.UtcNow = () => ahora;
+            try
+            {
+                for (int i = 0; i < RecuperacionEmailReenvioLimiter.MaxEnviosPorHora; i++)
+                    await db.GuardarOtpEmailPendienteAsync("duenio@example.com", BCrypt.Net.BCrypt.HashPassword("12345" + i), ahora.AddMinutes(15));
+
+                await Assert.ThrowsAsync<RecuperacionEmailReenvioLimiteException>(() =>
+                    db.GuardarOtpEmailPendienteAsync("duenio@example.com", BCrypt.Net.BCrypt.HashPassword("999999"), ahora.AddMinutes(15)));
+                Assert.True(await db.ConfirmarEmailRecuperacionAsync("123454", "duenio@example.com"));
+
+                ahora = ahora.AddHours(1);
+                await db.GuardarOtpEmailPendienteAsync("nuevo@example.com", BCrypt.Net.BCrypt.HashPassword("555555"), ahora.AddMinutes(15));
+            }
+            finally
+            {
+                RecuperacionEmailReenvioLimiter.Reiniciar();
+            }
+        }
     }
 }
