@@ -70,9 +70,11 @@ namespace sistemaStock.Tests
             Assert.Equal(1000m, await db.GetSaldoClienteAsync(cliente.Id));
             Assert.Equal(3, (await db.GetMovimientosCuentaCorrienteAsync(cliente.Id)).Count);
 
-            // Cobranza lista al cliente con su deuda.
-            var cartera = await db.GetCarteraClientesAsync(null);
-            Assert.Equal(1000m, Assert.Single(cartera, c => c.ClienteId == cliente.Id).Saldo);
+            // El límite que se edita en el detalle llega a Cobranza, que marca el exceso.
+            await db.UpdateClienteLimiteCreditoAsync(cliente.Id, 800m);
+            var enCartera = Assert.Single(await db.GetCarteraClientesAsync(null), c => c.ClienteId == cliente.Id);
+            Assert.Equal(1000m, enCartera.Saldo);
+            Assert.Equal(200m, enCartera.ExcesoSobreLimite);
         }
 
         [Fact]
