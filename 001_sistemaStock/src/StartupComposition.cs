@@ -50,6 +50,9 @@ namespace sistemaStock
                     new DatabaseHelper(connectionString, engine, sp.GetRequiredService<ConnectionMonitor>()));
             }
 
+            // Respaldo automático: el host lo arranca; el propio servicio decide por rol y motor.
+            services.AddHostedService<BackupSchedulerService>();
+
             services.AddSingleton<PermissionService>();
             services.AddSingleton<ProductEventService>();
             services.AddSingleton<CajaBlindCountPolicy>();

@@ -43,11 +43,12 @@ namespace sistemaStock.Tests
                 "SELECT type || ':' || name || ':' || COALESCE(sql, '') FROM sqlite_master WHERE name NOT LIKE 'sqlite_%' ORDER BY type, name")).ToList();
         }
 
+        // Sin código de barras: el guardado de un producto con código avisa el precio a las vistas
+        // abiertas por App, que necesita WPF.
         private static Producto NuevoProducto(string articulo, decimal cantidad) => new()
         {
             Articulo = articulo,
             Marca = "Prueba",
-            CodigoBarra = "779" + articulo.Length.ToString("D10"),
             Cantidad = cantidad,
             PrecioUnitario = 50m,
             PrecioVenta = 100m,
@@ -70,7 +71,7 @@ namespace sistemaStock.Tests
             Assert.Equal(primero, segundo);
         }
 
-        [WindowsFact]
+        [Fact]
         public async Task Producto_SeGuarda_SeEncuentra_YSuStockSeAjusta()
         {
             var db = await OpenAsync();
@@ -86,7 +87,7 @@ namespace sistemaStock.Tests
             Assert.Equal(13m, await db.GetStockAsync(id));
         }
 
-        [WindowsFact]
+        [Fact]
         public async Task Venta_ConItems_BajaElStock_YLiberarUnaOperacionLoDevuelve()
         {
             var db = await OpenAsync();
@@ -119,7 +120,7 @@ namespace sistemaStock.Tests
             Assert.Equal(8m, await db.GetStockAsync(id));
         }
 
-        [WindowsFact]
+        [Fact]
         public async Task ItemsDeUnaVentaSincronizada_SeInsertanUnaSolaVez_YUnaCargaParcialSeRechaza()
         {
             var db = await OpenAsync();
@@ -154,7 +155,7 @@ namespace sistemaStock.Tests
             Assert.Equal(0m, await db.GetSaldoClienteAsync(cliente.Id));
         }
 
-        [WindowsFact]
+        [Fact]
         public async Task ReservaDelCarrito_SinStockSuficiente_SeRechaza()
         {
             var db = await OpenAsync();
@@ -164,6 +165,21 @@ namespace sistemaStock.Tests
             Assert.Equal(1m, await db.GetStockAsync(id));
         }
 
+        [Fact]
+        public async Task CajaAbierta_LaAperturaMenosUnRetiroEnEfectivoEsLaCajaEsperada()
+        {
+            var db = await OpenAsync();
+            await db.AddUserAsync(new User { Username = "cajera", PasswordHash = "x", Role = "Administrador" });
+            var usuario = await db.GetUserByUsernameAsync("cajera");
+            long sesionId = await db.AbrirCajaSesionAsync(new CajaSesion { UsuarioId = usuario.Id, MontoApertura = 1000m, TerminalId = "T2" });
+            await db.SaveCajaMovimientoAsync(new CajaMovimiento { CajaSesionId = sesionId, Tipo = "Retiro", Monto = 150m, Metodo = "Efectivo", Fecha = DateTime.UtcNow });
+
+            var resumen = await db.GetResumenCajaSesionActivaAsync(await db.GetCajaSesionActivaAsync(usuario.Id, null, "T2"));
+            Assert.Equal(150m, resumen.TotalRetiros);
+            Assert.Equal(850m, resumen.CajaEsperada);
+        }
+
+        // El cierre arma el reporte de la caja con el usuario en sesión (App.CurrentUser).
         [WindowsFact]
         public async Task Caja_SeAbreYSeCierra()
         {
@@ -185,7 +201,7 @@ namespace sistemaStock.Tests
             Assert.Equal(-20m, cerrada.DiferenciaCierre);
         }
 
-        [WindowsFact]
+        [Fact]
         public async Task Respaldo_SeRestaura_YUnoDanadoNoTocaLosDatosActuales()
         {
             // El respaldo lleva una base con un producto; la carpeta de datos tiene otra base.
@@ -246,6 +262,7 @@ namespace sistemaStock.Tests
             MySqlConnector.MySqlConnection.ClearAllPools();
         }
 
+        // En MySQL cada escritura pasa por el control de versión compartido de App.
         [WindowsFact]
         public async Task MySql_UnaVentaBajaElStock()
         {
@@ -288,6 +305,8 @@ namespace sistemaStock.Tests
 
             const string columnasSql = "SELECT CONCAT(TABLE_NAME, '.', COLUMN_NAME, ':', COLUMN_TYPE) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() ORDER BY TABLE_NAME, COLUMN_NAME";
             var db = new DatabaseHelper(connectionString, "MySql");
+            // El esquema ya asegurado en esta conexión queda recordado: las tablas se borraron arriba.
+            db.ResetSetupState();
             await db.EnsureDatabaseSetupAsync();
             var primero = await db.QueryReadAsync<string>(columnasSql);
             db.ResetSetupState();
