@@ -675,7 +675,12 @@ namespace sistemaStock.Helpers
                 await EnsureGridLayoutsTableAsync(connection, isMySql, cancellationToken);
                 await EnsureNotaPdfSnapshotsTableAsync(connection, isMySql, cancellationToken);
                 await EnsureNotaItemsTableAsync(connection, isMySql, cancellationToken);
+                // Bases SQLite antiguas: cantidades a REAL antes de que los parches completen columnas.
+                await DatabaseMigrator.EnsureDecimalColumnsAsync(connection);
                 await ApplyPostSetupPatchesAsync(connection, cancellationToken);
+                // MySQL: importes y métodos de pago ensanchados una vez, con todas las columnas ya creadas.
+                await DatabaseMigrator.EnsureMySqlMoneyColumnsWideAsync(connection);
+                await DatabaseMigrator.EnsureMySqlMetodoPagoColumnsWideAsync(connection);
 
                 _setupCompletedByKey[cacheKey] = true;
                 AppLog.Info(
