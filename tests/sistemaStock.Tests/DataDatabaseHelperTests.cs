@@ -139,6 +139,16 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task DentroDelArranque_LaAperturaDeLaBaseSeInformaComoEtapa()
+        {
+            var etapas = new List<SqliteStartupStageReport>();
+            using (SqliteStartupScope.Begin(etapas.Add))
+                await NewHelper().EnsureDatabaseSetupAsync();
+
+            Assert.Contains(etapas, e => e.Stage == SqliteStartupRetry.StageApertura && e.Attempts == 1 && !e.Retried);
+        }
+
+        [Fact]
         public async Task RemitoCobradoEnCuentaCorriente_SeAsientaUnaVez_YNoDejaSaldo()
         {
             var db = await OpenAsync();

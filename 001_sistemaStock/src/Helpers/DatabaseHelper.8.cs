@@ -465,7 +465,7 @@ namespace sistemaStock.Helpers
         {
             using (SqliteStartupRetry.LimitProviderTimeoutWhileOpening(connection))
             {
-                await connection.OpenAsync(cancellationToken);
+                await SqliteStartupRetry.OpenWithRetryAsync(connection, (c, ct) => c.OpenAsync(ct), cancellationToken);
             }
 
             if (connection is SQLiteConnection sqLiteConnection)
