@@ -246,6 +246,32 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public void RespaldoAutomatico_LaProximaPasadaCuentaDesdeElUltimoIntento_YNuncaNoSePrograma()
+        {
+            var respaldo = new DateTime(2026, 1, 31, 10, 0, 0);
+            var intento = respaldo.AddMinutes(5);
+
+            Assert.True(Services.BackupSchedulerService.TryGetNextAutomaticExecution(respaldo, intento, "Cada 1 hora", out var proxima));
+            Assert.Equal(intento.AddHours(1), proxima);
+            Assert.True(Services.BackupSchedulerService.TryGetNextAutomaticExecution(respaldo, DateTime.MinValue, " mensualmente ", out proxima));
+            Assert.Equal(new DateTime(2026, 2, 28, 10, 0, 0), proxima);
+            Assert.False(Services.BackupSchedulerService.TryGetNextAutomaticExecution(respaldo, intento, "Nunca", out _));
+        }
+
+        [Fact]
+        public void RespaldoAutomatico_LaRetencionBorraLosMasViejos_YNoTocaOtrosArchivos()
+        {
+            string carpeta = Directory.CreateDirectory(Path.Combine(_dir, "respaldos")).FullName;
+            foreach (var nombre in new[] { "auto_backup_20260101_100000.sicobak", "auto_backup_20260102_100000.sicobak", "auto_backup_20260103_100000.sicobak", "auto_backup_20260101_090000.sql", "manual.sicobak" })
+                File.WriteAllText(Path.Combine(carpeta, nombre), "x");
+
+            Assert.Equal(1, Services.BackupSchedulerService.ApplyRetention(carpeta, "sicobak", 2, null, DateTime.UtcNow));
+            Assert.Equal(
+                new[] { "auto_backup_20260101_090000.sql", "auto_backup_20260102_100000.sicobak", "auto_backup_20260103_100000.sicobak", "manual.sicobak" },
+                Directory.GetFiles(carpeta).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
         public async Task CodigoDeRecuperacion_SeConsumeUnaSolaVez()
         {
             var db = await OpenAsync();
