@@ -1135,20 +1135,8 @@ namespace sistemaStock.Helpers
                 System.Windows.MessageBoxButton.OK,
                 System.Windows.MessageBoxImage.Error);
 
-            try
-            {
-                string? exePath = Environment.ProcessPath;
-                if (!string.IsNullOrWhiteSpace(exePath))
-                {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exePath) { UseShellExecute = true });
-                }
-            }
-            catch (Exception ex)
-            {
-                AppLog.Error("DatabaseHelper", "ReinicioTrasCorrupcion", "No se pudo reiniciar la aplicación.", ex, "FALLA");
-            }
-
-            System.Windows.Application.Current?.Shutdown();
+            // El reinicio de App espera a que este proceso termine (la instancia única) y arranca en modo recuperación.
+            App.RestartForDatabaseRecovery("BaseSQLiteDañada.Uso");
         }
     
         /// <summary>
