@@ -675,7 +675,12 @@ namespace sistemaStock.Helpers
                 await EnsureGridLayoutsTableAsync(connection, isMySql, cancellationToken);
                 await EnsureNotaPdfSnapshotsTableAsync(connection, isMySql, cancellationToken);
                 await EnsureNotaItemsTableAsync(connection, isMySql, cancellationToken);
+                // Bases SQLite antiguas: cantidades a REAL antes de que los parches completen columnas.
+                await DatabaseMigrator.EnsureDecimalColumnsAsync(connection);
                 await ApplyPostSetupPatchesAsync(connection, cancellationToken);
+                // MySQL: importes y métodos de pago ensanchados una vez, con todas las columnas ya creadas.
+                await DatabaseMigrator.EnsureMySqlMoneyColumnsWideAsync(connection);
+                await DatabaseMigrator.EnsureMySqlMetodoPagoColumnsWideAsync(connection);
 
                 _setupCompletedByKey[cacheKey] = true;
                 AppLog.Info(
@@ -1130,20 +1135,8 @@ namespace sistemaStock.Helpers
                 System.Windows.MessageBoxButton.OK,
                 System.Windows.MessageBoxImage.Error);
 
-            try
-            {
-                string? exePath = Environment.ProcessPath;
-                if (!string.IsNullOrWhiteSpace(exePath))
-                {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exePath) { UseShellExecute = true });
-                }
-            }
-            catch (Exception ex)
-            {
-                AppLog.Error("DatabaseHelper", "ReinicioTrasCorrupcion", "No se pudo reiniciar la aplicación.", ex, "FALLA");
-            }
-
-            System.Windows.Application.Current?.Shutdown();
+            // El reinicio de App espera a que este proceso termine (la instancia única) y arranca en modo recuperación.
+            App.RestartForDatabaseRecovery("BaseSQLiteDañada.Uso");
         }
     
         /// <summary>
