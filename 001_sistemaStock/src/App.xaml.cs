@@ -326,6 +326,9 @@ namespace sistemaStock
                     ? "MySql"
                     : "SQLite";
                 Directory.CreateDirectory(LocalDataDirectory);
+                // Datos de instalaciones anteriores a la carpeta de datos, con el directorio bloqueado.
+                using (LocalDataMigrationCoordinator.BeginPreflight(LocalDataDirectory))
+                    PriratoInstallMigrationDetector.Run(LocalDataDirectory);
                 _pendingStockPath = Path.Combine(LocalDataDirectory, "pending-stock.json");
                 _dbLockPath = Path.Combine(LocalDataDirectory, "db.lock");
                 string connectionString = engine == "MySql"
@@ -357,7 +360,14 @@ namespace sistemaStock
 
                 try
                 {
-                    await dbHelper.EnsureDatabaseSetupAsync();
+                    using (SqliteStartupScope.Begin(RegistrarEtapaSqliteEnInicio))
+                        await dbHelper.EnsureDatabaseSetupAsync();
+                }
+                catch (SqliteStartupBusyException ex)
+                {
+                    AvisarSqliteOcupadaEnInicio(ex.Stage, ex.Code, ex.Attempts, ex);
+                    Shutdown(0);
+                    return;
                 }
                 catch (MySqlException ex)
                 {
@@ -551,6 +561,12 @@ namespace sistemaStock
             _decryptedDbPath = Path.Combine(LocalDataDirectory, "database.db");
             _encryptedDbPath = Path.Combine(LocalDataDirectory, "database.db.enc");
             _keyPath = Path.Combine(LocalDataDirectory, "dbkey.dat");
+            // Un respaldo importado queda preparado hasta este reinicio: se aplica antes de abrir la base.
+            if (BackupHelper.ApplyPendingRestoreIfPresent())
+            {
+                Settings.Default.DbRestartPending = false;
+                UserSettingsSaveHelper.TrySaveFromCaller(true);
+            }
             ImportLegacyDatabaseArtifacts(LocalDataDirectory, _decryptedDbPath, _encryptedDbPath, _keyPath);
             SecureSqliteDatabase.EnsureProviderInitialized();
             var key = EnsureDatabaseKey();
