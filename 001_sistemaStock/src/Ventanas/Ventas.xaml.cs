@@ -602,12 +602,9 @@ namespace sistemaStock.Ventanas
                 return resultadoPoint;
             }
 
-            var resultado = await EjecutarCobroQrAsync(solicitud, async ct =>
-            {
-                // Una fila Point cerrada sin venta deja lugar a la fila del QR bajo la misma operación.
-                await _dbHelper.DiscardClosedPointChargeForQrAsync(operationId, ct);
-                await _dbHelper.TryInsertPointCheckoutAsync(fila, ct);
-            });
+            // Una fila Point cerrada sin venta deja lugar a la fila del QR bajo la misma operación.
+            var resultado = await EjecutarCobroQrAsync(solicitud,
+                MpQrPointSwitch.ReplacePointRow(_dbHelper, PointIntegrationFactory.Coordinator, operationId, fila));
             // El QR que sigue abierto se observa en segundo plano con su chip.
             if (resultado.EsperandoEnSegundoPlano)
                 AsegurarObservadorQr(fila);
