@@ -40,15 +40,20 @@ namespace sistemaStock.Tests
             return (await db.GetClientePorNroDocAsync(documento))!;
         }
 
-        [WindowsFact]
+        [Fact]
         public async Task Cobro_BajaElStock_GuardaLosPagos_YCargaLaCuentaCorriente()
         {
             var db = await OpenAsync();
-            int productoId = await db.SaveProductoAsync(new Producto
+            // El producto ya cargado en stock (guardarlo desde la ficha avisa a App del precio).
+            int productoId;
+            using (var conexion = new System.Data.SQLite.SQLiteConnection($"Data Source={Path.Combine(_dir, "ventas.db")}"))
             {
-                Articulo = "Yerba", Marca = "Prueba", CodigoBarra = "7790000000017",
-                Cantidad = 10m, PrecioUnitario = 500m, PrecioVenta = 1000m, AlicuotaIva = 21m
-            }, false);
+                conexion.Open();
+                using var insertar = new System.Data.SQLite.SQLiteCommand(
+                    "INSERT INTO Productos (Articulo, Marca, CodigoBarra, Cantidad, PrecioUnitario, PrecioVenta, AlicuotaIva) " +
+                    "VALUES ('Yerba', 'Prueba', '7790000000017', 10, 500, 1000, 21); SELECT last_insert_rowid();", conexion);
+                productoId = Convert.ToInt32(insertar.ExecuteScalar());
+            }
             var cliente = await NuevoClienteAsync(db, "Juan Pérez", "30111222");
 
             // El carrito reserva 3 unidades al agregarlas.
