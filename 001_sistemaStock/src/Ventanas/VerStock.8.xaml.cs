@@ -295,7 +295,7 @@ namespace sistemaStock.Ventanas
             avisoPanel.Children.Add(txtAvisoEjemplos);
             bdAvisoEjemplos = new Border { Child = avisoPanel };
 
-            btnNuevo = new Button();
+            btnNuevo = new Button { Content = "Nuevo producto" };
             btnNuevo.Click += btnNuevo_Click;
 
             var encabezado = new StackPanel();
@@ -312,11 +312,11 @@ namespace sistemaStock.Ventanas
             chkDesglose = new CheckBox();
             chkDesglose.Checked += ChkDesglose_Changed;
             chkDesglose.Unchecked += ChkDesglose_Changed;
-            btnToggleFiltros = new Button();
+            btnToggleFiltros = new Button { Content = "Filtros" };
             btnToggleFiltros.Click += BtnToggleFiltros_Click;
-            btnExportar = new Button();
+            btnExportar = new Button { Content = "Exportar" };
             btnExportar.Click += BtnExportar_Click;
-            btnConfigurarColumnas = new Button();
+            btnConfigurarColumnas = new Button { Content = "Columnas" };
             btnConfigurarColumnas.Click += BtnConfigurarColumnas_Click;
 
             stockSearchRow = new Grid();
@@ -337,11 +337,11 @@ namespace sistemaStock.Ventanas
             lblFiltroVariante2 = new Label();
             cmbVariante2 = new ComboBox();
             cmbVariante2.SelectionChanged += FiltroCombo_Changed;
-            var btnResetFiltros = new Button();
+            var btnResetFiltros = new Button { Content = "Limpiar filtros" };
             btnResetFiltros.Click += ResetFiltros_Click;
-            var btnSeleccionarTodos = new Button();
+            var btnSeleccionarTodos = new Button { Content = "Seleccionar visibles" };
             btnSeleccionarTodos.Click += BtnSeleccionarTodosVisibles_Click;
-            var btnDeseleccionarTodos = new Button();
+            var btnDeseleccionarTodos = new Button { Content = "Deseleccionar visibles" };
             btnDeseleccionarTodos.Click += BtnDeseleccionarTodosVisibles_Click;
 
             panelFiltrosAvanzados = new WrapPanel();
@@ -355,7 +355,7 @@ namespace sistemaStock.Ventanas
             panelFiltrosAvanzados.Children.Add(btnSeleccionarTodos);
             panelFiltrosAvanzados.Children.Add(btnDeseleccionarTodos);
 
-            btnFiltroTodas = new Button();
+            btnFiltroTodas = new Button { Content = "Todas" };
             btnFiltroTodas.Click += FiltroListaPrecio_Click;
 
             var listaButton = new FrameworkElementFactory(typeof(Button));
@@ -369,7 +369,7 @@ namespace sistemaStock.Ventanas
                 ItemsPanel = new ItemsPanelTemplate(listasPanel)
             };
 
-            btnAgregarLista = new Button();
+            btnAgregarLista = new Button { Content = "Agregar lista" };
             btnAgregarLista.Click += BtnIrAjustesListas_Click;
 
             panelFiltroListas = new WrapPanel();
@@ -377,7 +377,7 @@ namespace sistemaStock.Ventanas
             panelFiltroListas.Children.Add(itemsListasFiltro);
             panelFiltroListas.Children.Add(btnAgregarLista);
 
-            btnAgregarListaSolo = new Button();
+            btnAgregarListaSolo = new Button { Content = "Agregar lista de precios" };
             btnAgregarListaSolo.Click += BtnIrAjustesListas_Click;
             panelAgregarListaSolo = new StackPanel();
             panelAgregarListaSolo.Children.Add(btnAgregarListaSolo);
@@ -386,7 +386,15 @@ namespace sistemaStock.Ventanas
             cardEditButton.AddHandler(Button.ClickEvent, new RoutedEventHandler(CardEditarProducto_Click));
             Resources.Add("StockCardTemplate", new DataTemplate { VisualTree = cardEditButton });
 
-            stockCards = new CardGridHost();
+            stockCards = new CardGridHost
+            {
+                EmptyTitle = "Todavía no hay productos",
+                EmptyText = "Cargá el primero o importalos desde Excel.",
+                EmptyActionText = "Nuevo producto"
+            };
+            stockCards.EmptyActionClick += btnNuevo_Click;
+            stockCards.NoResultsActionClick += LimpiarFiltrosStockVacio_Click;
+            stockCards.PreviewMouseWheel += StockCards_PreviewMouseWheel;
 
             gridProductos = new DataGrid { AutoGenerateColumns = false };
             gridProductos.BeginningEdit += gridProductos_BeginningEdit;
@@ -395,6 +403,25 @@ namespace sistemaStock.Ventanas
             gridProductos.PreparingCellForEdit += gridProductos_PreparingCellForEdit;
             gridProductos.SelectionChanged += gridProductos_SelectionChanged;
             gridProductos.Sorting += gridProductos_Sorting;
+
+            // Cada opción recibe el producto de la fila seleccionada (el clic derecho la selecciona).
+            var menuProducto = new ContextMenu();
+            foreach (var (texto, handler) in new (string, RoutedEventHandler)[]
+            {
+                ("Editar", EditarProductoContext_Click),
+                ("Copiar", CopiarProducto_Click),
+                ("Eliminar", EliminarProductoContext_Click)
+            })
+            {
+                var item = new MenuItem { Header = texto };
+                item.SetBinding(MenuItem.CommandParameterProperty, new Binding("PlacementTarget.SelectedItem")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(ContextMenu), 1)
+                });
+                item.Click += handler;
+                menuProducto.Items.Add(item);
+            }
+            gridProductos.ContextMenu = menuProducto;
 
             var seleccionCheckBox = new FrameworkElementFactory(typeof(CheckBox));
             seleccionCheckBox.AddHandler(CheckBox.ClickEvent, new RoutedEventHandler(SeleccionCheckBox_Click));
@@ -452,8 +479,8 @@ namespace sistemaStock.Ventanas
             var areaProductos = new Grid();
             areaProductos.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             areaProductos.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            stockCards.Table = gridProductos;
             areaProductos.Children.Add(stockCards);
-            areaProductos.Children.Add(gridProductos);
             Grid.SetColumn(imgSeleccion, 1);
             areaProductos.Children.Add(imgSeleccion);
             Grid.SetColumnSpan(BusyOverlay, 2);
@@ -462,14 +489,14 @@ namespace sistemaStock.Ventanas
             cmbFilasPorPagina = new ComboBox();
             cmbFilasPorPagina.SelectionChanged += CmbFilasPorPagina_SelectionChanged;
             txtResumenPaginacion = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            btnPaginaAnterior = new Button();
+            btnPaginaAnterior = new Button { Content = "<" };
             btnPaginaAnterior.Click += BtnPaginaAnterior_Click;
             cmbPaginaActual = new ComboBox();
             cmbPaginaActual.LostKeyboardFocus += CmbPaginaActual_LostKeyboardFocus;
             cmbPaginaActual.PreviewKeyDown += CmbPaginaActual_PreviewKeyDown;
             cmbPaginaActual.SelectionChanged += CmbPaginaActual_SelectionChanged;
             txtPaginaTotal = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            btnPaginaSiguiente = new Button();
+            btnPaginaSiguiente = new Button { Content = ">" };
             btnPaginaSiguiente.Click += BtnPaginaSiguiente_Click;
 
             var paginacion = new Grid();
@@ -482,19 +509,20 @@ namespace sistemaStock.Ventanas
             AgregarColumna(paginacion, btnPaginaSiguiente, GridLength.Auto);
 
             StockSelectionSummary = new BulkSelectionBar();
-            btnEditar = new Button();
+            StockSelectionSummary.ClearRequested += ClearStockSelection_Click;
+            btnEditar = new Button { Content = "Editar" };
             btnEditar.Click += btnEditar_Click;
-            btnAjustarPrecios = new Button();
+            btnAjustarPrecios = new Button { Content = "Ajustar precios" };
             btnAjustarPrecios.Click += btnAjustarPrecios_Click;
-            btnImprimirEtiquetas = new Button();
+            btnImprimirEtiquetas = new Button { Content = "Imprimir etiquetas" };
             btnImprimirEtiquetas.Click += btnImprimirEtiquetas_Click;
-            btnEliminar = new Button();
+            btnEliminar = new Button { Content = "Eliminar" };
             btnEliminar.Click += btnEliminar_Click;
-            btnEliminarTodo = new Button();
+            btnEliminarTodo = new Button { Content = "Eliminar todo" };
             btnEliminarTodo.Click += btnEliminarTodo_Click;
-            btnImportar = new Button();
+            btnImportar = new Button { Content = "Importar Excel" };
             btnImportar.Click += btnImportar_Click;
-            btnDeshacerImportacion = new Button();
+            btnDeshacerImportacion = new Button { Content = "Deshacer importación" };
             btnDeshacerImportacion.Click += btnDeshacerImportacion_Click;
 
             var acciones = new StackPanel { Orientation = Orientation.Horizontal };
@@ -522,10 +550,10 @@ namespace sistemaStock.Ventanas
             stockPageScroll.SizeChanged += StockPage_SizeChanged;
 
             facturasControl = new FacturasCompraControl();
-            tabFacturas = new TabItem { Content = facturasControl };
+            tabFacturas = new TabItem { Header = "Facturas de compra", Content = facturasControl };
 
             var tabs = new TabControl();
-            tabs.Items.Add(new TabItem { Content = stockPageScroll });
+            tabs.Items.Add(new TabItem { Header = "Stock", Content = stockPageScroll });
             tabs.Items.Add(tabFacturas);
             // MostrarEtiquetas busca esta pestaña por su contenido para pasarle los productos.
             tabs.Items.Add(new TabItem { Header = "Etiquetas", Content = new CustomBarcodeControl() });
