@@ -24,6 +24,7 @@ public sealed class StockProductoGuardadoTests : IDisposable
         return db;
     }
 
+    // Con código de barras el guardado avisa el precio a App (WPF): corre en Windows.
     [WindowsFact]
     public async Task ProductoEditado_GuardaElCambioDeStock_YSumarAlExistenteActualizaElPrecio()
     {
@@ -54,5 +55,25 @@ public sealed class StockProductoGuardadoTests : IDisposable
         Assert.Equal(20m, suma.StockNuevo);
         Assert.Equal(20m, await db.GetStockAsync(id));
         Assert.Equal(55m, (await db.GetProductoPorIdAsync(id)).PrecioUnitario);
+    }
+
+    // Sin código de barras no hay precio compartido que avisar: el ajuste de stock de la grilla corre aquí.
+    [Fact]
+    public async Task AjusteDeStock_SinCodigo_GuardaLaDiferencia_YUnProductoBorradoSeRechaza()
+    {
+        var db = await OpenAsync();
+        var producto = new Producto { Articulo = "Pan casero", Cantidad = 3m, PrecioUnitario = 10m, PrecioVenta = 25m };
+        int id = await db.SaveProductoAsync(producto, false);
+
+        producto.Id = id;
+        producto.Cantidad = 8m;
+        producto.PrecioVenta = 30m;
+        await db.SaveProductoConStockAsync(producto, 5m, true);
+
+        Assert.Equal(8m, await db.GetStockAsync(id));
+        Assert.Equal(30m, (await db.GetProductoPorIdAsync(id)).PrecioVenta);
+
+        Assert.Equal(6m, await db.UpdateStockAsync(id, -2m));
+        await Assert.ThrowsAsync<CartProductDeletedException>(() => db.UpdateStockAsync(id + 99, 1m));
     }
 }
