@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
@@ -425,29 +426,37 @@ namespace sistemaStock.Ventanas
 
             var seleccionCheckBox = new FrameworkElementFactory(typeof(CheckBox));
             seleccionCheckBox.AddHandler(CheckBox.ClickEvent, new RoutedEventHandler(SeleccionCheckBox_Click));
-            colSeleccion = new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = seleccionCheckBox } };
-            colImagen = new DataGridTemplateColumn();
-            colId = new DataGridTextColumn();
-            colArticulo = new DataGridTextColumn();
-            colMarca = new DataGridTextColumn();
-            colCodigoBarra = new DataGridTextColumn();
-            colCategoria = new DataGridTextColumn();
-            colIva = new DataGridTemplateColumn();
-            colTalle = new DataGridTextColumn();
-            colColor = new DataGridTextColumn();
-            colDato = new DataGridTextColumn();
-            colUnidad = new DataGridTextColumn();
-            colProveedor = new DataGridTextColumn();
-            colCantidad = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput);
-            colStockMinimo = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput);
-            colPrecioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioUnitarioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta2 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta3 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta4 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta5 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colFechaRegistro = new DataGridTextColumn();
+            seleccionCheckBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(Producto.IsSelected)) { Mode = BindingMode.OneWay });
+            colSeleccion = new DataGridTemplateColumn { Header = "Sel", CellTemplate = new DataTemplate { VisualTree = seleccionCheckBox } };
+            var imagen = new FrameworkElementFactory(typeof(ProductCardImage));
+            imagen.SetValue(FrameworkElement.WidthProperty, 40.0);
+            imagen.SetValue(FrameworkElement.HeightProperty, 40.0);
+            imagen.SetBinding(ProductCardImage.ImageUrlProperty, new Binding(nameof(Producto.ImagenUrl)));
+            imagen.SetBinding(ProductCardImage.ImagePathProperty, new Binding(nameof(Producto.ImagenPath)));
+            colImagen = new DataGridTemplateColumn { Header = "Img", CellTemplate = new DataTemplate { VisualTree = imagen } };
+            colId = new DataGridTextColumn { Header = "N°", Binding = new Binding(nameof(Producto.NumeroVisibleStock)), IsReadOnly = true };
+            colArticulo = new DataGridTextColumn { Header = "Artículo", Binding = new Binding(nameof(Producto.Articulo)) };
+            colMarca = new DataGridTextColumn { Header = "Marca", Binding = new Binding(nameof(Producto.Marca)) };
+            colCodigoBarra = new DataGridTextColumn { Header = "Código de barra", Binding = new Binding(nameof(Producto.CodigoBarra)) };
+            colCategoria = new DataGridTextColumn { Header = "Categoría", Binding = new Binding(nameof(Producto.Categoria)) };
+            var iva = new FrameworkElementFactory(typeof(TextBlock));
+            iva.SetBinding(TextBlock.TextProperty, new Binding(BuildIvaExportColumn().PropertyName) { StringFormat = "{0:0.##}%" });
+            colIva = new DataGridTemplateColumn { Header = "IVA", CellTemplate = new DataTemplate { VisualTree = iva } };
+            colTalle = new DataGridTextColumn { Header = "Talle", Binding = new Binding(nameof(Producto.Talle)), IsReadOnly = true };
+            colColor = new DataGridTextColumn { Header = "Color", Binding = new Binding(nameof(Producto.Color)), IsReadOnly = true };
+            colDato = new DataGridTextColumn { Header = "Dato", Binding = new Binding(nameof(Producto.Dato)) };
+            colUnidad = new DataGridTextColumn { Header = "Unidad", Binding = new Binding(nameof(Producto.UnidadMedida)), IsReadOnly = true };
+            colProveedor = new DataGridTextColumn { Header = "Proveedor", Binding = new Binding(nameof(Producto.NombreProveedor)) };
+            colCantidad = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput, "Cantidad", nameof(Producto.Cantidad));
+            colStockMinimo = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput, "Stock mínimo", nameof(Producto.StockMinimo));
+            colPrecioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Costo (Lote)", nameof(Producto.Precio));
+            colPrecioUnitarioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Unit. Costo", nameof(Producto.PrecioUnitario));
+            colPrecioVenta = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta", nameof(Producto.PrecioVenta));
+            colPrecioVenta2 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 2", nameof(Producto.PrecioVenta2));
+            colPrecioVenta3 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 3", nameof(Producto.PrecioVenta3));
+            colPrecioVenta4 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 4", nameof(Producto.PrecioVenta4));
+            colPrecioVenta5 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 5", nameof(Producto.PrecioVenta5));
+            colFechaRegistro = new DataGridTextColumn { Header = "Fecha de registro", Binding = new Binding(nameof(Producto.FechaRegistro)), IsReadOnly = true };
 
             gridProductos.Columns.Add(colSeleccion);
             gridProductos.Columns.Add(colImagen);
@@ -562,19 +571,25 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Builds an editable column whose editing TextBox filters typed characters with
-        /// previewTextInput and filters pasted text through StockNumericTextBox_Paste. Only the
-        /// editing template is set here, so the display template has to be supplied by the caller.
+        /// previewTextInput and filters pasted text through StockNumericTextBox_Paste. Both
+        /// templates show the product's value one way: CellEditEnding saves the typed text itself.
         /// </summary>
-        private DataGridTemplateColumn CrearColumnaEditable(Style textBoxStyle, Style cellStyle, TextCompositionEventHandler previewTextInput)
+        private DataGridTemplateColumn CrearColumnaEditable(Style textBoxStyle, Style cellStyle, TextCompositionEventHandler previewTextInput, string header, string path)
         {
+            var texto = new FrameworkElementFactory(typeof(TextBlock));
+            texto.SetBinding(TextBlock.TextProperty, new Binding(path) { Mode = BindingMode.OneWay, StringFormat = "{0:0.##}" });
             var editor = new FrameworkElementFactory(typeof(TextBox));
+            editor.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.OneWay, StringFormat = "{0:0.##}" });
             editor.SetValue(FrameworkElement.StyleProperty, textBoxStyle);
             editor.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(StockNumericTextBox_Paste));
             editor.AddHandler(UIElement.PreviewTextInputEvent, previewTextInput);
 
             return new DataGridTemplateColumn
             {
+                Header = header,
+                SortMemberPath = path,
                 CellStyle = cellStyle,
+                CellTemplate = new DataTemplate { VisualTree = texto },
                 CellEditingTemplate = new DataTemplate { VisualTree = editor }
             };
         }
