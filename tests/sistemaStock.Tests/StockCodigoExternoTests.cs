@@ -6,6 +6,8 @@ using Xunit;
 
 namespace sistemaStock.Tests;
 
+// Comparte CustomBarcodeManager.FilePath (estático) con StockCustomBarcodeTests: no corren a la vez.
+[Collection("CustomBarcodeFile")]
 public class StockCodigoExternoTests
 {
     [Fact]

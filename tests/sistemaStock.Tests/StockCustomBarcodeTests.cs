@@ -5,6 +5,8 @@ using Xunit;
 
 namespace sistemaStock.Tests;
 
+// Comparte CustomBarcodeManager.FilePath (estático) con StockCodigoExternoTests: no corren a la vez.
+[Collection("CustomBarcodeFile")]
 public class StockCustomBarcodeTests
 {
     [Fact]
