@@ -192,8 +192,29 @@ namespace sistemaStock.Ventanas
             // Dato adicional y unidad
             txtDato = CrearTextBox();
             formulario.Children.Add(CrearCampo("Dato adicional", txtDato));
-            cmbUnidadMedida = new ComboBox { Width = 160, Margin = new Thickness(0, 2, 0, 8), HorizontalAlignment = HorizontalAlignment.Left };
+            cmbUnidadMedida = new ComboBox { Width = 160, Margin = new Thickness(0, 2, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, IsEditable = true };
             formulario.Children.Add(CrearCampo("Unidad de medida", cmbUnidadMedida));
+
+            // Proveedor predeterminado ("(Ninguno)" lleva Id -1) y listas de precios del producto.
+            var cmbProveedor = new ComboBox { Width = 240, Margin = new Thickness(0, 2, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, DisplayMemberPath = nameof(Helpers.Proveedor.Nombre), SelectedValuePath = nameof(Helpers.Proveedor.Id) };
+            cmbProveedor.SetBinding(ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding(nameof(ListaProveedores)));
+            cmbProveedor.SetBinding(Selector.SelectedValueProperty, new System.Windows.Data.Binding(nameof(ProveedorSeleccionadoId)) { Mode = System.Windows.Data.BindingMode.TwoWay });
+            formulario.Children.Add(CrearCampo("Proveedor", cmbProveedor));
+            var chkTodasListas = new CheckBox { Content = "Todas las listas", Margin = new Thickness(0, 2, 0, 4) };
+            chkTodasListas.SetBinding(ToggleButton.IsCheckedProperty, new System.Windows.Data.Binding(nameof(SeleccionarTodasListas)) { Mode = System.Windows.Data.BindingMode.TwoWay });
+            var listaCheck = new FrameworkElementFactory(typeof(CheckBox));
+            listaCheck.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 12, 4));
+            listaCheck.SetBinding(ContentControl.ContentProperty, new System.Windows.Data.Binding(nameof(ListaPrecioSeleccion.Nombre)));
+            listaCheck.SetBinding(ToggleButton.IsCheckedProperty, new System.Windows.Data.Binding(nameof(ListaPrecioSeleccion.IsSelected)) { Mode = System.Windows.Data.BindingMode.TwoWay });
+            var listasProducto = new ItemsControl
+            {
+                ItemTemplate = new DataTemplate { VisualTree = listaCheck },
+                ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)))
+            };
+            listasProducto.SetBinding(ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding(nameof(ListasPreciosSeleccion)));
+            var campoListas = CrearCampo("Listas de precios del producto", chkTodasListas, listasProducto);
+            campoListas.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding(nameof(MostrarSelectorListasProducto)) { Converter = new BooleanToVisibilityConverter() });
+            formulario.Children.Add(campoListas);
 
             // Variantes
             txtTalleEdit = new TextBox { Width = 120, Margin = new Thickness(0, 2, 8, 8) };
@@ -219,9 +240,11 @@ namespace sistemaStock.Ventanas
 
             // Alícuota
             cmbAlicuota = new ComboBox { Width = 160, Margin = new Thickness(0, 2, 0, 8), HorizontalAlignment = HorizontalAlignment.Left };
+            cmbAlicuota.SetBinding(ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding(nameof(AlicuotasIva)));
             PanelAlicuotaAr = CrearCampo("Alícuota IVA", cmbAlicuota);
             lblIvaGestionUy = new Label { Content = "IVA de gestión", Padding = new Thickness(0) };
-            cmbIvaGestionUy = new ComboBox { Width = 160, Margin = new Thickness(0, 2, 0, 4), HorizontalAlignment = HorizontalAlignment.Left };
+            cmbIvaGestionUy = new ComboBox { Width = 160, Margin = new Thickness(0, 2, 0, 4), HorizontalAlignment = HorizontalAlignment.Left, DisplayMemberPath = nameof(IvaGestionUyPolicy.Option.Label) };
+            cmbIvaGestionUy.SetBinding(ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding(nameof(OpcionesIvaGestionUy)));
             AyudaIvaGestionUy = CrearAyuda();
             PanelIvaGestionUy = CrearBloque(lblIvaGestionUy, cmbIvaGestionUy, AyudaIvaGestionUy);
             PanelAlicuotaRegional = CrearBloque(PanelAlicuotaAr, PanelIvaGestionUy);
@@ -286,6 +309,10 @@ namespace sistemaStock.Ventanas
 
             icoRedondeoAyuda = CrearIcono(MaterialDesignThemes.Wpf.PackIconKind.HelpCircleOutline);
             cmbRedondeo = new ComboBox { Width = 140, Margin = new Thickness(0, 2, 8, 8) };
+            // El Tag es el valor de RedondeoPrecio que lee RedondeoActual; el orden, el índice que fija la carga.
+            cmbRedondeo.Items.Add(new ComboBoxItem { Content = "Sin redondeo", Tag = "0" });
+            cmbRedondeo.Items.Add(new ComboBoxItem { Content = "A $10", Tag = "10" });
+            cmbRedondeo.Items.Add(new ComboBoxItem { Content = "A $100", Tag = "100" });
             cmbRedondeo.SelectionChanged += CmbRedondeo_SelectionChanged;
 
             formulario.Children.Add(CrearFila(
