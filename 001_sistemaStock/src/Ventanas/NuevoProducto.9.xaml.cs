@@ -379,6 +379,12 @@ namespace sistemaStock.Ventanas
             DataObject.AddPastingHandler(txtToleranciaPeso, Decimal_Paste);
             txtToleranciaPeso.LostFocus += ToleranciaPeso_LostFocus;
             txtToleranciaPeso.PreviewTextInput += Decimal_PreviewTextInput;
+            // La pantalla guarda desde sus propiedades: venta por peso, tolerancia y qué se puede editar con variantes.
+            chkVentaPorPeso.SetBinding(ToggleButton.IsCheckedProperty, new System.Windows.Data.Binding(nameof(VentaPorPeso)) { Mode = System.Windows.Data.BindingMode.TwoWay });
+            txtToleranciaPeso.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(ToleranciaPesoTexto)) { Mode = System.Windows.Data.BindingMode.TwoWay });
+            txtCantidad.SetBinding(TextBoxBase.IsReadOnlyProperty, new System.Windows.Data.Binding(nameof(CantidadReadOnly)) { Mode = System.Windows.Data.BindingMode.OneWay });
+            txtStockMinimo.SetBinding(UIElement.IsEnabledProperty, new System.Windows.Data.Binding(nameof(PuedeEditarStockMinimo)) { Mode = System.Windows.Data.BindingMode.OneWay });
+            btnVariantes.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding(nameof(MostrarBotonVariantes)) { Converter = new BooleanToVisibilityConverter() });
             WeightInventoryRow = CrearFila(
                 CrearCampo("Cantidad", txtCantidad, txtCantidadDesdeVariantes),
                 chkVentaPorPeso,
