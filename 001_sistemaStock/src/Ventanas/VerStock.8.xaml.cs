@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
@@ -295,7 +296,7 @@ namespace sistemaStock.Ventanas
             avisoPanel.Children.Add(txtAvisoEjemplos);
             bdAvisoEjemplos = new Border { Child = avisoPanel };
 
-            btnNuevo = new Button();
+            btnNuevo = new Button { Content = "Nuevo producto" };
             btnNuevo.Click += btnNuevo_Click;
 
             var encabezado = new StackPanel();
@@ -312,11 +313,11 @@ namespace sistemaStock.Ventanas
             chkDesglose = new CheckBox();
             chkDesglose.Checked += ChkDesglose_Changed;
             chkDesglose.Unchecked += ChkDesglose_Changed;
-            btnToggleFiltros = new Button();
+            btnToggleFiltros = new Button { Content = "Filtros" };
             btnToggleFiltros.Click += BtnToggleFiltros_Click;
-            btnExportar = new Button();
+            btnExportar = new Button { Content = "Exportar" };
             btnExportar.Click += BtnExportar_Click;
-            btnConfigurarColumnas = new Button();
+            btnConfigurarColumnas = new Button { Content = "Columnas" };
             btnConfigurarColumnas.Click += BtnConfigurarColumnas_Click;
 
             stockSearchRow = new Grid();
@@ -337,11 +338,11 @@ namespace sistemaStock.Ventanas
             lblFiltroVariante2 = new Label();
             cmbVariante2 = new ComboBox();
             cmbVariante2.SelectionChanged += FiltroCombo_Changed;
-            var btnResetFiltros = new Button();
+            var btnResetFiltros = new Button { Content = "Limpiar filtros" };
             btnResetFiltros.Click += ResetFiltros_Click;
-            var btnSeleccionarTodos = new Button();
+            var btnSeleccionarTodos = new Button { Content = "Seleccionar visibles" };
             btnSeleccionarTodos.Click += BtnSeleccionarTodosVisibles_Click;
-            var btnDeseleccionarTodos = new Button();
+            var btnDeseleccionarTodos = new Button { Content = "Deseleccionar visibles" };
             btnDeseleccionarTodos.Click += BtnDeseleccionarTodosVisibles_Click;
 
             panelFiltrosAvanzados = new WrapPanel();
@@ -355,7 +356,7 @@ namespace sistemaStock.Ventanas
             panelFiltrosAvanzados.Children.Add(btnSeleccionarTodos);
             panelFiltrosAvanzados.Children.Add(btnDeseleccionarTodos);
 
-            btnFiltroTodas = new Button();
+            btnFiltroTodas = new Button { Content = "Todas" };
             btnFiltroTodas.Click += FiltroListaPrecio_Click;
 
             var listaButton = new FrameworkElementFactory(typeof(Button));
@@ -369,7 +370,7 @@ namespace sistemaStock.Ventanas
                 ItemsPanel = new ItemsPanelTemplate(listasPanel)
             };
 
-            btnAgregarLista = new Button();
+            btnAgregarLista = new Button { Content = "Agregar lista" };
             btnAgregarLista.Click += BtnIrAjustesListas_Click;
 
             panelFiltroListas = new WrapPanel();
@@ -377,7 +378,7 @@ namespace sistemaStock.Ventanas
             panelFiltroListas.Children.Add(itemsListasFiltro);
             panelFiltroListas.Children.Add(btnAgregarLista);
 
-            btnAgregarListaSolo = new Button();
+            btnAgregarListaSolo = new Button { Content = "Agregar lista de precios" };
             btnAgregarListaSolo.Click += BtnIrAjustesListas_Click;
             panelAgregarListaSolo = new StackPanel();
             panelAgregarListaSolo.Children.Add(btnAgregarListaSolo);
@@ -386,7 +387,15 @@ namespace sistemaStock.Ventanas
             cardEditButton.AddHandler(Button.ClickEvent, new RoutedEventHandler(CardEditarProducto_Click));
             Resources.Add("StockCardTemplate", new DataTemplate { VisualTree = cardEditButton });
 
-            stockCards = new CardGridHost();
+            stockCards = new CardGridHost
+            {
+                EmptyTitle = "Todavía no hay productos",
+                EmptyText = "Cargá el primero o importalos desde Excel.",
+                EmptyActionText = "Nuevo producto"
+            };
+            stockCards.EmptyActionClick += btnNuevo_Click;
+            stockCards.NoResultsActionClick += LimpiarFiltrosStockVacio_Click;
+            stockCards.PreviewMouseWheel += StockCards_PreviewMouseWheel;
 
             gridProductos = new DataGrid { AutoGenerateColumns = false };
             gridProductos.BeginningEdit += gridProductos_BeginningEdit;
@@ -396,31 +405,58 @@ namespace sistemaStock.Ventanas
             gridProductos.SelectionChanged += gridProductos_SelectionChanged;
             gridProductos.Sorting += gridProductos_Sorting;
 
+            // Cada opción recibe el producto de la fila seleccionada (el clic derecho la selecciona).
+            var menuProducto = new ContextMenu();
+            foreach (var (texto, handler) in new (string, RoutedEventHandler)[]
+            {
+                ("Editar", EditarProductoContext_Click),
+                ("Copiar", CopiarProducto_Click),
+                ("Eliminar", EliminarProductoContext_Click)
+            })
+            {
+                var item = new MenuItem { Header = texto };
+                item.SetBinding(MenuItem.CommandParameterProperty, new Binding("PlacementTarget.SelectedItem")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(ContextMenu), 1)
+                });
+                item.Click += handler;
+                menuProducto.Items.Add(item);
+            }
+            gridProductos.ContextMenu = menuProducto;
+
             var seleccionCheckBox = new FrameworkElementFactory(typeof(CheckBox));
             seleccionCheckBox.AddHandler(CheckBox.ClickEvent, new RoutedEventHandler(SeleccionCheckBox_Click));
-            colSeleccion = new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = seleccionCheckBox } };
-            colImagen = new DataGridTemplateColumn();
-            colId = new DataGridTextColumn();
-            colArticulo = new DataGridTextColumn();
-            colMarca = new DataGridTextColumn();
-            colCodigoBarra = new DataGridTextColumn();
-            colCategoria = new DataGridTextColumn();
-            colIva = new DataGridTemplateColumn();
-            colTalle = new DataGridTextColumn();
-            colColor = new DataGridTextColumn();
-            colDato = new DataGridTextColumn();
-            colUnidad = new DataGridTextColumn();
-            colProveedor = new DataGridTextColumn();
-            colCantidad = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput);
-            colStockMinimo = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput);
-            colPrecioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioUnitarioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta2 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta3 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta4 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colPrecioVenta5 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput);
-            colFechaRegistro = new DataGridTextColumn();
+            seleccionCheckBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(Producto.IsSelected)) { Mode = BindingMode.OneWay });
+            colSeleccion = new DataGridTemplateColumn { Header = "Sel", CellTemplate = new DataTemplate { VisualTree = seleccionCheckBox } };
+            var imagen = new FrameworkElementFactory(typeof(ProductCardImage));
+            imagen.SetValue(FrameworkElement.WidthProperty, 40.0);
+            imagen.SetValue(FrameworkElement.HeightProperty, 40.0);
+            imagen.SetBinding(ProductCardImage.ImageUrlProperty, new Binding(nameof(Producto.ImagenUrl)));
+            imagen.SetBinding(ProductCardImage.ImagePathProperty, new Binding(nameof(Producto.ImagenPath)));
+            colImagen = new DataGridTemplateColumn { Header = "Img", CellTemplate = new DataTemplate { VisualTree = imagen } };
+            colId = new DataGridTextColumn { Header = "N°", Binding = new Binding(nameof(Producto.NumeroVisibleStock)), IsReadOnly = true };
+            colArticulo = new DataGridTextColumn { Header = "Artículo", Binding = new Binding(nameof(Producto.Articulo)) };
+            colMarca = new DataGridTextColumn { Header = "Marca", Binding = new Binding(nameof(Producto.Marca)) };
+            colCodigoBarra = new DataGridTextColumn { Header = "Código de barra", Binding = new Binding(nameof(Producto.CodigoBarra)) };
+            colCategoria = new DataGridTextColumn { Header = "Categoría", Binding = new Binding(nameof(Producto.Categoria)) };
+            var iva = new FrameworkElementFactory(typeof(TextBlock));
+            iva.SetBinding(TextBlock.TextProperty, new Binding(BuildIvaExportColumn().PropertyName) { StringFormat = "{0:0.##}%" });
+            colIva = new DataGridTemplateColumn { Header = "IVA", CellTemplate = new DataTemplate { VisualTree = iva } };
+            colTalle = new DataGridTextColumn { Header = "Talle", Binding = new Binding(nameof(Producto.Talle)), IsReadOnly = true };
+            colColor = new DataGridTextColumn { Header = "Color", Binding = new Binding(nameof(Producto.Color)), IsReadOnly = true };
+            colDato = new DataGridTextColumn { Header = "Dato", Binding = new Binding(nameof(Producto.Dato)) };
+            colUnidad = new DataGridTextColumn { Header = "Unidad", Binding = new Binding(nameof(Producto.UnidadMedida)), IsReadOnly = true };
+            colProveedor = new DataGridTextColumn { Header = "Proveedor", Binding = new Binding(nameof(Producto.NombreProveedor)) };
+            colCantidad = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput, "Cantidad", nameof(Producto.Cantidad));
+            colStockMinimo = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockCantidadEditTextBox_PreviewTextInput, "Stock mínimo", nameof(Producto.StockMinimo));
+            colPrecioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Costo (Lote)", nameof(Producto.Precio));
+            colPrecioUnitarioCosto = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Unit. Costo", nameof(Producto.PrecioUnitario));
+            colPrecioVenta = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta", nameof(Producto.PrecioVenta));
+            colPrecioVenta2 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 2", nameof(Producto.PrecioVenta2));
+            colPrecioVenta3 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 3", nameof(Producto.PrecioVenta3));
+            colPrecioVenta4 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 4", nameof(Producto.PrecioVenta4));
+            colPrecioVenta5 = CrearColumnaEditable(inlineTextBoxStyle, editableCellStyle, StockDecimalEditTextBox_PreviewTextInput, "P. Venta 5", nameof(Producto.PrecioVenta5));
+            colFechaRegistro = new DataGridTextColumn { Header = "Fecha de registro", Binding = new Binding(nameof(Producto.FechaRegistro)), IsReadOnly = true };
 
             gridProductos.Columns.Add(colSeleccion);
             gridProductos.Columns.Add(colImagen);
@@ -452,8 +488,8 @@ namespace sistemaStock.Ventanas
             var areaProductos = new Grid();
             areaProductos.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             areaProductos.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            stockCards.Table = gridProductos;
             areaProductos.Children.Add(stockCards);
-            areaProductos.Children.Add(gridProductos);
             Grid.SetColumn(imgSeleccion, 1);
             areaProductos.Children.Add(imgSeleccion);
             Grid.SetColumnSpan(BusyOverlay, 2);
@@ -462,14 +498,14 @@ namespace sistemaStock.Ventanas
             cmbFilasPorPagina = new ComboBox();
             cmbFilasPorPagina.SelectionChanged += CmbFilasPorPagina_SelectionChanged;
             txtResumenPaginacion = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            btnPaginaAnterior = new Button();
+            btnPaginaAnterior = new Button { Content = "<" };
             btnPaginaAnterior.Click += BtnPaginaAnterior_Click;
             cmbPaginaActual = new ComboBox();
             cmbPaginaActual.LostKeyboardFocus += CmbPaginaActual_LostKeyboardFocus;
             cmbPaginaActual.PreviewKeyDown += CmbPaginaActual_PreviewKeyDown;
             cmbPaginaActual.SelectionChanged += CmbPaginaActual_SelectionChanged;
             txtPaginaTotal = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            btnPaginaSiguiente = new Button();
+            btnPaginaSiguiente = new Button { Content = ">" };
             btnPaginaSiguiente.Click += BtnPaginaSiguiente_Click;
 
             var paginacion = new Grid();
@@ -482,19 +518,20 @@ namespace sistemaStock.Ventanas
             AgregarColumna(paginacion, btnPaginaSiguiente, GridLength.Auto);
 
             StockSelectionSummary = new BulkSelectionBar();
-            btnEditar = new Button();
+            StockSelectionSummary.ClearRequested += ClearStockSelection_Click;
+            btnEditar = new Button { Content = "Editar" };
             btnEditar.Click += btnEditar_Click;
-            btnAjustarPrecios = new Button();
+            btnAjustarPrecios = new Button { Content = "Ajustar precios" };
             btnAjustarPrecios.Click += btnAjustarPrecios_Click;
-            btnImprimirEtiquetas = new Button();
+            btnImprimirEtiquetas = new Button { Content = "Imprimir etiquetas" };
             btnImprimirEtiquetas.Click += btnImprimirEtiquetas_Click;
-            btnEliminar = new Button();
+            btnEliminar = new Button { Content = "Eliminar" };
             btnEliminar.Click += btnEliminar_Click;
-            btnEliminarTodo = new Button();
+            btnEliminarTodo = new Button { Content = "Eliminar todo" };
             btnEliminarTodo.Click += btnEliminarTodo_Click;
-            btnImportar = new Button();
+            btnImportar = new Button { Content = "Importar Excel" };
             btnImportar.Click += btnImportar_Click;
-            btnDeshacerImportacion = new Button();
+            btnDeshacerImportacion = new Button { Content = "Deshacer importación" };
             btnDeshacerImportacion.Click += btnDeshacerImportacion_Click;
 
             var acciones = new StackPanel { Orientation = Orientation.Horizontal };
@@ -522,10 +559,10 @@ namespace sistemaStock.Ventanas
             stockPageScroll.SizeChanged += StockPage_SizeChanged;
 
             facturasControl = new FacturasCompraControl();
-            tabFacturas = new TabItem { Content = facturasControl };
+            tabFacturas = new TabItem { Header = "Facturas de compra", Content = facturasControl };
 
             var tabs = new TabControl();
-            tabs.Items.Add(new TabItem { Content = stockPageScroll });
+            tabs.Items.Add(new TabItem { Header = "Stock", Content = stockPageScroll });
             tabs.Items.Add(tabFacturas);
             // MostrarEtiquetas busca esta pestaña por su contenido para pasarle los productos.
             tabs.Items.Add(new TabItem { Header = "Etiquetas", Content = new CustomBarcodeControl() });
@@ -534,19 +571,25 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Builds an editable column whose editing TextBox filters typed characters with
-        /// previewTextInput and filters pasted text through StockNumericTextBox_Paste. Only the
-        /// editing template is set here, so the display template has to be supplied by the caller.
+        /// previewTextInput and filters pasted text through StockNumericTextBox_Paste. Both
+        /// templates show the product's value one way: CellEditEnding saves the typed text itself.
         /// </summary>
-        private DataGridTemplateColumn CrearColumnaEditable(Style textBoxStyle, Style cellStyle, TextCompositionEventHandler previewTextInput)
+        private DataGridTemplateColumn CrearColumnaEditable(Style textBoxStyle, Style cellStyle, TextCompositionEventHandler previewTextInput, string header, string path)
         {
+            var texto = new FrameworkElementFactory(typeof(TextBlock));
+            texto.SetBinding(TextBlock.TextProperty, new Binding(path) { Mode = BindingMode.OneWay, StringFormat = "{0:0.##}" });
             var editor = new FrameworkElementFactory(typeof(TextBox));
+            editor.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.OneWay, StringFormat = "{0:0.##}" });
             editor.SetValue(FrameworkElement.StyleProperty, textBoxStyle);
             editor.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(StockNumericTextBox_Paste));
             editor.AddHandler(UIElement.PreviewTextInputEvent, previewTextInput);
 
             return new DataGridTemplateColumn
             {
+                Header = header,
+                SortMemberPath = path,
                 CellStyle = cellStyle,
+                CellTemplate = new DataTemplate { VisualTree = texto },
                 CellEditingTemplate = new DataTemplate { VisualTree = editor }
             };
         }
