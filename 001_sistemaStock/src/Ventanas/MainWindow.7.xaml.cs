@@ -323,6 +323,10 @@ namespace sistemaStock.Ventanas
                 onboarding.ShowDialog();
             }
 
+            // Instalación anterior al onboarding que nunca eligió sus rubros: se piden antes de empezar.
+            if (!primerArranque && !Settings.Default.RubrosConfigurados)
+                new RubrosNegocioWindow { Owner = this }.ShowDialog();
+
             return primerArranque;
         }
 
