@@ -81,7 +81,7 @@ namespace sistemaStock
             services.AddSingleton<LegalAcceptanceCoordinator>();
 
             services.AddSingleton<IAiSqlExecutor>(sp => new AiSqlExecutor(sp.GetRequiredService<IDatabaseHelper>(), sp.GetRequiredService<IOptions<GeminiServiceSettings>>().Value));
-            services.AddSingleton<IGeminiService>(sp => new GeminiService(
+            services.AddTransient<IGeminiService>(sp => new GeminiService(
                 CloudSecretsConfig.GetGeminiApiKey() ?? string.Empty,
                 sp.GetRequiredService<IDatabaseHelper>(),
                 sp.GetRequiredService<IAiSqlExecutor>(),

@@ -1,4 +1,5 @@
 using System.Threading;
+using Dapper;
 using sistemaStock.Helpers;
 using sistemaStock.Services;
 using Xunit;
@@ -8,8 +9,36 @@ namespace sistemaStock.Tests
     /// <summary>
     /// Líneas de una factura de compra asociadas a productos del catálogo: código, nombre exacto y parecido.
     /// </summary>
-    public sealed class AiInvoiceMatchingTests
+    public sealed class AiInvoiceMatchingTests : IDisposable
     {
+        private readonly string _dir = Directory.CreateTempSubdirectory("ai-invoice-").FullName;
+
+        public void Dispose()
+        {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public async Task LineasDeLaFacturaSeAsocianAProductosGuardados()
+        {
+            var db = new DatabaseHelper($"Data Source={Path.Combine(_dir, "stock.db")}", "SQLite");
+            await db.EnsureDatabaseSetupAsync();
+            await using (var conn = db.GetConnection())
+            {
+                await conn.OpenAsync();
+                await conn.ExecuteAsync("INSERT INTO Proveedores (Nombre) VALUES ('Distribuidora Sur')");
+                await conn.ExecuteAsync("INSERT INTO Productos (Articulo, CodigoBarra, Cantidad, Precio, PrecioUnitario, PrecioVenta, ProveedorPredeterminadoID) VALUES ('Yerba Playadito 1kg', '7790001', 5, 100, 100, 150, 1), ('Azucar Blanca 1kg', '7790002', 5, 50, 50, 80, 1)");
+            }
+
+            var matches = await InvoiceProductMatcher.MatchAsync(db,
+                new[] { new InvoiceProductQuery("7790001", "YERBA X 1 KG"), new InvoiceProductQuery("", "Azucar Blanca 1kg") }, 80);
+
+            Assert.Equal(("Yerba Playadito 1kg", "EAN"), (matches[0].Producto?.Articulo, matches[0].Tipo));
+            Assert.Equal(("Azucar Blanca 1kg", "exacto"), (matches[1].Producto?.Articulo, matches[1].Tipo));
+            Assert.Equal("Azucar Blanca 1kg", (await InvoiceProductMatcher.FindCodeAsync(db, " 7790002 "))?.Articulo);
+        }
+
         [Fact]
         public void LineasSeAsocianPorCodigoNombreYParecido()
         {

@@ -49,6 +49,23 @@ namespace sistemaStock.Tests
             Assert.Equal("Yerba", fila["Articulo"]);
         }
 
+        [Fact]
+        public async Task FiltroPorNombreMiraArticuloYMarcaSinSaltearLosDemas()
+        {
+            var executor = new AiSqlExecutor(await OpenAsync(), new GeminiServiceSettings());
+            var conStock = new AiSqlFilter("Cantidad", ">", "0");
+
+            var porMarca = await executor.ExecutePlanAsync(new AiSqlQueryPlan("Productos", new[] { "Articulo" },
+                new[] { new AiSqlFilter("Articulo", "LIKE", "%playadito%"), conStock }));
+            var sinStock = await executor.ExecutePlanAsync(new AiSqlQueryPlan("Productos", new[] { "Articulo" },
+                new[] { new AiSqlFilter("Marca", "LIKE", "%azucar%"), conStock }));
+
+            Assert.True(porMarca.Success, porMarca.Message);
+            Assert.Equal("Yerba", Assert.Single(porMarca.Rows!)["Articulo"]);
+            Assert.True(sinStock.Success, sinStock.Message);
+            Assert.Empty(sinStock.Rows!);
+        }
+
         [Theory]
         [InlineData("Usuarios", "Nombre")]
         [InlineData("Productos", "ImagenKey")]

@@ -23,7 +23,7 @@ namespace sistemaStock.Tests
 
             Assert.True(NewExecutor().TryBuildSql(plan, out var sql, out var parametros, out var limite, out _));
 
-            Assert.Equal("SELECT Articulo, PrecioVenta FROM Productos WHERE (Articulo LIKE @p0 OR Marca LIKE @p0) AND Cantidad > @p1 ORDER BY PrecioVenta DESC LIMIT 100", sql);
+            Assert.Equal("SELECT Articulo, PrecioVenta FROM Productos WHERE Articulo LIKE @p0 AND Cantidad > @p1 OR Marca LIKE @p0 AND Cantidad > @p1 ORDER BY PrecioVenta DESC LIMIT 100", sql);
             Assert.Equal(100, limite);
             Assert.Equal("%yerba%", parametros.Get<object>("p0"));
         }

@@ -22,8 +22,7 @@ namespace sistemaStock.Tests
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        [Fact]
-        public void Inicio_ArmaLosServicios_QueElProgramaPide()
+        private ServiceProvider ArmarServicios()
         {
             var configuration = new ConfigurationBuilder()
                 .SetBasePath(AppContext.BaseDirectory)
@@ -36,8 +35,13 @@ namespace sistemaStock.Tests
             StartupComposition.ConfigureServices(
                 services, configuration, $"Data Source={Path.Combine(_dir, "database.db")}", "SQLite", cloudMode: false,
                 () => new HttpClientHandler(), new Uri("http://127.0.0.1:9/"));
+            return services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+        }
 
-            using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+        [Fact]
+        public void Inicio_ArmaLosServicios_QueElProgramaPide()
+        {
+            using var provider = ArmarServicios();
             var db = provider.GetRequiredService<IDatabaseHelper>();
             Assert.IsType<DatabaseHelper>(db);
             // Como en OnStartup: la integración Point se configura sobre la base antes de usarla, y la
@@ -66,6 +70,20 @@ namespace sistemaStock.Tests
             // Sin clave de Gemini guardada en este equipo el asistente no se arma.
             if (!CloudSecretsConfig.HasGeminiApiKey())
                 Assert.Contains("API Key de Gemini", Assert.ThrowsAny<InvalidOperationException>(() => provider.GetRequiredService<IGeminiService>()).Message);
+        }
+
+        [Fact]
+        public void ClaveDeGeminiBorradaEnAjustes_ElServicioSeVuelveAArmarSinElla()
+        {
+            using var secretos = CloudSecretsConfig.UseSecretsFileForTests(Path.Combine(_dir, "cloud_secrets.dat"));
+            using var provider = ArmarServicios();
+            CloudSecretsConfig.SetGeminiApiKey("clave-de-prueba");
+            Assert.NotNull(provider.GetRequiredService<IGeminiService>());
+
+            // Como GeminiChatControl al ver otra versión de la clave: pide el servicio de nuevo.
+            CloudSecretsConfig.ClearGeminiApiKey();
+
+            Assert.Contains("API Key de Gemini", Assert.ThrowsAny<InvalidOperationException>(() => provider.GetRequiredService<IGeminiService>()).Message);
         }
     }
 }

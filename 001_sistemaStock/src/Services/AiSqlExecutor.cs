@@ -165,7 +165,7 @@ public sealed class AiSqlExecutor : IAiSqlExecutor
             return false;
         }
 
-        var where = new List<string>();
+        var where = new List<string[]>();
         var index = 0;
         foreach (var filter in plan.Filters ?? Array.Empty<AiSqlFilter>())
         {
@@ -183,8 +183,8 @@ public sealed class AiSqlExecutor : IAiSqlExecutor
             where.Add(string.Equals(table, "Productos", StringComparison.OrdinalIgnoreCase)
                       && string.Equals(op, "LIKE", StringComparison.OrdinalIgnoreCase)
                       && column is "Articulo" or "Marca"
-                ? $"(Articulo LIKE @{name} OR Marca LIKE @{name})"
-                : $"{column} {op.ToUpperInvariant()} @{name}");
+                ? new[] { $"Articulo LIKE @{name}", $"Marca LIKE @{name}" }
+                : new[] { $"{column} {op.ToUpperInvariant()} @{name}" });
             index++;
         }
 
@@ -203,8 +203,12 @@ public sealed class AiSqlExecutor : IAiSqlExecutor
         limit = Math.Clamp(plan.Limit ?? DefaultLimit, 1, maxRows);
 
         var sb = new StringBuilder("SELECT ").Append(string.Join(", ", columns)).Append(" FROM ").Append(table);
+        // La gramática SafeSql no tiene paréntesis y AND liga más que OR: cada alternativa de
+        // artículo o marca se reparte sobre las demás condiciones.
         if (where.Count > 0)
-            sb.Append(" WHERE ").Append(string.Join(" AND ", where));
+            sb.Append(" WHERE ").Append(string.Join(" OR ", where.Aggregate(
+                new[] { string.Empty }.AsEnumerable(),
+                (terms, options) => terms.SelectMany(t => options.Select(o => t.Length == 0 ? o : t + " AND " + o)))));
         if (orderBy != null)
             sb.Append(" ORDER BY ").Append(orderBy).Append(plan.OrderDescending ? " DESC" : " ASC");
         sb.Append(" LIMIT ").Append(limit.ToString(CultureInfo.InvariantCulture));

@@ -85,7 +85,7 @@ internal static class InvoiceProductMatcher
         // Zero means not found; product ids are taken to be positive.
         int productoId = 0;
         await foreach (Producto producto in db.StreamAllProductosAsync(
-                           new[] { nameof(Producto.Id), nameof(Producto.CodigoBarra) },
+                           new[] { "p.Id", "p.CodigoBarra" },
                            cancellationToken: token))
         {
             token.ThrowIfCancellationRequested();
@@ -129,7 +129,7 @@ internal static class InvoiceProductMatcher
         // later just for the chosen ids.
         var index = new InvoiceProductCatalogIndex(queries);
         await foreach (Producto producto in db.StreamAllProductosAsync(
-                           new[] { nameof(Producto.Id), nameof(Producto.CodigoBarra), nameof(Producto.Articulo) },
+                           new[] { "p.Id", "p.CodigoBarra", "p.Articulo" },
                            cancellationToken: token))
         {
             token.ThrowIfCancellationRequested();
