@@ -43,6 +43,12 @@ namespace sistemaStock
                 services.AddHostedService(sp => sp.GetRequiredService<CloudOfflineRuntimeService>());
                 services.AddSingleton<IDatabaseHelper>(sp =>
                     CloudOfflineHybridDatabaseHelper.Create(sp.GetRequiredService<CloudOfflineRuntimeService>()));
+                // Al inicio sube las imágenes de productos que siguen pendientes para la Nube.
+                services.AddHostedService(sp => new CloudPendingImageUploadService(
+                    () => sp.GetRequiredService<IDatabaseHelper>(),
+                    sp.GetRequiredService<CloudImageService>(),
+                    () => CloudPendingImageUploadService.IsCloudOnline(
+                        sp.GetRequiredService<CloudOfflineRuntimeService>(), sp.GetRequiredService<ConnectionMonitor>())));
             }
             else
             {

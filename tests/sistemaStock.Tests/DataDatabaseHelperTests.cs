@@ -29,8 +29,15 @@ namespace sistemaStock.Tests
             return db;
         }
 
+        // La base MySQL que leen los respaldos sale de Settings: se deja como estaba.
+        private readonly (string, int, string, string, string, string) _mySqlAnterior = (
+            Properties.Settings.Default.DbHost, Properties.Settings.Default.DbPort, Properties.Settings.Default.DbName,
+            Properties.Settings.Default.DbUser, Properties.Settings.Default.DbPassword, Properties.Settings.Default.AppMode);
+
         public void Dispose()
         {
+            var s = Properties.Settings.Default;
+            (s.DbHost, s.DbPort, s.DbName, s.DbUser, s.DbPassword, s.AppMode) = _mySqlAnterior;
             System.Data.SQLite.SQLiteConnection.ClearAllPools();
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
@@ -320,6 +327,81 @@ namespace sistemaStock.Tests
             Assert.NotNull(venta);
             Assert.Single(items);
             MySqlConnector.MySqlConnection.ClearAllPools();
+        }
+
+        [Fact]
+        public void MySql_RespaldoYRestauracion_DevuelvenLasFilas()
+        {
+            using var conn = TablaMySqlDePrueba();
+            if (conn == null)
+                return;
+            var archivo = Path.Combine(_dir, "respaldo.sql");
+            MySqlBackupHelper.CreateBackup(archivo);
+            conn.Execute("DELETE FROM RespaldoPrueba");
+
+            MySqlBackupHelper.RestoreBackup(archivo);
+            Assert.Equal(new[] { "uno", "dos" }, conn.Query<string>("SELECT Nombre FROM RespaldoPrueba ORDER BY Id"));
+        }
+
+        [Fact]
+        public void MySql_RespaldoCortado_NoSeRestaura()
+        {
+            using var conn = TablaMySqlDePrueba();
+            if (conn == null)
+                return;
+            var archivo = Path.Combine(_dir, "respaldo.sql");
+            MySqlBackupHelper.CreateBackup(archivo);
+            var texto = File.ReadAllText(archivo);
+            File.WriteAllText(archivo, texto[..(texto.Length / 2)]);
+
+            Assert.Throws<InvalidDataException>(() => MySqlBackupHelper.RestoreBackup(archivo));
+            Assert.Equal(2, conn.ExecuteScalar<int>("SELECT COUNT(*) FROM RespaldoPrueba"));
+        }
+
+        [Fact]
+        public void MySql_CargaQueFallaAMitad_ReponeLoQueHabia()
+        {
+            using var conn = TablaMySqlDePrueba();
+            if (conn == null)
+                return;
+            var archivo = Path.Combine(_dir, "respaldo.sql");
+            MySqlBackupHelper.CreateBackup(archivo);
+            conn.Execute("INSERT INTO RespaldoPrueba VALUES (3, 'tres')");
+            // Falla después de que el volcado ya borró y volvió a crear la tabla.
+            var texto = File.ReadAllText(archivo);
+            File.WriteAllText(archivo, texto.Insert(texto.IndexOf("INSERT INTO `RespaldoPrueba`", StringComparison.Ordinal),
+                "INSERT INTO `RespaldoPrueba` VALUES (1,'uno'),(1,'repetido');\n"));
+
+            Assert.Throws<InvalidOperationException>(() => MySqlBackupHelper.RestoreBackup(archivo));
+            Assert.Equal(new[] { "uno", "dos", "tres" }, conn.Query<string>("SELECT Nombre FROM RespaldoPrueba ORDER BY Id"));
+        }
+
+        // En Windows las herramientas se buscan también junto al mysqld del servicio del servidor.
+        [Fact]
+        public void CarpetaBinDelServidor_SaleDeLaLineaDelServicio()
+        {
+            const string mysqld = "C:/Program Files/MySQL/MySQL Server 8.0/bin/mysqld.exe";
+            Assert.Equal(Path.GetDirectoryName(mysqld),
+                MySqlBackupHelper.ServerBinFolder($"\"{mysqld}\" --defaults-file=\"C:/ProgramData/MySQL/my.ini\" MySQL80"));
+            Assert.Equal(Path.GetDirectoryName("C:/MariaDB/bin/mariadbd.exe"), MySqlBackupHelper.ServerBinFolder("C:/MariaDB/bin/mariadbd.exe MariaDB"));
+            Assert.Null(MySqlBackupHelper.ServerBinFolder("C:/Windows/system32/svchost.exe -k netsvcs"));
+        }
+
+        // Settings apuntan a la base de prueba, que queda con una tabla de dos filas; null sin servidor.
+        private static MySqlConnector.MySqlConnection TablaMySqlDePrueba()
+        {
+            var connectionString = Environment.GetEnvironmentVariable("SISTEMASTOCK_TEST_MYSQL");
+            if (string.IsNullOrWhiteSpace(connectionString))
+                return null;
+            var cs = new MySqlConnector.MySqlConnectionStringBuilder(connectionString);
+            var s = Properties.Settings.Default;
+            (s.DbHost, s.DbPort, s.DbName, s.DbUser, s.DbPassword, s.AppMode) = (cs.Server, (int)cs.Port, cs.Database, cs.UserID, cs.Password, "Local");
+
+            var conn = new MySqlConnector.MySqlConnection(connectionString);
+            conn.Open();
+            conn.Execute("DROP TABLE IF EXISTS RespaldoPrueba; CREATE TABLE RespaldoPrueba (Id INT PRIMARY KEY, Nombre VARCHAR(40) NOT NULL); " +
+                         "INSERT INTO RespaldoPrueba VALUES (1, 'uno'), (2, 'dos');");
+            return conn;
         }
 
         // The schema is made twice on the server and comes out the same; null without a server.

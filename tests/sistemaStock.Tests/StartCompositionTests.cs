@@ -67,5 +67,23 @@ namespace sistemaStock.Tests
             if (!CloudSecretsConfig.HasGeminiApiKey())
                 Assert.Contains("API Key de Gemini", Assert.ThrowsAny<InvalidOperationException>(() => provider.GetRequiredService<IGeminiService>()).Message);
         }
+
+        [Fact]
+        public void InicioEnNube_ArrancaLaSubidaDeImagenesPendientes()
+        {
+            var configuration = new ConfigurationBuilder()
+                .SetBasePath(AppContext.BaseDirectory)
+                .AddJsonFile("appsettings.json", optional: false)
+                .Build();
+            var services = new ServiceCollection();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.AddLogging();
+            StartupComposition.ConfigureServices(
+                services, configuration, "Server=127.0.0.1;Port=9;Database=nube;User ID=prueba;Password=prueba;", "MySql", cloudMode: true,
+                () => new HttpClientHandler(), new Uri("http://127.0.0.1:9/"));
+
+            using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+            Assert.Contains(provider.GetServices<Microsoft.Extensions.Hosting.IHostedService>(), s => s is CloudPendingImageUploadService);
+        }
     }
 }

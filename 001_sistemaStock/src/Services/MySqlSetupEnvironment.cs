@@ -125,7 +125,7 @@ internal sealed class MySqlSetupEnvironment
     [SupportedOSPlatform("windows")]
     private static bool IsSignedByMicrosoft(string path)
     {
-        if (!File.Exists(path) || WinTrust.Verify(path) != 0) return false;
+        if (InstallerSignature.Inspect(path).Status != InstallerSignatureStatus.Signed) return false;
         try
         {
             using var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
