@@ -22,7 +22,7 @@ namespace sistemaStock.Tests
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        private ServiceProvider ArmarServicios()
+        private ServiceProvider ArmarServicios(string conexion = null, string motor = "SQLite", bool nube = false)
         {
             var configuration = new ConfigurationBuilder()
                 .SetBasePath(AppContext.BaseDirectory)
@@ -33,7 +33,7 @@ namespace sistemaStock.Tests
             services.AddSingleton<IConfiguration>(configuration);
             services.AddLogging();
             StartupComposition.ConfigureServices(
-                services, configuration, $"Data Source={Path.Combine(_dir, "database.db")}", "SQLite", cloudMode: false,
+                services, configuration, conexion ?? $"Data Source={Path.Combine(_dir, "database.db")}", motor, cloudMode: nube,
                 () => new HttpClientHandler(), new Uri("http://127.0.0.1:9/"));
             return services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
         }
@@ -84,6 +84,13 @@ namespace sistemaStock.Tests
             CloudSecretsConfig.ClearGeminiApiKey();
 
             Assert.Contains("API Key de Gemini", Assert.ThrowsAny<InvalidOperationException>(() => provider.GetRequiredService<IGeminiService>()).Message);
+        }
+
+        [Fact]
+        public void InicioEnNube_ArrancaLaSubidaDeImagenesPendientes()
+        {
+            using var provider = ArmarServicios("Server=127.0.0.1;Port=9;Database=nube;User ID=prueba;Password=prueba;", "MySql", nube: true);
+            Assert.Contains(provider.GetServices<Microsoft.Extensions.Hosting.IHostedService>(), s => s is CloudPendingImageUploadService);
         }
     }
 }
