@@ -166,6 +166,29 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task RemitoDeUnaVentaSinCliente_SeGuarda()
+        {
+            var db = await OpenAsync();
+            int id = await db.SaveProductoAsync(NuevoProducto("Caja", 10m), false);
+            long ventaId = await db.InsertVentaConItemsAsync(
+                "Efectivo", 0m, 300m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
+                null, null, "PES", 1m, 300m, 0m, 0m, null, null, null, null, null, null, null, null, null,
+                new[] { new VentaItemInsertRequest { ProductoId = id, Articulo = "Caja", Cantidad = 3m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m } });
+            var linea = Assert.Single((await db.GetVentaCompletaAsync(ventaId)).items);
+
+            // Como lo arma GenerarRemitoVentaWindow sin cliente identificado: ClienteId 0.
+            long remitoId = await db.InsertRemitoAsync(new Remito
+            {
+                Origen = RemitoOrigen.Venta, Estado = RemitoEstado.Emitido, VentaOrigenId = ventaId, ClienteId = 0,
+                Items = { new RemitoItem { ProductoId = id, VentaItemOrigenId = linea.Id, Articulo = "Caja", Cantidad = 2m, PrecioUnitario = 100m, Importe = 200m } }
+            });
+
+            var remito = await db.GetRemitoAsync(remitoId);
+            Assert.Equal(0, remito.ClienteId);
+            Assert.Equal(2m, Assert.Single(remito.Items).Cantidad);
+        }
+
+        [Fact]
         public async Task ReservaDelCarrito_SinStockSuficiente_SeRechaza()
         {
             var db = await OpenAsync();

@@ -132,6 +132,18 @@ public class ReportsDocumentosPdfTests
     }
 
     [Fact]
+    public void QrDeLaFactura_NombraElTipoComoArca()
+    {
+        var datos = DatosVenta.Crear(new Dictionary<string, object> { ["TipoCbte"] = "C", ["CondIvaRecCodigo"] = 5, ["TipoDocReceptorAfipCodigo"] = 99, ["PuntoVentaAfip"] = 3 });
+        var afip = new AfipFacturaResponse(true, string.Empty, 42, 74123456789012, new DateTime(2026, 5, 12), "A");
+
+        var url = PdfHelper.BuildQrUrl(afip, datos, 121m, "ARS", 1m, new DateTime(2026, 5, 2), PdfHelper.TipoCbte.C);
+
+        var json = Encoding.UTF8.GetString(Convert.FromBase64String(url[(url.IndexOf("?p=", StringComparison.Ordinal) + 3)..]));
+        Assert.Contains("\"tipoCmp\":11", json);
+    }
+
+    [Fact]
     public void Remito_Ticket80_LeidoDeVuelta_TraeNumeroReceptorItemsYTotal()
     {
         var remito = new Remito

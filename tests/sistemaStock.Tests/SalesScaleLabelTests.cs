@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using sistemaStock.Helpers;
 using sistemaStock.Models;
 using sistemaStock.Services;
 using Xunit;
@@ -31,6 +32,26 @@ namespace sistemaStock.Tests
                 new() { Field = "value", Len = 5 }
             }
         };
+
+        [Fact]
+        public void PresetsYPerfilesQueSeInstalan_SeCarganYLeen()
+        {
+            // Un preset por protocolo que lee ScaleService, listo para leer su trama.
+            var presets = new ScalePresetService().GetPresets();
+            Assert.Equal(new[] { ScaleProtocol.KretzAscii, ScaleProtocol.CyvotixEnq, ScaleProtocol.Dialog06, ScaleProtocol.MorettiAscii },
+                presets.Select(p => ScaleConfigHelper.BuildFromPreset(p, "COM1").ProtocolEnum));
+            var kretz = ScaleConfigHelper.BuildFromPreset(presets[0], "COM1");
+            Assert.Equal(1.250m, ScaleService.InterpretFrame("\u000201250\u0003", kretz).Reading.WeightKg);
+
+            // Sin perfil elegido, Ventas lee con el primero habilitado.
+            var perfiles = new ScaleLabelBarcodeProfileService();
+            Assert.Equal(2, perfiles.GetProfiles().Count);
+            var parser = new ScaleLabelBarcodeParser();
+            Assert.True(parser.TryParse(ConDigitoControl("200123401250"), perfiles.GetFirstEnabledProfile(), out var importe));
+            Assert.Equal(("01234", 12.50m), (importe.Plu, importe.Amount));
+            Assert.True(parser.TryParse(ConDigitoControl("210004201250"), perfiles.FindById("ean13_peso"), out var peso));
+            Assert.Equal(("00042", 1.250m), (peso.Plu, peso.Quantity));
+        }
 
         [Fact]
         public void EtiquetaDeImporte_SeLeePluEImporteSegunElPerfil()

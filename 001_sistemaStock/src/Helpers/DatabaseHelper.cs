@@ -1036,7 +1036,7 @@ namespace sistemaStock.Helpers
                     Recargo {money} NOT NULL DEFAULT 0,
                     TotalFinal {money} NOT NULL DEFAULT 0,
                     ListaPrecioId INT NOT NULL DEFAULT 1,
-                    ClienteId INT NOT NULL DEFAULT 0,
+                    ClienteId INT NULL,
                     TipoDocReceptor INT NULL,
                     NroDocReceptor {text} NULL,
                     CondicionIvaReceptor {text} NULL,

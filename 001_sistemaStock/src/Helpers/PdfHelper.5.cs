@@ -161,7 +161,7 @@ namespace sistemaStock.Helpers
                 fecha = (afip.FechaCbteAutorizada ?? fechaEmision).ToString("yyyy-MM-dd"),
                 cuit = nroIdent,
                 ptoVta = ptoVta,
-                tipoComp = tipoCbte,
+                tipoCmp = tipoCbte,
                 nroCmp = afip.NumeroCbteGenerado,
                 importe = importeTotal,
                 moneda = monId,

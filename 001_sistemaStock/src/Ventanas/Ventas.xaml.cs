@@ -270,8 +270,10 @@ namespace sistemaStock.Ventanas
                     venta.recargoGlobalAplicado)
             };
             registro.impTotalUSD = Conv(totalSinSaldoArs);
-            registro.netoGravUSD = Conv(registro.calculoIva.SubtotalNeto);
-            registro.ivaUSD = Conv(registro.calculoIva.IvaTotal);
+            // Un comprobante C va a ARCA sin IVA: el neto es el total y no lleva alícuotas.
+            bool esComprobanteC = AfipNotaHelper.EsComprobanteTipoC(dlg.TipoComprobanteAfipCodigo);
+            registro.netoGravUSD = esComprobanteC ? registro.impTotalUSD : Conv(registro.calculoIva.SubtotalNeto);
+            registro.ivaUSD = esComprobanteC ? 0m : Conv(registro.calculoIva.IvaTotal);
 
             // La parte cobrada con Mercado Pago (lector Point o QR) se cobra antes de facturar y
             // guardar, para no registrar una venta que el cliente no pagó.
@@ -449,7 +451,7 @@ namespace sistemaStock.Ventanas
                 0m,
                 0m,
                 0m,
-                ConstruirAlicuotasAfip(calculo),
+                ConstruirAlicuotasAfip(calculo, dlg.TipoComprobanteAfipCodigo),
                 venta.fechaVenta,
                 null,
                 null,
@@ -497,9 +499,9 @@ namespace sistemaStock.Ventanas
             return false;
         }
 
-        /// <summary>Las alícuotas de IVA de la venta en la moneda del comprobante.</summary>
-        private List<AlicIva> ConstruirAlicuotasAfip(IvaCalculationHelper.Resultado calculo)
-            => calculo.TotalesPorAlicuota
+        /// <summary>Las alícuotas de IVA de la venta en la moneda del comprobante; un comprobante C no lleva.</summary>
+        private List<AlicIva> ConstruirAlicuotasAfip(IvaCalculationHelper.Resultado calculo, int tipoComprobanteAfip)
+            => AfipNotaHelper.EsComprobanteTipoC(tipoComprobanteAfip) ? new List<AlicIva>() : calculo.TotalesPorAlicuota
                 .Select(a => new AlicIva(MapearAlicuotaPorcentajeACodigoAfip(a.Alicuota), Conv(a.BaseNeta), Conv(a.Iva)))
                 .ToList();
 
@@ -548,7 +550,7 @@ namespace sistemaStock.Ventanas
                 venta.descuentoGlobalAplicado, venta.ticketId, venta.formatoElegido, venta.saldoAFavorAplicado,
                 venta.clienteVentaId, venta.sesionCajaActiva.Id, venta.sesionCajaActiva.SucursalId,
                 registro.impTotalUSD, registro.netoGravUSD, registro.ivaUSD, 0m, 0m, 0m,
-                ConstruirAlicuotasAfip(registro.calculoIva),
+                ConstruirAlicuotasAfip(registro.calculoIva, dlg.TipoComprobanteAfipCodigo),
                 venta.tipoDocDb, venta.nroDocDb, venta.razonSocialDb, venta.condIvaDb, venta.domicilio,
                 dlg.TipoDocReceptorAfipCodigo, dlg.NumeroDocumentoReceptorLong, dlg.RazonSocialReceptor, dlg.CondIvaRecCodigo);
             draft.Items = registro.itemRequestsParaInsert.ToList();
