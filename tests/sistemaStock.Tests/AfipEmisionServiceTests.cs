@@ -54,7 +54,6 @@ namespace sistemaStock.Tests
             private readonly HttpListener _listener = new();
             private readonly int _puerto;
             public readonly List<string> Pedidos = new();
-            public readonly List<string> Cuerpos = new();
 
             public WsfeLocal()
             {
@@ -80,7 +79,7 @@ namespace sistemaStock.Tests
                     using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
                         cuerpo = await reader.ReadToEndAsync();
                     var accion = ctx.Request.Headers["SOAPAction"] ?? string.Empty;
-                    lock (Pedidos) { Pedidos.Add(accion.Trim('"').Replace("http://ar.gov.afip.dif.FEV1/", "")); Cuerpos.Add(cuerpo); }
+                    lock (Pedidos) Pedidos.Add(accion.Trim('"').Replace("http://ar.gov.afip.dif.FEV1/", ""));
                     string body = accion.Contains("FECompUltimoAutorizado")
                         ? "<FECompUltimoAutorizadoResponse xmlns=\"http://ar.gov.afip.dif.FEV1/\"><FECompUltimoAutorizadoResult><PtoVta>3</PtoVta><CbteTipo>6</CbteTipo><CbteNro>41</CbteNro></FECompUltimoAutorizadoResult></FECompUltimoAutorizadoResponse>"
                         : accion.Contains("FECompConsultar")
@@ -122,7 +121,8 @@ namespace sistemaStock.Tests
             try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
         }
 
-        private async Task<DbAfipTicketStore> TicketVigenteAsync()
+        [Fact]
+        public async Task Factura_TomaElProximoNumero_YDevuelveElCae()
         {
             AfipService.ClearCachedTicket();
             var store = new DbAfipTicketStore(new BaseSqlite(Path.Combine(_dir, "base.db")));
@@ -130,30 +130,9 @@ namespace sistemaStock.Tests
             await store.SaveAsync(Settings.Default.AfipModoProduccion ? "prod" : "homo", "wsfe",
                 $"<loginTicketResponse><header><expirationTime>{vence:yyyy-MM-ddTHH:mm:ssZ}</expirationTime></header><credentials><token>T</token><sign>S</sign></credentials></loginTicketResponse>",
                 vence);
-            return store;
-        }
 
-        [Fact]
-        public async Task FacturaC_ComoLaArmaVentas_VaSinIvaNiAlicuotas()
-        {
             using var wsfe = new WsfeLocal();
-            using var afip = new AfipService(await TicketVigenteAsync(), wsfe);
-            // 1 × 121 al 21 % en Factura C: el neto es el total, IVA 0 y la lista de alícuotas vacía.
-            await afip.EmitirFacturaAsync(new AfipFacturaRequest(
-                78, 3, 11, 0, 1, 99, 0, null, null, null, null, 121m, 121m, 0m, 0m, 0m, 0m,
-                new List<AlicIva>(), new DateTime(2026, 3, 20), null, null, null));
-
-            var solicitud = Assert.Single(wsfe.Cuerpos, c => c.Contains("<FECAESolicitar "));
-            Assert.Contains("<ImpNeto>121</ImpNeto>", solicitud);
-            Assert.Contains("<ImpIVA>0</ImpIVA>", solicitud);
-            Assert.DoesNotContain("<Iva", solicitud);
-        }
-
-        [Fact]
-        public async Task Factura_TomaElProximoNumero_YDevuelveElCae()
-        {
-            using var wsfe = new WsfeLocal();
-            using var afip = new AfipService(await TicketVigenteAsync(), wsfe);
+            using var afip = new AfipService(store, wsfe);
             var resp = await afip.EmitirFacturaAsync(new AfipFacturaRequest(
                 77, 3, 6, 0, 1, 99, 0, null, null, null, null, 1210m, 1000m, 210m, 0m, 0m, 0m,
                 new List<AlicIva> { new(5, 1000m, 210m) }, new DateTime(2026, 3, 20), null, null, null));

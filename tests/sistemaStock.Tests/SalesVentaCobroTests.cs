@@ -123,5 +123,18 @@ namespace sistemaStock.Tests
             Assert.Null(nuevo.Existente);
             Assert.False(nuevo.Cancelado);
         }
+
+        // Ventas es una pantalla WPF: en Linux no se puede cargar (el inicio de PresentationCore necesita Windows).
+        [WindowsFact]
+        public void FacturaC_ComoLaArmaVentas_NoLlevaAlicuotasDeIva()
+        {
+            // Las alícuotas que Ventas manda a ARCA (también en el borrador de Mercado Pago): 1 × 121 al 21 %.
+            var ventas = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(sistemaStock.Ventanas.Ventas));
+            var construir = typeof(sistemaStock.Ventanas.Ventas).GetMethod("ConstruirAlicuotasAfip", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            var calculo = IvaCalculationHelper.Calcular(new[] { new IvaCalculationHelper.LineaInput(1m, 121m, 21m) }, 0m);
+
+            Assert.Empty((List<AlicIva>)construir.Invoke(ventas, new object[] { calculo, 11 }));
+            Assert.Single((List<AlicIva>)construir.Invoke(ventas, new object[] { calculo, 6 }));
+        }
     }
 }
