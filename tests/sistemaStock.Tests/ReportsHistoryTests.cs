@@ -27,7 +27,6 @@ public sealed class ReportsHistoryTests : IDisposable
         Articulo = articulo,
         Marca = "Prueba",
         Categoria = categoria,
-        CodigoBarra = "779" + articulo.Length.ToString("D10"),
         Cantidad = cantidad,
         PrecioUnitario = costo,
         PrecioVenta = venta,
@@ -40,7 +39,7 @@ public sealed class ReportsHistoryTests : IDisposable
             null, null, "PES", 1m, cantidad * precio, 0m, 0m, null, null, null, null, null, null, null, null, null,
             new[] { new VentaItemInsertRequest { ProductoId = productoId, Articulo = articulo, Cantidad = cantidad, PrecioVentaUnitario = precio, CostoUnitarioAlVender = costo } });
 
-    [WindowsFact]
+    [Fact]
     public async Task Historial_FiltraPorFechaYPorOrigen()
     {
         var db = await OpenAsync();
@@ -66,7 +65,7 @@ public sealed class ReportsHistoryTests : IDisposable
         Assert.Empty(notasVisitadas);
     }
 
-    [WindowsFact]
+    [Fact]
     public async Task Analitica_DelPeriodo_SumaFacturacionYCostoDeLasVentas()
     {
         var db = await OpenAsync();
@@ -83,7 +82,7 @@ public sealed class ReportsHistoryTests : IDisposable
         Assert.Equal(270m, resumen.TotalArs - resumen.CostoArs);
     }
 
-    [WindowsFact]
+    [Fact]
     public async Task InformeStock_ValorizaYListaLosProductosBajoCosto()
     {
         var db = await OpenAsync();

@@ -412,7 +412,7 @@ namespace sistemaStock.Helpers
                     dto.FechaHora = fechaOrden.Value.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
                 }
 
-                ventas.Add(dto);
+                PublishHistorialRow(dto, ventas, readContext, historialCt);
             }
             }
 
@@ -464,7 +464,7 @@ namespace sistemaStock.Helpers
                     && tipoPendiente != AfipNotaTipo.Ninguna;
                 notaRow.AfipPendienteRequestJson = null;
 
-                ventas.Add(new HistorialVentaDto
+                PublishHistorialRow(new HistorialVentaDto
                 {
                     VentaId = notaRow.VentaId ?? 0,
                     SucursalId = notaRow.SucursalId,
@@ -499,7 +499,7 @@ namespace sistemaStock.Helpers
                     FacturaOrigenNumero = notaRow.FacturaOrigenNumero,
                     NotaCreadaPor = string.IsNullOrWhiteSpace(notaRow.CreadaPorUsuario) ? null : notaRow.CreadaPorUsuario.Trim(),
                     Vendedor = string.IsNullOrWhiteSpace(notaRow.CreadaPorUsuario) ? null : notaRow.CreadaPorUsuario.Trim()
-                });
+                }, ventas, readContext, historialCt);
             }
             }
 
@@ -555,7 +555,7 @@ namespace sistemaStock.Helpers
                             _ => "Emitido"
                         };
 
-                        ventas.Add(new HistorialVentaDto
+                        PublishHistorialRow(new HistorialVentaDto
                         {
                             VentaId = 0,
                             OfflineSyncId = registro.TryGetValue("OfflineSyncId", out var offlineSyncIdValue) ? offlineSyncIdValue?.ToString() : null,
@@ -586,7 +586,7 @@ namespace sistemaStock.Helpers
                             MetodoPago = null,
                             Vendedor = registro.TryGetValue("Vendedor", out var vendedorValue) ? vendedorValue?.ToString() : null,
                             VendedorRol = null
-                        });
+                        }, ventas, readContext, historialCt);
                     }
                 }
             }
@@ -604,9 +604,8 @@ namespace sistemaStock.Helpers
             if (readContext?.Transaction is not null)
             {
                 await readContext.Transaction.CommitAsync(historialCt);
-                // With a read context the rows are left to the caller through the shared
-                // connection and transaction, so after the commit this call always returns an
-                // empty sequence rather than the list it built.
+                // With a read context each row went to the context's visitor as it was read and
+                // the list stayed empty, so after the commit an empty sequence is returned.
                 return Array.Empty<HistorialVentaDto>();
             }
 
