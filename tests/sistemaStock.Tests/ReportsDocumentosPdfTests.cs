@@ -90,6 +90,31 @@ public class ReportsDocumentosPdfTests
         }
     }
 
+    [Theory]
+    [InlineData("Moderno")]
+    [InlineData("Clasico")]
+    public void PresupuestoA4_HtmlLlenado_TraeItemsYTotal(string diseno)
+    {
+        sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
+        var items = new List<VentaItem>
+        {
+            new() { Articulo = "Yerba", Cantidad = 2m, PrecioVenta = 500m },
+            new() { Articulo = "Azucar", Cantidad = 1m, PrecioVenta = 300m }
+        };
+        var datos = DatosVenta.Crear(new Dictionary<string, object> { ["EsPresupuesto"] = true, ["TipoDocReceptorAfipCodigo"] = 99 });
+
+        // Lo que PdfHelper.GenerarNoFiscal pasa a Chromium para un presupuesto A4 (la impresión corre en Windows).
+        var html = HtmlInvoiceHelper.GenerarNoFiscalA4Html(items, datos, 1300m, 0m, 0m, "ARS", 1m,
+            new DateTime(2026, 5, 2, 9, 30, 0), "P-0007", "ORIGINAL", encabezadoPersonalizado: "Presupuesto",
+            diseno: ComprobanteA4Diseno.Parse(diseno));
+
+        Assert.Contains("PRESUPUESTO", html);
+        Assert.Contains("Yerba", html);
+        Assert.Contains("Azucar", html);
+        Assert.Contains("1.300", html[html.LastIndexOf("Total", StringComparison.Ordinal)..]);
+        Assert.DoesNotMatch(@"\{[A-Z_]+\}", html);
+    }
+
     [Fact]
     public void FacturaB_Ticket80_LeidoDeVuelta_TraeNumeroFiscalItemsYTotal()
     {
