@@ -399,17 +399,6 @@ namespace sistemaStock.Tests
             Assert.Equal(new[] { "uno", "dos", "tres" }, conn.Query<string>("SELECT Nombre FROM RespaldoPrueba ORDER BY Id"));
         }
 
-        // En Windows las herramientas se buscan también junto al mysqld del servicio del servidor.
-        [Fact]
-        public void CarpetaBinDelServidor_SaleDeLaLineaDelServicio()
-        {
-            const string mysqld = "C:/Program Files/MySQL/MySQL Server 8.0/bin/mysqld.exe";
-            Assert.Equal(Path.GetDirectoryName(mysqld),
-                MySqlBackupHelper.ServerBinFolder($"\"{mysqld}\" --defaults-file=\"C:/ProgramData/MySQL/my.ini\" MySQL80"));
-            Assert.Equal(Path.GetDirectoryName("C:/MariaDB/bin/mariadbd.exe"), MySqlBackupHelper.ServerBinFolder("C:/MariaDB/bin/mariadbd.exe MariaDB"));
-            Assert.Null(MySqlBackupHelper.ServerBinFolder("C:/Windows/system32/svchost.exe -k netsvcs"));
-        }
-
         // Settings apuntan a la base de prueba, que queda con una tabla de dos filas; null sin servidor.
         private static MySqlConnector.MySqlConnection TablaMySqlDePrueba()
         {

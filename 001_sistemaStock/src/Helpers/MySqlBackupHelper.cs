@@ -205,7 +205,7 @@ namespace sistemaStock.Helpers
         /// La herramienta de MySQL/MariaDB en el PATH o en la carpeta bin del servidor (la del
         /// ejecutable de su servicio de Windows).
         /// </summary>
-        internal static string FindTool(string nombre)
+        private static string FindTool(string nombre)
         {
             var archivo = OperatingSystem.IsWindows() ? nombre + ".exe" : nombre;
             return CarpetasDeHerramientas().Select(c => Path.Combine(c, archivo)).FirstOrDefault(File.Exists)
@@ -240,7 +240,7 @@ namespace sistemaStock.Helpers
         }
 
         /// <summary>La carpeta del mysqld/mariadbd que arranca un servicio; null si el servicio no es de MySQL.</summary>
-        internal static string? ServerBinFolder(string? servicePathName)
+        private static string? ServerBinFolder(string? servicePathName)
         {
             var match = EjecutableServidorRegex.Match(servicePathName ?? string.Empty);
             return match.Success ? Path.GetDirectoryName(match.Groups["exe"].Value) : null;
