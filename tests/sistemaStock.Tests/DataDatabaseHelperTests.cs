@@ -360,6 +360,8 @@ namespace sistemaStock.Tests
                 return;
             var archivo = Path.Combine(_dir, "respaldo.sql");
             MySqlBackupHelper.CreateBackup(archivo);
+            // Es el volcado SQL completo de mysqldump que la pantalla guarda como .sql.
+            Assert.Contains("-- Dump completed", File.ReadAllText(archivo));
             conn.Execute("DELETE FROM RespaldoPrueba");
 
             MySqlBackupHelper.RestoreBackup(archivo);
