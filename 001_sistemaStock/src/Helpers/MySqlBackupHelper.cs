@@ -85,7 +85,7 @@ namespace sistemaStock.Helpers
             // Both tools are looked up before anything is touched.
             var mysqldump = FindTool("mysqldump");
             var mysql = FindTool("mysql");
-            var copia = Path.Combine(Path.GetTempPath(), $"PRIRATO_mysql_antes_de_restaurar_{DateTime.Now:yyyyMMdd_HHmmss}.sql");
+            var copia = Path.Combine(Path.GetTempPath(), $"PRIRATO_mysql_antes_de_restaurar_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.sql");
             Volcar(mysqldump, copia);
             try
             {
