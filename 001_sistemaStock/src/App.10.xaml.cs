@@ -707,9 +707,12 @@ namespace sistemaStock
                 // The file is read off the UI thread; its items are merged with the in-memory list
                 // so stock from a session that closed early is also released.
                 var fileItems = await Task.Run(() => TryLoadPendingStockQueueFromFile()).ConfigureAwait(true);
-                if (fileItems.HasValue && fileItems.Value.items.Any())
+                if (fileItems.HasValue && (fileItems.Value.items.Any() || fileItems.Value.cloudCartIds is { Count: > 0 }))
                 {
-                    pendientes = await Ventas.ConsolidarStockPendienteAsync(dbHelper, fileItems.Value.items).ConfigureAwait(true);
+                    if (fileItems.Value.items.Any())
+                    {
+                        pendientes = await Ventas.ConsolidarStockPendienteAsync(dbHelper, fileItems.Value.items).ConfigureAwait(true);
+                    }
                     if (fileItems.Value.cloudCartIds is { Count: > 0 })
                     {
                         Ventas.AddPendingCloudCartIds(fileItems.Value.cloudCartIds);
