@@ -171,11 +171,21 @@ public partial class App : Application
             }
 
             // Legacy puro: database.db/.db.enc/dbkey.
-            CopyNewestLegacyFile(candidates, "database.db", decryptedPath);
-            CopyNewestLegacyFile(candidates, "database.db.enc", encryptedPath);
-            CopyNewestLegacyFile(candidates, "database.db-wal", decryptedPath + "-wal");
-            CopyNewestLegacyFile(candidates, "database.db-shm", decryptedPath + "-shm");
-            CopyNewestLegacyFile(candidates, "dbkey.dat", keyPath);
+            // All files come from the single folder holding the newest database, so they match.
+            var legacyDbNames = new[] { "database.db", "database.db.enc" };
+            var sourceDir = candidates
+                .Where(dir => legacyDbNames.Any(name => File.Exists(Path.Combine(dir, name))))
+                .OrderByDescending(dir => legacyDbNames
+                    .Select(name => Path.Combine(dir, name))
+                    .Where(File.Exists)
+                    .Max(File.GetLastWriteTimeUtc))
+                .FirstOrDefault();
+            var sourceDirs = sourceDir != null ? new List<string> { sourceDir } : candidates;
+            CopyNewestLegacyFile(sourceDirs, "database.db", decryptedPath);
+            CopyNewestLegacyFile(sourceDirs, "database.db.enc", encryptedPath);
+            CopyNewestLegacyFile(sourceDirs, "database.db-wal", decryptedPath + "-wal");
+            CopyNewestLegacyFile(sourceDirs, "database.db-shm", decryptedPath + "-shm");
+            CopyNewestLegacyFile(sourceDirs, "dbkey.dat", keyPath);
         }
         catch (Exception)
         {
