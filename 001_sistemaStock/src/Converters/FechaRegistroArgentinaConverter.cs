@@ -40,11 +40,13 @@ public class FechaRegistroArgentinaConverter : IValueConverter
         {
             try
             {
-                // A string with an explicit marker that parsed as Local or Unspecified is forced
-                // to UTC before converting to Argentina time.
+                // A string with an explicit marker that parsed as Local is converted to UTC, and one
+                // that parsed as Unspecified is forced to UTC, before converting to Argentina time.
                 var baseUtc = fechaRaw.Kind == DateTimeKind.Utc
                     ? fechaRaw
-                    : DateTime.SpecifyKind(fechaRaw, DateTimeKind.Utc);
+                    : fechaRaw.Kind == DateTimeKind.Local
+                        ? fechaRaw.ToUniversalTime()
+                        : DateTime.SpecifyKind(fechaRaw, DateTimeKind.Utc);
                 return TimeZoneInfo.ConvertTimeFromUtc(baseUtc, ArgentinaTimeZone)
                     .ToString("dd/MM/yyyy HH:mm", ArgentinaCulture);
             }
