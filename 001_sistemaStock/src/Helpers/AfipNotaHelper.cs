@@ -222,6 +222,7 @@ namespace sistemaStock.Helpers
                 decimal d when d == 27m => 6,
                 decimal d when d == 5m => 8,
                 decimal d when d == 2.5m => 9,
+                decimal d when d == 0m => 3,
                 _ => 0
             };
         }
