@@ -2042,9 +2042,8 @@ namespace sistemaStock.Helpers
                     continue;
                 }
 
-                // This prefix test is case-sensitive, unlike ValidateRestoreArchive. Entries whose
-                // folder case differs are silently skipped here.
-                if (normalized.StartsWith($"Datos{Path.DirectorySeparatorChar}"))
+                // This prefix test is case-insensitive, like ValidateRestoreArchive and HasDataFile.
+                if (normalized.StartsWith($"Datos{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase))
                 {
                     string relative = normalized.Substring($"Datos{Path.DirectorySeparatorChar}".Length);
                     if (ShouldSkipRestoreDataFile(
