@@ -127,7 +127,7 @@ internal static class BarcodePrintCacheManager
             }
 
             // The set is case-insensitive, which stops paths differing only by case from being
-            // scanned twice. The scan is recursive, so root alone already covers its subfolders.
+            // scanned twice. Only the application's own folders are scanned, recursively; root is skipped.
             var searchRoots = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 root,
@@ -139,7 +139,7 @@ internal static class BarcodePrintCacheManager
             var cacheFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var searchRoot in searchRoots)
             {
-                if (!Directory.Exists(searchRoot))
+                if (string.Equals(searchRoot, root, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(searchRoot))
                 {
                     continue;
                 }
