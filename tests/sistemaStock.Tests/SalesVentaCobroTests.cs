@@ -94,6 +94,30 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task Carrito_AgregarYQuitarLoReservado_VuelveAVerElStockDeLaBase()
+        {
+            // Sobre la base local cifrada el carrito reserva en memoria y escribe después.
+            string datos = Directory.CreateDirectory(Path.Combine(_dir, "cifrada")).FullName;
+            var db = new DatabaseHelper(SecureSqliteDatabase.EnsureMainDatabase(
+                datos, Path.Combine(datos, "database.db"), Path.Combine(datos, "database.db.enc"),
+                Path.Combine(datos, "dbkey.dat"), Enumerable.Repeat((byte)7, 32).ToArray()), "SQLite");
+            await db.EnsureDatabaseSetupAsync();
+            int productoId = await db.SaveProductoAsync(new Producto
+            {
+                Articulo = "Fideos", Marca = "Prueba", Cantidad = 5m, PrecioUnitario = 50m, PrecioVenta = 100m, AlicuotaIva = 21m
+            }, false);
+            Assert.True(CartStockReservationBuffer.IsSupported(db));
+
+            // Se agregan 2 al carrito y se quitan: no queda nada por escribir.
+            Assert.Equal(3m, CartStockReservationBuffer.Enqueue(db, productoId, 5m, -2m, "Fideos", "Prueba", "", ""));
+            Assert.Equal(5m, CartStockReservationBuffer.Enqueue(db, productoId, 5m, 2m, "Fideos", "Prueba", "", ""));
+            // Entran 4 unidades: el carrito ve el stock de la base, no el que quedó en memoria.
+            await db.UpdateStockAsync(productoId, 4m);
+            Assert.Equal(9m, CartStockReservationBuffer.GetEffectiveStock(productoId, await db.GetStockAsync(productoId)));
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        }
+
+        [Fact]
         public async Task ClienteDeLaVenta_PorDocumento_PreguntaSiEstaCargadoAOtroNombre()
         {
             var db = await OpenAsync();

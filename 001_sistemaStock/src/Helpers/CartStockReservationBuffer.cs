@@ -104,7 +104,10 @@ internal static class CartStockReservationBuffer
             if (PendingDeltas[productoId] == 0M)
                 PendingDeltas.Remove(productoId);
 
-            EffectiveStocks[productoId] = roundedEffective;
+            if (PendingDeltas.ContainsKey(productoId) || InFlightDeltas.ContainsKey(productoId))
+                EffectiveStocks[productoId] = roundedEffective;
+            else
+                EffectiveStocks.Remove(productoId);
             _database = database;
             _lastFlushError = null;
             // Each new reservation restarts the delay, so a steady stream of changes keeps
