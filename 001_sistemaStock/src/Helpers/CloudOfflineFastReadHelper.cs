@@ -81,11 +81,12 @@ namespace sistemaStock.Helpers
                 return await CloudOfflineUiFallbackHelper.ExecuteReadAsync(primaryDb, operation, operationName, timeoutCts.Token)
                     .ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && hasMirror && mirrorDb != null)
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && primaryDb is not CartDatabaseSession.BoundProxy && hasMirror && mirrorDb != null)
             {
-                // Timeout de lectura: si la primaria sale lenta no se usa el espejo.
-                // Se relanza para que el catch que sigue no se coma la cancelación.
-                throw;
+                // Timeout de lectura: si la primaria sale lenta se marca offline y se usa el espejo.
+                runtime?.MarkConnectionLostFromInvocationFailure();
+                return await UiReadScheduler.RunAsync(
+                    () => operation(mirrorDb, cancellationToken), operationName, cancellationToken, null).ConfigureAwait(false);
             }
             catch (Exception ex) when (
                 primaryDb is not CartDatabaseSession.BoundProxy &&
