@@ -469,7 +469,6 @@ namespace sistemaStock.Helpers
                 try
                 {
                     await onlineTask.ConfigureAwait(false);
-                    await SynchronizeOnlineStockMutationAsync(targetMethod.Name, args, null).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ShouldUseFallbackAfterOnlineException(targetMethod, args, ex, out var markConnectionLost))
                 {
@@ -481,7 +480,10 @@ namespace sistemaStock.Helpers
                     var fallbackTask = InvokeFallback(targetMethod, args, fallbackPlan) as Task
                         ?? throw new InvalidOperationException("No se pudo preparar el fallback offline para la operación solicitada.");
                     await fallbackTask.ConfigureAwait(false);
+                    return;
                 }
+
+                await SynchronizeOnlineStockMutationAsync(targetMethod.Name, args, null).ConfigureAwait(false);
             }
 
             private async Task<T> WrapOnlineTaskGenericWithFallbackAsync<T>(
@@ -490,11 +492,10 @@ namespace sistemaStock.Helpers
                 object?[]? args,
                 CloudOfflineInvocationPlan fallbackPlan)
             {
+                T result;
                 try
                 {
-                    var result = await onlineTask.ConfigureAwait(false);
-                    await SynchronizeOnlineStockMutationAsync(targetMethod.Name, args, result).ConfigureAwait(false);
-                    return result;
+                    result = await onlineTask.ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ShouldUseFallbackAfterOnlineException(targetMethod, args, ex, out var markConnectionLost))
                 {
@@ -505,6 +506,9 @@ namespace sistemaStock.Helpers
                         ?? throw new InvalidOperationException("No se pudo preparar el fallback offline para la operación solicitada.");
                     return await fallbackTask.ConfigureAwait(false);
                 }
+
+                await SynchronizeOnlineStockMutationAsync(targetMethod.Name, args, result).ConfigureAwait(false);
+                return result;
             }
 
             private async Task WrapOnlineStockTaskAsync(Task onlineTask, string methodName, object?[]? args)
