@@ -79,6 +79,35 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public async Task PendienteAfipDeUnaTablaVieja_SeConservaAlRehacerLaTabla()
+        {
+            var db = await OpenAsync();
+            int id = await db.SaveProductoAsync(NuevoProducto("Gorra", 5m), false);
+            long ventaId = await db.InsertVentaConItemsAsync(
+                "Efectivo", 0m, 100m, null, "Ticket", null, null, null, null, null, null, null, null, null, null,
+                null, null, "PES", 1m, 100m, 0m, 0m, null, null, null, null, null, null, null, null, null,
+                new[] { new VentaItemInsertRequest { ProductoId = id, Articulo = "Gorra", Cantidad = 1m, PrecioVentaUnitario = 100m, CostoUnitarioAlVender = 50m } });
+            await using (var conn = db.GetConnection())
+            {
+                await conn.OpenAsync();
+                // Tabla de una versión vieja: estado en texto y sin Intentos, FechaCreacion ni UltimoIntento.
+                await conn.ExecuteAsync(@"DROP TABLE AfipPendientes;
+                    CREATE TABLE AfipPendientes (Id INTEGER PRIMARY KEY AUTOINCREMENT, VentaId INTEGER NOT NULL, RequestJson TEXT NOT NULL,
+                        EstadoTexto TEXT NULL, UltimoError TEXT NULL, NumeroCbte INTEGER NULL, Cae INTEGER NULL, VtoCae TEXT NULL);
+                    INSERT INTO AfipPendientes (VentaId, RequestJson, EstadoTexto, UltimoError) VALUES (@VentaId, '{}', 'Error', 'Sin conexión');", new { VentaId = ventaId });
+            }
+
+            db.ResetSetupState();
+            await db.EnsureDatabaseSetupAsync();
+
+            await using var leer = db.GetConnection();
+            await leer.OpenAsync();
+            var fila = await leer.QuerySingleAsync<(long VentaId, long Estado, long Intentos, string UltimoError)>(
+                "SELECT VentaId, Estado, Intentos, UltimoError FROM AfipPendientes");
+            Assert.Equal((ventaId, 1L, 0L, "Sin conexión"), fila);
+        }
+
+        [Fact]
         public async Task Producto_SeGuarda_SeEncuentra_YSuStockSeAjusta()
         {
             var db = await OpenAsync();

@@ -131,14 +131,17 @@ namespace sistemaStock.Helpers
                         string dedupeProjection = HasColumn("DedupeKey", ref columns)
                             ? (isMySql ? "COALESCE(DedupeKey, CONCAT('legacy:', Id))" : "COALESCE(DedupeKey, 'legacy:' || Id)")
                             : (isMySql ? "CONCAT('legacy:', Id)" : "'legacy:' || Id");
+                        string intentosProjection = HasColumn("Intentos", ref columns) ? "COALESCE(Intentos,0)" : "0";
+                        string fechaCreacionProjection = HasColumn("FechaCreacion", ref columns) ? "COALESCE(FechaCreacion, CURRENT_TIMESTAMP)" : "CURRENT_TIMESTAMP";
+                        string ultimoIntentoProjection = HasColumn("UltimoIntento", ref columns) ? "UltimoIntento" : "NULL";
 
                         // Id is copied explicitly so existing references and the legacy keys stay
                         // consistent with the row ids.
                         string copySql = $@"INSERT INTO AfipPendientes (Id, VentaId, RequestJson, Estado, Intentos, UltimoError, NumeroCbte, Cae, VtoCae, FechaCreacion, UltimoIntento, DedupeKey)
 	                                        SELECT Id, VentaId, RequestJson,
 	                                               {estadoCopy},
-	                                               COALESCE(Intentos,0), UltimoError, NumeroCbte, Cae, VtoCae,
-	                                               COALESCE(FechaCreacion, CURRENT_TIMESTAMP), UltimoIntento,
+	                                               {intentosProjection}, UltimoError, NumeroCbte, Cae, VtoCae,
+	                                               {fechaCreacionProjection}, {ultimoIntentoProjection},
 	                                               {dedupeProjection}
 	                                        FROM AfipPendientes_old;";
                         await connection.ExecuteAsync(new CommandDefinition(copySql, cancellationToken: cancellationToken));
