@@ -234,7 +234,7 @@ namespace sistemaStock.Helpers
                     if (!columns.Contains("UpdatedAt", StringComparer.OrdinalIgnoreCase))
                     {
                         await connection.ExecuteAsync(new CommandDefinition(
-                            "ALTER TABLE GridLayouts ADD COLUMN UpdatedAt TEXT NOT NULL DEFAULT CURRENT_TIMESTAMP;",
+                            "ALTER TABLE GridLayouts ADD COLUMN UpdatedAt TEXT NOT NULL DEFAULT ''; UPDATE GridLayouts SET UpdatedAt = CURRENT_TIMESTAMP;",
                             cancellationToken: cancellationToken));
                     }
                 }
