@@ -66,6 +66,18 @@ public sealed class ReportsHistoryTests : IDisposable
     }
 
     [Fact]
+    public async Task RangoInvertido_IncluyeTodoElDiaDelFinAMedianoche()
+    {
+        var db = await OpenAsync();
+        int id = await db.SaveProductoAsync(Producto("Media", 10m, 20m, 40m, "Ropa"), false);
+        await VenderAsync(db, "Efectivo", id, "Media", 1m, 40m, 20m);
+
+        // Las fechas llegan al revés: el fin, hoy a medianoche, pasa a ser el inicio del rango.
+        var hoy = DateTime.Today;
+        Assert.Equal(1, await db.GetVentasCountAsync(hoy.AddDays(2), hoy));
+    }
+
+    [Fact]
     public async Task Analitica_DelPeriodo_SumaFacturacionYCostoDeLasVentas()
     {
         var db = await OpenAsync();

@@ -432,7 +432,7 @@ namespace sistemaStock.Helpers
             var fin = NormalizeHasta(fechaHasta);
             if (fin < inicio)
             {
-                (inicio, fin) = (fin, inicio);
+                (inicio, fin) = (fechaHasta, inicio);
                 fin = NormalizeHasta(fin);
             }
 
