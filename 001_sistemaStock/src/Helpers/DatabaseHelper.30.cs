@@ -56,7 +56,16 @@ namespace sistemaStock.Helpers
                     var seqLockReleased = false;
                     if (seqLock != null)
                         await seqLock.WaitAsync(cancellationToken);
-                    var transaction = await connection.BeginTransactionAsync(cancellationToken);
+                    DbTransaction transaction;
+                    try
+                    {
+                        transaction = await connection.BeginTransactionAsync(cancellationToken);
+                    }
+                    catch
+                    {
+                        seqLock?.Release();
+                        throw;
+                    }
                     try
                     {
                         var isTiendaNubeCloud = IsTiendaNubeCloudSyncEnabled;
