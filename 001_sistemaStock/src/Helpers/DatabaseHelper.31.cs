@@ -448,7 +448,14 @@ public partial class DatabaseHelper : IDatabaseHelper
     public async Task<List<Producto>> GetProductosSinStockAsync(CancellationToken cancellationToken = default(CancellationToken))
     {
         DynamicParameters parameters = new DynamicParameters();
-        string text = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? "CAST(Cantidad AS REAL) AS Cantidad" : "Cantidad");
+        bool flag = ShouldUseStockPorSucursalForLowStock();
+        if (flag)
+        {
+            parameters.Add("StockSucursalId", GetScopedProductoSucursalId(), DbType.Int32);
+        }
+        // With a shared catalogue, a product with no StockPorSucursal row for this branch counts as quantity 0.
+        string qty = (flag ? "COALESCE((SELECT stockSucursal.Cantidad FROM StockPorSucursal stockSucursal WHERE stockSucursal.ProductoId = Productos.Id AND stockSucursal.SucursalId = @StockSucursalId), 0)" : "Cantidad");
+        string text = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + qty + " AS REAL) AS Cantidad") : (qty + " AS Cantidad"));
         string text2 = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? "CAST(ToleranciaPeso AS REAL) AS ToleranciaPeso" : "ToleranciaPeso");
         string text3 = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? "CAST(StockMinimo AS REAL) AS StockMinimo" : "StockMinimo");
         string text4 = BuildSucursalScopeClause("Productos");
@@ -458,7 +465,7 @@ public partial class DatabaseHelper : IDatabaseHelper
         }
         // Without the cast, this filter compares Cantidad as stored. Zero and negative stock both
         // count as out of stock.
-        string sql = $"SELECT Id, SucursalId, NumeroSucursal, Articulo, Marca, CodigoBarra, Categoria, Dato, UnidadMedida,\r\n                                    Talle, Color, VarianteAtributo1Nombre, VarianteAtributo2Nombre, ImagenPath, ImagenUrl, {text}, {text3}, Precio, PrecioUnitario,\r\n                                    PrecioVenta, PrecioVenta2, PrecioVenta3, PrecioVenta4, PrecioVenta5,\r\n                                    VentaPorPeso, {text2}, FechaRegistro,\r\n                                    ProveedorPredeterminadoID, PadreID\r\n                             FROM Productos WHERE Cantidad <= 0{((!string.IsNullOrWhiteSpace(text4)) ? (" AND " + text4) : string.Empty)}";
+        string sql = $"SELECT Id, SucursalId, NumeroSucursal, Articulo, Marca, CodigoBarra, Categoria, Dato, UnidadMedida,\r\n                                    Talle, Color, VarianteAtributo1Nombre, VarianteAtributo2Nombre, ImagenPath, ImagenUrl, {text}, {text3}, Precio, PrecioUnitario,\r\n                                    PrecioVenta, PrecioVenta2, PrecioVenta3, PrecioVenta4, PrecioVenta5,\r\n                                    VentaPorPeso, {text2}, FechaRegistro,\r\n                                    ProveedorPredeterminadoID, PadreID\r\n                             FROM Productos WHERE {qty} <= 0{((!string.IsNullOrWhiteSpace(text4)) ? (" AND " + text4) : string.Empty)}";
         return await QueryReadAsync<Producto>(sql, parameters, cancellationToken, "GetProductosSinStockAsync");
     }
 
