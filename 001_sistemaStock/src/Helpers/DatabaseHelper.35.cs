@@ -62,7 +62,7 @@ namespace sistemaStock.Helpers
                     // done, so two local saves cannot reserve the same branch number.
                     if (seqLock != null) await seqLock.WaitAsync(cancellationToken);
 
-                    await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
+                    await using var transaction = await ReleaseOnFailureAsync(() => connection.BeginTransactionAsync(cancellationToken), seqLock);
                     try
                     {
                         // The callback releases the branch lock right after the product row is
@@ -196,6 +196,19 @@ namespace sistemaStock.Helpers
                     }
                 }
             }, cancellationToken, ProductWriteMySqlCommandTimeoutSeconds, operationName: nameof(SaveProductoAsync));
+        }
+
+        private static async Task<T> ReleaseOnFailureAsync<T>(Func<ValueTask<T>> begin, SemaphoreSlim? seqLock)
+        {
+            try
+            {
+                return await begin();
+            }
+            catch
+            {
+                seqLock?.Release();
+                throw;
+            }
         }
 
         /// <summary>
