@@ -252,8 +252,8 @@ namespace sistemaStock.Helpers
                 shouldSyncImagen = pendingImageRows > 0;
             }
 
-            // Nothing to copy: the URL step is skipped too, even if the URL changed.
-            if (!shouldSyncImagen)
+            // Nothing to copy: no file change and no URL before or after, so the URL step has nothing to do.
+            if (!shouldSyncImagen && normalizedUrlNew is null && normalizedUrlPrev is null)
             {
                 return;
             }
@@ -309,8 +309,8 @@ namespace sistemaStock.Helpers
                         cancellationToken: cancellationToken));
             }
 
-            // Same change test as for the file, now on the URL; it runs only after the file step
-            // has decided to copy.
+            // Same change test as for the file, now on the URL; it runs whether or not the file
+            // step copied anything.
             bool shouldSyncImagenUrl = !string.Equals(normalizedUrlPrev ?? string.Empty, normalizedUrlNew ?? string.Empty, StringComparison.OrdinalIgnoreCase);
 
             if (!shouldSyncImagenUrl && !string.IsNullOrWhiteSpace(normalizedUrlNew))
