@@ -499,7 +499,8 @@ namespace sistemaStock.Helpers
 
         private static bool IsProductoNumeroSucursalDuplicateSqlite(Exception ex)
         {
-            return IsSqliteUniqueConstraint(ex, "uq_Productos_Sucursal_NumeroSucursal");
+            return IsSqliteUniqueConstraint(ex, "uq_Productos_Sucursal_NumeroSucursal")
+                || IsSqliteUniqueConstraint(ex, "Productos.NumeroSucursal");
         }
 
         private static bool IsProveedorNumeroSucursalDuplicateSqlite(Exception ex)
