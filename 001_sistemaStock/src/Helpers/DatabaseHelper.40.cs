@@ -326,8 +326,9 @@ namespace sistemaStock.Helpers
             // and the update then raises an existing seq without lowering it.
             await conn.ExecuteAsync(
                 new CommandDefinition(
-                    @"INSERT OR IGNORE INTO sqlite_sequence(name, seq)
-                  VALUES ('TicketSequence', @Seq);",
+                    @"INSERT INTO sqlite_sequence(name, seq)
+                  SELECT 'TicketSequence', @Seq
+                  WHERE NOT EXISTS (SELECT 1 FROM sqlite_sequence WHERE name = 'TicketSequence');",
                     new { Seq = minUltimoNumero },
                     transaction: tx,
                     cancellationToken: ct));
