@@ -81,7 +81,7 @@ namespace sistemaStock.Helpers
                     @"UPDATE VentaItems vi
                       LEFT JOIN Ventas v ON v.Id = vi.VentaId
                       LEFT JOIN Productos p ON p.Id = vi.ProductoId
-                      SET vi.SucursalId = COALESCE(vi.SucursalId, v.SucursalId, p.SucursalId, 1)
+                      SET vi.SucursalId = COALESCE(CASE WHEN vi.SucursalId > 0 THEN vi.SucursalId END, v.SucursalId, p.SucursalId, 1)
                       WHERE vi.SucursalId IS NULL OR vi.SucursalId <= 0;",
                     cancellationToken: ct));
 
@@ -90,7 +90,7 @@ namespace sistemaStock.Helpers
                     await conn.ExecuteAsync(new CommandDefinition(
                         @"UPDATE NotasAfip n
                           LEFT JOIN Ventas v ON v.Id = n.VentaId
-                          SET n.SucursalId = COALESCE(n.SucursalId, v.SucursalId, 1)
+                          SET n.SucursalId = COALESCE(CASE WHEN n.SucursalId > 0 THEN n.SucursalId END, v.SucursalId, 1)
                           WHERE n.SucursalId IS NULL OR n.SucursalId <= 0;",
                         cancellationToken: ct));
                 }
@@ -103,7 +103,7 @@ namespace sistemaStock.Helpers
                         @"UPDATE MovimientosCuentaCorriente m
                           LEFT JOIN Clientes c ON c.Id = m.ClienteId
                           LEFT JOIN Ventas v ON v.Id = m.ReferenciaId
-                          SET m.SucursalId = COALESCE(m.SucursalId, c.SucursalId, v.SucursalId, 1)
+                          SET m.SucursalId = COALESCE(CASE WHEN m.SucursalId > 0 THEN m.SucursalId END, c.SucursalId, v.SucursalId, 1)
                           WHERE m.SucursalId IS NULL OR m.SucursalId <= 0;",
                         cancellationToken: ct));
                 }
@@ -158,7 +158,7 @@ namespace sistemaStock.Helpers
                 await conn.ExecuteAsync(new CommandDefinition(
                     @"UPDATE VentaItems
                       SET SucursalId = COALESCE(
-                          SucursalId,
+                          CASE WHEN SucursalId > 0 THEN SucursalId END,
                           (SELECT v.SucursalId FROM Ventas v WHERE v.Id = VentaItems.VentaId LIMIT 1),
                           (SELECT p.SucursalId FROM Productos p WHERE p.Id = VentaItems.ProductoId LIMIT 1),
                           1
@@ -171,7 +171,7 @@ namespace sistemaStock.Helpers
                     await conn.ExecuteAsync(new CommandDefinition(
                         @"UPDATE NotasAfip
                           SET SucursalId = COALESCE(
-                              SucursalId,
+                              CASE WHEN SucursalId > 0 THEN SucursalId END,
                               (SELECT v.SucursalId FROM Ventas v WHERE v.Id = NotasAfip.VentaId LIMIT 1),
                               1
                           )
@@ -186,7 +186,7 @@ namespace sistemaStock.Helpers
                     await conn.ExecuteAsync(new CommandDefinition(
                         @"UPDATE MovimientosCuentaCorriente
                           SET SucursalId = COALESCE(
-                              SucursalId,
+                              CASE WHEN SucursalId > 0 THEN SucursalId END,
                               (SELECT c.SucursalId FROM Clientes c WHERE c.Id = MovimientosCuentaCorriente.ClienteId LIMIT 1),
                               (SELECT v.SucursalId FROM Ventas v WHERE v.Id = MovimientosCuentaCorriente.ReferenciaId LIMIT 1),
                               1
