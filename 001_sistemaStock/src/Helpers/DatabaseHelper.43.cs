@@ -194,6 +194,18 @@ namespace sistemaStock.Helpers
                 var normalized = plain.Trim().ToUpperInvariant();
                 if (normalized == code)
                 {
+                    // A local entry whose code already has a used row in the database is not
+                    // accepted.
+                    var usados = await QueryReadAsync<CodigoRecuperacion>(
+                        "SELECT Id, UserId, CodeHash, IsUsed FROM CodigosRecuperacion WHERE UserId = @UserId AND IsUsed = 1",
+                        new { UserId = userId },
+                        ct,
+                        nameof(ConsumirCodigoRecuperacionAsync));
+                    if (usados.Any(r => BCrypt.Net.BCrypt.Verify(code, r.CodeHash)))
+                    {
+                        return null;
+                    }
+
                     // A fresh BCrypt hash is created because the local copy keeps only the plain
                     // text. Verify is used to find the new row because the hash does not match
                     // byte for byte.
@@ -511,7 +523,7 @@ namespace sistemaStock.Helpers
                     new { Tipo = dup.TipoCbte, Pto = dup.PtoVta, Nro = dup.NroCbte },
                     cancellationToken: ct));
 
-                var ids = ventaIds.ToList();
+                var ids = ventaIds.Distinct().ToList();
                 // Every FacturasAfip row except the one with the lowest VentaId in each group is
                 // deleted. The delete goes by VentaId, so it removes all invoice rows of that
                 // sale, including any under other numbers.
