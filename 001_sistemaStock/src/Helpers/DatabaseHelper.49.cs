@@ -245,6 +245,8 @@ namespace sistemaStock.Helpers
             // A pending change of an already verified email can only be confirmed when the new
             // email is supplied.
             if (esCambioEmail && emailAConfirmar == null) return false;
+            // A code for an email not yet verified only confirms the same email it was sent to.
+            if (!esCambioEmail && emailAConfirmar != null && !string.Equals((txt.Email ?? string.Empty).Trim(), emailAConfirmar, StringComparison.OrdinalIgnoreCase)) return false;
             // After five failed attempts every code is rejected, even the correct one, until a new
             // OTP resets the counter.
             if (txt.OtpIntentos >= 5) return false;
