@@ -112,14 +112,14 @@ namespace sistemaStock.Helpers
                     else if (itemsNota != null && itemsNota.Count > 0)
                     {
                         // Each item's tax is taken out of a tax-included Importe as Importe -
-                        // Importe / (1 + AlicuotaIva / MaxProductosBajoCostoInforme). Each item is
+                        // Importe / (1 + AlicuotaIva / 100). Each item is
                         // rounded before summing, so the note total can differ by a few cents from
                         // rounding the sum once. The result is then converted to ARS with the
                         // note's own currency and rate.
                         ivaNota = ToArsMovimiento(
                             fila.MonedaId,
                             fila.MonedaCotizacion,
-                            itemsNota.Sum(i => RoundCaja(i.Importe - (i.Importe / (1m + (i.AlicuotaIva / MaxProductosBajoCostoInforme))))));
+                            itemsNota.Sum(i => RoundCaja(i.Importe - (i.Importe / (1m + (i.AlicuotaIva / 100m))))));
                     }
                 }
 
