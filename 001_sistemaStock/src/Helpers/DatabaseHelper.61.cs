@@ -46,11 +46,12 @@ namespace sistemaStock.Helpers
                 AddSucursalScopeParameter(p, "SucursalId");
                 sql += $" WHERE {sucursalScopeClause}";
             }
-            // With no limit but an offset, LIMIT -1 is emitted because SQLite needs a LIMIT before
+            // With no limit but an offset, LIMIT -1 is emitted (the largest row count on MySQL,
+            // which rejects -1) because SQLite needs a LIMIT before
             // OFFSET and treats -1 as no limit; with limit 20 and offset 40 the query returns rows
             // 41 to 60.
             if (limit.HasValue) { sql += " LIMIT @Limit"; if (offset.HasValue) sql += " OFFSET @Offset"; }
-            else if (offset.HasValue) sql += " LIMIT -1 OFFSET @Offset";
+            else if (offset.HasValue) sql += _engine.Equals("MySQL", StringComparison.OrdinalIgnoreCase) ? " LIMIT 18446744073709551615 OFFSET @Offset" : " LIMIT -1 OFFSET @Offset";
 
             await using var connection = GetConnection();
             await OpenConnectionAsync(connection, cancellationToken);
@@ -109,7 +110,7 @@ namespace sistemaStock.Helpers
                 sql += $" WHERE {sucursalScopeClause}";
             }
             if (limit.HasValue) { sql += " LIMIT @Limit"; if (offset.HasValue) sql += " OFFSET @Offset"; }
-            else if (offset.HasValue) sql += " LIMIT -1 OFFSET @Offset";
+            else if (offset.HasValue) sql += _engine.Equals("MySQL", StringComparison.OrdinalIgnoreCase) ? " LIMIT 18446744073709551615 OFFSET @Offset" : " LIMIT -1 OFFSET @Offset";
 
             await using var connection = GetConnection();
             await OpenConnectionAsync(connection, cancellationToken);
