@@ -100,13 +100,18 @@ namespace sistemaStock.Helpers
 
             // 3) Totales y pagos
             var t1 = GetVentasCabeceraSummaryAsync(conn, ventasCtx, vendedorId, fechaDesde, fechaHasta, CancellationToken.None);
+            await t1;
             var t2 = GetVentasImpuestosReportSummaryAsync(conn, ventasCtx, vendedorId, fechaDesde, fechaHasta, CancellationToken.None);
+            await t2;
             // t3 does not take conn, so it runs on its own connection.
             var t3 = GetMetodosCajaPagoAsync(cajaSesionId, vendedorId, fechaDesde, fechaHasta, CancellationToken.None);
             var t4 = GetVentasCajaReporteItemsAsync(conn, isMySql, ventasCtx, vendedorId, fechaDesde, fechaHasta, CancellationToken.None);
+            await t4;
             Task<NotasCajaResumen>? tNotas = incluirDetalleProductos
                 ? GetNotasCajaResumenAsync(conn, ventasCtx, vendedorId, fechaDesde, fechaHasta, CancellationToken.None)
                 : null;
+            if (tNotas != null)
+                await tNotas;
             Task<List<CajaMovimientoResumen>>? tMov = incluirDetalleProductos
                 ? GetMovimientosCajaResumenAsync(conn, ventasCtx, vendedorId, fechaDesde, fechaHasta, cajaSesionId, CancellationToken.None)
                 : null;
