@@ -398,8 +398,8 @@ namespace sistemaStock.Helpers
                 }
             }
 
-            // El crédito a favor se imputa a los cargos pendientes más recientes.
-            for (var i = pendientes.Count - 1; i >= 0 && creditoSobrante > 0; i--)
+            // El crédito a favor se imputa a los cargos pendientes más antiguos.
+            for (var i = 0; i < pendientes.Count && creditoSobrante > 0; i++)
             {
                 var (fechaCargo, monto) = pendientes[i];
                 if (monto <= 0) continue;
