@@ -539,6 +539,7 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
 
             if (isMySql && connection is MySqlConnection mySql)
             {
+                var columnaNueva = !await MySqlColumnExistsAsync(mySql, "Productos", "UpdatedAtUtc", cancellationToken);
                 await EnsureMySqlColumnAsync(mySql, "Productos", "UpdatedAtUtc", "DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP", cancellationToken);
 
                 await connection.ExecuteAsync(new CommandDefinition(
@@ -549,8 +550,10 @@ new { Nuevo = u.Nuevo, Id = u.Id }, tx, cancellationToken: cancellationToken));
                               THEN UTC_TIMESTAMP()
                           ELSE FechaRegistro
                       END
-                      WHERE UpdatedAtUtc IS NULL
+                      WHERE @ColumnaNueva = 1
+                         OR UpdatedAtUtc IS NULL
                          OR CAST(UpdatedAtUtc AS CHAR) = '0000-00-00 00:00:00';",
+                    new { ColumnaNueva = columnaNueva },
                     cancellationToken: cancellationToken));
                 return;
             }
