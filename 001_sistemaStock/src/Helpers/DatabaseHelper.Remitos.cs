@@ -302,7 +302,7 @@ namespace sistemaStock.Helpers
                             outbox: null,
                             cancellationToken: cancellationToken);
                     }
-                    else if (changes.Count > 0)
+                    else if (changes.Count > 0 && policy.Estado != (int)RemitoEstado.Anulado)
                         await ApplyStockChangesInTransactionAsync(conn, tx, changes, cancellationToken);
                 }
 
