@@ -95,6 +95,24 @@ public sealed class ReportsHistoryTests : IDisposable
     }
 
     [Fact]
+    public async Task ResumenPorMetodoDePago_CuentaCadaVentaDelMetodo()
+    {
+        var db = await OpenAsync();
+        int id = await db.SaveProductoAsync(Producto("Gorra", 20m, 40m, 80m, "Ropa"), false);
+        await VenderAsync(db, "Efectivo", id, "Gorra", 1m, 80m, 40m);
+        await VenderAsync(db, "Efectivo", id, "Gorra", 2m, 80m, 40m);
+        await VenderAsync(db, "Tarjeta", id, "Gorra", 1m, 80m, 40m);
+
+        var hoy = DateTime.Today;
+        var metodos = await db.GetMetodoPagoSummaryAsync(hoy.AddDays(-2), hoy.AddDays(2));
+
+        var efectivo = Assert.Single(metodos, m => m.MetodoPago == "Efectivo");
+        Assert.Equal(2, efectivo.Cantidad);
+        Assert.Equal(240m, efectivo.Total);
+        Assert.Equal(1, Assert.Single(metodos, m => m.MetodoPago == "Tarjeta").Cantidad);
+    }
+
+    [Fact]
     public async Task InformeStock_ValorizaYListaLosProductosBajoCosto()
     {
         var db = await OpenAsync();

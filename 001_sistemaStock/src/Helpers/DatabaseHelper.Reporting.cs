@@ -255,12 +255,13 @@ namespace sistemaStock.Helpers
                     extra: new Dictionary<string, string?> { ["Error"] = ex.Message });
             }
 
-            // Cantidad counts how many times a method name was first seen plus 1 per new key.
-            // Later additions only add to Total.
+            // Cantidad counts one per addition for each method name, starting at 1 per new key.
+            // Later additions also add to Total.
             void Acumular(string nombre, decimal monto)
             {
                 if (dict.TryGetValue(nombre, out var e))
                 {
+                    e.Cantidad++;
                     e.Total += monto;
                 }
                 else
@@ -432,7 +433,7 @@ namespace sistemaStock.Helpers
             const string sqlCabecera = @"
                 SELECT
                     COUNT(*)                                                     AS Count,
-                    COALESCE(SUM(TotalFinalArs + DescuentoArs), 0)               AS TotalBruto,
+                    COALESCE(SUM(TotalFinalArs + COALESCE(DescuentoArs, 0)), 0)  AS TotalBruto,
                     COALESCE(SUM(ABS(DescuentoArs)), 0)                          AS TotalDescuentos,
                     COALESCE(SUM(TotalFinalArs), 0)                              AS TotalNeto,
                     COALESCE(SUM(TotalRecargosArs), 0) AS TotalRecargos
