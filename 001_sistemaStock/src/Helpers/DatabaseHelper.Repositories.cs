@@ -72,7 +72,17 @@ namespace sistemaStock.Helpers
                     {
                         await seqLock.WaitAsync(cancellationToken);
                     }
-                    await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
+                    DbTransaction beganTransaction;
+                    try
+                    {
+                        beganTransaction = await connection.BeginTransactionAsync(cancellationToken);
+                    }
+                    catch
+                    {
+                        seqLock?.Release();
+                        throw;
+                    }
+                    await using var transaction = beganTransaction;
                     try
                     {
                         var nowFunc = isMySql ? "NOW()" : "datetime('now','localtime')";
