@@ -364,11 +364,12 @@ namespace sistemaStock.Helpers
                 return new StockPageLocatorResult();
 
             var normalizedQuery = NormalizeStockPageQuery(query);
+            bool vistaDetallada = normalizedQuery.MostrarDesglose || !VariantModeHelper.AreVariantsEnabled();
             // Without paging, everything sits on page 1. Only the row id to highlight has to be
             // found, and for the detailed view that is the product itself.
             if (normalizedQuery.PageSize <= 0 || normalizedQuery.IncludeAllRows)
             {
-                int? rowId = normalizedQuery.MostrarDesglose
+                int? rowId = vistaDetallada
                     ? productoId
                     : await GetGroupedVisibleRowIdAsync(normalizedQuery, productoId, cancellationToken);
                 return new StockPageLocatorResult
@@ -379,7 +380,7 @@ namespace sistemaStock.Helpers
                 };
             }
 
-            return normalizedQuery.MostrarDesglose
+            return vistaDetallada
                 ? await LocateDetailedStockPageInternalAsync(normalizedQuery, productoId, cancellationToken)
                 : await LocateGroupedStockPageInternalAsync(normalizedQuery, productoId, cancellationToken);
         }
