@@ -214,10 +214,8 @@ namespace sistemaStock.Helpers
                 param.Add("@Anulada", anulada ? 1 : 0);
                 if (almacenId.HasValue)
                 {
-                    // This Replace depends on the exact line breaks (CRLF) and the indentation of
-                    // the SQL literal above. If either changes, AlmacenId is silently left out of
-                    // the column list while still appearing in VALUES.
-                    sql = sql.Replace(")\r\n                    VALUES (@Fecha, @NumeroInterno", ", AlmacenId)\r\n                    VALUES (@Fecha, @NumeroInterno")
+                    // AlmacenId is placed right after PuntoVentaId in both the column list and VALUES.
+                    sql = sql.Replace("PuntoVentaId, Subtotal", "PuntoVentaId, AlmacenId, Subtotal")
                              .Replace("@PuntoVentaId, @Subtotal", "@PuntoVentaId, @AlmacenId, @Subtotal");
                     param.Add("@AlmacenId", almacenId.Value);
                 }
