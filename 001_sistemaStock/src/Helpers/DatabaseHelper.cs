@@ -282,9 +282,9 @@ namespace sistemaStock.Helpers
                 new { ActorId = actor.Id },
                 cancellationToken,
                 "ActorIsAdministradorAsync");
-            // When the actor's row is missing or its Role is NULL, the cached session role decides
-            // instead.
-            return IsAdministradorRole(role ?? actor.Role);
+            // When the actor's row is missing or its Role is NULL, the actor is not treated as an
+            // administrator.
+            return IsAdministradorRole(role);
         }
 
         internal static string BuildCreateAjustesNegocioSql(bool isMySql)
