@@ -350,11 +350,11 @@ namespace sistemaStock.Helpers
                 const string deleteSql = "DELETE FROM NotasAfip WHERE Id = @Id" + "{0}" + ";";
                 // Child rows go first, and the note row itself is deleted last.
                 await connection.ExecuteAsync(
-                    new CommandDefinition("DELETE FROM NotaItems WHERE NotaId = @Id;", noteParams, transaction, cancellationToken: cancellationToken));
+                    new CommandDefinition("DELETE FROM NotaItems WHERE NotaId IN (SELECT Id FROM NotasAfip WHERE Id = @Id" + noteBranchClause + ");", noteParams, transaction, cancellationToken: cancellationToken));
                 await connection.ExecuteAsync(
-                    new CommandDefinition("DELETE FROM NotaComprobantesAsociados WHERE NotaId = @Id;", noteParams, transaction, cancellationToken: cancellationToken));
+                    new CommandDefinition("DELETE FROM NotaComprobantesAsociados WHERE NotaId IN (SELECT Id FROM NotasAfip WHERE Id = @Id" + noteBranchClause + ");", noteParams, transaction, cancellationToken: cancellationToken));
                 await connection.ExecuteAsync(
-                    new CommandDefinition("DELETE FROM NotaPdfSnapshots WHERE NotaId = @Id;", noteParams, transaction, cancellationToken: cancellationToken));
+                    new CommandDefinition("DELETE FROM NotaPdfSnapshots WHERE NotaId IN (SELECT Id FROM NotasAfip WHERE Id = @Id" + noteBranchClause + ");", noteParams, transaction, cancellationToken: cancellationToken));
                 await connection.ExecuteAsync(
                     new CommandDefinition(string.Format(deleteSql, noteBranchClause), noteParams, transaction, cancellationToken: cancellationToken));
 
