@@ -118,7 +118,7 @@ namespace sistemaStock.Helpers
             progress?.Report("Migrando sucursales...");
             // Guarantees a branch with Id 1 exists before the copy. The upsert makes this
             // repeatable, and the copied Sucursales rows can then update it.
-            await InsertDefaultSucursalAsync(destination);
+            await InsertDefaultSucursalAsync(destSqlite);
             await CopyTableAsync(sourceMySql, destination, "sucursales", "Sucursales", progress);
             await CopyTableAsync(sourceMySql, destination, "usuariosucursales", "UsuarioSucursales", progress);
             await CopyTableAsync(sourceMySql, destination, "stockporsucursal", "StockPorSucursal", progress);
