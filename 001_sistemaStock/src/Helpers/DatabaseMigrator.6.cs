@@ -232,16 +232,16 @@ namespace sistemaStock.Helpers
 
             // MySQL and TransactionBoundConnection take the ON DUPLICATE KEY form, SQLite takes ON
             // CONFLICT(Tabla, SucursalId), and any other engine throws before a row is written.
-            // Either form overwrites UltimoNumero with the source value, so a destination counter
-            // can move backwards if the source is lower.
+            // Either form keeps the higher of the destination and source values, so a destination
+            // counter never moves backwards.
             string sql = destination is MySqlConnection or TransactionBoundConnection ? @"
             INSERT INTO CorrelativosSucursal (Tabla, SucursalId, UltimoNumero)
             VALUES (@Tabla, @SucursalId, @UltimoNumero)
-            ON DUPLICATE KEY UPDATE UltimoNumero = VALUES(UltimoNumero);"
+            ON DUPLICATE KEY UPDATE UltimoNumero = GREATEST(UltimoNumero, VALUES(UltimoNumero));"
                 : destination is SQLiteConnection ? @"
             INSERT INTO CorrelativosSucursal (Tabla, SucursalId, UltimoNumero)
             VALUES (@Tabla, @SucursalId, @UltimoNumero)
-            ON CONFLICT(Tabla, SucursalId) DO UPDATE SET UltimoNumero = excluded.UltimoNumero;"
+            ON CONFLICT(Tabla, SucursalId) DO UPDATE SET UltimoNumero = MAX(UltimoNumero, excluded.UltimoNumero);"
                 : throw new NotSupportedException("Motor de base de datos no soportado para CorrelativosSucursal.");
 
             foreach (var row in rows)
