@@ -228,6 +228,7 @@ public static partial class DatabaseMigrator
                     // copied.
                     var stockMinimoExpr = hasStockMinimoOld ? "CAST(StockMinimo AS REAL)" : "NULL";
                     var ivaGestionExpr = hasIvaGestionOld ? "CAST(IvaGestionPorcentaje AS REAL)" : "NULL";
+                    var imagenUrlExpr = cols.Any(c => c.Name.Equals("ImagenUrl", StringComparison.OrdinalIgnoreCase)) ? "ImagenUrl" : "NULL";
                     // Id is copied explicitly so references from other tables keep matching after
                     // the rebuild.
                     await sqlite.ExecuteAsync($@"INSERT INTO Productos (
@@ -249,7 +250,7 @@ public static partial class DatabaseMigrator
                           Talle,
                           Color,
                           ImagenPath,
-                          NULL,
+                          {imagenUrlExpr},
                           CAST(Cantidad AS REAL),
                           {stockMinimoExpr},
                           {ivaGestionExpr},
@@ -320,8 +321,8 @@ public static partial class DatabaseMigrator
                 // example, Importe 100 and Cantidad 3 gives 33.333333. Zero quantity yields NULL
                 // rather than dividing by zero.
                 var unitPriceExpr = colsItems.Any(c => c.Name.Equals("PrecioUnitarioVenta", StringComparison.OrdinalIgnoreCase))
-                    ? "COALESCE(PrecioUnitarioVenta, CASE WHEN Cantidad <> 0 THEN ROUND(Importe / Cantidad, 6) ELSE NULL END)"
-                    : "CASE WHEN Cantidad <> 0 THEN ROUND(Importe / Cantidad, 6) ELSE NULL END";
+                    ? "COALESCE(PrecioUnitarioVenta, CASE WHEN Cantidad <> 0 THEN ROUND(CAST(Importe AS REAL) / Cantidad, 6) ELSE NULL END)"
+                    : "CASE WHEN Cantidad <> 0 THEN ROUND(CAST(Importe AS REAL) / Cantidad, 6) ELSE NULL END";
                 await sqlite.ExecuteAsync($@"INSERT INTO VentaItems
                         (Id, VentaId, ProductoId, Articulo, Cantidad, Importe, ListaPrecioId, PrecioUnitarioVenta,
                          CostoUnitarioAlVender, AlicuotaIvaAplicada, MontoIvaItem, VentaPorPeso, UnidadMedida, Talle, Color)
