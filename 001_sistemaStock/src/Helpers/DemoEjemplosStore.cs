@@ -218,9 +218,12 @@ internal static class DemoEjemplosStore {
         var creados = new List<int>(ejemplos.Count);
         int intentados = 0;
         foreach (DemoEjemploProducto ejemplo in ejemplos) {
-            // Cancellation is checked before each save; products already created stay in creados,
-            // but no ids are remembered for them.
-            cancellationToken.ThrowIfCancellationRequested();
+            // Cancellation is checked before each save; products already created are removed
+            // before the cancellation is raised.
+            if (cancellationToken.IsCancellationRequested) {
+                await QuitarSinRecordarAsync(db, creados);
+                cancellationToken.ThrowIfCancellationRequested();
+            }
             // The reported value is the count before this attempt, so the first report is 0 and
             // the last equals the total minus 1.
             progreso?.Report(intentados++);
@@ -243,6 +246,9 @@ internal static class DemoEjemplosStore {
                 // Later examples are skipped, but the ones already created still go on to be
                 // remembered below.
                 break;
+            } catch (OperationCanceledException) {
+                await QuitarSinRecordarAsync(db, creados);
+                throw;
             }
         }
 
@@ -256,6 +262,9 @@ internal static class DemoEjemplosStore {
             // This overwrites the setting with this run's ids, so ids remembered from an earlier
             // load are no longer listed.
             await GuardarIdsAsync(db, creados, usuario, cancellationToken);
+        } catch (OperationCanceledException) {
+            await QuitarSinRecordarAsync(db, creados);
+            throw;
         } catch (Exception ex) when (ex is not OperationCanceledException) {
             // Productos creados sin recuerdo no se podrían borrar después como ejemplos:
             // se quitan.
