@@ -68,12 +68,12 @@ namespace sistemaStock.Helpers {
                 // GS ! 0x11 turns on double width and double height together. Each character then
                 // takes two columns, yet the text is cut to maxColumns, not half of it.
                 sb.Append("\x1D!\x11");                  // double width AND height
-                sb.Append("\x1BE\x01");                  // emphasized on for extra boldness (thermal text is faint)
+                sb.Append("\u001BE\u0001");              // emphasized on for extra boldness (thermal text is faint)
                 sb.Append(Sanitize(text, maxColumns));
                 sb.Append('\n');
                 // Emphasis and size are switched off after the newline, so the whole doubled line
                 // prints in the enlarged style.
-                sb.Append("\x1BE\0");
+                sb.Append("\u001BE\0");
                 sb.Append("\x1D!\0");                    // back to normal width/height for the rest
             }
 
@@ -89,16 +89,16 @@ namespace sistemaStock.Helpers {
                 int left = totalPad / 2;
                 int right = totalPad - left;
                 sb.Append("\x1D!\x11");                  // doble ancho y alto para el precio
-                sb.Append("\x1BE\x01");                  // negrita, como en EmitDouble
-                sb.Append("\x1DB\x01");                  // reverso (blanco sobre negro)
+                sb.Append("\u001BE\u0001");              // negrita, como en EmitDouble
+                sb.Append("\u001DB\u0001");              // reverso (blanco sobre negro)
                 sb.Append(' ', left);
                 sb.Append(clean);
                 sb.Append(' ', right);
                 // Reverse mode is switched off before the newline, so only the padded band prints
                 // inverted and not the rest of the line.
-                sb.Append("\x1DB\0");
+                sb.Append("\u001DB\0");
                 sb.Append('\n');
-                sb.Append("\x1BE\0");
+                sb.Append("\u001BE\0");
                 sb.Append("\x1D!\0");
             }
 
@@ -145,7 +145,7 @@ namespace sistemaStock.Helpers {
             // Code table 16 is selected so that text after Sanitize maps to the glyphs of the
             // configured code page.
             sb.Append("\x1Bt\x10");                      // character code table 16
-            sb.Append(content.AlineacionIzquierda ? "\x1Ba\x00" : "\x1Ba\x01"); // left / centre
+            sb.Append(content.AlineacionIzquierda ? "\u001Ba\u0000" : "\u001Ba\u0001"); // left / centre
             // Imprime cada bloque del layout en el orden configurado con su estilo propio.
             foreach (var block in content.OrdenBloques) {
                 switch (block) {
