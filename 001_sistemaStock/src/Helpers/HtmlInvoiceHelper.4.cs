@@ -159,11 +159,10 @@ public static partial class HtmlInvoiceHelper
             throw new ArgumentException("Ruta de PDF requerida.", nameof(pathPdf));
         }
 
-        // The copy count passed here is fixed at 1, so the copias parameter has no effect on the
-        // output.
+        // The copias parameter is passed through as the copy count.
         GenerarA4PdfDesdeHtml(
             pathPdf,
-            1,
+            copias,
             copiaEtiqueta => GenerarRemitoA4Html(remito, copiaEtiqueta, vendedorNombre, mostrarVendedor),
             "remito");
     }
