@@ -454,7 +454,7 @@ public static class IncidentReporting
     /// Límites de cada envío vía el correo transaccional (el API): acotan el
     /// intento individual y la fase completa.
     internal static readonly IncidentApiBudget DefaultApiBudget =
-        new(Attempt: TimeSpan.FromSeconds(20), Phase: TimeSpan.FromSeconds(12));
+        new(Attempt: TimeSpan.FromSeconds(12), Phase: TimeSpan.FromSeconds(20));
 
     /// Ejecuta la entrega acotando cada envío vía el API. Si el API —lenta o colgada—
     /// excede <paramref name="budget"/>, aborta y cae a los canales siguientes.
@@ -466,9 +466,9 @@ public static class IncidentReporting
         CancellationToken token, IncidentApiBudget budget)
     {
         using var phase = CancellationTokenSource.CreateLinkedTokenSource(token);
-        // The phase budget (12 s) is shorter than the per-attempt budget (20 s), so in practice
-        // the phase limit applies first. API plus support together get at most about 12 s from
-        // this point.
+        // The per-attempt budget (12 s) is shorter than the phase budget (20 s), so a slow API
+        // send still leaves time for the support route. API plus support together get at most
+        // about 20 s from this point.
         phase.CancelAfter(budget.Phase);
         async Task<bool> Attempt(Func<CancellationToken, Task<bool>> send)
         {
