@@ -27,5 +27,20 @@ namespace sistemaStock.Tests
             Assert.Equal(317.25m, conDescuento.TotalConIva);
             Assert.Equal(conDescuento.TotalConIva, conDescuento.SubtotalNeto + conDescuento.IvaTotal);
         }
+
+        [Fact]
+        public void IvaIncluido_ConUnaDevolucion_ElNetoYElIvaBajanConElTotal()
+        {
+            // Dos unidades vendidas y una devuelta en el mismo comprobante: queda una a 121.
+            var calculo = IvaCalculationHelper.Calcular(new[]
+            {
+                new IvaCalculationHelper.LineaInput(2m, 121m, 21m),
+                new IvaCalculationHelper.LineaInput(-1m, 121m, 21m)
+            }, 0m);
+
+            Assert.Equal(121m, calculo.TotalConIva);
+            Assert.Equal(100m, calculo.SubtotalNeto);
+            Assert.Equal(21m, calculo.IvaTotal);
+        }
     }
 }

@@ -72,8 +72,8 @@ namespace sistemaStock.Helpers
                 var baseBruta = tasa > 0m
                     ? Round2(bruto / (1m + tasa))
                     : bruto;
-                // Negative line amounts (returns) are floored to zero base.
-                if (baseBruta < 0m) baseBruta = 0m;
+                // Negative line amounts (returns) keep a negative base, which lowers the base
+                // that the sale lines of that rate share out.
                 return new LineaInterna(index, cantidad, tasaPct, tasa, bruto, baseBruta);
             }).ToList();
 
@@ -88,7 +88,8 @@ namespace sistemaStock.Helpers
             }
 
             var totalBruto = list.Sum(l => l.Bruto);
-            var sumaBases = list.Sum(l => l.BaseBruta);
+            // A rate whose returns outweigh its sales counts as zero base.
+            var sumaBases = list.GroupBy(l => l.TasaPct).Sum(g => Math.Max(0m, g.Sum(l => l.BaseBruta)));
 
             // With no positive total or base there is nothing to split; discount and recargo are
             // returned as given, unclamped, and not applied.
@@ -100,8 +101,8 @@ namespace sistemaStock.Helpers
                         l.Cantidad,
                         l.TasaPct,
                         l.Bruto,
-                        l.BaseBruta,
-                        l.BaseBruta,
+                        Math.Max(0m, l.BaseBruta),
+                        Math.Max(0m, l.BaseBruta),
                         0m,
                         l.Bruto))
                     .ToList();
@@ -127,7 +128,7 @@ namespace sistemaStock.Helpers
                 .OrderBy(g => g.Key)
                 .Select(g =>
                 {
-                    var base0 = g.Sum(x => x.BaseBruta);
+                    var base0 = Math.Max(0m, g.Sum(x => x.BaseBruta));
                     return new GrupoAlicuota(g.Key, g.First().Tasa, g.ToList(), base0);
                 })
                 .ToList();
