@@ -158,6 +158,7 @@ namespace sistemaStock.Helpers
                 }
 
                 NormalizarEstados(candidato);
+                AsegurarCargado();
 
                 lock (Sync)
                 {
