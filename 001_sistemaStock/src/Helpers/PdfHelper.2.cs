@@ -275,7 +275,7 @@ public static partial class PdfHelper
         var presupuestoBarcodePayload = barcodePayload;
         var presupuestoBarcodeCaption = barcodeCaption;
 
-        // Besides the client, vendor and note lines added below, the 12 extra lines cover the
+        // Besides the client, vendor, note and QR lines added below, the 12 extra lines cover the
         // fixed header, totals and footer.
         int estimatedLines = EstimateLinesForTextBlocks(asociadosClienteLineas, formato)
             + EstimatePagosLineCount(cv)
@@ -287,7 +287,18 @@ public static partial class PdfHelper
         if (!string.IsNullOrWhiteSpace(notaMetadata?.LeyendaPersonalizada))
             estimatedLines += EstimateTextLineCount(notaMetadata!.LeyendaPersonalizada, formato, EstimateCharactersPerLine(formato));
 
-        float heightMm = EstimateHeightMm(formato, itemsList, false, estimatedLines);
+        float qrBlockHeightMm = 0f;
+        if (!string.IsNullOrWhiteSpace(presupuestoBarcodePayload))
+        {
+            var logoPathEstimado = ConfiguracionLocalService.ObtenerLogoPathActual();
+            var conLogo = formato == PdfHelper.TicketFormato.T80 && !string.IsNullOrWhiteSpace(logoPathEstimado);
+            qrBlockHeightMm = (spec.WidthMm - 8) + 1.6f + (conLogo ? 20f : 0f);
+            if (conLogo && !string.IsNullOrWhiteSpace(presupuestoBarcodeCaption))
+                estimatedLines++;
+            estimatedLines++;
+        }
+
+        float heightMm = EstimateHeightMm(formato, itemsList, false, estimatedLines) + qrBlockHeightMm;
         // The page height is the estimate plus the safety margin, raised to at least the format's
         // base height and capped at TicketMaxHeightMm. For example, an estimate of 90 mm plus a 5
         // mm margin under a 120 mm base height still gives a 120 mm page.
