@@ -157,6 +157,43 @@ public class ReportsDocumentosPdfTests
     }
 
     [Fact]
+    public void FacturaB_Ticket80_ConDescuento_ElTotalLoDescuenta()
+    {
+        sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
+        var items = new List<VentaItem>
+        {
+            new() { Articulo = "Yerba", Cantidad = 2m, PrecioVenta = 500m, AlicuotaIva = 21m },
+            new() { Articulo = "Azucar", Cantidad = 1m, PrecioVenta = 300m, AlicuotaIva = 21m }
+        };
+        var datos = DatosVenta.Crear(new Dictionary<string, object>
+        {
+            ["TipoCbte"] = "B",
+            ["MetodoPago"] = "Efectivo",
+            ["TipoDocReceptorAfipCodigo"] = 99,
+            ["CondIvaRecCodigo"] = 5,
+            ["EmisorCuit"] = "20123456786",
+            ["PuntoVentaAfip"] = 3
+        });
+        var afip = new AfipFacturaResponse(true, string.Empty, 43, 74123456789012, new DateTime(2026, 5, 12), "A");
+        var path = Path.Combine(Path.GetTempPath(), $"factura-b-desc-{Guid.NewGuid():N}.pdf");
+        try
+        {
+            PdfHelper.GenerarFiscal(items, afip, datos, 1200m, path, PdfHelper.TicketFormato.T80, PdfHelper.TipoCbte.B,
+                "ARS", 1m, 100m, 0m, fechaEmision: new DateTime(2026, 5, 2, 9, 30, 0));
+
+            // 1300 de líneas menos 100 de descuento.
+            var texto = LeerTexto(path);
+            var total = texto[texto.IndexOf("TOTAL:", StringComparison.Ordinal)..];
+            Assert.Contains(1200m.ToString("0.00"), total);
+            Assert.DoesNotContain(1300m.ToString("0.00"), total);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void QrDeLaFactura_NombraElTipoComoArca()
     {
         var datos = DatosVenta.Crear(new Dictionary<string, object> { ["TipoCbte"] = "C", ["CondIvaRecCodigo"] = 5, ["TipoDocReceptorAfipCodigo"] = 99, ["PuntoVentaAfip"] = 3 });

@@ -672,14 +672,14 @@ namespace sistemaStock.Helpers
                         {
                             // For foreign currencies the amount is prefixed with the currency
                             // symbol. The local total is printed as a bare number.
-                            col.Item().Text($"{"TOTAL:",-20} {SymbolMonedaPdfFonts.agregarSymbol(moneda)}{subtotalConv,16:0.00}")
+                            col.Item().Text($"{"TOTAL:",-20} {SymbolMonedaPdfFonts.agregarSymbol(moneda)}{totalConv,16:0.00}")
                                .FontFamily("Lucida Console")
                                .FontSize(spec.FontPt + 3)
                                .Bold();
                         }
                         else
                         {
-                            col.Item().Text($"{"TOTAL:",-20} {subtotalConv,16:0.00}")
+                            col.Item().Text($"{"TOTAL:",-20} {totalConv,16:0.00}")
                                .FontFamily("Lucida Console")
                                .FontSize(spec.FontPt + 3)
                                .Bold();
@@ -690,7 +690,7 @@ namespace sistemaStock.Helpers
                         {
                             // Only for USD with a positive rate, the amount is converted back to
                             // local currency and shown next to the rate used.
-                            var subtotalPesos = CurrencyHelper.ConvertAmount(subtotalConv, moneda, tasa, 2, toLocalCurrency: true);
+                            var subtotalPesos = CurrencyHelper.ConvertAmount(totalConv, moneda, tasa, 2, toLocalCurrency: true);
 
                             col.Item().Text($"{"RATE:",-20} ${tasa,16:0.00}")
                                .FontFamily("Lucida Console")
