@@ -642,8 +642,10 @@ namespace sistemaStock.Helpers
                         {
                             // Try invariant culture first, then es-AR. With NumberStyles.Any,
                             // "1.234,50" fails invariant parsing and is read as 1234.50 under
-                            // es-AR, but "1,234" parses invariantly as 1234.
-                            if (decimal.TryParse(montoTexto, NumberStyles.Any, CultureInfo.InvariantCulture, out var montoInv))
+                            // es-AR, and text with a comma but no dot, such as "1234,50", goes
+                            // straight to es-AR.
+                            var soloComaDecimal = montoTexto.Contains(',') && !montoTexto.Contains('.');
+                            if (!soloComaDecimal && decimal.TryParse(montoTexto, NumberStyles.Any, CultureInfo.InvariantCulture, out var montoInv))
                             {
                                 monto = montoInv;
                                 tieneMonto = true;
