@@ -642,9 +642,8 @@ namespace sistemaStock.Helpers
                             });
                             col.Item().Row(r =>
                             {
-                                // With prices hidden, the unit price is still printed, but as a
-                                // plain number in base currency with no currency formatting.
-                                r.RelativeItem().Text(TicketTextNormalizer.Normalize($"{FormatearCantidadRemito(it)} x {(remito.MostrarPrecios ? CurrencyFormatter.FormatDisplay(ImporteItemRemitoEnMoneda(it.PrecioUnitario, remito), remito.MonedaId, remito.MonedaSimbolo) : $"{it.PrecioUnitario:N2}")}"));
+                                // With prices hidden, only the quantity is printed.
+                                r.RelativeItem().Text(TicketTextNormalizer.Normalize($"{FormatearCantidadRemito(it)}{(remito.MostrarPrecios ? " x " + CurrencyFormatter.FormatDisplay(ImporteItemRemitoEnMoneda(it.PrecioUnitario, remito), remito.MonedaId, remito.MonedaSimbolo) : string.Empty)}"));
                             });
                             col.Item().Text(TicketTextNormalizer.Normalize("-----"));
                         }
@@ -672,7 +671,7 @@ namespace sistemaStock.Helpers
                         if (remito.MostrarPrecios)
                         {
                             var totalRemitoMostrar = ImporteCabeceraRemitoEnMoneda(remito.TotalFinal, remito);
-                            var desglose = BuildTicketTotalDesglose(remito.Subtotal, remito.IvaTotal, remito.Otros, totalRemitoMostrar, remito.MonedaId, remito.MonedaSimbolo);
+                            var desglose = BuildTicketTotalDesglose(ImporteCabeceraRemitoEnMoneda(remito.Subtotal, remito), ImporteCabeceraRemitoEnMoneda(remito.IvaTotal, remito), ImporteCabeceraRemitoEnMoneda(remito.Otros, remito), totalRemitoMostrar, remito.MonedaId, remito.MonedaSimbolo);
                             col.Item().Text(BuildTicketPocLine(desglose.Desglose));
                             ComposeTicketTotalLabelValue(col, string.Empty, CurrencyFormatter.FormatDisplay(totalRemitoMostrar, remito.MonedaId, remito.MonedaSimbolo), basePt + 2);
                         }
