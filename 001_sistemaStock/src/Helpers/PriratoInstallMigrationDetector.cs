@@ -253,9 +253,10 @@ internal static class PriratoInstallMigrationDetector
     private static void CopyCandidateData(string source, string destination, InstallMigrationReport report)
     {
         Directory.CreateDirectory(destination);
-        // Distinct guards against a name appearing in both lists, which would copy it twice and
+        CopyDatabaseSet(source, destination, report);
+        // Distinct guards against a name appearing twice in the list, which would copy it twice and
         // add two report entries.
-        foreach (var name in DatabaseFileNames.Concat(RootFileNames).Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (var name in RootFileNames.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             CopyFileIfNewer(Path.Combine(source, name), Path.Combine(destination, name), report);
         }
@@ -266,6 +267,49 @@ internal static class PriratoInstallMigrationDetector
         }
 
         CopyUserConfigArtifacts(source, destination, report);
+    }
+
+    private static void CopyDatabaseSet(string source, string destination, InstallMigrationReport report)
+    {
+        // Database files, their journals and the key are taken together from whichever side holds
+        // the newest database file, so a main file never ends up next to another copy's journals.
+        var sourceTime = FindLatestDatabaseTime(source);
+        var destinationTime = FindLatestDatabaseTime(destination);
+        if (!sourceTime.HasValue || (destinationTime.HasValue && sourceTime.Value <= destinationTime.Value))
+        {
+            if (sourceTime.HasValue)
+            {
+                report.Actions.Add($"Conservada base de datos más nueva o igual: {destination}");
+            }
+
+            return;
+        }
+
+        foreach (var name in DatabaseFileNames)
+        {
+            var sourceFile = Path.Combine(source, name);
+            var destinationFile = Path.Combine(destination, name);
+            try
+            {
+                if (File.Exists(sourceFile))
+                {
+                    File.Copy(sourceFile, destinationFile, overwrite: true);
+                    File.SetLastWriteTimeUtc(destinationFile, File.GetLastWriteTimeUtc(sourceFile));
+                    report.Actions.Add($"Copiado: {sourceFile} -> {destinationFile}");
+                }
+                else if ((name.EndsWith("-wal", StringComparison.OrdinalIgnoreCase) || name.EndsWith("-shm", StringComparison.OrdinalIgnoreCase))
+                         && File.Exists(destinationFile)
+                         && File.Exists(Path.Combine(source, name.Substring(0, name.Length - 4))))
+                {
+                    File.Delete(destinationFile);
+                    report.Actions.Add($"Eliminado: {destinationFile}");
+                }
+            }
+            catch (Exception ex)
+            {
+                report.Errors.Add($"No se pudo copiar {sourceFile}: {ex.Message}");
+            }
+        }
     }
 
     private static void CopyUserConfigArtifacts(string source, string destination, InstallMigrationReport report)
