@@ -37,7 +37,7 @@ internal static class PromptLeakageSanitizer
 
         // Credential-looking tokens and pairs like "password=..." count as leakage even when
         // allowStructuredJson is true.
-        if (Regex.IsMatch(lower,
+        if (Regex.IsMatch(normalized,
             @"\b(?:AIza[0-9a-z_-]{20,}|sk-(?:proj-)?[0-9a-z_-]{20,}|eyj[a-z0-9_-]{20,})\b|-----begin\s+(?:rsa|ec|openssh|private)\s+key-----|\b(?:password|contrasena|api[_ -]?key|token|secret)\s*[:=]\s*\S+",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
         {
