@@ -18,9 +18,11 @@ namespace sistemaStock.Helpers
         {
             var now = DateTime.Now;
             // The timestamp down to the second keeps repeated summaries for the same client from
-            // overwriting each other in the temp folder. RazonSocial goes into the file name as it
-            // is.
-            var fileName = $"Resumen_CC_{cliente.RazonSocial}_{now:dd-MM-yyyy_HH.mm.ss}.pdf";
+            // overwriting each other in the temp folder. RazonSocial goes into the file name with
+            // characters not allowed in file names replaced by underscores.
+            var razonSocialArchivo = string.Concat((cliente.RazonSocial ?? string.Empty)
+                .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            var fileName = $"Resumen_CC_{razonSocialArchivo}_{now:dd-MM-yyyy_HH.mm.ss}.pdf";
             var filePath = Path.Combine(Path.GetTempPath(), fileName);
 
             GenerarPdf(cliente, movimientos, filePath, "Resumen de Cuenta Corriente", null, formato);
