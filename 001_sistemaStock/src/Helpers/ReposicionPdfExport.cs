@@ -284,11 +284,14 @@ internal static class ReposicionPdfExport
                     }
 
                     var kpi = fila[columna];
+                    var (_, _, nota) = kpi;
                     celda.Background("#F3F7F9").BorderBottom(2).BorderColor("#117C83").Padding(9).Column(c =>
                     {
                         c.Item().Text(kpi.Etiqueta.ToUpperInvariant()).FontSize(7).SemiBold()
                             .FontColor("#64748B").LetterSpacing(0.3f);
                         c.Item().PaddingTop(4).Text(kpi.Valor).FontSize(13).SemiBold().FontColor("#117C83");
+                        if (!string.IsNullOrWhiteSpace(nota))
+                            c.Item().PaddingTop(2).Text(nota).FontSize(7).FontColor("#64748B");
                     });
                 }
             });
