@@ -29,6 +29,8 @@ namespace sistemaStock.Helpers
             // effect.
             if (d is ScrollViewer viewer && e.NewValue is double offset)
             {
+                viewer.ScrollChanged -= OnScrollChanged;
+                viewer.ScrollChanged += OnScrollChanged;
                 // Clamp the offset between 0 and the ScrollableWidth to avoid errors
                 offset = Math.Max(0.0, Math.Min(offset, viewer.ScrollableWidth));
                 // Skips movements under half a pixel, so a change coming back from the viewer
@@ -37,6 +39,14 @@ namespace sistemaStock.Helpers
                 {
                     viewer.ScrollToHorizontalOffset(offset);
                 }
+            }
+        }
+
+        private static void OnScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (sender is ScrollViewer viewer && ReferenceEquals(e.OriginalSource, viewer) && e.HorizontalChange != 0)
+            {
+                viewer.SetCurrentValue(HorizontalOffsetProperty, viewer.HorizontalOffset);
             }
         }
     }
