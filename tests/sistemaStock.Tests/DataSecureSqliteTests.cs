@@ -43,5 +43,33 @@ namespace sistemaStock.Tests
 
             Assert.Throws<SqliteRecoveryRequiredException>(() => Abrir(9));
         }
+
+        [Fact]
+        public void BaseLocal_CifradaConLaClaveAnterior_SeMigraYAbre()
+        {
+            // La clave anterior era la misma clave en Base64, como texto.
+            var ruta = Path.Combine(_dir, SecureSqliteDatabase.SecureDatabaseFileName);
+            var origen = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
+            {
+                DataSource = new Uri(ruta).AbsoluteUri + "?cipher=sqlcipher&legacy=4&key="
+                    + Uri.EscapeDataString(Convert.ToBase64String(Enumerable.Repeat((byte)7, 32).ToArray())),
+                Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWriteCreate,
+                Cache = Microsoft.Data.Sqlite.SqliteCacheMode.Private
+            }.ToString();
+            using (var conexion = SecureSqliteDatabase.CreateConnection(origen))
+            {
+                conexion.Open();
+                using var comando = conexion.CreateCommand();
+                comando.CommandText = "CREATE TABLE Clientes (Id INTEGER PRIMARY KEY, RazonSocial TEXT); INSERT INTO Clientes (RazonSocial) VALUES ('Almacén Norte');";
+                comando.ExecuteNonQuery();
+            }
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+
+            using var abierta = SecureSqliteDatabase.CreateConnection(Abrir(7));
+            abierta.Open();
+            using var consulta = abierta.CreateCommand();
+            consulta.CommandText = "SELECT RazonSocial FROM Clientes;";
+            Assert.Equal("Almacén Norte", consulta.ExecuteScalar());
+        }
     }
 }

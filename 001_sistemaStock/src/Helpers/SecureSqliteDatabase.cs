@@ -106,9 +106,9 @@ namespace sistemaStock.Helpers
         }
 
         /// <summary>
-        /// Order matters: the existing encrypted file is checked first (cipher integrity,
-        /// integrity_check, then per-table metadata), then the legacy key format is migrated, then
-        /// legacy plain files are handled. Corruption leads to REINDEX, then salvage, then an
+        /// Order matters: the legacy key format is migrated first, then the existing encrypted file
+        /// is checked (cipher integrity, integrity_check, then per-table metadata), then legacy
+        /// plain files are handled. Corruption leads to REINDEX, then salvage, then an
         /// exception; wrong key, IO and disk-full errors throw without touching the file.
         /// </summary>
         public static string EnsureMainDatabase(string dataDirectory, string legacyPlainPath, string legacyEncryptedPath, string keyPath, byte[] key)
@@ -119,6 +119,13 @@ namespace sistemaStock.Helpers
             var securePath = Path.Combine(dataDirectory, SecureDatabaseFileName);
             var password = BuildPassword(key);
             var secureExists = File.Exists(securePath);
+            if (secureExists)
+            {
+                // A file still keyed with the legacy Base64 passphrase is rekeyed before it is
+                // validated with the raw key.
+                MigrateLegacyKdfKeyIfNeeded(securePath, key);
+            }
+
             var validation = secureExists
                 ? ValidateEncryptedDatabaseDetailed(securePath, password)
                 : EncryptedDatabaseValidation.Missing;
@@ -1702,7 +1709,16 @@ namespace sistemaStock.Helpers
                 // The salvaged file replaces the active path only after integrity_check, the
                 // readable schema and data check and the journal switch to DELETE, so no -wal file
                 // has to travel with it.
-                File.Move(salvagePath, securePath, true);
+                try
+                {
+                    File.Move(salvagePath, securePath, true);
+                }
+                catch
+                {
+                    // Puts the original file back on the active path before the failure is reported.
+                    File.Move(corruptPath, securePath);
+                    throw;
+                }
                 TryRemoveDatabaseRuntimeFiles(salvagePath);
 
                 var report = new SalvageReport(
