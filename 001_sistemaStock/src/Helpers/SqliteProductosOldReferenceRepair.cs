@@ -176,6 +176,13 @@ internal static class SqliteProductosOldReferenceRepair
                 transaction: transaction,
                 cancellationToken: cancellationToken));
 
+            // Indexes and triggers follow the table on rename, so their definitions are kept to be
+            // created again on the new VentaItems.
+            var dependentObjectsSql = (await connection.QueryAsync<string>(new CommandDefinition(
+                "SELECT sql FROM sqlite_master WHERE type IN ('index', 'trigger') AND tbl_name = 'VentaItems' AND sql IS NOT NULL ORDER BY CASE type WHEN 'index' THEN 0 ELSE 1 END;",
+                transaction: transaction,
+                cancellationToken: cancellationToken))).ToList();
+
             await connection.ExecuteAsync(new CommandDefinition(
                 "ALTER TABLE VentaItems RENAME TO " + quotedTempTable + ";",
                 transaction: transaction,
@@ -214,6 +221,14 @@ internal static class SqliteProductosOldReferenceRepair
                 "DROP TABLE " + quotedTempTable + ";",
                 transaction: transaction,
                 cancellationToken: cancellationToken));
+
+            foreach (var dependentSql in dependentObjectsSql)
+            {
+                await connection.ExecuteAsync(new CommandDefinition(
+                    dependentSql + ";",
+                    transaction: transaction,
+                    cancellationToken: cancellationToken));
+            }
 
             await transaction.CommitAsync(cancellationToken);
 
