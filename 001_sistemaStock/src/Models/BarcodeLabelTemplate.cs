@@ -258,7 +258,7 @@ namespace sistemaStock.Models
                 // value is 3.
                 if (!Enum.TryParse<BarcodeBlockKind>(pieces[0].Trim(), out var kind)) continue;
                 // On a duplicate kind the first occurrence wins and later ones are ignored.
-                if (!seen.Add(kind)) continue;
+                if (seen.Contains(kind)) continue;
                 // Any nonzero integer counts as visible, so "2" behaves like "1".
                 if (!int.TryParse(pieces[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var visible)) continue;
                 if (!double.TryParse(pieces[2].Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var size))
@@ -270,6 +270,7 @@ namespace sistemaStock.Models
 
                 // Parsed blocks start with the default bold for their kind. The Fmt segment may
                 // override it further down.
+                seen.Add(kind);
                 parsed.Add(new BarcodeLabelBlock(kind, visible != 0, size));
             }
 
