@@ -28,15 +28,15 @@ public static class GeminiModelQuota
         // A null, empty or blank name goes straight to the plan defaults, without a dictionary
         // lookup.
         if (string.IsNullOrWhiteSpace(modelName))
-            return DefaultFor(plan);
+            return Normalize(DefaultFor(plan));
 
-        // Only values found in the table are normalized. For example, Free "gemma-4-31b-it" (15,
+        // Values found in the table are normalized. For example, Free "gemma-4-31b-it" (15,
         // 1500, -1) comes back with TokensPerMinute = long.MaxValue.
         if (_byPlan.TryGetValue(plan, out var quotas) && quotas.TryGetValue(modelName, out var quota))
             return Normalize(quota);
 
         // This covers an unknown model, and also a plan with no entry in _byPlan.
-        return DefaultFor(plan);
+        return Normalize(DefaultFor(plan));
     }
 
     /// <summary>
