@@ -141,10 +141,9 @@ public sealed class InicioDashboard
     public IEnumerable<InicioFila> StockPreview => Stock.Take(5);
     public int StockTotal { get; set; }
     /// <summary>
-    /// Only System.Text.Json ignores this delegate; the neighbouring loaders are ignored by
-    /// Newtonsoft as well.
+    /// Both System.Text.Json and Newtonsoft ignore this delegate, like the neighbouring loaders.
     /// </summary>
-    [JsonIgnore] public Func<CancellationToken, Task<IReadOnlyList<InicioFila>>>? CargarStock { get; set; }
+    [JsonIgnore, Newtonsoft.Json.JsonIgnore] public Func<CancellationToken, Task<IReadOnlyList<InicioFila>>>? CargarStock { get; set; }
     [JsonIgnore, Newtonsoft.Json.JsonIgnore] public Func<InicioDetalleConsulta, CancellationToken, Task<InicioDetallePagina>>? CargarPaginaStock { get; set; }
     [JsonIgnore, Newtonsoft.Json.JsonIgnore] public Func<InicioDetalleConsulta, CancellationToken, Task<InicioDetallePagina>>? CargarPaginaVentasSemana { get; set; }
     public IEnumerable<InicioFila> ProductosPreview => Productos.Take(5);
