@@ -186,9 +186,17 @@ namespace sistemaStock.Services
             catch (ArgumentException)
             {
                 writer.Format = BarcodeFormat.CODE_128;
-                rawResult = writer.Write(code);
+                try
+                {
+                    rawResult = writer.Write(code);
+                }
+                catch (ArgumentException retryEx)
+                {
+                    NotifyEncoderFailure(retryEx);
+                    rawResult = null;
+                }
             }
-            var barcodeImageBytes = CreatePngBytes(rawResult);
+            var barcodeImageBytes = rawResult != null ? CreatePngBytes(rawResult) : TransparentPngBytes;
 
             base64 = Convert.ToBase64String(barcodeImageBytes);
             return CreateBitmapImage(barcodeImageBytes);
