@@ -166,6 +166,8 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
         var hasLocalReservation = local is { Revision: not long.MaxValue, Targets: { Count: > 0 } };
         // Si el mirror ya tiene la reserva, debe coincidir exactamente.
         if (hasLocalReservation && (local!.Owner != owner || local.Revision <= 0 ||
+            local.Revision != receipt.Revision || local.Targets.Count != receipt.Targets.Count ||
+            receipt.Targets.Any(p => !local.Targets.TryGetValue(p.Key, out var q) || q != p.Value) ||
             local.Targets.Any(p => p.Key <= 0 || p.Value < 0)))
             return ReportOnce(cartId, "La reserva local no coincide con la de la nube.", receipt);
         var result = await remoteDb.ReleaseAbandonedCartReservationAsync(
