@@ -169,13 +169,13 @@ namespace sistemaStock.Services
         /// ¿El camino termina subiendo los datos de la instalación local a la Nube?
         /// </summary>
         public static bool UploadsData(CloudSetupPath path) =>
-            path is CloudSetupPath.FirstPcUpload or CloudSetupPath.JoinPcWithLocalData;
+            path is CloudSetupPath.FirstPcUpload;
 
         /// <summary>
         /// ¿El camino entra a una Nube que ya tiene datos cargados?
         /// </summary>
         public static bool JoinsExistingData(CloudSetupPath path) =>
-            path is CloudSetupPath.JoinPc or CloudSetupPath.CloudWithoutUsers;
+            path is CloudSetupPath.JoinPc or CloudSetupPath.JoinPcWithLocalData or CloudSetupPath.CloudWithoutUsers;
 
         /// <summary>
         /// Advertencias de tope del plan. Un tope null o 0 significa plan sin tope: el aviso solo aparece
