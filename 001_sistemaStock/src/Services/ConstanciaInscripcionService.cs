@@ -54,6 +54,7 @@ namespace sistemaStock.Services
         /// </summary>
         private static readonly SemaphoreSlim _ticketLock = new(1, 1);
         private string _activeServiceName = PRIMARY_SERVICE_NAME;
+        private string? _rejectedToken;
 
         public ConstanciaInscripcionService(DbAfipTicketStore ticketStore, IHttpClientFactory httpClientFactory)
         {
@@ -219,7 +220,17 @@ namespace sistemaStock.Services
                 {
                     var faultMessage = TryExtractFaultMessage(responseXml);
                     if (!string.IsNullOrEmpty(faultMessage))
-                        throw new ConstanciaInscripcionException(faultMessage, responseXml);
+                    {
+                        var faultEx = new ConstanciaInscripcionException(faultMessage, responseXml);
+                        if (!reintento && IsTokenExpiredFault(faultEx))
+                        {
+                            InvalidateActiveTicket();
+                            reintento = true;
+                            continue;
+                        }
+
+                        throw faultEx;
+                    }
 
                     throw new ConstanciaInscripcionException($"ARCA devolvió un estado inesperado {(int)response.StatusCode}.", responseXml);
                 }
@@ -374,7 +385,7 @@ namespace sistemaStock.Services
                     });
             }
 
-            if (dbTicket != null && dbTicket.Expiration > threshold)
+            if (dbTicket != null && dbTicket.Expiration > threshold && !string.Equals(dbTicket.Token, _rejectedToken, StringComparison.Ordinal))
             {
                 _ticketCache[serviceName] = dbTicket;
                 return dbTicket;
@@ -704,13 +715,14 @@ namespace sistemaStock.Services
 
         /// <summary>
         /// Files are deleted only when a memory entry was removed, so a ticket that came only from
-        /// the database leaves disk untouched. The database copy is not cleared here; it is still
-        /// skipped if near expiry.
+        /// the database leaves disk untouched. The database copy is not cleared here; it is
+        /// skipped if near expiry or if its token matches the one just rejected.
         /// </summary>
         private void InvalidateActiveTicket()
         {
-            if (_ticketCache.TryRemove(_activeServiceName, out _))
+            if (_ticketCache.TryRemove(_activeServiceName, out var removed))
             {
+                _rejectedToken = removed.Token;
                 foreach (var path in GetCandidateTicketPaths(_activeServiceName))
                 {
                     try
