@@ -23,6 +23,15 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public void VentaDelBnaConComaDecimalSeLeeSinInflar()
+        {
+            var html = "<table class=\"table cotizador\"><tbody><tr><td class=\"tit\">Dolar U.S.A</td>"
+                + "<td class=\"dest\">1020,00</td><td class=\"dest\">1060,50</td><td>15/5/2025</td></tr></tbody></table>";
+
+            Assert.Equal(1060.50m, ExchangeService.ParseVentaBnaHtml(html, new DateTime(2025, 5, 15)));
+        }
+
+        [Fact]
         public void CotizacionSeValidaPorFuenteMonedaYPrecision()
         {
             var brou = new CotizacionCambio { Fuente = "BROU", MonedaOrigen = "USD", MonedaDestino = "UYU", TasaVenta = 40.15m, ConsultadoUtc = DateTime.UtcNow };

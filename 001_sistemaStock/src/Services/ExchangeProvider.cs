@@ -411,9 +411,10 @@ public static class ExchangeService
 
             // Feat qa3-6: BNA también puede publicar comas decimales.
             string venta = valorNodo[1].InnerText.Trim();
-            // The invariant parse is tried first; the flexible parse is only the fallback when it
-            // fails.
-            if (!decimal.TryParse(venta, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal parsedSale)
+            // The decimal-comma parse is tried first, then the invariant parse; the flexible parse
+            // is only the fallback when both fail.
+            if (!ExchangeProviderBrou.TryParseTasa(venta, out decimal parsedSale)
+                && !decimal.TryParse(venta, NumberStyles.Any, CultureInfo.InvariantCulture, out parsedSale)
                 && !NumberParsingHelper.TryParseDecimalFlexible(venta, out parsedSale))
                 throw new InvalidOperationException($"No pude parsear la cotización de venta: {venta}");
 
