@@ -494,8 +494,8 @@ namespace sistemaStock.Services
             };
 
             // Keywords are normalized too, so accented and unaccented spellings match alike; bare
-            // "semana" and "mes" make any mention of them date-like.
-            return keywords.Any(k => normalized.Contains(NormalizePlainText(k)));
+            // "semana" and "mes" make any whole-word mention of them date-like.
+            return keywords.Any(k => Regex.IsMatch(normalized, $@"\b{Regex.Escape(NormalizePlainText(k))}\b"));
         }
 
         private static string NormalizePlainText(string text)
@@ -586,13 +586,23 @@ namespace sistemaStock.Services
                 return (hoy, hoy);
             }
 
-            // "ayer" is tested after "hoy" and before "antes de ayer"/"anteayer", and both of
-            // those contain "ayer", so they resolve to yesterday; a query mentioning both "hoy"
-            // and any date text always returns today only.
+            // "antes de ayer"/"anteayer" are tested before "ayer", since both contain "ayer"; a
+            // query mentioning both "hoy" and any date text always returns today only.
+            if (normalized.Contains("anteayer") || normalized.Contains("antes de ayer"))
+            {
+                DateTime anteayer = hoy.AddDays(-2);
+                return (anteayer, anteayer);
+            }
+
             if (normalized.Contains("ayer"))
             {
                 DateTime ayer = hoy.AddDays(-1);
                 return (ayer, ayer);
+            }
+
+            if (normalized.Contains("este ano") || normalized.Contains("ano actual"))
+            {
+                return (new DateTime(hoy.Year, 1, 1), hoy);
             }
 
             if (normalized.Contains("ano pasado") || normalized.Contains("ultimo ano"))
