@@ -62,6 +62,7 @@ namespace sistemaStock.Services
             if (items == null) return augmented;
 
             var productos = await GetProductosAsync(cancellationToken);
+            bool canSeeGanancias = await CanSeeGananciasAsync();
             foreach (var (articulo, marca, cantidadComprada) in items)
             {
                 // Purchases carry no color or size, so only article and brand guide the match.
@@ -69,9 +70,9 @@ namespace sistemaStock.Services
                 decimal? precioVentaActual = (match != null && match.PrecioVenta > 0)
                     ? Math.Round(match.PrecioVenta, 2, MidpointRounding.AwayFromZero)
                     : null;
-                // Same rule as the sale price: zero or negative cost becomes null, otherwise it is
-                // rounded to two decimals.
-                decimal? precioUnitarioStock = (match != null && match.PrecioUnitario > 0)
+                // Same rule as the sale price: zero or negative cost becomes null, as it does when the
+                // user may not see profits; otherwise it is rounded to two decimals.
+                decimal? precioUnitarioStock = (canSeeGanancias && match != null && match.PrecioUnitario > 0)
                     ? Math.Round(match.PrecioUnitario, 2, MidpointRounding.AwayFromZero)
                     : null;
                 augmented.Add(new
