@@ -20,7 +20,7 @@ namespace sistemaStock.Services
             // The keyword must be followed by whitespace, and the captured chunk runs to the next
             // comma, period or semicolon. So "sin remeras y buzos, solo camperas" yields the chunk
             // "remeras y buzos". The bare word "no" also starts an exclusion.
-            var exclusionPattern = @"(?:sin|excluyendo|excepto|sacando|excluir|quitando|no)\s+([^,.;]+)";
+            var exclusionPattern = @"\b(?:sin|excluyendo|excepto|sacando|excluir|quitando|no)\s+([^,.;]+)";
             var matches = Regex.Matches(consulta, exclusionPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
             
             foreach (Match m in matches)
@@ -429,7 +429,7 @@ namespace sistemaStock.Services
                     var posAfterIntent = consultaLower.Substring(intentTerm).Trim();
                     
                     // Check for a "de/del/en/para" particle followed by the product term, searching from the end of the string.
-                    var particleFinalMatch = Regex.Match(posAfterIntent, @"(?:de|del|en|para|sobre|el|la|los|las)\s+(.+)", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
+                    var particleFinalMatch = Regex.Match(posAfterIntent, @"\b(?:de|del|en|para|sobre|el|la|los|las)\s+(.+)", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
                     if (particleFinalMatch.Success)
                     {
                         termino = particleFinalMatch.Groups[1].Value.Trim();
