@@ -109,9 +109,8 @@ namespace sistemaStock.Services
             if (!productosEncontrados.Any())
                 return GenerarMensajeProductoNoEncontradoMejorado(nombreProducto, new List<string>());
 
-            // Takes the default supplier of the first match that has one, which can be a different
-            // product from the one named in articuloNombre.
-            var proveedorIdEncontrado = productosEncontrados.Select(p => p.ProveedorPredeterminadoID).FirstOrDefault(id => id.HasValue);
+            // Takes the default supplier of the top match, the same product named in articuloNombre.
+            var proveedorIdEncontrado = productosEncontrados.First().ProveedorPredeterminadoID;
             var articuloNombre = productosEncontrados.First().Articulo ?? nombreProducto;
 
             if (!proveedorIdEncontrado.HasValue)
