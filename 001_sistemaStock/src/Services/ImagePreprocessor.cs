@@ -136,7 +136,7 @@ namespace sistemaStock.Services
 
             // Rotar la imagen entera antes de rebanar: un comprobante desalineado
             // se lee mejor sin pérdida por corte mid-line.
-            Mat rotated = source.Clone();
+            using Mat rotated = source.Clone();
             // The deskew is best effort: on any exception the unrotated clone is sliced.
             try
             {
