@@ -496,24 +496,24 @@ namespace sistemaStock.Services
                     UpsertIndicator(new InicioTarjeta
                     {
                         Titulo = "Ventas del mes",
-                        Valor = Money(totalMes, true),
+                        Valor = Money(totalMes, visible),
                         Subtitulo = Comparacion(totalMes, totalAnterior, "mes anterior"),
                         Icono = PackIconKind.Calendar,
                         Destino = InicioDestino.Historial,
                         CargarFilas = monthLoader,
                         CargarPagina = SalesPageLoader(user, visible, month, until),
-                        Detalle = $"{month:dd/MM} al {today:dd/MM}. Comparado con {prevMonth:dd/MM} al {prevEnd:dd/MM}: {Money(totalAnterior, true)}. Neto de notas en {CurrencyFormatter.GetLocalDisplayCode()}."
+                        Detalle = $"{month:dd/MM} al {today:dd/MM}. Comparado con {prevMonth:dd/MM} al {prevEnd:dd/MM}: {Money(totalAnterior, visible)}. Neto de notas en {CurrencyFormatter.GetLocalDisplayCode()}."
                     });
                     UpsertIndicator(new InicioTarjeta
                     {
                         Titulo = "Ticket promedio del mes",
-                        Valor = Money(cant == 0 ? 0 : totalMes / cant, true),
+                        Valor = Money(cant == 0 ? 0 : totalMes / cant, visible),
                         Subtitulo = $"{cant} ventas este mes",
                         Icono = PackIconKind.Ticket,
                         Destino = InicioDestino.Historial,
                         CargarFilas = monthLoader,
                         CargarPagina = SalesPageLoader(user, visible, month, until),
-                        Detalle = $"{Money(totalMes, true)} netos / {cant} ventas · {month:dd/MM} al {today:dd/MM}"
+                        Detalle = $"{Money(totalMes, visible)} netos / {cant} ventas · {month:dd/MM} al {today:dd/MM}"
                     });
                     UpsertTile(new InicioTarjeta
                     {
@@ -545,7 +545,7 @@ namespace sistemaStock.Services
                         // and noteDays range only because that range reaches back at least seven
                         // days.
                         decimal prev = 0; if (i>0) prev = neto[i-1]; else { var p = days.Where(r=>r.Fecha.Date==date.AddDays(-1)); prev = FinancialMetricsHelper.NetSales(p.Sum(r=>r.TotalArs), await NotesForAsync(date.AddDays(-1), date.AddTicks(-1))); }
-                        model.Barras.Add(new InicioBarra{Dia=date.ToString("ddd dd",Ar),Importe=Money(neto[i],true),Alto=(double)(Math.Abs(neto[i])/max)*62,Negativo=neto[i]<0,Descripcion=$"{date:dd/MM/yyyy} · {Cantidad(detail)} ventas\n{Money(neto[i],true)} netos de notas\n{Comparacion(neto[i],prev,"día anterior")}"});
+                        model.Barras.Add(new InicioBarra{Dia=date.ToString("ddd dd",Ar),Importe=Money(neto[i],visible),Alto=(double)(Math.Abs(neto[i])/max)*62,Negativo=neto[i]<0,Descripcion=$"{date:dd/MM/yyyy} · {Cantidad(detail)} ventas\n{Money(neto[i],visible)} netos de notas\n{Comparacion(neto[i],prev,"día anterior")}"});
                     }
                     model.CantidadVentasSemana = Cantidad(semana);
                     model.CargarVentasSemana = SalesLoader(today.AddDays(-6), until);
