@@ -38,6 +38,28 @@ namespace sistemaStock.Tests
         }
 
         [Fact]
+        public void FacturaConfirmadaNoBorraElRegistroConUnaEntradaDaniada()
+        {
+            var carpeta = Directory.CreateTempSubdirectory("facturas-");
+            try
+            {
+                var ruta = Path.Combine(carpeta.FullName, "facturas-compra-confirmadas.json");
+                File.WriteAllText(ruta, "[{\"Proveedor\":\"Distribuidora Sur\",\"Numero\":\"0001-00001234\",\"ConfirmadaEn\":\"2026-11-30T10:00:00\"}," +
+                    "{\"Proveedor\":\"Lacteos del Sur\",\"Numero\":\"0002-00000077\",\"ConfirmadaEn\":\"ayer\"}]");
+                var registro = new InvoiceDuplicateRegistry(ruta);
+
+                registro.Record("Almacen Norte", "0003-00000001", null);
+
+                Assert.NotNull(registro.Find("Distribuidora Sur", "1-1234", null));
+                Assert.NotNull(registro.Find("Almacen Norte", "0003-00000001", null));
+            }
+            finally
+            {
+                carpeta.Delete(true);
+            }
+        }
+
+        [Fact]
         public void TotalQueNoConciliaSeAvisa()
         {
             var factura = GeminiInvoiceParser.ParseJson(RespuestaModelo);

@@ -45,7 +45,15 @@ internal sealed class InvoiceDuplicateRegistry
     {
         lock (_gate)
         {
-            List<InvoiceRegistryEntry> entries = Load();
+            List<InvoiceRegistryEntry> entries;
+            try
+            {
+                entries = Load();
+            }
+            catch
+            {
+                return null;
+            }
             string supplierKey = NormalizeSupplier(proveedor);
             string numberKey = NormalizeNumber(numero);
             // Supplier plus number is checked first and needs both parts; the hash is the
@@ -148,15 +156,16 @@ internal sealed class InvoiceDuplicateRegistry
         {
             if (!File.Exists(_path))
                 return new List<InvoiceRegistryEntry>();
-            // A missing, empty or unreadable file counts as an empty registry. The next Record
-            // then rewrites the file with just the new entry.
-            return JsonConvert.DeserializeObject<List<InvoiceRegistryEntry>>(File.ReadAllText(_path))
+            // A missing or empty file counts as an empty registry and malformed entries are
+            // skipped; a file that cannot be read is reported to the caller.
+            return JsonConvert.DeserializeObject<List<InvoiceRegistryEntry>>(File.ReadAllText(_path),
+                       new JsonSerializerSettings { Error = (_, e) => e.ErrorContext.Handled = true })
                 ?? new List<InvoiceRegistryEntry>();
         }
         catch (Exception ex)
         {
             AppLog.Advertencia("Facturas", "RegistroDuplicados", "Registro de facturas ilegible, se ignora: " + ex.GetType().Name);
-            return new List<InvoiceRegistryEntry>();
+            throw;
         }
     }
 
