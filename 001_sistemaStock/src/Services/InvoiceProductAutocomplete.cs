@@ -306,7 +306,7 @@ public static class InvoiceProductAutocomplete
             var bytes = await ImageHttp.GetByteArrayAsync(url, token);
             return await ProductImageStore.SaveAsync(bytes, fileName, token);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
             // Cancellation is rethrown so the caller can mark the batch canceled, not count a
             // failure.
