@@ -1501,7 +1501,7 @@ namespace sistemaStock.Services
 
             // With ensureSuccess false, the body of an error response is still returned, and
             // callers treat it as a page with no match.
-            return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            return await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);
         }
 
         private async Task<ResultadoMarket> BuscarEnCotoAsync(string ean, CancellationToken token)
