@@ -111,7 +111,15 @@ internal sealed class MySqlSetupDownloader
                         // conexión quedó muerta. Se reanuda con Range.
                         attemptError = new IOException(
                             $"La descarga quedó detenida {_stallTimeout.TotalSeconds:0}s sin avance.", ex);
+                    } catch (OperationCanceledException ex) when (!ct.IsCancellationRequested) {
+                        // La lectura quedó detenida más de _stallTimeout: se reanuda con Range.
+                        attemptError = new IOException(
+                            $"La descarga quedó detenida {_stallTimeout.TotalSeconds:0}s sin avance.", ex);
                     } catch (StatusException ex) {
+                        attemptError = ex;
+                    } catch (Exception ex) when (
+                        ex is IOException or UnauthorizedAccessException or HttpRequestException) {
+                        // Corte de red o fallo de escritura: se reintenta reanudando.
                         attemptError = ex;
                     }
 
