@@ -388,6 +388,12 @@ namespace sistemaStock.Services
                         return RejectPreparedAttempt(existing, "Ya existe un intento Point con otros datos para ese identificador.");
                     }
 
+                    // Un intento ya enviado no se reenvía: su estado se sigue con ResumeAsync.
+                    if (existing.Phase != PointCheckoutPhase.Prepared)
+                    {
+                        return existing;
+                    }
+
                     return await SubmitPreparedAsync(existing, ct).ConfigureAwait(false);
                 }
 
@@ -809,6 +815,18 @@ namespace sistemaStock.Services
             }
             catch (Exception ex) when (ex is PointBackendException or ObjectDisposedException)
             {
+                if (ex is PointBackendException refusal && IsRefusalBeforeOrder(refusal))
+                {
+                    LogOrderFailure(attempt, ex, "RECHAZADO");
+                    return await SaveAsync(attempt with
+                    {
+                        Phase = PointCheckoutPhase.Rejected,
+                        StatusDetail = RefusalDetailPrefix + refusal.Code,
+                        LastError = ex.Message,
+                        UpdatedUtc = Now()
+                    }, ct).ConfigureAwait(false);
+                }
+
                 LogOrderFailure(attempt, ex, "INCIERTO");
                 return await SaveAsync(attempt with
                 {
