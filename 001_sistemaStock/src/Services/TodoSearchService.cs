@@ -93,7 +93,8 @@ namespace sistemaStock.Services
                     return null;
 
                 // description is preferred over name. A record with neither is rejected.
-                var name = (string?)match["description"] ?? (string?)match["name"] ?? string.Empty;
+                var description = (string?)match["description"];
+                var name = !string.IsNullOrWhiteSpace(description) ? description : (string?)match["name"] ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(name))
                     return null;
 
