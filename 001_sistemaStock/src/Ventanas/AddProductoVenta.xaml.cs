@@ -1152,6 +1152,8 @@ public int FiltroTipoSeleccionadoIndex { get; set; }
 
                     cmbUnidadPeso.Visibility = Visibility.Visible;
                     SeleccionarUnidadPorDefecto();
+                    if (_pesoDesdeBalanza && !string.IsNullOrWhiteSpace(txtCantidad.Text))
+                        cmbUnidadPeso.SelectedIndex = 1; // kg
                 }
                 else
                 {
