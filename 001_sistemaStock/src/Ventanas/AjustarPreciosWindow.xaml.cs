@@ -1024,9 +1024,18 @@ namespace sistemaStock.Ventanas
                         new { pv = grupo.Key, Ids = ids }, trx);
                 }
 
-                // Reflejar en el modelo en memoria dentro de la transacción: si algo falla, la
-                // excepción propaga y la ventana no queda en un estado a medias sin aviso.
-                foreach (var item in items)
+            }
+
+            // The ids are gathered and the sync is queued only after the commit, so a rolled-back
+            // adjustment is never queued.
+            trx.Commit();
+
+            // Reflejar en el modelo en memoria recién después del commit: si algo falla antes, la
+            // excepción propaga y la memoria queda igual que la base.
+            foreach (var kvp in batchPorLista)
+            {
+                int listaId = kvp.Key;
+                foreach (var item in kvp.Value)
                 {
                     var prod = item.Producto;
                     var nuevoPrecioVenta = item.PrecioCalculado;
@@ -1035,10 +1044,6 @@ namespace sistemaStock.Ventanas
                     alActualizarEnMemoria?.Invoke(prod, listaId, nuevoPrecioVenta);
                 }
             }
-
-            // The ids are gathered and the sync is queued only after the commit, so a rolled-back
-            // adjustment is never queued.
-            trx.Commit();
             var idsActualizados = batchPorLista.Values
                 .SelectMany(items => items.Select(i => i.Producto.Id))
                 .Distinct()
