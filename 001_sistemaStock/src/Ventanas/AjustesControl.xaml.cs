@@ -22,6 +22,7 @@ public partial class AjustesControl : UserControl
     private bool _variantSuggestionsRefreshInProgress;
     private bool _loadingThemeChoice;
     private bool _updatingSettingsNavigation;
+    private bool _abrirAsistenteNubeAlCargar;
     private double _settingsTabHeadersRequiredWidth;
     private PointIntegrationControl? _pointIntegraciones;
     private MpQrIntegrationControl? _mpQrIntegraciones;
@@ -758,6 +759,12 @@ public partial class AjustesControl : UserControl
 
     private void AbrirAsistenteNube()
     {
+        // Before Loaded the tab content cannot be built yet, so the request is kept for Loaded.
+        if (!IsLoaded)
+        {
+            _abrirAsistenteNubeAlCargar = true;
+            return;
+        }
         EnsureSelectedTabContent();
         // The wizard needs the database settings control. If its content is of another type,
         // nothing opens.
@@ -900,6 +907,11 @@ public partial class AjustesControl : UserControl
         // Content is only created once the control is loaded. This call builds the selected tab,
         // because selection changes made before Loaded were skipped.
         EnsureSelectedTabContent();
+        if (_abrirAsistenteNubeAlCargar)
+        {
+            _abrirAsistenteNubeAlCargar = false;
+            AbrirAsistenteNube();
+        }
         UpdateSettingsSearch();
         SyncThemeChoice();
         // The option list is rebuilt after the visibility pass, so the compact selector only
