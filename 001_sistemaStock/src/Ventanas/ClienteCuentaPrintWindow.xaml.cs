@@ -309,7 +309,8 @@ public partial class ClienteCuentaPrintWindow : Window
                 var now = DateTime.Now;
                 // The timestamp in the file name keeps repeated runs for the same customer from
                 // overwriting each other's temporary files.
-                var baseFileName = $"Cuenta_CC_{_cliente.RazonSocial}_{now:dd-MM-yyyy_HH.mm.ss}.pdf";
+                var safeRazonSocial = string.Join("_", (_cliente.RazonSocial ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
+                var baseFileName = $"Cuenta_CC_{safeRazonSocial}_{now:dd-MM-yyyy_HH.mm.ss}.pdf";
                 var path = Path.Combine(Path.GetTempPath(), baseFileName);
                 ReciboCuentaCorrientePdfHelper.GenerarPdf(_cliente, selected, path, documentTitle, documentNote, selectedFormat, productosPorVenta, ajustesPorVenta);
                 return path;
