@@ -425,6 +425,7 @@ namespace sistemaStock.Ventanas
             _constanciaCts?.Cancel();
             _constanciaCts?.Dispose();
             _constanciaCts = new CancellationTokenSource();
+            var cts = _constanciaCts;
 
             try
             {
@@ -466,12 +467,16 @@ namespace sistemaStock.Ventanas
             }
             finally
             {
-                Mouse.OverrideCursor = null;
-                BuscandoConstancia = false;
-                // The finally block disposes and clears the token source whichever way the search
-                // ended, and it also resets the cursor and the BuscandoConstancia flag.
-                _constanciaCts?.Dispose();
-                _constanciaCts = null;
+                // The finally block disposes this search's token source whichever way the search
+                // ended. It clears the field and resets the cursor and the BuscandoConstancia flag
+                // only when no newer search has replaced it.
+                if (ReferenceEquals(_constanciaCts, cts))
+                {
+                    Mouse.OverrideCursor = null;
+                    BuscandoConstancia = false;
+                    _constanciaCts = null;
+                }
+                cts.Dispose();
             }
         }
 
