@@ -409,10 +409,11 @@ namespace sistemaStock.Ventanas
                     using var stream = client.GetStream();
                     var buffer = new byte[128];
                     var readBytes = await stream.ReadAsync(buffer, token).ConfigureAwait(false);
-                    var firstByte = readBytes > 0 ? buffer[0] : 0;
-                    // Only a first byte equal to this value lets the probe go on to the name
-                    // check; any other reply, or an empty read, drops this address.
-                    var isMySqlPrirato = firstByte == 0x4A;
+                    var firstByte = readBytes > 4 ? buffer[4] : 0;
+                    // Only a protocol version byte (after the 4-byte packet header) equal to this
+                    // value lets the probe go on to the name check; any other reply, or a short
+                    // read, drops this address.
+                    var isMySqlPrirato = firstByte == 0x0A;
 
                     if (!isMySqlPrirato)
                         return;
