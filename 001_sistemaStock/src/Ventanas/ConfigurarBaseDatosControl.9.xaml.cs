@@ -69,11 +69,8 @@ namespace sistemaStock.Ventanas
 
             var caPath = CloudSecretsConfig.GetDbSslCa();
             var hasCa = !string.IsNullOrWhiteSpace(caPath) && File.Exists(caPath);
-            // VerifyCA and VerifyFull need a CA file that exists on disk; without one they drop to
-            // Required, which still encrypts but skips certificate checks.
-            if ((sslMode == MySqlSslMode.VerifyCA || sslMode == MySqlSslMode.VerifyFull) && !hasCa)
-                sslMode = MySqlSslMode.Required;
-
+            // VerifyCA and VerifyFull are kept without a CA file; the server certificate is then
+            // checked against the system's trusted roots.
             builder.SslMode = sslMode;
             if (builder.SslMode != MySqlSslMode.None)
             {
