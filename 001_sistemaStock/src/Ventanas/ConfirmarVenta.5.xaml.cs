@@ -542,7 +542,8 @@ namespace sistemaStock.Ventanas
             // OperationCanceledException.
             _constanciaCts?.Cancel();
             _constanciaCts?.Dispose();
-            _constanciaCts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            _constanciaCts = cts;
 
             try
             {
@@ -588,10 +589,13 @@ namespace sistemaStock.Ventanas
             }
             finally
             {
-                Mouse.OverrideCursor = null;
-                BuscandoConstancia = false;
-                _constanciaCts?.Dispose();
-                _constanciaCts = null;
+                if (ReferenceEquals(_constanciaCts, cts))
+                {
+                    Mouse.OverrideCursor = null;
+                    BuscandoConstancia = false;
+                    _constanciaCts = null;
+                }
+                cts.Dispose();
             }
         }
 
