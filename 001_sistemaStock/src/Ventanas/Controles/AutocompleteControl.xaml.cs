@@ -388,7 +388,11 @@ namespace sistemaStock.Ventanas.Controles
                 return;
             }
 
-            if (ItemsSource == null) return;
+            if (ItemsSource == null)
+            {
+                ListBoxResults.ItemsSource = null;
+                return;
+            }
 
             // Filtering uses the display text, so it matches what is shown rather than the value
             // path; e.g. "ana" matches "Mariana".
