@@ -87,12 +87,19 @@ namespace sistemaStock.Ventanas.Controles
         private static bool IsInsideMainButton(AutocompleteControl control, DependencyObject source)
         {
             // Walks the visual tree upward; an element that is not a Visual or Visual3D, such as a
-            // text run, makes GetParent throw.
-            for (var current = source; current != null; current = VisualTreeHelper.GetParent(current))
+            // text run, is walked through its logical parent instead.
+            for (var current = source; current != null; current = GetParentSafe(current))
             {
                 if (current == control.MainButton) return true;
             }
             return false;
+        }
+
+        private static DependencyObject GetParentSafe(DependencyObject current)
+        {
+            if (current is Visual || current is System.Windows.Media.Media3D.Visual3D)
+                return VisualTreeHelper.GetParent(current);
+            return LogicalTreeHelper.GetParent(current);
         }
 
         private static bool IsInsidePopup(AutocompleteControl control, DependencyObject source)
@@ -100,7 +107,7 @@ namespace sistemaStock.Ventanas.Controles
             // Compares against the popup's content, since the popup itself is not in the clicked
             // element's visual parent chain.
             if (control.PopupResults.Child == null) return false;
-            for (var current = source; current != null; current = VisualTreeHelper.GetParent(current))
+            for (var current = source; current != null; current = GetParentSafe(current))
             {
                 if (current == control.PopupResults.Child) return true;
             }
