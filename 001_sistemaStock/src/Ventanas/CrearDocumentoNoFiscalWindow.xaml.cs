@@ -46,6 +46,7 @@ public partial class CrearDocumentoNoFiscalWindow : Window, INotifyPropertyChang
     private bool _pendingWorkAreaUpdate;
     private bool _applyingWorkArea;
     private readonly RemitoDatosIniciales? _remitoInicial;
+    private bool _remitoInicialAplicado;
     private int _indiceTabSeleccionado;
     private bool _identificarClienteRemito = true;
     private Cliente? _clienteRemitoSeleccionado;
@@ -726,11 +727,12 @@ public partial class CrearDocumentoNoFiscalWindow : Window, INotifyPropertyChang
     /// </summary>
     private void AplicarRemitoInicial()
     {
-        if (_remitoInicial is not { } inicial)
+        if (_remitoInicial is not { } inicial || _remitoInicialAplicado)
         {
             return;
         }
 
+        _remitoInicialAplicado = true;
         DomicilioEntrega = inicial.DomicilioEntrega ?? string.Empty;
         // A missing initial delivery date becomes today's date at midnight, while a fresh form
         // defaults to the current time.
@@ -863,13 +865,13 @@ public partial class CrearDocumentoNoFiscalWindow : Window, INotifyPropertyChang
     {
         solicitud = null;
 
-        // The client requirement is only met when client identification is on; the order of fields
+        // The client requirement applies only when client identification is on; the order of fields
         // in PrimerFaltante decides which single problem is reported first.
         var estado = new EstadoFormularioRemito(
             FormatoSeleccionado is not null,
             CopiasValidas,
             BultosValidos,
-            IdentificarClienteRemito && ClienteRemitoSeleccionadoValido,
+            !IdentificarClienteRemito || ClienteRemitoSeleccionadoValido,
             DomicilioEntrega,
             EnviarPorEmail,
             EmailDestinatario,
@@ -901,10 +903,10 @@ public partial class CrearDocumentoNoFiscalWindow : Window, INotifyPropertyChang
             return false;
         }
 
-        // Validation guarantees a client is selected here. The placeholder has Id -1, so it yields
-        // an unidentified client.
-        var clienteActual = ClienteRemitoSeleccionado!;
-        var identificarCliente = clienteActual.Id > 0;
+        // Without client identification or a selection the placeholder is used. The placeholder
+        // has Id -1, so it yields an unidentified client.
+        var clienteActual = ClienteRemitoSeleccionado ?? _clienteManualPlaceholder;
+        var identificarCliente = IdentificarClienteRemito && clienteActual.Id > 0;
         // Remembered so a later reselection of a client can restore this address when email
         // sending is on.
         _emailDestinatarioGuardado = clienteActual.Email;
