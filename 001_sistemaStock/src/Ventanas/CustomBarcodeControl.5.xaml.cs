@@ -315,16 +315,22 @@ namespace sistemaStock.Ventanas
                 var toSelect = await MatchingProductRowsAsync(
                     variants,
                     activeListIds);
-                // The set is built over the item instances, so membership is by reference. Rows
-                // newly built from the database are never in it and are therefore kept off-page.
-                var pageIdentities = new HashSet<BarcodeItemVM>(Items);
+                // Page rows are looked up by identity, so a row rebuilt from the database marks
+                // the visible row instead of being kept off-page as a copy.
+                var pageIdentities = Items
+                    .GroupBy(i => i.CacheIdentity)
+                    .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
                 _suppressPreviewRefresh = true;
                 try
                 {
                     foreach (var item in toSelect)
                     {
-                        if (!pageIdentities.Contains(item))
-                            KeepOffPage(item);
+                        if (pageIdentities.TryGetValue(item.CacheIdentity, out var pageItem))
+                        {
+                            pageItem.IsSelected = true;
+                            continue;
+                        }
+                        KeepOffPage(item);
                         item.IsSelected = true;
                     }
                 }
