@@ -62,7 +62,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            await ReloadProductItemsAsync("Apertura");
+            await ReloadProductItemsSafeAsync("Apertura");
         }
 
         /// <summary>
