@@ -223,11 +223,9 @@ namespace sistemaStock.Ventanas
                 decimal? nuevoLimite = null;
                 if (!string.IsNullOrWhiteSpace(input))
                 {
-                    // The value is parsed with the current thread culture, but the prompt's
-                    // prefilled value is formatted with CurrencyFormatter.LocalCulture. When those
-                    // cultures differ, the prefilled text can fail to parse or be read
-                    // differently.
-                    if (decimal.TryParse(input, out decimal val)) nuevoLimite = val;
+                    // The value is parsed with CurrencyFormatter.LocalCulture, the same culture
+                    // used to format the prompt's prefilled value.
+                    if (decimal.TryParse(input, System.Globalization.NumberStyles.Number, CurrencyFormatter.LocalCulture, out decimal val)) nuevoLimite = val;
                     else
                     {
                         CustomMessageBox.Show("El valor ingresado no es un número válido.");
@@ -381,7 +379,7 @@ namespace sistemaStock.Ventanas
                 var saldoReferencia = movimientos.Count > 0 ? movimientos[0].SaldoHistorico : SaldoActual;
                 var pdfPath = System.IO.Path.Combine(
                     System.IO.Path.GetTempPath(),
-                    $"Cuenta_CC_{cliente.RazonSocial}_{DateTime.Now:dd-MM-yyyy_HH.mm.ss}.pdf");
+                    $"Cuenta_CC_{string.Join("_", (cliente.RazonSocial ?? string.Empty).Split(System.IO.Path.GetInvalidFileNameChars()))}_{DateTime.Now:dd-MM-yyyy_HH.mm.ss}.pdf");
 
                 // PDF generation runs off the UI thread so the window stays responsive.
                 await Task.Run(() =>
