@@ -106,9 +106,9 @@ namespace sistemaStock.Ventanas
 
                 if (converted > 0)
                 {
-                    // The equivalent is always formatted as UYU, whatever the local culture used
-                    // elsewhere.
-                    lines.Add($"Equivalente local: {CurrencyFormatter.Format(converted, "UYU")}");
+                    // The equivalent is formatted in the local culture, like the conversion rate
+                    // above.
+                    lines.Add($"Equivalente local: {converted.ToCurrencyClean(CurrencyFormatter.LocalCulture)}");
                 }
             }
 
