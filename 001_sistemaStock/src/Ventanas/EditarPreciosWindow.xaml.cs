@@ -126,9 +126,23 @@ namespace sistemaStock.Ventanas
             // ListaPrecioSeleccionadaId while they are being built.
             Loaded += async (_, __) =>
             {
-                await CargarListasPreciosAsync();
-                await CargarAsync();
-                _view.View?.Refresh();
+                try
+                {
+                    await CargarListasPreciosAsync();
+                    await CargarAsync();
+                    _view.View?.Refresh();
+                }
+                catch (Exception ex)
+                {
+                    CustomMessageBox.Show(
+                        "No se pudieron cargar los productos:\n" + ex.Message,
+                        "Error",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
+                    AppLog.Error("Stock", "EditarPrecio", "Error al cargar productos.", ex, resultado: "FALLA", extra: new Dictionary<string,string?>{
+                        ["CodigoBarra"] = _ean
+                    });
+                }
             };
         }
 
