@@ -116,9 +116,9 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Subtracts the requested quantity from stock and reports what was actually reserved,
-        /// which may be less than asked. Products sold by weight outside clothing mode, and
-        /// products with no size or colour, are taken directly from their own row. All other
-        /// products are spread first-in-first-out across matching variants.
+        /// which may be less than asked. Products with no size or colour, unless sold by weight
+        /// outside clothing mode, are taken directly from their own row. All other products are
+        /// spread first-in-first-out across matching variants.
         /// </summary>
         private async Task<ReservaStockResultado> ReservarStockParaNuevoItemAsync(Producto producto, decimal cantidadSolicitada)
         {
@@ -131,9 +131,9 @@ namespace sistemaStock.Ventanas
                 return ReservaStockResultado.Fallo("La cantidad seleccionada debe ser mayor a cero.");
             }
 
-            // Weight products in non-clothing mode always use the direct path, even when they
-            // carry a size or colour. The variant path applies only when the product is not of
-            // that kind and has a size or colour.
+            // Weight products in non-clothing mode always use the variant path, where the weight
+            // tolerance applies, even without a size or colour. The direct path applies only when
+            // the product is not of that kind and has no size or colour.
             if (!(producto.VentaPorPeso && !Settings.Default.ModoIndumentaria) && !EsVarianteParaFifo(producto))
             {
                 try
@@ -256,7 +256,9 @@ namespace sistemaStock.Ventanas
                 decimal tolerancia = ObtenerToleranciaEfectiva(producto);
                 if (tolerancia > 0m)
                 {
-                    decimal capacidadAdicional = PesoHelper.AjustarAPeso(Math.Max(0m, tolerancia + (ultimaVariante.Cantidad)));
+                    int ultimaVarianteId = ultimaVariante.Id;
+                    decimal yaReservado = reservas.Where(r => r.ProductoId == ultimaVarianteId).Sum(r => r.Cantidad);
+                    decimal capacidadAdicional = PesoHelper.AjustarAPeso(Math.Max(0m, tolerancia + (ultimaVariante.Cantidad - yaReservado)));
                     decimal faltanteAbsorbible = PesoHelper.AjustarAPeso(Math.Min(capacidadAdicional, restante));
                     if (faltanteAbsorbible > 0m)
                     {
