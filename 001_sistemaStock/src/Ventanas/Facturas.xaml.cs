@@ -167,9 +167,9 @@ namespace sistemaStock.Ventanas
             // Clearing the selection in the finally below raises SelectionChanged again with no
             // selected item; this guard turns that second call into a no-op.
             if ((sender as System.Windows.Controls.ComboBox)?.SelectedItem is not System.Windows.Controls.ComboBoxItem cbi) return;
-            // The combo lives inside a row, but the invoice comes from the grid's selected row,
-            // not from the row whose combo was used.
-            if (dgFacturas.SelectedItem is not FacturaAfipVm vm) return;
+            // The combo lives inside a row, so the invoice comes from the DataContext of the row
+            // whose combo was used, not from the grid's selected row.
+            if ((sender as FrameworkElement)?.DataContext is not FacturaAfipVm vm) return;
 
             var tamaño = (string)cbi.Tag; // "58","80","A4"
             try
