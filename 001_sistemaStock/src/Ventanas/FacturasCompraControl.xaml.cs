@@ -599,7 +599,9 @@ namespace sistemaStock.Ventanas
             finally
             {
                 _loadingData = false;
-                _cts = null;
+                // A load still running keeps its token source; only a cancelled one is dropped.
+                if (_cts != null && _cts.IsCancellationRequested)
+                    _cts = null;
                 // Selection and visibility are re-synced with null arguments after every load.
                 DgFacturas_SelectionChanged(null, null);
             }
