@@ -359,7 +359,7 @@ namespace sistemaStock.Ventanas
             }
             
             // Evitar múltiples requests simultáneos
-            if (!BtnGenerarTexto.IsEnabled)
+            if (_isGenerating || !BtnGenerarTexto.IsEnabled)
             {
                 AddSystemBubble("Aguantá un cachito, sigo procesando la consulta anterior.");
                 return;
@@ -1199,7 +1199,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            if (!BtnGenerarTexto.IsEnabled)
+            if (_isGenerating || !BtnGenerarTexto.IsEnabled)
             {
                 AddSystemBubble("Aguantá un cachito, sigo procesando la consulta anterior.");
                 return;
@@ -1236,7 +1236,7 @@ namespace sistemaStock.Ventanas
                 return;
             }
 
-            if (!BtnGenerarTexto.IsEnabled)
+            if (_isGenerating || !BtnGenerarTexto.IsEnabled)
             {
                 AddSystemBubble("Aguantá un cachito, sigo procesando la consulta anterior.");
                 return;
@@ -1294,12 +1294,12 @@ namespace sistemaStock.Ventanas
                 var options = new List<ClarificationOption>();
                 foreach (var element in doc.RootElement.EnumerateArray())
                 {
-                    // A non-string property value makes GetString throw InvalidOperationException.
-                    // That exception is not caught here and reaches the outer request handler.
-                    var articulo = element.TryGetProperty("articulo", out var articuloProp) ? articuloProp.GetString() ?? string.Empty : string.Empty;
-                    var marca = element.TryGetProperty("marca", out var marcaProp) ? marcaProp.GetString() ?? string.Empty : string.Empty;
-                    var color = element.TryGetProperty("color", out var colorProp) ? colorProp.GetString() ?? string.Empty : string.Empty;
-                    var talle = element.TryGetProperty("talle", out var talleProp) ? talleProp.GetString() ?? string.Empty : string.Empty;
+                    // Numeric values are read as their raw text; other non-string values count as
+                    // empty.
+                    var articulo = ReadOptionField(element, "articulo");
+                    var marca = ReadOptionField(element, "marca");
+                    var color = ReadOptionField(element, "color");
+                    var talle = ReadOptionField(element, "talle");
 
                     // articulo must always pass the check, even when empty. The other fields are
                     // checked only when non-blank. Limits are 160 characters for articulo and
@@ -1357,6 +1357,19 @@ namespace sistemaStock.Ventanas
             {
                 return null;
             }
+        }
+
+        private static string ReadOptionField(JsonElement element, string name)
+        {
+            if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(name, out var prop))
+                return string.Empty;
+
+            return prop.ValueKind switch
+            {
+                JsonValueKind.String => prop.GetString() ?? string.Empty,
+                JsonValueKind.Number => prop.GetRawText(),
+                _ => string.Empty
+            };
         }
 
         /// <summary>
@@ -2586,6 +2599,7 @@ namespace sistemaStock.Ventanas
             // Invalidating first makes any in-flight response discard itself instead of landing in
             // the cleared chat.
             InvalidateCurrentRequest();
+            SetGeneratingUiState(false);
             TxtPrompt.Clear();
             ClearMessages();
             _lastGeminiResponse = null;
