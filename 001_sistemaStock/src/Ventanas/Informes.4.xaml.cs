@@ -464,9 +464,16 @@ namespace sistemaStock.Ventanas
             var filtros = ReposicionPdfExport.ConstruirFiltros(
                 reporte, plan, DescripcionFiltroReposicion(), DescripcionOrdenBajoStock(), proveedor,
                 VariantModeHelper.AreVariantsEnabled());
-            // Unlike the Excel path, PDF errors are not caught here.
-            ReposicionPdfExport.Generar(path, plan, filtros, ReposicionPdfExport.ConstruirKpis(plan), DateTime.Now, vertical);
-            OfferOpenFile(path);
+            // As in the Excel path, PDF errors are caught here and shown to the user.
+            try
+            {
+                ReposicionPdfExport.Generar(path, plan, filtros, ReposicionPdfExport.ConstruirKpis(plan), DateTime.Now, vertical);
+                OfferOpenFile(path);
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show("Error al exportar a PDF: " + ex.Message, "Error de Exportación", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private string DescripcionFiltroReposicion()
