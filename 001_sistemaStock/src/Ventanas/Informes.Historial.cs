@@ -774,10 +774,10 @@ namespace sistemaStock.Ventanas
                 return 0;
             }
 
-            // Packs point of sale and number into one sortable key by shifting the left part five
-            // decimal places. Example: "0001-00000123" gives 1 * 100000 + 123 = 100123. If the
-            // right part reaches 100000 or more, it overlaps the next point of sale's range.
-            return (a * 100000L) + b;
+            // Packs point of sale and number into one sortable key by shifting the left part eight
+            // decimal places. Example: "0001-00000123" gives 1 * 100000000 + 123 = 100000123. A
+            // right part of up to eight digits stays within its point of sale's range.
+            return (a * 100000000L) + b;
         }
 
         /// <summary>
