@@ -32,9 +32,10 @@ public partial class InicioDetalleWindow : Window
     {
         if (_pageLoader is null || _initialPageStarted) return;
         _initialPageStarted = true;
-        await LoadPageAsync(new InicioDetalleConsulta(
+        _appliedPageQuery = new InicioDetalleConsulta(
             "", "Todos", null, false, 50,
-            _pageDates ? From.SelectedDate : null, _pageDates ? To.SelectedDate : null));
+            _pageDates ? From.SelectedDate : null, _pageDates ? To.SelectedDate : null);
+        await LoadPageAsync(_appliedPageQuery);
     }
 
     private async Task LoadPageAsync(InicioDetalleConsulta query, int delay = 0)
@@ -165,7 +166,7 @@ public partial class InicioDetalleWindow : Window
     public bool SolicitaModulo { get; private set; }
     public InicioCajaSesion? SesionSolicitada { get; private set; }
     /// <summary>
-    /// Matches the query LoadFirstPage sends without dates. Paging and refresh derive from this
+    /// LoadFirstPage replaces this with the query it sends, period included. Paging and refresh derive from this
     /// value until a load succeeds.
     /// </summary>
     private InicioDetalleConsulta _appliedPageQuery = new("", "Todos", null, false, 50, null, null);
