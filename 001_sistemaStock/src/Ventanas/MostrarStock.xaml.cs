@@ -405,7 +405,7 @@ public partial class VerStock : UserControl
 
             // A 0.5 tolerance avoids setting the height again for sub-pixel differences, which
             // would start new layout passes.
-            if (Math.Abs(this.stockPageContent.Height - targetHeight) > 0.5)
+            if (double.IsNaN(this.stockPageContent.Height) || Math.Abs(this.stockPageContent.Height - targetHeight) > 0.5)
                 this.stockPageContent.Height = targetHeight;
         }
         finally
