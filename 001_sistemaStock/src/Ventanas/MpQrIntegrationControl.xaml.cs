@@ -26,7 +26,7 @@ namespace sistemaStock.Ventanas
     public partial class MpQrIntegrationControl : UserControl
     {
         // Se cancela al cerrar el control: nada de pintar sobre una ventana que ya no está.
-        private readonly CancellationTokenSource _vidaCts = new();
+        private CancellationTokenSource _vidaCts = new();
         private MpQrLocalConfig _config = new();
         private readonly DispatcherTimer _debounce;
         private readonly DispatcherTimer _debounceCalle;
@@ -121,9 +121,13 @@ namespace sistemaStock.Ventanas
                 _debounceCalle.Stop();
                 await BuscarCallesAsync();
             };
-            Loaded += async (_, _) => await RefrescarAsync();
-            // _vidaCts is never recreated. After the first unload, any operation linked to it
-            // starts already cancelled, including a refresh on a later Loaded.
+            Loaded += async (_, _) =>
+            {
+                if (_vidaCts.IsCancellationRequested) _vidaCts = new CancellationTokenSource();
+                await RefrescarAsync();
+            };
+            // _vidaCts is cancelled on unload and recreated on the next Loaded, so operations
+            // started after loading again are not cancelled from the start.
             Unloaded += (_, _) => { _debounce.Stop(); _debounceCalle.Stop(); _localidadCts?.Cancel(); _callesCts?.Cancel(); _direccionCts?.Cancel(); _vidaCts.Cancel(); };
         }
 
