@@ -397,6 +397,15 @@ internal partial class MySqlLanWizardWindow : Window
             // is not rebuilt.
             return;
         }
+        catch (System.Exception ex)
+        {
+            AppLog.Advertencia("AsistenteRed", "Buscar", "No se pudo revisar la red.",
+                resultado: "FALLA", extra: new Dictionary<string, string>
+                {
+                    ["ExceptionType"] = ex.GetType().Name,
+                });
+            _foundServers = System.Array.Empty<LanServer>();
+        }
         finally
         {
             PanelClientChecking.Visibility = Visibility.Collapsed;
