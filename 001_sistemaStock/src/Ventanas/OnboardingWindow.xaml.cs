@@ -739,6 +739,11 @@ namespace sistemaStock.Ventanas
                 MostrarEstadoEmail("");
                 AppLog.Info("Onboarding", "EmailRecuperacionVerificado", "Email de recuperación verificado desde el onboarding.", "OK");
             }
+            catch (Exception ex)
+            {
+                AppLog.Error("Onboarding", "ConfirmarOtpEmail", "No se pudo verificar el código del email de recuperación.", ex);
+                MostrarEstadoEmail("Ocurrió un error al verificar el código. Intentá de nuevo más tarde.");
+            }
             finally
             {
                 BtnConfirmarCodigo.IsEnabled = true;
