@@ -25,7 +25,7 @@ namespace sistemaStock.Ventanas
         private const string PasosParaModoIntegrado =
             "Desde una PC, ingresá a Mercado Pago web: Lectores Point → tu lector → Vincular punto de venta.";
 
-        private readonly CancellationTokenSource _vidaCts = new CancellationTokenSource();
+        private CancellationTokenSource _vidaCts = new CancellationTokenSource();
         // Espera la autorización de MP en segundo plano (el usuario autoriza en el navegador y el
         // control se actualiza solo). Solo puede haber una a la vez; nunca impide cerrar el control
         // (el token cancelado la corta).
@@ -61,6 +61,8 @@ namespace sistemaStock.Ventanas
             InitializeComponent();
             Loaded += async (_, __) =>
             {
+                if (_vidaCts.IsCancellationRequested)
+                    _vidaCts = new CancellationTokenSource();
                 EngancharVentana();
                 await RefrescarAsync();
             };
