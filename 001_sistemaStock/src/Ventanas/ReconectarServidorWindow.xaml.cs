@@ -870,9 +870,11 @@ namespace sistemaStock.Ventanas
                     ConnectionIdleTimeout = 10,
                     AutoEnlist = false
                 };
-                // Red local privada → SslMode=None; la nube pública conserva el modo por defecto.
+                // Red local privada → SslMode=None; la nube pública exige TLS (Required, como la conexión a la Nube).
                 if (!string.IsNullOrWhiteSpace(_dbGuardada) && NetworkHostHelper.IsLocalNetworkHost(host))
                     builder.SslMode = MySqlSslMode.None;
+                else if (!NetworkHostHelper.IsLocalNetworkHost(host))
+                    builder.SslMode = MySqlSslMode.Required;
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var connection = new MySqlConnection(builder.ConnectionString);
                 connection.OpenAsync(cts.Token).GetAwaiter().GetResult();
