@@ -240,6 +240,12 @@ namespace sistemaStock.Ventanas
                 if (await CrearNuevoAdministradorAsync())
                     DialogWindowHelper.CerrarConResultado(this, true);
             }
+            catch (Exception ex)
+            {
+                AppLog.Error("Recuperacion", "RecuperarPorEmailVerificar",
+                    "No se pudo verificar el codigo o crear el administrador.", ex, "FALLA");
+                MostrarEstado("No se pudo completar la recuperación. Revisá la conexión e intentá de nuevo.");
+            }
             finally
             {
                 btnVerificar.IsEnabled = true;
