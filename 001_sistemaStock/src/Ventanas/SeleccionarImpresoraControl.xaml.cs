@@ -30,6 +30,7 @@ namespace sistemaStock.Ventanas
         private string _lastPrinterLoadWarning;
         private bool _settingsSubscribed;
         private int _printerLoadVersion;
+        private bool _retryingPrinterLoad;
 
         public SeleccionarImpresoraControl()
         {
@@ -123,7 +124,7 @@ namespace sistemaStock.Ventanas
                 if (discovery.IsRpcUnavailable || discovery.IsTransient)
                 {
                     AppLog.Advertencia("Impresora", "CargarImpresoras", discovery.UserMessage ?? "No se pudieron consultar las impresoras.", "WARN", extra: warningData);
-                    if (discovery.IsTransient)
+                    if (discovery.IsTransient && !_retryingPrinterLoad)
                     {
                         // Only transient failures are retried. An unavailable RPC service is
                         // logged as a warning but gets no automatic retry.
@@ -252,7 +253,15 @@ namespace sistemaStock.Ventanas
                 {
                     return;
                 }
-                await LoadPrintersAsync();
+                _retryingPrinterLoad = true;
+                try
+                {
+                    await LoadPrintersAsync();
+                }
+                finally
+                {
+                    _retryingPrinterLoad = false;
+                }
                 // Retrying stops once any printer is listed, or when the last load produced no
                 // warning message.
                 if (cmb.Items.Count > 0 || string.IsNullOrWhiteSpace(_lastPrinterLoadWarning))
