@@ -35,6 +35,27 @@ public class StockListadoYProductoTests
     }
 
     [Fact]
+    public async Task EdicionEnLaGrilla_CodigoDeUnaVarianteAjena_EsDuplicadoAunqueElProductoNoTengaPadre()
+    {
+        var dir = Directory.CreateTempSubdirectory("stock-db-").FullName;
+        try
+        {
+            var db = new DatabaseHelper($"Data Source={Path.Combine(dir, "stock.db")}", "SQLite");
+            await db.EnsureDatabaseSetupAsync();
+            await db.ExecuteAsync("INSERT INTO Productos (Id, Articulo, CodigoBarra, PadreID, Cantidad) VALUES (1, 'Remera', NULL, NULL, 0), (2, 'Remera talle M', '7790000000024', 1, 5), (3, 'Gorra', '7790000000031', NULL, 4)");
+
+            // La gorra no tiene padre: el código de la variante de la remera ya está usado.
+            var gorra = new Producto { Id = 3, Articulo = "Gorra", CodigoBarra = "7790000000031" };
+            Assert.Equal("Remera talle M", await StockInlineEditRules.FindDuplicateArticuloAsync(db, gorra, "7790000000024", CancellationToken.None));
+        }
+        finally
+        {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+
+    [Fact]
     public void CodigoEscaneado_CoincideConElGuardadoConOtrosCerosALaIzquierda()
     {
         Assert.True(BarcodeLookupHelper.CoincideConCeros("00013", "13"));

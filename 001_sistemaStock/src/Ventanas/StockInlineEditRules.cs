@@ -36,7 +36,7 @@ namespace sistemaStock.Ventanas
                 "SELECT Articulo FROM Productos\r\n" +
                 "                                 WHERE CodigoBarra IN @Codes AND Id <> @Id\r\n" +
                 "                                   AND Id <> COALESCE(@PadreId, 0)\r\n" +
-                "                                   AND NOT (PadreID IS NOT NULL AND (PadreID = @Id OR PadreID = @PadreId))\r\n" +
+                "                                   AND NOT (PadreID IS NOT NULL AND (PadreID = @Id OR (@PadreId IS NOT NULL AND PadreID = @PadreId)))\r\n" +
                 "                                 LIMIT 1",
                 new { Codes = candidates.ToList(), Id = producto.Id, PadreId = producto.PadreID },
                 cancellationToken,
