@@ -151,11 +151,15 @@ namespace sistemaStock.Ventanas
             }
 
             Producto? ultimo = null;
+            // Stock of the last variant before this call; AgregarProductoAsync may overwrite its
+            // Cantidad with the stock left after the reservation.
+            decimal stockUltimo = 0m;
             bool precioNoDisponible = false;
 
             foreach (var varProd in variantesFiltradas)
             {
                 ultimo = varProd;
+                stockUltimo = varProd.Cantidad;
                 if (varProd.Cantidad <= 0) continue;
 
                 // A variant with no price in the requested list is skipped rather than aborting,
@@ -196,7 +200,8 @@ namespace sistemaStock.Ventanas
                 // Tolerance lets stock go below zero by up to the tolerance amount. With 0.5 left
                 // on the last variant and a tolerance of 0.3, up to 0.8 can be taken; if stock is
                 // already -0.5 with tolerance 0.3, the Max clamps the limit to 0.
-                var maxTolerancia = PesoHelper.AjustarAPeso(Math.Max(0, tolerancia + ultimo.Cantidad));
+                var stockRestanteUltimo = stockUltimo + cambios.Where(c => c.ProductoId == ultimo.Id).Sum(c => c.Delta);
+                var maxTolerancia = PesoHelper.AjustarAPeso(Math.Max(0, tolerancia + stockRestanteUltimo));
                 var tomar = PesoHelper.AjustarAPeso(Math.Min(maxTolerancia, restante));
 
                 if (tomar > 0)
@@ -220,7 +225,7 @@ namespace sistemaStock.Ventanas
 
             // The price message only appears when nothing was added at all; a partial add falls
             // through to the shortage message instead.
-            if (itemsAgregados.Count == 0 && precioNoDisponible && mostrarMensaje)
+            if (itemsAgregados.Count == 0 && itemTolerancia is null && precioNoDisponible && mostrarMensaje)
             {
                 var listaNombre = ObtenerNombreListaPrecio(listaIdSolicitada);
                 Msg($"El producto '{nombreProducto}' no tiene precio para {listaNombre}.", "Precio no disponible", MessageBoxImage.Warning, false);
