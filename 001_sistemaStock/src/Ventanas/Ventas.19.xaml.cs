@@ -295,14 +295,12 @@ namespace sistemaStock.Ventanas
                     // El carrito debe conservar la moneda/cotización de creación:
                     // convertirlo antes de cargar los items produce un undercharge silencioso
                     // cuando el presupuesto se restaura después de cambiar el dólar.
-                    SaleCurrency = string.IsNullOrWhiteSpace(cabecera.MonedaId)
-                        ? (BusinessRegion.IsUruguay ? "UYU" : "ARS")
-                        : cabecera.MonedaId.Trim();
+                    decimal tasaHistorica;
                     try
                     {
                         // If the historical rate cannot be resolved, the load stops before any
                         // item is added.
-                        SaleRate = SaleAmountsHelper.HistoricalRate(
+                        tasaHistorica = SaleAmountsHelper.HistoricalRate(
                             cabecera.MonedaId, cabecera.MonedaCotizacion, 0m);
                     }
                     catch (InvalidOperationException ex)
@@ -310,6 +308,10 @@ namespace sistemaStock.Ventanas
                         Msg(ex.Message, "Cotización histórica", MessageBoxImage.Warning);
                         return false;
                     }
+                    SaleCurrency = string.IsNullOrWhiteSpace(cabecera.MonedaId)
+                        ? (BusinessRegion.IsUruguay ? "UYU" : "ARS")
+                        : cabecera.MonedaId.Trim();
+                    SaleRate = tasaHistorica;
                     OnPropertyChanged(nameof(SaleCurrency));
                     OnPropertyChanged(nameof(SaleRate));
                 }
