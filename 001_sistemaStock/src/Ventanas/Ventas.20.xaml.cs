@@ -351,8 +351,14 @@ namespace sistemaStock.Ventanas
                 }
 
                 var key = venta.MetodoPago.Trim();
-                // A later sales row with the same key replaces the earlier one instead of adding
-                // to it.
+                // A later sales row with the same key is added onto the earlier one.
+                if (totalesPorMetodo.TryGetValue(key, out var existente))
+                {
+                    existente.Total += venta.Total;
+                    existente.Cantidad += venta.Cantidad;
+                    continue;
+                }
+
                 totalesPorMetodo[key] = new MetodoPagoTotal
                 {
                     MetodoPago = key,
@@ -407,6 +413,12 @@ namespace sistemaStock.Ventanas
                 // Unlike the payment method merge, blank currencies are not skipped;
                 // NormalizarMoneda decides their key.
                 var key = NormalizarMoneda(venta.Moneda);
+                if (totalesPorMoneda.TryGetValue(key, out var existente))
+                {
+                    existente.Total += venta.Total;
+                    continue;
+                }
+
                 totalesPorMoneda[key] = new MonedaTotal
                 {
                     Moneda = key,
