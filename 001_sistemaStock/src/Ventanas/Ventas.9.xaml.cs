@@ -789,7 +789,7 @@ namespace sistemaStock.Ventanas
             }
             // Auto-repeat is ignored so that holding a function key does not run its action again.
             if (e.IsRepeat) return;
-            if (await TryProcesarAtajoFuncionAsync(e.Key))
+            if (await TryProcesarAtajoFuncionAsync(e.Key == Key.System ? e.SystemKey : e.Key))
             {
                 e.Handled = true;
                 return;
@@ -815,7 +815,14 @@ namespace sistemaStock.Ventanas
                 if (!string.IsNullOrWhiteSpace(codigo))
                 {
                     e.Handled = true;
-                    await ProcesarEntradaEscaneoAsync(codigo);
+                    try
+                    {
+                        await ProcesarEntradaEscaneoAsync(codigo);
+                    }
+                    catch (Exception ex)
+                    {
+                        Msg("Error al procesar código de barras: " + ex.Message, "Ventas", MessageBoxImage.Information);
+                    }
                 }
                 return;
             }
