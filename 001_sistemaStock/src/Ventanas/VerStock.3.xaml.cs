@@ -762,9 +762,9 @@ namespace sistemaStock.Ventanas
                     return;
 
                 sel = confirmedSel;
-                // Remote image keys are gathered before deleting, while the product data still
-                // holds them.
-                var remoteKeys = CollectRemoteImageKeys(sel);
+                // Products whose database delete succeeds are tracked so only their remote images
+                // are removed.
+                var eliminados = new List<Producto>();
 
                 foreach (var p in sel)
                 {
@@ -778,6 +778,7 @@ namespace sistemaStock.Ventanas
                         else
                             await db.DeleteProductoAsync(p.Id);
                         eliminadosOk++;
+                        eliminados.Add(p);
                     }
                     catch (Exception ex)
                     {
@@ -790,8 +791,9 @@ namespace sistemaStock.Ventanas
                     }
                 }
 
-                // Remote images are removed after the database loop, for every product in the
-                // list, including those whose delete failed.
+                // Remote images are removed after the database loop, only for products whose
+                // delete succeeded.
+                var remoteKeys = CollectRemoteImageKeys(eliminados);
                 await TryDeleteRemoteImagesAsync(remoteKeys);
                 Msg($"{eliminadosOk} producto(s) eliminado(s).{(errores > 0 ? $"\n{errores} producto(s) no se pudieron eliminar." : "")}");
                 AppLog.Info("Stock", "EliminarProductos", "Eliminacion finalizada.", "OK", extra: BuildDeleteLogExtra(sel, "BotonEliminar", eliminadosOk, errores));
