@@ -550,9 +550,10 @@ namespace sistemaStock.Ventanas
                     if (shouldCommitCurrentEdit)
                     {
                         // The cell is committed before the row, matching the grid's two-level edit
-                        // transaction.
+                        // transaction. The row is left open while an inline save is running.
                         grid.CommitEdit(DataGridEditingUnit.Cell, true);
-                        grid.CommitEdit(DataGridEditingUnit.Row, true);
+                        if (!_inlineEditInProgress)
+                            grid.CommitEdit(DataGridEditingUnit.Row, true);
                     }
 
                     await WaitForInlineEditToFinishAsync();
