@@ -316,8 +316,7 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Maps a VAT percentage to its tax-authority rate code, with a 0.01 tolerance. For
-        /// example, 21 → 5, 10.5 → 4, 27 → 6, 5 → 8, 2.5 → 9. Any unmatched rate returns 0, the
-        /// same code as 0%.
+        /// example, 21 → 5, 10.5 → 4, 27 → 6, 5 → 8, 2.5 → 9, 0 → 3. Any unmatched rate returns 0.
         /// </summary>
         private static int MapearAlicuotaPorcentajeACodigoAfip(decimal alicuotaPct)
         {
@@ -326,7 +325,7 @@ namespace sistemaStock.Ventanas
             if (Math.Abs(alicuotaPct - 27m) < 0.01m) return 6;
             if (Math.Abs(alicuotaPct - 5m) < 0.01m) return 8;
             if (Math.Abs(alicuotaPct - 2.5m) < 0.01m) return 9;
-            if (Math.Abs(alicuotaPct - 0m) < 0.01m) return 0;
+            if (Math.Abs(alicuotaPct - 0m) < 0.01m) return 3;
             return 0;
         }
 
