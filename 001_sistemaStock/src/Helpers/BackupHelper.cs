@@ -2064,7 +2064,7 @@ namespace sistemaStock.Helpers
                     continue;
                 }
 
-                if (normalized.StartsWith($"Config{Path.DirectorySeparatorChar}"))
+                if (normalized.StartsWith($"Config{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase))
                 {
                     userConfigRestored = WriteSanitizedUserConfig(entry);
                 }
