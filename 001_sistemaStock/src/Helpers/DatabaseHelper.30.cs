@@ -496,8 +496,8 @@ namespace sistemaStock.Helpers
             else if (offset.HasValue)
             {
                 // An offset with no limit needs a LIMIT clause. SQLite reads a negative LIMIT as
-                // no upper bound.
-                query += " LIMIT -1 OFFSET @Offset";
+                // no upper bound; MySQL rejects it and gets its largest row count instead.
+                query += _engine.Equals("MySQL", StringComparison.OrdinalIgnoreCase) ? " LIMIT 18446744073709551615 OFFSET @Offset" : " LIMIT -1 OFFSET @Offset";
             }
 
             // Both parameters are always added, even when the query does not use them.
