@@ -107,7 +107,7 @@ namespace sistemaStock.Helpers
                 @"
                 SELECT
                     COUNT(*)                                                     AS Count,
-                    COALESCE(SUM(TotalFinalArs + DescuentoArs), 0)               AS TotalBruto,
+                    COALESCE(SUM(TotalFinalArs + COALESCE(DescuentoArs, 0)), 0)  AS TotalBruto,
                     COALESCE(SUM(ABS(DescuentoArs)), 0)                          AS TotalDescuentos,
                     COALESCE(SUM(TotalFinalArs), 0)                              AS TotalNeto,
                     COALESCE(SUM(TotalRecargosArs), 0)                           AS TotalRecargos
@@ -144,7 +144,7 @@ namespace sistemaStock.Helpers
                 @"
                 SELECT
                     COUNT(*)                                                     AS Count,
-                    COALESCE(SUM(TotalFinalArs + DescuentoArs), 0)               AS TotalBruto,
+                    COALESCE(SUM(TotalFinalArs + COALESCE(DescuentoArs, 0)), 0)  AS TotalBruto,
                     COALESCE(SUM(ABS(DescuentoArs)), 0)                          AS TotalDescuentos,
                     COALESCE(SUM(TotalFinalArs), 0)                              AS TotalNeto,
                     COALESCE(SUM(TotalRecargosArs), 0)                           AS TotalRecargos,
