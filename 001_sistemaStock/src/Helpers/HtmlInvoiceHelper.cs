@@ -413,10 +413,10 @@ namespace sistemaStock.Helpers
                         {
                             // Invariant culture is tried first, so "1,234.50" reads as 1234.50.
                             // Only when that fails is CulturaArgentina tried, which lets a value
-                            // such as "1.234,50" still be read. NumberStyles.Any allows thousands
-                            // separators, so a text valid in both cultures always takes the
-                            // invariant reading.
-                            if (decimal.TryParse(montoTexto, NumberStyles.Any, CultureInfo.InvariantCulture, out var montoInv))
+                            // such as "1.234,50" still be read. Text with a comma but no dot, such
+                            // as "1234,50", goes straight to CulturaArgentina.
+                            var soloComaDecimal = montoTexto.Contains(',') && !montoTexto.Contains('.');
+                            if (!soloComaDecimal && decimal.TryParse(montoTexto, NumberStyles.Any, CultureInfo.InvariantCulture, out var montoInv))
                             {
                                 monto = montoInv;
                                 tieneMonto = true;
