@@ -1279,6 +1279,7 @@ namespace sistemaStock.Ventanas
             _constanciaCts?.Cancel();
             _constanciaCts?.Dispose();
             _constanciaCts = new CancellationTokenSource();
+            var cts = _constanciaCts;
 
             try
             {
@@ -1335,10 +1336,11 @@ namespace sistemaStock.Ventanas
             {
                 Mouse.OverrideCursor = null;
                 BuscandoConstancia = false;
-                // This finally also runs for a search that was cancelled. When a newer search has
-                // already replaced _constanciaCts, it disposes and clears that newer source.
-                _constanciaCts?.Dispose();
-                _constanciaCts = null;
+                // This finally also runs for a search that was cancelled. It disposes this search's
+                // source and clears the field only when no newer search has replaced it.
+                if (ReferenceEquals(_constanciaCts, cts))
+                    _constanciaCts = null;
+                cts.Dispose();
             }
         }
 
