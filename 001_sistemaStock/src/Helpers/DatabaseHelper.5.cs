@@ -466,9 +466,8 @@ namespace sistemaStock.Helpers
 
         /// <summary>
         /// Sale totals are the starting point, and note deltas are added onto them by trimmed
-        /// method name, compared without regard to case. When two sales rows share a name that
-        /// differs only in case or spacing, the later row replaces the earlier one instead of
-        /// adding to it.
+        /// method name, compared without regard to case. Two sales rows whose names differ only in
+        /// case or spacing are added into one line.
         /// </summary>
         private static List<MetodoPagoTotal> MergeMetodoPagoTotalesCaja(
             IReadOnlyCollection<MetodoPagoTotal> ventas,
@@ -484,6 +483,13 @@ namespace sistemaStock.Helpers
                 }
 
                 var metodo = venta.MetodoPago.Trim();
+                if (totales.TryGetValue(metodo, out var existente))
+                {
+                    existente.Total += venta.Total;
+                    existente.Cantidad += venta.Cantidad;
+                    continue;
+                }
+
                 totales[metodo] = new MetodoPagoTotal
                 {
                     MetodoPago = metodo,
@@ -536,9 +542,13 @@ namespace sistemaStock.Helpers
 
             foreach (var venta in ventas)
             {
-                // A repeated sales display code overwrites the earlier total rather than adding to
-                // it.
                 var moneda = CurrencyFormatter.GetDisplayCode(venta.Moneda);
+                if (totales.TryGetValue(moneda, out var existente))
+                {
+                    existente.Total += venta.Total;
+                    continue;
+                }
+
                 totales[moneda] = new MonedaTotal
                 {
                     Moneda = moneda,
