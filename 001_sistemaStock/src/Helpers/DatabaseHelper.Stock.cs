@@ -113,8 +113,8 @@ namespace sistemaStock.Helpers
             {
                 // OFFSET is only accepted after a LIMIT clause, so an offset without a limit needs
                 // a LIMIT that means "no upper bound"; in SQLite a negative LIMIT is read as
-                // unbounded.
-                sql += " LIMIT -1 OFFSET @Offset";
+                // unbounded, and MySQL rejects it and gets its largest row count instead.
+                sql += _engine.Equals("MySQL", StringComparison.OrdinalIgnoreCase) ? " LIMIT 18446744073709551615 OFFSET @Offset" : " LIMIT -1 OFFSET @Offset";
             }
 
             // Both parameters are always added, even when null. The SQL only refers to those whose
