@@ -1,6 +1,0 @@
-namespace sistemaStock.Helpers
-{
-    public static partial class DatabaseMigrator
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace sistemaStock.Services
-{
-    public partial class GeminiService : IGeminiService
-    {
-    }
-}
