@@ -26,7 +26,7 @@ namespace sistemaStock.Helpers
         /// alias is pasted into the SQL text as is, so it must be a table alias from the query
         /// itself, never user input.
         /// </summary>
-        private static string NormalizedBarcodeSql(string alias, ref eip context) => (context.isSqlite ? ("UPPER(LTRIM(TRIM(" + alias + ".CodigoBarra), '0'))") : ("UPPER(TRIM(LEADING '0' FROM TRIM(" + alias + ".CodigoBarra)))"));
+        private static string NormalizedBarcodeSql(string alias, ref BarcodeSqlContext context) => (context.isSqlite ? ("UPPER(LTRIM(TRIM(" + alias + ".CodigoBarra), '0'))") : ("UPPER(TRIM(LEADING '0' FROM TRIM(" + alias + ".CodigoBarra)))"));
         private sealed class AjusteNegocioRow
         {
             public string Clave { get; set; } = string.Empty;

@@ -1896,7 +1896,7 @@ namespace sistemaStock.Helpers
         }
 
         /// <summary>Motor de la consulta de códigos de barras.</summary>
-        private struct eip
+        private struct BarcodeSqlContext
         {
             public bool isSqlite;
         }
@@ -1914,7 +1914,7 @@ namespace sistemaStock.Helpers
 
         private static string BarcodeComparisonSql(string alias, bool isSqlite)
         {
-            var context = new eip { isSqlite = isSqlite };
+            var context = new BarcodeSqlContext { isSqlite = isSqlite };
             return NormalizedBarcodeSql(alias, ref context);
         }
 

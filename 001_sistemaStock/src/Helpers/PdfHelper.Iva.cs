@@ -37,30 +37,30 @@ namespace sistemaStock.Helpers
             T80,
             A4
         }
-        private sealed partial class fnr
+        private sealed partial class EstadoFiscal
         {
             internal void ComponerMetadatos(ColumnDescriptor meta)
             {
                 // A4 uses no extra spacing between metadata lines, while ticket formats use 1.5.
-                meta.Spacing((awbv.contexto.formato == TicketFormato.A4) ? 0f : 1.5f);
-                meta.Item().Text($"FECHA  {awbv.contexto.fechaEmi:dd/MM/yyyy HH:mm}").FontSize(awbv.contexto.spec.FontPt - 1f);
-                string text = $"P.V. {awbv.contexto.puntoVentaFactura:D4}";
-                if (!string.IsNullOrEmpty(awbv.contexto.numeroComprobanteValor))
+                meta.Spacing((pagina.contexto.formato == TicketFormato.A4) ? 0f : 1.5f);
+                meta.Item().Text($"FECHA  {pagina.contexto.fechaEmi:dd/MM/yyyy HH:mm}").FontSize(pagina.contexto.spec.FontPt - 1f);
+                string text = $"P.V. {pagina.contexto.puntoVentaFactura:D4}";
+                if (!string.IsNullOrEmpty(pagina.contexto.numeroComprobanteValor))
                 {
                     // The receipt number is appended only when it has a value, so tickets without
                     // one show just the point of sale. D4 pads the point of sale, so 3 prints as
                     // "0003".
-                    text = text + "  ·  " + awbv.contexto.numeroComprobanteLabel + ": " + awbv.contexto.numeroComprobanteValor;
+                    text = text + "  ·  " + pagina.contexto.numeroComprobanteLabel + ": " + pagina.contexto.numeroComprobanteValor;
                 }
 
                 meta.Item().Text(text).SemiBold();
-                meta.Item().Text("N° INTERNO  " + numeroInterno).FontSize(awbv.contexto.spec.FontPt - 1f);
-                if (PdfHelper.DebeMostrarVendedor(awbv.contexto.cfg))
+                meta.Item().Text("N° INTERNO  " + numeroInterno).FontSize(pagina.contexto.spec.FontPt - 1f);
+                if (PdfHelper.DebeMostrarVendedor(pagina.contexto.cfg))
                 {
                     // Fiscal notes and quotes are labelled "Hecha por", because they are not a
                     // sale.
-                    string text2 = ((awbv.contexto.esNotaFiscal || (awbv.contexto.cfg?.EsPresupuesto ?? false)) ? "Hecha por" : "Vendido por");
-                    meta.Item().Text(text2 + ": " + PdfHelper.ObtenerVendedor(awbv.contexto.cfg));
+                    string text2 = ((pagina.contexto.esNotaFiscal || (pagina.contexto.cfg?.EsPresupuesto ?? false)) ? "Hecha por" : "Vendido por");
+                    meta.Item().Text(text2 + ": " + PdfHelper.ObtenerVendedor(pagina.contexto.cfg));
                 }
             }
 
@@ -72,19 +72,19 @@ namespace sistemaStock.Helpers
                     c.RelativeColumn(4f);
                 });
                 t.Cell().AlignLeft().Text("Subtotal");
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.subtotalConv, awbv.contexto.moneda, sufijo: true));
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(pagina.contexto.subtotalConv, pagina.contexto.moneda, sufijo: true));
                 // Discounts and surcharges print only when strictly positive. Discounts get a
                 // literal "-" prefix, so the stored amount is expected to be non-negative.
-                if (awbv.contexto.descuentosConv > 0m)
+                if (pagina.contexto.descuentosConv > 0m)
                 {
                     t.Cell().AlignLeft().Text("Descuentos:");
-                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(awbv.contexto.descuentosConv, awbv.contexto.moneda, sufijo: true));
+                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(pagina.contexto.descuentosConv, pagina.contexto.moneda, sufijo: true));
                 }
 
-                if (awbv.contexto.recargoConv > 0m)
+                if (pagina.contexto.recargoConv > 0m)
                 {
                     t.Cell().AlignLeft().Text("Recargos:");
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.recargoConv, awbv.contexto.moneda, sufijo: true));
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(pagina.contexto.recargoConv, pagina.contexto.moneda, sufijo: true));
                 }
 
                 // The operation total and the balance line appear only when a positive fiscal
@@ -93,25 +93,25 @@ namespace sistemaStock.Helpers
                 if (saldoFavorFiscalConv > 0m)
                 {
                     t.Cell().AlignLeft().Text("Total de la operación:");
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.totalConv, awbv.contexto.moneda, sufijo: true));
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(pagina.contexto.totalConv, pagina.contexto.moneda, sufijo: true));
                     t.Cell().AlignLeft().Text("Saldo a favor aplicado:");
-                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(saldoFavorFiscalConv, awbv.contexto.moneda, sufijo: true));
+                    t.Cell().AlignRight().Text("-" + PdfHelper.monedas.Formato(saldoFavorFiscalConv, pagina.contexto.moneda, sufijo: true));
                 }
 
                 // The label switches to "A PAGAR" under the same condition as the balance rows, so
                 // the label and the breakdown always agree. The T80 format gets a 4 pt bump; every
                 // other format gets 3 pt.
                 t.Cell().AlignLeft().PaddingTop(PdfHelper.Mm(1.0)).Text((saldoFavorFiscalConv > 0m) ? "A PAGAR" : "TOTAL")
-                    .Bold().FontSize((awbv.contexto.formato == TicketFormato.T80) ? (awbv.contexto.spec.FontPt + 4f) : (awbv.contexto.spec.FontPt + 3f));
-                t.Cell().AlignRight().PaddingTop(PdfHelper.Mm(1.0)).Text(PdfHelper.monedas.Formato(netoFinalFiscalConv, awbv.contexto.moneda, sufijo: true))
-                    .Bold().FontSize((awbv.contexto.formato == TicketFormato.T80) ? (awbv.contexto.spec.FontPt + 4f) : (awbv.contexto.spec.FontPt + 3f));
+                    .Bold().FontSize((pagina.contexto.formato == TicketFormato.T80) ? (pagina.contexto.spec.FontPt + 4f) : (pagina.contexto.spec.FontPt + 3f));
+                t.Cell().AlignRight().PaddingTop(PdfHelper.Mm(1.0)).Text(PdfHelper.monedas.Formato(netoFinalFiscalConv, pagina.contexto.moneda, sufijo: true))
+                    .Bold().FontSize((pagina.contexto.formato == TicketFormato.T80) ? (pagina.contexto.spec.FontPt + 4f) : (pagina.contexto.spec.FontPt + 3f));
             }
 
             internal void ComponerIvaIncluido(ColumnDescriptor c)
             {
                 // Only T58 changes the value column weight. With 7:4 the value takes about 36% of
                 // the width, against 30% with 7:3.
-                var (val, val2) = awbv.contexto.formato switch
+                var (val, val2) = pagina.contexto.formato switch
                 {
                     TicketFormato.T58 => (7f, 4f),
                     TicketFormato.T80 => (7f, 3f),
@@ -126,11 +126,11 @@ namespace sistemaStock.Helpers
                         cd.RelativeColumn(descripcionColumn);
                         cd.RelativeColumn(valorColumn);
                     });
-                    t.Cell().AlignLeft().Text((saldoFavorFiscalConv > 0m) ? "IVA incluido en la operación:" : "IVA incluido:").FontSize(awbv.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(awbv.contexto.ivaConv, awbv.contexto.moneda, sufijo: true));
-                    t.Cell().AlignLeft().Text("Otros impuestos nacionales indirectos:").FontSize(awbv.contexto.spec.FontPt - 1f);
+                    t.Cell().AlignLeft().Text((saldoFavorFiscalConv > 0m) ? "IVA incluido en la operación:" : "IVA incluido:").FontSize(pagina.contexto.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(pagina.contexto.ivaConv, pagina.contexto.moneda, sufijo: true));
+                    t.Cell().AlignLeft().Text("Otros impuestos nacionales indirectos:").FontSize(pagina.contexto.spec.FontPt - 1f);
                     // The other-taxes amount is always printed as zero.
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, awbv.contexto.moneda, sufijo: true));
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, pagina.contexto.moneda, sufijo: true));
                 });
             }
         }
@@ -146,7 +146,7 @@ namespace sistemaStock.Helpers
 
             public float ivaCol;
 
-            public fnr ticket;
+            public EstadoFiscal ticket;
 
             public Action<TableColumnsDefinitionDescriptor> definirColumnas;
 
@@ -159,7 +159,7 @@ namespace sistemaStock.Helpers
             internal void ComponerIvaDiscriminado(ColumnDescriptor c)
             {
                 c.Spacing(1f);
-                c.Item().AlignLeft().Text("IVA discriminado:").Light().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
+                c.Item().AlignLeft().Text("IVA discriminado:").Light().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
                 // The table and column delegates are created on first use and cached in fields, so
                 // repeated layout passes reuse the same instances.
                 c.Item().Table(componerTabla ?? (componerTabla = ComponerTablaIva));
@@ -170,11 +170,11 @@ namespace sistemaStock.Helpers
                 t.ColumnsDefinition(definirColumnas ?? (definirColumnas = DefinirColumnasIva));
                 // The header delegate is assigned from ComponerEncabezadoAlicuotas the first time and
                 // then reused from encabezadoAlicuotas.
-                t.Header(ticket.awbv.contexto.encabezadoAlicuotas ?? (ticket.awbv.contexto.encabezadoAlicuotas = ticket.awbv.contexto.ComponerEncabezadoAlicuotas));
-                t.Cell().ColumnSpan(2u).Text("Importe Neto Gravado").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.importeNetoGravadoConvertido, ticket.awbv.contexto.moneda, sufijo: true))
-                    .SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                foreach (IvaCalculationHelper.AlicuotaResumen item in ticket.awbv.contexto.resumenAlicuotas)
+                t.Header(ticket.pagina.contexto.encabezadoAlicuotas ?? (ticket.pagina.contexto.encabezadoAlicuotas = ticket.pagina.contexto.ComponerEncabezadoAlicuotas));
+                t.Cell().ColumnSpan(2u).Text("Importe Neto Gravado").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.pagina.contexto.importeNetoGravadoConvertido, ticket.pagina.contexto.moneda, sufijo: true))
+                    .SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                foreach (IvaCalculationHelper.AlicuotaResumen item in ticket.pagina.contexto.resumenAlicuotas)
                 {
                     // Zero and negative rates both count as zero-rated and are labelled "IVA 0%"
                     // rather than with their own figure.
@@ -184,20 +184,20 @@ namespace sistemaStock.Helpers
                     // A per-rate entry in conversionPorAlicuota takes precedence over converting
                     // the raw base here. When no entry exists, the base and the VAT are each
                     // converted separately with the ticket's currency and rate.
-                    if (ticket.awbv.contexto.conversionPorAlicuota.TryGetValue(item.Alicuota, out value))
+                    if (ticket.pagina.contexto.conversionPorAlicuota.TryGetValue(item.Alicuota, out value))
                     {
                         num = value.Base;
                     }
                     else
                     {
                         decimal baseNeta = item.BaseNeta;
-                        num = CurrencyHelper.ConvertAmount(baseNeta, ticket.awbv.contexto.moneda, ticket.awbv.contexto.tasa);
+                        num = CurrencyHelper.ConvertAmount(baseNeta, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
                     }
 
                     // When the lookup fails, value stays null, so the VAT falls back to converting
                     // item.Iva. This keeps the base and the VAT from the same source when an entry
                     // exists.
-                    decimal num2 = value?.Iva ?? CurrencyHelper.ConvertAmount(item.Iva, ticket.awbv.contexto.moneda, ticket.awbv.contexto.tasa);
+                    decimal num2 = value?.Iva ?? CurrencyHelper.ConvertAmount(item.Iva, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
                     // A zero-rate line whose converted base is also zero is skipped, so the
                     // breakdown lists 0% only when it actually carries a base. Non-zero rates are
                     // always listed, even with a zero base.
@@ -209,23 +209,23 @@ namespace sistemaStock.Helpers
                     // "0.##" drops trailing zeros, so 21m prints as "IVA 21%" and 10.5m as "IVA
                     // 10.5%".
                     string text = (flag ? "IVA 0%" : $"IVA {item.Alicuota:0.##}%");
-                    t.Cell().Text(text).FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num, ticket.awbv.contexto.moneda, sufijo: true))
-                        .FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num2, ticket.awbv.contexto.moneda, sufijo: true))
-                        .FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
+                    t.Cell().Text(text).FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num, ticket.pagina.contexto.moneda, sufijo: true))
+                        .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num2, ticket.pagina.contexto.moneda, sufijo: true))
+                        .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
                 }
 
-                t.Cell().ColumnSpan(2u).Text("IVA total").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.ivaTotalConvertido, ticket.awbv.contexto.moneda, sufijo: true))
+                t.Cell().ColumnSpan(2u).Text("IVA total").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.pagina.contexto.ivaTotalConvertido, ticket.pagina.contexto.moneda, sufijo: true))
                     .SemiBold()
-                    .FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().ColumnSpan(2u).Text("Importe Otros Tributos").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, ticket.awbv.contexto.moneda, sufijo: true))
-                    .SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().ColumnSpan(2u).Text("Importe total").SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.awbv.contexto.totalConIvaConvertido, ticket.awbv.contexto.moneda, sufijo: true))
-                    .SemiBold().FontSize(ticket.awbv.contexto.spec.FontPt - 1f);
+                    .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().ColumnSpan(2u).Text("Importe Otros Tributos").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, ticket.pagina.contexto.moneda, sufijo: true))
+                    .SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().ColumnSpan(2u).Text("Importe total").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.pagina.contexto.totalConIvaConvertido, ticket.pagina.contexto.moneda, sufijo: true))
+                    .SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
             }
 
             internal void DefinirColumnasIva(TableColumnsDefinitionDescriptor cd)

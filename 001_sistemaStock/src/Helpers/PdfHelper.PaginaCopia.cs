@@ -13,13 +13,13 @@ namespace sistemaStock.Helpers
     {
         private sealed partial class PaginaCopia
         {
-            internal void awbu(ColumnDescriptor col)
+            internal void ComponerContenido(ColumnDescriptor col)
             {
                 // One shared state object is filled in here and read by the receptor, totals and
                 // VAT callbacks below. Each field must be assigned before the callback that reads
                 // it is passed to Column or Table.
-                var estadoFiscal = new PdfHelper.fnr();
-                estadoFiscal.awbv = this;
+                var estadoFiscal = new PdfHelper.EstadoFiscal();
+                estadoFiscal.pagina = this;
                 // Thermal formats get a small gap between items, while A4 stacks them with no gap.
                 col.Spacing(contexto.formato == PdfHelper.TicketFormato.A4 ? 0 : 1.25f);
                 if (contexto.businessLogo != null)
@@ -371,13 +371,13 @@ namespace sistemaStock.Helpers
                 }
             }
         }
-        private sealed partial class fnr
+        private sealed partial class EstadoFiscal
         {
             public string numeroInterno;
             public decimal saldoFavorFiscalConv;
             public decimal netoFinalFiscalConv;
-            public PdfHelper.PaginaCopia awbv;
-            public fnr()
+            public PdfHelper.PaginaCopia pagina;
+            public EstadoFiscal()
             {
             }
         }

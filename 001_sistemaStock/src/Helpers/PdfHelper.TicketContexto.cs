@@ -147,7 +147,7 @@ namespace sistemaStock.Helpers
                 p.DefaultTextStyle(ctx.estiloPorDefecto ??= t =>
                     t.FontFamily(GetTicketFontFamily(ctx.formato)).FontSize(ctx.spec.FontPt));
 
-                p.Content().Column(contenido ??= awbu);
+                p.Content().Column(contenido ??= ComponerContenido);
             }
         }
     }

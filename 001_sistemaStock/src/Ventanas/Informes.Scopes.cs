@@ -22,24 +22,24 @@ namespace sistemaStock.Ventanas
 {
     public partial class Informes : UserControl, INotifyPropertyChanged
     {
-        private sealed partial class atv
+        private sealed partial class HistorialExportReader
         {
-            public Informes tio;
+            public Informes owner;
             public CancellationToken token;
             public HistorialQuery query;
             public sistemaStock.Helpers.UiReadContext context;
-            public Comparison<HistorialOrder> tip;
-            public Func<VentaHistorialItem, HistorialOrder> tiq;
+            public Comparison<HistorialOrder> orderComparison;
+            public Func<VentaHistorialItem, HistorialOrder> orderSelector;
 
             internal async Task<List<VentaHistorialItem>> ReadHistorialAsync()
             {
-                sistemaStock.Services.CloudOfflineRuntimeService runtime = sistemaStock.Helpers.CloudOfflineHybridDatabaseHelper.GetRuntime(tio._dbHelper);
+                sistemaStock.Services.CloudOfflineRuntimeService runtime = sistemaStock.Helpers.CloudOfflineHybridDatabaseHelper.GetRuntime(owner._dbHelper);
                 List<VentaHistorialItem> result;
                 // With no runtime, or one that is disabled, the read goes straight to the current
                 // helper and is always treated as Online.
                 if (runtime == null || !runtime.Enabled)
                 {
-                    result = await ReadHistorialFromSourceAsync(tio._dbHelper, HistoryContinuityState.Online);
+                    result = await ReadHistorialFromSourceAsync(owner._dbHelper, HistoryContinuityState.Online);
                 }
                 else
                 {
@@ -75,19 +75,19 @@ namespace sistemaStock.Ventanas
                         throw new OperationCanceledException("La sesión o sucursal cambió durante la lectura.");
                     // The comparison and key selector are built once and cached in fields, then
                     // reused on later reads by this instance.
-                    Comparison<HistorialOrder> comparison = tip;
+                    Comparison<HistorialOrder> comparison = orderComparison;
                     if (comparison == null)
                     {
-                        comparison = tip = (HistorialOrder left, HistorialOrder right) => {
+                        comparison = orderComparison = (HistorialOrder left, HistorialOrder right) => {
                             return Informes.CompareHistoryOrder(left, right, query.Descending);
                         };
                     }
                     Comparer<HistorialOrder> comparer = Comparer<HistorialOrder>.Create(comparison);
                     List<VentaHistorialItem> sourceRows = rows;
-                    Func<VentaHistorialItem, HistorialOrder> selector = tiq;
+                    Func<VentaHistorialItem, HistorialOrder> selector = orderSelector;
                     if (selector == null)
                     {
-                        selector = tiq = (VentaHistorialItem r) => {
+                        selector = orderSelector = (VentaHistorialItem r) => {
                             return Informes.HistoryOrder(r, query.SortKey, query.Filter);
                         };
                     }

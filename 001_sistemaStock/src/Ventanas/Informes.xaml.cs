@@ -538,7 +538,7 @@ namespace sistemaStock.Ventanas
             HistorialQuery query, CancellationToken token = default)
         {
             var context = UiReadContext.Capture();
-            var lectura = new atv { tio = this, token = token, query = query, context = context };
+            var lectura = new HistorialExportReader { owner = this, token = token, query = query, context = context };
             return await UiReadScheduler.RunAsync(lectura.ReadHistorialAsync, "Historial.Exportacion", token);
         }
     }
