@@ -82,12 +82,12 @@ public partial class DatabaseHelper : IDatabaseHelper
     {
         // On SQLite these columns are cast to REAL so they always map to the same numeric type,
         // even when the stored value is an integer.
-        string item = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + productAlias + ".Cantidad AS REAL) AS Cantidad") : (productAlias + ".Cantidad AS Cantidad"));
-        string item2 = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + productAlias + ".ToleranciaPeso AS REAL) AS ToleranciaPeso") : (productAlias + ".ToleranciaPeso AS ToleranciaPeso"));
-        string item3 = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + productAlias + ".StockMinimo AS REAL) AS StockMinimo") : (productAlias + ".StockMinimo AS StockMinimo"));
+        string cantidadColumn = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + productAlias + ".Cantidad AS REAL) AS Cantidad") : (productAlias + ".Cantidad AS Cantidad"));
+        string toleranciaPesoColumn = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + productAlias + ".ToleranciaPeso AS REAL) AS ToleranciaPeso") : (productAlias + ".ToleranciaPeso AS ToleranciaPeso"));
+        string stockMinimoColumn = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + productAlias + ".StockMinimo AS REAL) AS StockMinimo") : (productAlias + ".StockMinimo AS StockMinimo"));
         // Computing the parent flag costs one EXISTS lookup per row, so callers that don't show it
         // ask for a constant 0 instead.
-        string item4 = (includeHasChildren ? $"CASE WHEN COALESCE({productAlias}.PadreID, 0) = 0 AND TRIM(COALESCE({productAlias}.Talle, '')) = '' AND TRIM(COALESCE({productAlias}.Color, '')) = '' AND EXISTS(SELECT 1 FROM Productos child WHERE child.PadreID = {productAlias}.Id) THEN 1 ELSE 0 END AS EsProductoPadreVisual" : "0 AS EsProductoPadreVisual");
+        string esProductoPadreVisualColumn = (includeHasChildren ? $"CASE WHEN COALESCE({productAlias}.PadreID, 0) = 0 AND TRIM(COALESCE({productAlias}.Talle, '')) = '' AND TRIM(COALESCE({productAlias}.Color, '')) = '' AND EXISTS(SELECT 1 FROM Productos child WHERE child.PadreID = {productAlias}.Id) THEN 1 ELSE 0 END AS EsProductoPadreVisual" : "0 AS EsProductoPadreVisual");
         return string.Join(",", new string[34]
         {
             productAlias + ".Id",
@@ -106,8 +106,8 @@ public partial class DatabaseHelper : IDatabaseHelper
             productAlias + ".ImagenPath",
             productAlias + ".ImagenUrl",
             productAlias + ".ImagenKey",
-            item,
-            item3,
+            cantidadColumn,
+            stockMinimoColumn,
             productAlias + ".Precio",
             productAlias + ".PrecioUnitario",
             productAlias + ".PrecioVenta",
@@ -118,28 +118,28 @@ public partial class DatabaseHelper : IDatabaseHelper
             productAlias + ".AlicuotaIva",
             productAlias + ".IvaGestionPorcentaje",
             productAlias + ".VentaPorPeso",
-            item2,
+            toleranciaPesoColumn,
             productAlias + ".FechaRegistro",
             productAlias + ".ProveedorPredeterminadoID",
             productAlias + ".PadreID",
             providerAlias + ".Nombre AS NombreProveedor",
-            item4
+            esProductoPadreVisualColumn
         });
     }
 
     private string BuildDetailedStockWhereClause(StockPageQuery query, string productAlias, string providerAlias, DynamicParameters parameters)
     {
-        List<string> list = new List<string>();
-        string text = BuildSucursalScopeClause(productAlias);
-        if (!string.IsNullOrWhiteSpace(text))
+        List<string> clauses = new List<string>();
+        string scopeClause = BuildSucursalScopeClause(productAlias);
+        if (!string.IsNullOrWhiteSpace(scopeClause))
         {
             AddSucursalScopeParameter(parameters);
-            list.Add(text);
+            clauses.Add(scopeClause);
         }
         if (!string.IsNullOrWhiteSpace(query.SearchTerm))
         {
             IReadOnlyList<string> keywordTokens = ProductKeywordSearchHelper.Tokenize(query.SearchTerm);
-            string item = BuildProductKeywordSearchClause(parameters, "SearchTermToken", keywordTokens, new string[6]
+            string searchClause = BuildProductKeywordSearchClause(parameters, "SearchTermToken", keywordTokens, new string[6]
             {
                 productAlias + ".Articulo",
                 productAlias + ".Marca",
@@ -148,27 +148,27 @@ public partial class DatabaseHelper : IDatabaseHelper
                 productAlias + ".Talle",
                 productAlias + ".Color"
             });
-            if (!string.IsNullOrWhiteSpace(item))
+            if (!string.IsNullOrWhiteSpace(searchClause))
             {
-                list.Add(item);
+                clauses.Add(searchClause);
             }
         }
-        AppendExactFilter(list, parameters, productAlias + ".Categoria", "CategoriaExact", query.Categoria);
-        AppendExactFilter(list, parameters, productAlias + ".Marca", "MarcaExact", query.Marca);
-        AppendExactFilter(list, parameters, providerAlias + ".Nombre", "ProveedorExact", query.Proveedor);
-        AppendExactFilter(list, parameters, productAlias + ".Talle", "Variante1Exact", query.Variante1);
-        AppendExactFilter(list, parameters, productAlias + ".Color", "Variante2Exact", query.Variante2);
+        AppendExactFilter(clauses, parameters, productAlias + ".Categoria", "CategoriaExact", query.Categoria);
+        AppendExactFilter(clauses, parameters, productAlias + ".Marca", "MarcaExact", query.Marca);
+        AppendExactFilter(clauses, parameters, providerAlias + ".Nombre", "ProveedorExact", query.Proveedor);
+        AppendExactFilter(clauses, parameters, productAlias + ".Talle", "Variante1Exact", query.Variante1);
+        AppendExactFilter(clauses, parameters, productAlias + ".Color", "Variante2Exact", query.Variante2);
         if (query.OcultarSinStock)
         {
-            list.Add("COALESCE(" + productAlias + ".Cantidad, 0) > 0");
+            clauses.Add("COALESCE(" + productAlias + ".Cantidad, 0) > 0");
         }
         if (query.SoloVentaPorPeso)
         {
-            list.Add("COALESCE(" + productAlias + ".VentaPorPeso, 0) = 1");
+            clauses.Add("COALESCE(" + productAlias + ".VentaPorPeso, 0) = 1");
         }
         if (query.ListaPrecioFiltroId.HasValue)
         {
-            list.Add($"COALESCE({productAlias}.{PrecioListaHelper.GetColumnName(query.ListaPrecioFiltroId.Value)}, 0) > 0");
+            clauses.Add($"COALESCE({productAlias}.{PrecioListaHelper.GetColumnName(query.ListaPrecioFiltroId.Value)}, 0) > 0");
         }
         if (query.ProductoIds != null)
         {
@@ -176,14 +176,14 @@ public partial class DatabaseHelper : IDatabaseHelper
             // empty array to IN would not give valid SQL.
             if (query.ProductoIds.Count == 0)
             {
-                list.Add("1 = 0");
+                clauses.Add("1 = 0");
             }
             else
             {
                 parameters.Add("ProductoIdsFilter", query.ProductoIds.ToArray());
                 // Dapper expands the array into one parameter per Id. Matching PadreID as well
                 // brings in every variant of a chosen parent.
-                list.Add($"({productAlias}.Id IN @ProductoIdsFilter OR {productAlias}.PadreID IN @ProductoIdsFilter)");
+                clauses.Add($"({productAlias}.Id IN @ProductoIdsFilter OR {productAlias}.PadreID IN @ProductoIdsFilter)");
             }
         }
         if (query.ExcluirPadresConVariantes)
@@ -191,116 +191,116 @@ public partial class DatabaseHelper : IDatabaseHelper
             // A visual parent has no PadreID, blank Talle and Color, and at least one child row.
             // This matches the EsProductoPadreVisual test in the projection, so excluded rows are
             // the ones the list would mark as parents.
-            list.Add($"NOT (COALESCE({productAlias}.PadreID, 0) = 0 AND TRIM(COALESCE({productAlias}.Talle, '')) = '' AND TRIM(COALESCE({productAlias}.Color, '')) = '' AND EXISTS(SELECT 1 FROM Productos variantChild WHERE variantChild.PadreID = {productAlias}.Id))");
+            clauses.Add($"NOT (COALESCE({productAlias}.PadreID, 0) = 0 AND TRIM(COALESCE({productAlias}.Talle, '')) = '' AND TRIM(COALESCE({productAlias}.Color, '')) = '' AND EXISTS(SELECT 1 FROM Productos variantChild WHERE variantChild.PadreID = {productAlias}.Id))");
         }
-        if (list.Count == 0)
+        if (clauses.Count == 0)
         {
             return string.Empty;
         }
-        return " WHERE " + string.Join(" AND ", list);
+        return " WHERE " + string.Join(" AND ", clauses);
     }
 
     private string BuildGroupedVisibleRowsSql(StockPageQuery query, DynamicParameters parameters)
     {
-        List<string> list = new List<string>();
-        string text = BuildSucursalScopeClause("v");
-        string text2 = BuildSucursalScopeClause("vs");
-        string text3 = BuildSucursalScopeClause("vx");
-        string text4 = BuildSucursalScopeClause("p");
+        List<string> clauses = new List<string>();
+        string visibleScopeClause = BuildSucursalScopeClause("v");
+        string searchScopeClause = BuildSucursalScopeClause("vs");
+        string variantScopeClause = BuildSucursalScopeClause("vx");
+        string groupScopeClause = BuildSucursalScopeClause("p");
         // All four scope clauses depend on the same setting, so checking p alone decides for v, vs
         // and vx too. The parameter is added once and shared by every clause.
-        if (!string.IsNullOrWhiteSpace(text4))
+        if (!string.IsNullOrWhiteSpace(groupScopeClause))
         {
             AddSucursalScopeParameter(parameters);
-            if (!string.IsNullOrWhiteSpace(text))
+            if (!string.IsNullOrWhiteSpace(visibleScopeClause))
             {
-                list.Add(text);
+                clauses.Add(visibleScopeClause);
             }
         }
         if (!string.IsNullOrWhiteSpace(query.SearchTerm))
         {
             IReadOnlyList<string> keywordTokens = ProductKeywordSearchHelper.Tokenize(query.SearchTerm);
-            string item = BuildProductKeywordSearchClause(parameters, "GroupedSearchTermToken", keywordTokens, new string[6] { "vs.Articulo", "vs.Marca", "vs.CodigoBarra", "vs.Categoria", "vs.Talle", "vs.Color" });
-            if (!string.IsNullOrWhiteSpace(item))
+            string searchClause = BuildProductKeywordSearchClause(parameters, "GroupedSearchTermToken", keywordTokens, new string[6] { "vs.Articulo", "vs.Marca", "vs.CodigoBarra", "vs.Categoria", "vs.Talle", "vs.Color" });
+            if (!string.IsNullOrWhiteSpace(searchClause))
             {
-                List<string> list2 = new List<string>();
-                if (!string.IsNullOrWhiteSpace(text2))
+                List<string> searchConditions = new List<string>();
+                if (!string.IsNullOrWhiteSpace(searchScopeClause))
                 {
-                    list2.Add(text2);
+                    searchConditions.Add(searchScopeClause);
                 }
-                list2.Add(item);
+                searchConditions.Add(searchClause);
                 // The search matches any member of a group, a variant included, so a parent is
                 // listed when one of its variants matches the terms. The scope clause for vs keeps
                 // variants from other branches from pulling a group in.
-                list.Add("g.GroupId IN (\r\n                    SELECT COALESCE(vs.PadreID, vs.Id)\r\n                    FROM Productos vs\r\n                    WHERE " + string.Join(" AND ", list2) + "\r\n                )");
+                clauses.Add("g.GroupId IN (\r\n                    SELECT COALESCE(vs.PadreID, vs.Id)\r\n                    FROM Productos vs\r\n                    WHERE " + string.Join(" AND ", searchConditions) + "\r\n                )");
             }
         }
-        AppendExactFilter(list, parameters, "v.Categoria", "CategoriaExact", query.Categoria);
-        AppendExactFilter(list, parameters, "v.Marca", "MarcaExact", query.Marca);
-        AppendExactFilter(list, parameters, "pr.Nombre", "ProveedorExact", query.Proveedor);
+        AppendExactFilter(clauses, parameters, "v.Categoria", "CategoriaExact", query.Categoria);
+        AppendExactFilter(clauses, parameters, "v.Marca", "MarcaExact", query.Marca);
+        AppendExactFilter(clauses, parameters, "pr.Nombre", "ProveedorExact", query.Proveedor);
         if (query.OcultarSinStock)
         {
-            list.Add("COALESCE(v.Cantidad, 0) > 0");
+            clauses.Add("COALESCE(v.Cantidad, 0) > 0");
         }
         if (query.SoloVentaPorPeso)
         {
-            list.Add("COALESCE(v.VentaPorPeso, 0) = 1");
+            clauses.Add("COALESCE(v.VentaPorPeso, 0) = 1");
         }
         if (query.ListaPrecioFiltroId.HasValue)
         {
-            list.Add("COALESCE(v." + PrecioListaHelper.GetColumnName(query.ListaPrecioFiltroId.Value) + ", 0) > 0");
+            clauses.Add("COALESCE(v." + PrecioListaHelper.GetColumnName(query.ListaPrecioFiltroId.Value) + ", 0) > 0");
         }
         // Size and colour belong to variants, not to the visible parent row, so these two filters
         // test the group's members through the subquery. Filtering on v would drop parents whose
         // own Talle and Color are blank.
         if (!string.IsNullOrWhiteSpace(query.Variante1) || !string.IsNullOrWhiteSpace(query.Variante2))
         {
-            List<string> list3 = new List<string>();
+            List<string> variantConditions = new List<string>();
             if (!string.IsNullOrWhiteSpace(query.Variante1))
             {
                 parameters.Add("Variante1GroupExact", query.Variante1.Trim(), DbType.String);
-                list3.Add("TRIM(COALESCE(vx.Talle, '')) = @Variante1GroupExact");
+                variantConditions.Add("TRIM(COALESCE(vx.Talle, '')) = @Variante1GroupExact");
             }
             if (!string.IsNullOrWhiteSpace(query.Variante2))
             {
                 parameters.Add("Variante2GroupExact", query.Variante2.Trim(), DbType.String);
-                list3.Add("TRIM(COALESCE(vx.Color, '')) = @Variante2GroupExact");
+                variantConditions.Add("TRIM(COALESCE(vx.Color, '')) = @Variante2GroupExact");
             }
-            if (!string.IsNullOrWhiteSpace(text3))
+            if (!string.IsNullOrWhiteSpace(variantScopeClause))
             {
-                list3.Add(text3);
+                variantConditions.Add(variantScopeClause);
             }
-            list.Add("g.GroupId IN (\r\n                    SELECT COALESCE(vx.PadreID, vx.Id)\r\n                    FROM Productos vx\r\n                    WHERE " + string.Join(" AND ", list3) + "\r\n                )");
+            clauses.Add("g.GroupId IN (\r\n                    SELECT COALESCE(vx.PadreID, vx.Id)\r\n                    FROM Productos vx\r\n                    WHERE " + string.Join(" AND ", variantConditions) + "\r\n                )");
         }
-        string wherePart = ((list.Count == 0) ? string.Empty : (" WHERE " + string.Join(" AND ", list)));
-        string text5 = string.Empty;
-        string text6 = string.Empty;
+        string wherePart = ((clauses.Count == 0) ? string.Empty : (" WHERE " + string.Join(" AND ", clauses)));
+        string sortKeyColumn = string.Empty;
+        string childSortColumns = string.Empty;
         if (query.SortField == StockSortField.Cantidad)
         {
             // Sorting by quantity ranks a parent by the sum of its variants' stock, not by its own
             // Cantidad. When out-of-stock rows are hidden, zero-stock variants are left out of
             // both the sum and the count. For example, variants with 3, 0 and 5 give ChildCantidad
             // 8 and ChildCount 3, or ChildCount 2 when hidden.
-            string text7 = ((!query.OcultarSinStock) ? "p.PadreID IS NOT NULL" : "p.PadreID IS NOT NULL AND COALESCE(p.Cantidad, 0) > 0");
-            text6 = $",\r\n        SUM(CASE WHEN {text7} THEN {StockSortNumberSql("p.Cantidad")} ELSE 0 END) AS ChildCantidad,\r\n        SUM(CASE WHEN {text7} THEN 1 ELSE 0 END) AS ChildCount";
+            string childCondition = ((!query.OcultarSinStock) ? "p.PadreID IS NOT NULL" : "p.PadreID IS NOT NULL AND COALESCE(p.Cantidad, 0) > 0");
+            childSortColumns = $",\r\n        SUM(CASE WHEN {childCondition} THEN {StockSortNumberSql("p.Cantidad")} ELSE 0 END) AS ChildCantidad,\r\n        SUM(CASE WHEN {childCondition} THEN 1 ELSE 0 END) AS ChildCount";
             // A parent whose variants were all left out (ChildCount 0) falls back to its own
             // quantity, as does a group with no parent row.
-            text5 = ",\r\n    CASE WHEN g.ParentId IS NOT NULL AND g.ChildCount > 0 THEN g.ChildCantidad ELSE " + StockSortNumberSql("v.Cantidad") + " END AS SortKey";
+            sortKeyColumn = ",\r\n    CASE WHEN g.ParentId IS NOT NULL AND g.ChildCount > 0 THEN g.ChildCantidad ELSE " + StockSortNumberSql("v.Cantidad") + " END AS SortKey";
         }
         else
         {
-            StockSortSql? num = ResolveStockSort(query.SortField, "v", "pr");
-            if (num.HasValue)
+            StockSortSql? sort = ResolveStockSort(query.SortField, "v", "pr");
+            if (sort.HasValue)
             {
-                StockSortSql stockSortSql = num.Value;
-                text5 = ",\r\n    " + stockSortSql.Key + " AS SortKey";
+                StockSortSql stockSortSql = sort.Value;
+                sortKeyColumn = ",\r\n    " + stockSortSql.Key + " AS SortKey";
             }
         }
         // Each group is one parent and its variants, keyed by the parent's Id, or by the product's
         // own Id when it has no parent. The row shown for a group is the parent when one is in
         // scope, otherwise the lowest Id in the group. The inner scope filter runs before
         // grouping, so a group contains only members of the current branch.
-        return $"\r\nSELECT\r\n    g.GroupId,\r\n    COALESCE(g.ParentId, g.MinItemId) AS VisibleRowId{text5}\r\nFROM\r\n(\r\n    SELECT\r\n        COALESCE(p.PadreID, p.Id) AS GroupId,\r\n        MIN(p.Id) AS MinItemId,\r\n        MAX(CASE WHEN p.PadreID IS NULL THEN p.Id END) AS ParentId{text6}\r\n    FROM Productos p\r\n    {(string.IsNullOrWhiteSpace(text4) ? string.Empty : "WHERE " + text4)}\r\n    GROUP BY COALESCE(p.PadreID, p.Id)\r\n) g\r\nLEFT JOIN Productos v ON v.Id = COALESCE(g.ParentId, g.MinItemId)\r\nLEFT JOIN Proveedores pr ON v.ProveedorPredeterminadoID = pr.Id{wherePart}";
+        return $"\r\nSELECT\r\n    g.GroupId,\r\n    COALESCE(g.ParentId, g.MinItemId) AS VisibleRowId{sortKeyColumn}\r\nFROM\r\n(\r\n    SELECT\r\n        COALESCE(p.PadreID, p.Id) AS GroupId,\r\n        MIN(p.Id) AS MinItemId,\r\n        MAX(CASE WHEN p.PadreID IS NULL THEN p.Id END) AS ParentId{childSortColumns}\r\n    FROM Productos p\r\n    {(string.IsNullOrWhiteSpace(groupScopeClause) ? string.Empty : "WHERE " + groupScopeClause)}\r\n    GROUP BY COALESCE(p.PadreID, p.Id)\r\n) g\r\nLEFT JOIN Productos v ON v.Id = COALESCE(g.ParentId, g.MinItemId)\r\nLEFT JOIN Proveedores pr ON v.ProveedorPredeterminadoID = pr.Id{wherePart}";
     }
 
     private bool IsSqliteEngine => _engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase);
@@ -316,8 +316,8 @@ public partial class DatabaseHelper : IDatabaseHelper
 
     private StockSortSql? ResolveStockSort(StockSortField field, string productAlias, string providerAlias)
     {
-        bool flag = IsSqliteEngine;
-        static StockSortSql text(string column, bool sqlite)
+        bool isSqlite = IsSqliteEngine;
+        static StockSortSql textSort(string column, bool sqlite)
         {
             // Text keys treat null as an empty string and compare without regard to case.
             return new StockSortSql("COALESCE(" + column + ", '')", IsText: true, sqlite);
@@ -328,47 +328,47 @@ public partial class DatabaseHelper : IDatabaseHelper
             case StockSortField.Numero:
                 // Products with a positive branch number sort by that number, and the others by
                 // their Id.
-                return new StockSortSql($"CASE WHEN COALESCE({arg}.NumeroSucursal, 0) > 0 THEN {arg}.NumeroSucursal ELSE {arg}.Id END", IsText: false, flag);
+                return new StockSortSql($"CASE WHEN COALESCE({arg}.NumeroSucursal, 0) > 0 THEN {arg}.NumeroSucursal ELSE {arg}.Id END", IsText: false, isSqlite);
             case StockSortField.Articulo:
-                return text(arg + ".Articulo", flag);
+                return textSort(arg + ".Articulo", isSqlite);
             case StockSortField.Marca:
-                return text(arg + ".Marca", flag);
+                return textSort(arg + ".Marca", isSqlite);
             case StockSortField.CodigoBarra:
-                return text(arg + ".CodigoBarra", flag);
+                return textSort(arg + ".CodigoBarra", isSqlite);
             case StockSortField.Categoria:
-                return text(arg + ".Categoria", flag);
+                return textSort(arg + ".Categoria", isSqlite);
             case StockSortField.Talle:
-                return text(arg + ".Talle", flag);
+                return textSort(arg + ".Talle", isSqlite);
             case StockSortField.Color:
-                return text(arg + ".Color", flag);
+                return textSort(arg + ".Color", isSqlite);
             case StockSortField.Dato:
-                return text(arg + ".Dato", flag);
+                return textSort(arg + ".Dato", isSqlite);
             case StockSortField.UnidadMedida:
-                return text(arg + ".UnidadMedida", flag);
+                return textSort(arg + ".UnidadMedida", isSqlite);
             case StockSortField.Proveedor:
-                return text(providerAlias + ".Nombre", flag);
+                return textSort(providerAlias + ".Nombre", isSqlite);
             case StockSortField.Cantidad:
-                return new StockSortSql(StockSortNumberSql(arg + ".Cantidad"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".Cantidad"), IsText: false, isSqlite);
             case StockSortField.StockMinimo:
-                return new StockSortSql(StockSortNumberSql(arg + ".StockMinimo"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".StockMinimo"), IsText: false, isSqlite);
             case StockSortField.Precio:
-                return new StockSortSql(StockSortNumberSql(arg + ".Precio"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".Precio"), IsText: false, isSqlite);
             case StockSortField.PrecioUnitario:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioUnitario"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioUnitario"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta2:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta2"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta2"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta3:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta3"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta3"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta4:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta4"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta4"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta5:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta5"), IsText: false, flag);
+                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta5"), IsText: false, isSqlite);
             case StockSortField.FechaRegistro:
                 // FechaRegistro is compared as stored, with null treated as an empty string, so it
                 // sorts before any date.
-                return new StockSortSql("COALESCE(" + arg + ".FechaRegistro, '')", IsText: false, flag);
+                return new StockSortSql("COALESCE(" + arg + ".FechaRegistro, '')", IsText: false, isSqlite);
             default:
                 return null;
         }
@@ -378,22 +378,22 @@ public partial class DatabaseHelper : IDatabaseHelper
 
     private string BuildDetailedStockOrderSql(StockPageQuery query)
     {
-        StockSortSql? num = ResolveStockSort(query.SortField, "p", "pr");
-        if (!num.HasValue)
+        StockSortSql? sort = ResolveStockSort(query.SortField, "p", "pr");
+        if (!sort.HasValue)
         {
             // An unknown sort field falls back to newest Id first.
             return " ORDER BY p.Id DESC";
         }
-        StockSortSql stockSortSql = num.Value;
+        StockSortSql stockSortSql = sort.Value;
         // The Id tiebreak gives a stable order, so rows with equal keys don't move between pages.
         return $" ORDER BY {stockSortSql.Collated(stockSortSql.Key)} {SortDirectionSql(query)}, p.Id DESC";
     }
 
     private static string BuildSortedBeforeCondition(StockSortSql sort, string keySql, string idSql, string idParameter, bool descending)
     {
-        string text = sort.Collated(keySql);
-        string text2 = (descending ? ">" : "<");
-        return $"({text} {text2} @SortKeyValue OR ({text} = @SortKeyValue AND {idSql} > {idParameter}))";
+        string collatedKey = sort.Collated(keySql);
+        string comparison = (descending ? ">" : "<");
+        return $"({collatedKey} {comparison} @SortKeyValue OR ({collatedKey} = @SortKeyValue AND {idSql} > {idParameter}))";
     }
 
     private static void AppendExactFilter(List<string> clauses, DynamicParameters parameters, string sqlField, string parameterName, string value)
@@ -448,24 +448,24 @@ public partial class DatabaseHelper : IDatabaseHelper
     public async Task<List<Producto>> GetProductosSinStockAsync(CancellationToken cancellationToken = default(CancellationToken))
     {
         DynamicParameters parameters = new DynamicParameters();
-        bool flag = ShouldUseStockPorSucursalForLowStock();
-        if (flag)
+        bool useStockPorSucursal = ShouldUseStockPorSucursalForLowStock();
+        if (useStockPorSucursal)
         {
             parameters.Add("StockSucursalId", GetScopedProductoSucursalId(), DbType.Int32);
         }
         // With a shared catalogue, a product with no StockPorSucursal row for this branch counts as quantity 0.
-        string qty = (flag ? "COALESCE((SELECT stockSucursal.Cantidad FROM StockPorSucursal stockSucursal WHERE stockSucursal.ProductoId = Productos.Id AND stockSucursal.SucursalId = @StockSucursalId), 0)" : "Cantidad");
-        string text = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + qty + " AS REAL) AS Cantidad") : (qty + " AS Cantidad"));
-        string text2 = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? "CAST(ToleranciaPeso AS REAL) AS ToleranciaPeso" : "ToleranciaPeso");
-        string text3 = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? "CAST(StockMinimo AS REAL) AS StockMinimo" : "StockMinimo");
-        string text4 = BuildSucursalScopeClause("Productos");
-        if (!string.IsNullOrWhiteSpace(text4))
+        string qty = (useStockPorSucursal ? "COALESCE((SELECT stockSucursal.Cantidad FROM StockPorSucursal stockSucursal WHERE stockSucursal.ProductoId = Productos.Id AND stockSucursal.SucursalId = @StockSucursalId), 0)" : "Cantidad");
+        string cantidadColumn = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? ("CAST(" + qty + " AS REAL) AS Cantidad") : (qty + " AS Cantidad"));
+        string toleranciaPesoColumn = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? "CAST(ToleranciaPeso AS REAL) AS ToleranciaPeso" : "ToleranciaPeso");
+        string stockMinimoColumn = (_engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? "CAST(StockMinimo AS REAL) AS StockMinimo" : "StockMinimo");
+        string scopeClause = BuildSucursalScopeClause("Productos");
+        if (!string.IsNullOrWhiteSpace(scopeClause))
         {
             AddSucursalScopeParameter(parameters);
         }
         // Without the cast, this filter compares Cantidad as stored. Zero and negative stock both
         // count as out of stock.
-        string sql = $"SELECT Id, SucursalId, NumeroSucursal, Articulo, Marca, CodigoBarra, Categoria, Dato, UnidadMedida,\r\n                                    Talle, Color, VarianteAtributo1Nombre, VarianteAtributo2Nombre, ImagenPath, ImagenUrl, {text}, {text3}, Precio, PrecioUnitario,\r\n                                    PrecioVenta, PrecioVenta2, PrecioVenta3, PrecioVenta4, PrecioVenta5,\r\n                                    VentaPorPeso, {text2}, FechaRegistro,\r\n                                    ProveedorPredeterminadoID, PadreID\r\n                             FROM Productos WHERE {qty} <= 0{((!string.IsNullOrWhiteSpace(text4)) ? (" AND " + text4) : string.Empty)}";
+        string sql = $"SELECT Id, SucursalId, NumeroSucursal, Articulo, Marca, CodigoBarra, Categoria, Dato, UnidadMedida,\r\n                                    Talle, Color, VarianteAtributo1Nombre, VarianteAtributo2Nombre, ImagenPath, ImagenUrl, {cantidadColumn}, {stockMinimoColumn}, Precio, PrecioUnitario,\r\n                                    PrecioVenta, PrecioVenta2, PrecioVenta3, PrecioVenta4, PrecioVenta5,\r\n                                    VentaPorPeso, {toleranciaPesoColumn}, FechaRegistro,\r\n                                    ProveedorPredeterminadoID, PadreID\r\n                             FROM Productos WHERE {qty} <= 0{((!string.IsNullOrWhiteSpace(scopeClause)) ? (" AND " + scopeClause) : string.Empty)}";
         return await QueryReadAsync<Producto>(sql, parameters, cancellationToken, "GetProductosSinStockAsync");
     }
 
@@ -479,52 +479,52 @@ public partial class DatabaseHelper : IDatabaseHelper
     {
         DynamicParameters dynamicParameters = new DynamicParameters();
         dynamicParameters.Add("Threshold", threshold, DbType.Int32);
-        bool flag = ShouldUseStockPorSucursalForLowStock();
-        if (flag)
+        bool useStockPorSucursal = ShouldUseStockPorSucursalForLowStock();
+        if (useStockPorSucursal)
         {
             dynamicParameters.Add("StockSucursalId", GetScopedProductoSucursalId(), DbType.Int32);
         }
-        bool flag2 = _engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase);
-        string text = BuildSucursalScopeClause("p");
-        if (!string.IsNullOrWhiteSpace(text))
+        bool isSqlite = _engine.Equals("SQLite", StringComparison.OrdinalIgnoreCase);
+        string scopeClause = BuildSucursalScopeClause("p");
+        if (!string.IsNullOrWhiteSpace(scopeClause))
         {
             AddSucursalScopeParameter(dynamicParameters);
         }
         // A product with no StockPorSucursal row for this branch counts as quantity 0, so it shows
         // as low stock.
-        string text2 = (flag ? "COALESCE(stockSucursal.Cantidad, 0)" : "p.Cantidad");
-        string text3 = (flag2 ? ("CAST(" + text2 + " AS REAL) AS Cantidad") : (text2 + " AS Cantidad"));
-        string text4 = (flag2 ? "CAST(p.ToleranciaPeso AS REAL) AS ToleranciaPeso" : "p.ToleranciaPeso AS ToleranciaPeso");
-        string text5 = (flag2 ? "CAST(p.StockMinimo AS REAL) AS StockMinimo" : "p.StockMinimo AS StockMinimo");
-        string text6 = (flag ? "LEFT JOIN StockPorSucursal stockSucursal ON stockSucursal.ProductoId = p.Id AND stockSucursal.SucursalId = @StockSucursalId" : string.Empty);
+        string qty = (useStockPorSucursal ? "COALESCE(stockSucursal.Cantidad, 0)" : "p.Cantidad");
+        string cantidadColumn = (isSqlite ? ("CAST(" + qty + " AS REAL) AS Cantidad") : (qty + " AS Cantidad"));
+        string toleranciaPesoColumn = (isSqlite ? "CAST(p.ToleranciaPeso AS REAL) AS ToleranciaPeso" : "p.ToleranciaPeso AS ToleranciaPeso");
+        string stockMinimoColumn = (isSqlite ? "CAST(p.StockMinimo AS REAL) AS StockMinimo" : "p.StockMinimo AS StockMinimo");
+        string stockJoin = (useStockPorSucursal ? "LEFT JOIN StockPorSucursal stockSucursal ON stockSucursal.ProductoId = p.Id AND stockSucursal.SucursalId = @StockSucursalId" : string.Empty);
         // A product's own StockMinimo is used first, and the threshold only when it is null. For
         // example, StockMinimo 5 with threshold 10 flags stock of 5 or less.
-        string text7 = text2 + " <= COALESCE(p.StockMinimo, @Threshold)";
+        string whereSql = qty + " <= COALESCE(p.StockMinimo, @Threshold)";
         // Parents with children are left out, because their stock is held by their variants.
-        text7 += " AND NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)";
-        if (!string.IsNullOrWhiteSpace(text))
+        whereSql += " AND NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)";
+        if (!string.IsNullOrWhiteSpace(scopeClause))
         {
-            text7 = text7 + " AND " + text;
+            whereSql = whereSql + " AND " + scopeClause;
         }
-        string text8 = (onlyAlertFields ? $"p.Id, p.SucursalId, p.NumeroSucursal, p.Articulo, p.Marca, p.CodigoBarra, p.Categoria,\r\n                     p.Talle, p.Color, p.VarianteAtributo1Nombre, p.VarianteAtributo2Nombre,\r\n                     {text3}, {text5}, p.VentaPorPeso, p.FechaRegistro, p.PadreID" : $"p.Id, p.SucursalId, p.NumeroSucursal, p.Articulo, p.Marca, p.CodigoBarra, p.Categoria, p.Dato, p.UnidadMedida,\r\n                                    p.Talle, p.Color, p.VarianteAtributo1Nombre, p.VarianteAtributo2Nombre, p.ImagenPath, p.ImagenUrl, {text3}, {text5}, p.Precio, p.PrecioUnitario,\r\n                                    p.PrecioVenta, p.PrecioVenta2, p.PrecioVenta3, p.PrecioVenta4, p.PrecioVenta5,\r\n                                    p.VentaPorPeso, {text4}, p.FechaRegistro,\r\n                                    p.ProveedorPredeterminadoID, p.PadreID");
-        string sql = $"SELECT {text8}\r\n                             FROM Productos p\r\n                             {text6}\r\n                             WHERE {text7}";
+        string columns = (onlyAlertFields ? $"p.Id, p.SucursalId, p.NumeroSucursal, p.Articulo, p.Marca, p.CodigoBarra, p.Categoria,\r\n                     p.Talle, p.Color, p.VarianteAtributo1Nombre, p.VarianteAtributo2Nombre,\r\n                     {cantidadColumn}, {stockMinimoColumn}, p.VentaPorPeso, p.FechaRegistro, p.PadreID" : $"p.Id, p.SucursalId, p.NumeroSucursal, p.Articulo, p.Marca, p.CodigoBarra, p.Categoria, p.Dato, p.UnidadMedida,\r\n                                    p.Talle, p.Color, p.VarianteAtributo1Nombre, p.VarianteAtributo2Nombre, p.ImagenPath, p.ImagenUrl, {cantidadColumn}, {stockMinimoColumn}, p.Precio, p.PrecioUnitario,\r\n                                    p.PrecioVenta, p.PrecioVenta2, p.PrecioVenta3, p.PrecioVenta4, p.PrecioVenta5,\r\n                                    p.VentaPorPeso, {toleranciaPesoColumn}, p.FechaRegistro,\r\n                                    p.ProveedorPredeterminadoID, p.PadreID");
+        string sql = $"SELECT {columns}\r\n                             FROM Productos p\r\n                             {stockJoin}\r\n                             WHERE {whereSql}";
         if (includeCodigoGroupMembers)
         {
-            string text9 = (flag ? "COALESCE(groupStockSucursal.Cantidad, 0)" : "groupProduct.Cantidad");
-            string text10 = (flag ? "LEFT JOIN StockPorSucursal groupStockSucursal ON groupStockSucursal.ProductoId = groupProduct.Id AND groupStockSucursal.SucursalId = @StockSucursalId" : string.Empty);
-            string text11 = BuildSucursalScopeClause("groupProduct");
-            string text12 = text9 + " <= COALESCE(groupProduct.StockMinimo, @Threshold)\r\n                    AND NOT EXISTS (SELECT 1 FROM Productos childGroup WHERE childGroup.PadreID = groupProduct.Id)\r\n                    " + (string.IsNullOrWhiteSpace(text11) ? string.Empty : (" AND " + text11));
+            string groupQty = (useStockPorSucursal ? "COALESCE(groupStockSucursal.Cantidad, 0)" : "groupProduct.Cantidad");
+            string groupStockJoin = (useStockPorSucursal ? "LEFT JOIN StockPorSucursal groupStockSucursal ON groupStockSucursal.ProductoId = groupProduct.Id AND groupStockSucursal.SucursalId = @StockSucursalId" : string.Empty);
+            string groupScopeClause = BuildSucursalScopeClause("groupProduct");
+            string groupLowStockCondition = groupQty + " <= COALESCE(groupProduct.StockMinimo, @Threshold)\r\n                    AND NOT EXISTS (SELECT 1 FROM Productos childGroup WHERE childGroup.PadreID = groupProduct.Id)\r\n                    " + (string.IsNullOrWhiteSpace(groupScopeClause) ? string.Empty : (" AND " + groupScopeClause));
             // This pulls in items that share an identity (code, plus size and colour when variants
             // are on) with some other item that is itself low on stock. With variants off, the
             // match is on a non-blank barcode, compared case-insensitively.
-            string text13 = (VariantModeHelper.AreVariantsEnabled() ? $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND NOT ({ProductoIdentidad.SqlSinCodigo("p")})\r\n                    AND EXISTS (\r\n                        SELECT 1\r\n                        FROM Productos groupProduct\r\n                        {text10}\r\n                        WHERE {text12}\r\n                          AND {ProductoIdentidad.SqlCodigo("groupProduct")} = {ProductoIdentidad.SqlCodigo("p")}\r\n                          AND {ProductoIdentidad.SqlTalle("groupProduct", variantes: true)} = {ProductoIdentidad.SqlTalle("p", variantes: true)}\r\n                          AND {ProductoIdentidad.SqlColor("groupProduct", variantes: true)} = {ProductoIdentidad.SqlColor("p", variantes: true)}\r\n                    )" : $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) <> ''\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) IN (\r\n                        SELECT UPPER(COALESCE(groupProduct.CodigoBarra, ''))\r\n                        FROM Productos groupProduct\r\n                        {text10}\r\n                        WHERE {text12}\r\n                          AND UPPER(COALESCE(groupProduct.CodigoBarra, '')) <> ''\r\n                    )");
-            if (!string.IsNullOrWhiteSpace(text))
+            string groupMemberCondition = (VariantModeHelper.AreVariantsEnabled() ? $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND NOT ({ProductoIdentidad.SqlSinCodigo("p")})\r\n                    AND EXISTS (\r\n                        SELECT 1\r\n                        FROM Productos groupProduct\r\n                        {groupStockJoin}\r\n                        WHERE {groupLowStockCondition}\r\n                          AND {ProductoIdentidad.SqlCodigo("groupProduct")} = {ProductoIdentidad.SqlCodigo("p")}\r\n                          AND {ProductoIdentidad.SqlTalle("groupProduct", variantes: true)} = {ProductoIdentidad.SqlTalle("p", variantes: true)}\r\n                          AND {ProductoIdentidad.SqlColor("groupProduct", variantes: true)} = {ProductoIdentidad.SqlColor("p", variantes: true)}\r\n                    )" : $"NOT EXISTS (SELECT 1 FROM Productos child WHERE child.PadreID = p.Id)\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) <> ''\r\n                    AND UPPER(COALESCE(p.CodigoBarra, '')) IN (\r\n                        SELECT UPPER(COALESCE(groupProduct.CodigoBarra, ''))\r\n                        FROM Productos groupProduct\r\n                        {groupStockJoin}\r\n                        WHERE {groupLowStockCondition}\r\n                          AND UPPER(COALESCE(groupProduct.CodigoBarra, '')) <> ''\r\n                    )");
+            if (!string.IsNullOrWhiteSpace(scopeClause))
             {
-                text13 = text13 + " AND " + text;
+                groupMemberCondition = groupMemberCondition + " AND " + scopeClause;
             }
             // The group-member condition is joined with OR after the main WHERE text, so it
             // carries its own branch scope clause.
-            sql = sql + " OR (" + text13 + ")";
+            sql = sql + " OR (" + groupMemberCondition + ")";
         }
         return (sql: sql, parameters: dynamicParameters);
     }
