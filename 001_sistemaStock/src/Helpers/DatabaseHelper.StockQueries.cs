@@ -322,53 +322,52 @@ public partial class DatabaseHelper : IDatabaseHelper
             // Text keys treat null as an empty string and compare without regard to case.
             return new StockSortSql("COALESCE(" + column + ", '')", IsText: true, sqlite);
         }
-        string arg = productAlias;
         switch (field)
         {
             case StockSortField.Numero:
                 // Products with a positive branch number sort by that number, and the others by
                 // their Id.
-                return new StockSortSql($"CASE WHEN COALESCE({arg}.NumeroSucursal, 0) > 0 THEN {arg}.NumeroSucursal ELSE {arg}.Id END", IsText: false, isSqlite);
+                return new StockSortSql($"CASE WHEN COALESCE({productAlias}.NumeroSucursal, 0) > 0 THEN {productAlias}.NumeroSucursal ELSE {productAlias}.Id END", IsText: false, isSqlite);
             case StockSortField.Articulo:
-                return textSort(arg + ".Articulo", isSqlite);
+                return textSort(productAlias + ".Articulo", isSqlite);
             case StockSortField.Marca:
-                return textSort(arg + ".Marca", isSqlite);
+                return textSort(productAlias + ".Marca", isSqlite);
             case StockSortField.CodigoBarra:
-                return textSort(arg + ".CodigoBarra", isSqlite);
+                return textSort(productAlias + ".CodigoBarra", isSqlite);
             case StockSortField.Categoria:
-                return textSort(arg + ".Categoria", isSqlite);
+                return textSort(productAlias + ".Categoria", isSqlite);
             case StockSortField.Talle:
-                return textSort(arg + ".Talle", isSqlite);
+                return textSort(productAlias + ".Talle", isSqlite);
             case StockSortField.Color:
-                return textSort(arg + ".Color", isSqlite);
+                return textSort(productAlias + ".Color", isSqlite);
             case StockSortField.Dato:
-                return textSort(arg + ".Dato", isSqlite);
+                return textSort(productAlias + ".Dato", isSqlite);
             case StockSortField.UnidadMedida:
-                return textSort(arg + ".UnidadMedida", isSqlite);
+                return textSort(productAlias + ".UnidadMedida", isSqlite);
             case StockSortField.Proveedor:
                 return textSort(providerAlias + ".Nombre", isSqlite);
             case StockSortField.Cantidad:
-                return new StockSortSql(StockSortNumberSql(arg + ".Cantidad"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".Cantidad"), IsText: false, isSqlite);
             case StockSortField.StockMinimo:
-                return new StockSortSql(StockSortNumberSql(arg + ".StockMinimo"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".StockMinimo"), IsText: false, isSqlite);
             case StockSortField.Precio:
-                return new StockSortSql(StockSortNumberSql(arg + ".Precio"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".Precio"), IsText: false, isSqlite);
             case StockSortField.PrecioUnitario:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioUnitario"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".PrecioUnitario"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".PrecioVenta"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta2:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta2"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".PrecioVenta2"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta3:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta3"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".PrecioVenta3"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta4:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta4"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".PrecioVenta4"), IsText: false, isSqlite);
             case StockSortField.PrecioVenta5:
-                return new StockSortSql(StockSortNumberSql(arg + ".PrecioVenta5"), IsText: false, isSqlite);
+                return new StockSortSql(StockSortNumberSql(productAlias + ".PrecioVenta5"), IsText: false, isSqlite);
             case StockSortField.FechaRegistro:
                 // FechaRegistro is compared as stored, with null treated as an empty string, so it
                 // sorts before any date.
-                return new StockSortSql("COALESCE(" + arg + ".FechaRegistro, '')", IsText: false, isSqlite);
+                return new StockSortSql("COALESCE(" + productAlias + ".FechaRegistro, '')", IsText: false, isSqlite);
             default:
                 return null;
         }
