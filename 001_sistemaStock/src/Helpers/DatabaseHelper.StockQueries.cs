@@ -70,7 +70,7 @@ public partial class DatabaseHelper : IDatabaseHelper
 
     private static string CombineClauses(params string[] clauses)
     {
-        List<string> list = ((IEnumerable<string>)clauses).Where((string c) => !string.IsNullOrWhiteSpace(c)).ToList();
+        List<string> list = clauses.Where((string c) => !string.IsNullOrWhiteSpace(c)).ToList();
         if (list.Count == 0)
         {
             return string.Empty;
