@@ -206,10 +206,10 @@ public partial class DatabaseHelper : IDatabaseHelper
 			parameters.Add(columnParam, columns[i].Column);
 		}
 		sql.Append(')');
-		HashSet<string> missingFoundly = (await connection.QueryAsync<(string, string)>(new CommandDefinition(sql.ToString(), parameters, null, null, null, CommandFlags.Buffered, cancellationToken))).Select(row => row.Item1 + "|" + row.Item2).ToHashSet(StringComparer.OrdinalIgnoreCase);
-		foreach (var (text, column) in columns)
+		HashSet<string> foundColumns = (await connection.QueryAsync<(string, string)>(new CommandDefinition(sql.ToString(), parameters, null, null, null, CommandFlags.Buffered, cancellationToken))).Select(row => row.Item1 + "|" + row.Item2).ToHashSet(StringComparer.OrdinalIgnoreCase);
+		foreach (var (table, column) in columns)
 		{
-			if (!missingFoundly.Contains(text + "|" + column))
+			if (!foundColumns.Contains(table + "|" + column))
 			{
 				return false;
 			}
