@@ -42,8 +42,8 @@ public partial class DatabaseHelper : IDatabaseHelper
                     string extra = (cloudSync ? ", UpdatedAtUtc = UTC_TIMESTAMP()" : string.Empty);
                     // The unit and lot update runs when at least one of the two prices is given;
                     // COALESCE keeps the stored value for whichever is null.
-                    decimal? num = precios!.PrecioUnitario ?? precios!.Precio;
-                    if (num.HasValue)
+                    decimal? precioUnitarioOLote = precios!.PrecioUnitario ?? precios!.Precio;
+                    if (precioUnitarioOLote.HasValue)
                     {
                         DynamicParameters p = new DynamicParameters();
                         p.Add("Id", productoId, DbType.Int32, null, null, null, null);
@@ -57,14 +57,14 @@ public partial class DatabaseHelper : IDatabaseHelper
                     // null, zero or negative entries leave that column unchanged.
                     for (int i = 0; i < precios!.PreciosVenta.Length && i < 5; i++)
                     {
-                        decimal? num2 = precios!.PreciosVenta[i];
-                        if (!num2.HasValue || num2.Value <= decimal.Zero)
+                        decimal? precioVenta = precios!.PreciosVenta[i];
+                        if (!precioVenta.HasValue || precioVenta.Value <= decimal.Zero)
                         {
                             continue;
                         }
 
                         DynamicParameters parametros = new DynamicParameters();
-                        helper.AddDecimalParameter(parametros, "P", num2!.Value, 2, 18);
+                        helper.AddDecimalParameter(parametros, "P", precioVenta!.Value, 2, 18);
                         parametros.Add("Ids", mismoProductoIds, null, null, null, null, null);
                         await connection.ExecuteAsync(new CommandDefinition("UPDATE Productos SET " + PrecioListaHelper.GetColumnName(i + 1) + " = @P" + extra + " WHERE Id IN @Ids", parametros, anchors, cancellationToken: cancellationToken, flags: CommandFlags.Buffered));
                         // This holds the number of matching items touched by the last list price
