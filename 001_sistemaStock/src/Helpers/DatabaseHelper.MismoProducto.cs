@@ -31,7 +31,7 @@ namespace sistemaStock.Helpers
                 ? "vi.ProductoId = @ProductoId"
                 : "vi.ProductoId IN @ProductoIds";
             string scopeFilter = ShouldScopeOperationalDataBySucursal()
-                ? $" AND COALESCE(v.SucursalId, {1}) = {GetScopedOperationalSucursalId()}"
+                ? $" AND COALESCE(v.SucursalId, {SucursalContextHelper.DefaultSucursalId}) = {GetScopedOperationalSucursalId()}"
                 : string.Empty;
 
             string sql = @"

@@ -464,7 +464,7 @@ namespace sistemaStock.Helpers
             // among duplicate names.
             string sql = $@"SELECT p.*, s.Codigo AS SucursalCodigo
                             FROM Proveedores p
-                            LEFT JOIN Sucursales s ON s.Id = COALESCE(p.SucursalId, {1})
+                            LEFT JOIN Sucursales s ON s.Id = COALESCE(p.SucursalId, {SucursalContextHelper.DefaultSucursalId})
                             WHERE LOWER(p.Nombre) = LOWER(@Nombre){sucursalClause}
                             LIMIT 1";
             var rows = await QueryReadAsync<Proveedor>(sql, parameters, cancellationToken, nameof(GetProveedorPorNombreAsync));
@@ -523,7 +523,7 @@ namespace sistemaStock.Helpers
             string sql = $@"SELECT p.*, s.Codigo AS SucursalCodigo
                             FROM Proveedores p
                             JOIN Productos prod ON p.Id = prod.ProveedorPredeterminadoID
-                            LEFT JOIN Sucursales s ON s.Id = COALESCE(p.SucursalId, {1})
+                            LEFT JOIN Sucursales s ON s.Id = COALESCE(p.SucursalId, {SucursalContextHelper.DefaultSucursalId})
                             WHERE prod.Id = @ProductoId{sucursalClause}";
             var rows = await QueryReadAsync<Proveedor>(sql, parameters, cancellationToken, nameof(GetProveedorPorProductoIdAsync));
             return rows.FirstOrDefault();

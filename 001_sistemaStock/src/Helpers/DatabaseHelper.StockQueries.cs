@@ -55,7 +55,7 @@ public partial class DatabaseHelper : IDatabaseHelper
         }
         // Rows with a null SucursalId are counted as branch 1, the same default
         // GetScopedProductoSucursalId uses when no branch is set.
-        return $"COALESCE({alias}.SucursalId, {1}) = @{parameterName}";
+        return $"COALESCE({alias}.SucursalId, {SucursalContextHelper.DefaultSucursalId}) = @{parameterName}";
     }
 
     private static void AddSucursalScopeParameter(DynamicParameters parameters, string parameterName = "SucursalId")
