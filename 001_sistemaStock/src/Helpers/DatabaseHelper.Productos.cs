@@ -86,12 +86,12 @@ namespace sistemaStock.Helpers
                             // The state before the update is recorded in the same transaction, so
                             // it is rolled back along with the edit on failure.
                             await CloudOfflineProductEditScope.RecordBeforeUpdateAsync(connection, transaction, producto.Id, cancellationToken);
-                            var panelSt = await connection.ExecuteScalarAsync<long?>(
+                            var numeroSucursalGuardado = await connection.ExecuteScalarAsync<long?>(
                                 new CommandDefinition("SELECT NumeroSucursal FROM Productos WHERE Id = @Id LIMIT 1",
                                     new { Id = producto.Id }, transaction, cancellationToken: cancellationToken));
                             // On update, the number already stored wins over the one the caller
                             // sends. The caller's number is used only when the row has none.
-                            numeroSucursal = panelSt ?? numeroSucursal;
+                            numeroSucursal = numeroSucursalGuardado ?? numeroSucursal;
                         }
                         if (numeroSucursal <= 0)
                         {
