@@ -43,13 +43,13 @@ public partial class DatabaseHelper : IDatabaseHelper
                 {
                     // A product id absent from the catalog never matches any request, so its sales
                     // are left out of every total.
-                    if (!catalogoPorId.TryGetValue(productoIdFila, out var ref2))
+                    if (!catalogoPorId.TryGetValue(productoIdFila, out var productoCatalogo))
                     {
                         esFila = false;
                     }
                     else
                     {
-                        var nomIgual = string.Equals((ref2.Articulo ?? string.Empty).Trim(), nKeyBusqueda, StringComparison.OrdinalIgnoreCase);
+                        var nomIgual = string.Equals((productoCatalogo.Articulo ?? string.Empty).Trim(), nKeyBusqueda, StringComparison.OrdinalIgnoreCase);
                         if (!nomIgual)
                         {
                             esFila = false;
@@ -59,7 +59,7 @@ public partial class DatabaseHelper : IDatabaseHelper
                             // A blank requested brand matches every brand of that article, so the
                             // totals add up across brands.
                             esFila = mKeyBusqueda is null
-                                || string.Equals((ref2.Marca ?? string.Empty).Trim(), mKeyBusqueda, StringComparison.OrdinalIgnoreCase);
+                                || string.Equals((productoCatalogo.Marca ?? string.Empty).Trim(), mKeyBusqueda, StringComparison.OrdinalIgnoreCase);
                         }
                     }
                 }
