@@ -507,8 +507,8 @@ namespace sistemaStock.Helpers
                                 var journal = await conn.ExecuteScalarAsync<string>("PRAGMA journal_mode;");
                                 var sync = await conn.ExecuteScalarAsync<int>("PRAGMA synchronous;");
                                 var pageSize = await conn.ExecuteScalarAsync<int>("PRAGMA page_size;");
-                                var autoMut = await conn.ExecuteScalarAsync<int>("PRAGMA wal_autocheckpoint;");
-                                _ = $" journal_mode={journal ?? "?"} synchronous={sync} page_size={pageSize} wal_autocheckpoint={autoMut}";
+                                var walAutocheckpoint = await conn.ExecuteScalarAsync<int>("PRAGMA wal_autocheckpoint;");
+                                _ = $" journal_mode={journal ?? "?"} synchronous={sync} page_size={pageSize} wal_autocheckpoint={walAutocheckpoint}";
                             }
                             catch { /* PRAGMA fallida, no es critica */ }
                         }
