@@ -319,8 +319,8 @@ namespace sistemaStock.Helpers
             // DynamicParameters, so only public instance properties become parameters and decimals
             // reach SQLite without precision or scale.
             var newDp = new DynamicParameters();
-            var type2 = parameters.GetType();
-            foreach (var prop in type2.GetProperties(BindingFlags.Instance | BindingFlags.Public))
+            var parametersType = parameters.GetType();
+            foreach (var prop in parametersType.GetProperties(BindingFlags.Instance | BindingFlags.Public))
             {
                 var val = prop.GetValue(parameters);
                 if (val is decimal decVal)
