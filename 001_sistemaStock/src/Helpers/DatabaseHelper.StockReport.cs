@@ -561,7 +561,7 @@ namespace sistemaStock.Helpers
             // Lists are normalized before saving, so stored rows match what GetListasPreciosAsync
             // returns after normalizing.
             var normalized = PrecioListaHelper.NormalizeListas(listas?.ToList()).ToList();
-            const string sqlPostgres = @"INSERT INTO ListasPrecios (Id, Nombre, BaseListId, Porcentaje, Activa, Orden, FechaMod)
+            const string sqlSqlite = @"INSERT INTO ListasPrecios (Id, Nombre, BaseListId, Porcentaje, Activa, Orden, FechaMod)
                     VALUES (@Id, @Nombre, @BaseListId, @Porcentaje, @Activa, @Orden, @FechaMod)
                     ON CONFLICT(Id) DO UPDATE SET
                         Nombre = excluded.Nombre,
@@ -581,7 +581,7 @@ namespace sistemaStock.Helpers
                         FechaMod = VALUES(FechaMod);";
             // Every engine other than MySQL uses the ON CONFLICT(Id) upsert form. Existing Ids are
             // updated rather than duplicated.
-            var sql = _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase) ? sqlMySql : sqlPostgres;
+            var sql = _engine.Equals("MySql", StringComparison.OrdinalIgnoreCase) ? sqlMySql : sqlSqlite;
             foreach (var lista in normalized)
             {
                 var param = new DynamicParameters();
