@@ -20,7 +20,7 @@ namespace sistemaStock.Helpers
         /// </summary>
         static async Task SeedPrincipalStockPorSucursalAsync(IDbConnection destination, int sucursalId = 1)
         {
-            const string stockPostgresSql = @"
+            const string stockMySqlSql = @"
             INSERT INTO StockPorSucursal (ProductoId, SucursalId, Cantidad, UpdatedAtUtc)
             SELECT p.Id, @SucursalId, COALESCE(p.Cantidad, 0), UTC_TIMESTAMP()
             FROM Productos p
@@ -48,7 +48,7 @@ namespace sistemaStock.Helpers
             // (UTC_TIMESTAMP). Any other connection type throws.
             var sql = destination switch
             {
-                MySqlConnection or TransactionBoundConnection => stockPostgresSql,
+                MySqlConnection or TransactionBoundConnection => stockMySqlSql,
                 SQLiteConnection => stockSqliteSql,
                 _ => throw new NotSupportedException("Motor de base de datos no soportado para StockPorSucursal."),
             };
