@@ -30,7 +30,7 @@ public partial class DatabaseHelper : IDatabaseHelper
 			// SQLite code 19 is the primary constraint result; MySQL 1062 duplicate key, 1451/1452
 			// foreign key parent/child failures, 1048 column cannot be null. Any of these anywhere
 			// in the inner-exception chain counts.
-			if ((current is SqliteException e && e.SqliteErrorCode == 19) || (current is MySqlException e2 && (e2.Number == 1062 || e2.Number == 1451 || e2.Number == 1452 || e2.Number == 1048)))
+			if ((current is SqliteException sqliteException && sqliteException.SqliteErrorCode == 19) || (current is MySqlException mySqlException && (mySqlException.Number == 1062 || mySqlException.Number == 1451 || mySqlException.Number == 1452 || mySqlException.Number == 1048)))
 			{
 				return true;
 			}
@@ -359,12 +359,12 @@ public partial class DatabaseHelper : IDatabaseHelper
 			string name = row.name;
 			return name;
 		}).ToHashSet(StringComparer.OrdinalIgnoreCase);
-		foreach (var (name2, columnDefinition) in columns)
+		foreach (var (columnName, columnDefinition) in columns)
 		{
-			if (!existingColumns.Contains(name2))
+			if (!existingColumns.Contains(columnName))
 			{
-				await connection.ExecuteAsync(new CommandDefinition($"ALTER TABLE {tableName} ADD COLUMN {name2} {columnDefinition};", null, null, null, null, CommandFlags.Buffered, cancellationToken));
-				existingColumns.Add(name2);
+				await connection.ExecuteAsync(new CommandDefinition($"ALTER TABLE {tableName} ADD COLUMN {columnName} {columnDefinition};", null, null, null, null, CommandFlags.Buffered, cancellationToken));
+				existingColumns.Add(columnName);
 			}
 		}
 	}
