@@ -529,10 +529,10 @@ namespace sistemaStock.Services
                     // max starts at 1 so Alto never divides by zero when every day nets to zero.
                     // Using the absolute value lets negative days, where notes exceed sales, scale
                     // against the same 62-unit height.
-                    var semana = days.Where(r => r.Fecha.Date >= today.AddDays(-6)).ToList(); var resum = new decimal[7]; var neto = new decimal[7]; var max = 1m;
+                    var semana = days.Where(r => r.Fecha.Date >= today.AddDays(-6)).ToList(); var notasPorDia = new decimal[7]; var neto = new decimal[7]; var max = 1m;
                     // Each index i maps to the day today-6+i, so index 6 is today. Net is that
                     // day's sales total adjusted by the notes issued on that day.
-                    for (int i = 0; i < 7; i++) { DateTime date = today.AddDays(i - 6); resum[i] = await NotesForAsync(date, date.AddDays(1).AddTicks(-1)); neto[i] = FinancialMetricsHelper.NetSales(semana.Where(r => r.Fecha.Date == date).Sum(r => r.TotalArs), resum[i]); }
+                    for (int i = 0; i < 7; i++) { DateTime date = today.AddDays(i - 6); notasPorDia[i] = await NotesForAsync(date, date.AddDays(1).AddTicks(-1)); neto[i] = FinancialMetricsHelper.NetSales(semana.Where(r => r.Fecha.Date == date).Sum(r => r.TotalArs), notasPorDia[i]); }
                     // This line overwrites the initial 1m, with a floor of 1. For example, nets of
                     // -200 and 500 give max 500, so the bars are 24.8 and 62 high.
                     max = Math.Max(1m, neto.Max(v => Math.Abs(v)));
@@ -550,7 +550,7 @@ namespace sistemaStock.Services
                     model.CantidadVentasSemana = Cantidad(semana);
                     model.CargarVentasSemana = SalesLoader(today.AddDays(-6), until);
                     model.CargarPaginaVentasSemana = SalesPageLoader(user, visible, today.AddDays(-6), until);
-                    model.GraficoEstado = semana.Count == 0 && resum.All(v => v == 0)
+                    model.GraficoEstado = semana.Count == 0 && notasPorDia.All(v => v == 0)
                         ? "Sin ventas ni ajustes en este período."
                         : $"Importes en {CurrencyFormatter.GetLocalDisplayCode()} · notas según su fecha de emisión · línea central = cero.";
                 }
