@@ -52,7 +52,7 @@ namespace sistemaStock.Services
 
             // The origin is null when the product's origin is unknown, true when it was created
             // offline or the save cannot create it, and false when an existing product was edited.
-            bool? op = createIfMissing
+            bool? createdOffline = createIfMissing
                 ? await GetProductOriginAsync(productId, cancellationToken) switch
                 {
                     OfflineProductOrigin.CreatedOffline => true,
@@ -62,17 +62,17 @@ namespace sistemaStock.Services
                 : true;
             // A pre-edit snapshot is resolved only for edits of an existing product, because only
             // then is there an earlier state to carry.
-            var preEdit = op == false ? await ResolvePreEditAsync(productId, localId, args, cancellationToken).ConfigureAwait(false) : null;
+            var preEdit = createdOffline == false ? await ResolvePreEditAsync(productId, localId, args, cancellationToken).ConfigureAwait(false) : null;
 
             // A fresh Guid suffix makes each save that carries an initial stock its own outbox
             // key. Saves without stock share one key per product, so a later save can take the
             // place of an earlier one.
-            var op2 = initialStock.HasValue
+            var dedupeKey = initialStock.HasValue
                 ? $"PRODUCT_UPSERT:{productId}:{Guid.NewGuid():N}"
                 : $"PRODUCT_UPSERT:{productId}";
             await InsertOutboxAsync(NormalizeCommandType("PRODUCT_UPSERT"), productId,
-                new OfflineProductPayload(localId, createIfMissing, initialStock, op, preEdit),
-                _scopedSucursalId, TryGetCurrentUserId(), op2, cancellationToken);
+                new OfflineProductPayload(localId, createIfMissing, initialStock, createdOffline, preEdit),
+                _scopedSucursalId, TryGetCurrentUserId(), dedupeKey, cancellationToken);
         }
 
         private static async Task<HashSet<int>> ReadBlockedStockProductIdsAsync(IDatabaseHelper mirror, CancellationToken cancellationToken)
