@@ -209,10 +209,10 @@ public sealed class ImportUndoReport
     public string Describe()
     {
         var s = new System.Text.StringBuilder();
-        var verb = Applied ? "Se borraron" : "Se van a borrar";
-        var verb2 = Applied ? "Se restauraron" : "Se van a restaurar";
-        if (Deleted > 0) s.AppendLine($"{verb} {Deleted} producto(s) que creó la importación.");
-        if (Restored > 0) s.AppendLine($"{verb2} {Restored} producto(s) que la importación modificó.");
+        var deleteVerb = Applied ? "Se borraron" : "Se van a borrar";
+        var restoreVerb = Applied ? "Se restauraron" : "Se van a restaurar";
+        if (Deleted > 0) s.AppendLine($"{deleteVerb} {Deleted} producto(s) que creó la importación.");
+        if (Restored > 0) s.AppendLine($"{restoreVerb} {Restored} producto(s) que la importación modificó.");
         if (NothingToDo) s.AppendLine(Applied
             ? "No se deshizo ningún cambio."
             : "No queda ningún cambio para deshacer.");
