@@ -174,9 +174,9 @@ public class CloudImageService
 				throw;
 			}
 		}
-		catch (Exception ex2) when (!uploadFailureLogged)
+		catch (Exception ex) when (!uploadFailureLogged)
 		{
-			AppLog.Error("CloudImages", "UploadImageSign", "Falló la solicitud de firmado de imagen cloud.", ex2, "FALLA", null, null, null, null, signDiagnostics);
+			AppLog.Error("CloudImages", "UploadImageSign", "Falló la solicitud de firmado de imagen cloud.", ex, "FALLA", null, null, null, null, signDiagnostics);
 			throw;
 		}
 		finally
