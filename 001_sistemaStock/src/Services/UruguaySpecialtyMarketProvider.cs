@@ -604,8 +604,8 @@ public sealed class UruguaySpecialtyMarketProvider {
         var conditions = new List<string>();
         var offers = new List<SpecialtyOfferIdentity>();
         var offerCodes = new List<string>();
-        if (node.TryGetProperty("offers", out var offers_)) CollectOfferFacts(
-            offers_, currencies, prices, availability, conditions, offers, offerCodes);
+        if (node.TryGetProperty("offers", out var offersNode)) CollectOfferFacts(
+            offersNode, currencies, prices, availability, conditions, offers, offerCodes);
 
         // Zero or multiple currency/price facts mean the product identity cannot
         // be bridged to one public monetary claim.
