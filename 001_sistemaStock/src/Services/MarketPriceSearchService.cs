@@ -933,8 +933,8 @@ namespace sistemaStock.Services
             // A fallback to a skuId lookup, used when the code is not stored as an EAN.
             if (result == null)
             {
-                var url2 = "https://www.blaisten.com.ar/api/catalog_system/pub/products/search?fq=skuId:" + ean;
-                result = await ObtenerResultadoAsync(url2, ean, token).ConfigureAwait(false);
+                var skuUrl = "https://www.blaisten.com.ar/api/catalog_system/pub/products/search?fq=skuId:" + ean;
+                result = await ObtenerResultadoAsync(skuUrl, ean, token).ConfigureAwait(false);
             }
             return result;
         }
@@ -952,8 +952,8 @@ namespace sistemaStock.Services
             var result = await ObtenerResultadoAsync(url, ean, token).ConfigureAwait(false);
             if (result == null)
             {
-                var url2 = "https://www.easy.com.ar/api/catalog_system/pub/products/search?fq=skuId:" + ean;
-                result = await ObtenerResultadoAsync(url2, ean, token).ConfigureAwait(false);
+                var skuUrl = "https://www.easy.com.ar/api/catalog_system/pub/products/search?fq=skuId:" + ean;
+                result = await ObtenerResultadoAsync(skuUrl, ean, token).ConfigureAwait(false);
             }
             return result;
         }
@@ -1120,8 +1120,8 @@ namespace sistemaStock.Services
             var result = await ObtenerResultadoAsync(url, ean, token).ConfigureAwait(false);
             if (result == null)
             {
-                var url2 = "https://www.prestigio.com.ar/api/catalog_system/pub/products/search?fq=skuId:" + ean;
-                result = await ObtenerResultadoAsync(url2, ean, token).ConfigureAwait(false);
+                var skuUrl = "https://www.prestigio.com.ar/api/catalog_system/pub/products/search?fq=skuId:" + ean;
+                result = await ObtenerResultadoAsync(skuUrl, ean, token).ConfigureAwait(false);
             }
             return result;
         }
