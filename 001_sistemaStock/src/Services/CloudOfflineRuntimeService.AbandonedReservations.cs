@@ -180,11 +180,11 @@ public sealed partial class CloudOfflineRuntimeService : BackgroundService
         {
             // The mirror release runs with CancellationToken.None, so once the cloud release has
             // happened cancellation does not cut the local one short.
-            var local1 = await UseMirrorAccessAsync(
+            var localResult = await UseMirrorAccessAsync(
                 mirror => mirror.ReleaseConfirmedCartStockAsync(
                     cartId, receipt, CancellationToken.None), cancellationToken)
                 .ConfigureAwait(false);
-            if (local1 == DatabaseHelper.CartReleaseResult.RequiresReview)
+            if (localResult == DatabaseHelper.CartReleaseResult.RequiresReview)
                 ReportOnce(cartId, "Se liberó la reserva en la nube; la reserva local " +
                     "requiere revisión.", receipt);
         }
