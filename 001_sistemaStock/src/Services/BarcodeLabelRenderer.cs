@@ -728,8 +728,8 @@ namespace sistemaStock.Services
                     foreach (var child in sp.Children.OfType<TextBlock>())
                     {
                         child.FontSize = SanitizeFontSize(child.FontSize * renderScale, child.FontSize);
-                        var m1 = child.Margin;
-                        child.Margin = new Thickness(m1.Left, m1.Top * renderScale, m1.Right, m1.Bottom * renderScale);
+                        var margin = child.Margin;
+                        child.Margin = new Thickness(margin.Left, margin.Top * renderScale, margin.Right, margin.Bottom * renderScale);
                     }
                     // The stack is measured again so DesiredSize reflects the reduced fonts before
                     // the panel is used.
@@ -961,8 +961,8 @@ namespace sistemaStock.Services
                     foreach (var child in sp.Children.OfType<TextBlock>())
                     {
                         child.FontSize = SanitizeFontSize(child.FontSize * renderScale, child.FontSize);
-                        var m1 = child.Margin;
-                        child.Margin = new Thickness(m1.Left, m1.Top * renderScale, m1.Right, m1.Bottom * renderScale);
+                        var margin = child.Margin;
+                        child.Margin = new Thickness(margin.Left, margin.Top * renderScale, margin.Right, margin.Bottom * renderScale);
                     }
                     // Scale FontSize on blocks stored as a Border's Child (e.g. the boxed Talle)
                     foreach (var child in sp.Children.OfType<Border>())
@@ -1139,8 +1139,8 @@ namespace sistemaStock.Services
                     foreach (var child in sp.Children.OfType<TextBlock>())
                     {
                         child.FontSize = SanitizeFontSize(child.FontSize * renderScale, child.FontSize);
-                        var m1 = child.Margin;
-                        child.Margin = new Thickness(m1.Left, m1.Top * renderScale, m1.Right, m1.Bottom * renderScale);
+                        var margin = child.Margin;
+                        child.Margin = new Thickness(margin.Left, margin.Top * renderScale, margin.Right, margin.Bottom * renderScale);
                     }
                     foreach (var child in sp.Children.OfType<Border>())
                     {
