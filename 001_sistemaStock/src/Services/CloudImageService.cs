@@ -353,7 +353,7 @@ public class CloudImageService
 			{
 				response = await client.SendAsync(clonedRequest, cancellationToken);
 			}
-			catch (Exception exception) when (IsConnectionCut(exception) && attempt < 3 && !cancellationToken.IsCancellationRequested)
+			catch (Exception exception) when (IsConnectionCut(exception) && attempt < ConnectionCutMaxAttempts && !cancellationToken.IsCancellationRequested)
 			{
 				await Task.Delay(fallbackDelay, cancellationToken);
 				// Doubles the delay with a 10 s cap: 700, 1400, 2800, 5600, then 10000 ms.
@@ -367,7 +367,7 @@ public class CloudImageService
 			// EnsureSuccessStatusCode throws here because the response is known to be non-success.
 			// That is the only exit for non-retryable statuses and for attempt 6. Retryable
 			// statuses therefore get at most six sends.
-			if (!ShouldRetry(response) || attempt >= 6)
+			if (!ShouldRetry(response) || attempt >= UploadMaxRetries)
 			{
 				response.EnsureSuccessStatusCode();
 			}
