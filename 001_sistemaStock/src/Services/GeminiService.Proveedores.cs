@@ -333,7 +333,7 @@ namespace sistemaStock.Services
                 // Two leaders within 5 points of each other, such as 82 and 79, count as a tie, so
                 // the user is asked to choose.
                 var diferencia = Math.Abs(alternativas[0].Score - alternativas[1].Score);
-                if (diferencia < 5)
+                if (diferencia < FuzzyAmbiguityMargin)
                 {
                     requiresClarification = true;
                 }
