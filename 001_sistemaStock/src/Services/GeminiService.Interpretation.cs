@@ -90,7 +90,7 @@ namespace sistemaStock.Services
             // of 10, a score of 5 stays and 4 is dropped.
             var evidence = matches
                 .Where(match => match.Score * 2 >= topScore)
-                .Take(8)
+                .Take(MaxSupportEvidence)
                 .ToList();
             // If fewer than 3 matches pass the half-score cut, the first 3 are used so the
             // evidence never shrinks below three items.

@@ -95,7 +95,7 @@ public partial class GeminiService : IGeminiService
 
         // At most 8 articles are fetched; SelectSupportEvidence may reduce them further before the
         // router classifies the query.
-        var rawEvidence = _supportKnowledge.Search(consultaSegura, 8);
+        var rawEvidence = _supportKnowledge.Search(consultaSegura, MaxSupportEvidence);
         var supportEvidence = SelectSupportEvidence(rawEvidence);
         var supportRoute = SupportKnowledgeQueryRouter.Classify(consultaSegura, supportEvidence);
 
