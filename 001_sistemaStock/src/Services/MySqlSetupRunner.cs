@@ -137,7 +137,7 @@ internal sealed class MySqlSetupRunner
         // present.
         state.SideBySide = folders.SideBySide || info.OtherServices.Count > 0;
 
-        var zipPath = Path.Combine(_env.WorkDir, "mysql-8.0.45-winx64.zip");
+        var zipPath = Path.Combine(_env.WorkDir, MySqlServerSetup.ZipFileName);
 
         // A zip left by an earlier failed run is reused only if its byte count matches the
         // expected size exactly.
