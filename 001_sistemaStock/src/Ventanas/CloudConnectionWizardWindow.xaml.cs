@@ -8,7 +8,7 @@ using sistemaStock.Services;
 namespace sistemaStock.Ventanas;
 
 /// <summary>
-/// V1.7.0: asistente de conexión a Nube (pedido #141). Un solo lugar con todo el camino en
+/// V1.7.0: asistente de conexión a Nube. Un solo lugar con todo el camino en
 /// pasos chicos: alias y clave en un paso, que acá y en web son los mismos datos; una pantalla
 /// que dice qué va a pasar con esta PC y deja elegir la sucursal si el negocio tiene varias;
 /// los datos que se van a subir -o el aviso de que NO se van a subir, y por qué- sin términos
@@ -53,7 +53,7 @@ public partial class CloudConnectionWizardWindow : Window
     /// <summary>La última revisión de la cuenta y de esta PC.</summary>
     internal CloudWizardCheck? Check => _check;
 
-    /// <summary>Hay un paso de sucursal solo cuando la nube tiene más de una (pedido #141).</summary>
+    /// <summary>Hay un paso de sucursal solo cuando la nube tiene más de una.</summary>
     private bool HasBranchStep => _check is not null && _check.Branches.Count > 1;
 
     private void ShowStep(int step)
@@ -179,7 +179,7 @@ public partial class CloudConnectionWizardWindow : Window
         ListSummary.ItemsSource = SummaryLines(check, branch?.Name ?? "Sucursal principal");
         BtnNext.Content = PrimaryActionLabel(check.Path);
 
-        // No ofrecer un ida y vuelta al servidor si a simple vista el plan no alcanza (pedido #141).
+        // No ofrecer un ida y vuelta al servidor si a simple vista el plan no alcanza.
         var limit = PlanLimitMessage(check);
         TxtPlanLimit.Text = limit ?? string.Empty;
         PanelPlanLimit.Visibility = limit is null ? Visibility.Collapsed : Visibility.Visible;
@@ -535,7 +535,7 @@ public partial class CloudConnectionWizardWindow : Window
         return CloudSetupService.UploadsData(path) ? "Subir datos y conectar" : "Conectar esta PC";
     }
 
-    /// <summary>Aviso de límite de plan si los datos locales ya superan lo que permite el plan (pedido #141).</summary>
+    /// <summary>Aviso de límite de plan si los datos locales ya superan lo que permite el plan.</summary>
     internal static string? PlanLimitMessage(CloudWizardCheck check)
     {
         if (!CloudSetupService.UploadsData(check.Path))
