@@ -28,7 +28,7 @@ namespace sistemaStock.Ventanas
     /// </summary>
     public partial class CustomBarcodeControl : System.Windows.Controls.UserControl
     {
-        #region Diseño de etiqueta (#146)
+        #region Diseño de etiqueta
 
         /// <summary>Una fila de la UI de campos: el kind + la visibilidad (checkbox).</summary>
         public sealed partial class BlockRowVM : System.ComponentModel.INotifyPropertyChanged
@@ -36,7 +36,7 @@ namespace sistemaStock.Ventanas
             public bool ShowsUppercase => BarcodeLabelLayouts.SupportsUppercase(Kind);
 
             /// <summary>Negrita sólo tiene efecto con el driver de Windows en A4;
-            /// en los demás casos se deshabilita con tooltip (#142).</summary>
+            /// en los demás casos se deshabilita con tooltip.</summary>
             public bool WeightEditable
             {
                 get => _weightEditable;
@@ -70,7 +70,7 @@ namespace sistemaStock.Ventanas
 
         }
 
-        /// <summary>Tamaño libre de etiqueta (#148): ancho y alto tal como se tipean.</summary>
+        /// <summary>Tamaño libre de etiqueta: ancho y alto tal como se tipean.</summary>
         public sealed class BarcodeSizeVM : System.ComponentModel.INotifyPropertyChanged
         {
             private string _widthText = string.Empty;
