@@ -534,7 +534,7 @@ namespace sistemaStock.Ventanas
             var total = Round2(esUsd
                 ? (cotizUsd is { } cotizacion ? r0.TotalFinal * cotizacion : 0m)
                 : r0.TotalFinal);
-            var totalEsPesos = !r0.MonedaId.Equals("ARS", StringComparison.OrdinalIgnoreCase)
+            var monedaNoEsPesos = !r0.MonedaId.Equals("ARS", StringComparison.OrdinalIgnoreCase)
                 && !r0.MonedaId.Equals("PES", StringComparison.OrdinalIgnoreCase);
             var tcAplicable = esUsd
                 ? cotizUsd.GetValueOrDefault()
@@ -550,7 +550,7 @@ namespace sistemaStock.Ventanas
             var descuentoEncabezado = Round2(Math.Abs(r0.Descuento));
             // The header discount is scaled by the exchange rate only for documents whose currency
             // is neither ARS nor PES.
-            if (totalEsPesos && tcAplicable > 0m)
+            if (monedaNoEsPesos && tcAplicable > 0m)
             {
                 descuentoEncabezado = Round2(descuentoEncabezado * tcAplicable);
             }
@@ -609,7 +609,7 @@ namespace sistemaStock.Ventanas
                 ? 0m
                 : esUsd
                     ? tcAplicable > 0m ? Round2(creditoSaldoFavorPesos / tcAplicable) : 0m
-                    : totalEsPesos && tcAplicable > 0m
+                    : monedaNoEsPesos && tcAplicable > 0m
                         ? Round2(creditoSaldoFavorPesos / tcAplicable)
                         : creditoSaldoFavorPesos;
             var totalNetoCalculado = r0.EsNota
