@@ -524,21 +524,20 @@ namespace sistemaStock.Ventanas
         {
             static decimal Round2(decimal value) => Math.Round(value, 2, MidpointRounding.AwayFromZero);
 
-            var r0 = r;
-            var esUsd = SaleAmountsHelper.IsUsd(r0.MonedaId);
+            var esUsd = SaleAmountsHelper.IsUsd(r.MonedaId);
             decimal? cotizUsd = esUsd
-                ? CotizacionHistoricaDocumento.TryResolver(r0.MonedaId, r0.MonedaCotizacion)
+                ? CotizacionHistoricaDocumento.TryResolver(r.MonedaId, r.MonedaCotizacion)
                 : null;
             // A USD sale without a resolvable historical rate gets a peso total of 0, not its
             // dollar amount.
             var total = Round2(esUsd
-                ? (cotizUsd is { } cotizacion ? r0.TotalFinal * cotizacion : 0m)
-                : r0.TotalFinal);
-            var monedaNoEsPesos = !r0.MonedaId.Equals("ARS", StringComparison.OrdinalIgnoreCase)
-                && !r0.MonedaId.Equals("PES", StringComparison.OrdinalIgnoreCase);
+                ? (cotizUsd is { } cotizacion ? r.TotalFinal * cotizacion : 0m)
+                : r.TotalFinal);
+            var monedaNoEsPesos = !r.MonedaId.Equals("ARS", StringComparison.OrdinalIgnoreCase)
+                && !r.MonedaId.Equals("PES", StringComparison.OrdinalIgnoreCase);
             var tcAplicable = esUsd
                 ? cotizUsd.GetValueOrDefault()
-                : (r0.MonedaCotizacion > 0 ? r0.MonedaCotizacion : 1m);
+                : (r.MonedaCotizacion > 0 ? r.MonedaCotizacion : 1m);
 
             var subtotal = importes?.Subtotal ?? 0m;
             var descuentos = importes?.Descuentos ?? 0m;
@@ -547,7 +546,7 @@ namespace sistemaStock.Ventanas
             subtotal = Round2(subtotal);
             var descuentosSubtotal = Round2(descuentos);
             var recargosSubtotal = Round2(recargos);
-            var descuentoEncabezado = Round2(Math.Abs(r0.Descuento));
+            var descuentoEncabezado = Round2(Math.Abs(r.Descuento));
             // The header discount is scaled by the exchange rate only for documents whose currency
             // is neither ARS nor PES.
             if (monedaNoEsPesos && tcAplicable > 0m)
@@ -604,24 +603,24 @@ namespace sistemaStock.Ventanas
             }
             // Notes never subtract the customer's credit balance; only sales and other documents
             // do.
-            var creditoSaldoFavorPesos = r0.EsNota ? 0m : Math.Max(0m, r0.SaldoFavor);
-            var creditoSaldoFavoraplicado = r0.EsNota
+            var creditoSaldoFavorPesos = r.EsNota ? 0m : Math.Max(0m, r.SaldoFavor);
+            var creditoSaldoFavoraplicado = r.EsNota
                 ? 0m
                 : esUsd
                     ? tcAplicable > 0m ? Round2(creditoSaldoFavorPesos / tcAplicable) : 0m
                     : monedaNoEsPesos && tcAplicable > 0m
                         ? Round2(creditoSaldoFavorPesos / tcAplicable)
                         : creditoSaldoFavorPesos;
-            var totalNetoCalculado = r0.EsNota
+            var totalNetoCalculado = r.EsNota
                 ? totalCalculado
                 : Math.Max(0m, totalCalculado - creditoSaldoFavorPesos);
             var totalEnMoneda = esUsd
                 ? tcAplicable > 0m
                     ? CurrencyHelper.ConvertAmount(totalNetoCalculado, "USD", tcAplicable)
                     : 0m
-                : CurrencyHelper.ConvertAmount(totalNetoCalculado, r0.MonedaId, r0.MonedaCotizacion);
+                : CurrencyHelper.ConvertAmount(totalNetoCalculado, r.MonedaId, r.MonedaCotizacion);
             var totalFinalRow = Math.Round(
-                r0.EsNota ? r0.TotalFinal : Math.Max(0m, r0.TotalFinal - creditoSaldoFavoraplicado),
+                r.EsNota ? r.TotalFinal : Math.Max(0m, r.TotalFinal - creditoSaldoFavoraplicado),
                 2,
                 MidpointRounding.AwayFromZero);
             var totalFinalTolerance = Math.Max(0.05m, Math.Abs(totalFinalRow) * 0.01m);
