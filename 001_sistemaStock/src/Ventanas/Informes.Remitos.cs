@@ -539,7 +539,7 @@ namespace sistemaStock.Ventanas
                 PdfHelper.TicketFormato format = ObtenerFormatoDesdeContexto(btn);
 
                 // Preguntar opciones si es Modo Indumentaria o formato A4
-                bool esIndumentaria = (bool)Settings.Default.ModoIndumentaria;
+                bool esIndumentaria = Settings.Default.ModoIndumentaria;
                 bool esPresupuesto = item.EsPresupuesto;
                 bool imprimirCompra = true;
                 bool imprimirCambio = false;
