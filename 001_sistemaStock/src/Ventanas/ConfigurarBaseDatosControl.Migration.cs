@@ -292,7 +292,7 @@ namespace sistemaStock.Ventanas
                 // replace; Settings are not touched in that case.
                 if (verdict != CloudMigrationVerdict.Allowed)
                 {
-                    var (title, message) = MySqlLanGuard.Describe(verdict.Value, (string)txtDb.Text.Trim());
+                    var (title, message) = MySqlLanGuard.Describe(verdict.Value, txtDb.Text.Trim());
                     CustomMessageBox.ShowInfo(message, title);
                     AppLog.Advertencia("BaseDatos", "MigrarMySql", "Se bloqueó la migración para no reemplazar datos del servidor.", "BLOQUEADO",
                         extra: new Dictionary<string, string?> { ["Motivo"] = verdict.ToString() });
