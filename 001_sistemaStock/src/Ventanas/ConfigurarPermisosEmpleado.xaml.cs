@@ -174,7 +174,7 @@ namespace sistemaStock.Ventanas
         {
             return excepciones
                 .Where(kv => EsPermisoSinPantalla(kv.Key))
-                .Select(kv => ((string)kv.Key, kv.Value))
+                .Select(kv => (kv.Key, kv.Value))
                 .ToList();
         }
 
