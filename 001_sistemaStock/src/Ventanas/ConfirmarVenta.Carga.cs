@@ -198,8 +198,7 @@ new(AfipReceptorValidacion.CondicionesIva);
                     token);
                 // The "Nuevo" entry is always first in suggestions; the current unsaved customer
                 // is reused when available so typed data is not lost.
-                var lista = new[] { ObtenerClienteNuevo() ?? new Cliente { Id = -1, RazonSocial = "Nuevo" } }.Concat(res).ToList();
-                return lista;
+                return new[] { ObtenerClienteNuevo() ?? new Cliente { Id = -1, RazonSocial = "Nuevo" } }.Concat(res).ToList();
             };
 
 
