@@ -1538,8 +1538,7 @@ namespace sistemaStock.Ventanas
             // Only the first token counts. "s" and "n" are in the word lists, so single letters
             // answer too. Accents are stripped only from the five lowercase vowels; "sí."
             // normalizes to "si".
-            string firstWord = trimmed.Split(separators, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
-            return firstWord;
+            return trimmed.Split(separators, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
         }
 
         private static bool IsAffirmative(string input)
