@@ -227,7 +227,7 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                     {
                         createDbAttempt = 1;
                     }
-                    catch (MySqlException ex2) when (ex2.ErrorCode == MySqlErrorCode.AccessDenied)
+                    catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.AccessDenied)
                     {
                         // The first non-loopback IPv4 address of this machine is shown so the user
                         // knows which client address the server must grant. If none is found,
@@ -243,18 +243,18 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         });
                         return;
                     }
-                    catch (MySqlException ex3) when (ErrorReportHelper.IsMySqlHostBlockedConnectivityError(ex3))
+                    catch (MySqlException ex) when (ErrorReportHelper.IsMySqlHostBlockedConnectivityError(ex))
                     {
                         // Pools are cleared so later attempts do not reuse connections tied to the
                         // blocked state.
                         MySqlConnection.ClearAllPools();
-                        ErrorReportHelper.ShowError(ex3, "No se pudo conectar a la base de datos. El sistema intentará recuperarse automáticamente.", "Conexión en red", false);
+                        ErrorReportHelper.ShowError(ex, "No se pudo conectar a la base de datos. El sistema intentará recuperarse automáticamente.", "Conexión en red", false);
                         AppLog.Advertencia("BaseDatos", "GuardarConfiguracionHostBlocked", "MySQL bloqueó temporalmente este equipo por demasiados errores de conexión.", "RECUPERANDO", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                         {
                             ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                             ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
                             ["Puerto"] = port.ToString(),
-                            ["ErrorCode"] = ex3.Number.ToString()
+                            ["ErrorCode"] = ex.Number.ToString()
                         });
                         return;
                     }
@@ -269,11 +269,11 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                         });
                         return;
                     }
-                    catch (System.Exception ex3)
+                    catch (System.Exception ex)
                     {
                         string hostDescription = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? hostInput : (hostInput + " (" + hostForConnect + ")"));
-                        ErrorReportHelper.ShowError(ex3, "Error al conectar a " + hostDescription + ".", "Conexión en red");
-                        AppLog.Error("BaseDatos", "GuardarConfiguracion", "Error al conectar.", ex3, "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
+                        ErrorReportHelper.ShowError(ex, "Error al conectar a " + hostDescription + ".", "Conexión en red");
+                        AppLog.Error("BaseDatos", "GuardarConfiguracion", "Error al conectar.", ex, "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                         {
                             ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                             ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
@@ -290,17 +290,17 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                                 // again with the same connection string. This proves the creation
                                 // worked before anything is saved.
                                 await TryEnsureMySqlDatabaseExistsAsync(hostForConnect, port, txtDb.Text.Trim(), txtUser.Text.Trim(), txtPassword.Password);
-                                await using (MySqlConnection conn2 = new MySqlConnection(connStr))
+                                await using (MySqlConnection conn = new MySqlConnection(connStr))
                                 {
-                                    using CancellationTokenSource connectCts2 = new CancellationTokenSource(System.TimeSpan.FromSeconds(10.0));
-                                    await conn2.OpenAsync(connectCts2.Token);
+                                    using CancellationTokenSource connectCts = new CancellationTokenSource(System.TimeSpan.FromSeconds(10.0));
+                                    await conn.OpenAsync(connectCts.Token);
                                 }
                                 break;
                             }
-                            catch (System.Exception ex3)
+                            catch (System.Exception ex)
                             {
-                                ErrorReportHelper.ShowError(ex3, "La base de datos no existe y no se pudo crear automáticamente.", "Conexión en red");
-                                AppLog.Error("BaseDatos", "GuardarConfiguracion", "Base inexistente y creación fallida.", ex3, "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
+                                ErrorReportHelper.ShowError(ex, "La base de datos no existe y no se pudo crear automáticamente.", "Conexión en red");
+                                AppLog.Error("BaseDatos", "GuardarConfiguracion", "Base inexistente y creación fallida.", ex, "FALLA", null, null, null, null, new System.Collections.Generic.Dictionary<string, string>
                                 {
                                     ["Host"] = LogSanitizer.MaskValue(hostInput, 3, 3),
                                     ["HostResolved"] = (string.Equals(hostForConnect, hostInput, System.StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.MaskValue(hostForConnect, 3, 3)),
@@ -390,19 +390,19 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                                     panelProgress.Visibility = System.Windows.Visibility.Visible;
                                     progressBar.IsIndeterminate = true;
                                     txtProgress.Clear();
-                                    IProgress<string> progress2 = CreateMigrationProgressReporter();
+                                    IProgress<string> progress = CreateMigrationProgressReporter();
                                     try
                                     {
                                         // Scope options apply only in cloud mode. A null value
                                         // lets the migrator copy without tenant scoping.
                                         DatabaseMigrator.MigrationScopeOptions scopeOptions = (string.Equals(Settings.Default.AppMode, "Nube", System.StringComparison.OrdinalIgnoreCase) ? BuildCloudImportScopeOptions() : null);
-                                        await DatabaseMigrator.MigrateMySqlToSqliteAsync(mySqlConn, connStr, progress2, scopeOptions);
+                                        await DatabaseMigrator.MigrateMySqlToSqliteAsync(mySqlConn, connStr, progress, scopeOptions);
                                         // In cloud mode, images are copied into the local file
                                         // under the current alias. Otherwise any cloud image
                                         // tenant context is cleared.
                                         if (string.Equals(Settings.Default.AppMode, "Nube", System.StringComparison.OrdinalIgnoreCase))
                                         {
-                                            await MaterializeCloudImagesIntoSqliteAsync(connStr, progress2, Settings.Default.CloudAlias);
+                                            await MaterializeCloudImagesIntoSqliteAsync(connStr, progress, Settings.Default.CloudAlias);
                                         }
                                         else
                                         {
@@ -482,10 +482,10 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                     DialogWindowHelper.CerrarConResultado(win, true);
                 }
             }
-            catch (System.Exception ex4)
+            catch (System.Exception ex)
             {
-                ErrorReportHelper.ShowError(ex4, "Error inesperado al guardar.", "Error");
-                AppLog.Error("BaseDatos", "GuardarConfiguracion", "Excepcion no controlada.", ex4);
+                ErrorReportHelper.ShowError(ex, "Error inesperado al guardar.", "Error");
+                AppLog.Error("BaseDatos", "GuardarConfiguracion", "Excepcion no controlada.", ex);
             }
             finally
             {
