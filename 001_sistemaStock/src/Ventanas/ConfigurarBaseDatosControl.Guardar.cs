@@ -415,9 +415,9 @@ public partial class ConfigurarBaseDatosControl : System.Windows.Controls.UserCo
                                         DeleteSqliteFiles(connStr);
                                     }
                                 }
-                                catch (System.Exception exMigracion2)
+                                catch (System.Exception exMigracion)
                                 {
-                                    ErrorReportHelper.ShowError(exMigracion2, "Error durante la migración.", "Migración");
+                                    ErrorReportHelper.ShowError(exMigracion, "Error durante la migración.", "Migración");
                                     panelProgress.Visibility = System.Windows.Visibility.Collapsed;
                                     return;
                                 }
