@@ -557,14 +557,14 @@ namespace sistemaStock.Ventanas
             // The discount is taken once, as the larger of the line-level sum and the header
             // discount, never as their sum. This avoids counting the same discount twice when both
             // record it.
-            var descuentos2 = Math.Max(descuentosSubtotal, descuentoEncabezado);
+            var descuentoAplicado = Math.Max(descuentosSubtotal, descuentoEncabezado);
             // If no surcharge was stored but the saved total is above subtotal minus discounts by
             // more than the tolerance, the gap is treated as a surcharge. Example: subtotal 1000,
             // discount 100, total 950 gives a residual of 50, which is above max(0.05, 9) = 9, so
             // surcharges become 50.
             if (recargosSubtotal <= 0m && total > 0m && subtotal > 0m)
             {
-                var expectedNoRecargoTotal = Round2(Math.Max(0m, subtotal - descuentos2));
+                var expectedNoRecargoTotal = Round2(Math.Max(0m, subtotal - descuentoAplicado));
                 var residual = Round2(total - expectedNoRecargoTotal);
                 // Tolerance is 1% of the expected amount, with a floor of 5 cents. Rounding
                 // differences are absorbed and not turned into surcharges.
@@ -576,9 +576,9 @@ namespace sistemaStock.Ventanas
                 }
             }
             var neto = 0m;
-            if (subtotal > 0m || descuentos2 > 0m || recargosSubtotal > 0m)
+            if (subtotal > 0m || descuentoAplicado > 0m || recargosSubtotal > 0m)
             {
-                neto = Round2(Math.Max(0m, subtotal - descuentos2 + recargosSubtotal));
+                neto = Round2(Math.Max(0m, subtotal - descuentoAplicado + recargosSubtotal));
             }
 
             var totalCalculado = total;
