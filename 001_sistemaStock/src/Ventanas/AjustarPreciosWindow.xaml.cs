@@ -24,7 +24,7 @@ namespace sistemaStock.Ventanas
 {
     public partial class AjustarPreciosWindow : Window, INotifyPropertyChanged
     {
-        // Tamaño de página del ajuste de precios (Fase 6, bloque 1): 100 filas.
+        // Tamaño de página del ajuste de precios: 100 filas.
         internal const int AjustePageSize = 100;
 
         private readonly IDatabaseHelper _db;
@@ -41,14 +41,14 @@ namespace sistemaStock.Ventanas
         private const int ThumbnailWarmupParallelism = 2;
         private const int ThumbnailWarmupBatchLimit = 12;
 
-        // Fuente de elementos para la barra flotante de selección (Fase 6, bloque 3): todos los
+        // Fuente de elementos para la barra flotante de selección: todos los
         // productos del catálogo.
         public IEnumerable<AjusteProductoViewModel> SelectionSource => _todosLosViewModels;
         private List<Producto> _todosLosProductos = new();
         private List<AjusteProductoViewModel> _todosLosViewModels = new();
         private List<AjusteProductoViewModel> _filtrados = new();
 
-        // Fase 6, bloque 1: paginador local sobre la lista ya filtrada (100 por página).
+        // Paginador local sobre la lista ya filtrada (100 por página).
         private readonly ObservableCollection<AjusteProductoViewModel> _pagina = new();
         private AjusteCatalogo _catalogo = AjusteCatalogo.Vacio;
         private int _pageNumber = 1;
@@ -123,14 +123,14 @@ namespace sistemaStock.Ventanas
             _connectionMonitor = App.ServiceProvider.GetService<ConnectionMonitor>();
             _connectionMonitor?.BindToWindow(this);
 
-            // Fase 6, bloque 3: selección con suscripción por fila (IsSelected -> conteo en vivo) y
+            // Selección con suscripción por fila (IsSelected -> conteo en vivo) y
             // un único punto de "marcar/desmarcar varias filas": la barra flotante reutilizable.
             _seleccionCambiada = FilaSeleccionCambiada;
             // Clearing acts on every ticked row in the catalog, not just the current filter.
             barraSeleccion.ClearRequested += (_, _) =>
                 CambiarSeleccion(_todosLosViewModels.Where(vm => vm.IsSelected).ToList(), false);
 
-            // Bloque 1: la vista se arma directo sobre la página actual; el ajuste masivo recorre
+            // La vista se arma directo sobre la página actual; el ajuste masivo recorre
             // la lista completa filtrada.
             VistaProductosFiltrada = CollectionViewSource.GetDefaultView(_pagina);
 
@@ -142,8 +142,8 @@ namespace sistemaStock.Ventanas
             }
             else
             {
-                // Bloque 1: la apertura se queda liviana. Los productos se cargan en segundo plano
-                // (OFFLINE_01 / Fase 5) y, mientras tanto, la app sigue respondiendo.
+                // La apertura se queda liviana. Los productos se cargan en segundo plano
+                // y, mientras tanto, la app sigue respondiendo.
                 pnlFiltros.IsEnabled = false;
                 btnAplicarSeleccionados.IsEnabled = false;
                 ActualizarValoresFiltro();
@@ -192,7 +192,7 @@ namespace sistemaStock.Ventanas
 
             try
             {
-                // Bloque 1: lectura rápida con respaldo offline.
+                // Lectura rápida con respaldo offline.
                 var productos = await CloudOfflineFastReadHelper.ExecuteReadAsync(
                         _db,
                         (db, ct) => db.GetAllProductosConProveedorAsync(null, null, null, ct),
@@ -555,7 +555,7 @@ namespace sistemaStock.Ventanas
             string? valorPrevio = ValorFiltroSeleccionado;
             cmbFiltroValor.IsEnabled = FiltroTipoSeleccionadoIndex != 0;
 
-            // Bloque 1: reutiliza las listas distintas ya calculadas en el mismo pase sobre los
+            // Reutiliza las listas distintas ya calculadas en el mismo pase sobre los
             // productos (AjusteCatalogo.Crear).
             var opciones = FiltroTipoSeleccionadoIndex switch
             {
@@ -583,7 +583,6 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Recalcula la lista filtrada sobre la fuente completa en memoria y pasa a la página 1.
-        /// Fase 6, bloque 1.
         /// </summary>
         private void AplicarFiltrosVista()
         {
@@ -681,8 +680,7 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Marca o desmarca <paramref name="filas"/> en bloque sin disparar el actualizador por
-        /// fila, y deja el conteo real de la barra flotante. Cero ida y vuelta a la base (Fase 6,
-        /// bloque 3).
+        /// fila, y deja el conteo real de la barra flotante. Cero ida y vuelta a la base.
         /// </summary>
         private void CambiarSeleccion(IEnumerable<AjusteProductoViewModel> filas, bool marcadas)
         {
@@ -716,7 +714,7 @@ namespace sistemaStock.Ventanas
 
         private void BtnAplicarFiltro_Click(object sender, RoutedEventArgs e)
         {
-            // Bloque 1: con el catálogo ya en memoria "Aplicar filtros" refiltra al instante.
+            // Con el catálogo ya en memoria "Aplicar filtros" refiltra al instante.
             AplicarFiltrosVista();
             AppLog.Info("Stock", "AjustarPrecios", "Filtro aplicado en ajustar precios.", resultado: "OK", extra: new Dictionary<string, string>
             {
@@ -855,10 +853,10 @@ namespace sistemaStock.Ventanas
 
             Mouse.OverrideCursor = Cursors.Wait;
 
-            var procesados = new HashSet<string>(); // Fase 6, bloque 2: deduplica por (Productos.Id, Listas.Id)
+            var procesados = new HashSet<string>(); // Deduplica por (Productos.Id, Listas.Id)
 
-            // Fase 6, bloque 2: armamos los lotes por lista y, ANTES de abrir la transacción, sumamos
-            // los productos hermanos de los seleccionados (BACH_13).
+            // Armamos los lotes por lista y, ANTES de abrir la transacción, sumamos
+            // los productos hermanos de los seleccionados.
             var batchPorLista = new Dictionary<int, List<(Producto Producto, decimal PrecioCalculado)>>();
             foreach (var listaSel in listasElegidas)
             {
@@ -987,7 +985,7 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Aplica el ajuste con un `UPDATE ... WHERE Id IN (...)` multi-fila por par (lista, precio
-        /// nuevo), dentro de una única transacción (Fase 6, bloque 2). `alActualizarEnMemoria` recibe
+        /// nuevo), dentro de una única transacción. `alActualizarEnMemoria` recibe
         /// cada valor efectivamente guardado.
         /// </summary>
         internal static async Task<IReadOnlyList<int>> AplicarBatchAsync(
