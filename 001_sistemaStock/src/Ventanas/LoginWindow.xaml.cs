@@ -28,7 +28,7 @@ namespace sistemaStock.Ventanas
         private bool _loginSucceeded;
         public User? AuthenticatedUser { get; private set; }
 
-        // MODIFICACIÓN PASO 13.2: Constructor sin parámetros
+        // Constructor sin parámetros
         public LoginWindow()
         {
             InitializeComponent();
@@ -49,16 +49,13 @@ namespace sistemaStock.Ventanas
             }
             _connectionMonitor = App.ServiceProvider.GetService<sistemaStock.Helpers.ConnectionMonitor>()!;
             _connectionMonitor?.BindToWindow(this);
-            // FIN MODIFICACIÓN PASO 13.2
 
             VersionTextBlock.Text = $"v{Assembly.GetExecutingAssembly().GetName().Version}";
 
             this.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) CloseWindow(false); };
 
-            // --- MODIFICACIÓN RW-03 ---
             // Se reemplaza Loaded con async void por un manejador que llama a un método async Task
             this.Loaded += async (_, _) => await CargarUsuariosAsync();
-            // --- FIN MODIFICACIÓN RW-03 ---
 
             this.Closed += (_, _) =>
             {
