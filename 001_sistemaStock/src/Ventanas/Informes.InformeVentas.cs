@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.ComponentModel;
-using BuildPdfQuestPDF = sistemaStock.Helpers.ReportPdfDesign;
 using LiveCharts;
 using LiveCharts.Wpf;
 using Microsoft.Win32;
