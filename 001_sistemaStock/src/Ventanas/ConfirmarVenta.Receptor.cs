@@ -321,11 +321,11 @@ namespace sistemaStock.Ventanas
                 // The value is checked before normalizing, because normalizing can turn an empty
                 // value back into the stored one. In that case the change is swallowed but
                 // re-announced, so the combo takes back its selection.
-                bool venciaVacio = string.IsNullOrWhiteSpace(value);
+                bool veniaVacio = string.IsNullOrWhiteSpace(value);
                 var normalizado = NormalizarTipoDocumentoReceptor(value);
                 if (_tipoDocReceptor == normalizado)
                 {
-                    if (venciaVacio)
+                    if (veniaVacio)
                     {
                         // El combo se limpia brevemente cuando tiene ItemsSource enlazado y se
                         // repobla; se vuelve a avisar para que recupere la selección.
