@@ -35,8 +35,8 @@ public partial class NuevoProducto : UserControl, INotifyPropertyChanged
 		}
 		// An unsaved product (Id 0) falls back to ProductoId; if both are missing the id stays 0
 		// and the method returns false.
-		int num = ((p.Id > 0) ? p.Id : (ProductoId ?? 0));
-		if (num <= 0)
+		int idProducto = ((p.Id > 0) ? p.Id : (ProductoId ?? 0));
+		if (idProducto <= 0)
 		{
 			return false;
 		}
@@ -44,7 +44,7 @@ public partial class NuevoProducto : UserControl, INotifyPropertyChanged
 		// variants.
 		if (!p.PadreID.HasValue || p.PadreID.Value <= 0)
 		{
-			if (await _dbHelper.ExecuteScalarAsync<long>("SELECT COUNT(1) FROM Productos WHERE PadreID = @Id", new { Id = num }) > 0)
+			if (await _dbHelper.ExecuteScalarAsync<long>("SELECT COUNT(1) FROM Productos WHERE PadreID = @Id", new { Id = idProducto }) > 0)
 			{
 				return false;
 			}
@@ -58,7 +58,7 @@ public partial class NuevoProducto : UserControl, INotifyPropertyChanged
 				return await _dbHelper.ExecuteScalarAsync<long>("SELECT COUNT(1) FROM Productos WHERE PadreID = @Padre AND Id <> @Id", new
 				{
 					Padre = p.PadreID.Value,
-					Id = num
+					Id = idProducto
 				}) - 0 == 0;
 			}
 		}
@@ -79,7 +79,7 @@ public partial class NuevoProducto : UserControl, INotifyPropertyChanged
 		}))
 		{
 			// The product's own row never counts against it.
-			if (existing.Id == num)
+			if (existing.Id == idProducto)
 			{
 				continue;
 			}
