@@ -59,7 +59,7 @@ public partial class NuevoProducto : UserControl, INotifyPropertyChanged
 				{
 					Padre = p.PadreID.Value,
 					Id = idProducto
-				}) - 0 == 0;
+				}) == 0;
 			}
 		}
 		string articulo = p.Articulo;
