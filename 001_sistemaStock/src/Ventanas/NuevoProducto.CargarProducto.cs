@@ -254,12 +254,12 @@ namespace sistemaStock.Ventanas
             {
                 var sql = "SELECT Id, Articulo FROM Productos WHERE CodigoBarra = @CodigoBarra" + BuildProductoAutocompleteSucursalClause() + " LIMIT 1";
                 // A tuple result of default (Id 0, null Articulo) means no match was found.
-                var java = (await _dbHelper.QueryAsync<(int Id, string Articulo)>(sql, new { CodigoBarra = cod, Sid = GetAutocompleteSucursalId() })).FirstOrDefault();
+                var duplicado = (await _dbHelper.QueryAsync<(int Id, string Articulo)>(sql, new { CodigoBarra = cod, Sid = GetAutocompleteSucursalId() })).FirstOrDefault();
 
                 // A match with the product being edited is not a duplicate.
-                if (java != default && (!ProductoId.HasValue || java.Id != ProductoId.Value))
+                if (duplicado != default && (!ProductoId.HasValue || duplicado.Id != ProductoId.Value))
                 {
-                    _messageQueue.Enqueue($"Ya existe «{java.Articulo}» (ID {java.Id}) con este código. Al guardar podés sumarle el stock a ese producto o crear otro lote.");
+                    _messageQueue.Enqueue($"Ya existe «{duplicado.Articulo}» (ID {duplicado.Id}) con este código. Al guardar podés sumarle el stock a ese producto o crear otro lote.");
                 }
             }
             catch (Exception)
