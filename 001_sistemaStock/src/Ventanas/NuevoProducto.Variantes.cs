@@ -173,8 +173,8 @@ private void ActualizarResumenListas()
 
         // A list counts as priced only when the read succeeds, the box is not reported empty by
         // the out flag, and the price is positive; anything else shows "sin precio" for that list.
-        if (!TryLeerPrecioLista(GetPrecioTextBox(id), costo, out var precio, out var vacio)
-            || !vacio
+        if (!TryLeerPrecioLista(GetPrecioTextBox(id), costo, out var precio, out var tieneValor)
+            || !tieneValor
             || precio <= 0m)
         {
             partes.Add($"{etiqueta}: sin precio");
