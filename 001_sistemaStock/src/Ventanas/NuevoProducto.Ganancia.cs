@@ -346,10 +346,10 @@ namespace sistemaStock.Ventanas
             {
                 var textBox = GetPrecioTextBox(item.Id);
                 if (textBox == null) continue;
-                var es = TryLeerPrecioLista(textBox, costo, out var precio, out var manual);
+                var leido = TryLeerPrecioLista(textBox, costo, out var precio, out var tieneValor);
                 // In edit mode, a list counts as selected only if its stored price is manual and
                 // positive. Lists whose price was derived stay unselected.
-                item.IsSelected = es && manual && precio > 0m;
+                item.IsSelected = leido && tieneValor && precio > 0m;
             }
             // Runs before the suppression flag is cleared, so at least one list is selected and it
             // falls back to list 1, the base list.
