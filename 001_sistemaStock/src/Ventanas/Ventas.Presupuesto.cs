@@ -97,8 +97,8 @@ namespace sistemaStock.Ventanas
             // devolver, se cancela el modo (los items quedan con stock descontado).
             if (_carrito.Any())
             {
-                bool returta = await RestituirStockAsync(_carrito.ToList());
-                if (!returta)
+                bool stockRestituido = await RestituirStockAsync(_carrito.ToList());
+                if (!stockRestituido)
                 {
                     Msg("No se pudo activar el modo presupuesto porque falló la liberación del stock reservado.",
                         "Presupuesto", MessageBoxImage.Warning);
