@@ -494,10 +494,10 @@ namespace sistemaStock.Ventanas
                         if (!string.IsNullOrWhiteSpace(linkId))
                         {
                             var ls = await cliente.GetLinkStatusAsync(linkId, cts.Token);
-                            var ls2 = (ls?.Status ?? string.Empty).Trim().ToLowerInvariant();
-                            bool exito = ls2 == "linked" || ls2 == "completed" || ls2 == "authorized" || ls2 == "approved";
+                            var estadoVinculo = (ls?.Status ?? string.Empty).Trim().ToLowerInvariant();
+                            bool exito = estadoVinculo == "linked" || estadoVinculo == "completed" || estadoVinculo == "authorized" || estadoVinculo == "approved";
                             if (exito) { await ConfirmarVinculacionAsync(cliente, cts.Token); return; }
-                            bool fracaso = ls2 == "failed" || ls2 == "denied" || ls2 == "rejected" || ls2 == "canceled" || ls2 == "cancelled" || ls2 == "expired" || ls2 == "error";
+                            bool fracaso = estadoVinculo == "failed" || estadoVinculo == "denied" || estadoVinculo == "rejected" || estadoVinculo == "canceled" || estadoVinculo == "cancelled" || estadoVinculo == "expired" || estadoVinculo == "error";
                             if (fracaso) { AplicarMensaje(TraducirMotivoDeVinculo(ls?.Reason), error: true); return; }
                         }
 
