@@ -891,7 +891,7 @@ namespace sistemaStock.Ventanas
                 return new ResultadoPaso(false,
                     "bloqueó a esta PC por muchos intentos; esperá unos minutos");
             }
-            catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.UnknownDatabase || (int)ex.Number == 1049)
+            catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.UnknownDatabase || ex.Number == 1049)
             {
                 // Host y clave correctos pero la base no existe en ese servidor (p. ej. se reinstaló
                 // la PC servidora y la base se llama distinto): mensaje accionable para el encargado.
