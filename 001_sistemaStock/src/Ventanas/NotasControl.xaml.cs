@@ -85,7 +85,7 @@ namespace sistemaStock.Ventanas
 
         public AsyncRelayCommand<NotaListadoItem?> AbrirPdfCommand { get; }
 
-        // Estado del orden grilla / búsqueda servidora (#407).
+        // Estado del orden grilla / búsqueda servidora.
         private string _notesSortKey = "Fecha";
         private bool _notesSortDescending = true;
 
@@ -566,7 +566,7 @@ namespace sistemaStock.Ventanas
 
         /// <summary>
         /// Ordena las notas por la columna indicada (grilla o tarjeta) y recarga
-        /// la página 1 ordenada en el servidor (#407).
+        /// la página 1 ordenada en el servidor.
         /// </summary>
         private async Task SortNotesAsync(DataGridColumn column, ListSortDirection direction)
         {
