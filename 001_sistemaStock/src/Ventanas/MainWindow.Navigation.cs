@@ -110,7 +110,7 @@ namespace sistemaStock.Ventanas
             var duracionTotalMs = GetNavigationDurationMs(requestedAtUtc);
             // Only navigations that take 3000 ms or more from the request are logged as slow; with
             // no known start time nothing is logged.
-            if (duracionTotalMs is null || duracionTotalMs.Value < 3000)
+            if (duracionTotalMs is null || duracionTotalMs.Value < NavigationSlowThresholdMs)
                 return;
 
             AppLog.Advertencia("Navegacion", accionBase + "Lento", "La apertura de " + destino + " demoró más de lo esperado.",
