@@ -187,7 +187,7 @@ namespace sistemaStock.Ventanas
                         "La generacion del comprobante no fiscal en segundo plano demoro mas de lo esperado.",
                         job.OperacionId,
                         sw.ElapsedMilliseconds,
-                        2500,
+                        SlowCobroPdfWarningMs,
                         BuildCobroPerfExtra(
                             ventaId: job.VentaId,
                             itemsCount: job.ItemsCount,
@@ -380,7 +380,7 @@ namespace sistemaStock.Ventanas
                         "La generacion del comprobante fiscal en segundo plano demoro mas de lo esperado.",
                         job.OperacionId,
                         sw.ElapsedMilliseconds,
-                        2500,
+                        SlowCobroPdfWarningMs,
                         BuildCobroPerfExtra(
                             ventaId: job.VentaId,
                             itemsCount: job.ItemsCount,
@@ -466,7 +466,7 @@ namespace sistemaStock.Ventanas
                         "La impresion del comprobante demoro mas de lo esperado.",
                         operacionId,
                         swColaImpresion.ElapsedMilliseconds,
-                        2500,
+                        SlowCobroPrintWarningMs,
                         BuildCobroPerfExtra(
                             ventaId,
                             itemsCount,
