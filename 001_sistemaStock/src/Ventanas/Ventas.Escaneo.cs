@@ -438,7 +438,7 @@ namespace sistemaStock.Ventanas
             // The timer fires on a fixed interval, but a code is closed only after 420 ms of
             // silence since the last key, so a slow reader is not split into two codes.
             if (_globalScanCaptura.UltimaTeclaUtc != DateTime.MinValue
-                && (DateTime.UtcNow - _globalScanCaptura.UltimaTeclaUtc).TotalMilliseconds < 420)
+                && (DateTime.UtcNow - _globalScanCaptura.UltimaTeclaUtc).TotalMilliseconds < SCAN_COMPLETION_IDLE_MS)
             {
                 // La última tecla es reciente: se sigue esperando el resto del código.
                 _globalScanTimer?.Start();
@@ -562,7 +562,7 @@ namespace sistemaStock.Ventanas
 
             // Stored digits expire after 4000 ms; an asterisk pressed later starts fresh instead
             // of using old digits.
-            if ((DateTime.UtcNow - _cantidadEscaneoPendienteUtc).TotalMilliseconds > 4000)
+            if ((DateTime.UtcNow - _cantidadEscaneoPendienteUtc).TotalMilliseconds > CANTIDAD_ESCANEO_PENDIENTE_MS)
             {
                 LimpiarCantidadPendiente();
                 return false;
@@ -629,7 +629,7 @@ namespace sistemaStock.Ventanas
                 _ultimoAtajoCantidadUtc = DateTime.UtcNow;
                 TryAplicarAtajoCantidadEscaneo(ticket);
             }
-            else if ((DateTime.UtcNow - _ultimaAyudaCantidadUtc).TotalMilliseconds >= 10000)
+            else if ((DateTime.UtcNow - _ultimaAyudaCantidadUtc).TotalMilliseconds >= AYUDA_CANTIDAD_MS)
             {
                 _ultimaAyudaCantidadUtc = DateTime.UtcNow;
                 EnqueueSnackbar("Escribí primero el número y después * · ejemplo: 3*");
@@ -939,7 +939,7 @@ namespace sistemaStock.Ventanas
             // Algunos lectores USB no emiten Enter propiamente dicho; el buffer se cierra
             // cuando el bloque completo lleva un silencio acumulado mayor al inter-char.
             if (_scanBuffer.Length > 0 && _lastKeystrokeUtc != DateTime.MinValue &&
-                (DateTime.UtcNow - _lastKeystrokeUtc).TotalMilliseconds < 420)
+                (DateTime.UtcNow - _lastKeystrokeUtc).TotalMilliseconds < SCAN_COMPLETION_IDLE_MS)
             {
                 _scanCompletionTimer.Start();
                 return;
