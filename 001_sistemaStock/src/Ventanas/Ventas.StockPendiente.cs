@@ -334,10 +334,10 @@ namespace sistemaStock.Ventanas
             commandsMs = perfSw.ElapsedMilliseconds - depsMs - refreshConfigMs - sharedViewMs;
 
             // ── Temporizador de captura de escaneo por caracteres rápidos ──
-            _scanCompletionTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(420) };
+            _scanCompletionTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SCAN_COMPLETION_IDLE_MS) };
             _scanCompletionTimer.Tick += ScanCompletionTimer_Tick;
 
-            _globalScanTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(420) };
+            _globalScanTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SCAN_COMPLETION_IDLE_MS) };
             _globalScanTimer.Tick += GlobalScanTimer_Tick;
 
             DataContext = this;
