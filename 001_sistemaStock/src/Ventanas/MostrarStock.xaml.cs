@@ -390,7 +390,7 @@ public partial class VerStock : UserControl
                 // example, 60 + 38 + 4×28 + 17 = 227.
                 this._stockListMinimum = actionsHeight
                     + headerHeight
-                    + 4.0 * rowHeight
+                    + StockListMinimumRows * rowHeight
                     + SystemParameters.HorizontalScrollBarHeight;
             }
 
