@@ -172,9 +172,9 @@ namespace sistemaStock.Ventanas
         private async Task<CajaSesion?> AsegurarCajaActivaParaCobroAsync()
         {
             var swTotal = Stopwatch.StartNew();
-            var sw1 = Stopwatch.StartNew();
+            var swSesionExistente = Stopwatch.StartNew();
             var sesionExistente = await ObtenerCajaSesionActivaUsuarioActualAsync();
-            sw1.Stop();
+            swSesionExistente.Stop();
             if (sesionExistente != null)
             {
                 swTotal.Stop();
@@ -215,9 +215,9 @@ namespace sistemaStock.Ventanas
                     ObservacionApertura = "Apertura desde cobro de venta"
                 };
 
-                var sw2 = Stopwatch.StartNew();
+                var swAbrirSesion = Stopwatch.StartNew();
                 await _dbHelper.AbrirCajaSesionAsync(nuevaSesion);
-                sw2.Stop();
+                swAbrirSesion.Stop();
 
                 Helpers.AppLog.Info(
                     "Ventas",
@@ -228,13 +228,13 @@ namespace sistemaStock.Ventanas
                         ["MontoApertura"] = montoApertura.ToString(CultureInfo.InvariantCulture)
                     });
 
-                var sw3 = Stopwatch.StartNew();
+                var swSesionCreada = Stopwatch.StartNew();
                 // The returned session is re-read through the same lookup rather than taken from
                 // nuevaSesion. If the stored session's SucursalId differs from the current one,
                 // that lookup returns null, so the caller gets null even though a session was just
                 // opened.
                 var sesionCreada = await ObtenerCajaSesionActivaUsuarioActualAsync();
-                sw3.Stop();
+                swSesionCreada.Stop();
 
                 swTotal.Stop();
                 return sesionCreada;
