@@ -279,10 +279,10 @@ namespace sistemaStock.Ventanas
             }
 
             const string weightMessage = "PLU {0} no encontrado en Codigo de barra.\n\nLa etiqueta codifica peso, por lo que no conviene agregarla como generico.\n\nSi elegis Si, podras seleccionar el producto manualmente.\nSi elegis No, se continuara con la busqueda normal por codigo.";
-            var result2 = owner != null && owner.IsLoaded && owner.IsVisible
+            var weightResult = owner != null && owner.IsLoaded && owner.IsVisible
                 ? CustomMessageBox.Show(owner, string.Format(weightMessage, parsed.Plu), "PLU no encontrado", MessageBoxButton.YesNo, MessageBoxImage.Question)
                 : CustomMessageBox.Show(string.Format(weightMessage, parsed.Plu), "PLU no encontrado", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (result2 == MessageBoxResult.Yes)
+            if (weightResult == MessageBoxResult.Yes)
             {
                 return await SeleccionarProductoManualParaEtiquetaAsync(codigoOriginal, profile, parsed);
             }
