@@ -144,26 +144,26 @@ namespace sistemaStock.Ventanas
                     if (encontrado.PadreId.HasValue && encontrado.PadreId.Value > 0)
                     {
                         // Si encontramos el producto como hijo (variante), completamos con los datos del padre
-                        var resp2 = await _dbHelper.QueryAsync<(string Marca, string Categoria, string Dato, string Unidad, string Talle, string Color, bool VentaPorPeso, decimal? ToleranciaPeso, decimal PrecioVenta)>(
+                        var respPadre = await _dbHelper.QueryAsync<(string Marca, string Categoria, string Dato, string Unidad, string Talle, string Color, bool VentaPorPeso, decimal? ToleranciaPeso, decimal PrecioVenta)>(
                               @"SELECT Marca, Categoria, Dato, UnidadMedida, Talle, Color, VentaPorPeso,
                                        CAST(ToleranciaPeso AS DECIMAL(18,3)) AS ToleranciaPeso, PrecioVenta
                                  FROM Productos WHERE Id = @Id LIMIT 1",
                               new { Id = encontrado.PadreId.Value });
 
-                        var row2 = resp2.FirstOrDefault();
-                        if (!(row2 == (null, null, null, null, null, null, false, null, 0)))
+                        var rowPadre = respPadre.FirstOrDefault();
+                        if (!(rowPadre == (null, null, null, null, null, null, false, null, 0)))
                         {
-                            marEnc = PreferNonEmpty(marEnc, row2.Marca);
-                            catEnc = PreferNonEmpty(catEnc, row2.Categoria);
-                            datEnc = PreferNonEmpty(datEnc, row2.Dato);
-                            uniEnc = PreferNonEmpty(uniEnc, row2.Unidad);
-                            talleEnc = PreferNonEmpty(talleEnc, row2.Talle);
-                            colorEnc = PreferNonEmpty(colorEnc, row2.Color);
+                            marEnc = PreferNonEmpty(marEnc, rowPadre.Marca);
+                            catEnc = PreferNonEmpty(catEnc, rowPadre.Categoria);
+                            datEnc = PreferNonEmpty(datEnc, rowPadre.Dato);
+                            uniEnc = PreferNonEmpty(uniEnc, rowPadre.Unidad);
+                            talleEnc = PreferNonEmpty(talleEnc, rowPadre.Talle);
+                            colorEnc = PreferNonEmpty(colorEnc, rowPadre.Color);
                             // Weight selling is OR-ed: if either the row or its relative sells by
                             // weight, the result does.
-                            ventaPorPesoEnc = ventaPorPesoEnc || row2.VentaPorPeso;
-                            if (precioEnc <= 0m && row2.PrecioVenta > 0m)
-                                precioEnc = row2.PrecioVenta;
+                            ventaPorPesoEnc = ventaPorPesoEnc || rowPadre.VentaPorPeso;
+                            if (precioEnc <= 0m && rowPadre.PrecioVenta > 0m)
+                                precioEnc = rowPadre.PrecioVenta;
                         }
                     }
                     else
