@@ -134,13 +134,13 @@ namespace sistemaStock.Ventanas
             if (IngresoPorPrecioUnitario) { SincronizarCostosDesdeUnitario(); return; }
             if (_lockPU) { return; }
 
-            bool ok1 = NumberParsingHelper.TryParseCantidad(txtCantidad.Text, out var cant);
-            bool ok2 = GananciaPrecio.TryParseImporte(txtPrecio.Text, out var sub);
+            bool cantidadOk = NumberParsingHelper.TryParseCantidad(txtCantidad.Text, out var cant);
+            bool precioOk = GananciaPrecio.TryParseImporte(txtPrecio.Text, out var sub);
 
             // Unit price is the subtotal divided by the quantity, rounded to 2 decimals: 100 / 3
             // gives 33.33. A zero or unparsable quantity clears the field so nothing is divided by
             // zero.
-            if (ok1 && cant > 0 && ok2)
+            if (cantidadOk && cant > 0 && precioOk)
                 txtPrecioUnitario.Text = FormatMoneda(Math.Round(sub / cant, 2));
             else
                 txtPrecioUnitario.Text = string.Empty;
