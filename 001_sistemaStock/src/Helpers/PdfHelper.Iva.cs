@@ -44,23 +44,23 @@ namespace sistemaStock.Helpers
                 // A4 uses no extra spacing between metadata lines, while ticket formats use 1.5.
                 meta.Spacing((pagina.contexto.formato == TicketFormato.A4) ? 0f : 1.5f);
                 meta.Item().Text($"FECHA  {pagina.contexto.fechaEmi:dd/MM/yyyy HH:mm}").FontSize(pagina.contexto.spec.FontPt - 1f);
-                string text = $"P.V. {pagina.contexto.puntoVentaFactura:D4}";
+                string lineaComprobante = $"P.V. {pagina.contexto.puntoVentaFactura:D4}";
                 if (!string.IsNullOrEmpty(pagina.contexto.numeroComprobanteValor))
                 {
                     // The receipt number is appended only when it has a value, so tickets without
                     // one show just the point of sale. D4 pads the point of sale, so 3 prints as
                     // "0003".
-                    text = text + "  ·  " + pagina.contexto.numeroComprobanteLabel + ": " + pagina.contexto.numeroComprobanteValor;
+                    lineaComprobante = lineaComprobante + "  ·  " + pagina.contexto.numeroComprobanteLabel + ": " + pagina.contexto.numeroComprobanteValor;
                 }
 
-                meta.Item().Text(text).SemiBold();
+                meta.Item().Text(lineaComprobante).SemiBold();
                 meta.Item().Text("N° INTERNO  " + numeroInterno).FontSize(pagina.contexto.spec.FontPt - 1f);
                 if (PdfHelper.DebeMostrarVendedor(pagina.contexto.cfg))
                 {
                     // Fiscal notes and quotes are labelled "Hecha por", because they are not a
                     // sale.
-                    string text2 = ((pagina.contexto.esNotaFiscal || (pagina.contexto.cfg?.EsPresupuesto ?? false)) ? "Hecha por" : "Vendido por");
-                    meta.Item().Text(text2 + ": " + PdfHelper.ObtenerVendedor(pagina.contexto.cfg));
+                    string etiquetaVendedor = ((pagina.contexto.esNotaFiscal || (pagina.contexto.cfg?.EsPresupuesto ?? false)) ? "Hecha por" : "Vendido por");
+                    meta.Item().Text(etiquetaVendedor + ": " + PdfHelper.ObtenerVendedor(pagina.contexto.cfg));
                 }
             }
 
@@ -178,41 +178,41 @@ namespace sistemaStock.Helpers
                 {
                     // Zero and negative rates both count as zero-rated and are labelled "IVA 0%"
                     // rather than with their own figure.
-                    bool flag = item.Alicuota <= 0m;
-                    decimal num;
-                    ConversionAlicuota value;
+                    bool esTasaCero = item.Alicuota <= 0m;
+                    decimal baseConvertida;
+                    ConversionAlicuota conversion;
                     // A per-rate entry in conversionPorAlicuota takes precedence over converting
                     // the raw base here. When no entry exists, the base and the VAT are each
                     // converted separately with the ticket's currency and rate.
-                    if (ticket.pagina.contexto.conversionPorAlicuota.TryGetValue(item.Alicuota, out value))
+                    if (ticket.pagina.contexto.conversionPorAlicuota.TryGetValue(item.Alicuota, out conversion))
                     {
-                        num = value.Base;
+                        baseConvertida = conversion.Base;
                     }
                     else
                     {
                         decimal baseNeta = item.BaseNeta;
-                        num = CurrencyHelper.ConvertAmount(baseNeta, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
+                        baseConvertida = CurrencyHelper.ConvertAmount(baseNeta, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
                     }
 
-                    // When the lookup fails, value stays null, so the VAT falls back to converting
+                    // When the lookup fails, conversion stays null, so the VAT falls back to converting
                     // item.Iva. This keeps the base and the VAT from the same source when an entry
                     // exists.
-                    decimal num2 = value?.Iva ?? CurrencyHelper.ConvertAmount(item.Iva, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
+                    decimal ivaConvertido = conversion?.Iva ?? CurrencyHelper.ConvertAmount(item.Iva, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
                     // A zero-rate line whose converted base is also zero is skipped, so the
                     // breakdown lists 0% only when it actually carries a base. Non-zero rates are
                     // always listed, even with a zero base.
-                    if (flag && num == 0m)
+                    if (esTasaCero && baseConvertida == 0m)
                     {
                         continue;
                     }
 
                     // "0.##" drops trailing zeros, so 21m prints as "IVA 21%" and 10.5m as "IVA
                     // 10.5%".
-                    string text = (flag ? "IVA 0%" : $"IVA {item.Alicuota:0.##}%");
-                    t.Cell().Text(text).FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num, ticket.pagina.contexto.moneda, sufijo: true))
+                    string etiquetaAlicuota = (esTasaCero ? "IVA 0%" : $"IVA {item.Alicuota:0.##}%");
+                    t.Cell().Text(etiquetaAlicuota).FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(baseConvertida, ticket.pagina.contexto.moneda, sufijo: true))
                         .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(num2, ticket.pagina.contexto.moneda, sufijo: true))
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ivaConvertido, ticket.pagina.contexto.moneda, sufijo: true))
                         .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
                 }
 
