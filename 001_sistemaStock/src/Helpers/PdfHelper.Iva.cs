@@ -111,14 +111,12 @@ namespace sistemaStock.Helpers
             {
                 // Only T58 changes the value column weight. With 7:4 the value takes about 36% of
                 // the width, against 30% with 7:3.
-                var (val, val2) = pagina.contexto.formato switch
+                var (descripcionColumn, valorColumn) = pagina.contexto.formato switch
                 {
                     TicketFormato.T58 => (7f, 4f),
                     TicketFormato.T80 => (7f, 3f),
                     _ => (7f, 3f),
                 };
-                float descripcionColumn = val;
-                float valorColumn = val2;
                 c.Item().Table(delegate (TableDescriptor t)
                 {
                     t.ColumnsDefinition(delegate (TableColumnsDefinitionDescriptor cd)
@@ -190,8 +188,7 @@ namespace sistemaStock.Helpers
                     }
                     else
                     {
-                        decimal baseNeta = item.BaseNeta;
-                        baseConvertida = CurrencyHelper.ConvertAmount(baseNeta, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
+                        baseConvertida = CurrencyHelper.ConvertAmount(item.BaseNeta, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
                     }
 
                     // When the lookup fails, conversion stays null, so the VAT falls back to converting
