@@ -1,4 +1,3 @@
-using IPrinter = System.Drawing.Printing.PrintDocument;
 using Newtonsoft.Json;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
