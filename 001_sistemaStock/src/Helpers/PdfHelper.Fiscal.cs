@@ -644,7 +644,7 @@ namespace sistemaStock.Helpers
                                       ? it.Cantidad.ToString("0")        // sin decimales
                                       : it.Cantidad.ToString("0.00");    // con 2 decimales
                             
-                            col.Item().Text($"{qty,6}   {it.Descripcion,-70} {CurrencyFormatter.Format((decimal)it.Total, moneda),14}\n {CurrencyFormatter.Format((decimal)it.PrecioVenta, moneda),14}")
+                            col.Item().Text($"{qty,6}   {it.Descripcion,-70} {CurrencyFormatter.Format(it.Total, moneda),14}\n {CurrencyFormatter.Format(it.PrecioVenta, moneda),14}")
                                .FontFamily("Lucida Console"); // monoespaciada
                         }
 
@@ -655,14 +655,14 @@ namespace sistemaStock.Helpers
 
                         if (decimal.Round(descuentosConv, 2, MidpointRounding.AwayFromZero) > 0m)
                         {
-                            col.Item().Text($"{"Import. Bonif/Desc:",-23} {CurrencyFormatter.Format((decimal)descuentosConv, moneda),16}")
+                            col.Item().Text($"{"Import. Bonif/Desc:",-23} {CurrencyFormatter.Format(descuentosConv, moneda),16}")
                                .FontFamily("Lucida Console")
                                .FontSize(spec.FontPt + 1);
                         }
 
                         if (decimal.Round(recargoConv, 2, MidpointRounding.AwayFromZero) > 0m)
                         {
-                            col.Item().Text($"{"Import. Recargo:",-23} {CurrencyFormatter.Format((decimal)recargoConv, moneda),16}")
+                            col.Item().Text($"{"Import. Recargo:",-23} {CurrencyFormatter.Format(recargoConv, moneda),16}")
                                .FontFamily("Lucida Console")
                                .FontSize(spec.FontPt + 1);
                         }
