@@ -149,11 +149,11 @@ internal static class SqliteStartupRetry
             var code = SqliteCorruptionHelper.TryGetSqliteErrorCode(current);
             // The mask keeps the primary code in the low byte, so extended codes such as 261 (5 +
             // 256) still count as BUSY.
-            if (code is not null && ((int)code.Value & 0xff) == 5)
+            if (code is not null && (code.Value & 0xff) == 5)
             {
                 return "SQLITE_BUSY";
             }
-            if (code is not null && ((int)code.Value & 0xff) == 6)
+            if (code is not null && (code.Value & 0xff) == 6)
             {
                 return "SQLITE_LOCKED";
             }
