@@ -292,8 +292,7 @@ namespace sistemaStock.Helpers
                 string a,
                 System.Threading.CancellationToken ct = default) =>
             System.Threading.Tasks.Task.FromResult(
-                ((System.Collections.Generic.List<(int,decimal)>)
-                 new System.Collections.Generic.List<(int,decimal)>(),0m));
+                (new System.Collections.Generic.List<(int,decimal)>(),0m));
 
         public System.Threading.Tasks.Task<System.Collections.Generic.List<Models.Producto>>
             GetAllProductosAsync(string[]? columns = null,
