@@ -143,7 +143,7 @@ namespace sistemaStock.Helpers
 
             public float ivaCol;
 
-            public EstadoFiscal ticket;
+            public EstadoFiscal estadoFiscal;
 
             public Action<TableColumnsDefinitionDescriptor> definirColumnas;
 
@@ -156,7 +156,7 @@ namespace sistemaStock.Helpers
             internal void ComponerIvaDiscriminado(ColumnDescriptor c)
             {
                 c.Spacing(1f);
-                c.Item().AlignLeft().Text("IVA discriminado:").Light().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                c.Item().AlignLeft().Text("IVA discriminado:").Light().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
                 // The table and column delegates are created on first use and cached in fields, so
                 // repeated layout passes reuse the same instances.
                 c.Item().Table(componerTabla ?? (componerTabla = ComponerTablaIva));
@@ -167,11 +167,11 @@ namespace sistemaStock.Helpers
                 t.ColumnsDefinition(definirColumnas ?? (definirColumnas = DefinirColumnasIva));
                 // The header delegate is assigned from ComponerEncabezadoAlicuotas the first time and
                 // then reused from encabezadoAlicuotas.
-                t.Header(ticket.pagina.contexto.encabezadoAlicuotas ?? (ticket.pagina.contexto.encabezadoAlicuotas = ticket.pagina.contexto.ComponerEncabezadoAlicuotas));
-                t.Cell().ColumnSpan(2u).Text("Importe Neto Gravado").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.pagina.contexto.importeNetoGravadoConvertido, ticket.pagina.contexto.moneda, sufijo: true))
-                    .SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                foreach (IvaCalculationHelper.AlicuotaResumen item in ticket.pagina.contexto.resumenAlicuotas)
+                t.Header(estadoFiscal.pagina.contexto.encabezadoAlicuotas ?? (estadoFiscal.pagina.contexto.encabezadoAlicuotas = estadoFiscal.pagina.contexto.ComponerEncabezadoAlicuotas));
+                t.Cell().ColumnSpan(2u).Text("Importe Neto Gravado").SemiBold().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(estadoFiscal.pagina.contexto.importeNetoGravadoConvertido, estadoFiscal.pagina.contexto.moneda, sufijo: true))
+                    .SemiBold().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                foreach (IvaCalculationHelper.AlicuotaResumen item in estadoFiscal.pagina.contexto.resumenAlicuotas)
                 {
                     // Zero and negative rates both count as zero-rated and are labelled "IVA 0%"
                     // rather than with their own figure.
@@ -181,19 +181,19 @@ namespace sistemaStock.Helpers
                     // A per-rate entry in conversionPorAlicuota takes precedence over converting
                     // the raw base here. When no entry exists, the base and the VAT are each
                     // converted separately with the ticket's currency and rate.
-                    if (ticket.pagina.contexto.conversionPorAlicuota.TryGetValue(item.Alicuota, out conversion))
+                    if (estadoFiscal.pagina.contexto.conversionPorAlicuota.TryGetValue(item.Alicuota, out conversion))
                     {
                         baseConvertida = conversion.Base;
                     }
                     else
                     {
-                        baseConvertida = CurrencyHelper.ConvertAmount(item.BaseNeta, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
+                        baseConvertida = CurrencyHelper.ConvertAmount(item.BaseNeta, estadoFiscal.pagina.contexto.moneda, estadoFiscal.pagina.contexto.tasa);
                     }
 
                     // When the lookup fails, conversion stays null, so the VAT falls back to converting
                     // item.Iva. This keeps the base and the VAT from the same source when an entry
                     // exists.
-                    decimal ivaConvertido = conversion?.Iva ?? CurrencyHelper.ConvertAmount(item.Iva, ticket.pagina.contexto.moneda, ticket.pagina.contexto.tasa);
+                    decimal ivaConvertido = conversion?.Iva ?? CurrencyHelper.ConvertAmount(item.Iva, estadoFiscal.pagina.contexto.moneda, estadoFiscal.pagina.contexto.tasa);
                     // A zero-rate line whose converted base is also zero is skipped, so the
                     // breakdown lists 0% only when it actually carries a base. Non-zero rates are
                     // always listed, even with a zero base.
@@ -205,23 +205,23 @@ namespace sistemaStock.Helpers
                     // "0.##" drops trailing zeros, so 21m prints as "IVA 21%" and 10.5m as "IVA
                     // 10.5%".
                     string etiquetaAlicuota = (esTasaCero ? "IVA 0%" : $"IVA {item.Alicuota:0.##}%");
-                    t.Cell().Text(etiquetaAlicuota).FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(baseConvertida, ticket.pagina.contexto.moneda, sufijo: true))
-                        .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ivaConvertido, ticket.pagina.contexto.moneda, sufijo: true))
-                        .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                    t.Cell().Text(etiquetaAlicuota).FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(baseConvertida, estadoFiscal.pagina.contexto.moneda, sufijo: true))
+                        .FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                    t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ivaConvertido, estadoFiscal.pagina.contexto.moneda, sufijo: true))
+                        .FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
                 }
 
-                t.Cell().ColumnSpan(2u).Text("IVA total").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.pagina.contexto.ivaTotalConvertido, ticket.pagina.contexto.moneda, sufijo: true))
+                t.Cell().ColumnSpan(2u).Text("IVA total").SemiBold().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(estadoFiscal.pagina.contexto.ivaTotalConvertido, estadoFiscal.pagina.contexto.moneda, sufijo: true))
                     .SemiBold()
-                    .FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                t.Cell().ColumnSpan(2u).Text("Importe Otros Tributos").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, ticket.pagina.contexto.moneda, sufijo: true))
-                    .SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                t.Cell().ColumnSpan(2u).Text("Importe total").SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
-                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(ticket.pagina.contexto.totalConIvaConvertido, ticket.pagina.contexto.moneda, sufijo: true))
-                    .SemiBold().FontSize(ticket.pagina.contexto.spec.FontPt - 1f);
+                    .FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().ColumnSpan(2u).Text("Importe Otros Tributos").SemiBold().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(0m, estadoFiscal.pagina.contexto.moneda, sufijo: true))
+                    .SemiBold().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().ColumnSpan(2u).Text("Importe total").SemiBold().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
+                t.Cell().AlignRight().Text(PdfHelper.monedas.Formato(estadoFiscal.pagina.contexto.totalConIvaConvertido, estadoFiscal.pagina.contexto.moneda, sufijo: true))
+                    .SemiBold().FontSize(estadoFiscal.pagina.contexto.spec.FontPt - 1f);
             }
 
             internal void DefinirColumnasIva(TableColumnsDefinitionDescriptor cd)

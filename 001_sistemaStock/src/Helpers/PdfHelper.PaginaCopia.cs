@@ -268,7 +268,7 @@ namespace sistemaStock.Helpers
                     if (contexto.mostrarIvaEscalonado)
                     {
                         var ivaEscalonado = new PdfHelper.IvaDiscriminadoContexto();
-                        ivaEscalonado.ticket = estadoFiscal;
+                        ivaEscalonado.estadoFiscal = estadoFiscal;
                         // All three VAT columns get equal relative widths. Thermal formats use 6
                         // for each and A4 uses 5.
                         var (aliCol, baseCol, ivaCol) = contexto.formato switch
