@@ -266,9 +266,6 @@ public partial class CloudConnectionWizardWindow : Window
     private async Task RunAsync()
     {
         var check = _check!;
-        // Unlike the summary, First() throws when there are no branches. That throw happens before
-        // the try, so the catch below does not turn it into an outcome.
-        var branch = _branch ?? check.Branches.First();
         // The done step is shown before the work starts, so the progress list is visible for the
         // first report.
         ShowStep(StepDoneIndex);
@@ -287,6 +284,9 @@ public partial class CloudConnectionWizardWindow : Window
         CloudWizardOutcome outcome;
         try
         {
+            // Unlike the summary, First() throws when there are no branches. That throw happens
+            // inside the try, so the catch below turns it into a failed outcome.
+            var branch = _branch ?? check.Branches.First();
             var progress = new UiProgress(this);
             // UploadsData picks between the two host operations, and the same test drives the
             // button label, plan limit check and result title. Those places all stay consistent as
