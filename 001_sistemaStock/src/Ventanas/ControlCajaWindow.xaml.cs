@@ -1173,6 +1173,10 @@ namespace sistemaStock.Ventanas
                 CustomMessageBox.Show($"La caja ya estaba abierta en {SucursalContextHelper.GetCajaSucursalTerminalParaMostrar()}. Se va a refrescar el estado.", "Caja", MessageBoxButton.OK, MessageBoxImage.Information);
                 await RefrescarAsync();
             }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show($"No se pudo abrir la caja.\n\n{ex.Message}", "Caja", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             finally
             {
                 // Always cleared so the open button can come back after any outcome.
@@ -1578,22 +1582,29 @@ namespace sistemaStock.Ventanas
             }
 
             DateTime hasta = _sesionActiva.FechaCierre ?? DateTime.Now;
-            // The cache is invalidated so the report reflects the latest movements. This await has
-            // no try/catch in this async void handler.
-            var reporte = await _dbHelper.GetReporteCajaAsync(
-                _sesionActiva.FechaApertura,
-                hasta,
-                cajaSesionId: _sesionActiva.Id,
-                sucursalId: _sesionActiva.SucursalId);
-            // The report is labelled with the session owner, which may differ from the current
-            // user.
-            reporte.UsuarioFiltro = _sesionActiva.UsuarioNombre;
-
-            var window = new ReporteCajaWindow(reporte)
+            // The cache is invalidated so the report reflects the latest movements. A failed read
+            // is shown here, since nothing above this async void handler catches it.
+            try
             {
-                Owner = this
-            };
-            window.ShowDialog();
+                var reporte = await _dbHelper.GetReporteCajaAsync(
+                    _sesionActiva.FechaApertura,
+                    hasta,
+                    cajaSesionId: _sesionActiva.Id,
+                    sucursalId: _sesionActiva.SucursalId);
+                // The report is labelled with the session owner, which may differ from the current
+                // user.
+                reporte.UsuarioFiltro = _sesionActiva.UsuarioNombre;
+
+                var window = new ReporteCajaWindow(reporte)
+                {
+                    Owner = this
+                };
+                window.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show($"No se pudo cargar el informe de caja.\n\n{ex.Message}", "Caja", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void CmbFiltroTipo_SelectionChanged(object sender, SelectionChangedEventArgs e)
