@@ -141,7 +141,6 @@ namespace sistemaStock.Ventanas
             var desde = _ventasDesde;
             var hasta = _ventasHasta;
 
-            var topVendidosData = await MasVendidosParaExportarAsync(desde, hasta, opciones.LimiteRanking, token);
             var topGananciaData = Recortar(_gananciaPositivaTodos, opciones.LimiteRanking);
 
             // ToList snapshots the view's collections so the workbook is built from a fixed set of
@@ -154,6 +153,7 @@ namespace sistemaStock.Ventanas
             var analyticsDiaSemana = _analyticsDiaSemana.ToList();
             var analyticsHoras = _analyticsHoras.ToList();
             var analyticsTopClientes = Recortar(_analyticsClientesTodos, opciones.LimiteRanking);
+            var topVendidosData = await MasVendidosParaExportarAsync(desde, hasta, opciones.LimiteRanking, token);
             var notasExportadas = await ReadNotasParaGraficosAsync(desde, hasta, token);
             var productosSinVentasData = opciones.IncluirSinVentas
                 ? await UiReadScheduler.RunAsync(

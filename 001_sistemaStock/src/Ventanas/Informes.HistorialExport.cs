@@ -43,7 +43,6 @@ namespace sistemaStock.Ventanas
             var context = UiReadContext.Capture();
             DateTime ventasDesde = _ventasDesde;
             DateTime ventasHasta = _ventasHasta;
-            var topVendidosData = await MasVendidosParaExportarAsync(ventasDesde, ventasHasta, opciones.LimiteRanking, token);
             var topGananciaData = Recortar(_gananciaPositivaTodos, opciones.LimiteRanking);
             var metodosPagoData = _metodosPagoData.ToList();
             var analyticsVendedores = _analyticsVendedores.ToList();
@@ -51,6 +50,7 @@ namespace sistemaStock.Ventanas
             var analyticsKpisVar = _analyticsKpisVar;
             var analyticsTopClientes = Recortar(_analyticsClientesTodos, opciones.LimiteRanking);
             var analyticsTendencia = _analyticsTendencia.ToList();
+            var topVendidosData = await MasVendidosParaExportarAsync(ventasDesde, ventasHasta, opciones.LimiteRanking, token);
             var notasExportadas = await ReadNotasParaGraficosAsync(ventasDesde, ventasHasta, token);
 
             // The unsold-products query runs only when requested; null (not an empty list) tells
