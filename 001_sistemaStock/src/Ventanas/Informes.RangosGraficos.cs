@@ -215,6 +215,8 @@ public partial class Informes : UserControl, INotifyPropertyChanged
             if (SnackbarHost == null)
                 return;
 
+            SnackbarText.Text = texto.Trim();
+            SnackbarIcon.Kind = icono;
             SnackbarHost.Visibility = Visibility.Visible;
             _snackbarHideTimer.Start();
         }
