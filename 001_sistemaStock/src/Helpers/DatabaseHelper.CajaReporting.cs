@@ -196,7 +196,7 @@ namespace sistemaStock.Helpers
             var monedasQuePagaron = realMonedaTotales.Select(m => m.MonedaId).ToHashSet();
             // Only currencies that appear in the sold items are kept. A currency that appears in
             // VentaPagos but in no item is dropped.
-            var monedasConPago = monedasReporte
+            var monedasConPago = effectiveMonedas
                 .Where(m => monedasQuePagaron.Contains(m.MonedaId))
                 .ToList();
 
