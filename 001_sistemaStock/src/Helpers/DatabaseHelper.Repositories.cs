@@ -187,10 +187,7 @@ namespace sistemaStock.Helpers
                         }
                         catch (Exception exIva) when (exIva.Message.Contains("AlicuotaIVA", StringComparison.OrdinalIgnoreCase))
                         {
-                            var fallbackIva = BusinessRegion.IsUruguay ? 0m : 21m;
-                            producto.AlicuotaIva = fallbackIva;
-                            AddDecimalParameter(parameters, "AlicuotaIva", fallbackIva, scale: 2, precision: 18);
-                            await connection.ExecuteAsync(new CommandDefinition(sql, parameters, transaction, cancellationToken: cancellationToken));
+                            throw new InvalidOperationException($"La alícuota de IVA ({producto.AlicuotaIva}) del producto '{producto.Articulo}' no es válida para la base de datos.", exIva);
                         }
 
                         // The lock is released as soon as the row is written, before the ID read

@@ -349,10 +349,8 @@ namespace sistemaStock.Helpers
             }
             catch (Exception ex) when (ex.Message.Contains("AlicuotaIVA", StringComparison.OrdinalIgnoreCase))
             {
-                // Si la escritura falla por AlicuotaIva, se reintenta con la alícuota por defecto de la región.
-                producto.AlicuotaIva = BusinessRegion.IsUruguay ? 0m : 21m;
-                p = BuildProductoParameters(producto, sucursalId, numeroSucursal, img, imgUrl, imgKey, toleranciaPersistente);
-                await ExecuteProductoSaveAsync(producto, sql, p, connection, transaction, isUpdate, cancellationToken);
+                // Si la base rechaza la AlicuotaIva, el guardado falla con un aviso que la nombra.
+                throw new InvalidOperationException($"La alícuota de IVA ({producto.AlicuotaIva}) del producto '{producto.Articulo}' no es válida para la base de datos.", ex);
             }
 
             // The lock is released here and not earlier, because the primary write is the step
