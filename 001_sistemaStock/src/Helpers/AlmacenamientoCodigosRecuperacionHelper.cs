@@ -55,7 +55,7 @@ namespace sistemaStock.Helpers
             File.WriteAllBytes(ObtenerRutaLegacy(), encrypted);
         }
 
-        public static List<string> CargarCodigos()
+        public static List<string> CargarCodigos(bool lanzarSiFalla = false)
         {
             var path = ObtenerRutaArchivo();
 
@@ -101,9 +101,11 @@ namespace sistemaStock.Helpers
             catch (Exception ex)
             {
                 // A file that cannot be read or decrypted yields an empty list, just as a missing
-                // file does.
+                // file does; callers that write the list back ask for the error instead, so an
+                // unread file is never overwritten.
                 AppLog.Error("Seguridad", "CodigosRecuperacion", "No se pudieron desencriptar los codigos de recuperacion locales (DPAPI).", ex, "FALLA",
                     extra: new Dictionary<string, string> { ["Ruta"] = path });
+                if (lanzarSiFalla) throw;
                 return new List<string>();
             }
         }
@@ -122,7 +124,7 @@ namespace sistemaStock.Helpers
             if (string.IsNullOrWhiteSpace(entry)) return;
             try
             {
-                var list = CargarCodigos();
+                var list = CargarCodigos(lanzarSiFalla: true);
                 // Codes compare case-insensitively after trimming, so a restore never adds a
                 // duplicate.
                 if (list.Any(c => string.Equals(c.Trim(), entry.Trim(), StringComparison.OrdinalIgnoreCase)))
@@ -151,7 +153,7 @@ namespace sistemaStock.Helpers
             try
             {
                 var objetivo = code.Trim();
-                var list = CargarCodigos()
+                var list = CargarCodigos(lanzarSiFalla: true)
                     .Where(c => !string.Equals(c.Trim(), objetivo, StringComparison.OrdinalIgnoreCase))
                     .ToList();
                 // Writes the list back even when the code was absent, which rewrites both files.
