@@ -466,13 +466,13 @@ namespace sistemaStock.Services
             }
 
             // Pauses local writes while queued operations replay. The outer finally resets the
-            // flag even if the replay throws.
+            // flag even if the snapshot refresh or the replay throws.
             _writesPausedForSync = true;
             var shouldNotifyAfipQueue = false;
-            await RefreshSnapshotAsync("Reconectando y sincronizando operaciones pendientes...", cancellationToken, force: true);
 
             try
             {
+                await RefreshSnapshotAsync("Reconectando y sincronizando operaciones pendientes...", cancellationToken, force: true);
                 // A forced retry allows up to 3 passes so rows that failed on the first pass can
                 // be retried immediately. Otherwise a single pass is made.
                 var passLimit = forceImmediateRetry ? 3 : 1;
