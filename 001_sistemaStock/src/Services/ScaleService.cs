@@ -101,23 +101,23 @@ namespace sistemaStock.Services
                     return ScaleReadResult.Fail(ScaleReadFailure.PortUnavailable);
                 }
 
-                // In Request mode the command is sent once before the attempts loop, not again for
-                // each attempt.
-                if (config.ModeEnum == ScaleMode.Request && !string.IsNullOrWhiteSpace(config.RequestCommand))
-                {
-                    var request = BuildRequestBytes(config.RequestCommand);
-                    if (request.Length > 0)
-                    {
-                        port.Write(request, 0, request.Length);
-                    }
-                }
-
                 // With RequireStable, up to 3 frames are read. If none is stable, the last
                 // unstable reading is returned as a success.
                 var attempts = config.RequireStable ? 3 : 1;
                 ScaleReading? lastReading = null;
                 for (var i = 0; i < attempts; i++)
                 {
+                    // In Request mode the scale answers only when asked, so the command is sent
+                    // again for each attempt.
+                    if (config.ModeEnum == ScaleMode.Request && !string.IsNullOrWhiteSpace(config.RequestCommand))
+                    {
+                        var request = BuildRequestBytes(config.RequestCommand);
+                        if (request.Length > 0)
+                        {
+                            port.Write(request, 0, request.Length);
+                        }
+                    }
+
                     ScaleReadResult attemptResult;
                     if (config.ProtocolEnum == ScaleProtocol.CyvotixEnq)
                     {
