@@ -6,6 +6,11 @@ using Xunit;
 
 namespace sistemaStock.Tests;
 
+/// <summary>El modo Nube y la sucursal salen de Settings: estas pruebas no corren junto a otras.</summary>
+[CollectionDefinition("StockSucursalNube", DisableParallelization = true)]
+public sealed class StockSucursalNubeCollection { }
+
+[Collection("StockSucursalNube")]
 public class StockListadoYProductoTests
 {
     [Fact]
@@ -50,6 +55,34 @@ public class StockListadoYProductoTests
         }
         finally
         {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+
+    [Fact]
+    public async Task BorrarConVariantes_EnCatalogoSeparado_NoLoFrenaUnaVarianteDeOtraSucursal()
+    {
+        var dir = Directory.CreateTempSubdirectory("stock-db-").FullName;
+        var s = Properties.Settings.Default;
+        var anterior = (s.AppMode, s.CloudBranchId, s.CloudCatalogMode);
+        try
+        {
+            var db = new DatabaseHelper($"Data Source={Path.Combine(dir, "stock.db")}", "SQLite");
+            await db.EnsureDatabaseSetupAsync();
+            // La talla L es de la sucursal 1 y un carrito abierto la reserva.
+            await db.ExecuteAsync("INSERT INTO Productos (Id, Articulo, PadreID, SucursalId, Cantidad) VALUES (1, 'Remera', NULL, 2, 0), (2, 'Remera talle M', 1, 2, 3), (3, 'Remera talle L', 1, 1, 4)");
+            await db.ExecuteAsync("INSERT INTO CloudOfflineSyncState (StateKey, StateValue) VALUES ('cart_stock_reserved:c1', '{\"Revision\":1,\"Targets\":{\"3\":1}}')");
+
+            // En la sucursal 2 se borran la remera y su talla M; la talla L de la sucursal 1 queda.
+            (s.AppMode, s.CloudBranchId, s.CloudCatalogMode) = ("Nube", 2, "separate");
+            await db.DeleteProductoConVariantesAsync(1);
+
+            Assert.Equal(new long[] { 3 }, await db.QueryAsync<long>("SELECT Id FROM Productos ORDER BY Id"));
+        }
+        finally
+        {
+            (s.AppMode, s.CloudBranchId, s.CloudCatalogMode) = anterior;
             System.Data.SQLite.SQLiteConnection.ClearAllPools();
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }

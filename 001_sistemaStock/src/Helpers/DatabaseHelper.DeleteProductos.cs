@@ -29,10 +29,14 @@ namespace sistemaStock.Helpers
                 var hijosSucursalClause = BuildSucursalScopeClause("Productos", "SucursalId");
                 if (!string.IsNullOrWhiteSpace(sucursalClause) || !string.IsNullOrWhiteSpace(hijosSucursalClause))
                     AddSucursalScopeParameter(parameters, "SucursalId");
+                var productoScope = string.IsNullOrWhiteSpace(sucursalClause) ? string.Empty : " AND " + sucursalClause;
+                var hijosScope = string.IsNullOrWhiteSpace(hijosSucursalClause) ? string.Empty : " AND " + hijosSucursalClause;
 
+                // The select takes the same branch scope as the delete below, so the rows checked
+                // and unlinked are the rows deleted.
                 var productosAEliminar = (await connection.QueryAsync<int>(
                     new CommandDefinition(
-                        "SELECT Id FROM Productos WHERE Id = @Id OR PadreID = @Id",
+                        $"SELECT Id FROM Productos WHERE (Id = @Id{productoScope}) OR (PadreID = @Id{hijosScope})",
                         parameters,
                         transaction: transaction,
                         commandType: CommandType.Text,
@@ -44,15 +48,17 @@ namespace sistemaStock.Helpers
                 // unlink job is left behind.
                 await EnsureProductsNotInOpenCartsAsync(connection, transaction, productosAEliminar, cancellationToken);
                 // The unlink job and the map update share the delete's transaction, so they
-                // persist only if the rows are actually deleted. The job is keyed by the parent
-                // id, so the whole group is unlinked at once.
-                await QueueTiendaNubeSyncAsync(connection, transaction, productoId, "unlink_remote", payload: new { group = "group", productoId = productoId }, cancellationToken: cancellationToken);
-                await MarkTiendaNubeMapsUnlinkedAsync(connection, transaction, productoId, true, cancellationToken);
+                // persist only if the rows are actually deleted, and they are queued only when the
+                // scoped select found rows to delete. The job is keyed by the parent id, so the
+                // whole group is unlinked at once.
+                if (productosAEliminar.Length > 0)
+                {
+                    await QueueTiendaNubeSyncAsync(connection, transaction, productoId, "unlink_remote", payload: new { group = "group", productoId = productoId }, cancellationToken: cancellationToken);
+                    await MarkTiendaNubeMapsUnlinkedAsync(connection, transaction, productoId, true, cancellationToken);
+                }
 
                 // Eliminar el registro en Productos (o todo su grupo de variantes cuando corresponda)
                 // considerando la sucursal activa para no borrar registros de otra sucursal o compartidos.
-                var productoScope = string.IsNullOrWhiteSpace(sucursalClause) ? string.Empty : " AND " + sucursalClause;
-                var hijosScope = string.IsNullOrWhiteSpace(hijosSucursalClause) ? string.Empty : " AND " + hijosSucursalClause;
                 // The parent row and its children each get their own branch-scope condition. When
                 // there is no scope, this deletes the parent and every row whose PadreID points to
                 // it.
