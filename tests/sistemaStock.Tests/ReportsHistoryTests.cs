@@ -66,6 +66,25 @@ public sealed class ReportsHistoryTests : IDisposable
     }
 
     [Fact]
+    public async Task VistaPrevia_DeUnPeriodoConMuchasVentas_TraeSoloLasUltimas()
+    {
+        var db = await OpenAsync();
+        int id = await db.SaveProductoAsync(Producto("Short", 20m, 50m, 100m, "Ropa"), false);
+        long primera = await VenderAsync(db, "Efectivo", id, "Short", 1m, 100m, 50m);
+        // Un año de un negocio con mucho movimiento: 40.000 ventas más en el período.
+        await db.ExecuteAsync(@"WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 40000)
+            INSERT INTO Ventas (FechaHora, MetodoPago, Descuento, TotalFinal, NumeroInterno, FormatoTicket, MonedaId, MonedaCotizacion, MontoPagado, Vuelto, SaldoFavor, SucursalId)
+            SELECT v.FechaHora, v.MetodoPago, v.Descuento, v.TotalFinal, 'P-' || n.i, v.FormatoTicket, v.MonedaId, v.MonedaCotizacion, v.MontoPagado, v.Vuelto, v.SaldoFavor, v.SucursalId
+            FROM Ventas v, n WHERE v.Id = @Id", new { Id = primera });
+
+        var hoy = DateTime.Today;
+        var vista = (await db.GetHistorialPreviewAsync(hoy.AddDays(-2), hoy.AddDays(2), 50, null)).ToList();
+
+        Assert.Equal(50, vista.Count);
+        Assert.Equal(primera + 40000, vista.Max(v => v.VentaId));
+    }
+
+    [Fact]
     public async Task RangoInvertido_IncluyeTodoElDiaDelFinAMedianoche()
     {
         var db = await OpenAsync();

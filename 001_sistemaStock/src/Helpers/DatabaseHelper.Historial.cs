@@ -298,16 +298,11 @@ namespace sistemaStock.Helpers
                     LEFT JOIN Usuarios u ON u.Id = v.VendedorId
                     WHERE v.FechaHora BETWEEN @Desde AND @Hasta{ventasBranchFilter}";
 
-                // This extra round trip runs only for previews; the Ids read here feed the IN
-                // @PreviewVentaIds clause in sqlVentas, and the keys query must keep the same
-                // joins so ventasBranchFilter, which names u, still resolves.
+                // This extra round trip runs only for previews; the Ids of the newest previewLimit
+                // sales read here feed the IN @PreviewVentaIds clause in sqlVentas, and the keys
+                // query must keep the same joins so ventasBranchFilter, which names u, still resolves.
                 var readyKeys = await ExecuteWithRetryAsync(
-                    async connection =>
-                    {
-                        var rows = await connection.QueryAsync<HistorialVentaKey>(
-                            new CommandDefinition(keysSql, parametros, cancellationToken: historialCt));
-                        return rows.Select(r => r.VentaId).ToArray();
-                    },
+                    connection => ReadHistorialPreviewKeysAsync(connection, keysSql, parametros, previewLimit, historialCt),
                     historialCt,
                     "HistorialPreview.Claves");
 
