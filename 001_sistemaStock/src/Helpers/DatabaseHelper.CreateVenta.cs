@@ -183,9 +183,9 @@ namespace sistemaStock.Helpers
                 // ventaEstadoId is always 1 and EnOferta is always 0 for new sales.
                 var sql = $@"
                     INSERT INTO Ventas (Fecha, NumeroInterno, Total, Anulada, EnOferta, ClienteId, DescuentoNivelId, DescuentoMonto, DescuentoPorcentaje, DescuentoNivel, 
-                                         UsuarioId, UsuarioNombre, PuntoVentaId, Subtotal, IvaTasa, IvaMonto, TipoComprobante, TipoComprobanteInterno, CondicionIva, AdministradoraTarjeta, CantidadPagos, {NormalizeSqlForMySql("EsConsignacion")}, EstadoEntregaId, VentaEstadoId, NotaCreditoEstado)
+                                         UsuarioId, UsuarioNombre, PuntoVentaId, Subtotal, IvaTasa, IvaMonto, IvaRl, Alicuota, TipoComprobante, TipoComprobanteInterno, LetraComprobante, DomicilioComercial, CondicionIva, AdministradoraTarjeta, CantidadPagos, {NormalizeSqlForMySql("EsConsignacion")}, EstadoEntregaId, VentaEstadoId, NotaCreditoEstado)
                     VALUES (@Fecha, @NumeroInterno, @Total, @Anulada, 0, @ClienteId, @DescuentoNivelId, @DescuentoMonto, @DescuentoPorcentaje, @DescuentoNivel,
-                            @UsuarioId, @UsuarioNombre, @PuntoVentaId, @Subtotal, @IvaTasa, @IvaMonto, @TipoComprobante, @TipoComprobanteInterno, @CondicionIva, @AdministradoraTarjeta, @CantidadPagos, @EsConsignacion, @EstadoEntregaId, @VentaEstadoId, @NotaCreditoEstado)";
+                            @UsuarioId, @UsuarioNombre, @PuntoVentaId, @Subtotal, @IvaTasa, @IvaMonto, @IvaRl, @Alicuota, @TipoComprobante, @TipoComprobanteInterno, @LetraComprobante, @DomicilioComercial, @CondicionIva, @AdministradoraTarjeta, @CantidadPagos, @EsConsignacion, @EstadoEntregaId, @VentaEstadoId, @NotaCreditoEstado)";
                 var param = new DynamicParameters();
                 param.Add("@Fecha", fecha);
                 param.Add("@NumeroInterno", numeroInterno);
@@ -196,8 +196,12 @@ namespace sistemaStock.Helpers
                 param.Add("@Subtotal", subtotal);
                 param.Add("@IvaTasa", ivaTasa);
                 param.Add("@IvaMonto", ivaMonto);
+                param.Add("@IvaRl", ivaRl);
+                param.Add("@Alicuota", alicuota);
                 param.Add("@TipoComprobante", tipoComprobante);
                 param.Add("@TipoComprobanteInterno", tipoComprobanteInterno);
+                param.Add("@LetraComprobante", letraComprobante);
+                param.Add("@DomicilioComercial", domicilioComercial);
                 param.Add("@CondicionIva", condicionIva);
                 param.Add("@AdministradoraTarjeta", administradoraTarjeta);
                 param.Add("@CantidadPagos", cantidadPagos);
