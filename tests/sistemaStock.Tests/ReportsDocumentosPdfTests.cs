@@ -90,6 +90,29 @@ public class ReportsDocumentosPdfTests
         }
     }
 
+    [Fact]
+    public void ComprobanteNoFiscalTicket_ConCarpeta_GuardaElPdf()
+    {
+        var datos = DatosVenta.Crear(new Dictionary<string, object>
+        {
+            ["MonedaReferencia"] = "ARS",
+            ["Items"] = new List<VentaItem> { new() { Articulo = "Yerba", Cantidad = 2m, PrecioVenta = 500m, Importe = 1000m } }
+        });
+        var carpeta = Directory.CreateTempSubdirectory("ticket-nf-").FullName;
+        try
+        {
+            PdfHelper.GenerarNoFiscal(carpeta, datos, "0001-00000077", new DateTime(2026, 5, 2, 9, 30, 0), PdfHelper.TicketFormato.T80);
+
+            var texto = LeerTexto(Path.Combine(carpeta, "ticket-0001-00000077.pdf"));
+            Assert.Contains("0001-00000077", texto);
+            Assert.Contains("Yerba", texto);
+        }
+        finally
+        {
+            Directory.Delete(carpeta, true);
+        }
+    }
+
     [Theory]
     [InlineData("Moderno")]
     [InlineData("Clasico")]

@@ -74,7 +74,7 @@ namespace sistemaStock.Helpers
             var notaMetadata = datosVenta.NotaMetadata;
 
             QuestPDF.Settings.License = LicenseType.Community;
-            Document.Create(d =>
+            var doc = Document.Create(d =>
             {
                 d.Page(p =>
                 {
@@ -444,6 +444,9 @@ namespace sistemaStock.Helpers
                      });
                 });
             });
+
+            // The ticket is saved as "ticket-<id>.pdf" in the output folder.
+            SavePdfAtomic(doc.GeneratePdf(), Path.Combine(ruta, $"ticket-{ticketId}.pdf"));
         }
     }
 }
