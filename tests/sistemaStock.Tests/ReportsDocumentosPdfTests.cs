@@ -113,6 +113,34 @@ public class ReportsDocumentosPdfTests
         }
     }
 
+    [Fact]
+    public void ComprobanteNoFiscalTicket_ItemConIvaYDescuento_ElTotalEsElItemMenosElDescuento()
+    {
+        var datos = DatosVenta.Crear(new Dictionary<string, object>
+        {
+            ["MonedaReferencia"] = "ARS",
+            ["Items"] = new List<VentaItem>
+            {
+                new() { Articulo = "Yerba", Cantidad = 2m, PrecioVenta = 500m, Importe = 1000m, AlicuotaIva = 21m },
+                new() { Articulo = "Descuento", Cantidad = 1m, Importe = 100m, AlicuotaIva = -9999m }
+            }
+        });
+        var carpeta = Directory.CreateTempSubdirectory("ticket-nf-").FullName;
+        try
+        {
+            PdfHelper.GenerarNoFiscal(carpeta, datos, "0001-00000078", new DateTime(2026, 5, 2, 9, 30, 0), PdfHelper.TicketFormato.T80);
+
+            // 1000 del ítem menos 100 del descuento.
+            var texto = LeerTexto(Path.Combine(carpeta, "ticket-0001-00000078.pdf"));
+            var total = texto[texto.LastIndexOf("TOTAL", StringComparison.Ordinal)..];
+            Assert.Contains(CurrencyFormatter.Format(900m, "ARS").Replace('\u00A0', ' '), total);
+        }
+        finally
+        {
+            Directory.Delete(carpeta, true);
+        }
+    }
+
     [Theory]
     [InlineData("Moderno")]
     [InlineData("Clasico")]

@@ -244,7 +244,7 @@ namespace sistemaStock.Helpers
                          // ------------------------------------------------------------------------------------
                          // Totales
                          // ------------------------------------------------------------------------------------
-                         decimal subVal  = itemsList.Where(x => x.AlicuotaIva <= 0).Sum(x => x.Importe);
+                         decimal subVal  = itemsList.Where(x => x.AlicuotaIva >= 0).Sum(x => x.Importe);
                          // A positive global discount wins and is rounded half away from zero. For
                          // example, 12.345 becomes 12.35. If it is zero or negative, the discount
                          // comes from item rows marked with AlicuotaIva -9999 instead.
@@ -275,7 +275,7 @@ namespace sistemaStock.Helpers
 
                          // Listas convertidas para mantener paridad línea a línea
                          var subtotalesConv = itemsList
-                             .Where(x => x.AlicuotaIva <= 0)
+                             .Where(x => x.AlicuotaIva >= 0)
                              .Select(x => x.Importe)
                              .ToList();
 
