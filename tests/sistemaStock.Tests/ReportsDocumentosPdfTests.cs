@@ -245,6 +245,42 @@ public class ReportsDocumentosPdfTests
     }
 
     [Fact]
+    public void FacturaA_Ticket80_ItemsConIva_DiscriminaElIvaPorAlicuota()
+    {
+        sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
+        var items = new List<VentaItem>
+        {
+            new() { Articulo = "Yerba", Cantidad = 1m, PrecioVenta = 1210m, AlicuotaIva = 21m }
+        };
+        var datos = DatosVenta.Crear(new Dictionary<string, object>
+        {
+            ["TipoCbte"] = "A",
+            ["MetodoPago"] = "Efectivo",
+            ["TipoDocReceptorAfipCodigo"] = 80,
+            ["CondIvaRecCodigo"] = 1,
+            ["EmisorCuit"] = "20123456786",
+            ["EmisorCondicionIva"] = "IVA Responsable Inscripto",
+            ["PuntoVentaAfip"] = 3
+        });
+        var afip = new AfipFacturaResponse(true, string.Empty, 44, 74123456789012, new DateTime(2026, 5, 12), "A");
+        var path = Path.Combine(Path.GetTempPath(), $"factura-a-{Guid.NewGuid():N}.pdf");
+        try
+        {
+            PdfHelper.GenerarFiscal(items, afip, datos, 1210m, path, PdfHelper.TicketFormato.T80, PdfHelper.TipoCbte.A,
+                "ARS", 1m, 0m, 0m, fechaEmision: new DateTime(2026, 5, 2, 9, 30, 0));
+
+            // 1210 con IVA 21 % incluido: neto 1000 e IVA 210.
+            var texto = LeerTexto(path);
+            var iva = texto[texto.IndexOf("IVA 21%", StringComparison.Ordinal)..];
+            Assert.Contains(CurrencyFormatter.Format(210m, "ARS").Replace('\u00A0', ' '), iva);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void QrDeLaFactura_NombraElTipoComoArca()
     {
         var datos = DatosVenta.Crear(new Dictionary<string, object> { ["TipoCbte"] = "C", ["CondIvaRecCodigo"] = 5, ["TipoDocReceptorAfipCodigo"] = 99, ["PuntoVentaAfip"] = 3 });

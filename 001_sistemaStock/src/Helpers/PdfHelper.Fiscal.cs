@@ -667,6 +667,20 @@ namespace sistemaStock.Helpers
                                .FontSize(spec.FontPt + 1);
                         }
 
+                        // Net base and VAT of each rate above zero, one pair of lines per rate.
+                        if (mostrarIvaEscalonado)
+                        {
+                            foreach (var iva in ivasConvertidos)
+                            {
+                                col.Item().Text($"{"Neto gravado " + FormatearAlicuota(iva.Alicuota) + ":",-23} {CurrencyFormatter.Format(iva.BaseImponible, moneda),16}")
+                                   .FontFamily("Lucida Console")
+                                   .FontSize(spec.FontPt + 1);
+                                col.Item().Text($"{"IVA " + FormatearAlicuota(iva.Alicuota) + ":",-23} {CurrencyFormatter.Format(iva.Importe, moneda),16}")
+                                   .FontFamily("Lucida Console")
+                                   .FontSize(spec.FontPt + 1);
+                            }
+                        }
+
                         // Si hay conversión de moneda, mostramos el total en la moneda seleccionada
                         if (esMonedaExtranjera)
                         {
