@@ -281,6 +281,39 @@ public class ReportsDocumentosPdfTests
     }
 
     [Fact]
+    public void FacturaA_Ticket80_AMonotributista_TraeLaLeyendaDeCreditoFiscal()
+    {
+        sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
+        var items = new List<VentaItem>
+        {
+            new() { Articulo = "Yerba", Cantidad = 1m, PrecioVenta = 1210m, AlicuotaIva = 21m }
+        };
+        var datos = DatosVenta.Crear(new Dictionary<string, object>
+        {
+            ["TipoCbte"] = "A",
+            ["MetodoPago"] = "Efectivo",
+            ["TipoDocReceptorAfipCodigo"] = 80,
+            ["CondIvaRecCodigo"] = 6,
+            ["EmisorCuit"] = "20123456786",
+            ["EmisorCondicionIva"] = "IVA Responsable Inscripto",
+            ["PuntoVentaAfip"] = 3
+        });
+        var afip = new AfipFacturaResponse(true, string.Empty, 45, 74123456789012, new DateTime(2026, 5, 12), "A");
+        var path = Path.Combine(Path.GetTempPath(), $"factura-a-mono-{Guid.NewGuid():N}.pdf");
+        try
+        {
+            PdfHelper.GenerarFiscal(items, afip, datos, 1210m, path, PdfHelper.TicketFormato.T80, PdfHelper.TipoCbte.A,
+                "ARS", 1m, 0m, 0m, fechaEmision: new DateTime(2026, 5, 2, 9, 30, 0));
+
+            Assert.Contains("Sostenimiento", LeerTexto(path));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void QrDeLaFactura_NombraElTipoComoArca()
     {
         var datos = DatosVenta.Crear(new Dictionary<string, object> { ["TipoCbte"] = "C", ["CondIvaRecCodigo"] = 5, ["TipoDocReceptorAfipCodigo"] = 99, ["PuntoVentaAfip"] = 3 });

@@ -714,6 +714,12 @@ namespace sistemaStock.Helpers
                                .FontSize(spec.FontPt + 2);
                         }
 
+                        // Notice for a Monotributo receiver of a Responsable Inscripto issuer.
+                        if (mostrarLeyendaCreditoFiscal)
+                        {
+                            col.Item().PaddingTop(4).AlignCenter().Text(LeyendaCreditoFiscalMonotributo).FontSize(spec.FontPt - 1).Italic();
+                        }
+
                         col.Item().Height(8);
 
                         // ─── PIE CON QR FISCAL ───
