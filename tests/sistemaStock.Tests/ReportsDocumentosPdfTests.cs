@@ -91,30 +91,7 @@ public class ReportsDocumentosPdfTests
     }
 
     [Fact]
-    public void ComprobanteNoFiscalTicket_ConCarpeta_GuardaElPdf()
-    {
-        var datos = DatosVenta.Crear(new Dictionary<string, object>
-        {
-            ["MonedaReferencia"] = "ARS",
-            ["Items"] = new List<VentaItem> { new() { Articulo = "Yerba", Cantidad = 2m, PrecioVenta = 500m, Importe = 1000m } }
-        });
-        var carpeta = Directory.CreateTempSubdirectory("ticket-nf-").FullName;
-        try
-        {
-            PdfHelper.GenerarNoFiscal(carpeta, datos, "0001-00000077", new DateTime(2026, 5, 2, 9, 30, 0), PdfHelper.TicketFormato.T80);
-
-            var texto = LeerTexto(Path.Combine(carpeta, "ticket-0001-00000077.pdf"));
-            Assert.Contains("0001-00000077", texto);
-            Assert.Contains("Yerba", texto);
-        }
-        finally
-        {
-            Directory.Delete(carpeta, true);
-        }
-    }
-
-    [Fact]
-    public void ComprobanteNoFiscalTicket_ItemConIvaYDescuento_ElTotalEsElItemMenosElDescuento()
+    public void ComprobanteNoFiscalTicket_ConCarpeta_GuardaElPdfConElItemMenosElDescuento()
     {
         var datos = DatosVenta.Crear(new Dictionary<string, object>
         {
@@ -247,41 +224,20 @@ public class ReportsDocumentosPdfTests
     [Fact]
     public void FacturaA_Ticket80_ItemsConIva_DiscriminaElIvaPorAlicuota()
     {
-        sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
-        var items = new List<VentaItem>
-        {
-            new() { Articulo = "Yerba", Cantidad = 1m, PrecioVenta = 1210m, AlicuotaIva = 21m }
-        };
-        var datos = DatosVenta.Crear(new Dictionary<string, object>
-        {
-            ["TipoCbte"] = "A",
-            ["MetodoPago"] = "Efectivo",
-            ["TipoDocReceptorAfipCodigo"] = 80,
-            ["CondIvaRecCodigo"] = 1,
-            ["EmisorCuit"] = "20123456786",
-            ["EmisorCondicionIva"] = "IVA Responsable Inscripto",
-            ["PuntoVentaAfip"] = 3
-        });
-        var afip = new AfipFacturaResponse(true, string.Empty, 44, 74123456789012, new DateTime(2026, 5, 12), "A");
-        var path = Path.Combine(Path.GetTempPath(), $"factura-a-{Guid.NewGuid():N}.pdf");
-        try
-        {
-            PdfHelper.GenerarFiscal(items, afip, datos, 1210m, path, PdfHelper.TicketFormato.T80, PdfHelper.TipoCbte.A,
-                "ARS", 1m, 0m, 0m, fechaEmision: new DateTime(2026, 5, 2, 9, 30, 0));
-
-            // 1210 con IVA 21 % incluido: neto 1000 e IVA 210.
-            var texto = LeerTexto(path);
-            var iva = texto[texto.IndexOf("IVA 21%", StringComparison.Ordinal)..];
-            Assert.Contains(CurrencyFormatter.Format(210m, "ARS").Replace('\u00A0', ' '), iva);
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+        // 1210 con IVA 21 % incluido: neto 1000 e IVA 210.
+        var texto = TextoDeFacturaA(condIvaRecCodigo: 1);
+        var iva = texto[texto.IndexOf("IVA 21%", StringComparison.Ordinal)..];
+        Assert.Contains(CurrencyFormatter.Format(210m, "ARS").Replace('\u00A0', ' '), iva);
     }
 
     [Fact]
     public void FacturaA_Ticket80_AMonotributista_TraeLaLeyendaDeCreditoFiscal()
+    {
+        Assert.Contains("Sostenimiento", TextoDeFacturaA(condIvaRecCodigo: 6));
+    }
+
+    /// <summary>Factura A en ticket de 80 mm de un Responsable Inscripto, por un ítem de 1210 con IVA 21 %.</summary>
+    private static string TextoDeFacturaA(int condIvaRecCodigo)
     {
         sistemaStock.Properties.Settings.Default.MostrarMarcaPriratoEnDocumentos = false;
         var items = new List<VentaItem>
@@ -293,19 +249,18 @@ public class ReportsDocumentosPdfTests
             ["TipoCbte"] = "A",
             ["MetodoPago"] = "Efectivo",
             ["TipoDocReceptorAfipCodigo"] = 80,
-            ["CondIvaRecCodigo"] = 6,
+            ["CondIvaRecCodigo"] = condIvaRecCodigo,
             ["EmisorCuit"] = "20123456786",
             ["EmisorCondicionIva"] = "IVA Responsable Inscripto",
             ["PuntoVentaAfip"] = 3
         });
-        var afip = new AfipFacturaResponse(true, string.Empty, 45, 74123456789012, new DateTime(2026, 5, 12), "A");
-        var path = Path.Combine(Path.GetTempPath(), $"factura-a-mono-{Guid.NewGuid():N}.pdf");
+        var afip = new AfipFacturaResponse(true, string.Empty, 44, 74123456789012, new DateTime(2026, 5, 12), "A");
+        var path = Path.Combine(Path.GetTempPath(), $"factura-a-{Guid.NewGuid():N}.pdf");
         try
         {
             PdfHelper.GenerarFiscal(items, afip, datos, 1210m, path, PdfHelper.TicketFormato.T80, PdfHelper.TipoCbte.A,
                 "ARS", 1m, 0m, 0m, fechaEmision: new DateTime(2026, 5, 2, 9, 30, 0));
-
-            Assert.Contains("Sostenimiento", LeerTexto(path));
+            return LeerTexto(path);
         }
         finally
         {
